@@ -1,0 +1,468 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using System;
+using System.Buffers.Binary;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Text.Json;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Media;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using VellaTor.Core;
+using VellaTor.Core.Crypto;
+using VellaTor.Core.Data;
+using VellaTor.Core.Launcher;
+using VellaTor.Core.Localization;
+using VellaTor.Launcher.Cross.Models;
+using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.Services.ContactClipboard;
+using VellaTor.Launcher.Cross.Services.RemoteCommands;
+using VellaTor.Launcher.Cross.State;
+using VellaTor.Launcher.Cross.Updates;
+using VellaTor.Launcher.Cross.ViewModels;
+
+namespace VellaTor.Launcher.Cross
+{
+    public partial class MainWindow : Window,
+        VellaTor.Launcher.Cross.ViewModels.IFolderUpdatesActions,
+        VellaTor.Launcher.Cross.ViewModels.IIncomingChangeActions
+    {
+        private sealed partial class ys
+        {
+            internal void ken()
+            {
+                // When this check fails nothing below runs, so every offer map and history row
+                // keeps its previous contents.
+                if (!kee.kdg()) return;
+                // Snapshot taken before the per-offer maps are cleared. Its four items go back
+                // into the status, accept, acknowledge-only and revision maps for offers that are
+                // still incoming, and its keys stop phase text from replacing that status further
+                // down.
+                var pendingMutationState =
+                    System.Linq.Enumerable.ToDictionary(
+                        System.Linq.Enumerable.Where(incoming.Keys, kee.kdb ??= kee.kdo),
+                        id => id,
+                        kee.kdc ??= kee.kdp,
+                        StringComparer.Ordinal);
+                // Every per-offer map is rebuilt from incoming alone, so an offer missing from
+                // incoming loses all of its entries here. The security hold and archived-lifetime
+                // sets are not cleared and carry over.
+                kee.kda._contactClipboardOffers.Clear();
+                kee.kda._contactClipboardOfferRows.Clear();
+                kee.kda._contactClipboardOfferLabels.Clear();
+                kee.kda._contactClipboardOfferStatus.Clear();
+                kee.kda._contactClipboardOfferStatusRevision.Clear();
+                kee.kda._contactClipboardAuthoritativeSafetyStatus.Clear();
+                kee.kda._contactClipboardStorageUnavailableOffers.Clear();
+                kee.kda._contactClipboardProcessedOffers.Clear();
+                kee.kda._contactClipboardOfferCanAccept.Clear();
+                kee.kda._contactClipboardOfferAckOnly.Clear();
+                kee.kda._contactClipboardLifecycles.Clear();
+                // rows is the same dictionary as the history-row field, not a copy.
+                var rows = kee.kda._contactClipboardIncomingHistoryRows;
+                // Materialized before the optional Clear below; a lazy query over rows would see
+                // the dictionary already emptied.
+                var kept = rows
+                    .Where(kee.kdd ??= kee.kdq)
+                    .ToArray();
+                // Kept rows are written back whether or not the dictionary was cleared; without
+                // the clear they overwrite their own keys.
+                if (prepared.Item5)
+                    kee.kda._contactClipboardIncomingHistoryRows.Clear();
+                kee.kda._contactClipboardHistoryComments =
+                    prepared.Item6;
+                foreach (var row in kept)
+                    kee.kda._contactClipboardIncomingHistoryRows
+                        [row.Key] = row.Value;
+                // The stale keys are copied before removal, because the loop removes entries from
+                // the dictionary it filters. This runs after the kept rows are restored, so
+                // restored rows past retention are dropped too.
+                foreach (var stale in rows
+                    .Where(keh ??= keo)
+                    .Select(pair => pair.Key)
+                    .ToArray()) kee.kda
+                    ._contactClipboardIncomingHistoryRows
+                    .Remove(stale);
+                // The loop writes back into prepared.Item1 while walking it, so the keys are
+                // copied first.
+                foreach (var offerId in prepared.Item1.Keys.ToArray())
+                {
+                    // An offer archived for its lifetime but not yet in history becomes history. A
+                    // saved inactive-contact decline is used when one exists; otherwise the
+                    // projection is copied with the History phase and accept turned off.
+                    if (kee.kda._contactClipboardArchivedLifetime
+                            .Contains(offerId) &&
+                        !prepared.Item1[offerId].IsHistory)
+                        prepared.Item1[offerId] =
+                            MainWindow.KeepSavedInactiveContactDecline(
+                                prepared.Item1[offerId],
+                                kee.kda
+                                    .SavedContactClipboardHistoryRecord(
+                                        offerId,
+                                        prepared.Item2)) ??
+                                (prepared.Item1[offerId] with {
+                                    Phase =
+                                        ContactClipboardPresentationPhase
+                                            .History,
+                                    CanAccept = false
+                                });
+                }
+                // Only records that pass kep get a history row: archived once or archived for
+                // life, and still inside retention.
+                foreach (var record in prepared.Item2
+                    .Where(kei ??= kep))
+                {
+                    // incoming is keyed by the "D" form of the offer id (hyphenated, 36
+                    // characters), so the lookup must use the same format.
+                    var offer = incoming.GetValueOrDefault(
+                        record.OfferId.ToString("D"));
+                    // With no incoming offer, an id in prepared.Item3 shows as confirmed copied.
+                    // Otherwise the record's own inactive-contact decline is used, then the saved
+                    // record's. This can end as null.
+                    var current = offer is null
+                        ? prepared.Item3.Contains(record.OfferId)
+                              ? new ContactClipboardLifecycleProjection(
+                                    ContactClipboardPresentationPhase
+                                        .History,
+                                    "copied",
+                                    "ContactClipboard_HistoryConfirmed",
+                                    false, false, null)
+                              : MainWindow.SavedInactiveContactDecline(
+                                    record) ??
+                                MainWindow.SavedInactiveContactDecline(
+                                    kee.kda
+                                        .SavedContactClipboardHistoryRecord(
+                                            record.OfferId.ToString("D"),
+                                            Array
+                                                .Empty<
+                                                    ContactClipboardHistoryRecord
+                                                >()))
+                        : prepared.Item1.GetValueOrDefault(
+                              offer.OfferId);
+                    // If the record is not itself an inactive-contact decline but the current
+                    // projection is, the row takes the projection's status and text so the decline
+                    // stays visible.
+                    kee.kda._contactClipboardIncomingHistoryRows[
+                        ContactClipboardRowId.ForOffer(
+                            record.OfferId.ToString("D"))] =
+                            kee.kda
+                                .BuildContactClipboardHistoryRow(
+                                    MainWindow
+                                        .SavedInactiveContactDecline(
+                                            record) is null &&
+                                    current is { Status: "declined" } &&
+                                    current.TextKey ==
+                                    "ContactClipboard_HistoryInactiveContact"
+                                        ? record with {
+                                            Status = current.Status,
+                                            TextKey = current.TextKey
+                                        }
+                                        : record,
+                                    offer,
+                                    current,
+                                    labels);
+                }
+                foreach (var pair in incoming)
+                {
+                    var offer = pair.Value;
+                    kee.kda._contactClipboardOffers[offer.OfferId] =
+                        offer;
+                    // Restored first, so every check below can override it.
+                    if (pendingMutationState.TryGetValue(
+                            offer.OfferId,
+                            out var stable))
+                    {
+                        kee.kda._contactClipboardOfferStatus[
+                            offer.OfferId] = stable.Item1;
+                        kee.kda._contactClipboardOfferCanAccept[
+                            offer.OfferId] = stable.Item2;
+                        kee.kda._contactClipboardOfferAckOnly[
+                            offer.OfferId] = stable.Item3;
+                        kee.kda._contactClipboardOfferStatusRevision[
+                            offer.OfferId] = stable.Item4;
+                    }
+                    // A retry-acknowledgement recovery leaves the offer acceptable only for
+                    // acknowledgement and marks it processed.
+                    if (recoveryByOffer.TryGetValue(
+                            offer.OfferId,
+                            out var recovery) &&
+                        recovery ==
+                        ContactClipboardRecoveryAction
+                            .RetryAcknowledgement)
+                    {
+                        kee.kda._contactClipboardOfferStatusRevision
+                            .Remove(offer.OfferId);
+                        kee.kda._contactClipboardAuthoritativeSafetyStatus
+                            .Add(offer.OfferId);
+                        kee.kda._contactClipboardOfferStatus[
+                            offer.OfferId] =
+                                Loc.T("ContactClipboard_RetryAcknowledgement");
+                        kee.kda._contactClipboardOfferCanAccept[
+                            offer.OfferId] = true;
+                        kee.kda._contactClipboardOfferAckOnly[
+                            offer.OfferId] = true;
+                        kee.kda._contactClipboardProcessedOffers
+                            .Add(offer.OfferId);
+                    }
+                    else if (!recoveryByOffer.ContainsKey(offer.OfferId) &&
+                             offer.Claim is null &&
+                             (offer.State == "claimed" ||
+                              offer.State == "apply_unknown"))
+                    {
+                        kee.kda._contactClipboardOfferStatusRevision
+                            .Remove(offer.OfferId);
+                        kee.kda._contactClipboardAuthoritativeSafetyStatus
+                            .Add(offer.OfferId);
+                        kee.kda._contactClipboardOfferStatus[
+                            offer.OfferId] =
+                                Loc.T("ContactClipboard_AcceptedElsewhere") +
+                                (offer.State == "apply_unknown"
+                                    ? " " +
+                                      Loc.T(
+                                          "ContactClipboard_ApplyUnknown")
+                                    : string.Empty);
+                        kee.kda._contactClipboardProcessedOffers
+                            .Add(offer.OfferId);
+                        kee.kda._contactClipboardOfferAckOnly
+                            .Remove(offer.OfferId);
+                        kee.kda._contactClipboardOfferCanAccept[
+                            offer.OfferId] = false;
+                    }
+                    else if ((recoveryByOffer.TryGetValue(
+                                  offer.OfferId,
+                                  out recovery) &&
+                              recovery ==
+                              ContactClipboardRecoveryAction.
+                                  ObservableApplyUnknown) ||
+                              string.Equals(
+                                  offer.State,
+                                  "apply_unknown",
+                                  StringComparison.Ordinal))
+                    {
+                        kee.kda._contactClipboardOfferStatusRevision
+                            .Remove(offer.OfferId);
+                        kee.kda._contactClipboardAuthoritativeSafetyStatus
+                            .Add(offer.OfferId);
+                        kee.kda._contactClipboardOfferStatus[
+                            offer.OfferId] =
+                                Loc.T(
+                                    "ContactClipboard_ApplyUnknown");
+                        kee.kda._contactClipboardProcessedOffers
+                            .Add(offer.OfferId);
+                        kee.kda._contactClipboardOfferAckOnly
+                            .Remove(offer.OfferId);
+                        kee.kda._contactClipboardOfferCanAccept[
+                            offer.OfferId] = false;
+                    }
+                    // Runs after the recovery and claim branches, so the upgrade message replaces
+                    // their status. Entries those branches added to the processed set stay.
+                    if (!ContactClipboardOfferHeader
+                            .IsSupportedFormat(offer.Format))
+                    {
+                        kee.kda._contactClipboardOfferStatusRevision
+                            .Remove(offer.OfferId);
+                        kee.kda._contactClipboardAuthoritativeSafetyStatus
+                            .Add(offer.OfferId);
+                        kee.kda._contactClipboardOfferStatus[
+                            offer.OfferId] =
+                                Loc.T("ContactClipboard_ErrorUpgrade");
+                        kee.kda._contactClipboardOfferAckOnly
+                            .Remove(offer.OfferId);
+                        kee.kda._contactClipboardOfferCanAccept[
+                            offer.OfferId] = false;
+                    }
+                    // Skipped for unsupported formats and apply_unknown offers, so the upgrade and
+                    // apply-unknown messages keep priority over the storage message.
+                    if (unavailableJournals.Contains(offer.OfferId) &&
+                        ContactClipboardOfferHeader.IsSupportedFormat(
+                            offer.Format) &&
+                        offer.State != "apply_unknown")
+                    {
+                        kee.kda._contactClipboardOfferStatusRevision
+                            .Remove(offer.OfferId);
+                        kee.kda._contactClipboardAuthoritativeSafetyStatus
+                            .Add(offer.OfferId);
+                        kee.kda
+                            ._contactClipboardStorageUnavailableOffers
+                            .Add(offer.OfferId);
+                        kee.kda._contactClipboardOfferStatus[
+                            offer.OfferId] =
+                                Loc.T(
+                                    "ContactSecurity_Unavailable");
+                        kee.kda._contactClipboardOfferAckOnly
+                            .Remove(offer.OfferId);
+                        kee.kda._contactClipboardOfferCanAccept[
+                            offer.OfferId] = false;
+                    }
+                    // Indexer lookup: prepared.Item1 must hold a projection for every incoming
+                    // offer.
+                    var lifecycleResult = prepared.Item1[offer.OfferId];
+                    kee.kda._contactClipboardLifecycles[offer.OfferId] =
+                        lifecycleResult;
+                    // Applied after the checks above, so for ack-only projections the projection's
+                    // accept flag is the final value.
+                    if (lifecycleResult.AckOnly)
+                    {
+                        kee.kda._contactClipboardOfferAckOnly[
+                            offer.OfferId] = true;
+                        kee.kda._contactClipboardOfferCanAccept[
+                            offer.OfferId] =
+                                lifecycleResult.CanAccept;
+                    }
+                    // An empty TextKey leaves the status set above. A pending mutation snapshot
+                    // also keeps its own status.
+                    if (lifecycleResult.TextKey.Length > 0 &&
+                        !pendingMutationState.ContainsKey(
+                            offer.OfferId))
+                    {
+                        kee.kda._contactClipboardOfferStatus[
+                            offer.OfferId] =
+                                kee.kda
+                                    .ContactClipboardPhaseText(
+                                        offer.OfferId,
+                                        lifecycleResult.TextKey);
+                    }
+                    // Last status write, so the key-changed hold text wins over every earlier
+                    // status. The accept flags are left as they are.
+                    if (kee.kda._contactClipboardSecurityHold
+                            .Contains(offer.OfferId))
+                    {
+                        kee.kda._contactClipboardOfferStatus[
+                            offer.OfferId] =
+                                Loc.T(
+                                    "ContactClipboard_KeyChangedHeld");
+                    }
+                    var senderLabel = labels[offer.ParsedSenderId];
+                    kee.kda._contactClipboardOfferLabels[offer.OfferId] =
+                        (offer.ParsedSenderId, senderLabel);
+                    // History and expired offers keep their status and label entries but get no
+                    // offer row and raise no attention.
+                    if (!lifecycleResult.IsHistory &&
+                        ContactClipboardLifecyclePolicy.Retained(
+                            offer.CreatedAtUnixMs,
+                            nowMs))
+                    {
+                        kee.kda._contactClipboardOfferRows[
+                            offer.OfferId] = kee.kda
+                                .BuildContactClipboardOfferRow(
+                                    offer,
+                                    senderLabel);
+                        kee.kda.NoteTransferAttention(
+                            new[] { offer.OfferId });
+                    }
+                }
+                kee.kda._contactClipboardIncomingOwner =
+                    kee.sourceContext;
+                // Authoritative only when nothing was rejected, no journal was unavailable and
+                // prepared.Item4 holds. Any one failure marks the whole source unreadable.
+                kee.kda._contactClipboardIncomingState =
+                    selection.RejectedItems.Count == 0 &&
+                    unavailableJournals.Count == 0 &&
+                    prepared.Item4
+                        ? TransferSourceRefreshState.Authoritative
+                        : TransferSourceRefreshState.StoreUnreadable;
+                // Runs only after all maps, rows and the refresh state are in place.
+                kee.kda.LoadAllContactOffers();
+                kee.kda.ReportContactClipboardMalformedOffers(
+                    selection, true);
+                kee.kda.HydrateUnknownContactClipboardSenders(
+                    labels);
+            }
+
+            internal bool keo(
+                System.Collections.Generic.KeyValuePair<string, TransferViewModel> pair)
+            {
+                // The checked conversion throws OverflowException for a creation time before the
+                // Unix epoch instead of wrapping to a huge value.
+                return !VellaTor.Launcher.Cross.Services.ContactClipboard.ContactClipboardLifecyclePolicy.Retained(
+                    checked
+                    (
+                        (ulong)pair.Value.CreatedAtUtc.
+                            ToUnixTimeMilliseconds()
+                    ), nowMs);
+            }
+
+            internal bool kep(
+                VellaTor.Launcher.Cross.Services.ContactClipboard.
+                ContactClipboardHistoryRecord row)
+            {
+                // The conditional binds looser than ||, so either archive flag leads to the
+                // retention test, and neither gives false.
+                return row.ArchivedOnce ||
+                    kee.kda._contactClipboardArchivedLifetime
+                        .Contains(row.OfferId.ToString("D"))
+                    ? VellaTor.Launcher.Cross.Services.ContactClipboard.ContactClipboardLifecyclePolicy.Retained(
+                        row.CreatedAtUnixMs, nowMs)
+                    : false;
+            }
+
+            internal bool keq(
+                VellaTor.Launcher.Cross.Services.ContactClipboard.
+                ContactClipboardOfferDto offer)
+            {
+                // Indexer lookup, so a missing projection throws. A null deadline gives false.
+                if (prepared.Item1[offer.OfferId].AckOnly &&
+                    prepared.Item1[offer.OfferId].DeadlineUnixMs
+                        is long deadline)
+                {
+                    // The deadline instant still counts as open. With a deadline of 1000, nowMs
+                    // 1000 gives true and 1001 gives false.
+                    return deadline >= nowMs;
+                }
+                return false;
+            }
+
+            internal bool ker(
+                VellaTor.Launcher.Cross.Services.ContactClipboard.
+                ContactClipboardOfferDto offer)
+            {
+                // The shared retry check only runs for v2 envelopes from active senders. A missing
+                // projection gives false here, unlike keq and kes, which throw.
+                return offer.IsEnvelopeV2 &&
+                    !inactiveSenders.Contains(offer.ParsedSenderId) &&
+                    kee.kda
+                        .ContactClipboardSharedRetryDue(offer.OfferId) &&
+                    prepared.Item1.TryGetValue(
+                        offer.OfferId,
+                        out var retryProjection) &&
+                    (
+                        retryProjection.Phase ==
+                        VellaTor.Launcher.Cross.Services
+                            .ContactClipboard.
+                            ContactClipboardPresentationPhase.Applying ||
+                        (retryProjection.TextKey ==
+                            "ContactClipboard_HistoryReceived" &&
+                            offer.State == "pending")
+                    );
+            }
+
+            internal (
+                VellaTor.Launcher.Cross.Services.ContactClipboard.
+                ContactClipboardOfferDto offer,
+                bool visible) kes(
+                VellaTor.Launcher.Cross.Services.ContactClipboard.
+                ContactClipboardOfferDto offer)
+            {
+                // An offer in the Applying phase is hidden; every other phase is visible. A
+                // missing projection throws.
+                return (
+                    offer,
+                    prepared.Item1[offer.OfferId].Phase !=
+                    VellaTor.Launcher.Cross.Services.ContactClipboard
+                        .ContactClipboardPresentationPhase.Applying);
+            }
+        }
+    }
+}

@@ -1,0 +1,86 @@
+using System;
+using Avalonia.Media;
+using VellaTor.Core.Diagnostics;
+
+namespace VellaTor.Launcher.Cross;
+
+// ---------------------------------------------------------------------------
+// IncomingTransferViewModel
+// ---------------------------------------------------------------------------
+
+/// <summary>
+/// Represents one received file shown in the downloads list.
+/// </summary>
+internal sealed class IncomingTransferViewModel
+{
+    public string Id                  { get; set; } = "";
+    public string FileName            { get; set; } = "";
+    public string SenderDeviceName    { get; set; } = "";
+    public string ContentHash         { get; set; } = "";
+    public string SizeText            { get; set; } = "";
+    public long   SizeBytes           { get; set; }
+    public string TimeAgo             { get; set; } = "";
+    public string? NoteText           { get; set; }
+}
+
+// ---------------------------------------------------------------------------
+// ShareLinkItemViewModel / ShareLinkSummaryViewModel
+// ---------------------------------------------------------------------------
+
+/// <summary>
+/// A file row shown inside a share link summary card.
+/// </summary>
+internal sealed class ShareLinkItemViewModel
+{
+    public string Id       { get; set; } = "";
+    public string FileName { get; set; } = "";
+    public string MetaText { get; set; } = "";
+    public long   SizeBytes { get; set; }
+}
+
+/// <summary>
+/// Summary card for one share link.
+/// </summary>
+public sealed class ShareLinkSummaryViewModel
+{
+    public string Id           { get; set; } = "";
+    public string FileName     { get; set; } = "";
+    public string RecipientLabel { get; set; } = "";
+    public string StatsText    { get; set; } = "";
+    public string MetaText     { get; set; } = "";
+    public long SizeBytes { get; set; }
+    public bool IsActive { get; set; }
+    public bool IsRevoked { get; set; }
+    public bool IsExpired { get; set; }
+    /// <summary>
+    /// Only IsActive is consulted here. The revoked and expired flags do not affect this.
+    /// </summary>
+    public bool CanRevoke => IsActive;
+    /// <summary>
+    /// The Id suffix gives each row its own automation id, so a specific link's revoke button can
+    /// be targeted.
+    /// </summary>
+    public string RevokeAutomationId => "ShareLinkRevoke_" + Id;
+    public string? Url { get; set; }
+    public string? SourcePath { get; set; }
+    /// <summary>
+    /// Copy and reveal actions are offered only when there is non-blank text to act on.
+    /// </summary>
+    public bool CanCopyLink => !string.IsNullOrWhiteSpace(Url);
+    public bool CanRevealFile => !string.IsNullOrWhiteSpace(SourcePath);
+}
+public sealed record FolderStackAvatarViewModel(
+    string Id,
+    string Initials,
+    string FullName,
+    bool IsActive = true)
+{
+    public static FolderStackAvatarViewModel For(string? id, string? fullName, bool isActive = true)
+    {
+        var normalizedName = (fullName ?? string.Empty).Trim();
+        // Takes only the first character, without changing its case. An empty or whitespace-only
+        // name gives "?".
+        var initial = normalizedName.Length == 0 ? "?" : normalizedName[..1];
+        return new FolderStackAvatarViewModel(id!, initial, normalizedName, isActive);
+    }
+}
