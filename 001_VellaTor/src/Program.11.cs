@@ -414,7 +414,7 @@ internal partial class Program
                             int committedVersion = 0;
                             // The rename counts only when the server returns a committed version.
                             // Otherwise the file falls through to a normal upload.
-                            if (RenameResponseCommitPolicy.TryGetCommittedVersion(renameResult?.Version, ref committedVersion))
+                            if (RenameResponseCommitPolicy.TryGetCommittedVersion(renameResult?.Version, out committedVersion))
                             {
                                 RememberKnownHash(filePath, contentHash, knownHashes, gate);
                                 // The attribution reads the source entry, so it must run before

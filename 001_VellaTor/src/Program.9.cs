@@ -127,7 +127,7 @@ internal partial class Program {
                 var committedVersion = 0;
                 // Without a version taken from the response, the rename is treated as unconfirmed,
                 // not as committed.
-                if (RenameResponseCommitPolicy.TryGetCommittedVersion(rename?.Version, ref committedVersion)) {
+                if (RenameResponseCommitPolicy.TryGetCommittedVersion(rename?.Version, out committedVersion)) {
                     pendingLocalRenameEchoes.Commit(oldRelative, newRelative, committedVersion);
                     if (!string.IsNullOrWhiteSpace(existing?.LastSyncedHash)) {
                         var bookkeeping = CommittedScanRenameBookkeeper.Apply(stateStore, existing, newRelative, committedVersion, existing.LastSyncedHash, null, null, false, null);
