@@ -1,6 +1,71 @@
 // Stand-in for the remote relay server, which is not part of this product: an ASP.NET Core
-// minimal API on 127.0.0.1 that keeps its state in memory and serves the calls the code makes.
-var builder = WebApplication.CreateBuilder(args);
-var app = builder.Build();
-app.MapGet("/health", () => Results.Ok(new { status = "ok" }));
-app.Run();
+// minimal API on 127.0.0.1 that keeps its state in memory (plus a data folder for blobs) and
+// serves the calls the code makes. Start: dotnet run --project stubs/RelayServer -- --urls http://127.0.0.1:5080
+// Options: --DataDir DIR (default: a fresh temp folder), --ApiToken TOKEN (bootstrap X-Api-Token; empty = dev relay).
+using Microsoft.AspNetCore.Http.Features;
+
+RelayServer.RelayHost.Build(args).Run();
+
+namespace RelayServer
+{
+    /// <summary>Builds the stand-in relay (also used by tests to host it in-process).</summary>
+    public static class RelayHost
+    {
+        public static WebApplication Build(string[] args)
+        {
+            var builder = WebApplication.CreateBuilder(args);
+            builder.WebHost.ConfigureKestrel(o => o.Limits.MaxRequestBodySize = RelayState.MaxUploadBytes + 1024 * 1024);
+            builder.Services.Configure<FormOptions>(o => o.MultipartBodyLengthLimit = RelayState.MaxUploadBytes + 1024 * 1024);
+            var dataDir = builder.Configuration["DataDir"] is { Length: > 0 } configured
+                ? configured
+                : Path.Combine(Path.GetTempPath(), "relay-standin-" + Guid.NewGuid().ToString("N")[..8]);
+            var state = new RelayState(dataDir, builder.Configuration["ApiToken"] ?? "");
+            var app = builder.Build();
+            Console.WriteLine($"[relay] stand-in relay, data folder {dataDir}");
+
+            IResult Health() => Directory.Exists(Path.Combine(state.DataDir, "blobs"))
+                ? Results.Ok(new { status = "ok" })
+                : Results.Json(new { status = "unavailable" }, statusCode: 503);
+            app.MapGet("/health", Health);
+            app.MapGet("/health/live", () => Results.Ok(new { status = "ok" }));
+            app.MapGet("/health/ready", Health);
+            app.MapGet("/ready", Health);
+            app.MapGet("/version", () => Results.Ok(new { version = typeof(RelayState).Assembly.GetName().Version?.ToString(3) ?? "1.0.0", capabilities = Array.Empty<string>() }));
+
+            // This relay publishes no client releases, so every client is on the latest one it knows.
+            app.MapGet("/update/check", (string? version) => Results.Ok(new { updateAvailable = false, mandatory = false, latestVersion = version }));
+
+            // Relay allowance and what the caller's account keeps staged on it.
+            app.MapGet("/metrics", (HttpContext ctx) =>
+            {
+                if (!state.TryAuth(ctx, out var p, out var fail)) return fail;
+                lock (state.Gate)
+                {
+                    var userId = p.UserId ?? (ctx.Request.Headers["X-Folder-Id"].FirstOrDefault() is { } folderId && state.Folders.TryGetValue(folderId, out var f) ? f.OwnerUserId : null);
+                    var staged = userId is null ? state.Folders.Values.Select(f => f.OwnerUserId).Distinct().Sum(state.StagedBytes) : state.StagedBytes(userId);
+                    return Results.Ok(new { relayQuotaBytes = RelayState.FreeRelayBytes, stagedBytes = staged });
+                }
+            });
+
+            app.MapPost("/funnel", async (HttpContext ctx) =>
+            {
+                using var reader = new StreamReader(ctx.Request.Body);
+                Console.WriteLine("[relay] funnel " + (await reader.ReadToEndAsync()).ReplaceLineEndings(" "));
+                return Results.Accepted();
+            });
+
+            // Billing: this relay sells nothing; every account stays on the free plan, unpaid.
+            IResult NoPayments(HttpContext ctx) => state.TryAuth(ctx, out _, out var fail)
+                ? Results.Json(new { code = "payments_disabled", reasonCode = "payments_disabled", error = "This relay takes no payments.", plan = "free", paid = false }, statusCode: 409)
+                : fail;
+            app.MapPost("/billing/checkout", NoPayments);
+            app.MapPost("/billing/portal", NoPayments);
+            app.MapPost("/billing/plan-change", NoPayments);
+
+            app.MapAuth(state);
+            app.MapFolders(state);
+            app.MapFiles(state);
+            return app;
+        }
+    }
+}

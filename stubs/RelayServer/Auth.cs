@@ -1,0 +1,372 @@
+// Stand-in for the remote relay server, which is not part of this product: who is calling
+// (Bearer access token, or X-Api-Token as an access token or the bootstrap token), e-mail code
+// sign-in (codes go to the console), guest accounts, token refresh with rotation, devices and
+// the account endpoints. Billing is "free plan, unpaid" and nothing here changes it.
+using System.Security.Cryptography;
+
+namespace RelayServer;
+
+/// <summary>The caller: a signed-in device, or a bootstrap (X-Api-Token) caller with no account.</summary>
+public sealed record Principal(string? UserId, string? DeviceId, bool Bootstrap);
+
+public static class Auth
+{
+    /// <summary>Error body in the shape the clients read: <c>{code, reasonCode, error}</c>.</summary>
+    public static IResult Error(int status, string code, string? message = null) =>
+        Results.Json(new { code, reasonCode = code, error = message ?? code }, statusCode: status);
+
+    public static bool TryAuth(this RelayState s, HttpContext ctx, out Principal principal, out IResult failure)
+    {
+        var headers = ctx.Request.Headers;
+        var authorization = headers.Authorization.ToString();
+        var bearer = authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? authorization[7..].Trim() : null;
+        var apiToken = headers.TryGetValue("X-Api-Token", out var values) ? values.ToString() : null;
+        principal = new Principal(null, null, false);
+        failure = Results.Empty;
+        lock (s.Gate)
+        {
+            var token = bearer ?? (apiToken is { Length: > 0 } && s.AccessTokens.ContainsKey(apiToken) ? apiToken : null);
+            if (token is not null)
+            {
+                if (!s.AccessTokens.TryGetValue(token, out var session) || session.ExpiresAtUtc <= DateTimeOffset.UtcNow)
+                {
+                    failure = Error(401, "invalid_token", "The access token is unknown or expired.");
+                    return false;
+                }
+                if (s.Devices.TryGetValue(session.DeviceId, out var device))
+                {
+                    if (device.Revoked)
+                    {
+                        failure = Error(401, "device_revoked", "This device was removed from the account.");
+                        return false;
+                    }
+                    device.LastSeenAtUtc = DateTimeOffset.UtcNow;
+                }
+                principal = new Principal(session.UserId, session.DeviceId, false);
+                return true;
+            }
+            // A dev relay (no bootstrap token configured) takes unauthenticated callers as bootstrap.
+            if (s.ApiToken.Length == 0 || string.Equals(apiToken, s.ApiToken, StringComparison.Ordinal))
+            {
+                principal = new Principal(null, headers["X-Device-Id"].FirstOrDefault(), true);
+                return true;
+            }
+        }
+        failure = Error(401, "unauthorized", "Sign in or present the relay API token.");
+        return false;
+    }
+
+    /// <summary>An account caller; a bootstrap caller names the account with <paramref name="userId"/>.</summary>
+    public static bool TryUser(this RelayState s, HttpContext ctx, string? userId, out Principal principal, out IResult failure)
+    {
+        if (!s.TryAuth(ctx, out principal, out failure)) return false;
+        if (principal.Bootstrap && !string.IsNullOrWhiteSpace(userId)) principal = principal with { UserId = userId };
+        if (principal.UserId is not null) return true;
+        failure = Error(401, "account_required", "This call needs a signed-in account.");
+        return false;
+    }
+
+    public record EmailStartRequest(string? Email);
+    public record EmailVerifyRequest(string? Email, string? Code, string? AuthId, string? Secret, string? DeviceId,
+        string? DeviceName, string? Platform, string? DevicePublicKey, string? AccountIntent);
+    public record DeviceRequest(string? DeviceId, string? DeviceName, string? Platform);
+    public record RefreshRequest(string? DeviceId, string? RefreshToken);
+    public record RegisterRequest(string? DeviceId, string? UserId, string? DeviceName, string? DevicePlatform, string? Platform, bool? IsAgent, bool? ClipboardOptIn);
+    public record UpsertUserRequest(string? Id, string? Email, string? Name, string? Tier);
+    public record NameRequest(string? Name);
+    public record RevokeRequest(string? DeviceId, string? Reason);
+    public record KeyRequest(string? DeviceId, string? PublicKey, string? E2ePublicKey,
+        [property: System.Text.Json.Serialization.JsonPropertyName("device_e2e_public_key")] string? DeviceE2ePublicKey);
+    public record KeyStoreStatusRequest(bool Blocked);
+
+    static object SessionBody(RelayState s, User user, Device device)
+    {
+        var t = s.IssueTokens(user.Id, device.Id);
+        return new
+        {
+            userId = user.Id, ownerUserId = user.Id, email = user.Email, deviceId = device.Id,
+            accessToken = t.Access, accessTokenExpiresAtUtc = t.AccessExp,
+            refreshToken = t.Refresh, refreshTokenExpiresAtUtc = t.RefreshExp,
+        };
+    }
+
+    /// <summary>Binds the signing-in device to the account, within the free plan's device cap.</summary>
+    static IResult SignIn(RelayState s, User user, EmailVerifyRequest r)
+    {
+        var deviceId = string.IsNullOrWhiteSpace(r.DeviceId) ? RelayState.NewId() : r.DeviceId.Trim();
+        var liveDevices = s.Devices.Values.Count(d => d.UserId == user.Id && !d.Revoked && !d.IsAgent && d.Id != deviceId);
+        if (liveDevices >= RelayState.FreeDevices)
+            return Error(403, "plan_device_limit", $"The free plan allows {RelayState.FreeDevices} devices.");
+        var device = s.UpsertDevice(deviceId, user.Id, r.DeviceName, r.Platform, isAgent: false);
+        if (!string.IsNullOrWhiteSpace(r.DevicePublicKey)) device.E2ePublicKey = r.DevicePublicKey;
+        return Results.Ok(SessionBody(s, user, device));
+    }
+
+    /// <summary>The account an e-mail signs into: an existing one, the signed-in guest adding this
+    /// e-mail (<c>link_email_to_guest</c>), or a new one.</summary>
+    static User AccountForEmail(RelayState s, HttpContext ctx, string email, string? intent)
+    {
+        var existing = s.Users.Values.FirstOrDefault(u => string.Equals(u.Email, email, StringComparison.OrdinalIgnoreCase));
+        if (existing is not null) return existing;
+        var authorization = ctx.Request.Headers.Authorization.ToString();
+        if (intent == "link_email_to_guest" && authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
+            && s.AccessTokens.TryGetValue(authorization[7..].Trim(), out var guest) && s.Users.TryGetValue(guest.UserId, out var guestUser)
+            && guestUser.Email is null)
+        {
+            guestUser.Email = email;
+            guestUser.Name = email.Split('@')[0];
+            return guestUser;
+        }
+        return s.EnsureUser("u_" + RelayState.NewId()[..12], email);
+    }
+
+    public static void MapAuth(this WebApplication app, RelayState s)
+    {
+        app.MapPost("/auth/email/start", (EmailStartRequest r) =>
+        {
+            var email = r.Email?.Trim() ?? "";
+            if (email.Length < 3 || !email.Contains('@')) return Error(400, "invalid_email", "Enter a valid e-mail address.");
+            var code = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
+            var entry = new EmailCode(email, code, RelayState.NewId(), RelayState.NewSecret(), DateTimeOffset.UtcNow.AddMinutes(15));
+            lock (s.Gate) s.EmailCodes[email] = entry;
+            Console.WriteLine($"[relay] sign-in code for {email}: {code} (link authId={entry.AuthId} secret={entry.Secret})");
+            return Results.Ok(new { sent = true, expiresAtUtc = entry.ExpiresAtUtc });
+        });
+
+        app.MapPost("/auth/email/verify", (EmailVerifyRequest r, HttpContext ctx) =>
+        {
+            lock (s.Gate)
+            {
+                var email = r.Email?.Trim() ?? "";
+                if (!s.EmailCodes.TryGetValue(email, out var entry)) return Error(400, "invalid_code", "No code was sent to this address.");
+                if (entry.ExpiresAtUtc <= DateTimeOffset.UtcNow) return Error(410, "code_expired", "The code expired; ask for a new one.");
+                if (!string.Equals(entry.Code, r.Code?.Trim(), StringComparison.Ordinal)) return Error(400, "invalid_code", "The code is not right.");
+                s.EmailCodes.Remove(email);
+                return SignIn(s, AccountForEmail(s, ctx, entry.Email, r.AccountIntent), r);
+            }
+        });
+
+        app.MapPost("/auth/email/link/verify", (EmailVerifyRequest r, HttpContext ctx) =>
+        {
+            lock (s.Gate)
+            {
+                var entry = s.EmailCodes.Values.FirstOrDefault(e => e.AuthId == r.AuthId && e.Secret == r.Secret);
+                if (entry is null) return Error(400, "invalid_link", "This sign-in link is not valid.");
+                if (entry.ExpiresAtUtc <= DateTimeOffset.UtcNow) return Error(410, "link_expired", "This sign-in link expired.");
+                s.EmailCodes.Remove(entry.Email);
+                return SignIn(s, AccountForEmail(s, ctx, entry.Email, r.AccountIntent), r);
+            }
+        });
+
+        app.MapGet("/auth/email/link/preview", (string? authId, string? secret) =>
+        {
+            lock (s.Gate)
+            {
+                var entry = s.EmailCodes.Values.FirstOrDefault(e => e.AuthId == authId && e.Secret == secret);
+                if (entry is null) return Error(404, "invalid_link", "This sign-in link is not valid.");
+                return entry.ExpiresAtUtc <= DateTimeOffset.UtcNow
+                    ? Error(410, "link_expired", "This sign-in link expired.")
+                    : Results.Ok(new { email = entry.Email, expiresAtUtc = entry.ExpiresAtUtc });
+            }
+        });
+
+        // First-run guest account: no e-mail until the user adds one.
+        app.MapPost("/auth/anonymous", (DeviceRequest r) =>
+        {
+            lock (s.Gate)
+            {
+                if (!string.IsNullOrWhiteSpace(r.DeviceId) && s.Devices.TryGetValue(r.DeviceId.Trim(), out var known) && !known.Revoked)
+                    return Error(409, "existing_device", "This device already belongs to an account.");
+                var user = s.EnsureUser("u_" + RelayState.NewId()[..12]);
+                return SignIn(s, user, new EmailVerifyRequest(null, null, null, null, r.DeviceId, r.DeviceName, r.Platform, null, null));
+            }
+        });
+
+        // Rotates the refresh token: the one presented is spent.
+        app.MapPost("/auth/refresh", (RefreshRequest r) =>
+        {
+            lock (s.Gate)
+            {
+                if (string.IsNullOrEmpty(r.RefreshToken) || !s.RefreshTokens.TryGetValue(r.RefreshToken, out var session)
+                    || session.ExpiresAtUtc <= DateTimeOffset.UtcNow
+                    || (!string.IsNullOrWhiteSpace(r.DeviceId) && r.DeviceId != session.DeviceId))
+                    return Error(401, "refresh_token_invalid", "The refresh token is unknown, spent or expired.");
+                if (s.Devices.TryGetValue(session.DeviceId, out var device) && device.Revoked)
+                    return Error(401, "device_revoked", "This device was removed from the account.");
+                s.RefreshTokens.Remove(r.RefreshToken);
+                var t = s.IssueTokens(session.UserId, session.DeviceId);
+                return Results.Ok(new
+                {
+                    accessToken = t.Access, accessTokenExpiresAtUtc = t.AccessExp,
+                    refreshToken = t.Refresh, refreshTokenExpiresAtUtc = t.RefreshExp,
+                    deviceId = session.DeviceId, ownerUserId = session.UserId, userId = session.UserId,
+                });
+            }
+        });
+
+        app.MapPost("/devices/register", (RegisterRequest r, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, r.UserId, out var p, out var fail)) return fail;
+            if (!p.Bootstrap && !string.IsNullOrWhiteSpace(r.UserId) && r.UserId != p.UserId)
+                return Error(403, "account_mismatch", "A device registers only into the caller's account.");
+            lock (s.Gate)
+            {
+                var user = s.EnsureUser(p.UserId!);
+                var device = s.UpsertDevice(string.IsNullOrWhiteSpace(r.DeviceId) ? RelayState.NewId() : r.DeviceId.Trim(),
+                    user.Id, r.DeviceName, r.DevicePlatform ?? r.Platform, r.IsAgent == true);
+                if (r.ClipboardOptIn == true) device.ClipboardEnabled = true;
+                var t = s.IssueTokens(user.Id, device.Id);
+                return Results.Ok(new
+                {
+                    deviceId = device.Id, userId = user.Id, deviceName = device.Name, platform = device.Platform,
+                    registeredAtUtc = device.RegisteredAtUtc, lastSeenAtUtc = device.LastSeenAtUtc, revoked = device.Revoked,
+                    accessToken = t.Access, accessTokenExpiresAtUtc = t.AccessExp,
+                    refreshToken = t.Refresh, refreshTokenExpiresAtUtc = t.RefreshExp,
+                });
+            }
+        });
+
+        app.MapPost("/users/upsert", (UpsertUserRequest r, HttpContext ctx) =>
+        {
+            if (!s.TryAuth(ctx, out var p, out var fail)) return fail;
+            if (!p.Bootstrap) return Error(403, "bootstrap_only", "Only the relay API token upserts users.");
+            if (string.IsNullOrWhiteSpace(r.Id)) return Error(400, "id_required");
+            lock (s.Gate)
+            {
+                var user = s.EnsureUser(r.Id.Trim(), r.Email);
+                user.Email = r.Email ?? user.Email;
+                user.Name = r.Name ?? user.Name;
+                return Results.Ok(new { id = user.Id, email = user.Email, name = user.Name, tier = user.Tier });
+            }
+        });
+
+        app.MapGet("/me", (HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                var user = s.EnsureUser(p.UserId!);
+                return Results.Ok(new { userId = user.Id, email = user.Email, name = user.Name, deviceId = p.DeviceId, plan = "free", createdAtUtc = user.CreatedAtUtc });
+            }
+        });
+
+        app.MapGet("/me/quota", (HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                var user = s.EnsureUser(p.UserId!);
+                var staged = s.StagedBytes(user.Id);
+                var folders = s.Folders.Values.Where(f => f.OwnerUserId == user.Id).ToList();
+                return Results.Ok(new
+                {
+                    effectiveQuotaBytes = RelayState.FreeRelayBytes, userStagedBytes = staged, userShareLinkBytes = 0L,
+                    userUsedBytes = staged, availableBytes = Math.Max(0, RelayState.FreeRelayBytes - staged),
+                    plan = "free", salesLive = false, paymentsMode = "off", availablePlans = Array.Empty<string>(), founderLifetimeRemaining = 0,
+                    limits = new { devices = RelayState.FreeDevices, relayBytes = RelayState.FreeRelayBytes, retentionHours = 72, activeShareLinks = 0,
+                        transfersPerDay = 0, savedClips = 0, remoteBrowse = false, activeCollaborators = 2 },
+                    usage = new
+                    {
+                        devices = s.Devices.Values.Count(d => d.UserId == user.Id && !d.Revoked && !d.IsAgent),
+                        activeShareLinks = 0,
+                        activeCollaborators = folders.SelectMany(f => f.Members.Keys).Where(id => id != user.Id).Distinct().Count(),
+                    },
+                    subscription = new { status = "none", scheduledAction = "none", periodEndsAt = (DateTimeOffset?)null },
+                    userId = user.Id, accountEmail = user.Email, accountIdentityIncluded = true,
+                });
+            }
+        });
+
+        app.MapGet("/me/devices", (HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                var online = DateTimeOffset.UtcNow.AddMinutes(-2);
+                var devices = s.Devices.Values.Where(d => d.UserId == p.UserId).OrderBy(d => d.RegisteredAtUtc).Select(d => new
+                {
+                    deviceId = d.Id, deviceName = d.Name, name = d.Name, platform = d.Platform, lastSeenAtUtc = d.LastSeenAtUtc,
+                    isRevoked = d.Revoked, clipboardEnabled = d.ClipboardEnabled, isThisDevice = d.Id == p.DeviceId,
+                    isServerAgent = d.IsAgent, keyStoreBlocked = d.KeyStoreBlocked, e2ePublicKey = d.E2ePublicKey, hasE2ePublicKey = d.E2ePublicKey is not null,
+                    clipboardE2eReady = d.ClipboardEnabled && d.E2ePublicKey is not null, isOnline = d.LastSeenAtUtc >= online,
+                    connected = d.LastSeenAtUtc >= online,
+                }).ToList();
+                return Results.Ok(new { userId = p.UserId, devices });
+            }
+        });
+
+        app.MapPut("/me/name", (NameRequest r, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            var name = r.Name?.Trim() ?? "";
+            if (name.Length is 0 or > 50) return Error(400, "invalid_name", "A name has 1 to 50 characters.");
+            lock (s.Gate) s.EnsureUser(p.UserId!).Name = name;
+            return Results.Ok(new { userId = p.UserId, name });
+        });
+
+        app.MapPut("/devices/{id}/name", (string id, NameRequest r, HttpContext ctx) =>
+        {
+            if (!s.TryAuth(ctx, out var p, out var fail)) return fail;
+            var name = r.Name?.Trim() ?? "";
+            if (name.Length is 0 or > 50) return Error(400, "invalid_name", "A name has 1 to 50 characters.");
+            lock (s.Gate)
+            {
+                if (!s.Devices.TryGetValue(id, out var device) || (!p.Bootstrap && device.UserId != p.UserId))
+                    return Error(404, "device_not_found");
+                device.Name = name;
+                return Results.Ok(new { deviceId = device.Id, name });
+            }
+        });
+
+        app.MapPost("/v1/devices/revoke", (RevokeRequest r, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                if (r.DeviceId is null || !s.Devices.TryGetValue(r.DeviceId, out var device) || device.UserId != p.UserId)
+                    return Error(404, "device_not_found");
+                device.Revoked = true;
+                s.DropTokens(device.Id);
+                Console.WriteLine($"[relay] device {device.Id} revoked ({r.Reason ?? "no reason"})");
+                return Results.Ok(new { deviceId = device.Id, revoked = true });
+            }
+        });
+
+        app.MapPut("/me/key-store-status", (KeyStoreStatusRequest r, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                if (p.DeviceId is null || !s.Devices.TryGetValue(p.DeviceId, out var device)) return Error(404, "device_not_found");
+                device.KeyStoreBlocked = r.Blocked;
+                return Results.Ok(new { deviceId = device.Id, blocked = r.Blocked });
+            }
+        });
+
+        // The calling device publishes its E2E public key (two spellings of the same call).
+        IResult PublishKey(KeyRequest r, HttpContext ctx)
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            var key = r.DeviceE2ePublicKey ?? r.PublicKey ?? r.E2ePublicKey;
+            if (string.IsNullOrWhiteSpace(key)) return Error(400, "public_key_required");
+            lock (s.Gate)
+            {
+                var deviceId = r.DeviceId ?? p.DeviceId;
+                if (deviceId is null || !s.Devices.TryGetValue(deviceId, out var device) || device.UserId != p.UserId) return Error(404, "device_not_found");
+                device.E2ePublicKey = key;
+                return Results.Ok(new { deviceId = device.Id, e2ePublicKey = key });
+            }
+        }
+        app.MapPost("/me/device-e2e-key", PublishKey);
+        app.MapPost("/devices/me/e2e-public-key", PublishKey);
+
+        app.MapGet("/devices/{id}/e2e-public-key", (string id, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+                return s.Devices.TryGetValue(id, out var device) && device.E2ePublicKey is not null && !device.Revoked
+                    ? Results.Ok(new { deviceId = id, userId = device.UserId, e2ePublicKey = device.E2ePublicKey })
+                    : Error(404, "public_key_not_found");
+        });
+    }
+}

@@ -1,0 +1,202 @@
+// Stand-in for the remote relay server, which is not part of this product: the in-memory store
+// (accounts, devices, sessions, folders, file heads, change log, upload sessions) plus a data
+// folder holding the uploaded blobs by their SHA-256.
+using System.Security.Cryptography;
+
+namespace RelayServer;
+
+public sealed class User
+{
+    public required string Id { get; init; }
+    public string? Email { get; set; }
+    public string Name { get; set; } = "";
+    public string Tier { get; set; } = "free";
+    public DateTimeOffset CreatedAtUtc { get; init; } = DateTimeOffset.UtcNow;
+}
+
+public sealed class Device
+{
+    public required string Id { get; init; }
+    public required string UserId { get; set; }
+    public string Name { get; set; } = "";
+    public string Platform { get; set; } = "";
+    public bool IsAgent { get; set; }
+    public bool Revoked { get; set; }
+    public string? E2ePublicKey { get; set; }
+    public bool ClipboardEnabled { get; set; }
+    public bool KeyStoreBlocked { get; set; }
+    public DateTimeOffset RegisteredAtUtc { get; init; } = DateTimeOffset.UtcNow;
+    public DateTimeOffset LastSeenAtUtc { get; set; } = DateTimeOffset.UtcNow;
+}
+
+public sealed record Session(string UserId, string DeviceId, DateTimeOffset ExpiresAtUtc);
+
+public sealed record Member(string UserId, string Role, string InvitedByUserId, DateTimeOffset JoinedAtUtc);
+
+public sealed record FileEvent(string DeviceId, string DeviceName, string UserId, string RelativePath, string Type, DateTimeOffset AtUtc);
+
+public sealed class Folder
+{
+    public required string Id { get; init; }
+    public required string OwnerUserId { get; init; }
+    public string Name { get; set; } = "";
+    public DateTimeOffset CreatedAtUtc { get; init; } = DateTimeOffset.UtcNow;
+    public bool E2eEnabled { get; set; }
+    public Dictionary<string, Member> Members { get; } = new(StringComparer.Ordinal);
+    public List<FileEvent> Events { get; } = [];
+    /// <summary>Current head of each file lineage, by id.</summary>
+    public Dictionary<string, FileRecord> Files { get; } = new(StringComparer.Ordinal);
+    public HashSet<(string Old, string New)> RenameHints { get; } = [];
+}
+
+/// <summary>The relay's file record, in the shape the agent reads (its ServerFileRecord).</summary>
+public sealed record FileRecord(
+    string Id, string RelativePath, string OriginalFileName, string StoredFileName, long Size, string ContentHash,
+    int Version, DateTimeOffset UploadedAtUtc, bool IsDeleted, string? RenamedToRelativePath, int Operation,
+    string? UploadOperationId, long? LogicalSizeBytes, string? LogicalContentHash, long? WireSizeBytes,
+    string? WireContentHash, string FolderId, string? UploadedBy, string? UploadedByScope, string? ActedBy, string? ActedByScope);
+
+/// <summary>A change-log row: a record as it was published, with its feed cursor.</summary>
+public sealed record Change(long Cursor, FileRecord Record);
+
+public sealed class UploadSession
+{
+    public required string SessionId { get; init; }
+    public required string FolderId { get; init; }
+    public required string UserId { get; init; }
+    public required string DeviceId { get; init; }
+    public required string OperationId { get; init; }
+    public required string RelativePath { get; init; }
+    public required string OriginalFileName { get; init; }
+    public required string ContentHash { get; init; }
+    public long SizeBytes { get; init; }
+    public long ChunkSizeBytes { get; init; }
+    public int TotalChunks { get; init; }
+    public string TransferType { get; init; } = "full";
+    public string? LogicalContentHash { get; init; }
+    public long? LogicalSizeBytes { get; init; }
+    public int? BaseVersion { get; set; }
+    public SortedSet<int> UploadedChunkIndexes { get; } = [];
+    public string State { get; set; } = "open";
+    public string? CommittedFilePath { get; set; }
+    public string? CommittedFileId { get; set; }
+    public DateTimeOffset UpdatedAtUtc { get; set; } = DateTimeOffset.UtcNow;
+}
+
+public sealed record EmailCode(string Email, string Code, string AuthId, string Secret, DateTimeOffset ExpiresAtUtc);
+
+/// <summary>
+/// The whole relay state behind one lock. Blobs live under <c>DataDir/blobs</c>, upload-session
+/// chunks under <c>DataDir/sessions/{id}</c>.
+/// </summary>
+public sealed class RelayState
+{
+    public static readonly TimeSpan AccessLifetime = TimeSpan.FromHours(1);
+    public static readonly TimeSpan RefreshLifetime = TimeSpan.FromDays(30);
+    /// <summary>The only plan this stand-in knows: free, unpaid; nothing changes it.</summary>
+    public const long FreeRelayBytes = 10L * 1024 * 1024 * 1024;
+    public const long MaxUploadBytes = 2L * 1024 * 1024 * 1024;
+    public const int FreeDevices = 3;
+
+    public object Gate { get; } = new();
+    public string DataDir { get; }
+    /// <summary>Bootstrap token for <c>X-Api-Token</c> calls; empty accepts any (dev relay).</summary>
+    public string ApiToken { get; }
+    public Dictionary<string, User> Users { get; } = new(StringComparer.Ordinal);
+    public Dictionary<string, Device> Devices { get; } = new(StringComparer.Ordinal);
+    public Dictionary<string, Session> AccessTokens { get; } = new(StringComparer.Ordinal);
+    public Dictionary<string, Session> RefreshTokens { get; } = new(StringComparer.Ordinal);
+    public Dictionary<string, EmailCode> EmailCodes { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, Folder> Folders { get; } = new(StringComparer.Ordinal);
+    public List<Change> Changes { get; } = [];
+    /// <summary>Versions each device acknowledged having downloaded, by (device, file id).</summary>
+    public Dictionary<(string DeviceId, string FileId), int> Acks { get; } = [];
+    /// <summary>Last change-feed cursor each device acknowledged, by (device, folder).</summary>
+    public Dictionary<(string DeviceId, string FolderId), long> Cursors { get; } = [];
+    public Dictionary<string, UploadSession> UploadSessions { get; } = new(StringComparer.Ordinal);
+    private TaskCompletionSource _changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    public RelayState(string dataDir, string apiToken)
+    {
+        DataDir = dataDir;
+        ApiToken = apiToken;
+        Directory.CreateDirectory(Path.Combine(dataDir, "blobs"));
+        Directory.CreateDirectory(Path.Combine(dataDir, "sessions"));
+    }
+
+    public static string NewId() => Guid.NewGuid().ToString("N");
+    public static string NewSecret() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    public string BlobPath(string hash) => Path.Combine(DataDir, "blobs", hash.ToLowerInvariant());
+    public string SessionDir(string sessionId) => Path.Combine(DataDir, "sessions", sessionId);
+
+    /// <summary>Issues a fresh access/refresh pair for the device (caller holds the lock).</summary>
+    public (string Access, DateTimeOffset AccessExp, string Refresh, DateTimeOffset RefreshExp) IssueTokens(string userId, string deviceId)
+    {
+        var now = DateTimeOffset.UtcNow;
+        var access = "at_" + NewSecret();
+        var refresh = "rt_" + NewSecret();
+        AccessTokens[access] = new Session(userId, deviceId, now + AccessLifetime);
+        RefreshTokens[refresh] = new Session(userId, deviceId, now + RefreshLifetime);
+        return (access, now + AccessLifetime, refresh, now + RefreshLifetime);
+    }
+
+    /// <summary>Drops every token of a device (revoke, re-bind to another account).</summary>
+    public void DropTokens(string deviceId)
+    {
+        foreach (var key in AccessTokens.Where(p => p.Value.DeviceId == deviceId).Select(p => p.Key).ToList()) AccessTokens.Remove(key);
+        foreach (var key in RefreshTokens.Where(p => p.Value.DeviceId == deviceId).Select(p => p.Key).ToList()) RefreshTokens.Remove(key);
+    }
+
+    public User EnsureUser(string id, string? email = null)
+    {
+        if (!Users.TryGetValue(id, out var user))
+            Users[id] = user = new User { Id = id, Email = email, Name = email?.Split('@')[0] ?? "" };
+        return user;
+    }
+
+    public Device UpsertDevice(string id, string userId, string? name, string? platform, bool isAgent)
+    {
+        if (!Devices.TryGetValue(id, out var device))
+            Devices[id] = device = new Device { Id = id, UserId = userId };
+        if (device.UserId != userId) { DropTokens(id); device.UserId = userId; }
+        device.Name = string.IsNullOrWhiteSpace(name) ? (device.Name.Length > 0 ? device.Name : id) : name.Trim();
+        device.Platform = platform ?? device.Platform;
+        device.IsAgent |= isAgent;
+        device.Revoked = false;
+        device.LastSeenAtUtc = DateTimeOffset.UtcNow;
+        return device;
+    }
+
+    public Folder CreateFolder(string id, string ownerUserId, string name)
+    {
+        var folder = new Folder { Id = id, OwnerUserId = ownerUserId, Name = name };
+        folder.Members[ownerUserId] = new Member(ownerUserId, "owner", ownerUserId, folder.CreatedAtUtc);
+        Folders[id] = folder;
+        return folder;
+    }
+
+    /// <summary>Sets a new head for a lineage and appends the change (caller holds the lock).</summary>
+    public FileRecord Publish(Folder folder, FileRecord head, FileRecord? change = null)
+    {
+        folder.Files[head.Id] = head;
+        Changes.Add(new Change(Changes.Count + 1, change ?? head));
+        var previous = _changed;
+        _changed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        previous.TrySetResult();
+        return head;
+    }
+
+    public long LatestCursor(string folderId) =>
+        Changes.LastOrDefault(c => c.Record.FolderId == folderId)?.Cursor ?? 0;
+
+    /// <summary>Completes when any change is published after this call.</summary>
+    public Task NextChange() { lock (Gate) return _changed.Task; }
+
+    public FileRecord? HeadAt(Folder folder, string relativePath) =>
+        folder.Files.Values.FirstOrDefault(f => !f.IsDeleted && string.Equals(f.RelativePath, relativePath, StringComparison.Ordinal))
+        ?? folder.Files.Values.FirstOrDefault(f => string.Equals(f.RelativePath, relativePath, StringComparison.Ordinal));
+
+    /// <summary>Bytes the user keeps on the relay: live heads they uploaded.</summary>
+    public long StagedBytes(string userId) =>
+        Folders.Values.SelectMany(f => f.Files.Values).Where(f => !f.IsDeleted && f.ActedBy == userId).Sum(f => f.Size);
+}
