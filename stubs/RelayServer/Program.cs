@@ -65,6 +65,7 @@ namespace RelayServer
             app.MapAuth(state);
             app.MapFolders(state);
             app.MapFiles(state);
+            app.MapRemote(state);
             return app;
         }
     }

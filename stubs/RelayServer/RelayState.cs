@@ -114,6 +114,10 @@ public sealed class RelayState
     /// <summary>Last change-feed cursor each device acknowledged, by (device, folder).</summary>
     public Dictionary<(string DeviceId, string FolderId), long> Cursors { get; } = [];
     public Dictionary<string, UploadSession> UploadSessions { get; } = new(StringComparer.Ordinal);
+    public Dictionary<string, BrowseJob> Jobs { get; } = new(StringComparer.Ordinal);
+    public Dictionary<string, AgentCommand> Commands { get; } = new(StringComparer.Ordinal);
+    /// <summary>Devices that announced remote browsing off (until their agent polls again).</summary>
+    public HashSet<string> BrowseOff { get; } = new(StringComparer.Ordinal);
     private TaskCompletionSource _changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     public RelayState(string dataDir, string apiToken)

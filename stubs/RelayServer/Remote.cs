@@ -1,0 +1,238 @@
+// Stand-in for the remote relay server, which is not part of this product: relayed remote
+// browse jobs (launcher enqueues, the target device's agent picks up and answers, fetched files
+// come up in resumable segments), agent commands, and the remote-connect authorization probe.
+using System.Text.Json;
+
+namespace RelayServer;
+
+public sealed class BrowseJob
+{
+    public required string RequestId { get; init; }
+    public required string TargetDeviceId { get; init; }
+    public required string RequesterUserId { get; init; }
+    public string Kind { get; init; } = "list";
+    public string Path { get; init; } = "";
+    public string? NewName { get; init; }
+    public string? FolderId { get; init; }
+    public string? Scope { get; init; }
+    public DateTimeOffset ExpiresAtUtc { get; init; } = DateTimeOffset.UtcNow.AddMinutes(10);
+    public bool PickedUp { get; set; }
+    public JsonElement? Result { get; set; }
+    public long ReceivedBytes { get; set; }
+    public long? TotalBytes { get; set; }
+    public string? FileName { get; set; }
+}
+
+public sealed class AgentCommand
+{
+    public required string CommandId { get; init; }
+    public required string TargetDeviceId { get; init; }
+    public required string Kind { get; init; }
+    public JsonElement Payload { get; init; }
+    public string Status { get; set; } = "pending";
+    public string? ErrorCode { get; set; }
+    public string? Error { get; set; }
+}
+
+public static class Remote
+{
+    public record BrowseRequest(string? Path, string? Kind, string? NewName, string? FolderId, string? Scope);
+    public record CommandRequest(string? Kind, JsonElement Payload);
+    public record CommandResult(bool Ok, string? ErrorCode, string? Error);
+
+    static string FilePath(RelayState s, string requestId) => System.IO.Path.Combine(s.DataDir, "browse-" + requestId);
+
+    /// <summary>The target is one of the caller's devices, or (folder-scoped) a device of a member
+    /// of a folder the caller also belongs to.</summary>
+    static bool MayReach(RelayState s, Principal p, Device target, string? folderId) =>
+        p.Bootstrap || target.UserId == p.UserId
+        || (folderId is not null && s.Folders.TryGetValue(folderId, out var f) && f.Members.ContainsKey(p.UserId!) && f.Members.ContainsKey(target.UserId));
+
+    public static void MapRemote(this WebApplication app, RelayState s)
+    {
+        app.MapPost("/devices/{id}/browse", (string id, BrowseRequest r, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                if (!s.Devices.TryGetValue(id, out var target) || target.Revoked || !MayReach(s, p, target, r.FolderId))
+                    return Auth.Error(404, "device_not_found", "No such device on this account.");
+                if (s.BrowseOff.Contains(id)) return Auth.Error(409, "browse_off", "Remote browsing is off on that device.");
+                var job = new BrowseJob
+                {
+                    RequestId = RelayState.NewId(), TargetDeviceId = id, RequesterUserId = p.UserId!, Kind = r.Kind ?? "list",
+                    Path = r.Path ?? "", NewName = r.NewName, FolderId = r.FolderId, Scope = r.Scope,
+                };
+                s.Jobs[job.RequestId] = job;
+                return Results.Ok(new { requestId = job.RequestId, expiresAtUtc = job.ExpiresAtUtc });
+            }
+        });
+
+        // The target agent takes the oldest waiting job addressed to it (204 when none).
+        app.MapGet("/devices/{id}/browse/next", (string id, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                if (p.DeviceId != id) return Auth.Error(403, "not_this_device");
+                s.BrowseOff.Remove(id);
+                var job = s.Jobs.Values.FirstOrDefault(j => j.TargetDeviceId == id && !j.PickedUp && j.ExpiresAtUtc > DateTimeOffset.UtcNow);
+                if (job is null) return Results.NoContent();
+                job.PickedUp = true;
+                return Results.Ok(new { requestId = job.RequestId, kind = job.Kind, path = job.Path, newName = job.NewName,
+                    folderId = job.FolderId, scope = job.Scope, expiresAtUtc = job.ExpiresAtUtc });
+            }
+        });
+
+        // The agent's answer: {ok, error, entries:[{name, path, isDirectory, sizeBytes, modifiedAtUtc}]}.
+        app.MapPost("/browse/{requestId}/result", (string requestId, JsonElement body, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                if (!s.Jobs.TryGetValue(requestId, out var job) || job.TargetDeviceId != p.DeviceId) return Auth.Error(404, "browse_request_not_found");
+                job.Result = body.Clone();
+                return Results.Ok(new { requestId, status = "done" });
+            }
+        });
+
+        app.MapGet("/browse/{requestId}", (string requestId, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                if (!s.Jobs.TryGetValue(requestId, out var job) || job.RequesterUserId != p.UserId) return Auth.Error(404, "browse_request_not_found");
+                if (job.Result is not { } result)
+                    return job.ExpiresAtUtc <= DateTimeOffset.UtcNow
+                        ? Results.Ok(new { requestId, status = "done", ok = false, error = "The server agent did not answer in time." })
+                        : Results.Ok(new { requestId, status = job.PickedUp ? "in_progress" : "pending" });
+                var answer = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(result.GetRawText())!;
+                answer["requestId"] = JsonSerializer.SerializeToElement(requestId);
+                answer["status"] = JsonSerializer.SerializeToElement("done");
+                answer["fileReady"] = JsonSerializer.SerializeToElement(job.TotalBytes is { } total && job.ReceivedBytes == total);
+                return Results.Ok(answer);
+            }
+        });
+
+        // The device announces that remote browsing is off: its waiting jobs fail, new ones are refused.
+        app.MapPost("/devices/{id}/browse/folders-off", (string id, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                if (!s.Devices.TryGetValue(id, out var device) || device.UserId != p.UserId) return Auth.Error(404, "device_not_found");
+                s.BrowseOff.Add(id);
+                foreach (var job in s.Jobs.Values.Where(j => j.TargetDeviceId == id && j.Result is null))
+                    job.Result = JsonSerializer.SerializeToElement(new { ok = false, error = "Remote browsing was turned off on that device." });
+                return Results.Ok(new { deviceId = id, browse = "off" });
+            }
+        });
+
+        // A fetched file's bytes, appended at ?offset= (which must be the bytes already held) until ?total=.
+        app.MapPut("/browse/{requestId}/file/segments", async (string requestId, long offset, long total, string? fileName, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            BrowseJob? job;
+            lock (s.Gate) s.Jobs.TryGetValue(requestId, out job);
+            if (job is null || job.TargetDeviceId != p.DeviceId) return Auth.Error(404, "browse_request_not_found");
+            if (job.ExpiresAtUtc <= DateTimeOffset.UtcNow) return Auth.Error(410, "browse_request_expired");
+            if (offset != job.ReceivedBytes || (job.TotalBytes is { } known && known != total) || total < 0)
+                return Results.Json(new { code = "offset_mismatch", receivedBytes = job.ReceivedBytes, expiresAtUtc = job.ExpiresAtUtc }, statusCode: 409);
+            await using (var file = new FileStream(FilePath(s, requestId), FileMode.Append))
+            {
+                await ctx.Request.Body.CopyToAsync(file);
+                lock (s.Gate)
+                {
+                    job.TotalBytes = total;
+                    job.FileName = fileName ?? job.FileName;
+                    job.ReceivedBytes = file.Length;
+                }
+            }
+            if (job.ReceivedBytes > total) return Auth.Error(400, "segment_past_total");
+            return Results.Ok(new { receivedBytes = job.ReceivedBytes, completed = job.ReceivedBytes == total, expiresAtUtc = job.ExpiresAtUtc });
+        });
+
+        app.MapGet("/browse/{requestId}/file/segments", (string requestId, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+                return s.Jobs.TryGetValue(requestId, out var job) && (job.TargetDeviceId == p.DeviceId || job.RequesterUserId == p.UserId)
+                    ? Results.Ok(new { receivedBytes = job.ReceivedBytes, completed = job.TotalBytes is { } t && job.ReceivedBytes == t, expiresAtUtc = job.ExpiresAtUtc })
+                    : Auth.Error(404, "browse_request_not_found");
+        });
+
+        // The requester downloads the fetched file once all its bytes are in.
+        app.MapGet("/browse/{requestId}/file", (string requestId, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                if (!s.Jobs.TryGetValue(requestId, out var job) || job.RequesterUserId != p.UserId) return Auth.Error(404, "browse_request_not_found");
+                if (job.TotalBytes is not { } total || job.ReceivedBytes != total) return Auth.Error(409, "file_not_ready");
+                return Results.File(FilePath(s, requestId), "application/octet-stream", job.FileName, enableRangeProcessing: true);
+            }
+        });
+
+        app.MapPost("/devices/{id}/agent-commands", (string id, CommandRequest r, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            if (string.IsNullOrWhiteSpace(r.Kind)) return Auth.Error(400, "kind_required");
+            lock (s.Gate)
+            {
+                if (!s.Devices.TryGetValue(id, out var target) || target.Revoked || target.UserId != p.UserId) return Auth.Error(404, "device_not_found");
+                var command = new AgentCommand { CommandId = RelayState.NewId(), TargetDeviceId = id, Kind = r.Kind, Payload = r.Payload.Clone() };
+                s.Commands[command.CommandId] = command;
+                return Results.Ok(new { commandId = command.CommandId, status = command.Status });
+            }
+        });
+
+        app.MapGet("/devices/{id}/agent-commands/next", (string id, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                if (p.DeviceId != id) return Auth.Error(403, "not_this_device");
+                var command = s.Commands.Values.FirstOrDefault(c => c.TargetDeviceId == id && c.Status == "pending");
+                if (command is null) return Results.NoContent();
+                command.Status = "delivered";
+                return Results.Ok(new { commandId = command.CommandId, kind = command.Kind, payload = command.Payload });
+            }
+        });
+
+        app.MapPost("/agent-commands/{id}/result", (string id, CommandResult r, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                if (!s.Commands.TryGetValue(id, out var command) || command.TargetDeviceId != p.DeviceId) return Auth.Error(404, "command_not_found");
+                command.Status = r.Ok ? "completed" : "failed";
+                command.ErrorCode = r.ErrorCode;
+                command.Error = r.Error;
+                return Results.Ok(new { commandId = id, status = command.Status });
+            }
+        });
+
+        app.MapGet("/agent-commands/{id}", (string id, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+                return s.Commands.TryGetValue(id, out var c) && s.Devices.TryGetValue(c.TargetDeviceId, out var d) && d.UserId == p.UserId
+                    ? Results.Ok(new { commandId = id, kind = c.Kind, status = c.Status, errorCode = c.ErrorCode, error = c.Error })
+                    : Auth.Error(404, "command_not_found");
+        });
+
+        // Remote-connect keeps checking that the caller may still reach the target device.
+        app.MapGet("/remote/info", (string? target, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                if (target is null || !s.Devices.TryGetValue(target, out var device) || device.UserId != p.UserId)
+                    return Auth.Error(404, "device_not_found");
+                if (device.Revoked) return Auth.Error(403, "target_revoked", "That device was removed from the account.");
+                return Results.Ok(new { deviceId = p.DeviceId, targetDeviceId = device.Id, deviceName = device.Name, platform = device.Platform,
+                    online = device.LastSeenAtUtc >= DateTimeOffset.UtcNow.AddMinutes(-2) });
+            }
+        });
+    }
+}
