@@ -32,7 +32,7 @@ using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Launcher.Cross.Windows;
 using FolderEntry = VellaTor.Launcher.Cross.ViewModels.FolderEntry;
-using FolderViewModel = VellaTor.Launcher.Cross.ViewModels.FolderViewModel;
+using FolderViewModel = VellaTor.Launcher.Cross.FolderViewModel;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Sync.State;
 using FolderRowKind = VellaTor.Launcher.Cross.Services.FolderRowKind;

@@ -13,7 +13,7 @@ using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Resources;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;
-using DeviceViewModel = VellaTor.Launcher.Cross.ViewModels.DeviceViewModel;
+using DeviceViewModel = VellaTor.Launcher.Cross.DeviceViewModel;
 
 namespace VellaTor.Launcher.Cross.Controls;
 
