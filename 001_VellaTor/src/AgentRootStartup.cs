@@ -18,7 +18,7 @@ internal static class AgentRootStartup {
         Func<string, string>? migrateAndResolve = null) {
         // The migrator is injectable so tests can order migration against the deadline without
         // touching disk.
-        migrateAndResolve ??= SyncPathSafety.MigrateServiceDirectoryIfNeeded;
+        migrateAndResolve ??= new Func<string, string>(SyncPathSafety.MigrateServiceDirectoryIfNeeded);
         return AgentStartupGate.Run(() => migrateAndResolve(folderPath), timeout);
     }
 

@@ -28,6 +28,10 @@ using VellaTor.Core.Sync;
 using VellaTor.Core.Volume;
 using VellaTor.Core.RemoteAccess;
 
+internal partial class Program
+{
+private static async Task<int> RunDaemonAsync(string[] args)
+{
 // Default of 300 seconds (five minutes). Startup writes it into the local auth backoff variable
 // only when the environment leaves that variable blank, so a value the operator set is never
 // overwritten.
@@ -1943,4 +1947,6 @@ finally
         && scopePromotion?.IsStopped == true
         && runtimeUploadAdmissionController?.TryExitAfterFormalQueueQuiescence() == true)
         runtimeUploadAdmissionController.Dispose();
+}
+}
 }

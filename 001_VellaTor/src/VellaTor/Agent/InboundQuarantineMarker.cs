@@ -10,20 +10,6 @@ using VellaTor.Core.Sync;
 namespace VellaTor.Agent;
 
 /// <summary>
-/// Each platform acts only for its own Mechanism and leaves the other methods as no-ops, so callers
-/// check Mechanism before choosing which method to call.
-/// </summary>
-internal interface IInboundQuarantinePlatform
-{
-    InboundQuarantineMechanism Mechanism { get; }
-    void SetDescriptorAttribute(SafeFileHandle candidate, byte[] value);
-    void WriteZoneIdentifier(Action<byte[]> writeCandidateStream, byte[] payload);
-    bool HasPathMark(string fullPath);
-    void MarkPath(string fullPath, byte[] descriptorValue, byte[] zonePayload);
-    void RemovePelverelPathMark(string fullPath);
-}
-
-/// <summary>
 /// The single, centralized policy boundary for marking inbound content as OS-quarantined.
 ///
 /// Callers describe *what* was uploaded (how, by whom) and what relative path to mark at

@@ -20,6 +20,10 @@ internal enum InboundQuarantineOutcome
     Failed,
 }
 
+/// <summary>
+/// Each platform acts only for its own Mechanism and leaves the other methods as no-ops, so callers
+/// check Mechanism before choosing which method to call.
+/// </summary>
 internal interface IInboundQuarantinePlatform
 {
     InboundQuarantineMechanism Mechanism { get; }

@@ -5,11 +5,11 @@ namespace VellaTor.Agent;
 /// bundled into one immutable record.
 /// </summary>
 internal sealed record OneShotFolderCommand(
-    string UsageLine,
-    string NotBoundLine,
-    string LockHeldLine,
-    string FailedLine,
-    string FailureMessage,
-    string FailureCategory,
-    string FailureFingerprint,
-    string FailureStage);
+    string InvalidFolderMessage,
+    string NotBoundMessage,
+    string ResidentMessage,
+    string FailureMessagePrefix,
+    string FailureSummary,
+    string TelemetryDomain,
+    string TelemetryFingerprint,
+    string ProcessFingerprint);

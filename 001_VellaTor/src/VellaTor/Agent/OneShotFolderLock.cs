@@ -61,7 +61,7 @@ internal sealed class OneShotFolderLock : IDisposable
         }
         if (string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder))
         {
-            output.WriteLine(command.UsageLine);
+            output.WriteLine(command.InvalidFolderMessage);
             return ExitUsage;
         }
         var folderPath = Path.GetFullPath(folder);
@@ -76,7 +76,7 @@ internal sealed class OneShotFolderLock : IDisposable
             // never created through a link.
             if (!IsRealDirectory(serviceRoot) || !IsRealDirectory(stateRoot))
             {
-                output.WriteLine(command.NotBoundLine);
+                output.WriteLine(command.NotBoundMessage);
                 return ExitNotBound;
             }
             FileStream instanceLock;
@@ -92,7 +92,7 @@ internal sealed class OneShotFolderLock : IDisposable
             }
             catch (IOException ex) when (IsSharingViolation(ex))
             {
-                output.WriteLine(command.LockHeldLine);
+                output.WriteLine(command.ResidentMessage);
                 return ExitLockHeld;
             }
 
@@ -179,11 +179,11 @@ internal sealed class OneShotFolderLock : IDisposable
     private static int Fail(TextWriter output, OneShotFolderCommand command, Exception ex)
     {
         // Only the exception type name reaches telemetry and output; the message is never written.
-        Telemetry.CaptureNotice(command.FailureMessage + ": " + ex.GetType().Name,
-            command.FailureCategory,
-            command.FailureFingerprint, command.FailureStage, ex.GetType().Name);
+        Telemetry.CaptureNotice(command.FailureSummary + ": " + ex.GetType().Name,
+            command.TelemetryDomain,
+            command.TelemetryFingerprint, command.ProcessFingerprint, ex.GetType().Name);
         Telemetry.Flush(3000);
-        output.WriteLine(command.FailedLine + ": " + ex.GetType().Name);
+        output.WriteLine(command.FailureMessagePrefix + ": " + ex.GetType().Name);
         return ExitIoError;
     }
 }
