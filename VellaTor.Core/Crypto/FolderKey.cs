@@ -15,4 +15,6 @@ public sealed class FolderKey
         key.Length == SizeBytes ? new FolderKey(key.ToArray()) : throw new CryptographicException("A folder key is 32 bytes.");
 
     public ReadOnlySpan<byte> AsSpan() => _key;
+
+    public string ToBase64() => Convert.ToBase64String(_key);
 }
