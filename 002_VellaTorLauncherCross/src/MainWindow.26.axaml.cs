@@ -34,14 +34,14 @@ public partial class MainWindow : Avalonia.Controls.Window,
         var file = await topLevel.StorageProvider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
         {
             SuggestedFileName = incoming.FileName,
-            Title = Localization.Loc.T("Main_Picker_SaveReceivedFile")
+            Title = Core.Localization.Loc.T("Main_Picker_SaveReceivedFile")
         });
         if (file == null) return;   // host cancelled — the file stays pending
 
         string? localPath = file.TryGetLocalPath();
         if (string.IsNullOrWhiteSpace(localPath))
         {
-            SendStatusText.Text = Localization.Loc.TF(
+            SendStatusText.Text = Core.Localization.Loc.TF(
                 "Send_Reject_NoLocalPath",
                 file.Name);
             SendProgressPanel.IsVisible = true;
@@ -82,8 +82,8 @@ public partial class MainWindow : Avalonia.Controls.Window,
                 // returns without acking.
                 TryDeleteReceivedPartial(stagingPath);
                 SendStatusText.Text = download.NoSession
-                    ? Localization.Loc.T("Main_SessionTokenRequired")
-                    : Localization.Loc.TF("Main_DownloadFailedHttp", (int)download.Status);
+                    ? Core.Localization.Loc.T("Main_SessionTokenRequired")
+                    : Core.Localization.Loc.TF("Main_DownloadFailedHttp", (int)download.Status);
                 SendProgressPanel.IsVisible = true;
                 ReportReceiveFailure(
                     download.NoSession
@@ -111,7 +111,7 @@ public partial class MainWindow : Avalonia.Controls.Window,
             if (!verdict.IsValid)
             {
                 TryDeleteReceivedPartial(stagingPath);
-                SendStatusText.Text = Localization.Loc.TF("Main_ReceivedFileFailedVerify", incoming.FileName);
+                SendStatusText.Text = Core.Localization.Loc.TF("Main_ReceivedFileFailedVerify", incoming.FileName);
                 SendProgressPanel.IsVisible = true;
                 DiagLog.Fail("RECV", "verify",
                     $"{verdict.Reason} file={incoming.FileName} id={transferId} — NOT acked (manual save)");
@@ -152,7 +152,7 @@ public partial class MainWindow : Avalonia.Controls.Window,
                 // bytes are still removed above.
                 if (!IsCurrentTransferContext(receiveContext) || receiveLifecycleToken.IsCancellationRequested)
                     return;
-                SendStatusText.Text = Localization.Loc.TF("Main_ReceivedFileReceiptNotRecorded", incoming.FileName);
+                SendStatusText.Text = Core.Localization.Loc.TF("Main_ReceivedFileReceiptNotRecorded", incoming.FileName);
                 SendProgressPanel.IsVisible = true;
                 ReportReceiveFailure(
                     $"Manually saved '{incoming.FileName}' but the local receipt journal could not be " +
@@ -206,7 +206,7 @@ public partial class MainWindow : Avalonia.Controls.Window,
         catch (Exception ex)
         {
             if (!resolutionMutationStarted) TryDeleteReceivedPartial(stagingPath);
-            SendStatusText.Text = Localization.Loc.TF("Main_DownloadError", SendFailureText.PlainCause(ex));
+            SendStatusText.Text = Core.Localization.Loc.TF("Main_DownloadError", SendFailureText.PlainCause(ex));
             SendProgressPanel.IsVisible = true;
             DiagLog.Fail("RECV", "manual-save", "exception", ex);
             VellaTor.Core.Diagnostics.Telemetry.CaptureError(
