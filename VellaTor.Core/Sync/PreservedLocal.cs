@@ -108,3 +108,20 @@ public sealed class BrowseUploadAuth(Func<CancellationToken, Task<string>> curre
     public Task<bool> RefreshAfterUnauthorizedAsync(string rejectedToken, CancellationToken cancellationToken) =>
         refreshAfterUnauthorized(rejectedToken, cancellationToken);
 }
+
+/// <summary>Held-restore requests are answered through the preserved-local queue; one already answered is not taken again.</summary>
+public static class HeldRestoreRequestAdmission
+{
+    /// <summary>True while no answer for the request has been written, so the launcher may still deliver it (again).</summary>
+    public static bool MayBeRedelivered(string serviceRoot, string requestId) =>
+        !File.Exists(Path.Combine(PreservedLocalRequestQueue.ResolveDirectory(serviceRoot),
+            PreservedLocalRequestQueue.RestoreCompletionId(requestId) + ".result.json"));
+}
+
+/// <summary>The folder's version-revert request directory under the service root.</summary>
+public static class VersionRevertRequestQueue
+{
+    public const string DirectoryName = "version-revert-requests";
+
+    public static string ResolveDirectory(string serviceRoot) => Path.Combine(serviceRoot, DirectoryName);
+}

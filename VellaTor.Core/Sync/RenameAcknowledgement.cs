@@ -101,3 +101,27 @@ public static class RenameResponseCommitPolicy
         }
     }
 }
+
+/// <summary>What a relay record's rename announcement (<c>renamedToRelativePath</c>) means.</summary>
+public enum RenameAnnouncementDisposition
+{
+    /// <summary>No announcement.</summary>
+    None,
+    /// <summary>The announced name is another spelling (case or Unicode composition) of the same name: one live file.</summary>
+    LiveAlias,
+    /// <summary>The file moved to a different name.</summary>
+    MovedAway,
+}
+
+public static class RenameResolutionPolicy
+{
+    public static RenameAnnouncementDisposition Classify(string relativePath, string? renamedToRelativePath)
+    {
+        if (string.IsNullOrEmpty(renamedToRelativePath) || string.Equals(relativePath, renamedToRelativePath, StringComparison.Ordinal))
+            return RenameAnnouncementDisposition.None;
+        static string Identity(string path) => path.Replace('\\', '/').Normalize(System.Text.NormalizationForm.FormC).ToUpperInvariant();
+        return Identity(relativePath) == Identity(renamedToRelativePath)
+            ? RenameAnnouncementDisposition.LiveAlias
+            : RenameAnnouncementDisposition.MovedAway;
+    }
+}
