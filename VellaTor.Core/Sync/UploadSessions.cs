@@ -103,3 +103,16 @@ public sealed record UploadConflictRecoveryScope(string ServerUrl, string Folder
     public string StorageKey { get; } = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(
         ServerUrl.Trim().TrimEnd('/').ToLowerInvariant() + "\n" + FolderId.Trim() + "\n" + (AccountId ?? "").Trim())));
 }
+
+/// <summary>The relay's result for one file of <c>POST /upload-batch</c>.</summary>
+public sealed class BatchUploadResultEntry
+{
+    public string RelativePath { get; set; } = "";
+    public bool Ok { get; set; }
+    /// <summary>"uploaded", "deduplicated", "version_conflict", "rejected"...</summary>
+    public string? Status { get; set; }
+    public string? Id { get; set; }
+    public int? Version { get; set; }
+    public string? ContentHash { get; set; }
+    public string? Error { get; set; }
+}
