@@ -1,0 +1,189 @@
+using System.Threading.Channels;
+
+namespace VellaTor.Core.Sync;
+
+/// <summary>
+/// A counter that moves on every local file-system event and watcher error. A scan snapshot
+/// records the value it was taken at; a different current value means the folder changed
+/// under it, so decisions from that snapshot are stale.
+/// </summary>
+public sealed class LocalFilesystemSnapshotGeneration
+{
+    private long _generation;
+
+    public long Current => Interlocked.Read(ref _generation);
+
+    public void Record(WatcherChangeTypes changeType, string fullPath, string? oldFullPath) => Interlocked.Increment(ref _generation);
+
+    /// <summary>Events may have been lost, so every snapshot taken before now is stale.</summary>
+    public void RecordWatcherError() => Interlocked.Increment(ref _generation);
+}
+
+/// <summary>A one-shot request flag: set from anywhere, taken once by the loop that acts on it.</summary>
+public sealed class FingerprintVerificationLatch
+{
+    private int _pending;
+
+    public void SetPending() => Volatile.Write(ref _pending, 1);
+
+    public bool TryTake() => Interlocked.Exchange(ref _pending, 0) == 1;
+}
+
+/// <summary>Asks the sync loop to reconcile against the relay's full manifest on its next pass.</summary>
+public sealed class FullManifestReconcileRequest
+{
+    private int _requested;
+
+    public void Request() => Volatile.Write(ref _requested, 1);
+
+    public bool TryTake() => Interlocked.Exchange(ref _requested, 0) == 1;
+}
+
+/// <summary>
+/// Whether the relay's change-wait long poll is used. A failure disables it for a while
+/// (5 minutes, doubling up to an hour while failures repeat); a healthy poll resets the backoff.
+/// </summary>
+public sealed class ChangeWaitRecovery(TimeProvider? time = null)
+{
+    private static readonly TimeSpan FirstBackoff = TimeSpan.FromMinutes(5);
+    private static readonly TimeSpan MaxBackoff = TimeSpan.FromHours(1);
+    private readonly TimeProvider _time = time ?? TimeProvider.System;
+    private readonly object _gate = new();
+    private DateTimeOffset _disabledUntilUtc = DateTimeOffset.MinValue;
+    private TimeSpan _nextBackoff = FirstBackoff;
+
+    public bool Supported
+    {
+        get { lock (_gate) return _time.GetUtcNow() >= _disabledUntilUtc; }
+    }
+
+    /// <summary>Disables the long poll after a failure at <paramref name="failedAtUtc"/>; returns how long until it is retried.</summary>
+    public TimeSpan Disable(DateTimeOffset failedAtUtc)
+    {
+        lock (_gate)
+        {
+            TimeSpan backoff = _nextBackoff;
+            _disabledUntilUtc = failedAtUtc + backoff;
+            _nextBackoff = TimeSpan.FromTicks(Math.Min(MaxBackoff.Ticks, backoff.Ticks * 2));
+            return backoff;
+        }
+    }
+
+    public void NoteHealthy()
+    {
+        lock (_gate) _nextBackoff = FirstBackoff;
+    }
+}
+
+/// <summary>A recommended notice is logged when it starts and then at most hourly while it stays recommended.</summary>
+public sealed class OccupancyNoticeThrottle
+{
+    private static readonly TimeSpan Interval = TimeSpan.FromHours(1);
+    private readonly object _gate = new();
+    private DateTimeOffset? _lastLoggedUtc;
+
+    public bool ShouldLog(bool noticeRecommended, DateTimeOffset nowUtc)
+    {
+        lock (_gate)
+        {
+            if (!noticeRecommended)
+            {
+                _lastLoggedUtc = null;
+                return false;
+            }
+            if (_lastLoggedUtc is { } last && nowUtc - last < Interval) return false;
+            _lastLoggedUtc = nowUtc;
+            return true;
+        }
+    }
+}
+
+/// <summary>
+/// Holds local watcher events that arrive before the agent's startup work is done: a deferred
+/// event's replay runs once the gate opens.
+/// </summary>
+public sealed class LocalEventsStartupGate
+{
+    private readonly object _gate = new();
+    private List<Func<bool>>? _deferred = [];
+
+    public bool IsReady
+    {
+        get { lock (_gate) return _deferred is null; }
+    }
+
+    /// <summary>True when the event was deferred (the caller stops); false when the gate is open and the caller handles it now.</summary>
+    public bool DeferUntilReady(Func<bool> replay)
+    {
+        lock (_gate)
+        {
+            if (_deferred is null) return false;
+            _deferred.Add(replay);
+            return true;
+        }
+    }
+
+    /// <summary>Opens the gate and replays deferred events in arrival order; returns how many replays reported work done.</summary>
+    public int MarkReady()
+    {
+        List<Func<bool>>? deferred;
+        lock (_gate)
+        {
+            deferred = _deferred;
+            _deferred = null;
+        }
+        return deferred?.Count(replay => replay()) ?? 0;
+    }
+}
+
+/// <summary>
+/// Hands watcher rename observations to one consumer in order. A full queue or a failing
+/// callback means observations were lost, so a reconciliation scan is requested instead.
+/// </summary>
+public sealed class RenameObservationPump<T>
+{
+    private readonly Channel<T> _channel;
+    private readonly Action<bool> _requestReconciliation;
+    private readonly Action<Exception> _reportFailure;
+
+    /// <param name="process">Handles one observation.</param>
+    /// <param name="requestReconciliation">Asks for a reconciliation scan; the flag says whether the live watcher still works.</param>
+    /// <param name="reportFailure">Records a failure of the watcher callback or of <paramref name="process"/>.</param>
+    public RenameObservationPump(Func<T, Task> process, Action<bool> requestReconciliation, Action<Exception> reportFailure,
+        int capacity, CancellationToken cancellationToken)
+    {
+        _channel = Channel.CreateBounded<T>(new BoundedChannelOptions(capacity) { SingleReader = true, FullMode = BoundedChannelFullMode.Wait });
+        _requestReconciliation = requestReconciliation;
+        _reportFailure = reportFailure;
+        _ = Task.Run(async () =>
+        {
+            await foreach (var observation in _channel.Reader.ReadAllAsync(cancellationToken).ConfigureAwait(false))
+            {
+                try
+                {
+                    await process(observation).ConfigureAwait(false);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    ReportCallbackFailure(ex);
+                }
+            }
+        }, cancellationToken);
+    }
+
+    /// <summary>Queues an observation; false (and a reconciliation request) when the queue is full.</summary>
+    public bool TryPost(T observation)
+    {
+        if (_channel.Writer.TryWrite(observation)) return true;
+        RequestReconciliation(true);
+        return false;
+    }
+
+    public void RequestReconciliation(bool watcherStillLive) => _requestReconciliation(watcherStillLive);
+
+    public void ReportCallbackFailure(Exception exception)
+    {
+        _reportFailure(exception);
+        RequestReconciliation(true);
+    }
+}
