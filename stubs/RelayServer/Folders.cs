@@ -137,6 +137,7 @@ public static class Folders
             {
                 if (!r.Enabled && folder.E2eEnabled) return Auth.Error(409, "e2e_cannot_be_disabled", "Encryption stays on once enabled.");
                 if (r.Enabled && !AllDevicesSupportE2e(s, folder)) return Auth.Error(409, "devices_not_e2e_ready", "Some member devices have no E2E key yet.");
+                if (r.Enabled && !folder.E2eEnabled) folder.E2eKeyMintedByDeviceId = p.DeviceId;
                 folder.E2eEnabled = r.Enabled;
                 return Results.Ok(new { folderId = folder.Id, e2eEnabled = folder.E2eEnabled, allDevicesSupportE2e = true });
             }

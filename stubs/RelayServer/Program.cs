@@ -66,6 +66,8 @@ namespace RelayServer
             app.MapFolders(state);
             app.MapFiles(state);
             app.MapRemote(state);
+            app.MapClipboard(state);
+            app.MapKeys(state);
             return app;
         }
     }

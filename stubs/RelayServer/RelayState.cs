@@ -22,7 +22,14 @@ public sealed class Device
     public string Platform { get; set; } = "";
     public bool IsAgent { get; set; }
     public bool Revoked { get; set; }
-    public string? E2ePublicKey { get; set; }
+    /// <summary>The device's published E2E public key; each new key bumps <see cref="KeyRevision"/>.</summary>
+    public string? E2ePublicKey
+    {
+        get => _e2ePublicKey;
+        set { if (value != _e2ePublicKey) { _e2ePublicKey = value; KeyRevision++; } }
+    }
+    private string? _e2ePublicKey;
+    public long KeyRevision { get; private set; }
     public bool ClipboardEnabled { get; set; }
     public bool KeyStoreBlocked { get; set; }
     public DateTimeOffset RegisteredAtUtc { get; init; } = DateTimeOffset.UtcNow;
@@ -42,6 +49,8 @@ public sealed class Folder
     public string Name { get; set; } = "";
     public DateTimeOffset CreatedAtUtc { get; init; } = DateTimeOffset.UtcNow;
     public bool E2eEnabled { get; set; }
+    /// <summary>The device that turned encryption on: it minted the folder key, so it holds it.</summary>
+    public string? E2eKeyMintedByDeviceId { get; set; }
     public Dictionary<string, Member> Members { get; } = new(StringComparer.Ordinal);
     public List<FileEvent> Events { get; } = [];
     /// <summary>Current head of each file lineage, by id.</summary>
@@ -118,6 +127,13 @@ public sealed class RelayState
     public Dictionary<string, AgentCommand> Commands { get; } = new(StringComparer.Ordinal);
     /// <summary>Devices that announced remote browsing off (until their agent polls again).</summary>
     public HashSet<string> BrowseOff { get; } = new(StringComparer.Ordinal);
+    public Dictionary<(string Scope, string DeviceId), Envelope> Envelopes { get; } = [];
+    /// <summary>Recipients that asked for a fresh envelope (until one is stored).</summary>
+    public HashSet<(string Scope, string DeviceId)> Rearmed { get; } = [];
+    public List<ClipboardEvent> ClipboardEvents { get; } = [];
+    public Dictionary<string, ClipboardPolicy> ClipboardPolicies { get; } = new(StringComparer.Ordinal);
+    /// <summary>What each device did with a clipboard event ("applied" or "skipped:reason").</summary>
+    public Dictionary<(long EventId, string DeviceId), string> ClipboardReceipts { get; } = [];
     private TaskCompletionSource _changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     public RelayState(string dataDir, string apiToken)
@@ -184,16 +200,22 @@ public sealed class RelayState
     {
         folder.Files[head.Id] = head;
         Changes.Add(new Change(Changes.Count + 1, change ?? head));
+        SignalChange();
+        return head;
+    }
+
+    /// <summary>Wakes every long poll waiting on <see cref="NextChange"/> (caller holds the lock).</summary>
+    public void SignalChange()
+    {
         var previous = _changed;
         _changed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         previous.TrySetResult();
-        return head;
     }
 
     public long LatestCursor(string folderId) =>
         Changes.LastOrDefault(c => c.Record.FolderId == folderId)?.Cursor ?? 0;
 
-    /// <summary>Completes when any change is published after this call.</summary>
+    /// <summary>Completes at the next published file change or clipboard event.</summary>
     public Task NextChange() { lock (Gate) return _changed.Task; }
 
     public FileRecord? HeadAt(Folder folder, string relativePath) =>
