@@ -12,7 +12,7 @@ public static class Files
 {
     const int DefaultChunkSize = 4 * 1024 * 1024;
 
-    public record CreateSessionRequest(string? OperationId, string? RelativePath, string? OriginalFileName, string? ContentHash,
+    public record CreateSessionRequest(string? OperationId, string? RelativePath, string? FileName, string? OriginalFileName, string? ContentHash,
         long SizeBytes, long? ChunkSizeBytes, string? PatchKind, string? BaseBlobHash, long? LogicalSizeBytes);
     public record RenameRequest(string? OldRelativePath, string? NewRelativePath, string? FromPath, string? ToPath, string? OldPath, string? NewPath);
     public record DeleteRequest(string? RelativePath, int? BaseVersion);
@@ -109,8 +109,9 @@ public static class Files
         return (200, "deleted", s.Publish(folder, tomb));
     }
 
+    /// <summary>A rename/delete answer: <c>{ok, status, version, record}</c>, or the error body.</summary>
     static IResult Outcome((int Status, string Code, FileRecord? Head) r) =>
-        r.Status == 200 ? Results.Ok(r.Head) : Auth.Error(r.Status, r.Code);
+        r.Status == 200 ? Results.Ok(new { ok = true, status = r.Code, version = r.Head!.Version, record = r.Head }) : Auth.Error(r.Status, r.Code);
 
     static bool TryFile(RelayState s, HttpContext ctx, string id, out Folder folder, out FileRecord record, out IResult failure)
     {
@@ -224,7 +225,7 @@ public static class Files
                 var session = new UploadSession
                 {
                     SessionId = RelayState.NewId(), FolderId = folder.Id, UserId = p.UserId ?? folder.OwnerUserId, DeviceId = p.DeviceId ?? "",
-                    OperationId = r.OperationId, RelativePath = r.RelativePath, OriginalFileName = r.OriginalFileName ?? Path.GetFileName(r.RelativePath),
+                    OperationId = r.OperationId, RelativePath = r.RelativePath, OriginalFileName = r.FileName ?? r.OriginalFileName ?? Path.GetFileName(r.RelativePath),
                     ContentHash = r.ContentHash, SizeBytes = r.SizeBytes, ChunkSizeBytes = chunk, TotalChunks = (int)Math.Max(1, (r.SizeBytes + chunk - 1) / chunk),
                     LogicalContentHash = ctx.Request.Headers["X-Logical-Content-Hash"].FirstOrDefault(),
                     LogicalSizeBytes = long.TryParse(ctx.Request.Headers["X-Logical-Size-Bytes"].FirstOrDefault(), out var ls) ? ls : r.LogicalSizeBytes,
