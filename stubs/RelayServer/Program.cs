@@ -14,6 +14,7 @@ namespace RelayServer
         public static WebApplication Build(string[] args)
         {
             var builder = WebApplication.CreateBuilder(args);
+            builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
             builder.WebHost.ConfigureKestrel(o => o.Limits.MaxRequestBodySize = RelayState.MaxUploadBytes + 1024 * 1024);
             builder.Services.Configure<FormOptions>(o => o.MultipartBodyLengthLimit = RelayState.MaxUploadBytes + 1024 * 1024);
             var dataDir = builder.Configuration["DataDir"] is { Length: > 0 } configured
@@ -30,7 +31,7 @@ namespace RelayServer
             app.MapGet("/health/live", () => Results.Ok(new { status = "ok" }));
             app.MapGet("/health/ready", Health);
             app.MapGet("/ready", Health);
-            app.MapGet("/version", () => Results.Ok(new { version = typeof(RelayState).Assembly.GetName().Version?.ToString(3) ?? "1.0.0", capabilities = Array.Empty<string>() }));
+            app.MapGet("/version", () => Results.Ok(new { version = typeof(RelayState).Assembly.GetName().Version?.ToString(3) ?? "1.0.0", capabilities = new[] { "contacts-v1" } }));
 
             // This relay publishes no client releases, so every client is on the latest one it knows.
             app.MapGet("/update/check", (string? version) => Results.Ok(new { updateAvailable = false, mandatory = false, latestVersion = version }));
@@ -68,6 +69,8 @@ namespace RelayServer
             app.MapRemote(state);
             app.MapClipboard(state);
             app.MapKeys(state);
+            app.MapInvites(state);
+            app.MapContacts(state);
             return app;
         }
     }
