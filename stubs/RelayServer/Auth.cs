@@ -78,6 +78,7 @@ public static class Auth
     public record KeyRequest(string? DeviceId, string? PublicKey, string? E2ePublicKey,
         [property: System.Text.Json.Serialization.JsonPropertyName("device_e2e_public_key")] string? DeviceE2ePublicKey);
     public record KeyStoreStatusRequest(bool Blocked);
+    public record DeleteAccountRequest(string? Email, string? Code);
 
     static object SessionBody(RelayState s, User user, Device device)
     {
@@ -359,6 +360,46 @@ public static class Auth
         }
         app.MapPost("/me/device-e2e-key", PublishKey);
         app.MapPost("/devices/me/e2e-public-key", PublishKey);
+
+        // Account deletion is confirmed with a code sent to the account's e-mail (printed to the console).
+        app.MapPost("/v1/account/delete/request-confirm", (DeleteAccountRequest r, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                var user = s.EnsureUser(p.UserId!);
+                if (user.Email is null) return Error(409, "email_required", "Add an e-mail to this account first.");
+                if (!string.Equals(user.Email, r.Email?.Trim(), StringComparison.OrdinalIgnoreCase)) return Error(403, "email_mismatch", "That is not this account's e-mail.");
+                var code = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
+                s.EmailCodes["delete:" + user.Id] = new EmailCode(user.Email, code, "", "", DateTimeOffset.UtcNow.AddMinutes(15));
+                Console.WriteLine($"[relay] account deletion code for {user.Email}: {code}");
+                return Results.Ok(new { sent = true });
+            }
+        });
+
+        app.MapPost("/v1/account/delete/confirm", (DeleteAccountRequest r, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                var userId = p.UserId!;
+                if (!s.EmailCodes.TryGetValue("delete:" + userId, out var entry) || entry.ExpiresAtUtc <= DateTimeOffset.UtcNow
+                    || !string.Equals(entry.Email, r.Email?.Trim(), StringComparison.OrdinalIgnoreCase))
+                    return Error(400, "code_expired", "Ask for a new confirmation code.");
+                if (!string.Equals(entry.Code, r.Code?.Trim(), StringComparison.Ordinal)) return Error(400, "invalid_code", "The code is not right.");
+                s.EmailCodes.Remove("delete:" + userId);
+                foreach (var folder in s.Folders.Values.Where(f => f.OwnerUserId == userId).ToList()) s.Folders.Remove(folder.Id);
+                foreach (var folder in s.Folders.Values) folder.Members.Remove(userId);
+                foreach (var device in s.Devices.Values.Where(d => d.UserId == userId).ToList())
+                {
+                    s.DropTokens(device.Id);
+                    s.Devices.Remove(device.Id);
+                }
+                s.Users.Remove(userId);
+                Console.WriteLine($"[relay] account {userId} deleted");
+                return Results.Ok(new { deleted = true, userId });
+            }
+        });
 
         app.MapGet("/devices/{id}/e2e-public-key", (string id, HttpContext ctx) =>
         {

@@ -39,6 +39,26 @@ public static class Folders
     public record RenameRequest(string? Name);
     public record E2eRequest(bool Enabled);
     public record FileEventRequest(string? Path, string? Type, DateTimeOffset? OccurredAt);
+    public record EnabledRequest(bool Enabled);
+
+    /// <summary>What deleting the folder for everyone would affect (caller holds the lock).</summary>
+    static object Impact(RelayState s, Folder f)
+    {
+        var external = f.Members.Keys.Where(id => id != f.OwnerUserId).ToList();
+        return new
+        {
+            folderId = f.Id, displayName = f.Name, activeExternalAccountCount = external.Count,
+            externalPeople = external.Select(id => s.EnsureUser(id)).Select(u => u.Name.Length > 0 ? u.Name : u.Email ?? u.Id).ToList(),
+            externalDeviceCount = s.Devices.Values.Count(d => !d.Revoked && external.Contains(d.UserId)),
+            ownerDeviceCount = s.Devices.Values.Count(d => !d.Revoked && d.UserId == f.OwnerUserId),
+            pendingInvitationCount = s.Invites.Values.Count(i => i.FolderId == f.Id && i.ConsumedAtUtc is null && i.ExpiresAtUtc > DateTimeOffset.UtcNow),
+            liveShareLinkCount = 0, activeTransferCount = 0, willCancelTransfers = false,
+            canRemoveEmptyStray = IsEmptyStray(f),
+        };
+    }
+
+    /// <summary>Nobody but the owner uses it and it holds no live files.</summary>
+    static bool IsEmptyStray(Folder f) => f.Members.Keys.All(m => m == f.OwnerUserId) && f.Files.Values.All(x => x.IsDeleted);
 
     static object Item(Folder f, string? userId) => new
     {
@@ -85,6 +105,53 @@ public static class Folders
             if (!p.Bootstrap && folder.OwnerUserId != p.UserId) return Auth.Error(403, "owner_only", "Only the owner renames the folder.");
             lock (s.Gate) folder.Name = name;
             return Results.Ok(new { folderId = folder.Id, displayName = name });
+        });
+
+        app.MapGet("/folders/{id}/deletion-impact", (string id, HttpContext ctx) =>
+        {
+            if (!s.TryFolder(ctx, id, false, out var p, out var folder, out var fail)) return fail;
+            if (!p.Bootstrap && folder.OwnerUserId != p.UserId) return Auth.Error(403, "owner_only", "Only the owner deletes the folder.");
+            lock (s.Gate) return Results.Ok(Impact(s, folder));
+        });
+
+        // The owner deletes the folder for everyone; ?emptyStrayOnly=true only removes one nobody else uses and that holds no files.
+        app.MapDelete("/folders/{id}", (string id, bool? emptyStrayOnly, HttpContext ctx) =>
+        {
+            if (!s.TryFolder(ctx, id, true, out var p, out var folder, out var fail)) return fail;
+            if (!p.Bootstrap && folder.OwnerUserId != p.UserId) return Auth.Error(403, "owner_only", "Only the owner deletes the folder.");
+            lock (s.Gate)
+            {
+                if (emptyStrayOnly == true && !IsEmptyStray(folder))
+                    return Auth.Error(409, "folder_not_empty", "The folder is shared or holds files.");
+                s.Folders.Remove(folder.Id);
+                foreach (var key in s.Subscriptions.Keys.Where(k => k.FolderId == folder.Id).ToList()) s.Subscriptions.Remove(key);
+                s.SignalChange();
+                return Results.Ok(new { folderId = folder.Id, deleted = true });
+            }
+        });
+
+        // Which of the caller's devices sync which folders.
+        app.MapGet("/me/folder-subscriptions", (HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+                return Results.Ok(new
+                {
+                    subscriptions = s.Subscriptions.Where(x => s.Devices.TryGetValue(x.Key.DeviceId, out var d) && d.UserId == p.UserId && s.Folders.ContainsKey(x.Key.FolderId))
+                        .Select(x => new { folderId = x.Key.FolderId, deviceId = x.Key.DeviceId, enabled = x.Value }).ToList(),
+                });
+        });
+
+        app.MapPut("/folders/{id}/devices/{deviceId}/enabled", (string id, string deviceId, EnabledRequest r, HttpContext ctx) =>
+        {
+            if (!s.TryFolder(ctx, id, false, out var p, out var folder, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                if (!s.Devices.TryGetValue(deviceId, out var device) || device.Revoked || (!p.Bootstrap && device.UserId != p.UserId))
+                    return Auth.Error(404, "device_not_found");
+                s.Subscriptions[(folder.Id, deviceId)] = r.Enabled;
+                return Results.Ok(new { folderId = folder.Id, deviceId, enabled = r.Enabled });
+            }
         });
 
         app.MapGet("/folders/{id}/members", (string id, HttpContext ctx) =>

@@ -123,6 +123,8 @@ public sealed class RelayState
     /// <summary>Last change-feed cursor each device acknowledged, by (device, folder).</summary>
     public Dictionary<(string DeviceId, string FolderId), long> Cursors { get; } = [];
     public Dictionary<string, UploadSession> UploadSessions { get; } = new(StringComparer.Ordinal);
+    /// <summary>Whether a device syncs a folder, by (folder, device).</summary>
+    public Dictionary<(string FolderId, string DeviceId), bool> Subscriptions { get; } = [];
     public Dictionary<string, ContactBook> ContactBooks { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, Invite> Invites { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, BrowseJob> Jobs { get; } = new(StringComparer.Ordinal);
