@@ -113,14 +113,13 @@ public static class Files
     static IResult Outcome((int Status, string Code, FileRecord? Head) r) =>
         r.Status == 200 ? Results.Ok(new { ok = true, status = r.Code, version = r.Head!.Version, record = r.Head }) : Auth.Error(r.Status, r.Code);
 
-    static bool TryFile(RelayState s, HttpContext ctx, string id, out Folder folder, out FileRecord record, out IResult failure)
+    static bool TryFile(RelayState s, HttpContext ctx, string id, out Principal principal, out FileRecord record, out IResult failure)
     {
         record = null!;
-        folder = null!;
         var folderId = ctx.Request.Headers["X-Folder-Id"].FirstOrDefault() ?? ctx.Request.Query["folderId"].FirstOrDefault();
         if (folderId is null)
             lock (s.Gate) folderId = s.Folders.Values.FirstOrDefault(f => f.Files.ContainsKey(id))?.Id;
-        if (!s.TryFolder(ctx, folderId ?? "", false, out _, out folder, out failure)) return false;
+        if (!s.TryFolder(ctx, folderId ?? "", false, out principal, out var folder, out failure)) return false;
         lock (s.Gate)
             if (folder.Files.TryGetValue(id, out var found)) { record = found; return true; }
         failure = Auth.Error(404, "file_not_found");
@@ -340,8 +339,8 @@ public static class Files
 
         app.MapPost("/ack/{id}", (string id, HttpContext ctx) =>
         {
-            if (!TryFile(s, ctx, id, out _, out var record, out var fail)) return fail;
-            var deviceId = ctx.Request.Headers["X-Device-Id"].FirstOrDefault() ?? "";
+            if (!TryFile(s, ctx, id, out var p, out var record, out var fail)) return fail;
+            var deviceId = p.DeviceId ?? ctx.Request.Headers["X-Device-Id"].FirstOrDefault() ?? "";
             lock (s.Gate) s.Acks[(deviceId, id)] = record.Version;
             return Results.Ok(new { id, version = record.Version, status = "acked" });
         });
