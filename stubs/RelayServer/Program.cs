@@ -21,7 +21,9 @@ namespace RelayServer
                 ? configured
                 : Path.Combine(Path.GetTempPath(), "relay-standin-" + Guid.NewGuid().ToString("N")[..8]);
             var state = new RelayState(dataDir, builder.Configuration["ApiToken"] ?? "");
+            builder.Services.AddSingleton(state);
             var app = builder.Build();
+            app.UseWebSockets();
             Console.WriteLine($"[relay] stand-in relay, data folder {dataDir}");
 
             IResult Health() => Directory.Exists(Path.Combine(state.DataDir, "blobs"))
@@ -48,10 +50,12 @@ namespace RelayServer
                 }
             });
 
-            app.MapPost("/funnel", async (HttpContext ctx) =>
+            // Launcher funnel steps: {e: step, os, src, app, t: traffic type, device_id}.
+            app.MapPost("/funnel", (FunnelStep step) =>
             {
-                using var reader = new StreamReader(ctx.Request.Body);
-                Console.WriteLine("[relay] funnel " + (await reader.ReadToEndAsync()).ReplaceLineEndings(" "));
+                if (string.IsNullOrWhiteSpace(step.E)) return Auth.Error(400, "step_required");
+                lock (state.Gate) state.FunnelSteps.Add(step with { AtUtc = DateTimeOffset.UtcNow });
+                Console.WriteLine($"[relay] funnel step {step.E} os={step.Os} device={step.DeviceId}");
                 return Results.Accepted();
             });
 

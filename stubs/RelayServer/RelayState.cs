@@ -65,6 +65,10 @@ public sealed record FileRecord(
     string? UploadOperationId, long? LogicalSizeBytes, string? LogicalContentHash, long? WireSizeBytes,
     string? WireContentHash, string FolderId, string? UploadedBy, string? UploadedByScope, string? ActedBy, string? ActedByScope);
 
+/// <summary>A launcher funnel step as posted to <c>/funnel</c>.</summary>
+public sealed record FunnelStep(string? E, string? Os, string? Src, string? App, string? T,
+    [property: System.Text.Json.Serialization.JsonPropertyName("device_id")] string? DeviceId, DateTimeOffset? AtUtc = null);
+
 /// <summary>A change-log row: a record as it was published, with its feed cursor.</summary>
 public sealed record Change(long Cursor, FileRecord Record);
 
@@ -128,12 +132,14 @@ public sealed class RelayState
     public Dictionary<string, ContactBook> ContactBooks { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, Invite> Invites { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, BrowseJob> Jobs { get; } = new(StringComparer.Ordinal);
+    public Dictionary<string, Tunnel> Tunnels { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, AgentCommand> Commands { get; } = new(StringComparer.Ordinal);
     /// <summary>Devices that announced remote browsing off (until their agent polls again).</summary>
     public HashSet<string> BrowseOff { get; } = new(StringComparer.Ordinal);
     public Dictionary<(string Scope, string DeviceId), Envelope> Envelopes { get; } = [];
     /// <summary>Recipients that asked for a fresh envelope (until one is stored).</summary>
     public HashSet<(string Scope, string DeviceId)> Rearmed { get; } = [];
+    public List<FunnelStep> FunnelSteps { get; } = [];
     public List<ClipboardEvent> ClipboardEvents { get; } = [];
     public Dictionary<string, ClipboardPolicy> ClipboardPolicies { get; } = new(StringComparer.Ordinal);
     /// <summary>What each device did with a clipboard event ("applied" or "skipped:reason").</summary>
@@ -219,7 +225,7 @@ public sealed class RelayState
     public long LatestCursor(string folderId) =>
         Changes.LastOrDefault(c => c.Record.FolderId == folderId)?.Cursor ?? 0;
 
-    /// <summary>Completes at the next published file change or clipboard event.</summary>
+    /// <summary>Completes at the next published file change, clipboard event or opened tunnel.</summary>
     public Task NextChange() { lock (Gate) return _changed.Task; }
 
     public FileRecord? HeadAt(Folder folder, string relativePath) =>

@@ -1,6 +1,8 @@
 // Stand-in for the remote relay server, which is not part of this product: relayed remote
 // browse jobs (launcher enqueues, the target device's agent picks up and answers, fetched files
-// come up in resumable segments), agent commands, and the remote-connect authorization probe.
+// come up in resumable segments), agent commands, the remote-connect authorization probe, and
+// byte tunnels: a client WebSocket to one of its account's devices, accepted by that device's agent.
+using System.Net.WebSockets;
 using System.Text.Json;
 
 namespace RelayServer;
@@ -34,8 +36,38 @@ public sealed class AgentCommand
     public string? Error { get; set; }
 }
 
+/// <summary>A tunnel a client opened to a device, waiting for (then joined to) the device's side.</summary>
+public sealed class Tunnel
+{
+    public required string TunnelId { get; init; }
+    public required string TargetDeviceId { get; init; }
+    public required string FromDeviceId { get; init; }
+    public bool Offered { get; set; }
+    public TaskCompletionSource<WebSocket> Accepted { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    public TaskCompletionSource Done { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+}
+
 public static class Remote
 {
+    /// <summary>Copies messages from one socket to the other until either side closes.</summary>
+    static async Task CopyAsync(WebSocket from, WebSocket to, CancellationToken token)
+    {
+        var buffer = new byte[64 * 1024];
+        try
+        {
+            while (true)
+            {
+                var received = await from.ReceiveAsync(buffer, token);
+                if (received.MessageType == WebSocketMessageType.Close) break;
+                await to.SendAsync(buffer.AsMemory(0, received.Count), received.MessageType, received.EndOfMessage, token);
+            }
+        }
+        catch (Exception ex) when (ex is WebSocketException or OperationCanceledException) { }
+        if (to.State is WebSocketState.Open or WebSocketState.CloseReceived)
+            try { await to.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "peer closed", CancellationToken.None); }
+            catch (WebSocketException) { }
+    }
+
     public record BrowseRequest(string? Path, string? Kind, string? NewName, string? FolderId, string? Scope);
     public record CommandRequest(string? Kind, JsonElement Payload);
     public record CommandResult(bool Ok, string? ErrorCode, string? Error);
@@ -219,6 +251,73 @@ public static class Remote
                 return s.Commands.TryGetValue(id, out var c) && s.Devices.TryGetValue(c.TargetDeviceId, out var d) && d.UserId == p.UserId
                     ? Results.Ok(new { commandId = id, kind = c.Kind, status = c.Status, errorCode = c.ErrorCode, error = c.Error })
                     : Auth.Error(404, "command_not_found");
+        });
+
+        // A client opens a tunnel to one of its account's devices; the relay pairs it with the socket that
+        // device's agent opens on /remote/tunnels/{id}/accept and carries the bytes both ways.
+        app.Map("/remote/tunnel", async (string? target, HttpContext ctx) =>
+        {
+            if (!ctx.WebSockets.IsWebSocketRequest) return Auth.Error(400, "websocket_required");
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            Tunnel tunnel;
+            lock (s.Gate)
+            {
+                if (target is null || !s.Devices.TryGetValue(target, out var device) || device.UserId != p.UserId || device.Revoked)
+                    return Auth.Error(404, "device_not_found");
+                tunnel = new Tunnel { TunnelId = RelayState.NewId(), TargetDeviceId = target, FromDeviceId = p.DeviceId ?? "" };
+                s.Tunnels[tunnel.TunnelId] = tunnel;
+                s.SignalChange();
+            }
+            using var client = await ctx.WebSockets.AcceptWebSocketAsync();
+            try
+            {
+                var device = await tunnel.Accepted.Task.WaitAsync(TimeSpan.FromSeconds(30), ctx.RequestAborted);
+                await Task.WhenAll(CopyAsync(client, device, ctx.RequestAborted), CopyAsync(device, client, ctx.RequestAborted));
+            }
+            catch (TimeoutException)
+            {
+                await client.CloseAsync(WebSocketCloseStatus.EndpointUnavailable, "target_offline", CancellationToken.None);
+            }
+            finally
+            {
+                lock (s.Gate) s.Tunnels.Remove(tunnel.TunnelId);
+                tunnel.Done.TrySetResult();
+            }
+            return Results.Empty;
+        });
+
+        // The device's agent long-polls for tunnels opened to it (204 after waitSeconds when none).
+        app.MapGet("/remote/tunnels/next", async (int? waitSeconds, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            var deadline = DateTimeOffset.UtcNow.AddSeconds(Math.Clamp(waitSeconds ?? 25, 0, 60));
+            while (true)
+            {
+                var next = s.NextChange();
+                lock (s.Gate)
+                    if (s.Tunnels.Values.FirstOrDefault(t => t.TargetDeviceId == p.DeviceId && !t.Offered) is { } tunnel)
+                    {
+                        tunnel.Offered = true;
+                        return Results.Ok(new { tunnelId = tunnel.TunnelId, fromDeviceId = tunnel.FromDeviceId });
+                    }
+                var left = deadline - DateTimeOffset.UtcNow;
+                if (left <= TimeSpan.Zero) return Results.NoContent();
+                try { await next.WaitAsync(left, ctx.RequestAborted); }
+                catch (TimeoutException) { }
+            }
+        });
+
+        app.Map("/remote/tunnels/{id}/accept", async (string id, HttpContext ctx) =>
+        {
+            if (!ctx.WebSockets.IsWebSocketRequest) return Auth.Error(400, "websocket_required");
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            Tunnel? tunnel;
+            lock (s.Gate) s.Tunnels.TryGetValue(id, out tunnel);
+            if (tunnel is null || tunnel.TargetDeviceId != p.DeviceId || tunnel.Accepted.Task.IsCompleted) return Auth.Error(404, "tunnel_not_found");
+            using var device = await ctx.WebSockets.AcceptWebSocketAsync();
+            tunnel.Accepted.TrySetResult(device);
+            await tunnel.Done.Task;
+            return Results.Empty;
         });
 
         // Remote-connect keeps checking that the caller may still reach the target device.
