@@ -14,13 +14,16 @@ namespace RelayServer
         public static WebApplication Build(string[] args)
         {
             var builder = WebApplication.CreateBuilder(args);
+            builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
             builder.WebHost.ConfigureKestrel(o => o.Limits.MaxRequestBodySize = RelayState.MaxUploadBytes + 1024 * 1024);
             builder.Services.Configure<FormOptions>(o => o.MultipartBodyLengthLimit = RelayState.MaxUploadBytes + 1024 * 1024);
             var dataDir = builder.Configuration["DataDir"] is { Length: > 0 } configured
                 ? configured
                 : Path.Combine(Path.GetTempPath(), "relay-standin-" + Guid.NewGuid().ToString("N")[..8]);
             var state = new RelayState(dataDir, builder.Configuration["ApiToken"] ?? "");
+            builder.Services.AddSingleton(state);
             var app = builder.Build();
+            app.UseWebSockets();
             Console.WriteLine($"[relay] stand-in relay, data folder {dataDir}");
 
             IResult Health() => Directory.Exists(Path.Combine(state.DataDir, "blobs"))
@@ -30,7 +33,7 @@ namespace RelayServer
             app.MapGet("/health/live", () => Results.Ok(new { status = "ok" }));
             app.MapGet("/health/ready", Health);
             app.MapGet("/ready", Health);
-            app.MapGet("/version", () => Results.Ok(new { version = typeof(RelayState).Assembly.GetName().Version?.ToString(3) ?? "1.0.0", capabilities = Array.Empty<string>() }));
+            app.MapGet("/version", () => Results.Ok(new { version = typeof(RelayState).Assembly.GetName().Version?.ToString(3) ?? "1.0.0", capabilities = new[] { "contacts-v1" } }));
 
             // This relay publishes no client releases, so every client is on the latest one it knows.
             app.MapGet("/update/check", (string? version) => Results.Ok(new { updateAvailable = false, mandatory = false, latestVersion = version }));
@@ -47,10 +50,12 @@ namespace RelayServer
                 }
             });
 
-            app.MapPost("/funnel", async (HttpContext ctx) =>
+            // Launcher funnel steps: {e: step, os, src, app, t: traffic type, device_id}.
+            app.MapPost("/funnel", (FunnelStep step) =>
             {
-                using var reader = new StreamReader(ctx.Request.Body);
-                Console.WriteLine("[relay] funnel " + (await reader.ReadToEndAsync()).ReplaceLineEndings(" "));
+                if (string.IsNullOrWhiteSpace(step.E)) return Auth.Error(400, "step_required");
+                lock (state.Gate) state.FunnelSteps.Add(step with { AtUtc = DateTimeOffset.UtcNow });
+                Console.WriteLine($"[relay] funnel step {step.E} os={step.Os} device={step.DeviceId}");
                 return Results.Accepted();
             });
 
@@ -66,6 +71,10 @@ namespace RelayServer
             app.MapFolders(state);
             app.MapFiles(state);
             app.MapRemote(state);
+            app.MapClipboard(state);
+            app.MapKeys(state);
+            app.MapInvites(state);
+            app.MapContacts(state);
             return app;
         }
     }
