@@ -7,7 +7,6 @@ using FastRsync.Hash;
 using FastRsync.Signature;
 using VellaTor.Agent.RemoteAccess;
 using VellaTor.Core;
-using VellaTor.Core.Messages;
 
 internal sealed record AgentDeviceRegistrationResponse(
     string DeviceId,

@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using System.Runtime;
 using VellaTor.Agent;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Security;
 using VellaTor.Core.Sync;
 
 internal partial class Program

@@ -20,7 +20,6 @@ using VellaTor.Agent;
 using VellaTor.Agent.RemoteAccess;
 using VellaTor.Core;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Protocol;
 using VellaTor.Core.Conflicts;
 using VellaTor.Core.FolderLifecycle;
 using VellaTor.Core.Paths;

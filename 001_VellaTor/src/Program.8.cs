@@ -14,7 +14,6 @@ using FastRsync.Signature;
 using VellaTor.Agent;
 using VellaTor.Core.Sync;
 using VellaTor.Core;
-using VellaTor.Core.Protocol;
 using VellaTor.Core.Trash;
 using Protocol = VellaTor.Core.Protocol;
 

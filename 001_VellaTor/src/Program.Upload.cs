@@ -8,7 +8,6 @@ using System.Text.Json;
 using Sentry;
 using VellaTor.Agent;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Errors;
 using VellaTor.Core.NetworkFallback;
 using VellaTor.Core.Sync;
 using VellaTor.Ipc;

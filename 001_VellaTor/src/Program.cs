@@ -14,7 +14,6 @@ using VellaTor.Core.Paths;
 using VellaTor.Core.Sync;
 using System.Linq;
 using VellaTor.Core.NetworkFallback;
-using VellaTor.Core.Protocol;
 using VellaTor.Core.Tunnels;
 using VellaTor.Agent.ThreePath;
 using VellaTor.Agent.FileSave;

@@ -32,8 +32,6 @@ using QRCoder;
 using SkiaSharp;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Transfer;
-using VellaTor.Core.Update;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Localization;
 using VellaTor.Launcher.Cross.Services;

@@ -18,9 +18,6 @@ using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Startup;
-using VellaTor.Core.Identity;
-using VellaTor.Core.Native;
 using VellaTor.Core.Paths;
 using VellaTor.Launcher.Cross.Views;
 

@@ -23,14 +23,9 @@ using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Core.Crypto;
-using VellaTor.Core.Collaboration;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Paths;
-using VellaTor.Core.Snapshot;
-using VellaTor.Core.Authorization;
-using VellaTor.Core.FileTransfer;
 using VellaTor.Launcher.Cross.Updates;
-using VellaTor.Core.Journal;
 using VellaTor.Core.Sync;
 
 namespace VellaTor.Launcher.Cross;

@@ -5,7 +5,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Microsoft.Win32;
 using QRCoder;
-using VellaTor.Core.Models;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Controls;

@@ -20,7 +20,6 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
 using VellaTor.Core;
-using VellaTor.Core.ApiClient;
 using VellaTor.Core.Devices;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Diagnostics;

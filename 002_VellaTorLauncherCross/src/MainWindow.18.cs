@@ -21,7 +21,6 @@ using VellaTor.Launcher.Cross.Ui;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Privacy;
 using System;
 using System.Collections.Concurrent;
 using System.ComponentModel;

@@ -9,7 +9,6 @@ using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Resilience;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;

@@ -25,8 +25,6 @@ using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Launcher.Cross.Views;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Identity;
-using VellaTor.Core.Launch.Communication;
 using VellaTor.Core.Localization;
 
 namespace VellaTor.Launcher.Cross;

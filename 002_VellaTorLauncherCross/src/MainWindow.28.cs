@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using VellaTor.Core;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Resilience;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.State;
 using Avalonia;

@@ -22,8 +22,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using VellaTor.Core;
 using VellaTor.Core.Crypto;
-using VellaTor.Core.Data;
-using VellaTor.Core.Launcher;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;

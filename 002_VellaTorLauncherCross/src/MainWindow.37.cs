@@ -34,7 +34,6 @@ using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Installation;
 using VellaTor.Core.Sync;
 using Cross = VellaTor.Launcher.Cross;
 

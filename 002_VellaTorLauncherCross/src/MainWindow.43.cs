@@ -22,9 +22,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using VellaTor.Core.Devices;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Exit;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Protocol;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;
 

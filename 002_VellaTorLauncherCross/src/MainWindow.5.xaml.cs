@@ -20,7 +20,6 @@ using System.Net.Sockets;
 using System.Threading;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Update;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;

@@ -8,7 +8,6 @@ using Avalonia.Threading;
 using VellaTor.Core;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Identity;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Diagnostics;

@@ -10,13 +10,9 @@ using Avalonia.Media.Transformation;
 using Avalonia.VisualTree;
 using QRCoder;
 using VellaTor.Contracts;
-using VellaTor.Core.Transport;
 using SyncSupport = VellaTor.Core.Sync;
-using VellaTor.Core.Identity;
-using VellaTor.Core.Safety;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Models;
 using VellaTor.Scanner;
 using VellaTor.Launcher.Cross.Components;
 using VellaTor.Launcher.Cross.Helpers;
@@ -37,7 +33,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using VellaTor.Core.Transfer;
 
 namespace VellaTor.Launcher.Cross
 {

@@ -24,8 +24,6 @@ using QRCoder;
 using VellaTor.Core;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Ownership;
-using VellaTor.Core.Resilience;
 using VellaTor.Core.Transfers;
 using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Models;

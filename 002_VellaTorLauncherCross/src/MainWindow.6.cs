@@ -9,7 +9,6 @@ using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Launcher.Cross.Diagnostics;
-using VellaTor.Core.Models;
 using VellaTor.Core.Sync;
 using VellaTor.Core.Localization;
 using VellaTor.CrossPlatform.Theming;

@@ -42,9 +42,7 @@ using IncomingToastCopy = global::VellaTor.Launcher.Cross.Models.IncomingToastCo
 using NotificationSettings = global::VellaTor.Launcher.Cross.Models.NotificationSettings;
 using SignInDialogView = global::VellaTor.Launcher.Views.SignInDialogView;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Security;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Desktop;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Transfer;

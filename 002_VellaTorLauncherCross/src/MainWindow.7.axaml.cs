@@ -8,8 +8,6 @@ using Microsoft.Data.Sqlite;
 using QRCoder;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Helpers;
-using VellaTor.Core.Settings;
-using VellaTor.Core.Models;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Core.Clipboard;

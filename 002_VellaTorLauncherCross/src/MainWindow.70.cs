@@ -11,8 +11,6 @@ using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Folders;
 using VellaTor.Core.Relay;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Peers;
-using VellaTor.Core.Security;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Diagnostics;

@@ -43,7 +43,6 @@ using VellaTor.Launcher.Cross.Services.SlateRibbon;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Security;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.ViewModels;

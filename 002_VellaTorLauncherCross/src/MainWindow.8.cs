@@ -20,7 +20,6 @@ using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Transfers;
 using VellaTor.Launcher.Cross.Windows;
-using VellaTor.Core.Json;
 using VellaTor.Core.Transfers;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Localization;

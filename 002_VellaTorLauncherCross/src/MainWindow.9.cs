@@ -9,7 +9,6 @@ using VellaTor.Core;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Quota;
-using VellaTor.Core.Transfer;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Models;

@@ -26,7 +26,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using QRCoder;
 using VellaTor.Core.Sync;
-using VellaTor.Core.Identity;
 using VellaTor.Core.Folders;
 using VellaTor.Core.Localization;
 using VellaTor.Desktop.Update;

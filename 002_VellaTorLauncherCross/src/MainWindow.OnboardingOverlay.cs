@@ -3,7 +3,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Identity;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;

@@ -19,7 +19,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Automation;
 using QRCoder;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Invites;
 using VellaTor.Launcher.Cross.Devices;
 using VellaTor.Launcher.Cross.Connection;
 using VellaTor.Launcher.Cross.Folders;

@@ -14,7 +14,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using VellaTor.Core;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Identity;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Cloud;

@@ -21,7 +21,6 @@ using Avalonia.Markup.Xaml;
 using Color = Avalonia.Media.Color;
 using SkiaSharp;
 using System.Net.Http;
-using VellaTor.Core.Concurrency;
 using Model = VellaTor.Core.Sync.Model;
 using QRCoder;
 using System.Net;

@@ -1,21 +1,17 @@
 using System.IO;
 using Microsoft.Data.Sqlite;
 using SkiaSharp;
-using VellaTor.Core.Log;
 using VellaTor.DesktopUpdate;
 using QRCoder;
 using Avalonia.Media.Imaging;
 using System.Text.Json;
-using VellaTor.Core.Cloud;
 using System.Text.Json.Serialization;
 using System.Security.Cryptography;
 using System.Data;
-using VellaTor.Core.Ipc;
 using System.IO.Pipes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using VellaTor.Core.Localization;
 using Avalonia.Platform.Storage;
-using VellaTor.Core.ActivityFeed;
 using VellaTor.Core.Conflicts;
 using Avalonia.Threading;
 using System.Text.RegularExpressions;
@@ -41,12 +37,10 @@ using Avalonia.Controls.Notifications;
 using Avalonia;
 using Avalonia.Input.Platform;
 using Avalonia.Input;
-using VellaTor.Core.Cryptography;
 using VellaTor.Core.Folders;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Ui;
 using VellaTor.Core.Sync;
-using VellaTor.Core.Helpers;
 
 namespace VellaTor.Launcher.Cross;
 

@@ -7,9 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using VellaTor.Core.Enums;
-using VellaTor.Core.Protocol;
-using VellaTor.Core.Update;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Launcher.Cross.Controls;
@@ -24,7 +21,6 @@ using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using VellaTor.Launcher.Cross.Services.Diagnostics;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
-using VellaTor.Core.Helpers;
 using SystemIOPath = System.IO.Path;
 
 namespace VellaTor.Launcher.Cross;

@@ -1,4 +1,3 @@
-using VellaTor.Core.Protocol;
 using VellaTor.Core.Diagnostics;
 
 namespace VellaTor.Launcher.Cross.Services;

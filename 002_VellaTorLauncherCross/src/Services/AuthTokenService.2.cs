@@ -4,7 +4,6 @@ using System.Net.Http.Json;
 using System.Collections;
 using System.Text.Json;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Models;
 using VellaTor.Core.Paths;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Ui;

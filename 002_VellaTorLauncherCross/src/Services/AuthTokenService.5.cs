@@ -9,9 +9,7 @@ using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Hosting;
 using VellaTor.Launcher.Cross.ViewModels;
-using VellaTor.Core.SafetyNet;
 using VellaTor.Core.Sync;
-using VellaTor.Core.Agent.Service.Sync;
 using VellaTor.Core.Paths;
 
 namespace VellaTor.Launcher.Cross.Services;

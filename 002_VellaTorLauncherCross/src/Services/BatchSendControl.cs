@@ -2,12 +2,9 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Text.Json;
-using VellaTor.Core.Accounts;
 using VellaTor.Core.Contacts;
-using VellaTor.Core.Delivery;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.State;
-using VellaTor.Core.Resilience;
 
 namespace VellaTor.Launcher.Cross.Services;
 

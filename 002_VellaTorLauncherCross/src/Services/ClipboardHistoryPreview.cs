@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Security.Cryptography;
 using VellaTor.Core.Clipboard;
-using VellaTor.Core.Events;
 
 namespace VellaTor.Launcher.Cross.Services;
 

@@ -24,7 +24,6 @@ using Avalonia.Platform.Storage;
 using SkiaSharp;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Storage;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Helpers;
 using static VellaTor.Launcher.Cross.Helpers.LauncherHelpers;

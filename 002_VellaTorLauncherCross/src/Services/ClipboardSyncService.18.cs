@@ -12,7 +12,6 @@ using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.Messaging;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Crypto;
-using VellaTor.Core.Protocol;
 using VellaTor.DesktopUpdate;
 using VellaTor.DesktopUpdate.Network;
 using VellaTor.Launcher.Cross.Diagnostics;

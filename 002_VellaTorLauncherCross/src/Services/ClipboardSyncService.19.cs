@@ -5,10 +5,6 @@ using System.Net.WebSockets;
 using System.Text.Json;
 using Avalonia.Input.Platform;
 using VellaTor.Core.Clipboard;
-using VellaTor.Core.Codec;
-using VellaTor.Core.Codec.FieldCodec;
-using VellaTor.Core.Codec.FieldCodec.Payloads.Clipboard;
-using VellaTor.Core.Codec.FieldCodec.Values;
 using VellaTor.Core.Crypto;
 
 namespace VellaTor.Launcher.Cross.Services;

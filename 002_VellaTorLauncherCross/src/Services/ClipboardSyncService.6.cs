@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Input;
-using VellaTor.Core.Accounts;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Diagnostics;

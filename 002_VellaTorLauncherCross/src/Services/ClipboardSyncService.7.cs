@@ -20,8 +20,6 @@ using VellaTor.Core.Crypto;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Pairing;
-using VellaTor.Core.Networking;
-using VellaTor.Core.Security;
 using VellaTor.Core.Transfers;
 
 namespace VellaTor.Launcher.Cross.Services;

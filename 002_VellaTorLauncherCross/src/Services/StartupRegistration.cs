@@ -1,7 +1,6 @@
 using System.Runtime.Versioning;
 using Microsoft.Win32;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Startup;
 using VellaTor.Launcher.Cross.Diagnostics;
 
 namespace VellaTor.Launcher.Cross.Services;

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using VellaTor.Core.Startup;
 using VellaTor.Core.Sync;
 
 namespace VellaTor.Agent;

@@ -1,7 +1,6 @@
 namespace VellaTor.Agent;
 
 using System.IO;
-using VellaTor.Core.Protocol;
 using VellaTor.Core.Sync;
 using VellaTor.Core.Trash;
 

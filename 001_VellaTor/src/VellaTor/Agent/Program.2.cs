@@ -12,7 +12,6 @@ using VellaTor.Agent.RemoteAccess;
 using VellaTor.Agent.Sync;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Models;
 using VellaTor.Core.Paths;
 using VellaTor.Core.Sync;
 using VellaTor.Core.Updates;

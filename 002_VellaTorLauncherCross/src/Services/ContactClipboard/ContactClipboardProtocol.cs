@@ -7,7 +7,6 @@ using System.Text.Json;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Contacts;
 using VellaTor.Core.Crypto;
-using VellaTor.Core.Rendezvous;
 
 namespace VellaTor.Launcher.Cross.Services.ContactClipboard;
 
