@@ -15,7 +15,6 @@ using VellaTor.Agent;
 using VellaTor.Core.Sync;
 using VellaTor.Core;
 using VellaTor.Core.Trash;
-using Protocol = VellaTor.Core.Protocol;
 
 partial class Program
 {

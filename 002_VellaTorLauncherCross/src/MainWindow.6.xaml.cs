@@ -29,7 +29,6 @@ using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.Vault;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using VellaTor.Launcher.Cross.Services.ContactSecurity;
-using VaultDataKeyStore = VellaTor.Core.Crypto.VaultDataKeyStore;
 using VellaTor.Launcher.Cross.Theming;
 using VellaTor.Launcher.Cross.ViewModels;
 using AgentUpdater = VellaTor.Launcher.Cross.Updates.AgentUpdateGate;

@@ -28,7 +28,6 @@ using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.Sync;
 using VellaTor.Launcher.Cross.ViewModels;
-using CoreApi = VellaTor.Core.Api;
 using Sdk = VellaTor.TetherSync.Sdk;
 
 namespace VellaTor.Launcher.Cross;

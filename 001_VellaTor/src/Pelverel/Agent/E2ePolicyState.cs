@@ -6,7 +6,6 @@ using System.Text.Json.Serialization;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Paths;
-using VellaTor.Core.Paths.Platform;
 
 namespace Pelverel.Agent;
 
