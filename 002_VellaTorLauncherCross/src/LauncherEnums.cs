@@ -303,9 +303,3 @@ public enum UndecryptableEventAction
     HoldForKeyStore,
     Retire,
 }
-
-/// <summary>Why a folder path was refused for a session.</summary>
-public enum FolderSessionPathRefusal
-{
-    None,
-}

@@ -1,0 +1,207 @@
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
+using VellaTor.Core.Localization;
+
+namespace VellaTor.Launcher.Cross.Helpers;
+
+/// <summary>Formatting, default paths and small decisions shared by the launcher's views.</summary>
+public static class LauncherHelpers
+{
+    private static readonly string[] ByteUnits = ["B", "KB", "MB", "GB", "TB", "PB"];
+
+    /// <summary>What to do with the device name the relay reports for this device.</summary>
+    public enum SelfNameAction
+    {
+        /// <summary>The relay already has the local name; nothing to do.</summary>
+        None,
+
+        /// <summary>The relay confirmed the pending rename.</summary>
+        ClearPending,
+
+        /// <summary>The relay still has the old name: send the pending rename again.</summary>
+        RetryRename,
+
+        /// <summary>No local rename is pending: take the relay's name.</summary>
+        Adopt,
+    }
+
+    /// <summary>The culture of the language the user picked; numbers and dates follow it.</summary>
+    public static CultureInfo ActiveFormatCulture()
+    {
+        try
+        {
+            return CultureInfo.GetCultureInfo(Loc.Instance.CurrentCode);
+        }
+        catch (CultureNotFoundException)
+        {
+            return CultureInfo.CurrentCulture;
+        }
+    }
+
+    /// <summary>Localized unit name for a 1024 power: 0 bytes, 1 KB, 2 MB...</summary>
+    public static string ByteUnit(int power) => Loc.T("Size_Unit_" + ByteUnits[Math.Clamp(power, 0, ByteUnits.Length - 1)]);
+
+    /// <summary>"1.5 MB": one decimal below 100, none above.</summary>
+    public static string FormatSize(long bytes)
+    {
+        if (bytes < 1024) return Math.Max(0, bytes).ToString(ActiveFormatCulture()) + " " + ByteUnit(0);
+        double value = bytes;
+        int power = 0;
+        while (value >= 1024 && power < ByteUnits.Length - 1)
+        {
+            value /= 1024;
+            power++;
+        }
+        return value.ToString(value >= 100 ? "0" : "0.#", ActiveFormatCulture()) + " " + ByteUnit(power);
+    }
+
+    public static string FormatBytes(long bytes) => FormatSize(bytes);
+
+    /// <summary>Lower-case hex SHA-256 of the UTF-8 text; clipboard items are keyed by it.</summary>
+    public static string ComputeHash(string text)
+        => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
+
+    /// <summary>"just now", "5 min ago", "3 h ago", "2 days ago"; future times read "just now".</summary>
+    public static string FormatTimeAgo(DateTimeOffset when)
+    {
+        var elapsed = DateTimeOffset.UtcNow - when.ToUniversalTime();
+        if (elapsed < TimeSpan.FromMinutes(1)) return Loc.T("Time_JustNow");
+        if (elapsed < TimeSpan.FromHours(1)) return Loc.TP("Time_MinutesAgo", (long)elapsed.TotalMinutes);
+        if (elapsed < TimeSpan.FromDays(1)) return Loc.TP("Time_HoursAgo", (long)elapsed.TotalHours);
+        return Loc.TP("Time_DaysAgo", (long)elapsed.TotalDays);
+    }
+
+    /// <summary>Full local date and time in the active culture.</summary>
+    public static string FormatLocalDateTime(DateTimeOffset utc)
+        => utc.ToLocalTime().ToString("g", ActiveFormatCulture());
+
+    public static string FormatShortDate(DateTime local) => local.ToString("d", ActiveFormatCulture());
+
+    public static string FormatShortDateTime(DateTime local) => local.ToString("g", ActiveFormatCulture());
+
+    /// <summary>Compact remaining time: "2d 3h", "3h 5m", "4m"; negative spans read as zero.</summary>
+    public static string FormatDuration(TimeSpan span)
+    {
+        if (span < TimeSpan.Zero) span = TimeSpan.Zero;
+        if (span.TotalDays >= 1) return $"{(int)span.TotalDays}d {span.Hours}h";
+        if (span.TotalHours >= 1) return $"{(int)span.TotalHours}h {span.Minutes}m";
+        return $"{Math.Max(0, (int)Math.Ceiling(span.TotalMinutes))}m";
+    }
+
+    /// <summary>Remaining time in words, largest unit only: "2 days", "3 hours", "4 minutes".</summary>
+    public static string FormatDurationWords(TimeSpan span)
+    {
+        if (span < TimeSpan.Zero) span = TimeSpan.Zero;
+        if (span.TotalDays >= 1) return Loc.TP("Duration_Days", (long)span.TotalDays);
+        if (span.TotalHours >= 1) return Loc.TP("Duration_Hours", (long)span.TotalHours);
+        return Loc.TP("Duration_Minutes", Math.Max(1, (long)Math.Ceiling(span.TotalMinutes)));
+    }
+
+    /// <summary>"windows", "macos" or "linux": the platform token the relay and agents use.</summary>
+    public static string GetPlatformToken()
+        => OperatingSystem.IsWindows() ? "windows" : OperatingSystem.IsMacOS() ? "macos" : "linux";
+
+    /// <summary>The platform name shown to people.</summary>
+    public static string GetPlatformName()
+        => OperatingSystem.IsWindows() ? "Windows" : OperatingSystem.IsMacOS() ? "macOS" : "Linux";
+
+    /// <summary>
+    /// Where new synced folders go: ~/VellaTor, or inside the isolated profile
+    /// (<c>VELLATOR_APPDATA_DIR</c>, UI automation) so QA runs never touch the real home folder.
+    /// </summary>
+    public static string GetDefaultFolder()
+        => LauncherRuntimeOptions.IsIsolatedProfile
+            ? Path.Combine(LauncherRuntimeOptions.GetAppDataFolder(), "VellaTor")
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "VellaTor");
+
+    /// <summary>Where received files go unless the user picked a folder: ~/Downloads/VellaTor.</summary>
+    public static string GetDefaultReceivedFolder()
+        => LauncherRuntimeOptions.IsIsolatedProfile
+            ? Path.Combine(LauncherRuntimeOptions.GetAppDataFolder(), "Downloads", "VellaTor")
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "VellaTor");
+
+    /// <summary>The folder picker opens at the default folder when it exists, else at home.</summary>
+    public static string GetAddFolderPickerStart()
+    {
+        var folder = GetDefaultFolder();
+        return Directory.Exists(folder) ? folder : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+    }
+
+    /// <summary>A folder name safe on every platform: invalid characters become '_', trailing dots and blanks go.</summary>
+    public static string GetSafeIncomingFolderName(string? displayName)
+    {
+        if (string.IsNullOrWhiteSpace(displayName)) return string.Empty;
+        var invalid = Path.GetInvalidFileNameChars().Concat(['<', '>', ':', '"', '/', '\\', '|', '?', '*']).ToHashSet();
+        var chars = displayName.Trim().Select(c => invalid.Contains(c) || char.IsControl(c) ? '_' : c).ToArray();
+        var name = new string(chars).TrimEnd('.', ' ');
+        return name is "." or ".." ? string.Empty : name;
+    }
+
+    /// <summary><paramref name="basePath"/>, else "basePath (2)", "basePath (3)"... the first one not taken.</summary>
+    public static string GetUniqueFolderPath(string basePath, Func<string, bool> isTaken)
+    {
+        if (!isTaken(basePath)) return basePath;
+        for (int n = 2; ; n++)
+        {
+            var candidate = $"{basePath} ({n})";
+            if (!isTaken(candidate)) return candidate;
+        }
+    }
+
+    /// <summary>"dir/name.ext", else "dir/name (2).ext"... the first one not taken.</summary>
+    public static string GetUniqueFilePath(string directory, string fileName, Func<string, bool> isTaken)
+    {
+        var safe = Path.GetFileName(fileName);
+        if (string.IsNullOrWhiteSpace(safe)) safe = "file";
+        var path = Path.Combine(directory, safe);
+        if (!isTaken(path)) return path;
+        var stem = Path.GetFileNameWithoutExtension(safe);
+        var ext = Path.GetExtension(safe);
+        for (int n = 2; ; n++)
+        {
+            path = Path.Combine(directory, $"{stem} ({n}){ext}");
+            if (!isTaken(path)) return path;
+        }
+    }
+
+    /// <summary>
+    /// The device name shown: the saved name, else <c>VELLATOR_DEVICE_NAME</c> in an isolated profile,
+    /// else the machine name.
+    /// </summary>
+    public static string ResolveDefaultDeviceName(string? savedName, string machineName, bool isolatedProfile, string? envOverride)
+    {
+        if (!string.IsNullOrWhiteSpace(savedName)) return savedName.Trim();
+        if (isolatedProfile && !string.IsNullOrWhiteSpace(envOverride)) return envOverride.Trim();
+        return machineName;
+    }
+
+    /// <summary>Clear a confirmed rename, retry a pending one, or adopt the relay's name.</summary>
+    public static SelfNameAction ResolveSelfNameAction(string? serverName, string? localName, string? pendingRename)
+    {
+        if (!string.IsNullOrWhiteSpace(pendingRename))
+            return string.Equals(serverName?.Trim(), pendingRename.Trim(), StringComparison.Ordinal)
+                ? SelfNameAction.ClearPending
+                : SelfNameAction.RetryRename;
+        if (string.IsNullOrWhiteSpace(serverName)) return SelfNameAction.None;
+        return string.Equals(serverName.Trim(), localName?.Trim(), StringComparison.Ordinal)
+            ? SelfNameAction.None
+            : SelfNameAction.Adopt;
+    }
+
+    /// <summary>The account session's token when there is one; a legacy per-folder token otherwise.</summary>
+    public static string ResolveFolderManagementAccessToken(string? accountToken, string folderToken)
+        => !string.IsNullOrWhiteSpace(accountToken) ? accountToken : folderToken;
+
+    /// <summary>Same preference as management: account token first, folder token as fallback.</summary>
+    public static string ResolveFolderRemovalAccessToken(string? folderToken, string? accountToken)
+        => !string.IsNullOrWhiteSpace(accountToken) ? accountToken : folderToken ?? string.Empty;
+
+    /// <summary>A folder found on the relay and placed locally: marked auto-discovered, root created.</summary>
+    public static FolderEntry CreateMaterializedAutoDiscoveredFolderEntry(string localPath, string folderId, string displayName)
+        => new(localPath, folderId, displayName, Received: true)
+        {
+            AutoDiscovered = true,
+            RootEstablished = Directory.Exists(localPath),
+        };
+}
