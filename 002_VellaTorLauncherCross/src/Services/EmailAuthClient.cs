@@ -1,0 +1,232 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using VellaTor.Core;
+
+namespace VellaTor.Launcher.Cross.Services;
+
+/// <summary>This device as it introduces itself when it signs in.</summary>
+public sealed record EmailVerifyDeviceInfo(
+    string DeviceId,
+    string? DeviceName,
+    string Platform,
+    string? PublicKey,
+    IReadOnlyList<string>? RebindableEmptyFolderIds);
+
+/// <summary>The account session a successful sign-in returns.</summary>
+public sealed class EmailVerifyOutcome
+{
+    public required string UserId { get; init; }
+    public string? Email { get; init; }
+    public required string DeviceId { get; init; }
+    public required string AccessToken { get; init; }
+    public DateTimeOffset AccessTokenExpiresAtUtc { get; init; }
+    public required string RefreshToken { get; init; }
+    public DateTimeOffset RefreshTokenExpiresAtUtc { get; init; }
+
+    /// <summary>The relay API base the session belongs to.</summary>
+    public required string ServerUrl { get; init; }
+
+    /// <summary>The guest account this sign-in absorbed, when the e-mail was linked to one.</summary>
+    public string? LinkedFromUserId { get; init; }
+
+    /// <summary>Folder ids the relay retired for this device while it moved to the account.</summary>
+    public IReadOnlyList<string> RetiredFolders { get; init; } = [];
+
+    /// <summary>The account has several device folder profiles and the user must pick one.</summary>
+    public bool FolderProfileSelectionRequired { get; init; }
+}
+
+/// <summary>Whose sign-in link it is, read before the link is used.</summary>
+public sealed record AuthLinkPreview(EmailAuthOutcome Outcome, string? Email, int? HttpStatus);
+
+/// <summary>Proof that this device holds its own key.</summary>
+public static class DeviceKeyProofClient
+{
+    /// <summary>Signs <paramref name="payload"/> with the device key (base64), or null when the device has no key pair yet.</summary>
+    public delegate string? ProofFactory(string payload);
+}
+
+/// <summary>
+/// E-mail sign-in against the relay: POST /auth/email/start {email, accountIntent} sends a code
+/// (and a sign-in link); POST /auth/email/verify {email, code, device…} or POST
+/// /auth/email/link/verify {authId, secret, device…} answers the account session;
+/// GET /auth/email/link/preview?authId&amp;secret names the link's e-mail. Refusals carry
+/// {code} (invalid_code, code_expired, plan_device_limit, existing_device, ...).
+/// </summary>
+public sealed class EmailAuthClient
+{
+    private const int DefaultResendCooldownSeconds = 30;
+    private readonly string _apiBase;
+    private readonly HttpMessageHandler? _handler;
+
+    public EmailAuthClient(string serverUrl, HttpMessageHandler? handler = null)
+    {
+        _apiBase = RelayEndpointResolver.ResolveApiBaseUrl(serverUrl);
+        _handler = handler;
+    }
+
+    /// <summary>The relay's refusal code of the last failed call.</summary>
+    public string? LastErrorCode { get; private set; }
+
+    /// <summary>The HTTP status of the last failed call (null when no answer came).</summary>
+    public HttpStatusCode? LastFailureStatus { get; private set; }
+
+    /// <summary>How long the relay asked to wait after the last 429/503.</summary>
+    public TimeSpan? LastRetryAfter { get; private set; }
+
+    /// <summary>A relay client that never follows redirects, so a bearer token cannot leave for another host.</summary>
+    public static HttpClient CreateStrictRelayClient(HttpMessageHandler? handler = null)
+        => handler is null ? ClientVersionInfo.CreateStrictPooledRelayClient() : ClientVersionInfo.CreateGuardedClient(handler);
+
+    /// <summary>Asks for a code. Returns the outcome, the verification id the relay named (if any) and the resend cooldown.</summary>
+    public async Task<(EmailAuthOutcome Outcome, string? VerificationId, int CooldownSeconds)> StartAsync(
+        string email, TimeSpan timeout, CancellationToken ct, string? accountIntent = null, string? priorOwnerBearer = null)
+    {
+        var (outcome, body) = await SendAsync(HttpMethod.Post, "/auth/email/start",
+            new { email, accountIntent }, priorOwnerBearer, timeout, ct);
+        if (outcome != EmailAuthOutcome.Success)
+            return (outcome, null, (int)(LastRetryAfter?.TotalSeconds ?? 0));
+        var id = Str(body, "verificationId") ?? Str(body, "authId");
+        var cooldown = body.TryGetProperty("resendAfterSeconds", out var c) && c.TryGetInt32(out var s) ? s : DefaultResendCooldownSeconds;
+        return (EmailAuthOutcome.Success, id, cooldown);
+    }
+
+    public Task<(EmailAuthOutcome Outcome, EmailVerifyOutcome? Value)> VerifyAsync(
+        string email, string code, EmailVerifyDeviceInfo device, TimeSpan timeout, CancellationToken ct,
+        string? priorOwnerBearer = null, DeviceKeyProofClient.ProofFactory? keyProof = null, string? accountIntent = null)
+        => VerifyCoreAsync("/auth/email/verify", email, code, null, null, device, timeout, ct, priorOwnerBearer, keyProof, accountIntent);
+
+    public Task<(EmailAuthOutcome Outcome, EmailVerifyOutcome? Value)> VerifyByLinkAsync(
+        string authId, string secret, EmailVerifyDeviceInfo device, TimeSpan timeout, CancellationToken ct,
+        string? priorOwnerBearer = null, DeviceKeyProofClient.ProofFactory? keyProof = null, string? accountIntent = null)
+        => VerifyCoreAsync("/auth/email/link/verify", null, null, authId, secret, device, timeout, ct, priorOwnerBearer, keyProof, accountIntent);
+
+    public async Task<AuthLinkPreview> PreviewLinkAsync(string authId, string secret, TimeSpan timeout)
+    {
+        var path = "/auth/email/link/preview?authId=" + Uri.EscapeDataString(authId) + "&secret=" + Uri.EscapeDataString(secret);
+        var (outcome, body) = await SendAsync(HttpMethod.Get, path, null, null, timeout, CancellationToken.None);
+        return outcome == EmailAuthOutcome.Success
+            ? new AuthLinkPreview(Str(body, "email") is not null ? EmailAuthOutcome.Success : EmailAuthOutcome.InvalidResponse, Str(body, "email"), 200)
+            : new AuthLinkPreview(outcome, null, (int?)LastFailureStatus);
+    }
+
+    private async Task<(EmailAuthOutcome, EmailVerifyOutcome?)> VerifyCoreAsync(
+        string path, string? email, string? code, string? authId, string? secret, EmailVerifyDeviceInfo device,
+        TimeSpan timeout, CancellationToken ct, string? priorOwnerBearer, DeviceKeyProofClient.ProofFactory? keyProof,
+        string? accountIntent)
+    {
+        // The proof binds this request to the device key: device id and the e-mail or link id.
+        var proof = keyProof?.Invoke("email-verify\n" + device.DeviceId + "\n" + (email ?? authId));
+        var (outcome, body) = await SendAsync(HttpMethod.Post, path, new
+        {
+            email, code, authId, secret,
+            deviceId = device.DeviceId,
+            deviceName = device.DeviceName,
+            platform = device.Platform,
+            devicePublicKey = device.PublicKey,
+            rebindableEmptyFolderIds = device.RebindableEmptyFolderIds,
+            deviceKeyProof = proof,
+            accountIntent,
+        }, priorOwnerBearer, timeout, ct);
+        if (outcome != EmailAuthOutcome.Success) return (outcome, null);
+        var userId = Str(body, "userId") ?? Str(body, "ownerUserId");
+        var access = Str(body, "accessToken");
+        var refresh = Str(body, "refreshToken");
+        if (userId is null || access is null || refresh is null) return (EmailAuthOutcome.InvalidResponse, null);
+        return (EmailAuthOutcome.Success, new EmailVerifyOutcome
+        {
+            UserId = userId,
+            Email = Str(body, "email") ?? email,
+            DeviceId = Str(body, "deviceId") ?? device.DeviceId,
+            AccessToken = access,
+            AccessTokenExpiresAtUtc = Time(body, "accessTokenExpiresAtUtc"),
+            RefreshToken = refresh,
+            RefreshTokenExpiresAtUtc = Time(body, "refreshTokenExpiresAtUtc"),
+            ServerUrl = _apiBase,
+            LinkedFromUserId = Str(body, "linkedFromUserId"),
+            RetiredFolders = body.TryGetProperty("retiredFolders", out var r) && r.ValueKind == JsonValueKind.Array
+                ? r.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.String).Select(e => e.GetString()!).ToArray()
+                : [],
+            FolderProfileSelectionRequired = body.TryGetProperty("folderProfileSelectionRequired", out var f) && f.ValueKind == JsonValueKind.True,
+        });
+    }
+
+    private async Task<(EmailAuthOutcome, JsonElement)> SendAsync(
+        HttpMethod method, string path, object? payload, string? bearer, TimeSpan timeout, CancellationToken ct)
+    {
+        LastErrorCode = null;
+        LastFailureStatus = null;
+        LastRetryAfter = null;
+        if (!Uri.TryCreate(_apiBase + path, UriKind.Absolute, out var uri)) return (EmailAuthOutcome.BadRequest, default);
+        using var client = CreateStrictRelayClient(_handler);
+        client.Timeout = Timeout.InfiniteTimeSpan;
+        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        deadline.CancelAfter(timeout);
+        using var request = new HttpRequestMessage(method, uri);
+        if (payload is not null) request.Content = JsonContent.Create(payload);
+        if (!string.IsNullOrWhiteSpace(bearer)) request.Headers.Authorization = new("Bearer", bearer);
+        try
+        {
+            using var response = await client.SendAsync(request, deadline.Token);
+            var text = await response.Content.ReadAsStringAsync(deadline.Token);
+            JsonElement body = default;
+            if (text.Length > 0)
+            {
+                try { body = JsonDocument.Parse(text).RootElement.Clone(); }
+                catch (JsonException) when (!response.IsSuccessStatusCode) { }
+            }
+            if (response.IsSuccessStatusCode)
+                return body.ValueKind == JsonValueKind.Object ? (EmailAuthOutcome.Success, body) : (EmailAuthOutcome.InvalidResponse, default);
+            LastFailureStatus = response.StatusCode;
+            LastErrorCode = body.ValueKind == JsonValueKind.Object ? Str(body, "code") ?? Str(body, "reasonCode") : null;
+            LastRetryAfter = response.Headers.RetryAfter?.Delta;
+            return (Classify(response.StatusCode, LastErrorCode), body);
+        }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        {
+            return (EmailAuthOutcome.TimedOut, default);
+        }
+        catch (HttpRequestException)
+        {
+            return (EmailAuthOutcome.ServerUnreachable, default);
+        }
+        catch (JsonException)
+        {
+            return (EmailAuthOutcome.InvalidResponse, default);
+        }
+    }
+
+    /// <summary>The relay's refusal as the sign-in view tells it.</summary>
+    internal static EmailAuthOutcome Classify(HttpStatusCode status, string? code) => code switch
+    {
+        "invalid_code" => EmailAuthOutcome.InvalidCode,
+        "code_expired" => EmailAuthOutcome.CodeExpired,
+        "link_expired" or "invalid_link" => EmailAuthOutcome.LinkExpired,
+        "too_many_attempts" => EmailAuthOutcome.TooManyAttempts,
+        "plan_device_limit" => EmailAuthOutcome.PlanDeviceLimit,
+        "device_limit" => EmailAuthOutcome.DeviceLimit,
+        "existing_device" => EmailAuthOutcome.ExistingDevice,
+        "email_already_registered" => EmailAuthOutcome.EmailAlreadyRegistered,
+        "email_delivery_failed" => EmailAuthOutcome.EmailDeliveryFailed,
+        "guest_workspace_attach_failed" => EmailAuthOutcome.GuestWorkspaceAttachFailed,
+        _ => status switch
+        {
+            HttpStatusCode.TooManyRequests => EmailAuthOutcome.TooManyAttempts,
+            HttpStatusCode.ServiceUnavailable => EmailAuthOutcome.ServerBusy,
+            HttpStatusCode.Gone => EmailAuthOutcome.CodeExpired,
+            >= HttpStatusCode.InternalServerError => EmailAuthOutcome.ServerError,
+            HttpStatusCode.BadRequest or HttpStatusCode.UnprocessableEntity => EmailAuthOutcome.BadRequest,
+            _ => EmailAuthOutcome.Error,
+        },
+    };
+
+    private static string? Str(JsonElement body, string name)
+        => body.ValueKind == JsonValueKind.Object && body.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
+            ? v.GetString()
+            : null;
+
+    private static DateTimeOffset Time(JsonElement body, string name)
+        => Str(body, name) is { } s && DateTimeOffset.TryParse(s, System.Globalization.CultureInfo.InvariantCulture,
+            System.Globalization.DateTimeStyles.AssumeUniversal, out var t) ? t : DateTimeOffset.MinValue;
+}
