@@ -304,8 +304,12 @@ public enum UndecryptableEventAction
     Retire,
 }
 
-/// <summary>Why a folder path was refused for a session.</summary>
-public enum FolderSessionPathRefusal
+/// <summary>The device family a platform icon shows.</summary>
+public enum PlatformKind
 {
-    None,
+    Mac,
+    Win,
+    Linux,
+    Android,
+    Ios,
 }
