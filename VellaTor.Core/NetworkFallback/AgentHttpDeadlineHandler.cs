@@ -1,6 +1,8 @@
 using System.Net;
 using VellaTor.Core.Diagnostics;
 
+using VellaTor.Core.Sync;
+
 namespace VellaTor.Core.NetworkFallback;
 
 /// <summary>

@@ -1,6 +1,6 @@
 using System.Text;
 
-namespace VellaTor.Core.Diagnostics;
+namespace VellaTor.Core.Sync;
 
 /// <summary>
 /// Makes a value (path, message, server body) safe to embed in one log line: line breaks and other
