@@ -11,10 +11,7 @@ namespace VellaTor.Core;
 /// </summary>
 public sealed class ClientVersionGuardHandler : DelegatingHandler
 {
-    private readonly bool _disposeInner;
-
-    public ClientVersionGuardHandler(HttpMessageHandler innerHandler, bool disposeInner = true) : base(innerHandler) =>
-        _disposeInner = disposeInner;
+    public ClientVersionGuardHandler(HttpMessageHandler innerHandler) : base(innerHandler) { }
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
@@ -27,13 +24,6 @@ public sealed class ClientVersionGuardHandler : DelegatingHandler
                 new Uri(uri.GetLeftPart(UriPartial.Authority)));
         }
         return response;
-    }
-
-    protected override void Dispose(bool disposing)
-    {
-        // A shared pool outlives the clients built on it.
-        if (disposing && !_disposeInner) InnerHandler = null;
-        base.Dispose(disposing);
     }
 
     private sealed record Refusal(string? MinVersion, string? DownloadUrl, string? Message);

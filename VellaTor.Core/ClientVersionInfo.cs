@@ -78,7 +78,8 @@ public static class ClientVersionInfo
 
     private static HttpClient Pooled(HttpMessageHandler shared)
     {
-        var client = new HttpClient(new ClientVersionGuardHandler(shared, disposeInner: false));
+        // The guard is not disposed with the client, so the shared pool outlives every client built on it.
+        var client = new HttpClient(new ClientVersionGuardHandler(shared), disposeHandler: false);
         Stamp(client);
         return client;
     }

@@ -41,10 +41,11 @@ public static class TspuTransportBudget
     public static void RecordStreamStall(Uri? origin = null) =>
         LatchedUntilTick[Key(origin)] = Environment.TickCount64 + (long)LatchDuration.TotalMilliseconds;
 
+    /// <summary>A body passed in full: the origin's latch and any process-wide latch are lifted.</summary>
     public static void ClearStall(Uri? origin)
     {
         LatchedUntilTick.TryRemove(Key(origin), out _);
-        if (origin is null || LatchedUntilTick.Count == 1) LatchedUntilTick.TryRemove(AnyOrigin, out _);
+        LatchedUntilTick.TryRemove(AnyOrigin, out _);
     }
 
     /// <summary>Clears a latch after a passed recovery probe; true when one was in force.</summary>
@@ -52,7 +53,6 @@ public static class TspuTransportBudget
     {
         var wasActive = IsActiveFor(origin);
         ClearStall(origin);
-        LatchedUntilTick.TryRemove(AnyOrigin, out _);
         return wasActive;
     }
 
