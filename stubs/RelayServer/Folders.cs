@@ -90,11 +90,13 @@ public static class Folders
         app.MapPost("/folders/create", Create);
         app.MapPost("/folders", Create);
 
+        // The caller's folders; a bootstrap caller names the account with ?userId=, or lists every folder.
         app.MapGet("/folders", (string? userId, HttpContext ctx) =>
         {
-            if (!s.TryUser(ctx, userId, out var p, out var fail)) return fail;
+            if (!s.TryAuth(ctx, out var p, out var fail)) return fail;
+            var who = p.Bootstrap ? userId : p.UserId;
             lock (s.Gate)
-                return Results.Ok(s.Folders.Values.Where(f => f.Members.ContainsKey(p.UserId!)).OrderBy(f => f.CreatedAtUtc).Select(f => Item(f, p.UserId)).ToList());
+                return Results.Ok(s.Folders.Values.Where(f => who is null || f.Members.ContainsKey(who)).OrderBy(f => f.CreatedAtUtc).Select(f => Item(f, who)).ToList());
         });
 
         app.MapPatch("/folders/{id}", (string id, RenameRequest r, HttpContext ctx) =>
