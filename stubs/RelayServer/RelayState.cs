@@ -208,6 +208,10 @@ public sealed class RelayState
     /// <summary>Sets a new head for a lineage and appends the change (caller holds the lock).</summary>
     public FileRecord Publish(Folder folder, FileRecord head, FileRecord? change = null)
     {
+        // A live head retires other lineages' tombstones at its path, so each path lists once.
+        if (!head.IsDeleted)
+            foreach (var stale in folder.Files.Values.Where(f => f.IsDeleted && f.Id != head.Id && f.RelativePath == head.RelativePath).ToList())
+                folder.Files.Remove(stale.Id);
         folder.Files[head.Id] = head;
         Changes.Add(new Change(Changes.Count + 1, change ?? head));
         SignalChange();
