@@ -40,6 +40,12 @@ public static class Folders
     public record E2eRequest(bool Enabled);
     public record FileEventRequest(string? Path, string? Type, DateTimeOffset? OccurredAt);
     public record EnabledRequest(bool Enabled);
+    public record ApplyProfileRequest(string? SourceDeviceId);
+
+    /// <summary>The folders a device has switched on (caller holds the lock).</summary>
+    static List<Folder> EnabledFolders(RelayState s, string deviceId) =>
+        s.Subscriptions.Where(x => x.Key.DeviceId == deviceId && x.Value && s.Folders.ContainsKey(x.Key.FolderId))
+            .Select(x => s.Folders[x.Key.FolderId]).OrderBy(f => f.Name).ToList();
 
     /// <summary>What deleting the folder for everyone would affect (caller holds the lock).</summary>
     static object Impact(RelayState s, Folder f)
@@ -153,6 +159,39 @@ public static class Folders
                     return Auth.Error(404, "device_not_found");
                 s.Subscriptions[(folder.Id, deviceId)] = r.Enabled;
                 return Results.Ok(new { folderId = folder.Id, deviceId, enabled = r.Enabled });
+            }
+        });
+
+        // Folder selections of the account's other devices, offered to a device that just signed in.
+        app.MapGet("/me/device-folder-profiles", (HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+                return Results.Ok(new
+                {
+                    profiles = s.Devices.Values.Where(d => d.UserId == p.UserId && !d.Revoked && d.Id != p.DeviceId)
+                        .Select(d => (Device: d, Folders: EnabledFolders(s, d.Id))).Where(x => x.Folders.Count > 0)
+                        .Select(x => new
+                        {
+                            deviceId = x.Device.Id, deviceName = x.Device.Name, platform = x.Device.Platform, lastSeenAtUtc = x.Device.LastSeenAtUtc,
+                            enabledFolderCount = x.Folders.Count, folders = x.Folders.Select(f => new { folderId = f.Id, displayName = f.Name }).ToList(),
+                        }).ToList(),
+                });
+        });
+
+        // Copies another device's folder selection onto the calling device.
+        app.MapPost("/me/device-folder-profiles/apply", (ApplyProfileRequest r, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                if (p.DeviceId is null || r.SourceDeviceId is null || !s.Devices.TryGetValue(r.SourceDeviceId, out var source)
+                    || source.UserId != p.UserId || source.Revoked)
+                    return Auth.Error(404, "source_device_not_found");
+                var folders = EnabledFolders(s, source.Id).Where(f => f.Members.ContainsKey(p.UserId!)).ToList();
+                if (folders.Count == 0) return Auth.Error(409, "source_has_no_folders", "That device syncs no folders.");
+                foreach (var f in folders) s.Subscriptions[(f.Id, p.DeviceId)] = true;
+                return Results.Ok(new { sourceDeviceId = source.Id, enabledFolderCount = folders.Count });
             }
         });
 
