@@ -104,11 +104,12 @@ public static class Auth
     }
 
     /// <summary>The account an e-mail signs into: an existing one, the signed-in guest adding this
-    /// e-mail (<c>link_email_to_guest</c>), or a new one.</summary>
-    static User AccountForEmail(RelayState s, HttpContext ctx, string email, string? intent)
+    /// e-mail (<c>link_email_to_guest</c>), or a new one; null when a guest adds an e-mail another
+    /// account already has.</summary>
+    static User? AccountForEmail(RelayState s, HttpContext ctx, string email, string? intent)
     {
         var existing = s.Users.Values.FirstOrDefault(u => string.Equals(u.Email, email, StringComparison.OrdinalIgnoreCase));
-        if (existing is not null) return existing;
+        if (existing is not null) return intent == "link_email_to_guest" ? null : existing;
         var authorization = ctx.Request.Headers.Authorization.ToString();
         if (intent == "link_email_to_guest" && authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
             && s.AccessTokens.TryGetValue(authorization[7..].Trim(), out var guest) && s.Users.TryGetValue(guest.UserId, out var guestUser)
@@ -120,6 +121,9 @@ public static class Auth
         }
         return s.EnsureUser("u_" + RelayState.NewId()[..12], email);
     }
+
+    static IResult EmailTaken() =>
+        Error(409, "email_already_registered", "Another account already uses this e-mail; sign in to it instead.");
 
     public static void MapAuth(this WebApplication app, RelayState s)
     {
@@ -142,8 +146,9 @@ public static class Auth
                 if (!s.EmailCodes.TryGetValue(email, out var entry)) return Error(400, "invalid_code", "No code was sent to this address.");
                 if (entry.ExpiresAtUtc <= DateTimeOffset.UtcNow) return Error(410, "code_expired", "The code expired; ask for a new one.");
                 if (!string.Equals(entry.Code, r.Code?.Trim(), StringComparison.Ordinal)) return Error(400, "invalid_code", "The code is not right.");
+                if (AccountForEmail(s, ctx, entry.Email, r.AccountIntent) is not { } user) return EmailTaken();
                 s.EmailCodes.Remove(email);
-                return SignIn(s, AccountForEmail(s, ctx, entry.Email, r.AccountIntent), r);
+                return SignIn(s, user, r);
             }
         });
 
@@ -154,8 +159,9 @@ public static class Auth
                 var entry = s.EmailCodes.Values.FirstOrDefault(e => e.AuthId == r.AuthId && e.Secret == r.Secret);
                 if (entry is null) return Error(400, "invalid_link", "This sign-in link is not valid.");
                 if (entry.ExpiresAtUtc <= DateTimeOffset.UtcNow) return Error(410, "link_expired", "This sign-in link expired.");
+                if (AccountForEmail(s, ctx, entry.Email, r.AccountIntent) is not { } user) return EmailTaken();
                 s.EmailCodes.Remove(entry.Email);
-                return SignIn(s, AccountForEmail(s, ctx, entry.Email, r.AccountIntent), r);
+                return SignIn(s, user, r);
             }
         });
 
