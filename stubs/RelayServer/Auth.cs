@@ -122,6 +122,16 @@ public static class Auth
         return s.EnsureUser("u_" + RelayState.NewId()[..12], email);
     }
 
+    /// <summary>Signs the device in with a link or device-link entry, which is spent (caller holds the lock).</summary>
+    static IResult Redeem(RelayState s, HttpContext ctx, string key, EmailCode entry, EmailVerifyRequest r)
+    {
+        if (entry.ExpiresAtUtc <= DateTimeOffset.UtcNow) return Error(410, "link_expired", "This sign-in link expired.");
+        var user = entry.UserId is not null ? s.Users.GetValueOrDefault(entry.UserId) : AccountForEmail(s, ctx, entry.Email, r.AccountIntent);
+        if (user is null) return entry.UserId is null ? EmailTaken() : Error(410, "account_gone");
+        s.EmailCodes.Remove(key);
+        return SignIn(s, user, r);
+    }
+
     static IResult EmailTaken() =>
         Error(409, "email_already_registered", "Another account already uses this e-mail; sign in to it instead.");
 
@@ -130,7 +140,7 @@ public static class Auth
         app.MapPost("/auth/email/start", (EmailStartRequest r) =>
         {
             var email = r.Email?.Trim() ?? "";
-            if (email.Length < 3 || !email.Contains('@')) return Error(400, "invalid_email", "Enter a valid e-mail address.");
+            if (email.Length < 3 || !email.Contains('@') || email.Contains(':')) return Error(400, "invalid_email", "Enter a valid e-mail address.");
             var code = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
             var entry = new EmailCode(email, code, RelayState.NewId(), RelayState.NewSecret(), DateTimeOffset.UtcNow.AddMinutes(15));
             lock (s.Gate) s.EmailCodes[email] = entry;
@@ -143,7 +153,8 @@ public static class Auth
             lock (s.Gate)
             {
                 var email = r.Email?.Trim() ?? "";
-                if (!s.EmailCodes.TryGetValue(email, out var entry)) return Error(400, "invalid_code", "No code was sent to this address.");
+                // Device-link and deletion codes sit under "link:"/"delete:" keys, which no address reaches.
+                if (email.Contains(':') || !s.EmailCodes.TryGetValue(email, out var entry)) return Error(400, "invalid_code", "No code was sent to this address.");
                 if (entry.ExpiresAtUtc <= DateTimeOffset.UtcNow) return Error(410, "code_expired", "The code expired; ask for a new one.");
                 if (!string.Equals(entry.Code, r.Code?.Trim(), StringComparison.Ordinal)) return Error(400, "invalid_code", "The code is not right.");
                 if (AccountForEmail(s, ctx, entry.Email, r.AccountIntent) is not { } user) return EmailTaken();
@@ -152,16 +163,13 @@ public static class Auth
             }
         });
 
+        // A link (e-mailed, or minted by a signed-in device for a new one) signs in by authId and secret.
         app.MapPost("/auth/email/link/verify", (EmailVerifyRequest r, HttpContext ctx) =>
         {
             lock (s.Gate)
             {
-                var entry = s.EmailCodes.Values.FirstOrDefault(e => e.AuthId == r.AuthId && e.Secret == r.Secret);
-                if (entry is null) return Error(400, "invalid_link", "This sign-in link is not valid.");
-                if (entry.ExpiresAtUtc <= DateTimeOffset.UtcNow) return Error(410, "link_expired", "This sign-in link expired.");
-                if (AccountForEmail(s, ctx, entry.Email, r.AccountIntent) is not { } user) return EmailTaken();
-                s.EmailCodes.Remove(entry.Email);
-                return SignIn(s, user, r);
+                var found = s.EmailCodes.FirstOrDefault(e => !string.IsNullOrEmpty(r.AuthId) && e.Value.AuthId == r.AuthId && e.Value.Secret == r.Secret);
+                return found.Value is null ? Error(400, "invalid_link", "This sign-in link is not valid.") : Redeem(s, ctx, found.Key, found.Value, r);
             }
         });
 
@@ -169,11 +177,35 @@ public static class Auth
         {
             lock (s.Gate)
             {
-                var entry = s.EmailCodes.Values.FirstOrDefault(e => e.AuthId == authId && e.Secret == secret);
+                var entry = s.EmailCodes.Values.FirstOrDefault(e => !string.IsNullOrEmpty(authId) && e.AuthId == authId && e.Secret == secret);
                 if (entry is null) return Error(404, "invalid_link", "This sign-in link is not valid.");
                 return entry.ExpiresAtUtc <= DateTimeOffset.UtcNow
                     ? Error(410, "link_expired", "This sign-in link expired.")
                     : Results.Ok(new { email = entry.Email, expiresAtUtc = entry.ExpiresAtUtc });
+            }
+        });
+
+        // A signed-in device mints a link and a short code that add a new device to its account.
+        app.MapPost("/auth/device-link", (HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                var user = s.EnsureUser(p.UserId!);
+                var entry = new EmailCode(user.Email ?? "", RandomNumberGenerator.GetInt32(0, 100_000_000).ToString("D8"), RelayState.NewId(),
+                    RelayState.NewSecret(), DateTimeOffset.UtcNow.AddMinutes(10), user.Id);
+                s.EmailCodes["link:" + entry.AuthId] = entry;
+                return Results.Ok(new { authId = entry.AuthId, authUrl = $"vellator://auth?authId={entry.AuthId}&secret={entry.Secret}", code = entry.Code, expiresAtUtc = entry.ExpiresAtUtc });
+            }
+        });
+
+        // The new device types the device-link code instead of opening the link.
+        app.MapPost("/auth/device-link/verify", (EmailVerifyRequest r, HttpContext ctx) =>
+        {
+            lock (s.Gate)
+            {
+                var found = s.EmailCodes.FirstOrDefault(e => e.Value.UserId is not null && e.Value.Code == r.Code?.Trim());
+                return found.Value is null ? Error(400, "invalid_code", "The code is not right.") : Redeem(s, ctx, found.Key, found.Value, r);
             }
         });
 

@@ -96,7 +96,8 @@ public sealed class UploadSession
     public DateTimeOffset UpdatedAtUtc { get; set; } = DateTimeOffset.UtcNow;
 }
 
-public sealed record EmailCode(string Email, string Code, string AuthId, string Secret, DateTimeOffset ExpiresAtUtc);
+/// <summary>A sign-in code and link; a device link (minted by a signed-in device) names its account.</summary>
+public sealed record EmailCode(string Email, string Code, string AuthId, string Secret, DateTimeOffset ExpiresAtUtc, string? UserId = null);
 
 /// <summary>
 /// The whole relay state behind one lock. Blobs live under <c>DataDir/blobs</c>, upload-session
