@@ -31,8 +31,9 @@ public sealed class ClientVersionGuardHandler : DelegatingHandler
 
     protected override void Dispose(bool disposing)
     {
-        // A shared pool outlives the clients built on it.
-        if (disposing && !_disposeInner) InnerHandler = null;
+        // A shared pool outlives the clients built on it: skip the base, which would dispose it
+        // (InnerHandler cannot be set to null).
+        if (disposing && !_disposeInner) return;
         base.Dispose(disposing);
     }
 

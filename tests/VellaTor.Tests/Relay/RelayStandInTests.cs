@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using RelayServer;
 using VellaTor.Agent.RemoteAccess;
-using VellaTor.Launcher.Cross.Diagnostics;
+using VellaTor.Launcher.Cross.Services;
 using Xunit;
 
 namespace VellaTor.Tests.Relay;
@@ -23,22 +23,31 @@ public sealed class RelayStandInTests
     }
 
     [Fact]
-    public async Task Launcher_funnel_step_reaches_the_relay()
+    public async Task Launcher_signs_in_by_email_code_and_reads_folder_file_events()
     {
         var (relay, url) = await StartRelayAsync();
         await using var _ = relay;
         var state = relay.Services.GetRequiredService<RelayState>();
+        var auth = new EmailAuthClient(url);
 
-        Funnel.Configure(url, "funnel-device");
-        Funnel.Event("ready");
+        var (started, _, _) = await auth.StartAsync("ana@example.test", TimeSpan.FromSeconds(10), CancellationToken.None);
+        Assert.Equal(EmailAuthOutcome.Success, started);
+        string code;
+        lock (state.Gate) code = state.EmailCodes["ana@example.test"].Code;
+        var device = new EmailVerifyDeviceInfo("laptop", "Laptop", "linux", null, null);
+        var (wrong, _) = await auth.VerifyAsync("ana@example.test", code == "000000" ? "111111" : "000000", device, TimeSpan.FromSeconds(10), CancellationToken.None);
+        Assert.Equal(EmailAuthOutcome.InvalidCode, wrong);
+        var (verified, session) = await auth.VerifyAsync("ana@example.test", code, device, TimeSpan.FromSeconds(10), CancellationToken.None);
+        Assert.Equal(EmailAuthOutcome.Success, verified);
 
-        for (var i = 0; i < 100 && !HasStep(); i++) await Task.Delay(50);
-        Assert.True(HasStep());
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", session!.AccessToken);
+        var folder = await (await http.PostAsJsonAsync(url + "/folders", new { name = "Docs" })).Content.ReadFromJsonAsync<CreatedFolder>();
+        (await http.PostAsJsonAsync($"{url}/folders/{folder!.FolderId}/file-events", new { path = "plan.txt", type = "opened" })).EnsureSuccessStatusCode();
 
-        bool HasStep()
-        {
-            lock (state.Gate) return state.FunnelSteps.Any(s => s.E == "ready" && s.DeviceId == "funnel-device" && s.Src == "app");
-        }
+        var events = await FolderFileEventsClient.GetAsync(url, session.AccessToken, folder.FolderId);
+        var opened = Assert.Single(events);
+        Assert.Equal(("plan.txt", "opened", "laptop", session.UserId), (opened.RelativePath, opened.Type, opened.DeviceId, opened.UserId));
     }
 
     [Fact]
@@ -83,6 +92,7 @@ public sealed class RelayStandInTests
     }
 
     private sealed record TunnelOffer(string TunnelId, string FromDeviceId);
+    private sealed record CreatedFolder(string FolderId);
     private sealed record Registration(string AccessToken);
 
     /// <summary>Registers a device of one account on the dev relay (bootstrap, as the agent does).</summary>
