@@ -75,6 +75,7 @@ public static class Clipboard
                 if (left <= TimeSpan.Zero) return Results.NoContent();
                 try { await next.WaitAsync(left, ctx.RequestAborted); }
                 catch (TimeoutException) { }
+                catch (OperationCanceledException) { return Results.Empty; } // the caller hung up
             }
         });
 

@@ -393,6 +393,7 @@ public static class Files
                 if (latest > (since ?? 0) || left <= TimeSpan.Zero) return Results.Ok(new { changed = latest > (since ?? 0), cursor = latest });
                 try { await next.WaitAsync(left, ctx.RequestAborted); }
                 catch (TimeoutException) { }
+                catch (OperationCanceledException) { return Results.Empty; } // the caller hung up
             }
         });
 

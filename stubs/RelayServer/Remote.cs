@@ -278,6 +278,7 @@ public static class Remote
             {
                 await client.CloseAsync(WebSocketCloseStatus.EndpointUnavailable, "target_offline", CancellationToken.None);
             }
+            catch (OperationCanceledException) { } // the client hung up before the device answered
             finally
             {
                 lock (s.Gate) s.Tunnels.Remove(tunnel.TunnelId);
@@ -304,6 +305,7 @@ public static class Remote
                 if (left <= TimeSpan.Zero) return Results.NoContent();
                 try { await next.WaitAsync(left, ctx.RequestAborted); }
                 catch (TimeoutException) { }
+                catch (OperationCanceledException) { return Results.Empty; } // the caller hung up
             }
         });
 
