@@ -109,11 +109,11 @@ public static class Auth
     static User? AccountForEmail(RelayState s, HttpContext ctx, string email, string? intent)
     {
         var existing = s.Users.Values.FirstOrDefault(u => string.Equals(u.Email, email, StringComparison.OrdinalIgnoreCase));
-        if (existing is not null) return intent == "link_email_to_guest" ? null : existing;
         var authorization = ctx.Request.Headers.Authorization.ToString();
-        if (intent == "link_email_to_guest" && authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
-            && s.AccessTokens.TryGetValue(authorization[7..].Trim(), out var guest) && s.Users.TryGetValue(guest.UserId, out var guestUser)
-            && guestUser.Email is null)
+        var caller = authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
+            && s.AccessTokens.TryGetValue(authorization[7..].Trim(), out var session) ? session.UserId : null;
+        if (existing is not null) return intent == "link_email_to_guest" && existing.Id != caller ? null : existing;
+        if (intent == "link_email_to_guest" && caller is not null && s.Users.TryGetValue(caller, out var guestUser) && guestUser.Email is null)
         {
             guestUser.Email = email;
             guestUser.Name = email.Split('@')[0];
