@@ -293,7 +293,14 @@ public static class SyncStatusIssueProjection
         if (report.Cause is SyncCause.UploadsHeld or SyncCause.AwaitingPriorityPeerChanges)
             Add("uploads_held", report.QueuedUploads);
         if (report.Cause == SyncCause.NoSubscriberHold) Add("no_subscriber_hold", report.NoSubscriberHoldHours);
-        if (report.Cause == SyncCause.FileOverRelayLimit) Add("file_over_relay_limit");
+        if (report.Cause == SyncCause.FileOverRelayLimit || report.OverRelayLimitFiles > 0) Add("file_over_relay_limit", report.OverRelayLimitFiles);
+        if (report.WaitingForDonorFiles > 0) Add("donor_wait", report.WaitingForDonorFiles);
+        if (report.Conflicts > 0) Add("conflicts", report.Conflicts);
+        if (report.LocalChangesNotSharedCount > 0) Add("local_changes_not_shared", report.LocalChangesNotSharedCount);
+        if (report.PathCollisions > 0) Add("path_collision", report.PathCollisions);
+        if (report.FilesInUse > 0) Add("file_in_use", report.FilesInUse);
+        if (report.IntegrityFailures > 0) Add("download_integrity_failure", report.IntegrityFailures);
+        if (report.OwnerPendingDecisions > 0) Add("owner_pending_decisions", report.OwnerPendingDecisions);
         return issues.ToArray();
     }
 
