@@ -75,29 +75,6 @@ public sealed class ChangeWaitRecovery(TimeProvider? time = null)
     }
 }
 
-/// <summary>A recommended notice is logged when it starts and then at most hourly while it stays recommended.</summary>
-public sealed class OccupancyNoticeThrottle
-{
-    private static readonly TimeSpan Interval = TimeSpan.FromHours(1);
-    private readonly object _gate = new();
-    private DateTimeOffset? _lastLoggedUtc;
-
-    public bool ShouldLog(bool noticeRecommended, DateTimeOffset nowUtc)
-    {
-        lock (_gate)
-        {
-            if (!noticeRecommended)
-            {
-                _lastLoggedUtc = null;
-                return false;
-            }
-            if (_lastLoggedUtc is { } last && nowUtc - last < Interval) return false;
-            _lastLoggedUtc = nowUtc;
-            return true;
-        }
-    }
-}
-
 /// <summary>
 /// Holds local watcher events that arrive before the agent's startup work is done: a deferred
 /// event's replay runs once the gate opens.
@@ -185,5 +162,107 @@ public sealed class RenameObservationPump<T>
     {
         _reportFailure(exception);
         RequestReconciliation(true);
+    }
+}
+
+/// <summary>
+/// Guards the agent's removal of a remote rename's emptied source directory against the local
+/// watcher. A retirement is prepared at an observation generation; any native observation
+/// since (a creation, lost events, an event being handled) makes it stale. The directory's and
+/// marker's own deletion events are then the agent's and are suppressed.
+/// </summary>
+public sealed class RemoteDirectoryRetirementEffects
+{
+    private static readonly StringComparer PathComparer = OperatingSystem.IsLinux() ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase;
+    private readonly object _gate = new();
+    private readonly HashSet<string> _suppressedDeletes = new(PathComparer);
+    private readonly HashSet<string> _reportedFailures = new(PathComparer);
+    private long _generation;
+    private int _activeObservations;
+
+    /// <summary>Only watchers that deliver directory events in causal order (not macOS FSEvents) can prove a directory is the agent's to remove.</summary>
+    public bool CanRetireNativeDirectory => !OperatingSystem.IsMacOS();
+
+    /// <summary>The generation a retirement is prepared at.</summary>
+    public long CurrentGeneration
+    {
+        get { lock (_gate) return _generation; }
+    }
+
+    public bool IsPreparationCurrent(long preparedGeneration)
+    {
+        lock (_gate) return preparedGeneration == _generation && _activeObservations == 0;
+    }
+
+    /// <summary>Marks a native event being handled; it makes pending preparations stale and blocks new retirements until disposed.</summary>
+    public IDisposable EnterNativeObservation(string fullPath, string? oldFullPath)
+    {
+        lock (_gate)
+        {
+            _generation++;
+            _activeObservations++;
+        }
+        return new Observation(this);
+    }
+
+    public void ObserveCreated(string fullPath, string? oldFullPath)
+    {
+        lock (_gate) _generation++;
+    }
+
+    /// <summary>Events may have been lost: every prepared retirement is stale.</summary>
+    public void InvalidateObservation()
+    {
+        lock (_gate) _generation++;
+    }
+
+    /// <summary>Starts removing <paramref name="directory"/> and its marker; false when a newer native observation arrived since preparation.</summary>
+    public bool TryBegin(string directory, string markerPath, long preparedGeneration)
+    {
+        lock (_gate)
+        {
+            if (preparedGeneration != _generation || _activeObservations != 0) return false;
+            _suppressedDeletes.Add(Path.GetFullPath(directory));
+            _suppressedDeletes.Add(Path.GetFullPath(markerPath));
+            return true;
+        }
+    }
+
+    /// <summary>The retirement stopped part way: the directory stays, and only an already deleted marker's event remains ours.</summary>
+    public void KeepOnlyDeletedMarker(string directory, string markerPath, bool markerDeleted)
+    {
+        lock (_gate)
+        {
+            _suppressedDeletes.Remove(Path.GetFullPath(directory));
+            if (!markerDeleted) _suppressedDeletes.Remove(Path.GetFullPath(markerPath));
+        }
+    }
+
+    /// <summary>True (once) for the deletion event of a directory or marker the agent itself removed.</summary>
+    public bool ShouldSuppressDeleted(string fullPath)
+    {
+        lock (_gate) return _suppressedDeletes.Remove(Path.GetFullPath(fullPath));
+    }
+
+    /// <summary>True the first time a directory's retirement fails, so it is reported once.</summary>
+    public bool TryReportFailure(string directory)
+    {
+        lock (_gate) return _reportedFailures.Add(Path.GetFullPath(directory));
+    }
+
+    public void ClearFailure(string directory)
+    {
+        lock (_gate) _reportedFailures.Remove(Path.GetFullPath(directory));
+    }
+
+    private sealed class Observation(RemoteDirectoryRetirementEffects owner) : IDisposable
+    {
+        private int _disposed;
+
+        public void Dispose()
+        {
+            if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
+            lock (owner._gate) owner._activeObservations--;
+        }
     }
 }
