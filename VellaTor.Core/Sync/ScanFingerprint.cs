@@ -3,14 +3,14 @@ using System.Security.Cryptography;
 namespace VellaTor.Core.Sync;
 
 /// <summary>
-/// The scan's cheap identity of a file: size and last-write ticks, plus a content sample (a hash of
-/// the file's head, middle and tail blocks and its length) that catches edits which keep size
-/// and mtime. Only a stored hash proves content; these rules decide when one may be trusted.
+/// The scan's cheap identity of a file: size and last-write ticks, plus, for small files, a
+/// content sample (a SHA-256 of the whole content) that catches edits which keep size and
+/// mtime. Files above <see cref="MaxSampleBytes"/> are too large to sample: only a full hash in
+/// a verification pass confirms them.
 /// </summary>
 public static class ScanFingerprint
 {
-    /// <summary>Bytes read from each of the head, middle and tail of a file.</summary>
-    public const int SampleBlockBytes = 4096;
+    public const long MaxSampleBytes = 128 * 1024;
 
     /// <summary>True when both stored stat values are present and equal the current ones.</summary>
     public static bool CheapMatch(long? storedSizeBytes, long? storedLastWriteTicks, long sizeBytes, long lastWriteTicks) =>
@@ -26,13 +26,16 @@ public static class ScanFingerprint
         && storedSample is not null && sample is not null
         && string.Equals(storedSample, sample, StringComparison.Ordinal);
 
-    /// <summary>The sample of the file, or null when it cannot be read or its length changed.</summary>
+    /// <summary>The sample, or null when the file is too large, unreadable, or no longer <paramref name="expectedLength"/> bytes.</summary>
     public static string? TryComputeSample(string path, long expectedLength)
     {
+        if (expectedLength < 0 || expectedLength > MaxSampleBytes) return null;
         try
         {
-            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1, FileOptions.RandomAccess);
-            return stream.Length != expectedLength ? null : Compute(stream, expectedLength);
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            var buffer = new byte[expectedLength + 1];
+            int read = stream.ReadAtLeast(buffer, buffer.Length, throwOnEndOfStream: false);
+            return read != expectedLength ? null : Convert.ToHexStringLower(SHA256.HashData(buffer.AsSpan(0, read)));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -43,22 +46,15 @@ public static class ScanFingerprint
     /// <summary>As <see cref="TryComputeSample"/>, giving up (null) when the read outlasts <paramref name="timeout"/>.</summary>
     public static async Task<string?> TryComputeSampleAsync(string path, long expectedLength, TimeSpan timeout, CancellationToken cancellationToken)
     {
+        if (expectedLength < 0 || expectedLength > MaxSampleBytes) return null;
         using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         timeoutSource.CancelAfter(timeout);
         try
         {
-            await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1,
-                FileOptions.Asynchronous | FileOptions.RandomAccess);
-            if (stream.Length != expectedLength) return null;
-            using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-            var buffer = new byte[SampleBlockBytes];
-            foreach (long offset in Offsets(expectedLength))
-            {
-                stream.Position = offset;
-                int read = await stream.ReadAtLeastAsync(buffer, (int)Math.Min(SampleBlockBytes, expectedLength - offset), false, timeoutSource.Token);
-                hash.AppendData(buffer, 0, read);
-            }
-            return Finish(hash, expectedLength);
+            await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 4096, FileOptions.Asynchronous);
+            var buffer = new byte[expectedLength + 1];
+            int read = await stream.ReadAtLeastAsync(buffer, buffer.Length, throwOnEndOfStream: false, timeoutSource.Token);
+            return read != expectedLength ? null : Convert.ToHexStringLower(SHA256.HashData(buffer.AsSpan(0, read)));
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
@@ -68,39 +64,6 @@ public static class ScanFingerprint
         {
             return null;
         }
-    }
-
-    private static string Compute(Stream stream, long length)
-    {
-        using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        var buffer = new byte[SampleBlockBytes];
-        foreach (long offset in Offsets(length))
-        {
-            stream.Position = offset;
-            int read = stream.ReadAtLeast(buffer, (int)Math.Min(SampleBlockBytes, length - offset), false);
-            hash.AppendData(buffer, 0, read);
-        }
-        return Finish(hash, length);
-    }
-
-    // Head, middle and tail blocks; a small file is read once, whole.
-    private static IEnumerable<long> Offsets(long length)
-    {
-        if (length <= 3L * SampleBlockBytes)
-        {
-            if (length > 0) yield return 0;
-            for (long offset = SampleBlockBytes; offset < length; offset += SampleBlockBytes) yield return offset;
-            yield break;
-        }
-        yield return 0;
-        yield return (length / 2) - (SampleBlockBytes / 2);
-        yield return length - SampleBlockBytes;
-    }
-
-    private static string Finish(IncrementalHash hash, long length)
-    {
-        hash.AppendData(BitConverter.GetBytes(length));
-        return Convert.ToHexStringLower(hash.GetHashAndReset());
     }
 }
 
