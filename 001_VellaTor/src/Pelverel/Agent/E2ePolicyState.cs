@@ -1,3 +1,5 @@
+// E2ePolicyState is used across the agent without imports.
+global using Pelverel.Agent;
 using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
