@@ -12,7 +12,7 @@ public static class Files
 {
     const int DefaultChunkSize = 4 * 1024 * 1024;
 
-    public record CreateSessionRequest(string? OperationId, string? RelativePath, string? OriginalFileName, string? ContentHash,
+    public record CreateSessionRequest(string? OperationId, string? RelativePath, string? FileName, string? OriginalFileName, string? ContentHash,
         long SizeBytes, long? ChunkSizeBytes, string? PatchKind, string? BaseBlobHash, long? LogicalSizeBytes);
     public record RenameRequest(string? OldRelativePath, string? NewRelativePath, string? FromPath, string? ToPath, string? OldPath, string? NewPath);
     public record DeleteRequest(string? RelativePath, int? BaseVersion);
@@ -109,17 +109,17 @@ public static class Files
         return (200, "deleted", s.Publish(folder, tomb));
     }
 
+    /// <summary>A rename/delete answer: <c>{ok, status, version, record}</c>, or the error body.</summary>
     static IResult Outcome((int Status, string Code, FileRecord? Head) r) =>
-        r.Status == 200 ? Results.Ok(r.Head) : Auth.Error(r.Status, r.Code);
+        r.Status == 200 ? Results.Ok(new { ok = true, status = r.Code, version = r.Head!.Version, record = r.Head }) : Auth.Error(r.Status, r.Code);
 
-    static bool TryFile(RelayState s, HttpContext ctx, string id, out Folder folder, out FileRecord record, out IResult failure)
+    static bool TryFile(RelayState s, HttpContext ctx, string id, out Principal principal, out FileRecord record, out IResult failure)
     {
         record = null!;
-        folder = null!;
         var folderId = ctx.Request.Headers["X-Folder-Id"].FirstOrDefault() ?? ctx.Request.Query["folderId"].FirstOrDefault();
         if (folderId is null)
             lock (s.Gate) folderId = s.Folders.Values.FirstOrDefault(f => f.Files.ContainsKey(id))?.Id;
-        if (!s.TryFolder(ctx, folderId ?? "", false, out _, out folder, out failure)) return false;
+        if (!s.TryFolder(ctx, folderId ?? "", false, out principal, out var folder, out failure)) return false;
         lock (s.Gate)
             if (folder.Files.TryGetValue(id, out var found)) { record = found; return true; }
         failure = Auth.Error(404, "file_not_found");
@@ -224,7 +224,7 @@ public static class Files
                 var session = new UploadSession
                 {
                     SessionId = RelayState.NewId(), FolderId = folder.Id, UserId = p.UserId ?? folder.OwnerUserId, DeviceId = p.DeviceId ?? "",
-                    OperationId = r.OperationId, RelativePath = r.RelativePath, OriginalFileName = r.OriginalFileName ?? Path.GetFileName(r.RelativePath),
+                    OperationId = r.OperationId, RelativePath = r.RelativePath, OriginalFileName = r.FileName ?? r.OriginalFileName ?? Path.GetFileName(r.RelativePath),
                     ContentHash = r.ContentHash, SizeBytes = r.SizeBytes, ChunkSizeBytes = chunk, TotalChunks = (int)Math.Max(1, (r.SizeBytes + chunk - 1) / chunk),
                     LogicalContentHash = ctx.Request.Headers["X-Logical-Content-Hash"].FirstOrDefault(),
                     LogicalSizeBytes = long.TryParse(ctx.Request.Headers["X-Logical-Size-Bytes"].FirstOrDefault(), out var ls) ? ls : r.LogicalSizeBytes,
@@ -339,8 +339,8 @@ public static class Files
 
         app.MapPost("/ack/{id}", (string id, HttpContext ctx) =>
         {
-            if (!TryFile(s, ctx, id, out _, out var record, out var fail)) return fail;
-            var deviceId = ctx.Request.Headers["X-Device-Id"].FirstOrDefault() ?? "";
+            if (!TryFile(s, ctx, id, out var p, out var record, out var fail)) return fail;
+            var deviceId = p.DeviceId ?? ctx.Request.Headers["X-Device-Id"].FirstOrDefault() ?? "";
             lock (s.Gate) s.Acks[(deviceId, id)] = record.Version;
             return Results.Ok(new { id, version = record.Version, status = "acked" });
         });
