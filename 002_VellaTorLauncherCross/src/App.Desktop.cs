@@ -1,0 +1,39 @@
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Threading;
+using VellaTor.Launcher.Cross.Diagnostics;
+
+namespace VellaTor.Launcher.Cross;
+
+public sealed partial class App
+{
+    private QaControlServer? _qaControl;
+
+    /// <summary>The single-instance claim Program.Main took; its pipe listens once the window is up.</summary>
+    internal static SingleInstanceGuard? InstanceGuard { get; set; }
+
+    partial void StartDesktop(IClassicDesktopStyleApplicationLifetime desktop)
+    {
+        var window = new MainWindow();
+        desktop.MainWindow = window;
+        _qaControl = QaControlServer.TryStart();
+
+        if (InstanceGuard is { } guard)
+        {
+            // The guard raises these on its pipe thread.
+            guard.ActivationRequested += () => Dispatcher.UIThread.Post(() => RestoreWindowForUser(window));
+            guard.UrlReceived += url => Dispatcher.UIThread.Post(() =>
+            {
+                RestoreWindowForUser(window);
+                DeliverInviteUrl(url);
+            });
+            guard.ShellActionReceived += line => Dispatcher.UIThread.Post(() => DeliverShellAction(line));
+            window.Opened += (_, _) => guard.StartListening();
+        }
+
+        desktop.Exit += (_, _) =>
+        {
+            _qaControl?.Stop();
+            InstanceGuard?.Dispose();
+        };
+    }
+}
