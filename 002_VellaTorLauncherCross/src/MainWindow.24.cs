@@ -34,7 +34,6 @@ using VellaTor.Launcher.Cross.Windows;
 using FolderEntry = VellaTor.Launcher.Cross.ViewModels.FolderEntry;
 using FolderViewModel = VellaTor.Launcher.Cross.FolderViewModel;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Sync.State;
 using FolderRowKind = VellaTor.Launcher.Cross.Services.FolderRowKind;
 using FolderSubscriptions = VellaTor.Launcher.Cross.Services.FolderSubscriptions;
 using FolderSubDevice = VellaTor.Launcher.Cross.Services.FolderSubDevice;

@@ -1,4 +1,4 @@
-namespace VellaTor.Core.Sync.State;
+namespace VellaTor.Launcher.Cross;
 
 /// <summary>What the launcher shows for one folder on this device.</summary>
 public enum FolderSyncState

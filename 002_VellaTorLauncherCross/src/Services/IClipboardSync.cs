@@ -1,4 +1,4 @@
-namespace VellaTor.Core.Sync.Clipboard;
+namespace VellaTor.Launcher.Cross.Services;
 
 /// <summary>Account clipboard sync as the home screen sees it: on/off and a change signal.</summary>
 public interface IClipboardSync
@@ -10,13 +10,4 @@ public interface IClipboardSync
     void Enable();
 
     void Disable();
-}
-
-/// <summary>What an automatic apply of a remote clipboard event did locally.</summary>
-public enum ClipboardAutomaticApplyOutcomeKind
-{
-    Applied,
-    AcknowledgementOnly,
-    Skipped,
-    Waiting,
 }
