@@ -32,11 +32,20 @@ public sealed class DeviceKeyPair : IDisposable
         }
     }
 
+    /// <summary>This device's pair from its key store, created and kept there on first use.</summary>
+    public static DeviceKeyPair LoadOrCreate(IDeviceKeyPairStore store) => store.GetOrCreateDeviceKeyPair();
+
     public string ExportPublicKeyBase64() => Convert.ToBase64String(_key.ExportSubjectPublicKeyInfo());
 
     public string ExportPrivateKeyBase64() => Convert.ToBase64String(_key.ExportPkcs8PrivateKey());
 
     public void Dispose() => _key.Dispose();
+}
+
+/// <summary>Where a device keeps its key pair (the launcher's secure folder-key store).</summary>
+public interface IDeviceKeyPairStore
+{
+    DeviceKeyPair GetOrCreateDeviceKeyPair();
 }
 
 /// <summary>A short code both sides of a pairing compare by eye: derived from the joining device's public key.</summary>
