@@ -20,7 +20,6 @@ using VellaTor.Core.NetworkFallback;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Helpers;
 using AvaloniaClipboard = Avalonia.Application;
-using PortalTransport = VellaTor.Core.NetworkFallback.TspuBridgedTransport;
 
 namespace VellaTor.Launcher.Cross.Services;
 
