@@ -75,7 +75,6 @@ public sealed class LocalTrashStore
                 output.Flush(true);
             }
             File.Move(partial, target);
-            File.SetLastWriteTimeUtc(target, File.GetLastWriteTimeUtc(fullPath));
             var item = NewItem(id, relativePath, reason, version, new FileInfo(target).Length, DateTimeOffset.UtcNow, source, payload, versionInfo);
             Insert(item);
             return item;
