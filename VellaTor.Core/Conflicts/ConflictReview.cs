@@ -1,3 +1,5 @@
+using VellaTor.Core.Paths;
+
 namespace VellaTor.Core.Conflicts;
 
 /// <summary>A conflict copy found in a synced folder, next to the file it preserves an edit of.</summary>
@@ -8,8 +10,6 @@ public sealed record ConflictCopy(string RelativePath, string ConflictCopyPath, 
 /// <summary>Finds the conflict copies of a synced folder for review, without following links out of it.</summary>
 public static class ConflictReview
 {
-    private static readonly string[] ServiceDirectoryNames = [".vellator", ".pelverel"];
-
     public static bool IsConflictFileName(string fileName) => ConflictPathBuilder.TryParse(fileName, out _, out _);
 
     /// <summary>
@@ -70,7 +70,7 @@ public static class ConflictReview
                     continue;
                 if (entry is DirectoryInfo child)
                 {
-                    if (!ServiceDirectoryNames.Contains(child.Name, StringComparer.OrdinalIgnoreCase))
+                    if (!SyncPathSafety.IsServiceDirectorySegment(child.Name))
                         pending.Push(child);
                     continue;
                 }
