@@ -1,0 +1,79 @@
+using System.Diagnostics;
+using System.Globalization;
+
+/// <summary>
+/// Environment settings, byte formatting and process helpers of the daemon. Numeric settings
+/// parse with the invariant culture; a missing or unparsable value takes the default and a value
+/// out of range is clamped into it.
+/// </summary>
+internal partial class Program
+{
+    internal const string FPConstLocalAuthBackoffEnvVar = "VELLATOR_LOCAL_AUTH_BACKOFF_SECONDS";
+
+    /// <summary>The variable's trimmed value, or null when it is unset or blank.</summary>
+    internal static string? ReadEnv(string name)
+        => Environment.GetEnvironmentVariable(name) is { } value && !string.IsNullOrWhiteSpace(value) ? value.Trim() : null;
+
+    internal static string? ReadEnvironmentVariable(string name) => ReadEnv(name);
+
+    internal static long ReadBoundedEnvironmentValue(string name, long defaultValue, long minimum, long maximum)
+        => long.TryParse(ReadEnv(name), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value)
+            ? Math.Clamp(value, minimum, maximum)
+            : defaultValue;
+
+    internal static long ReadEnvironmentInt64(string name, long defaultValue, long minimum, long maximum)
+        => ReadBoundedEnvironmentValue(name, defaultValue, minimum, maximum);
+
+    internal static int ReadEnvInt(string name, int defaultValue, int minimum, int maximum)
+        => (int)ReadBoundedEnvironmentValue(name, defaultValue, minimum, maximum);
+
+    /// <summary>A byte count in binary units with one decimal: "512 B", "1.5 KiB", "3.0 GiB".</summary>
+    internal static string FormatBytes(long bytes)
+    {
+        string[] units = ["B", "KiB", "MiB", "GiB", "TiB", "PiB"];
+        if (Math.Abs(bytes) < 1024) return bytes.ToString(CultureInfo.InvariantCulture) + " B";
+        double value = bytes;
+        var unit = 0;
+        while (Math.Abs(value) >= 1024 && unit < units.Length - 1)
+        {
+            value /= 1024;
+            unit++;
+        }
+        return value.ToString("0.0", CultureInfo.InvariantCulture) + " " + units[unit];
+    }
+
+    internal static bool IsProcessAlive(int pid)
+    {
+        try
+        {
+            using var process = Process.GetProcessById(pid);
+            return !process.HasExited;
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>Starts background work without awaiting it; a failure is logged by type, never
+    /// thrown into the caller or left unobserved.</summary>
+    internal static void FireAndForget(Func<Task> work)
+        => _ = Task.Run(async () =>
+        {
+            try
+            {
+                await work();
+            }
+            catch (OperationCanceledException)
+            {
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("[sync] Background task failed: " + ex.GetType().Name);
+            }
+        });
+
+    internal static string? azb(string name) => ReadEnv(name);
+
+    internal static string avx(long bytes) => FormatBytes(bytes);
+}
