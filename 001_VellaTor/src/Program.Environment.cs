@@ -27,19 +27,21 @@ internal partial class Program
     internal static int ReadEnvInt(string name, int defaultValue, int minimum, int maximum)
         => (int)ReadBoundedEnvironmentValue(name, defaultValue, minimum, maximum);
 
-    /// <summary>A byte count in binary units with one decimal: "512 B", "1.5 KiB", "3.0 GiB".</summary>
+    /// <summary>A byte count the way the agent logs it: "1023 B", "1.5 KB", "2.25 GB" (1024-based,
+    /// at most two decimals, scaling stops at TB).</summary>
     internal static string FormatBytes(long bytes)
     {
-        string[] units = ["B", "KiB", "MiB", "GiB", "TiB", "PiB"];
-        if (Math.Abs(bytes) < 1024) return bytes.ToString(CultureInfo.InvariantCulture) + " B";
-        double value = bytes;
-        var unit = 0;
-        while (Math.Abs(value) >= 1024 && unit < units.Length - 1)
+        string[] suffixes = ["B", "KB", "MB", "GB", "TB"];
+        double value = Math.Max(0, bytes);
+        var index = 0;
+        while (value >= 1024 && index < suffixes.Length - 1)
         {
             value /= 1024;
-            unit++;
+            index++;
         }
-        return value.ToString("0.0", CultureInfo.InvariantCulture) + " " + units[unit];
+        return index == 0
+            ? bytes.ToString(CultureInfo.InvariantCulture) + " " + suffixes[index]
+            : value.ToString("0.##", CultureInfo.InvariantCulture) + " " + suffixes[index];
     }
 
     internal static bool IsProcessAlive(int pid)
