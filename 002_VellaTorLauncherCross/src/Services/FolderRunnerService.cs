@@ -466,7 +466,7 @@ public sealed class FolderRunnerService
     /// <summary>Publishes the role the relay reported for this member.</summary>
     public static bool TryPublishAuthoritativeRole(string path, string folderId, string? userId, string? role)
         => !string.IsNullOrWhiteSpace(userId) && !string.IsNullOrWhiteSpace(role)
-           && FolderRoleHandoff.TryWrite(path, folderId, userId, role);
+           && FolderRoleHandoff.TryWrite(path, folderId, userId.Trim(), role);
 
     /// <summary>The creator of a folder owns it: published before its agent first starts.</summary>
     public static bool TryPublishCreatedFolderOwnerRole(string path, string folderId, string? userId)
