@@ -74,6 +74,28 @@ internal partial class Program
             "^" + Regex.Escape(pattern).Replace(@"\*", ".*").Replace(@"\?", ".") + "$",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Singleline);
 
+    private static readonly string[] InternalNamePrefixes =
+        [".vellator-inbound-", ".pelverel-inbound-", ".vellator-copy-"];
+
+    private static readonly string[] StateDatabasePrefixes = [".vellator-state.db", ".pelverel-state.db"];
+
+    /// <summary>
+    /// Paths the agent itself owns and never syncs: the service directory, write probes, and the
+    /// temporary names inbound installs and conflict copies are staged under.
+    /// </summary>
+    internal static bool IsInternalSyncPath(string relativePath)
+    {
+        var leaf = Path.GetFileName(relativePath.Replace('\\', '/'));
+        return IsServiceRelativePath(relativePath)
+            || InternalSyncArtifact.IsWriteProbe(relativePath)
+            || InternalNamePrefixes.Any(prefix => leaf.StartsWith(prefix, StringComparison.Ordinal));
+    }
+
+    /// <summary>Internal sync paths plus the root-level state database and its sidecars.</summary>
+    internal static bool IsServiceArtifactPath(string relativePath)
+        => IsInternalSyncPath(relativePath)
+           || (!relativePath.Contains('/') && StateDatabasePrefixes.Any(prefix => relativePath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)));
+
     internal static async Task<string> ComputeFileHashAsync(string path, CancellationToken cancellationToken)
         => (await FileContentHasher.ComputeAsync(path, cancellationToken))!;
 
