@@ -43,8 +43,6 @@ namespace VellaTor.Launcher.Cross.Controls;
 
 public partial class SendView : UserControl
 {
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
-
     private sealed class FanOutRun(SendFanOutRequest request)
     {
         public SendFanOutRequest Request { get; } = request;
