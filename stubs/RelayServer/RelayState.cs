@@ -96,7 +96,8 @@ public sealed class UploadSession
     public DateTimeOffset UpdatedAtUtc { get; set; } = DateTimeOffset.UtcNow;
 }
 
-public sealed record EmailCode(string Email, string Code, string AuthId, string Secret, DateTimeOffset ExpiresAtUtc);
+/// <summary>A sign-in code and link; a device link (minted by a signed-in device) names its account.</summary>
+public sealed record EmailCode(string Email, string Code, string AuthId, string Secret, DateTimeOffset ExpiresAtUtc, string? UserId = null);
 
 /// <summary>
 /// The whole relay state behind one lock. Blobs live under <c>DataDir/blobs</c>, upload-session
@@ -208,6 +209,10 @@ public sealed class RelayState
     /// <summary>Sets a new head for a lineage and appends the change (caller holds the lock).</summary>
     public FileRecord Publish(Folder folder, FileRecord head, FileRecord? change = null)
     {
+        // A live head retires other lineages' tombstones at its path, so each path lists once.
+        if (!head.IsDeleted)
+            foreach (var stale in folder.Files.Values.Where(f => f.IsDeleted && f.Id != head.Id && f.RelativePath == head.RelativePath).ToList())
+                folder.Files.Remove(stale.Id);
         folder.Files[head.Id] = head;
         Changes.Add(new Change(Changes.Count + 1, change ?? head));
         SignalChange();
