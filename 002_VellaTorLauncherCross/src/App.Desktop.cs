@@ -27,13 +27,17 @@ public sealed partial class App
                 DeliverInviteUrl(url);
             });
             guard.ShellActionReceived += line => Dispatcher.UIThread.Post(() => DeliverShellAction(line));
-            window.Opened += (_, _) => guard.StartListening();
+            // Listening starts once, when the window is first up.
+            EventHandler? listen = null;
+            listen = (_, _) =>
+            {
+                window.Opened -= listen;
+                guard.StartListening();
+            };
+            window.Opened += listen;
         }
 
-        desktop.Exit += (_, _) =>
-        {
-            _qaControl?.Stop();
-            InstanceGuard?.Dispose();
-        };
+        // Program.Main releases the single-instance guard once the lifetime returns.
+        desktop.Exit += (_, _) => _qaControl?.Stop();
     }
 }
