@@ -24,5 +24,6 @@ internal enum RemoteSessionRenewal
     Renewed,
     Transient,
     Refused,
+    Revoked,
     Unrenewable,
 }
