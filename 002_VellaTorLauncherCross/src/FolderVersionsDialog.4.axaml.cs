@@ -28,12 +28,4 @@ public partial class FolderVersionsDialog : Window
 
         return line;
     }
-
-    public enum RetentionKeyEffect
-    {
-        None,
-        Dismiss,
-        Accept,
-        MovesSelection
-    }
 }

@@ -38,12 +38,6 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         bool Failure,
         CancellationTokenSource Dismissal);
 
-    private sealed record PendingFolderWideConfirmation(
-        string FolderId,
-        string Name,
-        bool IsReset,
-        FolderDeletionImpact DeletionImpact);
-
     /// <summary>
     /// Forwards the process-wide account-block signal to the current window WITHOUT
     /// keeping the window (or an unsubscribed Avalonia event-tree defect it might

@@ -438,9 +438,9 @@ namespace VellaTor.Launcher.Cross
         }
 
         // The one decision the user makes in the Add folder dialog: the chosen
-        // folder and its friendly name. Path null means the folder has no
+        // folder and its friendly name. LocalPath null means the folder has no
         // local path.
-        internal sealed record AddFolderPick(string? Path, string DisplayName);
+        internal sealed record AddFolderPick(string? LocalPath, string Name);
 
         // Test seam. When non-null it replaces the native folder picker, so
         // QA drives the add flow without modal dialogs. Production leaves it

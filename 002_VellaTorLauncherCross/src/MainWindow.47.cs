@@ -7,7 +7,6 @@ namespace VellaTor.Launcher.Cross;
 
 public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChangeActions
 {
-    private sealed record MeQuotaDto(long EffectiveQuotaBytes, long UserStagedBytes, long UserShareLinkBytes, long UserUsedBytes, long AvailableBytes, string Plan, bool SalesLive, string PaymentsMode, IReadOnlyList<string> AvailablePlans, int FounderLifetimeRemaining, MeQuotaLimitsDto Limits, MeQuotaUsageDto Usage, MeQuotaSubscriptionDto Subscription, string UserId = "", string AccountEmail = "", bool AccountIdentityIncluded = false, MeQuotaTransferAllowanceDto? TransferAllowance = null);
     internal sealed record MeQuotaTransferAllowanceDto(int Limit, int Remaining, bool ExistingTransfer = false);
     private sealed record MeQuotaLimitsDto(int Devices, long RelayBytes, int RetentionHours, int ActiveShareLinks, int TransfersPerDay, int SavedClips, bool RemoteBrowse, int ActiveCollaborators = 2);
     /// <summary>
@@ -23,6 +22,4 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         /// </summary>
         public override string ToString() => Label;
     }
-
-    private sealed record DiscoveredStartRequest(string Token, string? OnlyFolderId, long Generation, long Epoch);
 }

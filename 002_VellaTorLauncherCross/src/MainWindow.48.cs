@@ -64,8 +64,6 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         long Epoch,
         long SettingsRevision = 0);
 
-    internal sealed record AddFolderPick(string LocalPath, string Name);
-
     /// <summary>
     /// Carries both flags per folder, so E2E being enabled and all devices supporting it are
     /// tracked separately.

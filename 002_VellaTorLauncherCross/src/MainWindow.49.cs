@@ -47,19 +47,6 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         }
     }
 
-    public readonly record struct FolderNoAgentState(
-        bool FolderListed,
-        bool Paused,
-        bool RootMissingParked,
-        bool AccessRemoved,
-        bool AccessParked,
-        bool SubscriptionDisabled,
-        bool RootBindingRefused,
-        bool PendingRebind,
-        bool AlreadyRunning,
-        bool ExternallyOwned,
-        bool Unseeded);
-
     private sealed class RetiredStatusEnvelopeState
     {
         public long AssignmentGeneration { get; set; }
@@ -96,9 +83,5 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         public IReadOnlyList<string> Offline => this.OfflinePeers ?? Array.Empty<string>();
 
         public bool RosterKnown => this.PeerCount.HasValue;
-    }
-
-    internal readonly partial record struct SyncAttentionTarget
-    {
     }
 }

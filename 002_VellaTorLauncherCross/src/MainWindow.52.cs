@@ -317,9 +317,4 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         int ExpiryHours,
         string? NoteText,
         bool FromSend);
-
-    /// <summary>
-    /// A settled send together with how the shell ended it.
-    /// </summary>
-    private sealed partial record ShellSendResult(SendSettledEventArgs Settled, ShellActions.ManualSendEnd End);
 }

@@ -244,7 +244,7 @@ namespace VellaTor.Launcher.Cross
         /// None is returned both on success and when the request went stale. Only the other values
         /// are refusals.
         /// </summary>
-        public async Task<SyncStartRefusal> StartSyncAsync(long requestEpoch, long requestAccount)
+        internal async Task<SyncStartRefusal> StartSyncAsync(long requestEpoch, long requestAccount)
         {
             // The relay is read once. RequestStillCurrent compares it with the epoch and account,
             // so editing the box mid-start makes the request stale.

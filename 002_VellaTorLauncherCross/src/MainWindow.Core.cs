@@ -132,7 +132,6 @@ public partial class MainWindow
 
     // When a finish ended without a live session, the guard must LET GO (Release) so the
     // surface's "Try again" panel appears instead of staying stuck.
-    internal enum OnboardingFinishAction { None, Close, Release }
 
     // Nothing to do while the surface is hidden, not awaiting a finish, or a finish is still in
     // flight. Close only when the live session is signed in, not identity-blocked, and belongs to

@@ -107,7 +107,7 @@ public partial class MainWindow
     /// Holds what a single-link collection upload needs. LogicalFiles and FileSourcePaths default
     /// to empty, in which case nothing is stored before the announcement.
     /// </summary>
-    private sealed class PendingSingleCollection
+    private sealed class PendingSingleLinkUpload
     {
         public required string Code { get; init; }
         public required string Link { get; init; }
@@ -149,7 +149,7 @@ public partial class MainWindow
 
     private async Task SingleLinkUploadAsync(
         System.Threading.CancellationTokenSource cancellation,
-        PendingSingleCollection pending)
+        PendingSingleLinkUpload pending)
     {
         var logicalFiles = pending.LogicalFiles;
         var fileSourcePaths = pending.FileSourcePaths;

@@ -144,16 +144,5 @@ namespace VellaTor.Launcher.Cross.Controls
             panel.SetValue(WrapPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
             return panel;
         }
-
-        private static void SetTranslated(AvaloniaObject target, AvaloniaProperty property, string key)
-        {
-            // The translation may come back as a binding or as a plain value, so both cases are
-            // handled.
-            var value = new TrExtension(key).ProvideValue(null!);
-            if (value is IBinding binding)
-                target.Bind(property, binding);
-            else
-                target.SetValue(property, value);
-        }
     }
 }

@@ -50,8 +50,6 @@ public partial class TransfersView : UserControl
     private IReadOnlySet<string> _mirroredHistoryIds = EmptyIds;
     private IReadOnlyList<TransferViewModel> _previewRows = Array.Empty<TransferViewModel>();
 
-    private static readonly IReadOnlySet<string> EmptyIds = new System.Collections.Generic.HashSet<string>();
-
     public event EventHandler? RefreshRequested;
     public event EventHandler? SendFileRequested;
     public event EventHandler? HelpRequested;

@@ -18,7 +18,7 @@ namespace VellaTor.Launcher.Cross.Services;
 /// </summary>
 public sealed partial class AuthTokenService
 {
-    internal readonly partial struct AccountAccessTokenAttempt : IEquatable<AccountAccessTokenAttempt>
+    internal readonly partial record struct AccountAccessTokenAttempt : IEquatable<AccountAccessTokenAttempt>
     {
         public void Deconstruct(out string? AccessToken, out InviteFailureReason? Failure)
         {

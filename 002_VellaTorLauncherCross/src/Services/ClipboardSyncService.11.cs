@@ -5,8 +5,6 @@ namespace VellaTor.Launcher.Cross.Services;
 
 public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
 {
-    private sealed partial record LocalPublication(long EventId, long Generation, long SessionGeneration);
-
     private sealed record LongPollContext(
         string Server,
         string Token,

@@ -56,16 +56,4 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
     private sealed record MeQuotaDto(string UserId);
 
     private sealed record MeDevicesDto(List<MeDeviceDto> Devices);
-
-    /// <summary>
-    /// The nullable flags tell an absent field apart from an explicit false.
-    /// </summary>
-    private sealed record MeDeviceDto(
-        string DeviceId,
-        bool Connected,
-        bool HasCertificate,
-        bool HasE2ePublicKey,
-        string? Name,
-        bool? E2eKeyPresent,
-        bool? RecipientReady);
 }

@@ -18,17 +18,6 @@ namespace VellaTor.Launcher.Cross.Services;
 
 public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
 {
-    internal sealed record ClipboardPublishBody(
-        string Text,
-        string ContentType,
-        string PayloadBase64,
-        string OriginPlatform,
-        string OriginDeviceId,
-        bool Encrypted,
-        string ClientEventId,
-        int KeyVersion,
-        bool SaveToHistory);
-
     internal sealed record ClipboardPublishAttempt(
         string SnapshotKey,
         ClipboardPublishBody Body);

@@ -19,7 +19,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
     /// Sends one clipboard bundle to the selected devices of the signed-in account and
     /// returns the outcome for every requested device id.
     /// </summary>
-    public async Task<IReadOnlyDictionary<string, TargetedClipboardPublishResult>> SendClipboardToDevicesAsync(
+    internal async Task<IReadOnlyDictionary<string, TargetedClipboardPublishResult>> SendClipboardToDevicesAsync(
         ClipboardBundle bundle,
         IReadOnlyList<string> targetDeviceIds,
         string clientEventId,

@@ -66,13 +66,6 @@ public interface IMembershipPickerViewModel
     IReadOnlyList<RoleNotAppliedNotice> RolesNotApplied();
 }
 
-public enum ManualSendTargetKind
-{
-    None = 0,
-    Device,
-    Contact,
-}
-
 /// <summary>
 /// None is 0, so an unassigned operation reads as None.
 /// </summary>
