@@ -15,7 +15,6 @@ using Sentry;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Net.NetworkInformation;
-using VellaTor.Avalonia.Controls;
 using VellaTor.Core.Api;
 using VellaTor.Core.Cryptography;
 using VellaTor.Core.Diagnostics;

@@ -23,7 +23,6 @@ using VellaTor.Core.Clipboard;
 using VellaTor.Core.Clipboard.Source;
 using VellaTor.Core.Clipboard.Decode;
 using VellaTor.Core.Localization;
-using AvaloniaClip = Avalonia.Input.Clipboard;
 using VellaTor.Core.Threading;
 using IO = System.IO;
 using VellaTor.Core.Updates;

@@ -15,8 +15,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Net.NetworkInformation;
 using System.Text.Json;
-using FolderSync.Core.Desktop.Services;
-using FolderSync.Security;
 using Avalonia.Markup.Xaml;
 using Color = Avalonia.Media.Color;
 using SkiaSharp;

@@ -252,7 +252,7 @@ public partial class AppShell : UserControl
 
     private IBrush ThemeBrush(string key, string fallback)
     {
-        return TryFindResource(key, ActualThemeVariant, out var resource)
+        return this.TryFindResource(key, ActualThemeVariant, out var resource)
             && resource is IBrush brush
             ? brush
             : SolidColorBrush.Parse(fallback);
@@ -260,7 +260,7 @@ public partial class AppShell : UserControl
 
     private Color ThemeColor(string key)
     {
-        return TryFindResource(key, ActualThemeVariant, out var resource) && resource is Color color
+        return this.TryFindResource(key, ActualThemeVariant, out var resource) && resource is Color color
             ? color
             : Colors.Gray;
     }
@@ -419,7 +419,7 @@ public partial class AppShell : UserControl
 
     private Geometry? FindGeometry(string key)
     {
-        return TryFindResource(key, null, out var resource) && resource is Geometry geom ? geom : null;
+        return this.TryFindResource(key, null, out var resource) && resource is Geometry geom ? geom : null;
     }
 
     private void PersistUiState()
