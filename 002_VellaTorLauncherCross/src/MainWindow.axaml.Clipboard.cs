@@ -22,7 +22,6 @@ using VellaTor.Core.Clipboard;
 using VellaTor.Core.Clipboard.Source;
 using VellaTor.Core.Clipboard.Decode;
 using VellaTor.Core.Localization;
-using AvaloniaClip = Avalonia.Input.Clipboard;
 using IO = System.IO;
 using VellaTor.Core.Updates;
 using VellaTor.Launcher.Cross.Update;
