@@ -32,7 +32,6 @@ using SkiaSharp;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.ViewModels.Messages;
-using VellaTor.Core.Relay;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Diagnostics;

@@ -12,7 +12,6 @@ using VellaTor.Core.Contacts;
 using VellaTor.Core.Devices;
 using VellaTor.Core.Devices.Providers;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Network;
 using VellaTor.Core.Transfers;
 using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Controls;

@@ -11,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Network;
 using VellaTor.Core.Paths;
 using VellaTor.Core.Sync;
 using QRCoder;

@@ -14,7 +14,6 @@ using VellaTor.Launcher.Cross.Services.RemoteDesktop;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Launcher.Cross.Windows;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Relay;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Platform;

@@ -9,7 +9,6 @@ using VellaTor.Core;
 using VellaTor.Core.Devices;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Folders;
-using VellaTor.Core.Relay;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Controls;

@@ -29,7 +29,6 @@ using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Launcher.Cross.Views;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Network;
 using VellaTor.Core.Updates;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
