@@ -6,7 +6,7 @@ using Xunit;
 namespace VellaTor.Tests.Core;
 
 /// <summary>The agent's credential-aware relay handler over the Core failover rules.</summary>
-public sealed class RelayFailoverTests
+public sealed class RelayFailoverTests : IDisposable
 {
     private const string Primary = "http://127.0.0.1:59101";
     private const string Mirror = "http://127.0.0.1:59102";
@@ -15,6 +15,12 @@ public sealed class RelayFailoverTests
     {
         Environment.SetEnvironmentVariable(RelayFallbackEndpoints.PrimaryOriginVariable, Primary);
         Environment.SetEnvironmentVariable(RelayFallbackEndpoints.MirrorOriginVariable, Mirror);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable(RelayFallbackEndpoints.PrimaryOriginVariable, null);
+        Environment.SetEnvironmentVariable(RelayFallbackEndpoints.MirrorOriginVariable, null);
     }
 
     private sealed class Recorder(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
