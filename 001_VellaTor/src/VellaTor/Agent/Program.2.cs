@@ -2,19 +2,12 @@ using System.Net.Http.Json;
 using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using VellaTor.Agent;
-using VellaTor.Agent.AndroidSaf;
-using VellaTor.Agent.AppleBookmarks;
-using VellaTor.Agent.Commanding;
-using VellaTor.Agent.Hns;
-using VellaTor.Agent.Introspection;
-using VellaTor.Agent.Pairs;
 using VellaTor.Agent.RemoteAccess;
 using VellaTor.Agent.Sync;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Paths;
 using VellaTor.Core.Sync;
-using VellaTor.Core.Updates;
 
 namespace VellaTor.Agent;
 
@@ -29,7 +22,7 @@ internal partial class Program
         string serverUrl,
         string deviceId,
         string accessToken,
-        BrowseJob item,
+        BrowsePendingItem item,
         HttpClient http,
         IEnumerable<string> approvedRoots,
         IReadOnlyDictionary<string, BrowseFolderRoot> folderRootLookup,
