@@ -10,6 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 using RelayServer;
 using VellaTor.Agent;
 using VellaTor.Agent.RemoteAccess;
+using VellaTor.Core.Sync;
 using Xunit;
 
 namespace VellaTor.Tests.Agent;
@@ -41,6 +42,44 @@ public sealed class RemoteBrowseTests
         var mkdir = await RunJobAsync(http, url, requester, agent, new { kind = "mkdir", path = "new", folderId = "f1" }, folders);
         Assert.False(mkdir.GetProperty("ok").GetBoolean());
         Assert.False(Directory.Exists(Path.Combine(root, "new")));
+    }
+
+    [Fact]
+    public async Task Browse_service_takes_no_job_while_the_launcher_switch_denies_browse()
+    {
+        var (relay, url) = await StartRelayAsync();
+        await using var _ = relay;
+        using var http = new HttpClient();
+        var requester = await RegisterAsync(http, url, "laptop");
+        var agent = await RegisterAsync(http, url, "server");
+        var root = Directory.CreateTempSubdirectory("browse-root").FullName;
+        File.WriteAllText(Path.Combine(root, "plan.txt"), "plan");
+        using var submit = new HttpRequestMessage(HttpMethod.Post, url + "/devices/server/browse")
+        {
+            Content = JsonContent.Create(new { kind = "list", path = "", folderId = "f1" }),
+        };
+        submit.Headers.Authorization = new("Bearer", requester);
+        var requestId = (await (await http.SendAsync(submit)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("requestId").GetString();
+        var allowed = false;
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var serving = VellaTor.Agent.Program.ServeBrowseJobsAsync(url, "server", BrowseUploadAuth.Fixed(agent), http, [],
+            id => id == "f1" ? new BrowseFolderRoot(root, null) : null, () => allowed, cts.Token);
+
+        async Task<JsonElement> ReadAsync()
+        {
+            using var read = new HttpRequestMessage(HttpMethod.Get, $"{url}/browse/{requestId}");
+            read.Headers.Authorization = new("Bearer", requester);
+            return await (await http.SendAsync(read)).Content.ReadFromJsonAsync<JsonElement>();
+        }
+
+        await Task.Delay(500);
+        Assert.Equal("pending", (await ReadAsync()).GetProperty("status").GetString());
+        allowed = true;
+        JsonElement answer;
+        while ((answer = await ReadAsync()).GetProperty("status").GetString() != "done") await Task.Delay(100, cts.Token);
+        Assert.Equal("plan.txt", answer.GetProperty("entries")[0].GetProperty("name").GetString());
+        cts.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => serving);
     }
 
     [Fact]
