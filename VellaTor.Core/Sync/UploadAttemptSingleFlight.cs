@@ -25,17 +25,19 @@ public sealed class UploadAttemptSingleFlight(Func<string, IDisposable> enterInF
         CancellationToken cancellationToken, Action? onRenameDeferred = null) where T : class
     {
         Attempt attempt;
+        TaskCompletionSource<object?>? started = null;
         lock (_gate)
         {
             if (!_attempts.TryGetValue(key, out attempt!) || attempt.Task.IsCompleted)
             {
-                var started = new TaskCompletionSource<object?>(TaskCreationOptions.RunContinuationsAsynchronously);
+                started = new TaskCompletionSource<object?>(TaskCreationOptions.RunContinuationsAsynchronously);
                 attempt = new Attempt { Task = started.Task };
                 _attempts[key] = attempt;
-                _ = RunSharedAsync(key, attempt, body, started);
             }
             if (onRenameDeferred is not null) attempt.DeferredCallbacks.Add(onRenameDeferred);
         }
+        // The send starts outside the gate, so the upload body never runs while it is held.
+        if (started is not null) _ = RunSharedAsync(key, attempt, body, started);
         object? result = await attempt.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
         return contextStillCurrent() ? (T?)result : null;
     }
