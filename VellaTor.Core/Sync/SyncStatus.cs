@@ -74,6 +74,7 @@ public enum SyncCause
     LocalChangesNotShared,
     EncryptedUploadWaitingForRelay,
     FileInUse,
+    VersionTransition,
     // Transient conditions the agent retries on its own.
     ServerUnreachable,
     OfflineNoNetwork,
@@ -90,7 +91,6 @@ public enum SyncCause
     PeerStatusUnknown,
     PeerSyncing,
     SyncingLocalNotReady,
-    VersionTransition,
     Paused,
     Uploads,
     InitialIndexing,
@@ -117,11 +117,11 @@ public static class SyncCausePriority
         SyncCause.WaitingForDonor, SyncCause.WaitingForInitialDownload, SyncCause.WaitingForShadow, SyncCause.WaitingForPeer,
         SyncCause.AwaitingPriorityPeerChanges, SyncCause.UploadsHeld, SyncCause.NoSubscriberHold, SyncCause.NoSubscriber,
         SyncCause.NoRecipients, SyncCause.NoEligiblePeers, SyncCause.NoPeersFound, SyncCause.LocalChangesNotShared,
-        SyncCause.EncryptedUploadWaitingForRelay, SyncCause.FileInUse, SyncCause.ServerUnreachable,
+        SyncCause.EncryptedUploadWaitingForRelay, SyncCause.FileInUse, SyncCause.VersionTransition, SyncCause.ServerUnreachable,
         SyncCause.OfflineNoNetwork, SyncCause.ReconnectingExplicit, SyncCause.RateLimited, SyncCause.RemoteReadsStale,
         SyncCause.RecoveryStale, SyncCause.RecoveryTreeRace, SyncCause.SettledSessionTransport, SyncCause.CheckTimeout,
         SyncCause.CoverageIncomplete, SyncCause.PeersOffline, SyncCause.PeerOffline, SyncCause.PeerStatusUnknown,
-        SyncCause.PeerSyncing, SyncCause.SyncingLocalNotReady, SyncCause.VersionTransition, SyncCause.Paused,
+        SyncCause.PeerSyncing, SyncCause.SyncingLocalNotReady, SyncCause.Paused,
         SyncCause.Uploads, SyncCause.InitialIndexing, SyncCause.StartupReconcileComplete, SyncCause.TransferCompleted,
         SyncCause.Ok, SyncCause.None,
     ];
@@ -136,8 +136,11 @@ public static class SyncCausePriority
     public static SyncCause SelectPrimary(SyncCause current, SyncCause candidate) =>
         Rank(candidate) < Rank(current) ? candidate : current;
 
-    /// <summary>True for causes that stop the folder until the user or another device acts.</summary>
-    public static bool IsBlocking(SyncCause cause) => Rank(cause) <= Rank(SyncCause.FileInUse);
+    /// <summary>
+    /// True for causes that stop the folder until the user or another device acts. A version
+    /// transition (what a report without a cause is judged as) is the least of them.
+    /// </summary>
+    public static bool IsBlocking(SyncCause cause) => Rank(cause) <= Rank(SyncCause.VersionTransition);
 }
 
 /// <summary>Why a relay-capacity issue was raised.</summary>
