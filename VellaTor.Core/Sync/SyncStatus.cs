@@ -115,7 +115,7 @@ public static class SyncCausePriority
         SyncCause.FileOverRelayLimit, SyncCause.LocalDownloadSuspended, SyncCause.OriginProviderUnavailable,
         SyncCause.AwaitingApproval, SyncCause.StrandedNoDonor, SyncCause.FullFolderDonorRequired, SyncCause.DonorRequired,
         SyncCause.WaitingForDonor, SyncCause.WaitingForInitialDownload, SyncCause.WaitingForShadow, SyncCause.WaitingForPeer,
-        SyncCause.AwaitingPriorityPeerChanges, SyncCause.UploadsHeld, SyncCause.NoSubscriberHold, SyncCause.NoSubscriber,
+        SyncCause.AwaitingPriorityPeerChanges, SyncCause.NoSubscriberHold, SyncCause.UploadsHeld, SyncCause.NoSubscriber,
         SyncCause.NoRecipients, SyncCause.NoEligiblePeers, SyncCause.NoPeersFound, SyncCause.LocalChangesNotShared,
         SyncCause.EncryptedUploadWaitingForRelay, SyncCause.FileInUse, SyncCause.VersionTransition, SyncCause.ServerUnreachable,
         SyncCause.OfflineNoNetwork, SyncCause.ReconnectingExplicit, SyncCause.RateLimited, SyncCause.RemoteReadsStale,
