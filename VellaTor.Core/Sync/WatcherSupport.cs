@@ -266,3 +266,58 @@ public sealed class RemoteDirectoryRetirementEffects
         }
     }
 }
+
+/// <summary>
+/// Holds watcher events back while the agent must not react to them (a barrier is raised, for
+/// example while it captures a scan snapshot or moves files itself). Held events are kept per
+/// path, latest kind wins, and are replayed in arrival order once the last barrier is lowered.
+/// </summary>
+public sealed class WatcherDeliveryBarrier(Action<string, WatcherChangeTypes> replay)
+{
+    private readonly object _gate = new();
+    private readonly List<string> _order = [];
+    private readonly Dictionary<string, WatcherChangeTypes> _held = new(OperatingSystem.IsLinux() ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase);
+    private int _raised;
+
+    /// <summary>Raises a barrier until the returned handle is disposed.</summary>
+    public IDisposable Raise()
+    {
+        lock (_gate) _raised++;
+        return new Handle(this);
+    }
+
+    /// <summary>True when the event was held by a raised barrier (the caller stops); false when it should be handled now.</summary>
+    public bool TryHandle(string fullPath, WatcherChangeTypes changeType)
+    {
+        lock (_gate)
+        {
+            if (_raised == 0) return false;
+            if (!_held.ContainsKey(fullPath)) _order.Add(fullPath);
+            _held[fullPath] = changeType;
+            return true;
+        }
+    }
+
+    private void Lower()
+    {
+        List<(string Path, WatcherChangeTypes Kind)> due;
+        lock (_gate)
+        {
+            if (--_raised > 0) return;
+            due = _order.Select(path => (path, _held[path])).ToList();
+            _order.Clear();
+            _held.Clear();
+        }
+        foreach (var (path, kind) in due) replay(path, kind);
+    }
+
+    private sealed class Handle(WatcherDeliveryBarrier owner) : IDisposable
+    {
+        private int _disposed;
+
+        public void Dispose()
+        {
+            if (Interlocked.Exchange(ref _disposed, 1) == 0) owner.Lower();
+        }
+    }
+}
