@@ -1,0 +1,70 @@
+namespace VellaTor.Launcher.Cross;
+
+/// <summary>
+/// launcher-settings.json in the profile: relay, identity, configured folders and the local
+/// preferences that survive restarts. The agents read it too (Folders, ExcludePatterns,
+/// FolderRestingStates), so the property names are the file's keys. The constructor's positional
+/// order is the order the window builds it in.
+/// </summary>
+public sealed record LauncherSettings(
+    string ServerUrl,
+    string Token,
+    int PollSeconds,
+    string ExcludePatterns,
+    bool EnableClipboardSync,
+    string? DeviceId,
+    string? UserId,
+    List<FolderEntry>? Folders,
+    string? DeviceName,
+    string? ServerAddress,
+    string? LastServerIp,
+    bool EmailSkipped,
+    string? BrowseRoots,
+    string? ReceivedFolder,
+    bool BackupNudgeDismissed,
+    string? AccountEmail,
+    bool RemoteAccessEnabled,
+    bool SignedOutDeliberately,
+    bool ErrorReportingEnabled,
+    List<ServerFolderBinding>? ServerBindings,
+    List<ClipboardDeviceCacheEntry>? ClipboardDevices,
+    string? ClipboardSelfDeviceId,
+    long ClipboardSelfServerStampMs,
+    List<FolderRestingStateCacheEntry>? FolderRestingStates,
+    bool StartAtLoginEnabled,
+    List<AccountFolderBinding>? SignedOutFolderBindings,
+    List<RemoteDesktopPreferenceCacheEntry>? RemoteDesktopPreferences,
+    bool ClipboardSelfDisablePending,
+    ClipboardHistoryDeletePreference? ClipboardHistoryDeletePreference,
+    List<StoppedFolderBinding>? StoppedFolderBindings,
+    string? ClipboardPendingOffUserId,
+    long ClipboardPendingOffStampMs,
+    bool AllowSharedFolderBrowse)
+{
+    /// <summary>The single folder of settings written before several folders were kept (read for migration).</summary>
+    public string? FolderId { get; init; }
+
+    /// <summary>The local path of that single legacy folder.</summary>
+    public string? FolderPath { get; init; }
+}
+
+/// <summary>A server device's folder (by virtual path) bound to a relay folder.</summary>
+public sealed record ServerFolderBinding(string DeviceId, string VirtualPath, string FolderId, string? DisplayName);
+
+/// <summary>An account device as the clipboard panel last saw it, kept so the panel shows before the relay answers.</summary>
+public sealed record ClipboardDeviceCacheEntry(string DeviceId, string? DeviceName, string? PlatformText, bool IsOn, long LastSeenUtcMs);
+
+/// <summary>A folder's resting state ("not-synced-here", ...) remembered across restarts.</summary>
+public sealed record FolderRestingStateCacheEntry(string FolderId, string State);
+
+/// <summary>A folder of an account that signed out on this device, parked until that account returns.</summary>
+public sealed record AccountFolderBinding(string OwnerUserId, string? AccountEmail, FolderEntry Folder);
+
+/// <summary>A folder the user stopped syncing here, remembered for its account and relay.</summary>
+public sealed record StoppedFolderBinding(string OwnerUserId, string ServerUrl, FolderEntry Folder);
+
+/// <summary>The remote desktop choices made for one peer device: port, service and viewer.</summary>
+public sealed record RemoteDesktopPreferenceCacheEntry(string DeviceId, int Port, string Service, string Viewer);
+
+/// <summary>"Don't ask again" for clipboard history deletion, valid for one account, relay and device.</summary>
+public sealed record ClipboardHistoryDeletePreference(string? AccountId, string? Relay, string? DeviceId);
