@@ -151,3 +151,11 @@ public enum ImmediateSetting
     ErrorReporting,
     StartAtLogin,
 }
+
+/// <summary>What raised a contact security review.</summary>
+public enum ContactSecurityReviewOrigin
+{
+    Clipboard,
+    FileKeyChange,
+    OfferKeyChange,
+}
