@@ -145,8 +145,8 @@ public sealed partial class AuthTokenService
                 refusal = AccountSessionWritesSuperseded
                     ? AccountSessionPersistRefusal.Superseded
                     : lockTimedOut
-                        ? AccountSessionPersistRefusal.LockTimedOut
-                        : AccountSessionPersistRefusal.LockUnavailable;
+                        ? AccountSessionPersistRefusal.LockUnavailable
+                        : AccountSessionPersistRefusal.LockFault;
                 return false;
             }
             var rejected = false;
@@ -170,7 +170,7 @@ public sealed partial class AuthTokenService
             refusal = applied
                 ? AccountSessionPersistRefusal.None
                 : invalid
-                    ? AccountSessionPersistRefusal.Invalid
+                    ? AccountSessionPersistRefusal.InvalidSession
                     : rejected
                         ? AccountSessionPersistRefusal.Rejected
                         : AccountSessionPersistRefusal.Superseded;
@@ -253,7 +253,7 @@ public sealed partial class AuthTokenService
         try
         {
             var value = parse(ReadAllTextShared(path));
-            return new StoreRead<T>(value == null ? StoreReadState.Corrupt : StoreReadState.Present, value, false);
+            return new StoreRead<T>(value == null ? StoreReadState.Unreadable : StoreReadState.Readable, value, false);
         }
         catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException)
         {

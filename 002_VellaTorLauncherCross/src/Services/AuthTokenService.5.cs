@@ -460,7 +460,7 @@ public sealed partial class AuthTokenService
             {
                 AccountStoreSnapshot snapshot = ReadAccountStoreSnapshot();
                 // With no session there is nothing to move, and that counts as success.
-                if (snapshot.Session.State == StoreReadState.Absent)
+                if (snapshot.Session.State == StoreReadState.Missing)
                     return true;
                 // The throw lands in the catch, which returns false and leaves the session in
                 // place.
@@ -474,7 +474,7 @@ public sealed partial class AuthTokenService
                 if (ownerUserId is not null
                     && !string.Equals(snapshot.OwnerAnchor.Value, ownerUserId, StringComparison.Ordinal))
                     AtomicWriteAllText(AccountOwnerAnchorPath, ownerUserId);
-                else if (ownerUserId is null && snapshot.OwnerAnchor.State == StoreReadState.Absent)
+                else if (ownerUserId is null && snapshot.OwnerAnchor.State == StoreReadState.Missing)
                     AtomicWriteAllText(AccountOwnerAnchorPath, string.Empty);
 
                 var backupSuffix = DateTimeOffset.UtcNow.ToString("yyyyMMddHHmmss");
