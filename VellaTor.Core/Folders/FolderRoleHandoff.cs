@@ -3,33 +3,26 @@ using System.Text.Json;
 namespace VellaTor.Core.Folders;
 
 /// <summary>
-/// The role hand-off file: the launcher writes the signed-in member's authoritative role in a
-/// folder, and that folder's agent reads it before it allows local writes (it stays read-only,
-/// "fail-closed", until a role for its own folder and member is there).
-/// Shape: <c>{"FolderId":"..","UserId":"..","Role":"owner|editor|reader|..","WrittenAtUtc":".."}</c>.
+/// The member's role in a folder as the launcher hands it to the folder's agent: a small JSON file
+/// <c>{"folderId": "...", "userId": "...", "role": "owner"}</c>. The agent trusts it only for the
+/// folder and member it was written for.
 /// </summary>
 public static class FolderRoleHandoff
 {
-    private sealed record Document(string FolderId, string UserId, string Role, DateTimeOffset WrittenAtUtc);
-
-    /// <summary>
-    /// The role written for exactly this folder and member (user ids compare case-insensitively),
-    /// or null when the file is missing, unreadable, or about someone else.
-    /// </summary>
-    public static string? TryRead(string path, string folderId, string? userId)
+    /// <summary>The role in the handoff at <paramref name="path"/>, or null when it is missing, unreadable or for another folder or member.</summary>
+    public static string? TryRead(string path, string folderId, string userId)
     {
-        if (string.IsNullOrWhiteSpace(path) || string.IsNullOrWhiteSpace(folderId) || string.IsNullOrWhiteSpace(userId))
-            return null;
         try
         {
             if (!File.Exists(path)) return null;
-            var doc = JsonSerializer.Deserialize<Document>(File.ReadAllText(path));
-            if (doc is null
-                || !string.Equals(doc.FolderId, folderId, StringComparison.Ordinal)
-                || !string.Equals(doc.UserId, userId.Trim(), StringComparison.OrdinalIgnoreCase)
-                || string.IsNullOrWhiteSpace(doc.Role))
+            using var document = JsonDocument.Parse(File.ReadAllText(path));
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object
+                || !string.Equals(Text(root, "folderId"), folderId, StringComparison.Ordinal)
+                || !string.Equals(Text(root, "userId"), userId, StringComparison.Ordinal))
                 return null;
-            return doc.Role.Trim().ToLowerInvariant();
+            var role = Text(root, "role")?.Trim();
+            return string.IsNullOrEmpty(role) ? null : role;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
@@ -37,7 +30,10 @@ public static class FolderRoleHandoff
         }
     }
 
-    /// <summary>Writes the file atomically (temp file, then replace). False when it could not be written.</summary>
+    /// <summary>
+    /// Writes the handoff atomically (temp file, then replace), as the launcher does before it
+    /// starts or resumes the folder's agent. False when it could not be written.
+    /// </summary>
     public static bool TryWrite(string path, string folderId, string userId, string role)
     {
         if (string.IsNullOrWhiteSpace(path) || string.IsNullOrWhiteSpace(folderId)
@@ -47,15 +43,17 @@ public static class FolderRoleHandoff
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-            File.WriteAllText(temp, JsonSerializer.Serialize(
-                new Document(folderId, userId.Trim(), role.Trim().ToLowerInvariant(), DateTimeOffset.UtcNow)));
+            File.WriteAllText(temp, JsonSerializer.Serialize(new { folderId, userId, role = role.Trim() }));
             File.Move(temp, path, overwrite: true);
             return true;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            try { File.Delete(temp); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            try { File.Delete(temp); } catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException) { }
             return false;
         }
     }
+
+    private static string? Text(JsonElement root, string name) =>
+        root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 }

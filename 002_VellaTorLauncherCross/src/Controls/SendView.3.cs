@@ -21,12 +21,7 @@ using Avalonia.Threading;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.Messaging;
 using VellaTor.Core.E2E;
-using VellaTor.Core.Interop;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Logging;
-using VellaTor.Core.Protocol;
-using VellaTor.Core.Protocol.Clipboard;
-using VellaTor.Core.SyncRules;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Logging;
 using VellaTor.Launcher.Cross.Services;
@@ -43,8 +38,6 @@ namespace VellaTor.Launcher.Cross.Controls;
 
 public partial class SendView : UserControl
 {
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
-
     private sealed class FanOutRun(SendFanOutRequest request)
     {
         public SendFanOutRequest Request { get; } = request;

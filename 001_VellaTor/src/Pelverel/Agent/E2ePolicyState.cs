@@ -1,3 +1,5 @@
+// E2ePolicyState is used across the agent without imports.
+global using Pelverel.Agent;
 using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
@@ -6,7 +8,6 @@ using System.Text.Json.Serialization;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Paths;
-using VellaTor.Core.Paths.Platform;
 
 namespace Pelverel.Agent;
 
