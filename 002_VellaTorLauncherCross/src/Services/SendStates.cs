@@ -18,6 +18,13 @@ internal enum SendFanOutState
     Failed,
     Cancelled,
     NotSent,
+    Accepted,
+    Delivered,
+    Received,
+
+    // Names other callers use for the same values.
+    QueuedWhileOffline = SentLater,
+    Success = Sent,
 }
 
 public enum SendLookupStatus

@@ -14,6 +14,8 @@ public enum RootSpawnDecision
     Materialize,
     ParkRootMissing,
     SkipParked,
+    StartMissingAwaitingRecovery,
+    AwaitingUserConfirmation,
 }
 
 public enum SecondInstanceKind
@@ -44,6 +46,11 @@ public enum SubscriptionOutcome
     Error,
     RequestTimedOut,
     ServerBusy,
+
+    // Names other callers use for the same values.
+    Success = Ok,
+    Succeeded = Ok,
+    AlreadyGone = NotFound,
 }
 
 /// <summary>

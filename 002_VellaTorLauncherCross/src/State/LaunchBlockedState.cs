@@ -23,6 +23,10 @@ public enum DeviceCoherenceKind
     Connected,
     Blocked,
     Unreachable,
+    Unknown,
+
+    // Names other callers use for the same values.
+    Offline = Unreachable,
 }
 
 /// <summary>
@@ -41,6 +45,10 @@ public enum FolderStatusSeverity
     Attention,
     Choice,
     Info,
+    Error,
+
+    // Names other callers use for the same values.
+    Warning = Attention,
 }
 
 /// <summary>
@@ -122,6 +130,10 @@ public enum TransfersState
     Unauthenticated,
     Partial,
     Error,
+    RecoveryRequired,
+
+    // Names other callers use for the same values.
+    NeedsLogin = Unauthenticated,
 }
 
 /// <summary>Per-source outcome of one transfers refresh.</summary>
@@ -140,6 +152,18 @@ public enum TransferSourceRefreshState
     NotSupported,
 
     Loading,
+    Disabled,
+
+    // Names other callers use for the same values.
+    Loaded = Succeeded,
+    Success = Succeeded,
+    Authoritative = Succeeded,
+    Unauthorized = Unauthenticated,
+    NoSession = Unauthenticated,
+    Unavailable = Failed,
+    StoreUnreadable = Failed,
+    Unsupported = NotSupported,
+    Unknown = Loading,
 }
 
 public enum MenubarTrayState
@@ -212,6 +236,12 @@ public enum SendResultStatus
     FailedRetryable,
     FailedTerminal,
     OutcomeUnknown,
+    Submitted,
+    Pending,
+    Cancelled,
+
+    // Names other callers use for the same values.
+    Failed = FailedTerminal,
 }
 
 public enum DevicesScreenState

@@ -14,6 +14,11 @@ internal enum ContactClipboardSaveResult
     ContentLimit,
     KeyUnavailable,
     StoreUnavailable,
+    DisabledPolicy,
+
+    // Names other callers use for the same values.
+    TooLarge = ContentLimit,
+    DigestMismatch = RecordRejected,
 }
 
 internal enum ContactClipboardSharedSaveAction
@@ -38,6 +43,11 @@ internal enum ContactClipboardSecurityState
     PeerNotProvisioned,
     TemporarilyUnavailable,
     TrustBindingRejected,
+    VerifyRequired,
+    WeakSha256Senders,
+
+    // Names other callers use for the same values.
+    VerifiedEd25519 = Verified,
 }
 
 internal enum ContactClipboardPresentationPhase
@@ -48,6 +58,15 @@ internal enum ContactClipboardPresentationPhase
     Acknowledgement,
     History,
     Unavailable,
+    /// <summary>The apply was started but whether it landed is not known.</summary>
+    ApplyUnknown,
+
+    // Names the presentation code uses for the same phases.
+    Ready = Decision,
+    Live = Decision,
+    Accepting = Applying,
+    AckPending = Acknowledgement,
+    LifecycleUnavailable = Unavailable,
 }
 
 internal enum ContactClipboardOperationStatus

@@ -30,6 +30,9 @@ internal enum ContactSecurityMutationStatus
     Stale,
     Blocked,
     Unavailable,
+    Verified,
+    KeyChangeAccepted,
+    ExplicitReplacementAccepted,
 }
 
 internal enum ContactLegacyAliasAdoptionStatus
@@ -50,6 +53,11 @@ internal enum ContactSecurityStoragePhase
     RecoveryRead,
     TrustRead,
     JournalRead,
+    Initialize,
+    Quarantine,
+
+    // Names other callers use for the same values.
+    None = Other,
 }
 
 internal enum ContactSecretReadStatus
