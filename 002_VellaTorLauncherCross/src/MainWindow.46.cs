@@ -116,6 +116,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             LocalFileMissing = row.LocalFileMissing,
             IsFromOtherDevice = row.IsFromOtherDevice,
             SentFromDeviceName = row.SentFromDeviceName,
+            ResolvedSenderName = row.ResolvedSenderName,
             NoteText = row.NoteText,
             IsLastKnownOnly = row.IsLastKnownOnly,
         };

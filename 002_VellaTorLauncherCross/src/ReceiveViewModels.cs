@@ -68,6 +68,19 @@ public sealed class ShareLinkSummaryViewModel
     /// </summary>
     public bool CanCopyLink => !string.IsNullOrWhiteSpace(Url);
     public bool CanRevealFile => !string.IsNullOrWhiteSpace(SourcePath);
+    public string OriginalFileName { get; set; } = "";
+    /// <summary>The link needs its privacy secret (the part after '#') to open.</summary>
+    public bool HasPrivacySecret { get; set; }
+    /// <summary>Round-trip ("O") UTC timestamps as the relay reported them.</summary>
+    public string CreatedAt { get; set; } = "";
+    public string ExpiresAt { get; set; } = "";
+    public long Downloads { get; set; }
+    /// <summary>Null when the link has no download limit.</summary>
+    public long? DownloadLimit { get; set; }
+    public string? RecipientEmail { get; set; }
+    public string? NoteText { get; set; }
+    /// <summary>This install keeps what it needs to open the link in its own app.</summary>
+    public bool OwnAppOpenContext { get; set; }
 }
 public sealed record FolderStackAvatarViewModel(
     string Id,

@@ -420,7 +420,11 @@ public sealed partial class TransferViewModel : ObservableObject
     public string DirectionGlyph => Direction == TransferDirection.Account ? "↔" : IsReceived ? "↓" : "↑";
 
     // Direction label for the chip.
-    public string DirectionText => Loc.T(Direction == TransferDirection.Account ? "Transfers_AccountHistory" : IsReceived ? "Transfers_Direction_Received" : "Transfers_Direction_Sent");
+    public string DirectionText
+    {
+        get => _directionText ?? Loc.T(Direction == TransferDirection.Account ? "Transfers_AccountHistory" : IsReceived ? "Transfers_Direction_Received" : "Transfers_Direction_Sent");
+        set => SetProperty(ref _directionText, value);
+    }
 
     // What became of a send: delivered / declined / withdrawn / expired / still waiting.
     public string OutcomeText
