@@ -78,4 +78,22 @@ internal partial class Program
     internal static string? azb(string name) => ReadEnv(name);
 
     internal static string avx(long bytes) => FormatBytes(bytes);
+
+    /// <summary>Downloads from the relay run unless VELLATOR_PULLS_ENABLED is 0.</summary>
+    internal static bool ResolvePullsEnabled() => ReadBoundedEnvironmentValue("VELLATOR_PULLS_ENABLED", 1, 0, 1) == 1;
+
+    /// <summary>Uploads to the relay run unless VELLATOR_PUSHES_ENABLED is 0.</summary>
+    internal static bool ResolvePushesEnabled() => ReadBoundedEnvironmentValue("VELLATOR_PUSHES_ENABLED", 1, 0, 1) == 1;
+
+    /// <summary>Pause between restage polls and download retries: VELLATOR_RESTAGE_INTERVAL_MS,
+    /// 30 s by default, 0 to 10 minutes.</summary>
+    internal static int ResolveRestageIntervalMs() => ReadEnvInt("VELLATOR_RESTAGE_INTERVAL_MS", 30_000, 0, 600_000);
+
+    /// <summary>Wait between checks for a folder key that has not arrived yet:
+    /// VELLATOR_FOLDER_KEY_WAIT_SECONDS, 60 s by default, 1 s to 1 hour.</summary>
+    internal static int ResolveFolderKeyWaitSeconds() => ReadEnvInt("VELLATOR_FOLDER_KEY_WAIT_SECONDS", 60, 1, 3600);
+
+    /// <summary>Fast-scan interval while a conflict poll is active:
+    /// VELLATOR_CONFLICT_POLL_FAST_SCAN_SECONDS, 5 s by default, 1 s to 5 minutes.</summary>
+    internal static int ResolveConflictPollFastScanSeconds() => ReadEnvInt("VELLATOR_CONFLICT_POLL_FAST_SCAN_SECONDS", 5, 1, 300);
 }
