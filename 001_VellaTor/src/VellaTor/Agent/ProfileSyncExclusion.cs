@@ -5,8 +5,9 @@ namespace VellaTor.Agent;
 
 /// <summary>
 /// Keeps secret-bearing profile locations out of sync in both directions: credential stores in
-/// the user's home (.ssh, .gnupg, cloud CLIs, keyrings, keychains) and the product's own data and
-/// profile directories, wherever a synced folder happens to contain them. Inbound mutations
+/// the user's home (.ssh, .gnupg, cloud CLIs, keyrings, keychains) and the product's own hidden
+/// home directory, wherever a synced folder happens to contain them (a folder placed inside one
+/// on purpose is left alone; see TryGetReason). Inbound mutations
 /// (allowUtilityOwnership false) are also refused inside the folder's own service directory,
 /// which only the agent itself may write; outbound staging reads from it and passes true.
 /// </summary>
@@ -52,14 +53,18 @@ internal sealed class ProfileSyncExclusion
         return new Scope(() => ScopeCache.Value = previous);
     }
 
-    /// <summary>True with a "profile:..." reason when the path is, or lies inside, a protected location.</summary>
+    /// <summary>
+    /// True with a "profile:..." reason when the path is, or lies inside, a protected location
+    /// that the synced folder contains. A location that contains the synced folder itself does
+    /// not exclude the whole folder.
+    /// </summary>
     public bool TryGetReason(string fullPath, string rootFolder, out string reason, bool allowUtilityOwnership = false)
     {
         var key = (fullPath, rootFolder, allowUtilityOwnership);
         var cache = ScopeCache.Value;
         if (cache is null || !cache.TryGetValue(key, out var cached))
         {
-            cached = Evaluate(Path.GetFullPath(fullPath), Path.GetFullPath(rootFolder), allowUtilityOwnership);
+            cached = Evaluate(Path.GetFullPath(fullPath), Path.TrimEndingDirectorySeparator(Path.GetFullPath(rootFolder)), allowUtilityOwnership);
             if (cache is not null) cache[key] = cached;
         }
         reason = cached ?? string.Empty;
@@ -72,8 +77,8 @@ internal sealed class ProfileSyncExclusion
     /// </summary>
     public bool IsProtectedDirectoryIdentity(string directoryIdentity, string absoluteDirectory, string absoluteTarget)
         => _protectedIdentities.Value.Contains(directoryIdentity)
-           || MatchProtected(Path.GetFullPath(absoluteDirectory)) is not null
-           || MatchProtected(Path.GetFullPath(absoluteTarget)) is not null;
+           || MatchProtected(Path.GetFullPath(absoluteDirectory), null) is not null
+           || MatchProtected(Path.GetFullPath(absoluteTarget), null) is not null;
 
     /// <summary>
     /// True when the payload is an account session (a JSON object carrying both an access and a
@@ -100,23 +105,28 @@ internal sealed class ProfileSyncExclusion
 
     private string? Evaluate(string fullPath, string rootFolder, bool allowUtilityOwnership)
     {
-        if (MatchProtected(fullPath) is { } reason) return reason;
+        if (MatchProtected(fullPath, rootFolder) is { } reason) return reason;
         if (allowUtilityOwnership) return null;
         var relative = Path.GetRelativePath(rootFolder, fullPath).Replace('\\', '/');
         var first = relative.Split('/')[0];
         return ServiceDirectoryNames.Contains(first, StringComparer.OrdinalIgnoreCase) ? "profile:service-directory" : null;
     }
 
-    private string? MatchProtected(string fullPath)
+    private string? MatchProtected(string fullPath, string? rootFolder)
     {
-        var comparison = OperatingSystem.IsLinux() ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
         foreach (var (path, reason) in _protected)
         {
-            if (string.Equals(fullPath, path, comparison)
-                || fullPath.StartsWith(path + Path.DirectorySeparatorChar, comparison))
+            if (IsSameOrInside(fullPath, path) && (rootFolder is null || !IsSameOrInside(rootFolder, path)))
                 return reason;
         }
         return null;
+    }
+
+    private static bool IsSameOrInside(string path, string container)
+    {
+        var comparison = OperatingSystem.IsLinux() ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+        return string.Equals(path, container, comparison)
+            || path.StartsWith(container + Path.DirectorySeparatorChar, comparison);
     }
 
     private static IEnumerable<(string Path, string Reason)> DefaultLocations()
@@ -128,11 +138,6 @@ internal sealed class ProfileSyncExclusion
                 yield return (Path.Combine(home, directory.Replace('/', Path.DirectorySeparatorChar)), "profile:" + directory);
             yield return (ProductAppDataPaths.ResolveHomeDirectory(home), "profile:product-home");
         }
-        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        if (!string.IsNullOrWhiteSpace(appData))
-            yield return (ProductAppDataPaths.ResolveProductDataPath(appData), "profile:product-data");
-        if (Environment.GetEnvironmentVariable("VELLATOR_APPDATA_DIR") is { Length: > 0 } profile)
-            yield return (profile, "profile:launcher-profile");
     }
 
     private static string? TryCaptureIdentity(string directory)
