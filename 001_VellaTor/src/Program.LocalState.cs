@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using VellaTor.Agent;
 
 /// <summary>
@@ -66,13 +65,6 @@ internal partial class Program
            || string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(rootFolder)),
                Path.TrimEndingDirectorySeparator(Path.GetFullPath(path)),
                OperatingSystem.IsLinux() ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
-
-    /// <summary>'*' matches any run of characters (also across '/'), '?' one character; letter case
-    /// is ignored.</summary>
-    internal static bool MatchesWildcard(string text, string pattern)
-        => Regex.IsMatch(text,
-            "^" + Regex.Escape(pattern).Replace(@"\*", ".*").Replace(@"\?", ".") + "$",
-            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Singleline);
 
     private static readonly string[] InternalNamePrefixes =
         [".vellator-inbound-", ".pelverel-inbound-", ".vellator-copy-"];
