@@ -41,8 +41,7 @@ internal partial class Program
     private static string ResolveDurableUploadLocalPath(DurableUploadQueueEntry entry, string rootFolder)
         => global::Program.ResolveEntryPath(entry, rootFolder);
 
-    /// <summary>A folder's exclude patterns as a case-insensitive set, blanks dropped.</summary>
-    private static IReadOnlySet<string> BuildFolderExcludeSet(IEnumerable<string>? patterns)
-        => (patterns ?? []).Select(pattern => pattern.Trim()).Where(pattern => pattern.Length > 0)
-            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+    /// <summary>The scanner's built-in exclude patterns plus the folder's own ("a;b;*.tmp").</summary>
+    private static IReadOnlySet<string> BuildFolderExcludeSet(string? excludePatterns)
+        => global::Program.BuildExcludePatterns(excludePatterns ?? string.Empty);
 }
