@@ -183,6 +183,7 @@ internal static class RootedInboundMutation
     {
         var path = RelativeInboundPath.Parse(relativePath);
         var rootIdentity = CaptureRootIdentity(folderRoot);
+        RequireUnix();
         await using var stream = UnixRootedMutation.OpenExistingFile(folderRoot, path, rootIdentity);
         if (stream is null)
             return new DownloadTargetSnapshot(Path.GetFullPath(folderRoot), path.Canonical, rootIdentity, false, null);
