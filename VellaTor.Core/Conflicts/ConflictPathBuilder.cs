@@ -4,15 +4,17 @@ using System.Text.RegularExpressions;
 namespace VellaTor.Core.Conflicts;
 
 /// <summary>
-/// Names conflict copies as siblings of the file they preserve:
-/// <c>report (conflict 20261213174500).docx</c>, then <c>report (conflict 20261213174500 2).docx</c>
-/// and so on while a name is taken. The stamp is the UTC save time, one-second resolution.
+/// Names conflict copies as siblings of the file they preserve, keeping the extension so the copy
+/// still opens in its application: <c>report.conflict-20261213174500.docx</c>, then
+/// <c>report.conflict-20261213174500-2.docx</c> and so on while a name is taken. The stamp is the
+/// UTC save time, one-second resolution. The agent's built-in exclusion <c>*.conflict-*</c> keeps
+/// these copies local: they are never uploaded as new files.
 /// </summary>
 public static partial class ConflictPathBuilder
 {
     public const string StampFormat = "yyyyMMddHHmmss";
 
-    [GeneratedRegex(@"^(?<stem>.+) \(conflict (?<stamp>\d{14})(?: (?<n>[2-9]|[1-9]\d+))?\)(?<ext>\.[^.\s]+)?$", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"^(?<stem>.+)\.conflict-(?<stamp>\d{14})(?:-(?<n>[2-9]|[1-9]\d+))?(?<ext>\.[^.]+)?$", RegexOptions.CultureInvariant)]
     private static partial Regex ConflictName();
 
     public static string Build(string targetPath, string stamp, Func<string, bool> exists)
@@ -21,7 +23,7 @@ public static partial class ConflictPathBuilder
         var (stem, extension) = Split(Path.GetFileName(targetPath));
         for (var n = 1; ; n++)
         {
-            var name = n == 1 ? $"{stem} (conflict {stamp}){extension}" : $"{stem} (conflict {stamp} {n}){extension}";
+            var name = n == 1 ? $"{stem}.conflict-{stamp}{extension}" : $"{stem}.conflict-{stamp}-{n}{extension}";
             var candidate = Path.Combine(directory, name);
             if (!exists(candidate))
                 return candidate;
@@ -43,11 +45,11 @@ public static partial class ConflictPathBuilder
         return true;
     }
 
-    /// <summary>Dot-files keep their whole name as the stem: <c>.env (conflict …)</c>.</summary>
+    /// <summary>Dot-files keep their whole name as the stem: <c>.env.conflict-…</c>.</summary>
     private static (string Stem, string Extension) Split(string fileName)
     {
         var extension = Path.GetExtension(fileName);
         var stem = Path.GetFileNameWithoutExtension(fileName);
-        return stem.Length == 0 || extension.Contains(' ') ? (fileName, string.Empty) : (stem, extension);
+        return stem.Length == 0 ? (fileName, string.Empty) : (stem, extension);
     }
 }
