@@ -1,4 +1,6 @@
-namespace VellaTor.Core.Quota;
+using VellaTor.Core.Quota;
+
+namespace VellaTor.Launcher.Cross;
 
 /// <summary>
 /// The account's plan as the last <c>/me/quota</c> answer reported it, and the purchase decisions
@@ -6,7 +8,7 @@ namespace VellaTor.Core.Quota;
 /// </summary>
 /// <param name="PaymentsMode">"off", "live", or "test" for a sandbox (test-card) billing backend.</param>
 /// <param name="AvailablePlans">Plan ids the server currently sells to this account.</param>
-public sealed record PlanState(
+internal sealed record PlanState(
     string Plan,
     bool SalesLive,
     string PaymentsMode,
