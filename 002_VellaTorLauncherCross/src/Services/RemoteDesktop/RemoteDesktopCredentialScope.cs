@@ -1,10 +1,10 @@
-namespace VellaTor.Core.RemoteAccess;
+namespace VellaTor.Launcher.Cross.Services.RemoteDesktop;
 
 /// <summary>
 /// The key a stored Remote Desktop backend credential lives under: one account, one device, one
 /// backend profile, so another account on the same computer never reads it.
 /// </summary>
-public sealed record RemoteDesktopCredentialScope
+internal sealed record RemoteDesktopCredentialScope
 {
     public const string DefaultBackendProfileId = "standard_vnc.loopback";
 
@@ -20,14 +20,4 @@ public sealed record RemoteDesktopCredentialScope
         return new RemoteDesktopCredentialScope(
             $"remote-desktop/v1/{Part(accountId, nameof(accountId))}/{Part(deviceId, nameof(deviceId))}/{Part(backendProfileId, nameof(backendProfileId))}");
     }
-}
-
-/// <summary>The persisted managed Remote Desktop setup of this installation (<c>remote-desktop.json</c>).</summary>
-public sealed record RemoteDesktopBackendConfiguration
-{
-    public static readonly RemoteDesktopBackendConfiguration Default = new();
-
-    public bool Enabled { get; init; }
-    public bool CredentialStored { get; init; }
-    public string? LastReasonCode { get; init; }
 }
