@@ -10,7 +10,7 @@ namespace VellaTor.Agent;
 /// Single-connection store. Every read and write goes through _gate, and write errors go through
 /// ExecuteWrite except where a method uses the connection directly.
 /// </summary>
-internal sealed class LocalStateStore : IDisposable, IPreservedLocalStateStore
+internal sealed partial class LocalStateStore : IDisposable, IPreservedLocalStateStore
 {
     /// <summary>
     /// Marker file left beside the database when a write hit a full disk. The next open runs
