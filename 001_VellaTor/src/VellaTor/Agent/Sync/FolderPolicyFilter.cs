@@ -1,34 +1,42 @@
+using System.IO.Enumeration;
+
 namespace VellaTor.Agent.Sync;
 
 /// <summary>
-/// Applies a synced folder's exclude patterns to a relative path the way the scanner does: a
-/// pattern with '*' or '?' matches a whole segment path or a name, a plain pattern matches a
-/// name; a path is excluded when it or any folder above it matches. A pattern ending in '/'
-/// names folders only, so it never excludes a file itself.
+/// A folder's exclude patterns applied to a folder-relative path. A path is excluded when it or any ancestor
+/// matches: a plain pattern names a path segment or a leading path ("cache", "build/out"), a wildcard pattern is
+/// matched against the whole path and against each segment ("*.tmp"), and a pattern ending in '/' matches
+/// directories only. Matching ignores case.
 /// </summary>
 internal static class FolderPolicyFilter
 {
-    public static bool IsExcluded(IReadOnlySet<string> excludePatterns, string relativePath, bool isDirectory)
+    public static bool IsExcluded(IReadOnlySet<string> patterns, string relativePath, bool isDirectory)
     {
-        var segments = relativePath.Replace('\\', '/').Trim('/').Split('/', StringSplitOptions.RemoveEmptyEntries);
-        for (var depth = 1; depth <= segments.Length; depth++)
+        var segments = relativePath.Replace('\\', '/').Split('/', StringSplitOptions.RemoveEmptyEntries);
+        for (var index = 0; index < segments.Length; index++)
         {
-            var isFolder = depth < segments.Length || isDirectory;
-            var path = string.Join('/', segments.Take(depth));
-            var name = segments[depth - 1];
-            foreach (var raw in excludePatterns)
+            var segmentIsDirectory = index < segments.Length - 1 || isDirectory;
+            var prefix = string.Join('/', segments, 0, index + 1);
+            foreach (var raw in patterns)
             {
-                var folderOnly = raw.EndsWith('/');
-                if (folderOnly && !isFolder) continue;
-                var pattern = raw.TrimEnd('/');
-                if (pattern.Length == 0) continue;
+                var directoryOnly = raw.EndsWith('/');
+                var pattern = raw.Trim('/');
+                if (pattern.Length == 0 || (directoryOnly && !segmentIsDirectory))
+                {
+                    continue;
+                }
+
                 if (pattern.Contains('*') || pattern.Contains('?')
-                        ? global::Program.MatchesWildcard(path, pattern) || global::Program.MatchesWildcard(name, pattern)
-                        : string.Equals(name, pattern, StringComparison.OrdinalIgnoreCase)
-                          || string.Equals(path, pattern, StringComparison.OrdinalIgnoreCase))
+                        ? FileSystemName.MatchesSimpleExpression(pattern, prefix, ignoreCase: true)
+                          || FileSystemName.MatchesSimpleExpression(pattern, segments[index], ignoreCase: true)
+                        : string.Equals(pattern, prefix, StringComparison.OrdinalIgnoreCase)
+                          || string.Equals(pattern, segments[index], StringComparison.OrdinalIgnoreCase))
+                {
                     return true;
+                }
             }
         }
+
         return false;
     }
 }
