@@ -15,7 +15,15 @@ internal sealed record FolderListItem(
     string FolderId,
     string UserId,
     string? DisplayName,
-    DateTimeOffset CreatedAtUtc);
+    DateTimeOffset CreatedAtUtc)
+{
+    /// <summary>The relay offered the folder to this account by itself (not created or joined here).</summary>
+    public bool AutoDiscovered { get; init; }
+    /// <summary>The owner's devices have not been seen for long enough that a pickup would wait on them.</summary>
+    public bool OwnerPracticallyIdle { get; init; }
+    /// <summary>When a device last synced the folder; null when the relay does not say.</summary>
+    public DateTimeOffset? LastSeenAt { get; init; }
+}
 
 /// <summary>
 /// Response of the agent clipboard device registration, carrying the
