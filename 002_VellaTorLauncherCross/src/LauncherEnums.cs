@@ -303,13 +303,3 @@ public enum UndecryptableEventAction
     HoldForKeyStore,
     Retire,
 }
-
-/// <summary>The device family a platform icon shows.</summary>
-public enum PlatformKind
-{
-    Mac,
-    Win,
-    Linux,
-    Android,
-    Ios,
-}
