@@ -321,3 +321,26 @@ public sealed class WatcherDeliveryBarrier(Action<string, WatcherChangeTypes> re
         }
     }
 }
+
+/// <summary>A recommended notice is logged when it starts and then at most hourly while it stays recommended.</summary>
+public sealed class OccupancyNoticeThrottle
+{
+    private static readonly TimeSpan Interval = TimeSpan.FromHours(1);
+    private readonly object _gate = new();
+    private DateTimeOffset? _lastLoggedUtc;
+
+    public bool ShouldLog(bool noticeRecommended, DateTimeOffset nowUtc)
+    {
+        lock (_gate)
+        {
+            if (!noticeRecommended)
+            {
+                _lastLoggedUtc = null;
+                return false;
+            }
+            if (_lastLoggedUtc is { } last && nowUtc - last < Interval) return false;
+            _lastLoggedUtc = nowUtc;
+            return true;
+        }
+    }
+}
