@@ -40,8 +40,4 @@ internal partial class Program
 
     private static string ResolveDurableUploadLocalPath(DurableUploadQueueEntry entry, string rootFolder)
         => global::Program.ResolveEntryPath(entry, rootFolder);
-
-    /// <summary>The scanner's built-in exclude patterns plus the folder's own ("a;b;*.tmp").</summary>
-    private static IReadOnlySet<string> BuildFolderExcludeSet(string? excludePatterns)
-        => global::Program.BuildExcludePatterns(excludePatterns ?? string.Empty);
 }
