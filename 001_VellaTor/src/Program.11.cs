@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using VellaTor.Agent;
-using VellaTor.Agent.Api;
 using VellaTor.Agent.Lan;
 using VellaTor.AgentHost;
 using VellaTor.Core.Diagnostics;

@@ -10,7 +10,6 @@ using VellaTor.Agent;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.NetworkFallback;
 using VellaTor.Core.Sync;
-using VellaTor.Ipc;
 
 internal partial class Program
 {

@@ -15,8 +15,6 @@ using VellaTor.Core.Sync;
 using System.Linq;
 using VellaTor.Core.NetworkFallback;
 using VellaTor.Core.Tunnels;
-using VellaTor.Agent.ThreePath;
-using VellaTor.Agent.FileSave;
 using VellaTor.Agent.RemoteAccess;
 
 internal partial class Program
