@@ -276,7 +276,7 @@ public partial class MainWindow
     private string? _folderScopeTitleName;
     private VellaTor.Launcher.Cross.Services.TransferSnapshot? _folderTransferReadout;
     private string? _folderUpdatesOwner;
-    private long _folderUpdatesOwnerCheckedTick;
+    private long _folderUpdatesOwnerCheckedTick = long.MinValue;
     private System.Threading.Tasks.Task<bool>? _foldersOffStatement;
     private bool _forceNotSyncingBanner;
     private string? _foregroundBatchOperationId;
@@ -440,4 +440,10 @@ public partial class MainWindow
     private bool _waitingHintRemoveOldDevice;
     private string? _waitingTerminalStatusKey;
     private string? _waitingTerminalTitleKey;
+    private readonly HashSet<string> _knownLiveServerFolderIds = new(StringComparer.OrdinalIgnoreCase);
+    private IReadOnlyList<AccountDeviceInfo>? _accountRosterSnapshot;
+    private LinuxXdndDropTarget? _linuxFileDrop;
+    private string? _joinGrantRecoveryRequestId;
+    private (VellaTor.Launcher.Cross.Services.EmailVerifyOutcome mint, bool newIdentity, string requestedRelay)? _startFreshPendingMint;
+    private StartFreshFolder? _startFreshAdding;
 }
