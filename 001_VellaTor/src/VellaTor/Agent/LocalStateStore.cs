@@ -622,7 +622,7 @@ WHERE relative_path = $path COLLATE BINARY AND version = $version
         long sizeBytes,
         long lastWriteTicks,
         string? contentSample,
-        int? verifiedEpoch)
+        int? verifiedEpoch = null)
         => ExecuteWrite(command =>
         {
             // Returns true only when exactly one row matched; a changed version or hash writes
