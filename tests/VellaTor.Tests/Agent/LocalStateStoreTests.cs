@@ -61,4 +61,28 @@ public sealed class LocalStateStoreTests
             Directory.Delete(dir, true);
         }
     }
+
+    [Fact]
+    public void ScanSnapshot_GoesStaleOnAWrite_AndThenReadsThroughToTheStore()
+    {
+        var dir = Directory.CreateTempSubdirectory("localstate").FullName;
+        try
+        {
+            using var store = new LocalStateStore(Path.Combine(dir, "state.db"));
+            store.Upsert("a.txt", 1, "h1");
+            var snapshot = store.CreateScanSnapshot();
+            Assert.True(snapshot.IsCurrent(store));
+
+            store.Upsert("a.txt", 2, "h2");
+
+            Assert.False(snapshot.IsCurrent(store));
+            Assert.Equal(2, snapshot.Get("a.txt", store)!.Version);
+            Assert.Equal(1, snapshot.ReadDiagnostics.PointReads);
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(dir, true);
+        }
+    }
 }
