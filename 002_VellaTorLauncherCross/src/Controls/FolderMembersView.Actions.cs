@@ -57,7 +57,7 @@ public partial class FolderMembersView
     /// <summary>A press on the card itself (not on one of its buttons) opens the folder's details.</summary>
     private void FolderCardPointerPressed(object? sender, PointerPressedEventArgs e)
     {
-        if (IsInsideButton(e.Source) || !e.GetCurrentPoint(sender as Visual).Properties.IsLeftButtonPressed)
+        if (IsInsideButton(e.Source) || !e.GetCurrentPoint(sender as Avalonia.Visual).Properties.IsLeftButtonPressed)
             return;
         Raise(FolderDetailsRequested, sender);
     }
