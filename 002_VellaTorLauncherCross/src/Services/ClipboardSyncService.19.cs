@@ -78,7 +78,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                     EnsureTargetedClipboardSessionAsync(serverUrl, session, cancellationToken);
 
                 await EnsureSessionCurrentAsync();
-                _effectiveDeviceId = await ClipboardStorageAsync<string>(() => ResolveEffectiveClipboardDeviceId(session));
+                _effectiveDeviceId = await ClipboardStorageAsync<string>(() => ResolveSessionDeviceId(session));
                 var deviceId = DeviceId;
                 ApplyClipboardHeaders(client, session.AccessToken);
                 await EnsureAccountUserIdAsync(client, serverUrl);

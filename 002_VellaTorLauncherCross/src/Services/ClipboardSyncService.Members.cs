@@ -20,6 +20,28 @@ public sealed partial class ClipboardSyncService
         _maintenanceHttpClient.Dispose();
     }
 
+    /// <summary>The configured relay (the auth service reads it from the settings).</summary>
+    private string ServerUrl => _auth.ServerUrl;
+
+    private string SettingsDeviceId => _settings.Raw?.DeviceId ?? string.Empty;
+
+    private string ConfiguredUserId => _settings.Raw?.UserId ?? string.Empty;
+
+    private string ApiToken => _settings.Raw?.Token ?? string.Empty;
+
+    /// <summary>
+    /// The device id clipboard events carry for this install: the one resolved from the session
+    /// once registration ran, otherwise the configured one.
+    /// </summary>
+    private string DeviceId => string.IsNullOrWhiteSpace(_effectiveDeviceId) ? SettingsDeviceId : _effectiveDeviceId;
+
+    /// <summary>The folder id of the active folder (for diagnostics); empty when none is configured there.</summary>
+    private string ActiveFolderId =>
+        _settings.Raw?.Folders?.FirstOrDefault(folder =>
+            string.Equals(folder.LocalPath, _auth.ActiveFolderPath, StringComparison.OrdinalIgnoreCase))?.FolderId ?? string.Empty;
+
+    private string ResolveEffectiveDeviceId(AgentAuthSessionFile? session) => ResolveSessionDeviceId(session);
+
     internal sealed partial record ClipboardCaptureWitness
     {
         // Backing fields of the explicit BorrowedData/IsolatedText properties, seeded from the
