@@ -55,7 +55,7 @@ public static class Contacts
                 var folderOverviews = s.Folders.Values.Where(f => f.Members.ContainsKey(me)).Select(f => new
                 {
                     folderId = f.Id, displayName = f.Name, ownerUserId = f.OwnerUserId, ownerDisplayName = s.EnsureUser(f.OwnerUserId).Name,
-                    myRole = f.Members[me].Role, membershipStatus = "active", isOwner = f.OwnerUserId == me,
+                    myRole = f.Members[me].Role, membershipStatus = f.Members[me].Pending ? "pending" : "active", isOwner = f.OwnerUserId == me,
                     enabledOwnDeviceCount = s.Devices.Values.Count(d => d.UserId == me && !d.Revoked),
                 }).ToList();
                 var contactFolderAccesses = people.SelectMany(c => c.Shared.Select(f => new

@@ -363,8 +363,8 @@ public static class Files
             }
         });
 
-        // Change feed: records published after cursor `since`, oldest first. A cursor from beyond the
-        // feed's end (a relay restart forgot it) answers isReset so the client re-lists.
+        // Change feed: records published after cursor `since` (and after the folder's last reset), oldest first.
+        // A cursor from beyond the feed's end (a relay restart forgot it) answers isReset so the client re-lists.
         app.MapGet("/changes", (long? since, int? limit, HttpContext ctx) =>
         {
             if (!s.TryFolder(ctx, null, false, out _, out var folder, out var fail)) return fail;
@@ -372,8 +372,9 @@ public static class Files
             {
                 var from = since ?? 0;
                 var latest = s.LatestCursor(folder.Id);
-                var reset = from > s.Changes.Count;
-                var page = s.Changes.Where(c => c.Cursor > (reset ? 0 : from) && c.Record.FolderId == folder.Id).Take(Math.Clamp(limit ?? 500, 1, 5000)).ToList();
+                // A cursor from before the owner reset the folder also re-lists.
+                var reset = from > s.Changes.Count || (from > 0 && from <= folder.ResetAtCursor);
+                var page = s.Changes.Where(c => c.Cursor > Math.Max(reset ? 0 : from, folder.ResetAtCursor) && c.Record.FolderId == folder.Id).Take(Math.Clamp(limit ?? 500, 1, 5000)).ToList();
                 var cursor = page.Count > 0 ? page[^1].Cursor : reset ? 0 : Math.Max(from, latest);
                 return Results.Ok(new { changes = page.Select(c => c.Record).ToList(), cursor, hasMore = latest > cursor, isReset = reset });
             }
@@ -388,9 +389,11 @@ public static class Files
             {
                 var next = s.NextChange();
                 long latest;
-                lock (s.Gate) latest = s.LatestCursor(folder.Id);
+                bool changed;
+                // A cursor from before the owner reset the folder counts as changed (the client re-lists).
+                lock (s.Gate) changed = (latest = s.LatestCursor(folder.Id)) > (since ?? 0) || (since > 0 && since <= folder.ResetAtCursor);
                 var left = deadline - DateTimeOffset.UtcNow;
-                if (latest > (since ?? 0) || left <= TimeSpan.Zero) return Results.Ok(new { changed = latest > (since ?? 0), cursor = latest });
+                if (changed || left <= TimeSpan.Zero) return Results.Ok(new { changed, cursor = latest });
                 try { await next.WaitAsync(left, ctx.RequestAborted); }
                 catch (TimeoutException) { }
                 catch (OperationCanceledException) { return Results.Empty; } // the caller hung up

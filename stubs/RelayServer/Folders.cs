@@ -1,5 +1,6 @@
 // Stand-in for the remote relay server, which is not part of this product: folders, their
-// members, the E2E policy and the file-event log.
+// members (pending until accepted), device subscriptions and scope, deletion impact, reset,
+// the E2E policy and the file-event log.
 namespace RelayServer;
 
 public static class Folders
@@ -41,26 +42,36 @@ public static class Folders
     public record FileEventRequest(string? Path, string? Type, DateTimeOffset? OccurredAt);
     public record EnabledRequest(bool Enabled);
     public record ApplyProfileRequest(string? SourceDeviceId);
+    public record ScopeRequest(string? Scope);
 
-    /// <summary>The folders a device has switched on (caller holds the lock).</summary>
-    static List<Folder> EnabledFolders(RelayState s, string deviceId) =>
-        s.Subscriptions.Where(x => x.Key.DeviceId == deviceId && x.Value && s.Folders.ContainsKey(x.Key.FolderId))
-            .Select(x => s.Folders[x.Key.FolderId]).OrderBy(f => f.Name).ToList();
+    /// <summary>The folders a device syncs (caller holds the lock).</summary>
+    static List<Folder> EnabledFolders(RelayState s, Device device) =>
+        s.Folders.Values.Where(f => s.Syncs(f, device)).OrderBy(f => f.Name).ToList();
 
-    /// <summary>What deleting the folder for everyone would affect (caller holds the lock).</summary>
-    static object Impact(RelayState s, Folder f)
+    /// <summary>Upload sessions still running into the folder (caller holds the lock).</summary>
+    static List<UploadSession> OpenUploads(RelayState s, Folder f) =>
+        s.UploadSessions.Values.Where(u => u.FolderId == f.Id && u.State == "open").ToList();
+
+    /// <summary>What deleting the folder for everyone would affect, stamped with a revision that changes
+    /// whenever any count does; <c>refusalCode</c> says why this caller may not delete it (caller holds the lock).</summary>
+    static Dictionary<string, object?> Impact(RelayState s, Folder f, Principal p)
     {
         var external = f.Members.Keys.Where(id => id != f.OwnerUserId).ToList();
-        return new
+        var transfers = OpenUploads(s, f).Count;
+        var impact = new Dictionary<string, object?>
         {
-            folderId = f.Id, displayName = f.Name, activeExternalAccountCount = external.Count,
-            externalPeople = external.Select(id => s.EnsureUser(id)).Select(u => u.Name.Length > 0 ? u.Name : u.Email ?? u.Id).ToList(),
-            externalDeviceCount = s.Devices.Values.Count(d => !d.Revoked && external.Contains(d.UserId)),
-            ownerDeviceCount = s.Devices.Values.Count(d => !d.Revoked && d.UserId == f.OwnerUserId),
-            pendingInvitationCount = s.Invites.Values.Count(i => i.FolderId == f.Id && i.ConsumedAtUtc is null && i.ExpiresAtUtc > DateTimeOffset.UtcNow),
-            liveShareLinkCount = 0, activeTransferCount = 0, willCancelTransfers = false,
-            canRemoveEmptyStray = IsEmptyStray(f),
+            ["folderId"] = f.Id, ["displayName"] = f.Name, ["activeExternalAccountCount"] = external.Count,
+            ["externalPeople"] = external.Select(id => s.EnsureUser(id)).Select(u => u.Name.Length > 0 ? u.Name : u.Email ?? u.Id).ToList(),
+            ["externalDeviceCount"] = s.Devices.Values.Count(d => !d.Revoked && external.Contains(d.UserId)),
+            ["ownerDeviceCount"] = s.Devices.Values.Count(d => !d.Revoked && d.UserId == f.OwnerUserId),
+            ["pendingInvitationCount"] = s.Invites.Values.Count(i => i.FolderId == f.Id && i.ConsumedAtUtc is null && i.ExpiresAtUtc > DateTimeOffset.UtcNow),
+            ["liveShareLinkCount"] = 0, ["activeTransferCount"] = transfers, ["willCancelTransfers"] = transfers > 0,
+            ["canRemoveEmptyStray"] = IsEmptyStray(f),
+            ["refusalCode"] = p.Bootstrap || f.OwnerUserId == p.UserId ? null : "owner_only",
         };
+        impact["impactRevision"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+            System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(impact)))[..16].ToLowerInvariant();
+        return impact;
     }
 
     /// <summary>Nobody but the owner uses it and it holds no live files.</summary>
@@ -115,15 +126,16 @@ public static class Folders
             return Results.Ok(new { folderId = folder.Id, displayName = name });
         });
 
+        // Any member reads the impact; only the owner's answer comes without a refusal code.
         app.MapGet("/folders/{id}/deletion-impact", (string id, HttpContext ctx) =>
         {
             if (!s.TryFolder(ctx, id, false, out var p, out var folder, out var fail)) return fail;
-            if (!p.Bootstrap && folder.OwnerUserId != p.UserId) return Auth.Error(403, "owner_only", "Only the owner deletes the folder.");
-            lock (s.Gate) return Results.Ok(Impact(s, folder));
+            lock (s.Gate) return Results.Ok(Impact(s, folder, p));
         });
 
         // The owner deletes the folder for everyone; ?emptyStrayOnly=true only removes one nobody else uses and that holds no files.
-        app.MapDelete("/folders/{id}", (string id, bool? emptyStrayOnly, HttpContext ctx) =>
+        // ?impactRevision= must still match the impact the owner confirmed; running uploads are only cut with ?cancelTransfers=true.
+        app.MapDelete("/folders/{id}", (string id, bool? emptyStrayOnly, string? impactRevision, bool? cancelTransfers, HttpContext ctx) =>
         {
             if (!s.TryFolder(ctx, id, true, out var p, out var folder, out var fail)) return fail;
             if (!p.Bootstrap && folder.OwnerUserId != p.UserId) return Auth.Error(403, "owner_only", "Only the owner deletes the folder.");
@@ -131,10 +143,56 @@ public static class Folders
             {
                 if (emptyStrayOnly == true && !IsEmptyStray(folder))
                     return Auth.Error(409, "folder_not_empty", "The folder is shared or holds files.");
+                if (impactRevision is not null && !string.Equals(impactRevision, (string?)Impact(s, folder, p)["impactRevision"], StringComparison.Ordinal))
+                    return Auth.Error(409, "impact_changed", "What the deletion affects changed; review it again.");
+                var uploads = OpenUploads(s, folder);
+                if (uploads.Count > 0 && emptyStrayOnly != true && cancelTransfers != true)
+                    return Auth.Error(409, "active_transfers", "Transfers into the folder are still running.");
+                foreach (var upload in uploads) upload.State = "aborted";
                 s.Folders.Remove(folder.Id);
                 foreach (var key in s.Subscriptions.Keys.Where(k => k.FolderId == folder.Id).ToList()) s.Subscriptions.Remove(key);
                 s.SignalChange();
-                return Results.Ok(new { folderId = folder.Id, deleted = true });
+                return Results.Ok(new { folderId = folder.Id, deleted = true, cancelledTransferCount = uploads.Count });
+            }
+        });
+
+        // The owner wipes the folder's sync state on the relay for everyone (file heads, change feed, cursors,
+        // acks, running uploads); devices keep their files and publish them again.
+        app.MapPost("/folders/{id}/reset", (string id, HttpContext ctx) =>
+        {
+            if (!s.TryFolder(ctx, id, true, out var p, out var folder, out var fail)) return fail;
+            if (!p.Bootstrap && folder.OwnerUserId != p.UserId) return Auth.Error(403, "owner_only", "Only the owner resets the folder.");
+            lock (s.Gate)
+            {
+                foreach (var fileId in folder.Files.Keys) foreach (var ack in s.Acks.Keys.Where(k => k.FileId == fileId).ToList()) s.Acks.Remove(ack);
+                foreach (var cursor in s.Cursors.Keys.Where(k => k.FolderId == folder.Id).ToList()) s.Cursors.Remove(cursor);
+                foreach (var upload in OpenUploads(s, folder)) upload.State = "aborted";
+                var removed = folder.Files.Count;
+                folder.Files.Clear();
+                folder.RenameHints.Clear();
+                folder.ResetAtCursor = s.Changes.Count;
+                s.SignalChange();
+                return Results.Ok(new { folderId = folder.Id, reset = true, removedFileCount = removed, resetAtCursor = folder.ResetAtCursor });
+            }
+        });
+
+        // "all": every device of the caller's account syncs the folder; "selected": only the devices switched on
+        // (the devices that synced under "all" stay on until switched off).
+        app.MapPut("/folders/{id}/scope", (string id, ScopeRequest r, HttpContext ctx) =>
+        {
+            if (!s.TryFolder(ctx, id, false, out var p, out var folder, out var fail)) return fail;
+            if (r.Scope is not ("all" or "selected")) return Auth.Error(400, "invalid_scope", "The scope is \"all\" or \"selected\".");
+            if (p.UserId is null) return Auth.Error(400, "account_required");
+            lock (s.Gate)
+            {
+                var member = folder.Members[p.UserId];
+                var devices = s.Devices.Values.Where(d => d.UserId == p.UserId && !d.Revoked).ToList();
+                if (member.Scope == "all" && r.Scope == "selected")
+                    foreach (var d in devices) s.Subscriptions[(folder.Id, d.Id)] = true;
+                if (member.Scope != r.Scope)
+                    foreach (var d in devices) d.FoldersChangedAtUtc = DateTimeOffset.UtcNow;
+                member.Scope = r.Scope;
+                return Results.Ok(new { folderId = folder.Id, scope = member.Scope });
             }
         });
 
@@ -145,8 +203,11 @@ public static class Folders
             lock (s.Gate)
                 return Results.Ok(new
                 {
-                    subscriptions = s.Subscriptions.Where(x => s.Devices.TryGetValue(x.Key.DeviceId, out var d) && d.UserId == p.UserId && s.Folders.ContainsKey(x.Key.FolderId))
-                        .Select(x => new { folderId = x.Key.FolderId, deviceId = x.Key.DeviceId, enabled = x.Value }).ToList(),
+                    subscriptions = s.Folders.Values.Where(f => f.Members.ContainsKey(p.UserId!))
+                        .SelectMany(f => s.Devices.Values.Where(d => d.UserId == p.UserId && !d.Revoked
+                                && (f.Members[p.UserId!].Scope == "all" || s.Subscriptions.ContainsKey((f.Id, d.Id))))
+                            .Select(d => new { folderId = f.Id, deviceId = d.Id, deviceName = d.Name, enabled = s.Syncs(f, d) }))
+                        .ToList(),
                 });
         });
 
@@ -158,7 +219,8 @@ public static class Folders
                 if (!s.Devices.TryGetValue(deviceId, out var device) || device.Revoked || (!p.Bootstrap && device.UserId != p.UserId))
                     return Auth.Error(404, "device_not_found");
                 s.Subscriptions[(folder.Id, deviceId)] = r.Enabled;
-                return Results.Ok(new { folderId = folder.Id, deviceId, enabled = r.Enabled });
+                device.FoldersChangedAtUtc = DateTimeOffset.UtcNow;
+                return Results.Ok(new { folderId = folder.Id, deviceId, enabled = s.Syncs(folder, device) });
             }
         });
 
@@ -170,11 +232,11 @@ public static class Folders
                 return Results.Ok(new
                 {
                     profiles = s.Devices.Values.Where(d => d.UserId == p.UserId && !d.Revoked && d.Id != p.DeviceId)
-                        .Select(d => (Device: d, Folders: EnabledFolders(s, d.Id))).Where(x => x.Folders.Count > 0)
+                        .Select(d => (Device: d, Folders: EnabledFolders(s, d))).Where(x => x.Folders.Count > 0)
                         .Select(x => new
                         {
                             deviceId = x.Device.Id, deviceName = x.Device.Name, platform = x.Device.Platform, lastSeenAtUtc = x.Device.LastSeenAtUtc,
-                            enabledFolderCount = x.Folders.Count, folders = x.Folders.Select(f => new { folderId = f.Id, displayName = f.Name }).ToList(),
+                            enabledFolderCount = x.Folders.Count, updatedAtUtc = x.Device.FoldersChangedAtUtc ?? x.Device.RegisteredAtUtc, folders = x.Folders.Select(f => new { folderId = f.Id, displayName = f.Name }).ToList(),
                         }).ToList(),
                 });
         });
@@ -188,9 +250,10 @@ public static class Folders
                 if (p.DeviceId is null || r.SourceDeviceId is null || !s.Devices.TryGetValue(r.SourceDeviceId, out var source)
                     || source.UserId != p.UserId || source.Revoked)
                     return Auth.Error(404, "source_device_not_found");
-                var folders = EnabledFolders(s, source.Id).Where(f => f.Members.ContainsKey(p.UserId!)).ToList();
+                var folders = EnabledFolders(s, source).Where(f => f.Members.ContainsKey(p.UserId!)).ToList();
                 if (folders.Count == 0) return Auth.Error(409, "source_has_no_folders", "That device syncs no folders.");
                 foreach (var f in folders) s.Subscriptions[(f.Id, p.DeviceId)] = true;
+                if (s.Devices.TryGetValue(p.DeviceId, out var target)) target.FoldersChangedAtUtc = DateTimeOffset.UtcNow;
                 return Results.Ok(new { sourceDeviceId = source.Id, enabledFolderCount = folders.Count });
             }
         });
@@ -208,11 +271,25 @@ public static class Folders
                     {
                         id = folder.Id + ":" + m.UserId, folderId = folder.Id, userId = m.UserId, role = m.Role,
                         invitedByUserId = m.InvitedByUserId, joinedAtUtc = m.JoinedAtUtc.ToString("O"),
-                        userDisplayName = user.Name.Length > 0 ? user.Name : user.Email ?? user.Id, status = "active",
+                        userDisplayName = user.Name.Length > 0 ? user.Name : user.Email ?? user.Id, status = m.Pending ? "pending" : "active",
                         lastSeenAtUtc = lastSeen?.ToString("O"), email = user.Email,
                     };
                 }).ToList();
                 return Results.Ok(new { members });
+            }
+        });
+
+        // The account accepts its membership (pending since it joined through an invite): the answer names its role.
+        app.MapPost("/folders/{id}/members/{userId}/accept", (string id, string userId, HttpContext ctx) =>
+        {
+            if (!s.TryFolder(ctx, id, false, out var p, out var folder, out var fail)) return fail;
+            if (!p.Bootstrap && p.UserId != userId) return Auth.Error(403, "not_this_account", "Only the member accepts their own membership.");
+            lock (s.Gate)
+            {
+                if (!folder.Members.TryGetValue(userId, out var member)) return Auth.Error(404, "member_not_found");
+                var alreadyActive = !member.Pending;
+                member.Pending = false;
+                return Results.Ok(new { status = "active", folderId = folder.Id, userId, role = member.Role, alreadyActive });
             }
         });
 

@@ -1,6 +1,7 @@
 // Stand-in for the remote relay server, which is not part of this product: folder invites.
 // The owner creates an invite (optionally e-mailed: the link goes to the console), may attach the
-// sealed folder key later, and whoever holds the link's secret joins the folder with one device.
+// sealed folder key later; anyone may preview it by id, and whoever holds the link's secret joins
+// the folder with one device (a pending membership the account then accepts).
 using System.Security.Cryptography;
 using System.Text;
 
@@ -15,6 +16,9 @@ public sealed class Invite
     public required string Role { get; init; }
     public DateTimeOffset ExpiresAtUtc { get; init; }
     public string? Email { get; init; }
+    /// <summary>"folder" (join the folder) or "account" (link a device to the inviter's account).</summary>
+    public string Scope { get; init; } = "folder";
+    public string? CreatedByDeviceName { get; init; }
     public string? Ciphertext { get; set; }
     public string? Nonce { get; set; }
     public DateTimeOffset? ConsumedAtUtc { get; set; }
@@ -57,7 +61,7 @@ public static class Invites
                 {
                     InviteId = RelayState.NewId(), SecretHash = Hash(secret), FolderId = folder.Id, CreatedByUserId = p.UserId ?? folder.OwnerUserId,
                     Role = role, ExpiresAtUtc = DateTimeOffset.UtcNow.AddMinutes(Math.Clamp(r.ExpiresInMinutes, 5, 60 * 24 * 30)),
-                    Email = r.Email, Ciphertext = r.E2eFolderKeyCiphertext, Nonce = r.E2eFolderKeyNonce,
+                    Email = r.Email, Scope = r.Scope ?? "folder", CreatedByDeviceName = r.CreatedByDeviceName, Ciphertext = r.E2eFolderKeyCiphertext, Nonce = r.E2eFolderKeyNonce,
                 };
                 s.Invites[invite.InviteId] = invite;
                 var joinUrl = $"vellator://invite?id={invite.InviteId}&secret={secret}";
@@ -93,7 +97,20 @@ public static class Invites
             }
         });
 
-        // Joins the folder: the signed-in account when a Bearer is sent, else a new guest account; the
+        // What an invite opens, read by id before the secret is spent; a used or expired invite answers its refusal.
+        app.MapGet("/api/invites/{id}/preview", (string id) =>
+        {
+            lock (s.Gate)
+            {
+                if (!s.Invites.TryGetValue(id, out var invite)) return Auth.Error(404, "invite_not_found", "This invite link is not valid.");
+                if (invite.ExpiresAtUtc <= DateTimeOffset.UtcNow) return Auth.Error(410, "invite_expired", "This invite expired.");
+                if (invite.ConsumedAtUtc is not null) return Auth.Error(409, "invite_consumed", "This invite was already used.");
+                if (!s.Folders.TryGetValue(invite.FolderId, out var folder)) return Auth.Error(410, "folder_gone", "The folder no longer exists.");
+                return Results.Ok(new { inviteId = id, scope = invite.Scope, folderDisplayName = folder.Name, createdByDeviceName = invite.CreatedByDeviceName });
+            }
+        });
+
+        // Joins the folder (the membership stays pending until the account accepts it): the signed-in account when a Bearer is sent, else a new guest account; the
         // joining device gets its own session either way.
         app.MapPost("/api/invites/{id}/consume", (string id, ConsumeRequest r, HttpContext ctx) =>
         {
@@ -109,7 +126,7 @@ public static class Invites
                 var folder = s.Folders[invite.FolderId];
                 var user = s.EnsureUser(userId ?? "u_" + RelayState.NewId()[..12]);
                 var already = folder.Members.ContainsKey(user.Id);
-                if (!already) folder.Members[user.Id] = new Member(user.Id, invite.Role, invite.CreatedByUserId, DateTimeOffset.UtcNow);
+                if (!already) folder.Members[user.Id] = new Member(user.Id, invite.Role, invite.CreatedByUserId, DateTimeOffset.UtcNow) { Pending = true };
                 var device = s.UpsertDevice(string.IsNullOrWhiteSpace(r.DeviceId) ? RelayState.NewId() : r.DeviceId.Trim(), user.Id, r.DeviceName, r.Platform, isAgent: false);
                 if (!string.IsNullOrWhiteSpace(r.E2ePublicKey)) device.E2ePublicKey = r.E2ePublicKey;
                 invite.ConsumedAtUtc = DateTimeOffset.UtcNow;
@@ -125,7 +142,7 @@ public static class Invites
                         accessToken = t.Access, accessTokenExpiresAtUtc = t.AccessExp, refreshToken = t.Refresh, refreshTokenExpiresAtUtc = t.RefreshExp,
                     },
                     e2eFolderKeyCiphertext = invite.Ciphertext, e2eFolderKeyNonce = invite.Nonce,
-                    membershipStatus = already ? "already_active" : "active",
+                    membershipStatus = folder.Members[user.Id].Pending ? "pending" : "already_active",
                 });
             }
         });

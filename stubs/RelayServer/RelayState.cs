@@ -34,11 +34,19 @@ public sealed class Device
     public bool KeyStoreBlocked { get; set; }
     public DateTimeOffset RegisteredAtUtc { get; init; } = DateTimeOffset.UtcNow;
     public DateTimeOffset LastSeenAtUtc { get; set; } = DateTimeOffset.UtcNow;
+    /// <summary>When the set of folders this device syncs last changed.</summary>
+    public DateTimeOffset? FoldersChangedAtUtc { get; set; }
 }
 
 public sealed record Session(string UserId, string DeviceId, DateTimeOffset ExpiresAtUtc);
 
-public sealed record Member(string UserId, string Role, string InvitedByUserId, DateTimeOffset JoinedAtUtc);
+public sealed record Member(string UserId, string Role, string InvitedByUserId, DateTimeOffset JoinedAtUtc)
+{
+    /// <summary>Joined through an invite but not yet accepted by the account.</summary>
+    public bool Pending { get; set; }
+    /// <summary>"all": every device of the member's account syncs the folder; "selected": only the enabled ones.</summary>
+    public string Scope { get; set; } = "selected";
+}
 
 public sealed record FileEvent(string DeviceId, string DeviceName, string UserId, string RelativePath, string Type, DateTimeOffset AtUtc);
 
@@ -56,6 +64,8 @@ public sealed class Folder
     /// <summary>Current head of each file lineage, by id.</summary>
     public Dictionary<string, FileRecord> Files { get; } = new(StringComparer.Ordinal);
     public HashSet<(string Old, string New)> RenameHints { get; } = [];
+    /// <summary>The change-feed position when the owner last reset the folder; older rows no longer count.</summary>
+    public long ResetAtCursor { get; set; }
 }
 
 /// <summary>The relay's file record, in the shape the agent reads (its ServerFileRecord).</summary>
@@ -227,8 +237,9 @@ public sealed class RelayState
         previous.TrySetResult();
     }
 
+    /// <summary>The folder's newest change-feed position since its last reset (0: none).</summary>
     public long LatestCursor(string folderId) =>
-        Changes.LastOrDefault(c => c.Record.FolderId == folderId)?.Cursor ?? 0;
+        Changes.LastOrDefault(c => c.Record.FolderId == folderId && c.Cursor > (Folders.GetValueOrDefault(folderId)?.ResetAtCursor ?? 0))?.Cursor ?? 0;
 
     /// <summary>Completes at the next published file change, clipboard event or opened tunnel.</summary>
     public Task NextChange() { lock (Gate) return _changed.Task; }
@@ -240,4 +251,9 @@ public sealed class RelayState
     /// <summary>Bytes the user keeps on the relay: live heads they uploaded.</summary>
     public long StagedBytes(string userId) =>
         Folders.Values.SelectMany(f => f.Files.Values).Where(f => !f.IsDeleted && f.ActedBy == userId).Sum(f => f.Size);
+
+    /// <summary>Whether the device syncs the folder: its account keeps the folder on every device, or this one is switched on.</summary>
+    public bool Syncs(Folder folder, Device device) =>
+        !device.Revoked && folder.Members.TryGetValue(device.UserId, out var m)
+        && (m.Scope == "all" || Subscriptions.GetValueOrDefault((folder.Id, device.Id)));
 }

@@ -134,6 +134,10 @@ public static class Remote
             lock (s.Gate)
             {
                 if (!s.Jobs.TryGetValue(requestId, out var job) || job.RequesterUserId != p.UserId) return Auth.Error(404, "browse_request_not_found");
+                var fileReady = job.TotalBytes is { } total && job.ReceivedBytes == total;
+                // A fetch is done once all its file bytes are in, even before the agent posts a result.
+                if (job.Result is null && fileReady)
+                    return Results.Ok(new { requestId, status = "done", ok = true, fileReady, fileName = job.FileName, sizeBytes = job.TotalBytes });
                 if (job.Result is not { } result)
                     return job.ExpiresAtUtc <= DateTimeOffset.UtcNow
                         ? Results.Ok(new { requestId, status = "done", ok = false, error = "The server agent did not answer in time." })
@@ -141,7 +145,7 @@ public static class Remote
                 var answer = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(result.GetRawText())!;
                 answer["requestId"] = JsonSerializer.SerializeToElement(requestId);
                 answer["status"] = JsonSerializer.SerializeToElement("done");
-                answer["fileReady"] = JsonSerializer.SerializeToElement(job.TotalBytes is { } total && job.ReceivedBytes == total);
+                answer["fileReady"] = JsonSerializer.SerializeToElement(fileReady);
                 return Results.Ok(answer);
             }
         });

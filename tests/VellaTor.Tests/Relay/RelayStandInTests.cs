@@ -91,6 +91,27 @@ public sealed class RelayStandInTests
         Assert.Equal(6, report.BytesFromWebSocket);
     }
 
+    [Fact]
+    public async Task Launcher_delete_for_everyone_is_refused_under_a_stale_impact_revision()
+    {
+        var (relay, url) = await StartRelayAsync();
+        await using var _ = relay;
+        using var http = new HttpClient();
+        var token = await RegisterAsync(http, url, "laptop");
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        var folder = await (await http.PostAsJsonAsync(url + "/folders", new { name = "Docs" })).Content.ReadFromJsonAsync<CreatedFolder>();
+        var client = new FolderSubscriptionClient(url);
+
+        var (_, before) = await client.GetDeletionImpactAsync(token, folder!.FolderId, TimeSpan.FromSeconds(10));
+        (await http.PostAsJsonAsync(url + "/api/invites/create-v3", new { folderId = folder.FolderId, expiresInMinutes = 60 })).EnsureSuccessStatusCode();
+        var (_, after) = await client.GetDeletionImpactAsync(token, folder.FolderId, TimeSpan.FromSeconds(10));
+
+        Assert.Equal((0, 1, true), (before!.PendingInvitationCount, after!.PendingInvitationCount, after.CanDelete));
+        Assert.Equal(SubscriptionOutcome.Conflict, await client.DeleteFolderForEveryoneAsync(token, folder.FolderId, before.ImpactRevision!, TimeSpan.FromSeconds(10), false));
+        Assert.Equal(SubscriptionOutcome.Ok, await client.DeleteFolderForEveryoneAsync(token, folder.FolderId, after.ImpactRevision!, TimeSpan.FromSeconds(10), false));
+        Assert.Equal(SubscriptionOutcome.NotFound, (await client.GetDeletionImpactAsync(token, folder.FolderId, TimeSpan.FromSeconds(10))).Outcome);
+    }
+
     private sealed record TunnelOffer(string TunnelId, string FromDeviceId);
     private sealed record CreatedFolder(string FolderId);
     private sealed record Registration(string AccessToken);
