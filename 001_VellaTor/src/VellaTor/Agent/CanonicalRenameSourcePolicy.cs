@@ -55,7 +55,7 @@ internal static class CanonicalRenameSourcePolicy
                 && record.Operation == 0
                 && string.IsNullOrWhiteSpace(record.RenamedToRelativePath))
             .ToArray();
-        return new SyncBatch(replay, HasMore: true, currentCursor, 0, IsReset: false);
+        return new SyncBatch(replay, UsedCursorApi: true, currentCursor, ResetEpoch: 0, HasMoreCursorPages: true);
     }
 
     internal static string? FindBlockingVariant(
