@@ -1,4 +1,6 @@
+using System.Collections.Concurrent;
 using System.Globalization;
+using System.Text.Json;
 
 namespace VellaTor.Core.Transfers;
 
@@ -35,6 +37,57 @@ public static class RelayTransferLimits
         long max = EffectiveMaxUploadBytes;
         return max == long.MaxValue ? max : Math.Max(0, max - E2eEnvelopeOverheadBytes);
     }
+
+    /// <summary>How long a learned relay limit holds before one refused file may be offered again as a probe.</summary>
+    private static readonly TimeSpan ProbeInterval = TimeSpan.FromMinutes(30);
+
+    private readonly record struct LearnedLimit(long MaxUploadBytes, DateTimeOffset ProbeArmedAt);
+
+    /// <summary>Per-upload ceilings relays stated (max_upload_size_exceeded), by relay.</summary>
+    private static readonly ConcurrentDictionary<string, LearnedLimit> Learned = new();
+
+    private static string RelayKey(string? relayBaseUrl)
+        => string.IsNullOrWhiteSpace(relayBaseUrl) ? string.Empty : relayBaseUrl.Trim().TrimEnd('/').ToLowerInvariant();
+
+    /// <summary>Remembers the positive <c>maxUploadBytes</c> a relay stated in <paramref name="body"/>.</summary>
+    public static void LearnFromRelayResponse(string body, string serverUrl)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(body);
+            if (document.RootElement.ValueKind == JsonValueKind.Object
+                && document.RootElement.TryGetProperty("maxUploadBytes", out var max)
+                && max.ValueKind == JsonValueKind.Number
+                && max.TryGetInt64(out long limit)
+                && limit > 0)
+            {
+                Learned[RelayKey(serverUrl)] = new LearnedLimit(limit, DateTimeOffset.UtcNow);
+            }
+        }
+        catch (JsonException)
+        {
+        }
+    }
+
+    /// <summary>The ceiling the relay stated for itself; unlimited while none was learned.</summary>
+    public static long MaxUploadBytesFor(string serverUrl)
+        => Learned.TryGetValue(RelayKey(serverUrl), out var learned) ? learned.MaxUploadBytes : long.MaxValue;
+
+    /// <summary>True once a learned limit has stood a probe interval untested, so a refused file may be retried.</summary>
+    public static bool ProbeDue(string serverUrl)
+        => Learned.TryGetValue(RelayKey(serverUrl), out var learned)
+           && DateTimeOffset.UtcNow - learned.ProbeArmedAt >= ProbeInterval;
+
+    /// <summary>A probe was staked: the next one is due a full interval from now.</summary>
+    public static void RearmProbe(string? relayBaseUrl)
+    {
+        string key = RelayKey(relayBaseUrl);
+        if (Learned.TryGetValue(key, out var learned))
+            Learned.TryUpdate(key, learned with { ProbeArmedAt = DateTimeOffset.UtcNow }, learned);
+    }
+
+    /// <summary>The relay carried a file over its learned limit: the limit no longer holds.</summary>
+    public static void ForgetLearned(string? relayBaseUrl) => Learned.TryRemove(RelayKey(relayBaseUrl), out _);
 
     public static void NoteRelay(string? apiBase)
         => Volatile.Write(ref _currentRelay, string.IsNullOrWhiteSpace(apiBase) ? null : apiBase.Trim().TrimEnd('/'));
