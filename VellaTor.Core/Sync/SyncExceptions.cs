@@ -15,7 +15,7 @@ public sealed class DeviceUploadBootstrapBusyException(IOException inner)
 public sealed class DeviceUploadBootstrapPeersException(string message) : Exception(message);
 
 /// <summary>The upload ledger's identity files disagree.</summary>
-public sealed class DeviceUploadLedgerInconsistentException(string message) : Exception(message);
+public sealed class DeviceUploadLedgerInconsistentException(string message) : IOException(message);
 
 /// <summary>The upload ledger has not been bootstrapped yet.</summary>
 public sealed class DeviceUploadLedgerNotBootstrappedException()
