@@ -13,4 +13,6 @@ internal enum UploadIdentityEvidence
     Unknown,
     ScopeMismatch,
     Unavailable,
+    NoDispatch,
+    Dispatched,
 }
