@@ -9,29 +9,25 @@ namespace VellaTor.Agent;
 internal sealed class RenameIntentCoordinator
 {
     private readonly object _gate = new();
-    private readonly HashSet<string> _observed = new(StringComparer.Ordinal);
     private readonly Dictionary<string, (int Version, string Hash)> _committed = new(StringComparer.Ordinal);
     private readonly Dictionary<string, Task> _hintsInFlight = new(StringComparer.Ordinal);
     private readonly LinkedList<string> _absentSources = new();
 
-    /// <summary>A path that exists locally is a rename candidate and no longer an absent source.</summary>
+    /// <summary>A path that exists locally again is no longer an absent source.</summary>
     internal void ObservePath(string relativePath)
     {
         lock (_gate)
-        {
-            _observed.Add(relativePath);
             _absentSources.Remove(relativePath);
-        }
     }
 
-    /// <summary>The committed version and hash become the source a later rename of this path announces.</summary>
+    /// <summary>The committed version and hash are what a rename of this path must announce to carry its absence.</summary>
     internal void RememberCommittedUploadedFile(string relativePath, int version, string contentHash, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         lock (_gate)
         {
-            _observed.Add(relativePath);
             _committed[relativePath] = (version, contentHash);
+            _absentSources.Remove(relativePath);
         }
     }
 
@@ -58,7 +54,7 @@ internal sealed class RenameIntentCoordinator
 
     /// <summary>
     /// The hint holds both paths while it runs. A success response records the source as absent by
-    /// rename and moves its committed identity to the new path.
+    /// rename, unless a different version was committed at the source since the intent was made.
     /// </summary>
     internal Task<HttpResponseMessage> StartHintPublication(RenameIntent intent, Func<Task<HttpResponseMessage>> start)
     {
@@ -85,10 +81,9 @@ internal sealed class RenameIntentCoordinator
                 {
                     _hintsInFlight.Remove(intent.OldPath);
                     _hintsInFlight.Remove(intent.NewPath);
-                    if (accepted)
+                    if (accepted && (!_committed.TryGetValue(intent.OldPath, out var source)
+                        || (source.Version == intent.SourceVersion && source.Hash == intent.SourceHash)))
                     {
-                        _observed.Remove(intent.OldPath);
-                        _observed.Add(intent.NewPath);
                         _committed.Remove(intent.OldPath);
                         _committed[intent.NewPath] = (intent.SourceVersion, intent.SourceHash);
                         _absentSources.Remove(intent.OldPath);

@@ -49,13 +49,14 @@ internal static class UploadIdentityDispatchHistory
         Execute(connection, transaction, "INSERT OR IGNORE INTO upload_identity_history(operation_id) VALUES($operation);",
             ("$operation", operationId));
 
-    /// <summary>The fresh id starts without dispatch; the old id's evidence stays until nothing owns it.</summary>
-    internal static void Remint(SqliteConnection connection, SqliteTransaction transaction, string operationId, string fresh) =>
-        Execute(connection, transaction, """
-            INSERT OR IGNORE INTO upload_identity_history(operation_id, scope_key)
-            SELECT $fresh, scope_key FROM upload_identity_history WHERE operation_id = $operation
-            UNION ALL SELECT $fresh, NULL WHERE NOT EXISTS(SELECT 1 FROM upload_identity_history WHERE operation_id = $operation);
-            """, ("$fresh", fresh), ("$operation", operationId));
+    /// <summary>History moves to the fresh id; without any history the fresh id is legacy unknown.</summary>
+    internal static void Remint(SqliteConnection connection, SqliteTransaction transaction, string operationId, string fresh)
+    {
+        if (Execute(connection, transaction, "UPDATE upload_identity_history SET operation_id = $fresh WHERE operation_id = $operation;",
+                ("$fresh", fresh), ("$operation", operationId)) == 0)
+            Execute(connection, transaction,
+                "INSERT OR IGNORE INTO upload_identity_history(operation_id, legacy_unknown) VALUES($fresh, 1);", ("$fresh", fresh));
+    }
 
     /// <summary>History is dropped only when no queue row, quarantine row, lease or open intent refers to it.</summary>
     internal static void RemoveUnownedSettledHistory(SqliteConnection connection, SqliteTransaction transaction) =>
