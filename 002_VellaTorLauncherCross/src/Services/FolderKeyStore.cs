@@ -1,0 +1,184 @@
+using System.Security.Cryptography;
+using System.Text;
+using VellaTor.Core.Crypto;
+
+namespace VellaTor.Launcher.Cross.Services;
+
+/// <summary>
+/// The launcher's key store: this device's end-to-end key pair, the account keys by version and the
+/// folder keys, each in its own owner-only file in the launcher profile. Folder keys sit where the
+/// agent reads them (folder-keys/&lt;id&gt;.key).
+/// </summary>
+internal sealed class FolderKeyStore : IDeviceKeyPairStore
+{
+    private readonly string _root;
+    private readonly object _gate = new();
+
+    private FolderKeyStore(string root) => _root = root;
+
+    public static FolderKeyStore Create() => new(LauncherRuntimeOptions.GetAppDataFolder());
+
+    /// <summary>True when the profile directory can hold key files.</summary>
+    public bool IsSecureStoreAvailable
+    {
+        get
+        {
+            try { Directory.CreateDirectory(_root); return true; }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
+        }
+    }
+
+    /// <summary>A file store imports no keys through a verified recipient lane; that lane is the Mac own-key custody.</summary>
+    public bool HasVerifiedRecipientLane => false;
+
+    public DeviceKeyPair GetOrCreateDeviceKeyPair()
+    {
+        lock (_gate)
+        {
+            var path = Path.Combine(_root, "device-e2e-keypair.dat");
+            var stored = ReadText(path);
+            if (stored.State == SecureStoreState.Found)
+            {
+                try { return DeviceKeyPair.FromPrivateKeyBase64(stored.Value!); }
+                catch (Exception e) when (e is FormatException or CryptographicException)
+                { throw new SecureStoreException(SecureStoreState.Corrupt); }
+            }
+            if (stored.IsFailure) throw new SecureStoreException(stored.State);
+            var created = DeviceKeyPair.Generate();
+            WriteText(path, created.ExportPrivateKeyBase64());
+            return created;
+        }
+    }
+
+    public SecureStoreRead<FolderKey> ReadFolderKey(string folderId)
+    {
+        var read = ReadText(FolderRunnerService.GetFolderKeyHandoffPath(folderId));
+        if (read.State != SecureStoreState.Found) return Failed<FolderKey>(read.State);
+        return Decode(read.Value!, FolderKey.SizeBytes, out var bytes)
+            ? SecureStoreRead<FolderKey>.Found(FolderKey.FromBytes(bytes))
+            : SecureStoreRead<FolderKey>.Corrupt();
+    }
+
+    public void StoreFolderKey(string folderId, FolderKey key)
+    {
+        lock (_gate) FolderKeyHandoff.WriteToPath(FolderRunnerService.GetFolderKeyHandoffPath(folderId), key);
+    }
+
+    /// <summary>
+    /// Starts creating a folder for one request: its folder id follows from owner, relay and request
+    /// id, and its key is minted and stored before the relay hears of it, so a retry of the same
+    /// request reuses both.
+    /// </summary>
+    public FreshFolderOperation CreateFreshFolderOperation(string owner, string serverUrl, string requestId)
+    {
+        var digest = SHA256.HashData(Encoding.UTF8.GetBytes(owner + "\n" + RelayEndpointResolver.ResolveApiBaseUrl(serverUrl) + "\n" + requestId));
+        var folderId = "f_" + Convert.ToHexString(digest, 0, 6).ToLowerInvariant();
+        lock (_gate)
+        {
+            var existing = ReadFolderKey(folderId);
+            if (existing.State == SecureStoreState.Found) return new FreshFolderOperation(folderId, existing.Value!);
+            if (existing.IsFailure) throw new SecureStoreException(existing.State);
+            var key = FolderKey.FromBytes(RandomNumberGenerator.GetBytes(FolderKey.SizeBytes));
+            StoreFolderKey(folderId, key);
+            return new FreshFolderOperation(folderId, key);
+        }
+    }
+
+    public SecureStoreRead<AccountKey> ReadAccountKey(string accountId, int keyVersion)
+    {
+        var read = ReadText(AccountKeyPath(accountId, keyVersion));
+        if (read.State != SecureStoreState.Found) return Failed<AccountKey>(read.State);
+        return Decode(read.Value!, AccountKey.SizeBytes, out var bytes)
+            ? SecureStoreRead<AccountKey>.Found(AccountKey.FromBytes(bytes))
+            : SecureStoreRead<AccountKey>.Corrupt();
+    }
+
+    /// <summary>The stored key, or null when none is stored or the store cannot be read.</summary>
+    public AccountKey? TryGetAccountKey(string accountId, int keyVersion)
+    {
+        var read = ReadAccountKey(accountId, keyVersion);
+        return read.State == SecureStoreState.Found ? read.Value : null;
+    }
+
+    /// <summary>Fills an empty slot; a slot holding a different key is never overwritten.</summary>
+    public void StoreAccountKey(string accountId, int keyVersion, AccountKey key)
+    {
+        lock (_gate)
+        {
+            var existing = ReadAccountKey(accountId, keyVersion);
+            if (existing.State == SecureStoreState.Found)
+            {
+                if (CryptographicOperations.FixedTimeEquals(existing.Value!.AsSpan(), key.AsSpan())) return;
+                throw SecureStoreException.SlotHoldsDifferentValue();
+            }
+            if (existing.IsFailure) throw new SecureStoreException(existing.State);
+            WriteText(AccountKeyPath(accountId, keyVersion), key.ToBase64());
+        }
+    }
+
+    public AccountKey GetOrCreateAccountKey(string accountId, int keyVersion)
+    {
+        lock (_gate)
+        {
+            var existing = ReadAccountKey(accountId, keyVersion);
+            if (existing.State == SecureStoreState.Found) return existing.Value!;
+            if (existing.IsFailure) throw new SecureStoreException(existing.State);
+            var created = AccountKey.Generate();
+            WriteText(AccountKeyPath(accountId, keyVersion), created.ToBase64());
+            return created;
+        }
+    }
+
+    /// <summary>Removes the slot; true when it is gone afterwards.</summary>
+    public bool ClearAccountKey(string accountId, int keyVersion)
+    {
+        lock (_gate)
+        {
+            try { File.Delete(AccountKeyPath(accountId, keyVersion)); return true; }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
+        }
+    }
+
+    private string AccountKeyPath(string accountId, int keyVersion)
+        => Path.Combine(_root, $"secret-account-key_{Convert.ToHexString(Encoding.UTF8.GetBytes(accountId)).ToLowerInvariant()}_v{keyVersion}.dat");
+
+    private static SecureStoreRead<T> Failed<T>(SecureStoreState state) where T : class => state switch
+    {
+        SecureStoreState.NotFound => SecureStoreRead<T>.NotFound(),
+        SecureStoreState.Corrupt => SecureStoreRead<T>.Corrupt(),
+        _ => SecureStoreRead<T>.Unavailable(),
+    };
+
+    private static bool Decode(string text, int size, out byte[] bytes)
+    {
+        try { bytes = Convert.FromBase64String(text.Trim()); }
+        catch (FormatException) { bytes = []; return false; }
+        return bytes.Length == size;
+    }
+
+    private static SecureStoreRead<string> ReadText(string path)
+    {
+        try { return SecureStoreRead<string>.Found(File.ReadAllText(path)); }
+        catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException) { return SecureStoreRead<string>.NotFound(); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return SecureStoreRead<string>.Unavailable(); }
+    }
+
+    /// <summary>Writes atomically; on Unix the file is readable by its owner only.</summary>
+    private static void WriteText(string path, string text)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+        if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+        try
+        {
+            using (var writer = new StreamWriter(temp, Encoding.ASCII, options)) writer.Write(text);
+            File.Move(temp, path, overwrite: true);
+        }
+        catch
+        {
+            File.Delete(temp);
+            throw;
+        }
+    }
+}
