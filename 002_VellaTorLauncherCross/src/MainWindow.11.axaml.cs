@@ -33,7 +33,6 @@ using VellaTor.Core;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
 using VellaTor.DesktopUpdate;
-using VellaTor.DesktopUpdate.Windows;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;

@@ -19,7 +19,6 @@ using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Paths;
-using VellaTor.Launcher.Cross.Views;
 
 namespace VellaTor.Launcher.Cross;
 

@@ -12,12 +12,10 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using VellaTor.Launcher.Cross.Authentication.Contracts;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.RemoteDesktop;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services.ContactSecurity;
-using VellaTor.Launcher.Cross.Services.StoragePolicy;
 using VellaTor.Core;
 using VellaTor.Core.RemoteAccess;
 using VellaTor.Launcher.Cross.Services.ContactSecurity.ProfileDistribution;
@@ -29,7 +27,6 @@ using AppTextBox = Avalonia.Controls.TextBox;
 using AppBorder = Avalonia.Controls.Border;
 using AppTextBlock = Avalonia.Controls.TextBlock;
 using VellaTor.Core.Localization;
-using VellaTor.Launcher.Cross.CrashReporting;
 namespace VellaTor.Launcher.Cross;
 
 public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChangeActions

@@ -28,7 +28,6 @@ using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;
-using VellaTor.Launcher.Cross.Views;
 using QRCoder;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;

@@ -21,16 +21,12 @@ using Avalonia.Threading;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Paths;
 using VellaTor.Core.Sync;
-using VellaTor.Desktop.Infrastructure;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Onboarding;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Launcher.Cross.Controls;
-using VellaTor.Launcher.Cross.Overlays;
 using VellaTor.Launcher.Cross.State;
-using VellaTor.Updates;
 using LocStrings = VellaTor.Core.Localization.Loc;
-using VellaTor.Launcher.Cross.Login;
 
 namespace VellaTor.Launcher.Cross;
 

@@ -16,7 +16,6 @@ using System.Text.Json.Nodes;
 using WsWebSocket = System.Net.WebSockets.WebSocket;
 using VellaTor.Core.Cli;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Sharing;
 using VellaTor.Core.Sync;
 using CoreAgents = VellaTor.Core.Agents;
 using CoreSync = VellaTor.Core.Sync;

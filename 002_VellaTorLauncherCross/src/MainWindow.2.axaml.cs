@@ -1,6 +1,5 @@
 using Sentry;
 using System.Threading.Channels;
-using VellaTor.Core.Crypto.Folders;
 using System;
 using System.IO.Compression;
 using System.Net.Http;
@@ -31,7 +30,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using SkiaSharp;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
-using VellaTor.Launcher.Cross.ViewModels.Messages;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Diagnostics;

@@ -18,7 +18,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.ViewModels;
-using VellaTor.Launcher.Cross.Views;
 using VellaTor.Core.Localization;
 namespace VellaTor.Launcher.Cross;
 

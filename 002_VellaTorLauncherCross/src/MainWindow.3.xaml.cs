@@ -26,7 +26,6 @@ using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
-using VellaTor.Launcher.Cross.Services.RemoteCommands;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.Updates;
 using VellaTor.Launcher.Cross.ViewModels;

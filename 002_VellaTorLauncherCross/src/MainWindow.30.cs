@@ -14,7 +14,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.VisualTree;
 using VellaTor.Core.Localization;
-using VellaTor.Launcher.Cross.Navigation;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using VellaTor.Launcher.Cross.Services.ContactSecurity;

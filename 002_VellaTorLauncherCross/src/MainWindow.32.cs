@@ -27,12 +27,10 @@ using System.Net.Sockets;
 using System.Text.Json.Serialization;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Updates;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Launcher.Cross.Controls;
-using VellaTor.Launcher.Cross.Frontend;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using VellaTor.Launcher.Cross.State;
 #pragma warning disable CS1591

@@ -26,17 +26,11 @@ using VellaTor.Core.Cli;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Sync;
 using VellaTor.DesktopUpdate;
-using VellaTor.Launcher.Cross.Changes;
 using VellaTor.Launcher.Cross.Diagnostics;
-using VellaTor.Launcher.Cross.Hotkeys;
-using VellaTor.Launcher.Cross.Launching;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Launcher.Cross.Models;
-using VellaTor.Launcher.Cross.Conflicts;
-using VellaTor.Launcher.Cross.Security;
-using VellaTor.Launcher.Cross.Views;
 using Avalonia.Rendering.SceneGraph;
 using FolderEntry = VellaTor.Launcher.Cross.State.LauncherFolderEntry;
 

@@ -29,7 +29,6 @@ using VellaTor.Core.Localization;
 using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Launcher.Cross.Services.Password;
 using VellaTor.Launcher.Cross.ViewModels;
 using QRCoder;
 

@@ -4,7 +4,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
-using VellaTor.Launcher.Cross.Services.ContactClipboard.Presentation;
 using VellaTor.Launcher.Cross.ViewModels;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;

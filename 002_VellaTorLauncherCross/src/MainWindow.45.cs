@@ -26,9 +26,7 @@ using VellaTor.DesktopUpdate;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Diagnostics;
-using VellaTor.Launcher.Cross.Services.FileCollection;
 using VellaTor.Launcher.Cross.Services.FolderSharing;
-using VellaTor.Launcher.Cross.Services.ManualSend;
 using ShellActionRequest = VellaTor.Launcher.Cross.Services.ShellActions.ShellActionRequest;
 using ReceivedFolderSaveResult = VellaTor.Launcher.Cross.Services.ReceivedFolderSaveResult;
 using ManualSendSubmissionService = VellaTor.Launcher.Cross.Services.FolderSharing.ManualSendSubmissionService;
@@ -40,7 +38,6 @@ using ServerInstallCommands = VellaTor.Launcher.Cross.Services.ServerInstallComm
 using ShellActions = VellaTor.Launcher.Cross.Services.ShellActions;
 using ShareLinkAnonymousPack = VellaTor.Launcher.Cross.Services.ShareLinkAnonymousPack;
 using VellaTor.Launcher.Cross.ViewModels;
-using VellaTor.Launcher.Cross.Views;
 
 namespace VellaTor.Launcher.Cross;
 

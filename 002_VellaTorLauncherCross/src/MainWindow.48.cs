@@ -15,7 +15,6 @@ using System.Runtime.Versioning;
 using System.Security.Principal;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;
-using VellaTor.Launcher.Cross.Views;
 
 namespace VellaTor.Launcher.Cross;
 

@@ -14,8 +14,6 @@ using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Paths;
 using VellaTor.Core.Sync;
 using QRCoder;
-using VellaTor.Launcher.Cross.AppIcon;
-using VellaTor.Launcher.Cross.Cache;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;

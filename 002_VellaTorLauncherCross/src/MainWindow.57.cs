@@ -28,7 +28,6 @@ using VellaTor.Core.Transfers;
 using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.State;
-using VellaTor.Launcher.Cross.Update;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;
 

@@ -25,7 +25,6 @@ using VellaTor.Core;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Network;
-using VellaTor.Core.Pairing;
 using VellaTor.Core.Relay;
 using VellaTor.Core.Sync;
 using VellaTor.DesktopUpdate;

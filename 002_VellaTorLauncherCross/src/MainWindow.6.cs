@@ -11,7 +11,6 @@ using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Core.Sync;
 using VellaTor.Core.Localization;
-using VellaTor.CrossPlatform.Theming;
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Net.Http.Json;

@@ -17,7 +17,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using VellaTor.Core;
 using VellaTor.Core.Sync;
-using VellaTor.Core.Updates;
 using VellaTor.Core.Crypto;
 using System.Security.Principal;
 using QRCoder;
@@ -26,15 +25,12 @@ using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Launcher.Cross.Services.Vault;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using VellaTor.Launcher.Cross.Services.ContactSecurity;
-using VellaTor.Launcher.Cross.Theming;
 using VellaTor.Launcher.Cross.ViewModels;
 using AgentUpdater = VellaTor.Launcher.Cross.Updates.AgentUpdateGate;
 using AppUpdater = VellaTor.DesktopUpdate.Cross.VellaTorAppUpdater;
 using VellaTor.DesktopUpdate.Cross;
-using VellaTor.Launcher.Cross.Services.Updates;
 using Avalonia.Threading;
 
 namespace VellaTor.Launcher.Cross

@@ -16,14 +16,7 @@ using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using VellaTor.Launcher.Cross.Services.RemoteDesktop;
-using VellaTor.Launcher.Cross.Services.Remote;
-using VellaTor.Launcher.Cross.Services.Sharing;
 using VellaTor.Launcher.Cross.ViewModels;
-using VellaTor.Launcher.Cross.ViewModels.Intergrations;
-using VellaTor.Launcher.Cross.ViewModels.Sharing;
-using VellaTor.Launcher.Cross.Views.Controls.Join;
-using VellaTor.Launcher.Cross.Views.Onboarding;
-using VellaTor.SignalingCodec;
 using Control = Avalonia.Controls.Control;
 
 namespace VellaTor.Launcher.Cross;

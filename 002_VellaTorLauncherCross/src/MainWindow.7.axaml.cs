@@ -13,7 +13,6 @@ using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Core.Clipboard;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Core.Transfers;
-using VellaTor.Launcher.Cross.Crypto;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SkiaSharp;
 using System.IO.Compression;
@@ -28,14 +27,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Launcher.Cross.Diagnostics;
-using VellaTor.Launcher.Cross.Keys;
-using VellaTor.Launcher.Cross.Notifications;
 using VellaTor.DesktopUpdate;
-using VellaTor.Launcher.Cross.Activation;
-using VellaTor.Launcher.Cross.Commands;
-using VellaTor.Launcher.Cross.Network;
-using VellaTor.Launcher.Cross.Discovery;
-using VellaTor.Launcher.Cross.Repositories;
 using VellaTor.Launcher.Cross.State;
 
 namespace VellaTor.Launcher.Cross

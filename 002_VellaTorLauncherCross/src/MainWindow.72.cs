@@ -19,7 +19,6 @@ using Avalonia.Media.TextFormatting;
 using Avalonia.Platform.Storage;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Diagnostics;
-using VellaTor.Launcher.Cross.Platforms;
 using VellaTor.Launcher.Cross.Services;
 using CommunityToolkit.Mvvm.Input;
 using VellaTor.Launcher.Cross;

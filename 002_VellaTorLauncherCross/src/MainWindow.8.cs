@@ -18,8 +18,6 @@ using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Controls;
-using VellaTor.Launcher.Cross.Transfers;
-using VellaTor.Launcher.Cross.Windows;
 using VellaTor.Core.Transfers;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Localization;
@@ -27,7 +25,6 @@ using Avalonia.Media;
 using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Launcher.Cross.Ipc;
 using VellaTor.Core;
 using VellaTor.Launcher.Cross.State;
 

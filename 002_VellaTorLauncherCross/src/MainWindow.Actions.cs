@@ -10,7 +10,6 @@ using VellaTor.Core;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Launcher.Cross.ViewModels._Main;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Layout;

@@ -28,7 +28,6 @@ using QRCoder;
 using VellaTor.Core.Sync;
 using VellaTor.Core.Folders;
 using VellaTor.Core.Localization;
-using VellaTor.Desktop.Update;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;

@@ -4,7 +4,6 @@ using Avalonia.Controls.Documents;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using VellaTor.DesktopUpdate.Runtime;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Folders;

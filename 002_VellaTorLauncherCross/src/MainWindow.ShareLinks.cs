@@ -16,7 +16,6 @@ using VellaTor.Core;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Transfers;
-using VellaTor.Launcher.Cross.Cloud;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Services;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using VellaTor.Launcher.Cross.Agent;
 using VellaTor.Core.Auth;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Localization;

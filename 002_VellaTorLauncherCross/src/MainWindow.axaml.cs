@@ -28,11 +28,9 @@ using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
-using VellaTor.Launcher.Cross.Views;
 using Microsoft.Data.Sqlite;
 using VellaTor.DesktopUpdate;
 using VellaTor.Core.Diagnostics;
-using VellaTor.UI.Avalonia;
 
 namespace VellaTor.Launcher.Cross
 {

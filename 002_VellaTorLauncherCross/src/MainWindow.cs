@@ -8,7 +8,6 @@ using Avalonia.VisualTree;
 using VellaTor.Core;
 using VellaTor.Core.Localization;
 using CoreStrings = VellaTor.Core.Localization.Loc;
-using VellaTor.Launcher.Cross.Protocol;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using VellaTor.Core.Crypto;

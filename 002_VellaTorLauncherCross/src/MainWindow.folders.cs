@@ -19,7 +19,6 @@ using Avalonia.Media;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Models;
-using VellaTor.Launcher.Cross.Transport;
 using VellaTor.Launcher.Cross.Sync;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Helpers;
@@ -39,7 +38,6 @@ using Avalonia.Input.Platform;
 using Avalonia.Input;
 using VellaTor.Core.Folders;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Ui;
 using VellaTor.Core.Sync;
 
 namespace VellaTor.Launcher.Cross;

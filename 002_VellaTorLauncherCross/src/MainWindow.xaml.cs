@@ -13,7 +13,6 @@ using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Launcher.Cross.Services.Operations;
 using Avalonia.Media.Imaging;
 using Avalonia.Rendering;
 using SkiaSharp;

@@ -8,7 +8,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
 using VellaTor.Launcher.Cross.Localization;
-using VellaTor.Launcher.Cross.TetherNet;
 using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross.Controls;

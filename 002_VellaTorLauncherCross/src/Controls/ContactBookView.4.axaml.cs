@@ -11,9 +11,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using VellaTor.Launcher.Cross.Localization;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Launcher.Cross.Services.Internal;
-using VellaTor.Launcher.Cross.Services.Models;
-using VellaTor.Launcher.Cross.Shell.Windows;
 
 namespace VellaTor.Launcher.Cross.Controls
 {

@@ -9,7 +9,6 @@ using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
-using VellaTor.Launcher.Cross.Theme;
 using VellaTor.Launcher.Cross.ViewModels;
 
 public partial class SendView

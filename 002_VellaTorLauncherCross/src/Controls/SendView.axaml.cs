@@ -23,7 +23,6 @@ using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
-using VellaTor.Launcher.Cross.Views;
 
 namespace VellaTor.Launcher.Cross.Controls;
 

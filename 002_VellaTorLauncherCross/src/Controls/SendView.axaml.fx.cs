@@ -11,7 +11,6 @@ using VellaTor.Core.Auth;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Transfers;
-using VellaTor.Helpers;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;

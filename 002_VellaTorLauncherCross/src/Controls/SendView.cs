@@ -10,7 +10,6 @@ using System.Net.Http;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Transfers;
-using VellaTor.Launcher.Cross.Resources;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;
 using DeviceViewModel = VellaTor.Launcher.Cross.DeviceViewModel;

@@ -10,10 +10,8 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using VellaTor.Core.Localization;
-using VellaTor.Launcher.Cross.Controls.Transfers;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Launcher.Cross.ApiModels;
 using VellaTor.Launcher.Cross.ViewModels;
 using Avalonia.Threading;
 

@@ -6,7 +6,6 @@ using System.Text.Json;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Paths;
 using VellaTor.Launcher.Cross.Diagnostics;
-using VellaTor.Launcher.Cross.Ui;
 
 namespace VellaTor.Launcher.Cross.Services;
 

@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using VellaTor.Core;
 using VellaTor.Core.Paths;
 using VellaTor.Launcher.Cross.Diagnostics;
-using VellaTor.Launcher.Cross.Services.Mode4;
 
 namespace VellaTor.Launcher.Cross.Services;
 

@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Helpers;
-using VellaTor.Launcher.Cross.Hosting;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Core.Sync;
 using VellaTor.Core.Paths;

@@ -9,7 +9,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Avalonia.Input;
 using VellaTor.Core;
-using VellaTor.Launcher.Cross.Services.Crypto;
 using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross.Services;

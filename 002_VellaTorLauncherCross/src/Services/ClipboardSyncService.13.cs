@@ -11,8 +11,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using VellaTor.Launcher.Cross.Models;
-using VellaTor.Launcher.Cross.Security;
-using VellaTor.Launcher.Cross.Yggdrasil;
 
 namespace VellaTor.Launcher.Cross.Services;
 

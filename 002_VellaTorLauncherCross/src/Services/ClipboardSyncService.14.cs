@@ -10,8 +10,6 @@ using System.Text.Json.Serialization;
 using Avalonia;
 using Avalonia.Input.Platform;
 using VellaTor.Core.Sync.Clipboard;
-using VellaTor.Core.Sync.Relay;
-using VellaTor.Launcher.Cross.Desktop;
 
 namespace VellaTor.Launcher.Cross.Services;
 

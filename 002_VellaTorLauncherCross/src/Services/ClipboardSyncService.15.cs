@@ -7,11 +7,8 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Transfers;
-using VellaTor.Launcher.Cross.Auth;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Models;
-using VellaTor.Launcher.Cross.Networking;
-using VellaTor.Launcher.Cross.Notifications;
 using VellaTor.Launcher.Cross.State;
 
 namespace VellaTor.Launcher.Cross.Services;

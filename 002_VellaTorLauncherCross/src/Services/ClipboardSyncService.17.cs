@@ -13,7 +13,6 @@ using SkiaSharp;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Crypto;
 using VellaTor.Launcher.Cross.Helpers;
-using VellaTor.Launcher.Cross.Native;
 
 namespace VellaTor.Launcher.Cross.Services
 {

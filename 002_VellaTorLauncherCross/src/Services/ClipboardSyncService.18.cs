@@ -13,9 +13,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Crypto;
 using VellaTor.DesktopUpdate;
-using VellaTor.DesktopUpdate.Network;
 using VellaTor.Launcher.Cross.Diagnostics;
-using VellaTor.Launcher.Cross.Messages;
 using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross.Services;

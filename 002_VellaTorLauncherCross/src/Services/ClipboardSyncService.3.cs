@@ -17,8 +17,6 @@ using VellaTor.Core.Clipboard;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Localization;
-using VellaTor.Launcher.Cross.Native;
-using VellaTor.Launcher.Cross.Protocol;
 using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross.Services

@@ -8,7 +8,6 @@ using Avalonia;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using VellaTor.Launcher.Cross.Diagnostics;
-using VellaTor.Launcher.Cross.Services.Updates;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Paths;

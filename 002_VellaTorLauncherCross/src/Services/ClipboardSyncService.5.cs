@@ -6,8 +6,6 @@ using Avalonia.Input.Platform;
 using Avalonia.Media.Imaging;
 using VellaTor.Core.NetworkFallback;
 using VellaTor.Launcher.Cross.Helpers;
-using VellaTor.Launcher.Cross.Services.Auth;
-using VellaTor.Launcher.Cross.Unsafe;
 
 namespace VellaTor.Launcher.Cross.Services;
 

@@ -7,7 +7,6 @@ using Avalonia.Input;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Diagnostics;
-using VellaTor.Launcher.Cross.Preferences;
 
 namespace VellaTor.Launcher.Cross.Services;
 

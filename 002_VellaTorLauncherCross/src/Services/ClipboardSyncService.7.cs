@@ -19,7 +19,6 @@ using VellaTor.Core.Clipboard;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
-using VellaTor.Core.Pairing;
 using VellaTor.Core.Transfers;
 
 namespace VellaTor.Launcher.Cross.Services;

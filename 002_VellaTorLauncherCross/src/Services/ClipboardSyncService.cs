@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using Avalonia.Threading;
 using SkiaSharp;
 using VellaTor.Core.Clipboard;
-using VellaTor.Core.Clipboard.Protocol;
 using VellaTor.Core.Localization;
 using VellaTor.Core.NetworkFallback;
 using VellaTor.Launcher.Cross.Diagnostics;

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using VellaTor.Core;
 using VellaTor.Core.Transfers;
-using VellaTor.Launcher.Cross.Identity;
 using VellaTor.Launcher.Cross.State;
 
 namespace VellaTor.Launcher.Cross.Services;

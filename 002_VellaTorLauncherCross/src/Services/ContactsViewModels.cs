@@ -5,10 +5,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Avalonia.Data;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Controls;
-using VellaTor.Launcher.Cross.Identity;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.State;
-using VellaTor.Launcher.Cross.Views;
 
 namespace VellaTor.Launcher.Cross.Services;
 

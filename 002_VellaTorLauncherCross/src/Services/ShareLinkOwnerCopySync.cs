@@ -5,10 +5,8 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Diagnostics;
-using VellaTor.Core.Sharing;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Diagnostics;
-using VellaTor.Launcher.Cross.Native;
 using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross.Services;

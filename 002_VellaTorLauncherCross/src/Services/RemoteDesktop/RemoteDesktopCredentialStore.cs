@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
-using VellaTor.Launcher.Cross.Services.LocalSecrets;
 
 namespace VellaTor.Launcher.Cross.Services.RemoteDesktop;
 
