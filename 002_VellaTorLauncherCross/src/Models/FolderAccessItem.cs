@@ -43,6 +43,9 @@ public sealed record FolderAccessItem
     public bool IsOwner { get; init; }
     public int EnabledOwnDeviceCount { get; init; }
     public IReadOnlyList<FolderPersonAccess> People { get; init; }
+
+    /// <summary>The people the folder is shared with (same list as <see cref="People"/>).</summary>
+    public IReadOnlyList<FolderPersonAccess> GrantedPeople => People;
     public FolderRole MyRole { get; init; }
     public MembershipState MyState { get; init; }
     public bool RoleUpgradeRequested { get; init; }

@@ -1,0 +1,83 @@
+namespace VellaTor.Launcher.Cross.Services;
+
+/// <summary>Where the delivery acknowledgement of a received file stands.</summary>
+public enum ReceivedTransferAckState
+{
+    /// <summary>The file is saved and the relay must still be acked.</summary>
+    AckOwed,
+    /// <summary>The ack was sent and its result is not known yet.</summary>
+    AckPending,
+    /// <summary>The relay confirmed the ack.</summary>
+    AckComplete,
+}
+
+/// <summary>
+/// Durable receipt of one received file: what arrived, where it was saved and which relay,
+/// account, device and account generation it was received under.
+/// </summary>
+public sealed record ReceivedTransferRecord(
+    string Id,
+    string OriginalFileName,
+    string? SenderName,
+    long SizeBytes,
+    string ReceivedAtUtc,
+    string LocalPath,
+    string? OwnerAccountId,
+    string? OwnerRelay,
+    ReceivedTransferAckState AckState,
+    string? NoteText,
+    string? OwnerDeviceId,
+    long? OwnerAccountGeneration,
+    string? ContentHash)
+{
+    public string FileName => OriginalFileName;
+
+    public ReceivedTransferAckState Ack => AckState;
+
+    public string? RelayBaseUrl => OwnerRelay;
+
+    public long? OwnerGeneration => OwnerAccountGeneration;
+}
+
+/// <summary>First received-batch journal format: the batch's folders and one receipt per item.</summary>
+public sealed record ReceivedBatchRecordV1
+{
+    public string ReceivedRoot { get; init; } = string.Empty;
+    public string FinalFolder { get; init; } = string.Empty;
+    public string WorkFolder { get; init; } = string.Empty;
+    public ReceivedTransferRecord?[]? Items { get; init; }
+}
+
+/// <summary>
+/// Second received-batch journal format: the batch's folders (and the staging folder a first-format
+/// journal used, when migrated) and one local slot per batch item.
+/// </summary>
+public sealed record ReceivedBatchRecordV2
+{
+    public string ReceivedRoot { get; init; } = string.Empty;
+    public string FinalFolder { get; init; } = string.Empty;
+    public string WorkFolder { get; init; } = string.Empty;
+    public string? LegacyStagingFolder { get; init; }
+    public ReceivedBatchLocalSlot?[]? LocalSlots { get; init; }
+}
+
+/// <summary>One item of a second-format batch; the receipt exists once the item is saved.</summary>
+public sealed record ReceivedBatchLocalSlot
+{
+    public ReceivedTransferRecord? MaterializedReceipt { get; init; }
+}
+
+/// <summary>Journal of a batch received from a contact: its folders and one slot per item.</summary>
+public sealed record ReceivedContactBatchRecord
+{
+    public string ReceivedRoot { get; init; } = string.Empty;
+    public string FinalFolder { get; init; } = string.Empty;
+    public string WorkFolder { get; init; } = string.Empty;
+    public ReceivedContactBatchSlot?[]? Slots { get; init; }
+}
+
+/// <summary>One item of a contact batch; the receipt exists once the item is saved.</summary>
+public sealed record ReceivedContactBatchSlot
+{
+    public ReceivedTransferRecord? Receipt { get; init; }
+}
