@@ -17,7 +17,6 @@ using WsWebSocket = System.Net.WebSockets.WebSocket;
 using VellaTor.Core.Cli;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Sync;
-using CoreAgents = VellaTor.Core.Agents;
 using CoreSync = VellaTor.Core.Sync;
 using VellaTor.Core.Contacts;
 using VellaTor.Core.Paths;
@@ -44,8 +43,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Web;
 using System.Text.Json.Nodes;
-using CliKeys = VellaTor.Core.CommandLine.LauncherCliKeys;
-using CliOps = VellaTor.Core.Cli.FolderPackageSyncCliOperations;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Controls;
@@ -53,9 +50,6 @@ using VellaTor.Launcher.Cross.Controls.Folder;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;
-using SchedulingModel = VellaTor.Launcher.Cross.Models.TaskScheduling;
-using LauncherFolderStatus = VellaTor.Launcher.Cross.FolderStatusSummaryMapper.LauncherFolderStatus;
-using LauncherRecentInboxItem = VellaTor.Launcher.Cross.RecentInboxItemMapper.RecentInboxItem;
 
 #nullable enable
 namespace VellaTor.Launcher.Cross

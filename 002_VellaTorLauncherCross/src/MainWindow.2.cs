@@ -36,13 +36,8 @@ using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Sync;
 using VellaTor.Launcher.Cross.ViewModels;
 using System.Collections.ObjectModel;
-using LauncherFolderInfo = VellaTor.Launcher.Cross.Models.FolderInfo;
-using ContactInfo = VellaTor.Launcher.Cross.Models.ContactInfo;
-using PairRequest = VellaTor.Launcher.Cross.Models.PairRequest;
 
-using PairingSession = VellaTor.Launcher.Cross.Models.PairingSession;
 
-using ActiveTransferRowView = VellaTor.Launcher.Cross.ActiveTransfers.ActiveTransferRowView;
 
 namespace VellaTor.Launcher.Cross;
 

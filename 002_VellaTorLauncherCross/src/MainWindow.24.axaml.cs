@@ -23,9 +23,6 @@ using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.Sync;
 using VellaTor.Launcher.Cross.ViewModels;
-using LauncherSyncGeneration = VellaTor.Launcher.Cross.Sync.LauncherSyncGeneration;
-using CoreApi = VellaTor.Core.Api;
-using Sdk = VellaTor.TetherSync.Sdk;
 
 namespace VellaTor.Launcher.Cross;
 

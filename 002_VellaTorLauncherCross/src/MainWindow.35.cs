@@ -30,7 +30,6 @@ using VellaTor.Launcher.Cross.Services;
 using Avalonia.Platform.Storage;
 using System.Threading.Tasks;
 using QRCoder;
-using LoginWindow = VellaTor.Launcher.Cross.Onboarding.LoginWindow;
 
 namespace VellaTor.Launcher.Cross;
 

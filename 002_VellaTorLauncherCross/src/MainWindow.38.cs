@@ -32,7 +32,6 @@ using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Launcher.Cross.Models;
 using Avalonia.Rendering.SceneGraph;
-using FolderEntry = VellaTor.Launcher.Cross.State.LauncherFolderEntry;
 
 namespace VellaTor.Launcher.Cross;
 

@@ -28,15 +28,9 @@ using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services.FolderSharing;
 using ShellActionRequest = VellaTor.Launcher.Cross.Services.ShellActions.ShellActionRequest;
-using ReceivedFolderSaveResult = VellaTor.Launcher.Cross.Services.ReceivedFolderSaveResult;
-using ManualSendSubmissionService = VellaTor.Launcher.Cross.Services.FolderSharing.ManualSendSubmissionService;
-using MonitoringController = VellaTor.Core.Diagnostics.MonitoringController;
 using SettingsService = VellaTor.Launcher.Cross.Services.SettingsService;
 using RelayEndpointResolver = VellaTor.Launcher.Cross.Services.RelayEndpointResolver;
-using ShellExtensionInstaller = VellaTor.Launcher.Cross.Services.ShellExtensionInstaller;
-using ServerInstallCommands = VellaTor.Launcher.Cross.Services.ServerInstallCommands;
 using ShellActions = VellaTor.Launcher.Cross.Services.ShellActions;
-using ShareLinkAnonymousPack = VellaTor.Launcher.Cross.Services.ShareLinkAnonymousPack;
 using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross;

@@ -40,8 +40,6 @@ using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 using Rect = Avalonia.Rect;
-using HelloResult = VellaTor.Launcher.Cross.Services.HomeLifetimeService.HelloResult;
-using Activity = VellaTor.Launcher.Cross.ViewModels.DestA1ActivityItem;
 
 namespace VellaTor.Launcher.Cross;
 

@@ -20,8 +20,6 @@ using SkiaSharp;
 using VellaTor.DesktopUpdate;
 using VellaTor.Core;
 using VellaTor.Core.Diagnostics;
-using FileShareDropTargetMode = VellaTor.Launcher.Cross.Services.FileSharePickerService.DropTargetMode;
-using FileShareTransferSource = VellaTor.Launcher.Cross.Services.FileSharePickerService.TransferSource;
 
 namespace VellaTor.Launcher.Cross;
 

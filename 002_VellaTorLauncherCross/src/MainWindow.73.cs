@@ -41,7 +41,6 @@ using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.ViewModels;
 using System.Runtime.InteropServices;
-using WindowsClipboardDataObjectFactory = VellaTor.Launcher.Cross.Services.WindowsClipboardDataObjectFactory;
 using VellaTor.Core.Folders;
 using VellaTor.Core.Crypto;
 namespace VellaTor.Launcher.Cross;

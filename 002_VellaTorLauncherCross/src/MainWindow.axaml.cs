@@ -19,7 +19,6 @@ using Avalonia.Markup.Xaml;
 using Color = Avalonia.Media.Color;
 using SkiaSharp;
 using System.Net.Http;
-using Model = VellaTor.Core.Sync.Model;
 using QRCoder;
 using System.Net;
 using System.Net.Http.Json;

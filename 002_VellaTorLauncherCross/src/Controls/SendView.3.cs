@@ -28,7 +28,6 @@ using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 using static VellaTor.Core.E2E.E2eConstants;
 using AvaloniaKey = Avalonia.Input.Key;
-using RelayKey = VellaTor.Core.E2E.E2eKey;
 
 namespace VellaTor.Launcher.Cross.Controls;
 
