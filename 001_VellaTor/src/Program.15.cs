@@ -55,6 +55,10 @@ var listenTokenFile = Arg(args, "--listen-token-file");
 var listenFolderId = Arg(args, "--listen-folder-id");
 var listenDeviceId = Arg(args, "--listen-device-id");
 var listenSessionFile = Arg(args, "--listen-session-file");
+var listenPresenceFile = Arg(args, "--listen-presence-file");
+var listenToken = listenTokenFile is not null && File.Exists(listenTokenFile) ? File.ReadAllText(listenTokenFile).Trim() : null;
+var remoteLauncherPid = remoteConnectLauncherPid;
+var remoteLauncherPresencePath = Arg(args, "--remote-launcher-presence-path");
 var ownerPid = ResolveOwnerPid(args);
 var ownerProcessCreatedAtUtc = ResolveOwnerProcessCreatedAtUtc(args);
 var ownerSessionSignalInbox = Arg(args, "--owner-session-signals");
@@ -78,6 +82,13 @@ var cleanupOnStop = !args.Any(a => string.Equals(a, VellaTor.Core.CoreProductCon
 // durable/integrity-checked owner inbox can carry it.
 var watchdogArmed = false;
 var ownerWatchdogArmed = false;
+var ownerSessionSignalWatch = (OwnerSessionSignalWatcher?)null;
+var ownerSessionSignalWatchStoppedForAgentShutdown = false;
+// Harness switches: the fk7 no-restart harness lists sessions only after the owner-signal start
+// baseline, when it is asked for before launch verification.
+var afk7NoRestartHarness = ReadEnv("VELLATOR_FK7_NO_RESTART_HARNESS") == "1";
+var ownerSignalStartBaselineBeforeLaunchVerification = ReadEnv("VELLATOR_OWNER_SIGNAL_BASELINE_BEFORE_LAUNCH_VERIFICATION") == "1";
+var hardLimitDate = UtcArg(args, "--hard-limit-date");
 // The presented (prior) enrollment the background-refresh listen was started
 // with, captured from the resolved session file before enrollment overwrites
 // it. The listen loop refreshes and persists against the session file until an
@@ -1160,7 +1171,7 @@ if (watchdogOwnerContext is not null)
                 remoteWebPresentationServer?.Dispose();
                 remoteWebPresentationServer = null;
                 remoteContextGuard.Dispose();
-                _ = signalWatch;
+                ownerSessionSignalWatch = signalWatch;
                 // Both flags are set only on the dual-authorized path.
                 watchdogArmed = true;
                 ownerWatchdogArmed = true;
@@ -1175,7 +1186,9 @@ if (watchdogOwnerContext is not null)
 
 if (afk7NoRestartHarness && ownerWatchdogArmed && ownerSignalStartBaselineBeforeLaunchVerification)
     await EstablishOwnerSignalStartBaselineAsync("fk7-no-restart-session-listing");
+var servers = new RelayFolderSessionsClient(serverUrl, httpClient, userId);
 var sessions = await servers.ListSessionsAsync(cts.Token);
+SelectedFolder? folder;
 // With an armed watchdog, the user id is read from the session again. A missing identity exits.
 if (ownerWatchdogArmed && !string.IsNullOrWhiteSpace(folderId) && !TryGetUserId(session, out userId))
 {
@@ -1253,6 +1266,7 @@ if ((folder?.Volumes ?? []).Count == 0 && !string.IsNullOrWhiteSpace(folder?.Pas
 
 // Without a root, the probe path is built from the first volume id. With no volume at all the
 // empty segment is skipped, so the path is homeDir/Resources.
+var homeDir = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 var rootProbePath = folder?.Root ?? Path.Combine(homeDir, "Resources", folder?.Volumes.FirstOrDefault()?.Id ?? "");
 // The cached connection context user id is consulted only when a folder was selected.
 var accountSessionBinding = VellaTor.Core.AccountSessionBinding.FromSessions(
@@ -1404,6 +1418,19 @@ var changefeedSync = scopePromotion is null
     : new ScopePromotionChangefeedSync(httpClient, serverUrl, rootFolder, statePaths, localStateStore, folderId, sync, scopePromotion, remoteScopeEnforcer);
 // Liveness starts as available and is set back to available after every restart.
 var folderLiveness = FolderLocalAvailabilityResult.Succeeded(true);
+// Per-cycle flags the passes raise; reset after each restart wait.
+var folderKeyBlockedThisCycle = false;
+var downloadRetryRequestedForQuarantinedDownload = false;
+var fk10EncryptionGeometryRebindRequested = false;
+FolderLocalAvailabilityResult? restartAvailabilityStartup = null;
+var forceFingerprintRehash = false;
+var lastRestartForHint = DateTimeOffset.MinValue;
+var changeWaitRecovery = new ChangeWaitRecovery();
+// The device name the launcher configured (the machine name without one); the connection label is
+// the name this device is shown under in the folder.
+var storedDeviceName = ReadEnv("VELLATOR_DEVICE_NAME");
+var deviceName = storedDeviceName ?? Environment.MachineName;
+var connectionDeviceLabel = deviceName + " (" + DevicePlatformName() + ")";
 try
 {
 while (true)
@@ -1695,6 +1722,7 @@ while (true)
         }
 
         var changeWaitAuthRefreshRequested = false;
+        var changeCursor = localStateStore.GetSyncCursor();
         var cycleStalled = false;
         // Between passes: wait for a held folder key, long-poll the relay for
         // changes while change-wait is healthy, or sleep the plain interval.

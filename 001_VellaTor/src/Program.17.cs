@@ -28,7 +28,7 @@ partial class Program
         }
 
         internal bool IsStillPending() =>
-            uploadQueue.ContainsPendingOperation(entry) && few();
+            uploadQueue.ContainsPendingOperation(entry) && IsAuthorityCurrent();
 
         internal async Task<ServerFileRecord?> UploadCurrentEntryAsync(Action renameDeferred)
         {

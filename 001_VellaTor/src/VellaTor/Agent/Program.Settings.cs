@@ -17,7 +17,7 @@ internal partial class Program
             : defaultValue;
 
     /// <summary>"1", "true", "yes" or "on" is true; "0", "false", "no" or "off" is false.</summary>
-    private static bool ReadRequiredBool(string name, bool defaultValue)
+    internal static bool ReadRequiredBool(string name, bool defaultValue)
         => ReadOptionalString(name)?.ToLowerInvariant() switch
         {
             "1" or "true" or "yes" or "on" => true,

@@ -161,7 +161,7 @@ internal partial class Program
     /// The staging decision for one file from its plaintext size. A file that can never fit one upload
     /// request is refused and reported instead of staged. Returns false when the file should be uploaded.
     /// </summary>
-    private static bool TryProcessFile(
+    internal static bool TryProcessFile(
         string filePath,
         string rootFolder,
         long plaintextBytes,

@@ -1,0 +1,189 @@
+using System.Text.Json;
+using VellaTor.Agent;
+using VellaTor.Core;
+using VellaTor.Core.FolderLifecycle;
+using VellaTor.Core.Paths;
+using VellaTor.Core.Volume;
+
+/// <summary>
+/// Startup steps of the folder daemon: the folder and its run lock, the maintenance-only hold,
+/// the Fk8 apply snapshot, the legacy connection-generation import, the folder listing, and the
+/// local signal files the idle loop watches.
+/// </summary>
+internal partial class Program
+{
+    /// <summary>A held lock file; released when the run ends.</summary>
+    internal sealed class HeldLockFile(FileStream stream) : IDisposable
+    {
+        public void Release() => stream.Dispose();
+
+        public void Dispose() => Release();
+    }
+
+    /// <summary>Opens path exclusively (FileShare.None) and writes this process id into it; null
+    /// when another process holds it.</summary>
+    private static HeldLockFile? TryHoldLockFile(string path)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        try
+        {
+            var stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            stream.SetLength(0);
+            using (var writer = new StreamWriter(stream, leaveOpen: true))
+                writer.WriteLine(Environment.ProcessId);
+            stream.Flush(flushToDisk: true);
+            return new HeldLockFile(stream);
+        }
+        catch (IOException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>The folder's run lock (state/agent.lock in its service directory), or null while
+    /// another process syncs this folder.</summary>
+    internal static HeldLockFile? TryAcquireSyncFolderRunLock(string rootFolder)
+        => TryHoldLockFile(Path.Combine(SyncPathSafety.ResolveServiceDirectoryPath(rootFolder), "state", "agent.lock"));
+
+    /// <summary>
+    /// VELLATOR_STARTUP_HOLD_LOCK names a lock file the launcher uses to run one maintenance-only
+    /// startup; the run holds it until startup maintenance ends. Null when no hold is asked for or
+    /// another process holds it.
+    /// </summary>
+    internal static HeldLockFile? ResolveStartupHoldLock()
+        => ReadEnv("VELLATOR_STARTUP_HOLD_LOCK") is { } path ? TryHoldLockFile(path) : null;
+
+    /// <summary>Creates the sync folder when it is missing; a folder that cannot be created is
+    /// reported (the run lock below then reports the refusal).</summary>
+    internal static Task EnsureSyncFolderExistsOrReportAsync(string rootFolder, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        try
+        {
+            Directory.CreateDirectory(rootFolder);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            AppConsoleRenderer.WriteStatus("Sync folder could not be created (" + ex.GetType().Name + ").");
+        }
+        return Task.CompletedTask;
+    }
+
+    /// <summary>The arguments that identify this owner instance to restage harnesses and owner
+    /// test hooks: instance id, owner pid, folder and device.</summary>
+    internal static string[] BuildRestageInstanceMetadataArgs(string[] args)
+    {
+        var metadata = new List<string>();
+        foreach (var name in new[] { "--agent-instance-id", "--owner-pid", "--owner-created-at", "--folder-id", "--device-id" })
+            if (Arg(args, name) is { } value) metadata.AddRange([name, value]);
+        return metadata.ToArray();
+    }
+
+    private static string Fk8ApplySnapshotDirectory(string rootFolder)
+        => Path.Combine(SyncPathSafety.ResolveServiceDirectoryPath(rootFolder), "state", "fk8-apply");
+
+    /// <summary>Drops every queued Fk8 apply snapshot of the folder (a partition reset starts
+    /// over).</summary>
+    internal static void DeleteFolderServerPartitionFk8ApplySnapshot(string rootFolder)
+    {
+        var directory = Fk8ApplySnapshotDirectory(rootFolder);
+        if (Directory.Exists(directory)) Directory.Delete(directory, recursive: true);
+    }
+
+    /// <summary>Queues the server-accepted apply snapshot of a folder (written atomically, one
+    /// file per folder id) for the next run to apply.</summary>
+    internal static void EnqueueFk8ServerAcceptedApplySnapshot<TSnapshot>(string rootFolder, string folderId, TSnapshot snapshot)
+    {
+        var path = Path.Combine(Fk8ApplySnapshotDirectory(rootFolder), Uri.EscapeDataString(folderId) + ".json");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        if (!FolderSessionPathSafety.TryWriteAtomicFile(path, JsonSerializer.Serialize(snapshot, JsonSerializerOptions.Web)))
+            throw new IOException("Refusing unsafe apply-snapshot path.");
+    }
+
+    /// <summary>
+    /// Folders set up before connection contexts lived beside the cache kept theirs in the
+    /// service directory's state folder. A legacy context of the same folder and account is
+    /// copied beside the cache and its generation returned; null when there is none.
+    /// </summary>
+    internal static long? ImportFk10LegacyConfigurationGeneration(string[] args, string? folderId, string? deviceId, string serverUrl, string rootFolder, string? cachePath, string? userId, LocalStateStore localStateStore)
+    {
+        var legacyDirectory = Path.Combine(SyncPathSafety.ResolveServiceDirectoryPath(rootFolder), "state");
+        var legacy = LocalConnectionContext.Persisted(legacyDirectory);
+        if (legacy is null || string.IsNullOrWhiteSpace(cachePath)
+            || (folderId is not null && legacy.FolderId is not null && legacy.FolderId != folderId)
+            || (userId is not null && legacy.UserId is not null && legacy.UserId != userId))
+            return null;
+        Directory.CreateDirectory(cachePath);
+        File.Copy(Path.Combine(legacyDirectory, LocalConnectionContext.FileName), Path.Combine(cachePath, LocalConnectionContext.FileName), overwrite: true);
+        Console.WriteLine("[sync] Imported the legacy connection generation " + legacy.Generation + ".");
+        return legacy.Generation;
+    }
+
+    /// <summary>The requested folder among the listed ones (by id, and belonging to or shared with
+    /// the user when one is known).</summary>
+    internal static bool TryGetRequestedFolder(SelectedFolder[] sessions, string folderId, string? userId, out SelectedFolder? folder)
+    {
+        folder = sessions.FirstOrDefault(s => string.Equals(s.FolderId, folderId, StringComparison.Ordinal)
+            && (string.IsNullOrWhiteSpace(userId) || s.UserId == userId || s.Role is not null));
+        return folder is not null;
+    }
+
+    /// <summary>The folder lives on volumes: its listing comes from the first volume (or replica)
+    /// that names a server, else from the configured relay.</summary>
+    internal static Task<RelayFolderSessionsClient> ResolveServersClientForSelectedFolderAsync(string serverUrl, HttpClient httpClient, string folderId, long applicationId, IReadOnlyList<SelectedFolderVolume> volumes)
+    {
+        var volumeServer = volumes.Select(v => v.ServerUrl).Concat(volumes.SelectMany(v => v.Replicas ?? []).Select(r => r.ServerUrl))
+            .FirstOrDefault(url => !string.IsNullOrWhiteSpace(url));
+        return Task.FromResult(new RelayFolderSessionsClient(volumeServer ?? serverUrl, httpClient, null));
+    }
+
+    /// <summary>VELLATOR_PROGRESS_SCAN_HARNESS=1: the conflict poll runs its scans in the progress
+    /// harness mode.</summary>
+    internal static bool IsProgressScanHarnessMode() => ReadEnv("VELLATOR_PROGRESS_SCAN_HARNESS") == "1";
+
+    /// <summary>The stop file of the relay upload pause: while it exists uploads stay paused.</summary>
+    internal static string RelayUploadPauseStopPath() => Path.Combine(CoreProductConstants.LocalData.StateRoot, "relay-upload-pause.stop");
+
+    /// <summary>The owner inbox of relay upload pause signals (resume / discard).</summary>
+    internal static string RelayUploadPauseSignalInbox() => Path.Combine(CoreProductConstants.LocalData.StateRoot, "relay-upload-pause-signals");
+
+    /// <summary>The inbox of server-authoritative incoming-work signals.</summary>
+    internal static string RelayIncomingWorkSignalInbox() => Path.Combine(CoreProductConstants.LocalData.StateRoot, "relay-incoming-work-signals");
+
+    /// <summary>Where a signal consumer keeps its checkpoint (agents/signal-consumers/NAME); null
+    /// when local data storage is not configured.</summary>
+    internal static string? OptionalSignalInboxStateDirectory(string consumerName)
+    {
+        try
+        {
+            return Path.Combine(CoreProductConstants.AgentsDir.FullPath, "signal-consumers", consumerName);
+        }
+        catch (InvalidOperationException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Runs the idle wait, but returns as soon as the user edits the workspace (a change under the
+    /// folder outside its service files) or the agent is stopped, so the next pass starts at once.
+    /// </summary>
+    internal static async Task WaitForRestageOrWorkspaceEditAsync(Func<Task> idleWait, string serverUrl, HttpClient httpClient, LocalStateStore localStateStore, string folderId, string? agentInstanceId, string deviceId, string folderPath, CancellationToken cancellationToken, CancellationToken idleToken)
+    {
+        var edited = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var watcher = new FileSystemWatcher(folderPath) { IncludeSubdirectories = true };
+        FileSystemEventHandler onChange = (_, e) =>
+        {
+            if (TryGetRelativePath(folderPath, e.FullPath, out var relativePath) && !IsInternalSyncPath(relativePath))
+                edited.TrySetResult();
+        };
+        watcher.Created += onChange;
+        watcher.Changed += onChange;
+        watcher.Deleted += onChange;
+        watcher.Renamed += (sender, e) => onChange(sender, e);
+        watcher.EnableRaisingEvents = true;
+        var wait = idleWait();
+        // A stop ends the wait quietly; the next pass sees the cancellation and shuts down.
+        await Task.WhenAny(wait, edited.Task, Task.Delay(Timeout.Infinite, cancellationToken));
+    }
+}

@@ -1,0 +1,117 @@
+using VellaTor.Agent;
+using VellaTor.Core.Crypto;
+using VellaTor.Core.Sync;
+
+/// <summary>
+/// The staging steps of one changed file (authorization, size gate, stable snapshot, object
+/// store copy, signature) and the upload of a staged queue entry.
+/// </summary>
+internal partial class Program
+{
+    /// <summary>Reader-mode authorization still at the observed epoch, and the relay/folder/account
+    /// scope (once captured) still the current one.</summary>
+    internal static bool IsUploadStillAuthorized(LocalMutationAuthorizationObservation authorization, UploadStabilityScope? scope)
+        => IsCurrentMutationAuthorization(authorization, CancellationToken.None)
+           && (scope is not UploadConflictRecoveryScope recoveryScope || UploadOperationConflictRecovery.IsCurrentScope(recoveryScope));
+
+    /// <summary>True when the file must not be uploaded: the relay size gate refused (and
+    /// reported) it.</summary>
+    internal static bool ShouldSkipUpload(string filePath, string rootFolder, long plaintextBytes, long maxUploadBytes, string serverUrl, bool? encryptUploads)
+        => VellaTor.Agent.Program.TryProcessFile(filePath, rootFolder, plaintextBytes, maxUploadBytes, serverUrl, encryptUploads);
+
+    /// <summary>A path held back while a case variant of it is still syncing or a pending removal
+    /// awaits adoption of its destination.</summary>
+    internal static bool ShouldDeferForPendingRemoval(string rootFolder, string relativePath, LocalStateStore stateStore, DurableUploadQueueStore uploadQueue, DateTime? freshAfter, Func<bool>? hasCurrentAuthority)
+        => HoldCaseVariantIfNeeded(rootFolder, relativePath, stateStore, uploadQueue, freshAfter, hasCurrentAuthority!);
+
+    /// <summary>
+    /// The file holds the last-synced content: its fingerprint (size, mtime, sample) is refreshed
+    /// on the state row, the verification epoch stamped, and the hash remembered.
+    /// </summary>
+    internal static void RecordUnchangedContent(
+        string filePath,
+        string relativePath,
+        LocalStateEntry? currentState,
+        LocalStateStore stateStore,
+        Dictionary<string, string> knownHashes,
+        object gate,
+        int? fingerprintVerificationEpoch,
+        List<string>? verifiedFingerprintPaths,
+        long sizeBytes,
+        long lastWriteTicks,
+        string? contentSample,
+        string contentHash)
+    {
+        if (currentState is not null)
+            stateStore.RecordVerifiedMatchIfUnchanged(currentState, sizeBytes, lastWriteTicks, contentSample, fingerprintVerificationEpoch);
+        if (fingerprintVerificationEpoch.HasValue)
+            verifiedFingerprintPaths?.Add(relativePath);
+        RememberKnownHash(filePath, contentHash, knownHashes, gate);
+    }
+
+    internal static Task<FileSnapshot> WaitForStableSnapshotAsync(string filePath, CancellationToken cancellationToken, bool waitForStability, object scope, string observedPath)
+        => CaptureStableSnapshotAsync(filePath, cancellationToken, waitForStability, scope, observedPath);
+
+    internal static bool IsSnapshotCurrent(string filePath, FileSnapshot snapshot) => SnapshotStillMatches(filePath, snapshot);
+
+    /// <summary>Paths inside the folder's service directory (agent metadata, never user
+    /// content).</summary>
+    internal static bool IsServiceMetadataPath(string relativePath) => IsServiceRelativePath(relativePath);
+
+    internal static Task<T?> ReadJsonAsync<T>(HttpContent content, string context, CancellationToken cancellationToken)
+        => ReadJsonResponseAsync<T>(content, context, cancellationToken);
+
+    /// <summary>
+    /// Copies the file into the object store under its content hash (sharded by the first two hex
+    /// characters) and returns the object path. An object already stored is reused; a new one is
+    /// written to a temporary name first, so a crash never leaves a partial object.
+    /// </summary>
+    internal static async Task<string> StageObjectAsync(string filePath, string contentHash, string objectsRoot)
+    {
+        var hash = contentHash.ToUpperInvariant();
+        var objectPath = Path.Combine(objectsRoot, hash[..2], hash);
+        if (File.Exists(objectPath)) return objectPath;
+        Directory.CreateDirectory(Path.GetDirectoryName(objectPath)!);
+        var tempPath = objectPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try
+        {
+            FileOpenReporter.NoteAgentAccess(filePath);
+            await using (var source = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 81920, FileOptions.Asynchronous | FileOptions.SequentialScan))
+            await using (var target = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, FileOptions.Asynchronous))
+                await source.CopyToAsync(target);
+            File.Move(tempPath, objectPath, overwrite: true);
+        }
+        finally
+        {
+            if (File.Exists(tempPath)) File.Delete(tempPath);
+        }
+        return objectPath;
+    }
+
+    internal static Task<ServerFileRecord?> UploadStagedFileAsync(string serverUrl, HttpClient httpClient, DurableUploadQueueStore uploadQueue, LocalStateStore stateStore, DurableUploadQueueEntry entry, string? sourcePath, int retryCount, TimeSpan retryBaseDelay, CancellationToken cancellationToken, Action? onRenameDeferred, string? rootFolder)
+        => UploadRelativePathAsync(serverUrl, httpClient, uploadQueue, stateStore, entry, sourcePath, retryCount, retryBaseDelay, cancellationToken, onRenameDeferred, rootFolder);
+
+    internal static Task<ServerFileRecord?> avh(string serverUrl, HttpClient httpClient, DurableUploadQueueStore uploadQueue, LocalStateStore stateStore, DurableUploadQueueEntry entry, string? sourcePath, int retryCount, TimeSpan retryBaseDelay, CancellationToken cancellationToken, Action? onRenameDeferred, string? rootFolder, UploadConflictRecoveryScope conflictRecoveryScope, LocalMutationAuthorizationObservation conflictRecoveryAuthorization)
+        => UploadRelativePathAttemptAsync(serverUrl, httpClient, uploadQueue, stateStore, entry, sourcePath, retryCount, retryBaseDelay, cancellationToken, onRenameDeferred, rootFolder, conflictRecoveryScope, conflictRecoveryAuthorization);
+
+    /// <summary>The delta signature of the uploaded file, saved beside the folder's other
+    /// signatures so the next edit can upload a delta.</summary>
+    internal static Task WriteSignatureAsync(string filePath, string signaturesDirectory, string relativePath, CancellationToken cancellationToken)
+        => DeltaSignatureWriter.SaveWithRetryAsync(filePath, GetSignatureFilePath(signaturesDirectory, relativePath), cancellationToken: cancellationToken);
+
+    /// <summary>
+    /// The upload encryption decision for a staged object: the folder's key (none without a real
+    /// folder id) and the E2E policy decide it; Encrypt is true only for an explicit Encrypt.
+    /// </summary>
+    internal static (EncryptionPolicy.UploadDecision Decision, FolderKey? FolderKey, bool Encrypt) axm(string objectPath, string? folderId, bool assumePolicy)
+    {
+        var folderKey = string.IsNullOrWhiteSpace(folderId) || folderId == "default-folder"
+            ? null
+            : UploadEncryptionKeyProbe.Read(ResolveRootFromObjectPath(objectPath) ?? "");
+        var decision = E2ePolicyState.DecideUpload(
+            assumePolicy || VellaTor.Agent.Program.ReadRequiredBool("VELLATOR_E2E_ASSUME_POLICY", false),
+            VellaTor.Agent.Program.ReadRequiredBool("VELLATOR_E2E_ENABLED", false),
+            folderKey is not null);
+        return (decision, folderKey, decision == EncryptionPolicy.UploadDecision.Encrypt);
+    }
+}
