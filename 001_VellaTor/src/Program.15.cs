@@ -1426,6 +1426,18 @@ FolderLocalAvailabilityResult? restartAvailabilityStartup = null;
 var forceFingerprintRehash = false;
 var lastRestartForHint = DateTimeOffset.MinValue;
 var changeWaitRecovery = new ChangeWaitRecovery();
+// The transport roster anchored by the authenticated bootstrap is refreshed once an hour while the
+// daemon runs, at the top of a pass.
+var runtimeAnchorRefreshedUtc = DateTimeOffset.UtcNow;
+Func<Task> refreshRuntimeAnchorIfDue = () =>
+{
+    if (DateTimeOffset.UtcNow - runtimeAnchorRefreshedUtc >= TimeSpan.FromHours(1))
+    {
+        runtimeAnchorRefreshedUtc = DateTimeOffset.UtcNow;
+        serverVerifier.RefreshTransportRoster(authenticatingRelayToken: session?.AccessToken);
+    }
+    return Task.CompletedTask;
+};
 // The device name the launcher configured (the machine name without one); the connection label is
 // the name this device is shown under in the folder.
 var storedDeviceName = ReadEnv("VELLATOR_DEVICE_NAME");
