@@ -1345,6 +1345,9 @@ var folderDiagnostics = folder is null
     : DiagnosticsFolderContext.From(folder);
 // Segments are capped at RuntimeDiagnosticsMaxSegmentBytes. The three callbacks persist the anchor
 // before a method change, after provenance, and before a source path is opened.
+// One process at a time writes a diagnostics cache file: the sink holds its lease file while it
+// runs (null when another process holds it).
+IDisposable? f80DiagnosticsLease = TryHoldLockFile(diagnosticsPath + ".lease");
 var restageProjectionDiagnosticsSink = new D1diagnosticsBufferedSink(
     f80DiagnosticsLease,
     diagnosticsPath,
@@ -1361,6 +1364,8 @@ var statePaths = syncStatePaths(localStateStore, rootFolder);
 // routing-inflation guard (empty source tree + populated state must
 // reconcile local state, not skip while reporting allowed).
 var scopePromotion = FolderScopePromotionGate.OpenEnabled(stateRoot);
+// How this file system compares names: case-sensitive on Linux, case-insensitive elsewhere.
+var localFileSystemCrossPlatformMode = new { Name = SyncRootOverlapPolicy.PathsAreCaseSensitive ? "case-sensitive" : "case-insensitive" };
 // The routing inflation guard exists only when a folder id was given.
 var routingInflationGuard = string.IsNullOrWhiteSpace(folderId)
     ? null

@@ -122,4 +122,18 @@ internal partial class Program
                 Path.Combine(StateDirectory(rootFolder), "evidence-resume-intent.json"),
                 JsonSerializer.Serialize(new { folderId, serverUrl, publishedAtUtc = DateTimeOffset.UtcNow }));
     }
+
+    /// <summary>The account banner shown once the connection is enrolled (set by the session
+    /// binding at startup).</summary>
+    internal static string? AccountSessionBanner;
+
+    internal static class config_file_writer
+    {
+        /// <summary>PRAGMA application_id stamped into the agent's state databases ("VTSD").</summary>
+        internal const long StateDatabaseApplicationId = 0x56545344;
+
+        /// <summary>Whether the last persist of state-database configuration failed; the capsec
+        /// persistence records its outcome here.</summary>
+        internal static bool LastPersistFailureForStateDatabase { get; set; }
+    }
 }
