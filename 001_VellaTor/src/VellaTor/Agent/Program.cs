@@ -229,7 +229,7 @@ internal partial class Program
     /// Whether uploads are end-to-end encrypted: a configured folder id is required, and the e2e policy
     /// settings together with whether a folder key can be read decide it.
     /// </summary>
-    private static bool IsEncryptedSyncEnabled(string? rootFolder)
+    internal static bool IsEncryptedSyncEnabled(string? rootFolder)
     {
         var folderId = ReadOptionalString("VELLATOR_FOLDER_ID");
         // "default-folder" is treated the same as having no folder id, so it is never encrypted.
@@ -447,7 +447,7 @@ internal partial class Program
                 stateStore?.Get(relativePath)));
     }
 
-    private static IReadOnlyList<LocalStateEntry> ListHeldStateByPrefix(LocalStateStore stateStore, string prefix)
+    internal static IReadOnlyList<LocalStateEntry> ListHeldStateByPrefix(LocalStateStore stateStore, string prefix)
     {
         // Paged so a large tree is read in bounded queries.
         const int holdPageSize = 128;

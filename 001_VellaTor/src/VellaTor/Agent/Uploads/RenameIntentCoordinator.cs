@@ -6,7 +6,7 @@ namespace VellaTor.Agent;
 /// accepted keeps its absence on the relay without a separate removal, until the path is seen again
 /// locally or the pending set is expanded back into plain removals.
 /// </summary>
-internal sealed class RenameIntentCoordinator
+internal sealed partial class RenameIntentCoordinator
 {
     private readonly object _gate = new();
     private readonly Dictionary<string, (int Version, string Hash)> _committed = new(StringComparer.Ordinal);

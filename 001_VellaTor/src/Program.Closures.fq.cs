@@ -1,0 +1,136 @@
+using System.Collections.Concurrent;
+using VellaTor.Agent;
+using VellaTor.Core.Diagnostics;
+using VellaTor.Core.Sync;
+using VellaTor.Core.Trash;
+
+internal partial class Program
+{
+    /// <summary>
+    /// The daemon's captured locals as the watcher, restage, trash and progress callbacks of
+    /// Program.13.cs read them. The daemon creates one per folder run and sets these from its
+    /// locals of the same name.
+    /// </summary>
+    private sealed partial class fq
+    {
+        public string folderPath;
+        public string serviceRoot;
+        public string objectsRoot;
+        public string serverUrl;
+        public HttpClient httpClient;
+        public string configuredFolderId;
+        public string deviceId;
+        public LocalStateStore stateStore;
+        public Dictionary<string, string> knownHashes;
+        public Dictionary<string, DateTimeOffset> suppressUntilUtc;
+        public object inMemoryStateGate;
+        public PathLockRegistry pathLocks;
+        public HashSet<string> excludePatterns;
+        public DurableUploadQueueStore uploadQueue;
+        public long maxUploadBytes;
+        public int retryCount;
+        public TimeSpan retryBaseDelay;
+        public bool verboseWatcherLogs;
+        public int? launcherPid;
+        public ShutdownScope elk;
+
+        public FileSystemWatcher watcher;
+        public FullScanScheduler fullScanScheduler;
+        public RenameIntentCoordinator renameIntents;
+        public LateRenameConvergence lateRenameConvergence;
+        public RemoteDirectoryRetirementEffects remoteDirectoryRetirementEffects;
+        public WatcherDeliveryBarrier watcherDeliveryBarrier;
+        public LocalEventsStartupGate localEventsGate;
+        public LocalFilesystemSnapshotGeneration localFilesystemGeneration;
+        public FingerprintVerificationLatch fingerprintVerificationLatch;
+        public InboundMoveSuppressionRegistry inboundMoveSuppressions;
+        public LocalMarkerSelfWriteSuppression markerSelfWriteSuppression;
+        public PendingLocalRenameEchoRegistry pendingLocalRenameEchoes;
+        public RenameObservationPump<(RenamedEventArgs, LocalMutationAuthorizationObservation, bool)> renameObservationPump;
+        public SyncWatcherErrorThrottle syncWatcherErrors;
+        public TimeSpan watcherStartDegradeDelay;
+        public DateTimeOffset lastWatcherStartDegradeUtc;
+
+        public LocalTrashStore localTrash;
+        public int objectGcIntervalHours;
+        public int objectGcGraceHours;
+        public RetentionSweepWake trashRetentionWake;
+        public TrashRetentionMemory trashRetentionMemory;
+        public TimeSpan? trashRetentionOverride;
+        public long? trashMaxBytesOverride;
+        public int trashUnknownTierSkips;
+        public OccupancyNoticeThrottle trashOccupancyThrottle;
+
+        public RestagePollBudget restagePollBudget;
+        public RestageDonorSnapshot restageDonorSnapshot;
+        public RestageFailureState restageFailures;
+        public FullManifestReconcileRequest fullManifestReconcile;
+
+        public HashSet<string> encryptedDownloadsAwaitingFolderKey;
+        public E2ePlaintextRefusalHolds e2ePlaintextRefusals;
+        public long e2ePlaintextEpochThisCycle;
+
+        public int statusResendRequested;
+        public long syncStatusSequence;
+        public long syncProgressGeneration;
+        public UploadsHeldStatusRelease uploadsHeldStatusRelease;
+        public ScanTelemetry scanTelemetry;
+        public int lastKnownUnauthorizedLocalChanges;
+        public ConcurrentDictionary<string, byte> heartbeatFaultsCaptured;
+        public int activeUploadProgressReportInFlight;
+        public SyncProgressReporter syncProgressReporter;
+        public TimeSpan syncProgressReportInterval;
+
+        /// <summary>Cached delegates the handlers create on first use.</summary>
+        public Func<string, bool> elo;
+        public Func<IReadOnlySet<string>> elp;
+        public Action<RestageDonorSnapshot> elq;
+
+        /// <summary>
+        /// Queues one watcher or restage task off the callback thread. A failure is logged and
+        /// asks for an integrity heal, since the event it carried was not applied.
+        /// </summary>
+        internal void erq(Func<Task> work)
+        {
+            _ = Task.Run(async () =>
+            {
+                try
+                {
+                    await work();
+                }
+                catch (OperationCanceledException) when (elk.cts.IsCancellationRequested)
+                {
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("[sync][WATCHER] queued change failed: " + ex.GetType().Name + ": " + LogValue.Escape(ex.Message));
+                    fullScanScheduler.RequestIntegrityHeal();
+                }
+            });
+        }
+
+        /// <summary>
+        /// A queued change or a restage run has finished: the pending counts the folder reports
+        /// moved, so the next status heartbeat is sent without waiting for its interval.
+        /// </summary>
+        internal void eob() => eph();
+    }
+
+    /// <summary>Cached static delegates of the daemon's capture-free lambdas.</summary>
+    private static class fn
+    {
+        public static Action<string>? dzy;
+    }
+
+    private sealed class fo
+    {
+        public static readonly fo eas = new();
+        public static Func<bool>? ebr;
+
+        /// <summary>
+        /// Replay of a rename deferred before local events were ready. The rename is already in
+        /// the rename journal, so the replay only reports that the startup reconcile has work.
+        /// </summary>
+        internal bool egy() => true;
+    }
+}
