@@ -18,7 +18,7 @@ internal partial class Program
     {
         var segments = fullPath.Replace('\\', '/').Split('/', StringSplitOptions.RemoveEmptyEntries);
         return segments.Length > 0
-            && !segments.Any(IsServiceRelativePath)
+            && !segments.Any(VellaTor.Core.Paths.SyncPathSafety.IsServiceDirectorySegment)
             && !IsInternalSyncPath(segments[^1]);
     }
 
