@@ -66,6 +66,8 @@ internal enum LocalMutationEffectKind
     Changed,
     Renamed,
     Deleted,
+    Added = Created,
+    Modified = Changed,
 }
 internal enum RootedPathResolutionFailure
 {

@@ -20,7 +20,7 @@ namespace VellaTor.Agent;
 /// those responsibilities so the inline downloader can keep its operational effects
 /// unchanged while a real-HTTP harness exercises the same policy decisions.
 /// </summary>
-internal static class DownloadTransportContract
+internal static partial class DownloadTransportContract
 {
     private const int TbeHeaderSize = 10;
     private const int TbeFrameOverhead = 1 + 4 + 4 + 24;

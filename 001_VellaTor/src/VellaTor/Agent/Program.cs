@@ -292,8 +292,8 @@ internal partial class Program
                 fullPath,
                 entry.SizeBytes,
                 requestBytes,
-                ceiling: 0,
-                attributedToRelay: true,
+                limit: 0,
+                unattributed: true,
                 out var quarantined) &&
             !quarantined)
         {
@@ -349,7 +349,7 @@ internal partial class Program
             plaintextBytes,
             wireBytes,
             ceiling,
-            attributedToRelay: false,
+            unattributed: false,
             out var quarantined);
         // The full-table case is checked first. The overflow notice takes precedence over the
         // per-file report.
@@ -492,7 +492,7 @@ internal partial class Program
     /// A synced path terminates its holder once the remote side confirms; every held entry below a
     /// directory is recorded as deleted as well.
     /// </summary>
-    private static void QuarantineLocalRemoval(string relativePath, LocalStateStore stateStore)
+    internal static void QuarantineLocalRemoval(string relativePath, LocalStateStore stateStore)
     {
         // A path held as a remote rename's source is skipped, so the rename is not turned into a
         // local deletion.
@@ -505,7 +505,7 @@ internal partial class Program
         }
 
         // The holder is terminated on remote confirmation only when the path has synced content.
-        AgentReaderMode.QuarantineDeleteMutation(relativePath, terminateHolderOnRemoteConfirmation: stateStore.Get(relativePath)?.LastSyncedHash is not null);
+        AgentReaderMode.QuarantineDeleteMutation(relativePath, pathWasSynced: stateStore.Get(relativePath)?.LastSyncedHash is not null);
 
         var lastPath = string.Empty;
         while (true)
@@ -530,7 +530,7 @@ internal partial class Program
     // The local half of a rename: a tracked source is recorded as a removal. A destination file
     // is recorded as a rename of tracked content or as a new file; a destination directory
     // records a rename for every file below it.
-    private static async Task ApplyLocalRenameAsync(
+    internal static async Task ApplyLocalRenameAsync(
         string oldFullPath,
         string newFullPath,
         string oldRelativePath,
@@ -564,7 +564,7 @@ internal partial class Program
                     hash,
                     info.Length,
                     info.LastWriteTimeUtc.Ticks,
-                    destinationHadCommittedContent: stateStore.Get(oldRelativePath)?.LastSyncedHash is not null);
+                    oldPathWasSynced: stateStore.Get(oldRelativePath)?.LastSyncedHash is not null);
             }
             else
             {
@@ -604,7 +604,7 @@ internal partial class Program
                 hash,
                 info.Length,
                 info.LastWriteTimeUtc.Ticks,
-                destinationHadCommittedContent: stateStore.Get(oldChild)?.LastSyncedHash is not null);
+                oldPathWasSynced: stateStore.Get(oldChild)?.LastSyncedHash is not null);
         }
     }
 
@@ -733,11 +733,11 @@ internal partial class Program
                             entry.LastSyncedHash,
                             arrival.SizeBytes,
                             arrival.LastWriteTicks,
-                            destinationHadCommittedContent: true);
+                            oldPathWasSynced: true);
                     }
                     else
                     {
-                        AgentReaderMode.QuarantineDeleteMutation(entry.RelativePath, terminateHolderOnRemoteConfirmation: true);
+                        AgentReaderMode.QuarantineDeleteMutation(entry.RelativePath, pathWasSynced: true);
                     }
                 }
             }
@@ -779,7 +779,7 @@ internal partial class Program
             });
     }
 
-    private static async Task EnsureLocalDirectoryMarkerAsync(
+    internal static async Task EnsureLocalDirectoryMarkerAsync(
         string directoryPath,
         string rootFolder,
         string serverUrl,

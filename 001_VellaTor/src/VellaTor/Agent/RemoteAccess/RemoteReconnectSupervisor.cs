@@ -16,7 +16,7 @@ internal readonly record struct RemoteRefreshAttempt(
     HttpStatusCode? FailureStatusCode,
     string? FailureBody);
 
-internal sealed class RemoteSessionRenewer
+internal sealed partial class RemoteSessionRenewer
 {
     private readonly SemaphoreSlim _gate;
     private readonly RemoteConnectRenewalBackoff _backoff;
