@@ -36,7 +36,7 @@ internal partial class Program
         bool forceRestage,
         CancellationToken cancellationToken,
         int? fingerprintVerificationEpoch = null,
-        ScanLocalStateSnapshot? scanStateSnapshot = null,
+        LocalStateScanSnapshot? scanStateSnapshot = null,
         FingerprintVerificationBudget? fingerprintVerificationBudget = null,
         ScanDrainOwnership? scanDrainOwnership = null,
         Action? onStaged = null)
