@@ -1,0 +1,31 @@
+using System.Security.Cryptography;
+using VellaTor.Core.Contacts;
+
+namespace VellaTor.Core.Crypto;
+
+/// <summary>
+/// This device's private contact-clipboard keys: one signing offers and receipts, one that offers
+/// are encrypted to. Dispose clears both.
+/// </summary>
+public sealed class ContactClipboardKeySet : IDisposable
+{
+    private readonly ECDsa _signing;
+    private readonly ECDiffieHellman _agreement;
+
+    public ContactClipboardKeySet(ECDsa signing, ECDiffieHellman agreement)
+    {
+        _signing = signing;
+        _agreement = agreement;
+    }
+
+    /// <summary>The public halves as SubjectPublicKeyInfo bytes.</summary>
+    public ContactClipboardPublicKeySet ExportPublic() => new(
+        _signing.ExportSubjectPublicKeyInfo(),
+        _agreement.ExportSubjectPublicKeyInfo());
+
+    public void Dispose()
+    {
+        _signing.Dispose();
+        _agreement.Dispose();
+    }
+}
