@@ -274,6 +274,9 @@ public enum InitialSyncOutlook
 public enum LoginItemPlatform
 {
     MacOS,
+    Linux,
+    Windows,
+    Unsupported,
 }
 
 /// <summary>Outcome of acknowledging a received transfer.</summary>

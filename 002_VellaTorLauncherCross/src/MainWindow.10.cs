@@ -24,7 +24,6 @@ using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Core.Localization;
 using VellaTor.Core.RemoteAccess;
 using VellaTor.Core.Sync;
-using VellaTor.DesktopUpdate;
 using OsInformation = System.Runtime.InteropServices.RuntimeInformation;
 using WinRegistryKey = Microsoft.Win32.RegistryKey;
 using VellaTor.Launcher.Cross.Models;

@@ -32,7 +32,6 @@ using QRCoder;
 using VellaTor.Core;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
-using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;

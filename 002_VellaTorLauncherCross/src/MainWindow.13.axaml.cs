@@ -18,7 +18,6 @@ using System.Text.Json.Nodes;
 using System.Net.Http;
 using VellaTor.Core;
 using VellaTor.Core.Localization;
-using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.ContactSecurity;

@@ -18,14 +18,12 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Paths;
-using VellaTor.Launcher.Cross.Updates;
 using VellaTor.Core.Sync;
 
 namespace VellaTor.Launcher.Cross;

@@ -22,7 +22,6 @@ using VellaTor.Launcher.Cross.Services.ContactSecurity.ProfileDistribution;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.StorageIdentity;
-using VellaTor.DesktopUpdate;
 using AppTextBox = Avalonia.Controls.TextBox;
 using AppBorder = Avalonia.Controls.Border;
 using AppTextBlock = Avalonia.Controls.TextBlock;

@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Services;

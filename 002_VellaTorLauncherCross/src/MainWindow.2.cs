@@ -17,7 +17,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using QRCoder;
 using SkiaSharp;
-using VellaTor.DesktopUpdate;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Styling;
 using VellaTor.Core;

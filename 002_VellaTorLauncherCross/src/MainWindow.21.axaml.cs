@@ -20,7 +20,6 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Localization;
-using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;

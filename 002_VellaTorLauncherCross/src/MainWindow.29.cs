@@ -12,7 +12,6 @@ using VellaTor.Core.Contacts;
 using VellaTor.Core.Devices;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Transfers;
-using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;

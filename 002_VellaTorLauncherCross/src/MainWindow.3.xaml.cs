@@ -27,7 +27,6 @@ using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using VellaTor.Launcher.Cross.State;
-using VellaTor.Launcher.Cross.Updates;
 using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross

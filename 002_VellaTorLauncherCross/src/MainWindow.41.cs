@@ -39,7 +39,6 @@ using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Monetization;
 using QRCoder;
 using VellaTor.Core.Transfers;
-using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;

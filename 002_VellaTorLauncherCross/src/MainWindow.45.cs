@@ -22,7 +22,6 @@ using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.Markup.Xaml;
-using VellaTor.DesktopUpdate;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Diagnostics;

@@ -10,7 +10,6 @@ using System.Text.Json;
 using Avalonia.Threading;
 using QRCoder;
 using VellaTor.Core;
-using VellaTor.DesktopUpdate;
 using System.Runtime.Versioning;
 using System.Security.Principal;
 using VellaTor.Launcher.Cross.Services;

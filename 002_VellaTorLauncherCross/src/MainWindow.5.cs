@@ -29,7 +29,6 @@ using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
-using VellaTor.DesktopUpdate;
 using InterAppAuth = VellaTor.Core.Auth;
 using Local = VellaTor.Launcher.Cross;
 using static VellaTor.Launcher.Cross.State.LauncherState;

@@ -34,7 +34,6 @@ using SkiaSharp;
 using Microsoft.Win32;
 using VellaTor.Core;
 using VellaTor.Core.Crypto;
-using VellaTor.DesktopUpdate;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;

@@ -25,7 +25,6 @@ using VellaTor.Core;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Transfers;
-using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.Services;

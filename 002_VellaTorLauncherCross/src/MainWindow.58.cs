@@ -27,7 +27,6 @@ using VellaTor.Core.Clipboard;
 using VellaTor.Core.Network;
 using VellaTor.Core.Relay;
 using VellaTor.Core.Sync;
-using VellaTor.DesktopUpdate;
 using CommunityToolkit.Mvvm.Input;
 using SkiaSharp;
 using VellaTor.Launcher.Cross.Models;

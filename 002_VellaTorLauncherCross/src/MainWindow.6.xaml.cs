@@ -28,9 +28,6 @@ using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using VellaTor.Launcher.Cross.Services.ContactSecurity;
 using VellaTor.Launcher.Cross.ViewModels;
-using AgentUpdater = VellaTor.Launcher.Cross.Updates.AgentUpdateGate;
-using AppUpdater = VellaTor.DesktopUpdate.Cross.VellaTorAppUpdater;
-using VellaTor.DesktopUpdate.Cross;
 using Avalonia.Threading;
 
 namespace VellaTor.Launcher.Cross

@@ -30,7 +30,6 @@ using VellaTor.Core.Auth;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Transfers;
-using VellaTor.DesktopUpdate;
 using Telemetry = VellaTor.Core.Diagnostics.Telemetry;
 using QRCoder;
 using Avalonia.Threading;

@@ -45,7 +45,6 @@ using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Launcher.Cross.Updates;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.ViewModels;
 

@@ -17,7 +17,6 @@ using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.State;
 using SkiaSharp;
-using VellaTor.DesktopUpdate;
 using VellaTor.Core;
 using VellaTor.Core.Diagnostics;
 using FileShareDropTargetMode = VellaTor.Launcher.Cross.Services.FileSharePickerService.DropTargetMode;

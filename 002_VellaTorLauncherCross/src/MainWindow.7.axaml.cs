@@ -27,7 +27,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Launcher.Cross.Diagnostics;
-using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.State;
 
 namespace VellaTor.Launcher.Cross

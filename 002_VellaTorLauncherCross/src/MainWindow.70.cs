@@ -36,7 +36,6 @@ using QRCoder;
 
 using Microsoft.Data.Sqlite;
 
-using VellaTor.DesktopUpdate;
 
 namespace VellaTor.Launcher.Cross;
 

@@ -22,7 +22,6 @@ using VellaTor.Core.Transfers;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Localization;
 using Avalonia.Media;
-using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core;

@@ -29,7 +29,6 @@ using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 using Microsoft.Data.Sqlite;
-using VellaTor.DesktopUpdate;
 using VellaTor.Core.Diagnostics;
 
 namespace VellaTor.Launcher.Cross

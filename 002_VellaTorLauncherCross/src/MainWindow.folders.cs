@@ -1,7 +1,6 @@
 using System.IO;
 using Microsoft.Data.Sqlite;
 using SkiaSharp;
-using VellaTor.DesktopUpdate;
 using QRCoder;
 using Avalonia.Media.Imaging;
 using System.Text.Json;

@@ -20,15 +20,12 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.Messaging;
-using VellaTor.Core.E2E;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
-using static VellaTor.Core.E2E.E2eConstants;
 using AvaloniaKey = Avalonia.Input.Key;
-using RelayKey = VellaTor.Core.E2E.E2eKey;
 
 namespace VellaTor.Launcher.Cross.Controls;
 

@@ -12,7 +12,6 @@ using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.Messaging;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Crypto;
-using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.ViewModels;
 

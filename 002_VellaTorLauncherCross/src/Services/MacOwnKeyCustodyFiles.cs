@@ -7,7 +7,6 @@ using VellaTor.Launcher.Cross.Services.ContactSecurity;
 namespace VellaTor.Launcher.Cross.Services;
 
 using System.Runtime.InteropServices;
-using VellaTor.DesktopUpdate;
 
 /// <summary>
 /// Owner-only custody folder bound to the device, inode and owner captured at Open. Each operation
