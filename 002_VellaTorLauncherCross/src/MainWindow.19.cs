@@ -16,7 +16,6 @@ using System.Text.Json.Nodes;
 using WsWebSocket = System.Net.WebSockets.WebSocket;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Sync;
-using CoreAgents = VellaTor.Core.Agents;
 using CoreSync = VellaTor.Core.Sync;
 using VellaTor.Core.Contacts;
 using VellaTor.Core.Paths;
@@ -49,9 +48,6 @@ using VellaTor.Launcher.Cross.Controls.Folder;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;
-using SchedulingModel = VellaTor.Launcher.Cross.Models.TaskScheduling;
-using LauncherFolderStatus = VellaTor.Launcher.Cross.FolderStatusSummaryMapper.LauncherFolderStatus;
-using LauncherRecentInboxItem = VellaTor.Launcher.Cross.RecentInboxItemMapper.RecentInboxItem;
 
 #nullable enable
 namespace VellaTor.Launcher.Cross

@@ -19,8 +19,6 @@ using VellaTor.Launcher.Cross.State;
 using SkiaSharp;
 using VellaTor.Core;
 using VellaTor.Core.Diagnostics;
-using FileShareDropTargetMode = VellaTor.Launcher.Cross.Services.FileSharePickerService.DropTargetMode;
-using FileShareTransferSource = VellaTor.Launcher.Cross.Services.FileSharePickerService.TransferSource;
 
 namespace VellaTor.Launcher.Cross;
 
