@@ -1,0 +1,174 @@
+using System.Collections.Concurrent;
+
+namespace VellaTor.Launcher.Cross.Services;
+
+/// <summary>How a bounded folder-path probe ended. The success value is the default.</summary>
+public enum FolderPathProbeState
+{
+    Succeeded,
+    /// <summary>The probe did not answer within its time (a stalled mount, for example).</summary>
+    TimedOut,
+    /// <summary>The operating system refused access to the path.</summary>
+    Denied,
+    /// <summary>The path, or its root, is not there.</summary>
+    Missing,
+    /// <summary>The probe failed for another reason.</summary>
+    Faulted,
+    /// <summary>The caller's cancellation ended the wait.</summary>
+    Cancelled,
+
+    // Names other callers use for the same values.
+    Completed = Succeeded,
+    Available = Succeeded,
+    Accessible = Succeeded,
+    Success = Succeeded,
+    Answered = Succeeded,
+    Value = Succeeded,
+}
+
+/// <summary>Result of one bounded probe; Value is meaningful only when State is Succeeded.</summary>
+public sealed record FolderPathProbeOutcome<T>(FolderPathProbeState State, T? Value, string? Detail = null)
+{
+    /// <summary>Stalled and denied paths are the ones a caller must not wait on again right away.</summary>
+    public bool IsStalledOrDenied => State is FolderPathProbeState.TimedOut or FolderPathProbeState.Denied;
+}
+
+/// <summary>
+/// Runs file-system work on a folder path on a daemon worker with a time limit, so a stalled
+/// mount or a denied folder answers as such instead of freezing the caller. A path that stalled
+/// or was denied is remembered as blocked until a later probe of it succeeds or it is invalidated.
+/// With a representative allowed, a second probe of the same path and operation waits on the one
+/// already running instead of starting another worker; a retained representative stays registered
+/// after its caller gave up, so a stalled mount keeps at most one worker per operation.
+/// </summary>
+public sealed class FolderPathAccessProbe
+{
+    public static FolderPathAccessProbe Shared { get; } = new();
+
+    private readonly ConcurrentDictionary<string, byte> _blocked = new(PathComparer);
+    private readonly ConcurrentDictionary<(string Path, string Operation, Type Type), Task> _inFlight = new();
+
+    private static StringComparer PathComparer
+        => OperatingSystem.IsLinux() ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase;
+
+    /// <summary>The full path without trailing separators (the root keeps its own).</summary>
+    public static string NormalizePathKey(string path)
+    {
+        if (string.IsNullOrWhiteSpace(path))
+            return string.Empty;
+        var full = Path.GetFullPath(path.Trim());
+        var trimmed = Path.TrimEndingDirectorySeparator(full);
+        return trimmed.Length == 0 ? full : trimmed;
+    }
+
+    /// <summary>True when the directory exists and its first entry can be read.</summary>
+    public static bool ProbeDirectoryReadability(string path)
+    {
+        if (!Directory.Exists(path))
+            return false;
+        using var entries = Directory.EnumerateFileSystemEntries(path).GetEnumerator();
+        entries.MoveNext();
+        return true;
+    }
+
+    public bool IsBlockedByPermissionOrStall(string path)
+        => !string.IsNullOrWhiteSpace(path) && _blocked.ContainsKey(NormalizePathKey(path));
+
+    /// <summary>Forgets an earlier stall or denial of the path, so the next probe decides afresh.</summary>
+    public void Invalidate(string path)
+    {
+        if (!string.IsNullOrWhiteSpace(path))
+            _blocked.TryRemove(NormalizePathKey(path), out _);
+    }
+
+    public FolderPathProbeOutcome<T> RunBounded<T>(
+        string path,
+        Func<string, T> probe,
+        TimeSpan timeout,
+        bool requirePathRoot = false,
+        string operation = "probe",
+        bool allowOneShotRepresentative = false,
+        bool retainRepresentativeOnTimeout = false)
+        => RunAsync(path, probe, timeout, requirePathRoot, operation, allowOneShotRepresentative,
+            retainRepresentativeOnTimeout, CancellationToken.None).GetAwaiter().GetResult();
+
+    public async Task<FolderPathProbeOutcome<T>> RunAsync<T>(
+        string path,
+        Func<string, T> probe,
+        TimeSpan timeout,
+        bool requirePathRoot = false,
+        string operation = "probe",
+        bool allowOneShotRepresentative = false,
+        bool retainRepresentativeOnTimeout = false,
+        CancellationToken cancellationToken = default)
+    {
+        if (string.IsNullOrWhiteSpace(path) || !Path.IsPathFullyQualified(path))
+            return new FolderPathProbeOutcome<T>(FolderPathProbeState.Missing, default, "path is not absolute");
+        var key = NormalizePathKey(path);
+        if (requirePathRoot && Path.GetPathRoot(key) is { Length: > 0 } root && !Directory.Exists(root))
+            return new FolderPathProbeOutcome<T>(FolderPathProbeState.Missing, default, "path root is missing");
+
+        var slot = (key, operation, typeof(T));
+        Task<T> work;
+        if (allowOneShotRepresentative && _inFlight.TryGetValue(slot, out var running) && running is Task<T> representative)
+        {
+            work = representative;
+        }
+        else
+        {
+            work = StartWorker(() => probe(path));
+            if (allowOneShotRepresentative)
+            {
+                _inFlight[slot] = work;
+                _ = work.ContinueWith(_ => _inFlight.TryRemove(new KeyValuePair<(string, string, Type), Task>(slot, work)),
+                    TaskScheduler.Default);
+            }
+        }
+
+        var finished = await Task.WhenAny(work, Task.Delay(timeout, cancellationToken)).ConfigureAwait(false);
+        if (finished != work)
+        {
+            if (allowOneShotRepresentative && !retainRepresentativeOnTimeout)
+                _inFlight.TryRemove(new KeyValuePair<(string, string, Type), Task>(slot, work));
+            if (cancellationToken.IsCancellationRequested)
+                return new FolderPathProbeOutcome<T>(FolderPathProbeState.Cancelled, default, operation + " cancelled");
+            _blocked[key] = 0;
+            return new FolderPathProbeOutcome<T>(FolderPathProbeState.TimedOut, default, $"{operation} did not answer within {timeout.TotalSeconds:0.##} s");
+        }
+
+        try
+        {
+            var value = await work.ConfigureAwait(false);
+            _blocked.TryRemove(key, out _);
+            return new FolderPathProbeOutcome<T>(FolderPathProbeState.Succeeded, value);
+        }
+        catch (UnauthorizedAccessException ex)
+        {
+            _blocked[key] = 0;
+            return new FolderPathProbeOutcome<T>(FolderPathProbeState.Denied, default, ex.Message);
+        }
+        catch (Exception ex) when (ex is DirectoryNotFoundException or FileNotFoundException)
+        {
+            return new FolderPathProbeOutcome<T>(FolderPathProbeState.Missing, default, ex.Message);
+        }
+        catch (Exception ex)
+        {
+            return new FolderPathProbeOutcome<T>(FolderPathProbeState.Faulted, default, ex.Message);
+        }
+    }
+
+    // A dedicated background thread, not a pool thread: a probe stuck in the kernel must not
+    // starve the pool.
+    private static Task<T> StartWorker<T>(Func<T> run)
+    {
+        var completion = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var thread = new Thread(() =>
+        {
+            try { completion.SetResult(run()); }
+            catch (Exception ex) { completion.SetException(ex); }
+        })
+        { IsBackground = true, Name = "folder-path-probe" };
+        thread.Start();
+        return completion.Task;
+    }
+}
