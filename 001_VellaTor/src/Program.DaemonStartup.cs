@@ -186,4 +186,12 @@ internal partial class Program
         // A stop ends the wait quietly; the next pass sees the cancellation and shuts down.
         await Task.WhenAny(wait, edited.Task, Task.Delay(Timeout.Infinite, cancellationToken));
     }
+
+    /// <summary>A local store that failed its openability check: a status line names the store
+    /// (file name only) and why; the notice keeps the reason kind, never the path.</summary>
+    internal static void ReportEncryptedStoreStartupFailure(EncryptedStoreStartupFailure failure)
+    {
+        AppConsoleRenderer.WriteStatus($"Local store {Path.GetFileName(failure.StorePath)} could not be opened at startup ({failure.Reason}); sync continues without it.");
+        VellaTor.Core.Diagnostics.Telemetry.CaptureNotice("Local store failed its startup openability check: " + failure.Reason, "agent-startup", ["agent-store-startup-unopenable"]);
+    }
 }
