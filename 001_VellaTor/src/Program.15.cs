@@ -703,6 +703,7 @@ VellaTor.Core.Diagnostics.SentryIdentityRefresher.ApplySessionResult(
     sessionSucceeded: !string.IsNullOrWhiteSpace(session?.AccessToken),
     auxiliaryPairingSeeded: connectionSeeded,
     userKind: "unknown");
+var connectionContextHistoryProjection = new ConnectionContextHistoryProjection(cachePath, userId);
 await connectionContextHistoryProjection.AppendCurrentIfSessionIdentityMatchesAsync(cts.Token);
 
 // Pull and push switches and the restage interval are resolved once here. The wait path resolves
