@@ -98,14 +98,13 @@ internal partial class Program
 
     /// <summary>
     /// Every read names the folder and device it is for (X-Folder-Id, X-Device-Id from the
-    /// launcher's environment) and asks for JSON.
+    /// launcher's environment).
     /// </summary>
     internal static void ConfigureReadWireContract(HttpClient httpClient)
     {
         var headers = httpClient.DefaultRequestHeaders;
         if (ReadEnv("VELLATOR_FOLDER_ID") is { } folderId) headers.TryAddWithoutValidation("X-Folder-Id", folderId);
         if (ReadEnv("VELLATOR_DEVICE_ID") is { } deviceId) headers.TryAddWithoutValidation("X-Device-Id", deviceId);
-        headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
     }
 
     /// <summary>

@@ -58,14 +58,17 @@ internal partial class Program
     internal static class input_gate_disclosure
     {
         /// <summary>
-        /// A folder set up by a legacy (.vellator) install is a legacy first launch: its state
-        /// files are listed as what the persistent lock must keep. False (and none) otherwise.
+        /// An earlier (Pelverel-named) install left its agent state beside this one: this is a legacy first
+        /// launch, and the consequences name the legacy state files the persistent lock keeps
+        /// (null when there are none).
         /// </summary>
-        internal static bool TryLegacyFirstLaunch(out IReadOnlyList<string> consequences)
+        internal static bool TryLegacyFirstLaunch(out string? consequences)
         {
-            var legacyRoot = Path.Combine(CoreProductConstants.LocalData.AppPaths().RootPath, "..", "vellator");
-            consequences = Directory.Exists(legacyRoot) ? Directory.GetFiles(legacyRoot, "*.json", SearchOption.TopDirectoryOnly) : [];
-            return consequences.Count > 0;
+            var root = CoreProductConstants.LocalData.AppPaths().RootPath;
+            var legacyRoot = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(root)) ?? "", ProductAppDataPaths.LegacyProductFolderName, "agent");
+            var files = legacyRoot != root && Directory.Exists(legacyRoot) ? Directory.GetFiles(legacyRoot, "*.json", SearchOption.TopDirectoryOnly) : [];
+            consequences = files.Length > 0 ? string.Join(",", files.Select(Path.GetFileName)) : null;
+            return consequences is not null;
         }
     }
 

@@ -194,4 +194,49 @@ internal partial class Program
         AppConsoleRenderer.WriteStatus($"Local store {Path.GetFileName(failure.StorePath)} could not be opened at startup ({failure.Reason}); sync continues without it.");
         VellaTor.Core.Diagnostics.Telemetry.CaptureNotice("Local store failed its startup openability check: " + failure.Reason, "agent-startup", ["agent-store-startup-unopenable"]);
     }
+
+    /// <summary>
+    /// Enrols this device's connection for the folder and stamps the connection context beside
+    /// the cache. With a bootstrap token (VELLATOR_BOOTSTRAP_TOKEN) the user and folder are first
+    /// created at the relay. A context for another account or folder (or none) is replaced by one a
+    /// generation further: the connection is then seeded. With auto backup the cache database and
+    /// the agent configuration are copied into the agent's claim directory. A signed-in session
+    /// emits the account banner; without a session nothing is enrolled.
+    /// </summary>
+    internal static async Task<(bool ConnectionSeeded, bool SessionBannerEmitted)> EnrollAndStampConnectionContextAsync(
+        bool autoBackupEnabled,
+        string backupPath,
+        string serverUrl,
+        HttpClient httpClient,
+        AgentAuthSession? session,
+        string backupDatabasePath,
+        string cachePath,
+        string? authSessionPath,
+        string? folderId,
+        string? deviceId,
+        string? userId,
+        LocalDataPaths childAgentPaths)
+    {
+        if (session is null) return (false, false);
+        if (ReadEnv("VELLATOR_BOOTSTRAP_TOKEN") is { } bootstrapToken && userId is not null && folderId is not null)
+            await EnsureUserAndFolderExistAsync(httpClient, serverUrl, bootstrapToken, userId, folderId, deviceId ?? session.DeviceId, CancellationToken.None);
+        var previous = LocalConnectionContext.Persisted(cachePath);
+        var seeded = previous is null || previous.UserId != userId || previous.FolderId != folderId;
+        var current = seeded ? new LocalConnectionContext((previous?.Generation ?? 0) + 1, userId, folderId, DateTimeOffset.UtcNow) : previous!;
+        if (seeded)
+        {
+            Directory.CreateDirectory(cachePath);
+            if (!FolderSessionPathSafety.TryWriteAtomicFile(Path.Combine(cachePath, LocalConnectionContext.FileName), JsonSerializer.Serialize(current, JsonSerializerOptions.Web)))
+                throw new IOException("Refusing unsafe connection-context path.");
+        }
+        if (autoBackupEnabled)
+        {
+            Directory.CreateDirectory(childAgentPaths.RootPath);
+            var database = Path.Combine(cachePath, CoreProductConstants.LocalData.LocalStateDatabaseFileName);
+            if (File.Exists(database)) File.Copy(database, backupDatabasePath, overwrite: true);
+            FolderSessionPathSafety.TryWriteAtomicFile(backupPath, JsonSerializer.Serialize(
+                new { serverUrl, folderId, deviceId, userId, authSessionPath, generation = current.Generation }, JsonSerializerOptions.Web));
+        }
+        return (seeded, true);
+    }
 }

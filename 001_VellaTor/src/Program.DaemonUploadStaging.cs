@@ -58,8 +58,13 @@ internal partial class Program
     /// content).</summary>
     internal static bool IsServiceMetadataPath(string relativePath) => IsServiceRelativePath(relativePath);
 
-    internal static Task<T?> ReadJsonAsync<T>(HttpContent content, string context, CancellationToken cancellationToken)
+    internal static Task<T?> ReadJsonAsync<T>(HttpContent content, string context, CancellationToken cancellationToken) where T : class
         => ReadJsonResponseAsync<T>(content, context, cancellationToken);
+
+    /// <summary>POST /rename {oldRelativePath, newRelativePath}: asks the relay to move a tracked
+    /// path's history to its new name.</summary>
+    internal static Task<HttpResponseMessage> PostRenameAsync(HttpClient httpClient, string serverUrl, string oldRelativePath, string newRelativePath, CancellationToken cancellationToken)
+        => httpClient.PostAsync(serverUrl + "/rename", System.Net.Http.Json.JsonContent.Create(new { oldRelativePath, newRelativePath }), cancellationToken);
 
     /// <summary>
     /// Copies the file into the object store under its content hash (sharded by the first two hex

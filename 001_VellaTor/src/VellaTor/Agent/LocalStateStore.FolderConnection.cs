@@ -3,8 +3,8 @@ using VellaTor.Core.FolderLifecycle;
 namespace VellaTor.Agent;
 
 /// <summary>The folder's connection context beside the cache, the owner-approval request of the
-/// account session disclosure, and the reset of cached sync state when a folder-server partition
-/// is activated again.</summary>
+/// account session disclosure, and what an identity restart or a partition reactivation
+/// discards.</summary>
 internal sealed partial class LocalStateStore
 {
     /// <summary>The connection context persisted beside this cache database; null when none.</summary>
@@ -27,6 +27,22 @@ internal sealed partial class LocalStateStore
         {
             File.Delete(requestPath);
             return Task.CompletedTask;
+        }
+    }
+
+    /// <summary>On an identity restart: the blocked downloads and incompatible inbound paths are
+    /// dropped, since the relay offers them again on the next pass (file state stays).</summary>
+    internal void ClearIntentionalRestartPreservedState()
+        => ExecuteWrite(command => command.CommandText = "DELETE FROM blocked_downloads; DELETE FROM incompatible_inbound_paths;", transactional: true);
+
+    /// <summary>Every scan snapshot this process took is made stale, so no pass started before
+    /// the restart may commit against the state read then.</summary>
+    internal void ClearProcessLocalState()
+    {
+        lock (_gate)
+        {
+            _fileStateRevision++;
+            _caseVariantHoldRevision++;
         }
     }
 }
