@@ -8,7 +8,7 @@ namespace VellaTor.Agent.RemoteAccess;
 /// Relay socket base plus credentials that are resolved again on each use, so a changed session
 /// file or environment takes effect without rebuilding the context.
 /// </summary>
-internal sealed class RemoteAccessContext
+internal sealed partial class RemoteAccessContext
 {
     private readonly string _bootstrapToken;
     private readonly string? _fallbackDeviceId;
