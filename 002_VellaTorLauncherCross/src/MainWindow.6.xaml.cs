@@ -28,7 +28,6 @@ using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using VellaTor.Launcher.Cross.Services.ContactSecurity;
 using VellaTor.Launcher.Cross.ViewModels;
-using VellaTor.DesktopUpdate.Cross;
 using Avalonia.Threading;
 
 namespace VellaTor.Launcher.Cross
