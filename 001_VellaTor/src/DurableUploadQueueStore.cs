@@ -12,7 +12,7 @@ using VellaTor.Core.Sync;
 /// version conflict stay in upload_queue with the flag set, and triggers shield them from deletion
 /// and identity changes.
 /// </summary>
-internal sealed class DurableUploadQueueStore : IDisposable
+internal sealed partial class DurableUploadQueueStore : IDisposable
 {
     /// <summary>
     /// Guards every use of the connection. Monitor locks are re-entrant, so helpers called inside

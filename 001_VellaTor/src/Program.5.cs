@@ -227,14 +227,15 @@ internal partial class Program
         }
         // Evidence recorded for another principal or relay scope must never
         // drive recovery.
-        if (evidence is UploadIdentityEvidence.Unscoped or UploadIdentityEvidence.MismatchedScope)
+        if (evidence is UploadIdentityEvidence.Unavailable or UploadIdentityEvidence.ScopeMismatch)
         {
             throw new UploadIdentityHistoryUnavailableException(
                 "Conflict recovery belongs to a different principal or relay scope."
             );
         }
-        // InFlight counts as sent because that request may have reached the relay.
-        var sent = evidence is UploadIdentityEvidence.Sent or UploadIdentityEvidence.InFlight;
+        // Unknown (an open intent or missing history) counts as sent because that request may have
+        // reached the relay.
+        var sent = evidence is UploadIdentityEvidence.Dispatched or UploadIdentityEvidence.MayHaveKeyedDispatch or UploadIdentityEvidence.Unknown;
         // Without the history key, sent content cannot be matched. The result is then Unverifiable
         // rather than NoMatch.
         if (sent && !KeyedContentIdentity.HasKeyForHistoryRecovery)

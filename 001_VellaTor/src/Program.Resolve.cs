@@ -153,7 +153,7 @@ partial class Program
         RootedInboundMutation.DeleteStagedFile(directory, fileName);
     }
 
-    internal static async Task<UploadSessionDto?> CreateDeltaUploadSession(
+    internal static async Task<UploadSessionDto?> CreateDeltaUploadSessionAsync(
         string serverUrl, HttpClient httpClient,
         DurableUploadQueueStore uploadQueue,
         UploadConflictRecoveryScope sessionScope,
@@ -203,9 +203,9 @@ partial class Program
                     "X-Logical-Size-Bytes",
                     entry.SizeBytes.ToString(CultureInfo.InvariantCulture));
             }
-            return await SendQueuedOperationAttempt(
+            return await StartTrackedUploadRequestAsync(
                 uploadQueue,
-                new QueuedPayload<DurableUploadQueueEntry>(entry),
+                [entry],
                 sessionScope,
                 request,
                 () =>
@@ -324,8 +324,7 @@ partial class Program
                            GetStoreRootForObjects(targetPath),
                            targetPath,
                            contentHash,
-                           new FileInfo(targetPath).Length,
-                           canonicalHasherAlreadyVerified: true))
+                           new FileInfo(targetPath).Length))
                 {
                     return targetPath;
                 }
@@ -372,8 +371,7 @@ partial class Program
                 GetStoreRootForObjects(targetPath),
                 tempPath,
                 contentHash,
-                sourceLength,
-                canonicalHasherAlreadyVerified: true);
+                sourceLength);
 
             // Re-check shortly before publishing the object.
             if (ProfileSyncExclusion.Current.TryGetReason(
@@ -400,8 +398,7 @@ partial class Program
                     GetStoreRootForObjects(targetPath),
                     targetPath,
                     contentHash,
-                    sourceLength,
-                    canonicalHasherAlreadyVerified: true);
+                    sourceLength);
             }
         }
         finally

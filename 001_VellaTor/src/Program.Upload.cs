@@ -99,16 +99,16 @@ internal partial class Program
                 var builtDelta = E2eLineageBaseStore.TryBuildDelta(encryptedDeltaBase!, encryptedWirePath!, uploadTempDir, encryptedWireSize!.Value, (int)ReadBoundedEnvironmentValue("VELLATOR_DELTA_THRESHOLD_PERCENT", 50, 1, 100), cancellationToken);
                 if (builtDelta is { } builtDeltaTuple)
                 {
-                    deltaPath = builtDeltaTuple.deltaPath;
-                    deltaSize = builtDeltaTuple.deltaSize;
+                    deltaPath = builtDeltaTuple.Path;
+                    deltaSize = builtDeltaTuple.Length;
                     deltaSnapshot = wireSnapshots.TryCreate(
                         encRoot,
                         deltaPath,
-                        builtDeltaTuple.mimeType,
+                        builtDeltaTuple.ContentHash,
                         deltaSize,
-                        requireReportedHash: false,
+                        classifyProfilePayload: false,
                         cancellationToken,
-                        freezePayload: false);
+                        reuseAgentOwnedSource: false);
                     // A delta that cannot be snapshotted ends the cycle instead of silently
                     // switching to a full upload.
                     if (deltaSnapshot is null)
@@ -128,18 +128,18 @@ internal partial class Program
             if (signaturePath != null)
             {
                 var uploadTempDir = Path.GetDirectoryName(signaturePath);
-                var builtDelta = TryBuildUploadDelta(signaturePath, entry.RelativePath, entry.ObjectPath, uploadTempDir!, entry.SizeBytes, () => File.OpenRead(sourcePath), cancellationToken);
+                var builtDelta = TryCreateUploadDelta(signaturePath, entry.RelativePath, entry.ObjectPath, uploadTempDir!, entry.SizeBytes, () => File.OpenRead(sourcePath), cancellationToken);
                 if (builtDelta is { } builtDeltaTuple)
                 {
                     deltaPath = builtDeltaTuple.deltaPath;
-                    deltaSize = builtDeltaTuple.deltaSize;
-                    deltaSnapshot = wireSnapshots.TryCreate(ResolveSyncRoot(entry.ObjectPath)!, deltaPath, builtDeltaTuple.mimeType, deltaSize, requireReportedHash: false, cancellationToken, freezePayload: false);
+                    deltaSize = builtDeltaTuple.deltaSizeBytes;
+                    deltaSnapshot = wireSnapshots.TryCreate(ResolveSyncRoot(entry.ObjectPath)!, deltaPath, builtDeltaTuple.deltaContentHash, deltaSize, classifyProfilePayload: false, cancellationToken, reuseAgentOwnedSource: false);
                     if (deltaSnapshot is null)
                     {
                         DiscardDeltaFile(deltaPath);
                         return null;
                     }
-                    baseHashForDelta = ReadDeltaBaseHash(signaturePath, entry.RelativePath);
+                    baseHashForDelta = TryGetSignatureHash(signaturePath, entry.RelativePath);
                     if (baseHashForDelta == null)
                     {
                         // Verification source not available despite signature existing
@@ -810,9 +810,9 @@ internal partial class Program
                     request.Headers.TryAddWithoutValidation("X-Logical-Content-Hash", logicalContentHashHeader);
                     request.Headers.TryAddWithoutValidation("X-Logical-Size-Bytes", entry.SizeBytes.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
-                return await SendTrackedUploadRequestAsync(
+                return await StartTrackedUploadRequestAsync(
                     uploadQueue,
-                    entry,
+                    [entry],
                     sessionScope,
                     request,
                     () =>

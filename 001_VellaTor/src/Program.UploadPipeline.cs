@@ -66,7 +66,7 @@ internal partial class Program
                     {
                         if (inFlight > WatcherUploadThrottle.OverflowThreshold)
                         {
-                            await StageFileForUploadAsync(filePath, rootFolder, serverUrl, httpClient, stateStore, knownHashes, gate, pathLocks, uploadQueue, objectsRoot, maxUploadBytes, retryCount, retryBaseDelay, cancellationToken, forceRestage: false, enqueueOnly: true);
+                            await StageAndUploadFileAsync(filePath, rootFolder, objectsRoot, serverUrl, httpClient, stateStore, uploadQueue, pathLocks, knownHashes, gate, maxUploadBytes, retryCount, retryBaseDelay, enqueueOnly: true, forceRestage: false, cancellationToken);
                             PendingUploadDrainWake.Current.Request(relativePath);
                             // Continuing still runs the finally below, so InFlight is decremented
                             // on this path too.
@@ -76,7 +76,7 @@ internal partial class Program
                         await WatcherUploadThrottle.Gate.WaitAsync(cancellationToken);
                         try
                         {
-                            await StageFileForUploadAsync(filePath, rootFolder, serverUrl, httpClient, stateStore, knownHashes, gate, pathLocks, uploadQueue, objectsRoot, maxUploadBytes, retryCount, retryBaseDelay, cancellationToken, forceRestage: false, enqueueOnly: false);
+                            await StageAndUploadFileAsync(filePath, rootFolder, objectsRoot, serverUrl, httpClient, stateStore, uploadQueue, pathLocks, knownHashes, gate, maxUploadBytes, retryCount, retryBaseDelay, enqueueOnly: false, forceRestage: false, cancellationToken);
                         }
                         finally
                         {

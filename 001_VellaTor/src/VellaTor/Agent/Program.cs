@@ -16,7 +16,7 @@ namespace VellaTor.Agent;
 
 internal partial class Program
 {
-    private static bool TryUploadSizeLimitRefusal(
+    internal static bool TryUploadSizeLimitRefusal(
         System.Net.HttpStatusCode statusCode,
         string body,
         string relativePath,
@@ -85,7 +85,7 @@ internal partial class Program
     /// with backoff, and repeated refusals of the same file are put on the refusal card.
     /// </summary>
     /// <returns>True when the response was a 413 and has been handled.</returns>
-    private static bool TryHandleUploadRequestEntity413(
+    internal static bool TryHandleUploadRequestEntity413(
         System.Net.HttpStatusCode statusCode,
         string body,
         DurableUploadQueueStore uploadQueue,
