@@ -14,10 +14,8 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using WsWebSocket = System.Net.WebSockets.WebSocket;
-using VellaTor.Core.Cli;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Sync;
-using CoreAgents = VellaTor.Core.Agents;
 using CoreSync = VellaTor.Core.Sync;
 using VellaTor.Core.Contacts;
 using VellaTor.Core.Paths;
@@ -29,7 +27,6 @@ using VellaTor.Launcher.Cross.ViewModels;
 using Avalonia.Layout;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.Messaging;
-using VellaTor.DesktopUpdate;
 using Microsoft.Extensions.Logging;
 using Sentry;
 using AppTelemetry = VellaTor.Core.Diagnostics.Telemetry;
@@ -44,8 +41,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Web;
 using System.Text.Json.Nodes;
-using CliKeys = VellaTor.Core.CommandLine.LauncherCliKeys;
-using CliOps = VellaTor.Core.Cli.FolderPackageSyncCliOperations;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Controls;
@@ -53,9 +48,6 @@ using VellaTor.Launcher.Cross.Controls.Folder;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;
-using SchedulingModel = VellaTor.Launcher.Cross.Models.TaskScheduling;
-using LauncherFolderStatus = VellaTor.Launcher.Cross.FolderStatusSummaryMapper.LauncherFolderStatus;
-using LauncherRecentInboxItem = VellaTor.Launcher.Cross.RecentInboxItemMapper.RecentInboxItem;
 
 #nullable enable
 namespace VellaTor.Launcher.Cross

@@ -22,17 +22,14 @@ using Avalonia.Threading;
 using SkiaSharp;
 using QRCoder;
 using VellaTor.Core;
-using VellaTor.Core.Cli;
 using VellaTor.Core.Localization;
 using VellaTor.Core.Sync;
-using VellaTor.DesktopUpdate;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Launcher.Cross.Models;
 using Avalonia.Rendering.SceneGraph;
-using FolderEntry = VellaTor.Launcher.Cross.State.LauncherFolderEntry;
 
 namespace VellaTor.Launcher.Cross;
 

@@ -34,14 +34,11 @@ using SkiaSharp;
 using Microsoft.Win32;
 using VellaTor.Core;
 using VellaTor.Core.Crypto;
-using VellaTor.DesktopUpdate;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 using Rect = Avalonia.Rect;
-using HelloResult = VellaTor.Launcher.Cross.Services.HomeLifetimeService.HelloResult;
-using Activity = VellaTor.Launcher.Cross.ViewModels.DestA1ActivityItem;
 
 namespace VellaTor.Launcher.Cross;
 

@@ -17,11 +17,8 @@ using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.State;
 using SkiaSharp;
-using VellaTor.DesktopUpdate;
 using VellaTor.Core;
 using VellaTor.Core.Diagnostics;
-using FileShareDropTargetMode = VellaTor.Launcher.Cross.Services.FileSharePickerService.DropTargetMode;
-using FileShareTransferSource = VellaTor.Launcher.Cross.Services.FileSharePickerService.TransferSource;
 
 namespace VellaTor.Launcher.Cross;
 

@@ -19,7 +19,6 @@ using Avalonia.Markup.Xaml;
 using Color = Avalonia.Media.Color;
 using SkiaSharp;
 using System.Net.Http;
-using Model = VellaTor.Core.Sync.Model;
 using QRCoder;
 using System.Net;
 using System.Net.Http.Json;
@@ -29,7 +28,6 @@ using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 using Microsoft.Data.Sqlite;
-using VellaTor.DesktopUpdate;
 using VellaTor.Core.Diagnostics;
 
 namespace VellaTor.Launcher.Cross
