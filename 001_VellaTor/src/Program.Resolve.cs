@@ -185,7 +185,7 @@ partial class Program
             BaseBlobHash: baseBlobHash,
             LogicalSizeBytes: sessionWireSize ?? entry.SizeBytes);
 
-        var response = await ExecuteWithRetry(async (ct) =>
+        var response = await ExecuteWithRetryAsync(async (ct) =>
         {
             // The request is rebuilt on every attempt because an HttpRequestMessage cannot be sent
             // twice.

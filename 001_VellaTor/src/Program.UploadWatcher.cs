@@ -1,5 +1,6 @@
 using System.Text.Json;
 using VellaTor.Agent;
+using VellaTor.Agent.RemoteAccess;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Paths;
 using VellaTor.Core.Sync;
@@ -13,6 +14,68 @@ internal partial class Program
     private sealed partial class SyncCallbacks
     {
         internal static readonly SyncCallbacks Instance = new();
+
+        internal void ReportPresenceStopped()
+            => Telemetry.CaptureNotice("[sync] Presence heartbeat stopped: the relay refused this device's session; folder sync continues.",
+                "sync-presence", ["sync-presence-heartbeat-stopped"]);
+    }
+
+    /// <summary>
+    /// Serves the relay's browse jobs for this device (which also keeps it present to peers) until
+    /// cancelled. Jobs may only reach the folder <paramref name="folderId"/> currently names. When
+    /// the relay refuses the session, a token refresh is requested (when
+    /// <paramref name="refreshOnRefusal"/>) and the refused token is remembered; the stop is
+    /// reported, and unless <paramref name="stopOnRefusal"/> the loop serves again once a
+    /// different token is in use.
+    /// </summary>
+    internal static async Task RunRemoteBrowseLoopAsync(
+        string serverUrl,
+        IReadOnlyList<string> approvedRoots,
+        Func<AgentAuthSession> currentSession,
+        string deviceId,
+        ManagedAuthState? authState,
+        Action reportStopped,
+        CancellationTokenSource browseCts,
+        Action requestAuthRefresh,
+        string stoppedMessage,
+        bool refreshOnRefusal,
+        Func<string, BrowseFolderRoot?> resolveFolderRoot,
+        ValueHolder<string> folderId,
+        bool stopOnRefusal,
+        Func<bool?>? browseAllowed)
+    {
+        var token = browseCts.Token;
+        var auth = new BrowseUploadAuth(
+            _ => Task.FromResult(currentSession().AccessToken),
+            (rejected, _) =>
+            {
+                authState?.NoteRejected(rejected);
+                if (refreshOnRefusal) requestAuthRefresh();
+                return Task.FromResult(!string.Equals(currentSession().AccessToken, rejected, StringComparison.Ordinal));
+            });
+        using var http = new HttpClient(BrowseFileUploader.CreateHandler(new SocketsHttpHandler { AllowAutoRedirect = false }))
+        {
+            Timeout = Timeout.InfiniteTimeSpan,
+        };
+        try
+        {
+            while (true)
+            {
+                var served = await VellaTor.Agent.Program.ServeBrowseJobsAsync(serverUrl.TrimEnd('/'), deviceId, auth, http, approvedRoots,
+                    id => string.Equals(id, folderId.Value, StringComparison.Ordinal) ? resolveFolderRoot(id) : null, browseAllowed, token)
+                    .ConfigureAwait(false);
+                if (served) return;
+                Console.WriteLine("[browse] " + stoppedMessage);
+                reportStopped();
+                if (stopOnRefusal) return;
+                var refused = authState?.RejectedToken ?? currentSession().AccessToken;
+                while (string.Equals(currentSession().AccessToken, refused, StringComparison.Ordinal))
+                    await Task.Delay(TimeSpan.FromSeconds(30), token).ConfigureAwait(false);
+            }
+        }
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
+        {
+        }
     }
 
     /// <summary>
@@ -118,7 +181,7 @@ internal partial class Program
     internal static async Task<List<ServerFileRecord>> FetchManifestAsync(
         string serverUrl, HttpClient httpClient, int retryCount, TimeSpan retryBaseDelay, CancellationToken cancellationToken)
     {
-        using var response = await ExecuteWithRetry(ct => httpClient.GetAsync(serverUrl + "/files", ct), retryCount, retryBaseDelay, cancellationToken)
+        using var response = await SendWithRetryAsync(ct => httpClient.GetAsync(serverUrl + "/files", ct), retryCount, retryBaseDelay, cancellationToken)
             .ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
@@ -162,6 +225,16 @@ namespace VellaTor.Agent
             => syncRootGone ? AgentShutdownDisposition.SyncRootRemoved
                 : shutdownRequested ? AgentShutdownDisposition.CleanShutdown
                 : AgentShutdownDisposition.Fatal;
+    }
+
+    /// <summary>The session token the relay last refused for a device loop, so it is not tried again.</summary>
+    internal sealed class ManagedAuthState
+    {
+        private string? _rejectedToken;
+
+        public string? RejectedToken => Volatile.Read(ref _rejectedToken);
+
+        public void NoteRejected(string token) => Volatile.Write(ref _rejectedToken, token);
     }
 
     /// <summary>A shared, replaceable value (a folder id that a rebind may change while a loop runs).</summary>

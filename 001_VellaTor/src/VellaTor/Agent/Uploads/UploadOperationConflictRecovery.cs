@@ -6,8 +6,7 @@ using VellaTor.Core.Sync;
 
 namespace VellaTor.Agent;
 
-/// <summary>What a relay-head lookup found: the state and, when it matched, the relay's head record.</summary>
-internal sealed record RelayHeadLookupResult(RelayHeadLookupState State, ServerFileRecord? Head)
+internal sealed partial record RelayHeadLookupResult
 {
     /// <summary>The relay head that already holds this content, when it does.</summary>
     public ServerFileRecord? HoldingHead => State == RelayHeadLookupState.Holds ? Head : null;
