@@ -99,7 +99,7 @@ internal static class ReaderFingerprintVerification
     }
 
     /// <summary>True when the file's content sample equals its baseline's; the epoch is then
-    /// recorded as verified and no full hash is needed.</summary>
+    /// recorded as verified (while the row is unchanged) and no full hash is needed.</summary>
     public static async Task<bool> TryVerifyBySampleAsync(
         LocalStateStore stateStore, string relativePath, LocalStateEntry? state, bool held, long sizeBytes, long lastWriteTicks,
         int? epoch, Func<Task<string?>> computeSample)
@@ -115,11 +115,7 @@ internal static class ReaderFingerprintVerification
             return false;
         }
 
-        if (epoch is not null)
-        {
-            stateStore.MarkFingerprintVerified(relativePath, epoch.Value);
-        }
-
+        stateStore.RecordVerifiedMatchIfUnchanged(state, sizeBytes, lastWriteTicks, sample, epoch);
         return true;
     }
 
@@ -128,14 +124,11 @@ internal static class ReaderFingerprintVerification
     public static void NoteUnreadableFile(string relativePath, Exception exception)
         => Console.WriteLine($"[sync][READER] File kept its hold; it could not be read: {LogValue.Escape(relativePath)} ({exception.GetType().Name})");
 
+    /// <summary>Stamps the hash-verified baseline (and its fresh sample) while the row is still the
+    /// one that was hashed.</summary>
     public static void RecordAuthoritativeMatch(
         LocalStateStore stateStore, string relativePath, int? epoch, LocalStateEntry state, long sizeBytes, long lastWriteTicks, string? contentSample)
-    {
-        if (!stateStore.RecordVerifiedMatchIfUnchanged(state, sizeBytes, lastWriteTicks, contentSample, epoch) && epoch is not null)
-        {
-            stateStore.MarkFingerprintVerified(relativePath, epoch.Value);
-        }
-    }
+        => stateStore.RecordVerifiedMatchIfUnchanged(state, sizeBytes, lastWriteTicks, contentSample, epoch);
 }
 
 /// <summary>
