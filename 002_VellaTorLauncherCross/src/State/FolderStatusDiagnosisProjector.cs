@@ -1,3 +1,5 @@
+using VellaTor.Launcher.Cross.Services;
+
 namespace VellaTor.Launcher.Cross.State
 {
     /// <summary>
