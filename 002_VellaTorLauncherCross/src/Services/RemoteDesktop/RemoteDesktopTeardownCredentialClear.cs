@@ -24,7 +24,7 @@ internal static class RemoteDesktopTeardownCredentialClear
 
         // An Unavailable protection level alone does not skip the clear. The predicate must also
         // confirm that the store is structurally unavailable.
-        if (credentials.Protection == RemoteDesktopCredentialProtectionLevel.Unavailable
+        if (credentials.Protection == RemoteDesktopCredentialProtection.Unavailable
             && isStructurallyUnavailable())
         {
             return RemoteDesktopTeardownClearResult.NoProtectedStore;
