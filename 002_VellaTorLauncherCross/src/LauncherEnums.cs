@@ -246,6 +246,8 @@ public enum BillingPlanChangeOutcome
     NoActiveSubscription,
     Scheduled,
     Unauthorized,
+    /// <summary>The relay could not be reached or refused for another reason.</summary>
+    Unavailable,
 }
 
 /// <summary>Outcome of opening the billing portal.</summary>
@@ -254,6 +256,8 @@ public enum BillingPortalOutcome
     CustomerNotFound,
     Ok,
     Unauthorized,
+    /// <summary>The relay could not be reached or refused for another reason (payments disabled, for one).</summary>
+    Unavailable,
 }
 
 /// <summary>What to do when a folder is joined twice.</summary>
