@@ -52,8 +52,8 @@ internal partial class Program
 
     /// <summary>
     /// Copies the session held in memory to the other active folders that share its origin, owner
-    /// and device. Nothing is written when the primary file meanwhile holds another session: its
-    /// writer fans that one out.
+    /// and device. Nothing is written when the primary file meanwhile holds another session (its
+    /// writer fans that one out), nor for a session older than one that already replaced it.
     /// </summary>
     internal static async Task FanOutSessionToActiveRootsAsync(string authSessionPath, AgentAuthSession session, CancellationToken cancellationToken)
     {
@@ -61,7 +61,8 @@ internal partial class Program
         {
             cancellationToken.ThrowIfCancellationRequested();
             var onDisk = ReadAuthSessionFile(authSessionPath);
-            if (onDisk is not null && onDisk != session)
+            if ((onDisk is not null && onDisk != session)
+                || (SessionValidationFloors.TryGetValue(SessionFloorKey(session), out var floor) && session.AccessTokenExpiresAtUtc < floor))
             {
                 return;
             }
@@ -83,10 +84,13 @@ internal partial class Program
         }
 
         SessionValidationFloors.AddOrUpdate(
-            (replacement.ServerUrl ?? string.Empty, replacement.OwnerUserId ?? string.Empty, replacement.DeviceId),
+            SessionFloorKey(replacement),
             replacement.AccessTokenExpiresAtUtc,
             (_, floor) => floor > replacement.AccessTokenExpiresAtUtc ? floor : replacement.AccessTokenExpiresAtUtc);
     }
+
+    private static (string Server, string Owner, string Device) SessionFloorKey(AgentAuthSession session)
+        => (session.ServerUrl ?? string.Empty, session.OwnerUserId ?? string.Empty, session.DeviceId);
 
     /// <summary>
     /// SHA-256 (lower-case hex) over the fields that make one manifest version of a record: any
