@@ -26,7 +26,12 @@ internal sealed partial class RemoteSessionRenewer
                 return RemoteSessionRenewal.Unrenewable;
             }
 
-            if (rejectedToken is not null && !string.Equals(session.AccessToken, rejectedToken, StringComparison.Ordinal))
+            // The caller names what the relay refused: the presented access token, or the device the
+            // refused probe reported. Naming neither the current token nor this session's device
+            // means another renewal already replaced it.
+            if (rejectedToken is not null
+                && !string.Equals(session.AccessToken, rejectedToken, StringComparison.Ordinal)
+                && !string.Equals(session.DeviceId, rejectedToken, StringComparison.Ordinal))
             {
                 return RemoteSessionRenewal.Unchanged;
             }
