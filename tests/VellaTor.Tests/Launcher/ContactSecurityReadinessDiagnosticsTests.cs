@@ -5,6 +5,7 @@ using Xunit;
 
 namespace VellaTor.Tests.Launcher;
 
+[Collection("VELLATOR_APPDATA_DIR")]
 public class ContactSecurityReadinessDiagnosticsTests
 {
     [Fact]
