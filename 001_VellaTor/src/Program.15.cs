@@ -386,6 +386,8 @@ try
                 throw VellaTor.Agent.Agent.ToWorkRound5PartitionResetStagingPreflightException.ResumeRefusal(
                     stagingRepairException);
             }
+            // The admitted partition is recorded; the next run's gate compares against it.
+            localStateStore.RememberPartitionIdentity(observedPartition);
         }
         else
         {
