@@ -239,4 +239,12 @@ internal partial class Program
         }
         return (seeded, true);
     }
+
+    /// <summary>Startup found no persisted control checkpoint of this channel (the current one
+    /// holds only the relay's confirmed epoch): reported once, sync continues from that epoch.</summary>
+    internal static void ReportRecoveryCheckpointWarnings()
+    {
+        if (ConnectionControlCheckpoint.Current is null or { ChannelId: "" })
+            AppConsoleRenderer.WriteSecondaryWarning("No connection control checkpoint was recovered for this channel; continuing from the relay's confirmed epoch (control_checkpoint=fresh).");
+    }
 }
