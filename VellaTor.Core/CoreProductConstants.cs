@@ -12,7 +12,7 @@ public sealed record LocalDataPaths(string RootPath);
 /// Names shared by the agent and the launcher that starts it: command-line flags, environment
 /// variables, owner-session signal kinds and local-data file names.
 /// </summary>
-public static class CoreProductConstants
+public static partial class CoreProductConstants
 {
     // Agent command-line flags (the launcher passes them when it starts a folder agent).
     public const string FlagAgentStopPath = "--stop-path";
