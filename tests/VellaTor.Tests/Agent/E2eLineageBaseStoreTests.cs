@@ -41,4 +41,40 @@ public sealed class E2eLineageBaseStoreTests
             Directory.Delete(folder, true);
         }
     }
+
+    [Fact]
+    public void BaseRebuild_ReproducesTheWire_OnlyWhileTheLocalCopyIsUnchanged()
+    {
+        var folder = Directory.CreateTempSubdirectory("lineage-rebuild").FullName;
+        try
+        {
+            var keyPath = Path.Combine(VellaTor.Core.Paths.SyncPathSafety.ResolveServiceDirectoryPath(folder), "state", FolderKeyHandoff.FileName);
+            Directory.CreateDirectory(Path.GetDirectoryName(keyPath)!);
+            var key = FolderKey.FromBytes(RandomNumberGenerator.GetBytes(FolderKey.SizeBytes));
+            FolderKeyHandoff.WriteToPath(keyPath, key);
+            var target = Path.Combine(folder, "doc.bin");
+            File.WriteAllBytes(target, RandomNumberGenerator.GetBytes(40));
+            byte[][] nonces = [RandomNumberGenerator.GetBytes(12), RandomNumberGenerator.GetBytes(12), RandomNumberGenerator.GetBytes(12)];
+            var wireLength = PayloadCipher.CiphertextLength(40, 16);
+            var wire = new MemoryStream();
+            using (var plaintext = File.OpenRead(target))
+                TbeLineage.TryReconstructWire(new TbeFrameManifest("folder-1", "lineage", 16, 40, wireLength, new string('0', 64), nonces),
+                    plaintext, wire, key.AsSpan(), "folder-1");
+            var manifest = new TbeFrameManifest("folder-1", "lineage", 16, 40, wireLength, Convert.ToHexStringLower(SHA256.HashData(wire.ToArray())), nonces);
+            var lineageBase = new E2eLineageBaseStore.Base(manifest, Path.Combine(folder, "unused.sig"), "doc.bin");
+            var downloads = Directory.CreateDirectory(Path.Combine(folder, "downloads")).FullName;
+
+            var rebuilt = E2eLineageBaseStore.TryReconstructBase(lineageBase, folder, target, downloads, "one");
+            Assert.NotNull(rebuilt);
+            Assert.Equal(wire.ToArray(), File.ReadAllBytes(rebuilt));
+
+            File.WriteAllBytes(target, RandomNumberGenerator.GetBytes(40));
+            Assert.Null(E2eLineageBaseStore.TryReconstructBase(lineageBase, folder, target, downloads, "two"));
+            Assert.False(File.Exists(Path.Combine(downloads, E2eLineageBaseStore.ReconstructedBaseName("two"))));
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
 }
