@@ -62,7 +62,7 @@ internal partial class Program
                         return start();
                     }, attemptToken),
                     openRead: snapshot.OpenRead),
-                retryCount, retryBaseDelay, cancellationToken, true, false).ConfigureAwait(false);
+                retryCount, retryBaseDelay, cancellationToken, retryConflict: false, retryNotFound: false).ConfigureAwait(false);
             ThrowIfMutationBoundaryChanged(authorization, scope, cancellationToken);
 
             if (response.IsSuccessStatusCode)

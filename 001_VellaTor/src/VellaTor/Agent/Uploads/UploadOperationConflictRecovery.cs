@@ -34,11 +34,21 @@ internal static class UploadOperationConflictRecovery
 
     private static readonly ConditionalWeakTable<DurableUploadQueueStore, QueueMemory> Memory = new();
 
-    /// <summary>The account the agent is signed in as, read from its auth session file.</summary>
+    private sealed record AccountRead(string? Path, DateTime Stamp, string? UserId);
+    private static AccountRead? _lastAccountRead;
+
+    /// <summary>
+    /// The account the agent is signed in as, read from its auth session file (read again only when
+    /// the file changed, since scope checks run before and after every request).
+    /// </summary>
     private static string? CurrentAccountId()
     {
-        var session = global::Program.TryReadAuthSession(global::Program.ResolveAuthSessionPath(Environment.GetCommandLineArgs()));
-        return global::Program.TryGetUserId(session, out var userId) ? userId : null;
+        var path = global::Program.ResolveAuthSessionPath(Environment.GetCommandLineArgs());
+        var stamp = path is not null && File.Exists(path) ? File.GetLastWriteTimeUtc(path) : default;
+        if (Volatile.Read(ref _lastAccountRead) is { } last && last.Path == path && last.Stamp == stamp) return last.UserId;
+        var userId = global::Program.TryGetUserId(global::Program.TryReadAuthSession(path), out var read) ? read : null;
+        Volatile.Write(ref _lastAccountRead, new AccountRead(path, stamp, userId));
+        return userId;
     }
 
     private static string NormalizeServer(string serverUrl) => serverUrl.Trim().TrimEnd('/').ToLowerInvariant();
