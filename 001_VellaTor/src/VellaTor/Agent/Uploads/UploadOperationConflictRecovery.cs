@@ -109,7 +109,7 @@ internal static class UploadOperationConflictRecovery
     internal static void NoteRestageBase(DurableUploadQueueStore queue, string serverUrl, DurableUploadQueueEntry entry, int headVersion)
         => Memory.GetOrCreateValue(queue).RestageBases[(NormalizeServer(serverUrl), entry.OperationId)] = headVersion;
 
-    internal static bool HasRestageBaseVersion(HttpClient httpClient, string serverUrl, DurableUploadQueueStore queue, DurableUploadQueueEntry entry)
+    internal static bool HasRestageBaseVersion(HttpClient? httpClient, string serverUrl, DurableUploadQueueStore queue, DurableUploadQueueEntry entry)
         => Memory.TryGetValue(queue, out var memory)
            && memory.RestageBases.ContainsKey((NormalizeServer(serverUrl), entry.OperationId));
 
