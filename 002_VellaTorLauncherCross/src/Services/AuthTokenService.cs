@@ -6,7 +6,6 @@ using System.Linq;
 using VellaTor.Core.Paths;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Helpers;
-using VellaTor.Core.Relay;
 using VellaTor.Core;
 using System.Net.Http.Headers;
 
