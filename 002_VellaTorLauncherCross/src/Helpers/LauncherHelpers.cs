@@ -62,10 +62,11 @@ public static class LauncherHelpers
     public static string ComputeHash(string text)
         => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 
-    /// <summary>"just now", "5 min ago", "3 h ago", "2 days ago"; future times read "just now".</summary>
-    public static string FormatTimeAgo(DateTimeOffset when)
+    /// <summary>"just now", "5 min ago", "3 h ago", "2 days ago"; future times read "just now"; no time reads "never".</summary>
+    public static string FormatTimeAgo(DateTimeOffset? when)
     {
-        var elapsed = DateTimeOffset.UtcNow - when.ToUniversalTime();
+        if (when is null) return Loc.T("Time_Never");
+        var elapsed = DateTimeOffset.UtcNow - when.Value.ToUniversalTime();
         if (elapsed < TimeSpan.FromMinutes(1)) return Loc.T("Time_JustNow");
         if (elapsed < TimeSpan.FromHours(1)) return Loc.TP("Time_MinutesAgo", (long)elapsed.TotalMinutes);
         if (elapsed < TimeSpan.FromDays(1)) return Loc.TP("Time_HoursAgo", (long)elapsed.TotalHours);

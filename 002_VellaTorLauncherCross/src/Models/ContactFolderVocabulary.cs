@@ -67,7 +67,7 @@ public static class ContactFolderVocabulary
     /// <summary>
     /// Anything else, Owner included, falls back to Reader, the read-only role.
     /// </summary>
-    public static FolderRole ClampToShareableRole(FolderRole role) =>
+    public static FolderRole ClampToShareableRole(this FolderRole role) =>
         role is FolderRole.Editor or FolderRole.Reader ? role : FolderRole.Reader;
 
     public static string RoleResourceKey(FolderRole role) => role switch

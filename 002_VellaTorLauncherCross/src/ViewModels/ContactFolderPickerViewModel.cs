@@ -37,9 +37,9 @@ public sealed class ContactFolderPickerViewModel : IMembershipPickerViewModel
         {
             lookup.TryGetValue(folder.FolderId, out var access);
             Rows.Add(MembershipPickerRowViewModel.Create(
-                id:          folder.FolderId,
+                targetId:    folder.FolderId,
                 displayName: folder.DisplayName,
-                subtitle:    FolderPathDisplay.Shorten(folder.LocalPath),
+                detail:      FolderPathDisplay.Shorten(folder.LocalPath),
                 state:       access?.State ?? MembershipState.None,
                 role:        access?.Role ?? FolderRole.Unknown));
         }
@@ -81,9 +81,9 @@ public sealed class ContactFolderPickerViewModel : IMembershipPickerViewModel
             .Where(r => r.HasChange)
             .Select(r => MembershipChangeOperation.For(
                 folderId:  r.TargetId,
-                contactId: ContactUserId,
+                contactUserId: ContactUserId,
                 operation: r.Operation,
-                role:      SelectedRole)
+                grantRole: SelectedRole)
                 with { IntentRevision = r.IntentRevision })
             .ToList();
     }
@@ -94,13 +94,13 @@ public sealed class ContactFolderPickerViewModel : IMembershipPickerViewModel
         return Rows
             .Where(r => RoleNotAppliedNotice.Applies(r, grantRole))
             .Select(r => new RoleNotAppliedNotice(
-                folderId:         r.TargetId,
-                contactUserId:    ContactUserId,
-                personDisplayName: ContactDisplayName,
-                folderDisplayName: r.TargetDisplayName,
-                currentRole:      r.CurrentRole,
-                grantedRole:      grantRole,
-                selectContactAfter: true))
+                FolderId:         r.TargetId,
+                ContactUserId:    ContactUserId,
+                PersonName: ContactDisplayName,
+                FolderName: r.TargetDisplayName,
+                CurrentRole:      r.CurrentRole,
+                ChosenRole:      grantRole,
+                CanOpenRoleEditor: true))
             .ToList();
     }
 }

@@ -48,9 +48,9 @@ public sealed class FolderContactPickerViewModel : IMembershipPickerViewModel
         {
             lookup.TryGetValue(contact.ContactUserId, out var access);
             Rows.Add(MembershipPickerRowViewModel.CreateLocalized(
-                id:          contact.ContactUserId,
+                targetId:    contact.ContactUserId,
                 displayName: contact.DisplayLabel,
-                subtitleKey: contact.GrantedFolderCount > 0
+                detailResourceKey: contact.GrantedFolderCount > 0
                                  ? "Contacts_Card_ContactOnly"
                                  : "Contacts_Card_NoFolders",
                 state:       access?.State ?? MembershipState.None,
@@ -89,9 +89,9 @@ public sealed class FolderContactPickerViewModel : IMembershipPickerViewModel
             .Where(r => r.HasChange)
             .Select(r => MembershipChangeOperation.For(
                 folderId:  FolderId,
-                contactId: r.TargetId,
+                contactUserId: r.TargetId,
                 operation: r.Operation,
-                role:      SelectedRole)
+                grantRole: SelectedRole)
                 with { IntentRevision = r.IntentRevision })
             .ToList();
     }
@@ -111,13 +111,13 @@ public sealed class FolderContactPickerViewModel : IMembershipPickerViewModel
             .Where(r => !DrawerStagedRemovals.Contains(r.TargetId)
                         && RoleNotAppliedNotice.Applies(r, grantRole, EffectiveRole(r)))
             .Select(r => new RoleNotAppliedNotice(
-                folderId:         FolderId,
-                contactUserId:    r.TargetId,
-                personDisplayName: r.TargetDisplayName,
-                folderDisplayName: FolderDisplayName,
-                currentRole:      EffectiveRole(r),
-                grantedRole:      grantRole,
-                selectContactAfter: false))
+                FolderId:         FolderId,
+                ContactUserId:    r.TargetId,
+                PersonName: r.TargetDisplayName,
+                FolderName: FolderDisplayName,
+                CurrentRole:      EffectiveRole(r),
+                ChosenRole:      grantRole,
+                CanOpenRoleEditor: false))
             .ToList();
     }
 }
