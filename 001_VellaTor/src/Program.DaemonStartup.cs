@@ -247,4 +247,32 @@ internal partial class Program
         if (ConnectionControlCheckpoint.Current is null or { ChannelId: "" })
             AppConsoleRenderer.WriteSecondaryWarning("No connection control checkpoint was recovered for this channel; continuing from the relay's confirmed epoch (control_checkpoint=fresh).");
     }
+
+    /// <summary>
+    /// Moves this process's owner-signal cursor to the newest sequence now in the owner
+    /// session-signal inbox (--owner-session-signals; JSON lines with a "sequence"), so signals
+    /// recorded before this start are not replayed. Nothing happens without an inbox.
+    /// </summary>
+    internal static async Task EstablishOwnerSignalStartBaselineAsync(string reason)
+    {
+        var inbox = Arg(Environment.GetCommandLineArgs(), CoreProductConstants.FlagOwnerSessionSignals);
+        if (inbox is null || !File.Exists(inbox)) return;
+        long newest = 0;
+        foreach (var line in await File.ReadAllLinesAsync(inbox))
+        {
+            try
+            {
+                using var signal = JsonDocument.Parse(line);
+                if (signal.RootElement.TryGetProperty("sequence", out var sequence) && sequence.TryGetInt64(out var value))
+                    newest = Math.Max(newest, value);
+            }
+            catch (JsonException)
+            {
+            }
+        }
+        var stateDirectory = CoreProductConstants.AgentsDir.FullPath;
+        Directory.CreateDirectory(stateDirectory);
+        await File.WriteAllTextAsync(SignalCursorPath(stateDirectory, inbox), newest.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        Console.WriteLine($"[sync][OWNER] owner-signal start baseline at sequence {newest} ({reason}).");
+    }
 }
