@@ -1362,6 +1362,7 @@ var restageProjectionDiagnosticsSink = new D1diagnosticsBufferedSink(
 
 // FP_SHA_BUDGET_DIR overrides the default public open state root.
 var shaBudgetStateDir = Environment.GetEnvironmentVariable("FP_SHA_BUDGET_DIR") ?? CoreProductConstants.LocalData.PublicOpenStateRoot(rootFolder);
+Func<LocalStateStore, string, SyncStatePaths> syncStatePaths = SyncStatePaths.For;
 var statePaths = syncStatePaths(localStateStore, rootFolder);
 // Dropped/revoked/expired/denied local reconcile runs BEFORE the
 // routing-inflation guard (empty source tree + populated state must

@@ -275,4 +275,9 @@ internal partial class Program
         await File.WriteAllTextAsync(SignalCursorPath(stateDirectory, inbox), newest.ToString(System.Globalization.CultureInfo.InvariantCulture));
         Console.WriteLine($"[sync][OWNER] owner-signal start baseline at sequence {newest} ({reason}).");
     }
+
+    /// <summary>Where conflict copies of a folder are stashed: per folder id (default without
+    /// one) under the folder's conflict stash.</summary>
+    internal static string ResolveConflictStashRoot(string? folderId, SyncStatePaths statePaths)
+        => Path.Combine(statePaths.ConflictStashRoot, string.IsNullOrWhiteSpace(folderId) ? "default" : Uri.EscapeDataString(folderId));
 }
