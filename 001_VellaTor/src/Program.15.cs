@@ -790,6 +790,23 @@ try
                     () => VellaTor.Agent.Agent.DrainLocalMutationFence(rootFolder),
                     decision),
                 cts.Token);
+            // A state-capsec JWS journal an interrupted run left pending beside the cache is
+            // committed before the capsec ingest; a failed commit is recorded for the persistence
+            // check below.
+            Action startupStartInterruptedStateCapsecJwsJournalRetry = () =>
+            {
+                var pendingJournal = Path.Combine(cachePath, "capsec-jws.journal.pending");
+                if (!File.Exists(pendingJournal)) return;
+                try
+                {
+                    File.Move(pendingJournal, Path.Combine(cachePath, "capsec-jws.journal"), overwrite: true);
+                    config_file_writer.LastPersistFailureForStateDatabase = false;
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    config_file_writer.LastPersistFailureForStateDatabase = true;
+                }
+            };
             startupStartInterruptedStateCapsecJwsJournalRetry();
             try
             {
