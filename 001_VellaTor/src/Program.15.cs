@@ -1348,6 +1348,10 @@ switch (accountSessionBinding.State)
         AccountSessionBanner = "Signed-in folder did not match local folder ownership (session=mismatch)";
         break;
 }
+// A mismatched account is re-checked at every idle wait.
+var account_identity_mismatch_retry_gate = accountSessionBinding.State == VellaTor.Core.AccountSessionBindingState.Mismatch
+    ? new AccountIdentityMismatchRetryGate(localStateStore, userId)
+    : null;
 // The folder/remote Sentry boundary is established before sessions and
 // configuration. This remains only the already-existing successful-session
 // tag update; it can no longer be the first capture.
