@@ -144,6 +144,11 @@ internal partial class Program
     /// <summary>The stop file of the relay upload pause: while it exists uploads stay paused.</summary>
     internal static string RelayUploadPauseStopPath() => Path.Combine(CoreProductConstants.LocalData.StateRoot, "relay-upload-pause.stop");
 
+    /// <summary>The relay upload pause as this machine recorded it; a state file that cannot be
+    /// read counts as no pause, so an unreadable signal never holds a boundary wait.</summary>
+    internal static RelayUploadPause.State QuiesceReadUnavailableRelayUploadPauseSignals()
+        => RelayUploadPause.Read(Path.Combine(CoreProductConstants.LocalData.StateRoot, CoreProductConstants.RelayUploadPauseStateFileName));
+
     /// <summary>The owner inbox of relay upload pause signals (resume / discard).</summary>
     internal static string RelayUploadPauseSignalInbox() => Path.Combine(CoreProductConstants.LocalData.StateRoot, "relay-upload-pause-signals");
 
