@@ -130,3 +130,13 @@ internal sealed class DeletionFilterClearWatcher(string stateServer, string fold
     public Task WaitForEdgeAsync(CancellationToken cancellationToken)
         => UploadCapacityResumeCoordinator.PollAsync(_ => Task.FromResult(Cleared()), ProbeInterval, true, cancellationToken);
 }
+
+/// <summary>A run of repeated failures counts as one episode: only its first failure is reported, until a success ends it.</summary>
+internal sealed class SyncFailureEpisodeGate
+{
+    private int _open;
+
+    public bool TryBeginEpisode() => Interlocked.Exchange(ref _open, 1) == 0;
+
+    public void EndEpisode() => Interlocked.Exchange(ref _open, 0);
+}

@@ -1,0 +1,275 @@
+using System.Collections.Concurrent;
+using System.Text;
+using System.Text.Json;
+using VellaTor.Core;
+using VellaTor.Core.Paths;
+using VellaTor.Core.Sync;
+using VellaTor.Core.Volume;
+
+namespace VellaTor.Agent;
+
+/// <summary>
+/// Folders of one process share how often their local fingerprints (blocked download retries,
+/// hash checks) are revisited: a folder is due again only after the interval since its last visit.
+/// </summary>
+internal sealed class LocalFingerprintTimelinessGroup(TimeSpan interval)
+{
+    private readonly ConcurrentDictionary<string, DateTimeOffset> _lastVisit = new(StringComparer.Ordinal);
+
+    public static LocalFingerprintTimelinessGroup Shared { get; } = new(TimeSpan.FromMinutes(1));
+
+    public bool TryBeginVisit(string folderId, DateTimeOffset nowUtc)
+    {
+        var last = _lastVisit.GetOrAdd(folderId, DateTimeOffset.MinValue);
+        return nowUtc - last >= interval && _lastVisit.TryUpdate(folderId, nowUtc, last);
+    }
+}
+
+/// <summary>The presence the daemon publishes while a pass runs (a <c>[presence]</c> line on stdout every interval, read by the launcher).</summary>
+internal sealed class PresenceHeartbeat
+{
+    private readonly string _folderId;
+    private readonly string? _deviceId;
+    private readonly string? _deviceName;
+    private readonly CancellationTokenSource _stop;
+    private readonly Task _loop;
+
+    public PresenceHeartbeat(string folderId, string? deviceId, string? deviceName, string[] state, int intervalSeconds, CancellationToken cancellationToken)
+    {
+        (_folderId, _deviceId, _deviceName) = (folderId, deviceId, deviceName);
+        _stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        _loop = Task.Run(async () =>
+        {
+            try
+            {
+                while (!_stop.IsCancellationRequested)
+                {
+                    Publish(state);
+                    await Task.Delay(TimeSpan.FromSeconds(Math.Max(1, intervalSeconds)), _stop.Token);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+        });
+    }
+
+    private void Publish(string?[] state) => Console.WriteLine("[presence] " + JsonSerializer.Serialize(new
+    {
+        folderId = _folderId, deviceId = _deviceId, deviceName = _deviceName,
+        presence = state[0], activity = state[1], receive = state[2], admission = state[3], detail = state[4], reason = state[5],
+        atUtc = DateTimeOffset.UtcNow,
+    }));
+
+    /// <summary>Stops the periodic line and publishes the final presence once.</summary>
+    public async Task PublishFinalAsync(string presence, string activity, string receive, string admission, string? detail, string? reason)
+    {
+        _stop.Cancel();
+        await _loop;
+        Publish([presence, activity, receive, admission, detail, reason]);
+    }
+}
+
+internal static partial class Agent
+{
+    private static string PartitionResetIntentPath(string rootFolder) => Path.Combine(FolderStateDirectory(rootFolder), "partition-reset.intent");
+
+    /// <summary>Set when a drained partition reset leaves the folder key to be rebound on the new partition.</summary>
+    public static string PartitionResetFolderKeyRebindMarkerPath => Path.Combine(CoreProductConstants.LocalData.StateRoot, "partition-reset.folder-key-rebind");
+
+    public static void ClearPartitionResetMarkerForFolderKeyRebind()
+    {
+        if (File.Exists(PartitionResetFolderKeyRebindMarkerPath)) File.Delete(PartitionResetFolderKeyRebindMarkerPath);
+    }
+
+    /// <summary>
+    /// Finishes a partition reset an earlier run opened (<c>partition-reset.intent</c> in the folder
+    /// state) before ordinary sync: the working-tree staging is repaired, the intent removed and the
+    /// folder key marked for rebinding. An intent of another folder or state database needs attention;
+    /// staging that cannot be removed yet is retried.
+    /// </summary>
+    public static Task<ConsumeRestageCleanupJournalResult> DrainOpenedPartitionResetIntentBeforeOrdinarySyncAsync(
+        string serverUrl, HttpClient httpClient, string rootFolder, string? deviceId, string? folderId, long stateDatabaseApplicationId, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        var intentPath = PartitionResetIntentPath(rootFolder);
+        if (!FolderSessionPathSafety.TryReadTextFile(intentPath, out var text)) return Task.FromResult(ConsumeRestageCleanupJournalResult.Complete);
+        try
+        {
+            var intent = JsonDocument.Parse(text).RootElement;
+            string? Text(string name) => intent.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+            var applicationId = intent.TryGetProperty("applicationId", out var a) && a.TryGetInt64(out var n) ? n : stateDatabaseApplicationId;
+            if (!string.Equals(Text("folderId"), folderId, StringComparison.Ordinal) || applicationId != stateDatabaseApplicationId
+                || (Text("deviceId") is { } intentDevice && !string.Equals(intentDevice, deviceId, StringComparison.Ordinal)))
+                return Task.FromResult(ConsumeRestageCleanupJournalResult.NeedsAttention);
+        }
+        catch (JsonException)
+        {
+            return Task.FromResult(ConsumeRestageCleanupJournalResult.NeedsAttention);
+        }
+        try
+        {
+            ReconcilePartitionResetWorkingTreeArtifacts(rootFolder);
+        }
+        catch (ToWorkRound5PartitionResetStagingPreflightException)
+        {
+            return Task.FromResult(ConsumeRestageCleanupJournalResult.Retryable);
+        }
+        File.Delete(intentPath);
+        Directory.CreateDirectory(Path.GetDirectoryName(PartitionResetFolderKeyRebindMarkerPath)!);
+        FolderSessionPathSafety.TryWriteAtomicFile(PartitionResetFolderKeyRebindMarkerPath, folderId ?? "");
+        return Task.FromResult(ConsumeRestageCleanupJournalResult.Complete);
+    }
+
+    /// <summary>
+    /// Ingests the committed state-capsec journal (<c>capsec-jws.journal</c> beside the cache): each
+    /// compact JWS whose payload names this folder is kept in <c>capsec-state.jsonl</c>; malformed or
+    /// foreign entries go to the dead-letter pool. A state that cannot be written is recorded as a
+    /// persistence failure and retried.
+    /// </summary>
+    public static async Task<ConsumeRestageCleanupJournalResult> IngestClientFirstStateCapsecAsync(
+        string serverUrl, HttpClient httpClient, string cachePath, string? folderId, LocalStateStore stateStore, CancellationToken cancellationToken)
+    {
+        var journal = Path.Combine(cachePath, "capsec-jws.journal");
+        if (!File.Exists(journal)) return ConsumeRestageCleanupJournalResult.Complete;
+        try
+        {
+            stateStore.ProbeWritable();
+            var accepted = new List<string>();
+            foreach (var line in (await File.ReadAllLinesAsync(journal, cancellationToken)).Where(l => l.Length > 0))
+            {
+                if (CapsecFolder(line) is { } entryFolder && string.Equals(entryFolder, folderId, StringComparison.Ordinal))
+                {
+                    accepted.Add(line);
+                    continue;
+                }
+                Directory.CreateDirectory(ArtifactCapsecWriter.PoolDirectory);
+                await File.WriteAllTextAsync(Path.Combine(ArtifactCapsecWriter.PoolDirectory, $"{DateTime.UtcNow:yyyyMMddHHmmssfff}-{Guid.NewGuid():N}.jws"), line, cancellationToken);
+            }
+            await File.AppendAllLinesAsync(Path.Combine(cachePath, "capsec-state.jsonl"), accepted, cancellationToken);
+            File.Delete(journal);
+            global::Program.config_file_writer.LastPersistFailureForStateDatabase = false;
+            return ConsumeRestageCleanupJournalResult.Complete;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            global::Program.config_file_writer.LastPersistFailureForStateDatabase = true;
+            return ConsumeRestageCleanupJournalResult.Retryable;
+        }
+    }
+
+    private static string? CapsecFolder(string compactJws)
+    {
+        var parts = compactJws.Split('.');
+        if (parts.Length != 3) return null;
+        try
+        {
+            var payload = parts[1].Replace('-', '+').Replace('_', '/');
+            payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
+            using var doc = JsonDocument.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(payload)));
+            return doc.RootElement.TryGetProperty("folderId", out var f) && f.ValueKind == JsonValueKind.String ? f.GetString() : null;
+        }
+        catch (Exception ex) when (ex is FormatException or JsonException)
+        {
+            return null;
+        }
+    }
+
+    public static PresenceHeartbeat BeginPresenceHeartbeat(
+        string serverUrl, HttpClient httpClient, string folderId, string? deviceId, string? deviceName, string folderPath,
+        string presence, string activity, string receive, string admission, string? detail, string? reason, int intervalSeconds, CancellationToken cancellationToken)
+        => new(folderId, deviceId, deviceName, [presence, activity, receive, admission, detail!, reason!], intervalSeconds, cancellationToken);
+
+    /// <summary>Publishes the folder's status line after a pass: counts from the local state, queued uploads, and the pass outcome.</summary>
+    public static Task UpdateFolderStatus(
+        FolderSyncService sync, SelectedFolder? folder, string? folderId, string serverUrl, HttpClient httpClient, LocalStateStore stateStore,
+        string deviceName, string? deviceId, string connectionDeviceLabel, DaemonState state, string? detail)
+    {
+        var entries = stateStore.ListAll();
+        var blocked = stateStore.ListBlockedDownloads().Count;
+        var report = new SyncStatusReport
+        {
+            FolderId = folderId ?? folder?.FolderId ?? "",
+            AgentInstanceId = $"{Environment.ProcessId}",
+            ReportSequence = stateStore.NextSyncProgressGeneration(),
+            ReportedAtUtc = DateTimeOffset.UtcNow,
+            Phase = blocked > 0 ? SyncPhase.SyncPending : SyncPhase.Synced,
+            Cause = SyncCause.Ok,
+            FilesDone = entries.Count,
+            FilesTotal = entries.Count + blocked,
+            BytesDone = entries.Sum(e => e.SizeBytes ?? 0),
+            BytesTotal = entries.Sum(e => e.SizeBytes ?? 0),
+        };
+        Console.WriteLine(report.ToLogLine());
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// One local mutation pass after the scan: pending download acknowledgements are delivered,
+    /// held (folder-key blocked) downloads are counted and, when the folder is due in its timeliness
+    /// group, requested again with their stale inbound temporaries swept; a quota-blocked pass only
+    /// reports why uploads wait. The pass asks for a restart when the folder's account, partition or
+    /// connection generation moved while it ran. An unavailable folder is left untouched.
+    /// </summary>
+    public static async Task<LocalMutationPassResult> RunLocalMutationPassAsync(
+        (HashSet<string> Exclude, IReadOnlyList<string>? Isolated) exclusion,
+        FolderSyncService sync,
+        LocalFingerprintTimelinessGroup timeliness,
+        bool pullsEnabled,
+        bool pushesEnabled,
+        string? storedDeviceName,
+        string serverUrl,
+        string rootFolder,
+        string? deviceId,
+        HttpClient httpClient,
+        string? folderId,
+        string cachePath,
+        int ackRetryCount,
+        SyncStatePaths statePaths,
+        LocalStateStore stateStore,
+        string smartHashCache,
+        HttpClient? sharedHttpClient = null,
+        FolderScopePromotionGate? scopePromotion = null,
+        bool quotaBlockedPendingUploads = false,
+        string? relayQuotaPauseDetail = null,
+        FolderLocalAvailabilityResult? currentFolderLiveness = null)
+    {
+        if (currentFolderLiveness is { Available: false }) return new(false, false, false, 0, 0, 0);
+        var connectionBefore = stateStore.LoadFolderConnectionContext();
+        var partitionBefore = stateStore.ReadCachedPartitionIdentity();
+        var quarantinedBefore = stateStore.CountIncompatibleInboundPaths();
+        bool Excluded(string path) => exclusion.Exclude.Contains(path)
+            || (exclusion.Isolated ?? []).Any(p => path == p || path.StartsWith(p.TrimEnd('/') + "/", StringComparison.Ordinal));
+
+        var blocked = 0;
+        var retryRequested = 0;
+        long cleanedBytes = 0;
+        if (pullsEnabled)
+        {
+            var acks = stateStore.ListPendingDownloadAcks();
+            if (acks.Count > 0)
+                await global::Program.DeliverDownloadAckOutboxAsync(sharedHttpClient ?? httpClient, serverUrl, stateStore, acks, ackRetryCount, TimeSpan.FromSeconds(1), CancellationToken.None);
+            blocked = stateStore.ListBlockedDownloads().Count(b => !Excluded(b.RelativePath));
+            if (blocked > 0 && timeliness.TryBeginVisit(folderId ?? rootFolder, DateTimeOffset.UtcNow))
+            {
+                retryRequested = blocked;
+                long StagedBytes() => Directory.Exists(rootFolder)
+                    ? Directory.EnumerateFiles(rootFolder, "*", SearchOption.AllDirectories).Where(f => InboundTempSweep.IsCandidateName(Path.GetFileName(f))).Sum(f => new FileInfo(f).Length)
+                    : 0;
+                var before = StagedBytes();
+                InboundTempSweep.SweepOrphans(rootFolder, DateTime.UtcNow.AddHours(-1));
+                cleanedBytes = before - StagedBytes();
+            }
+        }
+        if (pushesEnabled && quotaBlockedPendingUploads)
+            Console.WriteLine("[sync] uploads wait for capacity" + (relayQuotaPauseDetail is null ? "." : ": " + relayQuotaPauseDetail));
+
+        var quarantinedAfter = stateStore.CountIncompatibleInboundPaths();
+        var connectionAfter = stateStore.LoadFolderConnectionContext();
+        var restart = connectionBefore?.UserId != connectionAfter?.UserId
+            || connectionBefore?.FolderId != connectionAfter?.FolderId
+            || connectionBefore?.Generation != connectionAfter?.Generation
+            || partitionBefore != stateStore.ReadCachedPartitionIdentity();
+        return new LocalMutationPassResult(restart, blocked > 0, quarantinedAfter > quarantinedBefore, cleanedBytes, quarantinedAfter, retryRequested);
+    }
+}
