@@ -212,6 +212,11 @@ public static class Files
             if (!s.TryFolder(ctx, null, true, out var p, out var folder, out var fail)) return fail;
             if (string.IsNullOrWhiteSpace(r.RelativePath) || string.IsNullOrWhiteSpace(r.ContentHash) || string.IsNullOrWhiteSpace(r.OperationId) || r.SizeBytes < 0)
                 return Auth.Error(400, "invalid_session_request");
+            // This relay keeps whole blobs only and applies no patch, so a delta session has no base to
+            // rebuild from: the client falls back to a full upload.
+            if (!string.IsNullOrWhiteSpace(r.PatchKind))
+                return Results.Json(new { status = "delta_base_not_found", code = "delta_base_not_found", reasonCode = "delta_base_not_found",
+                    patchKind = r.PatchKind, baseBlobHash = r.BaseBlobHash }, statusCode: 409);
             lock (s.Gate)
             {
                 var same = s.UploadSessions.Values.FirstOrDefault(u => u.FolderId == folder.Id && u.OperationId == r.OperationId && u.State is "open" or "completed");
@@ -446,10 +451,12 @@ public static class Files
             }
         });
 
-        // A rename hint: announced once per (old, new) while the source is live on the relay.
+        // A rename hint: announced once per (old, new) while the source is live on the relay. The answer
+        // is checked against the relay's own heads, so it says it is a conditional proof.
         app.MapPost("/path-renamed", (RenameRequest r, HttpContext ctx) =>
         {
             if (!s.TryFolder(ctx, null, true, out _, out var folder, out var fail)) return fail;
+            ctx.Response.Headers["X-Rename-Hint-Capability"] = "conditional-proof";
             if (string.IsNullOrWhiteSpace(r.OldRelativePath) || string.IsNullOrWhiteSpace(r.NewRelativePath)) return Auth.Error(400, "paths_required");
             lock (s.Gate)
             {
