@@ -1,3 +1,5 @@
+using VellaTor.Core.Localization;
+
 namespace VellaTor.Launcher.Cross;
 
 public partial class MainWindow

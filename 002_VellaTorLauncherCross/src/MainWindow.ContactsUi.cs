@@ -5,6 +5,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Layout;
 using Avalonia.Media;
 using VellaTor.Core.Diagnostics;
+using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;

@@ -282,7 +282,7 @@ public partial class MainWindow
     private string? _foregroundBatchOperationId;
     private (VellaTor.Launcher.Cross.Services.EmailVerifyOutcome value, string)? _heldFirstRunMint;
     private long _identityRetryLoopGeneration;
-    private long _inAppCardDrainedGeneration;
+    private long? _inAppCardDrainedGeneration;
     private bool _inAppCardIsUserAction;
     private VellaTor.Launcher.Cross.State.IncomingChangeDismissals? _incomingChangeDismissals;
     private VellaTor.Launcher.Cross.MainWindow.ShareUploadRequest? _inlineShareRetryRequest;
