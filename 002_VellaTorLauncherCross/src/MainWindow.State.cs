@@ -1,8 +1,10 @@
 using System.Collections.ObjectModel;
 using Avalonia.Threading;
+using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using VellaTor.Launcher.Cross.State;
+using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross;
 
@@ -54,4 +56,48 @@ public partial class MainWindow
     private Func<string> _managedRemoteDesktopSetupStatusSource = () => string.Empty;
     private readonly Dictionary<string, DateTimeOffset> _lastStatusReceivedUtcByFolder = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, ContactClipboardSecuritySnapshot> _contactClipboardSecurity = new(StringComparer.Ordinal);
+
+    // Rows and refresh state each transfer source last committed for the current identity.
+    private readonly TransferSourceSnapshot<ShareLinkSummary> _shareLinkSource = new();
+    private readonly TransferSourceSnapshot<TransferViewModel> _manualTransferSource = new();
+    private readonly TransferSourceSnapshot<TransferViewModel> _clipboardTransferSource = new();
+
+    private readonly PostCheckoutPlanSyncPolicy _postCheckoutPlanSync = new();
+    private readonly PresenceFactStore _presenceFacts = new();
+    private readonly PresencePollSchedule _presencePollSchedule = new();
+    private readonly SharedFolderBrowseListener _sharedFolderBrowse = new();
+    private readonly LocalContactOfferRecalls _localContactOfferRecalls = new();
+    private readonly ContactClipboardSharedRetrySchedule _contactClipboardSharedRetry = new();
+    private readonly ContactKeyConfirmationLedger _contactKeyConfirmations = new();
+    private readonly DeviceWithoutE2eHoldWatch _deviceWithoutE2eHoldWatch = new();
+    private readonly FolderGoneNoticeGate _folderGoneNoticeGate = new();
+
+    // Timers that run only while something asked for a tick.
+    private readonly OnDemandTimerGate _transferUiGate = new();
+    private readonly OnDemandTimerGate _logFlushGate = new();
+
+    // Copy buttons whose label flips to "Copied" and back.
+    private readonly CopyLabelGate _copyCommandGate = new();
+    private readonly CopyLabelGate _desktopCopyCommandGate = new();
+    private readonly CopyLabelGate _desktopCopyAddressGate = new();
+
+    // Diagnostics reported once per episode or state.
+    private readonly ManualTransferPollEpisodes _manualPollEpisodes = new();
+    private readonly DiagNoticeEpisode _contactCapabilityUnreadableEpisode = new();
+    private readonly DiagNoticeEpisode _relayProbeUnknownEpisode = new();
+    private readonly DiagNoticeSet _contactClipboardUnavailableNotices = new();
+    private readonly DeviceStatusLogGate _deviceStatusLog = new();
+    private readonly DeviceStatusLogGate _contactsStatusLog = new();
+
+    // Folder, offer and transfer ids with work in flight or already reported.
+    private readonly HashSet<string> _foldersBeingAdded = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _pendingFolderRebinds = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _agentRearmLoops = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _pendingSingleFolderAgentRefreshes = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _folderStatusLatchCleared = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _optOutRefusalsReported = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _ackedFolderKeyEnvelopes = new(StringComparer.Ordinal);
+    private readonly HashSet<string> _contactClipboardStorageUnavailableOffers = new(StringComparer.Ordinal);
+    private readonly HashSet<string> _contactBatchAccepting = new(StringComparer.Ordinal);
+    private readonly HashSet<string> _autoReceiveInFlight = new(StringComparer.Ordinal);
 }
