@@ -1,0 +1,44 @@
+using VellaTor.Launcher.Cross;
+using VellaTor.Launcher.Cross.Services;
+using Xunit;
+
+namespace VellaTor.Tests.Launcher;
+
+public sealed class TransferClipboardPreviewTests
+{
+    [Fact]
+    public async Task OpeningTheRowLoadsThePreviewInPlaceOfTheNote_AndRetiringBringsTheNoteBack()
+    {
+        var vm = new TransferViewModel { DetailsText = "note" };
+        var loads = 0;
+        vm.ClipboardPreview.Configure(_ =>
+        {
+            loads++;
+            return Task.FromResult(ClipboardHistoryPreview.PlainText("copied text"));
+        }, CancellationToken.None);
+
+        Assert.Equal("", vm.DetailsNote);
+        Assert.True(vm.HasDetailContent);
+
+        vm.IsDetailsExpanded = true;
+        await vm.ClipboardPreview.SetExpandedAsync(true);
+        Assert.Equal(1, loads);
+        Assert.Equal("copied text", vm.ClipboardPreview.Preview?.Text);
+
+        vm.IsDetailsExpanded = false;
+        Assert.Null(vm.ClipboardPreview.Preview);
+
+        vm.RetireClipboardHistoryActions();
+        Assert.False(vm.ClipboardPreview.IsVisible);
+        Assert.Equal("note", vm.DetailsNote);
+        Assert.True(vm.ClipboardHistoryActionToken.IsCancellationRequested);
+    }
+
+    [Fact]
+    public void ClipboardRowsNameTheirFormat()
+    {
+        Assert.Equal("Image", new TransferViewModel { ClipboardContentType = "image/png" }.ClipboardFormatLabel);
+        Assert.Equal("Formatted text", new TransferViewModel { ClipboardContentType = "text/html" }.ClipboardFormatLabel);
+        Assert.Equal("Text", new TransferViewModel { ClipboardContentType = "text/plain" }.ClipboardFormatLabel);
+    }
+}
