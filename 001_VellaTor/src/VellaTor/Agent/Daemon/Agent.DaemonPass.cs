@@ -34,7 +34,7 @@ internal sealed class PresenceHeartbeat
     private readonly CancellationTokenSource _stop;
     private readonly Task _loop;
 
-    public PresenceHeartbeat(string folderId, string? deviceId, string? deviceName, string[] state, int intervalSeconds, CancellationToken cancellationToken)
+    public PresenceHeartbeat(string folderId, string? deviceId, string? deviceName, string?[] state, int intervalSeconds, CancellationToken cancellationToken)
     {
         (_folderId, _deviceId, _deviceName) = (folderId, deviceId, deviceName);
         _stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -60,6 +60,9 @@ internal sealed class PresenceHeartbeat
         presence = state[0], activity = state[1], receive = state[2], admission = state[3], detail = state[4], reason = state[5],
         atUtc = DateTimeOffset.UtcNow,
     }));
+
+    /// <summary>Stops the periodic line (a newer heartbeat of the folder took over).</summary>
+    public void Stop() => _stop.Cancel();
 
     /// <summary>Stops the periodic line and publishes the final presence once.</summary>
     public async Task PublishFinalAsync(string presence, string activity, string receive, string admission, string? detail, string? reason)
@@ -175,10 +178,21 @@ internal static partial class Agent
         }
     }
 
+    private static readonly ConcurrentDictionary<string, PresenceHeartbeat> Heartbeats = new(StringComparer.Ordinal);
+
+    /// <summary>Starts the folder's presence heartbeat; one runs per folder, so a new one stops the one before it.</summary>
     public static PresenceHeartbeat BeginPresenceHeartbeat(
         string serverUrl, HttpClient httpClient, string folderId, string? deviceId, string? deviceName, string folderPath,
         string presence, string activity, string receive, string admission, string? detail, string? reason, int intervalSeconds, CancellationToken cancellationToken)
-        => new(folderId, deviceId, deviceName, [presence, activity, receive, admission, detail!, reason!], intervalSeconds, cancellationToken);
+    {
+        var heartbeat = new PresenceHeartbeat(folderId, deviceId, deviceName, [presence, activity, receive, admission, detail, reason], intervalSeconds, cancellationToken);
+        Heartbeats.AddOrUpdate(folderId ?? "", heartbeat, (_, previous) =>
+        {
+            previous.Stop();
+            return heartbeat;
+        });
+        return heartbeat;
+    }
 
     /// <summary>Publishes the folder's status line after a pass: counts from the local state, queued uploads, and the pass outcome.</summary>
     public static Task UpdateFolderStatus(
