@@ -32,6 +32,7 @@ internal sealed class FolderScopePromotionGate : IDisposable
     private long _generation;
     private ScopePromotion[] _current = [];
     private OutboundCapacityControlEdges _capturedEdges = OutboundCapacityControlEdges.Disabled;
+    private long? _lastActivationGeneration;
     private HashSet<string> _failedScopes = new(StringComparer.Ordinal);
 
     private FolderScopePromotionGate(string path) => _path = path;
@@ -107,17 +108,23 @@ internal sealed class FolderScopePromotionGate : IDisposable
         lock (_gate) return _current.Where(s => !s.ShouldScan).Select(s => s.ScopePath).Concat(DeferredScopeFolderPaths()).Distinct(StringComparer.Ordinal).ToArray();
     }
 
+    /// <summary>
+    /// The edges before a pass: the incoming-work signal and the conflict-poll activation count as
+    /// changed only against the previous capture (the first capture sets the baselines).
+    /// </summary>
     public OutboundCapacityControlEdges CaptureOutboundCapacityControlEdges(ConflictPollControlEdges conflictPoll, OutboundCapacityControlEdges current)
     {
         lock (_gate)
         {
-            var previous = _capturedEdges;
+            var first = _lastActivationGeneration is null;
             _capturedEdges = current with
             {
-                IncomingChanged = current.IncomingChanged || previous.IncomingSignalAtCapture != conflictPoll.ActivationSignal,
+                IncomingChanged = current.IncomingChanged || (!first && _capturedEdges.IncomingSignalAtCapture != conflictPoll.ActivationSignal),
                 IncomingSignalAtCapture = conflictPoll.ActivationSignal,
-                ActivationChanged = current.ActivationChanged || conflictPoll.HarnessForced,
+                ActivationChanged = current.ActivationChanged || conflictPoll.HarnessForced || (!first && _lastActivationGeneration != conflictPoll.ActivationGeneration),
+                ActivationSignalAtCapture = conflictPoll.ActivationSignal,
             };
+            _lastActivationGeneration = conflictPoll.ActivationGeneration;
             return _capturedEdges;
         }
     }
