@@ -96,7 +96,7 @@ internal sealed class GovernedScopeLocalActions
         {
             return new OpenOutcome.Failed("Governed scope actions are disabled: the local state is not writable (" + ex.GetType().Name + ").");
         }
-        return new OpenOutcome.Opened(new GovernedScopeLocalActions(rootFolder, scopePath, statePaths.ServiceRoot));
+        return new OpenOutcome.Opened(new GovernedScopeLocalActions(Path.GetFullPath(rootFolder), scopePath, Path.GetFullPath(statePaths.ServiceRoot)));
     }
 
     public bool Allows(string fullPath)
