@@ -918,6 +918,8 @@ finally
 // cancellation until its older child finishes; it shares the guard below so a
 // reused token can never reauthorize that child.
 var watchdogOwnerContext = RemoteAccessContext.Activate();
+// A grant's remote address may be pinned to the network this runtime answers from.
+Func<RequesterNetworkSnapshot> currentRequesterNetworkSnapshot = RequesterNetworkSnapshot.Capture;
 RemoteAccessContextHolder? previousRemoteContext = null;
 RemoteAccessShutdownCoordinator? remoteShutdownCoordinator = null;
 RemoteAccessPresentationServer? remoteWebPresentationServer = null;
@@ -1443,6 +1445,12 @@ WriteAuthenticationStatusIfSafe(session, localStateStore.LoadFolderConnectionCon
 var rejectionJournal = new KeyedUploadRejectionJournal();
 // Upload rejections seen by the sync service are recorded in the keyed rejection journal.
 var sync = new FolderSyncService(httpClient, serverUrl, localStateStore, rootFolder, folderId, () => ResolveConflictStashRoot(folderId, statePaths), volumeRoutingInflationGuard: routingInflationGuard, lifecycleVerifiedContinuityAssigner: remoteScopeEnforcer is null ? null : (folder, continuity) => remoteScopeEnforcer.TryAssignFk8VerifiedContinuity(folder, continuity), governedPhysicalSideEffects: governedScopeActions, uploadRejectionObserver: (folder, entry, rejection) => rejectionJournal.RecordPathRejection(folder, entry, rejection));
+// Held downloads are revisited once per timeliness interval across all folder passes of the process.
+var sharedLocalFingerprintTimelinessGroup = LocalFingerprintTimelinessGroup.Shared;
+// Purge confirmations staged during the run are drained into their journal at shutdown.
+var purgeIdentityConfirmationJournal = new PurgeIdentityConfirmationJournal(Path.Combine(cachePath, "purge-identity-confirmations.journal"));
+// Runtime uploads are admitted against the folder's durable upload queue.
+RuntimeUploadAdmissionController? runtimeUploadAdmissionController = new(new DurableUploadQueueStore(Path.Combine(cachePath, "queue", "upload-queue.db")));
 var changefeedSync = scopePromotion is null
     ? null
     : new ScopePromotionChangefeedSync(httpClient, serverUrl, rootFolder, statePaths, localStateStore, folderId, sync, scopePromotion, remoteScopeEnforcer);
@@ -1883,6 +1891,8 @@ while (true)
             }
             var capacityEdges = scopePromotion?.CapturedOutboundCapacityControlEdges() ??
                 OutboundCapacityControlEdges.Disabled;
+            // The filter reasons held at capture; the clear watcher compares the mirror against them.
+            var deletionFilterMirror = capacityEdges.FilterReasons;
             if (capacityEdges.FilterReasons.Count > 0)
             {
                 uploadCapacityCoordinator.Register(
