@@ -35,6 +35,7 @@ public partial class MainWindow
     internal const int ShareLinkDefaultExpiryHours = 24;
 
     private readonly SettingsService _settingsService;
+    private readonly ClipboardSyncService _clipboardSync;
     private EscapeLayer[]? _escapeLayers;
     private readonly Dictionary<NotificationCategory, long> _heldCardTokens = new();
     private NotificationCategory? _inAppCardCategory;
@@ -59,6 +60,14 @@ public partial class MainWindow
 
         InitializeComponent();
         ApplyPlatformWindowIcon();
+        _clipboardSync = new ClipboardSyncService(
+            _settingsService,
+            _auth,
+            () => Clipboard,
+            AppendLog,
+            ShowToast,
+            keyStore: _folderKeyStore ??= FolderKeyStore.Create(),
+            showArrivalToast: ShowClipboardArrivalToast);
 
         InitializeBannerSlot();
         InitializeAttentionModel();
