@@ -57,6 +57,8 @@ public partial class MainWindow : Window, ViewModels.IFolderUpdatesActions, View
         Cleared,
         Unverified,
         PartitionNotRetired,
+        Owed,
+        NoSecret,
     }
 
     internal enum DeviceSyncBannerReason
@@ -75,6 +77,8 @@ public partial class MainWindow : Window, ViewModels.IFolderUpdatesActions, View
         Failure,
         Deferred,
         DiskFull,
+        NotSyncedHere,
+        NoLongerShared,
     }
 
     internal enum IdentityReadFailure
@@ -114,6 +118,7 @@ public partial class MainWindow : Window, ViewModels.IFolderUpdatesActions, View
         Refused,
         Unreachable,
         RefreshedUnconfirmed,
+        Unavailable,
     }
 
     internal enum RetiredFolderRebindAction
@@ -148,6 +153,8 @@ public partial class MainWindow : Window, ViewModels.IFolderUpdatesActions, View
         Uploading,
         Done,
         Failed,
+        Copying,
+        WaitingForReceiver,
     }
 
     /// <summary>

@@ -332,7 +332,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 // complete.
                 if (!IsSignedIn) HoldFirstRunMint(minted, _deviceId, "a gate did not adopt it");
                 // Superseded (admission flipped mid-adoption): another path won.
-                return Fail(superseded ? BootstrapSessionFailure.Superseded : BootstrapSessionFailure.AdoptionFailed);
+                return Fail(superseded ? BootstrapSessionFailure.Superseded : BootstrapSessionFailure.AdoptFailed);
             }
         }
         finally

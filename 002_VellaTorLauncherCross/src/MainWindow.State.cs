@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using Avalonia.Controls;
 using Avalonia.Threading;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
@@ -100,4 +101,26 @@ public partial class MainWindow
     private readonly HashSet<string> _contactClipboardStorageUnavailableOffers = new(StringComparer.Ordinal);
     private readonly HashSet<string> _contactBatchAccepting = new(StringComparer.Ordinal);
     private readonly HashSet<string> _autoReceiveInFlight = new(StringComparer.Ordinal);
+
+    // Cancellation of the current run of each background operation; a new run swaps its source in.
+    private CancellationTokenSource? _targetedClipboardSendCts;
+    private CancellationTokenSource? _deviceRefreshCts;
+    private CancellationTokenSource? _ownDeviceKeyApprovalPoll;
+    private CancellationTokenSource _folderKeyMaintenanceCts = new();
+    private CancellationTokenSource _folderE2eLifecycleCts = new();
+
+    private readonly object _receiveFailureLock = new();
+    private DateTimeOffset? _transfersLoadingSinceUtc;
+    // -1 until the account's device count is first known.
+    private int _lastKnownDeviceCount = -1;
+    private string? _pendingRevokeDeviceName;
+    private string? _pendingJoinApprovalFingerprint;
+    private string? _joinTimedOutInviteId;
+    // The account generation and access token a join's device identity was last validated on.
+    private (long Generation, string? AccessToken)? _joinIdentityValidatedOn;
+
+    // Controls found inside other views once they are built.
+    private ScrollViewer? _logScrollViewer;
+    private Button? _publicIpHomeButton;
+    private TextBlock? _publicIpHomeText;
 }
