@@ -790,6 +790,23 @@ try
                     () => VellaTor.Agent.Agent.DrainLocalMutationFence(rootFolder),
                     decision),
                 cts.Token);
+            // A state-capsec JWS journal an interrupted run left pending beside the cache is
+            // committed before the capsec ingest; a failed commit is recorded for the persistence
+            // check below.
+            Action startupStartInterruptedStateCapsecJwsJournalRetry = () =>
+            {
+                var pendingJournal = Path.Combine(cachePath, "capsec-jws.journal.pending");
+                if (!File.Exists(pendingJournal)) return;
+                try
+                {
+                    File.Move(pendingJournal, Path.Combine(cachePath, "capsec-jws.journal"), overwrite: true);
+                    config_file_writer.LastPersistFailureForStateDatabase = false;
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    config_file_writer.LastPersistFailureForStateDatabase = true;
+                }
+            };
             startupStartInterruptedStateCapsecJwsJournalRetry();
             try
             {
@@ -1331,6 +1348,10 @@ switch (accountSessionBinding.State)
         AccountSessionBanner = "Signed-in folder did not match local folder ownership (session=mismatch)";
         break;
 }
+// A mismatched account is re-checked at every idle wait.
+var account_identity_mismatch_retry_gate = accountSessionBinding.State == VellaTor.Core.AccountSessionBindingState.Mismatch
+    ? new AccountIdentityMismatchRetryGate(localStateStore, userId)
+    : null;
 // The folder/remote Sentry boundary is established before sessions and
 // configuration. This remains only the already-existing successful-session
 // tag update; it can no longer be the first capture.
@@ -1362,6 +1383,7 @@ var restageProjectionDiagnosticsSink = new D1diagnosticsBufferedSink(
 
 // FP_SHA_BUDGET_DIR overrides the default public open state root.
 var shaBudgetStateDir = Environment.GetEnvironmentVariable("FP_SHA_BUDGET_DIR") ?? CoreProductConstants.LocalData.PublicOpenStateRoot(rootFolder);
+Func<LocalStateStore, string, SyncStatePaths> syncStatePaths = SyncStatePaths.For;
 var statePaths = syncStatePaths(localStateStore, rootFolder);
 // Dropped/revoked/expired/denied local reconcile runs BEFORE the
 // routing-inflation guard (empty source tree + populated state must
