@@ -21,6 +21,12 @@ public partial class MainWindow
     /// <summary>The relay a fresh install talks to until Settings names another (the local stand-in).</summary>
     internal const string DefaultServerUrl = "http://127.0.0.1:5080";
 
+    /// <summary>
+    /// The exclude patterns a fresh install fills in (';'-separated, on top of the agent's
+    /// built-in list): partial browser downloads and Office lock files.
+    /// </summary>
+    internal const string DefaultExcludePatterns = "*.part;*.crdownload;~$*";
+
     /// <summary>The sign-in status shown when the relay refuses this app version.</summary>
     private const string TooOldStatusResource = "SignIn_Status_ClientTooOld";
 
