@@ -21,6 +21,12 @@ public partial class MainWindow
     /// <summary>The relay a fresh install talks to until Settings names another (the local stand-in).</summary>
     internal const string DefaultServerUrl = "http://127.0.0.1:5080";
 
+    /// <summary>
+    /// The exclude patterns a fresh install fills in (';'-separated, on top of the agent's
+    /// built-in list): partial browser downloads and Office lock files.
+    /// </summary>
+    internal const string DefaultExcludePatterns = "*.part;*.crdownload;~$*";
+
     /// <summary>The sign-in status shown when the relay refuses this app version.</summary>
     private const string TooOldStatusResource = "SignIn_Status_ClientTooOld";
 
@@ -35,6 +41,7 @@ public partial class MainWindow
     internal const int ShareLinkDefaultExpiryHours = 24;
 
     private readonly SettingsService _settingsService;
+    private readonly ClipboardSyncService _clipboardSync;
     private EscapeLayer[]? _escapeLayers;
     private readonly Dictionary<NotificationCategory, long> _heldCardTokens = new();
     private NotificationCategory? _inAppCardCategory;
@@ -59,6 +66,14 @@ public partial class MainWindow
 
         InitializeComponent();
         ApplyPlatformWindowIcon();
+        _clipboardSync = new ClipboardSyncService(
+            _settingsService,
+            _auth,
+            () => Clipboard,
+            AppendLog,
+            ShowToast,
+            keyStore: _folderKeyStore ??= FolderKeyStore.Create(),
+            showArrivalToast: ShowClipboardArrivalToast);
 
         InitializeBannerSlot();
         InitializeAttentionModel();
