@@ -24,6 +24,10 @@ public static class ManualTransferE2eProtocol
         return id;
     }
 
+    /// <summary>The admission as the X-VellaTor-Manual-Admission header: base64url of its JSON, no padding.</summary>
+    public static string Header(ManualTransferAdmission admission) =>
+        Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(admission, Json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
     /// <summary>Lower-case hex, the form content hashes are compared in.</summary>
     public static string Hex(ReadOnlySpan<byte> bytes) => Convert.ToHexString(bytes).ToLowerInvariant();
 }

@@ -53,6 +53,15 @@ public class ManualTransferE2eHttpException : Exception
 
     /// <summary>The relay's Server-Timing header, kept for diagnostics.</summary>
     public string? ServerTiming { get; }
+
+    /// <summary>The backpressure code of a 429 body ("code", else "reasonCode"); empty when the body names none.</summary>
+    public static string ReadRelayBackpressureCode(HttpStatusCode status, System.Text.Json.JsonElement body)
+    {
+        if (status != HttpStatusCode.TooManyRequests || body.ValueKind != System.Text.Json.JsonValueKind.Object) return "";
+        foreach (var name in new[] { "code", "reasonCode" })
+            if (body.TryGetProperty(name, out var value) && value.ValueKind == System.Text.Json.JsonValueKind.String) return value.GetString() ?? "";
+        return "";
+    }
 }
 
 /// <summary>Bytes of one upload sent so far.</summary>
