@@ -144,6 +144,11 @@ internal partial class Program
     /// <summary>The stop file of the relay upload pause: while it exists uploads stay paused.</summary>
     internal static string RelayUploadPauseStopPath() => Path.Combine(CoreProductConstants.LocalData.StateRoot, "relay-upload-pause.stop");
 
+    /// <summary>The relay upload pause as this machine recorded it; a state file that cannot be
+    /// read counts as no pause, so an unreadable signal never holds a boundary wait.</summary>
+    internal static RelayUploadPause.State QuiesceReadUnavailableRelayUploadPauseSignals()
+        => RelayUploadPause.Read(Path.Combine(CoreProductConstants.LocalData.StateRoot, CoreProductConstants.RelayUploadPauseStateFileName));
+
     /// <summary>The owner inbox of relay upload pause signals (resume / discard).</summary>
     internal static string RelayUploadPauseSignalInbox() => Path.Combine(CoreProductConstants.LocalData.StateRoot, "relay-upload-pause-signals");
 
@@ -247,4 +252,37 @@ internal partial class Program
         if (ConnectionControlCheckpoint.Current is null or { ChannelId: "" })
             AppConsoleRenderer.WriteSecondaryWarning("No connection control checkpoint was recovered for this channel; continuing from the relay's confirmed epoch (control_checkpoint=fresh).");
     }
+
+    /// <summary>
+    /// Moves this process's owner-signal cursor to the newest sequence now in the owner
+    /// session-signal inbox (--owner-session-signals; JSON lines with a "sequence"), so signals
+    /// recorded before this start are not replayed. Nothing happens without an inbox.
+    /// </summary>
+    internal static async Task EstablishOwnerSignalStartBaselineAsync(string reason)
+    {
+        var inbox = Arg(Environment.GetCommandLineArgs(), CoreProductConstants.FlagOwnerSessionSignals);
+        if (inbox is null || !File.Exists(inbox)) return;
+        long newest = 0;
+        foreach (var line in await File.ReadAllLinesAsync(inbox))
+        {
+            try
+            {
+                using var signal = JsonDocument.Parse(line);
+                if (signal.RootElement.TryGetProperty("sequence", out var sequence) && sequence.TryGetInt64(out var value))
+                    newest = Math.Max(newest, value);
+            }
+            catch (JsonException)
+            {
+            }
+        }
+        var stateDirectory = CoreProductConstants.AgentsDir.FullPath;
+        Directory.CreateDirectory(stateDirectory);
+        await File.WriteAllTextAsync(SignalCursorPath(stateDirectory, inbox), newest.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        Console.WriteLine($"[sync][OWNER] owner-signal start baseline at sequence {newest} ({reason}).");
+    }
+
+    /// <summary>Where conflict copies of a folder are stashed: per folder id (default without
+    /// one) under the folder's conflict stash.</summary>
+    internal static string ResolveConflictStashRoot(string? folderId, SyncStatePaths statePaths)
+        => Path.Combine(statePaths.ConflictStashRoot, string.IsNullOrWhiteSpace(folderId) ? "default" : Uri.EscapeDataString(folderId));
 }
