@@ -8,7 +8,7 @@ public sealed record SendFileDraft(string SourcePath, string FileName, long Size
 /// <summary>The composer's note; notes over <see cref="MaxLength"/> characters cannot be sent.</summary>
 public sealed record SendDraftNote(string Text)
 {
-    public const int MaxLength = 4096;
+    public const int MaxLength = TransferNoteText.MaxLength;
 
     public int Length => Text.Length;
 
