@@ -1,3 +1,4 @@
+using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.State;
 
 namespace VellaTor.Launcher.Cross.Services;
@@ -6,11 +7,20 @@ namespace VellaTor.Launcher.Cross.Services;
 internal interface IBatchTransferClient
 {
     Task<BatchSendLimits> CheckEligibilityAsync(BatchSendOperationSnapshot operation, CancellationToken ct);
+    Task<ManualBatchRecoveryLookup?> LookupAsync(BatchSendOperationSnapshot operation, CancellationToken ct);
+    Task<string> CreateAsync(BatchSendOperationSnapshot operation, CancellationToken ct);
+    Task<string?> UploadAsync(BatchSendOperationSnapshot operation, BatchSendItem item, IProgress<UploadByteProgress>? progress, CancellationToken ct);
+    Task CommitAsync(BatchSendOperationSnapshot operation, CancellationToken ct);
+    Task RecallAsync(BatchSendOperationSnapshot operation, CancellationToken ct);
+    Task CancelAsync(BatchSendOperationSnapshot operation, CancellationToken ct);
 }
 
 /// <summary>Local payload side of a batch: prepared, encrypted item files and their release.</summary>
 internal interface IBatchPayloadProvider
 {
+    /// <summary>Fingerprints and encrypts the items into staged payloads, checkpointing each step; ends in phase Prepared.</summary>
+    Task<BatchSendOperationSnapshot> PrepareAsync(BatchSendOperationSnapshot operation, string? note, BatchSendLimits limits,
+        Func<BatchSendOperationSnapshot, BatchSendOperationSnapshot> checkpoint, CancellationToken ct);
     bool CanReleaseExpired(BatchSendOperationSnapshot operation, DateTimeOffset now);
     Task ReleaseAsync(BatchSendOperationSnapshot operation, CancellationToken ct);
     Task SweepExpiredAsync(CancellationToken ct);

@@ -71,6 +71,8 @@ internal sealed record BatchSendOperationSnapshot(
     public long LeaseRevision { get; init; }
     public bool CreateIntentRecorded { get; init; }
     public bool RecallIntent { get; init; }
+    /// <summary>The user cancelled before the commit; a resumed run only withdraws the relay batch.</summary>
+    public bool CancelIntent { get; init; }
     public bool CleanupCompleted { get; init; }
 
     /// <summary>Phases after which the batch is never executed again (Paused and OutcomeUnknown can resume).</summary>
