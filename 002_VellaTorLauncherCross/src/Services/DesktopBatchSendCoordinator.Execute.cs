@@ -46,7 +46,7 @@ internal sealed partial class DesktopBatchSendCoordinator
                 return saved;
             }
             row = lease.Load() ?? (submit ? Save(operation) : operation);
-            if (row.IsTerminal || ObservationStopped(key, stopRevision) || !automatic && !submit && !observeNow && row.NextRetryAtUtc > DateTimeOffset.UtcNow && !row.RecallIntent)
+            if (row.IsTerminal || ObservationStopped(key, stopRevision))
                 return row;
             void Check(CancellationToken token) { token.ThrowIfCancellationRequested(); lease.Check(); }
             using var runtime = submit ? await _initRuntime(row, run.Token, ct, Check) : await _runtime(row, run.Token, Check);

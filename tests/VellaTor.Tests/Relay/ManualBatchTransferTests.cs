@@ -1,7 +1,6 @@
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Microsoft.AspNetCore.Builder;
 using RelayServer;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Services;
@@ -10,11 +9,11 @@ using Xunit;
 
 namespace VellaTor.Tests.Relay;
 
-/// <summary>The launcher's own-device batch client sending a file through the relay stand-in to another device.</summary>
+/// <summary>The launcher's batch send coordinator and own-device client sending files through the relay stand-in to another device.</summary>
 public sealed class ManualBatchTransferTests
 {
     [Fact]
-    public async Task Own_batch_client_sends_a_file_the_other_device_downloads_byte_for_byte()
+    public async Task Batch_send_reaches_the_other_device_byte_for_byte_and_settles_delivered()
     {
         var relay = RelayHost.Build(["--urls", "http://127.0.0.1:0", "--DataDir", Directory.CreateTempSubdirectory("relay-test").FullName]);
         await relay.StartAsync();
@@ -22,41 +21,80 @@ public sealed class ManualBatchTransferTests
         var url = relay.Urls.First();
         using var laptop = await SignedInAsync(url, "laptop");
         using var desk = await SignedInAsync(url, "desk");
-
-        var content = RandomNumberGenerator.GetBytes(200_000);
-        var path = Path.Combine(Directory.CreateTempSubdirectory("batch-send").FullName, "report.bin");
-        await File.WriteAllBytesAsync(path, content);
-        var hash = ManualTransferE2eProtocol.Hex(SHA256.HashData(content));
-        var admission = new ManualTransferAdmission(new ManualTransferAdmissionContext("batch-1", 0, 1, "tx-1", "report.bin",
-            null, null, null, null, null, null, DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds()), content.Length, hash);
-        var envelope = JsonSerializer.SerializeToElement(new ManualTransferKeyEnvelope(admission), ManualTransferE2eProtocol.Json);
-        var createBody = JsonSerializer.SerializeToElement(new
+        var work = Directory.CreateTempSubdirectory("batch-send").FullName;
+        var contents = new[] { RandomNumberGenerator.GetBytes(150_000), RandomNumberGenerator.GetBytes(1_000) };
+        var files = new List<SendFileDraftItem>();
+        for (var i = 0; i < contents.Length; i++)
         {
-            batch_identity = "batch-1", recipient_identity = "desk", item_count = 1,
-            items = new[] { new { index = 0, file = "report.bin", wire_length = content.Length, digest = hash, admission, envelope_digest = admission.Digest() } },
-        }, ManualTransferE2eProtocol.Json);
-        var item = new BatchSendItem(0, "tx-1", "report.bin", content.Length, null, path, 0, hash, admission.Digest(), path, envelope,
-            hash, content.Length, null, "Prepared", "Planned", "Pending", null);
-        var operation = new BatchSendOperationSnapshot(1, 0, "op-1", "batch-1", "own-device", 1,
-            new BatchSendOwner(url, "owner", "owner", "laptop"), new BatchSendDestination("ownDevice", "desk", "Desk"), 0, 0,
-            DateTimeOffset.UtcNow, [item], content.Length, null, false, "Prepared", CreateBody: createBody);
+            var path = Path.Combine(work, $"file{i}.bin");
+            await File.WriteAllBytesAsync(path, contents[i]);
+            files.Add(new SendFileDraftItem { SourcePath = path, FileName = $"file{i}.bin", SizeBytes = contents[i].Length, SourceStamp = File.GetLastWriteTimeUtc(path).Ticks });
+        }
 
         var client = new OwnBatchTransferClient(url, new ManualTransferControl((request, ct) => laptop.SendAsync(request(), ct)), _ => { });
-        var limits = await client.CheckEligibilityAsync(operation, CancellationToken.None);
-        Assert.True(limits.MaxItems >= 1);
-        operation = operation with { RemoteBatchId = await client.CreateAsync(operation, CancellationToken.None) };
-        Assert.NotNull(await client.UploadAsync(operation, item, null, CancellationToken.None));
-        await client.CommitAsync(operation, CancellationToken.None);
+        var payload = new StagedCopyPayload(Path.Combine(work, "staged"));
+        var owner = new BatchSendOwner(url, "owner", "owner", "laptop");
+        using var coordinator = new DesktopBatchSendCoordinator(new BatchSendJournalStore(Path.Combine(work, "journal")),
+            (_, _, check) => Task.FromResult(new BatchSendRuntime(client, payload, check, new MemoryStream())), (_, _) => true, admission: _ => true);
+
+        var sent = await coordinator.SubmitAsync(owner, 1, 1, files, new BatchSendDestination("ownDevice", "desk", "Desk"), null);
+        Assert.Equal("WaitingForDevice", sent.Phase);
 
         using var incoming = JsonDocument.Parse(await desk.GetStringAsync(url + "/manual-transfer-batches/incoming"));
-        var offered = Assert.Single(incoming.RootElement.GetProperty("batches").EnumerateArray());
-        Assert.Equal(operation.RemoteBatchId, offered.GetProperty("batchId").GetString());
-        var received = await desk.GetByteArrayAsync($"{url}/manual-transfer-batches/{operation.RemoteBatchId}/items/0/content");
-        Assert.Equal(content, received);
-        (await desk.PostAsync($"{url}/manual-transfer-batches/{operation.RemoteBatchId}/items/0/ack", null)).EnsureSuccessStatusCode();
+        var batch = Assert.Single(incoming.RootElement.GetProperty("batches").EnumerateArray());
+        Assert.Equal(sent.RemoteBatchId, batch.GetProperty("batchId").GetString());
+        for (var i = 0; i < contents.Length; i++)
+        {
+            Assert.Equal(contents[i], await desk.GetByteArrayAsync($"{url}/manual-transfer-batches/{sent.RemoteBatchId}/items/{i}/content"));
+            (await desk.PostAsync($"{url}/manual-transfer-batches/{sent.RemoteBatchId}/items/{i}/ack", null)).EnsureSuccessStatusCode();
+        }
 
-        var lookup = await client.LookupAsync(operation, CancellationToken.None);
-        Assert.Equal("delivered", Assert.Single(lookup!.Slots).State);
+        var settled = await coordinator.ResumeAsync(owner, sent.OperationId, 1);
+        Assert.Equal("Delivered", settled.Phase);
+        Assert.True(settled.CleanupCompleted);
+        Assert.Empty(Directory.EnumerateFiles(payload.Root));
+    }
+
+    /// <summary>Prepares each source as a staged wire copy (no encryption) with the admission and create body the relay checks.</summary>
+    private sealed class StagedCopyPayload(string root) : IBatchPayloadProvider
+    {
+        public string Root { get; } = Directory.CreateDirectory(root).FullName;
+
+        public async Task<BatchSendOperationSnapshot> PrepareAsync(BatchSendOperationSnapshot operation, string? note, BatchSendLimits limits,
+            Func<BatchSendOperationSnapshot, BatchSendOperationSnapshot> checkpoint, CancellationToken ct)
+        {
+            var items = new List<BatchSendItem>();
+            foreach (var item in operation.Items)
+            {
+                var staged = Path.Combine(Root, item.ClientTransferId);
+                File.Copy(item.SourcePath, staged);
+                var hash = ManualTransferE2eProtocol.Hex(SHA256.HashData(await File.ReadAllBytesAsync(staged, ct)));
+                var admission = new ManualTransferAdmission(new ManualTransferAdmissionContext(operation.ClientBatchId, item.Index, operation.Items.Count,
+                    item.ClientTransferId, item.LogicalFileName, null, null, null, null, null, null, DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds()),
+                    item.LogicalLength, hash);
+                items.Add(item with
+                {
+                    LogicalHash = hash, EnvelopeDigest = admission.Digest(), PreparedPayloadRef = staged, WireHash = hash, WireLength = item.LogicalLength,
+                    Envelope = JsonSerializer.SerializeToElement(new ManualTransferKeyEnvelope(admission), ManualTransferE2eProtocol.Json), PayloadState = "prepared",
+                });
+            }
+            var body = JsonSerializer.SerializeToElement(new
+            {
+                batch_identity = operation.ClientBatchId, recipient_identity = operation.Destination.Id, item_count = items.Count,
+                items = items.Select(item => new { index = item.Index, file = item.LogicalFileName, wire_length = item.WireLength, digest = item.WireHash, envelope_digest = item.EnvelopeDigest }),
+            }, ManualTransferE2eProtocol.Json);
+            return checkpoint(operation with { Items = items, Phase = "Prepared", Fingerprint = string.Join(",", items.Select(item => item.LogicalHash)), CreateBody = body });
+        }
+
+        public bool CanReleaseExpired(BatchSendOperationSnapshot operation, DateTimeOffset now) => false;
+
+        public Task ReleaseAsync(BatchSendOperationSnapshot operation, CancellationToken ct)
+        {
+            foreach (var item in operation.Items) File.Delete(Path.Combine(Root, item.ClientTransferId));
+            return Task.CompletedTask;
+        }
+
+        public Task SweepExpiredAsync(CancellationToken ct) => Task.CompletedTask;
     }
 
     private static async Task<HttpClient> SignedInAsync(string url, string deviceId)
