@@ -1720,8 +1720,8 @@ while (true)
     // loop.
     var statusTask = VellaTor.Agent.Agent.UpdateFolderStatus(sync, folder, folderId, serverUrl, httpClient, localStateStore, deviceName, deviceId, connectionDeviceLabel, DaemonState.Success, null);
 
-    // When neither condition holds, the loop waits only for the status update and then starts the
-    // next pass at once.
+    // When neither condition holds, the loop waits for the status update, then for the relay's
+    // change long poll (or the poll interval) before the next pass.
     if (loopResult.RestartRequested || capacityBlockedForRestart)
     {
         var reason = loopResult.RestartRequested
@@ -1990,7 +1990,15 @@ while (true)
         idleWaitCts.Dispose();
     }
     else
+    {
         await statusTask;
+        // Idle: long-poll the relay for a change past the local cursor (up to the poll interval),
+        // record the cursor it reports, and sleep the interval when the poll failed.
+        var pollSeconds = ReadEnvInt("VELLATOR_POLL_SECONDS", 25, 1, 300);
+        var idleWait = await VellaTor.Agent.ChangeWaitClient.WaitAsync(serverUrl, httpClient, localStateStore.GetSyncCursor(), pollSeconds, cts.Token);
+        if (idleWait is { Succeeded: true, Cursor: { } idleCursor }) localStateStore.SetSyncCursor(idleCursor);
+        else await Task.Delay(TimeSpan.FromSeconds(pollSeconds), cts.Token);
+    }
 }
 }
 finally

@@ -20,7 +20,7 @@ public sealed class TwoAgentSyncTests
 {
     private const string Email = "ana@example.test";
 
-    [Fact(Skip = "Runs once the agent builds as an executable (VellaTor.Agent OutputType Exe): until then no agent process can start.")]
+    [Fact]
     public async Task File_dropped_on_one_device_arrives_with_the_same_bytes_on_the_other()
     {
         var work = Directory.CreateTempSubdirectory("two-agent-sync").FullName;

@@ -260,6 +260,33 @@ internal static partial class Agent
         long cleanedBytes = 0;
         if (pullsEnabled)
         {
+            // Pull: every live relay head newer than the version the local state holds is downloaded
+            // into the folder and recorded, so the next scan sees it as synced.
+            using (var response = await httpClient.GetAsync(serverUrl + "/files"))
+            {
+                var heads = response.IsSuccessStatusCode
+                    ? await JsonSerializer.DeserializeAsync<List<ServerFileRecord>>(await response.Content.ReadAsStreamAsync(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? []
+                    : [];
+                var downloadsRoot = Directory.CreateDirectory(Path.Combine(statePaths.ServiceRoot, "downloads")).FullName;
+                foreach (var head in heads.Where(h => !h.IsDeleted && !Excluded(h.RelativePath) && !(stateStore.Get(h.RelativePath)?.Version >= h.Version)))
+                {
+                    var target = Path.Combine(rootFolder, head.RelativePath.Replace('/', Path.DirectorySeparatorChar));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                    try
+                    {
+                        await global::Program.DownloadViaRelayAwaited(httpClient, serverUrl, head.Id, target, downloadsRoot, head.ContentHash, head.Size,
+                            3, TimeSpan.FromSeconds(1), CancellationToken.None, progressRelativePath: head.RelativePath);
+                    }
+                    catch (Exception ex) when (ex is HttpRequestException or IOException)
+                    {
+                        // Left to the next pass, which lists the heads again.
+                        Console.WriteLine($"[sync] Download of {LogValue.Escape(head.RelativePath)} failed ({ex.GetType().Name}); retrying next cycle.");
+                        continue;
+                    }
+                    var written = new FileInfo(target);
+                    stateStore.Upsert(head.RelativePath, head.Version, head.ContentHash, written.Length, written.LastWriteTimeUtc.Ticks);
+                }
+            }
             var acks = stateStore.ListPendingDownloadAcks();
             if (acks.Count > 0)
                 await global::Program.DeliverDownloadAckOutboxAsync(sharedHttpClient ?? httpClient, serverUrl, stateStore, acks, ackRetryCount, TimeSpan.FromSeconds(1), CancellationToken.None);
