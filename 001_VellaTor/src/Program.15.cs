@@ -1995,9 +1995,18 @@ while (true)
         // Idle: long-poll the relay for a change past the local cursor (up to the poll interval),
         // record the cursor it reports, and sleep the interval when the poll failed.
         var pollSeconds = ReadEnvInt("VELLATOR_POLL_SECONDS", 25, 1, 300);
-        var idleWait = await VellaTor.Agent.ChangeWaitClient.WaitAsync(serverUrl, httpClient, localStateStore.GetSyncCursor(), pollSeconds, cts.Token);
-        if (idleWait is { Succeeded: true, Cursor: { } idleCursor }) localStateStore.SetSyncCursor(idleCursor);
-        else await Task.Delay(TimeSpan.FromSeconds(pollSeconds), cts.Token);
+        try
+        {
+            var idleWait = await VellaTor.Agent.ChangeWaitClient.WaitAsync(serverUrl, httpClient, localStateStore.GetSyncCursor(), pollSeconds, cts.Token);
+            if (idleWait is { Succeeded: true, Cursor: { } idleCursor }) localStateStore.SetSyncCursor(idleCursor);
+            else await Task.Delay(TimeSpan.FromSeconds(pollSeconds), cts.Token);
+        }
+        catch (OperationCanceledException) when (cts.IsCancellationRequested)
+        {
+            // Ctrl+C / SIGTERM during the idle wait stops the daemon as a cancelled pass does.
+            await heartbeat.PublishFinalAsync("offline", "offline-stopped", "not_receiving", "stopped", null, null);
+            return 0;
+        }
     }
 }
 }
