@@ -60,7 +60,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
     }
 
     // Add folder menu from first-run home or inside a populated folder scope (2-3).
-    private string? QaOpenAddFolderMenu(bool onHome)
+    private string? QaOpenAddFolderMenu(bool onHome = false)
     {
         QaSettleLayout();
         Visual scope = onHome ? _dashboard : _folderMembersView;
@@ -333,7 +333,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         return $"{message} (folder '{folderId}')";
     }
 
-    private void QaOpenAccessDrawer(string folderId, string highlightContactUserId)
+    private void QaOpenAccessDrawer(string folderId, string? highlightContactUserId = null)
     {
         var folder = ContactFolderVisualFixture.Folder(folderId);
         var myDevices = ContactFolderVisualFixture.OwnDevices(folderId).Select(d => new FolderAccessDeviceViewModel

@@ -137,7 +137,7 @@ public partial class MainWindow
                 QaPaintV3RowStates();
                 QaCloseContactFolderOverlays();
                 Shell.NavigateTo(HomeRoute);
-                error = QaOpenAddFolderMenu(pointerEntry: true);
+                error = QaOpenAddFolderMenu(onHome: true);
                 break;
             case "C01":
                 QaShowContacts();
@@ -183,11 +183,11 @@ public partial class MainWindow
                 break;
             case "S01":
                 QaShowFolders(FolderScopeFilter.All);
-                QaOpenSharePicker("folder-invoices", withSelectAll: false);
+                QaOpenSharePicker("folder-invoices", selectReader: false);
                 break;
             case "S02":
                 QaShowFolders(FolderScopeFilter.All);
-                QaOpenSharePicker("folder-invoices", withSelectAll: true);
+                QaOpenSharePicker("folder-invoices", selectReader: true);
                 break;
             case "T01":
                 QaShowContactOffers();

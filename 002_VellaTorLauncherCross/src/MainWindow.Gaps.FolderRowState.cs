@@ -1,0 +1,33 @@
+using System.Collections.ObjectModel;
+using VellaTor.Core.Sync;
+using VellaTor.Launcher.Cross.State;
+
+namespace VellaTor.Launcher.Cross;
+
+// Per-folder row state kept between status reports, and the visible log rows.
+public partial class MainWindow
+{
+    // When each folder entered Checking; removed when it leaves.
+    private readonly Dictionary<string, DateTimeOffset> _folderCheckingSinceUtc = new(StringComparer.OrdinalIgnoreCase);
+
+    // Since when a folder's state has stood without proof.
+    private readonly Dictionary<string, DateTimeOffset> _folderUnprovenSince = new(StringComparer.OrdinalIgnoreCase);
+
+    // The last report each folder's relay progress was measured against.
+    private readonly Dictionary<string, SyncStatusReport> _relayProgressBaselineByFolder = new(StringComparer.OrdinalIgnoreCase);
+
+    // The snapshot each row's diagnosis was last projected from, for relocalizing.
+    private readonly Dictionary<string, FolderStatusDiagnosisSnapshot> _lastDiagnosisSnapshotByFolder = new(StringComparer.OrdinalIgnoreCase);
+
+    private readonly Dictionary<string, RetiredStatusEnvelopeState> _statusEnvelopeStateByFolder = new(StringComparer.OrdinalIgnoreCase);
+
+    // Folders created here, with the list sequence at creation.
+    private readonly Dictionary<string, long> _createdLiveFolderIds = new(StringComparer.OrdinalIgnoreCase);
+
+    // Folders whose root-overlap re-arm failure was already reported.
+    private readonly HashSet<string> _rootOverlapRearmFailedReported = new(StringComparer.OrdinalIgnoreCase);
+
+    private IReadOnlyList<string> _leftBehindNoticePaths = [];
+
+    private readonly ObservableCollection<LogEntryViewModel> _visibleLogEntries = new();
+}

@@ -1,0 +1,59 @@
+using VellaTor.Launcher.Cross.State;
+using VellaTor.Launcher.Cross.ViewModels;
+
+namespace VellaTor.Launcher.Cross;
+
+// Batch-send recovery passes, collection receipts and the contact send targets.
+public partial class MainWindow
+{
+    // Failure counts per exception fingerprint, with the start of each five-minute window.
+    private readonly Dictionary<string, (DateTimeOffset FirstUtc, long Count)> _batchRecoveryFailures = new(StringComparer.Ordinal);
+
+    // The batch recovery pass commits only its refresh state; it carries no rows.
+    private readonly TransferSourceSnapshot<TransferViewModel> _batchRecoverySource = new();
+
+    private readonly BatchSendRecoveryGate _batchSendRecovery = new();
+
+    // 1 while a collection receipt poll runs.
+    private int _singleCollectionReceiptPolling;
+
+    private readonly List<SendContactTargetViewModel> _contactSendTargets = new();
+
+    private readonly RelayUsageRefreshGenerationGate _contactCapabilityGeneration = new();
+
+    /// <summary>
+    /// One recovery pass at a time. An observe-now request that arrives while a pass runs is kept,
+    /// and Exit reports it so the caller runs one more pass.
+    /// </summary>
+    private sealed class BatchSendRecoveryGate
+    {
+        private readonly object _gate = new();
+        private bool _running;
+        private bool _observeAgain;
+
+        internal bool TryEnter(bool observeNow)
+        {
+            lock (_gate)
+            {
+                if (_running)
+                {
+                    _observeAgain |= observeNow;
+                    return false;
+                }
+                _running = true;
+                return true;
+            }
+        }
+
+        internal bool Exit()
+        {
+            lock (_gate)
+            {
+                _running = false;
+                var again = _observeAgain;
+                _observeAgain = false;
+                return again;
+            }
+        }
+    }
+}
