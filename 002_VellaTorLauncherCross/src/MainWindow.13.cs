@@ -663,7 +663,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         bool StillCurrent() =>
             _accountGeneration.IsCurrent(generation)
             && (pollingLease is null
-                ? IsTransferOwnershipCurrent(owner) && IsCurrentPollingAccessToken(accessToken)
+                ? IsCurrentTransferContext(owner) && IsCurrentPollingAccessToken(accessToken)
                 : IsPendingJoinPollingActive(pollingLease, accessToken));
 
         if (!StillCurrent())

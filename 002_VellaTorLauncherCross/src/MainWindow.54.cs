@@ -57,7 +57,7 @@ namespace VellaTor.Launcher.Cross
                 // A store failure defers the folder, except a missing key with a pending recipient
                 // record, which goes ahead without a global key.
                 if (protectedKey.IsFailure
-                    && (protectedKey.State != SecureStoreReadState.Missing || !_folderKeyStore.IsFolderRecipientPending(_verifiedUserId ?? "", serverUrl, _deviceId, folderId)))
+                    && (protectedKey.State != SecureStoreState.NotFound || !_folderKeyStore.IsFolderRecipientPending(_verifiedUserId ?? "", serverUrl, _deviceId, folderId)))
                 {
                     DiagLog.Warn("E2E", $"folder-content enable deferred for {folderId}: protected store {protectedKey.State}");
                     continue;

@@ -27,6 +27,9 @@ public partial class MainWindow
     // UTC ticks of the last roster pass that tried automatic own-device grants.
     private long _lastAutoOwnDeviceGrantRosterTicks;
 
+    // The message when own keys are gone and no other device can restore them.
+    private const string NoRecoverySourceKey = "ContactSecurity_NoRecoverySource";
+
     // The custody partition found holding a non-keyless device, so it is not probed again.
     private string? _autoKeylessMacCustodyNonKeylessPartition;
 }

@@ -68,6 +68,7 @@ internal enum SyncStartRefusal
     PollIntervalInvalid,
     NoAgentSpawned,
     Faulted,
+    RunningAgent,
 }
 
 /// <summary>

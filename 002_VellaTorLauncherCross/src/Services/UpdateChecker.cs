@@ -569,7 +569,7 @@ namespace VellaTor.Launcher.Cross.Services
 
     internal static class UpdateDownloadUrlResolver
     {
-        private const string PublicSite = "https://pelverel.com";
+        internal const string PublicSite = "https://pelverel.com";
 
         /// <summary>
         /// Installer-script links open the site's download page instead;
