@@ -113,7 +113,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         return row.IsSent
                && row.ContentKind == TransferContentKind.Clipboard
                && row.Id.StartsWith("clipboard:", StringComparison.Ordinal)
-               && row.ActivityStatus == TransferStatus.WaitingForApproval
+               && row.ActivityStatus == TransferActivityStatus.Waiting
                && now - row.CreatedAtUtc <= TransfersLivePollWaitingWindow;
     }
 

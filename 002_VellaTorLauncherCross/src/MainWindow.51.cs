@@ -103,6 +103,10 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         MainWindow window,
         Controls.SendFanOutRequest request) : Services.ISendFanOutPorts
     {
+        // The window and request under the names the port bodies use.
+        private MainWindow gtp => window;
+        private Controls.SendFanOutRequest gtq => request;
+
         public void ReportProgress(Services.SendFanOutProgress progress) =>
             window._manualSendView.BeginFanOutStep(progress);
     }

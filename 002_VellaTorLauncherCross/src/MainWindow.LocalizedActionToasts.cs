@@ -62,6 +62,6 @@ partial class MainWindow
         InAppNotificationBody.Text = body;
         var category = record.Failure ? NotificationCategory.ShellActionFailed : NotificationCategory.ShellActionDone;
         // The accessible name is rebuilt too, so it follows the new language.
-        AutomationProperties.SetName(InAppNotificationCard, $"{Loc.T(NotificationPresentation(category).TitleKey)}: {title}. {body}");
+        AutomationProperties.SetName(InAppNotificationCard, $"{Loc.T(NotificationPresentation(category).LabelKey)}: {title}. {body}");
     }
 }
