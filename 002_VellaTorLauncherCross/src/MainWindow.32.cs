@@ -383,7 +383,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                     _contactClipboardOfferLabels!.GetValueOrDefault(offer.OfferId).Name ?? string.Empty)
                 ?? SenderNameFromWaitingCard(offer.OfferId)),
             phase.Status, phase.TextKey,
-            Saved: true, AccountGeneration: context.AccountGeneration);
+            ArchivedOnce: true, Generation: context.AccountGeneration);
 
         string SenderNameFromWaitingCard(string offerId) =>
             _contactClipboardOfferRows!.GetValueOrDefault(offerId)?.ResolvedSenderName ?? string.Empty;
@@ -544,7 +544,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             offer.ParsedOfferId, offer.EnvelopeDigest, offer.Revision, offer.CreatedAtUnixMs,
             offer.Format, offer.BundleLength,
             SafeContactClipboardLabel(LookupContactClipboardDisplayName(offer.ParsedSenderId, string.Empty) ?? string.Empty),
-            phase.Status, phase.TextKey, Saved: true,
+            phase.Status, phase.TextKey, ArchivedOnce: true,
             context.AccountGeneration);
         var persisted = await Task.Run(()
             => PersistContactClipboardHistory(context, row, lifecycle.Token),

@@ -28,7 +28,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         bool StoredHistoryAvailable,
         IReadOnlyDictionary<Guid, string> Comments)> BuildContactClipboardPresentationAsync(
             TransferOperationContext sourceContext,
-            string localId,
+            Guid localId,
             HashSet<Guid> inactiveSenders,
             long nowMs,
             Dictionary<string, ContactClipboardOfferDto> incomingOffers,

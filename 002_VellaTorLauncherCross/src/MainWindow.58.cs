@@ -53,7 +53,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 
     private Dictionary<string, (Guid DeviceId, string Name)> _contactClipboardContactsById = new(StringComparer.Ordinal);
 
-    private Dictionary<string, (Guid DeviceId, string Name)> _contactClipboardOfferLabels = new(StringComparer.Ordinal);
+    private Dictionary<string, ContactClipboardOfferLabel> _contactClipboardOfferLabels = new(StringComparer.Ordinal);
 
     private Dictionary<string, string> _contactClipboardOfferOwners = new(StringComparer.Ordinal);
 

@@ -61,6 +61,14 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         var contactClipboardOwner = _auth.ReadAccountSession()?.OwnerUserId;
         var contactClipboardDevice = _deviceId;
         var contactClipboardRequest = _pendingJoinApprovalRequest;
+        // Same clipboard lifecycle, account generation, owner and device as at entry.
+        bool IsApprovalContactClipboardContextCurrent() =>
+            IsCurrentContactClipboardLifecycle(contactClipboardLifecycle, contactClipboardGeneration) &&
+            string.Equals(_auth.ReadAccountSession()?.OwnerUserId, contactClipboardOwner, StringComparison.Ordinal) &&
+            string.Equals(_deviceId, contactClipboardDevice, StringComparison.Ordinal);
+        // The dialog is open and still holds the very request captured at entry.
+        bool IsStillShowingDecidedRequest() =>
+            ApproveJoinOverlay.IsVisible && ReferenceEquals(_pendingJoinApprovalRequest, contactClipboardRequest);
         // This check follows every await. When it fails, the method returns without touching the
         // dialog, which may by then belong to another context.
         if (!IsApprovalContactClipboardContextCurrent()) return;
