@@ -26,7 +26,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
     private sealed partial class SendFanOutPorts : ISendFanOutPorts
     {
         public Task<bool> ConfirmSendToFirstAsync(int affordable, int total) =>
-            gtp.ConfirmSendToFirstAsync(affordable, total);
+            gtp.ConfirmFanOutDailyShortAsync(affordable, total);
 
         public async Task<SendFanOutOutcome> SendFileAsync(
             ManualSendTarget target,

@@ -75,7 +75,7 @@ namespace VellaTor.Launcher.Cross
 				revoke.Classes.Add("sm");
 				// The handler belongs to the window resolved from the service provider, so this
 				// template only works where the root object is a MainWindow.
-				revoke.Click += root.ManageRelayRevokeClicked;
+				revoke.Click += root.OnManageRelayLinkRevokeClick;
 				grid.Children.Add(revoke);
 
 				return row;

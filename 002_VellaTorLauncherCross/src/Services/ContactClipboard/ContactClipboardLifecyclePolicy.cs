@@ -1,3 +1,5 @@
+using VellaTor.Core.Crypto;
+
 namespace VellaTor.Launcher.Cross.Services.ContactClipboard;
 
 /// <summary>Retention and clearing rules for contact clipboard offers and their history rows.</summary>
@@ -44,5 +46,67 @@ internal static class ContactClipboardLifecyclePolicy
         var ownActivity = (outgoing ? lastOutboundActivity : lastInboundActivity).ToUniversalTime();
         var lastSeen = ownActivity > created ? ownActivity : created;
         return nowUtc - lastSeen > IdleClearAfter;
+    }
+
+    /// <summary>
+    /// How an offer is presented, from the relay state, this device's apply journal and receipt:
+    /// applied with a known receipt is confirmed history; applied without one waits for the
+    /// acknowledgement until the relay deadline; a running apply shows as applying; then the relay
+    /// state decides. An archived offer is moved to history with accepting off.
+    /// </summary>
+    public static ContactClipboardLifecycleProjection Project(
+        ContactClipboardOfferDto offer,
+        ContactClipboardApplyJournalEntry? journal,
+        bool receiptKnown,
+        bool originalJournalPending,
+        bool applying,
+        bool archived,
+        long nowUnixMs,
+        bool priorCommentAvailable)
+    {
+        var projected = ProjectLive(offer, journal, receiptKnown, originalJournalPending, applying, nowUnixMs, priorCommentAvailable);
+        return archived && !projected.IsHistory
+            ? projected with { Phase = ContactClipboardPresentationPhase.History, CanAccept = false, AckOnly = false }
+            : projected;
+    }
+
+    private static ContactClipboardLifecycleProjection ProjectLive(
+        ContactClipboardOfferDto offer,
+        ContactClipboardApplyJournalEntry? journal,
+        bool receiptKnown,
+        bool originalJournalPending,
+        bool applying,
+        long nowUnixMs,
+        bool priorCommentAvailable)
+    {
+        var deadline = offer.ExpiresAtUnixMs > long.MaxValue ? long.MaxValue : (long)offer.ExpiresAtUnixMs;
+        var open = nowUnixMs <= deadline;
+        if (journal?.State == ContactClipboardApplyState.Applied)
+        {
+            if (receiptKnown)
+                return History("copied", "ContactClipboard_HistoryConfirmed");
+            return open
+                ? new(ContactClipboardPresentationPhase.Acknowledgement, "unconfirmed",
+                    "ContactClipboard_HistoryAppliedUnconfirmed", true, true, deadline)
+                : History("unconfirmed", "ContactClipboard_HistoryAppliedUnconfirmed");
+        }
+        if (applying || originalJournalPending || journal?.State == ContactClipboardApplyState.InFlight)
+            return new(ContactClipboardPresentationPhase.Applying, "pending", "ContactClipboard_Applying", false, false, deadline);
+        return offer.State switch
+        {
+            "apply_unknown" => new(ContactClipboardPresentationPhase.ApplyUnknown, "apply_unknown",
+                "ContactClipboard_HistoryUnknown", false, false, null),
+            "claimed" => History("copied", "ContactClipboard_HistoryReceived"),
+            "declined" => History("declined", string.Empty),
+            "expired" => History("expired", "ContactClipboard_Expired"),
+            "pending" when receiptKnown || !open => priorCommentAvailable || receiptKnown
+                ? History("copied", "ContactClipboard_HistoryReceived")
+                : History("unconfirmed", "ContactClipboard_HistoryNotReceived"),
+            "pending" => new(ContactClipboardPresentationPhase.Decision, "pending", string.Empty, true, false, deadline),
+            _ => new(ContactClipboardPresentationPhase.Unavailable, "unavailable", string.Empty, false, false, null),
+        };
+
+        static ContactClipboardLifecycleProjection History(string status, string textKey) =>
+            new(ContactClipboardPresentationPhase.History, status, textKey, false, false, null);
     }
 }

@@ -31,6 +31,8 @@ internal sealed class ContactClipboardOfferDto
     public uint CiphertextLength { get; init; }
     public IReadOnlyList<string> Files { get; init; } = Array.Empty<string>();
     public IReadOnlyList<string> PayloadKinds { get; init; } = Array.Empty<string>();
+    /// <summary>This device's claim token on the offer; null when no claim of this device holds it.</summary>
+    public string? Claim { get; init; }
 
     public bool IsEnvelopeV2 => EnvelopeVersion >= 2;
     public Guid ParsedOfferId => Parse(OfferId);

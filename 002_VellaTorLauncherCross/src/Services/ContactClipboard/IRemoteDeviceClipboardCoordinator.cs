@@ -94,6 +94,9 @@ internal enum ContactClipboardDeviceGrantStatus
     ConfirmationRequired,
     Imported,
     Failed,
+
+    // The approval flow's name for the same value: the grant itself was the approval.
+    Granted = ApprovedByGrant,
 }
 
 internal enum DeviceGrantWatchEnd
