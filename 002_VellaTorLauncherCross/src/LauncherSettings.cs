@@ -52,7 +52,7 @@ public sealed record LauncherSettings(
 public sealed record ServerFolderBinding(string DeviceId, string VirtualPath, string FolderId, string? DisplayName);
 
 /// <summary>An account device as the clipboard panel last saw it, kept so the panel shows before the relay answers.</summary>
-public sealed record ClipboardDeviceCacheEntry(string DeviceId, string? DeviceName, string? PlatformText, bool IsOn, long LastSeenUtcMs);
+public sealed record ClipboardDeviceCacheEntry(string DeviceId, string? DeviceName, string? Platform, bool Enabled, long LastSeenUtcMs);
 
 /// <summary>A folder's resting state ("not-synced-here", ...) remembered across restarts.</summary>
 public sealed record FolderRestingStateCacheEntry(string FolderId, string State);

@@ -214,7 +214,7 @@ public partial class MainWindow
     private bool _accountStoreSwitchInFlight;
     private VellaTor.Launcher.Cross.MainWindow.LogFilter _activeLogFilter;
     private string? _addDeviceCopyFeedbackKey;
-    private (VellaTor.Launcher.Cross.Services.TransferOperationContext captured, System.Threading.Tasks.Task Task) _allTransferSourcesRefresh;
+    private (VellaTor.Launcher.Cross.Services.TransferOperationContext Context, System.Threading.Tasks.Task Task) _allTransferSourcesRefresh;
     private bool _allowSharedFolderBrowse;
     private string? _approveJoinStatusRendered;
     private System.Func<string>? _approveJoinStatusRenderer;

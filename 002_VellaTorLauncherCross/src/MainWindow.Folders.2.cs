@@ -734,7 +734,7 @@ public partial class MainWindow
         {
             // Replays the stored report, marked as not fresh, so presence and coverage are
             // re-applied without treating it as a new report.
-            ApplyFolderStatusReport(report, reportingOnline: true, reportIsFresh: false);
+            ApplyFolderStatusReport(report, isRelocalize: false, isFreshObservation: false);
         }
     }
 

@@ -263,7 +263,7 @@ public partial class MainWindow
                     _clipboardDevices,
                     clipboardSnapshot,
                     keySelector: d => d.DeviceId,
-                    update: (existing, updated) => existing.UpdateFrom(updated),
+                    updateExisting: (existing, updated) => existing.UpdateFrom(updated),
                     comparer: StringComparer.OrdinalIgnoreCase);
                 foreach (var item in _clipboardDevices)
                     item.PropertyChanged += ClipboardDeviceToggled;

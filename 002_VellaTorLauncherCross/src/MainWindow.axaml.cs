@@ -291,7 +291,7 @@ namespace VellaTor.Launcher.Cross
             // The row is reset to Checking first, so the stored report is applied from a neutral
             // state rather than on top of the latch.
             FolderPresentationReducer.SetState(vm, FolderSyncState.Checking);
-            ApplyFolderStatusReport(reportedStatus!, firstLoadForFolder: false, disableFolderControls: false);
+            ApplyFolderStatusReport(reportedStatus!, isRelocalize: false, isFreshObservation: false);
             // HashSet.Add returns false for a folder already recorded, so the notice is captured
             // once per folder.
             if (_folderStatusLatchCleared.Add(vm.FolderId))
