@@ -189,7 +189,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         }
         // Waiting for a firing modal's consequence: hold the notice so the modal
         // owns the moment.
-        DeferNotice(title, body, global: true, context: null, userId: _verifiedUserId);
+        DeferNotice(title, body, accountSpecific: true, key: null, ownerUserId: _verifiedUserId);
         UpdateTransientOverlayVisibility();
     }
 
@@ -282,7 +282,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         {
             // Modal waiting for a consequence owns the moment: defer the notice,
             // don't put it on top of the modal.
-            DeferNotice(Loc.T("Clipboard_HelpTitle"), body, global: true, context: null, userId: _verifiedUserId);
+            DeferNotice(Loc.T("Clipboard_HelpTitle"), body, accountSpecific: true, key: null, ownerUserId: _verifiedUserId);
         }
         else
         {
@@ -499,7 +499,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             _lastRelayDegradedDirect = false;
             UpdateThisDeviceCoherence();
             _lastRelayLatencyMs = null;
-            SetPublicIp(null);
+            SetPublicIp(null, null);
             // The completion stamp and tick baseline are still recorded, so a missing URL is not
             // later reported as heartbeat starvation.
             _lastRelayProbeCompletedUtc = DateTimeOffset.UtcNow;
@@ -738,9 +738,9 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         // Refresh raw text whenever it's on screen, unless the editor has focus.
         if (refreshLogSurface && _rawLogView && !LogRawTextBox.IsFocused)
         {
-            double savedScroll = GetLogScrollRatio(raw: true);
+            double savedScroll = GetLogScrollRatio(rawView: true);
             LogRawTextBox.Text = BuildLogText();
-            RestoreLogScrollRatio(raw: true, savedScroll);
+            RestoreLogScrollRatio(rawView: true, savedScroll);
         }
         // Auto-scrolls only if the user was already at the bottom, so reading older lines is not
         // interrupted.

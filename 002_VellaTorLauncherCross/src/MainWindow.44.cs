@@ -99,8 +99,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         // Still the run that was checked, because the guard above compared it. Record it against
         // the folder so this refusal is marked as answered by a safe result.
         var retiredRun = _agentUiRuns.CurrentRunId(folderId);
-        if (retiredRun.HasValue)
-            _rootBindingRetiredRefusalRuns[folderId] = retiredRun.Value;
+        if (retiredRun is not null)
+            _rootBindingRetiredRefusalRuns[folderId] = retiredRun;
         ApplyRootBindingLine(folderId, "[sync][ROOT-BINDING] result=safe");
         startAfterCheck();
     }
