@@ -18,6 +18,9 @@ public sealed record TransferOperationContext(string Server, string? Owner, stri
 
     public long AccountGeneration => Generation;
 
+    /// <summary>The identity a transfer-source refresh runs for: this context itself.</summary>
+    public TransferOperationContext SourceOwner => this;
+
     /// <summary>Same relay, account, device and generation as <paramref name="other"/>.</summary>
     public bool Matches(TransferOperationContext? other)
         => other is not null && Owns(other.Owner, other.Server, other.Device, other.Generation);

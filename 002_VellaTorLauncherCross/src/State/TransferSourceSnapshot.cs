@@ -68,6 +68,18 @@ public sealed class TransferSourceSnapshot<T>
         }
     }
 
+    /// <summary>Commits a whole page for <paramref name="request"/>; true only when it was accepted and the state or rows changed.</summary>
+    public bool Replace(TransferOperationContext current, TransferSourceRequest request, TransferSourceRefreshState state, IEnumerable<T> rows)
+    {
+        lock (_gate)
+        {
+            var before = (_state, _rows);
+            var incoming = rows.ToArray();
+            if (!TryCommit(request, current, state, incoming)) return false;
+            return before._state != state || !before._rows.SequenceEqual(incoming);
+        }
+    }
+
     public bool Owns(TransferOperationContext context)
     {
         lock (_gate) return _owner?.Matches(context) == true;
