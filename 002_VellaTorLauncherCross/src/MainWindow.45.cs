@@ -692,7 +692,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         return true;
     }
 
-    internal void FailShareUploadUi(long attempt, string message, bool canRetry = true, string? pillFailureText = null)
+    internal void FailShareUploadUi(long attempt, string message, bool showRetry = true, string? pillFailureText = null)
     {
         if (!IsCurrentShareUpload(attempt) || !_uploadInProgress)
         {
@@ -700,16 +700,16 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         }
 
         _uploadInProgress = false;
-        _uploadPillCanRetry = canRetry;
+        _uploadPillCanRetry = showRetry;
         ShareLinkStatusText.Text = message;
         ShareLinkStatusText.IsVisible = true;
         ShareLinkCreateButton.IsEnabled = true;
         if (_shareUploadOwnsComposer)
         {
-            _manualSendView.SetLinkUploadFailed(message, canRetry);
+            _manualSendView.SetLinkUploadFailed(message, showRetry);
         }
         // The failed pill always shows 0 percent, whatever progress had reached.
-        ShowUploadPill(UploadPillState.Failed, 0, canRetry, pillFailureText);
+        ShowUploadPill(UploadPillState.Failed, 0, showRetry, pillFailureText);
     }
 
     internal void CancelShareUploadUi(long attempt)

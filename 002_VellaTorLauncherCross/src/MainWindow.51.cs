@@ -71,6 +71,11 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         public string[] FolderPaths { get; init; } = FolderPaths;
         public string ActiveFolder { get; init; } = ActiveFolder;
 
+        /// <summary>Still the same account generation, signed-in user and device as when captured.</summary>
+        public bool IsCurrent(long generation, string? userId, string? device)
+            => Generation == generation
+               && string.Equals(Owner, userId, StringComparison.Ordinal)
+               && string.Equals(Device, device, StringComparison.Ordinal);
     }
     private sealed record ManualTransferDeviceKeyPublication(
         string Scope,
