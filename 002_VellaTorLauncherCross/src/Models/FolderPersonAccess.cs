@@ -5,7 +5,7 @@ namespace VellaTor.Launcher.Cross.Models;
 /// and the person's contact state.
 /// </summary>
 public sealed record FolderPersonAccess(string FolderId, string FolderDisplayName, string ContactUserId,
-    FolderRole Role, MembershipState State, bool IsFolderOwner,
+    FolderRole Role, MembershipState State, bool IsFolderOwner = false,
     string? DisplayName = null,
     string? SourceInvitationId = null,
     ContactStatus ContactStatus = ContactStatus.Unknown,
