@@ -148,15 +148,6 @@ public enum EncryptedOpenResult
     Opened,
 }
 
-/// <summary>Whether a folder path can be reached by this user.</summary>
-public enum FolderPathAccessState
-{
-    Completed,
-    Missing,
-    Ok,
-    PermissionDenied,
-}
-
 /// <summary>Whether a clipboard write was read back as written.</summary>
 public enum ClipboardCopyVerificationResult
 {

@@ -12,6 +12,8 @@ internal static class ClipboardWriteCoordinator
 {
     private static readonly SemaphoreSlim WriteGate = new(1, 1);
     private static long _revision;
+    // Transfers given to the provider; from then on the provider owns them.
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<IAsyncDataTransfer, object> Handed = new();
 
     public static long Revision => Interlocked.Read(ref _revision);
 
@@ -28,6 +30,7 @@ internal static class ClipboardWriteCoordinator
             Interlocked.Increment(ref _revision);
             try
             {
+                Handed.AddOrUpdate(data, Handed);
                 await clipboard.SetDataAsync(data);
             }
             finally
@@ -40,4 +43,6 @@ internal static class ClipboardWriteCoordinator
             WriteGate.Release();
         }
     }
+
+    public static bool WasHandedToProvider(IAsyncDataTransfer data) => Handed.TryGetValue(data, out _);
 }

@@ -1,3 +1,5 @@
+// The same probe states under the name the auth and folder callers use.
+global using FolderPathAccessState = VellaTor.Launcher.Cross.Services.FolderPathProbeState;
 using System.Collections.Concurrent;
 
 namespace VellaTor.Launcher.Cross.Services;
@@ -24,6 +26,8 @@ public enum FolderPathProbeState
     Success = Succeeded,
     Answered = Succeeded,
     Value = Succeeded,
+    Ok = Succeeded,
+    PermissionDenied = Denied,
 }
 
 /// <summary>Result of one bounded probe; Value is meaningful only when State is Succeeded.</summary>

@@ -1,0 +1,28 @@
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+
+namespace VellaTor.Launcher.Cross.Services;
+
+/// <summary>One read of the clipboard content; disposing it releases what the provider handed out.</summary>
+internal sealed class ClipboardReadScope : IDisposable
+{
+    private ClipboardReadScope(IAsyncDataTransfer? data) => Data = data;
+
+    /// <summary>The clipboard content, or null when the clipboard is empty.</summary>
+    public IAsyncDataTransfer? Data { get; }
+
+    public static async Task<ClipboardReadScope> OpenAsync(IClipboard clipboard)
+        => new(await clipboard.TryGetDataAsync());
+
+    public static async Task<IReadOnlyList<DataFormat>> ReadFormatsAsync(IClipboard clipboard)
+        => await clipboard.GetDataFormatsAsync() ?? [];
+
+    /// <summary>The plain text on the clipboard, or null when there is none.</summary>
+    public static async Task<string?> ReadTextAsync(IClipboard clipboard)
+    {
+        using var scope = await OpenAsync(clipboard);
+        return scope.Data is null ? null : await scope.Data.TryGetTextAsync();
+    }
+
+    public void Dispose() => (Data as IDisposable)?.Dispose();
+}
