@@ -82,13 +82,13 @@ public sealed partial class AuthTokenService
             {
                 var probe = await FolderPathAccessProbe.Shared.RunAsync<AgentAuthSessionFile?>(
                     folderPath,
-                    static path => ReadAgentAuthSession(path),
-                    probeTimeout: TimeSpan.FromSeconds(2),
-                    allowProbeBypassing: true,
-                    logger: null,
-                    log: true,
-                    ioGate: true,
-                    cancellationToken: cancellationToken).ConfigureAwait(false);
+                    path => ReadAgentAuthSession(path),
+                    TimeSpan.FromSeconds(2),
+                    true,
+                    null,
+                    true,
+                    true,
+                    cancellationToken).ConfigureAwait(false);
                 if (probe.State != FolderPathProbeState.Available ||
                     probe.Value is not { } session ||
                     string.IsNullOrWhiteSpace(session.RefreshToken) ||
@@ -97,10 +97,10 @@ public sealed partial class AuthTokenService
                     return null;
                 }
 
-                return snapshot.TryMatchSession(session, apiServerUrl, out var candidate)
+                return snapshot.TryMatchSession(folderPath, session, apiServerUrl, out var candidate)
                     ? candidate
                     : null;
-            }))).ConfigureAwait(false);
+            })).ConfigureAwait(false));
 
         return candidates
             .Where(candidate => candidate is not null)
@@ -116,13 +116,13 @@ public sealed partial class AuthTokenService
     {
         var readOutcome = await FolderPathAccessProbe.Shared.RunAsync<AgentAuthSessionFile?>(
             folderPath,
-            static path => ReadAgentAuthSession(path),
-            probeTimeout: TimeSpan.FromSeconds(2),
-            allowProbeBypassing: true,
-            logger: null,
-            log: true,
-            ioGate: true,
-            cancellationToken: cancellationToken).ConfigureAwait(false);
+            path => ReadAgentAuthSession(path),
+            TimeSpan.FromSeconds(2),
+            true,
+            null,
+            true,
+            true,
+            cancellationToken).ConfigureAwait(false);
         var sourceSession = readOutcome.State == FolderPathProbeState.Available
             ? readOutcome.Value
             : null;
@@ -249,7 +249,7 @@ public sealed partial class AuthTokenService
                             return ProbeFolderSessionAccess(path, out _)
                                 == FolderSessionPathRefusal.None;
                         },
-                        defaultWhenSkipped: true);
+                        true);
                     if (refusalPathOutcome.State != FolderPathProbeState.Available
                         || !refusalPathOutcome.Value)
                     {
@@ -451,11 +451,11 @@ public sealed partial class AuthTokenService
                             path,
                             boundDeviceId,
                             persisted.OwnerUserId,
-                            writeUserConfig: false,
-                            sharedAuthLockHeld: true,
-                            serverUrl: persisted.ServerUrl,
-                            allowAccountSessionReplacement: false,
-                            abandonIfRequested: () => Volatile.Read(ref refreshCommitAbandoned) != 0);
+                            false,
+                            true,
+                            persisted.ServerUrl,
+                            false,
+                            () => Volatile.Read(ref refreshCommitAbandoned) != 0);
                         return (InSharedLockCommitSucceeded: true,
                             FolderSessionWritten: written,
                             ConcurrentAccountSession: (AgentAuthSessionFile?)null);
@@ -783,7 +783,7 @@ public sealed partial class AuthTokenService
     internal void FanOutAgentAuthSessionToAllFolders(
         AgentAuthSessionFile session,
         string boundDeviceId,
-        string alreadyWrittenFolderPath)
+        string alreadyWrittenFolderPath = "")
     {
         var folderEntries = _settings.Raw?.Folders;
         if (folderEntries is null)
@@ -895,7 +895,7 @@ public sealed partial class AuthTokenService
 
         // Taken before the attempt, so the queue time reflects the first try.
         var queuedAtUtc = DateTimeOffset.UtcNow;
-        var reason = TryRemoveFolderSessionFilesBounded(trimmed, kind, cancelPending: false);
+        var reason = TryRemoveFolderSessionFilesBounded(trimmed, kind, retryOf: null, coalesceInFlight: false);
         if (reason is null)
         {
             var removedPending =

@@ -645,7 +645,7 @@ public sealed partial class AuthTokenService
     internal static readonly TimeSpan OwnerBackfillCooldown = TimeSpan.FromMinutes(1);
     internal static readonly TimeSpan OwnerBackfillRepairedCooldown = TimeSpan.FromHours(1);
 
-    internal readonly record struct AccountTokenMintAttempt(AgentAuthSessionFile? Session, InviteFailureReason? Failure);
+    internal readonly record struct AccountTokenMintAttempt(AgentAuthSessionFile? Session, InviteFailureReason? Failure = null);
 
     internal readonly partial record struct AccountAccessTokenAttempt(string? AccessToken, InviteFailureReason? Failure);
 }

@@ -78,6 +78,23 @@ public sealed partial class AuthTokenService
         /// callers never use a session that belongs to a different owner.
         /// </summary>
         public AgentAuthSessionFile? UsableSession => Unreadable ? null : Session.Value;
+
+        /// <summary>
+        /// A folder session may stand in for the account only while the store is readable, the
+        /// session fits the stored account and its owner agrees with the owner anchor.
+        /// </summary>
+        public bool TryMatchSession(string folderPath, AgentAuthSessionFile session, string? apiServerUrl,
+            [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out AccountSessionCandidate? candidate)
+        {
+            candidate = null;
+            if (Unreadable || !IsCandidateCompatibleWithAccount(session, UsableSession))
+                return false;
+            if (NullIfBlank(session.OwnerUserId) is string owner && OwnerAnchor.Value is string anchor
+                && !string.Equals(owner, anchor, StringComparison.Ordinal))
+                return false;
+            candidate = new AccountSessionCandidate(folderPath, session);
+            return true;
+        }
     }
 
     internal sealed record AccountSessionCandidate(string FolderPath, AgentAuthSessionFile Session);

@@ -22,6 +22,8 @@ public sealed partial class AuthTokenService
         _settings = settings;
         _accountSessionPath = Path.GetFullPath(accountSessionPath);
         _log = log;
+        _authRefreshLockPath = DefaultAuthRefreshLockPath(_accountSessionPath);
+        _usesProductionCustodyProfile = IsProductionProfile(_accountSessionPath);
     }
 
     /// <summary>The configured relay, trimmed; empty when none is set.</summary>

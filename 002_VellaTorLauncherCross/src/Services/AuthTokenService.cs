@@ -30,10 +30,10 @@ public sealed partial class AuthTokenService
             folderPath,
             _ => GetCurrentFolderAccessTokenForRelay(requestUrl),
             timeout,
-            useStallBreaker: true,
-            operationKey: "folder-current-token:" + requestUrl,
-            covered: true,
-            recordResult: true,
+            true,
+            "folder-current-token:" + requestUrl,
+            true,
+            true,
             cancellationToken).ConfigureAwait(false);
         // A stalled, denied or timed-out read returns empty, the same as signed out.
         return outcome.State == FolderPathAccessState.Ok ? outcome.Value ?? string.Empty : string.Empty;
@@ -50,10 +50,10 @@ public sealed partial class AuthTokenService
             folderPath,
             path => GetFolderAccessTokenForRelay(path, requestUrl),
             timeout,
-            useStallBreaker: true,
-            operationKey: "folder-token:" + requestUrl,
-            covered: true,
-            recordResult: true,
+            true,
+            "folder-token:" + requestUrl,
+            true,
+            true,
             cancellationToken).ConfigureAwait(false);
         return outcome.State == FolderPathAccessState.Ok ? outcome.Value ?? string.Empty : string.Empty;
     }
@@ -75,10 +75,10 @@ public sealed partial class AuthTokenService
             folderPath,
             ReadAgentAuthSession,
             timeout,
-            useStallBreaker: true,
-            operationKey: operationKey,
-            covered: true,
-            recordResult: recordStallCooldown,
+            true,
+            operationKey,
+            true,
+            recordStallCooldown,
             cancellationToken).ConfigureAwait(false);
         return outcome.State == FolderPathAccessState.Ok ? outcome.Value : null;
     }
@@ -564,7 +564,7 @@ public sealed partial class AuthTokenService
                     allowQueueRecovery: persistAsAccountPrincipal,
                     isAbandoned: () => Volatile.Read(ref abandoned) != 0);
             },
-            reservePersistentCapacity: false);
+            false);
         if (principal is not null)
         {
             PersistAccountSessionUnderSharedLock(principal);

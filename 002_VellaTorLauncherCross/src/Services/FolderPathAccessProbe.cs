@@ -99,7 +99,7 @@ public sealed class FolderPathAccessProbe
     public async Task<FolderPathProbeOutcome<T>> RunAsync<T>(
         string path,
         Func<string, T> probe,
-        TimeSpan timeout,
+        TimeSpan? timeout,
         bool requirePathRoot = false,
         string operation = "probe",
         bool allowOneShotRepresentative = false,
@@ -112,6 +112,8 @@ public sealed class FolderPathAccessProbe
         if (requirePathRoot && Path.GetPathRoot(key) is { Length: > 0 } root && !Directory.Exists(root))
             return new FolderPathProbeOutcome<T>(FolderPathProbeState.Missing, default, "path root is missing");
 
+        // Callers without their own bound get the short folder-read bound.
+        var bound = timeout ?? TimeSpan.FromSeconds(2);
         var slot = (key, operation, typeof(T));
         Task<T> work;
         if (allowOneShotRepresentative && _inFlight.TryGetValue(slot, out var running) && running is Task<T> representative)
@@ -129,7 +131,7 @@ public sealed class FolderPathAccessProbe
             }
         }
 
-        var finished = await Task.WhenAny(work, Task.Delay(timeout, cancellationToken)).ConfigureAwait(false);
+        var finished = await Task.WhenAny(work, Task.Delay(bound, cancellationToken)).ConfigureAwait(false);
         if (finished != work)
         {
             if (allowOneShotRepresentative && !retainRepresentativeOnTimeout)
@@ -137,7 +139,7 @@ public sealed class FolderPathAccessProbe
             if (cancellationToken.IsCancellationRequested)
                 return new FolderPathProbeOutcome<T>(FolderPathProbeState.Cancelled, default, operation + " cancelled");
             _blocked[key] = 0;
-            return new FolderPathProbeOutcome<T>(FolderPathProbeState.TimedOut, default, $"{operation} did not answer within {timeout.TotalSeconds:0.##} s");
+            return new FolderPathProbeOutcome<T>(FolderPathProbeState.TimedOut, default, $"{operation} did not answer within {bound.TotalSeconds:0.##} s");
         }
 
         try

@@ -143,6 +143,13 @@ public enum AgentUiEventKind
 public enum AuthSessionWriteFailureCause
 {
     UnsafePath,
+    SessionBusy,
+    AccessDenied,
+    NotMaterialized,
+    FolderMissing,
+    NotADirectory,
+    DiskFull,
+    WriteFailed,
 }
 
 /// <summary>Settings that apply the moment they change.</summary>
