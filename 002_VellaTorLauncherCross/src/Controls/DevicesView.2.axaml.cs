@@ -336,7 +336,7 @@ public partial class DevicesView : UserControl
         AutomationProperties.SetAutomationId(devicesList, "DevicesList");
         // Only items of type DeviceViewModel match this template. Other item types fall back to
         // default presentation.
-        devicesList.ItemTemplate = new FuncDataTemplate<DeviceViewModel>(BuildDeviceRow);
+        devicesList.ItemTemplate = new FuncDataTemplate<DeviceViewModel>((_, _) => BuildDeviceRow(services));
         devicesBody.Children.Add(devicesList);
 
         var noDevicesPanel = Named(names, "NoDevicesPanel", new StackPanel
