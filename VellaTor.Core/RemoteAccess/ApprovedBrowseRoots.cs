@@ -63,4 +63,28 @@ public static class ApprovedBrowseRoots
         }
         return false;
     }
+
+    /// <summary>The roots in a saved setting: ';'-separated, trimmed, blanks dropped.</summary>
+    public static IReadOnlyList<string> Parse(string? configuration) =>
+        (configuration ?? string.Empty).Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+
+    /// <summary>A picked folder as it is stored: full path without a trailing separator; null when it cannot be one (relative, or holding ';').</summary>
+    public static string? Canonicalize(string path)
+    {
+        if (string.IsNullOrWhiteSpace(path) || path.Contains(';') || !Path.IsPathFullyQualified(path)) return null;
+        try
+        {
+            var full = Path.GetFullPath(path);
+            // A filesystem root keeps its separator ("/", "C:\").
+            return string.Equals(full, Path.GetPathRoot(full), StringComparison.Ordinal) ? full : Path.TrimEndingDirectorySeparator(full);
+        }
+        catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>A setting that can be saved: empty, or every root a fully qualified path.</summary>
+    public static bool IsValidConfiguration(string? configuration) =>
+        Parse(configuration).All(root => Canonicalize(root) is not null);
 }
