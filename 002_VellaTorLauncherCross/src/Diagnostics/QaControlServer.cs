@@ -307,7 +307,7 @@ internal sealed class QaControlServer
                 var body = ReadBody(ctx);
                 var joinUrl = JsonField(body, "joinUrl");
                 var localPath = JsonField(body, "localPath");
-                var result = Dispatcher.UIThread.Invoke(() =>
+                var result = Dispatcher.UIThread.Invoke<(bool ok, string? error)>(() =>
                 {
                     var w = Windows().OfType<MainWindow>().FirstOrDefault();
                     return w != null
@@ -327,7 +327,7 @@ internal sealed class QaControlServer
                 var state = JsonField(body, "state");
                 var width = JsonInt(body, "width");
                 var height = JsonInt(body, "height");
-                var entered = Dispatcher.UIThread.Invoke(() =>
+                var entered = Dispatcher.UIThread.Invoke<(bool ok, string? error, bool shellRoute)>(() =>
                 {
                     var w = Windows().OfType<MainWindow>().FirstOrDefault();
                     return w != null
@@ -346,7 +346,7 @@ internal sealed class QaControlServer
                 for (var settle = 0; settle < 150 && !entered.shellRoute; settle++)
                 {
                     Thread.Sleep(20);
-                    entered = Dispatcher.UIThread.Invoke(() =>
+                    entered = Dispatcher.UIThread.Invoke<(bool ok, string? error, bool shellRoute)>(() =>
                     {
                         var w2 = Windows().OfType<MainWindow>().FirstOrDefault();
                         return w2 != null
@@ -354,7 +354,7 @@ internal sealed class QaControlServer
                             : (ok: false, error: "no MainWindow", shellRoute: false);
                     });
                 }
-                var applied = Dispatcher.UIThread.Invoke(() =>
+                var applied = Dispatcher.UIThread.Invoke<(bool ok, string? error, double actualWidth, double actualHeight)>(() =>
                 {
                     var w = Windows().OfType<MainWindow>().FirstOrDefault();
                     return w != null
