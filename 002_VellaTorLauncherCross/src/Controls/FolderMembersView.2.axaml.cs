@@ -12,6 +12,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using System;
+using Path = Avalonia.Controls.Shapes.Path;
 using VellaTor.Launcher.Cross.Localization;
 
 namespace VellaTor.Launcher.Cross.Controls;
