@@ -234,8 +234,8 @@ internal partial class Program
             );
         }
         // Unknown (an open intent or missing history) counts as sent because that request may have
-        // reached the relay.
-        var sent = evidence is UploadIdentityEvidence.Dispatched or UploadIdentityEvidence.MayHaveKeyedDispatch or UploadIdentityEvidence.Unknown;
+        // reached the relay; a settled plain dispatch is matched by its plain hash like PlainOnly.
+        var sent = evidence is UploadIdentityEvidence.MayHaveKeyedDispatch or UploadIdentityEvidence.Unknown;
         // Without the history key, sent content cannot be matched. The result is then Unverifiable
         // rather than NoMatch.
         if (sent && !KeyedContentIdentity.HasKeyForHistoryRecovery)

@@ -67,10 +67,10 @@ public sealed class TwoAgentSyncTests
             Assert.Contains(state.Folders[folder.FolderId].Files.Values, f => f.RelativePath == "report.bin" && f.Size == payload.Length && !f.IsDeleted);
     }
 
-    private sealed record CreatedFolder(string FolderId);
+    internal sealed record CreatedFolder(string FolderId);
 
     /// <summary>Signs a device in with the e-mail code the relay sent (its console code, read from its state).</summary>
-    private static async Task<EmailVerifyOutcome> SignInAsync(string url, RelayState state, string deviceId)
+    internal static async Task<EmailVerifyOutcome> SignInAsync(string url, RelayState state, string deviceId)
     {
         var auth = new EmailAuthClient(url);
         var (started, _, _) = await auth.StartAsync(Email, TimeSpan.FromSeconds(10), CancellationToken.None);
@@ -88,7 +88,7 @@ public sealed class TwoAgentSyncTests
     /// folder's service directory, the owner's role hand-off, the same arguments and environment;
     /// each device keeps its own machine-local data.
     /// </summary>
-    private static Process StartAgent(string url, EmailVerifyOutcome session, string folderId, string root, string appData, StringBuilder log)
+    internal static Process StartAgent(string url, EmailVerifyOutcome session, string folderId, string root, string appData, StringBuilder log, int pollSeconds = 1)
     {
         FolderRunnerService.WriteAgentAuthSessionToRoot(root, session.AccessToken, session.AccessTokenExpiresAtUtc, session.RefreshToken,
             session.RefreshTokenExpiresAtUtc, session.DeviceId, session.UserId, url);
@@ -99,7 +99,7 @@ public sealed class TwoAgentSyncTests
         info!.Environment["VELLATOR_SERVER_URL"] = url;
         info.Environment["VELLATOR_FOLDER_ID"] = folderId;
         info.Environment["VELLATOR_DEVICE_ID"] = session.DeviceId;
-        info.Environment["VELLATOR_POLL_SECONDS"] = "1";
+        info.Environment["VELLATOR_POLL_SECONDS"] = pollSeconds.ToString(CultureInfo.InvariantCulture);
         info.Environment["VELLATOR_APPDATA_DIR"] = Directory.CreateDirectory(appData).FullName;
         // The account created the folder, so the launcher publishes the owner role before the agent starts.
         var roleHandoff = Path.Combine(appData, "role-handoffs", folderId + ".json");
@@ -118,13 +118,13 @@ public sealed class TwoAgentSyncTests
         return process;
     }
 
-    private static async Task<byte[]?> TryReadAsync(string path)
+    internal static async Task<byte[]?> TryReadAsync(string path)
     {
         try { return await File.ReadAllBytesAsync(path); }
         catch (IOException) { return null; }
     }
 
-    private static string Tail(StringBuilder log)
+    internal static string Tail(StringBuilder log)
     {
         lock (log) return log.Length > 6000 ? log.ToString(log.Length - 6000, 6000) : log.ToString();
     }

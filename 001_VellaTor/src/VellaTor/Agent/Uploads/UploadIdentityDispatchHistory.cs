@@ -3,8 +3,8 @@ using VellaTor.Core.Sync;
 
 namespace VellaTor.Agent;
 
-/// <summary>One queued upload a request is about to carry, and whether the request names it by its
-/// operation id (a keyed dispatch the relay can deduplicate).</summary>
+/// <summary>One queued upload a request is about to carry, and whether the request names it in the
+/// keyed content identity form (a folder-key hash, matched again only with that key).</summary>
 internal sealed record PreparedUploadIdentity(string OperationId, bool Keyed);
 
 /// <summary>A persisted dispatch intent; it must be settled once the request has or has not started.</summary>
@@ -113,10 +113,11 @@ internal static class UploadIdentityDispatchHistory
         foreach (var header in headers)
             if (header.TryGetValues("X-Upload-Operation-Id", out var values))
                 named.UnionWith(values);
+        var keyed = headers.Any(header => header.Any(h => h.Value.Any(KeyedContentHash.IsKeyed)));
         IReadOnlyList<PreparedUploadIdentity> identities = [.. entries.Select(entry => new PreparedUploadIdentity(
             entry.OperationId,
-            named.Contains(entry.OperationId)
-                || (completionSessionId is not null && entry.UploadSessionId == completionSessionId)))];
+            keyed && (named.Contains(entry.OperationId)
+                || (completionSessionId is not null && entry.UploadSessionId == completionSessionId))))];
         return Task.FromResult(identities);
     }
 

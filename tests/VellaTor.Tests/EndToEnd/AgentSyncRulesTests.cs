@@ -1,0 +1,95 @@
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using RelayServer;
+using VellaTor.Launcher.Cross.Services;
+using Xunit;
+using static VellaTor.Tests.EndToEnd.TwoAgentSyncTests;
+
+namespace VellaTor.Tests.EndToEnd;
+
+/// <summary>Sync rules of the built agent, run as its own process against the in-process relay stand-in.</summary>
+public sealed class AgentSyncRulesTests
+{
+    private sealed record Relay(WebApplication App, string Url, RelayState State, EmailVerifyOutcome Laptop, EmailVerifyOutcome Desktop, string FolderId, string Work);
+
+    private static async Task<Relay> StartRelayAsync()
+    {
+        var work = Directory.CreateTempSubdirectory("agent-sync-rules").FullName;
+        var app = RelayHost.Build(["--urls", "http://127.0.0.1:0", "--DataDir", Path.Combine(work, "relay")]);
+        await app.StartAsync();
+        var url = app.Urls.First();
+        var state = app.Services.GetRequiredService<RelayState>();
+        var laptop = await SignInAsync(url, state, "laptop");
+        var desktop = await SignInAsync(url, state, "desktop");
+        using var http = Client(laptop);
+        var folder = await (await http.PostAsJsonAsync(url + "/folders", new { name = "Docs" })).Content.ReadFromJsonAsync<CreatedFolder>();
+        return new(app, url, state, laptop, desktop, folder!.FolderId, work);
+    }
+
+    private static HttpClient Client(EmailVerifyOutcome session)
+    {
+        var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", session.AccessToken);
+        return http;
+    }
+
+    private static string Hash(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
+
+    /// <summary>Polls until the condition holds; fails with the agents' log tail on the deadline.</summary>
+    private static async Task WaitUntilAsync(Func<bool> done, StringBuilder log, string what, int seconds = 40)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < deadline, $"{what}\n{Tail(log)}");
+            await Task.Delay(250);
+        }
+    }
+
+    private static string? Read(string path)
+    {
+        try { return File.ReadAllText(path); }
+        catch (IOException) { return null; }
+    }
+
+    private static async Task StopAsync(System.Diagnostics.Process agent)
+    {
+        if (!agent.HasExited) { agent.Kill(entireProcessTree: true); await agent.WaitForExitAsync(); }
+    }
+
+    [Fact]
+    public async Task Upload_that_meets_a_newer_relay_head_keeps_the_local_edit_as_a_conflict_copy()
+    {
+        var r = await StartRelayAsync();
+        await using var _ = r.App;
+        // The desktop published notes.txt; the laptop holds its own notes.txt, made on no relay version.
+        using (var desktop = Client(r.Desktop))
+        using (var form = new MultipartFormDataContent { { new StringContent("notes.txt"), "relativePath" } })
+        {
+            desktop.DefaultRequestHeaders.Add("X-Folder-Id", r.FolderId);
+            form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes("desktop edit")), "file", "notes.txt");
+            Assert.True((await desktop.PostAsync(r.Url + "/upload", form)).IsSuccessStatusCode);
+        }
+        var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(x, "notes.txt"), "laptop edit");
+        var log = new StringBuilder();
+        using var agent = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log);
+        try
+        {
+            // The upload declares base 0 and meets the relay's v1 (409 version_conflict): the laptop's edit
+            // stays beside the file as a local conflict copy, and the relay head is pulled into notes.txt.
+            await WaitUntilAsync(() => Read(Path.Combine(x, "notes.txt")) == "desktop edit"
+                && Directory.GetFiles(x, "notes.conflict-*.txt").Any(copy => Read(copy) == "laptop edit"),
+                log, "The laptop's losing edit was not kept as a conflict copy beside the relay head.");
+            lock (r.State.Gate)
+                Assert.Equal(Hash("desktop edit"), r.State.Folders[r.FolderId].Files.Values.Single(f => f.RelativePath == "notes.txt").ContentHash);
+        }
+        finally
+        {
+            await StopAsync(agent);
+        }
+    }
+}
