@@ -1387,6 +1387,10 @@ var restageProjectionDiagnosticsSink = new D1diagnosticsBufferedSink(
 var shaBudgetStateDir = Environment.GetEnvironmentVariable("FP_SHA_BUDGET_DIR") ?? CoreProductConstants.LocalData.PublicOpenStateRoot(rootFolder);
 Func<LocalStateStore, string, SyncStatePaths> syncStatePaths = SyncStatePaths.For;
 var statePaths = syncStatePaths(localStateStore, rootFolder);
+// With the service directory open, displaced versions go to the folder's local trash and renames
+// to the rename history; uploads are announced to LAN peers (none are configured for the daemon).
+VellaTor.AgentHost.VersionHistoryContext.Configure(new VellaTor.Core.Trash.LocalTrashStore(Path.Combine(statePaths.ServiceRoot, "trash")), statePaths.StateRoot);
+VellaTor.Agent.Lan.LanState.Configure(folderId ?? "", rootFolder, httpClient, []);
 // Dropped/revoked/expired/denied local reconcile runs BEFORE the
 // routing-inflation guard (empty source tree + populated state must
 // reconcile local state, not skip while reporting allowed).
@@ -1450,7 +1454,10 @@ var sharedLocalFingerprintTimelinessGroup = LocalFingerprintTimelinessGroup.Shar
 // Purge confirmations staged during the run are drained into their journal at shutdown.
 var purgeIdentityConfirmationJournal = new PurgeIdentityConfirmationJournal(Path.Combine(cachePath, "purge-identity-confirmations.journal"));
 // Runtime uploads are admitted against the folder's durable upload queue.
-RuntimeUploadAdmissionController? runtimeUploadAdmissionController = new(new DurableUploadQueueStore(Path.Combine(cachePath, "queue", "upload-queue.db")));
+var runtimeUploadQueue = new DurableUploadQueueStore(Path.Combine(cachePath, "queue", "upload-queue.db"));
+RuntimeUploadAdmissionController? runtimeUploadAdmissionController = new(runtimeUploadQueue);
+// The folder watcher uploads local changes on that queue as they happen; the pass scan catches what it missed.
+using var folderWatcher = StartDaemonWatcher(rootFolder, statePaths, serverUrl, httpClient, folderId, deviceId, localStateStore, runtimeUploadQueue, args, cts);
 var changefeedSync = scopePromotion is null
     ? null
     : new ScopePromotionChangefeedSync(httpClient, serverUrl, rootFolder, statePaths, localStateStore, folderId, sync, scopePromotion, remoteScopeEnforcer);

@@ -92,4 +92,26 @@ public sealed class AgentSyncRulesTests
             await StopAsync(agent);
         }
     }
+
+    [Fact]
+    public async Task File_written_into_the_folder_is_uploaded_by_the_watcher_before_the_idle_poll_ends()
+    {
+        var r = await StartRelayAsync();
+        await using var _ = r.App;
+        var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
+        var log = new StringBuilder();
+        // The idle long poll lasts 300 s, so only the watcher can share the file within the wait below.
+        using var agent = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log, pollSeconds: 300);
+        try
+        {
+            await WaitUntilAsync(() => { lock (log) return log.ToString().Contains("[sync][STATUS]"); }, log, "The agent did not finish its first pass.");
+            await File.WriteAllTextAsync(Path.Combine(x, "draft.txt"), "written while idle");
+            await WaitUntilAsync(() => { lock (r.State.Gate) return r.State.Folders[r.FolderId].Files.Values.Any(f => f.RelativePath == "draft.txt" && !f.IsDeleted); },
+                log, "draft.txt was not uploaded while the agent waited idle.", seconds: 20);
+        }
+        finally
+        {
+            await StopAsync(agent);
+        }
+    }
 }

@@ -1,0 +1,47 @@
+using VellaTor.Agent;
+using VellaTor.AgentHost;
+using VellaTor.Core.Sync;
+
+internal partial class Program
+{
+    /// <summary>
+    /// Starts the daemon's live folder watcher (the fq closure of Program.13.cs): changes, deletes
+    /// and renames under the folder go through the watcher change paths on the folder's upload
+    /// queue as they happen, between the passes; watcher errors degrade to the per-pass scan.
+    /// </summary>
+    private static FileSystemWatcher StartDaemonWatcher(string rootFolder, SyncStatePaths statePaths, string serverUrl, HttpClient httpClient,
+        string? folderId, string deviceId, LocalStateStore stateStore, DurableUploadQueueStore uploadQueue, string[] args, CancellationTokenSource cts)
+    {
+        var w = new fq
+        {
+            folderPath = rootFolder, serviceRoot = statePaths.ServiceRoot, objectsRoot = statePaths.ObjectsRoot, serverUrl = serverUrl,
+            httpClient = httpClient, configuredFolderId = folderId ?? "", deviceId = deviceId, stateStore = stateStore,
+            knownHashes = new(StringComparer.Ordinal), suppressUntilUtc = new(StringComparer.Ordinal), inMemoryStateGate = new object(),
+            pathLocks = new PathLockRegistry(), excludePatterns = BuildExcludePatterns(""), uploadQueue = uploadQueue,
+            maxUploadBytes = VellaTor.Agent.Program.ResolveDefaultMaxUploadBytes(), retryCount = 3, retryBaseDelay = TimeSpan.FromSeconds(1),
+            elk = new ShutdownScope { cts = cts, args = args },
+            fullScanScheduler = new FullScanScheduler(TimeSpan.FromSeconds(ReadEnvInt("VELLATOR_POLL_SECONDS", 25, 1, 300))),
+            renameIntents = uploadQueue.RenameIntents ??= new RenameIntentCoordinator(),
+            lateRenameConvergence = new(), remoteDirectoryRetirementEffects = new(), localEventsGate = new(), localFilesystemGeneration = new(),
+            fingerprintVerificationLatch = new(), inboundMoveSuppressions = new(), markerSelfWriteSuppression = new(),
+            pendingLocalRenameEchoes = new(), syncWatcherErrors = new(),
+            localTrash = VersionHistoryContext.Trash ?? new(Path.Combine(statePaths.ServiceRoot, "trash")),
+            watcher = new FileSystemWatcher(rootFolder) { IncludeSubdirectories = true },
+        };
+        // Events held while a barrier was raised are delivered again once it is lowered.
+        w.watcherDeliveryBarrier = new((path, kind) =>
+        {
+            var e = new FileSystemEventArgs(kind, Path.GetDirectoryName(path)!, Path.GetFileName(path));
+            if (kind == WatcherChangeTypes.Deleted) w.eoi(w.watcher, e); else w.eoh(w.watcher, e);
+        });
+        w.renameObservationPump = new(observation => { w.eoj(observation); return Task.CompletedTask; }, _ => w.eok(),
+            ex => Console.WriteLine("[sync][WATCHER] rename observation failed: " + ex.GetType().Name), 1024, cts.Token);
+        w.watcher.Changed += w.eoh;
+        w.watcher.Deleted += w.eoi;
+        w.watcher.Renamed += w.eom;
+        w.watcher.Error += w.eon;
+        w.localEventsGate.MarkReady();
+        w.eoo();
+        return w.watcher;
+    }
+}
