@@ -1457,7 +1457,9 @@ var purgeIdentityConfirmationJournal = new PurgeIdentityConfirmationJournal(Path
 var runtimeUploadQueue = new DurableUploadQueueStore(Path.Combine(cachePath, "queue", "upload-queue.db"));
 RuntimeUploadAdmissionController? runtimeUploadAdmissionController = new(runtimeUploadQueue);
 // The folder watcher uploads local changes on that queue as they happen; the pass scan catches what it missed.
-using var folderWatcher = StartDaemonWatcher(rootFolder, statePaths, serverUrl, httpClient, folderId, deviceId, localStateStore, runtimeUploadQueue, args, cts);
+// The pass registers its own writes and moves into the folder, so the watcher does not share them back.
+var inboundMoveSuppressions = new InboundMoveSuppressionRegistry();
+using var folderWatcher = StartDaemonWatcher(rootFolder, statePaths, serverUrl, httpClient, folderId, deviceId, localStateStore, runtimeUploadQueue, inboundMoveSuppressions, args, cts);
 var changefeedSync = scopePromotion is null
     ? null
     : new ScopePromotionChangefeedSync(httpClient, serverUrl, rootFolder, statePaths, localStateStore, folderId, sync, scopePromotion, remoteScopeEnforcer);
@@ -1655,7 +1657,7 @@ while (true)
     var handoffRequeueMark = RelayOutboundOperationFence.CaptureHandoffRequeueMark();
     var loopResult = await VellaTor.Agent.Agent.RunLocalOutboundMutationSideEffectAsync(() =>
         VellaTor.Agent.Agent.RunLocalMutationPassAsync(
-            (exclude, scopePromotion?.IsolatedPassExclusion()), sync, sharedLocalFingerprintTimelinessGroup, pullsEnabled, pushesEnabled, storedDeviceName, serverUrl, rootFolder, deviceId, httpClient, folderId, cachePath, 1, statePaths, localStateStore, statePaths.SmartHashCache, sharedHttpClient: httpClient, scopePromotion: scopePromotion, quotaBlockedPendingUploads: capacityBlockedForRestart, relayQuotaPauseDetail: effectiveRelayCapacityRefusal?.DetailLine, currentFolderLiveness: folderLiveness),
+            (exclude, scopePromotion?.IsolatedPassExclusion()), sync, sharedLocalFingerprintTimelinessGroup, pullsEnabled, pushesEnabled, storedDeviceName, serverUrl, rootFolder, deviceId, httpClient, folderId, cachePath, 1, statePaths, localStateStore, statePaths.SmartHashCache, sharedHttpClient: httpClient, scopePromotion: scopePromotion, quotaBlockedPendingUploads: capacityBlockedForRestart, relayQuotaPauseDetail: effectiveRelayCapacityRefusal?.DetailLine, currentFolderLiveness: folderLiveness, inboundMoves: inboundMoveSuppressions),
         beforeFreshSnapshot: RelayUploadPauseSignalWatcher.QuiesceOutboundMutationsAsync);
 
     if (loopResult.RestartRequested)
@@ -2000,13 +2002,13 @@ while (true)
     {
         await statusTask;
         // Idle: long-poll the relay for a change past the local cursor (up to the poll interval),
-        // record the cursor it reports, and sleep the interval when the poll failed.
+        // and sleep the interval when the poll failed.
         var pollSeconds = ReadEnvInt("VELLATOR_POLL_SECONDS", 25, 1, 300);
         try
         {
             var idleWait = await VellaTor.Agent.ChangeWaitClient.WaitAsync(serverUrl, httpClient, localStateStore.GetSyncCursor(), pollSeconds, cts.Token);
-            if (idleWait is { Succeeded: true, Cursor: { } idleCursor }) localStateStore.SetSyncCursor(idleCursor);
-            else await Task.Delay(TimeSpan.FromSeconds(pollSeconds), cts.Token);
+            // The cursor stays where the pass left it: the next pass reads the feed from there.
+            if (idleWait is not { Succeeded: true }) await Task.Delay(TimeSpan.FromSeconds(pollSeconds), cts.Token);
         }
         catch (OperationCanceledException) when (cts.IsCancellationRequested)
         {

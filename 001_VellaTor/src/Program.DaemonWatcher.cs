@@ -10,7 +10,8 @@ internal partial class Program
     /// queue as they happen, between the passes; watcher errors degrade to the per-pass scan.
     /// </summary>
     private static FileSystemWatcher StartDaemonWatcher(string rootFolder, SyncStatePaths statePaths, string serverUrl, HttpClient httpClient,
-        string? folderId, string deviceId, LocalStateStore stateStore, DurableUploadQueueStore uploadQueue, string[] args, CancellationTokenSource cts)
+        string? folderId, string deviceId, LocalStateStore stateStore, DurableUploadQueueStore uploadQueue, InboundMoveSuppressionRegistry inboundMoves,
+        string[] args, CancellationTokenSource cts)
     {
         var w = new fq
         {
@@ -23,7 +24,7 @@ internal partial class Program
             fullScanScheduler = new FullScanScheduler(TimeSpan.FromSeconds(ReadEnvInt("VELLATOR_POLL_SECONDS", 25, 1, 300))),
             renameIntents = uploadQueue.RenameIntents ??= new RenameIntentCoordinator(),
             lateRenameConvergence = new(), remoteDirectoryRetirementEffects = new(), localEventsGate = new(), localFilesystemGeneration = new(),
-            fingerprintVerificationLatch = new(), inboundMoveSuppressions = new(), markerSelfWriteSuppression = new(),
+            fingerprintVerificationLatch = new(), inboundMoveSuppressions = inboundMoves, markerSelfWriteSuppression = new(),
             pendingLocalRenameEchoes = new(), syncWatcherErrors = new(),
             localTrash = VersionHistoryContext.Trash ?? new(Path.Combine(statePaths.ServiceRoot, "trash")),
             watcher = new FileSystemWatcher(rootFolder) { IncludeSubdirectories = true },

@@ -114,4 +114,34 @@ public sealed class AgentSyncRulesTests
             await StopAsync(agent);
         }
     }
+
+    [Fact]
+    public async Task File_deleted_on_one_device_is_removed_into_the_local_trash_on_the_other()
+    {
+        var r = await StartRelayAsync();
+        await using var _ = r.App;
+        var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
+        var y = Directory.CreateDirectory(Path.Combine(r.Work, "y")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(x, "plan.txt"), "shared plan");
+        var log = new StringBuilder();
+        using var agentA = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log);
+        using var agentB = StartAgent(r.Url, r.Desktop, r.FolderId, y, Path.Combine(r.Work, "appdata-desktop"), log);
+        try
+        {
+            await WaitUntilAsync(() => Read(Path.Combine(y, "plan.txt")) == "shared plan", log, "plan.txt did not reach the second device.");
+            File.Delete(Path.Combine(x, "plan.txt"));
+            // The relay's feed carries the delete; the second device keeps the removed bytes in its local trash.
+            var trash = Path.Combine(VellaTor.Core.Paths.SyncPathSafety.ResolveServiceDirectoryPath(y), "trash");
+            await WaitUntilAsync(() => !File.Exists(Path.Combine(y, "plan.txt"))
+                && Directory.EnumerateFiles(trash, "*", SearchOption.AllDirectories).Any(f => Read(f) == "shared plan"),
+                log, "plan.txt was not removed into the second device's trash.");
+            lock (r.State.Gate)
+                Assert.True(r.State.Folders[r.FolderId].Files.Values.Single(f => f.RelativePath == "plan.txt").IsDeleted);
+        }
+        finally
+        {
+            await StopAsync(agentA);
+            await StopAsync(agentB);
+        }
+    }
 }

@@ -5,6 +5,8 @@ using VellaTor.Core;
 using VellaTor.Core.Paths;
 using VellaTor.Core.Sync;
 using VellaTor.Core.Volume;
+using VellaTor.Core.Trash;
+using VellaTor.AgentHost;
 
 namespace VellaTor.Agent;
 
@@ -246,7 +248,8 @@ internal static partial class Agent
         FolderScopePromotionGate? scopePromotion = null,
         bool quotaBlockedPendingUploads = false,
         string? relayQuotaPauseDetail = null,
-        FolderLocalAvailabilityResult? currentFolderLiveness = null)
+        FolderLocalAvailabilityResult? currentFolderLiveness = null,
+        InboundMoveSuppressionRegistry? inboundMoves = null)
     {
         if (currentFolderLiveness is { Available: false }) return new(false, false, false, 0, 0, 0);
         var connectionBefore = stateStore.LoadFolderConnectionContext();
@@ -260,6 +263,20 @@ internal static partial class Agent
         long cleanedBytes = 0;
         if (pullsEnabled)
         {
+            // Feed: deletes and renames published past the stored cursor are applied first, so the
+            // heads below see the moved paths as synced.
+            var trash = VersionHistoryContext.Trash ?? new LocalTrashStore(Path.Combine(statePaths.ServiceRoot, "trash"));
+            for (var more = true; more;)
+            {
+                using var feedResponse = await httpClient.GetAsync(ChangeFeedReader.BuildRequestUrl(serverUrl, stateStore.GetSyncCursor(), 500));
+                if (!feedResponse.IsSuccessStatusCode) break;
+                var page = await JsonSerializer.DeserializeAsync<ServerChangesEnvelope>(await feedResponse.Content.ReadAsStreamAsync(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                if (page is null) break;
+                foreach (var change in page.Changes.Where(c => !Excluded(c.RelativePath)))
+                    await ApplyRemoteRemovalAsync(change, rootFolder, stateStore, trash, inboundMoves);
+                stateStore.SetSyncCursor(page.Cursor);
+                more = page.HasMore;
+            }
             // Pull: every live relay head newer than the version the local state holds is downloaded
             // into the folder and recorded, so the next scan sees it as synced.
             using (var response = await httpClient.GetAsync(serverUrl + "/files"))
@@ -274,6 +291,8 @@ internal static partial class Agent
                     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                     try
                     {
+                        // The agent's own write into the folder is not a local change for the watcher.
+                        using var inbound = inboundMoves?.Register(downloadsRoot, target);
                         await global::Program.DownloadViaRelayAwaited(httpClient, serverUrl, head.Id, target, downloadsRoot, head.ContentHash, head.Size,
                             3, TimeSpan.FromSeconds(1), CancellationToken.None, progressRelativePath: head.RelativePath);
                     }
@@ -312,5 +331,37 @@ internal static partial class Agent
             || connectionBefore?.Generation != connectionAfter?.Generation
             || partitionBefore != stateStore.ReadCachedPartitionIdentity();
         return new LocalMutationPassResult(restart, blocked > 0, quarantinedAfter > quarantinedBefore, cleanedBytes, quarantinedAfter, retryRequested);
+    }
+
+    /// <summary>
+    /// One feed record that removes a path this device holds at an older synced version. A rename
+    /// moves the unchanged local file to its new path (both states at the record's version); a
+    /// delete turns the state into a tombstone and moves the unchanged bytes to the local trash. A
+    /// local edit since the synced version stays where it is and is shared again by the scan.
+    /// </summary>
+    private static async Task ApplyRemoteRemovalAsync(ServerFileRecord change, string rootFolder, LocalStateStore stateStore, LocalTrashStore trash,
+        InboundMoveSuppressionRegistry? inboundMoves)
+    {
+        if (!change.IsDeleted && change.RenamedToRelativePath is null) return;
+        if (stateStore.Get(change.RelativePath) is not { LastSyncedHash: { } syncedHash } local || local.Version >= change.Version) return;
+        string FullPath(string relativePath) => Path.Combine(rootFolder, relativePath.Replace('/', Path.DirectorySeparatorChar));
+        var source = FullPath(change.RelativePath);
+        if (change.RenamedToRelativePath is { } renamedTo && !change.IsDeleted)
+        {
+            var target = FullPath(renamedTo);
+            if (!File.Exists(source) || File.Exists(target)
+                || !string.Equals(await global::Program.ComputeFileHashAsync(source, CancellationToken.None), syncedHash, StringComparison.OrdinalIgnoreCase))
+                return;
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            using (inboundMoves?.Register(source, target)) File.Move(source, target);
+            var moved = new FileInfo(target);
+            stateStore.Upsert(change.RelativePath, change.Version, null, null, null, false, null, null);
+            stateStore.Upsert(renamedTo, change.Version, syncedHash, moved.Length, moved.LastWriteTimeUtc.Ticks);
+            Console.WriteLine($"[sync] Renamed by a peer: {LogValue.Escape(change.RelativePath)} -> {LogValue.Escape(renamedTo)} v{change.Version}");
+            return;
+        }
+        stateStore.Upsert(change.RelativePath, change.Version, null, null, null, false, null, null);
+        if (File.Exists(source) && await RemoteDeleteCommitGuard.TryDeleteIfUnchangedAsync(rootFolder, change.RelativePath, syncedHash, change.Version, trash, CancellationToken.None))
+            Console.WriteLine($"[sync] Deleted by a peer: {LogValue.Escape(change.RelativePath)} v{change.Version} (kept in the local trash)");
     }
 }
