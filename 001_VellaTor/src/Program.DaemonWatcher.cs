@@ -42,7 +42,9 @@ internal partial class Program
         w.watcher.Renamed += w.eom;
         w.watcher.Error += w.eon;
         w.localEventsGate.MarkReady();
-        w.eoo();
+        // A watcher that cannot start (e.g. the inotify limit) leaves the per-pass scan to find changes.
+        try { w.eoo(); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { w.eop(ex, true); }
         return w.watcher;
     }
 }
