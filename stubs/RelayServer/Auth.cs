@@ -296,18 +296,19 @@ public static class Auth
             {
                 var user = s.EnsureUser(p.UserId!);
                 var staged = s.StagedBytes(user.Id);
+                var used = staged + s.ShareLinkBytes(user.Id);
                 var folders = s.Folders.Values.Where(f => f.OwnerUserId == user.Id).ToList();
                 return Results.Ok(new
                 {
-                    effectiveQuotaBytes = RelayState.FreeRelayBytes, userStagedBytes = staged, userShareLinkBytes = 0L,
-                    userUsedBytes = staged, availableBytes = Math.Max(0, RelayState.FreeRelayBytes - staged),
+                    effectiveQuotaBytes = RelayState.FreeRelayBytes, userStagedBytes = staged, userShareLinkBytes = s.ShareLinkBytes(user.Id),
+                    userUsedBytes = used, availableBytes = Math.Max(0, RelayState.FreeRelayBytes - used),
                     plan = "free", salesLive = false, paymentsMode = "off", availablePlans = Array.Empty<string>(), founderLifetimeRemaining = 0,
-                    limits = new { devices = RelayState.FreeDevices, relayBytes = RelayState.FreeRelayBytes, retentionHours = 72, activeShareLinks = 0,
+                    limits = new { devices = RelayState.FreeDevices, relayBytes = RelayState.FreeRelayBytes, retentionHours = RelayState.FreeRetentionHours, activeShareLinks = RelayState.FreeShareLinks,
                         transfersPerDay = 0, savedClips = 0, remoteBrowse = false, activeCollaborators = 2 },
                     usage = new
                     {
                         devices = s.Devices.Values.Count(d => d.UserId == user.Id && !d.Revoked && !d.IsAgent),
-                        activeShareLinks = 0,
+                        activeShareLinks = s.ActiveShareLinks(user.Id).Count(),
                         activeCollaborators = folders.SelectMany(f => f.Members.Keys).Where(id => id != user.Id).Distinct().Count(),
                     },
                     subscription = new { status = "none", scheduledAction = "none", periodEndsAt = (DateTimeOffset?)null },

@@ -36,7 +36,7 @@ public static class Files
         int.TryParse(ctx.Request.Headers[name].FirstOrDefault(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : null;
 
     /// <summary>Streams a body into the blob store under its SHA-256; returns (hash, size).</summary>
-    static async Task<(string Hash, long Size)> StoreBlobAsync(RelayState s, Func<Stream, Task> write)
+    internal static async Task<(string Hash, long Size)> StoreBlobAsync(RelayState s, Func<Stream, Task> write)
     {
         var temp = Path.Combine(s.DataDir, "blobs", "tmp-" + RelayState.NewId());
         long size;

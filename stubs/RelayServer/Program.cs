@@ -76,6 +76,8 @@ namespace RelayServer
             app.MapInvites(state);
             app.MapContacts(state);
             app.MapTransfers(state);
+            app.MapShareLinks(state);
+            app.MapManualTransfers(state);
             return app;
         }
     }

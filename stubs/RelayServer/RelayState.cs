@@ -121,6 +121,8 @@ public sealed class RelayState
     public const long FreeRelayBytes = 10L * 1024 * 1024 * 1024;
     public const long MaxUploadBytes = 2L * 1024 * 1024 * 1024;
     public const int FreeDevices = 3;
+    public const int FreeShareLinks = 3;
+    public const int FreeRetentionHours = 72;
 
     public object Gate { get; } = new();
     public string DataDir { get; }
@@ -151,6 +153,9 @@ public sealed class RelayState
     /// <summary>Recipients that asked for a fresh envelope (until one is stored).</summary>
     public HashSet<(string Scope, string DeviceId)> Rearmed { get; } = [];
     public List<FunnelStep> FunnelSteps { get; } = [];
+    public Dictionary<string, ShareLink> ShareLinks { get; } = new(StringComparer.Ordinal);
+    /// <summary>Own-device manual transfer batches, by id.</summary>
+    public Dictionary<string, TransferBatch> Batches { get; } = new(StringComparer.Ordinal);
     public List<ClipboardEvent> ClipboardEvents { get; } = [];
     public Dictionary<string, ClipboardPolicy> ClipboardPolicies { get; } = new(StringComparer.Ordinal);
     /// <summary>What each device did with a clipboard event ("applied" or "skipped:reason").</summary>
@@ -251,6 +256,12 @@ public sealed class RelayState
     /// <summary>Bytes the user keeps on the relay: live heads they uploaded.</summary>
     public long StagedBytes(string userId) =>
         Folders.Values.SelectMany(f => f.Files.Values).Where(f => !f.IsDeleted && f.ActedBy == userId).Sum(f => f.Size);
+
+    /// <summary>Bytes of the user's share links that are still live.</summary>
+    public long ShareLinkBytes(string userId) => ActiveShareLinks(userId).Sum(l => l.SizeBytes);
+
+    public IEnumerable<ShareLink> ActiveShareLinks(string userId) =>
+        ShareLinks.Values.Where(l => l.OwnerUserId == userId && l.RevokedAtUtc is null && l.ExpiresAtUtc > DateTimeOffset.UtcNow);
 
     /// <summary>Whether the device syncs the folder: its account keeps the folder on every device, or this one is switched on.</summary>
     public bool Syncs(Folder folder, Device device) =>

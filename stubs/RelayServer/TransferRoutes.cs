@@ -54,7 +54,7 @@ public static class TransferRoutes
 
     public static void MapTransfers(this WebApplication app, RelayState s)
     {
-        var batches = new Dictionary<string, TransferBatch>(StringComparer.Ordinal);
+        var batches = s.Batches;
         var stagedDir = Directory.CreateDirectory(Path.Combine(s.DataDir, "staged-bodies")).FullName;
 
         bool TryDevice(HttpContext ctx, out Principal p, out IResult fail)

@@ -1,0 +1,71 @@
+// Stand-in for the remote relay server, which is not part of this product: the account's sent
+// manual-transfer history and the lookup of one transfer by its client transfer id. Each uploaded
+// batch item is one transfer row (the launcher's ManualTransferDto shape).
+namespace RelayServer;
+
+public static class ManualTransferRoutes
+{
+    // The row's status: the slot's state, or "expired" once an undelivered batch is past its expiry.
+    static string Status(TransferBatch b, BatchSlot x) =>
+        x.State is "uploaded" or "offered" && b.ExpiresAtUtc <= DateTimeOffset.UtcNow ? "expired" : x.State;
+
+    static IEnumerable<(TransferBatch Batch, BatchSlot Slot)> Sent(RelayState s, string userId) =>
+        s.Batches.Values.Where(b => b.UserId == userId).SelectMany(b => b.Slots.Where(x => x.TransferId is not null).Select(x => (b, x)));
+
+    static object Row(RelayState s, TransferBatch b, BatchSlot x)
+    {
+        var sender = s.Devices.GetValueOrDefault(b.SenderDeviceId);
+        var receiver = s.Devices.GetValueOrDefault(b.ReceiverDeviceId);
+        var name = s.Users.GetValueOrDefault(b.UserId)?.Name;
+        return new
+        {
+            id = x.TransferId, originalFileName = x.FileName, sizeBytes = x.WireLength, contentHash = x.WireHash, status = Status(b, x),
+            createdAtUtc = b.CreatedAtUtc.ToString("O"), expiresAtUtc = b.ExpiresAtUtc.ToString("O"), counterpartUserId = (string?)null,
+            senderDisplayName = name, senderDeviceId = b.SenderDeviceId, senderDeviceName = sender?.Name, recipientDisplayName = name,
+            receiverDeviceId = b.ReceiverDeviceId, receiverDeviceName = receiver?.Name, receiverKeyStoreBlocked = receiver?.KeyStoreBlocked,
+            batchId = b.Id, batchIndex = x.Index,
+        };
+    }
+
+    public static void MapManualTransfers(this WebApplication app, RelayState s)
+    {
+        // ?ids=a,b: those transfers of the account. Otherwise newest first, sent by deviceId, or by
+        // every device of the account with scope=account.
+        app.MapGet("/manual-transfers/sent", (string? deviceId, string? ids, string? scope, int? limit, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                var rows = Sent(s, p.UserId!);
+                if (!string.IsNullOrWhiteSpace(ids))
+                {
+                    var wanted = ids.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToHashSet(StringComparer.Ordinal);
+                    rows = rows.Where(r => wanted.Contains(r.Slot.TransferId!));
+                }
+                else
+                {
+                    var device = deviceId ?? p.DeviceId;
+                    if (scope != "account") rows = rows.Where(r => r.Batch.SenderDeviceId == device);
+                    rows = rows.OrderByDescending(r => r.Batch.CreatedAtUtc).ThenBy(r => r.Slot.Index).Take(Math.Clamp(limit ?? 50, 1, 200));
+                }
+                return Results.Ok(rows.Select(r => Row(s, r.Batch, r.Slot)).ToList());
+            }
+        });
+
+        app.MapGet("/manual-transfers/lookup", (string clientTransferId, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                var found = Sent(s, p.UserId!).FirstOrDefault(r => r.Slot.ClientTransferId == clientTransferId);
+                if (found.Batch is null) return Auth.Error(404, "transfer_not_found");
+                var (b, x) = found;
+                return Results.Ok(new
+                {
+                    operationId = x.ClientTransferId, status = Status(b, x), activityId = x.TransferId, sizeBytes = x.WireLength,
+                    contentHash = x.WireHash, batchId = b.Id, batchIndex = x.Index, senderDeviceId = b.SenderDeviceId,
+                });
+            }
+        });
+    }
+}
