@@ -26,9 +26,9 @@ namespace RelayServer
             app.UseWebSockets();
             Console.WriteLine($"[relay] stand-in relay, data folder {dataDir}");
 
-            IResult Health() => Directory.Exists(Path.Combine(state.DataDir, "blobs"))
-                ? Results.Ok(new { status = "ok" })
-                : Results.Json(new { status = "unavailable" }, statusCode: 503);
+            IResult Health(HttpContext ctx) => !Directory.Exists(Path.Combine(state.DataDir, "blobs"))
+                ? Results.Json(new { status = "unavailable" }, statusCode: 503)
+                : HealthProbeRoutes.ProbeBody(ctx) ?? Results.Ok(new { status = "ok" });
             app.MapGet("/health", Health);
             app.MapGet("/health/live", () => Results.Ok(new { status = "ok" }));
             app.MapGet("/health/ready", Health);
@@ -78,6 +78,7 @@ namespace RelayServer
             app.MapTransfers(state);
             app.MapShareLinks(state);
             app.MapManualTransfers(state);
+            app.MapHealthProbes();
             return app;
         }
     }

@@ -3,6 +3,10 @@
 // its operation id so a retry resumes; it then lists its links, reads a link's event timeline and
 // looks an attempt up by operation id. The public link URL serves the file until it expires or
 // runs out of downloads.
+// Create: POST /share-links {operationId, route, originalFileName, sizeBytes, contentHash, chunkSizeBytes?,
+// encryptionVersion?, fingerprint?, recipientEmail?, expiresInHours, maxDownloads?, noteText?,
+// hasPrivacySecret?, ownerCopy?} → {id, token, expiresAtUtc, status, url, chunkSizeBytes, totalChunks,
+// uploadedChunkIndexes}; then PUT /share-links/{id}/chunks/{n} (raw bytes) and POST /share-links/{id}/complete.
 using System.Globalization;
 using System.Text.Json;
 
