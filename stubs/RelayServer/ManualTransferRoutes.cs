@@ -16,7 +16,7 @@ public static class ManualTransferRoutes
     {
         var sender = s.Devices.GetValueOrDefault(b.SenderDeviceId);
         var receiver = s.Devices.GetValueOrDefault(b.ReceiverDeviceId);
-        var name = s.Users.GetValueOrDefault(b.UserId)?.Name;
+        var name = s.Users.GetValueOrDefault(b.UserId)?.Name is { Length: > 0 } n ? n : null;
         return new
         {
             id = x.TransferId, originalFileName = x.FileName, sizeBytes = x.WireLength, contentHash = x.WireHash, status = Status(b, x),
