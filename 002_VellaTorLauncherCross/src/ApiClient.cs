@@ -23,6 +23,12 @@ internal sealed record FolderListItem(
     public bool OwnerPracticallyIdle { get; init; }
     /// <summary>When a device last synced the folder; null when the relay does not say.</summary>
     public DateTimeOffset? LastSeenAt { get; init; }
+    /// <summary>The relay sent no usable name for the folder.</summary>
+    public bool NameUnavailable => string.IsNullOrWhiteSpace(DisplayName);
+    /// <summary>Folder and owner ids are present and untrimmed-clean, so the folder may be offered for reconnecting.</summary>
+    public bool SafeOfferIdentity =>
+        !string.IsNullOrWhiteSpace(FolderId) && FolderId == FolderId.Trim()
+        && !string.IsNullOrWhiteSpace(UserId) && UserId == UserId.Trim();
 }
 
 /// <summary>

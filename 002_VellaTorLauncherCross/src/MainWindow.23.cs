@@ -458,7 +458,7 @@ public partial class MainWindow
         var statusCheckAgeStartedUtc = rowKind == FolderRowKind.Checking
                                        && report is not null
                                        && reportReceivedUtc != default
-                && FolderPresentationReducer.ClassifyStatusRow(report, agentRunning: false, legacyStateSignalsCompleted: false) == FolderRowKind.Checking
+                && FolderPresentationReducer.ClassifyStatusRow(report, false, false) == FolderRowKind.Checking
             ? reportReceivedUtc
             : checkingSinceUtc;
         var reportsFolderKeyBlocked = rowKind == FolderRowKind.FolderKeyUnavailable

@@ -160,8 +160,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         applied += await ApplyAccessRoleChangesAsync(request,
             count => failed += count, context).ConfigureAwait(true);
         EnsureFolderOperationContext(context);
-        applied += await ApplyAccessRemovalsAsync(request,
-            count => failed += count, () => busy = true, context).ConfigureAwait(true);
+        applied += await SaveFolderAccessRemovalsAsync(request, context,
+            count => failed += count, () => busy = true).ConfigureAwait(true);
         EnsureFolderOperationContext(context);
         applied += await ApplyAccessInviteRevocationsAsync(request,
             count => failed += count, context).ConfigureAwait(true);

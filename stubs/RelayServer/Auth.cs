@@ -78,6 +78,7 @@ public static class Auth
     public record KeyRequest(string? DeviceId, string? PublicKey, string? E2ePublicKey,
         [property: System.Text.Json.Serialization.JsonPropertyName("device_e2e_public_key")] string? DeviceE2ePublicKey);
     public record KeyStoreStatusRequest(bool Blocked);
+    public record CustodyProofRequest(string? DeviceId, string? DeviceKeyProof);
     public record DeleteAccountRequest(string? Email, string? Code);
 
     static object SessionBody(RelayState s, User user, Device device)
@@ -398,6 +399,35 @@ public static class Auth
         }
         app.MapPost("/me/device-e2e-key", PublishKey);
         app.MapPost("/devices/me/e2e-public-key", PublishKey);
+
+        // Custody proof: the device signs "device-custody\n{deviceId}" with the private half of its
+        // published key (ECDSA P-256, SHA-256); the signature is checked against that key.
+        app.MapPost("/me/device-e2e-key/custody-proof", (CustodyProofRequest r, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            if (string.IsNullOrWhiteSpace(r.DeviceKeyProof)) return Error(400, "proof_required");
+            var deviceId = r.DeviceId ?? p.DeviceId;
+            string? published;
+            lock (s.Gate)
+            {
+                if (deviceId is null || !s.Devices.TryGetValue(deviceId, out var device) || device.UserId != p.UserId) return Error(404, "device_not_found");
+                published = device.E2ePublicKey;
+            }
+            if (published is null) return Error(409, "key_not_published");
+            try
+            {
+                using var ecdsa = System.Security.Cryptography.ECDsa.Create();
+                ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(published), out _);
+                var signed = System.Text.Encoding.UTF8.GetBytes("device-custody\n" + deviceId);
+                return ecdsa.VerifyData(signed, Convert.FromBase64String(r.DeviceKeyProof), System.Security.Cryptography.HashAlgorithmName.SHA256)
+                    ? Results.Ok(new { proven = true })
+                    : Error(403, "proof_invalid");
+            }
+            catch (Exception ex) when (ex is FormatException or System.Security.Cryptography.CryptographicException)
+            {
+                return Error(400, "proof_malformed");
+            }
+        });
 
         // Account deletion is confirmed with a code sent to the account's e-mail (printed to the console).
         app.MapPost("/v1/account/delete/request-confirm", (DeleteAccountRequest r, HttpContext ctx) =>

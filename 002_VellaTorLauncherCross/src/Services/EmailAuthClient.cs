@@ -45,6 +45,68 @@ public static class DeviceKeyProofClient
 {
     /// <summary>Signs <paramref name="payload"/> with the device key (base64), or null when the device has no key pair yet.</summary>
     public delegate string? ProofFactory(string payload);
+
+    /// <summary>The relay asks another device to approve the new key first.</summary>
+    internal const string ApprovalPendingCause = "approval-pending";
+
+    /// <summary>ECDSA P-256 / SHA-256 over the payload's UTF-8 bytes, with the device's own key pair.</summary>
+    internal static ProofFactory FromKeyPair(Func<VellaTor.Core.Crypto.DeviceKeyPair?> loadKeyPair) => payload =>
+    {
+        using var pair = loadKeyPair();
+        if (pair is null) return null;
+        using var ecdsa = System.Security.Cryptography.ECDsa.Create();
+        ecdsa.ImportPkcs8PrivateKey(Convert.FromBase64String(pair.ExportPrivateKeyBase64()), out _);
+        return Convert.ToBase64String(ecdsa.SignData(
+            System.Text.Encoding.UTF8.GetBytes(payload), System.Security.Cryptography.HashAlgorithmName.SHA256));
+    };
+
+    /// <summary>True when a key-publish answer carries "custodyProofRequired": true.</summary>
+    internal static async Task<bool> ReadCustodyProofRequiredAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+    {
+        try
+        {
+            using var body = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
+            return body.RootElement.ValueKind == JsonValueKind.Object
+                   && body.RootElement.TryGetProperty("custodyProofRequired", out var required)
+                   && required.ValueKind == JsonValueKind.True;
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Posts a signature over "device-custody\n{deviceId}". Null when the relay accepts it;
+    /// otherwise the cause: "no-key-pair", <see cref="ApprovalPendingCause"/>, the relay's code, or "http-NNN".
+    /// </summary>
+    internal static async Task<string?> TryProveCustodyAsync(
+        HttpClient http, string serverUrl, string deviceId, ProofFactory proofFactory, CancellationToken cancellationToken)
+    {
+        var proof = proofFactory("device-custody\n" + deviceId);
+        if (proof is null) return "no-key-pair";
+        using var response = await http.PostAsJsonAsync(
+            serverUrl.TrimEnd('/') + "/me/device-e2e-key/custody-proof",
+            new { deviceId, deviceKeyProof = proof },
+            cancellationToken).ConfigureAwait(false);
+        if (response.IsSuccessStatusCode) return null;
+        string? code = null;
+        try
+        {
+            using var body = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
+            if (body.RootElement.ValueKind == JsonValueKind.Object
+                && body.RootElement.TryGetProperty("code", out var value) && value.ValueKind == JsonValueKind.String)
+                code = value.GetString();
+        }
+        catch (JsonException)
+        {
+        }
+        if (code == "approval_required") return ApprovalPendingCause;
+        return string.IsNullOrWhiteSpace(code) ? "http-" + (int)response.StatusCode : code;
+    }
+
+    internal static bool IsExpectedCustodyProofOutcome(string? cause) =>
+        string.Equals(cause, ApprovalPendingCause, StringComparison.Ordinal);
 }
 
 /// <summary>
