@@ -612,7 +612,7 @@ namespace VellaTor.Launcher.Cross
                 // falls through to the reset fallback message.
                 var operationKey = LauncherHelpers.ResolveFolderManagementFailureKey(
                     outcome,
-                    deleteOperation: false);
+                    isDeletion: false);
                 if (operationKey is not null)
                 {
                     ShowToast(Loc.T("Main_ToastTitle_Folders"), Loc.T(operationKey));

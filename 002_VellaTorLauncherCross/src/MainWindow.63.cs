@@ -108,7 +108,7 @@ public partial class MainWindow
                         var text = Loc.T(message);
                         AppendUserLog(text);
                         OpenSignInDialog();
-                        SignInDialogView.SetLocalizedStatus(message, showSpinner: true);
+                        SignInDialogView.SetLocalizedStatus(message, visible: true);
                         ShowToast(Loc.T("Main_SignIn"), text);
                         return;
                     }
@@ -128,7 +128,7 @@ public partial class MainWindow
                         var text = Loc.T("Main_StartFreshStopped");
                         AppendUserLog(text);
                         OpenSignInDialog();
-                        SignInDialogView.SetLocalizedStatus("Main_StartFreshStopped", showSpinner: true);
+                        SignInDialogView.SetLocalizedStatus("Main_StartFreshStopped", visible: true);
                         ShowFailureToast(Loc.T("Main_SignIn"), text);
                         return;
                     }
@@ -156,7 +156,7 @@ public partial class MainWindow
                         SetSessionExpiredBannerVisible(true);
                     }
                     OpenSignInDialog();
-                    SignInDialogView.SetLocalizedStatus(folderBearingRecoveryMessage, showSpinner: true);
+                    SignInDialogView.SetLocalizedStatus(folderBearingRecoveryMessage, visible: true);
                     ShowToast(Loc.T("Main_SignIn"), folderBearingRecoveryText);
                     return;
                 }
@@ -179,7 +179,7 @@ public partial class MainWindow
                         _continueWithoutEmailRefusedByFolders = true;
                         SetSessionExpiredBannerVisible(true);
                         OpenSignInDialog();
-                        SignInDialogView.SetLocalizedStatus("Main_FolderSessionNotRestored", showSpinner: true);
+                        SignInDialogView.SetLocalizedStatus("Main_FolderSessionNotRestored", visible: true);
                         ShowToast(Loc.T("Main_SignIn"), text);
                         return;
                     }
@@ -194,7 +194,7 @@ public partial class MainWindow
                         var text = Loc.T("Main_StartFreshServerUnreachable");
                         AppendUserLog(text);
                         OpenSignInDialog();
-                        SignInDialogView.SetLocalizedStatus("Main_StartFreshServerUnreachable", showSpinner: true);
+                        SignInDialogView.SetLocalizedStatus("Main_StartFreshServerUnreachable", visible: true);
                         ShowToast(Loc.T("Main_SignIn"), text);
                         return;
                     }
@@ -234,7 +234,7 @@ public partial class MainWindow
                         OpenSignInDialog();
                         // The device is linked to an older account, so the way out is to
                         // sign in with the email that owns it.
-                        SignInDialogView.SetLocalizedStatus("SignIn_Status_ExistingDeviceRecovery", showSpinner: true);
+                        SignInDialogView.SetLocalizedStatus("SignIn_Status_ExistingDeviceRecovery", visible: true);
                     }
                     else if (bootstrapFailure.Value == BootstrapSessionFailure.MintFailed &&
                         _lastAnonymousMintOutcome == EmailAuthOutcome.TooManyAttempts)

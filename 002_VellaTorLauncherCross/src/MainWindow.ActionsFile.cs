@@ -429,7 +429,7 @@ public partial class MainWindow
     {
         // Only one copy runs at a time; clicks while it is pending are dropped.
         if (!PendingCopyLogs.IsCompleted) return;
-        PendingCopyLogs = CopyLogsCoreAsync();
+        PendingCopyLogs = CopyLogsAsync();
     }
 
     private void RawLogsClicked(object? sender, RoutedEventArgs e)

@@ -178,10 +178,19 @@ public partial class MainWindow
     /// the outgoing invitations.
     /// </summary>
     private async Task<bool> RefreshContactProjectionAsync(
-        bool refreshOutgoingInvitations = true)
+        bool refreshOutgoingInvitations = true, bool ignoreCooldown = false, bool forceFresh = false,
+        bool forceRosterRefresh = false, bool renderWhenStale = false, bool updateMissingFolders = false,
+        bool logFailures = false, bool showFailureToast = false)
     {
         if (_qaVisualFixtureActive)
             return false;
+        // A refresh soon after a good one is skipped unless forced, or unless a local folder is
+        // missing from the projection and the caller asked for those.
+        var forced = ignoreCooldown || forceFresh || forceRosterRefresh
+            || (updateMissingFolders && _folders.Any(folder => !_contactStore.Current.Folders.Any(
+                item => string.Equals(item.FolderId, folder.FolderId, StringComparison.Ordinal))));
+        if (!forced && IsContactProjectionRefreshCoolingDown())
+            return true;
 
         if (_contactProjection is null)
             return false;
@@ -195,6 +204,7 @@ public partial class MainWindow
         var refreshed = await _contactProjection.RefreshAsync(server).ConfigureAwait(true);
         if (_isClosing || !_accountGeneration.IsCurrent(accountGeneration))
             return false;
+        NoteContactProjectionRefreshed(refreshed, renderWhenStale, logFailures, showFailureToast);
         if (refreshOutgoingInvitations)
             await RefreshOutgoingInvitationsAsync(accountGeneration).ConfigureAwait(true);
         // Checked again because the invitation refresh awaits as well.

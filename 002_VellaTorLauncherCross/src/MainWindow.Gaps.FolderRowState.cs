@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using VellaTor.Core.Sync;
+using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
 
 namespace VellaTor.Launcher.Cross;
@@ -30,4 +31,9 @@ public partial class MainWindow
     private IReadOnlyList<string> _leftBehindNoticePaths = [];
 
     private readonly ObservableCollection<LogEntryViewModel> _visibleLogEntries = new();
+
+    /// <summary>Single-folder form of the folder operation admission.</summary>
+    private FolderOperationCoordinator.Lease? BeginFolderOperation(
+        TransferOperationContext context, string folderId, string statusKey) =>
+        BeginFolderOperation(context, [folderId], statusKey);
 }

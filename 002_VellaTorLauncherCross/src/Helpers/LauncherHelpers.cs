@@ -205,4 +205,39 @@ public static class LauncherHelpers
             AutoDiscovered = true,
             RootEstablished = Directory.Exists(localPath),
         };
+
+    /// <summary>
+    /// A free folder under the default folder for a joined folder: its safe name (or "Shared
+    /// folder"), with the creating device's name in brackets when known, e.g. "Photos (MacBook)".
+    /// </summary>
+    public static string GetDefaultIncomingFolder(string? folderDisplayName, string? createdByDeviceName = null)
+    {
+        var name = GetSafeIncomingFolderName(folderDisplayName);
+        if (string.IsNullOrWhiteSpace(name)) name = GetSafeIncomingFolderName(Loc.T("Folders_DefaultSharedName"));
+        var device = GetSafeIncomingFolderName(createdByDeviceName);
+        if (!string.IsNullOrWhiteSpace(device)) name += " (" + device + ")";
+        return GetUniqueFolderPath(Path.Combine(GetDefaultFolder(), name), path => Directory.Exists(path) || File.Exists(path));
+    }
+
+    /// <summary>The message key for a reset or delete refusal the user can act on; null for the rest.</summary>
+    public static string? ResolveFolderManagementFailureKey(VellaTor.Launcher.Cross.Services.SubscriptionOutcome outcome, bool isDeletion)
+        => outcome switch
+        {
+            VellaTor.Launcher.Cross.Services.SubscriptionOutcome.Denied => isDeletion ? "Main_FolderDeleteNotOwner" : "Main_FolderResetNotOwner",
+            VellaTor.Launcher.Cross.Services.SubscriptionOutcome.Unauthorized => "Main_FolderActionSessionExpired",
+            VellaTor.Launcher.Cross.Services.SubscriptionOutcome.ServerUnreachable
+                or VellaTor.Launcher.Cross.Services.SubscriptionOutcome.RequestTimedOut => "Main_CannotReachServer",
+            VellaTor.Launcher.Cross.Services.SubscriptionOutcome.ServerBusy => "Main_ServerBusyTryAgain",
+            _ => null,
+        };
+
+    /// <summary>The reset message when no specific one applies.</summary>
+    public static string ResolveFolderResetFallbackKey(VellaTor.Launcher.Cross.Services.SubscriptionOutcome outcome)
+        => outcome switch
+        {
+            VellaTor.Launcher.Cross.Services.SubscriptionOutcome.NotFound => "Main_FolderResetNotFound",
+            VellaTor.Launcher.Cross.Services.SubscriptionOutcome.Busy
+                or VellaTor.Launcher.Cross.Services.SubscriptionOutcome.Conflict => "Main_RemoveFolder_DeleteBusy",
+            _ => "Main_FolderResetFailedGeneric",
+        };
 }

@@ -10,6 +10,9 @@ namespace VellaTor.Launcher.Cross.Services;
 public sealed record FolderSubDevice(string DeviceId, string? DeviceName, bool Enabled)
 {
     public string Name => string.IsNullOrWhiteSpace(DeviceName) ? DeviceId : DeviceName;
+
+    /// <summary>The device can hold the whole folder; the relay sends false only for partial-sync clients.</summary>
+    public bool SupportsFullFolderSync { get; init; } = true;
 }
 
 /// <summary>Which of the account's devices sync one folder.</summary>
@@ -26,7 +29,7 @@ public sealed record FolderDeletionImpact(
     int PendingInvitationCount,
     int LiveShareLinkCount,
     int ActiveTransferCount,
-    IReadOnlyList<string> ExternalPeople,
+    IReadOnlyList<FolderDeletionPerson> ExternalPeople,
     bool AffectsOthers,
     bool CanDelete,
     bool CanRemoveEmptyStray,
@@ -35,7 +38,16 @@ public sealed record FolderDeletionImpact(
 {
     /// <summary>The delete must ask the relay to cancel the folder's running transfers.</summary>
     public bool SendsCancelTransfers => WillCancelTransfers && ActiveTransferCount > 0;
+
+    /// <summary>The relay allows the delete and stamped the impact, so the user may confirm it.</summary>
+    public bool CanConfirmDelete => CanDelete && !string.IsNullOrWhiteSpace(ImpactRevision);
+
+    /// <summary>The impact revision the delete must carry, so the relay refuses it if the impact changed.</summary>
+    public string DeleteRevision => ImpactRevision ?? string.Empty;
 }
+
+/// <summary>Someone outside the owner's devices who would lose the folder: id, shown name, role, devices.</summary>
+public sealed record FolderDeletionPerson(string UserId, string DisplayName, string Role, int DeviceCount);
 
 /// <summary>
 /// The account's folder subscriptions and folder deletion on the relay:
@@ -67,7 +79,8 @@ public sealed class FolderSubscriptionClient(string serverUrl)
         var devices = list.EnumerateArray()
             .Where(e => string.Equals(Str(e, "folderId"), folderId, StringComparison.Ordinal) && Str(e, "deviceId") is not null)
             .Select(e => new FolderSubDevice(Str(e, "deviceId")!, Str(e, "deviceName"),
-                e.TryGetProperty("enabled", out var en) && en.ValueKind == JsonValueKind.True))
+                e.TryGetProperty("enabled", out var en) && en.ValueKind == JsonValueKind.True)
+                { SupportsFullFolderSync = !(e.TryGetProperty("supportsFullFolderSync", out var full) && full.ValueKind == JsonValueKind.False) })
             .ToArray();
         return (SubscriptionOutcome.Ok, new FolderSubscriptions(folderId, devices), null);
     }
@@ -88,13 +101,19 @@ public sealed class FolderSubscriptionClient(string serverUrl)
             accessToken, timeout, cancellationToken)).Outcome;
 
     public async Task<(SubscriptionOutcome Outcome, FolderDeletionImpact? Impact)> GetDeletionImpactAsync(
-        string accessToken, string folderId, TimeSpan timeout, CancellationToken cancellationToken = default)
+        string accessToken, string folderId, TimeSpan? operationTimeout = null, CancellationToken cancellationToken = default)
     {
         var (outcome, body, _) = await SendAsync(HttpMethod.Get, "/folders/" + Uri.EscapeDataString(folderId) + "/deletion-impact",
-            null, accessToken, timeout, cancellationToken);
+            null, accessToken, operationTimeout, cancellationToken);
         if (outcome != SubscriptionOutcome.Ok) return (outcome, null);
+        // A person is either a bare name or {userId, displayName, role, deviceCount}.
         var people = body.TryGetProperty("externalPeople", out var p) && p.ValueKind == JsonValueKind.Array
-            ? p.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.String).Select(e => e.GetString()!).ToArray()
+            ? p.EnumerateArray().Select(e => e.ValueKind == JsonValueKind.String
+                    ? new FolderDeletionPerson(e.GetString()!, e.GetString()!, string.Empty, 0)
+                    : e.ValueKind == JsonValueKind.Object && Str(e, "displayName") is { } name
+                        ? new FolderDeletionPerson(Str(e, "userId") ?? name, name, Str(e, "role") ?? string.Empty, Int(e, "deviceCount"))
+                        : null)
+                .OfType<FolderDeletionPerson>().ToArray()
             : [];
         var external = Int(body, "activeExternalAccountCount");
         var refusal = Str(body, "refusalCode");

@@ -21,6 +21,9 @@ public sealed class ManualTransferPollRefusal(string code, bool accountScoped = 
     /// <summary>"account" when the refusal is about the account's key set, otherwise "device".</summary>
     public string Scope { get; } = accountScoped ? "account" : "device";
 
+    /// <summary>The refusal is about the account's key set rather than this device's.</summary>
+    public bool AccountScope { get; } = accountScoped;
+
     public TransferSourceRefreshState State => Code switch
     {
         "manual_e2e_session_changed" => TransferSourceRefreshState.Superseded,
