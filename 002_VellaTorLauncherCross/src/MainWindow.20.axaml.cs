@@ -23,6 +23,8 @@ public partial class MainWindow : Window, VellaTor.Launcher.Cross.ViewModels.IFo
         ClipboardHistorySource.AcceptedContact source,
         System.Threading.CancellationToken ct)
     {
+        // The account context is read here, on the caller's thread, before the blocking read.
+        var previewContext = CaptureTransferContext();
         return await System.Threading.Tasks.Task.Run(
             () =>
             {
