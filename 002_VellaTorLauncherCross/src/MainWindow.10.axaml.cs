@@ -437,7 +437,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 return;
             // The returned bearer is unused. Only the call's effects or exceptions matter here.
             ReadPreparedParticipantBearer(serverUrl, owner, device, generation, participant);
-            if (outcome.Status != ContactClipboardDeviceGrantOutcomeStatus.PresentationRequired
+            if (outcome.Status != ContactClipboardDeviceGrantStatus.ConfirmationRequired
                 || string.IsNullOrWhiteSpace(outcome.SecurityCode))
                 return;
             // Checked again after the awaits, since the gate or overlay may have become active

@@ -600,5 +600,5 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
     private void ReportEndedContactClipboardOffer(
         string offerId, string text, string state, Func<bool> isCurrent) =>
         ReportContactClipboardActionFailure(
-            offerId, text, retryable: false, isCurrent, $"local:{state}");
+            offerId, text, canAccept: false, isCurrent, $"local:{state}");
 }

@@ -212,7 +212,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             // A key request joins an existing device — there's no new-device
             // invite to consume, so leave the home-screen link card alone.
             if (!wasKeyRequest && DecidedRequestWasMadeWithShownLink(contactClipboardRequest))
-                MarkAddDeviceLinkConsumed(denied: !approve);
+                MarkAddDeviceLinkConsumed(declined: !approve);
             // A security code exists only after a Granted outcome. Deny and NoGrantNeeded never
             // reach this block.
             if (!string.IsNullOrWhiteSpace(recoveredContactDeviceGrantSecurityCode))
@@ -276,7 +276,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 // The other device decided — still a decided request, so its link may
                 // have been the one the card shows.
                 if (DecidedRequestWasMadeWithShownLink(contactClipboardRequest))
-                    MarkAddDeviceLinkConsumed(denied: false);
+                    MarkAddDeviceLinkConsumed(declined: false);
                 _ = RefreshDevicesAsync();
             }
             else if (approve && InviteService.IsLinkGoneApproveRefusal(approveResult.FailureReason))

@@ -21,7 +21,7 @@ public partial class MainWindow
             if (!dialog.Confirmed || _isClosing)
                 return;
 
-            _settingsView.SetContactKeyResetStatus(Loc.T("ResetContactKeys_Working"), isError: true);
+            _settingsView.SetContactKeyResetStatus(Loc.T("ResetContactKeys_Working"), busy: true);
             // Holds the failure text in case the gate never runs the delegate. A false result from
             // the gate also shows this same failure text.
             var message = Loc.T("ResetContactKeys_Failed");
@@ -38,7 +38,7 @@ public partial class MainWindow
                 hasCustodyAndPublicationIntent
                     ? message
                     : Loc.T("ResetContactKeys_Failed"),
-                isError: false);
+                busy: false);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
@@ -48,7 +48,7 @@ public partial class MainWindow
                 "threw",
                 ex);
             if (!_isClosing)
-                _settingsView.SetContactKeyResetStatus(Loc.T("ResetContactKeys_Failed"), isError: false);
+                _settingsView.SetContactKeyResetStatus(Loc.T("ResetContactKeys_Failed"), busy: false);
         }
         finally
         {

@@ -542,7 +542,7 @@ public partial class MainWindow
         SetContactClipboardOfferStatus(
             offerId,
             Loc.T("ContactSecurity_Unavailable"),
-            isAuthoritativeOverride: false,
+            canAccept: false,
             isCurrent);
         _contactClipboardAuthoritativeSafetyStatus.Add(offerId);
         _contactClipboardStorageUnavailableOffers.Add(offerId);

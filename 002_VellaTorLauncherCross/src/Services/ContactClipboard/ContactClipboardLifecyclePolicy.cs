@@ -21,6 +21,10 @@ internal static class ContactClipboardLifecyclePolicy
         return (ulong)nowUnixMs - createdAtUnixMs <= (ulong)TimeSpan.FromDays(RetentionDays).TotalMilliseconds;
     }
 
+    /// <summary>Same rule for a signed creation time; one before the Unix epoch is past retention.</summary>
+    public static bool Retained(long createdAtUnixMs, long nowUnixMs) =>
+        createdAtUnixMs >= 0 && Retained((ulong)createdAtUnixMs, nowUnixMs);
+
     /// <summary>Only incoming clipboard offers show the in-progress activity.</summary>
     public static bool IsInProgressIncoming(bool incoming, bool clipboard) => incoming && clipboard;
 

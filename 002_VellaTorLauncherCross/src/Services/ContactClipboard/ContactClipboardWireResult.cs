@@ -1,0 +1,24 @@
+namespace VellaTor.Launcher.Cross.Services.ContactClipboard;
+
+internal enum ContactClipboardWireResultKind
+{
+    Success,
+    TransientFailure,
+    PermanentFailure,
+}
+
+/// <summary>One contact clipboard wire call: its value on success, else the extracted error.</summary>
+internal sealed record ContactClipboardWireResult<T>(
+    ContactClipboardWireResultKind Kind,
+    T? Value,
+    ContactClipboardWireError? Error)
+{
+    public bool Succeeded => Kind == ContactClipboardWireResultKind.Success;
+
+    public static ContactClipboardWireResult<T> Success(T value) => new(ContactClipboardWireResultKind.Success, value, null);
+
+    /// <summary>A retryable error is a transient failure; any other is permanent.</summary>
+    public static ContactClipboardWireResult<T> Failure(ContactClipboardWireError error) =>
+        new(error.Retryable ? ContactClipboardWireResultKind.TransientFailure : ContactClipboardWireResultKind.PermanentFailure,
+            default, error);
+}
