@@ -10,12 +10,16 @@ public partial class MainWindow
     // Remote file history could not be read, so offer rows must not claim a complete history.
     private bool _remoteFileHistoryUnavailable;
 
-    private ContactListItem? FindClipboardContact(Guid participant) =>
-        participant == Guid.Empty
-            ? null
-            : _contactStore.Current.Contacts.FirstOrDefault(contact =>
-                (Guid.TryParse(contact.ParticipantId, out var id) && id == participant) ||
-                (Guid.TryParse(contact.ContactUserId, out var userId) && userId == participant));
+    // The one roster contact whose participant id is this one (the same match as display names use).
+    private ContactListItem? FindClipboardContact(Guid participant)
+    {
+        var matches = _contactStore.Current.Contacts
+            .Where(contact => TryParseParticipantId(contact.ParticipantId ?? string.Empty, out var candidate)
+                && candidate == participant)
+            .Take(2)
+            .ToArray();
+        return matches.Length == 1 ? matches[0] : null;
+    }
 
     // Only an active contact relationship counts as trusted for clipboard offers.
     private bool IsTrustedContact(Guid participant) =>

@@ -338,7 +338,7 @@ public partial class MainWindow
                             foreach (var offer in offers)
                             {
                                 _contactClipboardOffers[offer.OfferId] = offer;
-                                var currentContactUserId = ResolveContactSenderUserId(offer.ParsedSenderId);
+                                var currentContactUserId = ResolveContactUserId(offer.ParsedSenderId);
                                 ApplyContactClipboardSecuritySnapshot(
                                     offer.OfferId,
                                     await coordinator.GetSecuritySnapshotAsync(
@@ -375,7 +375,7 @@ public partial class MainWindow
                             break;
                         LoadAllContactOffers();
                         await Dispatcher.UIThread.InvokeAsync(() =>
-                            _ = RefreshTransferHistoryAfterLocalActionAsync());
+                            _ = RefreshTransfersAsync());
                     }
                     else
                     {
@@ -402,7 +402,7 @@ public partial class MainWindow
                     // either branch.
                     if (pull.Mutated)
                         await Dispatcher.UIThread.InvokeAsync(() =>
-                            _ = RefreshTransferHistoryAfterLocalActionAsync());
+                            _ = RefreshTransfersAsync());
                 }
                 // A 15-second cadence. Cancelling during the delay throws and is caught below as a
                 // quiet exit.
@@ -423,7 +423,7 @@ public partial class MainWindow
                     participantGeneration,
                     accountGeneration))
                 return;
-            RunOnUi(ShowSessionExpired);
+            OnSessionExpired();
         }
         catch (Exception ex)
         {
