@@ -61,7 +61,7 @@ public sealed record FolderRestingStateCacheEntry(string FolderId, string State)
 public sealed record AccountFolderBinding(string OwnerUserId, string? AccountEmail, FolderEntry Folder);
 
 /// <summary>A folder the user stopped syncing here, remembered for its account and relay.</summary>
-public sealed record StoppedFolderBinding(string OwnerUserId, string ServerUrl, FolderEntry Folder);
+public sealed record StoppedFolderBinding(string UserId, string ServerUrl, FolderEntry Folder);
 
 /// <summary>The remote desktop choices made for one peer device: port, service and viewer.</summary>
 public sealed record RemoteDesktopPreferenceCacheEntry(string DeviceId, int Port, string Service, string Viewer);

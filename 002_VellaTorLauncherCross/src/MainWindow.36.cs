@@ -302,7 +302,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             return 0;
         }
 
-        var invites = new InviteService(serverUrl, deviceId: string.Empty, AppendLog);
+        var invites = new InviteService(serverUrl, string.Empty, AppendLog);
 
         var applied = 0;
         foreach (var (contactUserId, role) in request.RoleChanges)

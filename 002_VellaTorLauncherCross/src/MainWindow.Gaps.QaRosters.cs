@@ -1,3 +1,4 @@
+using VellaTor.Core.Devices;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Services;
 

@@ -41,7 +41,7 @@ public partial class MainWindow
         {
             // The cache is bypassed so reconciliation always works from a fresh roster.
             var result = await new InviteService(apiServerUrl, string.Empty, AppendLog)
-                .GetMyDevicesAsync(accessToken, cancellationToken, bypassCache: true);
+                .GetMyDevicesAsync(accessToken, cancellationToken, forceRefresh: true);
             // Every check after the await must pass before any state is touched. A cancelled,
             // superseded or non-owning response returns null and leaves the UI as it was.
             if (cancellationToken.IsCancellationRequested

@@ -433,7 +433,7 @@ namespace VellaTor.Launcher.Cross
             _scopeRequiresSource = false;
         }
 
-        private void SetFolderScopeStatus(string text, bool visible = true, bool isError = false)
+        private void SetFolderScopeStatus(string text, bool visible = true, bool isError = false, bool isBusy = false)
         {
             // Any status write drops the add-mode hint flag, because the text no longer is that
             // hint.
@@ -455,6 +455,7 @@ namespace VellaTor.Launcher.Cross
                 FolderScopeStatusText.ClearValue(TextBlock.ForegroundProperty);
             }
             FolderScopeStatusText.Classes.Set("muted", !isError);
+            FolderScopeStatusText.Classes.Set("busy", isBusy);
         }
 
         // -----------------------------------------------------------------------

@@ -115,12 +115,12 @@ public partial class MainWindow
         {
             // On the UI thread the check runs inline. Queuing it and then blocking this same
             // thread on Wait would keep it from running, so every answer would time out to null.
-            return IsFolderInUi();
+            return IsFolderInUi(path);
         }
 
         try
         {
-            var task = Dispatcher.UIThread.InvokeAsync(IsFolderInUi).GetTask();
+            var task = Dispatcher.UIThread.InvokeAsync(() => IsFolderInUi(path)).GetTask();
             // Wait returns false after two seconds, which yields null; the queued check may still
             // run later, but its answer is dropped. A fault inside the check comes out of Wait as
             // an exception and lands in the catch below.

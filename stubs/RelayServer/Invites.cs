@@ -92,8 +92,9 @@ public static class Invites
                 if (Open(s, id, secret, out var invite) is { } refused) return refused;
                 var folder = s.Folders[invite.FolderId];
                 var inviter = s.EnsureUser(invite.CreatedByUserId);
-                return Results.Ok(new { inviteId = id, folderId = folder.Id, folderName = folder.Name, role = invite.Role, expiresAtUtc = invite.ExpiresAtUtc,
-                    invitedBy = inviter.Name.Length > 0 ? inviter.Name : inviter.Email, e2eEnabled = folder.E2eEnabled });
+                return Results.Ok(new { status = "ok", inviteId = id, folderId = folder.Id, folderName = folder.Name, role = invite.Role, expiresAtUtc = invite.ExpiresAtUtc,
+                    invitedBy = inviter.Name.Length > 0 ? inviter.Name : inviter.Email, e2eEnabled = folder.E2eEnabled,
+                    scope = invite.Scope, createdByDeviceName = invite.CreatedByDeviceName });
             }
         });
 

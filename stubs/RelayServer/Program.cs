@@ -74,6 +74,7 @@ namespace RelayServer
             app.MapClipboard(state);
             app.MapKeys(state);
             app.MapInvites(state);
+            app.MapInviteManagement(state);
             app.MapContacts(state);
             app.MapTransfers(state);
             return app;

@@ -81,6 +81,11 @@ public sealed class FolderSubscriptionClient(string serverUrl)
         return (await SendAsync(HttpMethod.Put, path, new { enabled }, accessToken, timeout, cancellationToken)).Outcome;
     }
 
+    /// <summary>Sends one scope drawer change: the device's sync switch for the folder.</summary>
+    public Task<SubscriptionOutcome> ApplyAsync(string accessToken, string folderId, FolderScopeChange change, TimeSpan timeout,
+        CancellationToken cancellationToken = default) =>
+        SetDeviceEnabledAsync(accessToken, folderId, change.DeviceId, change.Enabled, timeout, cancellationToken);
+
     /// <summary>"all" (every device of the account syncs it) or "selected" (only the enabled ones).</summary>
     public async Task<SubscriptionOutcome> SetScopeAsync(
         string accessToken, string folderId, string scope, TimeSpan? timeout = null, CancellationToken cancellationToken = default)

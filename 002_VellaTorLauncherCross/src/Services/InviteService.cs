@@ -25,21 +25,27 @@ public sealed class InviteService
     private readonly string _apiBase;
     private readonly string _defaultToken;
     private readonly Action<string> _log;
+    private readonly string? _deviceId;
 
     /// <param name="serverUrl">The relay the calls go to.</param>
     /// <param name="defaultToken">The bearer used when a call is given none (empty: calls must pass one).</param>
     /// <param name="log">User log lines about refusals.</param>
-    public InviteService(string serverUrl, string defaultToken, Action<string> log)
+    /// <param name="deviceId">Sent as X-Device-Id when given.</param>
+    public InviteService(string serverUrl, string defaultToken, Action<string> log, string? deviceId = null)
     {
         _apiBase = RelayEndpointResolver.ResolveApiBaseUrl(serverUrl);
         _defaultToken = defaultToken;
         _log = log;
+        _deviceId = deviceId;
     }
+
+    /// <summary>The relay API base the calls go to.</summary>
+    public string ServerUrl => _apiBase;
 
     /// <summary>Creates an invite link for a folder (scope "folder", or "account" for linking a device).</summary>
     public Task<InviteResult<CreateInviteResponse>> CreateInviteAsync(
-        string folderId, string deviceId, string deviceName, int expiresInMinutes, string? email, string? scope,
-        string accessToken, string? role = null, CancellationToken cancellationToken = default)
+        string folderId, string deviceId, string deviceName, int expiresInMinutes, string? email = null, string? scope = null,
+        string accessToken = "", string? role = null, CancellationToken cancellationToken = default)
         => SendAsync<CreateInviteResponse>(HttpMethod.Post, "/api/invites/create-v3",
             new CreateInviteRequest(folderId, deviceId, deviceName, expiresInMinutes, email, Scope: scope, Role: role),
             accessToken, cancellationToken);
@@ -68,8 +74,135 @@ public sealed class InviteService
         string deviceId, string reason, string accessToken, CancellationToken cancellationToken = default)
         => SendAsync<JsonElement>(HttpMethod.Post, "/v1/devices/revoke", new { deviceId, reason }, accessToken, cancellationToken);
 
+    /// <summary>
+    /// Reads an invite link before it is spent. A link already used answers status "already_used"
+    /// (with the relay's reason code) rather than a failure, so a timed-out consume can be replayed.
+    /// </summary>
+    public async Task<InviteResult<ResolveInviteResponse>> ResolveInviteAsync(
+        string inviteId, string inviteSecret, CancellationToken cancellationToken = default, string? deviceId = null)
+    {
+        var path = "/api/invites/" + Uri.EscapeDataString(inviteId) + "?secret=" + Uri.EscapeDataString(inviteSecret ?? string.Empty)
+            + (string.IsNullOrWhiteSpace(deviceId) ? string.Empty : "&deviceId=" + Uri.EscapeDataString(deviceId));
+        var result = await SendAsync<ResolveInviteResponse>(HttpMethod.Get, path, null, null, cancellationToken);
+        return !result.IsSuccess && result.FailureReason == InviteFailureReason.InviteConsumed
+            ? InviteResult<ResolveInviteResponse>.Ok(new ResolveInviteResponse("already_used", inviteId, ReasonCode: result.ReasonCode))
+            : result;
+    }
+
+    /// <summary>
+    /// Spends the invite: this device joins the folder (or the inviter's account). A joining
+    /// account's bearer is sent when known; without it the relay makes a new account.
+    /// </summary>
+    public Task<InviteResult<ConsumeInviteResponse>> ConsumeInviteAsync(
+        string inviteId, string inviteSecret, string deviceName, string deviceId, string? e2ePublicKey,
+        string? joiningUserId, string? accessToken, CancellationToken cancellationToken = default)
+        => SendAsync<ConsumeInviteResponse>(HttpMethod.Post, "/api/invites/" + Uri.EscapeDataString(inviteId) + "/consume",
+            new { secret = inviteSecret, deviceId, deviceName, platform = ClientPlatformName(), e2ePublicKey, userId = joiningUserId },
+            string.IsNullOrWhiteSpace(accessToken) ? null : accessToken, cancellationToken);
+
+    /// <summary>Attaches the sealed folder key to an invite created before the key was wrapped.</summary>
+    public Task<InviteResult<JsonElement>> SetInviteEnvelopeAsync(
+        string inviteId, string ciphertext, string nonce, string accessToken, CancellationToken cancellationToken = default)
+        => SendAsync<JsonElement>(HttpMethod.Post, "/api/invites/" + Uri.EscapeDataString(inviteId) + "/envelope",
+            new SetInviteEnvelopeRequest(ciphertext, nonce), accessToken, cancellationToken);
+
+    /// <summary>Withdraws an invite that was not used yet.</summary>
+    public Task<InviteResult<JsonElement>> RevokeInviteAsync(
+        string inviteId, string reason, string accessToken, CancellationToken cancellationToken = default)
+        => SendAsync<JsonElement>(HttpMethod.Post, "/api/invites/" + Uri.EscapeDataString(inviteId) + "/revoke",
+            new RevokeInviteRequest(reason), accessToken, cancellationToken);
+
+    /// <summary>The folder's invites still open.</summary>
+    public Task<InviteResult<PendingInvitesResponse>> ListPendingInvitesAsync(
+        string folderId, string accessToken, CancellationToken cancellationToken = default)
+        => SendAsync<PendingInvitesResponse>(HttpMethod.Get, "/folders/" + Uri.EscapeDataString(folderId) + "/invites",
+            null, accessToken, cancellationToken);
+
+    /// <summary>The devices syncing the folder; <paramref name="forceRefresh"/> asks past any cache.</summary>
+    public Task<InviteResult<FolderDevicesResponse>> GetFolderDevicesAsync(
+        string folderId, string accessToken, CancellationToken cancellationToken = default, bool forResync = false, bool forceRefresh = false)
+        => SendAsync<FolderDevicesResponse>(HttpMethod.Get,
+            "/folders/" + Uri.EscapeDataString(folderId) + "/devices" + (forResync ? "?purpose=resync" : string.Empty),
+            null, accessToken, cancellationToken, noCache: forceRefresh);
+
+    /// <summary>This account's devices; <paramref name="forceRefresh"/> asks past any cache.</summary>
+    public Task<InviteResult<AccountDevicesResponse>> GetMyDevicesAsync(
+        string accessToken, CancellationToken cancellationToken = default, bool forceRefresh = false)
+        => SendAsync<AccountDevicesResponse>(HttpMethod.Get, "/me/devices", null, accessToken, cancellationToken, noCache: forceRefresh);
+
+    /// <summary>Changes a member's role in a folder the caller owns.</summary>
+    public Task<InviteResult<JsonElement>> UpdateFolderMemberRoleAsync(
+        string folderId, string userId, string role, string accessToken, CancellationToken cancellationToken = default)
+        => SendAsync<JsonElement>(HttpMethod.Put,
+            "/folders/" + Uri.EscapeDataString(folderId) + "/members/" + Uri.EscapeDataString(userId) + "/role",
+            new { role }, accessToken, cancellationToken);
+
+    /// <summary>
+    /// Turns clipboard sharing on or off for one of the account's devices; the answer is the
+    /// relay's time of the change (ms). With <paramref name="requireE2eReady"/>, switching on is
+    /// refused while the device has no published encryption key.
+    /// </summary>
+    public async Task<InviteResult<long>> SetDeviceClipboardAsync(
+        string deviceId, bool enabled, string accessToken, CancellationToken cancellationToken, bool requireE2eReady)
+    {
+        var result = await SendAsync<JsonElement>(HttpMethod.Put, "/devices/" + Uri.EscapeDataString(deviceId) + "/clipboard",
+            new { enabled, requireE2eReady }, accessToken, cancellationToken);
+        if (!result.IsSuccess)
+            return result.ReasonCode is { } code
+                ? InviteResult<long>.Fail(result.FailureReason, result.ErrorMessage ?? code, code)
+                : InviteResult<long>.Fail(result.FailureReason, result.ErrorMessage);
+        return InviteResult<long>.Ok(result.Value.ValueKind == JsonValueKind.Object
+            && result.Value.TryGetProperty("updatedAtMs", out var stamp) && stamp.TryGetInt64(out var ms) ? ms : 0);
+    }
+
+    /// <summary>
+    /// Reads an invite link: a vellator:// or pelverel:// link, or a web link, carrying the invite id
+    /// and secret in its query (<c>id</c>, <c>secret</c>) and an optional wrap secret as <c>k=</c>.
+    /// </summary>
+    public static bool TryParseInviteLink(string? input, out ParsedInviteLink? parsed)
+    {
+        parsed = null;
+        var text = (input ?? string.Empty).Trim();
+        if (!Uri.TryCreate(text, UriKind.Absolute, out var uri)) return false;
+        if (uri.Scheme is not ("vellator" or "pelverel" or "https" or "http")) return false;
+        var fields = ParseFields(uri.Query.TrimStart('?'));
+        foreach (var (key, value) in ParseFields(uri.Fragment.TrimStart('#'))) fields.TryAdd(key, value);
+        if (!fields.TryGetValue("id", out var id) || !fields.TryGetValue("secret", out var secret)
+            || string.IsNullOrWhiteSpace(id) || string.IsNullOrWhiteSpace(secret))
+            return false;
+        parsed = new ParsedInviteLink(id, secret, fields.TryGetValue("k", out var wrap) && wrap.Length > 0 ? wrap : null);
+        return true;
+    }
+
+    /// <summary>An "already used" answer that means the join request was declined, not spent.</summary>
+    public static bool IsDeclinedResolve(ResolveInviteResponse resolved) =>
+        resolved.ReasonCode is "declined" or "request_declined" or "join_request_denied";
+
+    /// <summary>The membership the consume created still waits for this account to accept it.</summary>
+    public static bool NeedsImmediateMembershipAccept(string? membershipStatus) =>
+        string.Equals(membershipStatus, "pending", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>The relay lists this device among the folder's live devices.</summary>
+    public static bool JoinLandedServerSide(InviteResult<FolderDevicesResponse> folderDevices, string deviceId) =>
+        folderDevices.IsSuccess && folderDevices.Value?.Devices.Any(device =>
+            !device.IsRevoked && string.Equals(device.DeviceId, deviceId, StringComparison.OrdinalIgnoreCase)) == true;
+
+    private static Dictionary<string, string> ParseFields(string text)
+    {
+        var fields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var pair in text.Split('&', StringSplitOptions.RemoveEmptyEntries))
+        {
+            var parts = pair.Split('=', 2);
+            fields.TryAdd(Uri.UnescapeDataString(parts[0]), parts.Length > 1 ? Uri.UnescapeDataString(parts[1]) : string.Empty);
+        }
+        return fields;
+    }
+
+    private static string ClientPlatformName() =>
+        OperatingSystem.IsWindows() ? "windows" : OperatingSystem.IsMacOS() ? "macos" : OperatingSystem.IsLinux() ? "linux" : "unknown";
+
     private async Task<InviteResult<T>> SendAsync<T>(
-        HttpMethod method, string path, object? payload, string? accessToken, CancellationToken ct)
+        HttpMethod method, string path, object? payload, string? accessToken, CancellationToken ct, bool noCache = false)
     {
         if (!Uri.TryCreate(_apiBase + path, UriKind.Absolute, out var uri))
             return InviteResult<T>.Fail(InviteFailureReason.TransportUnavailable, "The relay address is not valid.");
@@ -78,6 +211,8 @@ public sealed class InviteService
         http.Timeout = RequestTimeout;
         using var request = new HttpRequestMessage(method, uri);
         if (!string.IsNullOrWhiteSpace(bearer)) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
+        if (!string.IsNullOrWhiteSpace(_deviceId)) request.Headers.TryAddWithoutValidation("X-Device-Id", _deviceId);
+        if (noCache) request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
         if (payload is not null) request.Content = JsonContent.Create(payload, options: Web);
         try
         {
@@ -133,6 +268,7 @@ public sealed class InviteService
         "device_owned_by_other_account" => InviteFailureReason.DeviceOwnedByOtherAccount,
         "too_many_active_invites" => InviteFailureReason.TooManyActiveInvites,
         "owner_out_of_seats" => InviteFailureReason.OwnerOutOfSeats,
+        "clipboard_e2e_device_not_ready" => InviteFailureReason.ClipboardE2eDeviceNotReady,
         _ => status switch
         {
             HttpStatusCode.Unauthorized => InviteFailureReason.AuthRejected,
