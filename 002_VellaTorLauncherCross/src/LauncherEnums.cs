@@ -272,6 +272,8 @@ public enum DuplicateJoinChoice
 public enum InitialSyncOutlook
 {
     ActivelySyncing,
+    WaitingForPeer,
+    Stalled,
 }
 
 /// <summary>Which start-at-login mechanism applies.</summary>

@@ -103,7 +103,7 @@ namespace VellaTor.Launcher.Cross
             _clipboardSelfServerStampMs = serverStamp;
             // A nonzero server stamp means the server holds a baseline for this device again.
             if (serverStamp != 0) _clipboardBaselineForgotten = false;
-            SaveSettingsWithFolderRefresh();
+            SaveSettingsWithFolderRefresh(refreshFolderViewModels: false);
         }
 
         private async Task PushDeviceClipboardFlagAsync(string deviceId, bool enabled, bool isSelf = false)
@@ -458,7 +458,7 @@ namespace VellaTor.Launcher.Cross
                 return;
             }
 
-            SaveSettingsWithFolderRefresh();
+            SaveSettingsWithFolderRefresh(refreshFolderViewModels: false);
         }
 
         private void UpdateClipboardDevicesVisibility()

@@ -259,7 +259,7 @@ public partial class MainWindow
     private System.Threading.Tasks.Task<bool>? _deviceIdentityReadyTask;
     private VellaTor.Launcher.Cross.MainWindow.DiscoveredStartRequest? _discoveredFolderStartPending;
     private System.Threading.Tasks.Task? _discoveredFolderStartTask;
-    private (long signInGeneration, string priorProfileName, string) _displayNameChangeNotice;
+    private (long Generation, string NameBefore, string EmailLocalPart)? _displayNameChangeNotice;
     private string? _encryptionRecoveryCode;
     private VellaTor.Launcher.Cross.Services.TransferOperationContext? _encryptionRecoveryOwner;
     private bool _errorReportingEnabled;
