@@ -678,6 +678,7 @@ namespace VellaTor.Launcher.Cross
                         AppendUserLog("Sign-in expired while confirming account deletion.");
                         ShowAccountDeleteVerificationBlocked();
                         return;
+                    case PostAccountDeleteOutcome.Deleted:
                     case PostAccountDeleteOutcome.Unverified:
                     // Only Unverified and AccountNotFound leave the switch and reach the local
                     // cleanup after it. Every other outcome returns with the account still signed

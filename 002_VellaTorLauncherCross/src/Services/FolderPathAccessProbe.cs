@@ -31,6 +31,12 @@ public sealed record FolderPathProbeOutcome<T>(FolderPathProbeState State, T? Va
 {
     /// <summary>Stalled and denied paths are the ones a caller must not wait on again right away.</summary>
     public bool IsStalledOrDenied => State is FolderPathProbeState.TimedOut or FolderPathProbeState.Denied;
+
+    /// <summary>What the caller takes when the probe did not answer (see the timeoutResult overload).</summary>
+    public T? TimeoutResult { get; init; }
+
+    /// <summary>The probed value, or the caller's stand-in when the probe did not succeed.</summary>
+    public T? Result => State == FolderPathProbeState.Succeeded ? Value : TimeoutResult;
 }
 
 /// <summary>
@@ -91,6 +97,17 @@ public sealed class FolderPathAccessProbe
         bool retainRepresentativeOnTimeout = false)
         => RunAsync(path, probe, timeout, requirePathRoot, operation, allowOneShotRepresentative,
             retainRepresentativeOnTimeout, CancellationToken.None).GetAwaiter().GetResult();
+
+    /// <summary>A probe whose outcome reads <paramref name="timeoutResult"/> as its Result when it does not answer.</summary>
+    public async Task<FolderPathProbeOutcome<T>> RunAsync<T>(
+        string path,
+        Func<string, T> probe,
+        TimeSpan timeout,
+        T timeoutResult,
+        string reason,
+        CancellationToken cancellationToken = default)
+        => await RunAsync(path, probe, timeout, operation: reason, cancellationToken: cancellationToken).ConfigureAwait(false)
+            with { TimeoutResult = timeoutResult };
 
     public async Task<FolderPathProbeOutcome<T>> RunAsync<T>(
         string path,
