@@ -59,6 +59,14 @@ public sealed class ServerFolderService {
     public Task<RemoteBrowseResult> BrowseListAsync(string accessToken, string targetDeviceId, string virtualPath, CancellationToken ct = default) =>
         RunBrowseAsync(accessToken, targetDeviceId, virtualPath ?? string.Empty, "list", ct);
 
+    /// <summary>Lists a remote folder (the add-server-folder dialog's browse).</summary>
+    public Task<RemoteBrowseResult> BrowseAsync(string accessToken, string targetDeviceId, string virtualPath, CancellationToken ct = default) =>
+        BrowseListAsync(accessToken, targetDeviceId, virtualPath, ct);
+
+    /// <summary>A browse of the named kind ("list" when none is named).</summary>
+    public Task<RemoteBrowseResult> BrowseAsync(string accessToken, string targetDeviceId, string virtualPath, string? uiProtocol, CancellationToken ct = default) =>
+        RunBrowseAsync(accessToken, targetDeviceId, virtualPath ?? string.Empty, string.IsNullOrWhiteSpace(uiProtocol) ? "list" : uiProtocol, ct);
+
     /// <summary>Create a subfolder on a server agent under the given parent folder.</summary>
     public Task<RemoteBrowseResult> BrowseMkdirAsync(string accessToken, string targetDeviceId,
         string parentVirtualPath, string name, CancellationToken ct = default) {
