@@ -20,7 +20,7 @@ public partial class MainWindow : Window, VellaTor.Launcher.Cross.ViewModels.IFo
     // The contact clipboard payload reader is blocking. The payload query and bundle decode
     // run off the caller's thread so they cannot delay UI work.
     private async System.Threading.Tasks.Task<VellaTor.Launcher.Cross.Services.ClipboardHistoryPreview> ReadAndPreviewContactPayloadAsync(
-        ClipboardHistorySource.AcceptedContact source,
+        VellaTor.Launcher.Cross.Services.ClipboardHistorySource.AcceptedContact source,
         System.Threading.CancellationToken ct)
     {
         return await System.Threading.Tasks.Task.Run(

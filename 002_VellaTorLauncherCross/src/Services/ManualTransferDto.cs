@@ -24,4 +24,6 @@ public sealed class ManualTransferDto
     public bool? ReceiverKeyStoreBlocked { get; init; }
     public string? BatchId { get; init; }
     public int? BatchIndex { get; init; }
+    /// <summary>The relay's end-to-end refusal code for a row it could not hand over, if any.</summary>
+    public string? E2eRefusal { get; init; }
 }
