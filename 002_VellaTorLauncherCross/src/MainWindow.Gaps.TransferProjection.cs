@@ -21,4 +21,38 @@ public partial class MainWindow
             .Where(row => !row.IsPendingReceive || !received.Contains(row.Id))
             .DistinctBy(row => row.Id, StringComparer.Ordinal);
     }
+
+    private readonly LastKnownRowsCache _lastKnownRows = new();
+
+    /// <summary>
+    /// Last-known sent rows built from the local sent history. Rebuilt when the owner, the store
+    /// version or location, or the display names change, and at most every two seconds otherwise
+    /// so relative times stay fresh.
+    /// </summary>
+    private sealed class LastKnownRowsCache
+    {
+        private static readonly long MaxAgeMs = 2000;
+        private (TransferOperationContext Context, long Version, string Stamp, object Names)? _key;
+        private long _builtAtTick;
+        private IReadOnlyList<TransferViewModel> _rows = [];
+
+        public IReadOnlyList<TransferViewModel> GetOrBuild(
+            TransferOperationContext context, long version, string stamp, object displayNames, long nowTick,
+            Func<IReadOnlyList<TransferViewModel>> build)
+        {
+            if (_key is { } key
+                && key.Context.Matches(context)
+                && key.Version == version
+                && string.Equals(key.Stamp, stamp, StringComparison.Ordinal)
+                && ReferenceEquals(key.Names, displayNames)
+                && nowTick - _builtAtTick < MaxAgeMs)
+            {
+                return _rows;
+            }
+            _rows = build();
+            _key = (context, version, stamp, displayNames);
+            _builtAtTick = nowTick;
+            return _rows;
+        }
+    }
 }

@@ -270,7 +270,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         Func<string, string?> resolveSentLocalPath)
         => SentHistoryLocalStore.ForOwner(context)
             .Select(transfer => BuildManualTransferRow(
-                transfer, networkConfirmed: false, context.DeviceId,
+                transfer, isIncoming: false, context.DeviceId,
                 lookupNickname, resolveSentLocalPath).Row);
 
     /// <summary>
