@@ -7,6 +7,7 @@ using Avalonia.Media;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Controls;
+using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;
 using Avalonia.Threading;
