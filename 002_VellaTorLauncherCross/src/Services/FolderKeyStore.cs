@@ -50,6 +50,47 @@ internal sealed class FolderKeyStore : IDeviceKeyPairStore
         }
     }
 
+    /// <summary>True when this device's key pair is stored and readable; never creates one.</summary>
+    public bool HasDeviceKeyPair()
+        => ReadText(Path.Combine(_root, "device-e2e-keypair.dat")).State == SecureStoreState.Found;
+
+    /// <summary>The folder's key, minted and stored on first use; an unreadable store throws.</summary>
+    public FolderKey GetOrCreateFolderKey(string folderId)
+    {
+        lock (_gate)
+        {
+            var existing = ReadFolderKey(folderId);
+            if (existing.State == SecureStoreState.Found) return existing.Value!;
+            if (existing.IsFailure) throw new SecureStoreException(existing.State);
+            var key = FolderKey.FromBytes(RandomNumberGenerator.GetBytes(FolderKey.SizeBytes));
+            StoreFolderKey(folderId, key);
+            return key;
+        }
+    }
+
+    /// <summary>
+    /// Removes every account key slot and the keys of <paramref name="folderIds"/>; true only when
+    /// none of them is left afterwards.
+    /// </summary>
+    public bool ClearAllAccountContentKeys(IReadOnlyCollection<string> folderIds)
+    {
+        lock (_gate)
+        {
+            try
+            {
+                var paths = (Directory.Exists(_root)
+                        ? Directory.EnumerateFiles(_root, "secret-account-key_*.dat")
+                        : [])
+                    .Concat(folderIds.Select(FolderRunnerService.GetFolderKeyHandoffPath))
+                    .ToArray();
+                foreach (var path in paths) File.Delete(path);
+                return paths.All(path => !File.Exists(path))
+                    && (!Directory.Exists(_root) || !Directory.EnumerateFiles(_root, "secret-account-key_*.dat").Any());
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
+        }
+    }
+
     public SecureStoreRead<FolderKey> ReadFolderKey(string folderId)
     {
         var read = ReadText(FolderRunnerService.GetFolderKeyHandoffPath(folderId));
