@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Styling;
 
 namespace VellaTor.Launcher.Cross.Controls;
@@ -8,7 +10,7 @@ namespace VellaTor.Launcher.Cross.Controls;
 // The page is built in code (PopulateLayout); its named controls are read back from its scope.
 public partial class DevicesView
 {
-    private void InitializeComponent() => PopulateLayout(NoServices.Instance);
+    private void InitializeComponent() => PopulateLayout(new LayoutServices(this));
 
     private static Styles CreateBaseStyles(IServiceProvider services) => ViewBaseStyles.CreateBase();
     private static Styles CreateOverrideStyles(IServiceProvider services) => ViewBaseStyles.CreateOverrides();
@@ -30,9 +32,12 @@ public partial class DevicesView
     private ProgressBar EncryptionKeysProgress => this.Get<ProgressBar>(nameof(EncryptionKeysProgress));
     private TextBlock EncryptionKeysStatusText => this.Get<TextBlock>(nameof(EncryptionKeysStatusText));
 
-    private sealed class NoServices : IServiceProvider
+    /// <summary>What the layout's markup extensions ask for: {StaticResource} looks in this view, then in the app.</summary>
+    private sealed class LayoutServices(DevicesView view) : IServiceProvider, IAvaloniaXamlIlParentStackProvider
     {
-        public static readonly NoServices Instance = new();
-        public object? GetService(Type serviceType) => null;
+        public IEnumerable<object> Parents =>
+            Avalonia.Application.Current is { } app ? [view, app] : [view];
+
+        public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
     }
 }

@@ -5,9 +5,9 @@ using Avalonia.Headless;
 
 namespace VellaTor.Tests.Launcher.Views;
 
-/// <summary>The Avalonia app the headless view tests run in.</summary>
-public sealed class HeadlessTestApp : Application
+/// <summary>The launcher's own App (theme and resources of App.axaml) on the headless platform.</summary>
+public static class HeadlessTestApp
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<HeadlessTestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<VellaTor.Launcher.Cross.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
