@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using VellaTor.Core.Transfers;
 
 namespace VellaTor.Launcher.Cross.State;
 
@@ -77,6 +78,19 @@ internal sealed record BatchSendOperationSnapshot(
 
     /// <summary>Phases after which the batch is never executed again (Paused and OutcomeUnknown can resume).</summary>
     public bool IsTerminal => Phase is "Delivered" or "Declined" or "Expired" or "Revoked" or "Recalled" or "Cancelled" or "FailedTerminal";
+
+    /// <summary>The send this row performs: its files in item order to the device or contact, with <paramref name="note"/>.</summary>
+    public SendOperation TypedOperation(string? note)
+    {
+        var files = Items.OrderBy(item => item.Index)
+            .Select(item => new SendFileIdentity(item.SourcePath, item.LogicalFileName, item.LogicalLength, item.LogicalHash))
+            .ToArray();
+        return RouteKind == "own-device"
+            ? new SendOperation.FilesToOwnDevice(files,
+                new SendDestination.OwnDevice(Destination.Id, Destination.DisplayName), note)
+            : new SendOperation.FilesToContact(files,
+                new SendDestination.Contact(Destination.Id, Destination.DisplayName), note);
+    }
 
     /// <summary>Rejects a row that no run could have written; a journal failing this is never trusted.</summary>
     public void Validate()
