@@ -161,7 +161,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 
     private readonly HashSet<string> _contactClipboardOfferActions = new(StringComparer.Ordinal);
 
-    private Dictionary<string, TransferViewModel> _contactClipboardOfferRows = new(StringComparer.Ordinal);
+    private Dictionary<string, ContactOfferViewModel> _contactClipboardOfferRows = new(StringComparer.Ordinal);
 
     private readonly ConcurrentDictionary<string, CancellationTokenSource> _contactClipboardSendTasks = new(StringComparer.Ordinal);
 

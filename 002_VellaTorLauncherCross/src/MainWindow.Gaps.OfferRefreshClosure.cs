@@ -8,7 +8,7 @@ public partial class MainWindow
 {
     // What one incoming contact-clipboard refresh captured: the window, its source context and
     // the predicates ys.ken uses on the per-offer maps.
-    private sealed class yr
+    private sealed class ContactOfferRefreshScope
     {
         internal MainWindow kda = null!;
         internal TransferOperationContext sourceContext = null!;
@@ -39,7 +39,7 @@ public partial class MainWindow
 
     private sealed partial class ys
     {
-        internal yr kee = null!;
+        internal ContactOfferRefreshScope kee = null!;
         internal (Dictionary<string, ContactClipboardLifecycleProjection> Item1,
             ContactClipboardHistoryRecord[] Item2,
             HashSet<Guid> Item3,
