@@ -54,6 +54,30 @@ public partial class MainWindow
     private readonly ContactSenderHydration _contactSenderHydration = new();
     private readonly ContactClipboardQaScenarios _contactClipboardQaScenarios = new(ReadInitialQaClipboardClockOffset());
 
+
+    // The history sources last loaded for each participant; history filters offer only these.
+    private readonly Dictionary<Guid, IReadOnlyList<Services.ClipboardHistorySource>> _contactClipboardHistoryFilterSourcesByParticipant = new();
+
+    /// <summary>
+    /// History rows for the stored records that are inside the retention window and still have a
+    /// loaded source, keyed by their row id.
+    /// </summary>
+    private IEnumerable<KeyValuePair<string, TransferViewModel>> BuildContactClipboardHistoryRows(
+        TimeSpan retention,
+        IReadOnlyList<ContactClipboardHistoryRecord> records,
+        IReadOnlyList<Services.ClipboardHistorySource> sources)
+    {
+        var loaded = sources.Select(source => source.ActionKey).ToHashSet(StringComparer.Ordinal);
+        var oldest = ContactClipboardNowUnixMs() - (long)retention.TotalMilliseconds;
+        return records
+            .Where(record => record.CreatedAtUnixMs >= (ulong)Math.Max(oldest, 0)
+                && loaded.Contains(new Services.ClipboardHistorySource.AcceptedContact(record).ActionKey))
+            .Select(record => new KeyValuePair<string, TransferViewModel>(
+                ContactClipboardRowId.ForOffer(record.OfferId.ToString("D")),
+                BuildContactClipboardHistoryRow(record, null, null, new Dictionary<Guid, string>())))
+            .ToArray();
+    }
+
     /// <summary>
     /// Throttles contact-projection polls for senders without a label: each unknown sender asks
     /// once per cooldown, longer when the contact snapshot is fresh (it already lacked them).

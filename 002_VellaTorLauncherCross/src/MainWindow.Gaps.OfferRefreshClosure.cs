@@ -32,7 +32,7 @@ public partial class MainWindow
 
         // Rows not rebuilt from the stored records: local/own history and offers still applying.
         internal bool kdq(KeyValuePair<string, TransferViewModel> row) =>
-            row.Value.HistorySource is not ClipboardHistorySource.AcceptedContact ||
+            row.Value.HistorySource is not Services.ClipboardHistorySource.AcceptedContact ||
             (ContactClipboardRowId.TryParseOfferId(row.Key, out var offerId) &&
              kda._contactClipboardApplyingOffers.Contains(offerId));
     }

@@ -124,6 +124,10 @@ internal sealed record ContactClipboardHistoryLoad(
     public string? Failure { get; init; }
 
     public IReadOnlyList<ContactClipboardHistoryRecord> Records => Items;
+
+    /// <summary>The accepted-contact history source of each record, in the same order.</summary>
+    public IReadOnlyList<ClipboardHistorySource> Sources =>
+        Items.Select(record => (ClipboardHistorySource)new ClipboardHistorySource.AcceptedContact(record)).ToArray();
 }
 
 /// <summary>
