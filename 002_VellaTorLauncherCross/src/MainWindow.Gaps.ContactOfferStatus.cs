@@ -56,4 +56,28 @@ public partial class MainWindow
                  or ContactClipboardSecurityState.RekeyRequired)
             _contactClipboardSecurityHold.Add(offerId);
     }
+
+    /// <summary>
+    /// Shows a newly received offer as a card: its lifecycle, accept flags and phase text are
+    /// recorded, accepting also needs the coordinator's consent, and the offer raises attention.
+    /// </summary>
+    private void AddReceivedContactClipboardOffer(
+        Services.TransferOperationContext context,
+        ContactClipboardCoordinator coordinator,
+        ContactClipboardOfferDto offer,
+        ContactClipboardLifecycleProjection visible,
+        string senderLabel,
+        Func<bool> isCurrent)
+    {
+        if (!isCurrent() || !IsCurrentTransferContext(context)) return;
+        _contactClipboardOffers[offer.OfferId] = offer;
+        _contactClipboardLifecycles[offer.OfferId] = visible;
+        _contactClipboardOfferCanAccept[offer.OfferId] = visible.CanAccept && coordinator.CanAccept(offer);
+        if (visible.AckOnly) _contactClipboardOfferAckOnly[offer.OfferId] = true;
+        else _contactClipboardOfferAckOnly.Remove(offer.OfferId);
+        if (visible.TextKey.Length > 0)
+            _contactClipboardOfferStatus[offer.OfferId] = ContactClipboardPhaseText(offer.OfferId, visible.TextKey);
+        _contactClipboardOfferRows[offer.OfferId] = BuildContactClipboardOfferRow(offer, senderLabel);
+        NoteTransferAttention(new[] { offer.OfferId });
+    }
 }

@@ -311,7 +311,7 @@ public partial class MainWindow
                                 new VellaTor.Core.Auth.AccountStorageBinding(
                                     cts.ServerUrl,
                                     cts.AccountUserId,
-                                    AccountIdentity.Normalize(cts.AccountEmail)));
+                                    EmailAuthValidation.NormalizeEmail(cts.AccountEmail)));
                             // Set the incoming owner only while rows are rebuilt, so sender labels
                             // are pinned against this poll's account and device. The finally block
                             // clears it even when a check breaks out early.
