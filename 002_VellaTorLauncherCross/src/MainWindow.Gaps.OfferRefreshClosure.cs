@@ -8,7 +8,7 @@ public partial class MainWindow
 {
     // What one incoming contact-clipboard refresh captured: the window, its source context and
     // the predicates ys.ken uses on the per-offer maps.
-    private sealed class yr
+    private sealed class ContactOfferRefreshScope
     {
         internal MainWindow kda = null!;
         internal TransferOperationContext sourceContext = null!;
@@ -32,14 +32,14 @@ public partial class MainWindow
 
         // Rows not rebuilt from the stored records: local/own history and offers still applying.
         internal bool kdq(KeyValuePair<string, TransferViewModel> row) =>
-            row.Value.HistorySource is not ClipboardHistorySource.AcceptedContact ||
+            row.Value.HistorySource is not Services.ClipboardHistorySource.AcceptedContact ||
             (ContactClipboardRowId.TryParseOfferId(row.Key, out var offerId) &&
              kda._contactClipboardApplyingOffers.Contains(offerId));
     }
 
     private sealed partial class ys
     {
-        internal yr kee = null!;
+        internal ContactOfferRefreshScope kee = null!;
         internal (Dictionary<string, ContactClipboardLifecycleProjection> Item1,
             ContactClipboardHistoryRecord[] Item2,
             HashSet<Guid> Item3,
