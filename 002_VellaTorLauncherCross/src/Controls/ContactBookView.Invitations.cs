@@ -4,7 +4,7 @@ using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross.Controls;
 
-// Answers to a folder invitation row (BuildInvitationRow and the XAML row).
+// Handlers of the invitation rows (BuildInvitationRow and the XAML row) and the page header.
 public partial class ContactBookView
 {
     private void AcceptInvitationClicked(object? sender, RoutedEventArgs e)
@@ -19,4 +19,7 @@ public partial class ContactBookView
         if (sender is Control { DataContext: IncomingFolderInvitationViewModel { CanRespond: true } invitation })
             DeclineFolderInvitationRequested?.Invoke(this, invitation.FolderId);
     }
+
+    private void AddContactClicked(object? sender, RoutedEventArgs e) =>
+        AddContactRequested?.Invoke(this, System.EventArgs.Empty);
 }

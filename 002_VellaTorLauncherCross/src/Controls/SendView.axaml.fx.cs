@@ -108,12 +108,12 @@ private void RenderFileUploadProgress()
     if (batchStatus is not null)
     {
         SendProgressPercent.Text = string.Empty;
-        PaintStatusText(BatchProgressLine(batchStatus, progress.Percent), error: false);
+        PaintStatusText(BatchProgressLine(batchStatus, progress.Percent), danger: false);
     }
     else
     {
         SendProgressPercent.Text = $"{progress.Percent}%";
-        PaintStatusText(Loc.TF("Main_SendingFile", _fileUploadName ?? string.Empty), error: false);
+        PaintStatusText(Loc.TF("Main_SendingFile", _fileUploadName ?? string.Empty), danger: false);
     }
 }
 
@@ -138,7 +138,7 @@ internal void SetLinkUploadProgress(int percent)
     SendProgressBar.IsIndeterminate = false;
     SendProgressBar.Value = clamped;
     SendProgressPercent.Text = $"{clamped}%";
-    PaintStatusText(Loc.TF("Main_UploadingPercent", clamped), error: false);
+    PaintStatusText(Loc.TF("Main_UploadingPercent", clamped), danger: false);
 }
 
 private void ClearFileUploadProgress()

@@ -232,7 +232,7 @@ public partial class SendView : UserControl
 
     SendRecipientSelection Recipients => _recipients;
 
-    ManualSendTarget? _selectedTarget => _recipients.Single;
+    ManualSendTarget _selectedTarget => _recipients.Single;
 
     internal SendRecipientSelection RecipientsForTest => _recipients;
 

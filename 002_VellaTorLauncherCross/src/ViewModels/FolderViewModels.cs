@@ -339,6 +339,9 @@ namespace VellaTor.Launcher.Cross.ViewModels
     /// </summary>
     public sealed class SendRecipientSelection
     {
+        /// <summary>The most recipients one send takes (the "up to 10" of Send_RecipientLimit).</summary>
+        public const int RecordedMaxCapacity = 10;
+
         private readonly List<ManualSendTarget> _members = [];
 
         public SendRecipientSelection(int capacity = 1)
