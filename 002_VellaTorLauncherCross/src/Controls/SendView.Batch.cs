@@ -146,7 +146,7 @@ public partial class SendView
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 ClearPickedFileError();
-                PaintSendFailure(FileText("Send_FilePickerFailed"), recoverable: true);
+                PaintSendFailure(Loc.T("Send_FilePickerFailed"), canRetry: true);
                 ApplyKeyCapabilityAvailability();
             });
         }
@@ -206,7 +206,7 @@ public partial class SendView
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 ClearPickedFileError();
-                PaintSendFailure(FileText("Send_FilePickerFailed"), recoverable: true);
+                PaintSendFailure(Loc.T("Send_FilePickerFailed"), canRetry: true);
                 ApplyKeyCapabilityAvailability();
             });
         }
