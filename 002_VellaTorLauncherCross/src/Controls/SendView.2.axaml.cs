@@ -313,7 +313,7 @@ public partial class SendView : UserControl
         // The code is kept only for the two refusal kinds this view can act on. Any other code
         // leaves no recovery code.
         _keyRecoveryCode = ManualTransferE2eRefusal.NeedsLocalKeyRecovery(code)
-            || ManualTransferE2eRefusal.NeedsOwnDeviceApproval(code, accountScoped) ? code : null;
+            || ManualTransferE2eRefusal.NeedsOwnDeviceApproval(code, accountScoped == true) ? code : null;
         // Local key trouble offers a repair, and every other kept code offers an approval.
         ManualSendKeyRecoveryButton.Content = Loc.T(ManualTransferE2eRefusal.NeedsLocalKeyRecovery(code)
             ? "KeyRecovery_Repair" : "KeyRecovery_Approve");

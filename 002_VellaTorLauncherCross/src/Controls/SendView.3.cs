@@ -57,12 +57,12 @@ public partial class SendView : UserControl
     private async Task PickPublicFilesAsync()
     {
         // Only one pick runs at a time. Without a storage provider nothing happens.
-        if (StorageProvider is null || _fileAcquisition.IsActive) return;
+        if (StorageProvider is null || _checkingFiles) return;
         // Captured before the picker opens. It decides both merging and whether restored items are
         // re-validated.
         var append = _composer.HasNamedFiles;
         var fileDraftGeneration = BeginFileSelection();
-        var acquisition = _fileAcquisition.Begin();
+        var acquisition = ++_fileAcquisitionId;
         var generation = SelectionOwnerGeneration?.Invoke() ?? 0;
         var identity = SelectionOwnerIdentity?.Invoke() ?? string.Empty;
         var cancellation = new CancellationTokenSource();

@@ -436,7 +436,7 @@ public partial class SendView
     internal async Task<bool> RevalidateRestoredSourcesAsync()
     {
         // Failures are logged and reported as false, never thrown to the caller.
-        try { return await RevalidateRestoredSourcesCoreAsync(); }
+        try { return await TryPreserveAndRestoreFileSelectionAsync(); }
         catch (Exception ex)
         {
             DiagLog.Fail("SEND", "file-revalidate", ex.GetType().Name, ex);

@@ -21,6 +21,16 @@ public partial class SendView
 
     bool HasSelectedFiles => SelectedFiles.Count > 0;
 
+    /// <summary>The window's picker service; null while the view is not in a window.</summary>
+    Avalonia.Platform.Storage.IStorageProvider? StorageProvider => TopLevel.GetTopLevel(this)?.StorageProvider;
+
+    /// <summary>Starts a new file selection: checks begun before it can no longer write their results.</summary>
+    long BeginFileSelection()
+    {
+        InvalidateFileAcquisitions();
+        return _fileDraftGeneration;
+    }
+
     /// <summary>Contacts are offered only once the account roster is known and contact sends are on.</summary>
     bool ContactsVisible => _contactSendAvailable && _accountRosterKnown;
 

@@ -42,6 +42,62 @@ public sealed class SendDraftFiles
         Items = items;
         Revision++;
     }
+
+    /// <summary>Rows a later pick carries over (and checks again): every row the limits did not reject.</summary>
+    public IReadOnlyList<SendFileDraftItem> RestorableItems =>
+        Items.Where(item => item.Status != SendImportStatus.Rejected).ToArray();
+
+    /// <summary>Rows checked again replace the rows of the same path; returns how many changed.</summary>
+    public int MarkRestored(IReadOnlyList<SendFileDraftItem> restored)
+    {
+        var byPath = restored.GroupBy(item => item.SourcePath, StringComparer.Ordinal)
+            .ToDictionary(group => group.Key, group => group.First(), StringComparer.Ordinal);
+        var changed = 0;
+        var rows = Items.Select(item =>
+        {
+            if (!byPath.TryGetValue(item.SourcePath, out var again) || again == item) return item;
+            changed++;
+            return again;
+        }).ToArray();
+        if (changed > 0) Replace(rows);
+        return changed;
+    }
+
+    /// <summary>
+    /// Valid rows whose source <paramref name="recheck"/> finds gone or changed (it returns the
+    /// Send_Reject_ key) can no longer be sent; returns how many were marked.
+    /// </summary>
+    public int MarkUnavailable(Func<SendFileDraftItem, string?> recheck)
+    {
+        var marked = 0;
+        var rows = Items.Select(item =>
+        {
+            if (!item.IsValid || recheck(item) is not { } reason) return item;
+            marked++;
+            return item with { Status = SendImportStatus.FailedBeforeUpload, ErrorCode = reason };
+        }).ToArray();
+        if (marked > 0) Replace(rows);
+        return marked;
+    }
+
+    /// <summary>Drops the rows of these source paths; false when none was there.</summary>
+    public bool RemoveSource(IReadOnlySet<string> sourcePaths)
+    {
+        var rows = Items.Where(item => !sourcePaths.Contains(item.SourcePath)).ToArray();
+        if (rows.Length == Items.Count) return false;
+        Replace(rows);
+        return true;
+    }
+
+    /// <summary>Puts each row's final check result in place of the row of that path.</summary>
+    public SendDraftFiles ApplyTerminalResults(IReadOnlyList<(string path, SendFileDraftItem item)> results)
+    {
+        var byPath = results.GroupBy(result => result.path, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(group => group.Key, group => group.Last().item, StringComparer.OrdinalIgnoreCase);
+        if (byPath.Count > 0)
+            Replace(Items.Select(item => byPath.GetValueOrDefault(item.SourcePath) ?? item).ToArray());
+        return this;
+    }
 }
 
 /// <summary>
@@ -65,6 +121,9 @@ public sealed class SendDraftState
     public string NoteText => Note.Text;
 
     public bool HasContent => Mode == SendContentMode.File ? Files.Count > 0 : Clipboard is not null;
+
+    /// <summary>A note rides on the content, so the note box belongs to a draft that holds some.</summary>
+    public bool SupportsNote => HasContent;
 
     /// <summary>
     /// A destination, content for the chosen mode, a note within its limit; files must all be valid

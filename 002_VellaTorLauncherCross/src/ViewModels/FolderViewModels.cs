@@ -135,6 +135,9 @@ namespace VellaTor.Launcher.Cross.ViewModels
         }
         public bool CanSubmit => CanEdit && _draft.CanSubmit;
 
+        /// <summary>The draft holds picked files (rows with a file name), so a new pick can add to them.</summary>
+        public bool HasNamedFiles => _draft.Files.Items.Any(item => item.FileName.Length > 0);
+
         /// <summary>False only while a foreground operation exists and has
         /// not yet reached a terminal state.</summary>
         public bool CanEdit => _activeOperation is null || _activeOperation.IsTerminal;
