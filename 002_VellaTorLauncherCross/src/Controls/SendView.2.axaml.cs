@@ -227,7 +227,7 @@ public partial class SendView : UserControl
         BeginNewSendOperation();
         if (multiTarget)
         {
-            FanOutRequested?.Invoke(this, FreezeFanOutPlan());
+            FanOutRequested?.Invoke(this, (_fanOut = new FanOutRun(FreezeFanOutPlan())).Request);
             return;
         }
         if (_linkSelected)
