@@ -219,7 +219,7 @@ public partial class FolderVersionsDialog : Window
             // A failure arriving after the window has closed must not write the disposed row.
             if (!closing()) row?.SetStatus(() => string.Format(Loc.T("Common.ErrorFormat"), ex.Message), true);
             // Telemetry is recorded even when the window has already closed.
-            TelemetryService.Instance.RecordError(ex.Message, "FolderVersionsDialog." + action, ex);
+            VellaTor.Core.Diagnostics.Telemetry.CaptureError("FolderVersionsDialog." + action, ex);
         }
     }
 
