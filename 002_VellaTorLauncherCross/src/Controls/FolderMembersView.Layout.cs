@@ -9,6 +9,13 @@ namespace VellaTor.Launcher.Cross.Controls;
 // Pieces the code-built page (BuildLayout) and its folder row (XamlClosure_8.Build_2) ask for.
 public partial class FolderMembersView
 {
+    public FolderMembersView()
+    {
+        BuildLayout();
+        // The empty state's button is the page's Add folder.
+        this.Get<EmptyStateView>("FoldersEmptyState").PrimaryClicked += (_, _) => AddFolderRequested?.Invoke(this, EventArgs.Empty);
+    }
+
     private StackPanel PageContent => this.Get<StackPanel>(nameof(PageContent));
 
     private static Styles CreateBaseStyles() => ViewBaseStyles.CreateBase();
