@@ -146,7 +146,7 @@ public partial class SendView
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 ClearPickedFileError();
-                PaintSendFailure(FileText("Send_FilePickerFailed"), recoverable: true);
+                PaintSendFailure(Loc.T("Send_FilePickerFailed"), canRetry: true);
                 ApplyKeyCapabilityAvailability();
             });
         }
@@ -206,7 +206,7 @@ public partial class SendView
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 ClearPickedFileError();
-                PaintSendFailure(FileText("Send_FilePickerFailed"), recoverable: true);
+                PaintSendFailure(Loc.T("Send_FilePickerFailed"), canRetry: true);
                 ApplyKeyCapabilityAvailability();
             });
         }
@@ -436,7 +436,7 @@ public partial class SendView
     internal async Task<bool> RevalidateRestoredSourcesAsync()
     {
         // Failures are logged and reported as false, never thrown to the caller.
-        try { return await RevalidateRestoredSourcesCoreAsync(); }
+        try { return await TryPreserveAndRestoreFileSelectionAsync(); }
         catch (Exception ex)
         {
             DiagLog.Fail("SEND", "file-revalidate", ex.GetType().Name, ex);

@@ -2,20 +2,19 @@ using VellaTor.Core.Auth;
 
 namespace VellaTor.Launcher.Cross.Services;
 
-/// <summary>Share-link rules shared by the send view, the main window and the mail draft.</summary>
-internal static class ShareLinkCoordinator
+/// <summary>Rules shared by the share-link forms (Send view, share-link overlay, mail draft).</summary>
+internal static partial class ShareLinkCoordinator
 {
     /// <summary>
-    /// An optional recipient address: blank is accepted as "none" (null); otherwise it must be a
-    /// valid address and comes back normalized.
+    /// The optional recipient address of a link: blank is accepted as "none" (null); otherwise it
+    /// must be one plain address, returned trimmed and lower-cased.
     /// </summary>
-    internal static bool TryNormalizeOptionalEmail(string? value, out string? email)
+    public static bool TryNormalizeOptionalEmail(string? email, out string? normalized)
     {
-        email = null;
-        if (string.IsNullOrWhiteSpace(value)) return true;
-        var normalized = EmailAuthValidation.NormalizeEmail(value);
-        if (!EmailAuthValidation.IsValidEmail(normalized)) return false;
-        email = normalized;
+        normalized = null;
+        if (string.IsNullOrWhiteSpace(email)) return true;
+        if (!EmailAuthValidation.IsValidEmail(email)) return false;
+        normalized = EmailAuthValidation.NormalizeEmail(email);
         return true;
     }
 }

@@ -135,6 +135,9 @@ namespace VellaTor.Launcher.Cross.ViewModels
         }
         public bool CanSubmit => CanEdit && _draft.CanSubmit;
 
+        /// <summary>The draft holds picked files (rows with a file name), so a new pick can add to them.</summary>
+        public bool HasNamedFiles => _draft.Files.Items.Any(item => item.FileName.Length > 0);
+
         /// <summary>False only while a foreground operation exists and has
         /// not yet reached a terminal state.</summary>
         public bool CanEdit => _activeOperation is null || _activeOperation.IsTerminal;
@@ -339,6 +342,9 @@ namespace VellaTor.Launcher.Cross.ViewModels
     /// </summary>
     public sealed class SendRecipientSelection
     {
+        /// <summary>The most recipients one send takes (the "up to 10" of Send_RecipientLimit).</summary>
+        public const int RecordedMaxCapacity = 10;
+
         private readonly List<ManualSendTarget> _members = [];
 
         public SendRecipientSelection(int capacity = 1)
