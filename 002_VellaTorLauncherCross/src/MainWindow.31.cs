@@ -550,7 +550,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             if (fromPeople && !recovery.Succeeded)
             {
                 var feedback = ContactClipboardUiText.PeopleSecurityFailureToast(Loc.T(failedKey));
-                ShowFailureToast(feedback.Heading, feedback.Body);
+                ShowFailureToast(feedback.Title, feedback.Body);
             }
             if (recovery.Succeeded)
             {
@@ -608,7 +608,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             if (fromPeople)
             {
                 var feedback = ContactClipboardUiText.PeopleSecurityFailureToast(Loc.T("ContactSecurity_SaveFailed"));
-                ShowFailureToast(feedback.Heading, feedback.Body);
+                ShowFailureToast(feedback.Title, feedback.Body);
             }
             return false;
         }

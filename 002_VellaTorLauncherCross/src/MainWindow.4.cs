@@ -615,7 +615,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         IReadOnlySet<string> refusedOrRebindingFolderIds) =>
         // Paused, locally-ended, and refused or rebinding folders are never seeded.
         folder.Paused
-        || folder.AccessRemovalReason != AgentFolderAccessRemovalReason.None
+        || folder.AccessRemovalReason != FolderAccessRemovalReason.None
         || refusedOrRebindingFolderIds.Contains(folder.FolderId);
 }
 }

@@ -32,4 +32,7 @@ public partial class MainWindow
 
     // The custody partition found holding a non-keyless device, so it is not probed again.
     private string? _autoKeylessMacCustodyNonKeylessPartition;
+
+    // Secure-store reads made by own-key operations; created on first use.
+    private SecureStoreReadMonitor? _ownKeyOperationReads;
 }

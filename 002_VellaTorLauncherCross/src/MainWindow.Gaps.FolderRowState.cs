@@ -36,4 +36,8 @@ public partial class MainWindow
     private FolderOperationCoordinator.Lease? BeginFolderOperation(
         TransferOperationContext context, string folderId, string statusKey) =>
         BeginFolderOperation(context, [folderId], statusKey);
+
+    /// <summary>The relay's subscription snapshot for the folder is held and lists at least one device.</summary>
+    private bool FolderSubscriptionsHasServerContent(string folderId, out FolderSubscriptions? snapshot) =>
+        _folderSubscriptionSnapshots.TryGetValue(folderId, out snapshot) && snapshot.Devices.Count > 0;
 }

@@ -1,3 +1,4 @@
+using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 
@@ -55,5 +56,22 @@ public partial class MainWindow
                 return again;
             }
         }
+    }
+
+    /// <summary>
+    /// Commits one history page to its source under the context current now (handed back to the
+    /// caller). Rows replace the source's rows only when the page was read; false when the
+    /// request went stale.
+    /// </summary>
+    private bool ApplyTransferSourcePage<T>(
+        TransferSourceSnapshot<T> source,
+        TransferSourceRequest request,
+        TransferSourceRefreshState state,
+        IEnumerable<T>? rows,
+        bool pageRead,
+        ref TransferOperationContext current)
+    {
+        current = CaptureTransferContext();
+        return source.TryCommit(request, current, state, pageRead ? rows : null);
     }
 }
