@@ -345,7 +345,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             var notStartable = observations.Where(observation => observation.NotStartableHere)
                                            .Select(observation => observation.FolderId)
                                            .ToHashSet(StringComparer.Ordinal);
-            var scopeExcluded = observations.Where(observation => observation.ScopeExcludedHere)
+            var scopeExcluded = observations.Where(observation => observation.NotSyncedHere)
                                             .Select(observation => observation.FolderId)
                                             .ToHashSet(StringComparer.Ordinal);
             // Voluntary leaves never count. Agent-not-running counts only for folders not excluded
@@ -386,8 +386,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             // Paused, user-stopped and not-startable folders are left out, so this names only
             // agents that should be running.
             var nonrunning = observations
-                .Where(observation => observation.KnownAgentNotRunning && !observation.AgentRunning
-                                    && !observation.DeliberatelyNotRunning
+                .Where(observation => observation.AgentNotRunningDiagnosed && !observation.AgentRunning
+                                    && !observation.Paused
                                     && !observation.NotStartableHere)
                 .Select(observation => observation.FolderId)
                 .ToHashSet(StringComparer.Ordinal);

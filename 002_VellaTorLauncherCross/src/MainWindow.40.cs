@@ -417,7 +417,7 @@ public partial class MainWindow
         OpenUpgradeHandoff(checkoutUrl);
     }
 
-    private async void RefreshMyPlanClicked(object? sender, RoutedEventArgs e) => await RefreshMyPlanAsync();
+    private async void RefreshMyPlanClicked(object? sender, RoutedEventArgs e) => await RefreshRelayUsageAsync();
 
     private static string PlanDisplayName(string plan)
     {

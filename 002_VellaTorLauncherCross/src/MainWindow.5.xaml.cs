@@ -47,7 +47,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         // The open folder id is copied because the field can change during the awaits below. The
         // folder may be null.
         var folderId = _folderDetailOpenFolderId;
-        var folder = _folders.FirstOrDefault(f => f.Id == folderId);
+        var folder = _folders.FirstOrDefault(f => f.FolderId == folderId);
         switch (action)
         {
             case FolderStatusActionId.CheckAgain:
@@ -58,7 +58,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 else if (folder is not null &&
                          (_tccBlockedFolderPaths.Contains(folder.LocalPath) ||
                           FolderPathAccessProbe.Shared.IsBlockedByPermissionOrStall(folder.LocalPath) ||
-                          _folderViewModels.FirstOrDefault(vm => vm.Id == folderId)?.StatusDiagnosis?.Code == "folder.local_unreadable"))
+                          _folderViewModels.FirstOrDefault(vm => vm.FolderId == folderId)?.StatusDiagnosis?.Code == "folder.local_unreadable"))
                     await RecheckFolderAccessAndResumeAsync(folderId);
                 else
                     RequestFolderResync(folderId);
@@ -108,7 +108,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             case FolderStatusActionId.CopyDiagnostics:
                 // Copies nothing when there is no clipboard or no technical detail text.
                 var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
-                var details = _folderViewModels.FirstOrDefault(vm => vm.Id == folderId)?.StatusDiagnosis?.TechnicalDetails;
+                var details = _folderViewModels.FirstOrDefault(vm => vm.FolderId == folderId)?.StatusDiagnosis?.TechnicalDetails;
                 if (clipboard is not null && !string.IsNullOrWhiteSpace(details))
                     await ClipboardCopy.TrySetTextAsync(clipboard, details);
                 break;

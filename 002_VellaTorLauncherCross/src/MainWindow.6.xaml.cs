@@ -280,7 +280,7 @@ namespace VellaTor.Launcher.Cross
                 AgentAuthSessionFile? session = await EnsureBootstrapSessionAsync(
                     serverUrl,
                     false,
-                    shouldContinue: RequestStillCurrent);
+                    admissionCurrent: RequestStillCurrent);
                 if (!RequestStillCurrent())
                     return SyncStartRefusal.None;
                 // Stale folders are pruned only when a session with a token exists.

@@ -100,6 +100,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         _relayUsageShowsSignedOut = false;
         _relayUsageUnavailableReason = null;
         _lastRelayQuota = quota;
+        _lastQuotaRefreshUtc = DateTimeOffset.UtcNow;
 
         // Computed in double to avoid long integer division. A non-positive effective quota shows
         // 0 instead of dividing by it. Example: 750 used of 1000 gives 75, shown "75%"; 1200 of

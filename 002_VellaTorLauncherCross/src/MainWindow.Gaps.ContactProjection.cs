@@ -8,6 +8,9 @@ public partial class MainWindow
     // A folder access save waiting on the revoke confirmation overlay.
     private VellaTor.Launcher.Cross.Controls.FolderAccessSaveRequest? _pendingFolderAccessSave;
 
+    // When the relay quota (plan and usage) was last applied; activation refreshes are paced by it.
+    private DateTimeOffset _lastQuotaRefreshUtc;
+
     private static readonly TimeSpan ContactProjectionRefreshCooldown = TimeSpan.FromSeconds(5);
     private DateTimeOffset? _lastContactProjectionRefreshUtc;
 

@@ -40,4 +40,23 @@ public partial class MainWindow
     /// <summary>The relay's subscription snapshot for the folder is held and lists at least one device.</summary>
     private bool FolderSubscriptionsHasServerContent(string folderId, out FolderSubscriptions? snapshot) =>
         _folderSubscriptionSnapshots.TryGetValue(folderId, out snapshot) && snapshot.Devices.Count > 0;
+
+    /// <summary>
+    /// A fresh report of unshared local changes holds the folder (the first sighting's time is
+    /// kept, the report refreshed); a fresh settled report with no cause releases it. Other
+    /// reports, and stale ones, leave the hold as it is.
+    /// </summary>
+    private void TrackHeldLocalChanges(SyncStatusReport report, bool isFreshObservation, DateTimeOffset observedUtc)
+    {
+        if (!isFreshObservation) return;
+        if (report.Cause == SyncCause.LocalChangesNotShared)
+        {
+            var since = _heldLocalChangesByFolder.TryGetValue(report.FolderId, out var held) ? held.ObservedUtc : observedUtc;
+            _heldLocalChangesByFolder[report.FolderId] = (report, since);
+            return;
+        }
+        if (report.Cause is SyncCause.None or SyncCause.Ok
+            && report.Phase is SyncPhase.Synced or SyncPhase.Live or SyncPhase.SyncCurrent or SyncPhase.Idle)
+            _heldLocalChangesByFolder.Remove(report.FolderId);
+    }
 }

@@ -240,4 +240,19 @@ public static class LauncherHelpers
                 or VellaTor.Launcher.Cross.Services.SubscriptionOutcome.Conflict => "Main_RemoveFolder_DeleteBusy",
             _ => "Main_FolderResetFailedGeneric",
         };
+
+    /// <summary>A folder whose access already ended here, or that never had a relay id, is removed without a relay unsubscribe.</summary>
+    public static bool FolderRemovalSkipsServerUnsubscribe(FolderEntry folder)
+        => folder.AccessRemovalReason != FolderAccessRemovalReason.None || string.IsNullOrWhiteSpace(folder.FolderId);
+
+    /// <summary>The folder came to this device from elsewhere (received, or offered by the relay) rather than being added here.</summary>
+    public static bool IsArrivedFolder(FolderEntry folder) => folder.Received || folder.AutoDiscovered;
+
+    /// <summary>
+    /// The local copy may go once the relay dropped this device (or no longer knows the folder).
+    /// An arrived folder already waiting to disappear may also go when the relay denies access.
+    /// </summary>
+    public static bool UnsubscribeAllowsLocalFolderRemoval(VellaTor.Launcher.Cross.Services.SubscriptionOutcome outcome, bool wasWaitingGone)
+        => outcome is VellaTor.Launcher.Cross.Services.SubscriptionOutcome.Ok or VellaTor.Launcher.Cross.Services.SubscriptionOutcome.NotFound
+           || (wasWaitingGone && outcome == VellaTor.Launcher.Cross.Services.SubscriptionOutcome.Denied);
 }
