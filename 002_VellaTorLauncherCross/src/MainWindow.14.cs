@@ -402,7 +402,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         var preparation = FolderServiceBinding.Prepare(
             conflictFreePath,
             folderId,
-            recordedKnown: true,
+            adoptFolderRoot: true,
             ParkedFolderIds());
         // Refused adds no entry. Reset is logged and the folder is still added.
         if (preparation == FolderServiceBindingResult.Refused)

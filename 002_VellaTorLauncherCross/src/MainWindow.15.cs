@@ -225,7 +225,7 @@ namespace VellaTor.Launcher.Cross
             // A Start Fresh add skips the prompt about picking near a previous account's folder.
             if (!startFreshAdd
                 && !await ConfirmPickNearPreviousAccountsFolderAsync(
-                    "FOLDER-ADD", localPath, cancellationGuard: StillCurrent))
+                    "FOLDER-ADD", localPath, null, StillCurrent))
             {
                 return;
             }

@@ -364,8 +364,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         string serverUrl,
         string accessToken,
         string folderId,
-        FolderDeletionImpact? confirmedImpact,
-        CancellationToken cancellationToken)
+        FolderDeletionImpact? confirmedImpact = null,
+        CancellationToken cancellationToken = default)
     {
         if (cancellationToken.IsCancellationRequested)
         {

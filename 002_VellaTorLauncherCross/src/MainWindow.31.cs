@@ -688,7 +688,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             "device_key_approval_required",
             StringComparison.Ordinal))
         {
-            NoteOwnDeviceKeyApprovalRequired();
+            NoteOwnDeviceKeyApprovalRequired(fromUserAction: true);
         }
 
         // Any key change, local rekey, or missing local key set opens the dialog and returns false

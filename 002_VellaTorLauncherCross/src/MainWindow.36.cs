@@ -466,7 +466,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             return;
         var rows = MembershipPickerHost?.Model?.Rows;
         var confirmation = MembershipRevokeConfirmation.For(request.Operations,
-            rows ?? Array.Empty<MembershipPickerRowViewModel>());
+            (IReadOnlyList<MembershipPickerRowViewModel>?)rows ?? Array.Empty<MembershipPickerRowViewModel>());
         if (confirmation.IsRequired)
         {
             // Only one pending request may exist; ConfirmRevokeAccessClicked submits the

@@ -38,4 +38,18 @@ public partial class MainWindow
         }
         await PopulateScopeAsync(serverUrl, accessToken, folderId);
     }
+
+    /// <summary>
+    /// A picked path that is already one of this device's synced folders is not added again: the
+    /// folder list opens on that folder and a toast says so. True when that happened.
+    /// </summary>
+    private bool ShowAlreadySyncedLocalFolder(string localPath)
+    {
+        var existing = LiveFolderAt(localPath);
+        if (existing is null) return false;
+        Shell.NavigateTo(FolderUpdatesRoute);
+        _folderMembersView?.FocusFolderById(existing.FolderId);
+        ShowToast(Loc.T("Main_ToastTitle_Folders"), Loc.TF("Main_FolderAlreadySyncedHere", existing.DisplayName));
+        return true;
+    }
 }
