@@ -58,7 +58,12 @@ public sealed record ClipboardDeviceCacheEntry(string DeviceId, string? DeviceNa
 public sealed record FolderRestingStateCacheEntry(string FolderId, string State);
 
 /// <summary>A folder of an account that signed out on this device, parked until that account returns.</summary>
-public sealed record AccountFolderBinding(string OwnerUserId, string? AccountEmail, FolderEntry Folder);
+public sealed record AccountFolderBinding(string OwnerUserId, string? AccountEmail, FolderEntry Folder)
+{
+    /// <summary>The account the folder is parked for (the stored owner id; not written to settings twice).</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string UserId => OwnerUserId;
+}
 
 /// <summary>A folder the user stopped syncing here, remembered for its account and relay.</summary>
 public sealed record StoppedFolderBinding(string OwnerUserId, string ServerUrl, FolderEntry Folder);

@@ -235,7 +235,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             operationId, message, checkSources, refusalCode);
     }
     internal TimeSpan CollectionEligibilityDeadline { get; set; } =
-        ManualTransferE2eWaiter.ContactEligibilityDeadline;
+        DesktopBatchSendCoordinator.DefaultEligibilityDeadline;
 
     private Task SendDesktopCollectionWithFallbackAsync(
         IReadOnlyList<SendFileDraftItem> files,
@@ -418,7 +418,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         {
             _manualSendView.SetSendInProgress(
                 SingleCollectionText(pending.Plan, sending: true),
-                inBackground: false);
+                keepBatchProgress: false);
         }
         else if (pending.Plan.Complete)
         {
