@@ -66,7 +66,7 @@ public partial class MainWindow
                     startFreshFolderSession is not null &&
                     !string.IsNullOrWhiteSpace(startFreshFolderSession.OwnerUserId) &&
                     _auth.SessionAllowsRelay(startFreshFolderSession, startFreshApiBase))
-                    startFreshContext = startFreshContext with { AccountId = startFreshFolderSession.OwnerUserId.Trim() };
+                    startFreshContext = startFreshContext with { Owner = startFreshFolderSession.OwnerUserId.Trim() };
                 if (_isClosing || _signOutInProgress || Volatile.Read(ref _accountTeardownInProgress) ||
                     !IsCurrentTransferContext(startFreshContext))
                 {

@@ -477,7 +477,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         }
 
         // This is also passed to preparation, so it can stop early once the request is stale.
-        bool IsCurrent() => IsDiscoveredStartCurrent(generation, startEpoch);
+        bool IsCurrent() => IsDiscoveredStartCurrent(request);
 
         bool IsStillCurrent()
             => IsCurrent()

@@ -1,3 +1,4 @@
+using System.Threading;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
@@ -73,5 +74,13 @@ public partial class MainWindow
     {
         current = CaptureTransferContext();
         return source.TryCommit(request, current, state, pageRead ? rows : null);
+    }
+
+    /// <summary>Stops batch work once its operation no longer belongs to the current owner, account and session.</summary>
+    private void EnsureBatchSendOperationCurrent(BatchSendOperationSnapshot operation, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        if (!IsCurrentBatchSendOwner(operation.Owner, operation.CreatedSessionGeneration))
+            throw new OperationCanceledException(cancellationToken);
     }
 }
