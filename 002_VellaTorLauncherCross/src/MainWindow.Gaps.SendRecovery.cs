@@ -1,3 +1,5 @@
+using System.Threading;
+using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 
@@ -55,5 +57,30 @@ public partial class MainWindow
                 return again;
             }
         }
+    }
+
+    /// <summary>
+    /// Commits one history page to its source under the context current now (handed back to the
+    /// caller). Rows replace the source's rows only when the page was read; false when the
+    /// request went stale.
+    /// </summary>
+    private bool ApplyTransferSourcePage<T>(
+        TransferSourceSnapshot<T> source,
+        TransferSourceRequest request,
+        TransferSourceRefreshState state,
+        IEnumerable<T>? rows,
+        bool pageRead,
+        ref TransferOperationContext current)
+    {
+        current = CaptureTransferContext();
+        return source.TryCommit(request, current, state, pageRead ? rows : null);
+    }
+
+    /// <summary>Stops batch work once its operation no longer belongs to the current owner, account and session.</summary>
+    private void EnsureBatchSendOperationCurrent(BatchSendOperationSnapshot operation, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        if (!IsCurrentBatchSendOwner(operation.Owner, operation.CreatedSessionGeneration))
+            throw new OperationCanceledException(cancellationToken);
     }
 }
