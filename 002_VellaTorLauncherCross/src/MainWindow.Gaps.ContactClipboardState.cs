@@ -1,5 +1,7 @@
+using Avalonia.Threading;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.State;
 
 namespace VellaTor.Launcher.Cross;
 
@@ -26,4 +28,28 @@ public partial class MainWindow
     private bool _contactClipboardAutoWrite = true;
 
     private AuthTokenService _authTokenService => _auth;
+
+    private TransferHistorySurface? _transferHistorySurface;
+    private TransferHistorySurface TransferHistorySurfaceCoordinator => _transferHistorySurface ??= new(this);
+
+    /// <summary>
+    /// The sent contact clipboard list's state for the Transfers page. A list not proven complete
+    /// never counts as loaded.
+    /// </summary>
+    private void SetTransferSourceRefreshState(TransferSourceRefreshState state, bool listReliable) =>
+        _contactClipboardSentState = state == TransferSourceRefreshState.Succeeded && !listReliable
+            ? TransferSourceRefreshState.Failed
+            : state;
+
+    /// <summary>Re-derives what the Transfers page shows once a source pass has settled.</summary>
+    private sealed class TransferHistorySurface(MainWindow owner)
+    {
+        public Task ReportVisibleAsync(CancellationToken cancellationToken) =>
+            Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                if (owner._isClosing) return;
+                owner.ApplyTransfersSourceHealth();
+                owner.PublishTransferProjection(owner.CaptureTransferContext());
+            }, DispatcherPriority.Background, cancellationToken).GetTask();
+    }
 }
