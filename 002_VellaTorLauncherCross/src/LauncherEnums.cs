@@ -217,6 +217,8 @@ public enum ParticipantResolveFailure
 /// <summary>Where an accepted share is placed.</summary>
 public enum AcceptShareDestinationChoice
 {
+    Cancel,
+    UseDefault,
     ChooseDifferentLocation,
 }
 
