@@ -14,6 +14,7 @@ public partial class MainWindow
     private readonly HashSet<FolderOperationKey> _folderDeletionReads = new();
     private readonly Dictionary<string, bool> _coverageWaitShownByFolder = new(StringComparer.OrdinalIgnoreCase);
     private UiRefreshBatch? _folderStateRefresh;
+    private readonly FolderRemovalPersistence _folderRemovalPersistence = new();
 
     /// <summary>Local files and folders carried by a drag from outside the window.</summary>
     private static class FileDropData

@@ -363,7 +363,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             return;
         }
         var operationContext = CaptureTransferContext();
-        using var lease = BeginFolderOperation(operationContext, existing.FolderId, "Access_Toast_Busy");
+        using var lease = BeginFolderOperation(operationContext, [existing.FolderId], "Access_Toast_Busy");
         if (lease is null)
         {
             return;
