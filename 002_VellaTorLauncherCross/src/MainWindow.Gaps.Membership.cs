@@ -17,6 +17,9 @@ public partial class MainWindow
 
     private readonly FolderRenameOperations _folderRenameOperations = new();
 
+    // Reads the account's contacts and folder memberships; built once the contact surfaces exist.
+    private ContactFolderProjectionClient? _contactProjection;
+
     /// <summary>Starts follow-up work without waiting for it; a failure is logged, never thrown.</summary>
     private void Run(Func<Task> work) => _ = RunLoggedAsync(work);
 
