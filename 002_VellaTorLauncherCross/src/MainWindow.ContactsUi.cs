@@ -36,9 +36,9 @@ public partial class MainWindow
                 forceSendIntentWait: true);
         _contactBookView.RemoveContactRequested += ContactBookRemoveContactRequested;
         _contactBookView.BlockContactRequested += async (_, card) =>
-            await SetContactBlockedAsync(card, desiredBlocked: true);
+            await SetContactBlockedAsync(card, blocked: true);
         _contactBookView.UnblockContactRequested += async (_, card) =>
-            await SetContactBlockedAsync(card, desiredBlocked: false);
+            await SetContactBlockedAsync(card, blocked: false);
         _contactBookView.FolderAccessRequested += ContactBookFolderAccessRequested;
         _contactBookView.SentInvitationAccessRequested += async (_, folderId) =>
         {
@@ -48,7 +48,7 @@ public partial class MainWindow
         _contactBookView.ParticipantHolderAccessRequested += ContactBookParticipantHolderAccessRequested;
         _contactBookView.AcceptFolderInvitationRequested += ContactBookAcceptInvitationRequested;
         _contactBookView.DeclineFolderInvitationRequested += ContactBookDeclineInvitationRequested;
-        _contactBookView.AddContactRequested += (_, _) => OpenInviteOverlayForFolder(null, accountWideContacts: true);
+        _contactBookView.AddContactRequested += (_, _) => OpenInviteOverlayForFolder(null, addContactFraming: true);
         _contactBookView.RetryLoadRequested += async (_, _) => await PollContactProjectionAsync();
         _contactBookView.SeePlansAvailable = FeatureFlags.Monetization;
         _contactBookView.SeePlansRequested += (_, _) => OpenPlansScreen("contacts_meter");
@@ -534,7 +534,7 @@ public partial class MainWindow
             NotificationCategory.FolderInvitation,
             Loc.T("Notify_FolderInvitation_Title"),
             body,
-            badgeCount: newInvites.Count);
+            eventCount: newInvites.Count);
     }
 
     // ------------------------------------------------------------------

@@ -234,7 +234,7 @@ public partial class MainWindow
 
         using var operationLease = BeginFolderOperation(
             operationContext,
-            new FolderOperationTarget<string>(folderId),
+            [folderId],
             "FolderOperation_Accepting");
         // When no lease is granted, the key is released here, because the finally block below is
         // never reached.

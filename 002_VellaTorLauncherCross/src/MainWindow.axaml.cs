@@ -881,7 +881,7 @@ namespace VellaTor.Launcher.Cross
                 // PollContactProjectionAsync owns the token refresh; keep this upload loop cadence.
                 _ = PollContactProjectionAsync();
             }
-            await RefreshContactSendCapabilityAsync(serverUrl, force: true);
+            await RefreshContactSendCapabilityAsync(serverUrl, forceProbe: true);
             if (_isClosing || !IsCurrentTransferContext(context))
             {
                 return;
