@@ -215,8 +215,8 @@ public partial class MainWindow
             // Duplicate display names are made distinct per device id for the clipboard peer rows.
             var distinctNames = DeviceViewModel.ResolveDistinctNames(
                 devices.Where(d => !d.IsRevoked && !AuthTokenService.IsPlaceholderDeviceId(d.DeviceId)),
-                idSelector: d => d.DeviceId,
-                nameSelector: d => d.DeviceName);
+                deviceId: d => d.DeviceId,
+                deviceName: d => d.DeviceName);
 
             var clipboardSnapshot = new List<ClipboardDeviceViewModel>();
             // Peer rows exclude this device, revoked devices and placeholder ids. That set matches

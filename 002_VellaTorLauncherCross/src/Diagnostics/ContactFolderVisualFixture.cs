@@ -67,7 +67,7 @@ internal static class ContactFolderVisualFixture
         new(Ilya,   "Илья Петров",  null, ContactStatus.Active, ContactPresence.Unavailable, 2, AccessesFor(Ilya), null)
     ];
 
-    public static IReadOnlyList<(string DeviceId, string Name, string State)> OwnDevices(string folderId)
+    public static IReadOnlyList<(string DeviceId, string DisplayName, string TrustedStateText)> OwnDevices(string folderId)
     {
         (string, string, string)[] all =
         [
