@@ -484,7 +484,7 @@ namespace VellaTor.Launcher.Cross
                 _accountGeneration.Capture(),
                 _folders.Where(folder => !folder.Paused
                     && !folder.RootMissingParked
-                    && folder.AccessRemovalReason == AccessRemovalReason.None
+                    && folder.AccessRemovalReason == FolderAccessRemovalReason.None
                     && !HasRootBindingRefusal(folder.FolderId)
                     && !_pendingFolderRebinds.Contains(folder.FolderId)
                     && !_tccBlockedFolderPaths.Contains(folder.LocalPath)
