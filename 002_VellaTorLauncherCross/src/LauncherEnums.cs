@@ -208,6 +208,8 @@ public enum ParticipantResolveFailure
 /// <summary>Where an accepted share is placed.</summary>
 public enum AcceptShareDestinationChoice
 {
+    Cancel,
+    UseDefault,
     ChooseDifferentLocation,
 }
 
