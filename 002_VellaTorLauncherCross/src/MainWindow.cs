@@ -71,6 +71,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         var generation = _accountGeneration.Capture();
         var revision = _manualSendView.StatusRevision;
         var updateSendStatus = _manualSendView.HasKeyRecoveryAction;
+        _accountKeyRecoveryRun = (generation, revision, updateSendStatus);
 
         async Task<bool?> ConfirmReplacementQuestionAsync()
         {
