@@ -241,7 +241,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         {
             return false;
         }
-        _manualSendView.SetFileUploadProgress(value, fileName, sendingCount: null);
+        _manualSendView.SetFileUploadProgress(value, fileName, batchStatus: null);
         SendProgressBar.IsIndeterminate = false;
         SendProgressBar.Value = value.Percent;
         return true;

@@ -53,7 +53,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                         operationStarted = true;
                         // The progress reporter reads uploadAttempt through a closure, so it
                         // always sees the attempt set here.
-                        uploadAttempt = BeginManualUploadProgress(request);
+                        uploadAttempt = BeginManualUploadProgress(request.FileName);
                     },
                     noteText,
                     ManualUploadProgress(() => uploadAttempt, generation, fileName),
