@@ -446,7 +446,7 @@ namespace VellaTor.Launcher.Cross
                     AfterRevokeKeyStatusText(lostOrStolenRequested, revokeResult));
                 ShowToast(Loc.T("Main_ToastTitle_Devices"), detail);
                 if (IsCurrentAccount(accountGeneration))
-                    await RefreshDevicesListAsync();
+                    await RefreshDevicesAsync();
             }
             catch (Exception ex)
             {
