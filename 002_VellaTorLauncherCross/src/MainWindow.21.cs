@@ -421,7 +421,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 FolderListed: folder is not null,
                 Paused: folder?.Paused == true || _folderRunner.IsPaused(newFolderId),
                 RootMissingParked: folder?.RootMissingParked == true,
-                AccessRemoved: folder is not null && folder.AccessRemovalReason != RemovalReason.None,
+                AccessRemoved: folder is not null && folder.AccessRemovalReason != FolderAccessRemovalReason.None,
                 AccessParked: _folderRunner.IsAccessParked(newFolderId),
                 SubscriptionDisabled: _folderRunner.IsSubscriptionDisabled(newFolderId),
                 RootBindingRefused: HasRootBindingRefusal(newFolderId),

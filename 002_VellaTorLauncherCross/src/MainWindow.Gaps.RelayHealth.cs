@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net.Http;
 using System.Net.Sockets;
 using Avalonia.Threading;
+using VellaTor.Launcher.Cross.Diagnostics;
 
 namespace VellaTor.Launcher.Cross;
 
@@ -40,6 +41,35 @@ public partial class MainWindow
         if (now - last < TimeSpan.FromSeconds(5).Ticks) return;
         if (Interlocked.CompareExchange(ref _lastRelayProbeWakeTicks, now, last) != last) return;
         _ = RefreshRelayHealthIndicatorAsync();
+    }
+
+    /// <summary>
+    /// A manual clipboard push reached the relay (or failed to): an answer counts as relay
+    /// reachability evidence like a roster read; a transport failure wakes the probe.
+    /// </summary>
+    private void ObserveClipboardRelayHealth(bool? healthy, string detail)
+    {
+        if (_isClosing) return;
+        if (healthy == true)
+        {
+            ObserveRosterReachability(DateTimeOffset.UtcNow);
+        }
+        else if (healthy == false)
+        {
+            DiagLog.Warn("SERVER", "clipboard push could not reach the relay: " + detail);
+            WakeRelayHealthProbeOnTransportFailure();
+        }
+    }
+
+    /// <summary>
+    /// The presence clock's look at the health dot: when no probe completed for two heartbeats
+    /// (the heartbeat timer was held back), a probe runs now so the dot is not left stale.
+    /// </summary>
+    private void ObservePresenceClockForRelayHealth()
+    {
+        if (_isClosing || _lastRelayProbeCompletedUtc == DateTimeOffset.MinValue) return;
+        if (DateTimeOffset.UtcNow - _lastRelayProbeCompletedUtc > RelayHealthHeartbeatInterval * 2)
+            _ = RefreshRelayHealthIndicatorAsync();
     }
 
     /// <summary>
