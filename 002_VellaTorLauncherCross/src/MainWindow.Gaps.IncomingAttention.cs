@@ -1,3 +1,4 @@
+using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
 
 namespace VellaTor.Launcher.Cross;
@@ -8,4 +9,7 @@ public partial class MainWindow
     private readonly IncomingAttentionSet _manualIncomingAttention = new();
     private readonly IncomingAttentionSet _batchIncomingAttention = new();
     private readonly IncomingAttentionSet _stuckIncomingAttention = new();
+
+    // Receipts of files received under the current and earlier identities.
+    private readonly ReceivedTransferStore _receivedStore = new();
 }

@@ -36,7 +36,41 @@ public sealed record ReceivedTransferRecord(
 
     public string? RelayBaseUrl => OwnerRelay;
 
-    public long? OwnerGeneration => OwnerAccountGeneration;
+    public long? OwnerGeneration
+    {
+        get => OwnerAccountGeneration;
+        init => OwnerAccountGeneration = value;
+    }
+
+    public string FilePath => LocalPath;
+
+    public string? SenderDisplayName => SenderName;
+
+    /// <summary>The sender's account and device, when the relay named them.</summary>
+    public string? SenderAccountId { get; init; }
+
+    public string? SenderDeviceId { get; init; }
+
+    /// <summary>The share link the file arrived through, if any.</summary>
+    public string? ShareLinkId { get; init; }
+
+    /// <summary>The batch and slot the file belongs to, when it came in a batch.</summary>
+    public string? BatchId { get; init; }
+
+    public int? BatchIndex { get; init; }
+
+    /// <summary>The saved file no longer matches what was received (edited, moved or replaced).</summary>
+    public bool LocalCopyChanged { get; init; }
+
+    /// <summary>The preview digest and sequence the sender's line was verified against at commit.</summary>
+    public string? Digest { get; init; }
+
+    public string? Sion { get; init; }
+
+    /// <summary>True once the saved file was checked against the relay's metadata; false when it was found not to match.</summary>
+    public bool? Materialized { get; init; }
+
+    public bool HasMaterializedProof => Materialized == true && !string.IsNullOrWhiteSpace(ContentHash);
 }
 
 /// <summary>First received-batch journal format: the batch's folders and one receipt per item.</summary>
