@@ -74,6 +74,10 @@ internal sealed record BatchSendOperationSnapshot(
     /// <summary>The user cancelled before the commit; a resumed run only withdraws the relay batch.</summary>
     public bool CancelIntent { get; init; }
     public bool CleanupCompleted { get; init; }
+    /// <summary>Display only (never persisted): the receiving device cannot open its key store.</summary>
+    [System.Text.Json.Serialization.JsonIgnore] public bool ReceiverKeyStoreBlocked { get; init; }
+    /// <summary>Display only (never persisted): the roster shows the receiving device offline.</summary>
+    [System.Text.Json.Serialization.JsonIgnore] public bool ReceiverKnownOffline { get; init; }
 
     /// <summary>Phases after which the batch is never executed again (Paused and OutcomeUnknown can resume).</summary>
     public bool IsTerminal => Phase is "Delivered" or "Declined" or "Expired" or "Revoked" or "Recalled" or "Cancelled" or "FailedTerminal";

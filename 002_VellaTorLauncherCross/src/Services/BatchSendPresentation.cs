@@ -1,0 +1,109 @@
+using VellaTor.Core.Localization;
+using VellaTor.Launcher.Cross.State;
+
+namespace VellaTor.Launcher.Cross.Services;
+
+/// <summary>What the Send screen and the Transfers list say about a batch send, from its journal snapshot.</summary>
+internal static class BatchSendPresentation
+{
+    private static readonly string[] ReceivedSlotStates = ["delivered", "received", "claimed", "completed"];
+
+    /// <summary>The send gets its text from the roster: key store and presence of the receiving device.</summary>
+    internal static BatchSendOperationSnapshot ForDisplay(BatchSendOperationSnapshot batch, bool receiverKeyStoreBlocked, bool receiverKnownOffline)
+        => batch with { ReceiverKeyStoreBlocked = receiverKeyStoreBlocked, ReceiverKnownOffline = receiverKnownOffline };
+
+    /// <summary>Offline only when the roster names the device and says so; unknown presence is not offline.</summary>
+    internal static bool ReceiverKnownOffline(bool isOnline, string? statusLabel, string? statusText, string? deviceName)
+        => !isOnline
+           && !string.IsNullOrWhiteSpace(deviceName)
+           && !string.IsNullOrWhiteSpace(statusLabel)
+           && !string.Equals(statusLabel, "UNKNOWN", StringComparison.Ordinal)
+           && !string.IsNullOrWhiteSpace(statusText);
+
+    /// <summary>The user cancelled and the relay has not yet said how the batch ended.</summary>
+    internal static bool AwaitingCancelledOutcome(BatchSendOperationSnapshot batch)
+        => batch.CancelIntent && !batch.IsTerminal;
+
+    /// <summary>Ended before the relay ever admitted a batch: nothing reached it.</summary>
+    internal static bool RefusedBeforeAdmission(BatchSendOperationSnapshot batch)
+        => batch.Phase == "FailedTerminal" && batch.RemoteBatchId is null;
+
+    internal static bool ReachedRecipient(BatchSendOperationSnapshot batch)
+        => batch.Phase == "Delivered"
+           || batch.Items.Any(item => ReceivedSlotStates.Contains(item.SlotState, StringComparer.OrdinalIgnoreCase));
+
+    /// <summary>An own-device send that waits while the receiving device cannot open its key store.</summary>
+    internal static bool WaitingOnReceiverKeyStore(BatchSendOperationSnapshot batch)
+        => batch.RouteKind == "own-device"
+           && batch.ReceiverKeyStoreBlocked
+           && batch.Phase is "WaitingForDevice" or "Receiving";
+
+    internal static string RefusalText(BatchSendOperationSnapshot batch) => batch.LastErrorCode switch
+    {
+        null or "batch_preparation_failed" => Loc.T("Send_BatchPreparationFailed"),
+        "relay_quota_exceeded" or "global_staged_cap_exceeded" => Loc.T("Send_RefusedRelayStorage"),
+        "manual_e2e_sign_in_required" or "sign_in_required" => Loc.T("Send_BatchSignInRequired"),
+        "batch_too_large" => Loc.T("Send_BatchTooLarge"),
+        "batch_too_many_items" => Loc.T("Send_BatchTooMany"),
+        "relay_not_https" => Loc.T("Send_BatchRelayNotHttps"),
+        var code => Loc.TF("Send_RefusedWithCause", code),
+    };
+
+    /// <summary>The status line for the batch; with <paramref name="withCount"/> it leads with the file count.</summary>
+    internal static string StatusText(BatchSendOperationSnapshot batch, bool withCount)
+    {
+        var delivered = batch.Items.Count(item => ReceivedSlotStates.Contains(item.SlotState, StringComparer.OrdinalIgnoreCase));
+        var status = batch.Phase switch
+        {
+            "Initial" or "Fingerprinted" => Loc.T("Send_BatchChecking"),
+            "Committing" => Loc.T("Send_BatchConfirming"),
+            "WaitingForDevice" when WaitingOnReceiverKeyStore(batch) => Loc.T("Transfers_Status_WaitingForDeviceKeysUnnamed"),
+            "WaitingForDevice" => Loc.T("Send_BatchWaitingDevice"),
+            "WaitingForAccept" => Loc.T("Transfers_Status_SentWaitingForAccept"),
+            "Receiving" => Loc.TF("Send_BatchDeliveredCount", delivered, batch.Items.Count),
+            "Delivered" => Loc.T("Transfers_Outcome_Delivered"),
+            "Declined" => Loc.T("Transfers_Outcome_Declined"),
+            "Expired" => Loc.T("Transfers_Outcome_Expired"),
+            "Recalled" or "Cancelled" => Loc.T("Transfers_Withdraw_Toast"),
+            "FailedTerminal" or "Revoked" => RefusalText(batch),
+            "Paused" or "OutcomeUnknown" => Loc.T("Transfers_Status_DeliveryUnconfirmed"),
+            _ => Loc.T("Main_Sending"),
+        };
+        return withCount ? Loc.TF("Send_BatchSelectionSummary", batch.Items.Count, status) : status;
+    }
+
+    /// <summary>
+    /// The line left on the Send screen when the batch leaves the foreground, and whether the send
+    /// stopped short (the draft is kept for another try).
+    /// </summary>
+    internal static BatchForegroundRelease ForegroundRelease(BatchSendOperationSnapshot batch)
+        => new(StatusText(batch, false), batch.Phase is "FailedTerminal" or "Revoked" or "Paused" or "OutcomeUnknown");
+
+    /// <summary>A released line is followed for rewording while an own-device send still runs and it did not stop short.</summary>
+    internal static bool TracksReleasedLine(BatchSendOperationSnapshot batch, bool stopped)
+        => !stopped && !batch.IsTerminal && batch.RouteKind == "own-device";
+
+    /// <summary>The new wording for a released line still on screen, or null when nothing should change.</summary>
+    internal static string? ReleasedRewording(BatchSendOperationSnapshot current, string trackedText, bool sameLine, bool stopped)
+    {
+        if (!sameLine || stopped) return null;
+        var text = StatusText(current, false);
+        return string.Equals(text, trackedText, StringComparison.Ordinal) ? null : text;
+    }
+
+    /// <summary>Drops top-level rows that are also listed as a child of a batch row.</summary>
+    internal static IEnumerable<TransferViewModel> WithoutRecipientTwins(IEnumerable<TransferViewModel> rows)
+    {
+        var list = rows.ToList();
+        var childIds = list.SelectMany(row => row.Children).Select(child => child.Id).ToHashSet(StringComparer.Ordinal);
+        return list.Where(row => row.Children.Count > 0 || !childIds.Contains(row.Id));
+    }
+}
+
+/// <summary>The released status line and whether the send stopped short.</summary>
+internal readonly record struct BatchForegroundRelease(string Text, bool RequestLost)
+{
+    public bool Model => RequestLost;
+
+    public static implicit operator (string Text, bool Model)(BatchForegroundRelease release) => (release.Text, release.RequestLost);
+}
