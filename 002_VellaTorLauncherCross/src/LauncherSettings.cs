@@ -64,7 +64,14 @@ public sealed record AccountFolderBinding(string OwnerUserId, string? AccountEma
 public sealed record StoppedFolderBinding(string OwnerUserId, string ServerUrl, FolderEntry Folder);
 
 /// <summary>The remote desktop choices made for one peer device: port, service and viewer.</summary>
-public sealed record RemoteDesktopPreferenceCacheEntry(string DeviceId, int Port, string Service, string Viewer);
+public sealed record RemoteDesktopPreferenceCacheEntry(string DeviceId, int Port, string Service, string Viewer)
+{
+    public int RemotePort => Port;
+
+    public string ServiceProfile => Service;
+
+    public string ViewerKind => Viewer;
+}
 
 /// <summary>"Don't ask again" for clipboard history deletion, valid for one account, relay and device.</summary>
 public sealed record ClipboardHistoryDeletePreference(string? AccountId, string? Relay, string? DeviceId);

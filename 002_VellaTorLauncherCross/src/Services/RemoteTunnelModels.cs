@@ -21,3 +21,9 @@ internal sealed record RemoteDesktopBridgeSession(
     string? SshUsername,
     string? RemotePlatform,
     int LocalDesktopPort);
+
+/// <summary>A checked tunnel: the snapshot to use (null when unusable) and what the check found.</summary>
+internal sealed record RemoteAccessTunnelValidationResult(RemoteTunnelSnapshot? Snapshot, RemoteAccessTunnelValidationStatus Status)
+{
+    public static RemoteAccessTunnelValidationResult Failed(RemoteAccessTunnelValidationStatus status) => new(null, status);
+}
