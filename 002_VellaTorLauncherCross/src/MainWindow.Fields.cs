@@ -280,7 +280,7 @@ public partial class MainWindow
     private System.Threading.Tasks.Task<bool>? _foldersOffStatement;
     private bool _forceNotSyncingBanner;
     private string? _foregroundBatchOperationId;
-    private (VellaTor.Launcher.Cross.Services.EmailVerifyOutcome value, string)? _heldFirstRunMint;
+    private HeldFirstRunMint? _heldFirstRunMint;
     private long _identityRetryLoopGeneration;
     private long? _inAppCardDrainedGeneration;
     private bool _inAppCardIsUserAction;
@@ -444,6 +444,6 @@ public partial class MainWindow
     private IReadOnlyList<AccountDeviceInfo>? _accountRosterSnapshot;
     private LinuxXdndDropTarget? _linuxFileDrop;
     private string? _joinGrantRecoveryRequestId;
-    private (VellaTor.Launcher.Cross.Services.EmailVerifyOutcome mint, bool newIdentity, string requestedRelay)? _startFreshPendingMint;
+    private (VellaTor.Launcher.Cross.Services.EmailVerifyOutcome Mint, bool NewIdentity, string Relay)? _startFreshPendingMint;
     private StartFreshFolder? _startFreshAdding;
 }
