@@ -70,7 +70,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         // The failure details are written before the null return. Callers that joined this flight
         // read them to report the outcome, because they never see authClient.
         flight.Outcome = outcome;
-        flight.HttpStatus = authClient.LastFailureStatus;
+        flight.HttpStatus = (int?)authClient.LastFailureStatus;
         flight.RetryAfter = authClient.LastRetryAfter;
         flight.ErrorCode = authClient.LastErrorCode;
 
