@@ -108,10 +108,42 @@ public sealed record ReceivedContactBatchRecord
     public string FinalFolder { get; init; } = string.Empty;
     public string WorkFolder { get; init; } = string.Empty;
     public ReceivedContactBatchSlot?[]? Slots { get; init; }
+
+    /// <summary>The verified manifest the batch was received under.</summary>
+    public ManualContactBatchManifest Manifest { get; init; } = null!;
+
+    /// <summary>How the receive ended ("complete", "partial", ...).</summary>
+    public string Outcome { get; init; } = string.Empty;
+
+    public string? SenderLabel { get; init; }
+
+    /// <summary>Items saved and checked on this device.</summary>
+    public int LocalVerifiedCount { get; init; }
+
+    /// <summary>The final folder was published, with its proof file named after <see cref="PublishToken"/>.</summary>
+    public bool Published { get; init; }
+
+    public string PublishToken { get; init; } = string.Empty;
+
+    public string? OwnerAccountId { get; init; }
+
+    public string? RelayBaseUrl { get; init; }
+
+    public string? OwnerDeviceId { get; init; }
 }
 
 /// <summary>One item of a contact batch; the receipt exists once the item is saved.</summary>
 public sealed record ReceivedContactBatchSlot
 {
     public ReceivedTransferRecord? Receipt { get; init; }
+
+    /// <summary>The item as the sender described it, once verified.</summary>
+    public ContactBatchLogicalItem? Logical { get; init; }
+
+    /// <summary>The relay's state for the item.</summary>
+    public string? Status { get; init; }
+
+    public bool Failed { get; init; }
+
+    public string? Error { get; init; }
 }
