@@ -102,15 +102,12 @@ public sealed record ReceivedBatchLocalSlot
 }
 
 /// <summary>Journal of a batch received from a contact: its folders and one slot per item.</summary>
-public sealed record ReceivedContactBatchRecord
+public sealed partial record ReceivedContactBatchRecord
 {
     public string ReceivedRoot { get; init; } = string.Empty;
     public string FinalFolder { get; init; } = string.Empty;
     public string WorkFolder { get; init; } = string.Empty;
     public ReceivedContactBatchSlot?[]? Slots { get; init; }
-
-    /// <summary>The verified manifest the batch was received under.</summary>
-    public ManualContactBatchManifest Manifest { get; init; } = null!;
 
     /// <summary>How the receive ended ("complete", "partial", ...).</summary>
     public string Outcome { get; init; } = string.Empty;
