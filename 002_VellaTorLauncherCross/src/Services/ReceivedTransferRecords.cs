@@ -36,7 +36,41 @@ public sealed record ReceivedTransferRecord(
 
     public string? RelayBaseUrl => OwnerRelay;
 
-    public long? OwnerGeneration => OwnerAccountGeneration;
+    public long? OwnerGeneration
+    {
+        get => OwnerAccountGeneration;
+        init => OwnerAccountGeneration = value;
+    }
+
+    public string FilePath => LocalPath;
+
+    public string? SenderDisplayName => SenderName;
+
+    /// <summary>The sender's account and device, when the relay named them.</summary>
+    public string? SenderAccountId { get; init; }
+
+    public string? SenderDeviceId { get; init; }
+
+    /// <summary>The share link the file arrived through, if any.</summary>
+    public string? ShareLinkId { get; init; }
+
+    /// <summary>The batch and slot the file belongs to, when it came in a batch.</summary>
+    public string? BatchId { get; init; }
+
+    public int? BatchIndex { get; init; }
+
+    /// <summary>The saved file no longer matches what was received (edited, moved or replaced).</summary>
+    public bool LocalCopyChanged { get; init; }
+
+    /// <summary>The preview digest and sequence the sender's line was verified against at commit.</summary>
+    public string? Digest { get; init; }
+
+    public string? Sion { get; init; }
+
+    /// <summary>True once the saved file was checked against the relay's metadata; false when it was found not to match.</summary>
+    public bool? Materialized { get; init; }
+
+    public bool HasMaterializedProof => Materialized == true && !string.IsNullOrWhiteSpace(ContentHash);
 }
 
 /// <summary>First received-batch journal format: the batch's folders and one receipt per item.</summary>
@@ -68,16 +102,45 @@ public sealed record ReceivedBatchLocalSlot
 }
 
 /// <summary>Journal of a batch received from a contact: its folders and one slot per item.</summary>
-public sealed record ReceivedContactBatchRecord
+public sealed partial record ReceivedContactBatchRecord
 {
     public string ReceivedRoot { get; init; } = string.Empty;
     public string FinalFolder { get; init; } = string.Empty;
     public string WorkFolder { get; init; } = string.Empty;
     public ReceivedContactBatchSlot?[]? Slots { get; init; }
+
+    /// <summary>How the receive ended ("complete", "partial", ...).</summary>
+    public string Outcome { get; init; } = string.Empty;
+
+    public string? SenderLabel { get; init; }
+
+    /// <summary>Items saved and checked on this device.</summary>
+    public int LocalVerifiedCount { get; init; }
+
+    /// <summary>The final folder was published, with its proof file named after <see cref="PublishToken"/>.</summary>
+    public bool Published { get; init; }
+
+    public string PublishToken { get; init; } = string.Empty;
+
+    public string? OwnerAccountId { get; init; }
+
+    public string? RelayBaseUrl { get; init; }
+
+    public string? OwnerDeviceId { get; init; }
 }
 
 /// <summary>One item of a contact batch; the receipt exists once the item is saved.</summary>
 public sealed record ReceivedContactBatchSlot
 {
     public ReceivedTransferRecord? Receipt { get; init; }
+
+    /// <summary>The item as the sender described it, once verified.</summary>
+    public ContactBatchLogicalItem? Logical { get; init; }
+
+    /// <summary>The relay's state for the item.</summary>
+    public string? Status { get; init; }
+
+    public bool Failed { get; init; }
+
+    public string? Error { get; init; }
 }
