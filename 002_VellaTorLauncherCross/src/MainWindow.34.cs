@@ -166,7 +166,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         // these ids during the load.
         _qaDeviceRosterFixture = devices;
         _devicesView.SetScreenState(DevicesScreenState.Populated);
-        _devicesView.LoadDevices(devices, _deviceId, "debian", _platformName, isLoggedIn: true);
+        _devicesView.LoadDevices(devices, _deviceId, "debian", _platformName, thisDeviceOnline: true);
         // Pin the connected state for this device over the QA roster.
         _devicesView.SetThisDeviceCoherence(new DeviceStatusSummary(DeviceCoherenceKind.Connected, 0));
     }
