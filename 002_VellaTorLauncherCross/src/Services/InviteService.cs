@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using VellaTor.Core;
+using VellaTor.Core.Localization;
 
 namespace VellaTor.Launcher.Cross.Services;
 
@@ -186,6 +187,44 @@ public sealed class InviteService
     public static bool JoinLandedServerSide(InviteResult<FolderDevicesResponse> folderDevices, string deviceId) =>
         folderDevices.IsSuccess && folderDevices.Value?.Devices.Any(device =>
             !device.IsRevoked && string.Equals(device.DeviceId, deviceId, StringComparison.OrdinalIgnoreCase)) == true;
+
+    /// <summary>The device whose join request was dismissed because it was removed from the account.</summary>
+    public static string RequesterRevokedMessage(string? joiningDeviceName) =>
+        Loc.TF("Invite_RequesterRevoked", DeviceLabel(joiningDeviceName));
+
+    public static string LinkExpiredMessage(string? joiningDeviceName) => Loc.TF("Invite_LinkExpired", DeviceLabel(joiningDeviceName));
+
+    public static string LinkGoneMessage(string? joiningDeviceName) => Loc.TF("Invite_LinkGone", DeviceLabel(joiningDeviceName));
+
+    public static string DeviceStillActiveMessage(string? joiningDeviceName) =>
+        Loc.TF("Invite_DeviceStillActive", DeviceLabel(joiningDeviceName));
+
+    /// <summary>An approval refused because the request's link is spent, withdrawn or expired: it can never succeed again.</summary>
+    public static bool IsLinkGoneApproveRefusal(InviteFailureReason reason) =>
+        reason is InviteFailureReason.InviteExpired or InviteFailureReason.InviteConsumed
+            or InviteFailureReason.InviteRevoked or InviteFailureReason.InviteNotFound;
+
+    /// <summary>What the approve panel says when an approve or deny did not go through.</summary>
+    public static string JoinDecisionFailureMessage(InviteFailureReason reason, bool approve, string? joiningDeviceName) => reason switch
+    {
+        InviteFailureReason.ServerUnreachable or InviteFailureReason.TransportUnavailable => Loc.T("Main_CannotReachServer"),
+        InviteFailureReason.RateLimited => Loc.T("Main_TooManyAttempts"),
+        InviteFailureReason.ServerBusy => Loc.T("Main_ServerBusyTryAgain"),
+        _ when IsLinkGoneApproveRefusal(reason) => LinkGoneMessage(joiningDeviceName),
+        _ => Loc.T(approve ? "Main_ApproveFailed" : "Invite_DenyFailed"),
+    };
+
+    /// <summary>A relay code as a telemetry tag: lower-case letters, digits, '-' and '_' only, at most 48 characters.</summary>
+    public static string BoundedTelemetryCode(string? code)
+    {
+        var cleaned = new string((code ?? string.Empty).Trim().ToLowerInvariant()
+            .Select(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_' ? c : '_').ToArray());
+        if (cleaned.Length > 48) cleaned = cleaned[..48];
+        return cleaned.Length == 0 ? "none" : cleaned;
+    }
+
+    private static string DeviceLabel(string? deviceName) =>
+        string.IsNullOrWhiteSpace(deviceName) ? Loc.T("Invite_UnnamedDevice") : deviceName.Trim();
 
     private static Dictionary<string, string> ParseFields(string text)
     {
