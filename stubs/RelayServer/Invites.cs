@@ -124,6 +124,14 @@ public static class Invites
             lock (s.Gate)
             {
                 if (Open(s, id, r.Secret, out var invite) is { } refused) return refused;
+                if (invite.Scope == "account")
+                {
+                    // An account link waits for a device of the inviting account to approve it.
+                    var joiningDeviceId = string.IsNullOrWhiteSpace(r.DeviceId) ? RelayState.NewId() : r.DeviceId.Trim();
+                    var (joinRequestId, pollToken) = JoinRequests.Open(s, invite, joiningDeviceId, r.DeviceName, r.Platform, r.E2ePublicKey);
+                    invite.ConsumedAtUtc = DateTimeOffset.UtcNow;
+                    return Results.Ok(new { status = "pending_approval", inviteId = id, folderId = invite.FolderId, consumedAtUtc = invite.ConsumedAtUtc, joinRequestId, pollToken });
+                }
                 var folder = s.Folders[invite.FolderId];
                 var user = s.EnsureUser(userId ?? "u_" + RelayState.NewId()[..12]);
                 var already = folder.Members.ContainsKey(user.Id);

@@ -75,6 +75,7 @@ namespace RelayServer
             app.MapKeys(state);
             app.MapInvites(state);
             app.MapInviteManagement(state);
+            app.MapJoinRequests(state);
             app.MapContacts(state);
             app.MapTransfers(state);
             return app;

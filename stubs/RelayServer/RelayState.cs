@@ -142,6 +142,7 @@ public sealed class RelayState
     public Dictionary<(string FolderId, string DeviceId), bool> Subscriptions { get; } = [];
     public Dictionary<string, ContactBook> ContactBooks { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, Invite> Invites { get; } = new(StringComparer.Ordinal);
+    public Dictionary<string, JoinRequest> JoinRequestsById { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, BrowseJob> Jobs { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, Tunnel> Tunnels { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, AgentCommand> Commands { get; } = new(StringComparer.Ordinal);

@@ -16,7 +16,10 @@ public sealed record MembershipAcceptResponse(string FolderId, string Role);
 /// GET /api/invites/{id}/preview → {scope, folderDisplayName, createdByDeviceName},
 /// POST /folders/{id}/members/{userId}/accept → {folderId, role},
 /// DELETE /folders/{id}/members/{userId} (leave),
-/// POST /v1/devices/revoke {deviceId, reason}.
+/// POST /v1/devices/revoke {deviceId, reason};
+/// GET /api/invites/{id}?secret= (resolve), POST /api/invites/{id}/consume|envelope|revoke,
+/// GET /folders/{id}/invites|devices, PUT /folders/{id}/members/{userId}/role, GET /me/devices,
+/// PUT /devices/{id}/clipboard, and the account-link requests under /api/join-requests.
 /// Every call answers an <see cref="InviteResult{T}"/>; refusals map to <see cref="InviteFailureReason"/>.
 /// </summary>
 public sealed class InviteService
@@ -148,10 +151,7 @@ public sealed class InviteService
     {
         var result = await SendAsync<JsonElement>(HttpMethod.Put, "/devices/" + Uri.EscapeDataString(deviceId) + "/clipboard",
             new { enabled, requireE2eReady }, accessToken, cancellationToken);
-        if (!result.IsSuccess)
-            return result.ReasonCode is { } code
-                ? InviteResult<long>.Fail(result.FailureReason, result.ErrorMessage ?? code, code)
-                : InviteResult<long>.Fail(result.FailureReason, result.ErrorMessage);
+        if (!result.IsSuccess) return Relay<long>(result);
         return InviteResult<long>.Ok(result.Value.ValueKind == JsonValueKind.Object
             && result.Value.TryGetProperty("updatedAtMs", out var stamp) && stamp.TryGetInt64(out var ms) ? ms : 0);
     }
@@ -187,6 +187,43 @@ public sealed class InviteService
     public static bool JoinLandedServerSide(InviteResult<FolderDevicesResponse> folderDevices, string deviceId) =>
         folderDevices.IsSuccess && folderDevices.Value?.Devices.Any(device =>
             !device.IsRevoked && string.Equals(device.DeviceId, deviceId, StringComparison.OrdinalIgnoreCase)) == true;
+
+    /// <summary>Account-link requests waiting for this account's decision.</summary>
+    public Task<InviteResult<PendingJoinRequestsResponse>> ListPendingJoinRequestsAsync(string accessToken, CancellationToken cancellationToken = default)
+        => SendAsync<PendingJoinRequestsResponse>(HttpMethod.Get, "/api/join-requests", null, accessToken, cancellationToken, noCache: true);
+
+    /// <summary>The joining device's view of its request; an approved one carries the device session.</summary>
+    public Task<InviteResult<JoinApprovalPollResponse>> PollJoinRequestAsync(string joinRequestId, string pollToken, CancellationToken cancellationToken = default)
+        => SendAsync<JoinApprovalPollResponse>(HttpMethod.Get,
+            "/api/join-requests/" + Uri.EscapeDataString(joinRequestId) + "?pollToken=" + Uri.EscapeDataString(pollToken ?? string.Empty),
+            null, null, cancellationToken, noCache: true);
+
+    public async Task<InviteResult<bool>> ApproveJoinRequestAsync(string joinRequestId, string accessToken, CancellationToken cancellationToken = default)
+        => AsDone(await SendAsync<JsonElement>(HttpMethod.Post, "/api/join-requests/" + Uri.EscapeDataString(joinRequestId) + "/approve",
+            new { }, accessToken, cancellationToken));
+
+    public async Task<InviteResult<bool>> DenyJoinRequestAsync(string joinRequestId, string accessToken, CancellationToken cancellationToken = default)
+        => AsDone(await SendAsync<JsonElement>(HttpMethod.Post, "/api/join-requests/" + Uri.EscapeDataString(joinRequestId) + "/deny",
+            new { }, accessToken, cancellationToken));
+
+    /// <summary>Withdraws this device's request; the answer is the request's status after it ("cancelled", or "approved" when approval came first).</summary>
+    public async Task<InviteResult<string>> CancelJoinRequestAsync(string joinRequestId, string pollToken, string deviceId, CancellationToken cancellationToken = default)
+    {
+        var result = await SendAsync<JsonElement>(HttpMethod.Post, "/api/join-requests/" + Uri.EscapeDataString(joinRequestId) + "/cancel",
+            new { pollToken, deviceId }, null, cancellationToken);
+        if (!result.IsSuccess) return Relay<string>(result);
+        return InviteResult<string>.Ok(result.Value.ValueKind == JsonValueKind.Object && result.Value.TryGetProperty("status", out var status)
+            ? status.GetString() ?? string.Empty
+            : string.Empty);
+    }
+
+    private static InviteResult<bool> AsDone(InviteResult<JsonElement> result) =>
+        result.IsSuccess ? InviteResult<bool>.Ok(true) : Relay<bool>(result);
+
+    private static InviteResult<T> Relay<T>(InviteResult<JsonElement> failed) =>
+        failed.ReasonCode is { } code
+            ? InviteResult<T>.Fail(failed.FailureReason, failed.ErrorMessage ?? code, code)
+            : InviteResult<T>.Fail(failed.FailureReason, failed.ErrorMessage);
 
     /// <summary>The device whose join request was dismissed because it was removed from the account.</summary>
     public static string RequesterRevokedMessage(string? joiningDeviceName) =>
