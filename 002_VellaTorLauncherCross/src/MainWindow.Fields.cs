@@ -293,7 +293,7 @@ public partial class MainWindow
     private bool _joinGrantRecoveryRequired;
     private bool _joinIsAccountLinkAttempt;
     private string? _joinPreviewConfirmedInviteId;
-    private (InvitePreviewResponse preview, ResolveInviteResponse resolved) _joinPreviewShown;
+    private (InvitePreviewResponse preview, ResolveInviteResponse resolved)? _joinPreviewShown;
     private bool _joinStatusIsError;
     private System.Threading.Tasks.TaskCompletionSource<bool>? _joiningCodeConfirmation;
     private VellaTor.Launcher.Cross.Services.TransferOperationContext? _keyStoreUnavailableOwner;
