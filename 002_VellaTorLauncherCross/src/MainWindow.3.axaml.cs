@@ -579,7 +579,7 @@ namespace VellaTor.Launcher.Cross
         private void ApplyDefaults()
         {
             _errorReportingEnabled = DiagnosticsConsentHandoff.LauncherStartupConsentEnabled;
-            var serverUrl = UseDefaultServerUrl();
+            var serverUrl = UseDefaultServerUrl(null);
             ServerUrlTextBox.Text = serverUrl;
             _settingsView.ClearToken();
             PollSecondsTextBox.Text = "3";

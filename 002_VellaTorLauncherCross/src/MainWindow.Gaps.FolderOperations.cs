@@ -1,6 +1,4 @@
 using System.Collections.Concurrent;
-using Avalonia.Input;
-using Avalonia.Platform.Storage;
 using VellaTor.Core.Sync;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services;
@@ -15,20 +13,6 @@ public partial class MainWindow
     private readonly Dictionary<string, bool> _coverageWaitShownByFolder = new(StringComparer.OrdinalIgnoreCase);
     private UiRefreshBatch? _folderStateRefresh;
     private readonly FolderRemovalPersistence _folderRemovalPersistence = new();
-
-    /// <summary>Local files and folders carried by a drag from outside the window.</summary>
-    private static class FileDropData
-    {
-        public static bool HasFiles(IDataTransfer data) => data.Contains(DataFormat.File);
-
-        /// <summary>Each dropped item with a local path, as (path, name).</summary>
-        public static IReadOnlyList<(string Path, string Name)> Read(IDataTransfer data) =>
-            (data.TryGetFiles() ?? [])
-                .Select(item => (Path: item.TryGetLocalPath(), item.Name))
-                .Where(item => !string.IsNullOrWhiteSpace(item.Path))
-                .Select(item => (item.Path!, item.Name))
-                .ToArray();
-    }
 
     /// <summary>Which agent scan lines may repaint a folder row.</summary>
     private static class FolderScanLatch

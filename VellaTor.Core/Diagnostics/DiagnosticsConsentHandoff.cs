@@ -39,6 +39,9 @@ public static class DiagnosticsConsentHandoff
 
     public static DiagnosticsConsentSnapshot GetAdmissionAgentConsent() => Refresh();
 
+    /// <summary>Whether error reporting is on as the launcher starts (on when no settings were saved yet).</summary>
+    public static bool LauncherStartupConsentEnabled => Refresh().Enabled;
+
     /// <summary>A dispatch slot under the current consent; dispose it when the dispatch ends.</summary>
     public static DispatchPermit TryAcquireAgentDispatch()
     {

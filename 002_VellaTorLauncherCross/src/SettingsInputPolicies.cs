@@ -1,4 +1,4 @@
-namespace VellaTor.Launcher.Cross.Services;
+namespace VellaTor.Launcher.Cross;
 
 /// <summary>Which relay URL the launcher uses, and what counts as a usable one.</summary>
 public static class ServerUrlResolution
