@@ -99,7 +99,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 // Reports are re-applied after the subscription snapshots, so where both touch the
                 // same field the report's value is the one left painted.
                 foreach (var report in _lastStatusByFolder.Values.ToList())
-                    ApplyFolderStatusReport(report, suppressObserverNotifications: true);
+                    ApplyFolderStatusReport(report, isRelocalize: true, isFreshObservation: false);
                 RelocalizeRootBindingRefusals();
 
                 foreach (var vm in _folderViewModels.ToList())

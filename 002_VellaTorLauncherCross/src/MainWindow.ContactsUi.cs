@@ -33,7 +33,7 @@ public partial class MainWindow
                 contactUserId,
                 true,
                 ContactSecurityReviewOrigin.Clipboard,
-                forceSendIntentWait: true);
+                fromPeople: true);
         _contactBookView.RemoveContactRequested += ContactBookRemoveContactRequested;
         _contactBookView.BlockContactRequested += async (_, card) =>
             await SetContactBlockedAsync(card, blocked: true);
@@ -559,11 +559,11 @@ public partial class MainWindow
             _contactStore.Health,
             _contactStore.LastErrorCode,
             folders,
-            ownedFolders: _planState?.Usage.ActiveCollaborators ?? -1,
-            ownedFolderLimit: _planState?.Limits.ActiveCollaborators ?? -1,
-            communitySharedEnabled: _contactSendCapability ?? false,
-            clipboardSharingEnabled: _contactClipboardCapability ?? false,
-            snapshotHasEverLoaded: _contactStore.HasEverLoaded);
+            participantUsage: _planState?.Usage.ActiveCollaborators ?? -1,
+            participantLimit: _planState?.Limits.ActiveCollaborators ?? -1,
+            contactSendAvailable: _contactSendCapability ?? false,
+            contactClipboardAvailable: _contactClipboardCapability ?? false,
+            hasEverLoaded: _contactStore.HasEverLoaded);
         RenderSentInvitations(snapshot);
         ApplyProjectionSnapshotToFolderRows(snapshot);
         ApplyFolderOperationStates();

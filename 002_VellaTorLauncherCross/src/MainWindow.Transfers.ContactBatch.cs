@@ -37,7 +37,7 @@ public partial class MainWindow
                 if (row.BatchSecurityReviewUserId is { } sentUser)
                     await RefreshContactClipboardSecurityAsync(
                         sentUser,
-                        operatorRequested: true,
+                        openDialog: true,
                         ContactSecurityReviewOrigin.FileKeyChange);
                 return;
             }
@@ -62,7 +62,7 @@ public partial class MainWindow
                 () => IsCurrentTransferContext(reviewContext),
                 () => RefreshContactClipboardSecurityAsync(
                     user,
-                    operatorRequested: true,
+                    openDialog: true,
                     ContactSecurityReviewOrigin.OfferKeyChange),
                 () =>
                 {
