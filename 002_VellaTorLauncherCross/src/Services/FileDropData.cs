@@ -3,17 +3,16 @@ using Avalonia.Platform.Storage;
 
 namespace VellaTor.Launcher.Cross.Services;
 
-/// <summary>The files a drag carries, as the send and drop paths take them.</summary>
+/// <summary>Local files and folders carried by a drag from outside the app.</summary>
 internal static class FileDropData
 {
-    public static bool HasFiles(IDataTransfer? data) => data?.Contains(DataFormat.File) == true;
+    public static bool HasFiles(IDataTransfer data) => data.Contains(DataFormat.File);
 
-    /// <summary>
-    /// One (local path, display name) pair per dropped item, in drop order. An item with no local
-    /// path keeps an empty path, so the file checks report it instead of it vanishing.
-    /// </summary>
-    public static IReadOnlyList<(string, string)> Read(IDataTransfer? data) =>
-        data?.TryGetFiles() is { } items
-            ? items.Select(item => (item.TryGetLocalPath() ?? string.Empty, item.Name)).ToArray()
-            : [];
+    /// <summary>Each dropped item with a local path, as (path, name).</summary>
+    public static IReadOnlyList<(string Path, string Name)> Read(IDataTransfer data) =>
+        (data.TryGetFiles() ?? [])
+            .Select(item => (Path: item.TryGetLocalPath(), item.Name))
+            .Where(item => !string.IsNullOrWhiteSpace(item.Path))
+            .Select(item => (item.Path!, item.Name))
+            .ToArray();
 }
