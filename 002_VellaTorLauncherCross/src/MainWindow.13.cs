@@ -797,13 +797,13 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         string? serverUrl,
         string? accessToken,
         TaskCompletionSource? criticalDone = null) =>
-        MaintainFolderKeyEnvelopesAsync(serverUrl, accessToken, (PendingJoinPollingOwner.Lease?)null, criticalDone);
+        RunFolderKeyMaintenanceAsync(serverUrl ?? string.Empty, accessToken ?? string.Empty, null, criticalDone);
 
     private Task MaintainFolderKeyEnvelopesForPendingJoinAsync(
         string? serverUrl,
         string? accessToken,
         PendingJoinPollingOwner.Lease pollingLease) =>
-        MaintainFolderKeyEnvelopesAsync(serverUrl, accessToken, pollingLease, (TaskCompletionSource?)null);
+        RunFolderKeyMaintenanceAsync(serverUrl ?? string.Empty, accessToken ?? string.Empty, pollingLease, null);
 
     private async Task<(DeviceE2ePublicationBinding, string?)> CaptureDeviceE2ePublicationSnapshotAsync()
     {

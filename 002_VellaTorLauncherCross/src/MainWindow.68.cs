@@ -162,7 +162,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         // The trimmed id must match a registered folder exactly; the comparison is ordinal and
         // case-sensitive.
         if (string.IsNullOrWhiteSpace(id) ||
-            _folders.All(f => !string.Equals(f.Id, id, StringComparison.Ordinal)))
+            _folders.All(f => !string.Equals(f.FolderId, id, StringComparison.Ordinal)))
         {
             return (false, "folder is not registered on this device", null);
         }

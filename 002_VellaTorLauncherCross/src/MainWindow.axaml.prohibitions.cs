@@ -28,7 +28,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
     private async Task RunFolderKeyMaintenanceAsync(
         string serverUrl,
         string accessToken,
-        CancellationTokenSource? pollingLease,
+        PendingJoinPollingOwner.Lease? pollingLease,
         TaskCompletionSource? criticalDone)
     {
         // Every await below is followed by this check, so a pass begun for one server and token
