@@ -120,7 +120,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
     // byte-identical session MIK wrap is auto-completable and would only sit
     // pending without it. Serialized via _autoOwnDeviceGrantInFlight. Fail
     // closed on any error. Never throws.
-    private async Task FulfillOwnDeviceKeyGrantsAsync(
+    private async Task FulfillPendingOwnDeviceGrantsBestEffortAsync(
         string? serverUrl = null, string? accessToken = null, CancellationToken cancellationToken = default)
     {
         if (!VellaTor.Launcher.Cross.Services.MacOwnKeyCustody.IsCurrentProcessCustody()) return;

@@ -38,9 +38,9 @@ namespace VellaTor.Launcher.Cross
         /// Imports the own-device auto-grant in the background. Every precondition failure returns
         /// silently, and only one import runs at a time.
         /// </summary>
-        private async Task AnnounceContactClipboardOwnDeviceKeyAsync(
-            string? serverUrl,
-            string? accessToken,
+        private async Task TryImportAutoOwnDeviceGrantBestEffortAsync(
+            string? serverUrl = null,
+            string? accessToken = null,
             CancellationToken cancellationToken = default)
         {
             // The flag is claimed last, so a call that fails an earlier check never takes it. A
