@@ -171,7 +171,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         {
             // A seat refusal opens the upgrade flow instead of a toast, and the unsatisfied
             // operations are not logged.
-            TryOpenCollaboratorCapacityUpgrade(forceRefresh: true);
+            TryOpenCollaboratorCapacityUpgrade(serverConfirmed: true);
             return;
         }
 

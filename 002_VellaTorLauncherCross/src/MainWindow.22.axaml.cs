@@ -154,7 +154,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             var (bearerProvider, refreshBearerProvider, _) =
                 CreateManualTransferBearerProviders(service.BaseUrl, ct, false, initCt);
             var executor = await AuthenticatedRequestExecutor.CreateAsync(bearerProvider, CreateExecutorClient, refreshBearerProvider)
-                ?? throw new ManualTransferE2eException("manual_e2e_sign_in_required", null, false, null, null);
+                ?? throw new ManualTransferE2eException("manual_e2e_sign_in_required");
             var control = BatchSendControl.Create(executor, CheckLease, null);
             return new BatchSendRuntime(
                 contact is null

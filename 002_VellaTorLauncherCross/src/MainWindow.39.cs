@@ -260,7 +260,7 @@ public partial class MainWindow : Window, VellaTor.Launcher.Cross.ViewModels.IFo
                         : ManualTransferE2eRefusal.NeedsOwnDeviceApproval(refusal.Code, refusal.AccountScope)
                             ? "ManualE2e_PollApproval"
                             : "ManualE2e_PollUnavailable");
-            AppendLogCore("(user) " + savedMessage);
+            AppendLogCore("(user) " + savedMessage, reportTelemetry: false);
             // The generic unavailable message goes to the log only. The four cases in
             // needsSavedMessage also raise a toast.
             if (needsSavedMessage)

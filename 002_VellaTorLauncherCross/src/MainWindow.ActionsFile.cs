@@ -549,7 +549,7 @@ public partial class MainWindow
 
         await _manualSendView.AcquireFilesAsync(selectedFiles
             .Select(file => (file.SourcePath, file.FileName))
-            .ToArray());
+            .ToArray(), append: false);
         Shell.NavigateTo(SendRoute);
     }
 
