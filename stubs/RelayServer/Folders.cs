@@ -206,7 +206,11 @@ public static class Folders
                     subscriptions = s.Folders.Values.Where(f => f.Members.ContainsKey(p.UserId!))
                         .SelectMany(f => s.Devices.Values.Where(d => d.UserId == p.UserId && !d.Revoked
                                 && (f.Members[p.UserId!].Scope == "all" || s.Subscriptions.ContainsKey((f.Id, d.Id))))
-                            .Select(d => new { folderId = f.Id, deviceId = d.Id, deviceName = d.Name, enabled = s.Syncs(f, d) }))
+                            .Select(d => new
+                            {
+                                folderId = f.Id, deviceId = d.Id, deviceName = d.Name, enabled = s.Syncs(f, d),
+                                platform = d.Platform, lastSeenAtUtc = d.LastSeenAtUtc, online = d.LastSeenAtUtc >= DateTimeOffset.UtcNow.AddMinutes(-2),
+                            }))
                         .ToList(),
                 });
         });

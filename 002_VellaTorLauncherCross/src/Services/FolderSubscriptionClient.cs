@@ -13,6 +13,13 @@ public sealed record FolderSubDevice(string DeviceId, string? DeviceName, bool E
 
     /// <summary>The device can hold the whole folder; the relay sends false only for partial-sync clients.</summary>
     public bool SupportsFullFolderSync { get; init; } = true;
+
+    /// <summary>The platform as the device reported it, and its canonical key when the relay sends one.</summary>
+    public string Platform { get; init; } = string.Empty;
+    public string? PlatformKey { get; init; }
+
+    public bool Online { get; init; }
+    public DateTimeOffset? LastSeenAt { get; init; }
 }
 
 /// <summary>Which of the account's devices sync one folder.</summary>
@@ -80,7 +87,14 @@ public sealed class FolderSubscriptionClient(string serverUrl)
             .Where(e => string.Equals(Str(e, "folderId"), folderId, StringComparison.Ordinal) && Str(e, "deviceId") is not null)
             .Select(e => new FolderSubDevice(Str(e, "deviceId")!, Str(e, "deviceName"),
                 e.TryGetProperty("enabled", out var en) && en.ValueKind == JsonValueKind.True)
-                { SupportsFullFolderSync = !(e.TryGetProperty("supportsFullFolderSync", out var full) && full.ValueKind == JsonValueKind.False) })
+                {
+                    SupportsFullFolderSync = !(e.TryGetProperty("supportsFullFolderSync", out var full) && full.ValueKind == JsonValueKind.False),
+                    Platform = Str(e, "platform") ?? string.Empty,
+                    PlatformKey = Str(e, "platformKey"),
+                    Online = e.TryGetProperty("online", out var online) && online.ValueKind == JsonValueKind.True,
+                    LastSeenAt = e.TryGetProperty("lastSeenAtUtc", out var seen) && seen.ValueKind == JsonValueKind.String
+                                 && seen.TryGetDateTimeOffset(out var seenAt) ? seenAt : null,
+                })
             .ToArray();
         return (SubscriptionOutcome.Ok, new FolderSubscriptions(folderId, devices), null);
     }
