@@ -44,7 +44,7 @@ public partial class MainWindow : Window, VellaTor.Launcher.Cross.ViewModels.IFo
         var signedInAccount = _auth.ReadCustodyBoundAccountContext();
         // Protected-storage failure is checked before the session, so it is reported even when the
         // session is also missing.
-        if (signedInAccount.Unavailable)
+        if (signedInAccount.Unreadable)
         {
             throw new ManualTransferE2eException("manual_e2e_protected_storage_unavailable");
         }

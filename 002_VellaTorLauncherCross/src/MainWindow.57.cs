@@ -302,7 +302,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         }
 
         await SingleTransferCollectionRunner.RunAsync(
-            pending.Collection,
+            pending.Plan,
             pending.Context,
             pending.Generation,
             pending.DraftRevision,

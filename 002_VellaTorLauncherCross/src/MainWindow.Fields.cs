@@ -241,10 +241,10 @@ public partial class MainWindow
     private VellaTor.Launcher.Cross.State.TransferSourceRefreshState _contactCapabilityState;
     private bool? _contactClipboardCapability;
     private System.DateTimeOffset _contactClipboardCapabilityExpiresAtUtc;
-    private bool _contactClipboardImagesCapability;
+    private bool? _contactClipboardImagesCapability;
     private System.Threading.CancellationTokenSource? _contactClipboardLifecycleCts;
     private VellaTor.Launcher.Cross.State.TransferSourceRefreshState _contactClipboardSentState;
-    private bool _contactClipboardV2Capability;
+    private bool? _contactClipboardV2Capability;
     private System.Collections.Generic.Dictionary<string, string>? _contactDisplayNames;
     private System.Collections.Generic.Dictionary<string, string>? _contactEmails;
     private string? _contactHistoryCursor;
@@ -310,7 +310,7 @@ public partial class MainWindow
     private int? _lastRelayLatencyMs;
     private VellaTor.Launcher.Cross.NetworkPathStatus _lastRelayPathStatus;
     private bool? _lastRelayProbeHealthy;
-    private System.DateTimeOffset _lastRelayProgressUtc;
+    private System.DateTimeOffset? _lastRelayProgressUtc;
     private VellaTor.Launcher.Cross.MainWindow.RelayQuotaResponse? _lastRelayQuota;
     private VellaTor.Launcher.Cross.MainWindow.SyncAttentionTarget? _lastSyncAttentionTarget;
     private string? _lastSyncDetails;
