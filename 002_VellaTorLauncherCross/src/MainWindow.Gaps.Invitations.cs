@@ -10,6 +10,9 @@ public partial class MainWindow
     /// <summary>Owned folders whose last invitation listing failed because the relay was unreachable.</summary>
     private readonly HashSet<string> _outgoingInvitationTransportGaps = new(StringComparer.Ordinal);
 
+    /// <summary>Join-polling failure kinds already reported this session (each is reported once).</summary>
+    private readonly HashSet<string> _pendingJoinPollFailureReported = new(StringComparer.Ordinal);
+
     /// <summary>A result captured under <paramref name="context"/> may still be shown.</summary>
     private bool IsResultCurrent(TransferOperationContext context) => !_isClosing && IsCurrentTransferContext(context);
 

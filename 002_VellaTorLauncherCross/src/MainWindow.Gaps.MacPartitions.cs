@@ -12,4 +12,10 @@ public partial class MainWindow
 
     /// <summary>The newest arguments of a custody park deferred until a surviving agent exits.</summary>
     private (string? UserId, string? SessionOwnerBefore, long Generation) _custodyParkRetry;
+
+    /// <summary>Retries the linked-account store merges still owed (created on first need, UI thread).</summary>
+    private OwedMergeRetryScheduler? _owedLinkedMergeScheduler;
+
+    /// <summary>The keychain partition last found without a readable own key, so idle polling does not rescan it.</summary>
+    private string? _autoReadableMacCustodyCheckedPartition;
 }

@@ -11,6 +11,9 @@ namespace VellaTor.Launcher.Cross;
 public partial class MainWindow
 {
     private readonly ManualUploadTracker _manualUploads = new();
+
+    /// <summary>Cancels the send to several recipients while one runs (null otherwise).</summary>
+    private CancellationTokenSource? _sendFanOutCancellation;
     private DispatcherTimer? _uploadBudgetRetryTimerInstance;
 
     /// <summary>Retries the upload-ledger initialization (then the held resume) while the budget is not ready.</summary>
