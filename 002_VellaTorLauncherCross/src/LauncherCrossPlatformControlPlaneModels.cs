@@ -23,7 +23,13 @@ internal sealed record RevokeInviteRequest(string Reason);
 
 public sealed record RevokeInviteResponse(string Status, string InviteId);
 
-internal sealed record RevokeDeviceRequest(string Reason);
+internal sealed record RevokeDeviceRequest(string Reason)
+{
+    /// <summary>The device to revoke (POST /v1/devices/revoke names it in the body).</summary>
+    public RevokeDeviceRequest(string deviceId, string reason) : this(reason) => DeviceId = deviceId;
+
+    public string? DeviceId { get; init; }
+}
 
 /// <summary>
 /// The last three fields default to false or null, so results without key-rotation or quarantine
@@ -36,4 +42,8 @@ public sealed record RevokeDeviceResponse(
     DateTimeOffset Utc,
     bool ContactKeysRotated = false,
     string? ContactKeysRotationRefused = null,
-    DateTimeOffset? QuarantineEndsAtUtc = null);
+    DateTimeOffset? QuarantineEndsAtUtc = null)
+{
+    /// <summary>How many devices the revoke removed, when the relay says.</summary>
+    public int? Revoked { get; init; }
+}
