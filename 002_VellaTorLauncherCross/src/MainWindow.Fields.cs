@@ -423,7 +423,7 @@ public partial class MainWindow
     private Avalonia.Threading.DispatcherTimer? _transferUiTimer;
     private System.Collections.ObjectModel.ObservableCollection<VellaTor.Launcher.Cross.TransferViewModel>? _transferViewModels;
     private System.Threading.Tasks.Task<bool>? _transfersContactHydrationTask;
-    private (int Remaining, System.DateOnly) _transfersLeftToday;
+    private (int Remaining, System.DateOnly Quota)? _transfersLeftToday;
     private System.DateTimeOffset _transfersLivePollLastUtc;
     private VellaTor.Launcher.Cross.Services.IUiStateService? _uiState;
     private System.Threading.Tasks.Task<VellaTor.Launcher.Cross.MainWindow.AddFolderPick?>? _unansweredAddFolderPicker;
