@@ -134,10 +134,10 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
     /// lease is handed to the runtime's lifetime, or released when construction fails.
     /// </summary>
     private async Task<BatchSendRuntime> CreateBatchSendRuntimeAsync(
-        Action<CancellationToken> leaseCheck,
         BatchSendOperationSnapshot operation,
         CancellationToken ct,
-        CancellationToken initToken)
+        Action<CancellationToken> leaseCheck,
+        CancellationToken initToken = default)
     {
         // Initialization honours the separate init token when it can cancel; otherwise it falls
         // back to the operation token.

@@ -181,7 +181,7 @@ namespace VellaTor.Launcher.Cross
                 NativeReceiveDurability.EnsureProtectedDirectoryDurably(root);
                 var journals = new BatchSendJournalStore(
                     Path.Combine(root, "batch-send-v1"),
-                    accountCurrent: (generation, action) => _accountGeneration.TryExecuteIfCurrent(generation, action));
+                    mutate: (generation, action) => _accountGeneration.TryExecuteIfCurrent(generation, action));
                 _desktopBatchSend = new DesktopBatchSendCoordinator(
                     journals,
                     (row, ct, check) => CreateBatchSendRuntimeAsync(row, ct, check),

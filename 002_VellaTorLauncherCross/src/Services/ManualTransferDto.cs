@@ -24,6 +24,8 @@ public sealed class ManualTransferDto
     public bool? ReceiverKeyStoreBlocked { get; init; }
     public string? BatchId { get; init; }
     public int? BatchIndex { get; init; }
+    /// <summary>How many items the row's batch holds, when the relay says.</summary>
+    public int? BatchItemCount { get; init; }
     /// <summary>The relay's end-to-end refusal code for a row it could not hand over, if any.</summary>
     public string? E2eRefusal { get; init; }
 }
