@@ -1,4 +1,5 @@
 using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.State;
 
 namespace VellaTor.Launcher.Cross;
 
@@ -23,6 +24,8 @@ public partial class MainWindow
     }
 
     private readonly LastKnownRowsCache _lastKnownRows = new();
+    private readonly TransferSourceSettledMemory _transferSourceSettled = new();
+    private readonly TransfersLoadingWatch _transfersLoadingWatch = new();
 
     /// <summary>
     /// Last-known sent rows built from the local sent history. Rebuilt when the owner, the store
