@@ -241,7 +241,7 @@ public partial class MainWindow
     private VellaTor.Launcher.Cross.State.TransferSourceRefreshState _contactCapabilityState;
     private bool? _contactClipboardCapability;
     private System.DateTimeOffset _contactClipboardCapabilityExpiresAtUtc;
-    private bool _contactClipboardImagesCapability;
+    private bool? _contactClipboardImagesCapability;
     private System.Threading.CancellationTokenSource? _contactClipboardLifecycleCts;
     private VellaTor.Launcher.Cross.State.TransferSourceRefreshState _contactClipboardSentState;
     private bool _contactClipboardV2Capability;

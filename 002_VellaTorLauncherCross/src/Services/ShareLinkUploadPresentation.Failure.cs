@@ -7,7 +7,7 @@ using VellaTor.Launcher.Cross.Diagnostics;
 namespace VellaTor.Launcher.Cross.Services;
 
 /// <summary>What a failed share-link upload says to the user, and whether Retry is offered.</summary>
-internal static class ShareLinkUploadPresentation
+internal static partial class ShareLinkUploadPresentation
 {
     internal static string Failure(HttpStatusCode status, string? body, bool noResponse)
     {
@@ -43,14 +43,6 @@ internal static class ShareLinkUploadPresentation
             return;
         Telemetry.CaptureNotice(
             $"Share-link upload refused ({detail})", "sharelink", "sharelink-upload-refused-" + (int)status);
-    }
-
-    /// <summary>The sentence after "link ready" about the e-mail to the recipient, or nothing without one.</summary>
-    internal static string EmailFeedback(string? recipientEmail, bool emailSent, bool emailPending)
-    {
-        if (string.IsNullOrWhiteSpace(recipientEmail)) return string.Empty;
-        var key = emailSent ? "Send_LinkEmailSent" : emailPending ? "Send_LinkEmailPending" : "Send_LinkEmailNotSent";
-        return " " + Loc.TF(key, recipientEmail.Trim());
     }
 
     private static bool IsTransient(HttpStatusCode status)
