@@ -33,7 +33,7 @@ namespace RelayServer
             app.MapGet("/health/live", () => Results.Ok(new { status = "ok" }));
             app.MapGet("/health/ready", Health);
             app.MapGet("/ready", Health);
-            app.MapGet("/version", () => Results.Ok(new { version = typeof(RelayState).Assembly.GetName().Version?.ToString(3) ?? "1.0.0", capabilities = new[] { "contacts-v1", "manual-transfer-batch-v1", "manual-transfer-batch-recovery-v1" } }));
+            app.MapGet("/version", () => Results.Ok(new { version = typeof(RelayState).Assembly.GetName().Version?.ToString(3) ?? "1.0.0", capabilities = new[] { "contacts-v1", "manual-transfer-batch-v1", "manual-transfer-batch-recovery-v1", "manual-transfer-contact-batch-v1", "manual-transfer-e2e-v2" } }));
 
             // This relay publishes no client releases, so every client is on the latest one it knows.
             app.MapGet("/update/check", (string? version) => Results.Ok(new { updateAvailable = false, mandatory = false, latestVersion = version }));
@@ -77,6 +77,7 @@ namespace RelayServer
             app.MapInviteManagement(state);
             app.MapContacts(state);
             app.MapTransfers(state);
+            app.MapContactBatches(state);
             app.MapShareLinks(state);
             app.MapManualTransfers(state);
             app.MapHealthProbes();
