@@ -21,7 +21,20 @@ internal sealed partial class ManualContactBatchE2eClient
 {
     private readonly string _stagingRoot = Path.Combine(Path.GetTempPath(), "vellator-contact-batches");
 
-    internal ManualContactBatchE2eClient(string baseUrl, string stagingRoot) : this(baseUrl) => _stagingRoot = stagingRoot;
+    private readonly Action<CancellationToken>? _check;
+
+    /// <summary>A client whose staging lives under <paramref name="stagingRoot"/>; <paramref name="check"/> throws once its account session is no longer current.</summary>
+    internal ManualContactBatchE2eClient(string baseUrl, string stagingRoot, Action<CancellationToken>? check = null) : this(baseUrl)
+    {
+        _stagingRoot = stagingRoot;
+        _check = check;
+    }
+
+    public void CheckCurrent(CancellationToken ct = default)
+    {
+        ct.ThrowIfCancellationRequested();
+        _check?.Invoke(ct);
+    }
 
     private string ItemDir(string clientTransferId) => Path.Combine(_stagingRoot, ManualTransferE2eProtocol.Id(clientTransferId));
 
@@ -39,6 +52,7 @@ internal sealed partial class ManualContactBatchE2eClient
         ManualTransferControl control, string sourcePath, ManualContactBatchContext context,
         long logicalLength, string? logicalHash, string? note, CancellationToken ct)
     {
+        CheckCurrent(ct);
         var dir = Directory.CreateDirectory(ItemDir(context.OperationId)).FullName;
         var wirePath = Path.Combine(dir, "wire.tbe");
         var key = RandomNumberGenerator.GetBytes(FolderKey.SizeBytes);
