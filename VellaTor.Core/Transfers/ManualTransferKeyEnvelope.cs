@@ -28,5 +28,13 @@ public sealed record ManualTransferAdmission(ManualTransferAdmissionContext Cont
     public string Digest() => ManualTransferE2eProtocol.Hex(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(this, ManualTransferE2eProtocol.Json)));
 }
 
-/// <summary>The key envelope sent with an encrypted manual-transfer item.</summary>
-public sealed record ManualTransferKeyEnvelope(ManualTransferAdmission Admission);
+/// <summary>
+/// The key envelope sent with an encrypted manual-transfer item: the admission and the content key
+/// sealed to the receiving device (ephemeral key, ciphertext, nonce; base64).
+/// </summary>
+public sealed record ManualTransferKeyEnvelope(
+    ManualTransferAdmission Admission,
+    string? EphemeralPublicKey = null,
+    string? SealedKey = null,
+    string? Nonce = null,
+    string? ReceiverDeviceId = null);

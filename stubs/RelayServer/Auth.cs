@@ -328,7 +328,7 @@ public static class Auth
                 {
                     deviceId = d.Id, deviceName = d.Name, name = d.Name, platform = d.Platform, lastSeenAtUtc = d.LastSeenAtUtc,
                     isRevoked = d.Revoked, clipboardEnabled = d.ClipboardEnabled, isThisDevice = d.Id == p.DeviceId,
-                    isServerAgent = d.IsAgent, keyStoreBlocked = d.KeyStoreBlocked, e2ePublicKey = d.E2ePublicKey, hasE2ePublicKey = d.E2ePublicKey is not null,
+                    isServerAgent = d.IsAgent, keyStoreBlocked = d.KeyStoreBlocked, e2ePublicKey = d.E2ePublicKey, keyRevision = d.KeyRevision, hasE2ePublicKey = d.E2ePublicKey is not null,
                     clipboardE2eReady = d.ClipboardEnabled && d.E2ePublicKey is not null, isOnline = d.LastSeenAtUtc >= online,
                     connected = d.LastSeenAtUtc >= online,
                 }).ToList();

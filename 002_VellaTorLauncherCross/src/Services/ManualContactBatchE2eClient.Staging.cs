@@ -2,9 +2,7 @@
 // framed AES-GCM ciphertext of the file), item.json (envelope + logical facts) and refs (the
 // client batch ids that still reference it). The content key travels sealed to the recipient's
 // receive key with FolderKeyEnvelope, bound to "contact-batch:<selection identity>" and the slot.
-using System.Buffers.Binary;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Transfers;
@@ -58,11 +56,12 @@ internal sealed partial class ManualContactBatchE2eClient
         var key = RandomNumberGenerator.GetBytes(FolderKey.SizeBytes);
         try
         {
+            long wireLength;
+            string wireHash;
             await using (var source = TransferFileAccess.OpenSequentialRead(sourcePath))
-            await using (var wire = new FileStream(wirePath, FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 if (source.Length != logicalLength) throw new IOException("Source changed before encryption.");
-                await EncryptAsync(source, wire, key, context.OperationId, ct);
+                (wireLength, wireHash) = await ManualTransferOutbox.EncryptAsync(source, wirePath, key, context.OperationId, ct);
             }
             var recipientKey = (await GetPreflightAsync(control, context.ReceiverAccount, SenderTrust.None, ct)).Recipient;
             // The sealed key must go to the receive key the selection names.
@@ -70,7 +69,6 @@ internal sealed partial class ManualContactBatchE2eClient
                 throw new ManualTransferE2eException("batch_key_or_permission_changed");
             var sealedKey = FolderKeyEnvelope.Wrap(FolderKey.FromBytes(key), recipientKey.ReceivePublicKey,
                 KeyContext(context), context.BatchIndex, context.ReceiverKeyId);
-            var (wireLength, wireHash) = await HashFileAsync(wirePath, ct);
             var envelope = new ManualContactBatchEnvelope(new ManualContactBatchItemAdmission(context, wireLength, wireHash),
                 sealedKey.EphemeralPublicKeyBase64, sealedKey.CiphertextBase64, sealedKey.NonceBase64);
             var prepared = new ManualContactBatchPrepared(wirePath, envelope,
@@ -91,7 +89,7 @@ internal sealed partial class ManualContactBatchE2eClient
         if (prepared is null || prepared.Envelope.Admission.Context != context || prepared.Logical.Length != logicalLength
             || prepared.Logical.Hash != (logicalHash ?? "") || prepared.Logical.Note != note)
             throw new IOException("Payload unavailable.");
-        var (length, hash) = await HashFileAsync(prepared.WirePath, ct);
+        var (length, hash) = await ManualTransferOutbox.HashFileAsync(prepared.WirePath, ct);
         if (length != prepared.Envelope.Admission.WireLength || hash != prepared.Envelope.Admission.WireHash)
             throw new IOException("Payload unavailable.");
         return prepared;
@@ -111,22 +109,11 @@ internal sealed partial class ManualContactBatchE2eClient
             envelope.Admission.WireHash)).ToArray()));
     }
 
-    public void RegisterBatchOutboxReference(string clientTransferId, string clientBatchId)
-    {
-        var refs = Path.Combine(Directory.CreateDirectory(ItemDir(clientTransferId)).FullName, "refs");
-        var current = File.Exists(refs) ? File.ReadAllLines(refs) : [];
-        if (!current.Contains(clientBatchId)) File.WriteAllLines(refs, current.Append(clientBatchId));
-    }
+    public void RegisterBatchOutboxReference(string clientTransferId, string clientBatchId) =>
+        ManualTransferOutbox.Register(ItemDir(clientTransferId), clientBatchId);
 
-    /// <summary>Drops one batch's reference; staging nobody references any more is deleted.</summary>
-    public async Task ReleaseBatchOutboxReferenceAsync(string clientTransferId, string clientBatchId, CancellationToken ct)
-    {
-        var dir = ItemDir(clientTransferId);
-        var refs = Path.Combine(dir, "refs");
-        var left = File.Exists(refs) ? (await File.ReadAllLinesAsync(refs, ct)).Where(id => id != clientBatchId).ToArray() : [];
-        if (left.Length > 0) await File.WriteAllLinesAsync(refs, left, ct);
-        else if (Directory.Exists(dir)) Directory.Delete(dir, recursive: true);
-    }
+    public Task ReleaseBatchOutboxReferenceAsync(string clientTransferId, string clientBatchId, CancellationToken ct) =>
+        ManualTransferOutbox.ReleaseAsync(ItemDir(clientTransferId), clientBatchId, ct);
 
     /// <summary>Deletes unreferenced staging whose admission expired more than five minutes ago.</summary>
     public void SweepExpiredLocal(CancellationToken ct)
@@ -136,55 +123,16 @@ internal sealed partial class ManualContactBatchE2eClient
         foreach (var dir in Directory.EnumerateDirectories(_stagingRoot))
         {
             ct.ThrowIfCancellationRequested();
-            var refs = Path.Combine(dir, "refs");
-            if (File.Exists(refs) && File.ReadAllLines(refs).Any(line => line.Length > 0)) continue;
+            if (ManualTransferOutbox.IsReferenced(dir)) continue;
             if (LocalSent(Path.GetFileName(dir)) is { } prepared && prepared.Envelope.Admission.Context.ExpiresAt > cutoff) continue;
             Directory.Delete(dir, recursive: true);
         }
     }
+}
 
-    private static async Task<(long Length, string Hash)> HashFileAsync(string path, CancellationToken ct)
-    {
-        await using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.Asynchronous);
-        return (file.Length, ManualTransferE2eProtocol.Hex(await SHA256.HashDataAsync(file, ct)));
-    }
-
-    // TBE1 framing (PayloadCipher): header magic|version|0|frame size, then per frame
-    // final flag, index, length, nonce(12), tag(12) and the AES-GCM ciphertext; the associated data
-    // is the transfer id, the final flag and the index.
-    private static async Task EncryptAsync(Stream source, Stream wire, byte[] key, string transferId, CancellationToken ct)
-    {
-        const int nonceSize = 12, tagSize = 12;
-        var frameSize = PayloadCipher.DefaultFrameSize;
-        var header = new byte[PayloadCipher.HeaderSize];
-        PayloadCipher.Magic.CopyTo(header);
-        header[4] = 1;
-        BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(5), frameSize);
-        await wire.WriteAsync(header, ct);
-        using var aes = new AesGcm(key, tagSize);
-        var id = Encoding.UTF8.GetBytes(transferId);
-        var associated = new byte[id.Length + 5];
-        id.CopyTo(associated, 0);
-        var slice = new byte[frameSize];
-        var sealedSlice = new byte[frameSize];
-        var frameHeader = new byte[PayloadCipher.FrameOverhead];
-        var frames = (int)Math.Max(1, source.Length / frameSize + (source.Length % frameSize == 0 ? 0 : 1));
-        for (var index = 0; index < frames; index++)
-        {
-            var length = await source.ReadAtLeastAsync(slice, frameSize, throwOnEndOfStream: false, ct);
-            var final = index == frames - 1;
-            if (!final && length != frameSize) throw new IOException("Source changed during encryption.");
-            associated[id.Length] = final ? (byte)1 : (byte)0;
-            BinaryPrimitives.WriteUInt32LittleEndian(associated.AsSpan(id.Length + 1), (uint)index);
-            frameHeader[0] = associated[id.Length];
-            BinaryPrimitives.WriteUInt32LittleEndian(frameHeader.AsSpan(1), (uint)index);
-            BinaryPrimitives.WriteInt32LittleEndian(frameHeader.AsSpan(5), length);
-            RandomNumberGenerator.Fill(frameHeader.AsSpan(9, nonceSize));
-            aes.Encrypt(frameHeader.AsSpan(9, nonceSize), slice.AsSpan(0, length), sealedSlice.AsSpan(0, length),
-                frameHeader.AsSpan(9 + nonceSize, tagSize), associated);
-            await wire.WriteAsync(frameHeader, ct);
-            await wire.WriteAsync(sealedSlice.AsMemory(0, length), ct);
-        }
-        if (source.Position != source.Length) throw new IOException("Source changed during encryption.");
-    }
+internal static class ManualTransferE2eClientContactBatches
+{
+    /// <summary>The contact batch client of this session: same relay, staging beside the own-device outbox, same currency.</summary>
+    internal static ManualContactBatchE2eClient CreateContactBatchClient(this ManualTransferE2eClient client) =>
+        new(client.BaseUrl, Path.Combine(client.Root, "contact-outbox"), client.CheckCurrent);
 }

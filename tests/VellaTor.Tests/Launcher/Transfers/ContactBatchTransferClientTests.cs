@@ -42,7 +42,7 @@ public sealed class ContactBatchTransferClientTests
     }
 
     [Fact]
-    public async Task A_committed_contact_batch_is_listed_as_sent_and_its_manifest_loads_validated()
+    public async Task A_prepared_contact_batch_is_admitted_committed_listed_as_sent_and_its_manifest_loads_validated()
     {
         var work = Directory.CreateTempSubdirectory("contact-batch").FullName;
         var relay = RelayHost.Build(["--urls", "http://127.0.0.1:0", "--DataDir", Path.Combine(work, "relay")]);
@@ -63,39 +63,24 @@ public sealed class ContactBatchTransferClientTests
         {
             var path = Path.Combine(work, name);
             File.WriteAllText(path, new string('x', 1000 * (index + 1)));
-            return (Index: index, Name: name, Path: path, Length: new FileInfo(path).Length);
+            var info = new FileInfo(path);
+            return new BatchSendItem(index, "t-" + index, name, info.Length, null, path, info.LastWriteTimeUtc.Ticks, null, null, null,
+                null, null, null, null, "planned", "planned", "none", null);
         }).ToArray();
-        var preflight = await crypto.GetPreflightAsync(control, ben.UserId, SenderTrust.TofuUnconfirmed, CancellationToken.None);
-        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        var selection = new ContactBatchSelection(2, url, "batch-2", preflight.Sender.ParticipantId, preflight.Sender.KeySetId,
-            preflight.Sender.KeySetHash, preflight.Sender.Epoch, preflight.Recipient.ParticipantId, preflight.Recipient.KeySetId,
-            preflight.Recipient.KeySetHash, preflight.Recipient.Epoch, preflight.Recipient.KeySetHash,
-            preflight.RelationshipPermissionGeneration, now, now + 604800, files.Length,
-            files.Select(f => new ContactBatchSelectionItem(f.Index, "t-" + f.Index, f.Name, ManualTransferBatchLimits.WireLength(f.Length))).ToArray());
-        var prepared = new List<ManualContactBatchPrepared>();
-        foreach (var f in files)
-            prepared.Add(await crypto.PrepareBatchItemAsync(control, f.Path, ManualContactBatchContext.FromSelection(selection, f.Index, ana.DeviceId),
-                f.Length, null, null, CancellationToken.None));
-        var envelopes = prepared.Select(p => p.Envelope).ToArray();
-        var admission = await crypto.CreateAdmissionAsync(selection, envelopes, CancellationToken.None);
-        var create = new ManualContactBatchCreate("batch-2", ben.UserId, selection, admission, envelopes);
-        var operation = Operation(ana, ben.UserId) with
-        {
-            ClientBatchId = "batch-2",
-            CreateBody = System.Text.Json.JsonSerializer.SerializeToElement(create, ManualContactBatchProtocol.Json),
-            Items = files.Select(f => new BatchSendItem(f.Index, "t-" + f.Index, f.Name, f.Length, null, f.Path, 0, null,
-                envelopes[f.Index].Admission.Digest(), prepared[f.Index].WirePath,
-                System.Text.Json.JsonSerializer.SerializeToElement(envelopes[f.Index], ManualContactBatchProtocol.Json),
-                envelopes[f.Index].Admission.WireHash, envelopes[f.Index].Admission.WireLength, null, "prepared", "planned", "none", null)).ToArray(),
-        };
+        var own = new ManualTransferE2eClient(url, ana.UserId, ana.DeviceId, Path.Combine(work, "ana"), _ => Task.CompletedTask,
+            (_, _) => Task.CompletedTask, () => null, () => true, (_, _, _, _) => Task.CompletedTask, _ => { }, _ => Task.CompletedTask, () => { });
+        var provider = new BatchPayloadProvider(own, control, crypto);
+        var operation = await provider.PrepareAsync(Operation(ana, ben.UserId) with { ClientBatchId = "batch-2", Items = files }, null,
+            new BatchSendLimits(100, RelayState.MaxUploadBytes, RelayState.FreeRelayBytes), snapshot => snapshot, CancellationToken.None);
+        Assert.Equal("Prepared", operation.Phase);
         operation = operation with { RemoteBatchId = await client.CreateAsync(operation, CancellationToken.None) };
         foreach (var item in operation.Items)
             Assert.NotNull(await client.UploadAsync(operation, item, null, CancellationToken.None));
-        await client.CommitAsync(operation with { ManifestIdentity = admission.Digest() }, CancellationToken.None);
+        await client.CommitAsync(operation, CancellationToken.None);
 
         var page = await client.SentHistoryAsync(null, CancellationToken.None);
         var sent = Assert.Single(page!.Batches);
-        Assert.Equal((operation.RemoteBatchId, admission.Digest()), (sent.BatchId, sent.ManifestIdentity));
+        Assert.Equal((operation.RemoteBatchId, operation.ManifestIdentity), (sent.BatchId, sent.ManifestIdentity));
         var manifest = await client.LoadManifestAsync(sent.BatchId, CancellationToken.None);
         Assert.All(manifest.Slots, slot => Assert.Equal("offered", slot.State));
     }
