@@ -85,7 +85,7 @@ public sealed class ContactBatchTransferClientTests
         Assert.All(manifest.Slots, slot => Assert.Equal("offered", slot.State));
     }
 
-    private static ManualTransferControl Control(HttpClient http, EmailVerifyOutcome session) => new(async (factory, ct) =>
+    internal static ManualTransferControl Control(HttpClient http, EmailVerifyOutcome session) => new(async (factory, ct) =>
     {
         var request = factory();
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", session.AccessToken);
@@ -93,7 +93,7 @@ public sealed class ContactBatchTransferClientTests
         return await http.SendAsync(request, ct);
     });
 
-    private static BatchSendOperationSnapshot Operation(EmailVerifyOutcome sender, string recipientUserId) => new(
+    internal static BatchSendOperationSnapshot Operation(EmailVerifyOutcome sender, string recipientUserId) => new(
         1, 1, "op-1", "batch-1", "contact", 2,
         new BatchSendOwner("relay", sender.UserId, sender.UserId, sender.DeviceId),
         new BatchSendDestination("contact", recipientUserId, "Ben"),
@@ -101,14 +101,15 @@ public sealed class ContactBatchTransferClientTests
         [new BatchSendItem(0, "t-0", "a.txt", 3, null, "/tmp/a.txt", 0, null, null, null, null, null, null, null, "planned", "planned", "none", null)],
         0, null, false, "Planned");
 
-    private static async Task<EmailVerifyOutcome> SignInAsync(string url, RelayState state, string email, string deviceId)
+    internal static async Task<EmailVerifyOutcome> SignInAsync(string url, RelayState state, string email, string deviceId, DeviceKeyPair? deviceKey = null)
     {
         var auth = new EmailAuthClient(url);
         var (started, _, _) = await auth.StartAsync(email, TimeSpan.FromSeconds(10), CancellationToken.None);
         Assert.Equal(EmailAuthOutcome.Success, started);
         string code;
         lock (state.Gate) code = state.EmailCodes[email].Code;
-        using var key = DeviceKeyPair.Generate();
+        using var generated = DeviceKeyPair.Generate();
+        var key = deviceKey ?? generated;
         var (verified, session) = await auth.VerifyAsync(email, code,
             new EmailVerifyDeviceInfo(deviceId, deviceId, "linux", key.ExportPublicKeyBase64(), null), TimeSpan.FromSeconds(10), CancellationToken.None);
         Assert.Equal(EmailAuthOutcome.Success, verified);

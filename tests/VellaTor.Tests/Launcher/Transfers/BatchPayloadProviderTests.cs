@@ -1,0 +1,53 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using RelayServer;
+using VellaTor.Core.Crypto;
+using VellaTor.Core.Transfers;
+using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.State;
+using Xunit;
+using static VellaTor.Tests.Launcher.Transfers.ContactBatchTransferClientTests;
+
+namespace VellaTor.Tests.Launcher.Transfers;
+
+/// <summary>Own-device batch preparation against the in-process relay stand-in.</summary>
+public sealed class BatchPayloadProviderTests
+{
+    [Fact]
+    public async Task An_own_device_batch_prepared_for_the_other_device_is_admitted_uploaded_and_committed()
+    {
+        var work = Directory.CreateTempSubdirectory("own-batch").FullName;
+        var relay = RelayHost.Build(["--urls", "http://127.0.0.1:0", "--DataDir", Path.Combine(work, "relay")]);
+        await relay.StartAsync();
+        await using var _ = relay;
+        var url = relay.Urls.First();
+        var state = relay.Services.GetRequiredService<RelayState>();
+        using var laptopKey = DeviceKeyPair.Generate();
+        var laptop = await SignInAsync(url, state, "ana@example.test", "ana-laptop", laptopKey);
+        var desktop = await SignInAsync(url, state, "ana@example.test", "ana-desktop");
+        using var http = new HttpClient();
+        var control = Control(http, laptop);
+        var own = new ManualTransferE2eClient(url, laptop.UserId, laptop.DeviceId, Path.Combine(work, "laptop"), _ => Task.CompletedTask,
+            (_, _) => Task.CompletedTask, () => laptopKey, () => true, (_, _, _, _) => Task.CompletedTask, _ => { }, _ => Task.CompletedTask, () => { });
+        var path = Path.Combine(work, "notes.txt");
+        await File.WriteAllTextAsync(path, "hello desktop");
+        var info = new FileInfo(path);
+        var planned = Operation(laptop, desktop.DeviceId) with
+        {
+            RouteKind = "own-device",
+            Destination = new BatchSendDestination("device", desktop.DeviceId, "Desktop"),
+            Items = [new BatchSendItem(0, "t-own-0", "notes.txt", info.Length, null, path, info.LastWriteTimeUtc.Ticks, null, null, null,
+                null, null, null, null, "planned", "planned", "none", null)],
+        };
+        var client = new OwnBatchTransferClient(url, control, _ => { });
+        var limits = await client.CheckEligibilityAsync(planned, CancellationToken.None);
+
+        var operation = await new BatchPayloadProvider(own, control).PrepareAsync(planned, null, limits, snapshot => snapshot, CancellationToken.None);
+        operation = operation with { RemoteBatchId = await client.CreateAsync(operation, CancellationToken.None) };
+        Assert.NotNull(await client.UploadAsync(operation, operation.Items[0], null, CancellationToken.None));
+        await client.CommitAsync(operation, CancellationToken.None);
+
+        var lookup = await client.LookupAsync(operation, CancellationToken.None);
+        Assert.Equal(("committed", "offered"), (lookup!.Status, Assert.Single(lookup.Slots).State));
+    }
+}
