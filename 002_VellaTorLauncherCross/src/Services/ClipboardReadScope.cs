@@ -11,6 +11,9 @@ internal sealed class ClipboardReadScope : IDisposable
     /// <summary>The clipboard content, or null when the clipboard is empty.</summary>
     public IAsyncDataTransfer? Data { get; }
 
+    /// <summary>Whether disposing the scope releases the content (a captured copy must not outlive it).</summary>
+    public bool OwnsData => Data is IDisposable;
+
     public static async Task<ClipboardReadScope> OpenAsync(IClipboard clipboard)
         => new(await clipboard.TryGetDataAsync());
 

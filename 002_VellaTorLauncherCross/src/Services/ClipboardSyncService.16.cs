@@ -394,7 +394,7 @@ namespace VellaTor.Launcher.Cross.Services
                         wei();
                         // The empty clipboard is reported as an unowned plain-text snapshot whose
                         // text is the empty string, with that string's hash.
-                        return new ContactFallbackSnapshot(new LocalClipboardSnapshot(ContentTypeText, null, null, string.Empty, LauncherHelpers.ComputeHash(string.Empty)), null, htmlReadable: true, isOwned: false, string.Empty, sequence, macRevision);
+                        return new ContactFallbackSnapshot(new LocalClipboardSnapshot(ContentTypeText, null, null, string.Empty, LauncherHelpers.ComputeHash(string.Empty), false), null, HtmlReadable: true, IsOwned: false, string.Empty, sequence, macRevision);
                     }
 
                     if (data.Items.Count != 1)
@@ -456,7 +456,7 @@ namespace VellaTor.Launcher.Cross.Services
                     if (formats.Any(ClipboardImageTransfer.IsLikelyImageFormat))
                     {
                         using AvaloniaClipboardImageSource nativeImageSource = new AvaloniaClipboardImageSource(clipboard);
-                        using CapturedItemImageSource imageSource = new CapturedItemImageSource(data, nativeImageSource, read.OwnsData || ClipboardImageDataTransfer.IsOwnedImage(data), ownsDataTransfer: true, read.OwnsData && !ClipboardImageDataTransfer.IsOwnedImage(data));
+                        using CapturedItemImageSource imageSource = new CapturedItemImageSource(data, nativeImageSource, read.OwnsData || ClipboardImageDataTransfer.IsOwnedImage(data), allowNativeFallback: true, read.OwnsData && !ClipboardImageDataTransfer.IsOwnedImage(data));
                         byte[] png = await new ClipboardImageTransfer(imageSource, new ClipboardImageConverter(null)).ReadPngAsync();
                         wei();
                         // A listed image format that produces no PNG bytes is treated as a failed

@@ -87,10 +87,10 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                 var decision = ClipboardAccountPrincipalPolicy.Decide(_serverAccountUserId, session.OwnerUserId, ConfiguredUserId);
                 // Any decision other than Allowed fails every target with the same code, so the
                 // binding below is set only for a matching identity.
-                if (decision is ClipboardAccountPrincipalDecision.ServerIdentityUnknown
-                    or ClipboardAccountPrincipalDecision.SessionIdentityUnknown)
+                if (decision is ClipboardAccountPrincipalDecision.DenyUnverified
+                    or ClipboardAccountPrincipalDecision.DenyOwnerMismatch)
                     return FailAll(TargetedClipboardPublishResult.Failure("account_identity_unavailable", false));
-                if (decision != ClipboardAccountPrincipalDecision.Allowed)
+                if (decision != ClipboardAccountPrincipalDecision.Allow)
                     return FailAll(TargetedClipboardPublishResult.Failure("account_identity_unavailable", false));
 
                 _accountBindingEstablished = true;

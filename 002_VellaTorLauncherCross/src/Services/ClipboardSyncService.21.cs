@@ -152,7 +152,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
             if (clipboard == null)
                 return ClipboardHistoryActionResult.Failure("clipboard_unavailable");
 
-            ClipboardRichBundle? historyRichBundle = null;
+            VellaTor.Core.Clipboard.ClipboardBundle? historyRichBundle = null;
             // The rich path is taken only for encrypted text whose decrypted rich bundle decodes
             // and matches the plain text. Everything else falls through to the image or plain-text
             // paths.

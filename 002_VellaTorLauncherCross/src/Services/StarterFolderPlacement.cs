@@ -41,7 +41,7 @@ internal static class StarterFolderPlacement
 
     /// <summary>Parked folders of accounts other than <paramref name="userId"/>.</summary>
     public static IReadOnlySet<string> OtherAccountsParkedFolderIds(IEnumerable<AccountFolderBinding> bindings, string? userId) =>
-        ParkedFolderIds(bindings.Where(b => !string.Equals(b.UserId, userId, StringComparison.Ordinal)));
+        ParkedFolderIds(bindings.Where(b => !string.Equals(b.OwnerUserId, userId, StringComparison.Ordinal)));
 
     /// <summary>Other accounts' parked folders that are not also live here.</summary>
     public static IReadOnlySet<string> PreviousAccountFolderIds(IEnumerable<AccountFolderBinding> bindings, string? userId,
@@ -87,7 +87,7 @@ internal static class StarterFolderPlacement
     {
         var live = liveFolders.ToArray();
         return bindings
-            .Where(b => !string.Equals(b.UserId, userId, StringComparison.Ordinal)
+            .Where(b => !string.Equals(b.OwnerUserId, userId, StringComparison.Ordinal)
                 && !live.Any(f => SamePath(f.LocalPath, b.Folder.LocalPath))
                 && string.Equals(ReadBinding(b.Folder.LocalPath), b.Folder.FolderId, StringComparison.Ordinal))
             .Select(b => b.Folder.LocalPath)
@@ -115,7 +115,7 @@ internal static class StarterFolderPlacement
         var list = bindings.ToArray();
         if (allowOwnedResume && !string.IsNullOrWhiteSpace(userId))
         {
-            var own = list.LastOrDefault(b => string.Equals(b.UserId, userId, StringComparison.Ordinal)
+            var own = list.LastOrDefault(b => string.Equals(b.OwnerUserId, userId, StringComparison.Ordinal)
                 && b.Folder.StarterFolder
                 && !IsRejected(b.Folder.LocalPath, rejectedPaths)
                 && string.Equals(ReadBinding(b.Folder.LocalPath), b.Folder.FolderId, StringComparison.Ordinal));
@@ -199,7 +199,7 @@ internal static class StarterFolderDestination
             || string.Equals(bound, placement.ResumedFolderId, StringComparison.Ordinal))
             return true;
         return !bindings.Any(b => string.Equals(b.Folder.FolderId, bound, StringComparison.Ordinal)
-            && !string.Equals(b.UserId, userId, StringComparison.Ordinal));
+            && !string.Equals(b.OwnerUserId, userId, StringComparison.Ordinal));
     }
 
     private static bool HasLinkedComponent(string path)
