@@ -227,9 +227,9 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         wire.QaAcknowledgementFilter = (offer, outcome) =>
             IsCurrentTransferScope(scope, server, owner, device)
             && clipboardSignalSeen(
-                _transferDualChannelSignals.TryGetValue(WithScope(offer.ClipboardId, scope), out var ack) ? ack : null,
+                _transferDualChannelSignals.TryGetValue(WithScope(offer.OfferId, scope), out var ack) ? ack : null,
                 device)
-                ? VellaTor.Launcher.Cross.Services.ContactClipboard.ContactClipboardWireResult<ContactClipboardOfferDto>.Success(outcome.Value.ClipboardId)
+                ? VellaTor.Launcher.Cross.Services.ContactClipboard.ContactClipboardWireResult<ContactClipboardOfferDto>.Success(outcome.Value!)
                 : outcome.Kind == VellaTor.Launcher.Cross.Services.ContactClipboard.ContactClipboardWireResultKind.Success
                     ? VellaTor.Launcher.Cross.Services.ContactClipboard.ContactClipboardWireResult<ContactClipboardOfferDto>.TransientFailure(
                         VellaTor.Launcher.Cross.Services.ContactClipboard.ContactClipboardReadinessErrorCode.HttpFailure)

@@ -23,6 +23,12 @@ public sealed class ContactClipboardKeySet : IDisposable
         _signing.ExportSubjectPublicKeyInfo(),
         _agreement.ExportSubjectPublicKeyInfo());
 
+    /// <summary>ECDSA P-256 / SHA-256 signature over <paramref name="data"/>.</summary>
+    public byte[] Sign(byte[] data) => _signing.SignData(data, HashAlgorithmName.SHA256);
+
+    /// <summary>Opens an envelope sealed to this key set's agreement key (<see cref="ContactClipboardEnvelope.Seal"/>).</summary>
+    public byte[] Open(byte[] sealedEnvelope) => ContactClipboardEnvelope.Open(_agreement, sealedEnvelope);
+
     public void Dispose()
     {
         _signing.Dispose();

@@ -79,6 +79,7 @@ namespace RelayServer
             app.MapTransfers(state);
             app.MapShareLinks(state);
             app.MapManualTransfers(state);
+            app.MapContactClipboard(state);
             app.MapHealthProbes();
             return app;
         }

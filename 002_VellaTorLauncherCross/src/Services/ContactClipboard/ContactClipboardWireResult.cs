@@ -21,4 +21,14 @@ internal sealed record ContactClipboardWireResult<T>(
     public static ContactClipboardWireResult<T> Failure(ContactClipboardWireError error) =>
         new(error.Retryable ? ContactClipboardWireResultKind.TransientFailure : ContactClipboardWireResultKind.PermanentFailure,
             default, error);
+
+    /// <summary>A retryable failure the client itself detected, with no HTTP status behind it.</summary>
+    public static ContactClipboardWireResult<T> TransientFailure(ContactClipboardReadinessErrorCode code) =>
+        new(ContactClipboardWireResultKind.TransientFailure, default,
+            new ContactClipboardWireError(0, code switch { ContactClipboardReadinessErrorCode.HttpFailure => "http_failure", _ => code.ToString() }, true, null));
+}
+
+internal enum ContactClipboardReadinessErrorCode
+{
+    HttpFailure,
 }
