@@ -270,8 +270,10 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 
     private async Task<VellaTor.Launcher.Cross.Services.ContactClipboard.ContactClipboardCoordinator?> CreateContactClipboardCoordinatorAsync(
         CancellationToken cancellationToken,
-        ContactSecurityReviewOrigin origin = ContactSecurityReviewOrigin.Clipboard)
-        => (await TryCreateContactClipboardCoordinatorAsync(cancellationToken, origin)).Coordinator;
+        ContactSecurityReviewOrigin origin = ContactSecurityReviewOrigin.Clipboard,
+        CancellationTokenSource? ownerLifecycle = null)
+        => (await TryCreateContactClipboardCoordinatorAsync(cancellationToken, origin)).Coordinator is { } created
+           && ownerLifecycle?.IsCancellationRequested != true ? created : null;
 
     private async Task<(VellaTor.Launcher.Cross.Services.ContactClipboard.ContactClipboardCoordinator? Coordinator, ContactClipboardCoordinatorMiss Miss)>
         TryCreateContactClipboardCoordinatorAsync(

@@ -728,7 +728,7 @@ public partial class MainWindow
     {
         // Once anything was applied, persisted or written to the native clipboard, the caller's
         // failure text stands. Otherwise the text follows the refreshed offer state.
-        if (outcome.Status == ContactClipboardApplyStatus.Applied
+        if (outcome.Status == ContactClipboardOperationStatus.Succeeded
             || outcome.AppliedPersisted
             || outcome.NativeWritePerformed)
             return failureText;

@@ -5,6 +5,7 @@ using System.Text;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Contacts;
 using VellaTor.Core.Crypto;
+using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services.ContactSecurity;
 
 namespace VellaTor.Launcher.Cross.Services.ContactClipboard;
@@ -31,6 +32,7 @@ internal sealed class ContactClipboardCoordinator
     private readonly Action<CancellationToken>? _cancelWork;
     private readonly Func<Func<bool>, bool>? _admitOperation;
     private readonly TimeProvider _clock;
+    private volatile bool _ownKeySetOnRelay;
 
     public ContactClipboardCoordinator(
         ContactSecurityStore store,
@@ -68,6 +70,21 @@ internal sealed class ContactClipboardCoordinator
     /// <summary>Test hook run before a receipt (acknowledgement) is sent; may throw to stop it.</summary>
     public Func<Guid, CancellationToken, Task>? QaBeforeReceiptSigning { get; init; }
 
+    /// <summary>Contacts whose clipboard offers the user archived; their live offers show as history.</summary>
+    public HashSet<string> ArchivedPeerIdentities { get; } = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Forgets what this process remembers about one contact: its remembered offers and archive mark.</summary>
+    public Task ForgetRouteLockAsync(string participantIdentity, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        ArchivedPeerIdentities.Remove(participantIdentity);
+        if (Guid.TryParse(participantIdentity, out var peer))
+            foreach (var (id, known) in Offers)
+                if (known.Offer.ParsedSenderId == peer || known.Offer.ParsedRecipientId == peer)
+                    Offers.TryRemove(id, out _);
+        return Task.CompletedTask;
+    }
+
     /// <summary>Forgets every offer remembered in this process (owner change, capability lost).</summary>
     public static void ClearCachedOffers() => Offers.Clear();
 
@@ -98,6 +115,8 @@ internal sealed class ContactClipboardCoordinator
         if (load.Status != ContactSecurityLoadStatus.Ready || load.KeySet is null)
         {
             load.DisposeKeySet();
+            if (load.Status == ContactSecurityLoadStatus.Missing)
+                _ownKeySetOnRelay = (await _wire.GetOwnKeySetAsync(cancellationToken)).Value?.State == "current";
             return (Snapshot(load.Status == ContactSecurityLoadStatus.Missing
                 ? ContactClipboardSecurityState.RekeyRequired : ContactClipboardSecurityState.Unavailable,
                 null, null, load.Status == ContactSecurityLoadStatus.Missing ? "local_rekey_required" : "local_security_unavailable"), null);
@@ -222,6 +241,7 @@ internal sealed class ContactClipboardCoordinator
     {
         var own = await _wire.GetOwnKeySetAsync(cancellationToken);
         if (!own.Succeeded || own.Value is null) return own.Error?.Code ?? "own_key_set_unavailable";
+        _ownKeySetOnRelay = own.Value.State == "current";
         if (own.Value.State == "current")
             return own.Value.KeySetHash.Equals(Convert.ToHexStringLower(local.Hash()), StringComparison.OrdinalIgnoreCase)
                 ? null : "local_rekey_required";
@@ -310,6 +330,138 @@ internal sealed class ContactClipboardCoordinator
         && EffectiveLifecycleStatus(offer) == "pending"
         && (offer.ExpiresAtUnixMs == 0 || (long)Math.Min(offer.ExpiresAtUnixMs, long.MaxValue) > NowUnixMs)
         && ContactClipboardOfferHeader.IsSupportedFormat(offer.Format);
+
+    /// <summary>
+    /// What this device knows of its receipt for an incoming offer: the relay shows it claimed; the
+    /// journal is an Applied row when this process copied it; adopted when another device of the
+    /// account claimed it.
+    /// </summary>
+    public Task<ContactClipboardReceiptObservation> ObserveIncomingReceiptAsync(ContactClipboardOfferDto offer, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        var copied = Offers.TryGetValue(offer.OfferId, out var known) && known.LocalStatus == "copied";
+        var claimed = offer.State == "claimed" || known?.Offer.State == "claimed";
+        var journal = copied ? new ContactClipboardApplyJournalEntry(ContactClipboardApplyState.Applied, known!.Offer.Revision, null) : null;
+        return Task.FromResult(new ContactClipboardReceiptObservation(claimed, journal, false, claimed && !copied));
+    }
+
+    /// <summary>A history row is confirmed once this process saw the offer claimed on the relay or copied it here.</summary>
+    public bool HasConfirmedHistoryProof(ContactClipboardHistoryRecord row) =>
+        Offers.TryGetValue(row.OfferId.ToString("D"), out var known)
+        && (known.LocalStatus == "copied" || known.Offer.State == "claimed");
+
+    /// <summary>
+    /// The history projection of an offer that dropped off the live list (expired, archived or
+    /// tombstoned). Archived and tombstoned offers are forgotten while the pass is current.
+    /// </summary>
+    public ContactClipboardLifecycleProjection ProjectDropLifecycle(ContactClipboardOfferDto offer, bool canAccept, bool ackOnly,
+        bool archiveLifetime, bool terminalTombstone, long statusSequence, Func<bool> isCurrent)
+    {
+        var copied = Offers.TryGetValue(offer.OfferId, out var known) && known.LocalStatus == "copied";
+        var projection = copied || offer.State == "claimed" ? History("copied", "ContactClipboard_HistoryReceived")
+            : ackOnly ? History("unconfirmed", "ContactClipboard_HistoryAppliedUnconfirmed")
+            : canAccept || offer.State is "pending" or "expired" ? History("expired", "ContactClipboard_Expired")
+            : History(EffectiveLifecycleStatus(offer), string.Empty);
+        if ((archiveLifetime || terminalTombstone) && isCurrent())
+            Offers.TryRemove(offer.OfferId, out _);
+        return projection;
+
+        static ContactClipboardLifecycleProjection History(string status, string textKey) =>
+            new(ContactClipboardPresentationPhase.History, status, textKey, false, false);
+    }
+
+    /// <summary>This device's apply journal row for one offer revision, without any claim token.</summary>
+    public ContactClipboardApplyJournalEntry? GetSecretFreeApplyJournal(string offerId, long offerRevision) =>
+        Offers.TryGetValue(offerId, out var known) && known.LocalStatus == "copied" && known.Offer.OfferRevision == offerRevision
+            ? new ContactClipboardApplyJournalEntry(ContactClipboardApplyState.Applied, known.Offer.Revision, null)
+            : null;
+
+    /// <summary>
+    /// Hands the result of a local action on an incoming offer to the relay: a successful decline is
+    /// acknowledged as declined; a successful accept is remembered as copied; a failed action forgets
+    /// the local status so the offer can be taken again.
+    /// </summary>
+    public async Task DeliverActionResultAsync(ContactClipboardOfferDto offer, string operation, bool success, string? message,
+        CancellationToken cancellationToken)
+    {
+        _cancelWork?.Invoke(cancellationToken);
+        if (!success)
+        {
+            Offers.AddOrUpdate(offer.OfferId, new OfferMemory(offer, null), (_, known) => known with { LocalStatus = null });
+            DiagLog.Warn("CONTACT-CLIPBOARD", $"{operation} failed for offer {offer.OfferId}: {message ?? "(no detail)"}");
+            return;
+        }
+        if (operation is "decline" or "declined")
+        {
+            if (!Admit(() => true)) return;
+            var declined = await _wire.AcknowledgeAsync(offer, "declined", null, cancellationToken);
+            Offers[offer.OfferId] = new OfferMemory(declined.Value ?? offer, "declined");
+            return;
+        }
+        Offers[offer.OfferId] = new OfferMemory(offer, "copied");
+    }
+
+    /// <summary>True when the relay holds this account's key set but this device's store has none (checked at the last inspection).</summary>
+    public bool LocalKeySetLostOnThisDevice()
+    {
+        if (!_ownKeySetOnRelay) return false;
+        var load = _store.LoadKeySet(Origin, _participant);
+        load.DisposeKeySet();
+        return load.Status == ContactSecurityLoadStatus.Missing;
+    }
+
+    /// <summary>
+    /// Reads the incoming offers and remembers them. Offers this build can accept wait for the
+    /// user's decision; offers copied here that the relay now shows claimed are reported once.
+    /// </summary>
+    public async Task<ContactClipboardPullResult> PullAndApplyAsync(string deviceId, string deviceName,
+        bool returnOpenAfterApplied, CancellationToken ct)
+    {
+        _cancelWork?.Invoke(ct);
+        var page = await _wire.ListIncomingAsync(ct);
+        if (!page.Succeeded || page.Value is null)
+            return new(page.Error?.Retryable == true ? ContactClipboardOperationStatus.RetryableFailure : ContactClipboardOperationStatus.Failed,
+                null, [], page.Error?.Code ?? "incoming_unavailable");
+        var approved = new List<string>();
+        var decided = new List<string>();
+        var mutated = false;
+        foreach (var offer in page.Value.Offers)
+        {
+            var before = Offers.GetValueOrDefault(offer.OfferId);
+            mutated |= before is null || before.Offer.Revision != offer.Revision;
+            if (before is not null && CanAccept(before.Offer) && !CanAccept(offer))
+                decided.Add(offer.OfferId);
+            var known = Offers.AddOrUpdate(offer.OfferId, new OfferMemory(offer, null),
+                (_, old) => offer.Revision >= old.Offer.Revision ? old with { Offer = offer } : old);
+            if (known.LocalStatus == "copied" && offer.State == "claimed")
+            {
+                approved.Add(offer.OfferId);
+                Offers[offer.OfferId] = known with { LocalStatus = "reported" };
+            }
+        }
+        var waiting = page.Value.Offers.Where(CanAccept).ToArray();
+        var status = waiting.Length > 0 ? ContactClipboardApplyStatus.RequiresDecision : ContactClipboardApplyStatus.Applied;
+        return new(ContactClipboardOperationStatus.Succeeded, new ContactClipboardPullOutcome(status, waiting), approved, string.Empty,
+            decided, mutated || approved.Count > 0);
+    }
+
+    /// <summary>The incoming offers for the account named by <paramref name="identity"/>; none for another relay.</summary>
+    public async Task<IReadOnlyList<ContactClipboardOfferDto>> GetOffersAsync(string deviceId, VellaTor.Core.Auth.AccountStorageBinding identity,
+        CancellationToken ct)
+    {
+        if (!string.Equals(identity.ServerUrl, Origin, StringComparison.Ordinal)) return [];
+        _cancelWork?.Invoke(ct);
+        var page = await _wire.ListIncomingAsync(ct);
+        if (!page.Succeeded || page.Value is null) return [];
+        LifecyclesCommitted(page.Value.Offers, () => true);
+        return page.Value.Offers;
+    }
+
+    /// <summary>The security snapshot for a contact, or null when the contact has no participant id.</summary>
+    public async Task<ContactClipboardSecuritySnapshot?> GetSecuritySnapshotAsync(string deviceId, string contactUserId, CancellationToken ct) =>
+        Guid.TryParse(contactUserId, out var participant) && participant != Guid.Empty
+            ? await InspectSecurityAsync(participant, ct)
+            : null;
 
     /// <summary>Drops remembered offers that have expired on the relay.</summary>
     public void RefreshOfferActions()
