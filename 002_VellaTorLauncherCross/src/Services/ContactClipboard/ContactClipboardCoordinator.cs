@@ -101,8 +101,8 @@ internal sealed class ContactClipboardCoordinator
     /// </summary>
     public async Task<ContactClipboardSecuritySnapshot> InspectSecurityAsync(Guid contactParticipant, CancellationToken cancellationToken)
     {
-        var (snapshot, remote) = await InspectCoreAsync(contactParticipant, cancellationToken);
-        remote?.Dispose();
+        var (snapshot, local) = await InspectCoreAsync(contactParticipant, cancellationToken);
+        local?.Dispose();
         return snapshot;
     }
 
@@ -154,12 +154,13 @@ internal sealed class ContactClipboardCoordinator
         if (first.AsSpan().SequenceCompareTo(second) > 0) (first, second) = (second, first);
         var digest = SHA256.HashData([.. first, .. second]);
         return string.Join(' ', Enumerable.Range(0, 6).Select(i =>
-            (BitConverter.ToUInt32(digest, i * 4) % 100000).ToString("D5")));
+            (System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(digest.AsSpan(i * 4)) % 100000).ToString("D5")));
     }
 
     /// <summary>
     /// Seals <paramref name="bundle"/> to the contact's published key set, signs it with this device's
-    /// key set and offers it on the relay. The lease tracks the ciphertext until the send ends.
+    /// key set and offers it on the relay. The lease tracks the ciphertext while the send runs and is
+    /// retired when it ends, except after a retryable failure, so the same request can be sent again.
     /// This envelope carries no comment, so a given comment is reported as dropped.
     /// </summary>
     public async Task<ContactClipboardSendOutcome> SendAsync(
@@ -173,64 +174,73 @@ internal sealed class ContactClipboardCoordinator
     {
         if (lease.IsRetired)
             return new(ContactClipboardOperationStatus.Failed, null, null, "send_retired", null);
+        var retire = true;
         try
         {
-            var (security, local) = await InspectCoreAsync(contactParticipant, cancellationToken);
-            using var _ = local;
-            if (local is null || security.RemoteKeySet is null || security.LocalKeySet is null)
-                return new(security.State == ContactClipboardSecurityState.TemporarilyUnavailable
-                    ? ContactClipboardOperationStatus.RetryableFailure : ContactClipboardOperationStatus.Blocked,
-                    null, security, security.ErrorCode, null);
-            var published = await EnsureOwnKeySetPublishedAsync(security.LocalKeySet, cancellationToken);
-            if (published is not null)
-                return new(ContactClipboardOperationStatus.Blocked, null, security with { State = ContactClipboardSecurityState.RekeyRequired, ErrorCode = published },
-                    published, null);
-
-            bundle.ThrowIfCleared();
-            var plain = ClipboardBundleCodec.Encode(bundle);
-            var envelope = ContactClipboardEnvelope.Seal(security.RemoteKeySet, plain);
-            CryptographicOperations.ZeroMemory(plain);
-            var id = offerId.ToString("D");
-            var recipientHash = Convert.ToHexStringLower(security.RemoteKeySet.Hash());
-            var signature = local.Sign(SignedBytes(id, recipientHash, envelope));
-            if (!lease.Hold(ContactClipboardSendLease.Stage.InFlight, envelope.Length))
-                return new(ContactClipboardOperationStatus.Failed, null, security, "send_retired", null);
-            var request = new ContactClipboardOfferCreate(
-                id,
-                contactParticipant.ToString("D"),
-                Convert.ToHexStringLower(security.LocalKeySet.Hash()),
-                recipientHash,
-                bundle.Version,
-                (uint)ClipboardBundleCodec.EncodedLength(bundle),
-                [bundle.IsImage ? "image" : bundle.IsRich ? "rich_text" : "text"],
-                (ulong)(NowUnixMs + (long)OfferLifetime.TotalMilliseconds),
-                Convert.ToBase64String(envelope),
-                Convert.ToBase64String(signature),
-                Convert.ToHexStringLower(SHA256.HashData(envelope)));
-            ContactClipboardWireResult<ContactClipboardOfferDto>? result = null;
-            if (!Admit(() => true))
-                return new(ContactClipboardOperationStatus.Failed, null, security, "lifecycle_retired", null);
-            result = await _wire.CreateOfferAsync(request, cancellationToken);
-            if (result.Succeeded && result.Value is { } offer)
-            {
-                Offers[offer.OfferId] = new OfferMemory(offer, null);
-                return new(ContactClipboardOperationStatus.Succeeded, offer, security, string.Empty, null)
-                {
-                    CommentDropped = !string.IsNullOrEmpty(comment),
-                };
-            }
-            var error = result.Error!;
-            var status = error.Code is "recipient_key_set_changed" or "sender_key_set_stale" or "peer_not_provisioned"
-                ? ContactClipboardOperationStatus.Blocked
-                : error.Retryable ? ContactClipboardOperationStatus.RetryableFailure : ContactClipboardOperationStatus.Failed;
-            return new(status, null, status == ContactClipboardOperationStatus.Blocked
-                ? security with { State = ContactClipboardSecurityState.Changed, ErrorCode = error.Code ?? string.Empty }
-                : security, error.Code ?? "http_" + (int)error.Status, error.RetryAfterSeconds);
+            var outcome = await SendCoreAsync(bundle, contactParticipant, offerId, lease, cancellationToken, comment);
+            retire = outcome.Status != ContactClipboardOperationStatus.RetryableFailure;
+            return outcome;
         }
         finally
         {
-            lease.Retire();
+            if (retire) lease.Retire();
         }
+    }
+
+    private async Task<ContactClipboardSendOutcome> SendCoreAsync(ClipboardBundle bundle, Guid contactParticipant, Guid offerId,
+        ContactClipboardSendLease lease, CancellationToken cancellationToken, string? comment)
+    {
+        var (security, local) = await InspectCoreAsync(contactParticipant, cancellationToken);
+        using var _ = local;
+        // Own keys go to the relay first, so a contact can answer even when this send is blocked.
+        var published = security.LocalKeySet is null ? null : await EnsureOwnKeySetPublishedAsync(security.LocalKeySet, cancellationToken);
+        if (published is not null)
+            return new(ContactClipboardOperationStatus.Blocked, null, security with { State = ContactClipboardSecurityState.RekeyRequired, ErrorCode = published },
+                published, null);
+        if (local is null || security.RemoteKeySet is null || security.LocalKeySet is null)
+            return new(security.State == ContactClipboardSecurityState.TemporarilyUnavailable
+                ? ContactClipboardOperationStatus.RetryableFailure : ContactClipboardOperationStatus.Blocked,
+                null, security, security.ErrorCode, null);
+
+        bundle.ThrowIfCleared();
+        var plain = ClipboardBundleCodec.Encode(bundle);
+        var envelope = ContactClipboardEnvelope.Seal(security.RemoteKeySet, plain);
+        CryptographicOperations.ZeroMemory(plain);
+        var id = offerId.ToString("D");
+        var recipientHash = Convert.ToHexStringLower(security.RemoteKeySet.Hash());
+        var signature = local.Sign(SignedBytes(id, recipientHash, envelope));
+        if (!lease.Hold(ContactClipboardSendLease.Stage.InFlight, envelope.Length))
+            return new(ContactClipboardOperationStatus.Failed, null, security, "send_retired", null);
+        var request = new ContactClipboardOfferCreate(
+            id,
+            contactParticipant.ToString("D"),
+            Convert.ToHexStringLower(security.LocalKeySet.Hash()),
+            recipientHash,
+            bundle.Version,
+            (uint)ClipboardBundleCodec.EncodedLength(bundle),
+            [bundle.IsImage ? "image" : bundle.IsRich ? "rich_text" : "text"],
+            (ulong)(NowUnixMs + (long)OfferLifetime.TotalMilliseconds),
+            Convert.ToBase64String(envelope),
+            Convert.ToBase64String(signature),
+            Convert.ToHexStringLower(SHA256.HashData(envelope)));
+        if (!Admit(() => true))
+            return new(ContactClipboardOperationStatus.Failed, null, security, "lifecycle_retired", null);
+        var result = await _wire.CreateOfferAsync(request, cancellationToken);
+        if (result.Succeeded && result.Value is { } offer)
+        {
+            Offers[offer.OfferId] = new OfferMemory(offer, null);
+            return new(ContactClipboardOperationStatus.Succeeded, offer, security, string.Empty, null)
+            {
+                CommentDropped = !string.IsNullOrEmpty(comment),
+            };
+        }
+        var error = result.Error!;
+        var status = error.Code is "recipient_key_set_changed" or "sender_key_set_stale" or "peer_not_provisioned"
+            ? ContactClipboardOperationStatus.Blocked
+            : error.Retryable ? ContactClipboardOperationStatus.RetryableFailure : ContactClipboardOperationStatus.Failed;
+        return new(status, null, status == ContactClipboardOperationStatus.Blocked
+            ? security with { State = ContactClipboardSecurityState.Changed, ErrorCode = error.Code ?? string.Empty }
+            : security, error.Code ?? "http_" + (int)error.Status, error.RetryAfterSeconds);
     }
 
     /// <summary>
@@ -418,6 +428,18 @@ internal sealed class ContactClipboardCoordinator
         bool returnOpenAfterApplied, CancellationToken ct)
     {
         _cancelWork?.Invoke(ct);
+        // Contacts can only seal offers to keys the relay holds, so each pull makes sure this device's are there.
+        var load = _store.LoadKeySet(Origin, _participant);
+        try
+        {
+            if (load is { Status: ContactSecurityLoadStatus.Ready, KeySet: { } own }
+                && await EnsureOwnKeySetPublishedAsync(own.ExportPublic(), ct) is { } unpublished)
+                DiagLog.Warn("CONTACT-CLIPBOARD", "own key set not on relay: " + unpublished);
+        }
+        finally
+        {
+            load.DisposeKeySet();
+        }
         var page = await _wire.ListIncomingAsync(ct);
         if (!page.Succeeded || page.Value is null)
             return new(page.Error?.Retryable == true ? ContactClipboardOperationStatus.RetryableFailure : ContactClipboardOperationStatus.Failed,
