@@ -81,6 +81,7 @@ namespace RelayServer
             app.MapContactBatches(state);
             app.MapShareLinks(state);
             app.MapManualTransfers(state);
+            app.MapContactClipboard(state);
             app.MapHealthProbes();
             return app;
         }
