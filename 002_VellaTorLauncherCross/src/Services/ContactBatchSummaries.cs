@@ -9,17 +9,6 @@ public sealed record VerifiedContactBatchItem(int Index, ContactBatchLogicalItem
 /// <summary>The end of one contact batch receive: the journal when it ran, or the refusal code.</summary>
 public sealed record ContactBatchReceiveResult(ReceivedContactBatchRecord? Receipt, string? Error);
 
-/// <summary>One contact batch in a relay listing (offered to or sent by this account).</summary>
-public sealed record ManualContactBatchOfferSummary(
-    string BatchId,
-    string? ManifestIdentity,
-    string? Status,
-    string? CreatedAtUtc,
-    int OriginalItemCount);
-
-/// <summary>One page of a contact batch listing; <see cref="NextCursor"/> is null on the last page.</summary>
-public sealed record ManualContactBatchOfferPage(IReadOnlyList<ManualContactBatchOfferSummary> Batches, string? NextCursor);
-
 /// <summary>Contact batch states as the relay reports them.</summary>
 public static class ManualContactBatchStatus
 {
