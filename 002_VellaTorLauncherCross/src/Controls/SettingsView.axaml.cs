@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
+using VellaTor.Launcher.Cross.Services;
 
 namespace VellaTor.Launcher.Cross.Controls;
 

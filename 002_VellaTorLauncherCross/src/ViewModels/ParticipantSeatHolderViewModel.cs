@@ -1,3 +1,4 @@
+using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Models;
 
 namespace VellaTor.Launcher.Cross.ViewModels;
@@ -11,4 +12,15 @@ public sealed class ParticipantSeatHolderViewModel
     public required string FolderDisplayName { get; init; }
     public FolderRole Role { get; init; }
     public MembershipState State { get; init; }
+
+    /// <summary>The kebab rows that apply to this seat: approve while pending, then remove.</summary>
+    public IReadOnlyList<ContactOverflowRow> OverflowActionRows(ContactBookViewModel viewModel)
+    {
+        var rows = new List<ContactOverflowRow>();
+        if (viewModel.ApprovePendingContactCommand.CanExecute(this))
+            rows.Add(new ContactOverflowRow(Loc.T("KeyRecovery_Approve"), this, IsRemove: false));
+        if (viewModel.RemoveContactCommand.CanExecute(this))
+            rows.Add(new ContactOverflowRow(string.Format(Loc.T("Contacts_Book_RemoveContactTitle"), DisplayName), this, IsRemove: true));
+        return rows;
+    }
 }
