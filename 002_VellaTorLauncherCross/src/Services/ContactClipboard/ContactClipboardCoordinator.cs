@@ -411,6 +411,36 @@ internal sealed class ContactClipboardCoordinator
         Offers[offer.OfferId] = new OfferMemory(offer, "copied");
     }
 
+    /// <summary>
+    /// This device's public key set, published on the relay, for a manual transfer. Without local
+    /// keys: security_unavailable when the relay holds the account's keys (lost here), else
+    /// local_rekey_required; local keys the relay does not hold give local_rekey_required.
+    /// </summary>
+    public async Task<(ContactClipboardPublicKeySet? KeySet, string? ErrorCode)> EnsureLocalKeySetForManualTransferAsync(
+        CancellationToken cancellationToken)
+    {
+        _cancelWork?.Invoke(cancellationToken);
+        var load = _store.LoadKeySet(Origin, _participant);
+        try
+        {
+            if (load.Status == ContactSecurityLoadStatus.Missing)
+            {
+                var own = await _wire.GetOwnKeySetAsync(cancellationToken);
+                if (!own.Succeeded || own.Value is null) return (null, own.Error?.Code ?? "own_key_set_unavailable");
+                _ownKeySetOnRelay = own.Value.State == "current";
+                return (null, _ownKeySetOnRelay ? "security_unavailable" : "local_rekey_required");
+            }
+            if (load.Status != ContactSecurityLoadStatus.Ready || load.KeySet is null) return (null, "security_unavailable");
+            var local = load.KeySet.ExportPublic();
+            var error = await EnsureOwnKeySetPublishedAsync(local, cancellationToken);
+            return error is null ? (local, null) : (null, error);
+        }
+        finally
+        {
+            load.DisposeKeySet();
+        }
+    }
+
     /// <summary>True when the relay holds this account's key set but this device's store has none (checked at the last inspection).</summary>
     public bool LocalKeySetLostOnThisDevice()
     {
