@@ -1,5 +1,6 @@
 using System.Threading;
 using VellaTor.Launcher.Cross.Services;
+using VellaTor.Core.Transfers;
 
 namespace VellaTor.Launcher.Cross;
 
