@@ -272,6 +272,34 @@ public sealed class ManualTransferE2eClient
     public Task ReleaseBatchOutboxReferenceAsync(string clientTransferId, string clientBatchId, CancellationToken ct) =>
         ManualTransferOutbox.ReleaseAsync(ItemDir(clientTransferId), clientBatchId, ct);
 
+    private int _verifiedOperations;
+
+    /// <summary>
+    /// Checks the session and hands out a lease for one batch operation; while any lease is held the
+    /// background sweep leaves staging alone. Returns this client as the operation's service.
+    /// </summary>
+    public ManualTransferE2eClient CreateVerifiedOperation(out IDisposable lease)
+    {
+        CheckCurrent();
+        Interlocked.Increment(ref _verifiedOperations);
+        lease = new OperationLease(this);
+        return this;
+    }
+
+    private sealed class OperationLease(ManualTransferE2eClient owner) : IDisposable
+    {
+        private int _released;
+
+        public void Dispose()
+        {
+            if (Interlocked.Exchange(ref _released, 1) == 0) Interlocked.Decrement(ref owner._verifiedOperations);
+        }
+    }
+
+    /// <summary>The construction-time sweep: expired unreferenced staging, skipped while a verified operation runs.</summary>
+    public Task SweepStaleResumableWires() =>
+        Volatile.Read(ref _verifiedOperations) == 0 ? SweepExpiredBatchPayloadsAsync(CancellationToken.None) : Task.CompletedTask;
+
     /// <summary>Deletes unreferenced staging whose admission expired more than five minutes ago.</summary>
     public Task SweepExpiredBatchPayloadsAsync(CancellationToken ct)
     {

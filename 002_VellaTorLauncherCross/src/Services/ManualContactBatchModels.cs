@@ -149,17 +149,6 @@ public sealed record ManualContactBatchAdmittedBinding(
     ContactBatchKeySet Sender,
     ContactBatchKeySet Recipient);
 
-/// <summary>One contact batch in a relay listing (offered to or sent by this account).</summary>
-public sealed record ManualContactBatchOfferSummary(
-    string BatchId,
-    string? ManifestIdentity,
-    string? Status,
-    string? CreatedAtUtc,
-    int OriginalItemCount);
-
-/// <summary>One page of a contact batch listing; <see cref="NextCursor"/> is null on the last page.</summary>
-public sealed record ManualContactBatchOfferPage(IReadOnlyList<ManualContactBatchOfferSummary> Batches, string? NextCursor);
-
 /// <summary>JSON, digests and refusals of the contact batch wire.</summary>
 public static class ManualContactBatchProtocol
 {
