@@ -255,4 +255,49 @@ public static class LauncherHelpers
     public static bool UnsubscribeAllowsLocalFolderRemoval(VellaTor.Launcher.Cross.Services.SubscriptionOutcome outcome, bool wasWaitingGone)
         => outcome is VellaTor.Launcher.Cross.Services.SubscriptionOutcome.Ok or VellaTor.Launcher.Cross.Services.SubscriptionOutcome.NotFound
            || (wasWaitingGone && outcome == VellaTor.Launcher.Cross.Services.SubscriptionOutcome.Denied);
+
+    /// <summary>The same policy over the decision's folders.</summary>
+    public static VellaTor.Launcher.Cross.Services.FolderActionPolicyResult ResolveFolderActionPolicy(
+        VellaTor.Launcher.Cross.Services.ContactSnapshotHealth health,
+        DecisionInputs<VellaTor.Launcher.Cross.Models.FolderAccessItem> folders,
+        string? folderId, bool hasLiveClaim, FolderSyncDirection requestedDirection, FolderSessionState sessionState)
+        => ResolveFolderActionPolicy(health, folders.Items, folderId, hasLiveClaim, requestedDirection, sessionState);
+
+    /// <summary>
+    /// What this device may offer for a folder. Nothing without a valid session. Stopping here and
+    /// local cleanup need a live folder on this device; cleanup is for folders this device only
+    /// receives. Ownership comes from the account's folder list: until it is known (list loading
+    /// or unavailable, or the folder missing from it) only the local actions are offered. Owners
+    /// manage devices and people and may reset or delete for everyone (with a fresh list);
+    /// others manage their devices, manage people when granted, and may leave.
+    /// </summary>
+    public static VellaTor.Launcher.Cross.Services.FolderActionPolicyResult ResolveFolderActionPolicy(
+        VellaTor.Launcher.Cross.Services.ContactSnapshotHealth health,
+        IReadOnlyList<VellaTor.Launcher.Cross.Models.FolderAccessItem> folders,
+        string? folderId, bool hasLiveClaim, FolderSyncDirection requestedDirection, FolderSessionState sessionState)
+    {
+        var item = string.IsNullOrWhiteSpace(folderId)
+            ? null
+            : folders.FirstOrDefault(folder => string.Equals(folder.FolderId, folderId, StringComparison.Ordinal));
+        if (sessionState != FolderSessionState.Valid)
+            return new(VellaTor.Launcher.Cross.Services.FolderManagementAvailability.Unavailable, false, false, false, false, false, false, false);
+        var live = hasLiveClaim && requestedDirection != FolderSyncDirection.IntendedOnly;
+        var cleanUp = live && requestedDirection == FolderSyncDirection.Receives;
+        if (item is null)
+        {
+            var loading = health is VellaTor.Launcher.Cross.Services.ContactSnapshotHealth.Loading
+                or VellaTor.Launcher.Cross.Services.ContactSnapshotHealth.Initial
+                or VellaTor.Launcher.Cross.Services.ContactSnapshotHealth.NeverLoaded;
+            return new(loading
+                    ? VellaTor.Launcher.Cross.Services.FolderManagementAvailability.Checking
+                    : VellaTor.Launcher.Cross.Services.FolderManagementAvailability.Unavailable,
+                live, cleanUp, false, false, false, false, false);
+        }
+        var fresh = health == VellaTor.Launcher.Cross.Services.ContactSnapshotHealth.Fresh;
+        return item.IsOwner
+            ? new(VellaTor.Launcher.Cross.Services.FolderManagementAvailability.Owner,
+                live, cleanUp, true, true, false, fresh, fresh)
+            : new(VellaTor.Launcher.Cross.Services.FolderManagementAvailability.NonOwner,
+                live, cleanUp, true, item.CanGrantAccess, true, false, false);
+    }
 }
