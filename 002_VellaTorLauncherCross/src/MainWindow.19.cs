@@ -786,14 +786,14 @@ namespace VellaTor.Launcher.Cross
 
             // The generation is bumped before the signed-out state is applied, so work captured
             // under the old generation sees itself as stale from here on.
-            BumpAccountGeneration();
+            AdvanceAccountGeneration();
             SetSignedOut();
             // Runs after SetSignedOut, so the cleanup sees the signed-out state.
             CleanupAfterSignOut();
 
             DeleteAccountOverlay.IsVisible = false;
             // The Account page reads the freshly cleared sign-in state.
-            RefreshAccountPermissionUi();
+            RefreshAccountStatus();
             FinishSignedOutShutdownSummary();
         }
 

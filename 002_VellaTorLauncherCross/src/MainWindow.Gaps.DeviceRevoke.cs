@@ -4,7 +4,7 @@ using VellaTor.Core.Localization;
 
 namespace VellaTor.Launcher.Cross;
 
-// The account-authenticated relay calls of the Devices page (revoke) and their account scope.
+// The account-authenticated relay calls of the Devices page (revoke) and their account and lifecycle scope.
 public partial class MainWindow
 {
     /// <summary>Shown when transfer could not be stopped before a revoke, so the revoke was not sent.</summary>
@@ -34,6 +34,13 @@ public partial class MainWindow
         if (_isClosing || !_accountGeneration.IsCurrent(accountGeneration)) work.Cancel();
         return work;
     }
+
+    /// <summary>Work under <paramref name="lifecycleToken"/> (a captured folder E2E lifecycle) may still apply its result.</summary>
+    private bool IsCurrentFolderE2eLifecycle(CancellationToken lifecycleToken) =>
+        !_isClosing && !lifecycleToken.IsCancellationRequested;
+
+    /// <summary>The page scope a lifecycle token was captured for has not ended.</summary>
+    private static bool IsCurrentE2ePageScope(CancellationToken lifecycleToken) => !lifecycleToken.IsCancellationRequested;
 
     private sealed class AccountScopedClientWork : IDisposable
     {
