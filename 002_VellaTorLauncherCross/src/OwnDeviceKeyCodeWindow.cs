@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using VellaTor.Core.Localization;
+using VellaTor.Launcher.Cross.Services.ContactClipboard;
 
 namespace VellaTor.Launcher.Cross;
 
@@ -18,7 +19,7 @@ public sealed record OwnDeviceKeySourceCandidate(
 /// code, hint) or the approval request of this device, with the devices that can approve it and
 /// the actions to repair or ask again.
 /// </summary>
-public sealed class OwnDeviceKeyCodeWindow : Window
+public sealed class OwnDeviceKeyCodeWindow : Window, IOwnDeviceKeyCodeWindow
 {
     private readonly string _code;
     private readonly TextBlock _body = new() { TextWrapping = TextWrapping.Wrap };
@@ -26,6 +27,9 @@ public sealed class OwnDeviceKeyCodeWindow : Window
     private readonly Func<IReadOnlyList<OwnDeviceKeySourceCandidate>>? _readSources;
     private string? _titleKey;
     private Func<string>? _localizedBody;
+
+    /// <summary>Shown and not yet closed.</summary>
+    public bool IsOpen { get; private set; }
 
     /// <summary>The code line; a notice without a code hides it.</summary>
     public TextBlock CodeText { get; } = new()
@@ -85,7 +89,12 @@ public sealed class OwnDeviceKeyCodeWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Icon = owner.Icon;
         Loc.Instance.CultureChanged += OnCultureChanged;
-        Closed += (_, _) => Loc.Instance.CultureChanged -= OnCultureChanged;
+        Opened += (_, _) => IsOpen = true;
+        Closed += (_, _) =>
+        {
+            IsOpen = false;
+            Loc.Instance.CultureChanged -= OnCultureChanged;
+        };
     }
 
     private void Compose(string? hint, Control actions)

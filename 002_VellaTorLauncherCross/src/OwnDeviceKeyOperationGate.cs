@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using VellaTor.Launcher.Cross.Services.ContactClipboard;
 
 namespace VellaTor.Launcher.Cross;
 
@@ -6,7 +7,7 @@ namespace VellaTor.Launcher.Cross;
 /// One own-device key operation at a time (recovery, approval, grant), at most one code
 /// comparison prompt, and at most one code window on screen.
 /// </summary>
-public sealed class OwnDeviceKeyOperationGate
+internal sealed class OwnDeviceKeyOperationGate
 {
     private int _busy;
     private int _confirmOpen;
@@ -67,10 +68,8 @@ public sealed class OwnDeviceKeyOperationGate
     }
 
     /// <summary>Closes <paramref name="window"/> only while it is still the code window on screen.</summary>
-    public bool CloseCodeIfShowing(Window window)
+    public void CloseCodeIfShowing(IOwnDeviceKeyCodeWindow window)
     {
-        if (!ReferenceEquals(ActiveCodeWindow, window)) return false;
-        CloseCode();
-        return true;
+        if (ReferenceEquals(ActiveCodeWindow, window)) CloseCode();
     }
 }
