@@ -1,7 +1,7 @@
 using VellaTor.Core.Localization;
 using VellaTor.Core.Sync;
 
-namespace VellaTor.Launcher.Cross.Services;
+namespace VellaTor.Launcher.Cross;
 
 /// <summary>A folder's verdict in an explicit sync check across the account's devices.</summary>
 internal enum SyncCheckStatus
