@@ -534,7 +534,7 @@ namespace VellaTor.Launcher.Cross
             SignInDialogOverlay.IsVisible = false;
             OnboardingOverlay.IsVisible = false;
             _joinRehomeAttempted = false;
-            OpenJoinFolderOverlay(rawLink, isAccountLink: true);
+            OpenJoinFolderOverlay(rawLink, isAccountLinkAttempt: true);
             StartGuardedJoinConfirmRun();
         }
 

@@ -559,7 +559,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         _joinStatusIsDestinationVerdict = false;
     }
 
-    private void OpenJoinFolderOverlay(string prefilledUrl, bool isAccountLinkAttempt)
+    private void OpenJoinFolderOverlay(string? prefilledUrl = null, bool isAccountLinkAttempt = false)
     {
         JoinWithLinkTitleText.Text = Loc.T(isAccountLinkAttempt ? "Main_JoinThisDevice" : "Main_JoinWithLinkTitle");
         JoinWithLinkSubtitleText.Text = Loc.T(isAccountLinkAttempt ? "Main_LinkDeviceSubtitle" : "Main_JoinWithLinkSubtitle");
