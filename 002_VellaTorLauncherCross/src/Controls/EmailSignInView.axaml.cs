@@ -1425,12 +1425,19 @@ public partial class EmailSignInView : UserControl
         StatusTextBlock.IsVisible = _localizedStatusVisible && !string.IsNullOrEmpty(StatusTextBlock.Text);
     }
 
-    internal void SetStatus(string text, bool visible = true)
+    /// <param name="isError">Shows the text in the theme's danger color.</param>
+    /// <param name="busy">Work the status describes is running: sending a code waits until the view is reset.</param>
+    internal void SetStatus(string text, bool visible = true, bool isError = false, bool busy = false)
     {
         // Plain text drops the resource, so a culture change cannot replace it with an earlier
         // localized message.
         _statusResource = null;
         StatusTextBlock.Text = text;
         StatusTextBlock.IsVisible = visible && !string.IsNullOrEmpty(text);
+        if (isError && this.TryFindResource("DangerTextBrush", ActualThemeVariant, out var danger) && danger is Avalonia.Media.IBrush brush)
+            StatusTextBlock.Foreground = brush;
+        else
+            StatusTextBlock.ClearValue(TextBlock.ForegroundProperty);
+        if (busy) SendCodeButton.IsEnabled = false;
     }
 }
