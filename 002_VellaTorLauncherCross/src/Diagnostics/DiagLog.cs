@@ -63,6 +63,31 @@ public static class DiagLog
         Write(ex is null ? message : $"{message}{Environment.NewLine}{ex}");
         Telemetry.CaptureError(message, ex);
     }
+    /// <summary>A plain progress line with a breadcrumb, no result attached.</summary>
+    public static void Info(string category, string message)
+    {
+        var line = "[" + category + "] " + message;
+        Write(line);
+        Telemetry.AddBreadcrumb(line, "diag");
+    }
+
+    /// <summary>Detail for the local file only: no breadcrumb, no telemetry.</summary>
+    public static void Trace(string category, string message) => Write("[" + category + "] trace " + message);
+
+    /// <summary>
+    /// Records an exception the caller swallows to keep running. A cancellation is the expected
+    /// end of an operation and only traced; anything else is a warning with its type and message.
+    /// </summary>
+    public static void IfSwallowedAlive(string category, Exception ex, string context)
+    {
+        if (ex is OperationCanceledException)
+        {
+            Trace(category, context + " cancelled");
+            return;
+        }
+        Warn(category, context + " ex=" + ex.GetType().Name + ": " + ex.Message);
+    }
+
     public static void Write(string message)
     {
         try

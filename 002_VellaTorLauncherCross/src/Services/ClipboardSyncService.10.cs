@@ -292,7 +292,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         if (session is null || string.IsNullOrWhiteSpace(session.AccessToken))
             return false;
 
-        _effectiveDeviceId = await ClipboardStorageAsync(() => ResolveEffectiveDeviceId());
+        _effectiveDeviceId = await ClipboardStorageAsync(() => ResolveEffectiveDeviceId(session));
         using var client = _httpClientFactoryForQa?.Invoke() ?? CreateClipboardHttpClient();
         ApplyClipboardHeaders(client, session.AccessToken);
 

@@ -106,7 +106,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                     // owner.
                     NoteOwnerStampRefused(accountSessionPersistRefusal);
                 }
-                await MaintainClipboardE2eAsync(_httpClient, state.serverUrl, retirePlaintextLegacy: false, repairStampDrift: true);
+                await MaintainClipboardE2eAsync(_httpClient, state.serverUrl, allowAccountMutation: false, fulfillPendingGrants: true);
                 state.cts = new CancellationTokenSource(ShortRequestTimeout);
                 using (state.cts)
                 {

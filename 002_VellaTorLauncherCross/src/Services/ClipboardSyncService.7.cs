@@ -921,8 +921,8 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                 await MaintainClipboardE2eCoreAsync(
                     _maintenanceHttpClient,
                     serverUrl,
-                    automaticAllowed: false,
-                    ignoreSyncConsent: true);
+                    allowAccountMutation: false,
+                    fulfillPendingGrants: true);
                 parentBeforeLock.Check();
             }
             catch (OperationCanceledException)

@@ -34,7 +34,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         if (IsEnabled && !IsPausedForZeroPeerDevices)
         {
             // Fire-and-forget: failures of this call are not observed here.
-            _ = PrepareE2eReadinessAsync(attestIfDue: true);
+            _ = PrepareE2eReadinessAsync();
         }
     }
 
@@ -120,7 +120,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                     _nextPeerReadinessEnsureUtc = DateTime.UtcNow.AddSeconds(5);
                 }
             }
-            await PrepareE2eReadinessAsync(attestIfDue: true);
+            await PrepareE2eReadinessAsync();
             // Encryption is turned on only when this install allows it and the policy reports
             // every device capable but not yet enabled.
             if (LauncherRuntimeOptions.ClipboardE2eEnabled &&
@@ -213,7 +213,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
             await GuardClipboardOperationAsync(() => EnsureAccountUserIdAsync(client, serverUrl));
             await CurrentClipboardOperation.RunBackgroundAsync(() => EnsureDeviceE2eKeyPublishedAsync(client, serverUrl));
             var fetched = await GuardClipboardOperationAsync(() =>
-                FetchPolicyThrottledAsync(client, serverUrl, attestIfDue: false));
+                FetchPolicyThrottledAsync(client, serverUrl));
             if (fetched is null)
             {
                 return;
@@ -429,13 +429,13 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         }
         // Re-check against a freshly fetched policy. If encryption was turned off or the version
         // moved on, this conflict is stale and no re-key follows.
-        var decisionPolicy = await FetchPolicyThrottledAsync(client, serverUrl, attestIfDue: true);
+        var decisionPolicy = await FetchPolicyThrottledAsync(client, serverUrl);
         if (decisionPolicy is null || !decisionPolicy.ClipboardE2eEnabled ||
             decisionPolicy.KeyVersion != keyVersion)
         {
             return;
         }
-        await DriveAccountRekeyAsync(client, serverUrl, keyVersion, fetchBeforeMint: true);
+        await DriveAccountRekeyAsync(client, serverUrl, keyVersion, keyConflict: true);
     }
 
     // Roll back an unconfirmed save only when the slot still holds the exact bytes this
@@ -658,7 +658,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
             return;
         }
         await GuardClipboardOperationAsync(() =>
-            DriveAccountRekeyAsync(client, serverUrl, keyVersion, fetchBeforeMint: false));
+            DriveAccountRekeyAsync(client, serverUrl, keyVersion, keyConflict: false));
     }
 
     private async Task<int> ResolveKeylessRankAsync(

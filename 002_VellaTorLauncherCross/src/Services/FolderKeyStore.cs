@@ -13,6 +13,7 @@ internal sealed class FolderKeyStore : IDeviceKeyPairStore
 {
     private readonly string _root;
     private readonly object _gate = new();
+    private long _backendGeneration;
 
     private FolderKeyStore(string root) => _root = root;
 
@@ -46,6 +47,7 @@ internal sealed class FolderKeyStore : IDeviceKeyPairStore
             if (stored.IsFailure) throw new SecureStoreException(stored.State);
             var created = DeviceKeyPair.Generate();
             WriteText(path, created.ExportPrivateKeyBase64());
+            Interlocked.Increment(ref _backendGeneration);
             return created;
         }
     }
@@ -179,6 +181,67 @@ internal sealed class FolderKeyStore : IDeviceKeyPairStore
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
         }
     }
+
+    /// <summary>
+    /// Changes whenever this store mints a new device key pair, so a public key published for an
+    /// earlier generation is known to be stale.
+    /// </summary>
+    public long SecureStoreBackendGeneration => Interlocked.Read(ref _backendGeneration);
+
+    /// <summary>
+    /// Claims the install's legacy (account-less) key files for <paramref name="ownerUserId"/>.
+    /// True when there is nothing to claim or they already belong to this owner; false when they
+    /// belong to another account or the claim cannot be written.
+    /// </summary>
+    public bool PinLegacyAccountKeysTo(string ownerUserId)
+    {
+        lock (_gate)
+        {
+            if (!HasLegacyAccountKeys()) return true;
+            var owner = ReadText(LegacyOwnerPath);
+            if (owner.State == SecureStoreState.Found)
+                return string.Equals(owner.Value!.Trim(), ownerUserId.Trim(), StringComparison.Ordinal);
+            if (owner.IsFailure) return false;
+            try { WriteText(LegacyOwnerPath, ownerUserId.Trim()); return true; }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
+        }
+    }
+
+    /// <summary>
+    /// Copies a legacy key of this version into the account's slot, only when the legacy files were
+    /// claimed by this account. False when there is none, it is unreadable, or the slot holds another key.
+    /// </summary>
+    public bool TryAdoptLegacyAccountKey(string accountId, int keyVersion)
+    {
+        lock (_gate)
+        {
+            var owner = ReadText(LegacyOwnerPath);
+            if (owner.State != SecureStoreState.Found || !string.Equals(owner.Value!.Trim(), accountId, StringComparison.Ordinal))
+                return false;
+            var legacy = ReadText(LegacyAccountKeyPath(keyVersion));
+            if (legacy.State != SecureStoreState.Found || !Decode(legacy.Value!, AccountKey.SizeBytes, out var bytes))
+                return false;
+            try
+            {
+                StoreAccountKey(accountId, keyVersion, AccountKey.FromBytes(bytes));
+                return true;
+            }
+            catch (Exception e) when (e is SecureStoreException or IOException or UnauthorizedAccessException)
+            {
+                return false;
+            }
+        }
+    }
+
+    private bool HasLegacyAccountKeys()
+    {
+        try { return Directory.Exists(_root) && Directory.EnumerateFiles(_root, "secret-account-key_v*.dat").Any(); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return true; }
+    }
+
+    private string LegacyOwnerPath => Path.Combine(_root, "secret-account-key.owner");
+
+    private string LegacyAccountKeyPath(int keyVersion) => Path.Combine(_root, $"secret-account-key_v{keyVersion}.dat");
 
     private string AccountKeyPath(string accountId, int keyVersion)
         => Path.Combine(_root, $"secret-account-key_{Convert.ToHexString(Encoding.UTF8.GetBytes(accountId)).ToLowerInvariant()}_v{keyVersion}.dat");
