@@ -206,7 +206,7 @@ namespace VellaTor.Launcher.Cross.Services
                 {
                     if (!wcv.hasNewerLocalPublication)
                     {
-                        return IsNewerLocalForApply(current, wcv.applyObservation?.Hash, wcv.remoteHash);
+                        return IsNewerLocalForApply(current, wcv.applyObservation?.Hash, wcv.remoteHash, null);
                     }
 
                     return true;

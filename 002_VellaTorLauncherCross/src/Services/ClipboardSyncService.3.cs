@@ -293,7 +293,7 @@ namespace VellaTor.Launcher.Cross.Services
             return text == null
                 ? null
                 : new LocalClipboardSnapshot(ContentTypeText, text, null, text, LauncherHelpers.ComputeHash(text), false,
-                    PlainText: text, HasRichText: false, ImageHash: null);
+                    PlainText: text, IsRich: false, ImageHash: null);
         }
 
         internal static LocalClipboardSnapshot? CreatePlainFallbackLocalSnapshot(string? text, string? imageBase64, bool hasRemoteOriginMarker = false)

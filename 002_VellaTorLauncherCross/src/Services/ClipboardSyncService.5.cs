@@ -70,7 +70,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                 {
                     _rejectedApiToken = apiToken;
                     if (ShouldSignalAuthDeadEnd(
-                            await ClipboardStorageAsync(_auth.HasLiveAccountSession), ResolveClipboardFolder() != null, unauthorizedMemberFetch: false))
+                            await ClipboardStorageAsync(_auth.HasLiveAccountSession), ResolveClipboardFolder() != null, deviceRevoked: false))
                         SignalAuthDeadEnd();
                     return false;
                 }

@@ -1,3 +1,5 @@
+using VellaTor.Launcher.Cross.Diagnostics;
+
 namespace VellaTor.Launcher.Cross.Services;
 
 public sealed partial class ClipboardSyncService
@@ -37,5 +39,18 @@ public sealed partial class ClipboardSyncService
         if (!string.Equals(ServerUrl, serverUrl, StringComparison.Ordinal))
             throw new OperationCanceledException("The clipboard relay changed.", cancellationToken);
         return EnsureClipboardOperationCurrentAsync(session, cancellationToken);
+    }
+
+    /// <summary>
+    /// Fixes the post-enable baseline to what the clipboard held when sync was enabled, so that
+    /// content is never published; the log line says how long after arming and whether the
+    /// clipboard revision moved in between.
+    /// </summary>
+    private void RecordPostEnableBaseline(LocalClipboardSnapshot local, string reason)
+    {
+        _postEnableBaseline = PostEnableFingerprintOf(local);
+        _postEnableCaptureFailures = 0;
+        DiagLog.Step("CLIPBOARD",
+            $"post-enable baseline recorded reason={reason} armAgeMs={PostEnableArmAgeMs()} revisionMoved={RevisionMoved(_baselineArmedRevision, local.Witness?.Revision)}");
     }
 }

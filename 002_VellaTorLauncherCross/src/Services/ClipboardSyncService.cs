@@ -278,7 +278,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                 },
                 IsOperationCurrent,
                 MacOwnKeyCustody.AcquireCurrentProcessReadLease,
-                strictOrderedWrites: true,
+                requiresAdmission: true,
                 accountSessionMutationGuard);
             _clipboardOperation.Value = fence;
             return new ClipboardOperationScope(() =>
@@ -502,7 +502,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         {
             try
             {
-                var prepared = await PrepareE2eReadinessCoreAsync(force, generation, accountCurrent);
+                var prepared = await PrepareClipboardE2eReadinessAsync(force, generation, accountCurrent);
                 // The next preparation time is pushed out only if the same account and session
                 // generation are still current. A stale success therefore does not delay
                 // preparation for the new session.

@@ -78,7 +78,10 @@ internal sealed record TargetedClipboardPublishResult
     public IReadOnlyList<string> CommentNotShownDeviceIds { get; init; }
         = Array.Empty<string>();
 
-    public static TargetedClipboardPublishResult Failure(string reason, bool expected = false)
+    /// <summary>The target lacked what the send needed for it (its note recipient); a later retry may reach it.</summary>
+    public bool RetryableMissingRecipient { get; init; }
+
+    public static TargetedClipboardPublishResult Failure(string reason, bool expected = false, bool retryableMissingRecipient = false)
     {
         // Expected failures only log a warning; unexpected ones also pass the reason to Notice
         // with a send tag.
@@ -96,7 +99,7 @@ internal sealed record TargetedClipboardPublishResult
             eventId: null,
             failureReason: reason,
             wasPlainTextFallback: false,
-            wasFormatUnconfirmed: false);
+            wasFormatUnconfirmed: false) { RetryableMissingRecipient = retryableMissingRecipient };
     }
 
     public static TargetedClipboardPublishResult Success(
