@@ -129,6 +129,9 @@ internal sealed class FolderKeyStore : IDeviceKeyPairStore
 
     public SecureStoreRead<AccountKey> ReadAccountKey(string accountId, int keyVersion)
     {
+        // A reset account's keys stay unusable until their deferred clear has gone through.
+        if (File.Exists(DeferredResetClearPath(accountId)) && !TryCompleteDeferredResetClear(accountId))
+            return SecureStoreRead<AccountKey>.Unavailable();
         var read = ReadText(AccountKeyPath(accountId, keyVersion));
         if (read.State != SecureStoreState.Found) return Failed<AccountKey>(read.State);
         return Decode(read.Value!, AccountKey.SizeBytes, out var bytes)
@@ -181,6 +184,76 @@ internal sealed class FolderKeyStore : IDeviceKeyPairStore
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
         }
     }
+
+    /// <summary>Raised once a recorded deferred clear has removed the reset account's keys.</summary>
+    public static event Action? UiDeferredClearCompleted;
+
+    /// <summary>Raised with the key slot when a reset account's key could be neither removed nor set aside.</summary>
+    public static event Action<string?>? DeferredResetClearStuck;
+
+    /// <summary>
+    /// Sets a reset account's keys aside: an on-disk record blocks their reuse until they are
+    /// removed, which is tried now and again on every later read. False when nothing could be recorded.
+    /// </summary>
+    public bool RecordDeferredResetClear(string accountId)
+    {
+        lock (_gate)
+        {
+            try
+            {
+                WriteText(DeferredResetClearPath(accountId), accountId);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                if (!ClearAccountKeys(accountId))
+                    DeferredResetClearStuck?.Invoke(AccountKeyFilePattern(accountId));
+                return false;
+            }
+            TryCompleteDeferredResetClear(accountId);
+            return true;
+        }
+    }
+
+    /// <summary>Drops the record once the account is known to hold no keys here.</summary>
+    public void ForgetDeferredResetClear(string accountId)
+    {
+        lock (_gate)
+        {
+            try { File.Delete(DeferredResetClearPath(accountId)); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        }
+    }
+
+    private bool TryCompleteDeferredResetClear(string accountId)
+    {
+        lock (_gate)
+        {
+            if (!ClearAccountKeys(accountId)) return false;
+            try { File.Delete(DeferredResetClearPath(accountId)); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
+            UiDeferredClearCompleted?.Invoke();
+            return true;
+        }
+    }
+
+    /// <summary>Removes every key version of the account; true when none is left.</summary>
+    private bool ClearAccountKeys(string accountId)
+    {
+        try
+        {
+            if (!Directory.Exists(_root)) return true;
+            foreach (var path in Directory.EnumerateFiles(_root, AccountKeyFilePattern(accountId)).ToArray())
+                File.Delete(path);
+            return !Directory.EnumerateFiles(_root, AccountKeyFilePattern(accountId)).Any();
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
+    }
+
+    private static string AccountHex(string accountId) => Convert.ToHexString(Encoding.UTF8.GetBytes(accountId)).ToLowerInvariant();
+
+    private static string AccountKeyFilePattern(string accountId) => $"secret-account-key_{AccountHex(accountId)}_v*.dat";
+
+    private string DeferredResetClearPath(string accountId) => Path.Combine(_root, $"deferred-reset-clear_{AccountHex(accountId)}.pending");
 
     /// <summary>
     /// Changes whenever this store mints a new device key pair, so a public key published for an
@@ -244,7 +317,7 @@ internal sealed class FolderKeyStore : IDeviceKeyPairStore
     private string LegacyAccountKeyPath(int keyVersion) => Path.Combine(_root, $"secret-account-key_v{keyVersion}.dat");
 
     private string AccountKeyPath(string accountId, int keyVersion)
-        => Path.Combine(_root, $"secret-account-key_{Convert.ToHexString(Encoding.UTF8.GetBytes(accountId)).ToLowerInvariant()}_v{keyVersion}.dat");
+        => Path.Combine(_root, $"secret-account-key_{AccountHex(accountId)}_v{keyVersion}.dat");
 
     private static SecureStoreRead<T> Failed<T>(SecureStoreState state) where T : class => state switch
     {
