@@ -1,20 +1,15 @@
-namespace VellaTor.Launcher.Cross.Services;
+using VellaTor.Core.Clipboard;
 
-internal enum ClipboardAccountPrincipalDecision
-{
-    /// <summary>The session's owner is the account the relay confirmed.</summary>
-    Allow,
-    /// <summary>The session names no owner but the relay's account is the configured one: stamp it on the session.</summary>
-    AllowAndPersistOwner,
-    /// <summary>The session or the configured user belongs to another account than the relay's.</summary>
-    DenyOwnerMismatch,
-    /// <summary>The relay has not confirmed an account id yet.</summary>
-    DenyUnverified,
-}
+namespace VellaTor.Launcher.Cross.Services;
 
 /// <summary>Whether clipboard traffic may run for the relay's account under this session and settings.</summary>
 internal static class ClipboardAccountPrincipalPolicy
 {
+    /// <summary>
+    /// Allow: the session's owner is the relay's account. AllowAndPersistOwner: the session names
+    /// no owner and the settings name no other account, so the relay's id is stamped on it.
+    /// DenyUnverified: the relay has not confirmed an account id. DenyOwnerMismatch: any other case.
+    /// </summary>
     internal static ClipboardAccountPrincipalDecision Decide(string? serverUserId, string? sessionOwnerUserId, string? configuredUserId)
     {
         var server = serverUserId?.Trim();

@@ -17,6 +17,7 @@ using Avalonia.Media.Imaging;
 using AM = Avalonia.Media;
 using Avalonia.Platform;
 using SkiaSharp;
+using VellaTor.Core.Clipboard;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Models;
 using AMI = Avalonia.Media.Immutable;
