@@ -136,7 +136,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                 // Copied into a local because payload is reassigned below, and the lambda must
                 // capture the sealed payload.
                 var encryptedPayload = payload;
-                var (openResult, openedPayload) = await ClipboardStorageAsync(() => TryOpenEncryptedPayload(encryptedPayload));
+                var (openResult, openedPayload) = await ClipboardStorageAsync(() => (TryOpenEncryptedEvent(encryptedPayload, out var opened), opened));
                 if (openResult != EncryptedOpenResult.Opened)
                     return ClipboardHistoryActionResult.Failure("content_locked");
                 payload = openedPayload;

@@ -1,3 +1,4 @@
+using Avalonia.Input;
 using Avalonia.Input.Platform;
 using VellaTor.Core.Clipboard;
 
@@ -35,4 +36,20 @@ public sealed partial class ClipboardSyncService
         IsolatedClipboardBackend.IsEnabled
             ? IsolatedClipboardBackend.TryGetText()
             : await ClipboardReadScope.ReadTextAsync(clipboard);
+
+    /// <summary>
+    /// The plain text of a snapshot: the isolated backend's text in QA mode, else the captured
+    /// transfer's text, else a native pasteboard read already taken, else a fresh clipboard read.
+    /// </summary>
+    private static async Task<string?> ReadLocalSnapshotTextAsync(
+        IClipboard clipboard, IAsyncDataTransfer? data, MacPasteboardTextBridge.TextRead? nativeRead)
+    {
+        if (IsolatedClipboardBackend.IsEnabled)
+            return IsolatedClipboardBackend.TryGetText();
+        if (data is not null)
+            return await data.TryGetTextAsync();
+        if (nativeRead is { Succeeded: true } read)
+            return read.Text;
+        return await ClipboardReadScope.ReadTextAsync(clipboard);
+    }
 }
