@@ -13,6 +13,7 @@ internal sealed class FolderKeyStore : IDeviceKeyPairStore
 {
     private readonly string _root;
     private readonly object _gate = new();
+    private long _backendGeneration;
 
     private FolderKeyStore(string root) => _root = root;
 
@@ -46,6 +47,7 @@ internal sealed class FolderKeyStore : IDeviceKeyPairStore
             if (stored.IsFailure) throw new SecureStoreException(stored.State);
             var created = DeviceKeyPair.Generate();
             WriteText(path, created.ExportPrivateKeyBase64());
+            Interlocked.Increment(ref _backendGeneration);
             return created;
         }
     }
@@ -127,6 +129,9 @@ internal sealed class FolderKeyStore : IDeviceKeyPairStore
 
     public SecureStoreRead<AccountKey> ReadAccountKey(string accountId, int keyVersion)
     {
+        // A reset account's keys stay unusable until their deferred clear has gone through.
+        if (File.Exists(DeferredResetClearPath(accountId)) && !TryCompleteDeferredResetClear(accountId))
+            return SecureStoreRead<AccountKey>.Unavailable();
         var read = ReadText(AccountKeyPath(accountId, keyVersion));
         if (read.State != SecureStoreState.Found) return Failed<AccountKey>(read.State);
         return Decode(read.Value!, AccountKey.SizeBytes, out var bytes)
@@ -180,8 +185,139 @@ internal sealed class FolderKeyStore : IDeviceKeyPairStore
         }
     }
 
+    /// <summary>Raised once a recorded deferred clear has removed the reset account's keys.</summary>
+    public static event Action? UiDeferredClearCompleted;
+
+    /// <summary>Raised with the key slot when a reset account's key could be neither removed nor set aside.</summary>
+    public static event Action<string?>? DeferredResetClearStuck;
+
+    /// <summary>
+    /// Sets a reset account's keys aside: an on-disk record blocks their reuse until they are
+    /// removed, which is tried now and again on every later read. False when nothing could be recorded.
+    /// </summary>
+    public bool RecordDeferredResetClear(string accountId)
+    {
+        lock (_gate)
+        {
+            try
+            {
+                WriteText(DeferredResetClearPath(accountId), accountId);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                if (!ClearAccountKeys(accountId))
+                    DeferredResetClearStuck?.Invoke(AccountKeyFilePattern(accountId));
+                return false;
+            }
+            TryCompleteDeferredResetClear(accountId);
+            return true;
+        }
+    }
+
+    /// <summary>Drops the record once the account is known to hold no keys here.</summary>
+    public void ForgetDeferredResetClear(string accountId)
+    {
+        lock (_gate)
+        {
+            try { File.Delete(DeferredResetClearPath(accountId)); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        }
+    }
+
+    private bool TryCompleteDeferredResetClear(string accountId)
+    {
+        lock (_gate)
+        {
+            if (!ClearAccountKeys(accountId)) return false;
+            try { File.Delete(DeferredResetClearPath(accountId)); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
+            UiDeferredClearCompleted?.Invoke();
+            return true;
+        }
+    }
+
+    /// <summary>Removes every key version of the account; true when none is left.</summary>
+    private bool ClearAccountKeys(string accountId)
+    {
+        try
+        {
+            if (!Directory.Exists(_root)) return true;
+            foreach (var path in Directory.EnumerateFiles(_root, AccountKeyFilePattern(accountId)).ToArray())
+                File.Delete(path);
+            return !Directory.EnumerateFiles(_root, AccountKeyFilePattern(accountId)).Any();
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
+    }
+
+    private static string AccountHex(string accountId) => Convert.ToHexString(Encoding.UTF8.GetBytes(accountId)).ToLowerInvariant();
+
+    private static string AccountKeyFilePattern(string accountId) => $"secret-account-key_{AccountHex(accountId)}_v*.dat";
+
+    private string DeferredResetClearPath(string accountId) => Path.Combine(_root, $"deferred-reset-clear_{AccountHex(accountId)}.pending");
+
+    /// <summary>
+    /// Changes whenever this store mints a new device key pair, so a public key published for an
+    /// earlier generation is known to be stale.
+    /// </summary>
+    public long SecureStoreBackendGeneration => Interlocked.Read(ref _backendGeneration);
+
+    /// <summary>
+    /// Claims the install's legacy (account-less) key files for <paramref name="ownerUserId"/>.
+    /// True when there is nothing to claim or they already belong to this owner; false when they
+    /// belong to another account or the claim cannot be written.
+    /// </summary>
+    public bool PinLegacyAccountKeysTo(string ownerUserId)
+    {
+        lock (_gate)
+        {
+            if (!HasLegacyAccountKeys()) return true;
+            var owner = ReadText(LegacyOwnerPath);
+            if (owner.State == SecureStoreState.Found)
+                return string.Equals(owner.Value!.Trim(), ownerUserId.Trim(), StringComparison.Ordinal);
+            if (owner.IsFailure) return false;
+            try { WriteText(LegacyOwnerPath, ownerUserId.Trim()); return true; }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
+        }
+    }
+
+    /// <summary>
+    /// Copies a legacy key of this version into the account's slot, only when the legacy files were
+    /// claimed by this account. False when there is none, it is unreadable, or the slot holds another key.
+    /// </summary>
+    public bool TryAdoptLegacyAccountKey(string accountId, int keyVersion)
+    {
+        lock (_gate)
+        {
+            var owner = ReadText(LegacyOwnerPath);
+            if (owner.State != SecureStoreState.Found || !string.Equals(owner.Value!.Trim(), accountId, StringComparison.Ordinal))
+                return false;
+            var legacy = ReadText(LegacyAccountKeyPath(keyVersion));
+            if (legacy.State != SecureStoreState.Found || !Decode(legacy.Value!, AccountKey.SizeBytes, out var bytes))
+                return false;
+            try
+            {
+                StoreAccountKey(accountId, keyVersion, AccountKey.FromBytes(bytes));
+                return true;
+            }
+            catch (Exception e) when (e is SecureStoreException or IOException or UnauthorizedAccessException)
+            {
+                return false;
+            }
+        }
+    }
+
+    private bool HasLegacyAccountKeys()
+    {
+        try { return Directory.Exists(_root) && Directory.EnumerateFiles(_root, "secret-account-key_v*.dat").Any(); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return true; }
+    }
+
+    private string LegacyOwnerPath => Path.Combine(_root, "secret-account-key.owner");
+
+    private string LegacyAccountKeyPath(int keyVersion) => Path.Combine(_root, $"secret-account-key_v{keyVersion}.dat");
+
     private string AccountKeyPath(string accountId, int keyVersion)
-        => Path.Combine(_root, $"secret-account-key_{Convert.ToHexString(Encoding.UTF8.GetBytes(accountId)).ToLowerInvariant()}_v{keyVersion}.dat");
+        => Path.Combine(_root, $"secret-account-key_{AccountHex(accountId)}_v{keyVersion}.dat");
 
     private static SecureStoreRead<T> Failed<T>(SecureStoreState state) where T : class => state switch
     {
