@@ -22,6 +22,7 @@ public partial class MainWindow
     private readonly Dictionary<string, DateTimeOffset> _receiveFailureReminderDue = new(StringComparer.Ordinal);
 
     private readonly HashSet<string> _keyStoreUnavailableSources = new(StringComparer.Ordinal);
+    private KeyStoreStatusReporter? _keyStoreStatusReporter;
     private readonly HashSet<string> _relayUsageUnavailableReported = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> _refusedWithdrawTransferStatus = new(StringComparer.Ordinal);
 
