@@ -475,8 +475,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
     {
         return !flight.IsCancellationRequested
                && _accountGeneration.IsCurrent(generation)
-               && IsCurrentTransferOperation(owner)
-               && string.Equals(_verifiedUserId, owner.IdentityUserId, StringComparison.Ordinal)
+               && IsCurrentTransferContext(owner)
+               && string.Equals(_verifiedUserId, owner.OwnerAccountId, StringComparison.Ordinal)
                && string.Equals(
                    Services.RelayEndpointResolver.ResolveApiBaseUrl(
                        _settingsView.CommittedServerUrl.Trim().TrimEnd('/')),

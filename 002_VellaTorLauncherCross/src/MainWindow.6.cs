@@ -270,7 +270,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
     private async Task RetrySelfRenameAsync(Func<bool>? isCurrent = null)
     {
         var confirmation = CaptureTransferContext();
-        bool StillCurrent() => isCurrent?.Invoke() != false && IsTransferContextCurrent(confirmation);
+        bool StillCurrent() => isCurrent?.Invoke() != false && IsCurrentTransferContext(confirmation);
         if (!StillCurrent())
         {
             return;

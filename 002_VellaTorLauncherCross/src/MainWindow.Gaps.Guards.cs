@@ -74,4 +74,25 @@ public partial class MainWindow
         => !_isClosing
            && _accountGeneration.IsCurrent(accountGeneration)
            && _relayUsageRefreshGeneration.IsCurrent(requestGeneration);
+
+    // Folder member checks run one at a time; a call made while one runs waits for its turn.
+    private readonly SerialTaskGate _folderMembersRefreshGate = new();
+
+    private sealed class SerialTaskGate
+    {
+        private readonly SemaphoreSlim _gate = new(1, 1);
+
+        public async Task RunAsync(Func<Task> work)
+        {
+            await _gate.WaitAsync();
+            try
+            {
+                await work();
+            }
+            finally
+            {
+                _gate.Release();
+            }
+        }
+    }
 }
