@@ -3,6 +3,7 @@ using System.Net.Http;
 using Avalonia.Threading;
 using VellaTor.Core.Devices;
 using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.Services.ShellActions;
 
 namespace VellaTor.Launcher.Cross;
 
@@ -77,6 +78,10 @@ public partial class MainWindow
 
     // Folder member checks run one at a time; a call made while one runs waits for its turn.
     private readonly SerialTaskGate _folderMembersRefreshGate = new();
+
+    // Sends started from the shell menu run one at a time.
+    private readonly SerialTaskGate _shellSendGate = new();
+    private ShellRecents? _shellRecents;
 
     private sealed class SerialTaskGate
     {

@@ -211,9 +211,9 @@ public partial class MainWindow
             DiagLog.Fail("SHELL", "refresh links", "after a menu share link", exception);
         }
     }
-    private void ShowShellActionResult(string title, string body, bool failure)
+    private void ShowShellActionResult(string title, string body, bool isError)
     {
-        ShowNotificationCard(failure ? NotificationCategory.ShellActionFailed : NotificationCategory.ShellActionDone, title, body, 1);
+        ShowNotificationCard(isError ? NotificationCategory.ShellActionFailed : NotificationCategory.ShellActionDone, title, body, 1);
         AppendLog(body);
     }
     private ShellRecents ShellRecentsStore =>
