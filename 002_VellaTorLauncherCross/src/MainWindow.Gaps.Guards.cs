@@ -83,6 +83,9 @@ public partial class MainWindow
     private readonly SerialTaskGate _shellSendGate = new();
     private ShellRecents? _shellRecents;
 
+    // Folder agent starts, one dispatch at a time with queued requests merged.
+    private CoalescedStartupDispatch<AgentStartRequest, AgentStartDispatchOutcome>? _agentStartDispatch;
+
     private sealed class SerialTaskGate
     {
         private readonly SemaphoreSlim _gate = new(1, 1);
