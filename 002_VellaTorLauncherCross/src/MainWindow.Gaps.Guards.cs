@@ -3,6 +3,7 @@ using System.Net.Http;
 using Avalonia.Threading;
 using VellaTor.Core.Devices;
 using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.Services.ShellActions;
 
 namespace VellaTor.Launcher.Cross;
 
@@ -22,6 +23,7 @@ public partial class MainWindow
     private readonly Dictionary<string, DateTimeOffset> _receiveFailureReminderDue = new(StringComparer.Ordinal);
 
     private readonly HashSet<string> _keyStoreUnavailableSources = new(StringComparer.Ordinal);
+    private KeyStoreStatusReporter? _keyStoreStatusReporter;
     private readonly HashSet<string> _relayUsageUnavailableReported = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> _refusedWithdrawTransferStatus = new(StringComparer.Ordinal);
 
@@ -73,4 +75,32 @@ public partial class MainWindow
         => !_isClosing
            && _accountGeneration.IsCurrent(accountGeneration)
            && _relayUsageRefreshGeneration.IsCurrent(requestGeneration);
+
+    // Folder member checks run one at a time; a call made while one runs waits for its turn.
+    private readonly SerialTaskGate _folderMembersRefreshGate = new();
+
+    // Sends started from the shell menu run one at a time.
+    private readonly SerialTaskGate _shellSendGate = new();
+    private ShellRecents? _shellRecents;
+
+    // Folder agent starts, one dispatch at a time with queued requests merged.
+    private CoalescedStartupDispatch<AgentStartRequest, AgentStartDispatchOutcome>? _agentStartDispatch;
+
+    private sealed class SerialTaskGate
+    {
+        private readonly SemaphoreSlim _gate = new(1, 1);
+
+        public async Task RunAsync(Func<Task> work)
+        {
+            await _gate.WaitAsync();
+            try
+            {
+                await work();
+            }
+            finally
+            {
+                _gate.Release();
+            }
+        }
+    }
 }
