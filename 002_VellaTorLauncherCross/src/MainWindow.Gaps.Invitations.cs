@@ -1,3 +1,4 @@
+using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross;
