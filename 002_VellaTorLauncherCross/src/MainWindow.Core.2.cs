@@ -108,7 +108,7 @@ namespace VellaTor.Launcher.Cross
                 // and used.
                 ServerUrlTextBox.Text = resolvedServerUrl;
                 if (relayChanged)
-                    StartUpdateChecker(showUnavailable: true);
+                    StartUpdateChecker(relayChanged: true);
 
                 _settingsView.SetToken(e.Token);
                 PollSecondsTextBox.Text = clampedPollSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -323,7 +323,7 @@ namespace VellaTor.Launcher.Cross
             // user interacts with Settings behind the shell navigation.
             if (!string.Equals(route, FolderUpdatesRoute, StringComparison.Ordinal)
                 && FolderAccessDrawerHost is { IsVisible: true })
-                CloseFolderAccessDrawer(animate: false);
+                CloseFolderAccessDrawer(restoreFocus: false);
 
             // Send and Transfers reload transfer sources in addition to their own refreshes below.
             if (ShouldRefreshTransfersOnRoute(route))

@@ -522,7 +522,7 @@ public partial class MainWindow
         }
         // Only a policy that can delete for everyone may proceed; this is checked before any
         // context or lease is taken.
-        if (!ResolveCurrentFolderActionPolicy(folderId, requireMemberCount: true).CanDeleteEveryone)
+        if (!ResolveCurrentFolderActionPolicy(folderId, includeOperationState: true).CanDeleteEveryone)
         {
             ShowToast(Loc.T("Main_ToastTitle_Folders"), Loc.T("Main_FolderDeleteNotOwner"));
             return;

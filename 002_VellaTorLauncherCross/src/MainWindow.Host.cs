@@ -421,7 +421,7 @@ public partial class MainWindow
             // When the pending checkout upgrade applies, this method does nothing more.
             if (!TryApplyPendingCheckoutUpgrade(now))
             {
-                CancelPendingCheckoutPoll(intentional: true);
+                CancelPendingCheckoutPoll(resetWatch: true);
                 if (PlansHandoffText is not null)
                     PlansHandoffText.Text = Loc.TF("Plans_UpgradedFmt", PlanDisplayName(now));
                 RenderPlansState();

@@ -664,7 +664,7 @@ namespace VellaTor.Launcher.Cross
             var context = CaptureTransferContext();
             // When leaving is not allowed, the controls are refreshed so the Leave action matches
             // the current policy.
-            if (!ResolveCurrentFolderActionPolicy(folderId, logFolderMatch: true).CanLeave)
+            if (!ResolveCurrentFolderActionPolicy(folderId, includeOperationState: true).CanLeave)
             {
                 UpdateContactsFolderActionControls(folderId);
                 return;
@@ -722,7 +722,7 @@ namespace VellaTor.Launcher.Cross
                 return;
             }
             var context = CaptureTransferContext();
-            if (!ResolveCurrentFolderActionPolicy(folderId, logFolderMatch: true).CanLeave)
+            if (!ResolveCurrentFolderActionPolicy(folderId, includeOperationState: true).CanLeave)
             {
                 UpdateContactsFolderActionControls(folderId);
                 return;
