@@ -377,9 +377,9 @@ public partial class MainWindow : Window, VellaTor.Launcher.Cross.ViewModels.IFo
     {
         await RefreshContactClipboardSecurityAsync(
             senderUserId,
-            showSpinner: true,
+            openDialog: true,
             origin: ContactSecurityReviewOrigin.OfferKeyChange,
-            refreshTransfers: false);
+            fromPeople: false);
     }
 
     private async void OnContactOfferBlockRequested(object? sender, string id)
@@ -433,7 +433,7 @@ public partial class MainWindow : Window, VellaTor.Launcher.Cross.ViewModels.IFo
         CloseMembershipPicker();
         Shell.NavigateTo(FolderUpdatesRoute);
         await OpenFolderAccessDrawerAsync(target.FolderId, target.FolderName, null,
-            preserveIntendedMembership: true);
+            takeFocus: true);
     }
 
     private Control DashboardSurface()

@@ -232,7 +232,7 @@ public partial class MainWindow
                         device.LastSeenAtUtc,
                         lastSeenNow,
                         onlineWindow,
-                        useFriendlyText: true);
+                        presenceKnown: true);
                 clipboardSnapshot.Add(new ClipboardDeviceViewModel
                 {
                     DeviceId = device.DeviceId,

@@ -460,7 +460,7 @@ public partial class MainWindow
 
         var publicationBinding = await CaptureDeviceE2ePublicationBindingAsync();
         await TryEnableFolderE2eAsync(
-            serverUrl, accessToken, created.FolderId, createE2eByDefault: true, keyReady,
+            serverUrl, accessToken, created.FolderId, isOwner: true, keyReady,
             lifecycleCancellationToken, isCurrent, publicationBinding.EnabledStateKey(created.FolderId));
         if (!isCurrent()) return;
         DiagLog.Ok("ONBOARD", $"auto-created default folder {folder}");

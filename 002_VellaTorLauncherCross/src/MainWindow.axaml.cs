@@ -866,7 +866,7 @@ namespace VellaTor.Launcher.Cross
             }
 
             var boxLifecycle = CaptureFolderE2eLifecycleToken();
-            await RefreshAccountBatchHistoryAsync(boxLifecycle, offerSnapshot: true);
+            await RefreshAccountBatchHistoryAsync(boxLifecycle, force: true);
             if (_isClosing || !IsCurrentTransferContext(context))
             {
                 return;
