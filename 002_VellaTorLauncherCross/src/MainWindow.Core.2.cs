@@ -693,7 +693,7 @@ namespace VellaTor.Launcher.Cross
                 return;
             }
 
-            var client = BuildAccountNameClient(serverBase);
+            var client = BuildAccountNameClient(serverBase, _auth.GetApiTokenForRelay(serverBase));
             var result = await client.RenameProfileAsync(serverBase, clean);
             if (!result.IsSuccess)
             {
@@ -720,7 +720,7 @@ namespace VellaTor.Launcher.Cross
                 return false;
             }
 
-            var client = BuildAccountNameClient(serverBase);
+            var client = BuildAccountNameClient(serverBase, _auth.GetApiTokenForRelay(serverBase));
             var result = await client.SetPresenceVisibilityAsync(serverBase, sharePresence);
             if (!result.IsSuccess)
             {
