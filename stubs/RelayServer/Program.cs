@@ -77,6 +77,7 @@ namespace RelayServer
             app.MapInviteManagement(state);
             app.MapJoinRequests(state);
             app.MapContacts(state);
+            app.MapMembership(state);
             app.MapTransfers(state);
             app.MapContactBatches(state);
             app.MapShareLinks(state);
