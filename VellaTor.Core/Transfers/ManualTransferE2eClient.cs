@@ -106,6 +106,9 @@ public sealed class ManualTransferE2eClient
     /// <summary>This session's private manual-transfer folder.</summary>
     public string Root { get; }
 
+    /// <summary>This device's E2E key pair, the one senders seal item keys to; null when it is unavailable.</summary>
+    public DeviceKeyPair? ReadDeviceKey() => _readDeviceKey();
+
     private string ItemDir(string clientTransferId) => Path.Combine(Root, "outbox", ManualTransferE2eProtocol.Id(clientTransferId));
 
     /// <summary>Throws once the account session this client was built for is no longer current.</summary>

@@ -90,4 +90,46 @@ public static class ManualTransferOutbox
             await wire.WriteAsync(bytes, ct);
         }
     }
+
+    /// <summary>
+    /// Opens a TBE1 wire file written by <see cref="EncryptAsync"/> into <paramref name="plainPath"/>;
+    /// throws <see cref="CryptographicException"/> or <see cref="InvalidDataException"/> when a frame does not authenticate.
+    /// </summary>
+    public static async Task<long> DecryptAsync(string wirePath, string plainPath, ReadOnlyMemory<byte> key, string transferId, CancellationToken ct)
+    {
+        await using var wire = new FileStream(wirePath, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.Asynchronous);
+        await using var plain = new FileStream(plainPath, FileMode.Create, FileAccess.Write, FileShare.None, 65536, FileOptions.Asynchronous);
+        var header = new byte[PayloadCipher.HeaderSize];
+        await wire.ReadExactlyAsync(header, ct);
+        var frameSize = BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(5));
+        if (!PayloadCipher.LooksEncrypted(header) || header[4] != 1 || frameSize <= 0 || frameSize > PayloadCipher.DefaultFrameSize)
+            throw new InvalidDataException("Not a TBE1 payload.");
+        using var aes = new AesGcm(key.Span, TagSize);
+        var id = Encoding.UTF8.GetBytes(transferId);
+        var associated = new byte[id.Length + 5];
+        id.CopyTo(associated, 0);
+        var frameHeader = new byte[PayloadCipher.FrameOverhead];
+        var sealedSlice = new byte[frameSize];
+        var slice = new byte[frameSize];
+        long written = 0;
+        for (uint index = 0; ; index++)
+        {
+            await wire.ReadExactlyAsync(frameHeader, ct);
+            var final = frameHeader[0] == 1;
+            var length = BinaryPrimitives.ReadInt32LittleEndian(frameHeader.AsSpan(5));
+            if (BinaryPrimitives.ReadUInt32LittleEndian(frameHeader.AsSpan(1)) != index || length < 0 || length > frameSize)
+                throw new InvalidDataException("TBE1 frame out of order.");
+            await wire.ReadExactlyAsync(sealedSlice.AsMemory(0, length), ct);
+            associated[id.Length] = frameHeader[0];
+            BinaryPrimitives.WriteUInt32LittleEndian(associated.AsSpan(id.Length + 1), index);
+            aes.Decrypt(frameHeader.AsSpan(9, NonceSize), sealedSlice.AsSpan(0, length), frameHeader.AsSpan(9 + NonceSize, TagSize),
+                slice.AsSpan(0, length), associated);
+            await plain.WriteAsync(slice.AsMemory(0, length), ct);
+            written += length;
+            if (final) break;
+        }
+        // Bytes after the final frame are not part of the payload.
+        if (wire.Position != wire.Length) throw new InvalidDataException("TBE1 trailing bytes.");
+        return written;
+    }
 }

@@ -134,5 +134,5 @@ internal static class ManualTransferE2eClientContactBatches
 {
     /// <summary>The contact batch client of this session: same relay, staging beside the own-device outbox, same currency.</summary>
     internal static ManualContactBatchE2eClient CreateContactBatchClient(this ManualTransferE2eClient client) =>
-        new(client.BaseUrl, Path.Combine(client.Root, "contact-outbox"), client.CheckCurrent);
+        new(client.BaseUrl, Path.Combine(client.Root, "contact-outbox"), client.CheckCurrent) { ReadDeviceKey = client.ReadDeviceKey };
 }
