@@ -1,0 +1,73 @@
+using Microsoft.Extensions.DependencyInjection;
+using RelayServer;
+using VellaTor.Core.Crypto;
+using VellaTor.Core.Transfers;
+using VellaTor.Launcher.Cross.Services;
+using Xunit;
+using VellaTor.Launcher.Cross.State;
+using static VellaTor.Tests.Launcher.Transfers.ContactBatchTransferClientTests;
+
+namespace VellaTor.Tests.Launcher.Transfers;
+
+/// <summary>Contact batches received through the polling service from the in-process relay stand-in.</summary>
+public sealed class ContactBatchPollingServiceTests
+{
+    [Fact]
+    public async Task An_offered_contact_batch_is_accepted_into_the_received_folder_with_the_sent_bytes()
+    {
+        var work = Directory.CreateTempSubdirectory("contact-batch-receive").FullName;
+        var relay = RelayHost.Build(["--urls", "http://127.0.0.1:0", "--DataDir", Path.Combine(work, "relay")]);
+        await relay.StartAsync();
+        await using var _ = relay;
+        var url = relay.Urls.First();
+        var state = relay.Services.GetRequiredService<RelayState>();
+        using var benKey = DeviceKeyPair.Generate();
+        var ana = await SignInAsync(url, state, "ana@example.test", "ana-laptop");
+        var ben = await SignInAsync(url, state, "ben@example.test", "ben-desktop", benKey);
+        lock (state.Gate)
+            state.Folders.Values.First(f => f.OwnerUserId == ana.UserId).Members[ben.UserId] = new Member(ben.UserId, "editor", ana.UserId, DateTimeOffset.UtcNow);
+        using var http = new HttpClient();
+
+        // Ana sends two files.
+        var control = Control(http, ana);
+        var crypto = new ManualContactBatchE2eClient(url, Path.Combine(work, "staging"));
+        var sender = new ContactBatchTransferClient(crypto, control, _ => { });
+        var files = new[] { "a.bin", "b.bin" }.Select((name, index) =>
+        {
+            var path = Path.Combine(work, name);
+            File.WriteAllBytes(path, Enumerable.Range(0, 1500 * (index + 1)).Select(i => (byte)(i * 7 + index)).ToArray());
+            var info = new FileInfo(path);
+            return new BatchSendItem(index, "t-" + index, name, info.Length, null, path, info.LastWriteTimeUtc.Ticks, null, null, null,
+                null, null, null, null, "planned", "planned", "none", null);
+        }).ToArray();
+        var own = new ManualTransferE2eClient(url, ana.UserId, ana.DeviceId, Path.Combine(work, "ana"), _ => Task.CompletedTask,
+            (_, _) => Task.CompletedTask, () => null, () => true, (_, _, _, _) => Task.CompletedTask, _ => { }, _ => Task.CompletedTask, () => { });
+        var operation = await new BatchPayloadProvider(own, control, crypto).PrepareAsync(
+            Operation(ana, ben.UserId) with { ClientBatchId = "batch-r", Items = files }, null,
+            new BatchSendLimits(100, RelayState.MaxUploadBytes, RelayState.FreeRelayBytes), snapshot => snapshot, CancellationToken.None);
+        operation = operation with { RemoteBatchId = await sender.CreateAsync(operation, CancellationToken.None) };
+        foreach (var item in operation.Items) await sender.UploadAsync(operation, item, null, CancellationToken.None);
+        await sender.CommitAsync(operation, CancellationToken.None);
+
+        // Ben polls, sees the offer and accepts it.
+        ReceivedTransferStore.PathOverride = Path.Combine(work, "received-transfers.json");
+        var context = new TransferOperationContext(url, ben.UserId, ben.DeviceId, 1);
+        var session = new ContactBatchReceiveSession(context,
+            new ManualContactBatchE2eClient(url, Path.Combine(work, "ben-staging")) { ReadDeviceKey = () => benKey },
+            Control(http, ben), Path.Combine(work, "Received"), (_, _) => Task.CompletedTask, () => true, _ => "Ana");
+        IReadOnlyList<ContactBatchIncoming> offered = [];
+        using var service = new ContactBatchPollingService(_ => Task.FromResult(session),
+            (_, incoming) => { offered = incoming; return Task.CompletedTask; }, (_, _) => Task.CompletedTask,
+            new ReceivedTransferStore(), new ReceivedContactBatchStore(Path.Combine(work, "received-batches.json")), startLoop: false);
+
+        Assert.True(await service.PollOnceAsync(CancellationToken.None));
+        var offer = Assert.Single(offered);
+        Assert.NotNull(offer.Verified);
+        var result = await service.AcceptAsync(context, offer.Summary.BatchId, CancellationToken.None);
+
+        Assert.Null(result.Error);
+        Assert.Equal("complete", result.Receipt!.Outcome);
+        foreach (var file in files)
+            Assert.Equal(File.ReadAllBytes(file.SourcePath), File.ReadAllBytes(Path.Combine(result.Receipt.FinalFolder, file.LogicalFileName)));
+    }
+}
