@@ -218,10 +218,25 @@ internal static class ContactBatchReceiver
         }
         // The wire bytes must be exactly the ones the sender admitted.
         var (length, hash) = await ManualTransferOutbox.HashFileAsync(wirePath, ct);
-        if (length != admitted.WireLength || hash != admitted.WireHash) throw new InvalidDataException("Contact batch item does not match its admission.");
-        var key = client.OpenItemKey(envelope);
-        var size = await ManualTransferOutbox.DecryptAsync(wirePath, plainPath, key.AsSpan().ToArray(), item.OperationId, ct);
-        File.Delete(wirePath);
+        if (length != admitted.WireLength || hash != admitted.WireHash)
+        {
+            File.Delete(wirePath);
+            throw new InvalidDataException("Contact batch item does not match its admission.");
+        }
+        var key = client.OpenItemKey(envelope).AsSpan().ToArray();
+        long size;
+        try { size = await ManualTransferOutbox.DecryptAsync(wirePath, plainPath, key, item.OperationId, ct); }
+        catch
+        {
+            // A payload that does not open leaves nothing behind.
+            File.Delete(plainPath);
+            throw;
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(key);
+            File.Delete(wirePath);
+        }
         var (_, contentHash) = await ManualTransferOutbox.HashFileAsync(plainPath, ct);
         var target = FreePath(journal.FinalFolder, SafeName(item.FileName, slot.Index));
         File.Move(plainPath, target);
