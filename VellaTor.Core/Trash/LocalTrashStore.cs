@@ -189,7 +189,7 @@ public sealed class LocalTrashStore
         }
     }
 
-    private bool TryRemove(LocalTrashItem item)
+    public bool TryRemove(LocalTrashItem item)
     {
         try
         {
@@ -216,7 +216,7 @@ public sealed class LocalTrashStore
         }
     }
 
-    private List<LocalTrashItem> All()
+    public List<LocalTrashItem> All()
     {
         using var connection = Open();
         using var command = connection.CreateCommand();
