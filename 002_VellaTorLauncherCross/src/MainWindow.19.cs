@@ -160,7 +160,7 @@ namespace VellaTor.Launcher.Cross
                 // An index of -1 means the folder left the list while the request was in flight.
                 // Nothing is saved in that case.
                 var index = _folders.FindIndex(folder => string.Equals(
-                    folder.Id, folderId, StringComparison.Ordinal));
+                    folder.FolderId, folderId, StringComparison.Ordinal));
                 if (index >= 0)
                 {
                     _folders[index] = _folders[index] with { DisplayName = result.DisplayName };
@@ -210,6 +210,9 @@ namespace VellaTor.Launcher.Cross
                 if (!_isClosing)
                     ValidateRenameFolderInput();
             }
+
+            // Still the account session that started this rename.
+            bool IsCurrentAccount() => _accountGeneration.IsCurrent(accountGeneration);
         }
 
         /// <summary>
