@@ -87,7 +87,7 @@ internal static class ManualTransferE2eRefusal
     }
 
     /// <summary>Send-side wording of an E2E refusal; null when <paramref name="code"/> is none.</summary>
-    internal static string? Describe(string? code, bool ownAccountScope)
+    internal static string? Describe(string? code, bool? ownAccountScope)
     {
         if (!IsE2eCode(code)) return null;
         return Loc.T(code switch
@@ -95,7 +95,7 @@ internal static class ManualTransferE2eRefusal
             SignInRequired => "Access_Toast_SessionExpired",
             LocalRekeyRequired => "ManualE2e_PollKeyRecovery",
             ProtectedStorageUnavailable => "ManualE2e_PollKeyStoreUnavailable",
-            AccountKeyApprovalRequired => ownAccountScope ? "OwnDeviceKey_SendBlocked" : "ManualE2e_PollApproval",
+            AccountKeyApprovalRequired => ownAccountScope == true ? "OwnDeviceKey_SendBlocked" : "ManualE2e_PollApproval",
             ContactKeyChanged => "ManualE2e_ContactKeyChangedNoReview",
             _ => "ManualE2e_PollUnavailable",
         });
