@@ -156,7 +156,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                         {
                             _manualSendView.OfferKeyRecovery("manual_e2e_account_key_approval_required");
                         }
-                        NoteOwnDeviceKeyApprovalRequired(programmatic: true);
+                        NoteOwnDeviceKeyApprovalRequired(fromUserAction: false);
                         return;
                     }
                     // A yes counts as recovered. The automatic restore and the local recovery
@@ -643,7 +643,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                                     : "Main_ApproveFailed"));
         if (code == "device_key_needs_approval")
         {
-            NoteOwnDeviceKeyApprovalRequired(programmatic: true);
+            NoteOwnDeviceKeyApprovalRequired(fromUserAction: false);
         }
         _joinGrantStorageRetryRequestId = storeUnavailable && _pendingJoinRequestId is { } retryRequestId
             ? retryRequestId
