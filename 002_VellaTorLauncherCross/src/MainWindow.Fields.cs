@@ -209,7 +209,7 @@ public partial class MainWindow
     private int _accountDeviceCount;
     private VellaTor.Launcher.Cross.MainWindow.AccountParticipantBinding? _accountParticipantBinding;
     private bool _accountRosterKnown;
-    private System.DateTimeOffset _accountRosterSnapshotAtUtc;
+    private System.DateTimeOffset? _accountRosterSnapshotAtUtc;
     private long _accountRosterSnapshotGeneration;
     private bool _accountStoreSwitchInFlight;
     private VellaTor.Launcher.Cross.MainWindow.LogFilter _activeLogFilter;
