@@ -1,6 +1,5 @@
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;
-using VellaTor.Launcher.Cross.Services;
 
 namespace VellaTor.Launcher.Cross;
 
