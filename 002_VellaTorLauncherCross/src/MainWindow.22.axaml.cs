@@ -165,7 +165,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 new BatchRuntimeLifetime(executor, lease));
 
             HttpClient CreateExecutorClient(string accessToken)
-                => CreateManualTransferHttpClient(service.BaseUrl, accessToken, contact is not null);
+                => CreateBatchSendClient(accessToken, contact, service, CheckLease, ct);
         }
         catch
         {

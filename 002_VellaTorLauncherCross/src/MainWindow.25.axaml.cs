@@ -255,7 +255,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         var settingsSaveRevision = _settingsSaveRevision;
         _folderRunner.StopProcesses();
         var outcome = await SeedFoldersThenStartAgents(
-            url, token, poll, exc, startPhase: phase);
+            url, token, poll, exc, null, false, null, phase);
         if (!_accountGeneration.IsCurrent(accountGeneration) ||
             agentStartRequestEpoch != Volatile.Read(ref _agentStartRequestEpoch) ||
             settingsSaveRevision != _settingsSaveRevision ||

@@ -337,7 +337,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         if (!string.Equals(FolderAccessDrawerHost.FolderId, folderId,
                 StringComparison.OrdinalIgnoreCase)) return;
         await OpenFolderAccessDrawerAsync(
-            folderId, document: null,
+            folderId, null,
             _folderAccessFocusRestoreTarget, takeFocus).ConfigureAwait(true);
     }
 

@@ -328,8 +328,8 @@ namespace VellaTor.Launcher.Cross
 
                 var startOutcome = await SeedFoldersThenStartAgents(
                     serverUrl, token, pollSeconds, excludePatterns, session,
-                    promptFolderConflicts: false,
-                    cause: "manual-start");
+                    false, null,
+                    "manual-start");
                 if (!RequestStillCurrent())
                     return SyncStartRefusal.None;
                 // An accepted start with zero spawned agents but pending lock probes still counts

@@ -78,7 +78,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                             is not FileSendFailureKind.InvalidTarget
                             and not FileSendFailureKind.InvalidRequest
                             and not FileSendFailureKind.LifecycleEnded
-                        && (outcome.AdmissionFailure.HasValue
+                        && (outcome.AdmissionFailure is not null
                             || (senderRefusal?.CanRetry
                                 ?? !ManualTransferE2eRefusal.IsPermanentSendRefusal(outcome.Status, refusalCode))),
                     outcome.FailureKind == FileSendFailureKind.Cancelled,

@@ -286,7 +286,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             null,
             "startup-resume",
             null,
-            startupPreparation: preparation);
+            prepared: preparation);
         // A start can be accepted with zero started agents when lock probes are still deferred.
         if (startResult.Accepted)
         {
