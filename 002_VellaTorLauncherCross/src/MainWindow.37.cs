@@ -390,7 +390,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 						? FolderRole.Editor
 						: FolderRole.Reader;
 					r.RemoveOperation = MembershipChangeOperation.For(
-						folderId, c.UserId, MembershipOperation.Remove, assignmentRole);
+						folderId, c.UserId, MembershipOperation.RevokeAccess, assignmentRole);
 				}
 				return r;
 			})

@@ -57,6 +57,12 @@ public sealed class FolderScopeContactViewModel : INotifyPropertyChanged
     public bool IsNewGrant
         => _isChecked && !HasExistingAccess;
     public MembershipState ExistingState { get; init; } = MembershipState.None;
+    public string Handle { get; init; } = string.Empty;
+    /// <summary>Set on a member whose assignment was rejected: kept as a "Removed from folder" row.</summary>
+    public bool IsRemovedFromFolder { get; set; }
+    public Avalonia.Media.IBrush? StatusBrush { get; set; }
+    /// <summary>The revoke a member row submits when the operator removes it.</summary>
+    public MembershipChangeOperation? RemoveOperation { get; set; }
 }
 
 public partial class FoldersViewModel : ObservableObject
