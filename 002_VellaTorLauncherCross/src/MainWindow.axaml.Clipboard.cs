@@ -219,7 +219,7 @@ public partial class MainWindow
         // The relay cannot approve a user's own keys. Re-evaluate the owned
         // inventory too: seeing a device locally is not the same as the
         // server-backed account-key approval gate.
-        NoteOwnDeviceKeyApprovalRequired(requested: true);
+        NoteOwnDeviceKeyApprovalRequired(fromUserAction: true);
     }
 
     private async Task PollContactClipboardOffersAsync()

@@ -146,7 +146,7 @@ public partial class SendView
     /// When the batch status refresh succeeds, this returns after invalidating file acquisitions
     /// only. No state or progress UI is reset.
     /// </summary>
-    public void SetSendInProgress(string message, bool keepBatchProgress = false)
+    public void SetSendInProgress(string message, bool keepBatchProgress = false, bool? isFile = null)
     {
         InvalidateFileAcquisitions();
         if (keepBatchProgress && TryRefreshBatchStatus(message))
@@ -162,7 +162,8 @@ public partial class SendView
         // is inferred here.
         if (_operationKind == ManualSendOperationKind.None)
         {
-            _operationKind = _contentMode == SendContentMode.Clipboard
+            // A caller naming the payload (isFile) overrides the content mode.
+            _operationKind = (isFile is null ? _contentMode == SendContentMode.Clipboard : isFile == false)
                 ? ManualSendOperationKind.ClipboardSend
                 : ManualSendOperationKind.FileSend;
         }

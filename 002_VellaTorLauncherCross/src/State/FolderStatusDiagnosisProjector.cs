@@ -1436,7 +1436,7 @@ namespace VellaTor.Launcher.Cross.State
             // it must fit under, and what this one transfer wanted.
             var relayCapacity = VellaTor.Core.Sync.SyncStatusIssueProjection
                 .RelayCapacityIssue(report)
-                ?.RelayCapacity;
+                ?.Capacity;
             // These rows use the raw field names as labels, not localized text. Missing values are
             // skipped.
             if (relayCapacity is not null)
