@@ -1,6 +1,7 @@
 using System.Net;
 using Avalonia.Threading;
 using VellaTor.Core.Localization;
+using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using VellaTor.Launcher.Cross.ViewModels;
 
