@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Threading;
 using VellaTor.Core.Localization;
+using VellaTor.Launcher.Cross.Services;
 
 namespace VellaTor.Launcher.Cross;
 
