@@ -508,6 +508,12 @@ internal sealed class MacOwnKeyCustodyFiles
         return WriteAsset(Path.GetFileName("mac-own-key-custody-v1/fed1f7d0ac377c6538440a9a36bf1212543b2d501970125e9b31e2c87fc5ade7.secret"), value);
     }
 
+    /// <summary>Reads the fence file WriteFence writes.</summary>
+    internal SecureStoreRead<string> ReadFence()
+    {
+        return ReadCarrier(Path.GetFileName("mac-own-key-custody-v1/fed1f7d0ac377c6538440a9a36bf1212543b2d501970125e9b31e2c87fc5ade7.secret"));
+    }
+
     internal SecureStoreRead<string> ReadReplacementSession()
     {
         return ReadAsset("account-session.json", readableMetadata: true);
