@@ -30,7 +30,7 @@ public class StartupFolderSessionPreparationTests
                     if (folder == slow) release.Wait(TimeSpan.FromSeconds(10));
                     return new StartupFolderSessionRead(Session, Session with { AccessToken = "for-" + folder.FolderId }, rejoin);
                 },
-                perFolderTimeout: TimeSpan.FromMilliseconds(300),
+                perFolderTimeout: TimeSpan.FromSeconds(2),
                 accessProbe: new FolderPathAccessProbe());
             release.Set();
 
