@@ -184,6 +184,23 @@ public static class ShareLinkRoutes
             }
         });
 
+        // Revokes an own link: its public URL stops serving at once. Revoking twice answers the same.
+        app.MapPost("/share-links/{id}/revoke", (string id, HttpContext ctx) =>
+        {
+            if (!TryDevice(ctx, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                var link = Own(p, id);
+                if (link is null) return Auth.Error(404, "share_link_not_found");
+                if (link.RevokedAtUtc is null)
+                {
+                    link.RevokedAtUtc = DateTimeOffset.UtcNow;
+                    link.Events.Add(new ShareLinkEvent("link_revoked", link.RevokedAtUtc.Value, ctx.Connection.RemoteIpAddress?.ToString(), null));
+                }
+                return Results.Ok(new { id = link.Id, revokedAtUtc = link.RevokedAtUtc, url = PublicUrl(ctx, link) });
+            }
+        });
+
         // The account's finished links, newest first; owner copies also by link id.
         app.MapGet("/share-links", (string? deviceId, int? limit, HttpContext ctx) =>
         {

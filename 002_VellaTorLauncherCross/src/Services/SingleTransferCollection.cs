@@ -10,7 +10,7 @@ namespace VellaTor.Launcher.Cross.Services;
 /// transfer id across retries, so a retry resumes after the last file the relay accepted. Delivery
 /// receipts from the sent history mark files delivered or undelivered.
 /// </summary>
-internal sealed class SingleTransferCollection
+internal sealed partial class SingleTransferCollection
 {
     private readonly object _gate = new();
     private readonly Entry[] _entries;
