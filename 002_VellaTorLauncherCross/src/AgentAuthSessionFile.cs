@@ -14,6 +14,7 @@ namespace VellaTor.Launcher.Cross;
 /// </param>
 /// <param name="ServerUrl">The server the credential was issued by, or
 /// <c>null</c> when it is not recorded.</param>
+/// <param name="ServerFolderId">The relay folder a folder session was written for, when recorded.</param>
 public sealed record AgentAuthSessionFile(
     string AccessToken,
     DateTimeOffset AccessTokenExpiresAtUtc,
@@ -21,4 +22,16 @@ public sealed record AgentAuthSessionFile(
     DateTimeOffset RefreshTokenExpiresAtUtc,
     string? DeviceId = null,
     string? OwnerUserId = null,
-    string? ServerUrl = null);
+    string? ServerUrl = null,
+    string? ServerFolderId = null)
+{
+    /// <summary>
+    /// The folder id and path this session stands for when given <paramref name="folder"/>: the
+    /// folder's own when the session names its relay folder (or none), else the named folder with no path.
+    /// </summary>
+    public (string FolderId, string Path) ResolvesFolder(FolderEntry folder)
+        => string.IsNullOrWhiteSpace(ServerFolderId)
+           || string.Equals(ServerFolderId.Trim(), folder.ServerFolderId, StringComparison.OrdinalIgnoreCase)
+            ? (folder.FolderId, folder.LocalPath)
+            : (ServerFolderId.Trim(), string.Empty);
+}

@@ -26,6 +26,33 @@ public sealed record FolderEntry(
     /// <summary>Why this device lost access to the folder, if it did.</summary>
     public FolderAccessRemovalReason AccessRemovalReason { get; init; }
 
+    /// <summary>The relay folder this entry binds to.</summary>
+    public string ServerFolderId => FolderId;
+
+    /// <summary>The stored state label read as a folder state; an unknown label is Unrecognized.</summary>
+    public FolderSyncState Status => Enum.TryParse<FolderSyncState>(StateLabel, true, out var state) ? state : FolderSyncState.Unrecognized;
+
+    /// <summary>The transfer state a transfer claimed for the folder, if any (see ProtectedTransferringState).</summary>
+    public string? ClaimedTransferringState { get; init; }
+
+    /// <summary>An entry built from a folder summary: the summary is its state label, a removal its access reason.</summary>
+    public FolderEntry(
+        string LocalPath,
+        string FolderId,
+        string DisplayName,
+        string Summary,
+        bool SyncRequested,
+        bool ClientAuthoritative,
+        bool LastSyncSucceeded,
+        bool HadLocalChanges,
+        bool HasAdvisories,
+        FolderAccessRemovalReason ProtectedRemoval,
+        bool DeviceLimitReached)
+        : this(LocalPath, FolderId, DisplayName, Summary, HasConflict: HadLocalChanges && !LastSyncSucceeded, Paused: !SyncRequested && !ClientAuthoritative)
+    {
+        AccessRemovalReason = ProtectedRemoval;
+    }
+
     /// <summary>Same relay folder at the same local path (paths compared case-insensitively).</summary>
     public bool MatchesFolderAndPath(string? folderId, string? localPath)
         => string.Equals(FolderId, folderId, StringComparison.Ordinal)

@@ -607,7 +607,7 @@ namespace VellaTor.Launcher.Cross
             if (OnboardingOverlay.IsVisible)
             {
                 SyncSignInViewProps(OnboardingSignInView);
-                await OnboardingSignInView.CompleteWithLinkAsync(authId, secret, intent: "link");
+                await OnboardingSignInView.CompleteWithLinkAsync(authId, secret, method: "link");
                 return;
             }
             SyncSignInViewProps(SignInDialogView);
@@ -616,7 +616,7 @@ namespace VellaTor.Launcher.Cross
             // Main_AddEmail.
             SignInDialogView.AddsEmailToSignedInAccount = EmailAuthDialogTitleKey(HasRecoverableAccountSession(), IsEmailBound)
                 == "Main_AddEmail";
-            var ok = await SignInDialogView.CompleteWithLinkAsync(authId, secret, intent: "link");
+            var ok = await SignInDialogView.CompleteWithLinkAsync(authId, secret, method: "link");
             // A null result leaves the UI as it is. Only false reopens the dialog with the skip
             // option.
             if (ok == true)

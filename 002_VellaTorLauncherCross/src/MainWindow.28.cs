@@ -489,6 +489,6 @@ public partial class MainWindow : Avalonia.Controls.Window, IFolderUpdatesAction
     private void ObserveBatchSendsNow()
     {
         var immediateRecall = HasFreshHistoryRecall(CaptureTransferContext());
-        RecoverBatchSendsAsync(immediateRecall, forceAccountHistory: true, force: immediateRecall);
+        _ = RecoverBatchSendsAsync(immediateRecall, refreshHistory: true, observeNow: immediateRecall);
     }
 }

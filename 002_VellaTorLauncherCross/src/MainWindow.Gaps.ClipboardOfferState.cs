@@ -50,7 +50,7 @@ public partial class MainWindow
     private readonly Dictionary<string, ContactClipboardOfferDto> _contactClipboardSentOffers = new(StringComparer.Ordinal);
     private TransferOperationContext? _contactClipboardRowsOwner;
     private IReadOnlyDictionary<Guid, string> _contactClipboardHistoryComments = new Dictionary<Guid, string>();
-    private readonly HashSet<string> _parkedSeedLogEpisodes = new(StringComparer.Ordinal);
+    private readonly HashSet<(long Generation, string FolderId)> _parkedSeedLogEpisodes = new();
     private readonly ContactSenderHydration _contactSenderHydration = new();
     private readonly ContactClipboardQaScenarios _contactClipboardQaScenarios = new(ReadInitialQaClipboardClockOffset());
 

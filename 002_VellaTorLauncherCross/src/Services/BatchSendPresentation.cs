@@ -1,3 +1,4 @@
+using VellaTor.Core.Transfers;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.State;
 
@@ -70,6 +71,41 @@ internal static class BatchSendPresentation
             _ => Loc.T("Main_Sending"),
         };
         return withCount ? Loc.TF("Send_BatchSelectionSummary", batch.Items.Count, status) : status;
+    }
+
+    /// <summary>
+    /// A Transfers row for one batch of the account's send history. The row counts as delivered
+    /// once every slot reached the recipient; the device name is read when the row is built.
+    /// </summary>
+    internal static TransferViewModel AccountHistoryRow(ManualBatchRecoveryLookup batch, Func<string> deviceName, string? deviceId)
+    {
+        var delivered = batch.Slots.Count(slot => ReceivedSlotStates.Contains(slot.State, StringComparer.OrdinalIgnoreCase));
+        var created = batch.CreatedAtUtc ?? default;
+        var status = batch.Status?.ToLowerInvariant() switch
+        {
+            "recalled" or "cancelled" or "withdrawn" => TransferActivityStatus.Revoked,
+            "expired" => TransferActivityStatus.Expired,
+            "declined" => TransferActivityStatus.Declined,
+            "failed" => TransferActivityStatus.Failed,
+            _ when batch.Slots.Count > 0 && delivered == batch.Slots.Count => TransferActivityStatus.Delivered,
+            _ => TransferActivityStatus.Active,
+        };
+        return new TransferViewModel
+        {
+            Id = "account-batch:" + batch.Route + ":" + batch.BatchId,
+            BatchRemoteId = batch.BatchId,
+            FileName = batch.Slots.Count == 1 ? batch.Slots[0].FileName : Loc.TF("Send_BatchHistoryTitle", batch.ItemCount),
+            Direction = TransferDirection.Sent,
+            // A row sent from this device names it; a contact route has no local device.
+            SentFromDeviceName = deviceId is null ? string.Empty : deviceName(),
+            CreatedAtUtc = created,
+            TimeAgo = created == default ? string.Empty : Helpers.LauncherHelpers.FormatTimeAgo(created),
+            ExpiresAtUtc = batch.ExpiresAtUtc?.ToString("O") ?? string.Empty,
+            SizeBytes = batch.Slots.Sum(slot => slot.WireLength),
+            BatchStatus = status,
+            BatchStatusText = batch.Slots.Count > 1 ? Loc.TF("Send_BatchDeliveredCount", delivered, batch.Slots.Count) : null,
+            BatchManifestRevision = batch.ManifestRevision,
+        };
     }
 
     /// <summary>

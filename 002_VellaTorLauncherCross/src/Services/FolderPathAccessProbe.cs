@@ -1,5 +1,6 @@
 // The same probe states under the name the auth and folder callers use.
 global using FolderPathAccessState = VellaTor.Launcher.Cross.Services.FolderPathProbeState;
+global using BoundedProbeState = VellaTor.Launcher.Cross.Services.FolderPathProbeState;
 using System.Collections.Concurrent;
 
 namespace VellaTor.Launcher.Cross.Services;

@@ -18,6 +18,18 @@ public sealed record TransferOperationContext(string Server, string? Owner, stri
 
     public long AccountGeneration => Generation;
 
+    /// <summary>The relay's place in the saved relay list; -1 when it is not a saved one.</summary>
+    public int ServerIndex { get; init; } = -1;
+
+    /// <summary>The relay address as entered.</summary>
+    public string BaseUrl => Server;
+
+    /// <summary>The saved relay's label, when it has one.</summary>
+    public string? Label { get; init; }
+
+    /// <summary>Cancels work begun under this context; none unless the capturer supplies one.</summary>
+    public CancellationToken CancellationToken { get; init; }
+
     /// <summary>The identity a transfer-source refresh runs for: this context itself.</summary>
     public TransferOperationContext SourceOwner => this;
 

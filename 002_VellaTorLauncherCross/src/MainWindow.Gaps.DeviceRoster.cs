@@ -1,0 +1,55 @@
+using VellaTor.Launcher.Cross.Diagnostics;
+using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.State;
+
+namespace VellaTor.Launcher.Cross;
+
+/// <summary>The Devices page roster read.</summary>
+public partial class MainWindow
+{
+    /// <summary>
+    /// Reads the account's devices and shows them. <paramref name="reachedTerminalState"/> runs once
+    /// the page shows a final state (devices, empty, signed out or error). A result for an account
+    /// that changed, or a refresh that was cancelled, changes nothing.
+    /// </summary>
+    private async Task RefreshDevicesCoreAsync(long generation, CancellationToken cancellationToken, Action reachedTerminalState)
+    {
+        bool Current() => !_isClosing && _accountGeneration.IsCurrent(generation) && !cancellationToken.IsCancellationRequested;
+        void Show(DevicesScreenState state)
+        {
+            _devicesView.SetScreenState(state);
+            reachedTerminalState();
+        }
+
+        if (_devices.Count == 0)
+            _devicesView.SetScreenState(DevicesScreenState.Loading);
+        var server = RelayEndpointResolver.ResolveApiBaseUrl((ServerUrlTextBox.Text ?? string.Empty).Trim().TrimEnd('/'));
+        var paths = _folders.Select(folder => folder.LocalPath).Where(path => !string.IsNullOrWhiteSpace(path)).ToArray();
+        var token = await _auth.ResolveFreshAccountAccessTokenAsync(server, paths);
+        if (!Current())
+            return;
+        if (string.IsNullOrWhiteSpace(token))
+        {
+            Show(DevicesScreenState.NotSignedIn);
+            return;
+        }
+        var service = new InviteService(server, string.Empty, line => AppendLog(line));
+        var result = await service.GetMyDevicesAsync(token, cancellationToken, forceRefresh: true);
+        if (!Current())
+            return;
+        if (!result.IsSuccess || result.Value is null)
+        {
+            DiagLog.Warn("DEVICES", $"device-list read failed: {result.FailureReason}");
+            // Devices already shown stay; the page reports the failure only when it has none.
+            Show(_devices.Count > 0 ? DevicesScreenState.Populated : DevicesScreenState.Error);
+            return;
+        }
+        var devices = ManualTransferTargetPolicy.ForDevicesPage(result.Value.Devices, _deviceCatalog.LocalDeviceId, DateTimeOffset.UtcNow);
+        _devices.Clear();
+        foreach (var device in devices)
+            _devices.Add(device);
+        _manualSendView.LoadDevices(_manualTransferTargets);
+        RefreshDevicesView();
+        Show(devices.Count > 0 ? DevicesScreenState.Populated : DevicesScreenState.Empty);
+    }
+}
