@@ -114,7 +114,7 @@ namespace VellaTor.Launcher.Cross
             try
             {
                 using var http = await _auth.BuildFolderScopedClientAsync(
-                    context.RelayBaseUrl, folderPaths: ConfiguredFolderPaths());
+                    context.RelayBaseUrl, accountFallbackFolders: ConfiguredFolderPaths());
                 // Without either credential the request is never sent. The user sees the same
                 // failure text as an HTTP 401.
                 if (!http.DefaultRequestHeaders.Contains("X-Api-Token")
@@ -444,7 +444,7 @@ namespace VellaTor.Launcher.Cross
                 var detail = Loc.TF("Main_RevokedCount", revokedCount.ToString(CultureInfo.CurrentCulture));
                 // The relay's answer decides the Devices "key status" wording,
                 // so keys are never reported as rotated when they were not.
-                _devices.View.ApplyLastRevokeOutcome(
+                _devicesView?.ApplyLastRevokeOutcome(
                     AfterRevokeKeyStatusKind(lostOrStolenRequested, revokeResult),
                     AfterRevokeKeyStatusText(lostOrStolenRequested, revokeResult));
                 ShowToast(Loc.T("Main_ToastTitle_Devices"), detail);

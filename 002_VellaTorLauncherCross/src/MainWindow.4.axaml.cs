@@ -59,6 +59,18 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             var pausedForPark = false;
             var root = LauncherRuntimeOptions.GetVellaTorPath();
             var recoveredStoreHold = false;
+            // Stops the Agents before the stores move; true once they exited within the budget.
+            async Task<bool> BeforeSwitchAsync()
+            {
+                agentsWereRunning = CustodyResumeAgentsRunningOrStarting();
+                _custodyParkInFlight = true;
+                pausedForPark = true;
+                var stopped = await PauseAgentsForCustodyParkAsync(() => holdTaken = true);
+                survivorBlocked = !stopped && _folderRunner!.HasCustodySurvivor;
+                return stopped;
+            }
+            // The adoption still belongs to the session it started for.
+            bool ShouldContinue() => !_isClosing && !_signOutInProgress && _accountGeneration.IsCurrent(generation);
             AccountLocalStoreCustody.AuthoritativeOwnerOutcome outcome;
             try
             {

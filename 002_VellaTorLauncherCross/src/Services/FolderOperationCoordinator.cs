@@ -100,6 +100,12 @@ internal sealed class FolderOperationCoordinator
             return _intents.Values.Where(i => i.Scope == scope).ToArray();
     }
 
+    /// <summary>True while any operation holds a folder.</summary>
+    public bool HasActive
+    {
+        get { lock (_gate) return _active.Count > 0; }
+    }
+
     public bool IsActive(FolderOperationKey key)
     {
         lock (_gate) return _active.ContainsKey(key);
