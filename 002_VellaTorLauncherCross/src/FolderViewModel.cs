@@ -488,6 +488,13 @@ public sealed class FolderViewModel : INotifyPropertyChanged
         set { _isShared = value; Raise(nameof(IsShared)); }
     }
 
+    /// <summary>The member roster counts an active person besides the owner: the folder is shared.</summary>
+    public bool HasActiveCollaborator
+    {
+        get => IsShared;
+        set => IsShared = value;
+    }
+
     public bool CanManageSharing
     {
         get => _canManageSharing;

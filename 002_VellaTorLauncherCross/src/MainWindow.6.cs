@@ -367,7 +367,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             DiagLog.Step("AUTH", $"device_added noticed device={deviceId}");
             var (title, body) = BuildDeviceAddedNotificationCopy(deviceName);
             var (activityMarkup, activityPlain) = BuildDeviceAddedActivityLog(title, body);
-            AppendLogCore(activityMarkup, toastHost: true, plainText: activityPlain);
+            AppendLogCore(activityMarkup, reportTelemetry: true, friendly: activityPlain);
             ShowNotificationCard(NotificationCategory.Attention, title, body);
         }
         // Grant import and grant creation run for every roster, not only when a device is new.

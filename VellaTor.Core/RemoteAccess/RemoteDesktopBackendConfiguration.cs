@@ -8,4 +8,10 @@ public sealed record RemoteDesktopBackendConfiguration
     public bool Enabled { get; init; }
     public bool CredentialStored { get; init; }
     public string? LastReasonCode { get; init; }
+
+    /// <summary>The loopback port of the local desktop server (VNC / Screen Sharing).</summary>
+    public int BackendPort { get; init; } = 5900;
+
+    /// <summary>The backend profile the stored credential is scoped to.</summary>
+    public string BackendId { get; init; } = "standard_vnc.loopback";
 }
