@@ -71,6 +71,7 @@ namespace RelayServer
             app.MapFolders(state);
             app.MapFiles(state);
             app.MapRemote(state);
+            app.MapRemoteDesktop(state);
             app.MapClipboard(state);
             app.MapKeys(state);
             app.MapInvites(state);
