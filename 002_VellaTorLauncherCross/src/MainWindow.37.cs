@@ -137,7 +137,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 				&& string.Equals(row.FolderId, folderId, StringComparison.OrdinalIgnoreCase))))
 		{
 			DiagLog.Step("REBIND", $"folder={folderId} is not synced on this device; opening enable-on-this-device");
-			await OpenScopeOverlayToEnableThisDeviceCoreAsync(folderId, queuedPick ? queuedFolder : null, addOnlyDevice: false);
+			await OpenScopeOverlayToEnableThisDeviceCoreAsync(folderId, queuedPick ? queuedFolder : null, proceedOnCancel: false);
 			return;
 		}
 

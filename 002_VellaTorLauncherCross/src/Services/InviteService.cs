@@ -49,10 +49,21 @@ public sealed class InviteService
     /// <summary>Creates an invite link for a folder (scope "folder", or "account" for linking a device).</summary>
     public Task<InviteResult<CreateInviteResponse>> CreateInviteAsync(
         string folderId, string deviceId, string deviceName, int expiresInMinutes, string? email = null, string? scope = null,
-        string accessToken = "", string? role = null, CancellationToken cancellationToken = default)
+        string accessToken = "", string? role = null, CancellationToken cancellationToken = default, bool forceRefresh = false)
         => SendAsync<CreateInviteResponse>(HttpMethod.Post, "/api/invites/create-v3",
             new CreateInviteRequest(folderId, deviceId, deviceName, expiresInMinutes, email, Scope: scope, Role: role),
-            accessToken, cancellationToken);
+            accessToken, cancellationToken, noCache: forceRefresh);
+
+    /// <summary>
+    /// Creates an invite of a grant type ("account" links a device) for the account bearer, or for
+    /// a bootstrap token when no bearer is given. forceRefresh asks the relay for a fresh issue.
+    /// </summary>
+    public Task<InviteResult<CreateInviteResponse>> CreateInviteAsync(
+        string folderId, string deviceId, string deviceName, int expiresInMinutes, string? bootstrapToken,
+        string grantType, string accessToken, bool forceRefresh, CancellationToken cancellationToken = default)
+        => CreateInviteAsync(folderId, deviceId, deviceName, expiresInMinutes, scope: grantType,
+            accessToken: string.IsNullOrWhiteSpace(accessToken) ? bootstrapToken ?? string.Empty : accessToken,
+            cancellationToken: cancellationToken, forceRefresh: forceRefresh);
 
     /// <summary>What an invite opens, read before it is accepted.</summary>
     public Task<InviteResult<InvitePreviewResponse>> GetInvitePreviewAsync(string inviteId, CancellationToken cancellationToken)

@@ -121,9 +121,23 @@ public sealed record ManualContactBatchManifest(
     ManualContactBatchAdmission Admission,
     IReadOnlyList<ManualContactBatchSlot> Slots,
     string Status,
-    DateTimeOffset? CreatedAtUtc,
+    string? CreatedAtUtc,
     DateTimeOffset? ExpiresAtUtc,
-    long ManifestRevision);
+    long ManifestRevision,
+    ManualContactBatchClaim? Claim = null)
+{
+    /// <summary>The batch's status as a whole.</summary>
+    public ManualContactBatchState State => new(Status);
+}
+
+/// <summary>The device of the recipient account that claimed an offered batch, and when.</summary>
+public sealed record ManualContactBatchClaim(string DeviceId, DateTimeOffset? ClaimedAtUtc);
+
+/// <summary>A contact batch status; Terminal once nothing about the batch changes any more.</summary>
+public readonly record struct ManualContactBatchState(string Status)
+{
+    public bool Terminal => ManualContactBatchStatus.IsTerminalParent(Status);
+}
 
 /// <summary>One account's key set in a contact batch preflight.</summary>
 public sealed record ContactBatchKeySet(string ParticipantId, string KeySetId, string KeySetHash, long Epoch, string ReceivePublicKey);
