@@ -329,7 +329,7 @@ public partial class MainWindow : Window, ViewModels.IFolderUpdatesActions, View
         try
         {
             return await RunThenForgetDeviceIdAsync(
-                CompleteLocalAccountTeardownAsync, PriorDeviceIdHistory.DefaultPath, _deviceId);
+                RunAccountTeardownAsync, PriorDeviceIdHistory.DefaultPath, _deviceId);
         }
         finally
         {

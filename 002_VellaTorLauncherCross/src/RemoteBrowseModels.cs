@@ -10,4 +10,14 @@ public sealed record RemoteBrowseResult(bool Ok, string? Error, IReadOnlyList<Re
 }
 
 /// <summary>Where an agent command (add-folder on a server device) ended: completed, failed or still pending.</summary>
-public sealed record AgentCommandResult(bool Ok, string Status, string? ErrorCode, string? Error);
+public sealed record AgentCommandResult(bool Ok, string Status, string? ErrorCode, string? Error)
+{
+    /// <summary>A folder's agent took the placement.</summary>
+    public static readonly AgentCommandResult Accepted = new(true, "accepted", null, null);
+
+    /// <summary>Not known yet whether the agent took it (still stopping, or the proof unreadable).</summary>
+    public static readonly AgentCommandResult Uncertain = new(false, "uncertain", null, null);
+
+    /// <summary>The placement is not the folder's current one, or its root names another folder.</summary>
+    public static readonly AgentCommandResult Rejected = new(false, "rejected", null, null);
+}

@@ -71,6 +71,12 @@ public sealed class FolderRunnerService
         lock (_gate) return _runs.TryGetValue(folderId, out var run) && IsAlive(run.Process);
     }
 
+    /// <summary>The root the folder's live agent runs at; null when none runs.</summary>
+    public string? RunningPathFor(string folderId)
+    {
+        lock (_gate) return _runs.TryGetValue(folderId, out var run) && IsAlive(run.Process) ? run.FolderPath : null;
+    }
+
     public bool IsPaused(string folderId) { lock (_gate) return _paused.Contains(folderId); }
 
     public bool IsAccessParked(string folderId) { lock (_gate) return _accessParked.Contains(folderId); }
