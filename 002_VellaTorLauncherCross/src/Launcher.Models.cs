@@ -21,7 +21,16 @@ internal sealed record ClipboardRecentEventDto(
     IReadOnlyList<string>? RecipientDeviceIds = null,
     bool SaveToHistory = true,
     ClipboardRecentNoteDto? Note = null,
-    bool? DeliveryWindowOpen = null);
+    bool? DeliveryWindowOpen = null)
+{
+    /// <summary>The content kind the history shows: "image", "rich_text" or "text".</summary>
+    public string ClipboardKind => ContentType switch
+    {
+        _ when ContentType.StartsWith("image/", StringComparison.OrdinalIgnoreCase) => "image",
+        _ when ContentType.StartsWith("text/html", StringComparison.OrdinalIgnoreCase) => "rich_text",
+        _ => "text",
+    };
+}
 
 internal sealed record ClipboardRecentNoteDto(
     string Ciphertext,

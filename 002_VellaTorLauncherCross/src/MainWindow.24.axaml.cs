@@ -63,11 +63,11 @@ public partial class MainWindow
 
             var serverUrl = RelayEndpointResolver.ResolveApiBaseUrl(
                 (ServerUrlTextBox.Text ?? string.Empty).Trim().TrimEnd('/'));
-            var (accessTokenProvider, _) = CreateManualTransferBearerProviders(
+            var (accessTokenProvider, _, _) = CreateManualTransferBearerProviders(
                 serverUrl,
                 CancellationToken.None,
-                includeMutationBearer: true,
-                sessionLifetimeToken: CancellationToken.None);
+                allowFolderRecovery: true,
+                resolveToken: CancellationToken.None);
 
             // A token is only requested when the URL parses as absolute; otherwise the check below
             // fails and no provider call is made.
@@ -104,9 +104,9 @@ public partial class MainWindow
             var sentTransferRows = new List<ManualTransferDto>();
             var manualState = await LoadManualTransfersAsync(
                     () => ManualTransfersGetAsync(serverUrl, accessTokenProvider, passBudget.Token),
-                    includeSent: false,
-                    manualAccumulator: sentRelayRows,
-                    metadataAccumulator: sentTransferRows)
+                    isIncoming: false,
+                    loaded: sentRelayRows,
+                    page: sentTransferRows)
                 .ConfigureAwait(true);
             var committedManual = CommitTransferSource(
                 _manualTransferSource,
@@ -161,8 +161,8 @@ public partial class MainWindow
             // commits into the same pass.
             var shareLinksResult = await RefreshShareLinksAsync(
                     generation,
-                    replaceLastFetched: false,
-                    request: shareLinkRequest)
+                    updateTransferRows: false,
+                    sourceRequest: shareLinkRequest)
                 .ConfigureAwait(true);
             if (!IsCurrentTransfersRefresh(generation)
                 || shareLinksResult.State == TransferSourceRefreshState.Superseded

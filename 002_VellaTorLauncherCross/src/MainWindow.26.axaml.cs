@@ -64,7 +64,7 @@ public partial class MainWindow : Avalonia.Controls.Window,
             var bearers = CreateManualTransferBearerProviders(
                 apiBaseUrl,
                 receiveLifecycleToken,
-                allowSessionCredentialDuringTeardown: true);
+                allowFolderRecovery: true);
 
             var download = await ManualTransferReceiver.DownloadAsync(
                 apiBaseUrl, transferId, bearers.Item1, bearers.Item2,

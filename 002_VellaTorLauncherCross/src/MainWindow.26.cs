@@ -346,8 +346,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             var bearers = CreateManualTransferBearerProviders(
                 serverUrl,
                 pollLifecycleToken,
-                warmFreshKeychainBearer: true,
-                transferRoot: CancellationToken.None);
+                allowFolderRecovery: true,
+                resolveToken: CancellationToken.None);
             // Marks the window in which a thrown exception belongs to the relay read. Only then is
             // the exception attached to the report; otherwise the failure is captured as a notice.
             incomingReadInFlight = true;
@@ -362,14 +362,14 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                     pollLifecycleToken.ThrowIfCancellationRequested();
                     if (!IsCurrentTransferContext(pollContext))
                         return null;
-                    var vendorBearer = await bearers.Bearer();
+                    var vendorBearer = await bearers.BearerProvider();
                     pollLifecycleToken.ThrowIfCancellationRequested();
                     return IsCurrentTransferContext(pollContext) ? vendorBearer : null;
                 },
-                token => bearers.Transport(token, RelayRequestTimeout),
+                token => bearers.ClientFactory(token, RelayRequestTimeout),
                 pollLifecycleToken,
                 retry: null,
-                bearers.ForceRefresh);
+                bearers.RefreshBearerProvider);
             incomingReadInFlight = false;
 
             if (!fetch.Ok)
@@ -558,8 +558,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             var bearers = CreateManualTransferBearerProviders(
                 serverUrl,
                 lifecycleToken,
-                warmFreshKeychainBearer: true,
-                transferRoot: CancellationToken.None);
+                allowFolderRecovery: true,
+                resolveToken: CancellationToken.None);
             var result = await _receivedAckReplay.ReplayAsync(
                 context,
                 (id, ct) => ManualTransferReceiver.AcknowledgeReceivedAsync(
@@ -570,13 +570,13 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                         ct.ThrowIfCancellationRequested();
                         if (!IsCurrentTransferContext(context))
                             return null;
-                        var vendorBearer = await bearers.Bearer();
+                        var vendorBearer = await bearers.BearerProvider();
                         ct.ThrowIfCancellationRequested();
                         return IsCurrentTransferContext(context) ? vendorBearer : null;
                     },
-                    token => bearers.Transport(token, RelayRequestTimeout),
+                    token => bearers.ClientFactory(token, RelayRequestTimeout),
                     ct,
-                    bearers.ForceRefresh),
+                    bearers.RefreshBearerProvider),
                 mutation => TryMutateReceivedReceipt(context, lifecycleToken, mutation),
                 lifecycleToken,
                 record => _receivedAckReplay.LoadOwnedRecord(context, record));

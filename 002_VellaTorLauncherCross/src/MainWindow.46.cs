@@ -122,7 +122,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         };
     }
 
-    private sealed record RelayQuotaResponse(
+    private sealed partial record RelayQuotaResponse(
         long EffectiveBytes,
         long StagedBytes,
         long ShareLinkBytes,

@@ -359,7 +359,7 @@ namespace VellaTor.Launcher.Cross
             VellaTor.Core.Diagnostics.Telemetry.CaptureNotice(
                 "Earlier sends' delivery state could not be read for about five minutes, "
                 + "so their Transfers rows may keep offering Recall on transfers that already ended.",
-                route: TransfersRoute, "outstanding-receipt-poll-failed-" + cause);
+                source: TransfersRoute, "outstanding-receipt-poll-failed-" + cause);
         }
 
         private async Task RefreshPendingDeliveryReceiptAsync()
@@ -419,7 +419,7 @@ namespace VellaTor.Launcher.Cross
                     {
                         SendStatusText.Text = declined;
                         // A declined offer cannot be resent; an expired one can.
-                        _manualSendView.SetSendStatusFailure(declined, canResend: false);
+                        _manualSendView.SetSendStatusFailure(declined, canRetry: false);
                     }
                     ShowToast(Loc.T("Main_ToastTitle_Send"), declined);
                     DiagLog.Warn("SEND", "contact declined the offer file=" + fileName + " transfer=" + transferId);
@@ -438,13 +438,13 @@ namespace VellaTor.Launcher.Cross
                     if (SendPanelOwnedBy(transferId))
                     {
                         SendStatusText.Text = expired;
-                        _manualSendView.SetSendStatusFailure(expired, canResend: true);
+                        _manualSendView.SetSendStatusFailure(expired, canRetry: true);
                     }
                     ShowToast(Loc.T("Main_ToastTitle_Send"), expired);
                     DiagLog.Warn("SEND", "transfer expired unfetched file=" + fileName + " transfer=" + transferId);
                     Telemetry.CaptureNotice(
                         "Manual transfer expired before the recipient fetched it",
-                        route: "send", "manual-transfer-expired-unfetched");
+                        source: "send", "manual-transfer-expired-unfetched");
                     ClearPendingDeliveryReceipt();
                     return;
                 }

@@ -482,7 +482,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             ManageRelayOverlay.IsVisible = true;
             ShowManageRelayMoment();
             await RefreshRelayUsageAsync();
-            await PopulateManageRelayLinksAsync();
+            await RefreshManageRelayLinksAsync();
         }
         catch (Exception ex)
         {

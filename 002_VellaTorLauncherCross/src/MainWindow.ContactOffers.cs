@@ -402,7 +402,7 @@ public partial class MainWindow
     internal (Func<Task<string>> Http, Func<string, HttpClient> Client)? WithdrawTransportOverride { get; set; }
 
     /// <summary>Test seam for the sent-history read.</summary>
-    internal (Func<Task<string>> Http, Func<string, HttpClient> Client)? SentHistoryTransportOverride { get; set; }
+    internal (Func<Task<string>> BearerProvider, Func<string, HttpClient> ClientFactory)? SentHistoryTransportOverride { get; set; }
 
     /// <summary>
     /// Recalls an offer this user sent. The user always gets exactly one outcome toast, from the

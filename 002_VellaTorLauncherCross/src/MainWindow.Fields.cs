@@ -15,6 +15,7 @@ public partial class MainWindow
     private DevicesView? _devicesView;
     private TransfersView? _transfersView;
     private FolderMembersView? _folderMembersView;
+    private SyncDashboardView? _dashboard;
 
     private bool _accountKeyRecoveryInFlight;
     private bool _accountSessionExpiredForUi;
@@ -432,7 +433,7 @@ public partial class MainWindow
     private string? _uploadFileName;
     private int _uploadLastPct;
     private bool _uploadPillCanRetry;
-    private VellaTor.Launcher.Cross.MainWindow.UploadPillState _uploadPillState;
+    private VellaTor.Launcher.Cross.MainWindow.UploadPillState? _uploadPillState;
     private string? _uploadRecipientEmail;
     private VellaTor.Launcher.Cross.Services.PendingJoinRecord? _volatilePendingJoin;
     private string? _waitingHintDeviceName;

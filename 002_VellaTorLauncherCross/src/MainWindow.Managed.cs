@@ -505,7 +505,7 @@ public partial class MainWindow
     System.Threading.Tasks.Task<string?> ResolveManualTransferBearerAsync(string server)
         => CreateManualTransferBearerProviders(server).Item1();
 
-    (Func<System.Threading.Tasks.Task<string?>>, Func<CancellationToken, System.Threading.Tasks.Task<string?>>, Func<string, TimeSpan, System.Net.Http.HttpClient>)
+    (Func<System.Threading.Tasks.Task<string?>> BearerProvider, Func<CancellationToken, System.Threading.Tasks.Task<string?>> RefreshBearerProvider, Func<string, TimeSpan, System.Net.Http.HttpClient> ClientFactory)
         CreateManualTransferBearerProviders(string server, CancellationToken operationToken = default, bool allowFolderRecovery = true, CancellationToken resolveToken = default)
     {
         var preparationContext = CaptureManualTransferPreparationContext(allowFolderRecovery);

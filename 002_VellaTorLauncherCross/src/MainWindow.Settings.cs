@@ -45,8 +45,8 @@ public partial class MainWindow
         await MaterializeEnabledFoldersAfterSignInAsync(
             current.AccessToken,
             current.ServerUrl,
-            contactDeviceId: null,
-            skipEmptyEvidenceWait: boundKeyWait);
+            pollingLease: null,
+            boundKeyWait: boundKeyWait);
         DiagLog.Step("AUTH",
             $"sign-in finish: account folders + folder keys took {clock.ElapsedMilliseconds} ms");
         if (!StillCurrent())

@@ -537,7 +537,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 
     private void JoinWithLinkClicked(object? sender, RoutedEventArgs e)
     {
-        OpenSignInDialog(loadRemembered: true);
+        OpenSignInDialog(preferLink: true);
     }
 
     private void ShowJoinDestinationError(string message)
@@ -579,7 +579,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         // Account-link attempts pick no destination folder, so the row stays hidden.
         JoinFolderRow.IsVisible = !isAccountLinkAttempt;
         ResetJoinPreview();
-        ApplyJoinStatusTone(success: false);
+        ApplyJoinStatusTone(error: false);
         JoinConfirmButton.IsEnabled = true;
         JoinFolderOverlay.IsVisible = true;
     }
@@ -624,7 +624,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
     {
         JoinStatusTextBlock.Text = string.Empty;
         ResetJoinPreview();
-        ApplyJoinStatusTone(success: false);
+        ApplyJoinStatusTone(error: false);
         JoinFolderRow.IsVisible = true;
         JoinConfirmButton.IsEnabled = true;
         JoinFolderOverlay.IsVisible = false;

@@ -88,6 +88,33 @@ public static class Clipboard
                     : Auth.Error(404, "event_not_found");
         });
 
+        // Clipboard history, newest first: the account's events and the receipts devices gave them.
+        app.MapGet("/clipboard/recent", (int? limit, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            var take = Math.Clamp(limit ?? 50, 1, 200);
+            lock (s.Gate)
+            {
+                var events = s.ClipboardEvents.Where(e => e.UserId == p.UserId).OrderByDescending(e => e.Id).Take(take).ToList();
+                var ids = events.Select(e => e.Id).ToHashSet();
+                return Results.Ok(new
+                {
+                    limit = take,
+                    events = events.Select(e => new
+                    {
+                        id = e.Id, originPlatform = e.OriginPlatform, originDeviceId = e.OriginDeviceId, contentType = e.ContentType,
+                        createdAtUtc = e.CreatedAtUtc, textLength = e.Text.Length, payloadBase64Length = e.PayloadBase64.Length,
+                        encrypted = e.Encrypted, clientEventId = e.ClientEventId ?? "", keyVersion = e.KeyVersion,
+                    }),
+                    applies = s.ClipboardReceipts.Where(r => ids.Contains(r.Key.EventId) && r.Value == "applied").Select(r => new
+                    {
+                        eventId = r.Key.EventId, receiverPlatform = "", receiverDeviceId = r.Key.DeviceId,
+                        contentType = events.First(e => e.Id == r.Key.EventId).ContentType, appliedAtUtc = DateTimeOffset.UtcNow,
+                    }),
+                });
+            }
+        });
+
         IResult Receipt(ReceiptRequest r, HttpContext ctx, string outcome)
         {
             if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;

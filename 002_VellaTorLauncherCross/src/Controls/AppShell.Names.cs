@@ -18,6 +18,8 @@ public partial class AppShell
     private Button ThemeToggleButton => this.Get<Button>(nameof(ThemeToggleButton));
     private StrokeIcon ThemeIcon => this.Get<StrokeIcon>(nameof(ThemeIcon));
     private Button CollapseToggle => this.Get<Button>(nameof(CollapseToggle));
+    internal Button PublicIpFooterButton => this.Get<Button>(nameof(PublicIpFooterButton));
+    internal TextBlock PublicIpFooterText => this.Get<TextBlock>(nameof(PublicIpFooterText));
     private StrokeIcon CollapseIcon => this.Get<StrokeIcon>(nameof(CollapseIcon));
 
     private Button NavHome => this.Get<Button>(nameof(NavHome));

@@ -190,8 +190,19 @@ public partial class AppShell : UserControl
         Func<string?>? detail = null,
         bool degraded = false,
         Func<string?>? helpTitle = null,
-        Func<string?>? helpSummary = null)
+        Func<string?>? helpSummary = null,
+        bool compareSettings = false,
+        string? logTitle = null,
+        string? logDetail = null,
+        Func<string?>? supportStatus = null)
     {
+        // compareSettings: an update equal to what the footer shows is dropped.
+        if (compareSettings && _relayHealthy == healthy && _relayDegraded == degraded && _relayDetail == detail)
+            return;
+        if (logTitle is not null)
+            VellaTor.Launcher.Cross.Diagnostics.DiagLog.Step("RELAY", logDetail is null ? logTitle : logTitle + ": " + logDetail);
+        // A support status stands in for the help summary when the caller gives none.
+        helpSummary ??= supportStatus;
         _relayHealthy = healthy;
         _relayDegraded = degraded;
         _relayDetail = detail;

@@ -10,6 +10,9 @@ public interface IUiStateService
     string Theme { get; set; }
 
     Task SaveAsync();
+
+    /// <summary>Reads the kept state back; state held only in memory has nothing to read.</summary>
+    Task LoadAsync() => Task.CompletedTask;
 }
 
 /// <summary>

@@ -252,6 +252,9 @@ public enum DevicesScreenState
     Error,
     NotSignedIn,
     Revoked,
+
+    // The name the device page uses for a populated list.
+    Rows = Populated,
 }
 
 public enum DeviceRevokeState
