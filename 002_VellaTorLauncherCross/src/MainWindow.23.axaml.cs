@@ -196,7 +196,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task PollPendingJoinApprovalAsync(
+    private async Task PollForJoinApprovalAsync(
         InviteService service,
         string joinRequestId,
         string pollToken,

@@ -77,8 +77,8 @@ namespace VellaTor.Launcher.Cross
                     diagnostics.CompleteEmpty();
                     _manualSendView.SetClipboardSnapshotFailed(
                         Loc.T("Send_ClipboardEmpty"),
-                        showRetry: false,
-                        statusKey: "Send_ClipboardEmpty");
+                        isError: false,
+                        resourceKey: "Send_ClipboardEmpty");
                     return;
                 }
 
@@ -97,7 +97,7 @@ namespace VellaTor.Launcher.Cross
                 DiagLog.Warn("SEND", "clipboard snapshot rejected: " + ClipboardSyncService.FormatExceptionForLog(ex));
                 if (IsCurrentTargetedClipboardOperation(generation) && !_isClosing
                     && _manualSendView.IsCurrentClipboardCapture(draftRevision))
-                    _manualSendView.SetClipboardSnapshotFailed(ClipboardCaptureFailureText(ex), showRetry: true);
+                    _manualSendView.SetClipboardSnapshotFailed(ClipboardCaptureFailureText(ex), isError: true);
             }
             finally
             {
@@ -140,8 +140,8 @@ namespace VellaTor.Launcher.Cross
             _manualSendOperation = ManualSendOperation.None;
             _manualSendView.SetSendCancelled(
                 Loc.T("Send_ClipboardCancelled"),
-                showRetry: false,
-                hideFiles: !string.Equals(Shell.CurrentRoute, SendRoute, StringComparison.Ordinal));
+                canRetry: false,
+                preserveOnNextReturn: !string.Equals(Shell.CurrentRoute, SendRoute, StringComparison.Ordinal));
             ShowToast(
                 Loc.T("Main_ToastTitle_Send"),
                 Loc.T("Send_ClipboardCancelled"));
@@ -214,7 +214,7 @@ namespace VellaTor.Launcher.Cross
                 else
                 {
                     var (message, showRetry) = DescribeTargetedClipboardFailure(result.FailureReason);
-                    _manualSendView.SetSendFailed(message, showRetry, clipboardRetry: true);
+                    _manualSendView.SetSendFailed(message, showRetry, danger: true);
                 }
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
@@ -223,8 +223,8 @@ namespace VellaTor.Launcher.Cross
                 {
                     _manualSendView.SetSendCancelled(
                         Loc.T("Send_ClipboardCancelled"),
-                        showRetry: true,
-                        hideFiles: false);
+                        canRetry: true,
+                        preserveOnNextReturn: false);
                 }
             }
             catch (Exception ex)
@@ -233,8 +233,8 @@ namespace VellaTor.Launcher.Cross
                 if (IsCurrentTargetedClipboardOperation(generation) && !_isClosing)
                     _manualSendView.SetSendFailed(
                         Loc.T("Send_ClipboardSendFailed"),
-                        showRetry: true,
-                        clipboardRetry: true);
+                        canRetry: true,
+                        danger: true);
             }
             finally
             {

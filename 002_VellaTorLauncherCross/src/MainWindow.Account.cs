@@ -18,7 +18,7 @@ namespace VellaTor.Launcher.Cross
         // The user decided to stop waiting for approval of this join. The
         // request is withdrawn on the server; if the approval already won,
         // the join is kept so it can still be completed.
-        private async Task CancelPendingJoinApprovalAsync()
+        private async Task CancelWaitingForApprovalAsync()
         {
             // The generation is captured before any await. After each await, IsStillCurrent stops
             // the method if a sign-out advanced it in the meantime, so nothing here touches the

@@ -345,7 +345,7 @@ public partial class MainWindow
         WaitingForApprovalTitleText.Text = Loc.T("Main_WaitingForApprovalTitle");
         WaitingForApprovalBodyText.IsVisible = true;
         WaitingForApprovalHintText.IsVisible = true;
-        SetWaitingForApprovalHint(joiningDeviceName, removeOldDeviceHint, terminal: false);
+        SetWaitingForApprovalHint(joiningDeviceName ?? string.Empty, removeOldDeviceHint, notSaved: false);
         // This joiner's E2E key fingerprint; the inviter's screen carries the
         // other half. Hidden when the key cannot be read: a fingerprint that
         // is missing is better than one that lies.

@@ -6,17 +6,17 @@ namespace VellaTor.Launcher.Cross.Services;
 /// active devices, share links and sent transfers.
 /// </summary>
 public sealed record GuestEmptinessEvidence(
-    bool EmailConfirmed,
-    string CurrentAccountEmail,
-    int LocalFolderCount,
-    bool ContactsFresh,
-    System.DateTimeOffset? ContactsFreshAtUtc,
-    int ContactCount,
-    int AccountFolderCount,
-    bool RosterLoaded,
-    System.DateTimeOffset? RosterAtUtc,
-    int OtherActiveDeviceCount,
-    System.DateTimeOffset? ShareLinksAtUtc,
-    int ShareLinkCount,
-    System.DateTimeOffset? SentTransfersAtUtc,
-    int SentTransferCount);
+    bool AccountEmailProvenFresh,
+    string? AccountEmail,
+    int FoldersRegistered,
+    bool ContactsHealthFresh,
+    System.DateTimeOffset? ContactsFreshAt,
+    int FrozenContacts,
+    int FrozenServerFolders,
+    bool RosterFreshForAccount,
+    System.DateTimeOffset? RosterFreshAtUtc,
+    int RosterNonCurrentUsableDevices,
+    System.DateTimeOffset? ShareLinkSuccessAnchorUtc,
+    int TransfersRetained,
+    System.DateTimeOffset? ManualSuccessAnchorUtc,
+    int ManualRetained);

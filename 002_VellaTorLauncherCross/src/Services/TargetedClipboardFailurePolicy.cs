@@ -1,7 +1,7 @@
 namespace VellaTor.Launcher.Cross.Services;
 
 /// <summary>Clipboard state of one send target, as the targeted clipboard failure text reads it.</summary>
-internal sealed record ClipboardCapability(string DeviceName, bool ClipboardEnabled, bool E2eReady, bool E2eSupported);
+internal sealed record ClipboardCapability(string DeviceName, bool ClipboardEnabled, bool E2eReady, bool? E2eSupported);
 
 /// <summary>Which targeted clipboard failures name blocking devices and which may be retried.</summary>
 internal static class TargetedClipboardFailurePolicy
@@ -30,11 +30,11 @@ internal static class TargetedClipboardFailurePolicy
 
     /// <summary>
     /// Names of devices that keep account clipboard encryption from being ready: clipboard on, and
-    /// end-to-end either unsupported or not ready yet. Blank names are skipped.
+    /// end-to-end either unsupported or not ready yet (unknown support counts by readiness). Blank names are skipped.
     /// </summary>
     internal static IReadOnlyList<string> DevicesBlockingAccountE2e(IEnumerable<ClipboardCapability> devices)
         => devices
-            .Where(device => device.ClipboardEnabled && (!device.E2eSupported || !device.E2eReady))
+            .Where(device => device.ClipboardEnabled && (device.E2eSupported == false || !device.E2eReady))
             .Select(device => device.DeviceName?.Trim() ?? string.Empty)
             .Where(name => name.Length > 0)
             .Distinct(StringComparer.Ordinal)
