@@ -167,6 +167,8 @@ public sealed record SyncStatusIssue
     public DateTimeOffset ObservedAtUtc { get; init; }
     public SyncStatusIssueReason? Reason { get; init; }
     public SyncRelayCapacity? Capacity { get; init; }
+    /// <summary>False once the problem has cleared; a line without the field carries an active issue.</summary>
+    public bool Active { get; init; } = true;
 }
 
 /// <summary>
@@ -184,11 +186,13 @@ public sealed partial record SyncStatusReport
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
     };
 
+    /// <summary>The status-line contract version the report was written under.</summary>
+    public int V { get; init; } = 1;
     public string FolderId { get; init; } = "";
     public string? AgentInstanceId { get; init; }
     public long AssignmentGeneration { get; init; }
     public long ReportSequence { get; init; }
-    public DateTimeOffset ReportedAtUtc { get; init; }
+    public DateTimeOffset? ReportedAtUtc { get; init; }
     public SyncPhase Phase { get; init; }
     public SyncCause Cause { get; init; }
     public int FilesDone { get; init; }
@@ -198,6 +202,8 @@ public sealed partial record SyncStatusReport
     public int QueuedUploads { get; init; }
     public int NoSubscriberHoldHours { get; init; }
     public int PeerExcludedItems { get; init; }
+    /// <summary>Free bytes on the folder's volume when the agent measured them; 0 when unknown.</summary>
+    public long DiskFreeBytes { get; init; }
     public bool ManifestRestaging { get; init; }
     public bool Verified { get; init; }
     public IReadOnlyList<SyncStatusIssue>? Issues { get; init; }

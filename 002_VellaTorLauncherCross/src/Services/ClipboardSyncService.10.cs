@@ -301,7 +301,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
             // The device key must exist before the policy is changed. A key-store failure here is
             // reported and ends the enable.
             await CurrentClipboardOperation.RunBackgroundAsync(
-                () => EnsureClipboardDeviceKeyAsync(client, serverUrl, session));
+                () => EnsureDeviceE2eKeyPublishedAsync(client, serverUrl));
         }
         catch (SecureStoreException)
         {
@@ -311,7 +311,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         }
 
         var currentPolicy = await GuardClipboardOperationAsync(
-            () => FetchClipboardPolicyAsync(client, serverUrl));
+            () => FetchPolicyThrottledAsync(client, serverUrl, forceRefresh: true));
         if (currentPolicy is null || string.IsNullOrWhiteSpace(AccountId))
             return false;
 

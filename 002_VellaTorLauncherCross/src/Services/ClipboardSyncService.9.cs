@@ -94,7 +94,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         ClearKeylessRecoveryState();
         // Redistribution runs before the own-envelope ACK. Other waiting devices get the new key
         // even if the ACK below fails and is deferred.
-        await CurrentClipboardOperation.RunBackgroundAsync(() => RedistributeAccountKeyAsync(client, serverUrl));
+        await CurrentClipboardOperation.RunBackgroundAsync(() => FulfillPendingGrantsAsync(client, serverUrl));
         await AcknowledgeOwnMintedEnvelopeAsync(client, serverUrl, policy.KeyVersion);
         DiagLog.Ok("CLIPBOARD", $"re-keyed account clipboard to v{policy.KeyVersion} and redistributed");
         _log($"Clipboard: rotated to a fresh shared key (v{policy.KeyVersion}).");

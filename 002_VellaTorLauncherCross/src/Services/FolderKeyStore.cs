@@ -9,7 +9,7 @@ namespace VellaTor.Launcher.Cross.Services;
 /// folder keys, each in its own owner-only file in the launcher profile. Folder keys sit where the
 /// agent reads them (folder-keys/&lt;id&gt;.key).
 /// </summary>
-internal sealed class FolderKeyStore : IDeviceKeyPairStore
+internal sealed partial class FolderKeyStore : IDeviceKeyPairStore
 {
     private readonly string _root;
     private readonly object _gate = new();
@@ -50,6 +50,11 @@ internal sealed class FolderKeyStore : IDeviceKeyPairStore
             Interlocked.Increment(ref _backendGeneration);
             return created;
         }
+    }
+
+    /// <summary>The file store holds no key in memory: every read goes to its file, so there is nothing to drop.</summary>
+    public void ClearCachedKeys()
+    {
     }
 
     /// <summary>True when this device's key pair is stored and readable; never creates one.</summary>
@@ -247,6 +252,46 @@ internal sealed class FolderKeyStore : IDeviceKeyPairStore
             return !Directory.EnumerateFiles(_root, AccountKeyFilePattern(accountId)).Any();
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
+    }
+
+    /// <summary>True while a folder-key envelope taken in through the recipient lane is recorded but not yet stored.</summary>
+    public bool IsFolderRecipientPending(string userId, string serverUrl, string deviceId, string folderId)
+        => File.Exists(RecipientRecordPath("folder", userId, serverUrl, deviceId, folderId));
+
+    /// <summary>
+    /// Recipient lane for a folder key: the envelope is recorded, opened with this device's key pair
+    /// and stored; the record goes once the stored key reads back equal. False leaves it pending.
+    /// </summary>
+    public bool ImportFolderRecipient(string userId, string serverUrl, string deviceId, string folderId, int keyVersion,
+        string ephemeralPublicKey, string ciphertext, string nonce, string envelopeFingerprint)
+    {
+        var record = RecipientRecordPath("folder", userId, serverUrl, deviceId, folderId);
+        lock (_gate)
+        {
+            try
+            {
+                WriteText(record, envelopeFingerprint);
+                using var pair = GetOrCreateDeviceKeyPair();
+                var key = FolderKeyEnvelope.Unwrap(new FolderKeyEnvelope.Sealed(ephemeralPublicKey, ciphertext, nonce), pair, folderId, keyVersion, deviceId);
+                StoreFolderKey(folderId, key);
+                var stored = ReadFolderKey(folderId);
+                if (stored.State != SecureStoreState.Found || !CryptographicOperations.FixedTimeEquals(stored.Value!.AsSpan(), key.AsSpan()))
+                    return false;
+                File.Delete(record);
+                return true;
+            }
+            catch (Exception e) when (e is CryptographicException or SecureStoreException or FormatException or IOException or UnauthorizedAccessException)
+            {
+                return false;
+            }
+        }
+    }
+
+    /// <summary>Where a recipient-lane import of one subject (folder, or account key version) is recorded while pending.</summary>
+    private string RecipientRecordPath(string lane, string principal, string serverUrl, string deviceId, string subject)
+    {
+        var digest = SHA256.HashData(Encoding.UTF8.GetBytes(string.Join("\n", lane, principal.Trim(), serverUrl.TrimEnd('/'), deviceId, subject)));
+        return Path.Combine(_root, "recipient-pending", $"{lane}_{Convert.ToHexString(digest, 0, 16).ToLowerInvariant()}.pending");
     }
 
     private static string AccountHex(string accountId) => Convert.ToHexString(Encoding.UTF8.GetBytes(accountId)).ToLowerInvariant();
