@@ -38,6 +38,36 @@ internal readonly struct SecureStoreRead<T> where T : class
     public static SecureStoreRead<T> NotFound() => new(SecureStoreState.NotFound, null);
     public static SecureStoreRead<T> Unavailable() => new(SecureStoreState.Unavailable, null);
     public static SecureStoreRead<T> Corrupt() => new(SecureStoreState.Corrupt, null);
+
+    /// <summary>
+    /// Runs one store operation: its value reads Found, a store refusal reads as its state and a
+    /// crypto failure as Corrupt. Any other exception is a bug, not a store state, and leaves
+    /// wrapped in <see cref="SecureStoreOperationBug"/>.
+    /// </summary>
+    public static SecureStoreRead<T> From(Func<T> operation)
+    {
+        try
+        {
+            return Found(operation());
+        }
+        catch (SecureStoreException ex)
+        {
+            return ex.State switch
+            {
+                SecureStoreState.NotFound => NotFound(),
+                SecureStoreState.Corrupt => Corrupt(),
+                _ => Unavailable(),
+            };
+        }
+        catch (System.Security.Cryptography.CryptographicException)
+        {
+            return Corrupt();
+        }
+        catch (Exception ex)
+        {
+            throw new SecureStoreOperationBug(ex);
+        }
+    }
     public override string ToString() => State.ToString();
 }
 

@@ -215,6 +215,8 @@ internal static partial class Agent
             FilesTotal = entries.Count + blocked,
             BytesDone = entries.Sum(e => e.SizeBytes ?? 0),
             BytesTotal = entries.Sum(e => e.SizeBytes ?? 0),
+            // Free space of the folder's volume; 0 when it cannot be measured.
+            DiskFreeBytes = folder?.Root is { Length: > 0 } root ? Math.Max(0, VellaTor.Core.Diagnostics.VolumeFreeSpace.ReadAvailableFreeBytes(root)) : 0,
         };
         Console.WriteLine(report.ToLogLine());
         return Task.CompletedTask;
