@@ -80,4 +80,7 @@ public enum ManualTransferPreparationCode
 public enum SendValidityState
 {
     NoDestinationSelected,
+    /// <summary>A destination is chosen but content, note or their fit is not yet sendable.</summary>
+    Incomplete,
+    Ready,
 }

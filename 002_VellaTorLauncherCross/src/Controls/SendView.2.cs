@@ -269,16 +269,16 @@ public partial class SendView
         UpdateUi();
         RaiseSendSettled(sent, message, target, operationKind);
     }
-    public void SetSendFailed(string message, bool canRetry = true, bool danger = false)
+    public void SetSendFailed(string message, bool canRetry = true, bool danger = false, bool showClose = false)
     {
         if (TrySettleFanOutStep(false, message, SendFanOutState.Failed))
         {
             return;
         }
-        PaintSendFailure(message, canRetry, danger);
+        PaintSendFailure(message, canRetry, danger, showClose);
         RaiseSendSettled(false, message, _selectedTarget, _operationKind);
     }
-    private void PaintSendFailure(string message, bool canRetry, bool danger = false)
+    private void PaintSendFailure(string message, bool canRetry, bool danger = false, bool showClose = false)
     {
         if (TrySettleFanOutStep(false, message, SendFanOutState.Failed))
         {
@@ -306,6 +306,7 @@ public partial class SendView
         PaintStatusText(message, danger);
         ManualSendCancelButton.IsVisible = false;
         ManualSendRetryButton.IsVisible = canRetry;
+        ManualSendCloseButton.IsVisible = showClose;
         UpdateUi();
     }
 
@@ -375,6 +376,7 @@ public partial class SendView
     {
         // Any newly painted status drops the key recovery code.
         _keyRecoveryCode = null;
+        ManualSendCloseButton.IsVisible = false;
         SendProgressText.Classes.Set("danger", danger);
         ApplyStatusText(message);
         Interlocked.Increment(ref _statusRevision);

@@ -110,7 +110,7 @@ public partial class SendView : UserControl
             var preserve = append
                 ? _restoredSourceValidator.ValidateAsync(Sources(_composer.Draft.Files.RestorableItems), PickedFileMaxUploadBytesProvider?.Invoke() ?? RelayTransferLimits.EffectiveMaxUploadBytesForUserTransfer(), cancellation.Token)
                 : Task.FromResult<IReadOnlyList<SendFileDraftItem>>(Array.Empty<SendFileDraftItem>());
-            var verified = await _validator.ValidateAsync(files, s => PickedFileSource(s, _composer.Draft.Destination, append, null), sourceIssue: TransferQueueSourceIssue.ReadBufferedBytes, cancellationToken: cancellation.Token);
+            var verified = await _fileValidator.ValidateAsync(files.Select(file => (file.TryGetLocalPath()!, file.Name)).ToArray(), PickedFileMaxUploadBytesProvider?.Invoke() ?? RelayTransferLimits.EffectiveMaxUploadBytesForUserTransfer(), cancellation.Token);
             var restored = await preserve;
             void Apply()
             {

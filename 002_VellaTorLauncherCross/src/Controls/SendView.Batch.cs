@@ -117,7 +117,7 @@ public partial class SendView
                         ErrorCode = candidate.ErrorCode,
                     });
                 }
-                if (_lifecycle.State != VellaTor.Core.Transfers.SendValidityState.NoDestinationSelected)
+                if (_composer.State != VellaTor.Core.Transfers.SendValidityState.NoDestinationSelected)
                     _composer.SwitchDestination(_composer.MatchingDestination);
                 _composer.SetFiles(kept);
                 _composer.SelectMode(SendContentMode.File);

@@ -250,6 +250,38 @@ namespace VellaTor.Launcher.Cross.ViewModels
             NotifyDraftChanged();
         }
 
+        /// <summary>No destination yet, one the draft cannot be sent to as it stands, or ready to send.</summary>
+        public SendValidityState State => _draft.Destination is null
+            ? SendValidityState.NoDestinationSelected
+            : _draft.CanSubmit ? SendValidityState.Ready : SendValidityState.Incomplete;
+
+        /// <summary>The draft's destination when it can take the draft's kind of content (a share link takes files only), else null.</summary>
+        public SendDestination? MatchingDestination =>
+            _draft.Destination is SendDestination.ShareLink && _draft.Mode != SendContentMode.File ? null : _draft.Destination;
+
+        /// <summary>Points the draft at <paramref name="destination"/>, or at none when it is null.</summary>
+        public void SwitchDestination(SendDestination? destination)
+        {
+            EnsureEditable();
+            if (destination is null) _draft.ClearDestination();
+            else _draft.SetDestination(destination);
+            NotifyDraftChanged();
+        }
+
+        /// <summary>
+        /// While no send is running, drops a destination clipboard content cannot go to: a share
+        /// link, or a contact while contact clipboard sends are off. File drafts keep theirs.
+        /// </summary>
+        public void ValidateIfDrafting(bool contactClipboardAvailable)
+        {
+            if (!CanEdit || _draft.Mode == SendContentMode.File) return;
+            if (_draft.Destination is SendDestination.ShareLink || (_draft.Destination is SendDestination.Contact && !contactClipboardAvailable))
+            {
+                _draft.ClearDestination();
+                NotifyDraftChanged();
+            }
+        }
+
         public void ClearDraft()
         {
             EnsureEditable();
