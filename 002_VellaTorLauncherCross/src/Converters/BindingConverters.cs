@@ -72,3 +72,13 @@ public sealed class AccessFlagsAllFalseConverter : IMultiValueConverter
     public object Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
         => values.All(v => v is not true);
 }
+
+/// <summary><c>AccessManagementRowStateIsEditorVisible</c>: a row's editor shows once its state has left <see cref="AccessManagementRowState.Message"/>.</summary>
+public sealed class AccessManagementRowStateIsEditorVisibleConverter : IValueConverter
+{
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => value is AccessManagementRowState state && state != AccessManagementRowState.Message;
+
+    // One way only: nothing is written back to the source.
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => BindingOperations.DoNothing;
+}
