@@ -35,8 +35,9 @@ public sealed record FolderEntry(
     /// <summary>The transfer state a transfer claimed for the folder, if any (see ProtectedTransferringState).</summary>
     public string? ClaimedTransferringState { get; init; }
 
-    /// <summary>An entry built from a folder summary: the summary is its state label, a removal its access reason.</summary>
-    public FolderEntry(
+    /// <summary>An entry built from a folder summary: the summary is its state label, a removal its access reason.
+    /// Internal, so that the settings file reads back through the primary constructor.</summary>
+    internal FolderEntry(
         string LocalPath,
         string FolderId,
         string DisplayName,
