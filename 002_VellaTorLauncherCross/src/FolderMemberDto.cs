@@ -17,4 +17,8 @@ public sealed record FolderMemberDto(
     string? Status = null,
     string? LastSeenAtUtc = null,
     string? Email = null,
-    string? ParticipantId = null);
+    string? ParticipantId = null,
+    // The member's access grant still waits on the owner (the relay's pending stamp).
+    bool OwnerPending = false,
+    // The device the row stands for, where the relay lists members per device.
+    string? DeviceId = null);

@@ -47,7 +47,11 @@ public sealed class MemberViewModel
     public IBrush RoleChipBorder { get; init; } = Brushes.Gray;
     public IBrush RoleChipFg   { get; init; } = Brushes.Gray;
 
-    public static MemberViewModel FromDto(FolderMemberDto dto, DateTimeOffset now, bool canManageMember = false)
+    /// <summary>
+    /// With collection-reset evidence (the roster carries owner-pending stamps), a member whose own
+    /// grant still waits on the owner shows as pending whatever its status says.
+    /// </summary>
+    public static MemberViewModel FromDto(FolderMemberDto dto, DateTimeOffset now, bool canManageMember = false, bool collectionResetEvidence = false)
     {
         // Falls back to the user id when no display name is given, so the opaque-id check below
         // also covers the raw id.
@@ -63,7 +67,8 @@ public sealed class MemberViewModel
 
         // Either a pending status or a "pending" role marks the row as pending.
         var isPending = string.Equals(dto.Status, "pending", StringComparison.OrdinalIgnoreCase)
-                     || string.Equals(dto.Role, "pending", StringComparison.OrdinalIgnoreCase);
+                     || string.Equals(dto.Role, "pending", StringComparison.OrdinalIgnoreCase)
+                     || (collectionResetEvidence && dto.OwnerPending);
 
         var source = dto.Source ?? string.Empty;
         var isOtherAccount = string.Equals(source, "other_account", StringComparison.OrdinalIgnoreCase);

@@ -492,13 +492,15 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             .OrderBy(candidate => candidate.DisplayName, StringComparer.OrdinalIgnoreCase)
             .ThenBy(candidate => candidate.FolderId, StringComparer.Ordinal)
             .ToList();
-        var selected = highest.Value;
+        var selected = highest.Value with
+        {
         // Example: candidates "B" (reason y) and "a" (reason x) give the summary "a: x; B: y" and
         // a count of 2, with the highest-priority folder as the target.
-        selected.Summary = string.Join("; ", affectedFolders.Select(
-            candidate => $"{candidate.DisplayName}: {candidate.Reason}"));
-        selected.AffectedFolderCount = affectedFolders.Count;
-        selected.FolderIds = affectedFolders.Select(candidate => candidate.FolderId).ToArray();
+        Summary = string.Join("; ", affectedFolders.Select(
+            candidate => $"{candidate.DisplayName}: {candidate.Reason}")),
+        AffectedFolderCount = affectedFolders.Count,
+        FolderIds = affectedFolders.Select(candidate => candidate.FolderId).ToArray(),
+        };
         return selected;
     }
 

@@ -240,7 +240,7 @@ public partial class MainWindow
                             var scopeSeedInputs = CaptureSessionSeedInputs();
                             if (scopeSeedInputs is not null)
                             {
-                                await Task.Run(() => scopeSeedInputs.SeedAllEnabledWithManifests());
+                                await Task.Run(() => SeedFoldersWithSession(session, scopeSeedInputs));
                             }
                         }
                         StartAgentsForDiscoveredFolders(accessToken);

@@ -56,7 +56,7 @@ public partial class MainWindow
         _firstRunMintRefusedAsTooOld = false;
         try
         {
-            await HandleSignedInCoreAsync(value, fromRecovery, firstRunMint);
+            await FinishSignInAsync(value, fromRecovery, firstRunMint);
         }
         finally
         {

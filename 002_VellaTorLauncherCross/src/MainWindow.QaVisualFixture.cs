@@ -204,18 +204,18 @@ public partial class MainWindow
             case "N01":
                 // Owner publication: two removals and a rename in one native scope.
                 QaShowFolders(FolderScopeFilter.All);
-                QaOpenFolderScope("folder-photos", owner: true);
+                QaOpenFolderScope("folder-photos", addMode: false);
                 break;
             case "N02":
                 // Recipient revocation remains a folder-only notification.
                 QaShowFolders(FolderScopeFilter.All);
-                QaOpenFolderScope("folder-brand", owner: false);
+                QaOpenFolderScope("folder-brand", addMode: false);
                 break;
             case "V01":
-                QaShowDeviceRoster(pending: false);
+                QaShowDeviceRoster(openDetails: false);
                 break;
             case "V02":
-                QaShowDeviceRoster(pending: true);
+                QaShowDeviceRoster(openDetails: true);
                 break;
         }
 

@@ -21,6 +21,7 @@ using VellaTor.Launcher.Cross.Services.Diagnostics;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
 using SystemIOPath = System.IO.Path;
+using DiagLog = VellaTor.Launcher.Cross.Diagnostics.DiagLog;
 
 namespace VellaTor.Launcher.Cross;
 

@@ -87,6 +87,14 @@ public static class Folders
     static bool AllDevicesSupportE2e(RelayState s, Folder f) =>
         s.Devices.Values.Where(d => !d.Revoked && f.Members.ContainsKey(d.UserId)).All(d => d.E2ePublicKey is not null);
 
+    // A registered device key (base64) as hex; null for none or a key in another form.
+    static string? KeyHex(string? key)
+    {
+        if (string.IsNullOrWhiteSpace(key)) return null;
+        var bytes = new byte[key.Length];
+        return Convert.TryFromBase64String(key, bytes, out var length) ? Convert.ToHexString(bytes, 0, length) : null;
+    }
+
     public static void MapFolders(this WebApplication app, RelayState s)
     {
         // Bootstrap (X-Api-Token, ownerUserId in the body) and account callers (owner = caller).
@@ -210,6 +218,7 @@ public static class Folders
                             {
                                 folderId = f.Id, deviceId = d.Id, deviceName = d.Name, enabled = s.Syncs(f, d),
                                 platform = d.Platform, lastSeenAtUtc = d.LastSeenAtUtc, online = d.LastSeenAtUtc >= DateTimeOffset.UtcNow.AddMinutes(-2),
+                                publicKeyHex = KeyHex(d.E2ePublicKey),
                             }))
                         .ToList(),
                 });
@@ -276,7 +285,7 @@ public static class Folders
                         id = folder.Id + ":" + m.UserId, folderId = folder.Id, userId = m.UserId, role = m.Role,
                         invitedByUserId = m.InvitedByUserId, joinedAtUtc = m.JoinedAtUtc.ToString("O"),
                         userDisplayName = user.Name.Length > 0 ? user.Name : user.Email ?? user.Id, status = m.Pending ? "pending" : "active",
-                        lastSeenAtUtc = lastSeen?.ToString("O"), email = user.Email,
+                        lastSeenAtUtc = lastSeen?.ToString("O"), email = user.Email, ownerPending = m.Pending,
                     };
                 }).ToList();
                 return Results.Ok(new { members });

@@ -19,6 +19,9 @@ public sealed record FolderSubDevice(string DeviceId, string? DeviceName, bool E
     public string? PlatformKey { get; init; }
 
     public bool Online { get; init; }
+
+    /// <summary>The device's registered public key as hex, when the relay sends it.</summary>
+    public string? PublicKeyHex { get; init; }
     public DateTimeOffset? LastSeenAt { get; init; }
 }
 
@@ -91,6 +94,7 @@ public sealed class FolderSubscriptionClient(string serverUrl)
                     SupportsFullFolderSync = !(e.TryGetProperty("supportsFullFolderSync", out var full) && full.ValueKind == JsonValueKind.False),
                     Platform = Str(e, "platform") ?? string.Empty,
                     PlatformKey = Str(e, "platformKey"),
+                    PublicKeyHex = Str(e, "publicKeyHex"),
                     Online = e.TryGetProperty("online", out var online) && online.ValueKind == JsonValueKind.True,
                     LastSeenAt = e.TryGetProperty("lastSeenAtUtc", out var seen) && seen.ValueKind == JsonValueKind.String
                                  && seen.TryGetDateTimeOffset(out var seenAt) ? seenAt : null,

@@ -25,6 +25,14 @@ internal static class NativeReceiveDurability
         SyncDirectory(Path.GetDirectoryName(full));
     }
 
+    /// <summary>Like EnsureDirectoryDurably, and the directory is then readable by its owner only (outside Windows).</summary>
+    internal static void EnsureProtectedDirectoryDurably(string path)
+    {
+        EnsureDirectoryDurably(path);
+        if (OperatingSystem.IsWindows()) return;
+        File.SetUnixFileMode(Path.GetFullPath(path), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+    }
+
     private static void SyncDirectory(string? directory)
     {
         if (directory is null || OperatingSystem.IsWindows()) return;

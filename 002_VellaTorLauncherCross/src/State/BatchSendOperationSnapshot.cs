@@ -83,6 +83,9 @@ internal sealed record BatchSendOperationSnapshot(
     /// <summary>Phases after which the batch is never executed again (Paused and OutcomeUnknown can resume).</summary>
     public bool IsTerminal => Phase is "Delivered" or "Declined" or "Expired" or "Revoked" or "Recalled" or "Cancelled" or "FailedTerminal";
 
+    /// <summary>The relay confirmed the commit: the files are in its hands and survive this app.</summary>
+    public bool HasDurableHandoff => CommitConfirmedAtUtc is not null;
+
     /// <summary>The send this row performs: its files in item order to the device or contact, with <paramref name="note"/>.</summary>
     public SendOperation TypedOperation(string? note)
     {

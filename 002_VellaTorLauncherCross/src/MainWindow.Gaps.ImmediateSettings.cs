@@ -1,0 +1,31 @@
+using VellaTor.Core.Diagnostics;
+using VellaTor.Launcher.Cross.Diagnostics;
+using VellaTor.Launcher.Cross.Services;
+
+namespace VellaTor.Launcher.Cross;
+
+// The live effect of a setting that applies the moment it changes.
+public partial class MainWindow
+{
+    /// <summary>
+    /// Error reporting switches telemetry and analytics; start at login repairs the login item
+    /// (off the UI thread) and shows a supervisor give-up if it reports one. False while the
+    /// window closes.
+    /// </summary>
+    private async Task<bool> ApplyImmediateSettingEffectAsync(ImmediateSetting setting, bool value)
+    {
+        if (_isClosing) return false;
+        if (setting == ImmediateSetting.ErrorReporting)
+        {
+            _errorReportingEnabled = value;
+            Telemetry.SetEnabled(value);
+            ProductAnalytics.SetEnabled(value);
+            return true;
+        }
+        _startAtLoginEnabled = value;
+        var giveUp = await Task.Run(() => StartupRegistration.Apply(value));
+        if (_isClosing) return false;
+        ShowSupervisorGiveUpBannerIfNeeded(giveUp);
+        return true;
+    }
+}
