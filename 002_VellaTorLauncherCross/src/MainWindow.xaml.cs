@@ -108,16 +108,16 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 record, record.FilePath, context,
                 _shareLinkSource.RowsFor(context).FirstOrDefault(share =>
                     string.Equals(share.Id, record.ShareLinkId, StringComparison.Ordinal)))
-                with
+                .With(row =>
             {
-                CounterpartUserId = record.SenderAccountId,
-                CounterpartDisplayName = record.SenderDisplayName,
-                CounterpartServerDeviceId = record.SenderDeviceId,
+                row.CounterpartUserId = record.SenderAccountId;
+                row.CounterpartDisplayName = record.SenderDisplayName;
+                row.CounterpartServerDeviceId = record.SenderDeviceId;
                 // Persisted at commit time from the sender the line verified against, so a reopened
                 // row can still tell the network that its preview was withdrawn.
-                HistoryDigest = record.Digest,
-                HistorySion = record.Sion,
-            });
+                row.HistoryDigest = record.Digest;
+                row.HistorySion = record.Sion;
+            }));
         var manualState = _manualTransferSource.StateFor(context);
         var liveManualRows = _manualTransferSource.RowsFor(context);
         var manualSentRows = ManualSentRowsForProjection(
