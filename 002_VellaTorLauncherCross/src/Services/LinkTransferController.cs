@@ -6,6 +6,10 @@ using VellaTor.Launcher.Cross.Helpers;
 
 namespace VellaTor.Launcher.Cross.Services;
 
+// Wire (relay base + path): POST share-links {operationId, route, originalFileName, sizeBytes, contentHash,
+// hasPrivacySecret, noteText?} -> {id, chunkSizeBytes, totalChunks, uploadedChunkIndexes}; PUT share-links/{id}/chunks/{n}
+// (raw bytes); POST share-links/{id}/complete -> {expiresAtUtc, url}; POST share-links/{id}/revoke -> {id, revokedAtUtc, url}.
+
 /// <summary>What an upload to a link left on the relay.</summary>
 internal sealed record LinkUploadResult(string RelayCode, long ExpiresAtUnixSeconds, string ReceiverVerificationHash, string ReceiverUrl);
 
