@@ -8,7 +8,12 @@ namespace VellaTor.Launcher.Cross;
 /// </summary>
 internal static class ShareLinkLocalStore
 {
-    internal sealed record Entry(string Url, string? SourcePath, string? OriginalFileName, long? PlainSizeBytes);
+    internal sealed record Entry(string Url, string? SourcePath, string? OriginalFileName, long? PlainSizeBytes)
+    {
+        /// <summary>The link's key fragment (after '#'), null when the link carries none.</summary>
+        [System.Text.Json.Serialization.JsonIgnore]
+        public string? Secret => Url?.IndexOf('#') is int hash and >= 0 && hash < Url.Length - 1 ? Url[(hash + 1)..] : null;
+    }
 
     private const int MaxEntries = 400;
     private static readonly object Gate = new();

@@ -4,8 +4,8 @@ public sealed partial class ClipboardSyncService
 {
     /// <summary>
     /// True while this process holds key custody and the clipboard source is the one an operation
-    /// captured: the same server, owner and device, the same session generation, the caller's
-    /// account check, and for operations that need sync on, sync still on with no disable since.
+    /// captured: the same server, owner and device, the same session generation, no disable since,
+    /// sync still on when the operation needs it, and the caller's account check.
     /// <paramref name="staleReason"/> names the first check that failed.
     /// </summary>
     private bool CurrentProcessCustodyAndSourceSession(
@@ -23,7 +23,9 @@ public sealed partial class ClipboardSyncService
             : !string.Equals(ConfiguredUserId, owner, StringComparison.Ordinal) ? "owner"
             : !string.Equals(SettingsDeviceId, device, StringComparison.Ordinal) ? "device"
             : generation != Interlocked.Read(ref _clipboardSessionGeneration) ? "session"
-            : requireEnabled && (!IsEnabled || automaticGeneration != Interlocked.Read(ref _automaticClipboardGeneration)) ? "disabled"
+            : requireEnabled && !IsEnabled ? "disabled"
+            // Disabling sync moves this generation, so every operation begun before it loses currency.
+            : automaticGeneration != Interlocked.Read(ref _automaticClipboardGeneration) ? "automatic-generation"
             : expectedAccountCurrent is not null && !expectedAccountCurrent() ? "account"
             : null;
         return staleReason is null;
