@@ -67,7 +67,7 @@ public partial class MainWindow : Avalonia.Controls.Window,
                 allowFolderRecovery: true);
 
             var download = await ManualTransferReceiver.DownloadAsync(
-                apiBaseUrl, transferId, bearers.Item1, bearers.Item2,
+                apiBaseUrl, transferId, bearers.Item1, token => bearers.Item3(token, TimeSpan.FromMinutes(5)),
                 async (stream, ct) =>
                 {
                     // File.Create truncates any existing file at the staging path.
@@ -75,7 +75,7 @@ public partial class MainWindow : Avalonia.Controls.Window,
                     await stream.CopyToAsync(outFile, ct);
                 },
                 cancellationToken: receiveLifecycleToken,
-                sessionCredentialBearer: bearers.Item2);
+                bearerWithRefresh: bearers.Item2);
             if (!download.Ok)
             {
                 // Every failure before the receipt is recorded deletes the staged bytes and
@@ -171,9 +171,9 @@ public partial class MainWindow : Avalonia.Controls.Window,
             // polls retry it.
             var ack = await VellaTor.Core.Transfers.ManualTransferReceiver.AckAsync(
                 apiBaseUrl, transferId,
-                bearers.Item1, bearers.Item2,
+                bearers.Item1, token => bearers.Item3(token, RelayRequestTimeout),
                 cancellationToken: receiveLifecycleToken,
-                sessionCredentialBearer: bearers.Item2);
+                bearerWithRefresh: bearers.Item2);
             // An ack failure does not return. The receipt is already recorded as AckPending, so
             // the transfer still leaves the incoming list below.
             if (!ack.Ok)

@@ -92,7 +92,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         // Disabled before awaiting so repeated clicks cannot start overlapping opens.
         ManagedRemoteDesktopOpenButton.IsEnabled = false;
         var viewer = RemoteDesktopBridgeCommand.GetDefaultViewer(OperatingSystem.IsMacOS());
-        await session.OpenAsync(targetDeviceId, viewer);
+        await session.OpenAsync(targetDeviceId, viewer, CancellationToken.None);
     }
 
     private async void ManagedRemoteDesktopSetupButton_OnClick(object? sender, RoutedEventArgs e)

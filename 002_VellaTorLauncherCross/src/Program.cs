@@ -64,6 +64,18 @@ internal static class Program
             .WithInterFont()
             .LogToTrace();
 
+    /// <summary>
+    /// Checks the upload ledger now (off the UI thread) and reports what holds uploads, if
+    /// anything; true when uploads may run.
+    /// </summary>
+    internal static bool TryInitializeUploadBudget(out Services.UploadLedgerFailureKind kind, out string? subject)
+    {
+        Services.UploadLedgerStartup.RetryNow().GetAwaiter().GetResult();
+        kind = Services.UploadLedgerStartup.HeldKind;
+        subject = Services.UploadLedgerStartup.HeldSubject;
+        return kind == Services.UploadLedgerFailureKind.None;
+    }
+
     private static bool IsAppLink(string arg)
         => arg.StartsWith("pelverel://", StringComparison.OrdinalIgnoreCase)
            || arg.StartsWith("vellator://", StringComparison.OrdinalIgnoreCase);

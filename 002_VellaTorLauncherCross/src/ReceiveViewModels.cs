@@ -14,6 +14,8 @@ namespace VellaTor.Launcher.Cross;
 internal sealed class IncomingTransferViewModel
 {
     public string Id                  { get; set; } = "";
+    /// <summary>The relay's transfer id (the same as Id).</summary>
+    public string TransferId          => Id;
     public string FileName            { get; set; } = "";
     public string SenderDeviceName    { get; set; } = "";
     public string ContentHash         { get; set; } = "";

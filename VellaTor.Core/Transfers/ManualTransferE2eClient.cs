@@ -192,6 +192,25 @@ public sealed class ManualTransferE2eClient
         catch (JsonException) { return null; }
     }
 
+    /// <summary>A received transfer committed to its final local path: what was kept, written before the relay is acked.</summary>
+    public sealed record NativeCommit(string TransferId, string LocalPath, long Length, string Hash, DateTimeOffset CommittedAtUtc);
+
+    /// <summary>
+    /// Journals that a received transfer now stands at <paramref name="localPath"/> (its length and
+    /// SHA-256 as read back), so the commit outlives a failed or interrupted ack.
+    /// </summary>
+    public async Task RecordNativeCommitAsync(string transferId, string localPath, CancellationToken ct)
+    {
+        CheckCurrent(ct);
+        var (length, hash) = await ManualTransferOutbox.HashFileAsync(localPath, ct).ConfigureAwait(false);
+        var dir = Directory.CreateDirectory(Path.Combine(Root, "received")).FullName;
+        var path = Path.Combine(dir, ManualTransferE2eProtocol.Id(transferId) + ".json");
+        var temp = path + ".tmp";
+        await File.WriteAllBytesAsync(temp, JsonSerializer.SerializeToUtf8Bytes(
+            new NativeCommit(transferId, localPath, length, hash, DateTimeOffset.UtcNow), ManualTransferE2eProtocol.Json), ct).ConfigureAwait(false);
+        File.Move(temp, path, overwrite: true);
+    }
+
     /// <summary>Encrypts one file for the receiving device and stages it under its transfer id.</summary>
     public async Task<ManualTransferPreparedItem> PrepareBatchItemAsync(
         ManualTransferControl control, string sourcePath, string fileName, string clientTransferId, string receiverDeviceId,

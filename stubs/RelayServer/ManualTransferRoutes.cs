@@ -67,5 +67,72 @@ public static class ManualTransferRoutes
                 });
             }
         });
+
+        // The receiving device's side, one transfer at a time: what is offered to it, the bytes,
+        // and the ack that marks the transfer delivered.
+        IEnumerable<(TransferBatch Batch, BatchSlot Slot)> Offered(Principal p, string? deviceId) =>
+            s.Batches.Values.Where(b => b.Status == "committed" && b.UserId == p.UserId && b.ReceiverDeviceId == (deviceId ?? p.DeviceId))
+                .SelectMany(b => b.Slots.Where(x => x.TransferId is not null && x.State == "offered").Select(x => (b, x)));
+
+        app.MapGet("/manual-transfers/incoming", (string? deviceId, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+                return Results.Ok(Offered(p, deviceId).Where(r => r.Batch.ExpiresAtUtc > DateTimeOffset.UtcNow)
+                    .OrderBy(r => r.Batch.CommittedAtUtc).ThenBy(r => r.Slot.Index).Select(r => Row(s, r.Batch, r.Slot)).ToList());
+        });
+
+        app.MapGet("/manual-transfers/{id}/content", (string id, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                var found = Offered(p, null).FirstOrDefault(r => r.Slot.TransferId == id);
+                return found.Slot?.BlobHash is { } hash && File.Exists(s.BlobPath(hash))
+                    ? Results.File(s.BlobPath(hash), "application/octet-stream")
+                    : Auth.Error(404, "transfer_not_found");
+            }
+        });
+
+        app.MapPost("/manual-transfers/{id}/ack", (string id, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                var found = s.Batches.Values.Where(b => b.UserId == p.UserId && b.ReceiverDeviceId == p.DeviceId)
+                    .SelectMany(b => b.Slots.Where(x => x.TransferId == id).Select(x => (Batch: b, Slot: x))).FirstOrDefault();
+                if (found.Batch is null) return Auth.Error(404, "transfer_not_found");
+                var (b, x) = found;
+                if (x.State == "offered") { x.State = "delivered"; x.StateRevision++; b.Revision++; }
+                if (b.Slots.All(slot => slot.State == "delivered")) b.Status = "delivered";
+                return x.State == "delivered" ? Results.Ok(new { id, state = x.State }) : Auth.Error(409, "transfer_" + x.State);
+            }
+        });
+
+        // Offers come only from contacts; this stand-in holds own-device transfers alone, so the
+        // list is empty and no offer can be accepted.
+        app.MapGet("/manual-transfers/offers", (HttpContext ctx) =>
+            s.TryUser(ctx, null, out _, out var fail) ? Results.Ok(Array.Empty<object>()) : fail);
+        app.MapPost("/manual-transfers/{id}/accept", (string id, HttpContext ctx) =>
+            s.TryUser(ctx, null, out _, out var fail) ? Auth.Error(404, "offer_not_found") : fail);
+        app.MapPost("/manual-transfers/{id}/decline", (string id, HttpContext ctx) =>
+            s.TryUser(ctx, null, out _, out var fail) ? Auth.Error(404, "offer_not_found") : fail);
+
+        // The sender withdraws a transfer no device has taken yet.
+        app.MapPost("/manual-transfers/{id}/withdraw", (string id, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                var found = Sent(s, p.UserId!).FirstOrDefault(r => r.Slot.TransferId == id);
+                if (found.Batch is null) return Auth.Error(404, "transfer_not_found");
+                var (b, x) = found;
+                if (x.State is not ("pending" or "uploaded" or "offered"))
+                    return Results.Json(new { error = "transfer_" + x.State, status = Status(b, x) }, statusCode: 409);
+                x.State = "recalled"; x.StateRevision++; b.Revision++;
+                if (b.Slots.All(slot => slot.State == "recalled")) b.Status = "recalled";
+                return Results.Ok(new { id, status = x.State });
+            }
+        });
     }
 }

@@ -97,6 +97,47 @@ public sealed class SettingsService(string path) : ISettingsService, ISettingsWr
         return true;
     }
 
+    /// <summary>
+    /// Saves the record only while a stored folder is still bound at
+    /// <paramref name="expectedBindingPath"/>, checked under the write gate; false on a mismatch,
+    /// while writes are quiesced, or when the file could not be written.
+    /// </summary>
+    public bool SaveResolvedFolderFilesPathIfMatching(LauncherSettings settings, string expectedBindingPath)
+    {
+        _writeGate.Wait();
+        try
+        {
+            if (_quiesced) return false;
+            var expected = TrimPath(expectedBindingPath);
+            var comparison = OperatingSystem.IsLinux() ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+            if (expected.Length == 0
+                || !(_raw?.Folders ?? []).Any(folder => string.Equals(TrimPath(folder.LocalPath), expected, comparison)))
+                return false;
+            var temp = Path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            try
+            {
+                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path))!);
+                File.WriteAllText(temp, JsonSerializer.Serialize(settings, Json));
+                File.Move(temp, Path, overwrite: true);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                try { File.Delete(temp); } catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException) { }
+                return false;
+            }
+            _raw = settings;
+        }
+        finally
+        {
+            _writeGate.Release();
+        }
+        Changed?.Invoke(this, settings);
+        return true;
+    }
+
+    private static string TrimPath(string? path)
+        => (path ?? string.Empty).Trim().TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
+
     public async Task DrainWritesAsync()
     {
         await _writeGate.WaitAsync();
