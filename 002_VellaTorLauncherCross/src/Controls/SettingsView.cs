@@ -49,7 +49,7 @@ public partial class SettingsView : UserControl
     private bool _codeDrivenTextAttached;
     private bool _codeDrivenTextRetired;
     private bool _browseRootSelectionRejected;
-    private readonly DispatcherTimer _browseStatusTimer = new();
+    private readonly DispatcherTimer _browseStatusTimer = new() { Interval = TimeSpan.FromSeconds(1) };
     private string _loadedReceivedFolder = string.Empty;
     private bool _loadedRemoteAccessEnabled;
     private bool _loadedAllowSharedFolderBrowse;
