@@ -32,6 +32,9 @@ public sealed record FolderEntry(
     /// <summary>The stored state label read as a folder state; an unknown label is Unrecognized.</summary>
     public FolderSyncState Status => Enum.TryParse<FolderSyncState>(StateLabel, true, out var state) ? state : FolderSyncState.Unrecognized;
 
+    /// <summary>The account the folder is bound to on this device, when recorded.</summary>
+    public string? OwnerUserId { get; init; }
+
     /// <summary>The transfer state a transfer claimed for the folder, if any (see ProtectedTransferringState).</summary>
     public string? ClaimedTransferringState { get; init; }
 

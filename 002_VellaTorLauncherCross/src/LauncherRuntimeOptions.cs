@@ -65,6 +65,13 @@ internal static class LauncherRuntimeOptions
     public static bool IsIsolatedProfile =>
         UiAutomationMode || !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("VELLATOR_APPDATA_DIR"));
 
+    /// <summary>
+    /// A QA profile started with <c>VELLATOR_FORCE_SIGNED_OUT=1</c> behaves as signed out: no
+    /// account poll runs. Only an isolated profile honours it.
+    /// </summary>
+    internal static bool ForceSignedOutProfile =>
+        IsIsolatedProfile && Environment.GetEnvironmentVariable("VELLATOR_FORCE_SIGNED_OUT") == "1";
+
     /// <summary>QA 用の保存先として安全な専用プロフィールが指定されているか。</summary>
     internal static bool HasIsolatedQaStorage =>
         ResolveSafeQaStorageProfile(

@@ -102,6 +102,10 @@ internal sealed class FolderKeyStore : IDeviceKeyPairStore
             : SecureStoreRead<FolderKey>.Corrupt();
     }
 
+    /// <summary>Where <paramref name="profile"/> keeps the stored key of a folder (folder-keys/&lt;id&gt;.key).</summary>
+    public string WrappedFolderKeyPathForFolder(string folderId, string profile)
+        => Path.Combine(profile, "folder-keys", Path.GetFileName(FolderRunnerService.GetFolderKeyHandoffPath(folderId)));
+
     public void StoreFolderKey(string folderId, FolderKey key)
     {
         lock (_gate) FolderKeyHandoff.WriteToPath(FolderRunnerService.GetFolderKeyHandoffPath(folderId), key);

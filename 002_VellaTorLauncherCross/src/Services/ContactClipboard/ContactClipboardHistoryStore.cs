@@ -25,6 +25,10 @@ internal sealed record ContactClipboardHistoryRecord(
     bool ArchivedOnce,
     long Generation)
 {
+    /// <summary>The local clipboard item an accepted offer became: it carries the offer's id.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public Guid LocalId => OfferId;
+
     // Local material is deliberately absent from receipts, so a neutral receipt
     // can never downgrade a record previously archived from this device.
     [System.Text.Json.Serialization.JsonIgnore]
