@@ -74,6 +74,45 @@ internal static class BatchSendPresentation
     }
 
     /// <summary>
+    /// The Transfers row of a live batch send; its commands address the operation id. Delivery the
+    /// account history already reports for the same batch is shown too, so a batch the recipient
+    /// got does not read as still sending. Stop is offered while this device drives the batch,
+    /// resume once it stopped short, and send-as-new once it ended without reaching the recipient;
+    /// a contact send refused before admission is offered again only after the contact's key was
+    /// confirmed since.
+    /// </summary>
+    internal static TransferViewModel WithFreshDelivery(
+        BatchSendOperationSnapshot batch, TransferViewModel? historyRow, DateTimeOffset contactKeyConfirmedAt, bool driving)
+    {
+        var stoppedShort = batch.Phase is "Paused" or "OutcomeUnknown";
+        var endedUnsent = batch.IsTerminal && !ReachedRecipient(batch);
+        var row = new TransferViewModel
+        {
+            Id = "batch-send:" + batch.OperationId,
+            BatchRemoteId = batch.OperationId,
+            BatchHistoryIdentity = batch.RemoteBatchId is null ? null : batch.RouteKind + ":" + batch.RemoteBatchId,
+            FileName = batch.Items.Count == 1 ? batch.Items[0].LogicalFileName : Loc.TF("Send_BatchHistoryTitle", batch.Items.Count),
+            Direction = TransferDirection.Sent,
+            CreatedAtUtc = batch.CreatedAtUtc,
+            TimeAgo = Helpers.LauncherHelpers.FormatTimeAgo(batch.CreatedAtUtc),
+            SizeBytes = batch.Items.Sum(item => item.LogicalLength),
+            BatchStatusText = StatusText(batch, batch.Items.Count > 1),
+            ReceiverKeyStoreBlocked = batch.ReceiverKeyStoreBlocked,
+            CanStopBatch = driving && !batch.IsTerminal,
+            CanResumeBatch = !driving && stoppedShort,
+            CanSendBatchAsNew = endedUnsent
+                && (batch.RouteKind != "contact-account" || !RefusedBeforeAdmission(batch) || contactKeyConfirmedAt > batch.CreatedAtUtc),
+        };
+        if (historyRow?.BatchStatus is TransferActivityStatus.Delivered && !batch.IsTerminal)
+        {
+            row.BatchStatus = TransferActivityStatus.Delivered;
+            row.BatchStatusText = historyRow.BatchStatusText ?? Loc.T("Transfers_Outcome_Delivered");
+            row.BatchManifestRevision = historyRow.BatchManifestRevision;
+        }
+        return row;
+    }
+
+    /// <summary>
     /// A Transfers row for one batch of the account's send history. The row counts as delivered
     /// once every slot reached the recipient; the device name is read when the row is built.
     /// </summary>
