@@ -27,9 +27,11 @@ public sealed record FolderEntry(
     public FolderAccessRemovalReason AccessRemovalReason { get; init; }
 
     /// <summary>The relay folder this entry binds to.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
     public string ServerFolderId => FolderId;
 
     /// <summary>The stored state label read as a folder state; an unknown label is Unrecognized.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
     public FolderSyncState Status => Enum.TryParse<FolderSyncState>(StateLabel, true, out var state) ? state : FolderSyncState.Unrecognized;
 
     /// <summary>The account the folder is bound to on this device, when recorded.</summary>
@@ -39,7 +41,7 @@ public sealed record FolderEntry(
     public string? ClaimedTransferringState { get; init; }
 
     /// <summary>An entry built from a folder summary: the summary is its state label, a removal its access reason.</summary>
-    public FolderEntry(
+    internal FolderEntry(
         string LocalPath,
         string FolderId,
         string DisplayName,
