@@ -27,10 +27,15 @@ public sealed record FolderEntry(
     public FolderAccessRemovalReason AccessRemovalReason { get; init; }
 
     /// <summary>The relay folder this entry binds to.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
     public string ServerFolderId => FolderId;
 
     /// <summary>The stored state label read as a folder state; an unknown label is Unrecognized.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
     public FolderSyncState Status => Enum.TryParse<FolderSyncState>(StateLabel, true, out var state) ? state : FolderSyncState.Unrecognized;
+
+    /// <summary>The account the folder is bound to on this device, when recorded.</summary>
+    public string? OwnerUserId { get; init; }
 
     /// <summary>The transfer state a transfer claimed for the folder, if any (see ProtectedTransferringState).</summary>
     public string? ClaimedTransferringState { get; init; }
