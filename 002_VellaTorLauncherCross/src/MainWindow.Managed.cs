@@ -114,7 +114,7 @@ public partial class MainWindow
         var row = _devices.FirstOrDefault(d => string.Equals(
             d.DeviceId, targetDeviceId, StringComparison.OrdinalIgnoreCase));
         if (row is { IsOnline: true }) return true;
-        return PresenceFor(targetDeviceId, DateTimeOffset.UtcNow).IsOnline;
+        return PresenceFor(targetDeviceId, DateTimeOffset.UtcNow).Online;
     }
 
     void ShowManagedRemoteDesktopSetup()

@@ -17,7 +17,7 @@ public partial class MainWindow
             && subscriptions.Devices.Any(device => device.Enabled
                 && device.SupportsFullFolderSync
                 && !string.Equals(device.DeviceId, _deviceId, StringComparison.OrdinalIgnoreCase)
-                && PresenceFor(device.DeviceId, now).Classification == "UNKNOWN");
+                && PresenceFor(device.DeviceId, now).Label == "UNKNOWN");
 
     // Enabled peer device ids currently online — the coverage question's
     // "participants likely to sync" set, per folder.
