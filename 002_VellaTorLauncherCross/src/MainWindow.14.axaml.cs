@@ -174,7 +174,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                         deviceBinding,
                         privateKey,
                         approvalSha,
-                        graceBound: !emptyFreshAccount);
+                        unresolvedLegacyContent: !emptyFreshAccount);
                 prepared = MacOwnKeyCustody.StageGeneration(
                     lease,
                     deviceBinding.DeviceId,

@@ -8,7 +8,7 @@ internal sealed class RemoteDesktopCredentialStore : IRemoteDesktopCredentialSto
 {
     private readonly ILinuxSecretServiceApi? _keyring;
 
-    private RemoteDesktopCredentialStore(ILinuxSecretServiceApi? keyring, RemoteDesktopCredentialProtection protection)
+    internal RemoteDesktopCredentialStore(ILinuxSecretServiceApi? keyring, RemoteDesktopCredentialProtection protection)
     {
         _keyring = keyring;
         Protection = protection;
