@@ -104,7 +104,7 @@ internal static class AccountLocalStoreCustody
         var steps = new List<(string, AccountLocalStoreMoveReport)>();
         var owner = ReadCurrentOwner(root);
         if (string.Equals(owner, incomingUserId, StringComparison.Ordinal)) return steps;
-        if (owner is not null && string.Equals(owner, linkedFromUserId, StringComparison.Ordinal))
+        if (linkedFromUserId is not null && (owner is null || string.Equals(owner, linkedFromUserId, StringComparison.Ordinal)))
         {
             // Add email: the outgoing account became the incoming one, so its stores stay and the
             // incoming account's parked stores merge in; what collides is owed.
@@ -140,23 +140,27 @@ internal static class AccountLocalStoreCustody
         var steps = new List<(string Step, AccountLocalStoreMoveReport Report)>();
         userId = userId?.Trim();
         if (!IsSafeUserId(userId)) return steps;
-        var owner = ReadCurrentOwner(root);
-        var pendingFor = HasPendingSwitch(root) ? File.ReadAllText(Path.Combine(root, PendingSwitchFileName)).Trim() : null;
-        if (pendingFor is not null && !string.Equals(pendingFor, userId, StringComparison.Ordinal))
-            return steps;
-        if (owner is not null && !string.Equals(owner, userId, StringComparison.Ordinal))
+        if (HasPendingSwitch(root))
         {
-            // The marker names another account than the one restored: its stores are parked as its
-            // own when the session agrees, else as unattributed.
-            var staleMarker = !string.Equals(owner, sessionOwnerUserId?.Trim(), StringComparison.Ordinal);
-            var parked = Park(root, staleMarker ? null : owner);
-            steps.Add((staleMarker ? "park-unattributed-stale-owner" : "park", parked));
-            if (!parked.Complete) return steps;
+            // A switch to this account was cut short: its stores were parked and (partly) brought
+            // back already, so only the rest comes back before the switch completes.
+            if (!string.Equals(File.ReadAllText(Path.Combine(root, PendingSwitchFileName)).Trim(), userId, StringComparison.Ordinal))
+                return steps;
             steps.Add(("restore", Restore(root, userId!)));
         }
-        else if (pendingFor is not null)
+        else
         {
-            steps.Add(("restore", Restore(root, userId!)));
+            var owner = ReadCurrentOwner(root);
+            if (owner is not null && !string.Equals(owner, userId, StringComparison.Ordinal))
+            {
+                // The marker names another account than the one restored: its stores are parked as
+                // its own when the session agrees, else as unattributed.
+                var staleMarker = !string.Equals(owner, sessionOwnerUserId?.Trim(), StringComparison.Ordinal);
+                var parked = Park(root, staleMarker ? null : owner);
+                steps.Add((staleMarker ? "park-unattributed-stale-owner" : "park", parked));
+                if (!parked.Complete) return steps;
+                steps.Add(("restore", Restore(root, userId!)));
+            }
         }
         if (steps.All(step => step.Report.Complete)) CompleteSwitch(root, userId!);
         return steps;
@@ -173,9 +177,10 @@ internal static class AccountLocalStoreCustody
     {
         userId = userId?.Trim();
         if (!IsSafeUserId(userId)) return new AuthoritativeOwnerOutcome(Deferred: HasPendingSwitch(root));
+        // A switch in progress finishes first; the switch itself completes it.
+        if (HasPendingSwitch(root)) return new AuthoritativeOwnerOutcome(Deferred: true);
         var owner = ReadCurrentOwner(root);
-        if (string.Equals(owner, userId, StringComparison.Ordinal) && !HasPendingSwitch(root))
-            return new AuthoritativeOwnerOutcome();
+        if (string.Equals(owner, userId, StringComparison.Ordinal)) return new AuthoritativeOwnerOutcome();
         if (owner is null || string.Equals(owner, sessionOwnerBefore?.Trim(), StringComparison.Ordinal))
         {
             WriteOwner(root, userId!);
