@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace VellaTor.Launcher.Cross.Services;
 
-// Staging a generation in the profile's custody folder, ahead of its activation.
+// Staging a generation in the profile's custody folder, and the lease native-store operations hold.
 internal static partial class MacOwnKeyCustody
 {
     /// <summary>
@@ -25,5 +25,18 @@ internal static partial class MacOwnKeyCustody
             || !files.Write(MacOwnKeyPreparedGeneration.JournalAsset, JsonSerializer.Serialize(journal)))
             throw new IOException("The generation could not be staged.");
         return new MacOwnKeyPreparedGeneration(lease.Profile, journal);
+    }
+
+    /// <summary>
+    /// Holds the profile's epoch lease while a native-store operation runs, so custody cannot move
+    /// under it; throws when this process no longer holds custody.
+    /// </summary>
+    internal static IDisposable AcquireCurrentProcessReadLease()
+    {
+        var lease = ProfileEpochGuard.AcquireAsync(LauncherRuntimeOptions.GetVellaTorPath(), CancellationToken.None)
+            .GetAwaiter().GetResult();
+        if (IsCurrentProcessCustody()) return lease;
+        lease.Dispose();
+        throw new SecureStoreException(SecureStoreState.Unavailable);
     }
 }
