@@ -71,7 +71,10 @@ public partial class MainWindow
         {
             var trimmed = path?.Trim();
             if (string.IsNullOrWhiteSpace(trimmed)) return new ParsedReceivedFolderMigration((string?)null);
-            var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(trimmed));
+            // Only a fully qualified path is regenerated; anything else is kept as written.
+            var full = Path.IsPathFullyQualified(trimmed)
+                ? Path.TrimEndingDirectorySeparator(Path.GetFullPath(trimmed))
+                : trimmed;
             return new ParsedReceivedFolderMigration(NormalizeReceivedFolderForSave(full));
         }
 

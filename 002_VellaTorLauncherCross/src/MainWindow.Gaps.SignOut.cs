@@ -39,8 +39,6 @@ public partial class MainWindow
         var agentsLeft = _folderRunner.IsRunning || _folderRunner.HasPendingStart;
         DiagLog.Step("AUTH",
             $"signed-out shutdown finished ms={watch.ElapsedMilliseconds} signedInBefore={_relayShutdownWasSignedIn} agentsLeft={agentsLeft} signedIn={IsSignedIn}");
-        if (agentsLeft)
-            AppendUserLog("Signed out, but a folder Agent is still running; it stops when the app closes.");
     }
 
     /// <summary>Waits until no folder operation (rename, deletion) holds any folder.</summary>
