@@ -64,7 +64,10 @@ internal sealed class RemoteDesktopTargetService : IAsyncDisposable
         }
     }
 
-    /// <summary>Stops serving and tells the relay this device is no longer a target.</summary>
+    /// <summary>
+    /// Stops serving. When the setup itself is off, the relay is told at once; otherwise the target
+    /// simply goes quiet and reads as offline once its capability is stale.
+    /// </summary>
     public async Task StopAsync()
     {
         Task? loop;
@@ -75,11 +78,12 @@ internal sealed class RemoteDesktopTargetService : IAsyncDisposable
             _loop = null;
         }
         if (loop is not null) await loop.ConfigureAwait(false);
+        if (_setup.Current.Enabled) return;
         try
         {
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
             using var keyPair = _keyPair();
-            await _relay.PublishCapabilityAsync(Capability("disabled", "disabled"), keyPair.ExportPublicKeyBase64(), timeout.Token).ConfigureAwait(false);
+            await _relay.PublishCapabilityAsync(CurrentCapability(), keyPair.ExportPublicKeyBase64(), timeout.Token).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or IOException or SecureStoreException)
         {
