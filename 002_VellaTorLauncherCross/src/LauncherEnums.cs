@@ -228,6 +228,7 @@ public enum AccountResetOutcome
     OwnershipTransferRequired,
     ServerUnreachable,
     TimedOut,
+    Reset,
 }
 
 /// <summary>Outcome of a plan change request.</summary>

@@ -234,7 +234,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 
         // The account counts as current only if the captured generation is still live and _auth is
         // still the same session object that was captured.
-        bool AccountCurrent() => generation.IsCurrent && ReferenceEquals(_auth, generation.Session);
+        bool AccountCurrent() => _accountGeneration.IsCurrent(generation) && string.Equals(_auth.GetAccountAccessTokenForRelay(apiServerUrl), accessToken, StringComparison.Ordinal);
         if (!AccountCurrent()) return null;
 
         IReadOnlyList<FolderListItem> serverItems;
@@ -638,9 +638,9 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 ObserveAgentUiConsume(item, "rejected-marked-incomplete", currentFolder, stoppedSource);
                 PaintAgentObservationIncomplete(item.FolderId);
                 // A rejected line still carries a live truth the folder must surface.
-                if (item.Critical != FolderStatusSignal.None)
+                if (CriticalSignalOf(item) != FolderStatusSignal.None)
                 {
-                    var label = item.Critical switch
+                    var label = CriticalSignalOf(item) switch
                     {
                         FolderStatusSignal.RootMissing => "[sync][REMOVED]",
                         FolderStatusSignal.DiskFull => "[sync][DISKFULL]",

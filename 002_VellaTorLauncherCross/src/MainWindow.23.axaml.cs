@@ -167,7 +167,7 @@ public partial class MainWindow : Window
         // sweeping it would leave the *previous* account's email and user id on screen for a window
         // that is genuinely signed out.
         _settingsView.ShowSignedOutIdentity();
-        OnboardingSignInView.Reset(completingInvite: false, forceInviteCheckout: false);
+        OnboardingSignInView.Reset(linkFirst: false, keepRequestedEmail: false);
         // State the sign-out in the modal's own voice, so the user can tell the sign-out has happened.
         OnboardingSignInView.SetStatus(Loc.T("Main_SignedOutStatus"), busy: true);
         // If the deliberate sign-out races a passive OAuth callback, the callback restored the external

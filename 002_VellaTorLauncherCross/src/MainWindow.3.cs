@@ -121,11 +121,11 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             value.AccessTokenExpiresAtUtc,
             value.RefreshToken,
             value.RefreshTokenExpiresAtUtc,
-            organizationId: null,
+            explicitFolderPath: null,
             deviceId: deviceId,
             ownerUserId: value.UserId,
-            seedRootFolders: true,
-            flushConfigSync: true,
+            persistAsAccountPrincipal: true,
+            scheduleRecovery: true,
             serverUrl: value.ServerUrl);
     }
 
@@ -226,7 +226,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                     ownerUserId,
                     liveIds,
                     refusedIds,
-                    syncSettings: true),
+                    dispatchUiCallbacks: true),
                 CancellationToken.None, TaskCreationOptions.LongRunning | TaskCreationOptions.DenyChildAttach, TaskScheduler.Default);
             // A false Complete returns false even though the session has already been persisted
             // above. The finally block still disposes the switch scope.

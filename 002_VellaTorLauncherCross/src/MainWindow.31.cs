@@ -195,7 +195,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         // observed under. The point results below are stamped with the
         // generation they were observed under, so a readback from a
         // superseded sign-in/switch can never paint the banner.
-        var accountGeneration = CaptureContactClipboardLifecycle(out var lifecycle);
+        var lifecycle = CaptureContactClipboardLifecycle(out var accountGeneration);
         // Cancelled by either the account lifecycle ending or the refresh timeout. The catch
         // filters below tell the two apart.
         using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(lifecycle.Token, progress.TimeoutCts.Token);

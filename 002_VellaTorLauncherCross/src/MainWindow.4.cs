@@ -566,7 +566,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             accessToken, accessTokenExpiresAtUtc, refreshToken, refreshTokenExpiresAtUtc, deviceId,
             allowAccountLinkRehome, accountLinkRehomeFolderIds, serverUrl,
             captured.Folders, captured.VerifiedUserId, captured.KnownLiveServerFolderIds,
-            captured.RefusedOrRebindingFolderIds, persistFolders: true);
+            captured.RefusedOrRebindingFolderIds, dispatchUiCallbacks: true);
     }
 
     internal System.Action<bool>? SessionSeedCaptureObserverForTests { get; set; }

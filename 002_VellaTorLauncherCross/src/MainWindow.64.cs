@@ -398,7 +398,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 try
                 {
                     var accountCleanupFindings = await CompleteLocalAccountTeardownAndForgetIdAsync(accountScope);
-                    OnboardingSignInView.Reset(lastSignInWasGoogle: false, lastSignInWasDesktopQr: false);
+                    OnboardingSignInView.Reset(linkFirst: false, keepRequestedEmail: false);
                     OnboardingSignInView.SetStatus(
                         Loc.T(accountCleanupFindings.Count > 0
                             ? "Main_AccountDeletedLocalCleanupIncomplete"

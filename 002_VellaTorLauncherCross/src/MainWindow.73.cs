@@ -132,7 +132,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 // The onboarding view is shown even when some local items could not be forgotten;
                 // only the status text switches to the incomplete-cleanup message.
                 var forgetFailures = await CompleteLocalAccountTeardownAndForgetIdAsync(accountScope);
-                OnboardingSignInView.Reset(mightHaveLocalFiles: false, serversAreCompatible: false);
+                OnboardingSignInView.Reset(linkFirst: false, keepRequestedEmail: false);
                 OnboardingSignInView.SetStatus(
                     (forgetFailures.Count > 0 ? "Main_AccountResetLocalCleanupIncomplete" : "Main_AccountResetStartFresh").T(),
                     isError: true);
@@ -166,7 +166,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
     private async Task CreateShareLinkAsync(string serverUrl, string filePath, string? recipientEmail, int expiresInHours)
     {
         // A zero id means no upload was started, and the UI is left untouched.
-        var uploadId = BeginShareUpload(new ShareUploadRequest(serverUrl, filePath, recipientEmail, expiresInHours));
+        var uploadId = BeginShareUpload(new ShareUploadRequest(serverUrl, filePath, recipientEmail, expiresInHours, null, false), false);
         if (uploadId == 0)
         {
             return;
@@ -366,7 +366,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             _uploadInProgress = false;
             // Nothing was created — the upload itself failed. Say the plain
             // truth and offer retry, never a templated server string.
-            ShareLinkStatusText.Text = SendFailureText.For(ex, Path.GetFileName(filePath));
+            ShareLinkStatusText.Text = SendFailureText.For(ex, System.IO.Path.GetFileName(filePath));
             ((Visual)ShareLinkStatusText).IsVisible = true;
             ((Avalonia.Input.InputElement)ShareLinkCreateButton).IsEnabled = true;
             ShowUploadPill(UploadPillState.Failed, 0, true);

@@ -76,7 +76,7 @@ namespace VellaTor.Launcher.Cross
                 return true;
             }
             if (_lastAccountLinkInvite is { } minted
-                && InviteLinkBuilder.TryParseJoinUrl(minted.Item1, out var mintedId, out _))
+                && InviteService.TryParseInviteLink(minted.Item1, out var mintedLink) && mintedLink?.InviteId is { } mintedId)
             {
                 // The request id is trimmed but the comparison stays ordinal, so ids that differ
                 // only in case do not match.

@@ -498,7 +498,7 @@ public partial class MainWindow
     {
         OnboardingSignInTitleText.Text = Loc.T("Main_JoinThisDevice");
         OnboardingSignInHintText.Text = Loc.T("SignIn_LinkFirstHint");
-        OnboardingSignInView.Reset(link: true);
+        OnboardingSignInView.Reset(linkFirst: true);
     }
 
     private void OnboardingJoinFolderClicked(object? sender, RoutedEventArgs e)

@@ -65,11 +65,11 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         await AcceptMembershipWithSingleFlightAsync(
             folderId,
             myUserId,
-            rotateSeedIfKeyChanged: true,
-            offerEmptyFolderRename: false,
+            showSuccessFeedback: true,
+            useDefaultDestination: false,
             onFailure: reason => failure = reason,
-            onInlinePromised: null,
-            shouldApplyFailure: _ =>
+            onMembershipAccepted: null,
+            failureShownInline: _ =>
             {
                 // Records whether the context was still current when the inline failure would have
                 // shown. After the await, a changed context plus a promised inline failure means

@@ -334,7 +334,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             _accountRosterSnapshot,
             _deviceId,
             now,
-            includeBlobHeldSources: false);
+            requireContactKeyCustody: false);
     }
 
     /// <summary>Gates the no-source branch on a known account whose

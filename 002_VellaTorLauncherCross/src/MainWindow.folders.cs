@@ -578,9 +578,9 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 selectedPath,
                 _deviceId,
                 _verifiedUserId,
-                signalServerEnabled: true,
-                folderDeliveryEnabled: true,
-                relayServerUrl: session.ServerUrl))
+                persistAsAccountPrincipal: true,
+                scheduleRecovery: true,
+                serverUrl: session.ServerUrl))
         {
             binding.Dispose();
             ShowToast(Loc.T("Main_ToastTitle_Folders"),

@@ -470,6 +470,30 @@ public static class Auth
             }
         });
 
+        // Start over: the account's folders, memberships and devices go; refused while an owned
+        // folder still has other members.
+        app.MapPost("/v1/account/reset", (HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                var userId = p.UserId!;
+                var owned = s.Folders.Values.Where(f => f.OwnerUserId == userId).ToList();
+                if (owned.Any(f => f.Members.Keys.Any(m => m != userId)))
+                    return Error(409, "ownership_transfer_required", "Hand over the shared folders first.");
+                foreach (var folder in owned) s.Folders.Remove(folder.Id);
+                foreach (var folder in s.Folders.Values) folder.Members.Remove(userId);
+                foreach (var device in s.Devices.Values.Where(d => d.UserId == userId).ToList())
+                {
+                    s.DropTokens(device.Id);
+                    s.Devices.Remove(device.Id);
+                }
+                s.Users.Remove(userId);
+                Console.WriteLine($"[relay] account {userId} reset");
+                return Results.Ok(new { reset = true, userId });
+            }
+        });
+
         app.MapGet("/devices/{id}/e2e-public-key", (string id, HttpContext ctx) =>
         {
             if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;

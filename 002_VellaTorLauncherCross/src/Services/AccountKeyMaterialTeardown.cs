@@ -29,6 +29,55 @@ public static class AccountKeyMaterialTeardown
         return full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal);
     }
 
+    /// <summary>
+    /// Deletes the key directories and key files directly under <paramref name="root"/>. A name is
+    /// reported removed once it is gone, failed when it could not be deleted; paths that resolve
+    /// outside the root are left alone.
+    /// </summary>
+    public static AccountKeyMaterialTeardownReport Purge(string root)
+    {
+        var removed = new List<string>();
+        var failed = new List<string>();
+        var fullRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
+        if (!Directory.Exists(fullRoot)) return new(removed, failed);
+        foreach (var name in KeyDirectories)
+        {
+            var directory = Path.Combine(fullRoot, name);
+            if (!Directory.Exists(directory) || !IsInside(fullRoot, directory)) continue;
+            try
+            {
+                // A linked directory loses only its link; what it points at is not ours to delete.
+                Directory.Delete(directory, recursive: new DirectoryInfo(directory).LinkTarget is null);
+                removed.Add(name);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                failed.Add(name);
+            }
+        }
+        foreach (var pattern in KeyFilePatterns)
+        {
+            foreach (var file in Directory.EnumerateFiles(fullRoot, pattern))
+            {
+                if (!IsInside(fullRoot, file)) continue;
+                var name = Path.GetFileName(file);
+                try
+                {
+                    File.Delete(file);
+                    removed.Add(name);
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    failed.Add(name);
+                }
+            }
+        }
+        if (failed.Count > 0)
+            Telemetry.CaptureNotice("account key material could not be fully removed (" + failed.Count + " item(s))",
+                "account-teardown", new[] { "account-key-material-purge-incomplete" });
+        return new(removed, failed);
+    }
+
     /// <summary>Directories that hold key material.</summary>
     internal static readonly string[] KeyDirectories =
     [

@@ -30,8 +30,8 @@ public sealed class EmailVerifyOutcome
     /// <summary>The guest account this sign-in absorbed, when the e-mail was linked to one.</summary>
     public string? LinkedFromUserId { get; init; }
 
-    /// <summary>Folder ids the relay retired for this device while it moved to the account.</summary>
-    public IReadOnlyList<string> RetiredFolders { get; init; } = [];
+    /// <summary>Folders the relay retired for this device while it moved to the account, each with its replacement.</summary>
+    public IReadOnlyList<VellaTor.Core.Auth.RetiredFolderMapping> RetiredFolders { get; init; } = [];
 
     /// <summary>The account has several device folder profiles and the user must pick one.</summary>
     public bool FolderProfileSelectionRequired { get; init; }
@@ -164,6 +164,17 @@ public sealed class EmailAuthClient
         string? priorOwnerBearer = null, DeviceKeyProofClient.ProofFactory? keyProof = null, string? accountIntent = null)
         => VerifyCoreAsync("/auth/email/link/verify", null, null, authId, secret, device, timeout, ct, priorOwnerBearer, keyProof, accountIntent);
 
+    /// <summary>
+    /// First-run guest account for this device: POST /auth/anonymous with the device fields. A new
+    /// session answers Ok; a device id the relay already knows answers ExistingDevice.
+    /// </summary>
+    public async Task<(EmailAuthOutcome Outcome, EmailVerifyOutcome? Value)> AnonymousAsync(EmailVerifyDeviceInfo device, TimeSpan timeout)
+    {
+        var (outcome, value) = await VerifyCoreAsync("/auth/anonymous", null, null, null, null, device, timeout,
+            CancellationToken.None, null, null, null);
+        return outcome == EmailAuthOutcome.Success ? (EmailAuthOutcome.Ok, value) : (outcome, value);
+    }
+
     public async Task<AuthLinkPreview> PreviewLinkAsync(string authId, string secret, TimeSpan timeout)
     {
         var path = "/auth/email/link/preview?authId=" + Uri.EscapeDataString(authId) + "&secret=" + Uri.EscapeDataString(secret);
@@ -208,7 +219,10 @@ public sealed class EmailAuthClient
             ServerUrl = _apiBase,
             LinkedFromUserId = Str(body, "linkedFromUserId"),
             RetiredFolders = body.TryGetProperty("retiredFolders", out var r) && r.ValueKind == JsonValueKind.Array
-                ? r.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.String).Select(e => e.GetString()!).ToArray()
+                ? r.EnumerateArray()
+                    .Where(e => e.ValueKind == JsonValueKind.Object && Str(e, "folderId") is not null && Str(e, "replacedByFolderId") is not null)
+                    .Select(e => new VellaTor.Core.Auth.RetiredFolderMapping(Str(e, "folderId")!, Str(e, "displayName") ?? Str(e, "folderId")!, Str(e, "replacedByFolderId")!))
+                    .ToArray()
                 : [],
             FolderProfileSelectionRequired = body.TryGetProperty("folderProfileSelectionRequired", out var f) && f.ValueKind == JsonValueKind.True,
         });

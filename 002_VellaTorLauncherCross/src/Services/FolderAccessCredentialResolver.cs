@@ -7,10 +7,10 @@ public static class FolderAccessCredentialResolver
     /// The account session's token, which may act on every folder of the account; when there is
     /// none, the folder's own agent credential. Empty when neither exists.
     /// </summary>
-    public static async Task<string> ResolveAsync(string folderId, Func<Task<string>> accountToken, Func<string, string?> folderToken)
+    public static async Task<string> ResolveAsync(string folderId, Func<Task<string>> accountToken, Func<string, Task<string?>> folderToken)
     {
         var account = await accountToken().ConfigureAwait(true);
         if (!string.IsNullOrWhiteSpace(account)) return account;
-        return string.IsNullOrWhiteSpace(folderId) ? string.Empty : folderToken(folderId) ?? string.Empty;
+        return string.IsNullOrWhiteSpace(folderId) ? string.Empty : await folderToken(folderId).ConfigureAwait(true) ?? string.Empty;
     }
 }

@@ -175,6 +175,10 @@ internal sealed class FolderKeyStore : IDeviceKeyPairStore
         }
     }
 
+    /// <summary>True when any key slot of the account is stored.</summary>
+    internal bool HasAccountKeys(string accountId) =>
+        Directory.Exists(_root) && Directory.EnumerateFiles(_root, AccountKeyFilePattern(accountId)).Any();
+
     /// <summary>Removes the slot; true when it is gone afterwards.</summary>
     public bool ClearAccountKey(string accountId, int keyVersion)
     {
@@ -237,7 +241,7 @@ internal sealed class FolderKeyStore : IDeviceKeyPairStore
     }
 
     /// <summary>Removes every key version of the account; true when none is left.</summary>
-    private bool ClearAccountKeys(string accountId)
+    internal bool ClearAccountKeys(string accountId)
     {
         try
         {
