@@ -1,3 +1,4 @@
+using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Diagnostics;
 
 namespace VellaTor.Launcher.Cross;
@@ -9,9 +10,9 @@ public partial class MainWindow
     private DeviceLinkValue? _lastDeviceLinkMint;
 
     /// <summary>
-    /// Checks that the account session was issued to this device's own identity. A missing or
-    /// relay-refused session blocks transiently; a session of another device id blocks as an
-    /// identity failure. Returns whether sync may run.
+    /// Checks that the account session was issued to this device's own identity. A missing session
+    /// blocks transiently; a session of another (real) device id blocks as an identity failure.
+    /// Returns whether sync may run.
     /// </summary>
     private async Task<bool> EnsureUniqueLocalDeviceIdentityAsync()
     {
@@ -19,25 +20,26 @@ public partial class MainWindow
         var session = await Task.Run(() => _auth.ReadAccountSession());
         if (!_accountGeneration.IsCurrent(generation))
             return false;
-        if (string.IsNullOrWhiteSpace(_deviceId))
-        {
-            _deviceId = Guid.NewGuid().ToString("N");
-            SaveSettings();
-        }
-
-        if (session is null || string.IsNullOrWhiteSpace(session.AccessToken)
-            || !_auth.SessionAllowsRelay(session, _auth.ServerUrl))
+        if (session is null || string.IsNullOrWhiteSpace(session.AccessToken))
         {
             _deviceIdentityBlocked = true;
             SetDeviceIdentityBlockedReason("verified account session unavailable", recordFailure: false);
             return false;
         }
 
-        if (!string.IsNullOrWhiteSpace(session.DeviceId)
-            && !string.Equals(session.DeviceId, _deviceId, StringComparison.Ordinal))
+        var sessionDevice = string.IsNullOrWhiteSpace(session.DeviceId) || AuthTokenService.IsPlaceholderDeviceId(session.DeviceId)
+            ? null
+            : session.DeviceId;
+        // A device without an id takes the one its session was issued to, or a fresh one.
+        if (string.IsNullOrWhiteSpace(_deviceId))
+        {
+            _deviceId = sessionDevice ?? Guid.NewGuid().ToString("N");
+            SaveSettings();
+        }
+        if (sessionDevice is not null && !string.Equals(sessionDevice, _deviceId, StringComparison.Ordinal))
         {
             _deviceIdentityBlocked = true;
-            SetDeviceIdentityBlockedReason("account session belongs to device " + session.DeviceId + ", not this device " + _deviceId);
+            SetDeviceIdentityBlockedReason("account session belongs to device " + sessionDevice + ", not this device " + _deviceId);
             return false;
         }
 

@@ -40,6 +40,10 @@ public sealed record MembershipChangeOperation(
             operation == MembershipOperation.Grant
                 ? ContactFolderVocabulary.ClampToShareableRole(grantRole)
                 : FolderRole.Unknown);
+
+    /// <summary>Takes a contact off the folder: a pending member's invitation is revoked, an active member's access.</summary>
+    public static MembershipChangeOperation Remove(string folderId, string contactUserId, bool isPending) =>
+        For(folderId, contactUserId, isPending ? MembershipOperation.RevokeInvitation : MembershipOperation.RevokeAccess, FolderRole.Unknown);
 }
 
 /// <summary>One folder-access save: authentication is supplied by the
