@@ -3,7 +3,7 @@ using VellaTor.Core.Auth;
 namespace VellaTor.Launcher.Cross.Services;
 
 /// <summary>Rules shared by the share-link forms (Send view, share-link overlay, mail draft).</summary>
-internal static partial class ShareLinkCoordinator
+internal sealed partial class ShareLinkCoordinator
 {
     /// <summary>
     /// The optional recipient address of a link: blank is accepted as "none" (null); otherwise it

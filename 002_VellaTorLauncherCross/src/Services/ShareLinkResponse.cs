@@ -8,4 +8,14 @@ internal sealed record ShareLinkResponse(string Id, string Token, DateTimeOffset
 {
     /// <summary>The "#k=…" fragment carrying the file key; never sent to the relay.</summary>
     public string? E2eFragment { get; init; }
+
+    /// <summary>The shared file's own name and plain size (the relay only knows the sealed copy).</summary>
+    public string? OriginalFileName { get; init; }
+
+    public long SizeBytes { get; init; }
+
+    /// <summary>The one address the link was made for, or null for a public link.</summary>
+    public string? RecipientEmail { get; init; }
+
+    public DateTimeOffset CreatedAtUtc { get; init; }
 }
