@@ -200,23 +200,6 @@ public static class ShareLinkRoutes
             }
         });
 
-        // Revoking ends the link at once; a second revoke is a no-op.
-        app.MapDelete("/share-links/{id}", (string id, HttpContext ctx) =>
-        {
-            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
-            lock (s.Gate)
-            {
-                var link = Own(p, id);
-                if (link is null) return Auth.Error(404, "share_link_not_found");
-                if (link.RevokedAtUtc is null)
-                {
-                    link.RevokedAtUtc = DateTimeOffset.UtcNow;
-                    link.Events.Add(new ShareLinkEvent("link_revoked", link.RevokedAtUtc.Value, ctx.Connection.RemoteIpAddress?.ToString(), null));
-                }
-                return Results.Ok(new { id = link.Id, revokedAtUtc = link.RevokedAtUtc });
-            }
-        });
-
         app.MapGet("/share-links/{id}/events", (string id, HttpContext ctx) =>
         {
             if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;

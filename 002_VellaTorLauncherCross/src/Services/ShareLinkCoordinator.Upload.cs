@@ -125,7 +125,7 @@ internal sealed partial class ShareLinkCoordinator(Func<string, Task<ShareLinkAc
         }
     }
 
-    /// <summary>Revokes a link under the given bearer: DELETE /share-links/{id}.</summary>
+    /// <summary>Revokes a link under the given bearer: POST /share-links/{id}/revoke.</summary>
     public async Task<ShareLinkRevokeOutcome> RevokeAsync(string serverUrl, string linkId, string? bearer)
     {
         if (_lifetime.IsCancellationRequested) return ShareLinkRevokeOutcome.CreateLifecycleEnded();
@@ -133,7 +133,7 @@ internal sealed partial class ShareLinkCoordinator(Func<string, Task<ShareLinkAc
         if (string.IsNullOrWhiteSpace(bearer)) return ShareLinkRevokeOutcome.CreateNoSession();
         var apiBase = RelayEndpointResolver.ResolveApiBaseUrl(serverUrl).TrimEnd('/');
         using var http = ClientVersionInfo.CreateStrictPooledRelayClient();
-        using var request = new HttpRequestMessage(HttpMethod.Delete, apiBase + "/share-links/" + Uri.EscapeDataString(linkId));
+        using var request = new HttpRequestMessage(HttpMethod.Post, apiBase + "/share-links/" + Uri.EscapeDataString(linkId) + "/revoke");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
         try
         {
