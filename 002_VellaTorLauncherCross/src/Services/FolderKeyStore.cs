@@ -184,6 +184,10 @@ internal sealed partial class FolderKeyStore : IDeviceKeyPairStore
         }
     }
 
+    /// <summary>True when any key slot of the account is stored.</summary>
+    internal bool HasAccountKeys(string accountId) =>
+        Directory.Exists(_root) && Directory.EnumerateFiles(_root, AccountKeyFilePattern(accountId)).Any();
+
     /// <summary>Removes the slot; true when it is gone afterwards.</summary>
     public bool ClearAccountKey(string accountId, int keyVersion)
     {
@@ -246,7 +250,7 @@ internal sealed partial class FolderKeyStore : IDeviceKeyPairStore
     }
 
     /// <summary>Removes every key version of the account; true when none is left.</summary>
-    private bool ClearAccountKeys(string accountId)
+    internal bool ClearAccountKeys(string accountId)
     {
         try
         {
