@@ -44,7 +44,7 @@ public partial class MainWindow
             _manualSendView.SetSendFailed(
                 Loc.T("ContactSecurity_Unavailable"),
                 canRetry: false,
-                danger: true);
+                showClose: true);
             return;
         }
         var operationCts = CancellationTokenSource.CreateLinkedTokenSource(token);
@@ -68,7 +68,7 @@ public partial class MainWindow
                 _manualSendView.SetSendFailed(
                     Loc.T("ContactClipboard_ErrorTemporary"),
                     canRetry: true,
-                    danger: true);
+                    showClose: true);
                 return;
             }
             if (!await EnsureContactSecurityReadyAsync(request.ContactUserId, coordinator, token))
@@ -94,7 +94,7 @@ public partial class MainWindow
                             ? Loc.T("ContactClipboard_ErrorSession")
                             : Loc.T("ContactClipboard_ErrorPermanent"),
                     canRetry: false,
-                    danger: true);
+                    showClose: true);
                 return;
             }
             var outcome = await coordinator.SendAsync(
@@ -151,7 +151,7 @@ public partial class MainWindow
             _manualSendView.SetSendFailed(
                 ContactClipboardUiText.SendError(outcome.ErrorCode, canRetrySend),
                 canRetrySend,
-                danger: true);
+                showClose: true);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
@@ -171,7 +171,7 @@ public partial class MainWindow
                 _manualSendView.SetSendFailed(
                     Loc.T("Send_CommentTooLongForPicture"),
                     canRetry: false,
-                    danger: true);
+                    showClose: true);
             }
         }
         catch (OperationCanceledException) when (lifecycle.IsCancellationRequested)
@@ -193,7 +193,7 @@ public partial class MainWindow
                 _manualSendView.SetSendFailed(
                     Loc.T("ContactClipboard_ErrorTemporary"),
                     canRetry,
-                    danger: true);
+                    showClose: true);
             }
         }
         finally
