@@ -22,8 +22,12 @@ internal sealed class TransferProgressDeadlineHandler : DelegatingHandler
         _guardResponseBody = guardResponseBody;
     }
 
-    internal static HttpClient CreateGuardedClient(HttpMessageHandler inner, TimeSpan deadline, bool guardResponseBody = false) =>
-        new(new TransferProgressDeadlineHandler(inner, deadline, guardResponseBody)) { Timeout = Timeout.InfiniteTimeSpan };
+    internal static HttpClient CreateGuardedClient(HttpMessageHandler inner, TimeSpan deadline, bool guardResponseBody = false)
+    {
+        // A delegating handler without its own transport gets one that never follows redirects (bearer calls).
+        if (inner is DelegatingHandler { InnerHandler: null } delegating) delegating.InnerHandler = new SocketsHttpHandler { AllowAutoRedirect = false };
+        return new(new TransferProgressDeadlineHandler(inner, deadline, guardResponseBody)) { Timeout = Timeout.InfiniteTimeSpan };
+    }
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {

@@ -84,6 +84,18 @@ public sealed class FolderAccessViewModel
 
     public bool CanLeaveFolder { get; private init; }
 
+    /// <summary>The drawer for a folder shown under this device's own name for it, without outstanding invitations.</summary>
+    public static FolderAccessViewModel FromFolder(
+        FolderAccessItem folder,
+        IReadOnlyList<FolderAccessDeviceViewModel> ownDevices,
+        IReadOnlyDictionary<string, string> contactNames,
+        FolderActionPolicyResult actionPolicy,
+        string? highlightContactUserId,
+        string? localDisplayName,
+        IReadOnlyDictionary<string, string>? contactEmails)
+        => FromFolder(folder, ownDevices, contactNames, actionPolicy, highlightContactUserId,
+            outstandingInvitations: null, contactEmails, folderDisplayLabel: localDisplayName);
+
     public static FolderAccessViewModel FromFolder(
         FolderAccessItem folder,
         IReadOnlyList<FolderAccessDeviceViewModel> ownDevices,
