@@ -17,6 +17,24 @@ public sealed record ContactListItem(string ContactUserId, string DisplayName, s
     System.DateTimeOffset? LastSeenAtUtc = null,
     string? LastSeenBucket = null)
 {
+    /// <summary>A roster row given by its status text and sort rank instead of a nickname and revision.</summary>
+    public ContactListItem(string ContactUserId, string DisplayName, ContactStatus Status, ContactPresence Presence,
+        string? StatusText, int SortRank, IReadOnlyList<FolderPersonAccess> People, string? Email = null)
+        : this(ContactUserId, DisplayName, string.Empty, Status, Presence, 0, People, Email)
+    {
+        this.StatusText = StatusText;
+        this.SortRank = SortRank;
+    }
+
+    /// <summary>A status line given with the row, if any.</summary>
+    public string? StatusText { get; init; }
+
+    /// <summary>Where the row sorts among the others (lower first).</summary>
+    public int SortRank { get; init; }
+
+    /// <summary>Files can go to this contact: not blocked or removed, and the relay has not said otherwise.</summary>
+    public bool IsSendable => Status is ContactStatus.Active or ContactStatus.Member && CanSendFiles != false;
+
     // The display name: the viewer's own local nickname wins over the account-global display name.
     public string EffectiveName => string.IsNullOrWhiteSpace(Nickname) ? DisplayName : Nickname;
 

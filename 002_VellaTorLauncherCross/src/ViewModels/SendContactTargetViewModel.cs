@@ -20,6 +20,23 @@ public sealed class SendContactTargetViewModel : INotifyPropertyChanged
     public required string ContactUserId { get; init; }
     public required string DisplayName { get; set; }
 
+    public SendContactTargetViewModel()
+    {
+    }
+
+    /// <summary>A row from its parts; <paramref name="isUnreachable"/> marks a contact files cannot be sent to.</summary>
+    [System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
+    public SendContactTargetViewModel(string contactUserId, string displayName, string? StatusText, bool isUnreachable)
+    {
+        ContactUserId = contactUserId;
+        DisplayName = displayName;
+        this.StatusText = StatusText;
+        _isUnreachable = isUnreachable;
+    }
+
+    /// <summary>A status line given with the row, if any.</summary>
+    public string? StatusText { get; }
+
     /// <summary>
     /// Nickname and display name are trimmed, and nulls become empty, so Matches and Subtitle never
     /// see null. Email is not trimmed.
