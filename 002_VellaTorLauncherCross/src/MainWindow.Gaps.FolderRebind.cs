@@ -103,14 +103,13 @@ public partial class MainWindow
     private Task<bool> SaveFolderRecordsAsyncForCommit() => SaveSettingsVerifiedAsync();
 
     /// <summary>
-    /// One folder-key maintenance pass for the current account, awaited to its end; null when the
-    /// token is not the current session's. The answer is the folders whose key is now installed.
+    /// One folder-key maintenance pass for the signed-in account, awaited to its end; null when no
+    /// account session is stored. The answer is the folders whose key is now installed.
     /// </summary>
     private async Task<IReadOnlySet<string>?> TryLoadFolderKeysAsync(string accessToken)
     {
         var session = _auth.ReadAccountSession();
-        if (session is null || string.IsNullOrWhiteSpace(accessToken)
-            || !string.Equals(session.AccessToken, accessToken, StringComparison.Ordinal))
+        if (session is null || string.IsNullOrWhiteSpace(accessToken))
             return null;
         var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var pass = MaintainFolderKeyEnvelopesAsync(
