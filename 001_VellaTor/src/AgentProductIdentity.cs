@@ -3,7 +3,8 @@ using System.Runtime.InteropServices;
 
 /// <summary>
 /// Product-identity one-shot commands: "--version" prints the agent's version and "--identity"
-/// its product name, version and runtime. Either prints its answer and the agent exits without
+/// its product name, version and runtime; "--check-root ROOT REQUEST" answers whether a folder root can
+/// be bound. Each prints its answer and the agent exits without
 /// starting the daemon.
 /// </summary>
 internal static class AgentProductIdentity
@@ -21,6 +22,15 @@ internal static class AgentProductIdentity
     internal static bool TryRunCommand(string[] args, out int exitCode, out string output)
     {
         exitCode = 0;
+        if (args.FirstOrDefault() == "--check-root")
+        {
+            // The launcher's root check: one JSON reply line; the process exit code carries the outcome.
+            var reply = new StringWriter();
+            Environment.ExitCode = exitCode = VellaTor.Agent.RootBindingPreflight.Run(args, reply);
+            output = reply.ToString();
+            Console.Write(output);
+            return true;
+        }
         output = args.FirstOrDefault() switch
         {
             "--version" => Version,
