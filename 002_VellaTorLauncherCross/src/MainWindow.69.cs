@@ -66,7 +66,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 
         if (_remoteAccessEnabled)
         {
-            StartRemoteAccessListener(showFailureMessage: true, surfaceErrors: false);
+            StartRemoteAccessListener();
         }
 
         // With remote access disabled this is true, so only the folder-agent result decides the

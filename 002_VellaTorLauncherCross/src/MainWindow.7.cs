@@ -962,7 +962,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             DiagLog.Step(service, $"supervising remote-listen -> restart attempt {decision.Attempt}");
             // force: true restarts even though the listener is already known to be down.
             // showFailures: false keeps automatic retries out of the user's view.
-            StartRemoteAccessListener(force: true, showFailures: false);
+            StartRemoteAccessListener(forceRestart: true);
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the remote relay server, which is not part of this product: relayed remote
 // browse jobs (launcher enqueues, the target device's agent picks up and answers, fetched files
-// come up in resumable segments), agent commands, the remote-connect authorization probe, and
+// come up in resumable segments), agent commands, remote-access listeners, the remote-connect authorization probe, and
 // byte tunnels: a client WebSocket to one of its account's devices, accepted by that device's agent.
 using System.Net.WebSockets;
 using System.Text.Json;
@@ -80,8 +80,29 @@ public static class Remote
         p.Bootstrap || target.UserId == p.UserId
         || (folderId is not null && s.Folders.TryGetValue(folderId, out var f) && f.Members.ContainsKey(p.UserId!) && f.Members.ContainsKey(target.UserId));
 
+    public record ListenerRequest(string? SshUsername, string? BrowseRoots);
+
     public static void MapRemote(this WebApplication app, RelayState s)
     {
+        // Devices whose remote-access listener is up, with the login name a tunnel's ssh command uses.
+        var listeners = new Dictionary<string, ListenerRequest>(StringComparer.Ordinal);
+
+        app.MapPut("/remote/listener", (ListenerRequest r, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            if (p.DeviceId is null) return Auth.Error(400, "device_required");
+            lock (s.Gate) listeners[p.DeviceId] = r;
+            return Results.NoContent();
+        });
+
+        app.MapDelete("/remote/listener", (HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            if (p.DeviceId is not null)
+                lock (s.Gate) listeners.Remove(p.DeviceId);
+            return Results.NoContent();
+        });
+
         app.MapPost("/devices/{id}/browse", (string id, BrowseRequest r, HttpContext ctx) =>
         {
             if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
@@ -335,8 +356,10 @@ public static class Remote
                 if (target is null || !s.Devices.TryGetValue(target, out var device) || device.UserId != p.UserId)
                     return Auth.Error(404, "device_not_found");
                 if (device.Revoked) return Auth.Error(403, "target_revoked", "That device was removed from the account.");
+                var listener = listeners.GetValueOrDefault(device.Id);
                 return Results.Ok(new { deviceId = p.DeviceId, targetDeviceId = device.Id, deviceName = device.Name, platform = device.Platform,
-                    online = device.LastSeenAtUtc >= DateTimeOffset.UtcNow.AddMinutes(-2) });
+                    online = listener is not null || device.LastSeenAtUtc >= DateTimeOffset.UtcNow.AddMinutes(-2),
+                    listening = listener is not null, sshUsername = listener?.SshUsername });
             }
         });
     }

@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace VellaTor.Launcher.Cross.Services;
 
 /// <summary>What the launcher hands an agent started for remote access or folder browsing.</summary>
-internal static class RemoteAccessService
+internal sealed partial class RemoteAccessService
 {
     /// <summary>
     /// Puts the device id, the bearer and the session file the agent reads again on every use into
