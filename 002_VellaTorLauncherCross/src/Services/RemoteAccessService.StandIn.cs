@@ -37,6 +37,8 @@ internal sealed partial class RemoteAccessService
     private (string BindBase, string? DeviceId, string? SessionPath, string? BrowseRoots)? _listener;
     private string? _listenerToken;
     private string? _lastTunnelDeviceId;
+    private bool _startRequestOpen;
+    private long _announcing;
 
     /// <summary>A tunnel opened, or its port, login name or target state changed.</summary>
     public event EventHandler<RemoteTunnelStateChangedEventArgs>? TunnelStateChanged;
@@ -46,7 +48,8 @@ internal sealed partial class RemoteAccessService
 
     public bool IsRunning { get { lock (_gate) return _listener is not null; } }
 
-    public bool IsStartInFlight { get; private set; }
+    /// <summary>A start request is open, or a listener announcement it made has not been answered yet.</summary>
+    public bool IsStartInFlight => _startRequestOpen || Interlocked.Read(ref _announcing) > 0;
 
     public bool HasOpenTunnels { get { lock (_gate) return _tunnels.Count > 0; } }
 
@@ -67,7 +70,7 @@ internal sealed partial class RemoteAccessService
     public long BeginStartRequest(Action<RemoteBrowseListenerStatus> report)
     {
         _report = report;
-        IsStartInFlight = true;
+        _startRequestOpen = true;
         return Interlocked.Increment(ref _startGeneration);
     }
 
@@ -82,7 +85,7 @@ internal sealed partial class RemoteAccessService
     public void CompleteStartRequest(long generation)
     {
         if (IsCurrentStartRequest(generation))
-            IsStartInFlight = false;
+            _startRequestOpen = false;
     }
 
     /// <summary>
@@ -110,6 +113,7 @@ internal sealed partial class RemoteAccessService
         string token, Action<string> log, long startGeneration)
     {
         string? failure;
+        Interlocked.Increment(ref _announcing);
         try
         {
             using var request = Request(HttpMethod.Put, wanted.BindBase, "/remote/listener", token, wanted.DeviceId);
@@ -120,6 +124,10 @@ internal sealed partial class RemoteAccessService
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             failure = "relay_unreachable";
+        }
+        finally
+        {
+            Interlocked.Decrement(ref _announcing);
         }
         // A stop or a newer request meanwhile owns the state now.
         if (!IsCurrentStartRequest(startGeneration))
@@ -149,7 +157,7 @@ internal sealed partial class RemoteAccessService
             _listenerToken = null;
         }
         var generation = Interlocked.Increment(ref _startGeneration);
-        IsStartInFlight = false;
+        _startRequestOpen = false;
         ReportStartState(generation, new RemoteBrowseListenerStatus(RemoteBrowseListenerPhase.Off, null));
         if (listener is { } gone && token is not null)
             _ = WithdrawListenerAsync(gone.BindBase, token, gone.DeviceId);
