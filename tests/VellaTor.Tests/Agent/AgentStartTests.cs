@@ -4,7 +4,7 @@ using Xunit;
 
 namespace VellaTor.Tests.Agent;
 
-/// <summary>The built agent started the way the launcher starts it: Main answers identity commands and refuses a start without a relay.</summary>
+/// <summary>The built agent started the way the launcher starts it: Main answers identity commands and the root check, and refuses a start without a relay.</summary>
 public sealed class AgentStartTests
 {
     private static async Task<(int Code, string Output)> RunAsync(string arguments)
@@ -32,5 +32,12 @@ public sealed class AgentStartTests
         var (code, output) = await RunAsync("--folder \"" + folder + "\"");
         Assert.Equal(64, code);
         Assert.Contains("--server", output);
+    }
+
+    [Fact]
+    public async Task The_launchers_root_check_reads_the_agents_answer()
+    {
+        var folder = Directory.CreateTempSubdirectory("agent-root").FullName;
+        Assert.Equal(RootBindingCheck.Safe, await RootBindingPreflightProcess.CheckAsync(folder));
     }
 }
