@@ -5,6 +5,7 @@ using System.Text.Json;
 using Avalonia.Input.Platform;
 using Avalonia.Media.Imaging;
 using VellaTor.Core.NetworkFallback;
+using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Helpers;
 
 namespace VellaTor.Launcher.Cross.Services;
@@ -75,7 +76,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                     return false;
                 }
                 _log($"Clipboard session registration failed: HTTP {(int)response.StatusCode}");
-                Diagnostics.DiagLog.Fail("CLIPBOARD", "register session", $"http={(int)response.StatusCode} {response.StatusCode}");
+                DiagLog.Fail("CLIPBOARD", "register session", $"http={(int)response.StatusCode} {response.StatusCode}");
                 return false;
             }
 
@@ -84,7 +85,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                 || string.IsNullOrWhiteSpace(body.AccessToken)
                 || string.IsNullOrWhiteSpace(body.RefreshToken))
             {
-                Diagnostics.DiagLog.Fail("CLIPBOARD", "register session", "server returned no access/refresh token");
+                DiagLog.Fail("CLIPBOARD", "register session", "server returned no access/refresh token");
                 return false;
             }
 
@@ -94,7 +95,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
             if (!DateTimeOffset.TryParse(body.AccessTokenExpiresAtUtc, out accessExpiry)
                 || !DateTimeOffset.TryParse(body.RefreshTokenExpiresAtUtc, out refreshExpiry))
             {
-                Diagnostics.DiagLog.Fail("CLIPBOARD", "register session", "server returned unparseable token expiry");
+                DiagLog.Fail("CLIPBOARD", "register session", "server returned unparseable token expiry");
                 return false;
             }
 
@@ -115,7 +116,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
             _consecutivePermanentSessionPersistRefusals = 0;
 
             _log("Clipboard: registered independent session.");
-            Diagnostics.DiagLog.Ok("CLIPBOARD", "register session");
+            DiagLog.Ok("CLIPBOARD", "register session");
             NoteAuthSuccess();
             return true;
         }
@@ -131,7 +132,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         catch (ClipboardSessionPersistSupersededException)
         {
             await RequireCurrentClipboardOperationAsync();
-            Diagnostics.DiagLog.Warn("CLIPBOARD", "clipboard session not saved: the session store is paused or held by another Pelverel process");
+            DiagLog.Warn("CLIPBOARD", "clipboard session not saved: the session store is paused or held by another Pelverel process");
             return false;
         }
         catch (Exception ex)
@@ -198,7 +199,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         if (!string.IsNullOrWhiteSpace(saved?.AccessToken) &&
             !string.Equals(saved.AccessToken, deadToken, StringComparison.Ordinal))
         {
-            Diagnostics.DiagLog.Ok("CLIPBOARD",
+            DiagLog.Ok("CLIPBOARD",
                 "401 but disk token rotated by peer — adopting new token, skipping refresh");
             return true;
         }
@@ -403,7 +404,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
 
     async Task<bool> TryNotifySkippedAsync(HttpClient client, string serverUrl, long eventId, string reason, long generation)
     {
-        Diagnostics.DiagLog.Step("CLIPBOARD", $"remote event {eventId} not applied: reason={reason}");
+        DiagLog.Step("CLIPBOARD", $"remote event {eventId} not applied: reason={reason}");
         try
         {
             using var skippedCts = new CancellationTokenSource(ShortRequestTimeout);

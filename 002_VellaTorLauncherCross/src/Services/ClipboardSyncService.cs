@@ -649,7 +649,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
         // Read after the scope opens, so the publish stays current only until the next session
         // generation change.
         var publicationBaseline = Interlocked.Read(ref _clipboardSessionGeneration);
-        var normalizedNote = TargetedClipboardNoteText.NormalizeNullableWireNote(noteText);
+        var normalizedNote = TargetedClipboardNoteText.NormalizeNullableWireNote(noteText, targetDeviceIds);
         // A null target list becomes empty, and duplicate ids collapse under ordinal comparison.
         var normalizedTargets = new HashSet<string>(
             targetDeviceIds ?? Array.Empty<string>(), StringComparer.Ordinal);
