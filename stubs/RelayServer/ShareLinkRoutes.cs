@@ -7,6 +7,7 @@
 // encryptionVersion?, fingerprint?, recipientEmail?, expiresInHours, maxDownloads?, noteText?,
 // hasPrivacySecret?, ownerCopy?} → {id, token, expiresAtUtc, status, url, chunkSizeBytes, totalChunks,
 // uploadedChunkIndexes}; then PUT /share-links/{id}/chunks/{n} (raw bytes) and POST /share-links/{id}/complete.
+// The creator reads its sealed owner copy back at GET /s/{token}/owner-copy.
 using System.Globalization;
 using System.Text.Json;
 
@@ -243,6 +244,17 @@ public static class ShareLinkRoutes
                     recipientEmail = link.RecipientEmail, fingerprint = link.Fingerprint, uploadedChunkIndexes = link.UploadedChunkIndexes,
                     token = includePublicToken is false ? null : link.Token,
                 });
+            }
+        });
+
+        // The creator's sealed owner copy of a link, on the link's own address; only the owning account may read it.
+        app.MapGet("/s/{token}/owner-copy", (string token, HttpContext ctx) =>
+        {
+            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
+            lock (s.Gate)
+            {
+                var link = s.ShareLinks.Values.FirstOrDefault(l => l.Token == token && l.OwnerUserId == p.UserId);
+                return link?.OwnerCopy is { } copy ? Results.Json(copy) : Auth.Error(404, "owner_copy_not_found");
             }
         });
 

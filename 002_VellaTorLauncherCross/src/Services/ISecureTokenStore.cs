@@ -15,9 +15,25 @@ public enum SecureStoreState
     Corrupt
 }
 
+/// <summary>What a reader that only needs the item when it exists may do with a read.</summary>
+internal enum SecureStoreReadStatus
+{
+    Found,
+    /// <summary>No item: nothing that needs it can be opened, so nothing waits for it.</summary>
+    NotRequired,
+    /// <summary>The store did not answer or the item is unreadable; retry later, change nothing.</summary>
+    Unavailable,
+}
+
 internal readonly struct SecureStoreRead<T> where T : class
 {
     public SecureStoreState State { get; }
+    public SecureStoreReadStatus Status => State switch
+    {
+        SecureStoreState.Found => SecureStoreReadStatus.Found,
+        SecureStoreState.NotFound => SecureStoreReadStatus.NotRequired,
+        _ => SecureStoreReadStatus.Unavailable,
+    };
     /// <summary>
     /// NotFound is not a failure: absence is the one state the create paths will fill.
     /// </summary>
