@@ -7,7 +7,7 @@
 // encryptionVersion?, fingerprint?, recipientEmail?, expiresInHours, maxDownloads?, noteText?,
 // hasPrivacySecret?, ownerCopy?} → {id, token, expiresAtUtc, status, url, chunkSizeBytes, totalChunks,
 // uploadedChunkIndexes}; then PUT /share-links/{id}/chunks/{n} (raw bytes) and POST /share-links/{id}/complete.
-// The creator reads its sealed owner copy back at GET /s/{token}/owner-copy.
+// The creator stores its sealed owner copy at PUT /share-links/{id}/owner-copy and reads it back at GET /s/{token}/owner-copy.
 using System.Globalization;
 using System.Text.Json;
 
@@ -32,7 +32,7 @@ public sealed class ShareLink
     public string? NoteText { get; init; }
     public int MaxDownloads { get; init; }
     public bool HasPrivacySecret { get; init; }
-    public JsonElement? OwnerCopy { get; init; }
+    public JsonElement? OwnerCopy { get; set; }
     public long ChunkSizeBytes { get; init; }
     public int TotalChunks { get; init; }
     public SortedSet<int> UploadedChunkIndexes { get; } = [];
@@ -244,6 +244,20 @@ public static class ShareLinkRoutes
                     recipientEmail = link.RecipientEmail, fingerprint = link.Fingerprint, uploadedChunkIndexes = link.UploadedChunkIndexes,
                     token = includePublicToken is false ? null : link.Token,
                 });
+            }
+        });
+
+        // The creator stores the sealed owner copy of a finished link (opaque to the relay).
+        app.MapPut("/share-links/{id}/owner-copy", (string id, JsonElement copy, HttpContext ctx) =>
+        {
+            if (!TryDevice(ctx, out var p, out var fail)) return fail;
+            if (copy.ValueKind != JsonValueKind.Object) return Auth.Error(400, "invalid_owner_copy");
+            lock (s.Gate)
+            {
+                if (Own(p, id) is not { } link) return Auth.Error(404, "share_link_not_found");
+                if (!Live(link)) return Auth.Error(410, "share_link_unavailable");
+                link.OwnerCopy = copy.Clone();
+                return Results.Ok(new { id = link.Id });
             }
         });
 

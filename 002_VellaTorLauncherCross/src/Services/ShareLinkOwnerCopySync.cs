@@ -108,7 +108,7 @@ internal static class ShareLinkOwnerCopySync
         HashSet<string> creatorEntries = links.Where(l => l.CreatorEntry).Select(l => l.Id).ToHashSet(StringComparer.Ordinal);
         bool ShouldReport(ShareLinkSummary link)
         {
-            if (link.OwnerCopy is null || !creatorEntries.Contains(link.Id) || link.RevokedAtUtc.HasValue)
+            if (copies?.ContainsKey(link.Id) != true || !creatorEntries.Contains(link.Id) || link.RevokedAtUtc.HasValue)
                 return false;
             // Expiry uses the system clock directly, so replacing UtcNow does not affect it.
             return link.ExpiresAtUtc > DateTimeOffset.UtcNow;
@@ -153,7 +153,14 @@ internal static class ShareLinkOwnerCopySync
                 return links.Select(item => item with { OwnerCopy = null }).ToArray();
             }
 
-            if (!link.CreatorEntry || link.OwnerCopy is null)
+            // The relay keeps no copy yet: the device that holds the link offers one.
+            if (link.CreatorEntry && copies?.ContainsKey(link.Id) != true)
+            {
+                await OfferOwnerCopyAsync(client, serverUrl, accountId, link, readLocal(link.Id), readKey, cancellationToken).ConfigureAwait(false);
+                continue;
+            }
+
+            if (!link.CreatorEntry || copies?.ContainsKey(link.Id) != true)
                 continue;
 
             if (link.RevokedAtUtc.HasValue)
@@ -216,6 +223,38 @@ internal static class ShareLinkOwnerCopySync
         }
 
         return Finish();
+    }
+
+    /// <summary>
+    /// Seals the link's local entry and PUTs it as the link's owner copy. A refusal is remembered
+    /// for the retry window; a transport failure is simply tried on a later pass.
+    /// </summary>
+    private static async Task OfferOwnerCopyAsync(
+        HttpClient client, string serverUrl, string accountId, ShareLinkSummary link, ShareLinkLocalStore.Entry? local,
+        Func<int, SecureStoreRead<AccountKey>> readKey, CancellationToken cancellationToken)
+    {
+        string refusalKey = RefusalKey(serverUrl, accountId, link.Id);
+        if (local?.Secret is null || link.RevokedAtUtc.HasValue || link.ExpiresAtUtc <= DateTimeOffset.UtcNow || IsRefusedRecently(refusalKey))
+            return;
+        SecureStoreRead<AccountKey> key = readKey(AccountKey.FormatVersion);
+        if (key.Status != SecureStoreReadStatus.Found)
+            return;
+        ShareLinkOwnerCopy? copy = TrySeal(new ShareLinkLocalContent(local.Url, local.SourcePath, local.OriginalFileName, local.PlainSizeBytes),
+            key.Value!, AccountKey.FormatVersion, accountId, link.Id, serverUrl);
+        if (copy is null)
+            return;
+        try
+        {
+            using HttpResponseMessage response = await client.PutAsync(
+                serverUrl + "/share-links/" + Uri.EscapeDataString(link.Id) + "/owner-copy",
+                new StringContent(JsonSerializer.Serialize(copy), System.Text.Encoding.UTF8, "application/json"),
+                cancellationToken).ConfigureAwait(false);
+            if ((int)response.StatusCode is >= 400 and < 500)
+                RememberRefusal(refusalKey, link.Id, response.StatusCode);
+        }
+        catch (HttpRequestException)
+        {
+        }
     }
 
     /// <summary>

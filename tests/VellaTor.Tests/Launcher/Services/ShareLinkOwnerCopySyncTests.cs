@@ -20,7 +20,7 @@ public class ShareLinkOwnerCopySyncTests
         using var client = new HttpClient();
 
         var resolved = await ShareLinkOwnerCopySync.ResolveAsync(
-            client, "http://127.0.0.1:5000", "acct", new[] { link }, new Dictionary<string, ShareLinkOwnerCopy>(),
+            client, "http://127.0.0.1:5000", "acct", new[] { link }, new Dictionary<string, ShareLinkOwnerCopy> { ["L1"] = new(1, 1, "acct", "L1", "bm9uY2U=", "Y2lwaGVy") },
             _ => new ShareLinkLocalStore.Entry("http://127.0.0.1:5000/s/tok#secret", null, "a.txt", 3),
             _ => SecureStoreRead<AccountKey>.NotFound(),
             () => true);
