@@ -25,9 +25,6 @@ internal static class TargetedClipboardNoteText
 
 public sealed partial class ClipboardSyncService
 {
-    private static readonly TimeSpan TargetedDeliveryPollInterval = TimeSpan.FromSeconds(1);
-    private const int TargetedDeliveryPollAttempts = 8;
-
     /// <summary>
     /// A send seals with the account key, so the protected key store must answer first. The
     /// answer is reported like every other key store read; a missing store is not ready.
@@ -155,9 +152,10 @@ public sealed partial class ClipboardSyncService
             return queued;
         roster.EligiblePlatforms.TryGetValue(targetId, out var platform);
         TargetedClipboardDeliveryStatusDto? status = null;
-        for (var attempt = 0; attempt < TargetedDeliveryPollAttempts; attempt++)
+        var deadline = DateTime.UtcNow + TargetedApplyTimeout;
+        for (var attempt = 0; attempt == 0 || DateTime.UtcNow < deadline; attempt++)
         {
-            if (attempt > 0) await Task.Delay(TargetedDeliveryPollInterval, cancellationToken);
+            if (attempt > 0) await Task.Delay(TargetedApplyPollDelay, cancellationToken);
             using var response = await client.GetAsync(
                 $"{serverUrl}/clipboard/{eventId}/delivery?deviceId={Uri.EscapeDataString(targetId)}", cancellationToken);
             if (!response.IsSuccessStatusCode) continue;

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Transfers;
+using VellaTor.Launcher.Cross.Diagnostics;
 
 namespace VellaTor.Launcher.Cross.Services;
 
@@ -112,13 +113,9 @@ internal sealed partial class TargetedClipboardSendService
         }
     }
 
-    internal void NoteFailure(string target, TargetedClipboardPublishResult failure)
-    {
-        lock (_gate)
-            foreach (var operation in _operations.Values.Where(operation => operation.Completed is null))
-                if (operation.Successes.Count == 0 || !operation.Successes.ContainsKey(target))
-                    operation.Failures[target] = failure;
-    }
+    /// <summary>Logs which target failed and why; the call's results record the failure itself (Complete).</summary>
+    internal void NoteFailure(string target, TargetedClipboardPublishResult failure) =>
+        DiagLog.Step("SEND", $"clipboard target {target} not reached: reason={failure.FailureReason ?? "unknown"}");
 
     internal bool IsCommittedCancellationRequested(string clientEventId)
     {
