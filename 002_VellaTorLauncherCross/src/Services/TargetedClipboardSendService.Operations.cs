@@ -217,18 +217,24 @@ internal sealed partial class TargetedClipboardSendService
         TargetedClipboardPublishBody body;
         try
         {
+            // The same shape as an automatic publish: the main seal carries the plain text (or the
+            // image); a rich bundle rides in the payload as its own seal of the marked encoding.
             var sealedClip = bundle.IsImage
                 ? ClipboardE2e.Seal("image/png", null, Convert.ToBase64String(bundle.ImagePng!), command.AccountKey, command.KeyVersion,
                     command.AccountId, eventId, command.OriginPlatform, command.OriginDeviceId, "account-clipboard-sync-v1")
-                : ClipboardE2e.Seal("text/plain", bundle.IsRich ? EncodeRichBundle(bundle) : bundle.PlainText, null, command.AccountKey,
+                : ClipboardE2e.Seal("text/plain", bundle.PlainText, null, command.AccountKey,
                     command.KeyVersion, command.AccountId, eventId, command.OriginPlatform, command.OriginDeviceId, "account-clipboard-sync-v1");
+            var payload = bundle.IsRich
+                ? ClipboardE2e.Seal("text/plain", EncodeRichBundle(bundle), null, command.AccountKey, command.KeyVersion,
+                    command.AccountId, eventId, command.OriginPlatform, command.OriginDeviceId, "account-clipboard-rich-v1").Text
+                : sealedClip.PayloadBase64;
             var sealedNote = note.Text is null
                 ? null
                 : new ClipboardRecentNoteDto(
                     ClipboardE2e.SealNote(note.Text, command.AccountKey, command.KeyVersion, command.AccountId, eventId,
                         command.OriginPlatform, command.OriginDeviceId),
                     eventId, command.KeyVersion);
-            body = new TargetedClipboardPublishBody(sealedClip.Text, sealedClip.ContentType, sealedClip.PayloadBase64,
+            body = new TargetedClipboardPublishBody(sealedClip.Text, sealedClip.ContentType, payload,
                 command.OriginPlatform, command.OriginDeviceId, true, sealedClip.ClientEventId, sealedClip.KeyVersion, recipients, sealedNote);
         }
         catch (Exception ex) when (ex is ArgumentException or CryptographicException or ClipboardBundleTooLargeException)
