@@ -72,7 +72,18 @@ public sealed partial class ClipboardSyncService
         _effectiveDeviceId = await ClipboardStorageAsync(() => ResolveEffectiveDeviceId(session));
         var client = _httpClient;
         ApplyClipboardHeaders(client, session.AccessToken);
-        QueueReadyMaintenance(serverUrl, session.AccessToken);
+        await EnsureAccountUserIdAsync(client, serverUrl);
+        // Nothing moves under an account identity that does not match the session's.
+        if (ClipboardAccountPrincipalPolicy.Decide(_serverAccountUserId, session.OwnerUserId, ConfiguredUserId)
+            != ClipboardAccountPrincipalDecision.Allow)
+            return;
+        _accountBindingEstablished = true;
+        // Until the key is ready the pass drives E2E itself (policy, device key, envelopes, enable
+        // or rekey); once ready, upkeep runs detached on its own clock.
+        if (E2eActive && !HasReadyClipboardKey())
+            await MaintainClipboardE2eAsync(client, serverUrl);
+        else if (E2eActive)
+            QueueReadyMaintenance(serverUrl, session.AccessToken);
         var clipboard = _clipboardResolver();
         if (clipboard is null)
             return;
