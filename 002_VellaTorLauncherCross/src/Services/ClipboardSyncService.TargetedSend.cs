@@ -70,9 +70,9 @@ public sealed partial class ClipboardSyncService
                     failures[target] = TargetedClipboardPublishResult.Failure("clipboard_send_cancelled", expected: true);
                 continue;
             }
-            // The caller settles the operation itself, so the send is told it ends there.
+            // Not an ending send: one that reaches every target closes the operation, nothing is left to retry.
             var results = await SendClipboardToDevicesAsync(
-                bundle, group.ToArray(), clientEventId, group.Key, endsOperation: true, cancellationToken);
+                bundle, group.ToArray(), clientEventId, group.Key, endsOperation: false, cancellationToken);
             foreach (var (target, result) in results)
             {
                 if (result.Succeeded) flushed[target] = result;

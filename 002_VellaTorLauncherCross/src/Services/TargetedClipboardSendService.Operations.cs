@@ -43,6 +43,7 @@ internal sealed partial class TargetedClipboardSendService
         public CancellationTokenRegistration Cancellation;
     }
 
+    private const int MaxCompletedOperations = 32;
     private readonly object _gate = new();
     private readonly Dictionary<string, Operation> _operations = new(StringComparer.Ordinal);
     private Task? _backendReadiness;
@@ -147,13 +148,16 @@ internal sealed partial class TargetedClipboardSendService
         return results;
     }
 
-    /// <summary>Records a call's results: successes and missing notes carry over to the next call of the operation.</summary>
+    /// <summary>
+    /// Records a call's results: successes and missing notes carry over to the next call of the
+    /// operation. An operation already closed (every target reached) keeps nothing.
+    /// </summary>
     internal void Complete(string clientEventId, IReadOnlyDictionary<string, TargetedClipboardPublishResult> results)
     {
         lock (_gate)
         {
             if (!_operations.TryGetValue(clientEventId, out var operation))
-                _operations[clientEventId] = operation = new Operation();
+                return;
             foreach (var (target, result) in results)
             {
                 if (result.Succeeded) { operation.Successes[target] = result; operation.Failures.Remove(target); }
@@ -161,7 +165,13 @@ internal sealed partial class TargetedClipboardSendService
                 else operation.Failures[target] = result;
             }
             if (results.Values.All(result => result.Succeeded))
+            {
                 operation.Completed = new Dictionary<string, TargetedClipboardPublishResult>(operation.Successes, StringComparer.Ordinal);
+                // Completed operations are kept to answer a repeat; only the newest few are.
+                foreach (var stale in _operations.Where(pair => pair.Value.Completed is not null && pair.Key != clientEventId)
+                             .Select(pair => pair.Key).SkipLast(MaxCompletedOperations).ToArray())
+                    Forget(stale);
+            }
         }
     }
 
