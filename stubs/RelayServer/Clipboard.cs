@@ -22,7 +22,7 @@ public static class Clipboard
 {
     public record PublishRequest(string? OriginPlatform, string? Text, string? ContentType, string? PayloadBase64, bool Encrypted,
         string? ClientEventId, int KeyVersion);
-    public record ReceiptRequest(long Id, string? DeviceId, string? Reason);
+    public record ReceiptRequest(long Id, string? DeviceId, string? Reason, string? AppliedFormat = null);
     public record PolicyRequest(bool? Enabled, bool? ClipboardE2eEnabled);
     public record TargetedRequest(string? Text, string? ContentType, string? PayloadBase64, string? OriginPlatform, bool Encrypted,
         string? ClientEventId, int KeyVersion, List<string>? RecipientDeviceIds, NoteBody? Note);
@@ -32,6 +32,7 @@ public static class Clipboard
     // Receipt and fetch times per (event, device), for the delivery status.
     static readonly System.Collections.Concurrent.ConcurrentDictionary<(long, string), DateTimeOffset> ReceiptTimes = new();
     static readonly System.Collections.Concurrent.ConcurrentDictionary<(long, string), DateTimeOffset> ServedTimes = new();
+    static readonly System.Collections.Concurrent.ConcurrentDictionary<(long, string), string> AppliedFormats = new();
 
     /// <summary>A targeted event reaches only its recipients.</summary>
     static bool ReachesDevice(ClipboardEvent e, string? deviceId) =>
@@ -120,7 +121,7 @@ public static class Clipboard
                 return Results.Ok(new
                 {
                     applied = receipt == "applied", appliedAtUtc = receipt == "applied" ? at : null,
-                    appliedFormat = receipt == "applied" ? (e.ContentType.StartsWith("image/") ? "image" : "text") : null,
+                    appliedFormat = receipt == "applied" ? AppliedFormats.GetValueOrDefault((id, deviceId)) : null,
                     skipped = receipt?.StartsWith("skipped") == true, skippedAtUtc = receipt?.StartsWith("skipped") == true ? at : null,
                     expired = receipt is null && DateTimeOffset.UtcNow > until, deliverableUntilUtc = until,
                     served = ServedTimes.ContainsKey((id, deviceId)),
@@ -203,6 +204,7 @@ public static class Clipboard
                 if (!s.ClipboardEvents.Any(e => e.Id == r.Id && e.UserId == p.UserId)) return Auth.Error(404, "event_not_found");
                 s.ClipboardReceipts[(r.Id, r.DeviceId ?? p.DeviceId ?? "")] = outcome == "skipped" ? "skipped:" + (r.Reason ?? "") : outcome;
                 ReceiptTimes[(r.Id, r.DeviceId ?? p.DeviceId ?? "")] = DateTimeOffset.UtcNow;
+                if (outcome == "applied" && !string.IsNullOrWhiteSpace(r.AppliedFormat)) AppliedFormats[(r.Id, r.DeviceId ?? p.DeviceId ?? "")] = r.AppliedFormat;
                 return Results.Ok(new { id = r.Id, status = outcome });
             }
         }

@@ -141,7 +141,8 @@ public sealed partial class ClipboardSyncService
     /// <summary>
     /// Polls GET /clipboard/{id}/delivery for one target until it applied, skipped or the event
     /// expired. A target that is offline, or still silent when polling ends while it can fetch,
-    /// counts as queued; a phone that fetched the clip has it for manual copy.
+    /// counts as queued; a phone that fetched the clip has it for manual copy. A rich clip not
+    /// applied as rich reads as format unconfirmed.
     /// </summary>
     private async Task<TargetedClipboardPublishResult> ConfirmTargetedDeliveryAsync(
         HttpClient client, string serverUrl, ClipboardTargetRoster roster, string targetId, long eventId,
@@ -163,7 +164,7 @@ public sealed partial class ClipboardSyncService
             if (status is null) continue;
             if (status.Applied)
                 return TargetedClipboardPublishResult.Success(
-                    eventId, wasFormatUnconfirmed: sourceWasRich && string.IsNullOrWhiteSpace(status.AppliedFormat));
+                    eventId, wasFormatUnconfirmed: sourceWasRich && !string.Equals(status.AppliedFormat, "rich", StringComparison.Ordinal));
             if (status.Skipped) return TargetedClipboardPublishResult.Failure("target_skipped", true);
             if (status.Expired) return TargetedClipboardPublishResult.Failure("delivery_expired", true);
             if (status.Served == true && RequiresManualClipboardCopyOnTarget(platform))
