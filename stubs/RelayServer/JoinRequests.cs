@@ -25,6 +25,7 @@ public sealed class JoinRequest
 public static class JoinRequests
 {
     public record CancelRequest(string? PollToken, string? DeviceId);
+    public record AbandonRequest(string? PollToken, string? DeviceId, string? OwnerUserId);
 
     static string Hash(string secret) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(secret)));
 
@@ -111,6 +112,26 @@ public static class JoinRequests
                 if (request.Status != "pending") return Auth.Error(409, "join_request_" + request.Status);
                 request.Status = "denied";
                 return Results.Ok(new { joinRequestId = id, status = "denied" });
+            }
+        });
+
+        // The joining device gives up a device the approval registered but it never adopted: the
+        // device and its sessions go, and the request ends cancelled.
+        app.MapPost("/api/join-requests/{id}/abandon-device", (string id, AbandonRequest r) =>
+        {
+            lock (s.Gate)
+            {
+                if (!s.JoinRequestsById.TryGetValue(id, out var request) || !PollTokenMatches(request, r.PollToken)
+                    || r.DeviceId != request.DeviceId || r.OwnerUserId != request.OwnerUserId)
+                    return Auth.Error(404, "join_request_not_found");
+                if (request.Status != "approved") return Auth.Error(409, "join_request_" + request.Status);
+                if (s.Devices.TryGetValue(request.DeviceId, out var device) && device.UserId == request.OwnerUserId)
+                    s.Devices.Remove(request.DeviceId);
+                foreach (var token in s.AccessTokens.Where(t => t.Value.DeviceId == request.DeviceId).Select(t => t.Key).ToList()) s.AccessTokens.Remove(token);
+                foreach (var token in s.RefreshTokens.Where(t => t.Value.DeviceId == request.DeviceId).Select(t => t.Key).ToList()) s.RefreshTokens.Remove(token);
+                request.ApprovedDevice = null;
+                request.Status = "cancelled";
+                return Results.Ok(new { joinRequestId = id, status = request.Status });
             }
         });
 

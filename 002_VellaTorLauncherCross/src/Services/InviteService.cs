@@ -228,6 +228,11 @@ public sealed class InviteService
             : string.Empty);
     }
 
+    /// <summary>Withdraws a device the relay registered on approval but this device never adopted.</summary>
+    public Task<InviteResult<bool>> AbandonJoinDeviceAsync(string joinRequestId, string pollToken, string deviceId, string ownerUserId, CancellationToken cancellationToken = default)
+        => SendAsync<JsonElement>(HttpMethod.Post, "/api/join-requests/" + Uri.EscapeDataString(joinRequestId) + "/abandon-device",
+            new { pollToken, deviceId, ownerUserId }, null, cancellationToken).ContinueWith(task => AsDone(task.Result), TaskScheduler.Default);
+
     private static InviteResult<bool> AsDone(InviteResult<JsonElement> result) =>
         result.IsSuccess ? InviteResult<bool>.Ok(true) : Relay<bool>(result);
 

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace VellaTor.Launcher.Cross.Services;
 
 /// <summary>One own key held in a generation, with how its ownership was proven.</summary>
@@ -16,7 +18,11 @@ internal sealed record MacOwnKeyPartition(
     MacOwnKeyBinding Binding,
     string PartitionId,
     IReadOnlyDictionary<string, MacOwnKeySlot> Slots,
-    bool UnresolvedLegacyContent);
+    bool UnresolvedLegacyContent)
+{
+    /// <summary>The enrollment fingerprint: the partition's own id, fresh for every enrollment.</summary>
+    [JsonIgnore] public string Enrollment => PartitionId;
+}
 
 /// <summary>
 /// A whole own-key generation: the device slots outside any partition, the account partitions, the
@@ -32,4 +38,11 @@ internal sealed record MacOwnKeyGenerationState(
     IReadOnlyList<MacOwnKeyQuarantine> Quarantine,
     IReadOnlyList<string> RetiredPartitionIds,
     IReadOnlyList<string> RetiredSlotNames,
-    string PreviousGenerationId);
+    string PreviousGenerationId)
+{
+    /// <summary>The binding partition the generation serves now.</summary>
+    [JsonIgnore] public string ActivePartition => ActivePartitionId;
+
+    /// <summary>Enrollments this generation or an earlier one retired.</summary>
+    [JsonIgnore] public IReadOnlyList<string> RetiredEnrollments => RetiredPartitionIds;
+}
