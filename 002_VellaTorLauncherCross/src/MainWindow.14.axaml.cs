@@ -279,7 +279,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             {
                 return MacKeyRecoveryResult.Changed;
             }
-            LoginResponse? login = await EnsureFreshCustodyAccountSessionAsync(
+            AgentAuthSessionFile? login = await EnsureFreshCustodyAccountSessionAsync(
                 binding,
                 generation,
                 () => IsCurrentAccount(binding.AccountIdHex, generation),

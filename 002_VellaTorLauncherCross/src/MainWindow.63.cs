@@ -264,7 +264,7 @@ public partial class MainWindow
                     var skipSetupGeneration = _accountGeneration.Capture();
                     if (!await ReAddStartFreshFoldersAsync())
                         return;
-                    if (!await InitializeFoldersForSignedInSessionAsync(session, bindToContactRelationship: false))
+                    if (!await InitializeFoldersForSignedInSessionAsync(session, boundKeyWait: false))
                     {
                         if (_isClosing || !_accountGeneration.IsCurrent(skipSetupGeneration)) return;
                         _deviceIdentityBlocked = true;

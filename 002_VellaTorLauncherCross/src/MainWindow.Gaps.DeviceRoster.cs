@@ -34,9 +34,14 @@ public partial class MainWindow
             return;
         }
         var service = new InviteService(server, string.Empty, line => AppendLog(line));
+        // The poll is recorded for the account it ran for, as the folder cards' relay evidence.
+        var pollContext = CaptureDevicePresentationContext();
         var result = await service.GetMyDevicesAsync(token, cancellationToken, forceRefresh: true);
         if (!Current())
             return;
+        _deviceReachability.Record(pollContext,
+            result.IsSuccess && result.Value is not null ? DeviceCatalogRefreshResult.Ok : DeviceCatalogRefreshResult.Unreachable,
+            DateTimeOffset.UtcNow);
         if (!result.IsSuccess || result.Value is null)
         {
             DiagLog.Warn("DEVICES", $"device-list read failed: {result.FailureReason}");
