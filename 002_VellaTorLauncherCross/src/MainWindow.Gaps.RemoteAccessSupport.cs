@@ -14,6 +14,24 @@ public partial class MainWindow
             RemoteDesktopBridgeCommand.GetDefaultViewer(OperatingSystem.IsMacOS()) == RemoteDesktopViewerKind.ScreenSharing
                 ? "Screen Sharing"
                 : "TigerVNC";
+
+        /// <summary>
+        /// A fresh one-time token for a command copied to another machine, naming the folder it
+        /// was drawn for (or none); never the same twice.
+        /// </summary>
+        public static string DrawTokenFor(string folderId)
+        {
+            var secret = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+            return string.IsNullOrWhiteSpace(folderId) ? secret : folderId.Trim() + "." + secret;
+        }
+    }
+
+    /// <summary>The command that runs <paramref name="mode"/> through this installed launcher, with its token.</summary>
+    private static string BuildInstalledCommand(string mode, string token)
+    {
+        var executable = Environment.ProcessPath ?? "vellator";
+        var quoted = executable.Contains(' ') ? "\"" + executable + "\"" : executable;
+        return string.IsNullOrEmpty(token) ? $"{quoted} --{mode}" : $"{quoted} --{mode} --token {token}";
     }
 
     private static class RemoteAccessSupport
