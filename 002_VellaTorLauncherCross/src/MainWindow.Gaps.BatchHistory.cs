@@ -16,13 +16,28 @@ public partial class MainWindow
     private readonly Dictionary<string, TransferSourceRefreshState> _serverBatchSendStates = new(StringComparer.Ordinal);
 
     /// <summary>The account bearer for the configured relay; null when signed out or once the context changed.</summary>
-    private async Task<string?> BuildAuthHeaderValueAsync()
+    private Task<string?> BuildAuthHeaderValueAsync() => BuildAuthHeaderValueAsync(CaptureTransferContext());
+
+    /// <summary>The account bearer for <paramref name="context"/>'s relay; null when signed out or once that context is no longer current.</summary>
+    private async Task<string?> BuildAuthHeaderValueAsync(TransferOperationContext context)
     {
-        var context = CaptureTransferContext();
         var paths = _folders.Select(folder => folder.LocalPath).Where(path => !string.IsNullOrWhiteSpace(path)).ToArray();
         var token = await _auth.ResolveFreshAccountAccessTokenAsync(context.RelayBaseUrl, paths!);
         return IsCurrentTransferContext(context) && !string.IsNullOrWhiteSpace(token) ? token : null;
     }
+
+    /// <summary>A refreshed bearer, kept only while <paramref name="context"/> is still current.</summary>
+    private async Task<string?> RefreshAuthTokenAsync(TransferOperationContext context, CancellationToken cancellationToken)
+    {
+        var token = await _auth.EnsureValidTokenAsync(cancellationToken);
+        return IsCurrentTransferContext(context) && !string.IsNullOrWhiteSpace(token) ? token : null;
+    }
+
+    /// <summary>The account key of <paramref name="context"/>'s account; unavailable once the context is stale or while signed out.</summary>
+    private SecureStoreRead<VellaTor.Core.Crypto.AccountKey> TryReadFreshAccountKeyState(TransferOperationContext context, int keyVersion)
+        => IsCurrentTransferContext(context) && context.AccountId is { } account && _folderKeyStore is { } store
+            ? store.ReadAccountKey(account, keyVersion)
+            : SecureStoreRead<VellaTor.Core.Crypto.AccountKey>.Unavailable();
 
     private void StoreServerBatchSendState(string route, TransferSourceRefreshState state)
         => _serverBatchSendStates[route] = state;

@@ -5,10 +5,11 @@ namespace VellaTor.Launcher.Cross;
 // Which signed-in account and relay one contact clipboard poll belongs to, and whether it still does.
 public partial class MainWindow
 {
-    /// <summary>A poll's lifetime, stamped with the relay and account it was started for.</summary>
-    private sealed class ContactClipboardPollLifetime(string serverUrl, string accountUserId, string? accountEmail)
-        : CancellationTokenSource
+    /// <summary>A poll's lifetime, stamped with the relay, account and account generation it was started for.</summary>
+    private sealed class ContactClipboardPollLifetime(string serverUrl, string accountUserId, string? accountEmail, long accountGeneration)
+        : CancellationTokenSource, TransferOperationContext.IPollOwner
     {
+        public long AccountGeneration { get; } = accountGeneration;
         public string ServerUrl { get; } = serverUrl;
         public string AccountUserId { get; } = accountUserId;
         public string? AccountEmail { get; } = accountEmail;
@@ -18,7 +19,7 @@ public partial class MainWindow
 
     /// <summary>
     /// The poll lifetime of the signed-in account; null while signed out or closing. When the relay
-    /// or account changed, or the lifetime was cancelled, a new one replaces it and the old one
+    /// or account or account generation changed, or the lifetime was cancelled, a new one replaces it and the old one
     /// is cancelled, so a poll started for the previous account stops.
     /// </summary>
     private ContactClipboardPollLifetime? _cts
@@ -31,9 +32,10 @@ public partial class MainWindow
             var current = Volatile.Read(ref _contactClipboardPoll);
             if (current is { IsCancellationRequested: false } &&
                 string.Equals(current.ServerUrl, server, StringComparison.OrdinalIgnoreCase) &&
-                current.AccountUserId == user)
+                current.AccountUserId == user &&
+                _accountGeneration.IsCurrent(current.AccountGeneration))
                 return current;
-            var next = new ContactClipboardPollLifetime(server, user, _accountEmail);
+            var next = new ContactClipboardPollLifetime(server, user, _accountEmail, _accountGeneration.Capture());
             Interlocked.Exchange(ref _contactClipboardPoll, next)?.Cancel();
             return next;
         }

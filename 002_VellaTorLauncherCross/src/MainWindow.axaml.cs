@@ -747,7 +747,12 @@ namespace VellaTor.Launcher.Cross
                     (ServerUrlTextBox.Text ?? string.Empty).Trim().TrimEnd('/')),
                 ResolveTransferOwnerAccountId(),
                 _deviceId ?? string.Empty,
-                _accountGeneration.Capture()));
+                _accountGeneration.Capture())
+            {
+                AuthHeaderSource = BuildAuthHeaderValueAsync,
+                AuthRefreshSource = RefreshAuthTokenAsync,
+                AccountKeySource = TryReadFreshAccountKeyState,
+            });
         }
 
         /// <summary>

@@ -16,6 +16,26 @@ public sealed class ManualTransferControl(Func<Func<HttpRequestMessage>, Cancell
     private readonly object _gate = new();
     private DateTimeOffset? _retryNotBefore;
 
+    /// <summary>
+    /// A control bound to a display generation: requests go through the authenticated executor the
+    /// caller opened last (one attempt, its 401 refresh included) and are refused once
+    /// <paramref name="generation"/> moves on from its value here.
+    /// </summary>
+    public ManualTransferControl(Func<long> generation) : this(SendWhileGeneration(generation, generation()))
+    {
+    }
+
+    private static Func<Func<HttpRequestMessage>, CancellationToken, Task<HttpResponseMessage>> SendWhileGeneration(Func<long> generation, long captured)
+        => async (request, ct) =>
+        {
+            if (generation() != captured) throw new OperationCanceledException("The transfer generation moved on.");
+            var executor = AuthenticatedRequestExecutor.Latest ?? throw new InvalidOperationException("No authenticated transport is open.");
+            var result = await executor.SendAsync(request, SingleAttempt, _ => false, ct).ConfigureAwait(false);
+            return result.Response ?? throw new HttpRequestException("The relay did not answer.", result.Exception);
+        };
+
+    private static readonly RetryPolicy SingleAttempt = new(1, 0, 0, 1, 0);
+
     public async Task<HttpResponseMessage> Invoke(Func<HttpRequestMessage> request, CancellationToken ct)
     {
         DateTimeOffset? notBefore;

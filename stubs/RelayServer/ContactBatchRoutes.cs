@@ -59,6 +59,10 @@ public static class ContactBatchRoutes
         batchId = b.Id, manifestIdentity = b.ManifestIdentity, status = b.Status, createdAtUtc = b.CreatedAtUtc.ToString("O"), originalItemCount = b.Slots.Count,
     };
 
+    static string SelectedName(ContactBatch b, int index) =>
+        b.Selection.TryGetProperty("items", out var items) && items.ValueKind == JsonValueKind.Array && index < items.GetArrayLength()
+            ? Str(items[index], "fileName") ?? "" : "";
+
     static object Manifest(ContactBatch b, bool recipient) => new
     {
         batchId = b.Id, manifestIdentity = b.ManifestIdentity, recipientUserId = b.RecipientUserId, selection = b.Selection, admission = b.Admission,
@@ -66,6 +70,11 @@ public static class ContactBatchRoutes
         {
             index = x.Index, clientTransferId = x.ClientTransferId, transferId = x.TransferId, envelopeDigest = x.EnvelopeDigest, state = x.State,
             stateRevision = x.StateRevision, deliveryEvidence = x.State == "delivered" ? "receiver-ack" : null, verifiedAtUtc = x.VerifiedAtUtc,
+            path = SelectedName(b, x.Index), declaredByteLength = x.WireLength,
+            // What the viewer may still do with the slot: the sender recalls until delivery, the recipient downloads an offered one.
+            allowedActions = recipient
+                ? (x.State == "offered" ? new[] { "download" } : Array.Empty<string>())
+                : (x.State is "pending" or "uploaded" or "offered" ? new[] { "recall" } : Array.Empty<string>()),
         }),
         status = b.Status, createdAtUtc = b.CreatedAtUtc, expiresAtUtc = b.ExpiresAtUtc, manifestRevision = b.Revision,
         // Only the recipient gets the sealed item keys.

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using VellaTor.Core.Transfers;
 
 namespace VellaTor.Launcher.Cross.Services;
@@ -91,6 +92,20 @@ public sealed record ContactBatchAdmissionItem(int Index, string EnvelopeDigest,
 public sealed record ManualContactBatchAdmission(string SelectionIdentity, IReadOnlyList<ContactBatchAdmissionItem> Items)
 {
     public string Digest() => ManualContactBatchProtocol.Digest(this);
+
+    /// <summary>
+    /// Checked against the sender's trusted key set before a manifest is shown: a key set must be
+    /// present, and the admission must name its selection and hold one well-formed item per slot, in
+    /// slot order. Anything else throws InvalidDataException.
+    /// </summary>
+    public void Verify<TKeySet>(TKeySet trustedKeys)
+    {
+        if (trustedKeys is null) throw new InvalidDataException("No trusted key set for the batch admission.");
+        if (string.IsNullOrWhiteSpace(SelectionIdentity) || Items.Count == 0
+            || Items.Select((item, index) => item.Index == index && !string.IsNullOrWhiteSpace(item.EnvelopeDigest)
+                && item.WireLength >= 0 && !string.IsNullOrWhiteSpace(item.WireHash)).Any(ok => !ok))
+            throw new InvalidDataException("Contact batch admission mismatch.");
+    }
 }
 
 /// <summary>The create body of a contact batch.</summary>
@@ -101,7 +116,7 @@ public sealed record ManualContactBatchCreate(
     ManualContactBatchAdmission Admission,
     IReadOnlyList<ManualContactBatchEnvelope> Envelopes);
 
-/// <summary>One slot of a contact batch as the relay reports it.</summary>
+/// <summary>One slot of a contact batch as the relay reports it, with the file it carries and where it stands for the user.</summary>
 public sealed record ManualContactBatchSlot(
     int Index,
     string ClientTransferId,
@@ -110,7 +125,52 @@ public sealed record ManualContactBatchSlot(
     string State,
     long StateRevision,
     string? DeliveryEvidence,
-    DateTimeOffset? VerifiedAtUtc);
+    DateTimeOffset? VerifiedAtUtc,
+    string Path = "",
+    string? MediaType = null,
+    long DeclaredByteLength = 0,
+    string? DeclaredSha256Base64 = null,
+    string? UserState = null,
+    IReadOnlyList<string>? AllowedActions = null,
+    string? AdmittedDevice = null,
+    DateTimeOffset? HandoffExpiresAtUtc = null,
+    DateTimeOffset? LeaseExpiresAtUtc = null,
+    string? StateText = null)
+{
+    [JsonIgnore] public int SlotId => Index;
+    [JsonIgnore] public string SourceItemClientId => ClientTransferId;
+    [JsonIgnore] public string? CurrentTransferId => TransferId;
+}
+
+/// <summary>A relay timestamp as sent (ISO-8601 text), readable both as the text and as a time (none when unparseable).</summary>
+[JsonConverter(typeof(RelayTimestampJsonConverter))]
+public readonly record struct RelayTimestamp(string? Text)
+{
+    public static implicit operator string?(RelayTimestamp value) => value.Text;
+
+    public static implicit operator DateTimeOffset?(RelayTimestamp value)
+        => DateTimeOffset.TryParse(value.Text, System.Globalization.CultureInfo.InvariantCulture,
+            System.Globalization.DateTimeStyles.RoundtripKind, out var time) ? time : null;
+}
+
+public sealed class RelayTimestampJsonConverter : JsonConverter<RelayTimestamp>
+{
+    public override bool HandleNull => true;
+
+    public override RelayTimestamp Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+        => reader.TokenType switch
+        {
+            JsonTokenType.Null => default,
+            JsonTokenType.String => new RelayTimestamp(reader.GetString()),
+            _ => throw new JsonException("A relay timestamp is text."),
+        };
+
+    public override void Write(Utf8JsonWriter writer, RelayTimestamp value, JsonSerializerOptions options)
+    {
+        if (value.Text is null) writer.WriteNullValue();
+        else writer.WriteStringValue(value.Text);
+    }
+}
 
 /// <summary>A contact batch as the relay projects it to its sender or recipient.</summary>
 public sealed record ManualContactBatchManifest(
@@ -121,7 +181,7 @@ public sealed record ManualContactBatchManifest(
     ManualContactBatchAdmission Admission,
     IReadOnlyList<ManualContactBatchSlot> Slots,
     string Status,
-    string? CreatedAtUtc,
+    RelayTimestamp CreatedAtUtc,
     DateTimeOffset? ExpiresAtUtc,
     long ManifestRevision,
     ManualContactBatchClaim? Claim = null)

@@ -1,3 +1,6 @@
+using VellaTor.Core.Auth;
+using VellaTor.Core.Crypto;
+
 namespace VellaTor.Launcher.Cross.Services;
 
 /// <summary>
@@ -46,4 +49,60 @@ public sealed record TransferOperationContext(string Server, string? Owner, stri
            && Generation == generation;
 
     private static string NormalizeRelay(string? relay) => (relay ?? string.Empty).Trim().TrimEnd('/');
+
+    /// <summary>The contact participant (relay origin, user, e-mail) the context was captured for; null when none.</summary>
+    public AccountStorageBinding? ParticipantId { get; init; }
+
+    /// <summary>Reads the account bearer for this context; the capturer supplies it (null answer while signed out or stale).</summary>
+    public Func<TransferOperationContext, Task<string?>>? AuthHeaderSource { get; init; }
+
+    /// <summary>Refreshes the account bearer for this context.</summary>
+    public Func<TransferOperationContext, CancellationToken, Task<string?>>? AuthRefreshSource { get; init; }
+
+    /// <summary>Reads the account key of this context's account at a key version.</summary>
+    internal Func<TransferOperationContext, int, SecureStoreRead<AccountKey>>? AccountKeySource { get; init; }
+
+    /// <summary>The bearer for work under this context; null when no source was given or it has none.</summary>
+    public Task<string?> BuildAuthHeaderValueAsync()
+        => AuthHeaderSource?.Invoke(this) ?? Task.FromResult<string?>(null);
+
+    /// <summary>A refreshed bearer for this context; null when no source was given or the refresh failed.</summary>
+    public Task<string?> RefreshAuthTokenAsync(CancellationToken cancellationToken)
+        => AuthRefreshSource?.Invoke(this, cancellationToken) ?? Task.FromResult<string?>(null);
+
+    /// <summary>The account key at <paramref name="keyVersion"/>, read only while this context is still the live one.</summary>
+    internal SecureStoreRead<AccountKey> TryReadFreshAccountKeyState(int keyVersion)
+        => AccountKeySource?.Invoke(this, keyVersion) ?? SecureStoreRead<AccountKey>.Unavailable();
+
+    /// <summary>The owner of one contact clipboard poll: its relay, account and generation, this device and the participant.</summary>
+    internal static TransferOperationContext Capture(IPollOwner lifetime, string device, AccountStorageBinding participant)
+        => new(lifetime.ServerUrl, lifetime.AccountUserId, device, lifetime.AccountGeneration) { ParticipantId = participant };
+
+    /// <summary>The relay, account and account generation a poll was started for.</summary>
+    internal interface IPollOwner
+    {
+        string ServerUrl { get; }
+        string AccountUserId { get; }
+        long AccountGeneration { get; }
+    }
+
+    // The sources are how the context is reached, not who it is, so equality leaves them out.
+    public bool Equals(TransferOperationContext? other)
+        => other is not null
+           && Server == other.Server && Owner == other.Owner && Device == other.Device && Generation == other.Generation
+           && ServerIndex == other.ServerIndex && Label == other.Label && CancellationToken == other.CancellationToken
+           && Equals(ParticipantId, other.ParticipantId);
+
+    public override int GetHashCode() => HashCode.Combine(Server, Owner, Device, Generation, ServerIndex, Label, ParticipantId);
+}
+
+/// <summary>Lets an optional context be read like a nullable value (HasValue / Value).</summary>
+public static class TransferOperationContextOptional
+{
+    extension(TransferOperationContext? context)
+    {
+        public bool HasValue => context is not null;
+
+        public TransferOperationContext Value => context ?? throw new InvalidOperationException("No transfer context.");
+    }
 }
