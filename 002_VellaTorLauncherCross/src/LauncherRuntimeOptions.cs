@@ -270,6 +270,25 @@ internal static class LauncherRuntimeOptions
         return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
     }
 
+    /// <summary>
+    /// The native tester identity is configured when <c>VELLATOR_NATIVE_TESTER_PROFILE</c> names a
+    /// fully qualified profile path; the QA control port and UI automation flag come with it.
+    /// </summary>
+    public static bool TryGetNativeTesterIdentityConfiguration(out string profilePath, out int? controlPort, out bool uiAutomation)
+    {
+        profilePath = Environment.GetEnvironmentVariable("VELLATOR_NATIVE_TESTER_PROFILE")?.Trim() ?? string.Empty;
+        controlPort = QaControlPort;
+        uiAutomation = UiAutomationMode;
+        return profilePath.Length > 0 && Path.IsPathFullyQualified(profilePath);
+    }
+
+    /// <summary>
+    /// True while the profile holds the account encryption transition marker
+    /// (<c>account-e2e-transition.pending</c>): account-bound folder changes then wait for it.
+    /// </summary>
+    public static bool IsAccountEncryptionTransitionPending()
+        => File.Exists(GetVellaTorPath("account-e2e-transition.pending"));
+
     public static string GetVellaTorPath(params string[] segments)
         => VellaTor.Core.Paths.ProductAppDataPaths.ResolveProductDataPath(
             GetAppDataFolder(), segments);

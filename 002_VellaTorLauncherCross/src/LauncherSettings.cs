@@ -46,6 +46,9 @@ public sealed record LauncherSettings(
 
     /// <summary>The local path of that single legacy folder.</summary>
     public string? FolderPath { get; init; }
+
+    /// <summary>The security model the launcher runs under ("account-e2e" once the account encryption transition is approved).</summary>
+    public string? LauncherSecurityModel { get; init; }
 }
 
 /// <summary>A server device's folder (by virtual path) bound to a relay folder.</summary>
