@@ -28,4 +28,21 @@ public partial class MainWindow
         await Dispatcher.UIThread.InvokeAsync(() => ClipboardSyncService.WriteReceivedBundleAsync(clipboard, content.Bundle));
         await written(content, paste);
     }
+
+    /// <summary>
+    /// Confirms a received payload now sits on this device's clipboard: its digest is marked so
+    /// the next receive of that same payload is not written again (one mark, one skipped write).
+    /// False, with nothing marked, once the context went stale or the work was cancelled.
+    /// </summary>
+    private async Task<bool> ConfirmRetainedContactClipboardTargetAsync(
+        TransferOperationContext context, string offerId, ContactClipboardSharedReceipt receipt, CancellationToken cancellationToken)
+    {
+        if (cancellationToken.IsCancellationRequested || string.IsNullOrEmpty(offerId)) return false;
+        return await Dispatcher.UIThread.InvokeAsync(() =>
+        {
+            if (cancellationToken.IsCancellationRequested || !IsCurrentTransferContext(context)) return false;
+            _contactClipboardSuppressWrite.Add(receipt.PayloadDigestHex);
+            return true;
+        });
+    }
 }

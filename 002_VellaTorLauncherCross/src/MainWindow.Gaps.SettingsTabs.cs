@@ -40,4 +40,8 @@ public partial class MainWindow
         FindSettingsControl<TextBox>("ReceivedFolderTextBox").Watermark =
             FolderContentDestinationResolver.Instance.Resolve(_settingsService.Raw?.ReceivedFolder).Path;
     }
+
+    /// <summary>Checks for a desktop update now, so the advanced tab shows a current answer.</summary>
+    private Task RefreshDesktopUpdateStateAsync()
+        => _updateChecker is { } checker ? checker.CheckForUpdateAsync() : Task.CompletedTask;
 }
