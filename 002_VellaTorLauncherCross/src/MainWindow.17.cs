@@ -49,7 +49,8 @@ namespace VellaTor.Launcher.Cross
         /// open prompt's frozen snapshot remains a race guard, not authority.</summary>
         private FolderActionPolicyResult ResolveCurrentFolderActionPolicy(
             string? folderId,
-            bool includeOperationState = true)
+            bool includeOperationState = true,
+            bool hasReceivedChanges = false)
         {
             var folder = string.IsNullOrWhiteSpace(folderId)
                 ? null
@@ -78,6 +79,9 @@ namespace VellaTor.Launcher.Cross
             // While an operation holds this folder, every capability is forced off so a second
             // action can't start mid-flight. Passing includeOperationState false gives the policy
             // without that override.
+            // Received changes not yet taken in would be lost by a local clean-up, so it is withheld.
+            if (hasReceivedChanges)
+                policy = policy with { CanCleanUpLocally = false };
             if (!includeOperationState || !IsFolderOperationBusy(folderId))
                 return policy;
 

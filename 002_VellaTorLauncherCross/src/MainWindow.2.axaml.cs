@@ -50,6 +50,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
     /// true (the default): after the list is read, publish the merged
     /// Transfers projection for the owning context.
     /// </param>
+    /// <param name="skipRelayUsageRefresh">The caller refreshed relay usage itself.</param>
     /// <param name="sourceRequest">
     /// An explicit source request minted by the caller at its own trigger.
     /// Omitted → the request is minted here. Either way a commit only
@@ -59,7 +60,9 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
     private async Task<ShareLinkRefreshResult> RefreshShareLinksAsync(
         long? expectedGeneration = null,
         bool updateTransferRows = true,
-        TransferSourceRequest? sourceRequest = null)
+        TransferSourceRequest? sourceRequest = null,
+        bool manageAfterRevoke = false,
+        bool skipRelayUsageRefresh = false)
     {
         var context = EnsureTransferSourceOwner();
         bool StillCurrent() => expectedGeneration is null
@@ -252,7 +255,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             }
             // Awaited while the gate is still held, so the next refresh waits for relay usage too.
             // A success returns the resolved links, not RowsFor.
-            await RefreshRelayUsageAsync();
+            if (!skipRelayUsageRefresh) await RefreshRelayUsageAsync();
             return new ShareLinkRefreshResult(TransferSourceRefreshState.Succeeded, links);
         }
         catch (Exception ex)
@@ -277,6 +280,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             // The wait sits outside the try, so Release only runs after the gate was actually
             // acquired, on every return path.
             _shareLinksRefreshGate.Release();
+            // After a revoke from the send view, relay management opens on the refreshed list.
+            if (manageAfterRevoke) Dispatcher.UIThread.Post(() => ManageRelayClicked(null, new Avalonia.Interactivity.RoutedEventArgs()));
         }
     }
 

@@ -66,8 +66,8 @@ public partial class MainWindow
             var (accessTokenProvider, _, _) = CreateManualTransferBearerProviders(
                 serverUrl,
                 CancellationToken.None,
-                allowFolderRecovery: true,
-                resolveToken: CancellationToken.None);
+                includeMutationBearer: true,
+                sessionLifetimeToken: CancellationToken.None);
 
             // A token is only requested when the URL parses as absolute; otherwise the check below
             // fails and no provider call is made.

@@ -64,7 +64,7 @@ public partial class MainWindow : Avalonia.Controls.Window,
             var bearers = CreateManualTransferBearerProviders(
                 apiBaseUrl,
                 receiveLifecycleToken,
-                allowFolderRecovery: true);
+                allowSessionCredentialDuringTeardown: true);
 
             var download = await ManualTransferReceiver.DownloadAsync(
                 apiBaseUrl, transferId, bearers.Item1, token => bearers.Item3(token, TimeSpan.FromMinutes(5)),

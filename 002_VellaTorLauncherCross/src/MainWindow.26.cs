@@ -346,8 +346,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             var bearers = CreateManualTransferBearerProviders(
                 serverUrl,
                 pollLifecycleToken,
-                allowFolderRecovery: true,
-                resolveToken: CancellationToken.None);
+                warmFreshKeychainBearer: true,
+                transferRoot: CancellationToken.None);
             // Marks the window in which a thrown exception belongs to the relay read. Only then is
             // the exception attached to the report; otherwise the failure is captured as a notice.
             incomingReadInFlight = true;
@@ -558,8 +558,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             var bearers = CreateManualTransferBearerProviders(
                 serverUrl,
                 lifecycleToken,
-                allowFolderRecovery: true,
-                resolveToken: CancellationToken.None);
+                warmFreshKeychainBearer: true,
+                transferRoot: CancellationToken.None);
             var result = await _receivedAckReplay.ReplayAsync(
                 context,
                 (id, ct) => ManualTransferReceiver.AcknowledgeReceivedAsync(

@@ -69,7 +69,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 CreateManualTransferBearerProviders(
                     serverUrl,
                     receiveLifecycleToken,
-                    allowFolderRecovery: true);
+                    returnFreshAtRefreshGrant: true);
             // The context is checked both before and after the await. The bearer call can outlast
             // an account switch, and a null token means no request is made under a stale context.
             Func<Task<string?>> tokenProvider = async () =>

@@ -506,19 +506,29 @@ public partial class MainWindow
         => CreateManualTransferBearerProviders(server).Item1();
 
     (Func<System.Threading.Tasks.Task<string?>> BearerProvider, Func<CancellationToken, System.Threading.Tasks.Task<string?>> RefreshBearerProvider, Func<string, TimeSpan, System.Net.Http.HttpClient> ClientFactory)
-        CreateManualTransferBearerProviders(string server, CancellationToken operationToken = default, bool allowFolderRecovery = true, CancellationToken resolveToken = default)
+        CreateManualTransferBearerProviders(string server, CancellationToken operationToken = default, bool allowFolderRecovery = true, CancellationToken resolveToken = default,
+            bool returnFreshAtRefreshGrant = false, bool warmFreshKeychainBearer = false, bool allowSessionCredentialDuringTeardown = false,
+            bool includeMutationBearer = true, CancellationToken transferRoot = default, CancellationToken sessionLifetimeToken = default)
     {
         var preparationContext = CaptureManualTransferPreparationContext(allowFolderRecovery);
         var owner = preparationContext.Owner;
         var device = preparationContext.Device;
         var generation = preparationContext.Generation;
-        var lifecycle = CaptureFolderE2eLifecycleToken();
-        // A cancellable resolveToken wins; otherwise the first bearer resolve uses the operation
-        // token.
-        var initialToken = resolveToken.CanBeCanceled ? resolveToken : operationToken;
+        // During sign-out teardown the lifecycle token is cancelled; a caller allowed to finish
+        // with the session credential resolves without it.
+        var lifecycle = allowSessionCredentialDuringTeardown ? CancellationToken.None : CaptureFolderE2eLifecycleToken();
+        // Every cancellable one of resolveToken, transferRoot and sessionLifetimeToken stops the
+        // first bearer resolve; with none, the operation token does.
+        var bounds = new[] { resolveToken, transferRoot, sessionLifetimeToken }.Where(t => t.CanBeCanceled).ToArray();
+        var initialToken = bounds.Length switch
+        {
+            0 => operationToken,
+            1 => bounds[0],
+            _ => CancellationTokenSource.CreateLinkedTokenSource(bounds).Token,
+        };
         SyncClient? prepared = null;
-        return (
-        async () =>
+        Task<string?>? warmed = null;
+        Func<Task<string?>> bearer = async () =>
         {
             // The sync client is created on the first bearer request and reused by later calls of
             // this provider.
@@ -526,12 +536,24 @@ public partial class MainWindow
             var token = await ResolveManualTransferBearerAsync(server, initialToken, lifecycle);
             // A blank token is reported as null, never as an empty bearer.
             return string.IsNullOrWhiteSpace(token?.Value) ? null : token.Value;
+        };
+        // A warmed bearer starts resolving now; the first request takes that result.
+        if (warmFreshKeychainBearer) warmed = bearer();
+        return (
+        () =>
+        {
+            var first = Interlocked.Exchange(ref warmed, null);
+            return first ?? bearer();
         },
         (cancellationToken) =>
         {
-            // A WebSocket refresh is bound to the connection that requested it.
+            // Without the mutation bearer, no refreshed token is handed out.
+            if (!includeMutationBearer) return Task.FromResult<string?>(null);
+            // A WebSocket refresh is bound to the connection that requested it. With
+            // returnFreshAtRefreshGrant only a token the refresh just granted is returned.
             return ResolveCurrentAccessAsync(server, cancellationToken, lifecycle)
-                .ContinueWith(task => task.Result.Status is AuthTokenService.TokenStatus.Valid or AuthTokenService.TokenStatus.RefreshedValid
+                .ContinueWith(task => (task.Result.Status == AuthTokenService.TokenStatus.RefreshedValid
+                        || (!returnFreshAtRefreshGrant && task.Result.Status == AuthTokenService.TokenStatus.Valid))
                     && !string.IsNullOrWhiteSpace(task.Result.AccessToken)
                     ? task.Result.AccessToken
                     : null, CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);

@@ -559,8 +559,14 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         _joinStatusIsDestinationVerdict = false;
     }
 
-    private void OpenJoinFolderOverlay(string? prefilledUrl = null, bool isAccountLinkAttempt = false)
+    private void OpenJoinFolderOverlay(string? prefilledUrl = null, bool isAccountLinkAttempt = false, bool discardExisting = true)
     {
+        // Without discarding, an overlay already open keeps its state; only the link is filled in.
+        if (!discardExisting && JoinFolderOverlay.IsVisible)
+        {
+            if (prefilledUrl is not null) JoinLinkTextBox.Text = prefilledUrl;
+            return;
+        }
         JoinWithLinkTitleText.Text = Loc.T(isAccountLinkAttempt ? "Main_JoinThisDevice" : "Main_JoinWithLinkTitle");
         JoinWithLinkSubtitleText.Text = Loc.T(isAccountLinkAttempt ? "Main_LinkDeviceSubtitle" : "Main_JoinWithLinkSubtitle");
         JoinLinkTextBox.Text = prefilledUrl ?? string.Empty;

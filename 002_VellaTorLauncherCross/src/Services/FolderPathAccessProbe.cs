@@ -100,8 +100,9 @@ public sealed class FolderPathAccessProbe
         string operation = "probe",
         bool allowOneShotRepresentative = false,
         bool retainRepresentativeOnTimeout = false)
-        => RunAsync(path, probe, timeout, requirePathRoot, operation, allowOneShotRepresentative,
-            retainRepresentativeOnTimeout, CancellationToken.None).GetAwaiter().GetResult();
+        => RunCoreAsync(path, probe, timeout, new ProbeOptions(operation, requirePathRoot,
+            Representative: allowOneShotRepresentative, RetainRepresentative: retainRepresentativeOnTimeout),
+            CancellationToken.None).GetAwaiter().GetResult();
 
     /// <summary>A probe whose outcome reads <paramref name="timeoutResult"/> as its Result when it does not answer.</summary>
     public async Task<FolderPathProbeOutcome<T>> RunAsync<T>(
@@ -111,27 +112,100 @@ public sealed class FolderPathAccessProbe
         T timeoutResult,
         string reason,
         CancellationToken cancellationToken = default)
-        => await RunAsync(path, probe, timeout, operation: reason, cancellationToken: cancellationToken).ConfigureAwait(false)
+        => await RunCoreAsync(path, probe, timeout, new ProbeOptions(reason), cancellationToken).ConfigureAwait(false)
             with { TimeoutResult = timeoutResult };
 
-    public async Task<FolderPathProbeOutcome<T>> RunAsync<T>(
+    /// <summary>The same with the caller's <paramref name="fallback"/> as the unanswered Result.</summary>
+    public Task<FolderPathProbeOutcome<T>> RunAsync<T>(
         string path,
         Func<string, T> probe,
         TimeSpan? timeout,
-        bool requirePathRoot = false,
-        string operation = "probe",
-        bool allowOneShotRepresentative = false,
-        bool retainRepresentativeOnTimeout = false,
+        T fallback,
+        string operationName)
+        => RunAsync(path, probe, timeout ?? DefaultBound, timeoutResult: fallback, reason: operationName);
+
+    /// <summary>
+    /// requestBudgetBounded: the wait ends at the timeout (otherwise it lasts until the work ends or
+    /// is cancelled). nonFatalDetail names the operation in the outcome's detail. rechecks: a path
+    /// remembered as stalled or denied is probed again (otherwise it answers from that memory at once).
+    /// cooldown: a stall or denial is remembered for the path.
+    /// </summary>
+    public Task<FolderPathProbeOutcome<T>> RunAsync<T>(
+        string path,
+        Func<string, T> probe,
+        TimeSpan? timeout,
+        bool requestBudgetBounded = true,
+        string? nonFatalDetail = "probe",
+        bool rechecks = true,
+        bool cooldown = true,
         CancellationToken cancellationToken = default)
+        => RunCoreAsync(path, probe, timeout, new ProbeOptions(nonFatalDetail ?? "probe",
+            Bounded: requestBudgetBounded, Recheck: rechecks, RememberBlocked: cooldown), cancellationToken);
+
+    /// <summary>requireDirectory: a path that is not an existing folder answers Missing without running the probe.</summary>
+    public Task<FolderPathProbeOutcome<T>> RunAsync<T>(
+        string path,
+        Func<string, T> probe,
+        TimeSpan timeout,
+        bool requireDirectory,
+        string operationName)
+        => RunCoreAsync(path, probe, timeout, new ProbeOptions(operationName, RequireDirectory: requireDirectory),
+            CancellationToken.None);
+
+    /// <summary>
+    /// logPrefix names the operation. checkMacProtected: on macOS the folder's listing is read first,
+    /// so a privacy-protected folder answers Denied. autoRecover: a path remembered as blocked is probed again.
+    /// </summary>
+    public Task<FolderPathProbeOutcome<T>> RunAsync<T>(
+        string path,
+        Func<string, T> probe,
+        TimeSpan timeout,
+        string logPrefix,
+        bool checkMacProtected,
+        bool autoRecover,
+        CancellationToken cancellationToken = default)
+        => RunCoreAsync(path, probe, timeout, new ProbeOptions(logPrefix, Recheck: autoRecover,
+            MacProtectedCheck: checkMacProtected), cancellationToken);
+
+    private static readonly TimeSpan DefaultBound = TimeSpan.FromSeconds(2);
+
+    private sealed record ProbeOptions(
+        string Operation,
+        bool RequirePathRoot = false,
+        bool RequireDirectory = false,
+        bool Bounded = true,
+        bool Recheck = true,
+        bool RememberBlocked = true,
+        bool MacProtectedCheck = false,
+        bool Representative = false,
+        bool RetainRepresentative = false);
+
+    private async Task<FolderPathProbeOutcome<T>> RunCoreAsync<T>(
+        string path,
+        Func<string, T> probe,
+        TimeSpan? timeout,
+        ProbeOptions options,
+        CancellationToken cancellationToken)
     {
+        var (requirePathRoot, operation, allowOneShotRepresentative, retainRepresentativeOnTimeout) =
+            (options.RequirePathRoot, options.Operation, options.Representative, options.RetainRepresentative);
         if (string.IsNullOrWhiteSpace(path) || !Path.IsPathFullyQualified(path))
             return new FolderPathProbeOutcome<T>(FolderPathProbeState.Missing, default, "path is not absolute");
         var key = NormalizePathKey(path);
         if (requirePathRoot && Path.GetPathRoot(key) is { Length: > 0 } root && !Directory.Exists(root))
             return new FolderPathProbeOutcome<T>(FolderPathProbeState.Missing, default, "path root is missing");
+        if (options.RequireDirectory && !Directory.Exists(key))
+            return new FolderPathProbeOutcome<T>(FolderPathProbeState.Missing, default, operation + ": not a folder");
+        if (!options.Recheck && _blocked.ContainsKey(key))
+            return new FolderPathProbeOutcome<T>(FolderPathProbeState.TimedOut, default, operation + ": path is still blocked");
+        if (options.MacProtectedCheck && OperatingSystem.IsMacOS())
+        {
+            var inner = probe;
+            probe = p => { if (Directory.Exists(p)) ProbeDirectoryReadability(p); return inner(p); };
+        }
 
         // Callers without their own bound get the short folder-read bound.
-        var bound = timeout ?? TimeSpan.FromSeconds(2);
+        var bound = options.Bounded ? timeout ?? DefaultBound : Timeout.InfiniteTimeSpan;
         var slot = (key, operation, typeof(T));
         Task<T> work;
         if (allowOneShotRepresentative && _inFlight.TryGetValue(slot, out var running) && running is Task<T> representative)
@@ -156,7 +230,7 @@ public sealed class FolderPathAccessProbe
                 _inFlight.TryRemove(new KeyValuePair<(string, string, Type), Task>(slot, work));
             if (cancellationToken.IsCancellationRequested)
                 return new FolderPathProbeOutcome<T>(FolderPathProbeState.Cancelled, default, operation + " cancelled");
-            _blocked[key] = 0;
+            if (options.RememberBlocked) _blocked[key] = 0;
             return new FolderPathProbeOutcome<T>(FolderPathProbeState.TimedOut, default, $"{operation} did not answer within {bound.TotalSeconds:0.##} s");
         }
 
@@ -168,7 +242,7 @@ public sealed class FolderPathAccessProbe
         }
         catch (UnauthorizedAccessException ex)
         {
-            _blocked[key] = 0;
+            if (options.RememberBlocked) _blocked[key] = 0;
             return new FolderPathProbeOutcome<T>(FolderPathProbeState.Denied, default, ex.Message);
         }
         catch (Exception ex) when (ex is DirectoryNotFoundException or FileNotFoundException)

@@ -71,6 +71,58 @@ public sealed record ReceivedTransferRecord(
     public bool? Materialized { get; init; }
 
     public bool HasMaterializedProof => Materialized == true && !string.IsNullOrWhiteSpace(ContentHash);
+
+    /// <summary>When the relay's advisory moderation looked at the file, if it did.</summary>
+    public DateTimeOffset? AdvisoryModeratedAtUtc { get; init; }
+
+    /// <summary>The idempotency key after the relay's transform, and the version it delivered.</summary>
+    public string? TransformedIdempotencyKey { get; init; }
+
+    public long? DeliveredVersion { get; init; }
+
+    /// <summary>The bytes were verified and committed under their final name.</summary>
+    public bool TrustedCommitted { get; init; }
+
+    /// <summary>The sender has not confirmed the delivery yet.</summary>
+    public bool AwaitingPeerConfirmation { get; init; }
+
+    /// <summary>How many times this receipt was finalized; the first finalization is 1.</summary>
+    public long FinalizationEpoch { get; init; }
+
+    // The manual-save form: names as that caller writes them.
+    public ReceivedTransferRecord(
+        string TransferId, string FileName, string? SenderDeviceName, long SizeBytes, string ReceivedAt,
+        string LocalPath, string? OwnerAccountId, string? OwnerRelay, ReceivedTransferAckState AckState,
+        string? NoteText, string? DeviceId, long? AccountGeneration, string? ContentHash,
+        string? TransformedIdempotencyKey, long? DeliveredVersion, bool TrustedCommitted,
+        bool AwaitingPeerConfirmation, long FinalizationEpoch)
+        : this(TransferId, FileName, SenderDeviceName, SizeBytes, ReceivedAt, LocalPath, OwnerAccountId, OwnerRelay,
+            AckState, NoteText, DeviceId, AccountGeneration, ContentHash)
+    {
+        this.TransformedIdempotencyKey = TransformedIdempotencyKey;
+        this.DeliveredVersion = DeliveredVersion;
+        this.TrustedCommitted = TrustedCommitted;
+        this.AwaitingPeerConfirmation = AwaitingPeerConfirmation;
+        this.FinalizationEpoch = FinalizationEpoch;
+    }
+
+    // The received-offer form, which also carries the moderation time and whether the local copy changed.
+    public ReceivedTransferRecord(
+        string Id, string OriginalFileName, string? SenderName, long SizeBytes, string ReceivedAtUtc,
+        string LocalPath, string? OwnerAccountId, string? OwnerRelay, ReceivedTransferAckState AckState,
+        string? NoteText, string? OwnerDeviceId, long? OwnerAccountGeneration, string? ContentHash,
+        DateTimeOffset? AdvisoryModeratedAtUtc, string? TransformedIdempotencyKey, bool TrustedCommitted,
+        bool AwaitingPeerConfirmation, bool LocalCopyChanged, long FinalizationEpoch)
+        : this(Id, OriginalFileName, SenderName, SizeBytes, ReceivedAtUtc, LocalPath, OwnerAccountId, OwnerRelay,
+            AckState, NoteText, OwnerDeviceId, OwnerAccountGeneration, ContentHash)
+    {
+        this.AdvisoryModeratedAtUtc = AdvisoryModeratedAtUtc;
+        this.TransformedIdempotencyKey = TransformedIdempotencyKey;
+        this.TrustedCommitted = TrustedCommitted;
+        this.AwaitingPeerConfirmation = AwaitingPeerConfirmation;
+        this.LocalCopyChanged = LocalCopyChanged;
+        this.FinalizationEpoch = FinalizationEpoch;
+    }
 }
 
 /// <summary>First received-batch journal format: the batch's folders and one receipt per item.</summary>
