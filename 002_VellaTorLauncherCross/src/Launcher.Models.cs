@@ -30,6 +30,10 @@ internal sealed record ClipboardRecentEventDto(
         _ when ContentType.StartsWith("text/html", StringComparison.OrdinalIgnoreCase) => "rich_text",
         _ => "text",
     };
+
+    /// <summary>The event when it carries a sealed comment; null otherwise.</summary>
+    // Internal, so the record's printed members leave out this self reference.
+    internal ClipboardRecentEventDto? NoteSealed => Note is null ? null : this;
 }
 
 internal sealed record ClipboardRecentNoteDto(

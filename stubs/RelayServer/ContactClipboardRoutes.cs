@@ -191,5 +191,20 @@ public static class ContactClipboardRoutes
                 return Results.Ok(OfferBody(offer, me));
             }
         });
+
+        // The sender takes back an offer the contact has not settled yet.
+        app.MapPost(v1 + "/offers/{id}/recall", (HttpContext ctx, string id) =>
+        {
+            lock (s.Gate)
+            {
+                if (!Caller(ctx, out var me, out var fail)) return fail;
+                if (!store.Offers.TryGetValue(id, out var offer) || offer.Sender != me) return Auth.Error(404, "not_found");
+                if (offer.State != "pending")
+                    return offer.State == "recalled" ? Results.Ok(OfferBody(offer, me)) : Auth.Error(409, "offer_settled");
+                offer.State = "recalled";
+                offer.Revision++;
+                return Results.Ok(OfferBody(offer, me));
+            }
+        });
     }
 }

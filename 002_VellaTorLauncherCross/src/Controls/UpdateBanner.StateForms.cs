@@ -14,7 +14,7 @@ public partial class UpdateBanner
         string downloadUrl,
         bool mandatory,
         string notes,
-        bool fromCache,
+        bool? fromCache,
         string requestedVersion,
         string resultClass,
         bool linkLost,

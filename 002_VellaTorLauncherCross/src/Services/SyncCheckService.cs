@@ -4,7 +4,7 @@ namespace VellaTor.Launcher.Cross.Services;
 /// This device's part in the account's sync checks: whether it still answers other devices'
 /// rounds, runs its own automatic rounds, and for which account its work is held.
 /// </summary>
-public sealed class SyncCheckService
+public sealed partial class SyncCheckService
 {
     private readonly object _gate = new();
     private bool _participationStopped;

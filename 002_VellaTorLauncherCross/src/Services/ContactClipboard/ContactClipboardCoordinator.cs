@@ -15,7 +15,7 @@ namespace VellaTor.Launcher.Cross.Services.ContactClipboard;
 /// and offers it, opens and acknowledges offers sent to this account, and keeps what this process
 /// knows about each offer between relay refreshes.
 /// </summary>
-internal sealed class ContactClipboardCoordinator
+internal sealed partial class ContactClipboardCoordinator
 {
     /// <summary>How long an offer waits on the relay for the contact.</summary>
     private static readonly TimeSpan OfferLifetime = TimeSpan.FromHours(24);
@@ -270,23 +270,37 @@ internal sealed class ContactClipboardCoordinator
     /// </summary>
     public async Task<ContactClipboardApplyOutcome> RetryAcknowledgementAsync(ContactClipboardOfferDto offer, CancellationToken cancellationToken)
     {
+        var (failure, security, bundle) = await OpenVerifiedAsync(offer, cancellationToken);
+        if (failure is not null) return failure;
+        uint format;
+        using (bundle) format = bundle!.Version;
+        return await AcknowledgeClaimedAsync(offer, security!, format, cancellationToken);
+    }
+
+    /// <summary>
+    /// The checks an incoming offer must pass before its content is used: the sender's published
+    /// keys match the offer and its signature, and the envelope opens under this device's keys into a
+    /// valid bundle. Either a failure outcome or the opened bundle (the caller disposes it).
+    /// </summary>
+    private async Task<(ContactClipboardApplyOutcome? Failure, ContactClipboardSecuritySnapshot? Security, ClipboardBundle? Bundle)>
+        OpenVerifiedAsync(ContactClipboardOfferDto offer, CancellationToken cancellationToken)
+    {
         if (offer.Direction != ShareOfferDirections.Incoming || offer.ParsedOfferId == Guid.Empty)
-            return new(ContactClipboardOperationStatus.Failed, offer, null, "offer_not_incoming");
+            return (new(ContactClipboardOperationStatus.Failed, offer, null, "offer_not_incoming"), null, null);
         var (security, local) = await InspectCoreAsync(offer.ParsedSenderId, cancellationToken);
         using var _ = local;
         if (local is null || security.RemoteKeySet is null || security.LocalKeySet is null)
-            return new(security.State == ContactClipboardSecurityState.TemporarilyUnavailable
-                ? ContactClipboardOperationStatus.RetryableFailure : ContactClipboardOperationStatus.Blocked, offer, security, security.ErrorCode);
+            return (new(security.State == ContactClipboardSecurityState.TemporarilyUnavailable
+                ? ContactClipboardOperationStatus.RetryableFailure : ContactClipboardOperationStatus.Blocked, offer, security, security.ErrorCode), security, null);
         if (!Convert.ToHexStringLower(security.RemoteKeySet.Hash()).Equals(offer.SenderKeySetHash, StringComparison.OrdinalIgnoreCase))
-            return new(ContactClipboardOperationStatus.Blocked, offer, security with { State = ContactClipboardSecurityState.Changed }, "sender_key_set_changed");
+            return (new(ContactClipboardOperationStatus.Blocked, offer, security with { State = ContactClipboardSecurityState.Changed }, "sender_key_set_changed"), security, null);
         if (!Convert.ToHexStringLower(security.LocalKeySet.Hash()).Equals(offer.RecipientKeySetHash, StringComparison.OrdinalIgnoreCase))
-            return new(ContactClipboardOperationStatus.Blocked, offer, security with { State = ContactClipboardSecurityState.RekeyRequired }, "local_rekey_required");
+            return (new(ContactClipboardOperationStatus.Blocked, offer, security with { State = ContactClipboardSecurityState.RekeyRequired }, "local_rekey_required"), security, null);
 
         var fetched = await _wire.GetEnvelopeAsync(offer.OfferId, cancellationToken);
         if (!fetched.Succeeded || fetched.Value is null)
-            return new(fetched.Error?.Retryable == true ? ContactClipboardOperationStatus.RetryableFailure : ContactClipboardOperationStatus.Failed,
-                offer, security, fetched.Error?.Code ?? "envelope_unavailable", RetryAfterSeconds: fetched.Error?.RetryAfterSeconds);
-        uint format;
+            return (new(fetched.Error?.Retryable == true ? ContactClipboardOperationStatus.RetryableFailure : ContactClipboardOperationStatus.Failed,
+                offer, security, fetched.Error?.Code ?? "envelope_unavailable", RetryAfterSeconds: fetched.Error?.RetryAfterSeconds), security, null);
         try
         {
             var envelope = Convert.FromBase64String(fetched.Value.Envelope);
@@ -294,17 +308,21 @@ internal sealed class ContactClipboardCoordinator
                 || !ContactClipboardEnvelope.Verify(security.RemoteKeySet,
                     SignedBytes(offer.OfferId, offer.RecipientKeySetHash.ToLowerInvariant(), envelope),
                     Convert.FromBase64String(fetched.Value.Signature)))
-                return new(ContactClipboardOperationStatus.Failed, offer, security, "envelope_signature_invalid");
+                return (new(ContactClipboardOperationStatus.Failed, offer, security, "envelope_signature_invalid"), security, null);
             var plain = local.Open(envelope);
-            using var bundle = ClipboardBundleCodec.Decode(plain);
-            CryptographicOperations.ZeroMemory(plain);
-            format = bundle.Version;
+            try { return (null, security, ClipboardBundleCodec.Decode(plain)); }
+            finally { CryptographicOperations.ZeroMemory(plain); }
         }
         catch (Exception ex) when (ex is FormatException or CryptographicException or ClipboardBundleFormatException)
         {
-            return new(ContactClipboardOperationStatus.Failed, offer, security, "envelope_unreadable");
+            return (new(ContactClipboardOperationStatus.Failed, offer, security, "envelope_unreadable"), security, null);
         }
+    }
 
+    /// <summary>Marks the offer claimed on the relay with the format the bundle was taken in.</summary>
+    private async Task<ContactClipboardApplyOutcome> AcknowledgeClaimedAsync(
+        ContactClipboardOfferDto offer, ContactClipboardSecuritySnapshot security, uint format, CancellationToken cancellationToken)
+    {
         if (QaBeforeReceiptSigning is { } hook)
             await hook(offer.ParsedOfferId, cancellationToken);
         _cancelWork?.Invoke(cancellationToken);

@@ -72,6 +72,10 @@ internal sealed class ContactClipboardWireClient : IDisposable
         return QaAcknowledgementFilter is { } filter ? filter(offer, result) : result;
     }
 
+    /// <summary>Takes back an offer this account sent, while the contact has not settled it.</summary>
+    public Task<ContactClipboardWireResult<ContactClipboardOfferDto>> RecallAsync(string offerId, CancellationToken cancellationToken) =>
+        SendAsync<ContactClipboardOfferDto>(HttpMethod.Post, $"/offers/{Uri.EscapeDataString(offerId)}/recall", new { }, cancellationToken);
+
     private async Task<ContactClipboardWireResult<T>> SendAsync<T>(HttpMethod method, string path, object? body, CancellationToken cancellationToken)
     {
         try
