@@ -170,7 +170,7 @@ namespace VellaTor.Launcher.Cross
                     // A stalled mount or a denied folder then shows up as IsStalledOrDenied within
                     // the two seconds, instead of surfacing later during binding.
                     _ = Directory.EnumerateFileSystemEntries(path).FirstOrDefault();
-                    var conflict = FolderSyncAdmission.FindOverlap(path, activeRoots);
+                    var conflict = VellaTor.Core.Sync.SyncRootOverlapPolicy.FindConflict(path, activeRoots);
                     string rejection = null;
                     if (conflict is null)
                     {

@@ -23,6 +23,8 @@ internal sealed class IncomingTransferViewModel
     public long   SizeBytes           { get; set; }
     public string TimeAgo             { get; set; } = "";
     public string? NoteText           { get; set; }
+    /// <summary>The name the sender gave the file (the same as FileName).</summary>
+    public string OriginalFileName    => FileName;
 }
 
 // ---------------------------------------------------------------------------
