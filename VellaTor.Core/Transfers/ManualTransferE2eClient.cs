@@ -59,7 +59,7 @@ public sealed record ManualTransferAdmittedBinding(
 public sealed record ManualTransferAdmittedLookup(ManualTransferAdmittedBinding? Binding, string Outcome);
 
 /// <summary>Encrypted manual transfers of one signed-in device: preflight, staging and admitted bindings.</summary>
-public sealed class ManualTransferE2eClient
+public sealed partial class ManualTransferE2eClient
 {
     private static readonly TimeSpan AdmissionWindow = TimeSpan.FromDays(7);
     private readonly Func<DeviceKeyPair?> _readDeviceKey;
