@@ -50,7 +50,8 @@ namespace VellaTor.Launcher.Cross
         private FolderActionPolicyResult ResolveCurrentFolderActionPolicy(
             string? folderId,
             bool includeOperationState = true,
-            bool hasReceivedChanges = false)
+            bool hasReceivedChanges = false,
+            bool persist = true)
         {
             var folder = string.IsNullOrWhiteSpace(folderId)
                 ? null
@@ -79,6 +80,8 @@ namespace VellaTor.Launcher.Cross
             // While an operation holds this folder, every capability is forced off so a second
             // action can't start mid-flight. Passing includeOperationState false gives the policy
             // without that override.
+            // A display-only read (persist: false) leaves the folder's recorded policy alone.
+            if (persist) RecordFolderActionPolicy(folderId, policy);
             // Received changes not yet taken in would be lost by a local clean-up, so it is withheld.
             if (hasReceivedChanges)
                 policy = policy with { CanCleanUpLocally = false };
