@@ -17,7 +17,8 @@ public partial class MainWindow
         FolderSyncState? overrideActionState,
         FolderStatusLocalCondition localCondition)
     {
-        var diagnosis = ApplyCanonicalFolderDiagnosis(vm, rowKind, null, null, overrideActionState, localCondition);
+        var diagnosis = ApplyCanonicalFolderDiagnosis(vm, rowKind, report: null, diagnosisState: overrideActionState,
+            localCondition: localCondition);
         if (overrideMessage is null && overrideReason is null) return diagnosis;
         diagnosis = diagnosis with
         {
