@@ -94,3 +94,29 @@ public partial class MainWindow
         }
     }
 }
+
+// The key sets the contacts' devices publish, read for every contact with a participant id.
+public partial class MainWindow
+{
+    /// <summary>
+    /// The published key set of each contact that has a participant id, as the relay's directory
+    /// holds it now; contacts whose set cannot be read are left out.
+    /// </summary>
+    private async Task<IReadOnlyList<ContactClipboardKeySetDto>> GetContactDeviceKeyHistoryAsync()
+    {
+        var participants = await Dispatcher.UIThread.InvokeAsync(() => _contactStore.Current.Contacts
+            .Select(contact => contact.ParticipantId)
+            .Where(id => !string.IsNullOrWhiteSpace(id))
+            .Select(id => id!)
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToArray());
+        var keySets = new List<ContactClipboardKeySetDto>();
+        foreach (var participant in participants)
+            if (await _contactKeysClient.GetDirectoryAsync(participant) is { } keySet)
+                keySets.Add(keySet);
+        return keySets;
+    }
+
+    /// <summary>Lifecycle check of a contact batch receive: false once the window closes, sign-out begins or the account is being torn down.</summary>
+    private bool IsLifecycleActive() => !_isClosing && !_signOutInProgress && !_accountTeardownInProgress;
+}

@@ -13,8 +13,31 @@ namespace VellaTor.Core.Transfers;
 /// </summary>
 public sealed class ManualTransferControl(Func<Func<HttpRequestMessage>, CancellationToken, Task<HttpResponseMessage>> send)
 {
+    private static readonly HttpClient SharedTransport = new() { Timeout = Timeout.InfiniteTimeSpan };
     private readonly object _gate = new();
     private DateTimeOffset? _retryNotBefore;
+
+    /// <summary>The shared transport, refused (as a cancellation) before and after each request once <paramref name="isCurrent"/> says the owner's lifecycle ended.</summary>
+    public ManualTransferControl(Func<bool> isCurrent) : this(Guarded(isCurrent)) { }
+
+    /// <summary>The shared transport, current while <paramref name="generation"/> still reads what it read when the control was made.</summary>
+    public ManualTransferControl(Func<long> generation) : this(Pinned(generation)) { }
+
+    private static Func<Func<HttpRequestMessage>, CancellationToken, Task<HttpResponseMessage>> Pinned(Func<long> generation)
+    {
+        var pinned = generation();
+        return Guarded(() => generation() == pinned);
+    }
+
+    private static Func<Func<HttpRequestMessage>, CancellationToken, Task<HttpResponseMessage>> Guarded(Func<bool> isCurrent) =>
+        async (request, ct) =>
+        {
+            if (!isCurrent()) throw new OperationCanceledException("The transfer's owner is no longer current.");
+            var response = await SharedTransport.SendAsync(request(), HttpCompletionOption.ResponseHeadersRead, ct);
+            if (isCurrent()) return response;
+            response.Dispose();
+            throw new OperationCanceledException("The transfer's owner is no longer current.");
+        };
 
     public async Task<HttpResponseMessage> Invoke(Func<HttpRequestMessage> request, CancellationToken ct)
     {

@@ -306,6 +306,7 @@ internal static partial class Agent
                     }
                     var written = new FileInfo(target);
                     stateStore.Upsert(head.RelativePath, head.Version, head.ContentHash, written.Length, written.LastWriteTimeUtc.Ticks);
+                    Console.WriteLine(InboundFileNotice.Format(head.RelativePath, head.Version, head.UploadedBy));
                 }
             }
             var acks = stateStore.ListPendingDownloadAcks();
@@ -351,9 +352,16 @@ internal static partial class Agent
         if (change.RenamedToRelativePath is { } renamedTo && !change.IsDeleted)
         {
             var target = FullPath(renamedTo);
-            if (!File.Exists(source) || File.Exists(target)
-                || !string.Equals(await global::Program.ComputeFileHashAsync(source, CancellationToken.None), syncedHash, StringComparison.OrdinalIgnoreCase))
+            if (!File.Exists(source) || File.Exists(target)) return;
+            if (!string.Equals(await global::Program.ComputeFileHashAsync(source, CancellationToken.None), syncedHash, StringComparison.OrdinalIgnoreCase))
+            {
+                // Changed here while renamed elsewhere: this device's copy stays under the old name,
+                // recorded for the launcher's folder detail.
+                RenamePreservedCopiesListing.Record(SyncPathSafety.ResolveServiceDirectoryPath(rootFolder),
+                    new RenamePreservedCopyEntry(change.RelativePath, renamedTo, change.RelativePath, false, DateTimeOffset.UtcNow));
+                Console.WriteLine($"[sync] Kept this device's changed copy of {LogValue.Escape(change.RelativePath)}; a peer renamed it to {LogValue.Escape(renamedTo)} v{change.Version}");
                 return;
+            }
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             using (inboundMoves?.Register(source, target)) File.Move(source, target);
             var moved = new FileInfo(target);

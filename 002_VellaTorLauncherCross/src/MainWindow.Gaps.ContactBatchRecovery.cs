@@ -1,0 +1,36 @@
+using VellaTor.Core.Localization;
+using VellaTor.Core.Transfers;
+using VellaTor.Launcher.Cross.Services;
+
+namespace VellaTor.Launcher.Cross;
+
+// Where a contact batch's recovery pages go: an attached recovery view, or a toast that says how far the batch got.
+public partial class MainWindow
+{
+    private ContactBatchRecoveryActions? _contactBatchActionsCore;
+
+    private ContactBatchRecoveryActions _contactBatchActions => _contactBatchActionsCore ??= new ContactBatchRecoveryActions(pages =>
+    {
+        var slots = pages.BatchSlots.ToList();
+        var delivered = slots.Count(slot => slot.State is "delivered" or "received" or "claimed" or "completed");
+        ShowToast(pages.Title(), Loc.TF("Send_BatchDeliveredCount", delivered, slots.Count));
+    });
+
+    private sealed class ContactBatchRecoveryActions(Action<ManualBatchRecoveryPages> guide)
+    {
+        /// <summary>Raised for a recovery view that is open; with none open the user is guided instead.</summary>
+        public event Action<ManualBatchRecoveryPages>? Attached;
+
+        public ManualBatchRecoveryPages? Current { get; private set; }
+
+        public void AttachOrGuide(ManualBatchRecoveryPages pages)
+        {
+            if (Attached is { } view)
+            {
+                Current = pages;
+                view(pages);
+            }
+            else guide(pages);
+        }
+    }
+}
