@@ -336,7 +336,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 		FolderScopeCard.Width = canShare ? FolderScopeCardWidthWithShare : FolderScopeCardWidth;
 		if (!canShare)
 			return;
-		foreach (var row in BuildScopeContactRows(_contactStore.Current.Contacts, folderId!))
+		foreach (var row in BuildScopeContactRows(_contactStore.Current.Contacts.Select(c => c.ForFolder(folderId!)).ToList(), folderId!))
 			_scopeContacts.Add(row);
 		FolderScopeNoContactsText.IsVisible = _scopeContacts.Count == 0;
 		// No share action without a grantable contact; the panel vanishes rather than

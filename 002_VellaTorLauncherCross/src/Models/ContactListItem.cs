@@ -57,4 +57,56 @@ public sealed record ContactListItem(string ContactUserId, string DisplayName, s
     /// still counts as a pending grant.
     /// </summary>
     public bool HasPendingGrant => FolderAccesses.Any(a => a.State == MembershipState.Pending);
+
+    public string UserId => ContactUserId;
+
+    /// <summary>The first character of the shown name, upper-cased; "?" when blank.</summary>
+    public string Initial => string.IsNullOrWhiteSpace(EffectiveName) ? "?" : EffectiveName.Trim()[..1].ToUpperInvariant();
+
+    /// <summary>The avatar colour: one of a fixed palette, chosen by the user id so it stays the same everywhere.</summary>
+    public string Tint => TintPalette[(int)((uint)StableHash(ContactUserId) % (uint)TintPalette.Length)];
+
+    /// <summary>The contact's shareable handle, when the roster carries one.</summary>
+    public string? ContactCode { get; init; }
+
+    /// <summary>The contact's avatar image (a local path or URL), when the roster carries one.</summary>
+    public string? Avatar { get; init; }
+
+    /// <summary>The folder this row's per-folder facts (standing, role) are read for; see <see cref="ForFolder"/>.</summary>
+    public string? ScopeFolderId { get; init; }
+
+    /// <summary>This contact with its per-folder facts read for <paramref name="folderId"/>.</summary>
+    public ContactListItem ForFolder(string folderId) => this with { ScopeFolderId = folderId };
+
+    private FolderPersonAccess? ScopeAccess =>
+        ScopeFolderId is null ? null : FolderAccesses.FirstOrDefault(access => access.FolderId == ScopeFolderId);
+
+    /// <summary>
+    /// Standing on the scope folder: a member (granted or pending), rejected (an accept the full
+    /// workspace refused), not shared (a live contact without access), else none.
+    /// </summary>
+    public FolderAccessStanding AccessStanding => ScopeAccess switch
+    {
+        { TriedToAcceptWhenFull: true } => FolderAccessStanding.Rejected,
+        { IsGranted: true } or { State: MembershipState.Pending or MembershipState.Member } => FolderAccessStanding.Member,
+        _ when ScopeFolderId is not null && Status is ContactStatus.Active or ContactStatus.Member => FolderAccessStanding.NotShared,
+        _ => FolderAccessStanding.None,
+    };
+
+    public bool IsAdmin => ScopeAccess?.Role is FolderRole.Admin or FolderRole.Manager or FolderRole.Owner;
+
+    public bool IsWriter => ScopeAccess?.Role is FolderRole.Editor or FolderRole.Illuminator;
+
+    private static readonly string[] TintPalette = ["#5B8DEF", "#E57373", "#4DB6AC", "#FFB74D", "#9575CD", "#F06292", "#81C784", "#A1887F"];
+
+    // string.GetHashCode is randomized per process; this one is not.
+    private static int StableHash(string value)
+    {
+        unchecked
+        {
+            var hash = 17;
+            foreach (var c in value) hash = hash * 31 + c;
+            return hash;
+        }
+    }
 }

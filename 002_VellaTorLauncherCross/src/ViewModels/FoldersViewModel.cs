@@ -24,9 +24,19 @@ public sealed class FolderScopeContactViewModel : INotifyPropertyChanged
     /// Takes the first UTF-16 character of the trimmed name; "?" when blank.
     /// </summary>
     public string Initial
-        => string.IsNullOrWhiteSpace(DisplayName)
+    {
+        get => _initial ?? (string.IsNullOrWhiteSpace(DisplayName)
             ? "?"
-            : DisplayName.Trim()[..1].ToUpperInvariant();
+            : DisplayName.Trim()[..1].ToUpperInvariant());
+        // A row built from a contact takes the contact's own initial; otherwise it comes from DisplayName.
+        init => _initial = value;
+    }
+    private readonly string? _initial;
+    /// <summary>The avatar colour of the row's contact.</summary>
+    public string? Tint { get; init; }
+    public AccountAvatarDisplayState? Avatar { get; init; }
+    /// <summary>What the row's toggle does to the contact's assignment (share it, or remove the member).</summary>
+    public MemberAssignmentAction AssignmentAction { get; set; }
     public bool HasExistingAccess
         => ExistingState is MembershipState.Active or MembershipState.Pending;
 
