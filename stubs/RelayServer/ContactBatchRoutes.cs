@@ -210,6 +210,37 @@ public static class ContactBatchRoutes
             lock (s.Gate) return Page(batches.Values.Where(b => b.SenderUserId == p.UserId), limit, cursor);
         });
 
+        // The sender's batches as recovery lookups (newest first, optionally to one recipient); the
+        // cursor is the number of batches already listed.
+        app.MapGet(Prefix + "/history", (HttpContext ctx, int? limit, string? cursor, string? recipientUserId) =>
+        {
+            if (!TryDevice(ctx, out var p, out var fail)) return fail;
+            var skip = int.TryParse(cursor, out var c) ? c : 0;
+            var take = Math.Clamp(limit ?? MaxItems, 1, MaxItems);
+            string FileName(ContactBatch b, int index) =>
+                b.Selection.TryGetProperty("items", out var items) && items.ValueKind == JsonValueKind.Array && index < items.GetArrayLength()
+                && items[index].TryGetProperty("fileName", out var name) && name.ValueKind == JsonValueKind.String ? name.GetString()! : "";
+            lock (s.Gate)
+            {
+                var mine = batches.Values.Where(b => b.SenderUserId == p.UserId && (recipientUserId is null || b.RecipientUserId == recipientUserId))
+                    .OrderByDescending(b => b.CreatedAtUtc).ToList();
+                var page = mine.Skip(skip).Take(take).Select(b => new
+                {
+                    schemaVersion = 1, outcome = "found", clientBatchId = b.ClientBatchId, route = "contact-account", receiverDeviceId = (string?)null,
+                    batchId = b.Id, manifestIdentity = b.ManifestIdentity, itemCount = b.Slots.Count, createdAtUtc = b.CreatedAtUtc,
+                    committedAtUtc = b.Status == "open" ? (DateTimeOffset?)null : b.CreatedAtUtc, expiresAtUtc = b.ExpiresAtUtc, retainUntilUtc = b.ExpiresAtUtc,
+                    manifestRevision = b.Revision, status = b.Status,
+                    slots = b.Slots.Select(x => new
+                    {
+                        index = x.Index, clientTransferId = x.ClientTransferId, transferId = x.TransferId, fileName = FileName(b, x.Index), wireLength = x.WireLength,
+                        wireHash = x.WireHash, envelopeDigest = x.EnvelopeDigest, state = x.State, stateRevision = x.StateRevision,
+                        deliveryEvidence = x.State == "delivered" ? "receiver-ack" : null, verifiedAtUtc = x.VerifiedAtUtc,
+                    }),
+                }).ToList();
+                return Results.Ok(new { batches = page, nextCursor = skip + take < mine.Count ? (skip + take).ToString() : null });
+            }
+        });
+
         app.MapGet(Prefix + "/incoming", (HttpContext ctx, int? limit, string? cursor) =>
         {
             if (!TryDevice(ctx, out var p, out var fail)) return fail;

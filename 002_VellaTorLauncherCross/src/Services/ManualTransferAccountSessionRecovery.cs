@@ -64,4 +64,45 @@ internal static class ManualTransferAccountSessionRecovery
         http.DefaultRequestHeaders.Add("X-Device-Id", client.DeviceId);
         return http;
     }
+
+    /// <summary>
+    /// One history page under a bearer: none resolved means unauthorized. The page loads under a
+    /// token this call owns (cancelled with <paramref name="ct"/>); a 401 renews the bearer once and
+    /// loads again, and a second 401 or no renewed bearer is unauthorized. The page's own requests
+    /// run on the caller's transport (<paramref name="createClient"/>, <paramref name="send"/>).
+    /// </summary>
+    public static async Task<ManualHistoryPageResult<TPage>> GetHistoryPageAsync<TState, TPage>(
+        Func<Task<string?>> resolveBearer,
+        Func<CancellationToken, Task<string?>> renewBearer,
+        Func<string, HttpClient> createClient,
+        TState state,
+        Func<TState, CancellationToken, Task<TPage?>> load,
+        Func<Func<HttpRequestMessage>, CancellationToken, Task<HttpResponseMessage>> send,
+        Func<TPage, bool> isLastPage,
+        CancellationToken ct) where TPage : class
+    {
+        ct.ThrowIfCancellationRequested();
+        if (string.IsNullOrWhiteSpace(await resolveBearer()))
+            return new ManualHistoryPageResult<TPage>(false, null);
+        using var owned = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        for (var attempt = 0; ; attempt++)
+        {
+            try
+            {
+                var page = await load(state, owned.Token);
+                if (page is not null && !isLastPage(page))
+                    DiagLog.Step("MANUAL-E2E", "history page loaded; more pages follow");
+                return new ManualHistoryPageResult<TPage>(true, page);
+            }
+            catch (ManualTransferE2eHttpException error) when (error.Status == System.Net.HttpStatusCode.Unauthorized && attempt == 0)
+            {
+                if (string.IsNullOrWhiteSpace(await renewBearer(ct)))
+                    return new ManualHistoryPageResult<TPage>(false, null);
+            }
+            catch (ManualTransferE2eHttpException error) when (error.Status == System.Net.HttpStatusCode.Unauthorized)
+            {
+                return new ManualHistoryPageResult<TPage>(false, null);
+            }
+        }
+    }
 }
