@@ -13,6 +13,7 @@ namespace VellaTor.Core.Transfers;
 /// </summary>
 public sealed class ManualTransferControl(Func<Func<HttpRequestMessage>, CancellationToken, Task<HttpResponseMessage>> send)
 {
+    private static readonly HttpClient SharedTransport = new() { Timeout = Timeout.InfiniteTimeSpan };
     private readonly object _gate = new();
     private DateTimeOffset? _retryNotBefore;
 
@@ -35,6 +36,19 @@ public sealed class ManualTransferControl(Func<Func<HttpRequestMessage>, Cancell
         };
 
     private static readonly RetryPolicy SingleAttempt = new(1, 0, 0, 1, 0);
+
+    /// <summary>The shared transport, refused (as a cancellation) before and after each request once <paramref name="isCurrent"/> says the owner's lifecycle ended.</summary>
+    public ManualTransferControl(Func<bool> isCurrent) : this(Guarded(isCurrent)) { }
+
+    private static Func<Func<HttpRequestMessage>, CancellationToken, Task<HttpResponseMessage>> Guarded(Func<bool> isCurrent) =>
+        async (request, ct) =>
+        {
+            if (!isCurrent()) throw new OperationCanceledException("The transfer's owner is no longer current.");
+            var response = await SharedTransport.SendAsync(request(), HttpCompletionOption.ResponseHeadersRead, ct);
+            if (isCurrent()) return response;
+            response.Dispose();
+            throw new OperationCanceledException("The transfer's owner is no longer current.");
+        };
 
     public async Task<HttpResponseMessage> Invoke(Func<HttpRequestMessage> request, CancellationToken ct)
     {
