@@ -89,8 +89,8 @@ public sealed record ReceivedTransferRecord(
     /// <summary>How many times this receipt was finalized; the first finalization is 1.</summary>
     public long FinalizationEpoch { get; init; }
 
-    // The manual-save form: names as that caller writes them.
-    public ReceivedTransferRecord(
+    // The manual-save form: names as that caller writes them (internal, so JSON reads through the primary constructor).
+    internal ReceivedTransferRecord(
         string TransferId, string FileName, string? SenderDeviceName, long SizeBytes, string ReceivedAt,
         string LocalPath, string? OwnerAccountId, string? OwnerRelay, ReceivedTransferAckState AckState,
         string? NoteText, string? DeviceId, long? AccountGeneration, string? ContentHash,
@@ -107,7 +107,7 @@ public sealed record ReceivedTransferRecord(
     }
 
     // The received-offer form, which also carries the moderation time and whether the local copy changed.
-    public ReceivedTransferRecord(
+    internal ReceivedTransferRecord(
         string Id, string OriginalFileName, string? SenderName, long SizeBytes, string ReceivedAtUtc,
         string LocalPath, string? OwnerAccountId, string? OwnerRelay, ReceivedTransferAckState AckState,
         string? NoteText, string? OwnerDeviceId, long? OwnerAccountGeneration, string? ContentHash,
