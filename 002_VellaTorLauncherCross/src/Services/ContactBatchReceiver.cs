@@ -45,8 +45,7 @@ internal static class ContactBatchReceiver
             try
             {
                 using var error = JsonDocument.Parse(buffer.ToArray());
-                if (error.RootElement.ValueKind == JsonValueKind.Object && error.RootElement.TryGetProperty("code", out var value)
-                    && value.ValueKind == JsonValueKind.String) code = value.GetString();
+                code = RelayErrorBody.ReadString(error.RootElement, "code");
             }
             catch (JsonException) { }
             throw new ManualTransferE2eHttpException(response.StatusCode, code is null ? "relay_rejected" : "relay_" + code);

@@ -40,8 +40,7 @@ internal sealed partial class ManualContactBatchE2eClient(string baseUrl)
         using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
         if (!response.IsSuccessStatusCode)
         {
-            var code = doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty("code", out var value)
-                && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+            var code = RelayErrorBody.ReadString(doc.RootElement, "code");
             throw new ManualTransferE2eHttpException(response.StatusCode, code is null ? "relay_rejected" : "relay_" + code);
         }
         return doc.RootElement.Clone();

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text.Json;
 using VellaTor.Core.Localization;
 
 namespace VellaTor.Launcher.Cross.Services;
@@ -17,7 +16,7 @@ internal sealed record ManualSendSenderRefusal(string Reason, string Message, bo
     public static ManualSendSenderRefusal? TryClassify(HttpStatusCode status, string? errorBody)
     {
         if ((int)status is < 400 or >= 500) return null;
-        return ReadCode(errorBody) switch
+        return RelayErrorBody.ReadString(errorBody, "code") switch
         {
             "device_revoked" => new("device-revoked", Loc.T("Main_DeviceRevokedBanner"), false, false),
             "device_required" => new("device-unregistered", Loc.T("Main_SessionExpiredCreateLink"), false, false),
@@ -38,22 +37,5 @@ internal sealed record ManualSendSenderRefusal(string Reason, string Message, bo
         if (refusal is not null) return refusal.ContactUnreachable;
         if (e2eCode == ManualTransferE2eRefusal.Unavailable) return true;
         return e2eCode is null && status is HttpStatusCode.NotFound or HttpStatusCode.Gone;
-    }
-
-    private static string? ReadCode(string? errorBody)
-    {
-        if (string.IsNullOrWhiteSpace(errorBody)) return null;
-        try
-        {
-            using var doc = JsonDocument.Parse(errorBody);
-            return doc.RootElement.ValueKind == JsonValueKind.Object
-                && doc.RootElement.TryGetProperty("code", out var code) && code.ValueKind == JsonValueKind.String
-                ? code.GetString()
-                : null;
-        }
-        catch (JsonException)
-        {
-            return null;
-        }
     }
 }

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text.Json;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Diagnostics;
@@ -52,22 +51,5 @@ internal static partial class ShareLinkUploadPresentation
     private static bool IsStorageFull(HttpStatusCode status, string? code)
         => status == HttpStatusCode.InsufficientStorage || code is "relay_quota_exceeded" or "storage_quota_exceeded";
 
-    private static string? ReadCode(string? body)
-    {
-        if (string.IsNullOrWhiteSpace(body)) return null;
-        try
-        {
-            using var doc = JsonDocument.Parse(body);
-            if (doc.RootElement.ValueKind != JsonValueKind.Object) return null;
-            foreach (var name in new[] { "code", "error", "reasonCode" })
-            {
-                if (doc.RootElement.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String)
-                    return value.GetString();
-            }
-        }
-        catch (JsonException)
-        {
-        }
-        return null;
-    }
+    private static string? ReadCode(string? body) => RelayErrorBody.ReadString(body, "code", "error", "reasonCode");
 }

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace VellaTor.Launcher.Cross.Services;
 
 /// <summary>
@@ -10,12 +8,12 @@ internal static class WithdrawRefusalText
 {
     /// <summary>The body's error code says another device or the recipient already took the offer.</summary>
     internal static bool IsAlreadyClaimed(string? errorBody)
-        => ReadString(errorBody, "error", "code") is "already_claimed" or "offer_already_claimed" or "batch_already_claimed"
+        => RelayErrorBody.ReadString(errorBody, "error", "code") is "already_claimed" or "offer_already_claimed" or "batch_already_claimed"
            || ExplicitOfferStatus(errorBody) == "claimed";
 
     /// <summary>The offer state the body advertises ("status" or "state"), lower case; null when absent.</summary>
     internal static string? ExplicitOfferStatus(string? errorBody)
-        => ReadString(errorBody, "status", "state")?.Trim().ToLowerInvariant() is { Length: > 0 } status ? status : null;
+        => RelayErrorBody.ReadString(errorBody, "status", "state")?.Trim().ToLowerInvariant() is { Length: > 0 } status ? status : null;
 
     internal static string KeyForOfferRefusal(string? errorBody)
         => IsAlreadyClaimed(errorBody) ? "Transfers_Withdraw_AlreadyReceived" : KeyForState(ExplicitOfferStatus(errorBody));
@@ -54,24 +52,4 @@ internal static class WithdrawRefusalText
         "recalled" or "withdrawn" or "cancelled" => "Transfers_Withdraw_Gone",
         _ => "Transfers_Withdraw_AlreadyEnded",
     };
-
-    private static string? ReadString(string? body, params string[] names)
-    {
-        if (string.IsNullOrWhiteSpace(body)) return null;
-        try
-        {
-            using var doc = JsonDocument.Parse(body);
-            if (doc.RootElement.ValueKind != JsonValueKind.Object) return null;
-            foreach (var name in names)
-            {
-                if (doc.RootElement.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String)
-                    return value.GetString();
-            }
-        }
-        catch (JsonException)
-        {
-            // A body that is not JSON carries no code or state.
-        }
-        return null;
-    }
 }
