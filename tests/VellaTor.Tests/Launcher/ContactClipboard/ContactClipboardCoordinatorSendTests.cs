@@ -1,5 +1,3 @@
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
 using RelayServer;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Crypto;
@@ -7,6 +5,7 @@ using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using VellaTor.Launcher.Cross.Services.ContactSecurity;
 using Xunit;
+using static VellaTor.Tests.Launcher.ContactClipboard.ContactClipboardOfferTests;
 
 namespace VellaTor.Tests.Launcher.ContactClipboard;
 
@@ -15,11 +14,8 @@ public sealed class ContactClipboardCoordinatorSendTests
     [Fact]
     public async Task An_offer_sent_with_stored_keys_is_opened_and_claimed_by_the_contact()
     {
-        var relay = RelayHost.Build(["--urls", "http://127.0.0.1:0", "--DataDir", Directory.CreateTempSubdirectory("cc-send").FullName]);
-        await relay.StartAsync();
-        await using var host = relay;
-        var url = relay.Urls.First();
-        var state = relay.Services.GetRequiredService<RelayState>();
+        await using var relay = await StandInRelay.StartAsync("cc-send");
+        var (_, url, state) = relay;
         var (ana, anaCoordinator) = await AccountAsync(url, state, "ana@example.test", "ana-laptop");
         var (ben, benCoordinator) = await AccountAsync(url, state, "ben@example.test", "ben-desktop");
         using var _ = ana;
@@ -48,23 +44,5 @@ public sealed class ContactClipboardCoordinatorSendTests
         var store = new ContactSecurityStore(new OwnerOnlyFileContactSecretStore(Directory.CreateTempSubdirectory("cc-keys").FullName));
         store.CreateKeySet(ContactClipboardCanonical.NormalizeRelayOrigin(url), participant).DisposeKeySet();
         return (wire, new ContactClipboardCoordinator(store, wire, url, participant, null, null, null));
-    }
-
-    private static HttpClient Bearer(string token, TimeSpan timeout)
-    {
-        var http = new HttpClient { Timeout = timeout };
-        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
-        return http;
-    }
-
-    private static async Task<EmailVerifyOutcome> SignInAsync(string url, RelayState state, string email)
-    {
-        var auth = new EmailAuthClient(url);
-        await auth.StartAsync(email, TimeSpan.FromSeconds(10), CancellationToken.None);
-        string code;
-        lock (state.Gate) code = state.EmailCodes[email].Code;
-        var (_, session) = await auth.VerifyAsync(email, code, new EmailVerifyDeviceInfo(email, email, "linux", null, null),
-            TimeSpan.FromSeconds(10), CancellationToken.None);
-        return session!;
     }
 }

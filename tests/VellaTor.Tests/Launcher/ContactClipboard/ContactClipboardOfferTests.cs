@@ -1,6 +1,4 @@
 using System.Security.Cryptography;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
 using RelayServer;
 using VellaTor.Core.Clipboard;
 using VellaTor.Core.Crypto;
@@ -15,11 +13,8 @@ public sealed class ContactClipboardOfferTests
     [Fact]
     public async Task An_offer_sealed_by_one_account_opens_only_for_the_contact_and_its_claim_reaches_the_sender()
     {
-        var relay = RelayHost.Build(["--urls", "http://127.0.0.1:0", "--DataDir", Directory.CreateTempSubdirectory("cc-offer").FullName]);
-        await relay.StartAsync();
-        await using var host = relay;
-        var url = relay.Urls.First();
-        var state = relay.Services.GetRequiredService<RelayState>();
+        await using var relay = await StandInRelay.StartAsync("cc-offer");
+        var (_, url, state) = relay;
         using var ana = new ContactClipboardWireClient(url, (await SignInAsync(url, state, "ana@example.test")).AccessToken, "ana-laptop", Bearer);
         using var ben = new ContactClipboardWireClient(url, (await SignInAsync(url, state, "ben@example.test")).AccessToken, "ben-desktop", Bearer);
         using var anaKeys = NewKeySet();
@@ -52,14 +47,14 @@ public sealed class ContactClipboardOfferTests
     private static ContactClipboardKeySet NewKeySet() =>
         new(ECDsa.Create(ECCurve.NamedCurves.nistP256), ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256));
 
-    private static HttpClient Bearer(string token, TimeSpan timeout)
+    internal static HttpClient Bearer(string token, TimeSpan timeout)
     {
         var http = new HttpClient { Timeout = timeout };
         http.DefaultRequestHeaders.Authorization = new("Bearer", token);
         return http;
     }
 
-    private static async Task<EmailVerifyOutcome> SignInAsync(string url, RelayState state, string email)
+    internal static async Task<EmailVerifyOutcome> SignInAsync(string url, RelayState state, string email)
     {
         var auth = new EmailAuthClient(url);
         await auth.StartAsync(email, TimeSpan.FromSeconds(10), CancellationToken.None);

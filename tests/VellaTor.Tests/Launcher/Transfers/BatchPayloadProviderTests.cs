@@ -1,5 +1,3 @@
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
 using RelayServer;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Transfers;
@@ -16,12 +14,8 @@ public sealed class BatchPayloadProviderTests
     [Fact]
     public async Task An_own_device_batch_prepared_for_the_other_device_is_admitted_uploaded_and_committed()
     {
-        var work = Directory.CreateTempSubdirectory("own-batch").FullName;
-        var relay = RelayHost.Build(["--urls", "http://127.0.0.1:0", "--DataDir", Path.Combine(work, "relay")]);
-        await relay.StartAsync();
-        await using var _ = relay;
-        var url = relay.Urls.First();
-        var state = relay.Services.GetRequiredService<RelayState>();
+        await using var relay = await StandInRelay.StartAsync("own-batch");
+        var (work, url, state) = relay;
         using var laptopKey = DeviceKeyPair.Generate();
         var laptop = await SignInAsync(url, state, "ana@example.test", "ana-laptop", laptopKey);
         var desktop = await SignInAsync(url, state, "ana@example.test", "ana-desktop");

@@ -1,4 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
 using RelayServer;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Transfers;
@@ -15,12 +14,8 @@ public sealed class ContactBatchPollingServiceTests
     [Fact]
     public async Task An_offered_contact_batch_is_accepted_into_the_received_folder_with_the_sent_bytes()
     {
-        var work = Directory.CreateTempSubdirectory("contact-batch-receive").FullName;
-        var relay = RelayHost.Build(["--urls", "http://127.0.0.1:0", "--DataDir", Path.Combine(work, "relay")]);
-        await relay.StartAsync();
-        await using var _ = relay;
-        var url = relay.Urls.First();
-        var state = relay.Services.GetRequiredService<RelayState>();
+        await using var relay = await StandInRelay.StartAsync("contact-batch-receive");
+        var (work, url, state) = relay;
         using var benKey = DeviceKeyPair.Generate();
         var ana = await SignInAsync(url, state, "ana@example.test", "ana-laptop");
         var ben = await SignInAsync(url, state, "ben@example.test", "ben-desktop", benKey);

@@ -1,6 +1,4 @@
 using System.Net.Http.Headers;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
 using RelayServer;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Transfers;
@@ -16,12 +14,8 @@ public sealed class ContactBatchTransferClientTests
     [Fact]
     public async Task Eligibility_takes_the_live_preflight_limits_for_a_contact_and_refuses_anyone_else()
     {
-        var work = Directory.CreateTempSubdirectory("contact-batch").FullName;
-        var relay = RelayHost.Build(["--urls", "http://127.0.0.1:0", "--DataDir", Path.Combine(work, "relay")]);
-        await relay.StartAsync();
-        await using var _ = relay;
-        var url = relay.Urls.First();
-        var state = relay.Services.GetRequiredService<RelayState>();
+        await using var relay = await StandInRelay.StartAsync("contact-batch");
+        var (work, url, state) = relay;
         var ana = await SignInAsync(url, state, "ana@example.test", "ana-laptop");
         var ben = await SignInAsync(url, state, "ben@example.test", "ben-desktop");
         using var http = new HttpClient();
@@ -44,12 +38,8 @@ public sealed class ContactBatchTransferClientTests
     [Fact]
     public async Task A_prepared_contact_batch_is_admitted_committed_listed_as_sent_and_its_manifest_loads_validated()
     {
-        var work = Directory.CreateTempSubdirectory("contact-batch").FullName;
-        var relay = RelayHost.Build(["--urls", "http://127.0.0.1:0", "--DataDir", Path.Combine(work, "relay")]);
-        await relay.StartAsync();
-        await using var _ = relay;
-        var url = relay.Urls.First();
-        var state = relay.Services.GetRequiredService<RelayState>();
+        await using var relay = await StandInRelay.StartAsync("contact-batch");
+        var (work, url, state) = relay;
         var ana = await SignInAsync(url, state, "ana@example.test", "ana-laptop");
         var ben = await SignInAsync(url, state, "ben@example.test", "ben-desktop");
         lock (state.Gate)
