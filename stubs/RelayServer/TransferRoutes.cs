@@ -57,19 +57,12 @@ public static class TransferRoutes
         var batches = s.Batches;
         var stagedDir = Directory.CreateDirectory(Path.Combine(s.DataDir, "staged-bodies")).FullName;
 
-        bool TryDevice(HttpContext ctx, out Principal p, out IResult fail)
-        {
-            if (!s.TryUser(ctx, null, out p, out fail)) return false;
-            if (p.DeviceId is not null) return true;
-            fail = Auth.Error(401, "device_required", "This call needs a signed-in device.");
-            return false;
-        }
         // The caller's own batch (sender side) or null.
         TransferBatch? Sent(Principal p, string id) => batches.TryGetValue(id, out var b) && b.UserId == p.UserId && b.SenderDeviceId == p.DeviceId ? b : null;
 
         app.MapGet(Prefix + "/targets", (HttpContext ctx) =>
         {
-            if (!TryDevice(ctx, out var p, out var fail)) return fail;
+            if (!s.TryDevice(ctx, out var p, out var fail)) return fail;
             lock (s.Gate)
                 return Results.Ok(new
                 {
@@ -85,7 +78,7 @@ public static class TransferRoutes
         // A repeated batch_identity returns the batch already made for it.
         app.MapPost(Prefix, async (HttpContext ctx) =>
         {
-            if (!TryDevice(ctx, out var p, out var fail)) return fail;
+            if (!s.TryDevice(ctx, out var p, out var fail)) return fail;
             using var doc = await JsonDocument.ParseAsync(ctx.Request.Body);
             var body = doc.RootElement;
             string? Str(JsonElement e, string name) => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
@@ -113,7 +106,7 @@ public static class TransferRoutes
 
         app.MapGet(Prefix + "/lookup", (HttpContext ctx, string clientBatchId) =>
         {
-            if (!TryDevice(ctx, out var p, out var fail)) return fail;
+            if (!s.TryDevice(ctx, out var p, out var fail)) return fail;
             lock (s.Gate)
             {
                 var b = batches.Values.FirstOrDefault(x => x.UserId == p.UserId && x.ClientBatchId == clientBatchId);
@@ -125,7 +118,7 @@ public static class TransferRoutes
         // Newest first; the cursor is the number of batches already listed.
         app.MapGet(Prefix + "/history", (HttpContext ctx, int? limit, string? cursor) =>
         {
-            if (!TryDevice(ctx, out var p, out var fail)) return fail;
+            if (!s.TryDevice(ctx, out var p, out var fail)) return fail;
             var skip = int.TryParse(cursor, out var c) ? c : 0;
             var take = Math.Clamp(limit ?? MaxItems, 1, MaxItems);
             lock (s.Gate)
@@ -139,7 +132,7 @@ public static class TransferRoutes
         // A staged multipart body, named later by an item upload's X-VellaTor-Staged-Body header.
         app.MapPut("/manual-transfer-staged-bodies/{id}", async (HttpContext ctx, string id) =>
         {
-            if (!TryDevice(ctx, out _, out var fail)) return fail;
+            if (!s.TryDevice(ctx, out _, out var fail)) return fail;
             if (id.Length != 64 || !id.All(Uri.IsHexDigit)) return Auth.Error(400, "invalid_staged_body");
             await using (var file = File.Create(Path.Combine(stagedDir, id))) await ctx.Request.Body.CopyToAsync(file);
             await File.WriteAllTextAsync(Path.Combine(stagedDir, id + ".type"), ctx.Request.ContentType ?? "");
@@ -148,7 +141,7 @@ public static class TransferRoutes
 
         app.MapPost(Prefix + "/{id}/items/{index:int}", async (HttpContext ctx, string id, int index) =>
         {
-            if (!TryDevice(ctx, out var p, out var fail)) return fail;
+            if (!s.TryDevice(ctx, out var p, out var fail)) return fail;
             if (ctx.Request.Headers["X-VellaTor-Manual-Admission"].FirstOrDefault() is not { Length: > 0 }) return Auth.Error(400, "admission_required");
             if (ctx.Request.Headers["X-VellaTor-Staged-Body"].FirstOrDefault() is { } stagedId)
             {
@@ -195,7 +188,7 @@ public static class TransferRoutes
 
         app.MapPost(Prefix + "/{id}/commit", (HttpContext ctx, string id) =>
         {
-            if (!TryDevice(ctx, out var p, out var fail)) return fail;
+            if (!s.TryDevice(ctx, out var p, out var fail)) return fail;
             lock (s.Gate)
             {
                 var b = Sent(p, id);
@@ -213,7 +206,7 @@ public static class TransferRoutes
         // Withdraws every slot the receiver has not acknowledged yet.
         app.MapPost(Prefix + "/{id}/recall", (HttpContext ctx, string id) =>
         {
-            if (!TryDevice(ctx, out var p, out var fail)) return fail;
+            if (!s.TryDevice(ctx, out var p, out var fail)) return fail;
             lock (s.Gate)
             {
                 var b = Sent(p, id);
@@ -226,7 +219,7 @@ public static class TransferRoutes
 
         app.MapDelete(Prefix + "/{id}", (HttpContext ctx, string id) =>
         {
-            if (!TryDevice(ctx, out var p, out var fail)) return fail;
+            if (!s.TryDevice(ctx, out var p, out var fail)) return fail;
             lock (s.Gate)
             {
                 var b = Sent(p, id);
@@ -241,7 +234,7 @@ public static class TransferRoutes
         // Receiving device: committed batches addressed to it, with the slots still offered.
         app.MapGet(Prefix + "/incoming", (HttpContext ctx) =>
         {
-            if (!TryDevice(ctx, out var p, out var fail)) return fail;
+            if (!s.TryDevice(ctx, out var p, out var fail)) return fail;
             lock (s.Gate)
                 return Results.Ok(new
                 {
@@ -263,7 +256,7 @@ public static class TransferRoutes
 
         app.MapGet(Prefix + "/{id}/items/{index:int}/content", (HttpContext ctx, string id, int index) =>
         {
-            if (!TryDevice(ctx, out var p, out var fail)) return fail;
+            if (!s.TryDevice(ctx, out var p, out var fail)) return fail;
             lock (s.Gate)
             {
                 var b = Received(p, id);
@@ -274,7 +267,7 @@ public static class TransferRoutes
 
         app.MapPost(Prefix + "/{id}/items/{index:int}/ack", (HttpContext ctx, string id, int index) =>
         {
-            if (!TryDevice(ctx, out var p, out var fail)) return fail;
+            if (!s.TryDevice(ctx, out var p, out var fail)) return fail;
             lock (s.Gate)
             {
                 var b = Received(p, id);
