@@ -2,7 +2,6 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
 using RelayServer;
 using VellaTor.Launcher.Cross.Services;
 using Xunit;
@@ -17,16 +16,13 @@ public sealed class AgentSyncRulesTests
 
     private static async Task<Relay> StartRelayAsync()
     {
-        var work = Directory.CreateTempSubdirectory("agent-sync-rules").FullName;
-        var app = RelayHost.Build(["--urls", "http://127.0.0.1:0", "--DataDir", Path.Combine(work, "relay")]);
-        await app.StartAsync();
-        var url = app.Urls.First();
-        var state = app.Services.GetRequiredService<RelayState>();
+        var relay = await StandInRelay.StartAsync("agent-sync-rules");
+        var (work, url, state) = relay;
         var laptop = await SignInAsync(url, state, "laptop");
         var desktop = await SignInAsync(url, state, "desktop");
         using var http = Client(laptop);
         var folder = await (await http.PostAsJsonAsync(url + "/folders", new { name = "Docs" })).Content.ReadFromJsonAsync<CreatedFolder>();
-        return new(app, url, state, laptop, desktop, folder!.FolderId, work);
+        return new(relay.App, url, state, laptop, desktop, folder!.FolderId, work);
     }
 
     private static HttpClient Client(EmailVerifyOutcome session)

@@ -2,8 +2,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Net.Http.Json;
 using System.Text;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
 using RelayServer;
 using VellaTor.Launcher.Cross.Services;
 using Xunit;
@@ -23,12 +21,8 @@ public sealed class TwoAgentSyncTests
     [Fact]
     public async Task File_dropped_on_one_device_arrives_with_the_same_bytes_on_the_other()
     {
-        var work = Directory.CreateTempSubdirectory("two-agent-sync").FullName;
-        var relay = RelayHost.Build(["--urls", "http://127.0.0.1:0", "--DataDir", Path.Combine(work, "relay")]);
-        await relay.StartAsync();
-        await using var _ = relay;
-        var url = relay.Urls.First();
-        var state = relay.Services.GetRequiredService<RelayState>();
+        await using var relay = await StandInRelay.StartAsync("two-agent-sync");
+        var (work, url, state) = relay;
         using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(55));
 
         var laptop = await SignInAsync(url, state, "laptop");

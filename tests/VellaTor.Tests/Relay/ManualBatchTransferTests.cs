@@ -1,7 +1,6 @@
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
-using RelayServer;
 using VellaTor.Core.Transfers;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
@@ -15,10 +14,8 @@ public sealed class ManualBatchTransferTests
     [Fact]
     public async Task Batch_send_reaches_the_other_device_byte_for_byte_and_settles_delivered()
     {
-        var relay = RelayHost.Build(["--urls", "http://127.0.0.1:0", "--DataDir", Directory.CreateTempSubdirectory("relay-test").FullName]);
-        await relay.StartAsync();
-        await using var _ = relay;
-        var url = relay.Urls.First();
+        await using var relay = await StandInRelay.StartAsync("relay-test");
+        var url = relay.Url;
         using var laptop = await SignedInAsync(url, "laptop");
         using var desk = await SignedInAsync(url, "desk");
         var work = Directory.CreateTempSubdirectory("batch-send").FullName;

@@ -2,7 +2,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using RelayServer;
 
-namespace VellaTor.Tests.Launcher;
+namespace VellaTor.Tests;
 
 /// <summary>The relay stand-in hosted in-process on 127.0.0.1, its data under a fresh temporary work folder.</summary>
 internal sealed class StandInRelay : IAsyncDisposable
