@@ -21,8 +21,7 @@ public sealed class BatchPayloadProviderTests
         var desktop = await SignInAsync(url, state, "ana@example.test", "ana-desktop");
         using var http = new HttpClient();
         var control = Control(http, laptop);
-        var own = new ManualTransferE2eClient(url, laptop.UserId, laptop.DeviceId, Path.Combine(work, "laptop"), _ => Task.CompletedTask,
-            (_, _) => Task.CompletedTask, () => laptopKey, () => true, (_, _, _, _) => Task.CompletedTask, _ => { }, _ => Task.CompletedTask, () => { });
+        var own = OwnClient(url, laptop, Path.Combine(work, "laptop"), laptopKey);
         var path = Path.Combine(work, "notes.txt");
         await File.WriteAllTextAsync(path, "hello desktop");
         var info = new FileInfo(path);

@@ -19,24 +19,15 @@ public sealed class ContactBatchPollingServiceTests
         using var benKey = DeviceKeyPair.Generate();
         var ana = await SignInAsync(url, state, "ana@example.test", "ana-laptop");
         var ben = await SignInAsync(url, state, "ben@example.test", "ben-desktop", benKey);
-        lock (state.Gate)
-            state.Folders.Values.First(f => f.OwnerUserId == ana.UserId).Members[ben.UserId] = new Member(ben.UserId, "editor", ana.UserId, DateTimeOffset.UtcNow);
+        MakeContacts(state, ana, ben);
         using var http = new HttpClient();
 
         // Ana sends two files.
         var control = Control(http, ana);
         var crypto = new ManualContactBatchE2eClient(url, Path.Combine(work, "staging"));
         var sender = new ContactBatchTransferClient(crypto, control, _ => { });
-        var files = new[] { "a.bin", "b.bin" }.Select((name, index) =>
-        {
-            var path = Path.Combine(work, name);
-            File.WriteAllBytes(path, Enumerable.Range(0, 1500 * (index + 1)).Select(i => (byte)(i * 7 + index)).ToArray());
-            var info = new FileInfo(path);
-            return new BatchSendItem(index, "t-" + index, name, info.Length, null, path, info.LastWriteTimeUtc.Ticks, null, null, null,
-                null, null, null, null, "planned", "planned", "none", null);
-        }).ToArray();
-        var own = new ManualTransferE2eClient(url, ana.UserId, ana.DeviceId, Path.Combine(work, "ana"), _ => Task.CompletedTask,
-            (_, _) => Task.CompletedTask, () => null, () => true, (_, _, _, _) => Task.CompletedTask, _ => { }, _ => Task.CompletedTask, () => { });
+        var files = WriteItems(work, ["a.bin", "b.bin"], index => Enumerable.Range(0, 1500 * (index + 1)).Select(i => (byte)(i * 7 + index)).ToArray());
+        var own = OwnClient(url, ana, Path.Combine(work, "ana"));
         var operation = await new BatchPayloadProvider(own, control, crypto).PrepareAsync(
             Operation(ana, ben.UserId) with { ClientBatchId = "batch-r", Items = files }, null,
             new BatchSendLimits(100, RelayState.MaxUploadBytes, RelayState.FreeRelayBytes), snapshot => snapshot, CancellationToken.None);

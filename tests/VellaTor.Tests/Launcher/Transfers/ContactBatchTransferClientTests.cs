@@ -15,7 +15,7 @@ public sealed class ContactBatchTransferClientTests
     public async Task Eligibility_takes_the_live_preflight_limits_for_a_contact_and_refuses_anyone_else()
     {
         await using var relay = await StandInRelay.StartAsync("contact-batch");
-        var (work, url, state) = relay;
+        var (_, url, state) = relay;
         var ana = await SignInAsync(url, state, "ana@example.test", "ana-laptop");
         var ben = await SignInAsync(url, state, "ben@example.test", "ben-desktop");
         using var http = new HttpClient();
@@ -26,11 +26,7 @@ public sealed class ContactBatchTransferClientTests
         Assert.Equal("batch_contact_not_ready", refused.Code);
 
         // Sharing a folder makes them contacts.
-        lock (state.Gate)
-        {
-            var folder = state.Folders.Values.First(f => f.OwnerUserId == ana.UserId);
-            folder.Members[ben.UserId] = new Member(ben.UserId, "editor", ana.UserId, DateTimeOffset.UtcNow);
-        }
+        MakeContacts(state, ana, ben);
         var limits = await client.CheckEligibilityAsync(Operation(ana, ben.UserId), CancellationToken.None);
         Assert.Equal(new BatchSendLimits(100, RelayState.MaxUploadBytes, RelayState.FreeRelayBytes), limits);
     }
@@ -42,23 +38,14 @@ public sealed class ContactBatchTransferClientTests
         var (work, url, state) = relay;
         var ana = await SignInAsync(url, state, "ana@example.test", "ana-laptop");
         var ben = await SignInAsync(url, state, "ben@example.test", "ben-desktop");
-        lock (state.Gate)
-            state.Folders.Values.First(f => f.OwnerUserId == ana.UserId).Members[ben.UserId] = new Member(ben.UserId, "editor", ana.UserId, DateTimeOffset.UtcNow);
+        MakeContacts(state, ana, ben);
         using var http = new HttpClient();
         var control = Control(http, ana);
         var crypto = new ManualContactBatchE2eClient(url, Path.Combine(work, "staging"));
         var client = new ContactBatchTransferClient(crypto, control, _ => { });
 
-        var files = new[] { "a.txt", "b.txt" }.Select((name, index) =>
-        {
-            var path = Path.Combine(work, name);
-            File.WriteAllText(path, new string('x', 1000 * (index + 1)));
-            var info = new FileInfo(path);
-            return new BatchSendItem(index, "t-" + index, name, info.Length, null, path, info.LastWriteTimeUtc.Ticks, null, null, null,
-                null, null, null, null, "planned", "planned", "none", null);
-        }).ToArray();
-        var own = new ManualTransferE2eClient(url, ana.UserId, ana.DeviceId, Path.Combine(work, "ana"), _ => Task.CompletedTask,
-            (_, _) => Task.CompletedTask, () => null, () => true, (_, _, _, _) => Task.CompletedTask, _ => { }, _ => Task.CompletedTask, () => { });
+        var files = WriteItems(work, ["a.txt", "b.txt"], index => Enumerable.Repeat((byte)'x', 1000 * (index + 1)).ToArray());
+        var own = OwnClient(url, ana, Path.Combine(work, "ana"));
         var provider = new BatchPayloadProvider(own, control, crypto);
         var operation = await provider.PrepareAsync(Operation(ana, ben.UserId) with { ClientBatchId = "batch-2", Items = files }, null,
             new BatchSendLimits(100, RelayState.MaxUploadBytes, RelayState.FreeRelayBytes), snapshot => snapshot, CancellationToken.None);
@@ -74,6 +61,28 @@ public sealed class ContactBatchTransferClientTests
         var manifest = await client.LoadManifestAsync(sent.BatchId, CancellationToken.None);
         Assert.All(manifest.Slots, slot => Assert.Equal("offered", slot.State));
     }
+
+    /// <summary>The member joins the folder the owner made at sign-in, which makes them contacts.</summary>
+    internal static void MakeContacts(RelayState state, EmailVerifyOutcome owner, EmailVerifyOutcome member)
+    {
+        lock (state.Gate)
+            state.Folders.Values.First(f => f.OwnerUserId == owner.UserId).Members[member.UserId] = new Member(member.UserId, "editor", owner.UserId, DateTimeOffset.UtcNow);
+    }
+
+    /// <summary>The session's own-device E2E client rooted at <paramref name="root"/>, reading <paramref name="key"/> as its device key.</summary>
+    internal static ManualTransferE2eClient OwnClient(string url, EmailVerifyOutcome session, string root, DeviceKeyPair? key = null) =>
+        new(url, session.UserId, session.DeviceId, root, _ => Task.CompletedTask,
+            (_, _) => Task.CompletedTask, () => key, () => true, (_, _, _, _) => Task.CompletedTask, _ => { }, _ => Task.CompletedTask, () => { });
+
+    /// <summary>Planned batch items for files written under <paramref name="work"/>, item i holding content(i).</summary>
+    internal static BatchSendItem[] WriteItems(string work, string[] names, Func<int, byte[]> content) => names.Select((name, index) =>
+    {
+        var path = Path.Combine(work, name);
+        File.WriteAllBytes(path, content(index));
+        var info = new FileInfo(path);
+        return new BatchSendItem(index, "t-" + index, name, info.Length, null, path, info.LastWriteTimeUtc.Ticks, null, null, null,
+            null, null, null, null, "planned", "planned", "none", null);
+    }).ToArray();
 
     internal static ManualTransferControl Control(HttpClient http, EmailVerifyOutcome session) => new(async (factory, ct) =>
     {
