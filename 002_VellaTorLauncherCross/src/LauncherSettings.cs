@@ -46,6 +46,28 @@ public sealed record LauncherSettings(
 
     /// <summary>The local path of that single legacy folder.</summary>
     public string? FolderPath { get; init; }
+
+    /// <summary>Folders whose removal a verified save committed but has not yet seen proven done.</summary>
+    public IReadOnlyList<PendingFolderRemoval> PendingFolderIdRemovals { get; init; } = [];
+
+    /// <summary>
+    /// Keeps every pending removal in force: a folder that is still pending removal is taken out of
+    /// the folder list again, and the rows stay.
+    /// </summary>
+    public LauncherSettings TombstoneRemainingCommittedFolderRemovals() => this with
+    {
+        Folders = Folders?.Where(folder => !PendingFolderIdRemovals.Any(row =>
+            string.Equals(row.FolderId, folder.FolderId, StringComparison.Ordinal))).ToList(),
+    };
+}
+
+/// <summary>A folder removal a save committed: its account generation and the local root it had (its host locator).</summary>
+public sealed record PendingFolderRemoval(string FolderId, long AccountGeneration, string? LocalPath);
+
+/// <summary>A pending removal row as a save read it back.</summary>
+public sealed record PersistedFolderRemovalObservation(string FolderId, long AccountGeneration, string? LocalPath)
+{
+    public static PersistedFolderRemovalObservation Of(PendingFolderRemoval row) => new(row.FolderId, row.AccountGeneration, row.LocalPath);
 }
 
 /// <summary>A server device's folder (by virtual path) bound to a relay folder.</summary>

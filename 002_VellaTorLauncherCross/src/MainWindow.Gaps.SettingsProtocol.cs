@@ -61,6 +61,7 @@ public partial class MainWindow
                     StartAtLoginEnabled = committed.StartAtLoginEnabled,
                     ErrorReportingEnabled = committed.ErrorReportingEnabled,
                     AllowSharedFolderBrowse = committed.AllowSharedFolderBrowse,
+                    PendingFolderIdRemovals = committed.PendingFolderIdRemovals,
                 };
     }
 

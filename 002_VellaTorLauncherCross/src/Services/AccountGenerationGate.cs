@@ -18,6 +18,9 @@ public sealed class AccountGenerationGate
         lock (_gate) return _value;
     }
 
+    /// <summary>The current generation.</summary>
+    public long CurrentId => Capture();
+
     /// <summary>Captures the generation for the given principal (blank counts as none).</summary>
     public AccountGenerationSnapshot Capture(string? principalId)
     {

@@ -101,6 +101,13 @@ public sealed class FolderRunnerService
         if (SetFlag(_subscriptionDisabled, folderId, disabled) && disabled) StopProcessForFolder(folderId);
     }
 
+    /// <summary>A folder whose server removal was cleared is no longer parked; the next start pass starts it.</summary>
+    public Task ResumeAfterServerRemovalAsync(string? folderId)
+    {
+        if (!string.IsNullOrWhiteSpace(folderId)) SetAccessParked(folderId, false);
+        return Task.CompletedTask;
+    }
+
     public void CancelPendingStart(string folderId) { lock (_gate) _pendingStarts.Remove(folderId); }
 
     /// <summary>Forgets the folder's holds and pending start (the folder was removed or re-added).</summary>
