@@ -17,19 +17,35 @@ public partial class MainWindow
     /// <summary>Verified saves run one at a time, so no save commits under another's read-back.</summary>
     private sealed class SettingsSaveProtocol(MainWindow window)
     {
+        private static readonly AsyncLocal<object?> HeldBy = new();
         private readonly SemaphoreSlim _gate = new(1, 1);
+        private object? _owner;
 
         public async Task<bool> SaveVerifiedAsync(Func<Task<bool>> save)
         {
+            // A save awaited inside the running one (its pending-removal flush) runs within it
+            // instead of waiting for a gate it already holds.
+            if (HeldBy.Value is { } holder && ReferenceEquals(holder, Volatile.Read(ref _owner))) return await save();
             await _gate.WaitAsync();
+            var owner = new object();
+            Volatile.Write(ref _owner, owner);
+            HeldBy.Value = owner;
             try
             {
                 return await save();
             }
             finally
             {
+                Volatile.Write(ref _owner, null);
                 _gate.Release();
             }
+        }
+
+        /// <summary>Queues a save from inside a running one; it waits for that one to finish.</summary>
+        private static async Task<bool> QueueBehindAsync(Func<Task<bool>> enqueue)
+        {
+            HeldBy.Value = null;
+            return await enqueue();
         }
 
         /// <summary>
@@ -43,7 +59,7 @@ public partial class MainWindow
             {
                 foreach (var folderId in folderIds) window.RemoveFolder(folderId);
                 window.RefreshFolderViewModels();
-                _ = window._receivedFolderSaveCoordinator.EnqueueVerifiedSave(window.SaveSettingsVerifiedAsync);
+                _ = QueueBehindAsync(() => window._receivedFolderSaveCoordinator.EnqueueVerifiedSave(window.SaveSettingsVerifiedAsync));
                 return Task.FromResult(true);
             });
         }
