@@ -47,10 +47,9 @@ public sealed record LauncherSettings(
     /// <summary>The local path of that single legacy folder.</summary>
     public string? FolderPath { get; init; }
 
-<<<<<<< HEAD
     /// <summary>The security model the launcher runs under ("account-e2e" once the account encryption transition is approved).</summary>
     public string? LauncherSecurityModel { get; init; }
-=======
+
     /// <summary>Folders whose removal a verified save committed but has not yet seen proven done.</summary>
     public IReadOnlyList<PendingFolderRemoval> PendingFolderIdRemovals { get; init; } = [];
 
@@ -72,7 +71,6 @@ public sealed record PendingFolderRemoval(string FolderId, long AccountGeneratio
 public sealed record PersistedFolderRemovalObservation(string FolderId, long AccountGeneration, string? LocalPath)
 {
     public static PersistedFolderRemovalObservation Of(PendingFolderRemoval row) => new(row.FolderId, row.AccountGeneration, row.LocalPath);
->>>>>>> smw3c
 }
 
 /// <summary>A server device's folder (by virtual path) bound to a relay folder.</summary>
