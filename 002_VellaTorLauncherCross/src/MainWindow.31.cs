@@ -68,11 +68,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                             serverUrl,
                             token ?? string.Empty,
                             device,
-                            BuildAccountBearerClient,
-                            null,
-                            null,
-                            null,
-                            null)
+                            BuildAccountBearerClient)
                         .GetOwnDeviceGrantStateAsync(joinRequestId, ct);
                 },
                 window,

@@ -214,7 +214,7 @@ public partial class MainWindow
                     if (snapshot.Devices.Any(device => NewFolderScopePolicy.IsTurningOff(
                             device.PublicKeyHex,
                             _localIdentity.PublicKeyHex,
-                            changes)))
+                            changes, snapshot.Devices)))
                     {
                         // If the local opt-out record cannot be cleared, the save stops before any
                         // folder sync or agent start.

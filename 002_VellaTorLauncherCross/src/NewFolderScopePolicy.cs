@@ -13,4 +13,20 @@ internal static class NewFolderScopePolicy
         // Only the source is locked in add mode.
         return !addMode || !isSource;
     }
+
+    /// <summary>
+    /// The saved changes switch off the device holding <paramref name="devicePublicKeyHex"/>, and that
+    /// is this device's key. Changes name device ids, so the key is resolved to ids through the roster.
+    /// </summary>
+    public static bool IsTurningOff(string? devicePublicKeyHex, string? localPublicKeyHex,
+        IEnumerable<VellaTor.Launcher.Cross.Services.FolderScopeChange> changes,
+        IEnumerable<VellaTor.Launcher.Cross.Services.FolderSubDevice> roster)
+    {
+        if (string.IsNullOrWhiteSpace(devicePublicKeyHex)
+            || !string.Equals(devicePublicKeyHex, localPublicKeyHex, StringComparison.OrdinalIgnoreCase))
+            return false;
+        var ids = roster.Where(d => string.Equals(d.PublicKeyHex, devicePublicKeyHex, StringComparison.OrdinalIgnoreCase))
+            .Select(d => d.DeviceId).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        return changes.Any(change => !change.Enabled && ids.Contains(change.DeviceId));
+    }
 }

@@ -33,7 +33,31 @@ public static class ContactClipboardRoutes
         public Dictionary<Guid, string> Users { get; } = new();
         public Dictionary<Guid, KeySet> KeySets { get; } = new();
         public Dictionary<string, Offer> Offers { get; } = new(StringComparer.OrdinalIgnoreCase);
+        public Dictionary<Guid, DateTimeOffset> PublishedAt { get; } = new();
+        public Dictionary<Guid, DateTimeOffset> QuarantineUntil { get; } = new();
+        public Dictionary<string, DeviceGrant> Grants { get; } = new(StringComparer.OrdinalIgnoreCase);
+        public Dictionary<string, GrantRequest> GrantRequests { get; } = new(StringComparer.Ordinal);
     }
+
+    public record ReplaceKeySetRequest(string? SigningPublicKey, string? AgreementPublicKey, string? Reason);
+    public record DeviceGrantRequest(string? JoinRequestId, string? RecipientDeviceId, string? KeySetHash,
+        string? EphemeralPublicKey, string? Ciphertext, string? Nonce, bool Auto);
+    public record GrantRequestBody(string? E2ePublicKey);
+
+    /// <summary>The account's key set sealed by one device to another device of the same account.</summary>
+    public sealed record DeviceGrant(Guid Participant, string SenderDeviceId, DeviceGrantRequest Request, DateTimeOffset CreatedAtUtc)
+    {
+        public string State { get; set; } = "sealed";
+    }
+
+    /// <summary>A device of the account that holds no key set and asks its own devices for one.</summary>
+    public sealed record GrantRequest(Guid Participant, string DeviceId, string E2ePublicKey, DateTimeOffset CreatedAtUtc);
+
+    /// <summary>A rekey that replaces keys nobody holds waits this long after the last publish.</summary>
+    static readonly TimeSpan OrphanRekeyCooldown = TimeSpan.FromMinutes(10);
+
+    /// <summary>After a manual reset the account's keys stay put this long.</summary>
+    static readonly TimeSpan ResetQuarantine = TimeSpan.FromHours(24);
 
     static readonly ConditionalWeakTable<RelayState, Store> Stores = new();
 
@@ -112,7 +136,10 @@ public static class ContactClipboardRoutes
             lock (s.Gate)
             {
                 if (!Caller(ctx, out var me, out var fail)) return fail;
+                if (store.KeySets.TryGetValue(me, out var held) && held.Hash != Hash(signing, agreement))
+                    return Auth.Error(409, "key_set_exists");
                 var keys = store.KeySets[me] = new KeySet(body.SigningPublicKey!, body.AgreementPublicKey!, Hash(signing, agreement));
+                store.PublishedAt.TryAdd(me, DateTimeOffset.UtcNow);
                 return Results.Ok(KeySetBody(me, keys));
             }
         });
@@ -189,6 +216,151 @@ public static class ContactClipboardRoutes
                 offer.AppliedFormat = body.AppliedFormat;
                 offer.Revision++;
                 return Results.Ok(OfferBody(offer, me));
+            }
+        });
+
+        // Key status: the quarantine end after a reset and whether a replacement of keys that no
+        // device holds any more (orphan rekey) is allowed, or from when.
+        app.MapGet(v1 + "/me/key-status", (HttpContext ctx) =>
+        {
+            lock (s.Gate)
+            {
+                if (!Caller(ctx, out var me, out var fail)) return fail;
+                var now = DateTimeOffset.UtcNow;
+                long? quarantine = store.QuarantineUntil.TryGetValue(me, out var until) && until > now ? until.ToUnixTimeMilliseconds() : null;
+                DateTimeOffset? orphanAt = store.KeySets.ContainsKey(me) && store.PublishedAt.TryGetValue(me, out var at) ? at + OrphanRekeyCooldown : null;
+                return Results.Ok(new
+                {
+                    quarantineEndsAtUnixMs = quarantine,
+                    orphanRekeyAvailable = orphanAt is { } a && a <= now && quarantine is null,
+                    orphanRekeyAvailableAtUnixMs = orphanAt?.ToUnixTimeMilliseconds(),
+                });
+            }
+        });
+
+        // Replaces the published key set: "reset" (manual, starts a quarantine), "orphan" (keys no
+        // device holds, after the cooldown) or "recover" (a device rotating keys it lost). Refused
+        // while quarantined.
+        app.MapPost(v1 + "/me/keyset/replace", (HttpContext ctx, ReplaceKeySetRequest body) =>
+        {
+            byte[] signing, agreement;
+            try
+            {
+                signing = Convert.FromBase64String(body.SigningPublicKey ?? "");
+                agreement = Convert.FromBase64String(body.AgreementPublicKey ?? "");
+            }
+            catch (FormatException) { return Auth.Error(400, "invalid_key_set"); }
+            if (signing.Length == 0 || agreement.Length == 0 || body.Reason is not ("reset" or "orphan" or "recover"))
+                return Auth.Error(400, "invalid_key_set");
+            lock (s.Gate)
+            {
+                if (!Caller(ctx, out var me, out var fail)) return fail;
+                var now = DateTimeOffset.UtcNow;
+                if (store.QuarantineUntil.TryGetValue(me, out var until) && until > now) return Auth.Error(409, "contact_keys_quarantined");
+                if (body.Reason == "orphan" && store.PublishedAt.TryGetValue(me, out var at) && at + OrphanRekeyCooldown > now)
+                    return Auth.Error(409, "orphan_rekey_cooldown");
+                var keys = store.KeySets[me] = new KeySet(body.SigningPublicKey!, body.AgreementPublicKey!, Hash(signing, agreement));
+                store.PublishedAt[me] = now;
+                if (body.Reason == "reset") store.QuarantineUntil[me] = now + ResetQuarantine;
+                foreach (var stale in store.Grants.Where(g => g.Value.Participant == me && g.Value.State == "sealed").ToList())
+                    store.Grants.Remove(stale.Key);
+                return Results.Ok(KeySetBody(me, keys));
+            }
+        });
+
+        // A device holding the account's key set seals it to another device of the account, for a
+        // join (key) request id.
+        app.MapPost(v1 + "/device-grants", (HttpContext ctx, DeviceGrantRequest body) =>
+        {
+            lock (s.Gate)
+            {
+                if (!Caller(ctx, out var me, out var fail)) return fail;
+                if (string.IsNullOrWhiteSpace(body.JoinRequestId) || string.IsNullOrWhiteSpace(body.RecipientDeviceId)
+                    || string.IsNullOrEmpty(body.Ciphertext) || string.IsNullOrEmpty(body.EphemeralPublicKey) || string.IsNullOrEmpty(body.Nonce))
+                    return Auth.Error(400, "invalid_grant");
+                if (!store.KeySets.TryGetValue(me, out var keys) || !string.Equals(keys.Hash, body.KeySetHash, StringComparison.OrdinalIgnoreCase))
+                    return Auth.Error(409, "sender_key_set_stale");
+                if (store.Grants.TryGetValue(body.JoinRequestId, out var existing) && existing.Participant != me)
+                    return Auth.Error(409, "grant_id_taken");
+                var grant = store.Grants[body.JoinRequestId] = new DeviceGrant(me, ctx.Request.Headers["X-Device-Id"].ToString(), body, DateTimeOffset.UtcNow);
+                store.GrantRequests.Remove(me + "|" + body.RecipientDeviceId);
+                return Results.Ok(GrantBody(body.JoinRequestId, grant));
+            }
+        });
+
+        static object GrantBody(string id, DeviceGrant g) => new
+        {
+            joinRequestId = id, recipientDeviceId = g.Request.RecipientDeviceId, senderDeviceId = g.SenderDeviceId,
+            keySetHash = g.Request.KeySetHash, ephemeralPublicKey = g.Request.EphemeralPublicKey, ciphertext = g.Request.Ciphertext,
+            nonce = g.Request.Nonce, auto = g.Request.Auto, state = g.State,
+        };
+
+        // The recipient device reads a grant sealed to it (by id, or its newest automatic one).
+        app.MapGet(v1 + "/device-grants/{id}", (HttpContext ctx, string id) =>
+        {
+            lock (s.Gate)
+            {
+                if (!Caller(ctx, out var me, out var fail)) return fail;
+                var device = ctx.Request.Headers["X-Device-Id"].ToString();
+                var found = id == "auto"
+                    ? store.Grants.Where(g => g.Value.Participant == me && g.Value.Request.Auto && g.Value.State == "sealed"
+                        && g.Value.Request.RecipientDeviceId == device).OrderByDescending(g => g.Value.CreatedAtUtc).FirstOrDefault()
+                    : store.Grants.TryGetValue(id, out var g1) && g1.Participant == me ? new KeyValuePair<string, DeviceGrant>(id, g1) : default;
+                if (found.Value is null || (found.Value.Request.RecipientDeviceId != device && found.Value.SenderDeviceId != device))
+                    return Auth.Error(404, "grant_not_found");
+                return Results.Ok(GrantBody(found.Key, found.Value));
+            }
+        });
+
+        // The recipient imported the grant.
+        app.MapPost(v1 + "/device-grants/{id}/ack", (HttpContext ctx, string id) =>
+        {
+            lock (s.Gate)
+            {
+                if (!Caller(ctx, out var me, out var fail)) return fail;
+                if (!store.Grants.TryGetValue(id, out var grant) || grant.Participant != me
+                    || grant.Request.RecipientDeviceId != ctx.Request.Headers["X-Device-Id"].ToString())
+                    return Auth.Error(404, "grant_not_found");
+                grant.State = "imported";
+                return Results.Ok(GrantBody(id, grant));
+            }
+        });
+
+        // Grants this device sealed that the recipient has not imported yet.
+        app.MapGet(v1 + "/device-grants/sent", (HttpContext ctx) =>
+        {
+            lock (s.Gate)
+            {
+                if (!Caller(ctx, out var me, out var fail)) return fail;
+                var device = ctx.Request.Headers["X-Device-Id"].ToString();
+                var grants = store.Grants.Where(g => g.Value.Participant == me && g.Value.SenderDeviceId == device && g.Value.State == "sealed")
+                    .OrderBy(g => g.Value.CreatedAtUtc).Select(g => GrantBody(g.Key, g.Value)).ToList();
+                return Results.Ok(new { grants });
+            }
+        });
+
+        // A device without the key set asks its own devices for an automatic grant; they list and fulfil these.
+        app.MapPost(v1 + "/device-grants/requests", (HttpContext ctx, GrantRequestBody body) =>
+        {
+            lock (s.Gate)
+            {
+                if (!Caller(ctx, out var me, out var fail)) return fail;
+                var device = ctx.Request.Headers["X-Device-Id"].ToString();
+                if (string.IsNullOrWhiteSpace(device) || string.IsNullOrWhiteSpace(body.E2ePublicKey)) return Auth.Error(400, "invalid_request");
+                store.GrantRequests[me + "|" + device] = new GrantRequest(me, device, body.E2ePublicKey, DateTimeOffset.UtcNow);
+                return Results.Ok(new { deviceId = device, state = "pending" });
+            }
+        });
+
+        app.MapGet(v1 + "/device-grants/requests", (HttpContext ctx) =>
+        {
+            lock (s.Gate)
+            {
+                if (!Caller(ctx, out var me, out var fail)) return fail;
+                var device = ctx.Request.Headers["X-Device-Id"].ToString();
+                var requests = store.GrantRequests.Values.Where(r => r.Participant == me && r.DeviceId != device)
+                    .Select(r => new { deviceId = r.DeviceId, e2ePublicKey = r.E2ePublicKey, createdAtUtc = r.CreatedAtUtc }).ToList();
+                return Results.Ok(new { requests });
             }
         });
     }

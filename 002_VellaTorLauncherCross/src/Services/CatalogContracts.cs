@@ -28,4 +28,7 @@ public interface ITransferQueue
     event EventHandler? CountsChanged;
 
     Task EnqueueAsync(string deviceId, string filePath);
+
+    /// <summary>Drops the running and recent transfers of the account that was signed out.</summary>
+    void ResetForAccountChange();
 }

@@ -32,6 +32,11 @@ namespace VellaTor.Launcher.Cross.ViewModels
                 ? "Invitations_CountUnavailable"
                 : "Invitations_Loading");
 
+        /// <summary>The names the sent-invitation row template binds: the folder's name, and the folder id the row's actions carry.</summary>
+        public string FolderName => FolderDisplayName;
+
+        public string InvitationId => FolderId;
+
         /// <summary>The distinct people with pending invitations for this Folder.</summary>
         public int PendingPeopleCount { get; init; }
 

@@ -1,3 +1,4 @@
+using VellaTor.Core.Localization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using VellaTor.Launcher.Cross.Models;
 
@@ -18,9 +19,20 @@ public sealed partial class IncomingFolderInvitationViewModel : ObservableObject
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanRespond))]
+    [NotifyPropertyChangedFor(nameof(EffectiveStatusText))]
     private string? _operationStatusKey;
 
     public bool CanRespond => OperationStatusKey is null;
+
+    // The names the invitation row template binds.
+    public string FolderName => DisplayName;
+
+    public string InvitationId => FolderId;
+
+    public string InviterDisplayName => Detail;
+
+    /// <summary>The running operation's status in the current language; blank while none runs.</summary>
+    public string EffectiveStatusText => OperationStatusKey is { } key ? Loc.T(key) : string.Empty;
 
     /// <summary>The inviter is the owner: my contact-book label for them, else the name the folder carries.</summary>
     public static IncomingFolderInvitationViewModel FromFolder(FolderAccessItem folder, IReadOnlyList<ContactListItem> contacts)

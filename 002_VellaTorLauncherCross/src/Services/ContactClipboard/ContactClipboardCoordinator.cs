@@ -15,7 +15,7 @@ namespace VellaTor.Launcher.Cross.Services.ContactClipboard;
 /// and offers it, opens and acknowledges offers sent to this account, and keeps what this process
 /// knows about each offer between relay refreshes.
 /// </summary>
-internal sealed class ContactClipboardCoordinator
+internal sealed partial class ContactClipboardCoordinator
 {
     /// <summary>How long an offer waits on the relay for the contact.</summary>
     private static readonly TimeSpan OfferLifetime = TimeSpan.FromHours(24);
@@ -33,6 +33,7 @@ internal sealed class ContactClipboardCoordinator
     private readonly Func<Func<bool>, bool>? _admitOperation;
     private readonly TimeProvider _clock;
     private volatile bool _ownKeySetOnRelay;
+    private readonly Func<DeviceKeyPair?>? _ownDeviceKeyPairProvider;
 
     public ContactClipboardCoordinator(
         ContactSecurityStore store,
@@ -52,6 +53,7 @@ internal sealed class ContactClipboardCoordinator
         _cancelWork = cancelWork;
         _admitOperation = admitOperation;
         _clock = clock ?? TimeProvider.System;
+        _ownDeviceKeyPairProvider = ownDeviceKeyPairProvider;
     }
 
     public ContactClipboardCoordinator(

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using System.Text.Json;
+using VellaTor.Core.Clipboard;
 using VellaTor.Core.Crypto;
 using Microsoft.Data.Sqlite;
 
@@ -236,6 +237,40 @@ internal sealed class ContactClipboardHistoryStore(string? databasePath = null)
         }
     }
 
+    /// <summary>
+    /// The clipboard content kept for one history row (encoded bundle in the content column); null
+    /// when the row is not the caller's, is past retention, has no content or cannot be read.
+    /// </summary>
+    public ClipboardBundle? ReadContent(TransferOperationContext context, Guid participant, ContactClipboardHistoryRecord record, long nowUnixMs)
+    {
+        if (!record.OwnedBy(context, participant) || !ContactClipboardLifecyclePolicy.Retained(record.CreatedAtUnixMs, nowUnixMs))
+            return null;
+        try
+        {
+            byte[] encoded;
+            lock (_gate)
+            {
+                using var db = Open();
+                using var cmd = Scoped(db, "SELECT content FROM history WHERE " + Scope + " AND offer_id = $offer AND content IS NOT NULL", context, participant);
+                cmd.Parameters.AddWithValue("$offer", record.OfferId.ToString("D"));
+                if (cmd.ExecuteScalar() is not byte[] bytes) return null;
+                encoded = bytes;
+            }
+            try
+            {
+                return ClipboardBundleCodec.Decode(encoded);
+            }
+            finally
+            {
+                System.Security.Cryptography.CryptographicOperations.ZeroMemory(encoded);
+            }
+        }
+        catch (Exception ex) when (ex is DbException or IOException or UnauthorizedAccessException or ClipboardBundleFormatException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>Comments of one participant's offers, by offer id; empty when unreadable.</summary>
     public IReadOnlyDictionary<Guid, string> ReadComments(TransferOperationContext context, Guid participant, long nowUnixMs)
     {
@@ -332,6 +367,14 @@ internal sealed class ContactClipboardHistoryStore(string? databasePath = null)
                 "CREATE TABLE IF NOT EXISTS comments (relay TEXT NOT NULL, account TEXT NOT NULL, device TEXT NOT NULL, participant TEXT NOT NULL, offer_id TEXT NOT NULL, comment TEXT NOT NULL, PRIMARY KEY (relay, account, device, participant, offer_id));" +
                 "CREATE TABLE IF NOT EXISTS tombstones (relay TEXT NOT NULL, account TEXT NOT NULL, device TEXT NOT NULL, offer_id TEXT NOT NULL, PRIMARY KEY (relay, account, device, offer_id));";
             cmd.ExecuteNonQuery();
+            using var columns = db.CreateCommand();
+            columns.CommandText = "SELECT COUNT(*) FROM pragma_table_info('history') WHERE name = 'content'";
+            if (Convert.ToInt64(columns.ExecuteScalar()) == 0)
+            {
+                using var alter = db.CreateCommand();
+                alter.CommandText = "ALTER TABLE history ADD COLUMN content BLOB";
+                alter.ExecuteNonQuery();
+            }
             _created = true;
         }
         return db;

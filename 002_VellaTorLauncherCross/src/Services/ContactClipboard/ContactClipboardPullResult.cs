@@ -8,7 +8,11 @@ internal enum ContactClipboardApplyStatus
 }
 
 /// <summary>Where the incoming queue stands after a pull: nothing waiting, or offers waiting for the user.</summary>
-internal sealed record ContactClipboardPullOutcome(ContactClipboardApplyStatus Status, IReadOnlyList<ContactClipboardOfferDto> Waiting);
+internal sealed record ContactClipboardPullOutcome(ContactClipboardApplyStatus Status, IReadOnlyList<ContactClipboardOfferDto> Waiting)
+{
+    /// <summary>The acknowledgement state (claimed, declined) this pull itself sent, when it sent one.</summary>
+    public string? Acknowledgement { get; init; }
+}
 
 /// <summary>
 /// One pull of incoming offers: the call's status, the queue outcome when it succeeded, and the

@@ -27,10 +27,14 @@ internal sealed class ContactClipboardWireClient : IDisposable
         Func<string, TimeSpan, HttpClient> clientFactory)
     {
         _base = serverUrl.TrimEnd('/') + "/contact-clipboard/v1";
+        DeviceId = deviceId;
         _http = clientFactory(accessToken, TimeSpan.FromSeconds(30));
         _http.DefaultRequestHeaders.Remove("X-Device-Id");
         _http.DefaultRequestHeaders.TryAddWithoutValidation("X-Device-Id", deviceId);
     }
+
+    /// <summary>The device these calls are made for (X-Device-Id).</summary>
+    public string DeviceId { get; }
 
     /// <summary>Test hook: sees every acknowledgement outcome and may replace it.</summary>
     public Func<ContactClipboardOfferDto, ContactClipboardWireResult<ContactClipboardOfferDto>, ContactClipboardWireResult<ContactClipboardOfferDto>>? QaAcknowledgementFilter { get; set; }
@@ -71,6 +75,43 @@ internal sealed class ContactClipboardWireClient : IDisposable
             new { state, appliedFormat }, cancellationToken);
         return QaAcknowledgementFilter is { } filter ? filter(offer, result) : result;
     }
+
+    //   GET  /me/key-status                        -> {quarantineEndsAtUnixMs, orphanRekeyAvailable, orphanRekeyAvailableAtUnixMs}
+    //   POST /me/keyset/replace {signingPublicKey, agreementPublicKey, reason: reset|orphan|recover} -> KeySet
+    //   POST /device-grants, GET /device-grants/{id|auto|sent}, POST /device-grants/{id}/ack, GET|POST /device-grants/requests
+    public Task<ContactClipboardWireResult<ContactClipboardKeyStatusDto>> GetKeyStatusAsync(CancellationToken cancellationToken) =>
+        SendAsync<ContactClipboardKeyStatusDto>(HttpMethod.Get, "/me/key-status", null, cancellationToken);
+
+    public Task<ContactClipboardWireResult<ContactClipboardKeySetDto>> ReplaceOwnKeySetAsync(ContactClipboardPublicKeySet keys, string reason,
+        CancellationToken cancellationToken) =>
+        SendAsync<ContactClipboardKeySetDto>(HttpMethod.Post, "/me/keyset/replace",
+            new { signingPublicKey = Convert.ToBase64String(keys.SigningPublicKey), agreementPublicKey = Convert.ToBase64String(keys.AgreementPublicKey), reason },
+            cancellationToken);
+
+    public Task<ContactClipboardWireResult<ContactClipboardDeviceGrantDto>> CreateDeviceGrantAsync(ContactClipboardDeviceGrantDto grant,
+        CancellationToken cancellationToken) =>
+        SendAsync<ContactClipboardDeviceGrantDto>(HttpMethod.Post, "/device-grants", grant, cancellationToken);
+
+    /// <summary>A grant by join request id, or "auto" for this device's newest automatic grant.</summary>
+    public Task<ContactClipboardWireResult<ContactClipboardDeviceGrantDto>> GetDeviceGrantAsync(string id, CancellationToken cancellationToken) =>
+        SendAsync<ContactClipboardDeviceGrantDto>(HttpMethod.Get, "/device-grants/" + Uri.EscapeDataString(id), null, cancellationToken);
+
+    /// <summary>The state of a grant this device sealed (sealed, imported, declined).</summary>
+    public Task<ContactClipboardWireResult<ContactClipboardDeviceGrantDto>> GetOwnDeviceGrantStateAsync(Guid joinRequestId,
+        CancellationToken cancellationToken) =>
+        GetDeviceGrantAsync(joinRequestId.ToString("D"), cancellationToken);
+
+    public Task<ContactClipboardWireResult<ContactClipboardDeviceGrantDto>> AcknowledgeDeviceGrantAsync(string id, CancellationToken cancellationToken) =>
+        SendAsync<ContactClipboardDeviceGrantDto>(HttpMethod.Post, "/device-grants/" + Uri.EscapeDataString(id) + "/ack", new { }, cancellationToken);
+
+    public Task<ContactClipboardWireResult<ContactClipboardDeviceGrantPage>> ListSentDeviceGrantsAsync(CancellationToken cancellationToken) =>
+        SendAsync<ContactClipboardDeviceGrantPage>(HttpMethod.Get, "/device-grants/sent", null, cancellationToken);
+
+    public Task<ContactClipboardWireResult<JsonElement>> RequestDeviceGrantAsync(string e2ePublicKey, CancellationToken cancellationToken) =>
+        SendAsync<JsonElement>(HttpMethod.Post, "/device-grants/requests", new { e2ePublicKey }, cancellationToken);
+
+    public Task<ContactClipboardWireResult<ContactClipboardDeviceGrantRequestPage>> ListDeviceGrantRequestsAsync(CancellationToken cancellationToken) =>
+        SendAsync<ContactClipboardDeviceGrantRequestPage>(HttpMethod.Get, "/device-grants/requests", null, cancellationToken);
 
     private async Task<ContactClipboardWireResult<T>> SendAsync<T>(HttpMethod method, string path, object? body, CancellationToken cancellationToken)
     {
@@ -129,6 +170,26 @@ internal sealed record ContactClipboardKeySetDto(
     public ContactClipboardPublicKeySet ToPublicKeySet() =>
         new(Convert.FromBase64String(SigningPublicKey), Convert.FromBase64String(AgreementPublicKey));
 }
+
+internal sealed record ContactClipboardKeyStatusDto(long? QuarantineEndsAtUnixMs, bool OrphanRekeyAvailable, long? OrphanRekeyAvailableAtUnixMs);
+
+/// <summary>The account's key set secret sealed by one of its devices to another (see ContactKeySetGrantEnvelope).</summary>
+internal sealed record ContactClipboardDeviceGrantDto(
+    string JoinRequestId,
+    string RecipientDeviceId,
+    string KeySetHash,
+    string EphemeralPublicKey,
+    string Ciphertext,
+    string Nonce,
+    bool Auto,
+    string? SenderDeviceId = null,
+    string? State = null);
+
+internal sealed record ContactClipboardDeviceGrantPage(IReadOnlyList<ContactClipboardDeviceGrantDto> Grants);
+
+internal sealed record ContactClipboardDeviceGrantRequestDto(string DeviceId, string E2ePublicKey, DateTimeOffset CreatedAtUtc);
+
+internal sealed record ContactClipboardDeviceGrantRequestPage(IReadOnlyList<ContactClipboardDeviceGrantRequestDto> Requests);
 
 internal sealed record ContactClipboardOfferPage(IReadOnlyList<ContactClipboardOfferDto> Offers, string? NextCursor);
 

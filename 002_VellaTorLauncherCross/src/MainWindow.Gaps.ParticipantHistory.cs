@@ -1,0 +1,36 @@
+using VellaTor.Launcher.Cross.Models;
+using VellaTor.Launcher.Cross.Services.ContactClipboard;
+
+namespace VellaTor.Launcher.Cross;
+
+// The account participant lookup, and which participants' clipboard history is active for the signed-in account.
+public partial class MainWindow
+{
+    private AccountParticipantResolver? _participantResolver;
+
+    private AccountParticipantResolver _accountParticipantResolver => _participantResolver ??= new(BuildAccountBearerClient);
+
+    /// <summary>The resolver's read-only view of a participant binding: its owner parts and a currentness check.</summary>
+    private AccountParticipantContext ReadOnlyContext(AccountParticipantBinding binding) => new(
+        binding.Owner, binding.Device, binding.Server, binding.Generation,
+        () => !_isClosing && _accountGeneration.IsCurrent(binding.Generation)
+              && string.Equals(_verifiedUserId, binding.Owner, StringComparison.OrdinalIgnoreCase));
+
+    private sealed record LocalHistoryIdentity(string? FolderpairUserId);
+
+    private sealed record HistoryParticipantRow(Guid Identity, string DisplayName);
+
+    /// <summary>The signed-in account whose folder-pair history rows this window shows; null while signed out.</summary>
+    private LocalHistoryIdentity? _identity => string.IsNullOrWhiteSpace(_verifiedUserId) ? null : new(_verifiedUserId);
+
+    /// <summary>Active contacts with a participant id, for the signed-in account only.</summary>
+    private IEnumerable<HistoryParticipantRow> ActiveHistoryParticipants(string folderpairUserId)
+    {
+        if (!string.Equals(folderpairUserId, _verifiedUserId, StringComparison.OrdinalIgnoreCase)) return [];
+        return _contactStore.Current.Contacts
+            .Where(contact => contact.Status == ContactStatus.Active)
+            .Select(contact => TryParseParticipantId(contact.ParticipantId ?? string.Empty, out var id) ? new HistoryParticipantRow(id, contact.EffectiveName) : null)
+            .OfType<HistoryParticipantRow>()
+            .ToArray();
+    }
+}
