@@ -53,6 +53,12 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         public string E2eKey { get; init; } = E2eKey;
         public string Code { get; init; } = Code;
         public string Directory { get; init; } = Directory;
+
+        /// <summary>The user's own session, for calls a person makes (not the participant-bound bearer).</summary>
+        public string HumanCtx => Token;
+
+        /// <summary>The owner, device and relay the key custody is bound to.</summary>
+        public VellaTor.Launcher.Cross.Services.MacOwnKeyBinding MacKeyBinding => new(Owner, Device, Server);
     }
     private sealed record ManualTransferPreparationContext(
         long Generation,

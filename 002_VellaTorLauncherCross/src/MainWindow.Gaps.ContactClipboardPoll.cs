@@ -7,8 +7,10 @@ public partial class MainWindow
 {
     /// <summary>A poll's lifetime, stamped with the relay and account it was started for.</summary>
     private sealed class ContactClipboardPollLifetime(string serverUrl, string accountUserId, string? accountEmail)
-        : CancellationTokenSource
+        : CancellationTokenSource, ITransferOwnerLifetime
     {
+        public long AccountGeneration { get; init; }
+
         public string ServerUrl { get; } = serverUrl;
         public string AccountUserId { get; } = accountUserId;
         public string? AccountEmail { get; } = accountEmail;
@@ -33,7 +35,7 @@ public partial class MainWindow
                 string.Equals(current.ServerUrl, server, StringComparison.OrdinalIgnoreCase) &&
                 current.AccountUserId == user)
                 return current;
-            var next = new ContactClipboardPollLifetime(server, user, _accountEmail);
+            var next = new ContactClipboardPollLifetime(server, user, _accountEmail) { AccountGeneration = _accountGeneration.Capture() };
             Interlocked.Exchange(ref _contactClipboardPoll, next)?.Cancel();
             return next;
         }

@@ -1,4 +1,3 @@
-using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
 
 namespace VellaTor.Launcher.Cross;
@@ -23,14 +22,17 @@ public partial class MainWindow
     /// <summary>The signed-in account whose folder-pair history rows this window shows; null while signed out.</summary>
     private LocalHistoryIdentity? _identity => string.IsNullOrWhiteSpace(_verifiedUserId) ? null : new(_verifiedUserId);
 
-    /// <summary>Active contacts with a participant id, for the signed-in account only.</summary>
+    /// <summary>
+    /// The participants whose history rows belong to the folder-pair user: the participant this
+    /// device is bound as for that user, while the binding is current.
+    /// </summary>
     private IEnumerable<HistoryParticipantRow> ActiveHistoryParticipants(string folderpairUserId)
     {
-        if (!string.Equals(folderpairUserId, _verifiedUserId, StringComparison.OrdinalIgnoreCase)) return [];
-        return _contactStore.Current.Contacts
-            .Where(contact => contact.Status == ContactStatus.Active)
-            .Select(contact => TryParseParticipantId(contact.ParticipantId ?? string.Empty, out var id) ? new HistoryParticipantRow(id, contact.EffectiveName) : null)
-            .OfType<HistoryParticipantRow>()
-            .ToArray();
+        var binding = Volatile.Read(ref _accountParticipantBinding);
+        return binding is not null && binding.Participant != Guid.Empty
+               && string.Equals(binding.Owner, folderpairUserId, StringComparison.OrdinalIgnoreCase)
+               && ParticipantBindingCurrent(binding)
+            ? [new HistoryParticipantRow(binding.Participant, binding.Owner)]
+            : [];
     }
 }

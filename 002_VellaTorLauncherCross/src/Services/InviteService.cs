@@ -228,6 +228,44 @@ public sealed class InviteService
             : string.Empty);
     }
 
+    /// <summary>
+    /// This device asks the account's other devices for its keys (a key request, made with its own
+    /// session); an open request of the same device and key comes back with reused true.
+    /// </summary>
+    public Task<InviteResult<KeyRequestCreated>> CreateKeyRequestAsync(string accessToken, string folderId, string deviceId,
+        string deviceName, string platform, string e2ePublicKey, CancellationToken cancellationToken = default)
+        => SendAsync<KeyRequestCreated>(HttpMethod.Post, "/api/join-requests/key-request",
+            new { folderId, deviceId, deviceName, platform, e2ePublicKey }, accessToken, cancellationToken);
+
+    /// <summary>A one-time nonce that binds a following own-request read to this moment.</summary>
+    public Task<InviteResult<ApprovalNonce>> GetApprovalNonceAsync(string accessToken, CancellationToken cancellationToken = default)
+        => SendAsync<ApprovalNonce>(HttpMethod.Post, "/api/join-requests/nonce", new { }, accessToken, cancellationToken);
+
+    /// <summary>
+    /// Denies a join request; with a <paramref name="withdrawal"/> it is this device withdrawing its
+    /// own key request (matched by device or key), else the account's decision with an optional reason.
+    /// </summary>
+    internal async Task<InviteResult<bool>> DenyAsync(string joinRequestId, string accessToken, string? reason, string? deviceId,
+        ContactClipboard.OwnKeyRequestWithdrawal? withdrawal, CancellationToken cancellationToken = default)
+        => withdrawal is null
+            ? AsDone(await SendAsync<JsonElement>(HttpMethod.Post, "/api/join-requests/" + Uri.EscapeDataString(joinRequestId) + "/deny",
+                new { reason }, accessToken, cancellationToken))
+            : AsDone(await SendAsync<JsonElement>(HttpMethod.Post, "/api/join-requests/" + Uri.EscapeDataString(joinRequestId) + "/withdraw",
+                new { deviceId = deviceId ?? withdrawal.DeviceId, e2ePublicKey = withdrawal.E2ePublicKey }, accessToken, cancellationToken));
+
+    /// <summary>This device's own key request as the relay holds it: pending, approved, denied or cancelled.</summary>
+    public Task<InviteResult<OwnKeyRequestStatus>> GetOwnKeyRequestAsync(string joinRequestId, string accessToken, CancellationToken cancellationToken = default,
+        string? nonce = null)
+        => SendAsync<OwnKeyRequestStatus>(HttpMethod.Get, "/api/join-requests/" + Uri.EscapeDataString(joinRequestId) + "/own"
+            + (nonce is null ? string.Empty : "?nonce=" + Uri.EscapeDataString(nonce)),
+            null, accessToken, cancellationToken, noCache: true);
+
+    /// <summary>Withdraws one of this device's own key requests.</summary>
+    public async Task<InviteResult<bool>> WithdrawOwnKeyRequestAsync(string joinRequestId, string deviceId, string accessToken,
+        CancellationToken cancellationToken = default)
+        => AsDone(await SendAsync<JsonElement>(HttpMethod.Post, "/api/join-requests/" + Uri.EscapeDataString(joinRequestId) + "/withdraw",
+            new { deviceId }, accessToken, cancellationToken));
+
     private static InviteResult<bool> AsDone(InviteResult<JsonElement> result) =>
         result.IsSuccess ? InviteResult<bool>.Ok(true) : Relay<bool>(result);
 
@@ -370,3 +408,9 @@ public sealed class InviteService
         },
     };
 }
+
+public sealed record KeyRequestCreated(string JoinRequestId, bool Reused);
+
+public sealed record OwnKeyRequestStatus(string JoinRequestId, string Status, string? DeviceId, string? E2ePublicKey);
+
+public sealed record ApprovalNonce(string? Nonce);

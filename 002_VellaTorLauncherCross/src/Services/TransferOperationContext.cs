@@ -18,6 +18,9 @@ public sealed record TransferOperationContext(string Server, string? Owner, stri
 
     public long AccountGeneration => Generation;
 
+    /// <summary>The account participant the work runs as, when the capturer knows it; empty otherwise.</summary>
+    public Guid ParticipantId { get; init; }
+
     /// <summary>The relay's place in the saved relay list; -1 when it is not a saved one.</summary>
     public int ServerIndex { get; init; } = -1;
 
@@ -33,6 +36,14 @@ public sealed record TransferOperationContext(string Server, string? Owner, stri
     /// <summary>The identity a transfer-source refresh runs for: this context itself.</summary>
     public TransferOperationContext SourceOwner => this;
 
+    /// <summary>
+    /// The context of work running under a poll lifetime: its relay, the identity's account (the
+    /// lifetime's when blank), the device and the generation the lifetime began in.
+    /// </summary>
+    internal static TransferOperationContext Capture(ITransferOwnerLifetime lifetime, string device, VellaTor.Core.Auth.AccountStorageBinding identity) =>
+        new(lifetime.ServerUrl, string.IsNullOrWhiteSpace(identity.AccountUserId) ? lifetime.AccountUserId : identity.AccountUserId, device,
+            lifetime.AccountGeneration) { CancellationToken = lifetime.Token };
+
     /// <summary>Same relay, account, device and generation as <paramref name="other"/>.</summary>
     public bool Matches(TransferOperationContext? other)
         => other is not null && Owns(other.Owner, other.Server, other.Device, other.Generation);
@@ -46,4 +57,13 @@ public sealed record TransferOperationContext(string Server, string? Owner, stri
            && Generation == generation;
 
     private static string NormalizeRelay(string? relay) => (relay ?? string.Empty).Trim().TrimEnd('/');
+}
+
+/// <summary>A lifetime stamped with the relay, account and account generation it was started for.</summary>
+internal interface ITransferOwnerLifetime
+{
+    string ServerUrl { get; }
+    string AccountUserId { get; }
+    long AccountGeneration { get; }
+    CancellationToken Token { get; }
 }

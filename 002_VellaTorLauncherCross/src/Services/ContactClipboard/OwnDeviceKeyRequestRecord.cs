@@ -1,5 +1,6 @@
 using System.Text.Json;
 using VellaTor.Core.Crypto;
+using VellaTor.Launcher.Cross.Services;
 
 namespace VellaTor.Launcher.Cross.Services.ContactClipboard;
 
@@ -18,6 +19,24 @@ internal sealed record OwnDeviceKeyRequestRecord(
     bool? CreatedByThisDevice = null)
 {
     private const string FileName = "own-device-key-request-v1.json";
+
+    /// <summary>The key a grant for this request is sealed to: the E2E key the request was made with.</summary>
+    public string GrantPublicKey => E2ePublicKey;
+
+    /// <summary>
+    /// What withdrawing this request tells the relay: the request, the owner and the key it was made
+    /// with; null when the id is not a request id, there is no session, or the binding names
+    /// another owner.
+    /// </summary>
+    public static OwnKeyRequestWithdrawal? BuildWithdrawalDenialAsync(string owner, string? joinRequestId, string humanAccessToken,
+        string? grantPublicKey, MacOwnKeyBinding? binding)
+    {
+        if (OwnDeviceKeyApprovalRequest.NormalizeRequestId(joinRequestId) is null || string.IsNullOrWhiteSpace(humanAccessToken)
+            || string.IsNullOrWhiteSpace(grantPublicKey))
+            return null;
+        if (binding is not null && !string.Equals(binding.AccountId, owner.Trim(), StringComparison.OrdinalIgnoreCase)) return null;
+        return new OwnKeyRequestWithdrawal(joinRequestId!, owner, grantPublicKey, binding?.DeviceId);
+    }
 
     /// <summary>
     /// All four fields must agree. The relay is compared after origin normalization, and the owner
@@ -154,3 +173,6 @@ internal sealed record OwnDeviceKeyRequestRecord(
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }
     }
 }
+
+/// <summary>This device's withdrawal of its own key request: the request and the key (and device) it was made with.</summary>
+internal sealed record OwnKeyRequestWithdrawal(string JoinRequestId, string OwnerUserId, string E2ePublicKey, string? DeviceId);
