@@ -67,3 +67,12 @@ internal interface ITransferOwnerLifetime
     long AccountGeneration { get; }
     CancellationToken Token { get; }
 }
+
+internal static class TransferOperationContextPresence
+{
+    extension(TransferOperationContext? context)
+    {
+        /// <summary>A context was captured (caches read it as "has a value yet").</summary>
+        public bool HasValue => context is not null;
+    }
+}

@@ -96,9 +96,22 @@ internal sealed partial class ContactClipboardCoordinator
         return await ReplaceAsync("orphan", cancellationToken);
     }
 
-    /// <summary>The user's reset: new keys for the account, published; the relay then quarantines further resets.</summary>
-    public Task<ContactClipboardRecoveryOutcome> ResetContactKeysAsync(CancellationToken cancellationToken) =>
-        ReplaceAsync("reset", cancellationToken);
+    /// <summary>
+    /// The user's reset: new keys for the account, published; the relay then quarantines further
+    /// resets. Only a device holding the current keys may reset them.
+    /// </summary>
+    public async Task<ContactClipboardRecoveryOutcome> ResetContactKeysAsync(CancellationToken cancellationToken)
+    {
+        var load = _store.LoadKeySet(Origin, _participant);
+        var held = load.KeySet?.ExportPublic();
+        load.DisposeKeySet();
+        if (held is null) return new(false, "contact_key_reset_requires_holder");
+        var own = await _wire.GetOwnKeySetAsync(cancellationToken);
+        if (own.Value is { State: "current" } current
+            && !current.KeySetHash.Equals(Convert.ToHexStringLower(held.Hash()), StringComparison.OrdinalIgnoreCase))
+            return new(false, "contact_key_reset_requires_holder");
+        return await ReplaceAsync("reset", cancellationToken);
+    }
 
     /// <summary>
     /// New keys stored here only after the relay took them (<paramref name="reason"/> null: first
