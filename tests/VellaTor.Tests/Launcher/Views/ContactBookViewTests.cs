@@ -1,6 +1,8 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Models;
 using VellaTor.Launcher.Cross.ViewModels;
@@ -27,5 +29,18 @@ public class ContactBookViewTests
 
         Assert.Equal(["u1"], removed);
         Assert.Equal(["u1"], approved);
+    }
+
+    [AvaloniaFact]
+    public void A_sent_invitation_row_shows_its_folder_name()
+    {
+        var view = new ContactBookView { DataContext = new ContactBookViewModel(_ => { }, _ => { }, _ => { }) };
+        var window = new Window { Content = view };
+        window.Show();
+
+        view.LoadSentInvitations([new OutgoingFolderInvitationViewModel("f1", "Docs", 1, true, false)], ContactSnapshotHealth.Fresh);
+        window.UpdateLayout();
+
+        Assert.Contains("Docs", view.GetVisualDescendants().OfType<TextBlock>().Select(text => text.Text));
     }
 }
