@@ -33,6 +33,7 @@ internal sealed partial class ContactClipboardCoordinator
     private readonly Func<Func<bool>, bool>? _admitOperation;
     private readonly TimeProvider _clock;
     private volatile bool _ownKeySetOnRelay;
+    private readonly Func<DeviceKeyPair?>? _ownDeviceKeyPairProvider;
 
     public ContactClipboardCoordinator(
         ContactSecurityStore store,
@@ -52,6 +53,7 @@ internal sealed partial class ContactClipboardCoordinator
         _cancelWork = cancelWork;
         _admitOperation = admitOperation;
         _clock = clock ?? TimeProvider.System;
+        _ownDeviceKeyPairProvider = ownDeviceKeyPairProvider;
     }
 
     public ContactClipboardCoordinator(
