@@ -17,7 +17,8 @@ public partial class MainWindow
 
     private sealed record LocalHistoryIdentity(string? FolderpairUserId);
 
-    private sealed record HistoryParticipantRow(Guid Identity, string DisplayName);
+    // A row's identity is the participant's conversation identity (canonical relay, user, e-mail), the form a poll context carries.
+    private sealed record HistoryParticipantRow(VellaTor.Core.Auth.AccountStorageBinding Identity, string DisplayName);
 
     /// <summary>The signed-in account whose folder-pair history rows this window shows; null while signed out.</summary>
     private LocalHistoryIdentity? _identity => string.IsNullOrWhiteSpace(_verifiedUserId) ? null : new(_verifiedUserId);
@@ -32,7 +33,8 @@ public partial class MainWindow
         return binding is not null && binding.Participant != Guid.Empty
                && string.Equals(binding.Owner, folderpairUserId, StringComparison.OrdinalIgnoreCase)
                && ParticipantBindingCurrent(binding)
-            ? [new HistoryParticipantRow(binding.Participant, binding.Owner)]
+            ? [new HistoryParticipantRow(ParticipantConversationIdentity.FromAccountBinding(new VellaTor.Core.Auth.AccountStorageBinding(
+                binding.Server, binding.Owner, VellaTor.Core.Auth.EmailAuthValidation.NormalizeEmail(_accountEmail))), binding.Owner)]
             : [];
     }
 }
