@@ -491,7 +491,7 @@ public partial class MainWindow
                     DiagLog.Warn("ACCOUNT", $"proceeding with cached token after transient refresh failure: {token.ServerMessage}");
                     AppendUserLog(string.IsNullOrWhiteSpace(token.ServerMessage) ? Loc.T("Main_CredentialRefreshOffline") : token.ServerMessage);
                 }
-                return await VellaTor.Core.Transfers.ManualTransferE2eClient.FromAccessTokenAsync(
+                return await ManualTransferE2eClientFromAccessTokenAsync(
                     token.AccessToken, envelopeSchemaVersion, ct, (_) => _connectionAdmission?.ReportReceipt is not null, generation);
             }
             finally

@@ -337,7 +337,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             invitations,
             contactEmails,
             folderDisplayLabel: ResolveFolderDisplayLabel(folder.FolderId, folder.DisplayName),
-            currentUserEmail: _accountEmail));
+            selfEmail: _accountEmail));
         FolderAccessDrawerHost.SetPendingInvitationsWarning(
             folder.IsOwner
                 ? PendingInvitationWarning(_outgoingInvitations.Read(folderId))

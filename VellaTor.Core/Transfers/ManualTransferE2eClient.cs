@@ -33,7 +33,15 @@ public sealed record ManualTransferBindingDiagnostic(
     bool EpochMatched);
 
 /// <summary>One side's key root: the key set hash and its epoch.</summary>
-public sealed record ManualTransferKeyRoot(string KeySetHash, long Epoch);
+public sealed record ManualTransferKeyRoot(string KeySetHash, long Epoch)
+{
+    /// <summary>This root as the key set trusted on <paramref name="relay"/> (trimmed, no trailing slash).</summary>
+    public ManualTransferTrustedKeySet PublicKeySet(string relay) =>
+        new((relay ?? string.Empty).Trim().TrimEnd('/'), KeySetHash, Epoch);
+}
+
+/// <summary>A key root as trusted on one relay: the relay, the key set hash and its epoch.</summary>
+public sealed record ManualTransferTrustedKeySet(string Relay, string KeySetHash, long Epoch);
 
 /// <summary>The receiving device: id, published key and key revision.</summary>
 public sealed record ManualTransferPreflightDevice(string DeviceId, string PublicKey, long KeyRevision);
