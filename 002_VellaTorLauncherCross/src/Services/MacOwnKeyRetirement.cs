@@ -91,7 +91,7 @@ internal static class MacOwnKeyRetirement
             var next = state with
             {
                 ActivePartitionId = retiring.Any(entry => entry.Key == state.ActivePartitionId) ? string.Empty : state.ActivePartitionId,
-                Partitions = state.Partitions.Where(entry => !retiring.Contains(entry))
+                Partitions = state.Partitions.Where(entry => !retiring.Any(gone => gone.Key == entry.Key))
                     .ToDictionary(entry => entry.Key, entry => entry.Value, StringComparer.Ordinal),
                 RetiredPartitionIds = state.RetiredPartitionIds.Concat(retiring.Select(entry => entry.Value.Enrollment))
                     .Distinct(StringComparer.Ordinal).ToArray(),
