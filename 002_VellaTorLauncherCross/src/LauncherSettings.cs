@@ -1,3 +1,5 @@
+using VellaTor.Launcher.Cross.Services.FolderSharing;
+
 namespace VellaTor.Launcher.Cross;
 
 /// <summary>
@@ -50,9 +52,6 @@ public sealed record LauncherSettings(
     /// <summary>The security model the launcher runs under ("account-e2e" once the account encryption transition is approved).</summary>
     public string? LauncherSecurityModel { get; init; }
 }
-
-/// <summary>A server device's folder (by virtual path) bound to a relay folder.</summary>
-public sealed record ServerFolderBinding(string DeviceId, string VirtualPath, string FolderId, string? DisplayName);
 
 /// <summary>An account device as the clipboard panel last saw it, kept so the panel shows before the relay answers.</summary>
 public sealed record ClipboardDeviceCacheEntry(string DeviceId, string? DeviceName, string? Platform, bool Enabled, long LastSeenUtcMs);

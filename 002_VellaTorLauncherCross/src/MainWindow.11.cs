@@ -38,6 +38,7 @@ using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
+using VellaTor.Launcher.Cross.Services.FolderSharing;
 
 namespace VellaTor.Launcher.Cross;
 

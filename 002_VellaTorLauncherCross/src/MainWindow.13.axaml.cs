@@ -27,6 +27,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
+using VellaTor.Launcher.Cross.Services.ContactSecurity.ProfileDistribution;
 
 namespace VellaTor.Launcher.Cross;
 

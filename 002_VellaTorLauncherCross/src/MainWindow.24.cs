@@ -21,7 +21,7 @@ using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
-using FolderEntry = VellaTor.Launcher.Cross.ViewModels.FolderEntry;
+using FolderEntry = VellaTor.Launcher.Cross.FolderEntry;
 using FolderViewModel = VellaTor.Launcher.Cross.FolderViewModel;
 using VellaTor.Core.Localization;
 using FolderRowKind = VellaTor.Launcher.Cross.Services.FolderRowKind;

@@ -17,7 +17,7 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using FolderUpdatesViewModel = global::VellaTor.Launcher.Cross.ViewModels.FolderUpdatesViewModel;
-using SignInDialogView = global::VellaTor.Launcher.Views.SignInDialogView;
+using SignInDialogView = VellaTor.Launcher.Cross.Controls.EmailSignInView;
 using VellaTor.Core.Diagnostics;
 using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Models;

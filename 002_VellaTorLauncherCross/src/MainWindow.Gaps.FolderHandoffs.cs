@@ -1,6 +1,7 @@
 using Avalonia.Threading;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
+using static VellaTor.Launcher.Cross.State.LauncherState;
 
 namespace VellaTor.Launcher.Cross;
 
@@ -118,13 +119,6 @@ public partial class MainWindow
             }
         });
     }
-}
-
-/// <summary>Whether a folder's owner binding is this account's.</summary>
-internal enum FolderOwnerBindingState
-{
-    Current,
-    Mismatched,
 }
 
 /// <summary>Whether activation work begun under one start request and lifecycle may still run.</summary>

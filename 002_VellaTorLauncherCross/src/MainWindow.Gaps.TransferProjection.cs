@@ -1,5 +1,6 @@
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
+using VellaTor.Launcher.Cross.Services.Diagnostics;
 
 namespace VellaTor.Launcher.Cross;
 

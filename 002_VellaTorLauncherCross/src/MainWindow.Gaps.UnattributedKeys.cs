@@ -1,5 +1,6 @@
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
+using VellaTor.Core.Sync.Snapshot;
 
 namespace VellaTor.Launcher.Cross;
 

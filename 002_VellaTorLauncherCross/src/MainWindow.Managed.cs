@@ -9,6 +9,7 @@ using VellaTor.Core.Sync;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.RemoteDesktop;
+using VellaTor.Launcher.Cross.DeviceIdentity;
 using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross;

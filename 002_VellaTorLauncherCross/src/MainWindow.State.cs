@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Threading;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.Services.FolderSharing;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;

@@ -1,7 +1,6 @@
-namespace VellaTor.Launcher.Cross.Services;
+using VellaTor.Core.Sync.Snapshot;
 
-/// <summary>An account generation together with the principal it was captured for.</summary>
-public readonly record struct AccountGenerationSnapshot(long Value, string? PrincipalId);
+namespace VellaTor.Launcher.Cross.Services;
 
 /// <summary>
 /// The launcher's account generation: a number that moves on at every sign-in, sign-out and

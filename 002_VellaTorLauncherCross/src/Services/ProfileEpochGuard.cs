@@ -1,7 +1,6 @@
-namespace VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.Services.ContactSecurity.ProfileDistribution;
 
-/// <summary>The profile a lease was taken on and the custody folder identity seen under it.</summary>
-internal sealed record ProfileEpochLeaseIdentity(string Profile, MacCustodyDirectoryIdentity? Directory);
+namespace VellaTor.Launcher.Cross.Services;
 
 /// <summary>
 /// One exclusive lease per profile folder, shared by every launcher process: custody reads and

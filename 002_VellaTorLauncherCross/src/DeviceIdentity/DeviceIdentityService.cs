@@ -1,4 +1,6 @@
-namespace VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.Services;
+
+namespace VellaTor.Launcher.Cross.DeviceIdentity;
 
 /// <summary>Where this device's E2E identity is kept.</summary>
 internal static class DeviceIdentityService

@@ -1,4 +1,4 @@
-namespace VellaTor.Launcher.Cross.Services;
+namespace VellaTor.Launcher.Cross.Sync;
 
 internal enum FolderRebindCommitStatus
 {
