@@ -22,7 +22,6 @@ using VellaTor.Core.Auth;
 using VellaTor.Core.Paths;
 using VellaTor.Core.Sync;
 using VellaTor.Launcher.Cross.Services;
-using VellaTor.Launcher.Cross.Onboarding;
 using VellaTor.Launcher.Cross.ViewModels;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.State;
