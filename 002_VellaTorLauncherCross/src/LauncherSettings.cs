@@ -1,3 +1,5 @@
+using VellaTor.Launcher.Cross.Services.FolderSharing;
+
 namespace VellaTor.Launcher.Cross;
 
 /// <summary>
@@ -72,9 +74,6 @@ public sealed record PersistedFolderRemovalObservation(string FolderId, long Acc
 {
     public static PersistedFolderRemovalObservation Of(PendingFolderRemoval row) => new(row.FolderId, row.AccountGeneration, row.LocalPath);
 }
-
-/// <summary>A server device's folder (by virtual path) bound to a relay folder.</summary>
-public sealed record ServerFolderBinding(string DeviceId, string VirtualPath, string FolderId, string? DisplayName);
 
 /// <summary>An account device as the clipboard panel last saw it, kept so the panel shows before the relay answers.</summary>
 public sealed record ClipboardDeviceCacheEntry(string DeviceId, string? DeviceName, string? Platform, bool Enabled, long LastSeenUtcMs);
