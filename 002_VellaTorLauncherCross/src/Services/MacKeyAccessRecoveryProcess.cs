@@ -1,3 +1,4 @@
+using VellaTor.Launcher.Cross.Services.ContactSecurity.ProfileDistribution;
 using System.Text.Json;
 using VellaTor.Launcher.Cross.Services.ContactSecurity;
 
