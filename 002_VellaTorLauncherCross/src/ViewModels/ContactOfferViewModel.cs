@@ -1,13 +1,14 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.Services.ContactClipboard;
 
 namespace VellaTor.Launcher.Cross.ViewModels;
 
 /// <summary>
-/// Offer card model. Apart from NoteExpanded, state changes go through the WithBusy and WithStatus
-/// copies. Only IsActionEnabled raises PropertyChanged, and only from
-/// RefreshTimeDependentPresentation.
+/// Offer card model. Apart from NoteExpanded and ApplyLifecycle's StatusText and CanAccept, state
+/// changes go through the WithBusy and WithStatus copies. PropertyChanged is raised only from
+/// RefreshTimeDependentPresentation and ApplyLifecycle.
 /// </summary>
 public sealed class ContactOfferViewModel : INotifyPropertyChanged
 {
@@ -245,8 +246,41 @@ public sealed class ContactOfferViewModel : INotifyPropertyChanged
     /// Defaults to true, so an offer built without setting it starts acceptable, as
     /// IsAwaitingDecision does.
     /// </summary>
-    public bool CanAccept { get; init; } = true;
-    public string StatusText { get; init; } = string.Empty;
+    public bool CanAccept { get => _canAccept; init => _canAccept = value; }
+    public string StatusText { get => _statusText; init => _statusText = value; }
+    private bool _canAccept = true;
+    private string _statusText = string.Empty;
+
+    /// <summary>
+    /// Updates this card in place from a newer lifecycle: the card keeps CanAccept only while the
+    /// lifecycle also allows it. A settled status (not "pending") names how the offer ended, or reads
+    /// as unknown when the remote history that would confirm it is unavailable; a pending one shows
+    /// the phase text, and an empty key keeps the current text.
+    /// </summary>
+    internal void ApplyLifecycle(ContactClipboardLifecycleProjection lifecycle, bool remoteFileHistoryUnavailable)
+    {
+        var oldActionEnabled = IsActionEnabled;
+        var oldShowAccept = ShowAcceptAction;
+        var oldHasStatus = HasStatus;
+        var statusText = lifecycle.Status is "pending" or ""
+            ? (lifecycle.TextKey.Length > 0 ? VellaTor.Core.Localization.Loc.T(lifecycle.TextKey) : _statusText)
+            : remoteFileHistoryUnavailable
+                ? VellaTor.Core.Localization.Loc.T("ContactClipboard_HistoryUnknown")
+                // The accept-conflict copy maps an ended state to its sentence (withdrawn, expired, declined, ended).
+                : ContactClipboardUiText.AcceptError("state_conflict", false, lifecycle.Status);
+        var canAccept = _canAccept && lifecycle.CanAccept;
+        var statusChanged = statusText != _statusText;
+        var acceptChanged = canAccept != _canAccept;
+        _statusText = statusText;
+        _canAccept = canAccept;
+        if (statusChanged) Raise(nameof(StatusText));
+        if (oldHasStatus != HasStatus) Raise(nameof(HasStatus));
+        if (acceptChanged) Raise(nameof(CanAccept));
+        if (oldActionEnabled != IsActionEnabled) Raise(nameof(IsActionEnabled));
+        if (oldShowAccept != ShowAcceptAction) Raise(nameof(ShowAcceptAction));
+
+        void Raise(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+    }
 
     /// <summary>
     /// Any property added to this class must also be added here and in WithStatus. ExpiresText is
