@@ -49,6 +49,9 @@ public sealed record LauncherSettings(
 
     /// <summary>The security model the launcher runs under ("account-e2e" once the account encryption transition is approved).</summary>
     public string? LauncherSecurityModel { get; init; }
+
+    /// <summary>Resume the backup queue's network connection after the machine wakes.</summary>
+    public bool RestorePhysicalNetworkAfterWake { get; init; }
 }
 
 /// <summary>A server device's folder (by virtual path) bound to a relay folder.</summary>

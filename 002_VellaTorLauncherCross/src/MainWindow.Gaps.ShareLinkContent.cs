@@ -62,6 +62,20 @@ public partial class MainWindow
         return await decision.Task;
     }
 
+    /// <summary>
+    /// The delete step of an encrypted history row: writes the delete preference held for this
+    /// operation's account, relay and device back to the settings file. It removes nothing itself.
+    /// True when there is no such preference or the write succeeded.
+    /// </summary>
+    private async Task<bool> PersistEncryptedDeletePreferenceAsync(CancellationToken cancellationToken, TransferOperationContext context)
+    {
+        if (_settingsService.Raw is not { } raw
+            || ClipboardHistoryDeletion.ForContext(raw.ClipboardHistoryDeletePreference, context) is not { } scoped)
+            return true;
+        cancellationToken.ThrowIfCancellationRequested();
+        return await _settingsService.TrySaveRawAsync(raw with { ClipboardHistoryDeletePreference = scoped });
+    }
+
     /// <summary>Stores "don't ask again" for the current account, relay and device; true once the settings hold it.</summary>
     private async Task<bool> PersistLocalDeletePreferenceAsync()
     {
