@@ -64,6 +64,9 @@ public sealed record LauncherSettings(
         Folders = Folders?.Where(folder => !PendingFolderIdRemovals.Any(row =>
             string.Equals(row.FolderId, folder.FolderId, StringComparison.Ordinal))).ToList(),
     };
+
+    /// <summary>Resume the backup queue's network connection after the machine wakes.</summary>
+    public bool RestorePhysicalNetworkAfterWake { get; init; }
 }
 
 /// <summary>A folder removal a save committed: its account generation and the local root it had (its host locator).</summary>
