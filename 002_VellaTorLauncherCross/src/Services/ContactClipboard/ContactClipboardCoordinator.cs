@@ -15,7 +15,7 @@ namespace VellaTor.Launcher.Cross.Services.ContactClipboard;
 /// and offers it, opens and acknowledges offers sent to this account, and keeps what this process
 /// knows about each offer between relay refreshes.
 /// </summary>
-internal sealed class ContactClipboardCoordinator
+internal sealed partial class ContactClipboardCoordinator
 {
     /// <summary>How long an offer waits on the relay for the contact.</summary>
     private static readonly TimeSpan OfferLifetime = TimeSpan.FromHours(24);
