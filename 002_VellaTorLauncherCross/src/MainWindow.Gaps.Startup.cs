@@ -65,6 +65,7 @@ public partial class MainWindow
             line => DiagLog.Step("AUTH", line));
 
         InitializeComponent();
+        InitializeShellRoutes();
         ApplyPlatformWindowIcon();
         _clipboardSync = new ClipboardSyncService(
             _settingsService,
