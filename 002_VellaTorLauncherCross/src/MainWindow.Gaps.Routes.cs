@@ -1,13 +1,38 @@
 using Avalonia.Controls;
+using Avalonia.Threading;
 using VellaTor.Launcher.Cross.Controls;
 
 namespace VellaTor.Launcher.Cross;
 
-// The shell's pages: each rail route gets its view, built with the window so the window's code can wire them.
+// The window's empty lists, and the shell's pages: each rail route gets its view, built with the window so the window's code can wire them.
 public partial class MainWindow
 {
     internal const string DevicesRoute = "devices";
     internal const string SettingsRoute = "settings";
+
+    /// <summary>The window's lists start empty and its UI timers exist (MainWindow.Fields.cs declares them without a value).</summary>
+    private void InitializeCollections()
+    {
+        _contactBatchIncoming = [];
+        _contactDisplayNames = new(StringComparer.Ordinal);
+        _contactEmails = new(StringComparer.Ordinal);
+        _contactOffers = [];
+        _contactUserIds = new(StringComparer.Ordinal);
+        _folderGoneParkedUntilUtc = new(StringComparer.Ordinal);
+        _manualTransferTargets = new();
+        _memberViewModels = new();
+        _pendingMemberViewModels = new();
+        _qaDeviceRosterFixture = new();
+        _startFreshFolders = new();
+        _structuredFolders = new(StringComparer.Ordinal);
+        _transferViewModels = new();
+        _accountRosterSnapshot = [];
+        // The log and transfer readouts repaint on these ticks while their gates have work queued.
+        _logFlushTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+        _logFlushTimer.Tick += OnLogFlushTimerElapsed;
+        _transferUiTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+        _transferUiTimer.Tick += OnTransferUiTimerElapsed;
+    }
 
     private void InitializeShellRoutes()
     {

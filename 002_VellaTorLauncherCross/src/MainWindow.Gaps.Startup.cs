@@ -64,6 +64,7 @@ public partial class MainWindow
             Path.Combine(profile, "account-session.json"),
             line => DiagLog.Step("AUTH", line));
 
+        InitializeCollections();
         InitializeComponent();
         InitializeShellRoutes();
         ApplyPlatformWindowIcon();
