@@ -479,6 +479,7 @@ namespace VellaTor.Launcher.Cross
             DiagLog.Ok("STARTUP", $"launcher app version={appVersion}");
             AppendLog($"Pelverel launcher v{appVersion} started.");
             EnsureManagedRemoteDesktopServices();
+            ShowOnboardingIfFirstRun();
             // This is hooked on each open. Minimizing pauses the UI timers and any other window
             // state resumes them.
             PropertyChanged += (_, args) =>

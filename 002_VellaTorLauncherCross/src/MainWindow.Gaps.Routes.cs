@@ -50,5 +50,6 @@ public partial class MainWindow
         Shell.RegisterRoute(ContactsRoute, new Lazy<Control>(people));
         Shell.RegisterRoute(DevicesRoute, new Lazy<Control>(_devicesView));
         Shell.RegisterRoute(SettingsRoute, new Lazy<Control>(_settingsView));
+        Shell.NavigateTo(HomeRoute);
     }
 }
