@@ -27,6 +27,9 @@ public partial class MainWindow
         _structuredFolders = new(StringComparer.Ordinal);
         _transferViewModels = new();
         _accountRosterSnapshot = [];
+        // No sign-out is running at start.
+        _signOutCompletion = Task.CompletedTask;
+        _contactClipboardLifecycleCts = new();
         // The log and transfer readouts repaint on these ticks while their gates have work queued.
         _logFlushTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
         _logFlushTimer.Tick += OnLogFlushTimerElapsed;
