@@ -30,6 +30,7 @@ public partial class MainWindow
         // No sign-out is running at start.
         _signOutCompletion = Task.CompletedTask;
         _contactClipboardLifecycleCts = new();
+        _membershipAcceptCancellation = new();
         // The log and transfer readouts repaint on these ticks while their gates have work queued.
         _logFlushTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
         _logFlushTimer.Tick += OnLogFlushTimerElapsed;

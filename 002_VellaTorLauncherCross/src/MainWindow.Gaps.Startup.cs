@@ -59,6 +59,7 @@ public partial class MainWindow
         var profile = LauncherRuntimeOptions.GetAppDataFolder();
         _settingsService = ServiceLocator.GetOptional<ISettingsService>() as SettingsService
             ?? new SettingsService(Path.Combine(profile, "launcher-settings.json"));
+        _settingsPath = _settingsService.Path;
         _auth = auth ?? new AuthTokenService(
             _settingsService,
             Path.Combine(profile, "account-session.json"),
@@ -76,6 +77,16 @@ public partial class MainWindow
             ShowToast,
             keyStore: _folderKeyStore ??= FolderKeyStore.Create(),
             showArrivalToast: ShowClipboardArrivalToast);
+
+        // The folder Agents' runner: its lines and stops reach the window's log and folder rows.
+        _folderRunner = new FolderRunnerService();
+        _folderRunner.AgentUiEventReceived += OnAgentUiEventReceived;
+
+        // Keyless Mac custody reads this device's own key state (tests replace these).
+        AutoKeylessMacCustodyApplies = () => MacKeyAccessRecoveryProcess.IsSupported;
+        AutoKeylessMacOwnKeyUnreadable = IsMacOwnDeviceE2eKeyUnreadable;
+        AutoReadableMacOwnKeyPresent = () => MacKeyAccessRecoveryProcess.IsSupported
+            && SecureTokenStore.Create().ReadSecretState("device-e2e-keypair").State == SecureStoreState.Found;
 
         InitializeBannerSlot();
         InitializeAttentionModel();
