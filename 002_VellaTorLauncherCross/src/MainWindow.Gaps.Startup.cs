@@ -88,6 +88,7 @@ public partial class MainWindow
         AutoReadableMacOwnKeyPresent = () => MacKeyAccessRecoveryProcess.IsSupported
             && SecureTokenStore.Create().ReadSecretState("device-e2e-keypair").State == SecureStoreState.Found;
 
+        WireSettingsViewEvents();
         InitializeBannerSlot();
         InitializeAttentionModel();
         InitializeLocalizedActionToasts();
