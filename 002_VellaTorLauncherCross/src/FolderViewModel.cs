@@ -248,6 +248,7 @@ public sealed class FolderViewModel : INotifyPropertyChanged
             _displayName = value;
             Raise(nameof(DisplayName));
             Raise(nameof(DisplayLabel));
+            Raise(nameof(Name));
         }
     }
 
@@ -261,8 +262,12 @@ public sealed class FolderViewModel : INotifyPropertyChanged
             if (_displayLabel == value) return;
             _displayLabel = value;
             Raise(nameof(DisplayLabel));
+            Raise(nameof(Name));
         }
     }
+
+    /// <summary>The row's title in the Folders list: the shown label.</summary>
+    public string Name => DisplayLabel;
 
     public string LocalPath
     {
