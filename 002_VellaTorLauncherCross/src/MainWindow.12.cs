@@ -970,23 +970,23 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         GetAccessTokenForFolder(folderId, null);
 
     /// <summary>
-    /// Captures the folder id and the request URL for a folder on the UI
+    /// Captures the request URL and the local path for a folder on the UI
     /// thread, where folder state may be read.
     /// </summary>
-    private async Task<(string FolderId, string RequestUrl)> CaptureFolderAccessLookupAsync(
+    private async Task<(string RequestUrl, string? FolderPath)> CaptureFolderAccessLookupAsync(
         string folderId, string requestUrl)
     {
         // The lookup runs inline on the UI thread and is marshalled there from any other thread.
         if (Dispatcher.UIThread.CheckAccess())
         {
             var folder = _folders.Find(f => f.FolderId == folderId);
-            return (folder?.FolderId ?? folderId, ResolvePerFolderServerUrl(folder, requestUrl));
+            return (ResolvePerFolderServerUrl(folder, requestUrl), folder?.LocalPath);
         }
 
         return await Dispatcher.UIThread.InvokeAsync(() =>
         {
             var folder = _folders.Find(f => f.FolderId == folderId);
-            return (folder?.FolderId ?? folderId, ResolvePerFolderServerUrl(folder, requestUrl));
+            return (ResolvePerFolderServerUrl(folder, requestUrl), folder?.LocalPath);
         }).GetTask().ConfigureAwait(false);
     }
 }
