@@ -33,23 +33,24 @@ public partial class MainWindow
             Show(DevicesScreenState.NotSignedIn);
             return;
         }
-        var service = new InviteService(server, string.Empty, line => AppendLog(line));
         // The poll is recorded for the account it ran for, as the folder cards' relay evidence.
         var pollContext = CaptureDevicePresentationContext();
-        var result = await service.GetMyDevicesAsync(token, cancellationToken, forceRefresh: true);
+        // The account roster reconcile also applies the roster to clipboard sharing and Send.
+        InviteFailureReason? failure = null;
+        var roster = await ReconcileMyDevicesAsync(server, token, cancellationToken, generation, reason => failure = reason);
         if (!Current())
             return;
         _deviceReachability.Record(pollContext,
-            result.IsSuccess && result.Value is not null ? DeviceCatalogRefreshResult.Ok : DeviceCatalogRefreshResult.Unreachable,
+            roster is not null ? DeviceCatalogRefreshResult.Ok : DeviceCatalogRefreshResult.Unreachable,
             DateTimeOffset.UtcNow);
-        if (!result.IsSuccess || result.Value is null)
+        if (roster is null)
         {
-            DiagLog.Warn("DEVICES", $"device-list read failed: {result.FailureReason}");
+            DiagLog.Warn("DEVICES", $"device-list read failed: {failure}");
             // Devices already shown stay; the page reports the failure only when it has none.
             Show(_devices.Count > 0 ? DevicesScreenState.Populated : DevicesScreenState.Error);
             return;
         }
-        var devices = ManualTransferTargetPolicy.ForDevicesPage(result.Value.Devices, _deviceCatalog.LocalDeviceId, DateTimeOffset.UtcNow);
+        var devices = ManualTransferTargetPolicy.ForDevicesPage(roster, _deviceCatalog.LocalDeviceId, DateTimeOffset.UtcNow);
         _devices.Clear();
         foreach (var device in devices)
             _devices.Add(device);
