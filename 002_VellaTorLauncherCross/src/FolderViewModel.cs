@@ -53,6 +53,11 @@ public sealed class FolderViewModel : INotifyPropertyChanged
 
         RaiseCore(name);
 
+        if (name is nameof(IsPaused) or nameof(IsProjectionOnly))
+            RaiseCore(nameof(CanResume));
+        if (name is nameof(StatusColor))
+            RaiseCore(nameof(StatusBrush));
+
         if (name is nameof(StatusText) or nameof(ProgressPercent)
             or nameof(ProgressText) or nameof(SyncState))
         {
@@ -1101,6 +1106,11 @@ public sealed class FolderViewModel : INotifyPropertyChanged
     }
 
     public bool IsActive => !_isPaused;
+
+    /// <summary>Resume shows only on a paused folder with a local binding.</summary>
+    public bool CanResume => _isPaused && !IsProjectionOnly;
+
+    public Avalonia.Media.IBrush StatusBrush => Avalonia.Media.Brush.Parse(StatusColor);
 
     // Changes smaller than 0.05 points are not announced.
     public double ProgressPercent { get => _progressPercent; set { if (Math.Abs(_progressPercent - value) < 0.05) return; _progressPercent = value; Raise(nameof(ProgressPercent)); } }

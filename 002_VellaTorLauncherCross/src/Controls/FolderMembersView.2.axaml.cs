@@ -120,8 +120,8 @@ public partial class FolderMembersView : UserControl
             if (incoming)
                 arrow.Classes.Add("in");
             arrow[!Visual.IsVisibleProperty] = new Binding(visibleWhen);
-            arrow[!ToolTip.TipProperty] = new Binding("DirectionLabel");
-            arrow[!AutomationProperties.NameProperty] = new Binding("DirectionLabel");
+            arrow[!ToolTip.TipProperty] = new Binding("DirectionTip");
+            arrow[!AutomationProperties.NameProperty] = new Binding("DirectionTip");
             SetAutomationId(arrow, automationFormat);
 
             var icon = CreateIcon(view, iconKey, 10);
@@ -186,7 +186,7 @@ public partial class FolderMembersView : UserControl
 
             var who = new TextBlock { Margin = new Thickness(0, 0, 6, 0) };
             who.Classes.Add("whoLine");
-            who[!TextBlock.TextProperty] = new Binding("WhoLine");
+            who[!TextBlock.TextProperty] = new Binding("WhoLineText");
             who[!ToolTip.TipProperty] = new Binding("WhoLineTooltip");
             SetAutomationId(who, "FolderWho_{0}");
             whoRow.Children.Add(who);
@@ -199,9 +199,9 @@ public partial class FolderMembersView : UserControl
                 MaxWidth = 360,
                 TextTrimming = TextTrimming.CharacterEllipsis,
             };
-            pending[!Visual.IsVisibleProperty] = new Binding("HasPending");
-            pending[!TextBlock.TextProperty] = new Binding("PendingText");
-            pending[!ToolTip.TipProperty] = new Binding("PendingText");
+            pending[!Visual.IsVisibleProperty] = new Binding("ShowPendingMarker");
+            pending[!TextBlock.TextProperty] = new Binding("PendingPeopleText");
+            pending[!ToolTip.TipProperty] = new Binding("PendingPeopleText");
             // A dynamic resource re-reads the brush when the theme resources change. A value set
             // once would not.
             pending[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("TetherDeepBrush");
@@ -249,8 +249,8 @@ public partial class FolderMembersView : UserControl
 
             var pause = new Button();
             pause.Classes.Add("pauseToggle");
-            pause[!Visual.IsVisibleProperty] = new Binding("CanPause");
-            pause[!InputElement.IsEnabledProperty] = new Binding("IsInteractive");
+            pause[!Visual.IsVisibleProperty] = new Binding("ShowPauseAction");
+            pause[!InputElement.IsEnabledProperty] = new Binding("CanInteract");
             SetTranslated(pause, ToolTip.TipProperty, "Dash_PauseTip", serviceProvider);
             SetTranslated(pause, AutomationProperties.NameProperty, "Dash_PauseTip", serviceProvider);
             SetAutomationId(pause, "FolderPause_{0}");
@@ -269,7 +269,7 @@ public partial class FolderMembersView : UserControl
             var resume = new Button();
             resume.Classes.Add("pauseToggle");
             resume[!Visual.IsVisibleProperty] = new Binding("CanResume");
-            resume[!InputElement.IsEnabledProperty] = new Binding("IsInteractive");
+            resume[!InputElement.IsEnabledProperty] = new Binding("CanInteract");
             SetTranslated(resume, ToolTip.TipProperty, "Dash_ResumeTip", serviceProvider);
             SetTranslated(resume, AutomationProperties.NameProperty, "Dash_ResumeTip", serviceProvider);
             SetAutomationId(resume, "FolderResumeIcon_{0}");
@@ -322,7 +322,7 @@ public partial class FolderMembersView : UserControl
             chip.Classes.Add("statusChip");
             chip[!ToolTip.TipProperty] = new Binding("StatusTooltip");
             SetAutomationId(chip, "FolderDetails_{0}");
-            chip[!AutomationProperties.NameProperty] = new Binding("StatusAccessibleName");
+            chip[!AutomationProperties.NameProperty] = new Binding("StatusAccessibilityText");
             chip.AddHandler(Button.ClickEvent, view.FolderDetailsClicked);
 
             var chipGrid = new Grid
@@ -351,8 +351,8 @@ public partial class FolderMembersView : UserControl
                 Width = 18,
                 Height = 3,
             };
-            busy[!ProgressBar.IsIndeterminateProperty] = new Binding("IsBusy");
-            busy[!Visual.IsVisibleProperty] = new Binding("IsBusy");
+            busy[!ProgressBar.IsIndeterminateProperty] = new Binding("ShowOperationProgress");
+            busy[!Visual.IsVisibleProperty] = new Binding("ShowOperationProgress");
             indicators.Children.Add(busy);
             chipGrid.Children.Add(indicators);
 
@@ -377,8 +377,8 @@ public partial class FolderMembersView : UserControl
             };
             review.Classes.Add("inlineAction");
             review.Classes.Add("statusAction");
-            review[!Visual.IsVisibleProperty] = new Binding("NeedsLocalReview");
-            review[!InputElement.IsEnabledProperty] = new Binding("IsInteractive");
+            review[!Visual.IsVisibleProperty] = new Binding("ShowReviewLocalChangesAction");
+            review[!InputElement.IsEnabledProperty] = new Binding("CanInteract");
             SetAutomationId(review, "FolderReviewLocalChanges_{0}");
             review.AddHandler(Button.ClickEvent, view.ReviewLocalChangesClicked);
 
@@ -389,9 +389,9 @@ public partial class FolderMembersView : UserControl
 
             var secondary = new TextBlock();
             secondary.Classes.Add("statusSecond");
-            secondary[!TextBlock.TextProperty] = new Binding("SecondaryStatusText");
-            secondary[!Visual.IsVisibleProperty] = new Binding("HasSecondaryStatus");
-            secondary[!ToolTip.TipProperty] = new Binding("SecondaryStatusTooltip");
+            secondary[!TextBlock.TextProperty] = new Binding("ProgressSecondLine");
+            secondary[!Visual.IsVisibleProperty] = new Binding("HasProgress");
+            secondary[!ToolTip.TipProperty] = new Binding("ProgressText");
             SetAutomationId(secondary, "FolderProgress_{0}");
             status.Children.Add(secondary);
 
@@ -407,7 +407,7 @@ public partial class FolderMembersView : UserControl
             resume.Classes.Add("statusAction");
             SetTranslated(resume, ContentControl.ContentProperty, "Dash_Resume", serviceProvider);
             resume[!Visual.IsVisibleProperty] = new Binding("CanResume");
-            resume[!InputElement.IsEnabledProperty] = new Binding("IsInteractive");
+            resume[!InputElement.IsEnabledProperty] = new Binding("CanInteract");
             SetAutomationId(resume, "FolderResume_{0}");
             resume.AddHandler(Button.ClickEvent, view.ResumeFolderClicked);
             status.Children.Add(resume);
@@ -426,7 +426,7 @@ public partial class FolderMembersView : UserControl
             Grid.SetColumn(more, 4);
 
             actionsToggle = new ToggleButton { Name = "FolderActionsToggle" };
-            actionsToggle[!InputElement.IsEnabledProperty] = new Binding("IsInteractive");
+            actionsToggle[!InputElement.IsEnabledProperty] = new Binding("CanInteract");
             actionsToggle.Classes.Add("kebab");
             SetAutomationId(actionsToggle, "FolderMoreActions_{0}");
             SetTranslated(actionsToggle, AutomationProperties.NameProperty, "Members_More", serviceProvider);
@@ -479,25 +479,25 @@ public partial class FolderMembersView : UserControl
             var folderPath = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(folderPath, 1);
             folderPath.Classes.Add("folderPath");
-            folderPath[!TextBlock.TextProperty] = new Binding("DisplayPath");
+            folderPath[!TextBlock.TextProperty] = new Binding("LocalPathDisplay");
             folderPath[!ToolTip.TipProperty] = new Binding("LocalPath");
             pathRow.Children.Add(folderPath);
 
             var manage = new Button();
             Grid.SetColumn(manage, 2);
             manage.Classes.Add("rowAction");
-            manage[!ContentControl.ContentProperty] = new Binding("ManageMembersLabel");
-            manage[!Visual.IsVisibleProperty] = new Binding("CanManageMembers");
+            manage[!ContentControl.ContentProperty] = new Binding("PrimaryAccessActionText");
+            manage[!Visual.IsVisibleProperty] = new Binding("CanManageAccess");
             SetAutomationId(manage, "ManageMembers_{0}");
-            manage[!InputElement.IsEnabledProperty] = new Binding("IsInteractive");
+            manage[!InputElement.IsEnabledProperty] = new Binding("CanInteract");
             manage.AddHandler(Button.ClickEvent, view.ManageMembersClicked);
             pathRow.Children.Add(manage);
 
             body.Children.Add(pathRow);
 
             var details = new WrapPanel();
-            details.Children.Add(CreateDetailValue("DevicesText", null, "FolderDevices_{0}"));
-            details.Children.Add(CreateDetailValue("PeopleText", "HasPeople", "FolderPeople_{0}"));
+            details.Children.Add(CreateDetailValue("DeviceSummary", "HasDeviceSummary", "FolderDevices_{0}"));
+            details.Children.Add(CreateDetailValue("PeopleSummaryText", "HasPeopleSummary", "FolderPeople_{0}"));
             details.Children.Add(CreateDetailValue("MyRoleText", "HasMyRole", "FolderMyRole_{0}"));
 
             var avatars = new ItemsControl
@@ -507,7 +507,7 @@ public partial class FolderMembersView : UserControl
                 ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_3(serviceProvider)),
                 ItemTemplate = new FuncDataTemplate<FolderStackAvatarViewModel>((_, _) => (Control)Build_4(serviceProvider)),
             };
-            avatars[!ItemsControl.ItemsSourceProperty] = new Binding("Avatars");
+            avatars[!ItemsControl.ItemsSourceProperty] = new Binding("PeopleAvatars");
             details.Children.Add(avatars);
 
             body.Children.Add(details);
@@ -516,14 +516,14 @@ public partial class FolderMembersView : UserControl
             // Open has no visibility binding and does not follow IsInteractive. It stays visible
             // and clickable even while the row is not interactive.
             actions.Children.Add(CreateInlineAction(view, serviceProvider, "Folders_Menu_Open", "FolderMenuOpen_{0}", null, false, view.MenuOpenClicked));
-            actions.Children.Add(CreateInlineAction(view, serviceProvider, "FolderDiagnosis_Action_EnableOnThisDevice", "FolderMenuEnableHere_{0}", "CanEnableHere", true, view.EnableHereClicked));
-            actions.Children.Add(CreateInlineAction(view, serviceProvider, "FolderDiagnosis_Action_ReselectFolder", "FolderMenuReselect_{0}", "CanReselect", true, view.ReselectFolderClicked));
-            actions.Children.Add(CreateInlineAction(view, serviceProvider, "FolderDiagnosis_Action_ReviewLocalChanges", "FolderMenuReviewLocalChanges_{0}", "NeedsLocalReview", true, view.ReviewLocalChangesClicked));
+            actions.Children.Add(CreateInlineAction(view, serviceProvider, "FolderDiagnosis_Action_EnableOnThisDevice", "FolderMenuEnableHere_{0}", "ShowEnableHereAction", true, view.EnableHereClicked));
+            actions.Children.Add(CreateInlineAction(view, serviceProvider, "FolderDiagnosis_Action_ReselectFolder", "FolderMenuReselect_{0}", "ShowReselectFolderAction", true, view.ReselectFolderClicked));
+            actions.Children.Add(CreateInlineAction(view, serviceProvider, "FolderDiagnosis_Action_ReviewLocalChanges", "FolderMenuReviewLocalChanges_{0}", "ShowReviewLocalChangesAction", true, view.ReviewLocalChangesClicked));
             // Configure devices has no visibility condition, so it always shows. It is still
             // disabled when IsInteractive is false.
             actions.Children.Add(CreateInlineAction(view, serviceProvider, "Folders_Menu_ConfigureDevices", "FolderMenuDevices_{0}", null, true, view.ScopeClicked));
-            actions.Children.Add(CreateInlineAction(view, serviceProvider, "Folders_Menu_ShareWithPeople", "FolderMenuShare_{0}", "CanShare", true, view.ShareFolderClicked));
-            actions.Children.Add(CreateInlineAction(view, serviceProvider, "Folders_Menu_ManageAccess", "FolderMenuAccess_{0}", "CanManageMembers", true, view.ManageMembersClicked));
+            actions.Children.Add(CreateInlineAction(view, serviceProvider, "Folders_Menu_ShareWithPeople", "FolderMenuShare_{0}", "CanManageSharing", true, view.ShareFolderClicked));
+            actions.Children.Add(CreateInlineAction(view, serviceProvider, "Folders_Menu_ManageAccess", "FolderMenuAccess_{0}", "CanManageAccess", true, view.ManageMembersClicked));
             actions.Children.Add(CreateInlineAction(view, serviceProvider, "Folders_Menu_Rename", "FolderMenuRename_{0}", "CanRename", true, view.RenameFolderClicked));
 
             // Stop sync always shows. It adds the "dangerAction" class on top of the usual
@@ -559,7 +559,7 @@ public partial class FolderMembersView : UserControl
                 button[!Visual.IsVisibleProperty] = new Binding(visibleWhen);
             // Passing false leaves the button enabled regardless of IsInteractive.
             if (followsInteractive)
-                button[!InputElement.IsEnabledProperty] = new Binding("IsInteractive");
+                button[!InputElement.IsEnabledProperty] = new Binding("CanInteract");
             button.AddHandler(Button.ClickEvent, onClick);
             return button;
         }
