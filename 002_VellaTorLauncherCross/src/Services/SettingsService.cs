@@ -79,7 +79,7 @@ public sealed class SettingsService(string path) : ISettingsService, ISettingsWr
             try
             {
                 Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path))!);
-                await File.WriteAllTextAsync(temp, JsonSerializer.Serialize(settings, Json));
+                File.WriteAllText(temp, JsonSerializer.Serialize(settings, Json));
                 File.Move(temp, Path, overwrite: true);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
