@@ -243,7 +243,7 @@ public partial class MainWindow
     private bool? _contactClipboardCapability;
     private System.DateTimeOffset _contactClipboardCapabilityExpiresAtUtc;
     private bool? _contactClipboardImagesCapability;
-    private System.Threading.CancellationTokenSource? _contactClipboardLifecycleCts = new();
+    private System.Threading.CancellationTokenSource? _contactClipboardLifecycleCts;
     private VellaTor.Launcher.Cross.State.TransferSourceRefreshState _contactClipboardSentState;
     private bool? _contactClipboardV2Capability;
     private System.Collections.Generic.Dictionary<string, string>? _contactDisplayNames;

@@ -64,7 +64,6 @@ public partial class MainWindow
             _settingsService,
             Path.Combine(profile, "account-session.json"),
             line => DiagLog.Step("AUTH", line));
-        _folderRunner = new FolderRunnerService();
 
         InitializeCollections();
         InitializeComponent();
