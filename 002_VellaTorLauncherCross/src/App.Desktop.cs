@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
 using VellaTor.Launcher.Cross.Diagnostics;
@@ -7,6 +8,7 @@ namespace VellaTor.Launcher.Cross;
 public sealed partial class App
 {
     private QaControlServer? _qaControl;
+    private PosixSignalRegistration? _sigterm;
 
     /// <summary>The single-instance claim Program.Main took; its pipe listens once the window is up.</summary>
     internal static SingleInstanceGuard? InstanceGuard { get; set; }
@@ -39,5 +41,12 @@ public sealed partial class App
 
         // Program.Main releases the single-instance guard once the lifetime returns.
         desktop.Exit += (_, _) => _qaControl?.Stop();
+        // SIGTERM quits like closing the window, so the window's close stops the folder agents.
+        _sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, ctx =>
+        {
+            ctx.Cancel = true;
+            DiagLog.Step("LIFETIME", "SIGTERM; shutting down");
+            Dispatcher.UIThread.Post(() => desktop.Shutdown());
+        });
     }
 }
