@@ -891,12 +891,8 @@ namespace VellaTor.Launcher.Cross
         {
             if (_settingsService is not ISettingsWriteBarrier barrier)
                 return;
-            // OnClosing remains synchronous; wait here for queued writes. The UI thread keeps
-            // running posted work meanwhile, since a queued write resumes on it.
-            var drain = barrier.DrainWritesAsync();
-            var drained = new CancellationTokenSource();
-            drain.ContinueWith(_ => drained.Cancel(), TaskScheduler.Default);
-            if (!drain.IsCompleted) Dispatcher.UIThread.MainLoop(drained.Token);
+            // OnClosing remains synchronous; wait here for queued writes.
+            barrier.DrainWritesAsync().GetAwaiter().GetResult();
         }
     }
 }
