@@ -75,19 +75,7 @@ public sealed class SettingsService(string path) : ISettingsService, ISettingsWr
         try
         {
             if (_quiesced) return false;
-            var temp = Path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            try
-            {
-                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path))!);
-                File.WriteAllText(temp, JsonSerializer.Serialize(settings, Json));
-                File.Move(temp, Path, overwrite: true);
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-            {
-                try { File.Delete(temp); } catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException) { }
-                return false;
-            }
-            _raw = settings;
+            if (!WriteLocked(settings)) return false;
         }
         finally
         {
@@ -113,25 +101,32 @@ public sealed class SettingsService(string path) : ISettingsService, ISettingsWr
             if (expected.Length == 0
                 || !(_raw?.Folders ?? []).Any(folder => string.Equals(TrimPath(folder.LocalPath), expected, comparison)))
                 return false;
-            var temp = Path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            try
-            {
-                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path))!);
-                File.WriteAllText(temp, JsonSerializer.Serialize(settings, Json));
-                File.Move(temp, Path, overwrite: true);
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-            {
-                try { File.Delete(temp); } catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException) { }
-                return false;
-            }
-            _raw = settings;
+            if (!WriteLocked(settings)) return false;
         }
         finally
         {
             _writeGate.Release();
         }
         Changed?.Invoke(this, settings);
+        return true;
+    }
+
+    /// <summary>Writes the file through a temp file and keeps the record; the caller holds the write gate.</summary>
+    private bool WriteLocked(LauncherSettings settings)
+    {
+        var temp = Path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try
+        {
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path))!);
+            File.WriteAllText(temp, JsonSerializer.Serialize(settings, Json));
+            File.Move(temp, Path, overwrite: true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            try { File.Delete(temp); } catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException) { }
+            return false;
+        }
+        _raw = settings;
         return true;
     }
 
