@@ -7,8 +7,9 @@ namespace VellaTor.Launcher.Cross.Controls;
 
 /// <summary>
 /// The screen-state banner of a page (loading, error, offline, info): a title, a subtitle and an
-/// optional action button. Hidden while <see cref="Title"/> is empty. The kind is set as a style
-/// class ("loading", "error", ...) so the theme colours it.
+/// optional action button. Hidden while it has no kind or <see cref="Title"/> is empty: callers
+/// clear it with a null kind. The kind is set as a style class ("loading", "error", ...) so the
+/// theme colours it.
 /// </summary>
 public sealed class StateBannerView : UserControl
 {
@@ -42,6 +43,7 @@ public sealed class StateBannerView : UserControl
             if (_kind is not null) Classes.Remove(_kind);
             _kind = string.IsNullOrWhiteSpace(value) ? null : value;
             if (_kind is not null) Classes.Add(_kind);
+            IsVisible = _kind is not null && !string.IsNullOrWhiteSpace(_title.Text);
         }
     }
 
@@ -51,7 +53,7 @@ public sealed class StateBannerView : UserControl
         set
         {
             _title.Text = value;
-            IsVisible = !string.IsNullOrWhiteSpace(value);
+            IsVisible = _kind is not null && !string.IsNullOrWhiteSpace(value);
         }
     }
 
