@@ -47,14 +47,17 @@ public sealed class SettingsService(string path) : ISettingsService, ISettingsWr
 
     public event EventHandler<LauncherSettings>? Changed;
 
-    /// <summary>Reads the file; a missing or unreadable file leaves <see cref="Raw"/> null.</summary>
+    /// <summary>
+    /// Reads the file; a missing or unreadable file leaves <see cref="Raw"/> null. It never resumes on
+    /// the caller's context, so the window's start may wait for it on the UI thread.
+    /// </summary>
     public async Task LoadAsync()
     {
         try
         {
             if (!File.Exists(Path)) return;
             await using var stream = File.OpenRead(Path);
-            _raw = await JsonSerializer.DeserializeAsync<LauncherSettings>(stream, Json);
+            _raw = await JsonSerializer.DeserializeAsync<LauncherSettings>(stream, Json).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
