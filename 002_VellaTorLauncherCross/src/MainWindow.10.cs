@@ -480,6 +480,14 @@ namespace VellaTor.Launcher.Cross
             AppendLog($"Pelverel launcher v{appVersion} started.");
             EnsureManagedRemoteDesktopServices();
             ShowOnboardingIfFirstRun();
+            // A saved signed-in profile resumes its folders' agents now; the upload-budget retry
+            // timer keeps trying until they are adopted.
+            if (IsSignedIn && !_signedOutDeliberately)
+            {
+                _uploadBudgetRetryTimer.Start();
+                OnUploadBudgetRetryTimerElapsed(this, EventArgs.Empty);
+                StartDeviceListAutoRefresh();
+            }
             // This is hooked on each open. Minimizing pauses the UI timers and any other window
             // state resumes them.
             PropertyChanged += (_, args) =>

@@ -49,10 +49,12 @@ public sealed partial class AuthTokenService
     /// <summary>
     /// Startup read of one folder: the account session of this owner and relay, written for the
     /// folder's agent. No usable account session gives no session; a refused path is reported.
+    /// A folder the relay does not list for this account (<paramref name="member"/> false) rejoins.
     /// </summary>
     internal StartupFolderSessionRead PrepareStartupFolderSession(
-        FolderEntry folder, string owner, string device, string relay, bool rejoin, Func<bool> current)
+        FolderEntry folder, string owner, string device, string relay, bool member, Func<bool> current)
     {
+        var rejoin = !member;
         var account = ReadAccountSession();
         if (account is null
             || string.IsNullOrWhiteSpace(account.RefreshToken)
