@@ -109,11 +109,12 @@ public static class LauncherHelpers
 
     /// <summary>
     /// Where new synced folders go: ~/VellaTor, or inside the isolated profile
-    /// (<c>VELLATOR_APPDATA_DIR</c>, UI automation) so QA runs never touch the real home folder.
+    /// (<c>VELLATOR_APPDATA_DIR</c>, UI automation) so QA runs never touch the real home folder:
+    /// <c>&lt;profile&gt;/Sync/VellaTor</c>, apart from the app data under <c>&lt;profile&gt;/VellaTor</c>.
     /// </summary>
     public static string GetDefaultFolder()
         => LauncherRuntimeOptions.IsIsolatedProfile
-            ? Path.Combine(LauncherRuntimeOptions.GetAppDataFolder(), "VellaTor")
+            ? Path.Combine(LauncherRuntimeOptions.GetAppDataFolder(), "Sync", "VellaTor")
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "VellaTor");
 
     /// <summary>Where received files go unless the user picked a folder: ~/Downloads/VellaTor.</summary>
