@@ -6,8 +6,9 @@ namespace VellaTor.Launcher.Cross;
 internal static class FolderPathMutationGuard
 {
     /// <summary>
-    /// The folder exists and the OS refuses to list it: a real permission block, not a missing
-    /// or merely slow path.
+    /// The folder's permission check is passed and confirmed: it exists and the OS lets it be
+    /// listed. A refused (permission-blocked), missing or failing path is not confirmed; the
+    /// discovered-folder start prepares agent sessions only for confirmed paths.
     /// </summary>
     internal static bool ConfirmedPermissionBlock(string path)
     {
@@ -16,11 +17,11 @@ internal static class FolderPathMutationGuard
         {
             using var entries = Directory.EnumerateFileSystemEntries(path).GetEnumerator();
             entries.MoveNext();
-            return false;
+            return true;
         }
         catch (UnauthorizedAccessException)
         {
-            return true;
+            return false;
         }
         catch (IOException)
         {

@@ -17,9 +17,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
     private Control BuildScopeDeviceRow()
     {
         // The row sets no DataContext, so every path binding below resolves against the one it
-        // inherits. The caller must supply an item exposing Title, IsSourceDevice, Detail,
-        // CapabilityNote, HasCapabilityNote, CanToggleScope, IsScopeToggleEnabled, ScopeToggleTip,
-        // DeviceId and IsInScope.
+        // inherits: a FolderDeviceSubViewModel of _scopeDevices (FolderScopeDeviceList's items).
         var row = new Border
         {
             BorderThickness = new Thickness(1),
@@ -59,7 +57,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             TextTrimming = TextTrimming.CharacterEllipsis,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
         BindResource(title, TextBlock.ForegroundProperty, "Fg0Brush");
         header.Children.Add(title);
 
@@ -69,7 +67,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             Padding = new Thickness(6, 1, 6, 1),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        badge.Bind(Visual.IsVisibleProperty, new Binding("IsSourceDevice"));
+        badge.Bind(Visual.IsVisibleProperty, new Binding("IsSource"));
         BindResource(badge, Border.BackgroundProperty, "TetherBrush");
         SetTranslated(badge, ToolTip.TipProperty, "Main_SourceDeviceHint");
         header.Children.Add(badge);
@@ -89,7 +87,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         {
             FontSize = 10.5,
         };
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("PlatformText"));
         BindResource(detail, TextBlock.FontFamilyProperty, "FontMono");
         BindResource(detail, TextBlock.ForegroundProperty, "Fg3Brush");
         info.Children.Add(detail);
@@ -113,14 +111,14 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         };
         // Column 1 is the Auto column from the grid definition.
         Grid.SetColumn(toggle, 1);
-        // Hidden when the device cannot be toggled, but merely disabled when IsScopeToggleEnabled
-        // is false, so the tip still shows.
-        toggle.Bind(Visual.IsVisibleProperty, new Binding("CanToggleScope"));
-        toggle.Bind(InputElement.IsEnabledProperty, new Binding("IsScopeToggleEnabled"));
-        toggle.Bind(ToolTip.TipProperty, new Binding("ScopeToggleTip"));
+        // Always shown (ShowToggle), but merely disabled when CanToggle is false, so the tip still
+        // shows.
+        toggle.Bind(Visual.IsVisibleProperty, new Binding("ShowToggle"));
+        toggle.Bind(InputElement.IsEnabledProperty, new Binding("CanToggle"));
+        toggle.Bind(ToolTip.TipProperty, new Binding("ToggleHint"));
         // Gives each row its own id, e.g. DeviceId "a1" becomes "ScopeDevice_a1".
         toggle.Bind(AutomationProperties.AutomationIdProperty, new Binding("DeviceId") { StringFormat = "ScopeDevice_{0}" });
-        toggle.Bind(Avalonia.Controls.Primitives.ToggleButton.IsCheckedProperty, new Binding("IsInScope") { Mode = BindingMode.TwoWay });
+        toggle.Bind(Avalonia.Controls.Primitives.ToggleButton.IsCheckedProperty, new Binding("Enabled") { Mode = BindingMode.TwoWay });
         // The Click handler receives only the sender, so the device id travels in Tag.
         toggle.Bind(Control.TagProperty, new Binding("DeviceId"));
         toggle.Click += ScopeDeviceToggleClicked;

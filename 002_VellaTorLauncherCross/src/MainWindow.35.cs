@@ -92,6 +92,9 @@ public partial class MainWindow : Window, VellaTor.Launcher.Cross.ViewModels.IFo
                 projected.OwnerUserId, projected.OwnerDisplayName);
             target.MyRole = projected.MyRole;
             target.EnabledOwnDeviceCount = projected.EnabledOwnDeviceCount;
+            // As for a projection-only row: the action policy decides device/people management (and so rename).
+            var actionPolicy = ResolveCurrentFolderActionPolicy(projected.FolderId, persist: false);
+            target.CanManageAccess = actionPolicy.CanManageOwnDevices || actionPolicy.CanManagePeople;
             ApplyProjectedFolderActionPolicy(target, projected.IsOwner);
             target.ActivePeopleCount = projected.People.Count(p =>
                 p.State == VellaTor.Launcher.Cross.Models.MembershipState.Active);

@@ -107,6 +107,8 @@ public partial class MainWindow
                         SetFolderScopeStatus(Loc.T("Main_ScopeThisDeviceStillOff"), isError: true);
                         return;
                     }
+                    // This device stays on: its agent runs for the folder (a new folder's first Done).
+                    StartAgentsForDiscoveredFolders(accessToken, syncFolderId);
                     pendingShareRequest = TakeScopeShareRequest(syncFolderId);
                     CloseFolderScopeOverlay();
                     return;

@@ -44,6 +44,7 @@ public partial class MainWindow
         _manualSendView = new SendView();
         _transfersView = new TransfersView();
         _folderMembersView = new FolderMembersView();
+        WireFoldersPage(_folderMembersView);
         _devicesView = new DevicesView();
         _settingsView = new SettingsView();
         var people = BuildContactSurfaces();

@@ -15,8 +15,10 @@ internal static class NewFolderScopePolicy
     }
 
     /// <summary>
-    /// The saved changes switch off the device holding <paramref name="devicePublicKeyHex"/>, and that
-    /// is this device's key. Changes name device ids, so the key is resolved to ids through the roster.
+    /// The saved changes turn off this device's opt-out: they switch on the device holding
+    /// <paramref name="devicePublicKeyHex"/>, and that is this device's key (the caller then forgets the
+    /// opt-out and starts the folder's agent). Changes name device ids, so the key is resolved to ids
+    /// through the roster.
     /// </summary>
     public static bool IsTurningOff(string? devicePublicKeyHex, string? localPublicKeyHex,
         IEnumerable<VellaTor.Launcher.Cross.Services.FolderScopeChange> changes,
@@ -27,6 +29,6 @@ internal static class NewFolderScopePolicy
             return false;
         var ids = roster.Where(d => string.Equals(d.PublicKeyHex, devicePublicKeyHex, StringComparison.OrdinalIgnoreCase))
             .Select(d => d.DeviceId).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        return changes.Any(change => !change.Enabled && ids.Contains(change.DeviceId));
+        return changes.Any(change => change.Enabled && ids.Contains(change.DeviceId));
     }
 }

@@ -49,10 +49,13 @@ public sealed partial class AuthTokenService
     /// <summary>
     /// Startup read of one folder: the account session of this owner and relay, written for the
     /// folder's agent. No usable account session gives no session; a refused path is reported.
+    /// <paramref name="listedLive"/> says the relay lists the folder for this account; a folder it
+    /// does not list must be rejoined (the caller parks it instead of starting its agent).
     /// </summary>
     internal StartupFolderSessionRead PrepareStartupFolderSession(
-        FolderEntry folder, string owner, string device, string relay, bool rejoin, Func<bool> current)
+        FolderEntry folder, string owner, string device, string relay, bool listedLive, Func<bool> current)
     {
+        var rejoin = !listedLive;
         var account = ReadAccountSession();
         if (account is null
             || string.IsNullOrWhiteSpace(account.RefreshToken)

@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using VellaTor.Core;
 using VellaTor.Core.Localization;
+using VellaTor.Launcher.Cross.Models;
 
 namespace VellaTor.Launcher.Cross.Services;
 
@@ -46,13 +47,29 @@ public sealed class InviteService
     /// <summary>The relay API base the calls go to.</summary>
     public string ServerUrl => _apiBase;
 
-    /// <summary>Creates an invite link for a folder (scope "folder", or "account" for linking a device).</summary>
+    /// <summary>
+    /// Creates an invite link for a folder (scope "folder", or "account" for linking a device).
+    /// <paramref name="role"/> is a shareable folder role (ContactFolderVocabulary.ToShareableWireRole);
+    /// it goes out in the invite's own vocabulary (<see cref="ToInviteWireRole"/>).
+    /// </summary>
     public Task<InviteResult<CreateInviteResponse>> CreateInviteAsync(
         string folderId, string deviceId, string deviceName, int expiresInMinutes, string? email = null, string? scope = null,
         string accessToken = "", string? role = null, CancellationToken cancellationToken = default, bool forceRefresh = false)
         => SendAsync<CreateInviteResponse>(HttpMethod.Post, "/api/invites/create-v3",
-            new CreateInviteRequest(folderId, deviceId, deviceName, expiresInMinutes, email, Scope: scope, Role: role),
+            new CreateInviteRequest(folderId, deviceId, deviceName, expiresInMinutes, email, Scope: scope, Role: ToInviteWireRole(role)),
             accessToken, cancellationToken, noCache: forceRefresh);
+
+    /// <summary>
+    /// The invite's role (`downloader | sender`, CreateInviteRequest.Role) for a shareable folder role:
+    /// an editor ("member") sends, a reader ("viewer") downloads; null stays null (the relay's default).
+    /// </summary>
+    internal static string? ToInviteWireRole(string? shareableRole)
+        => ContactFolderVocabulary.ParseRole(shareableRole ?? string.Empty) switch
+        {
+            FolderRole.Editor => "sender",
+            FolderRole.Reader => "downloader",
+            _ => shareableRole,
+        };
 
     /// <summary>
     /// Creates an invite of a grant type ("account" links a device) for the account bearer, or for
