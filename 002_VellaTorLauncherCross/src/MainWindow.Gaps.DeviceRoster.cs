@@ -1,3 +1,4 @@
+using VellaTor.Core.Devices;
 using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.State;
@@ -50,7 +51,10 @@ public partial class MainWindow
             Show(_devices.Count > 0 ? DevicesScreenState.Populated : DevicesScreenState.Error);
             return;
         }
-        var devices = ManualTransferTargetPolicy.ForDevicesPage(roster, _deviceCatalog.LocalDeviceId, DateTimeOffset.UtcNow);
+        var now = DateTimeOffset.UtcNow;
+        // This device's own roster entry gives its presence on its card; the list holds the others.
+        _thisDeviceOnline = roster.Any(d => d.IsThisDevice && !d.IsRevoked && DevicePresencePolicy.IsOnline(d.LastSeenAtUtc, now));
+        var devices = ManualTransferTargetPolicy.ForDevicesPage(roster, _deviceCatalog.LocalDeviceId, now);
         _devices.Clear();
         foreach (var device in devices)
             _devices.Add(device);

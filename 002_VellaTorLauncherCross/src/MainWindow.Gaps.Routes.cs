@@ -45,6 +45,7 @@ public partial class MainWindow
         _transfersView = new TransfersView();
         _folderMembersView = new FolderMembersView();
         _devicesView = new DevicesView();
+        WireDevicesView(_devicesView);
         _settingsView = new SettingsView();
         var people = BuildContactSurfaces();
         Shell.RegisterRoute(HomeRoute, new Lazy<Control>(_dashboard));

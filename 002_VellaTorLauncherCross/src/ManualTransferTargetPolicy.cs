@@ -5,20 +5,21 @@ namespace VellaTor.Launcher.Cross;
 /// <summary>Which devices of the account roster show on the Devices page and which can receive a send.</summary>
 internal static class ManualTransferTargetPolicy
 {
-    /// <summary>Every live device of the account once (first entry per id wins), with presence as of <paramref name="now"/>.</summary>
+    /// <summary>The account's other live devices once (first entry per id wins), with presence as of <paramref name="now"/>: this device has its own card.</summary>
     internal static IReadOnlyList<DeviceViewModel> ForDevicesPage(
         IEnumerable<AccountDeviceInfo> accountDevices, string localDeviceId, DateTimeOffset now)
         => accountDevices
             .Where(device => !device.IsRevoked && !string.IsNullOrWhiteSpace(device.DeviceId))
             .GroupBy(device => device.DeviceId, StringComparer.OrdinalIgnoreCase)
             .Select(group => DeviceViewModel.FromAccountDevice(group.First(), localDeviceId, now, DevicePresencePolicy.OnlineWindow))
+            .Where(device => !device.IsThisDevice)
             .ToArray();
 
-    /// <summary>The devices a file can be sent to: the page's devices except this one and server agents.</summary>
+    /// <summary>The devices a file can be sent to: the page's devices except server agents.</summary>
     internal static IReadOnlyList<DeviceViewModel> FromAccountDevices(
         IEnumerable<AccountDeviceInfo> accountDevices, string localDeviceId, DateTimeOffset now)
         => ForDevicesPage(accountDevices, localDeviceId, now)
-            .Where(device => !device.IsThisDevice && !device.IsServerAgent)
+            .Where(device => !device.IsServerAgent)
             .ToArray();
 
     /// <summary>A roster counts only when it names its owner and that owner is one of the identities this window knows.</summary>

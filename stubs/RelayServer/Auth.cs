@@ -154,6 +154,10 @@ public static class Auth
             lock (s.Gate)
             {
                 var email = r.Email?.Trim() ?? "";
+                // A device-link code a signed-in device minted signs the new device into that account with its e-mail.
+                var link = s.EmailCodes.FirstOrDefault(e => e.Key.StartsWith("link:", StringComparison.Ordinal) && email.Length > 0
+                    && string.Equals(e.Value.Email, email, StringComparison.OrdinalIgnoreCase) && e.Value.Code == r.Code?.Trim());
+                if (link.Value is not null) return Redeem(s, ctx, link.Key, link.Value, r);
                 // Device-link and deletion codes sit under "link:"/"delete:" keys, which no address reaches.
                 if (email.Contains(':') || !s.EmailCodes.TryGetValue(email, out var entry)) return Error(400, "invalid_code", "No code was sent to this address.");
                 if (entry.ExpiresAtUtc <= DateTimeOffset.UtcNow) return Error(410, "code_expired", "The code expired; ask for a new one.");
@@ -196,6 +200,7 @@ public static class Auth
                 var entry = new EmailCode(user.Email ?? "", RandomNumberGenerator.GetInt32(0, 100_000_000).ToString("D8"), RelayState.NewId(),
                     RelayState.NewSecret(), DateTimeOffset.UtcNow.AddMinutes(10), user.Id);
                 s.EmailCodes["link:" + entry.AuthId] = entry;
+                Console.WriteLine($"[relay] device-link code for {user.Email ?? user.Id}: {entry.Code} (link authId={entry.AuthId} secret={entry.Secret})");
                 return Results.Ok(new { authId = entry.AuthId, authUrl = $"vellator://auth?authId={entry.AuthId}&secret={entry.Secret}", code = entry.Code, expiresAtUtc = entry.ExpiresAtUtc });
             }
         });

@@ -22,9 +22,9 @@ public partial class DevicesView : UserControl
     {
         var row = new Border();
         row.Classes.Add("devRow");
-        // The "open" class follows IsExpanded. The chevron at 212 uses the same class, so styles
+        // The "open" class follows IsDetailsOpen. The chevron at 212 uses the same class, so styles
         // can key the expanded look off both.
-        row.BindClass("open", new Binding("IsExpanded"), null);
+        row.BindClass("open", new Binding("IsDetailsOpen"), null);
         row.BorderThickness = new Thickness(0, 0, 0, 1);
         row.PointerReleased += DeviceRowPointerReleased;
 
@@ -78,10 +78,10 @@ public partial class DevicesView : UserControl
             Width = 18,
             Height = 18,
         };
-        // The platform icon and monitor icon bind to HasPlatform and its negation, so exactly one
+        // The platform icon and monitor icon bind to HasPlatformIcon and its negation, so exactly one
         // of them shows.
-        platformIcon.Bind(IsVisibleProperty, new Binding("HasPlatform"));
-        platformIcon.Bind(PlatformIcon.PlatformKindProperty, new Binding("Platform"));
+        platformIcon.Bind(IsVisibleProperty, new Binding("HasPlatformIcon"));
+        platformIcon.Bind(PlatformIcon.PlatformKindProperty, new Binding("PlatformIconKind"));
         BindResource(platformIcon, PlatformIcon.IconBrushProperty, "TetherBrush");
         platformIcon.HorizontalAlignment = HorizontalAlignment.Center;
         platformIcon.VerticalAlignment = VerticalAlignment.Center;
@@ -93,7 +93,7 @@ public partial class DevicesView : UserControl
         monitorIcon.SetValue(StrokeIcon.DataProperty, this.FindResource("IconMonitor"));
         monitorIcon.Width = 17;
         monitorIcon.Height = 17;
-        monitorIcon.Bind(IsVisibleProperty, new Binding("!HasPlatform"));
+        monitorIcon.Bind(IsVisibleProperty, new Binding("!HasPlatformIcon"));
         monitorIcon.HorizontalAlignment = HorizontalAlignment.Center;
         monitorIcon.VerticalAlignment = VerticalAlignment.Center;
         iconPanel.Children.Add(monitorIcon);
@@ -103,7 +103,7 @@ public partial class DevicesView : UserControl
             Width = 11,
             Height = 11,
         };
-        onlineDot.Bind(Shape.FillProperty, new Binding("StatusBrush"));
+        onlineDot.Bind(Shape.FillProperty, new Binding("StatusColor"));
         onlineDot.StrokeThickness = 2;
         // The 2-pixel stroke in the surface brush draws a ring that separates the dot from the
         // icon box behind it.
@@ -132,7 +132,7 @@ public partial class DevicesView : UserControl
         nameColumn.Children.Add(nameLine);
 
         var nameText = new TextBlock();
-        nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("DeviceName"));
         nameText.Classes.Add("rowName");
         // Caps very long names. The WrapPanel then moves the server badge to a second line instead
         // of squeezing it.
@@ -143,7 +143,7 @@ public partial class DevicesView : UserControl
         serverBadge.Classes.Add("tag");
         serverBadge.Classes.Add("p");
         serverBadge.VerticalAlignment = VerticalAlignment.Center;
-        serverBadge.Bind(IsVisibleProperty, new Binding("IsServer"));
+        serverBadge.Bind(IsVisibleProperty, new Binding("IsServerAgent"));
         nameLine.Children.Add(serverBadge);
 
         var serverBadgeText = new TextBlock();
@@ -151,9 +151,9 @@ public partial class DevicesView : UserControl
         SetTranslated(serverBadgeText, TextBlock.TextProperty, "Devices_ServerBadge", serviceProvider);
 
         var subtitleText = new TextBlock();
-        subtitleText.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitleText.Bind(TextBlock.TextProperty, new Binding("PlatformSummary"));
         subtitleText.Classes.Add("rowSub");
-        subtitleText.Bind(ToolTip.TipProperty, new Binding("SubtitleTooltip"));
+        subtitleText.Bind(ToolTip.TipProperty, new Binding("PlatformText"));
         nameColumn.Children.Add(subtitleText);
 
         // Connection status.
@@ -162,7 +162,7 @@ public partial class DevicesView : UserControl
         statusColumn.Spacing = 3;
         statusColumn.VerticalAlignment = VerticalAlignment.Center;
         statusColumn.MinWidth = 0;
-        statusColumn.Bind(ToolTip.TipProperty, new Binding("PresenceText"));
+        statusColumn.Bind(ToolTip.TipProperty, new Binding("StatusText"));
         header.Children.Add(statusColumn);
 
         var statusLinePanel = new StackPanel
@@ -174,11 +174,11 @@ public partial class DevicesView : UserControl
 
         var statusDot = new Ellipse();
         statusDot.Classes.Add("statusDot");
-        statusDot.Bind(Shape.FillProperty, new Binding("StatusBrush"));
+        statusDot.Bind(Shape.FillProperty, new Binding("StatusColor"));
         statusLinePanel.Children.Add(statusDot);
 
         var statusLineText = new TextBlock();
-        statusLineText.Bind(TextBlock.TextProperty, new Binding("StatusLine"));
+        statusLineText.Bind(TextBlock.TextProperty, new Binding("StatusHeadline"));
         statusLineText.Classes.Add("statusLine");
         statusLineText.TextTrimming = TextTrimming.CharacterEllipsis;
         statusLinePanel.Children.Add(statusLineText);
@@ -194,18 +194,18 @@ public partial class DevicesView : UserControl
         // SSH connect button.
         var connectSshButton = new Button();
         Grid.SetColumn(connectSshButton, 3);
-        connectSshButton.Bind(ContentControl.ContentProperty, new Binding("ConnectSshLabel"));
+        connectSshButton.Bind(ContentControl.ContentProperty, new Binding("RemoteConnectLabel"));
         connectSshButton.Classes.Add("ghost");
         connectSshButton.Classes.Add("sm");
         AutomationProperties.SetAutomationId(connectSshButton, "DeviceConnectSshButton");
-        // Each action button carries the row's Device in Tag, because the same click handlers
+        // Each action button carries the row's DeviceId in Tag, because the same click handlers
         // serve every row.
-        connectSshButton.Bind(TagProperty, new Binding("Device"));
+        connectSshButton.Bind(TagProperty, new Binding("DeviceId"));
         connectSshButton.VerticalAlignment = VerticalAlignment.Center;
         connectSshButton.HorizontalAlignment = HorizontalAlignment.Right;
         connectSshButton.HorizontalContentAlignment = HorizontalAlignment.Center;
-        connectSshButton.Bind(IsVisibleProperty, new Binding("CanConnectSsh"));
-        connectSshButton.Bind(ToolTip.TipProperty, new Binding("ConnectSshTooltip"));
+        connectSshButton.Bind(IsVisibleProperty, new Binding("CanRemoteConnect"));
+        connectSshButton.Bind(ToolTip.TipProperty, new Binding("TunnelHint"));
         connectSshButton.Click += ConnectSshClicked;
         header.Children.Add(connectSshButton);
 
@@ -218,9 +218,9 @@ public partial class DevicesView : UserControl
         // tooltip.
         SetTranslated(moreButton, AutomationProperties.NameProperty, "Members_More", serviceProvider);
         SetTranslated(moreButton, ToolTip.TipProperty, "Members_More", serviceProvider);
-        // IsChecked binds two-way by default in Avalonia. Toggling this button writes IsExpanded,
+        // IsChecked binds two-way by default in Avalonia. Toggling this button writes IsDetailsOpen,
         // which opens the details panel and sets the "open" classes.
-        moreButton.Bind(ToggleButton.IsCheckedProperty, new Binding("IsExpanded"));
+        moreButton.Bind(ToggleButton.IsCheckedProperty, new Binding("IsDetailsOpen"));
         header.Children.Add(moreButton);
 
         var moreText = new TextBlock
@@ -237,7 +237,7 @@ public partial class DevicesView : UserControl
         var chevron = new TextBlock();
         Grid.SetColumn(chevron, 5);
         chevron.Classes.Add("rowChev");
-        chevron.BindClass("open", new Binding("IsExpanded"), null);
+        chevron.BindClass("open", new Binding("IsDetailsOpen"), null);
         header.Children.Add(chevron);
 
         // SSH connection line.
@@ -253,7 +253,7 @@ public partial class DevicesView : UserControl
             new ColumnDefinition(GridLength.Auto),
         };
         sshGrid.ColumnSpacing = 12;
-        sshGrid.Bind(IsVisibleProperty, new Binding("HasSshConnection"));
+        sshGrid.Bind(IsVisibleProperty, new Binding("IsTunnelStatusVisible"));
         header.Children.Add(sshGrid);
 
         var sshTextPanel = new StackPanel
@@ -264,14 +264,14 @@ public partial class DevicesView : UserControl
         sshGrid.Children.Add(sshTextPanel);
 
         var sshStatusText = new TextBlock();
-        sshStatusText.Bind(TextBlock.TextProperty, new Binding("SshStatus"));
+        sshStatusText.Bind(TextBlock.TextProperty, new Binding("TunnelStatusText"));
         sshStatusText.FontSize = 13;
         BindResource(sshStatusText, TextBlock.ForegroundProperty, "TetherBrush");
         sshStatusText.TextWrapping = TextWrapping.Wrap;
         sshTextPanel.Children.Add(sshStatusText);
 
         var sshDetailsText = new TextBlock();
-        sshDetailsText.Bind(TextBlock.TextProperty, new Binding("SshConnectionDetails"));
+        sshDetailsText.Bind(TextBlock.TextProperty, new Binding("TunnelConnectionDetailsText"));
         AutomationProperties.SetAutomationId(sshDetailsText, "DeviceSshConnectionDetails");
         BindResource(sshDetailsText, TextBlock.FontFamilyProperty, "FontMono");
         sshDetailsText.FontSize = 11;
@@ -285,7 +285,7 @@ public partial class DevicesView : UserControl
         copySshButton.Classes.Add("ghost");
         copySshButton.Classes.Add("sm");
         AutomationProperties.SetAutomationId(copySshButton, "DeviceCopySshCommandButton");
-        copySshButton.Bind(TagProperty, new Binding("Device"));
+        copySshButton.Bind(TagProperty, new Binding("DeviceId"));
         copySshButton.VerticalAlignment = VerticalAlignment.Center;
         copySshButton.Bind(IsVisibleProperty, new Binding("CanCopySshCommand"));
         copySshButton.Click += CopySshCommandClicked;
@@ -294,7 +294,7 @@ public partial class DevicesView : UserControl
         // Expanded details.
         var details = new Border();
         details.Classes.Add("devDetails");
-        details.Bind(IsVisibleProperty, new Binding("IsExpanded"));
+        details.Bind(IsVisibleProperty, new Binding("IsDetailsOpen"));
         AutomationProperties.SetAutomationId(details, "DeviceDetailsPanel");
         rowStack.Children.Add(details);
 
@@ -315,7 +315,7 @@ public partial class DevicesView : UserControl
 
         var platformValue = new TextBlock();
         platformValue.Classes.Add("v");
-        platformValue.Bind(TextBlock.TextProperty, new Binding("PlatformLabel"));
+        platformValue.Bind(TextBlock.TextProperty, new Binding("PlatformName"));
         platformFact.Children.Add(platformValue);
 
         var presenceFact = new StackPanel();
@@ -329,7 +329,7 @@ public partial class DevicesView : UserControl
 
         var presenceValue = new TextBlock();
         presenceValue.Classes.Add("v");
-        presenceValue.Bind(TextBlock.TextProperty, new Binding("PresenceText"));
+        presenceValue.Bind(TextBlock.TextProperty, new Binding("StatusText"));
         presenceFact.Children.Add(presenceValue);
 
         // The empty star column between rename (column 0) and revoke (column 2) pushes revoke to
@@ -349,7 +349,7 @@ public partial class DevicesView : UserControl
         renameButton.Classes.Add("ghost");
         renameButton.Classes.Add("sm");
         AutomationProperties.SetAutomationId(renameButton, "DeviceRenameButton");
-        renameButton.Bind(TagProperty, new Binding("Device"));
+        renameButton.Bind(TagProperty, new Binding("DeviceId"));
         renameButton.Click += RenameDeviceClicked;
         actions.Children.Add(renameButton);
 
@@ -360,7 +360,7 @@ public partial class DevicesView : UserControl
         revokeButton.Classes.Add("sm");
         revokeButton.Classes.Add("revoke");
         AutomationProperties.SetAutomationId(revokeButton, "DeviceRevokeButton");
-        revokeButton.Bind(TagProperty, new Binding("Device"));
+        revokeButton.Bind(TagProperty, new Binding("DeviceId"));
         revokeButton.Click += RevokeDeviceClicked;
         actions.Children.Add(revokeButton);
 
