@@ -46,6 +46,7 @@ public partial class MainWindow
         _folderMembersView = new FolderMembersView();
         WireFoldersPage(_folderMembersView);
         _devicesView = new DevicesView();
+        WireDevicesView(_devicesView);
         _settingsView = new SettingsView();
         var people = BuildContactSurfaces();
         Shell.RegisterRoute(HomeRoute, new Lazy<Control>(_dashboard));
