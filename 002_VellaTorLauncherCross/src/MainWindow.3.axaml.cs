@@ -588,12 +588,14 @@ namespace VellaTor.Launcher.Cross
             _clipboardSync.Disable();
             _remoteAccessEnabled = false;
             _allowSharedFolderBrowse = true;
+            _startAtLoginEnabled = true;
+            _receivedFolder = ResolveReceivedFolder();
             // A fresh device id is made on every call, so applying defaults gives this install a
             // new identity.
             _deviceId = Guid.NewGuid().ToString("N");
             _deviceName = string.Empty;
-            _settingsView.LoadValues(serverUrl, string.Empty, "3", DefaultExcludePatterns, "", "", "",
-                false, _errorReportingEnabled, "", true, true);
+            _settingsView.LoadValues(serverUrl, string.Empty, "3", DefaultExcludePatterns, "", "", _receivedFolder,
+                false, _errorReportingEnabled, "", _startAtLoginEnabled, _allowSharedFolderBrowse);
             if (!IsSignedIn || _signedOutDeliberately)
                 _settingsView.ShowSignedOutIdentity();
             RefreshDevicesView();

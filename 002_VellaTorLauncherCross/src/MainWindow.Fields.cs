@@ -270,7 +270,7 @@ public partial class MainWindow
     private bool _firstRunSetupActive;
     private Avalonia.Input.IInputElement? _folderAccessFocusRestoreTarget;
     private string? _folderAccessOpeningFolderId;
-    private System.Threading.Tasks.Task? _folderBrowsePlainRefresh;
+    private System.Threading.Tasks.Task _folderBrowsePlainRefresh = System.Threading.Tasks.Task.CompletedTask;
     private Avalonia.Input.IInputElement? _folderDetailReturnFocus;
     private System.Collections.Concurrent.ConcurrentDictionary<string, System.DateTimeOffset>? _folderGoneParkedUntilUtc;
     private long _folderKeyMaintenanceOwner;
@@ -278,7 +278,7 @@ public partial class MainWindow
     private VellaTor.Launcher.Cross.Services.TransferSnapshot? _folderTransferReadout;
     private string? _folderUpdatesOwner;
     private long _folderUpdatesOwnerCheckedTick = long.MinValue;
-    private System.Threading.Tasks.Task<bool>? _foldersOffStatement;
+    private System.Threading.Tasks.Task<bool> _foldersOffStatement = System.Threading.Tasks.Task.FromResult(false);
     private bool _forceNotSyncingBanner;
     private string? _foregroundBatchOperationId;
     private HeldFirstRunMint? _heldFirstRunMint;

@@ -19,5 +19,6 @@ public partial class MainWindow
         view.RemoteAccessToggled += OnRemoteAccessToggled;
         view.CheckSyncStatusRequested += OnCheckSyncStatusRequested;
         view.ResetContactKeysRequested += OnResetContactKeysRequested;
+        WireImmediateSettingRequests();
     }
 }
