@@ -64,7 +64,7 @@ public static class Invites
                     Email = r.Email, Scope = r.Scope ?? "folder", CreatedByDeviceName = r.CreatedByDeviceName, Ciphertext = r.E2eFolderKeyCiphertext, Nonce = r.E2eFolderKeyNonce,
                 };
                 s.Invites[invite.InviteId] = invite;
-                var joinUrl = $"vellator://invite?id={invite.InviteId}&secret={secret}";
+                var joinUrl = $"vellator://invite?id={invite.InviteId}#secret={secret}";
                 if (r.Email is not null) Console.WriteLine($"[relay] invite e-mail to {r.Email} for folder {folder.Name}: {joinUrl}");
                 return Results.Ok(new { inviteId = invite.InviteId, expiresAtUtc = invite.ExpiresAtUtc, joinUrl, emailSent = r.Email is not null,
                     shortCode = invite.InviteId[..8].ToUpperInvariant(), emailPending = false });

@@ -1,7 +1,8 @@
 // Stand-in for the remote relay server, which is not part of this product: an ASP.NET Core
 // minimal API on 127.0.0.1 that keeps its state in memory (plus a data folder for blobs) and
 // serves the calls the code makes. Start: dotnet run --project stubs/RelayServer -- --urls http://127.0.0.1:5080
-// Options: --DataDir DIR (default: a fresh temp folder), --ApiToken TOKEN (bootstrap X-Api-Token; empty = dev relay).
+// Options: --DataDir DIR (default: a fresh temp folder), --ApiToken TOKEN (bootstrap X-Api-Token; empty = dev relay),
+// --OfferVersion V [--OfferMandatory true] (the client update it offers).
 using Microsoft.AspNetCore.Http.Features;
 
 RelayServer.RelayHost.Build(args).Run();
@@ -35,8 +36,28 @@ namespace RelayServer
             app.MapGet("/ready", Health);
             app.MapGet("/version", () => Results.Ok(new { version = typeof(RelayState).Assembly.GetName().Version?.ToString(3) ?? "1.0.0", capabilities = new[] { "contacts-v1", "manual-transfer-batch-v1", "manual-transfer-batch-recovery-v1", "manual-transfer-contact-batch-v1", "manual-transfer-e2e-v2" } }));
 
-            // This relay publishes no client releases, so every client is on the latest one it knows.
-            app.MapGet("/update/check", (string? version) => Results.Ok(new { updateAvailable = false, mandatory = false, latestVersion = version }));
+            // Client releases: --OfferVersion V offers version V to every older client; with
+            // --OfferMandatory true it is required, and the relay refuses older clients (by their
+            // X-Client-Version) with 426 on every route but this check. Without it every client is
+            // on the latest release this relay knows.
+            var offered = builder.Configuration["OfferVersion"] is { Length: > 0 } offer ? offer.Trim() : null;
+            var mandatory = offered is not null && string.Equals(builder.Configuration["OfferMandatory"], "true", StringComparison.OrdinalIgnoreCase);
+            bool OlderThanOffered(string? version) => offered is not null
+                && Version.TryParse(offered, out var target) && Version.TryParse((version ?? "").Split(' ', '-', '+')[0], out var running) && running < target;
+            if (offered is not null) Console.WriteLine($"[relay] offering client version {offered}{(mandatory ? " (mandatory)" : "")}");
+            app.Use(async (ctx, next) =>
+            {
+                if (mandatory && ctx.Request.Path != "/update/check" && OlderThanOffered(ctx.Request.Headers["X-Client-Version"].FirstOrDefault()))
+                {
+                    ctx.Response.StatusCode = StatusCodes.Status426UpgradeRequired;
+                    await ctx.Response.WriteAsJsonAsync(new { code = "client_too_old", minVersion = offered, message = $"Version {offered} or later is required." });
+                    return;
+                }
+                await next();
+            });
+            app.MapGet("/update/check", (string? version) => OlderThanOffered(version)
+                ? Results.Ok(new { updateAvailable = true, mandatory, latestVersion = offered })
+                : Results.Ok(new { updateAvailable = false, mandatory = false, latestVersion = version }));
 
             // Relay allowance and what the caller's account keeps staged on it.
             app.MapGet("/metrics", (HttpContext ctx) =>
