@@ -14,7 +14,7 @@ internal static class QaLogMirror
         if (LauncherRuntimeOptions.QaControlPort is null || !LauncherRuntimeOptions.HasIsolatedQaStorage) return;
         try
         {
-            var path = LauncherRuntimeOptions.GetVellaTorPath("qa-log-mirror.log");
+            var path = LauncherRuntimeOptions.GetVellaTorPath("launcher-user.log");
             lock (Gate)
                 BoundedLogWriter.Append(path, $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss.fff} {text}{Environment.NewLine}");
         }
