@@ -1,6 +1,10 @@
+extern alias agent;
+
+using Microsoft.Data.Sqlite;
 using VellaTor.Agent;
 using VellaTor.Core.Paths;
 using Xunit;
+using AgentProgram = agent::Program;
 
 namespace VellaTor.Tests.Agent;
 
@@ -33,6 +37,36 @@ public sealed class LiveVersionsManifestExportTests
         }
         finally
         {
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void DaemonState_IsKeptInTheFolder_AcrossInstanceIds_WhereTheExportAndTheSignatureLookupRead()
+    {
+        var root = Directory.CreateTempSubdirectory("export-state").FullName;
+        try
+        {
+            var first = new SyncProfile(root, "http://127.0.0.1:1", AgentStateChannelSelector.Create("run-1", []));
+            Assert.Equal(first.DefaultCachePath, new SyncProfile(root, "http://127.0.0.1:1", AgentStateChannelSelector.Create("run-2", [])).DefaultCachePath);
+            var database = DiagnosticsCacheDatabaseFileReaderMode.ConfigureInspectableOpenCache(first.DefaultCachePath);
+            using (var store = new LocalStateStore(database, first.DefaultCachePath))
+                store.Upsert("docs/a.txt", 2, "hash-a", sizeBytes: 3, lastWriteTicks: 1);
+            SqliteConnection.ClearAllPools();
+
+            Assert.Equal(0, LiveVersionsManifestExport.Run(["--export-live-versions-manifest", "--folder", root], TextWriter.Null));
+            var manifest = File.ReadAllText(Path.Combine(SyncPathSafety.ResolveServiceDirectoryPath(root), LiveVersionsManifest.ManifestFileName));
+            Assert.Contains("docs/a.txt", manifest);
+
+            var signatures = DeltaSignatureWriter.FolderSignaturesRoot(root);
+            var signature = AgentProgram.GetSignatureFilePath(signatures, "docs/a.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(signature)!);
+            File.WriteAllText(signature, "sig");
+            Assert.Equal("hash-a", AgentProgram.TryGetSignatureHash(signatures, "docs/a.txt"));
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
             Directory.Delete(root, recursive: true);
         }
     }

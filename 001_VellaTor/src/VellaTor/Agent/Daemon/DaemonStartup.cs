@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using VellaTor.Core;
+using VellaTor.Core.Paths;
 
 namespace VellaTor.Agent;
 
@@ -45,7 +46,11 @@ internal static class AgentStateChannelSelector
     }
 }
 
-/// <summary>Where one folder's sync lives: the sync root and the machine-local cache directory of its channel.</summary>
+/// <summary>
+/// Where one folder's sync lives: the sync root and its state directory, the folder's service
+/// <c>state</c> directory (<c>&lt;folder&gt;/.pelverel/state</c>) that the export, the delta
+/// signature lookup and the launcher read, kept per folder across restarts.
+/// </summary>
 internal sealed class SyncProfile
 {
     public SyncProfile(string folderPath, string serverUrl, AgentStateChannel agentChannel)
@@ -53,7 +58,7 @@ internal sealed class SyncProfile
         SyncRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folderPath));
         ServerUrl = serverUrl;
         Profile = agentChannel.Id;
-        DefaultCachePath = Path.Combine(CoreProductConstants.LocalData.StateRoot, "folders", agentChannel.Id);
+        DefaultCachePath = Path.Combine(SyncPathSafety.ResolveServiceDirectoryPath(SyncRoot), "state");
     }
 
     public string SyncRoot { get; }
