@@ -226,6 +226,25 @@ if (rejectedToken is not null)
     }
 }
 
+// A folder agent started before its session: the dev bootstrap registers this device, else it
+// waits for the session file the launcher's sign-in writes.
+if (session is null && !string.IsNullOrWhiteSpace(folderId) && authSessionPath is not null)
+{
+    try
+    {
+        session = await AwaitStartSessionAsync(serverUrl, authSessionPath, deviceId, userId, folderId, cts.Token);
+    }
+    catch (OperationCanceledException) when (cts.IsCancellationRequested)
+    {
+        return 0;
+    }
+    catch (HttpRequestException ex)
+    {
+        Announce("Device registration with the bootstrap token failed (status=" + ((int?)ex.StatusCode)?.ToString(System.Globalization.CultureInfo.InvariantCulture) + ").");
+        return 1;
+    }
+}
+
 var httpClient = CreateHttpClient(session?.AccessToken);
 var serverVerifier = ServerIdentityVerifier.Install(httpClient);
 // Initial transport membership is anchored by the authenticated bootstrap —
@@ -267,6 +286,15 @@ if (string.IsNullOrWhiteSpace(folderPath_))
 var agentChannel = AgentStateChannelSelector.Create(agentInstanceId, args);
 var profile = new SyncProfile(folderPath_, serverUrl, agentChannel: agentChannel);
 var rootFolder = profile.SyncRoot;
+await EnsureSyncFolderExistsOrReportAsync(rootFolder, cts.Token);
+// The folder's run lock (state/agent.lock) is held for the whole run, so one-shot commands such as
+// the live versions export stand back while this agent syncs the folder.
+using var folderRunLock = TryAcquireSyncFolderRunLock(rootFolder);
+if (folderRunLock is null)
+{
+    AppConsoleRenderer.WriteStatus("Safety paused: this folder is already active (sync_blocked=true).");
+    return 1;
+}
 var finalizeJanitor = await InterruptedFinalizeJanitor.CreateStartedAsync(
     rootFolder,
     agentStatePlatformPaths.DiagnosticsDirectory.FullPath,
@@ -440,7 +468,7 @@ try
                 }
                 await EnsureSyncFolderExistsOrReportAsync(rootFolder, cts.Token);
                 // A null lock means another process holds this folder's run lock.
-                var runLock = TryAcquireSyncFolderRunLock(rootFolder);
+                var runLock = folderRunLock;
                 if (runLock is null)
                 {
                     AppConsoleRenderer.WriteStatus("Safety paused: this folder is already active (sync_blocked=true).");
@@ -1209,7 +1237,22 @@ if (watchdogOwnerContext is not null)
 if (afk7NoRestartHarness && ownerWatchdogArmed && ownerSignalStartBaselineBeforeLaunchVerification)
     await EstablishOwnerSignalStartBaselineAsync("fk7-no-restart-session-listing");
 var servers = new RelayFolderSessionsClient(serverUrl, httpClient, userId);
-var sessions = await servers.ListSessionsAsync(cts.Token);
+SelectedFolder[] sessions;
+try
+{
+    sessions = await servers.ListSessionsAsync(cts.Token);
+}
+catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.Unauthorized && session is not null)
+{
+    // The relay refused the access token: the session is refreshed once and the listing repeated.
+    session = await RefreshDaemonSessionAsync(httpClient, serverUrl, authSessionPath, session, refused: true, deviceId, userId, folderId, cts.Token);
+    if (session is null)
+    {
+        AppConsoleRenderer.WriteSecondaryInfo("Authentication needs attention before sync can continue (auth=pending_refresh).");
+        return 1;
+    }
+    sessions = await servers.ListSessionsAsync(cts.Token);
+}
 SelectedFolder? folder;
 // With an armed watchdog, the user id is read from the session again. A missing identity exits.
 if (ownerWatchdogArmed && !string.IsNullOrWhiteSpace(folderId) && !TryGetUserId(session, out userId))
@@ -1495,6 +1538,11 @@ try
 while (true)
 {
     await refreshRuntimeAnchorIfDue();
+    // A relay refusal asked for a session refresh, or the access token is about to expire.
+    var authRefreshRequested = ChangeWaitAuthRefresh.ConsumeRequest();
+    if (session is not null && (authRefreshRequested || session.AccessTokenExpiresAtUtc <= DateTimeOffset.UtcNow.AddMinutes(5))
+        && await RefreshDaemonSessionAsync(httpClient, serverUrl, authSessionPath, session, authRefreshRequested, deviceId, userId, folderId, cts.Token) is { } refreshedSession)
+        session = refreshedSession;
     if (ownerSessionSignalInbox is { }) AgentSessionInvalidationContext.RetryPersistedOnRequestIfDue();
     // A fresh linked heartbeat token is created on every pass.
     var heartbeatCts = CancellationTokenSource.CreateLinkedTokenSource(cts.Token);
@@ -2008,7 +2056,9 @@ while (true)
         {
             var idleWait = await VellaTor.Agent.ChangeWaitClient.WaitAsync(serverUrl, httpClient, localStateStore.GetSyncCursor(), pollSeconds, cts.Token);
             // The cursor stays where the pass left it: the next pass reads the feed from there.
-            if (idleWait is not { Succeeded: true }) await Task.Delay(TimeSpan.FromSeconds(pollSeconds), cts.Token);
+            // A poll refused with 401 asks for a session refresh and goes straight to the next pass.
+            if (idleWait is not { Succeeded: true } && !RequestAuthRefreshForChangeWait(idleWait, DateTimeOffset.UtcNow))
+                await Task.Delay(TimeSpan.FromSeconds(pollSeconds), cts.Token);
         }
         catch (OperationCanceledException) when (cts.IsCancellationRequested)
         {

@@ -85,6 +85,44 @@ internal partial class Program
         return refreshed;
     }
 
+    /// <summary>
+    /// A folder agent started without a session: with the relay's bootstrap token
+    /// (VELLATOR_BOOTSTRAP_TOKEN, a dev relay) this device registers itself and keeps the session
+    /// in the session file; otherwise it waits for the launcher's sign-in to write that file.
+    /// </summary>
+    internal static async Task<AgentAuthSession> AwaitStartSessionAsync(string serverUrl, string authSessionPath, string? deviceId, string? userId, string? folderId, CancellationToken cancellationToken)
+    {
+        if (ReadEnv("VELLATOR_BOOTSTRAP_TOKEN") is not { } bootstrapToken || string.IsNullOrWhiteSpace(userId))
+            return await WaitForLauncherLoginAuthSessionAsync(authSessionPath, cancellationToken);
+        using var bootstrapClient = CreateHttpClient(null);
+        var registered = await RegisterDeviceAsSessionAsync(bootstrapClient, serverUrl, bootstrapToken, deviceId ?? "", userId, folderId ?? "", cancellationToken);
+        Console.WriteLine("[sync][AUTH] Registered this device with the relay's bootstrap token.");
+        return await PersistRegisteredAuthSessionAsync(authSessionPath, registered, null, cancellationToken, null);
+    }
+
+    /// <summary>
+    /// The running daemon's session refresh, when the relay refused the access token
+    /// (<paramref name="refused"/>: due now, as an expired one) or it expires within five minutes:
+    /// a newer session on disk is adopted, else the refresh token is spent, else a bootstrap token
+    /// registers the device again; the client's bearer follows. Null when the session has no
+    /// refresh token or the refresh did not complete (the caller keeps the session it has).
+    /// </summary>
+    internal static async Task<AgentAuthSession?> RefreshDaemonSessionAsync(HttpClient httpClient, string serverUrl, string? authSessionPath, AgentAuthSession session, bool refused, string? deviceId, string? userId, string? folderId, CancellationToken cancellationToken)
+    {
+        if (string.IsNullOrWhiteSpace(authSessionPath) || string.IsNullOrWhiteSpace(session.RefreshToken)) return null;
+        var bootstrapToken = ReadEnv("VELLATOR_BOOTSTRAP_TOKEN");
+        try
+        {
+            return await RefreshSessionAgainstDiskAsync(httpClient, serverUrl, bootstrapToken ?? "", deviceId ?? session.DeviceId, userId ?? "", folderId ?? "",
+                authSessionPath, refused ? session with { AccessTokenExpiresAtUtc = DateTimeOffset.MinValue } : session, bootstrapToken is not null, cancellationToken);
+        }
+        catch (HttpRequestException ex)
+        {
+            AppConsoleRenderer.WriteSecondaryWarning("Session refresh did not complete (auth=pending_refresh, status=" + ((int?)ex.StatusCode)?.ToString(System.Globalization.CultureInfo.InvariantCulture) + ").");
+            return null;
+        }
+    }
+
     /// <summary>The agent's relay client: Happy-Eyeballs sockets, redirects not followed, the
     /// bearer token when there is one.</summary>
     internal static HttpClient CreateHttpClient(string? accessToken)

@@ -224,7 +224,11 @@ internal partial class Program
     {
         if (session is null) return (false, false);
         if (ReadEnv("VELLATOR_BOOTSTRAP_TOKEN") is { } bootstrapToken && userId is not null && folderId is not null)
-            await EnsureUserAndFolderExistAsync(httpClient, serverUrl, bootstrapToken, userId, folderId, deviceId ?? session.DeviceId, CancellationToken.None);
+        {
+            // Only the bootstrap token may authenticate these calls: a client without the session's bearer.
+            using var bootstrapClient = CreateHttpClient(null);
+            await EnsureUserAndFolderExistAsync(bootstrapClient, serverUrl, bootstrapToken, userId, folderId, deviceId ?? session.DeviceId, CancellationToken.None);
+        }
         var previous = LocalConnectionContext.Persisted(cachePath);
         var seeded = previous is null || previous.UserId != userId || previous.FolderId != folderId;
         var current = seeded ? new LocalConnectionContext((previous?.Generation ?? 0) + 1, userId, folderId, DateTimeOffset.UtcNow) : previous!;
