@@ -21,8 +21,17 @@ internal partial class Program
         var changed = GetScannableFiles(scanRoot, excludePatterns, telemetry, cancellationToken)
             .Where(file => !TryGetRelativePath(folderPath, file, out var relativePath) || IsChangedSinceState(file, stateStore.Get(relativePath)))
             .ToList();
-        Console.WriteLine($"[sync][SCAN] profile={profile} channel={agentChannel.Id} scope={LogValue.Escape(scopeRoot?.ScopePath ?? "(root)")} files={telemetry.SyncableFiles} changed={changed.Count}");
-        if (changed.Count == 0) return;
+        // Synced files gone from disk (deleted while the agent was stopped, or a watcher event lost)
+        // take the watcher's delete path.
+        var scopePrefix = scopeRoot is null || !TryGetRelativePath(folderPath, scanRoot, out var scopeRelative) ? "" : scopeRelative.TrimEnd('/') + "/";
+        var vanished = stateStore.ListByPrefix(scopePrefix)
+            .Where(entry => entry is { LastSyncedHash: not null, Version: > 0 })
+            .Select(entry => Path.Combine(folderPath, entry.RelativePath.Replace('/', Path.DirectorySeparatorChar)))
+            .Where(path => !File.Exists(path) && !Directory.Exists(path))
+            .ToList();
+        Console.WriteLine($"[sync][SCAN] profile={profile} channel={agentChannel.Id} scope={LogValue.Escape(scopeRoot?.ScopePath ?? "(root)")} files={telemetry.SyncableFiles} changed={changed.Count}"
+            + (vanished.Count > 0 ? $" deleted={vanished.Count}" : ""));
+        if (changed.Count == 0 && vanished.Count == 0) return;
         using var uploadQueue = new DurableUploadQueueStore(Path.Combine(stateStore.CacheDirectory, "queue", "upload-queue.db"));
         using var authorization = AgentReaderMode.BeginMutationAuthorization();
         var knownHashes = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -35,6 +44,18 @@ internal partial class Program
             await HandleWatcherChangeAsync(file, folderPath, sync.ServerUrl, sharedHttpClient ?? httpClient, stateStore, knownHashes, suppressUntilUtc,
                 gate, pathLocks, excludePatterns, uploadQueue, statePaths.ObjectsRoot, VellaTor.Agent.Program.ResolveDefaultMaxUploadBytes(), 3,
                 TimeSpan.FromSeconds(1), authorization.Observation, cancellationToken);
+        }
+        var localTrash = VellaTor.AgentHost.VersionHistoryContext.Trash ?? new VellaTor.Core.Trash.LocalTrashStore(Path.Combine(statePaths.ServiceRoot, "trash"));
+        foreach (var path in vanished)
+        {
+            // As the watcher's delete: an unauthorized or outbound-suppressed removal is held, not published.
+            if (!authorization.Observation.Authorized || AgentReaderMode.RefreshAndIsOutboundSuppressed())
+            {
+                if (TryGetRelativePath(folderPath, path, out var heldPath)) awc(heldPath, stateStore);
+                continue;
+            }
+            await ato(path, folderPath, sync.ServerUrl, sharedHttpClient ?? httpClient, stateStore, localTrash, statePaths.ObjectsRoot, knownHashes, suppressUntilUtc,
+                gate, pathLocks, excludePatterns, uploadQueue, 3, TimeSpan.FromSeconds(1), cancellationToken, "scan");
         }
     }
 
