@@ -212,13 +212,15 @@ public static class Files
             if (!s.TryFolder(ctx, null, true, out var p, out var folder, out var fail)) return fail;
             if (string.IsNullOrWhiteSpace(r.RelativePath) || string.IsNullOrWhiteSpace(r.ContentHash) || string.IsNullOrWhiteSpace(r.OperationId) || r.SizeBytes < 0)
                 return Auth.Error(400, "invalid_session_request");
-            // This relay keeps whole blobs only and applies no patch, so a delta session has no base to
-            // rebuild from: the client falls back to a full upload.
-            if (!string.IsNullOrWhiteSpace(r.PatchKind))
-                return Results.Json(new { status = "delta_base_not_found", code = "delta_base_not_found", reasonCode = "delta_base_not_found",
-                    patchKind = r.PatchKind, baseBlobHash = r.BaseBlobHash }, statusCode: 409);
             lock (s.Gate)
             {
+                // A delta session's chunks are a FastRsync delta against a blob one of the folder's heads holds;
+                // without that base the client falls back to a full upload.
+                var delta = !string.IsNullOrWhiteSpace(r.PatchKind);
+                if (delta && (r.PatchKind != "delta" || string.IsNullOrWhiteSpace(r.BaseBlobHash) || !File.Exists(s.BlobPath(r.BaseBlobHash))
+                        || !folder.Files.Values.Any(f => !f.IsDeleted && string.Equals(f.ContentHash, r.BaseBlobHash, StringComparison.OrdinalIgnoreCase))))
+                    return Results.Json(new { status = "delta_base_not_found", code = "delta_base_not_found", reasonCode = "delta_base_not_found",
+                        patchKind = r.PatchKind, baseBlobHash = r.BaseBlobHash }, statusCode: 409);
                 var same = s.UploadSessions.Values.FirstOrDefault(u => u.FolderId == folder.Id && u.OperationId == r.OperationId && u.State is "open" or "completed");
                 if (same is not null)
                     return same.RelativePath == r.RelativePath && same.SizeBytes == r.SizeBytes && string.Equals(same.ContentHash, r.ContentHash, StringComparison.OrdinalIgnoreCase)
@@ -233,7 +235,10 @@ public static class Files
                     ContentHash = r.ContentHash, SizeBytes = r.SizeBytes, ChunkSizeBytes = chunk, TotalChunks = (int)Math.Max(1, (r.SizeBytes + chunk - 1) / chunk),
                     LogicalContentHash = ctx.Request.Headers["X-Logical-Content-Hash"].FirstOrDefault(),
                     LogicalSizeBytes = long.TryParse(ctx.Request.Headers["X-Logical-Size-Bytes"].FirstOrDefault(), out var ls) ? ls : r.LogicalSizeBytes,
+                    TransferType = delta ? "delta" : "full", BaseBlobHash = delta ? r.BaseBlobHash : null,
                 };
+                if (delta)
+                    Console.WriteLine($"[relay] delta upload session {session.SessionId} for {session.RelativePath}: {session.SizeBytes} delta bytes on base {r.BaseBlobHash![..12]} (file {session.LogicalSizeBytes} bytes)");
                 s.UploadSessions[session.SessionId] = session;
                 Directory.CreateDirectory(s.SessionDir(session.SessionId));
                 return Results.Ok(SessionDto(session));
@@ -302,15 +307,31 @@ public static class Files
                 if (session.UploadedChunkIndexes.Count != session.TotalChunks)
                     return Auth.Error(409, "upload_incomplete", $"{session.TotalChunks - session.UploadedChunkIndexes.Count} chunk(s) missing.");
             }
-            var (hash, size) = await StoreBlobAsync(s, async target =>
+            // A delta session's chunks make the delta: the file is rebuilt on its base blob.
+            var deltaPath = session.TransferType == "delta" ? Path.Combine(s.SessionDir(id), "delta") : null;
+            string hash;
+            long size;
+            try
             {
-                for (var i = 0; i < session.TotalChunks; i++)
+                (hash, size) = await StoreBlobAsync(s, async target =>
                 {
-                    await using var chunk = File.OpenRead(Path.Combine(s.SessionDir(id), i.ToString(CultureInfo.InvariantCulture)));
-                    await chunk.CopyToAsync(target);
-                }
-            });
-            if (size != session.SizeBytes) return Auth.Error(422, "size_mismatch");
+                    await using (var assembled = deltaPath is null ? null : File.Create(deltaPath))
+                        for (var i = 0; i < session.TotalChunks; i++)
+                        {
+                            await using var chunk = File.OpenRead(Path.Combine(s.SessionDir(id), i.ToString(CultureInfo.InvariantCulture)));
+                            await chunk.CopyToAsync(assembled ?? target);
+                        }
+                    if (deltaPath is null) return;
+                    await using var basis = File.OpenRead(s.BlobPath(session.BaseBlobHash!));
+                    await using var deltaStream = File.OpenRead(deltaPath);
+                    new FastRsync.Delta.DeltaApplier().Apply(basis, new FastRsync.Delta.BinaryDeltaReader(deltaStream, null), target);
+                });
+            }
+            catch (Exception ex) when (ex is InvalidDataException or FastRsync.Patcher.BasisMismatchException or IOException)
+            {
+                return Auth.Error(422, "delta_apply_failed", ex.Message);
+            }
+            if (size != (deltaPath is null ? session.SizeBytes : session.LogicalSizeBytes ?? size)) return Auth.Error(422, "size_mismatch");
             if (!string.Equals(hash, session.ContentHash, StringComparison.OrdinalIgnoreCase)) return Auth.Error(422, "content_hash_mismatch");
             var logicalSize = long.TryParse(ctx.Request.Headers["X-Logical-Size-Bytes"].FirstOrDefault(), out var ls) ? ls : session.LogicalSizeBytes;
             lock (s.Gate)
@@ -319,6 +340,8 @@ public static class Files
                     ctx.Request.Headers["X-Logical-Content-Hash"].FirstOrDefault() ?? session.LogicalContentHash, logicalSize);
                 if (result is Microsoft.AspNetCore.Http.HttpResults.Ok<FileRecord> ok)
                 {
+                    if (deltaPath is not null)
+                        Console.WriteLine($"[relay] delta applied for {session.RelativePath}: v{ok.Value!.Version}, {size} bytes rebuilt from {session.SizeBytes} delta bytes");
                     session.State = "completed";
                     session.CommittedFilePath = ok.Value!.RelativePath;
                     session.CommittedFileId = ok.Value.Id;

@@ -96,6 +96,8 @@ public sealed class UploadSession
     public long ChunkSizeBytes { get; init; }
     public int TotalChunks { get; init; }
     public string TransferType { get; init; } = "full";
+    /// <summary>A delta session's base: the blob its chunks (a FastRsync delta) are applied to.</summary>
+    public string? BaseBlobHash { get; init; }
     public string? LogicalContentHash { get; init; }
     public long? LogicalSizeBytes { get; init; }
     public int? BaseVersion { get; set; }
