@@ -380,7 +380,7 @@ internal partial class Program
     {
         // The target is captured before the request, so finalization can notice a local change
         // made while the delta downloaded.
-        var targetSnapshot = expectedTarget ?? await CaptureDownloadTargetAsync(targetPath, encFolderRoot, cancellationToken);
+        var targetSnapshot = expectedTarget ?? await CaptureDownloadTargetAsync(targetPath, encFolderRoot ?? ResolveSyncRoot(downloadsRoot), cancellationToken);
         using var response = await ValidateAndSendDownloadRequestAsync(
             ct =>
             {

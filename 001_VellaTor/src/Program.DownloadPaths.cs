@@ -72,7 +72,7 @@ internal partial class Program
         string? progressRelativePath,
         Func<string?>? materializeLocalBase)
     {
-        var target = expectedTarget ?? await ResolveDownloadTargetAsync(targetPath, encFolderRoot, cancellationToken);
+        var target = expectedTarget ?? await ResolveDownloadTargetAsync(targetPath, encFolderRoot ?? ResolveSyncRoot(downloadsRoot), cancellationToken);
         if (!string.IsNullOrWhiteSpace(deltaBaseHash)
             && (localBasePath is not null || materializeLocalBase is not null)
             && await TryDownloadDeltaAsync(

@@ -368,10 +368,26 @@ internal static partial class Agent
             stateStore.Upsert(change.RelativePath, change.Version, null, null, null, false, null, null);
             stateStore.Upsert(renamedTo, change.Version, syncedHash, moved.Length, moved.LastWriteTimeUtc.Ticks);
             Console.WriteLine($"[sync] Renamed by a peer: {LogValue.Escape(change.RelativePath)} -> {LogValue.Escape(renamedTo)} v{change.Version}");
+            RemoveEmptiedFolders(rootFolder, source);
             return;
         }
         stateStore.Upsert(change.RelativePath, change.Version, null, null, null, false, null, null);
         if (File.Exists(source) && await RemoteDeleteCommitGuard.TryDeleteIfUnchangedAsync(rootFolder, change.RelativePath, syncedHash, change.Version, trash, CancellationToken.None))
+        {
             Console.WriteLine($"[sync] Deleted by a peer: {LogValue.Escape(change.RelativePath)} v{change.Version} (kept in the local trash)");
+            RemoveEmptiedFolders(rootFolder, source);
+        }
+    }
+
+    /// <summary>The folders a peer's delete or rename left empty go too, up to (not including) the synced folder.</summary>
+    private static void RemoveEmptiedFolders(string rootFolder, string removedPath)
+    {
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(rootFolder)) + Path.DirectorySeparatorChar;
+        for (var directory = Path.GetDirectoryName(removedPath); directory is not null && directory.StartsWith(root, StringComparison.Ordinal)
+                 && Directory.Exists(directory) && !Directory.EnumerateFileSystemEntries(directory).Any(); directory = Path.GetDirectoryName(directory))
+        {
+            try { Directory.Delete(directory); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return; }
+        }
     }
 }
