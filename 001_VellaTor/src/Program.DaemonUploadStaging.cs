@@ -42,7 +42,11 @@ internal partial class Program
         string? contentSample,
         string contentHash)
     {
-        if (currentState is not null)
+        // Same bytes under a new size or write time (touched, recreated): the synced fingerprint
+        // follows, so later scans see the file as unchanged.
+        if (currentState is { LastSyncedHash: { } syncedHash } && (currentState.SizeBytes != sizeBytes || currentState.LastWriteTicks != lastWriteTicks))
+            stateStore.TryBackfillSyncedFingerprint(relativePath, currentState.Version, syncedHash, sizeBytes, lastWriteTicks, contentSample, fingerprintVerificationEpoch);
+        else if (currentState is not null)
             stateStore.RecordVerifiedMatchIfUnchanged(currentState, sizeBytes, lastWriteTicks, contentSample, fingerprintVerificationEpoch);
         if (fingerprintVerificationEpoch.HasValue)
             verifiedFingerprintPaths?.Add(relativePath);

@@ -290,6 +290,14 @@ internal static partial class Agent
                 foreach (var head in heads.Where(h => !h.IsDeleted && !Excluded(h.RelativePath) && !(stateStore.Get(h.RelativePath)?.Version >= h.Version)))
                 {
                     var target = Path.Combine(rootFolder, head.RelativePath.Replace('/', Path.DirectorySeparatorChar));
+                    // A file that already holds the head's bytes (this device's own upload, its state
+                    // not yet recorded) is recorded as synced, not downloaded back.
+                    if (File.Exists(target) && string.Equals(await global::Program.ComputeFileHashAsync(target, CancellationToken.None), head.ContentHash, StringComparison.OrdinalIgnoreCase))
+                    {
+                        var present = new FileInfo(target);
+                        stateStore.Upsert(head.RelativePath, head.Version, head.ContentHash, present.Length, present.LastWriteTimeUtc.Ticks);
+                        continue;
+                    }
                     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                     try
                     {
