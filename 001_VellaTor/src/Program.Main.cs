@@ -17,7 +17,7 @@ internal partial class Program
                     : 64;
                 return;
             case "remote-connect":
-                Environment.ExitCode = await VellaTor.Agent.Program.RunRemoteConnectModeAsync(args);
+                Environment.ExitCode = await RunRemoteConnectAsync(args);
                 return;
         }
         if (LiveVersionsManifestExport.IsExportInvocation(args))
@@ -35,5 +35,28 @@ internal partial class Program
             Console.Error.WriteLine("[sync] " + ex.Message);
             Environment.ExitCode = 64;
         }
+    }
+
+    /// <summary>
+    /// remote-connect in its ConnectSession: Ctrl+C and SIGTERM stop the listener, and a probe the relay
+    /// refuses renews the session file the mode reads, so a revoked or unrenewable session stops it (78).
+    /// </summary>
+    private static async Task<int> RunRemoteConnectAsync(string[] args)
+    {
+        using var refreshHttp = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        using var connectCts = new CancellationTokenSource();
+        var session = new ConnectSession
+        {
+            connectCts = connectCts,
+            connectRefreshHttp = refreshHttp,
+            connectRefreshGate = new SemaphoreSlim(1, 1),
+            connectRenewBackoff = new RemoteConnectRenewalBackoff(),
+            connectServerUrl = args.Length > 1 ? args[1].Trim().TrimEnd('/') : string.Empty,
+            connectLauncherPid = ResolveRemoteConnectLauncherPid(args),
+        };
+        Console.CancelKeyPress += session.OnCancelKeyPress;
+        using var sigterm = System.Runtime.InteropServices.PosixSignalRegistration.Create(
+            System.Runtime.InteropServices.PosixSignal.SIGTERM, session.OnPosixSignal);
+        return await VellaTor.Agent.Program.RunRemoteConnectModeAsync(args, session.RenewAsync, connectCts.Token);
     }
 }

@@ -366,8 +366,8 @@ public static class Auth
             {
                 if (r.DeviceId is null || !s.Devices.TryGetValue(r.DeviceId, out var device) || device.UserId != p.UserId)
                     return Error(404, "device_not_found");
+                // Its tokens stay known, so the removed device's next call or refresh answers device_revoked.
                 device.Revoked = true;
-                s.DropTokens(device.Id);
                 Console.WriteLine($"[relay] device {device.Id} revoked ({r.Reason ?? "no reason"})");
                 return Results.Ok(new { deviceId = device.Id, revoked = true });
             }

@@ -146,7 +146,6 @@ public sealed class RelayState
     public Dictionary<string, Invite> Invites { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, JoinRequest> JoinRequestsById { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, BrowseJob> Jobs { get; } = new(StringComparer.Ordinal);
-    public Dictionary<string, Tunnel> Tunnels { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, AgentCommand> Commands { get; } = new(StringComparer.Ordinal);
     /// <summary>Devices that announced remote browsing off (until their agent polls again).</summary>
     public HashSet<string> BrowseOff { get; } = new(StringComparer.Ordinal);
@@ -187,7 +186,7 @@ public sealed class RelayState
         return (access, now + AccessLifetime, refresh, now + RefreshLifetime);
     }
 
-    /// <summary>Drops every token of a device (revoke, re-bind to another account).</summary>
+    /// <summary>Drops every token of a device (re-bind to another account, or a revoked device signing in again).</summary>
     public void DropTokens(string deviceId)
     {
         foreach (var key in AccessTokens.Where(p => p.Value.DeviceId == deviceId).Select(p => p.Key).ToList()) AccessTokens.Remove(key);
@@ -205,7 +204,7 @@ public sealed class RelayState
     {
         if (!Devices.TryGetValue(id, out var device))
             Devices[id] = device = new Device { Id = id, UserId = userId };
-        if (device.UserId != userId) { DropTokens(id); device.UserId = userId; }
+        if (device.UserId != userId || device.Revoked) { DropTokens(id); device.UserId = userId; }
         device.Name = string.IsNullOrWhiteSpace(name) ? (device.Name.Length > 0 ? device.Name : id) : name.Trim();
         device.Platform = platform ?? device.Platform;
         device.IsAgent |= isAgent;
@@ -247,7 +246,7 @@ public sealed class RelayState
     public long LatestCursor(string folderId) =>
         Changes.LastOrDefault(c => c.Record.FolderId == folderId && c.Cursor > (Folders.GetValueOrDefault(folderId)?.ResetAtCursor ?? 0))?.Cursor ?? 0;
 
-    /// <summary>Completes at the next published file change, clipboard event or opened tunnel.</summary>
+    /// <summary>Completes at the next published file change or clipboard event.</summary>
     public Task NextChange() { lock (Gate) return _changed.Task; }
 
     public FileRecord? HeadAt(Folder folder, string relativePath) =>

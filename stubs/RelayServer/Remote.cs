@@ -1,7 +1,9 @@
 // Stand-in for the remote relay server, which is not part of this product: relayed remote
 // browse jobs (launcher enqueues, the target device's agent picks up and answers, fetched files
 // come up in resumable segments), agent commands, remote-access listeners, the remote-connect authorization probe, and
-// byte tunnels: a client WebSocket to one of its account's devices, accepted by that device's agent.
+// byte tunnels. The target device's remote-access host is no part of this product either: this stand-in plays it
+// plainly, carrying a tunnel's bytes to the target port on this machine (127.0.0.1), whichever device is named.
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text.Json;
 
@@ -36,36 +38,38 @@ public sealed class AgentCommand
     public string? Error { get; set; }
 }
 
-/// <summary>A tunnel a client opened to a device, waiting for (then joined to) the device's side.</summary>
-public sealed class Tunnel
-{
-    public required string TunnelId { get; init; }
-    public required string TargetDeviceId { get; init; }
-    public required string FromDeviceId { get; init; }
-    public bool Offered { get; set; }
-    public TaskCompletionSource<WebSocket> Accepted { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
-    public TaskCompletionSource Done { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
-}
-
 public static class Remote
 {
-    /// <summary>Copies messages from one socket to the other until either side closes.</summary>
-    static async Task CopyAsync(WebSocket from, WebSocket to, CancellationToken token)
+    /// <summary>Carries a tunnel's bytes: the socket's messages to the TCP stream and the stream's bytes back, until either side ends.</summary>
+    static async Task CarryAsync(WebSocket socket, NetworkStream stream, CancellationToken token)
     {
+        var up = Task.Run(async () =>
+        {
+            var buffer = new byte[64 * 1024];
+            try
+            {
+                while (true)
+                {
+                    var received = await socket.ReceiveAsync(buffer, token);
+                    if (received.MessageType == WebSocketMessageType.Close) break;
+                    await stream.WriteAsync(buffer.AsMemory(0, received.Count), token);
+                }
+            }
+            catch (Exception ex) when (ex is WebSocketException or IOException or OperationCanceledException) { }
+            stream.Socket.Shutdown(SocketShutdown.Send);
+        });
         var buffer = new byte[64 * 1024];
         try
         {
-            while (true)
-            {
-                var received = await from.ReceiveAsync(buffer, token);
-                if (received.MessageType == WebSocketMessageType.Close) break;
-                await to.SendAsync(buffer.AsMemory(0, received.Count), received.MessageType, received.EndOfMessage, token);
-            }
+            int read;
+            while ((read = await stream.ReadAsync(buffer, token)) > 0)
+                await socket.SendAsync(buffer.AsMemory(0, read), WebSocketMessageType.Binary, true, token);
         }
-        catch (Exception ex) when (ex is WebSocketException or OperationCanceledException) { }
-        if (to.State is WebSocketState.Open or WebSocketState.CloseReceived)
-            try { await to.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "peer closed", CancellationToken.None); }
+        catch (Exception ex) when (ex is WebSocketException or IOException or OperationCanceledException) { }
+        if (socket.State is WebSocketState.Open or WebSocketState.CloseReceived)
+            try { await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "target closed", CancellationToken.None); }
             catch (WebSocketException) { }
+        await up;
     }
 
     public record BrowseRequest(string? Path, string? Kind, string? NewName, string? FolderId, string? Scope);
@@ -278,72 +282,28 @@ public static class Remote
                     : Auth.Error(404, "command_not_found");
         });
 
-        // A client opens a tunnel to one of its account's devices; the relay pairs it with the socket that
-        // device's agent opens on /remote/tunnels/{id}/accept and carries the bytes both ways.
-        app.Map("/remote/tunnel", async (string? target, HttpContext ctx) =>
+        // A client opens a tunnel to a port on one of its account's devices; the stand-in host carries it to that
+        // port on this machine, and closes the socket (endpoint unavailable) when nothing listens there.
+        app.Map("/remote/tunnel", async (string? target, int? port, HttpContext ctx) =>
         {
             if (!ctx.WebSockets.IsWebSocketRequest) return Auth.Error(400, "websocket_required");
             if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
-            Tunnel tunnel;
             lock (s.Gate)
-            {
                 if (target is null || !s.Devices.TryGetValue(target, out var device) || device.UserId != p.UserId || device.Revoked)
                     return Auth.Error(404, "device_not_found");
-                tunnel = new Tunnel { TunnelId = RelayState.NewId(), TargetDeviceId = target, FromDeviceId = p.DeviceId ?? "" };
-                s.Tunnels[tunnel.TunnelId] = tunnel;
-                s.SignalChange();
-            }
-            using var client = await ctx.WebSockets.AcceptWebSocketAsync();
+            using var socket = await ctx.WebSockets.AcceptWebSocketAsync();
+            using var tcp = new TcpClient();
             try
             {
-                var device = await tunnel.Accepted.Task.WaitAsync(TimeSpan.FromSeconds(30), ctx.RequestAborted);
-                await Task.WhenAll(CopyAsync(client, device, ctx.RequestAborted), CopyAsync(device, client, ctx.RequestAborted));
+                await tcp.ConnectAsync(System.Net.IPAddress.Loopback, port ?? 22, ctx.RequestAborted);
             }
-            catch (TimeoutException)
+            catch (SocketException)
             {
-                await client.CloseAsync(WebSocketCloseStatus.EndpointUnavailable, "target_offline", CancellationToken.None);
+                await socket.CloseAsync(WebSocketCloseStatus.EndpointUnavailable, "target_port_closed", CancellationToken.None);
+                return Results.Empty;
             }
-            catch (OperationCanceledException) { } // the client hung up before the device answered
-            finally
-            {
-                lock (s.Gate) s.Tunnels.Remove(tunnel.TunnelId);
-                tunnel.Done.TrySetResult();
-            }
-            return Results.Empty;
-        });
-
-        // The device's agent long-polls for tunnels opened to it (204 after waitSeconds when none).
-        app.MapGet("/remote/tunnels/next", async (int? waitSeconds, HttpContext ctx) =>
-        {
-            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
-            var deadline = DateTimeOffset.UtcNow.AddSeconds(Math.Clamp(waitSeconds ?? 25, 0, 60));
-            while (true)
-            {
-                var next = s.NextChange();
-                lock (s.Gate)
-                    if (s.Tunnels.Values.FirstOrDefault(t => t.TargetDeviceId == p.DeviceId && !t.Offered) is { } tunnel)
-                    {
-                        tunnel.Offered = true;
-                        return Results.Ok(new { tunnelId = tunnel.TunnelId, fromDeviceId = tunnel.FromDeviceId });
-                    }
-                var left = deadline - DateTimeOffset.UtcNow;
-                if (left <= TimeSpan.Zero) return Results.NoContent();
-                try { await next.WaitAsync(left, ctx.RequestAborted); }
-                catch (TimeoutException) { }
-                catch (OperationCanceledException) { return Results.Empty; } // the caller hung up
-            }
-        });
-
-        app.Map("/remote/tunnels/{id}/accept", async (string id, HttpContext ctx) =>
-        {
-            if (!ctx.WebSockets.IsWebSocketRequest) return Auth.Error(400, "websocket_required");
-            if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
-            Tunnel? tunnel;
-            lock (s.Gate) s.Tunnels.TryGetValue(id, out tunnel);
-            if (tunnel is null || tunnel.TargetDeviceId != p.DeviceId || tunnel.Accepted.Task.IsCompleted) return Auth.Error(404, "tunnel_not_found");
-            using var device = await ctx.WebSockets.AcceptWebSocketAsync();
-            tunnel.Accepted.TrySetResult(device);
-            await tunnel.Done.Task;
+            catch (OperationCanceledException) { return Results.Empty; } // the client hung up first
+            await CarryAsync(socket, tcp.GetStream(), ctx.RequestAborted);
             return Results.Empty;
         });
 

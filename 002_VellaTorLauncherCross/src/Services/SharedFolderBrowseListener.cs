@@ -156,6 +156,9 @@ public sealed class SharedFolderBrowseListener
             startInfo, deviceId, token, sessionFilePath, shareSessionSource: null);
         // Belt-and-braces against a stale inherited value.
         startInfo.EnvironmentVariables.Remove("VELLATOR_REMOTE_ACCESS_ENABLED");
+        // The agent reads the shared roots, approved browse roots and the browse switch from this profile's settings.
+        startInfo.Environment["VELLATOR_LAUNCHER_SETTINGS_PATH"] =
+            Path.Combine(LauncherRuntimeOptions.GetAppDataFolder(), "launcher-settings.json");
 
         Process? process = null;
         try

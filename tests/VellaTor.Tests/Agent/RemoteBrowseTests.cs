@@ -1,12 +1,11 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
-using System.Net.WebSockets;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
 using RelayServer;
 using VellaTor.Agent;
 using VellaTor.Agent.RemoteAccess;
@@ -103,40 +102,119 @@ public sealed class RemoteBrowseTests
     }
 
     [Fact]
-    public async Task Remote_connect_bridges_a_loopback_connection_and_exits_78_when_the_device_is_revoked()
+    public async Task Browse_service_serves_the_launcher_settings_shared_root_and_makes_folders_only_in_approved_roots()
     {
         var (relay, url) = await StartRelayAsync();
         await using var _ = relay;
         using var http = new HttpClient();
-        var clientToken = await RegisterAsync(http, url, "laptop");
+        var requester = await RegisterAsync(http, url, "laptop");
+        var agent = await RegisterAsync(http, url, "server");
+        var shared = Directory.CreateTempSubdirectory("browse-shared").FullName;
+        var approved = Directory.CreateTempSubdirectory("browse-approved").FullName;
+        File.WriteAllText(Path.Combine(shared, "plan.txt"), "plan");
+        var settings = Path.Combine(Directory.CreateTempSubdirectory("launcher-profile").FullName, "launcher-settings.json");
+        File.WriteAllText(settings, JsonSerializer.Serialize(new
+        {
+            BrowseRoots = approved,
+            Folders = new[] { new { FolderId = "f1", LocalPath = shared, Paused = false } },
+        }));
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var serving = VellaTor.Agent.Program.ServeBrowseJobsAsync(url, "server", BrowseUploadAuth.Fixed(agent), http,
+            LauncherFolderRootLookup.ApprovedRoots(settings), id => LauncherFolderRootLookup.Find(settings, id), null, cts.Token);
+
+        async Task<JsonElement> AskAsync(object job)
+        {
+            using var submit = new HttpRequestMessage(HttpMethod.Post, url + "/devices/server/browse") { Content = JsonContent.Create(job) };
+            submit.Headers.Authorization = new("Bearer", requester);
+            var requestId = (await (await http.SendAsync(submit)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("requestId").GetString();
+            while (true)
+            {
+                using var read = new HttpRequestMessage(HttpMethod.Get, $"{url}/browse/{requestId}");
+                read.Headers.Authorization = new("Bearer", requester);
+                var answer = await (await http.SendAsync(read)).Content.ReadFromJsonAsync<JsonElement>();
+                if (answer.GetProperty("status").GetString() == "done") return answer;
+                await Task.Delay(100, cts.Token);
+            }
+        }
+
+        var list = await AskAsync(new { kind = "list", path = "", folderId = "f1", scope = "folder" });
+        Assert.Equal("plan.txt", list.GetProperty("entries")[0].GetProperty("name").GetString());
+        Assert.True((await AskAsync(new { kind = "mkdir", path = "made" })).GetProperty("ok").GetBoolean());
+        Assert.True(Directory.Exists(Path.Combine(approved, "made")));
+        Assert.False((await AskAsync(new { kind = "mkdir", path = "made", folderId = "f1", scope = "folder" })).GetProperty("ok").GetBoolean());
+        Assert.False(Directory.Exists(Path.Combine(shared, "made")));
+        cts.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => serving);
+    }
+
+    [Fact]
+    public async Task Remote_connect_carries_bytes_both_ways_to_the_target_port()
+    {
+        var (relay, url) = await StartRelayAsync();
+        await using var _ = relay;
+        using var http = new HttpClient();
+        await RegisterAsync(http, url, "server");
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        var (context, echoPort) = (await ClientContextAsync(http, url), StartEcho(cts.Token));
+        var listening = new TaskCompletionSource<int>();
+        var run = RemoteConnectRunner.RunWithContextAsync(context, "server", echoPort, 0, cts.Token, onListening: listening.SetResult);
+        using var local = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        await local.ConnectAsync(new IPEndPoint(IPAddress.Loopback, await listening.Task.WaitAsync(cts.Token)), cts.Token);
+
+        foreach (var payload in new[] { Encoding.UTF8.GetBytes("SSH-2.0-test"), RandomNumberGenerator.GetBytes(1_500_000) })
+        {
+            var sending = local.SendAsync(payload, SocketFlags.None, cts.Token).AsTask();
+            var back = new byte[payload.Length];
+            for (var read = 0; read < back.Length;)
+                read += await local.ReceiveAsync(back.AsMemory(read), SocketFlags.None, cts.Token);
+            await sending;
+            Assert.Equal(payload, back);
+        }
+        cts.Cancel();
+        Assert.Equal(0, await run);
+    }
+
+    [Fact]
+    public async Task Remote_connect_stops_with_78_within_seconds_when_this_device_is_revoked()
+    {
+        var (relay, url) = await StartRelayAsync();
+        await using var _ = relay;
+        using var http = new HttpClient();
         var targetToken = await RegisterAsync(http, url, "server");
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        var session = Path.Combine(Directory.CreateTempSubdirectory("remote-session").FullName, "auth-session.json");
-        File.WriteAllText(session, JsonSerializer.Serialize(new { accessToken = clientToken, deviceId = "laptop", serverUrl = url }));
-        var context = RemoteAccessContext.CreateFromSources(url, session, null, null, null)!;
         var listening = new TaskCompletionSource<int>();
-        var run = RemoteConnectRunner.RunWithContextAsync(context, "server", 22, 0, cts.Token,
-            onListening: listening.SetResult,
-            watchOptions: new RemoteConnectWatchOptions(TimeSpan.FromMilliseconds(200), TimeSpan.FromMinutes(1), TimeSpan.FromSeconds(1)));
-        var port = await listening.Task.WaitAsync(cts.Token);
+        var run = RemoteConnectRunner.RunWithContextAsync(await ClientContextAsync(http, url), "server", 22, 0, cts.Token,
+            onListening: listening.SetResult);
+        await listening.Task.WaitAsync(cts.Token);
 
-        using var local = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        await local.ConnectAsync(new IPEndPoint(IPAddress.Loopback, port), cts.Token);
-        using var poll = new HttpRequestMessage(HttpMethod.Get, url + "/remote/tunnels/next?waitSeconds=10");
-        poll.Headers.Authorization = new("Bearer", targetToken);
-        var offer = await (await http.SendAsync(poll, cts.Token)).Content.ReadFromJsonAsync<JsonElement>(cts.Token);
-        using var target = new ClientWebSocket();
-        target.Options.SetRequestHeader("Authorization", "Bearer " + targetToken);
-        await target.ConnectAsync(new Uri($"{url.Replace("http://", "ws://")}/remote/tunnels/{offer.GetProperty("tunnelId").GetString()}/accept"), cts.Token);
+        using var revoke = new HttpRequestMessage(HttpMethod.Post, url + "/v1/devices/revoke") { Content = JsonContent.Create(new { deviceId = "laptop" }) };
+        revoke.Headers.Authorization = new("Bearer", targetToken);
+        (await http.SendAsync(revoke)).EnsureSuccessStatusCode();
+        Assert.Equal(78, await run.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
 
-        await local.SendAsync(Encoding.UTF8.GetBytes("SSH-2.0-test"), SocketFlags.None, cts.Token);
-        var buffer = new byte[64];
-        var received = await target.ReceiveAsync(buffer, cts.Token);
-        Assert.Equal("SSH-2.0-test", Encoding.UTF8.GetString(buffer, 0, received.Count));
+    private static async Task<RemoteAccessContext> ClientContextAsync(HttpClient http, string url)
+    {
+        var session = Path.Combine(Directory.CreateTempSubdirectory("remote-session").FullName, "auth-session.json");
+        File.WriteAllText(session, JsonSerializer.Serialize(new { accessToken = await RegisterAsync(http, url, "laptop"), deviceId = "laptop", serverUrl = url }));
+        return RemoteAccessContext.CreateFromSources(url, session, null, null, null)!;
+    }
 
-        var state = relay.Services.GetRequiredService<RelayState>();
-        lock (state.Gate) state.Devices["laptop"].Revoked = true;
-        Assert.Equal(78, await run.WaitAsync(cts.Token));
+    /// <summary>A loopback TCP echo server standing for the target device's service.</summary>
+    private static int StartEcho(CancellationToken token)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        token.Register(listener.Stop);
+        _ = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptSocketAsync(token);
+            var buffer = new byte[64 * 1024];
+            int read;
+            while ((read = await client.ReceiveAsync(buffer, SocketFlags.None, token)) > 0)
+                await client.SendAsync(buffer.AsMemory(0, read), SocketFlags.None, token);
+        }, token);
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
     private static async Task<JsonElement> RunJobAsync(HttpClient http, string url, string requester, string agent, object job,

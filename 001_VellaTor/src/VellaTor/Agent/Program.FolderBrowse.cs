@@ -52,7 +52,7 @@ internal partial class Program
         Console.WriteLine($"[browse] folder-browse serving device {deviceId}");
         try
         {
-            var served = await ServeBrowseJobsAsync(apiBase.TrimEnd('/'), deviceId, auth, http, [],
+            var served = await ServeBrowseJobsAsync(apiBase.TrimEnd('/'), deviceId, auth, http, LauncherFolderRootLookup.ApprovedRootsFromEnvironment(),
                 folderId => folderRoots?.Invoke(folderId), LauncherFolderBrowsePolicy.ForThisComputer(), cts.Token);
             return served ? 0 : 78;
         }

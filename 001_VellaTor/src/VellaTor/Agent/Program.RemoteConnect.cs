@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Runtime.InteropServices;
 using VellaTor.Agent.RemoteAccess;
 
 namespace VellaTor.Agent;
@@ -16,7 +15,8 @@ internal partial class Program
     private const int DefaultRemoteConnectPort = 22;
 
     /// <summary>Exit codes: 0 stopped, 1 no session or no listener, 64 usage, 78 authorization lost.</summary>
-    internal static async Task<int> RunRemoteConnectModeAsync(string[] args)
+    internal static async Task<int> RunRemoteConnectModeAsync(string[] args,
+        Func<string?, CancellationToken, Task<RemoteSessionRenewal>> ensureFreshSession, CancellationToken cancellationToken)
     {
         if (args.Length < 3
             || string.IsNullOrWhiteSpace(args[2])
@@ -27,10 +27,7 @@ internal partial class Program
             return 64;
         }
 
-        using var cts = new CancellationTokenSource();
-        Console.CancelKeyPress += (_, e) => { e.Cancel = true; cts.Cancel(); };
-        using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal => { signal.Cancel = true; cts.Cancel(); });
-        return await RemoteConnectRunner.RunAsync(args[1], args[2].Trim(), remotePort, localPort, cts.Token);
+        return await RemoteConnectRunner.RunAsync(args[1], args[2].Trim(), remotePort, localPort, cancellationToken, ensureFreshSession);
     }
 
     private static bool TryReadPort(string[] args, int index, int fallback, out int port)

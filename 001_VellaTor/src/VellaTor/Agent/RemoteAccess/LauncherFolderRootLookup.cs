@@ -17,6 +17,23 @@ internal static class LauncherFolderRootLookup {
 		return string.IsNullOrEmpty(pinned) ? null : folderId => Find(pinned, folderId);
 	}
 
+	// The folders approved for remote browse in the launcher's Settings (BrowseRoots, ';'-separated); none when no
+	// settings file is pinned or it cannot be read.
+	public static IReadOnlyList<string> ApprovedRootsFromEnvironment() =>
+		ApprovedRoots(Environment.GetEnvironmentVariable("VELLATOR_LAUNCHER_SETTINGS_PATH")?.Trim());
+
+	public static IReadOnlyList<string> ApprovedRoots(string? settingsPath) {
+		try {
+			if (string.IsNullOrEmpty(settingsPath) || !File.Exists(settingsPath) || new FileInfo(settingsPath).Length > MaxSettingsBytes) return [];
+			using var document = JsonDocument.Parse(File.ReadAllText(settingsPath));
+			return document.RootElement.ValueKind == JsonValueKind.Object
+				? VellaTor.Core.RemoteAccess.ApprovedBrowseRoots.Parse(StringProperty(document.RootElement, "BrowseRoots"))
+				: [];
+		} catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException or ArgumentException or NotSupportedException) {
+			return [];
+		}
+	}
+
 	public static BrowseFolderRoot? Find(string settingsPath, string folderId) {
 		try {
 			var info = new FileInfo(settingsPath);
