@@ -44,6 +44,7 @@ internal sealed class InviteDialog : Window
         var close = new Button { Content = Loc.T("Common_Close") };
         AutomationProperties.SetAutomationId(copy, "InviteDialogCopyLink");
         AutomationProperties.SetAutomationId(_withdraw, "InviteDialogWithdraw");
+        AutomationProperties.SetAutomationId(close, "InviteDialogClose");
         copy.Click += async (_, _) => await CopyLinkAsync();
         _withdraw.Click += async (_, _) => await WithdrawAsync();
         newLink.Click += (_, _) => CloseWith(InviteDialogResult.NewLinkRequested);

@@ -658,19 +658,19 @@ public sealed class RetentionChoice : FolderVersionsObservable
 
 	private string _label = string.Empty;
 
-	public string Label
+	public string DisplayText
 	{
 		get => _label;
 		private set => Set(ref _label, value);
 	}
 
 	public void Relocalize()
-		=> Label = Loc.TF(
+		=> DisplayText = Loc.TF(
 			"FolderVersions_RetentionDaysOptionFmt",
 			Days.ToString(CultureInfo.CurrentCulture));
 
 	/// <summary>
 	/// A ComboBox without an item template shows ToString, so this returns the localised label.
 	/// </summary>
-	public override string ToString() => Label;
+	public override string ToString() => DisplayText;
 }

@@ -8,8 +8,8 @@ namespace VellaTor.Launcher.Cross.State;
 /// </summary>
 public sealed class PreservedLocalListing : IPreservedLocalListing
 {
-    // The agent keeps its per-folder state in this database inside the service directory.
-    private const string StateDatabaseName = "local-state.db";
+    // The agent keeps its per-folder state in this database, in the service directory's state folder.
+    private static readonly string StateDatabaseName = Path.Combine("state", "local-state.db");
 
     private PreservedLocalListing(IReadOnlyList<string> relativePaths) => RelativePaths = relativePaths;
 
