@@ -480,6 +480,8 @@ namespace VellaTor.Launcher.Cross
             AppendLog($"Pelverel launcher v{appVersion} started.");
             EnsureManagedRemoteDesktopServices();
             ShowOnboardingIfFirstRun();
+            // A saved profile's folders are listed at once (Folders page rows), before any agent reports.
+            RefreshFolderViewModels();
             // A saved signed-in profile resumes its folders' agents now; the upload-budget retry
             // timer keeps trying until they are adopted.
             if (IsSignedIn && !_signedOutDeliberately)

@@ -518,8 +518,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         // Disambiguate same-NAME devices on this account.
         var distinctNames = DeviceViewModel.ResolveDistinctNames(
             (IReadOnlyList<FolderSubDevice>)devices,
-            n => n.Name,
-            n => n.DeviceId);
+            deviceId: n => n.DeviceId,
+            deviceName: n => n.Name);
 
         return (devices.Select(rawDevice =>
         {

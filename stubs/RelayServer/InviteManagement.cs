@@ -56,12 +56,12 @@ public static class InviteManagement
             }
         });
 
-        // The owner changes a member's role ("editor" or "viewer").
+        // The owner changes a member's role ("editor" or "viewer"; the launcher's shareable wire role "member" is the editor).
         app.MapPut("/folders/{id}/members/{userId}/role", (string id, string userId, RoleRequest r, HttpContext ctx) =>
         {
             if (!s.TryFolder(ctx, id, true, out var p, out var folder, out var fail)) return fail;
             if (!p.Bootstrap && p.UserId != folder.OwnerUserId) return Auth.Error(403, "owner_only", "Only the folder owner changes roles.");
-            var role = r.Role?.Trim().ToLowerInvariant() switch { "editor" or "sender" => "editor", "viewer" or "reader" or "downloader" => "viewer", _ => null };
+            var role = r.Role?.Trim().ToLowerInvariant() switch { "editor" or "member" or "sender" => "editor", "viewer" or "reader" or "downloader" => "viewer", _ => null };
             if (role is null) return Auth.Error(400, "invalid_role");
             lock (s.Gate)
             {

@@ -7,13 +7,15 @@ public enum FolderRole
     Admin,
     Applicant,
     Editor,
-    Illuminator,
-    Manager,
     Member,
     Owner,
     Read,
     Reader,
     Readonly,
+    // Other names the callers give the two shareable roles: the writer (ContactListItem.IsWriter)
+    // and the reader, the roles an owner may change (FolderPersonAccess.CanEditRole).
+    Illuminator = Editor,
+    Manager = Reader,
 }
 
 /// <summary>Where a folder membership stands.</summary>
