@@ -61,7 +61,7 @@ internal partial class Program
         {
             while (true)
             {
-                var served = await VellaTor.Agent.Program.ServeBrowseJobsAsync(serverUrl.TrimEnd('/'), deviceId, auth, http, approvedRoots,
+                var served = await VellaTor.Agent.Program.ServeBrowseJobsAsync(serverUrl.TrimEnd('/'), deviceId, auth, http, () => approvedRoots,
                     id => string.Equals(id, folderId.Value, StringComparison.Ordinal) ? resolveFolderRoot(id) : null, browseAllowed, token)
                     .ConfigureAwait(false);
                 if (served) return;

@@ -230,6 +230,7 @@ public partial class MainWindow : Window, VellaTor.Launcher.Cross.ViewModels.IFo
         _folderDiagnosisDeadlineByFolder.Clear();
         _remoteAccess.TunnelClosed -= RemoteTunnelClosed;
         _remoteAccess.TunnelStateChanged -= RemoteTunnelStateChanged;
+        _remoteAccess.ListenerExitedUnexpectedly -= OnRemoteAccessListenerExitedUnexpectedly;
         // Each registration is disposed and the list is then emptied, so a second pass finds
         // nothing left to dispose.
         foreach (var registration in _windowServiceRegistrations)

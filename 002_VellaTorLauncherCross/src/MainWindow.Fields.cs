@@ -270,7 +270,7 @@ public partial class MainWindow
     private bool _firstRunSetupActive;
     private Avalonia.Input.IInputElement? _folderAccessFocusRestoreTarget;
     private string? _folderAccessOpeningFolderId;
-    private System.Threading.Tasks.Task? _folderBrowsePlainRefresh;
+    private System.Threading.Tasks.Task _folderBrowsePlainRefresh = System.Threading.Tasks.Task.CompletedTask;
     private Avalonia.Input.IInputElement? _folderDetailReturnFocus;
     private System.Collections.Concurrent.ConcurrentDictionary<string, System.DateTimeOffset>? _folderGoneParkedUntilUtc;
     private long _folderKeyMaintenanceOwner;

@@ -56,16 +56,17 @@ public partial class MainWindow
     // Advances relative presence text ("10m ago") between roster polls.
     private DispatcherTimer _presenceClock => _presenceClockTimer ??= new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
 
-    // Devices-page roster poll while the page or the agents are running.
+    // Devices-page roster poll while the page or the agents are running; each tick also supervises the
+    // remote-access listener and shared-folder browsing (OnDevicePresenceClockElapsed).
     private DispatcherTimer _deviceRefreshTimer => _deviceRefreshTimerCore ??= CreateDeviceRefreshTimer();
 
     private DispatcherTimer CreateDeviceRefreshTimer()
     {
         var timer = new DispatcherTimer { Interval = DevicePresencePolicy.RosterRefreshInterval };
-        timer.Tick += (_, _) =>
+        timer.Tick += (_, e) =>
         {
             if (_isClosing) timer.Stop();
-            else _ = RefreshDevicesAsync();
+            else OnDevicePresenceClockElapsed(timer, e);
         };
         return timer;
     }

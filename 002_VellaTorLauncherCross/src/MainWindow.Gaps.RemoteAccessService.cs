@@ -20,6 +20,7 @@ public partial class MainWindow
                 _remoteAccessService = new RemoteAccessService();
                 _remoteAccessService.TunnelClosed += RemoteTunnelClosed;
                 _remoteAccessService.TunnelStateChanged += RemoteTunnelStateChanged;
+                _remoteAccessService.ListenerExitedUnexpectedly += OnRemoteAccessListenerExitedUnexpectedly;
             }
             return _remoteAccessService;
         }

@@ -1,7 +1,10 @@
-// Stand-in for the remote-access agent the launcher would drive (a "remote-listen" agent making this
-// device reachable, and loopback SSH tunnels to other devices). Nothing here commands another machine:
-// the listener is announced to the relay with this machine's login name, a tunnel reserves a loopback
-// port and is checked against the relay's /remote/info, but no bytes are carried.
+// Stand-in for the remote-access side the launcher would drive (making this device reachable, and
+// loopback SSH tunnels to other devices). Nothing here commands another machine: the listener is
+// announced to the relay with this machine's login name and runs the agent in folder-browse mode with
+// remote access enabled (it answers this device's browse jobs: shared folders and the approved browse
+// roots); a tunnel reserves a loopback port and is checked against the relay's /remote/info, but no
+// bytes are carried (the agent's remote-connect mode carries them).
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
@@ -39,6 +42,10 @@ internal sealed partial class RemoteAccessService
     private string? _lastTunnelDeviceId;
     private bool _startRequestOpen;
     private long _announcing;
+    private Process? _agent;
+
+    /// <summary>The listener's agent ended while it was the running listener; the argument is the status it leaves.</summary>
+    public event Action<RemoteBrowseListenerStatus>? ListenerExitedUnexpectedly;
 
     /// <summary>A tunnel opened, or its port, login name or target state changed.</summary>
     public event EventHandler<RemoteTunnelStateChangedEventArgs>? TunnelStateChanged;
@@ -46,7 +53,7 @@ internal sealed partial class RemoteAccessService
     /// <summary>A tunnel closed; the argument is its device id.</summary>
     public event EventHandler<string>? TunnelClosed;
 
-    public bool IsRunning { get { lock (_gate) return _listener is not null; } }
+    public bool IsRunning { get { lock (_gate) return _listener is not null && _agent is { HasExited: false }; } }
 
     /// <summary>A start request is open, or a listener announcement it made has not been answered yet.</summary>
     public bool IsStartInFlight => _startRequestOpen || Interlocked.Read(ref _announcing) > 0;
@@ -98,7 +105,7 @@ internal sealed partial class RemoteAccessService
         var wanted = (bindBase, deviceId, sessionPath, browseRoots);
         lock (_gate)
         {
-            if (!forceRestart && _listener == wanted && _listenerToken == token)
+            if (!forceRestart && _listener == wanted && _listenerToken == token && _agent is { HasExited: false })
             {
                 ReportStartState(startGeneration, new RemoteBrowseListenerStatus(RemoteBrowseListenerPhase.Running, browseRoots));
                 return;
@@ -132,6 +139,7 @@ internal sealed partial class RemoteAccessService
         // A stop or a newer request meanwhile owns the state now.
         if (!IsCurrentStartRequest(startGeneration))
             return;
+        failure ??= StartListenerAgent(wanted, token, log);
         lock (_gate)
         {
             _listener = failure is null ? wanted : null;
@@ -144,7 +152,73 @@ internal sealed partial class RemoteAccessService
             : $"Remote access: listener not started ({failure}).");
     }
 
-    /// <summary>Takes this device off the relay and supersedes any start request in flight.</summary>
+    /// <summary>
+    /// (Re)starts the listener's agent: folder-browse with remote access enabled, on this device's session and the
+    /// launcher's settings. Null once it runs, else the failure code.
+    /// </summary>
+    private string? StartListenerAgent((string BindBase, string? DeviceId, string? SessionPath, string? BrowseRoots) wanted,
+        string token, Action<string> log)
+    {
+        StopListenerAgent();
+        var startInfo = AgentProcessFactory.BuildStartInfo("folder-browse \"" + wanted.BindBase + "\"");
+        if (startInfo is null)
+            return "agent_missing";
+        ConfigureListenerEnvironment(startInfo, wanted.DeviceId, token, wanted.SessionPath, shareSessionSource: null);
+        startInfo.Environment["VELLATOR_REMOTE_ACCESS_ENABLED"] = "1";
+        startInfo.Environment["VELLATOR_LAUNCHER_SETTINGS_PATH"] =
+            Path.Combine(LauncherRuntimeOptions.GetAppDataFolder(), "launcher-settings.json");
+        var process = new Process { StartInfo = startInfo, EnableRaisingEvents = true };
+        process.OutputDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) log("remote-listen: " + e.Data); };
+        process.ErrorDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) log("remote-listen ERR: " + e.Data); };
+        process.Exited += (_, _) =>
+        {
+            lock (_gate)
+            {
+                if (_agent != process)
+                    return;
+                _listener = null;
+                _listenerToken = null;
+            }
+            ListenerExitedUnexpectedly?.Invoke(new RemoteBrowseListenerStatus(RemoteBrowseListenerPhase.Failed, wanted.BrowseRoots, "agent_exited"));
+        };
+        try
+        {
+            process.Start();
+        }
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
+        {
+            process.Dispose();
+            return "agent_start_failed";
+        }
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        lock (_gate) _agent = process;
+        return null;
+    }
+
+    private void StopListenerAgent()
+    {
+        Process? agent;
+        lock (_gate)
+        {
+            agent = _agent;
+            _agent = null;
+        }
+        if (agent is null)
+            return;
+        try
+        {
+            if (!agent.HasExited)
+                agent.Kill(entireProcessTree: true);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or Win32Exception)
+        {
+            // Already gone.
+        }
+        agent.Dispose();
+    }
+
+    /// <summary>Takes this device off the relay, stops the listener's agent and supersedes any start request in flight.</summary>
     public void Stop()
     {
         (string BindBase, string? DeviceId, string? SessionPath, string? BrowseRoots)? listener;
@@ -156,6 +230,7 @@ internal sealed partial class RemoteAccessService
             _listener = null;
             _listenerToken = null;
         }
+        StopListenerAgent();
         var generation = Interlocked.Increment(ref _startGeneration);
         _startRequestOpen = false;
         ReportStartState(generation, new RemoteBrowseListenerStatus(RemoteBrowseListenerPhase.Off, null));

@@ -61,7 +61,7 @@ public sealed class RemoteBrowseTests
         var requestId = (await (await http.SendAsync(submit)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("requestId").GetString();
         var allowed = false;
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        var serving = VellaTor.Agent.Program.ServeBrowseJobsAsync(url, "server", BrowseUploadAuth.Fixed(agent), http, [],
+        var serving = VellaTor.Agent.Program.ServeBrowseJobsAsync(url, "server", BrowseUploadAuth.Fixed(agent), http, () => [],
             id => id == "f1" ? new BrowseFolderRoot(root, null) : null, () => allowed, cts.Token);
 
         async Task<JsonElement> ReadAsync()
@@ -113,14 +113,15 @@ public sealed class RemoteBrowseTests
         var approved = Directory.CreateTempSubdirectory("browse-approved").FullName;
         File.WriteAllText(Path.Combine(shared, "plan.txt"), "plan");
         var settings = Path.Combine(Directory.CreateTempSubdirectory("launcher-profile").FullName, "launcher-settings.json");
-        File.WriteAllText(settings, JsonSerializer.Serialize(new
+        void WriteSettings(string? browseRoots) => File.WriteAllText(settings, JsonSerializer.Serialize(new
         {
-            BrowseRoots = approved,
+            BrowseRoots = browseRoots,
             Folders = new[] { new { FolderId = "f1", LocalPath = shared, Paused = false } },
         }));
+        WriteSettings(null);
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         var serving = VellaTor.Agent.Program.ServeBrowseJobsAsync(url, "server", BrowseUploadAuth.Fixed(agent), http,
-            LauncherFolderRootLookup.ApprovedRoots(settings), id => LauncherFolderRootLookup.Find(settings, id), null, cts.Token);
+            () => LauncherFolderRootLookup.ApprovedRoots(settings), id => LauncherFolderRootLookup.Find(settings, id), null, cts.Token);
 
         async Task<JsonElement> AskAsync(object job)
         {
@@ -139,6 +140,8 @@ public sealed class RemoteBrowseTests
 
         var list = await AskAsync(new { kind = "list", path = "", folderId = "f1", scope = "folder" });
         Assert.Equal("plan.txt", list.GetProperty("entries")[0].GetProperty("name").GetString());
+        Assert.StartsWith("BROWSE_NO_APPROVED_ROOTS", (await AskAsync(new { kind = "mkdir", path = "made" })).GetProperty("error").GetString());
+        WriteSettings(approved);
         Assert.True((await AskAsync(new { kind = "mkdir", path = "made" })).GetProperty("ok").GetBoolean());
         Assert.True(Directory.Exists(Path.Combine(approved, "made")));
         Assert.False((await AskAsync(new { kind = "mkdir", path = "made", folderId = "f1", scope = "folder" })).GetProperty("ok").GetBoolean());

@@ -44,15 +44,21 @@ internal partial class Program
             _ => Task.FromResult(CurrentToken()),
             (rejected, _) => Task.FromResult(!string.Equals(CurrentToken(), rejected, StringComparison.Ordinal)));
         var folderRoots = LauncherFolderRootLookup.FromEnvironment();
+        // Started as the remote-access listener (VELLATOR_REMOTE_ACCESS_ENABLED=1), the mode also serves the folders
+        // approved for remote browse in the launcher's Settings and reports their health; plain shared-folder browse
+        // serves none.
+        var remoteAccess = Environment.GetEnvironmentVariable("VELLATOR_REMOTE_ACCESS_ENABLED")?.Trim() == "1";
+        Func<IReadOnlyList<string>> approvedRoots = remoteAccess ? LauncherFolderRootLookup.ApprovedRootsFromEnvironment : () => [];
+        using var rootMonitor = remoteAccess ? new BrowseRootMonitor(approvedRoots(), Console.WriteLine) : null;
         using var http = new HttpClient(BrowseFileUploader.CreateHandler(new SocketsHttpHandler { AllowAutoRedirect = false }))
         {
             Timeout = Timeout.InfiniteTimeSpan,
         };
 
-        Console.WriteLine($"[browse] folder-browse serving device {deviceId}");
+        Console.WriteLine($"[browse] folder-browse serving device {deviceId}{(remoteAccess ? " (remote access: approved browse roots too)" : "")}");
         try
         {
-            var served = await ServeBrowseJobsAsync(apiBase.TrimEnd('/'), deviceId, auth, http, LauncherFolderRootLookup.ApprovedRootsFromEnvironment(),
+            var served = await ServeBrowseJobsAsync(apiBase.TrimEnd('/'), deviceId, auth, http, approvedRoots,
                 folderId => folderRoots?.Invoke(folderId), LauncherFolderBrowsePolicy.ForThisComputer(), cts.Token);
             return served ? 0 : 78;
         }
@@ -65,7 +71,8 @@ internal partial class Program
     /// <summary>
     /// Takes the browse jobs addressed to this device one at a time from the relay and answers each beside the
     /// others (a segmented fetch waits its upload turn without holding up listings). While the launcher's switch
-    /// denies shared-folder browse no job is taken. Returns false when the relay refuses the session and it
+    /// denies shared-folder browse no job is taken. The approved roots are read for each job, so the launcher's
+    /// Settings reach a running service. Returns false when the relay refuses the session and it
     /// cannot be renewed; runs until cancelled otherwise.
     /// </summary>
     internal static async Task<bool> ServeBrowseJobsAsync(
@@ -73,7 +80,7 @@ internal partial class Program
         string deviceId,
         BrowseUploadAuth auth,
         HttpClient http,
-        IReadOnlyList<string> approvedRoots,
+        Func<IReadOnlyList<string>> approvedRoots,
         Func<string, BrowseFolderRoot?> resolveFolderRoot,
         Func<bool?>? browseAllowed,
         CancellationToken cancellationToken)
@@ -145,7 +152,7 @@ internal partial class Program
                     folderRoots[folderId] = folderRoot;
                 }
 
-                running.Add(HandleOneAsync(serverUrl, deviceId, token, item, http, approvedRoots, folderRoots,
+                running.Add(HandleOneAsync(serverUrl, deviceId, token, item, http, approvedRoots(), folderRoots,
                     cancellationToken, auth, uploadTurns));
             }
         }
