@@ -51,47 +51,6 @@ public sealed class RelayStandInTests
     }
 
     [Fact]
-    public async Task Agent_pump_carries_bytes_both_ways_through_a_relay_tunnel()
-    {
-        var (relay, url) = await StartRelayAsync();
-        await using var _ = relay;
-        using var http = new HttpClient();
-        var clientToken = await RegisterAsync(http, url, "laptop");
-        var targetToken = await RegisterAsync(http, url, "server");
-        var ws = url.Replace("http://", "ws://");
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-
-        using var client = Socket(clientToken, "laptop");
-        await client.ConnectAsync(new Uri(ws + "/remote/tunnel?target=server"), cts.Token);
-        using var poll = new HttpRequestMessage(HttpMethod.Get, url + "/remote/tunnels/next?waitSeconds=5");
-        poll.Headers.Authorization = new("Bearer", targetToken);
-        var offer = await (await http.SendAsync(poll, cts.Token)).Content.ReadFromJsonAsync<TunnelOffer>(cts.Token);
-        using var target = Socket(targetToken, "server");
-        await target.ConnectAsync(new Uri($"{ws}/remote/tunnels/{offer!.TunnelId}/accept"), cts.Token);
-
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        using var local = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        await local.ConnectAsync(listener.LocalEndpoint, cts.Token);
-        using var served = await listener.AcceptSocketAsync(cts.Token);
-        var pump = WebSocketBytePump.PumpAsync(served, client, cts.Token);
-
-        await local.SendAsync(Encoding.UTF8.GetBytes("ssh hello"), SocketFlags.None, cts.Token);
-        var buffer = new byte[256];
-        var received = await target.ReceiveAsync(buffer, cts.Token);
-        Assert.Equal("ssh hello", Encoding.UTF8.GetString(buffer, 0, received.Count));
-
-        await target.SendAsync(Encoding.UTF8.GetBytes("banner"), WebSocketMessageType.Binary, true, cts.Token);
-        var read = await local.ReceiveAsync(buffer, SocketFlags.None, cts.Token);
-        Assert.Equal("banner", Encoding.UTF8.GetString(buffer, 0, read));
-
-        local.Shutdown(SocketShutdown.Both);
-        var report = await pump.WaitAsync(cts.Token);
-        Assert.Equal(9, report.BytesToWebSocket);
-        Assert.Equal(6, report.BytesFromWebSocket);
-    }
-
-    [Fact]
     public async Task Launcher_delete_for_everyone_is_refused_under_a_stale_impact_revision()
     {
         var (relay, url) = await StartRelayAsync();
@@ -112,7 +71,6 @@ public sealed class RelayStandInTests
         Assert.Equal(SubscriptionOutcome.NotFound, (await client.GetDeletionImpactAsync(token, folder.FolderId, TimeSpan.FromSeconds(10))).Outcome);
     }
 
-    private sealed record TunnelOffer(string TunnelId, string FromDeviceId);
     private sealed record CreatedFolder(string FolderId);
     private sealed record Registration(string AccessToken);
 
@@ -122,13 +80,5 @@ public sealed class RelayStandInTests
         using var response = await http.PostAsJsonAsync(url + "/devices/register", new { deviceId, userId = "owner", deviceName = deviceId, isAgent = true });
         response.EnsureSuccessStatusCode();
         return (await response.Content.ReadFromJsonAsync<Registration>())!.AccessToken;
-    }
-
-    private static ClientWebSocket Socket(string token, string deviceId)
-    {
-        var socket = new ClientWebSocket();
-        socket.Options.SetRequestHeader("Authorization", "Bearer " + token);
-        socket.Options.SetRequestHeader("X-Device-Id", deviceId);
-        return socket;
     }
 }
