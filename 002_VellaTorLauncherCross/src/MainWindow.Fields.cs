@@ -278,7 +278,7 @@ public partial class MainWindow
     private VellaTor.Launcher.Cross.Services.TransferSnapshot? _folderTransferReadout;
     private string? _folderUpdatesOwner;
     private long _folderUpdatesOwnerCheckedTick = long.MinValue;
-    private System.Threading.Tasks.Task<bool>? _foldersOffStatement;
+    private System.Threading.Tasks.Task<bool> _foldersOffStatement = System.Threading.Tasks.Task.FromResult(false);
     private bool _forceNotSyncingBanner;
     private string? _foregroundBatchOperationId;
     private HeldFirstRunMint? _heldFirstRunMint;

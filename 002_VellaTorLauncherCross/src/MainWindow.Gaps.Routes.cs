@@ -44,7 +44,9 @@ public partial class MainWindow
         _manualSendView = new SendView();
         _transfersView = new TransfersView();
         _folderMembersView = new FolderMembersView();
+        WireFoldersPage(_folderMembersView);
         _devicesView = new DevicesView();
+        WireDevicesView(_devicesView);
         _settingsView = new SettingsView();
         var people = BuildContactSurfaces();
         Shell.RegisterRoute(HomeRoute, new Lazy<Control>(_dashboard));

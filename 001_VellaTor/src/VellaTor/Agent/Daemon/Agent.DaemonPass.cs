@@ -290,6 +290,14 @@ internal static partial class Agent
                 foreach (var head in heads.Where(h => !h.IsDeleted && !Excluded(h.RelativePath) && !(stateStore.Get(h.RelativePath)?.Version >= h.Version)))
                 {
                     var target = Path.Combine(rootFolder, head.RelativePath.Replace('/', Path.DirectorySeparatorChar));
+                    // A file that already holds the head's bytes (this device's own upload, its state
+                    // not yet recorded) is recorded as synced, not downloaded back.
+                    if (File.Exists(target) && string.Equals(await global::Program.ComputeFileHashAsync(target, CancellationToken.None), head.ContentHash, StringComparison.OrdinalIgnoreCase))
+                    {
+                        var present = new FileInfo(target);
+                        stateStore.Upsert(head.RelativePath, head.Version, head.ContentHash, present.Length, present.LastWriteTimeUtc.Ticks);
+                        continue;
+                    }
                     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                     try
                     {
@@ -368,10 +376,26 @@ internal static partial class Agent
             stateStore.Upsert(change.RelativePath, change.Version, null, null, null, false, null, null);
             stateStore.Upsert(renamedTo, change.Version, syncedHash, moved.Length, moved.LastWriteTimeUtc.Ticks);
             Console.WriteLine($"[sync] Renamed by a peer: {LogValue.Escape(change.RelativePath)} -> {LogValue.Escape(renamedTo)} v{change.Version}");
+            RemoveEmptiedFolders(rootFolder, source);
             return;
         }
         stateStore.Upsert(change.RelativePath, change.Version, null, null, null, false, null, null);
         if (File.Exists(source) && await RemoteDeleteCommitGuard.TryDeleteIfUnchangedAsync(rootFolder, change.RelativePath, syncedHash, change.Version, trash, CancellationToken.None))
+        {
             Console.WriteLine($"[sync] Deleted by a peer: {LogValue.Escape(change.RelativePath)} v{change.Version} (kept in the local trash)");
+            RemoveEmptiedFolders(rootFolder, source);
+        }
+    }
+
+    /// <summary>The folders a peer's delete or rename left empty go too, up to (not including) the synced folder.</summary>
+    private static void RemoveEmptiedFolders(string rootFolder, string removedPath)
+    {
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(rootFolder)) + Path.DirectorySeparatorChar;
+        for (var directory = Path.GetDirectoryName(removedPath); directory is not null && directory.StartsWith(root, StringComparison.Ordinal)
+                 && Directory.Exists(directory) && !Directory.EnumerateFileSystemEntries(directory).Any(); directory = Path.GetDirectoryName(directory))
+        {
+            try { Directory.Delete(directory); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return; }
+        }
     }
 }
