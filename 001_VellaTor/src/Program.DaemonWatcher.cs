@@ -20,7 +20,7 @@ internal partial class Program
             knownHashes = new(StringComparer.Ordinal), suppressUntilUtc = new(StringComparer.Ordinal), inMemoryStateGate = new object(),
             pathLocks = new PathLockRegistry(), excludePatterns = BuildExcludePatterns(""), uploadQueue = uploadQueue,
             maxUploadBytes = VellaTor.Agent.Program.ResolveDefaultMaxUploadBytes(), retryCount = 3, retryBaseDelay = TimeSpan.FromSeconds(1),
-            elk = new ShutdownScope { cts = cts, args = args },
+            elk = new ShutdownScope { cts = cts, args = args }, launcherPid = ResolveParentPid(args) ?? ResolveOwnerPid(args),
             fullScanScheduler = new FullScanScheduler(TimeSpan.FromSeconds(ReadEnvInt("VELLATOR_POLL_SECONDS", 25, 1, 300))),
             renameIntents = uploadQueue.RenameIntents ??= new RenameIntentCoordinator(),
             lateRenameConvergence = new(), remoteDirectoryRetirementEffects = new(), localEventsGate = new(), localFilesystemGeneration = new(),
@@ -42,6 +42,9 @@ internal partial class Program
         w.watcher.Renamed += w.eom;
         w.watcher.Error += w.eon;
         w.localEventsGate.MarkReady();
+        // The agent stops when the launcher that started it exits, even when it was killed.
+        if (w.launcherPid is not null)
+            _ = new hj { evk = w, launcherStartTicks = (ResolveParentProcessCreatedAtUtc(args) ?? ResolveOwnerProcessCreatedAtUtc(args))?.UtcTicks }.evl();
         // A watcher that cannot start (e.g. the inotify limit) leaves the per-pass scan to find changes.
         try { w.eoo(); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { w.eop(ex, true); }

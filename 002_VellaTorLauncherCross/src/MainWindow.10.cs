@@ -480,10 +480,11 @@ namespace VellaTor.Launcher.Cross
             AppendLog($"Pelverel launcher v{appVersion} started.");
             EnsureManagedRemoteDesktopServices();
             ShowOnboardingIfFirstRun();
-            // A saved signed-in profile resumes its folders' agents now; the upload-budget retry
-            // timer keeps trying until they are adopted.
+            // A saved signed-in profile shows its saved folders and resumes their agents now; the
+            // upload-budget retry timer keeps trying until they are adopted.
             if (IsSignedIn && !_signedOutDeliberately)
             {
+                RefreshFolderViewModels();
                 _uploadBudgetRetryTimer.Start();
                 OnUploadBudgetRetryTimerElapsed(this, EventArgs.Empty);
                 StartDeviceListAutoRefresh();
@@ -495,6 +496,10 @@ namespace VellaTor.Launcher.Cross
                 if (args.Property == WindowStateProperty)
                     SetUiTimersActive(WindowState != WindowState.Minimized);
             };
+            // Links a second start forwards reach this window from now on (the close unhooks it).
+            _inviteUrlHandler ??= OnDeepLinkReceived;
+            App.InviteUrlReceived -= _inviteUrlHandler;
+            App.InviteUrlReceived += _inviteUrlHandler;
             if (!string.IsNullOrWhiteSpace(App.PendingInviteUrl))
             {
                 // The pending link is cleared before handling so it is handled only once.

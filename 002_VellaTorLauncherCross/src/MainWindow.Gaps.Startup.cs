@@ -69,6 +69,9 @@ public partial class MainWindow
         InitializeComponent();
         InitializeShellRoutes();
         ApplyPlatformWindowIcon();
+        // --window-title (VELLATOR_WINDOW_TITLE) names this window, e.g. one of two launchers.
+        var windowTitle = Environment.GetEnvironmentVariable("VELLATOR_WINDOW_TITLE");
+        if (!string.IsNullOrWhiteSpace(windowTitle)) Title = windowTitle.Trim();
         _clipboardSync = new ClipboardSyncService(
             _settingsService,
             _auth,

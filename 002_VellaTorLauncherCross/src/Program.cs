@@ -27,13 +27,14 @@ internal static class Program
         var shellAction = args.FirstOrDefault(ShellActionRequest.IsPipeLine);
         var link = shellAction == null ? args.FirstOrDefault(IsAppLink) : null;
 
-        var guard = SingleInstanceGuard.TryAcquire(MutexNameFor(options, args));
+        var mutexName = MutexNameFor(options, args);
+        var guard = SingleInstanceGuard.TryAcquire(mutexName);
         if (guard == null)
         {
             var forward = shellAction ?? link;
             var delivered = forward != null
-                ? SingleInstanceGuard.TryForwardUrl(forward)
-                : SingleInstanceGuard.TryRequestActivation();
+                ? SingleInstanceGuard.TryForwardUrl(forward, mutexName)
+                : SingleInstanceGuard.TryRequestActivation(mutexName);
             if (!delivered) Console.Error.WriteLine("Pelverel is already running.");
             return 0;
         }

@@ -18,7 +18,8 @@ public readonly record struct FolderProcessStartOutcome(int Started, int Deferre
 /// not synced here) and writes the files the agent reads: the auth session in the folder's
 /// service directory and the member's role hand-off.
 /// Agent start: <c>--server URL --folder DIR --folder-id ID --user-id UID --device-id ID
-/// --parent-pid PID --parent-created-at UTC --agent-instance-id RUN</c>; environment
+/// --parent-pid PID --parent-created-at UTC --owner-pid PID --owner-created-at UTC --agent-instance-id ID</c>
+/// (the launcher is the agent's owner: the agent stops when it exits); environment
 /// VELLATOR_SERVER_URL, VELLATOR_FOLDER_ID, VELLATOR_DEVICE_ID, VELLATOR_DEVICE_NAME, VELLATOR_TOKEN,
 /// VELLATOR_ROLE_HANDOFF_PATH, VELLATOR_FOLDER_KEY_PATH, VELLATOR_LAUNCHER_SETTINGS_PATH,
 /// VELLATOR_ACTIVE_SYNC_ROOTS (newline separated), VELLATOR_POLL_SECONDS, VELLATOR_EXCLUDE_PATTERNS.
@@ -192,14 +193,18 @@ public sealed class FolderRunnerService
     {
         var runId = Guid.NewGuid().ToString("N");
         using var self = Process.GetCurrentProcess();
+        var selfPid = self.Id.ToString(CultureInfo.InvariantCulture);
+        var selfCreatedAt = Quote(self.StartTime.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture));
         var arguments = string.Join(' ',
             "--server", Quote(serverUrl),
             "--folder", Quote(folder.LocalPath),
             "--folder-id", Quote(folder.FolderId),
             "--device-id", Quote(deviceId),
-            "--parent-pid", self.Id.ToString(CultureInfo.InvariantCulture),
-            "--parent-created-at", Quote(self.StartTime.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture)),
-            "--agent-instance-id", runId);
+            "--parent-pid", selfPid,
+            "--parent-created-at", selfCreatedAt,
+            "--owner-pid", selfPid,
+            "--owner-created-at", selfCreatedAt,
+            "--agent-instance-id", AgentInstanceIdFor(folder));
         if (!string.IsNullOrWhiteSpace(ownerUserId)) arguments += " --user-id " + Quote(ownerUserId);
         if (!string.IsNullOrWhiteSpace(extraArguments)) arguments += " " + extraArguments;
 
@@ -250,6 +255,16 @@ public sealed class FolderRunnerService
         DiagLog.Ok("AGENT", $"started pid={process.Id} folder={folder.FolderId}");
         Raise(run, AgentUiEventKind.Started, null, false);
         return true;
+    }
+
+    /// <summary>
+    /// The agent instance id of a folder: the same on every start of this folder at this path, so
+    /// the agent's local state keyed by it outlives launcher restarts (a run's own id is RunId).
+    /// </summary>
+    internal static string AgentInstanceIdFor(FolderEntry folder)
+    {
+        var key = folder.FolderId + "\n" + Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder.LocalPath));
+        return Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(key)))[..32];
     }
 
     private void OnLine(Run run, string? line, bool critical, Action<string> log)
