@@ -146,7 +146,8 @@ public static class Auth
             var entry = new EmailCode(email, code, RelayState.NewId(), RelayState.NewSecret(), DateTimeOffset.UtcNow.AddMinutes(15));
             lock (s.Gate) s.EmailCodes[email] = entry;
             Console.WriteLine($"[relay] sign-in code for {email}: {code} (link authId={entry.AuthId} secret={entry.Secret})");
-            return Results.Ok(new { sent = true, expiresAtUtc = entry.ExpiresAtUtc });
+            // The authId names the request, so the device that asked knows the e-mailed link as its own.
+            return Results.Ok(new { sent = true, authId = entry.AuthId, expiresAtUtc = entry.ExpiresAtUtc });
         });
 
         app.MapPost("/auth/email/verify", (EmailVerifyRequest r, HttpContext ctx) =>
