@@ -113,7 +113,8 @@ public sealed partial class ClipboardSyncService
             _baselineLocalClipboardOnNextRead = false;
             _postEnableBaseline = null;
         }
-        if (local.Origin != ClipboardOrigin.Local
+        // The capture labels the user's own copy Unmarked (no app or remote marker on it).
+        if (local.Origin is not (ClipboardOrigin.Unmarked or ClipboardOrigin.Local)
             || string.Equals(local.Hash, _lastLocalClipboardHash, StringComparison.Ordinal)
             || string.Equals(local.Hash, _lastAppliedRemoteHash, StringComparison.Ordinal))
         {
