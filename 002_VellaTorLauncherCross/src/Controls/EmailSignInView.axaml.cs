@@ -1426,7 +1426,8 @@ public partial class EmailSignInView : UserControl
     }
 
     /// <param name="isError">Shows the text in the theme's danger color.</param>
-    /// <param name="busy">Work the status describes is running: sending a code waits until the view is reset.</param>
+    /// <param name="busy">Work the status describes may still be finishing (a sign-out's cleanup); the view stays
+    /// usable, since a new sign-in waits for that work itself.</param>
     internal void SetStatus(string text, bool visible = true, bool isError = false, bool busy = false)
     {
         // Plain text drops the resource, so a culture change cannot replace it with an earlier
@@ -1438,6 +1439,5 @@ public partial class EmailSignInView : UserControl
             StatusTextBlock.Foreground = brush;
         else
             StatusTextBlock.ClearValue(TextBlock.ForegroundProperty);
-        if (busy) SendCodeButton.IsEnabled = false;
     }
 }
