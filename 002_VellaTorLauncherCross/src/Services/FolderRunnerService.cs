@@ -41,6 +41,8 @@ public sealed class FolderRunnerService
     private string[] _quiescedCustodyPaths = [];
     private bool _custodyParkHeld;
     private bool _closed;
+    // The account generation of the latest start; a stop of every agent is reported under it.
+    private long _lastStartGeneration;
 
     /// <summary>Agent start, output, exit and stop, raised on the thread that saw them.</summary>
     public event Action<AgentUiEvent>? AgentUiEventReceived;
@@ -153,6 +155,7 @@ public sealed class FolderRunnerService
         long accountGeneration)
     {
         int started = 0, deferred = 0, external = 0;
+        _lastStartGeneration = accountGeneration;
         var activeRoots = string.Join('\n', folders.Select(f => f.LocalPath));
         foreach (var folder in folders)
         {
@@ -302,7 +305,7 @@ public sealed class FolderRunnerService
         }
         foreach (var id in ids) StopProcessForFolder(id);
         if (stopSyncAfter)
-            AgentUiEventReceived?.Invoke(new AgentUiEvent { Kind = AgentUiEventKind.AllStopped, ObservedUtc = DateTimeOffset.UtcNow });
+            AgentUiEventReceived?.Invoke(new AgentUiEvent { Kind = AgentUiEventKind.AllStopped, Manual = true, AccountGeneration = _lastStartGeneration, ObservedUtc = DateTimeOffset.UtcNow });
     }
 
     /// <summary>Stops every agent and waits for their processes to exit.</summary>
