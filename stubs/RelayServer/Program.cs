@@ -50,7 +50,7 @@ namespace RelayServer
                 if (mandatory && ctx.Request.Path != "/update/check" && OlderThanOffered(ctx.Request.Headers["X-Client-Version"].FirstOrDefault()))
                 {
                     ctx.Response.StatusCode = StatusCodes.Status426UpgradeRequired;
-                    await ctx.Response.WriteAsJsonAsync(new { code = "client_too_old", minVersion = offered, message = $"Version {offered} or later is required." });
+                    await ctx.Response.WriteAsJsonAsync(new { code = "client_too_old", minVersion = offered });
                     return;
                 }
                 await next();
