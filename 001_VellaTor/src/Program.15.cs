@@ -1533,6 +1533,7 @@ Func<Task> refreshRuntimeAnchorIfDue = () =>
 var storedDeviceName = ReadEnv("VELLATOR_DEVICE_NAME");
 var deviceName = storedDeviceName ?? Environment.MachineName;
 var connectionDeviceLabel = deviceName + " (" + DevicePlatformName() + ")";
+PresenceHeartbeat? passHeartbeat = null;
 try
 {
 while (true)
@@ -1547,6 +1548,7 @@ while (true)
     // A fresh linked heartbeat token is created on every pass.
     var heartbeatCts = CancellationTokenSource.CreateLinkedTokenSource(cts.Token);
     var heartbeat = VellaTor.Agent.Agent.BeginPresenceHeartbeat(serverUrl, httpClient, folderId, deviceId, storedDeviceName, folderPath_, "live", "idle-listening", "ready_to_receive", "accepted", null, null, 60, heartbeatCts.Token);
+    passHeartbeat = heartbeat;
     try
     {
         // Confirmation is outward authority. Never apply a watcher, maintenance,
@@ -2068,6 +2070,13 @@ while (true)
         }
     }
 }
+}
+catch (OperationCanceledException) when (cts.IsCancellationRequested)
+{
+    // Ctrl+C / SIGTERM anywhere else in a pass stops the daemon as a cancelled scan does.
+    if (passHeartbeat is not null)
+        await passHeartbeat.PublishFinalAsync("offline", "offline-stopped", "not_receiving", "stopped", null, null);
+    return 0;
 }
 finally
 {
