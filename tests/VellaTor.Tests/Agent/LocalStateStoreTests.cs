@@ -1,6 +1,9 @@
+extern alias agent;
+
 using Microsoft.Data.Sqlite;
 using VellaTor.Agent;
 using Xunit;
+using AgentProgram = agent::Program;
 
 namespace VellaTor.Tests.Agent;
 
@@ -78,6 +81,28 @@ public sealed class LocalStateStoreTests
             Assert.False(snapshot.IsCurrent(store));
             Assert.Equal(2, snapshot.Get("a.txt", store)!.Version);
             Assert.Equal(1, snapshot.ReadDiagnostics.PointReads);
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public void SameBytesUnderANewWriteTime_RefreshTheSyncedFingerprint_SoTheScanSettles()
+    {
+        var dir = Directory.CreateTempSubdirectory("localstate").FullName;
+        try
+        {
+            using var store = new LocalStateStore(Path.Combine(dir, "state.db"));
+            store.Upsert("a.txt", 2, "H1", sizeBytes: 5, lastWriteTicks: 100);
+
+            AgentProgram.RecordUnchangedContent(Path.Combine(dir, "a.txt"), "a.txt", store.Get("a.txt"), store, new Dictionary<string, string>(),
+                new object(), null, null, 5, 200, null, "H1");
+
+            var entry = store.Get("a.txt")!;
+            Assert.Equal((2, "H1", 5L, 200L), (entry.Version, entry.LastSyncedHash, entry.SizeBytes!.Value, entry.LastWriteTicks!.Value));
         }
         finally
         {

@@ -82,10 +82,12 @@ public sealed class TwoAgentSyncTests
     /// folder's service directory, the owner's role hand-off, the same arguments and environment;
     /// each device keeps its own machine-local data.
     /// </summary>
-    internal static Process StartAgent(string url, EmailVerifyOutcome session, string folderId, string root, string appData, StringBuilder log, int pollSeconds = 1)
+    internal static Process StartAgent(string url, EmailVerifyOutcome session, string folderId, string root, string appData, StringBuilder log, int pollSeconds = 1,
+        bool writeSession = true)
     {
-        FolderRunnerService.WriteAgentAuthSessionToRoot(root, session.AccessToken, session.AccessTokenExpiresAtUtc, session.RefreshToken,
-            session.RefreshTokenExpiresAtUtc, session.DeviceId, session.UserId, url);
+        if (writeSession)
+            FolderRunnerService.WriteAgentAuthSessionToRoot(root, session.AccessToken, session.AccessTokenExpiresAtUtc, session.RefreshToken,
+                session.RefreshTokenExpiresAtUtc, session.DeviceId, session.UserId, url);
         var info = AgentProcessFactory.BuildStartInfo(string.Join(' ',
             "--server", url, "--folder", "\"" + root + "\"", "--folder-id", folderId, "--device-id", session.DeviceId,
             "--user-id", session.UserId, "--agent-instance-id", Guid.NewGuid().ToString("N")));

@@ -1,0 +1,153 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using RelayServer;
+using VellaTor.Agent;
+using VellaTor.Launcher.Cross.Services;
+using Xunit;
+using static VellaTor.Tests.EndToEnd.TwoAgentSyncTests;
+
+namespace VellaTor.Tests.EndToEnd;
+
+/// <summary>
+/// The folder agent's session and local state, run as its own process (as FolderRunnerService starts it)
+/// against the in-process relay stand-in: the wait for the launcher's session file, a refused token
+/// refreshed, the folder lock, a restart that keeps its state, a delete made while stopped, delta uploads.
+/// </summary>
+public sealed class AgentSessionAndStateTests
+{
+    private static async Task<(StandInRelay Relay, EmailVerifyOutcome Laptop, string FolderId, string Root)> StartAsync(string name)
+    {
+        var relay = await StandInRelay.StartAsync(name);
+        var laptop = await SignInAsync(relay.Url, relay.State, "laptop");
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", laptop.AccessToken);
+        var folder = await (await http.PostAsJsonAsync(relay.Url + "/folders", new { name = "Docs" })).Content.ReadFromJsonAsync<CreatedFolder>();
+        return (relay, laptop, folder!.FolderId, Directory.CreateDirectory(Path.Combine(relay.Work, "x")).FullName);
+    }
+
+    private static void WriteSession(string root, EmailVerifyOutcome session, string url, string? accessToken = null)
+        => FolderRunnerService.WriteAgentAuthSessionToRoot(root, accessToken ?? session.AccessToken, session.AccessTokenExpiresAtUtc,
+            session.RefreshToken, session.RefreshTokenExpiresAtUtc, session.DeviceId, session.UserId, url);
+
+    private static FileRecord? Head(RelayState state, string folderId, string path)
+    {
+        lock (state.Gate) return state.Folders[folderId].Files.Values.FirstOrDefault(f => f.RelativePath == path);
+    }
+
+    private static async Task WaitUntilAsync(Func<bool> done, Process agent, StringBuilder log, string what)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(45);
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < deadline && !agent.HasExited, $"{what} (agent exited: {agent.HasExited})\n{Tail(log)}");
+            await Task.Delay(250);
+        }
+    }
+
+    private static bool Logged(StringBuilder log, string text)
+    {
+        lock (log) return log.ToString().Contains(text, StringComparison.Ordinal);
+    }
+
+    private static async Task StopAsync(Process agent)
+    {
+        if (!agent.HasExited) { agent.Kill(entireProcessTree: true); await agent.WaitForExitAsync(); }
+    }
+
+    [Fact]
+    public async Task An_agent_started_before_its_session_file_waits_and_syncs_once_the_launcher_writes_it()
+    {
+        var (relay, laptop, folderId, x) = await StartAsync("agent-session-wait");
+        await using var _ = relay;
+        await File.WriteAllTextAsync(Path.Combine(x, "a.txt"), "hello");
+        var log = new StringBuilder();
+        using var agent = StartAgent(relay.Url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), log, writeSession: false);
+        try
+        {
+            await WaitUntilAsync(() => Logged(log, "Still waiting for sign-in"), agent, log, "the agent did not wait for its session file");
+            Assert.Null(Head(relay.State, folderId, "a.txt"));
+            WriteSession(x, laptop, relay.Url);
+            await WaitUntilAsync(() => Head(relay.State, folderId, "a.txt") is not null, agent, log, "a.txt was not uploaded after the session arrived");
+        }
+        finally { await StopAsync(agent); }
+    }
+
+    [Fact]
+    public async Task A_refused_access_token_is_refreshed_and_the_running_agent_holds_the_folder_lock_against_the_export()
+    {
+        var (relay, laptop, folderId, x) = await StartAsync("agent-session-refresh");
+        await using var _ = relay;
+        WriteSession(x, laptop, relay.Url, accessToken: "at_refused");
+        await File.WriteAllTextAsync(Path.Combine(x, "a.txt"), "hello");
+        var log = new StringBuilder();
+        using var agent = StartAgent(relay.Url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), log, writeSession: false);
+        try
+        {
+            await WaitUntilAsync(() => Head(relay.State, folderId, "a.txt") is not null, agent, log, "a.txt was not uploaded with the refreshed session");
+            var saved = JsonDocument.Parse(File.ReadAllText(Path.Combine(x, ".pelverel", "state", "auth-session.json"))).RootElement;
+            Assert.NotEqual("at_refused", saved.GetProperty("AccessToken").GetString());
+            lock (relay.State.Gate) Assert.False(relay.State.RefreshTokens.ContainsKey(laptop.RefreshToken));
+
+            Assert.Equal(OneShotFolderLock.ExitLockHeld, LiveVersionsManifestExport.Run(["--export-live-versions-manifest", "--folder", x], TextWriter.Null));
+        }
+        finally { await StopAsync(agent); }
+    }
+
+    [Fact]
+    public async Task A_restarted_agent_uploads_nothing_again_and_sends_a_delete_made_while_it_was_stopped()
+    {
+        var (relay, laptop, folderId, x) = await StartAsync("agent-restart");
+        await using var _ = relay;
+        await File.WriteAllTextAsync(Path.Combine(x, "keep.txt"), "keep");
+        await File.WriteAllTextAsync(Path.Combine(x, "gone.txt"), "gone");
+        var log = new StringBuilder();
+        using (var first = StartAgent(relay.Url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), log))
+        {
+            await WaitUntilAsync(() => Head(relay.State, folderId, "keep.txt") is not null && Head(relay.State, folderId, "gone.txt") is not null,
+                first, log, "the files were not uploaded");
+            await StopAsync(first);
+        }
+        File.Delete(Path.Combine(x, "gone.txt"));
+
+        var restartLog = new StringBuilder();
+        using var second = StartAgent(relay.Url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), restartLog, writeSession: false);
+        try
+        {
+            await WaitUntilAsync(() => Head(relay.State, folderId, "gone.txt") is { IsDeleted: true }, second, restartLog, "the delete was not sent");
+            await WaitUntilAsync(() => Logged(restartLog, "changed=0"), second, restartLog, "the restart scan did not settle");
+            Assert.False(Logged(restartLog, "[UPLOAD]"), Tail(restartLog));
+            Assert.Equal(1, Head(relay.State, folderId, "keep.txt")!.Version);
+        }
+        finally { await StopAsync(second); }
+    }
+
+    [Fact]
+    public async Task An_edit_of_a_large_file_goes_up_as_a_delta_and_the_relay_holds_the_edited_bytes()
+    {
+        var (relay, laptop, folderId, x) = await StartAsync("agent-delta");
+        await using var _ = relay;
+        // Files from 8 MiB up go through resumable upload sessions, where deltas are sent.
+        var bytes = new byte[9 * 1024 * 1024];
+        new Random(21).NextBytes(bytes);
+        var file = Path.Combine(x, "large.bin");
+        await File.WriteAllBytesAsync(file, bytes);
+        var log = new StringBuilder();
+        using var agent = StartAgent(relay.Url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), log);
+        try
+        {
+            await WaitUntilAsync(() => Head(relay.State, folderId, "large.bin") is not null, agent, log, "large.bin was not uploaded");
+            bytes.AsSpan(1_000_000, 64).Fill(7);
+            await File.WriteAllBytesAsync(file, bytes);
+            var edited = Convert.ToHexString(SHA256.HashData(bytes));
+            await WaitUntilAsync(() => Head(relay.State, folderId, "large.bin") is { Version: 2 } head && head.ContentHash == edited,
+                agent, log, "the edit did not reach the relay");
+            lock (relay.State.Gate)
+                Assert.Contains(relay.State.UploadSessions.Values, u => u.TransferType == "delta" && u.State == "completed" && u.SizeBytes < bytes.Length / 20);
+            Assert.Equal(edited, Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(relay.State.BlobPath(edited)))));
+        }
+        finally { await StopAsync(agent); }
+    }
+}
