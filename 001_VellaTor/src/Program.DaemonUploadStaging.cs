@@ -67,30 +67,14 @@ internal partial class Program
         => httpClient.PostAsync(serverUrl + "/rename", System.Net.Http.Json.JsonContent.Create(new { oldRelativePath, newRelativePath }), cancellationToken);
 
     /// <summary>
-    /// Copies the file into the object store under its content hash (sharded by the first two hex
-    /// characters) and returns the object path. An object already stored is reused; a new one is
-    /// written to a temporary name first, so a crash never leaves a partial object.
+    /// Copies the file into the object store under its content hash, in the one object layout
+    /// (<see cref="EnsureObjectArtifact"/>: <c>objects/ab/12/ab12….ext</c>, which the overwrite
+    /// capture and the object GC read), and returns the object path.
     /// </summary>
-    internal static async Task<string> StageObjectAsync(string filePath, string contentHash, string objectsRoot)
+    internal static Task<string> StageObjectAsync(string filePath, string contentHash, string objectsRoot)
     {
-        var hash = contentHash.ToUpperInvariant();
-        var objectPath = Path.Combine(objectsRoot, hash[..2], hash);
-        if (File.Exists(objectPath)) return objectPath;
-        Directory.CreateDirectory(Path.GetDirectoryName(objectPath)!);
-        var tempPath = objectPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            FileOpenReporter.NoteAgentAccess(filePath);
-            await using (var source = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 81920, FileOptions.Asynchronous | FileOptions.SequentialScan))
-            await using (var target = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, FileOptions.Asynchronous))
-                await source.CopyToAsync(target);
-            File.Move(tempPath, objectPath, overwrite: true);
-        }
-        finally
-        {
-            if (File.Exists(tempPath)) File.Delete(tempPath);
-        }
-        return objectPath;
+        FileOpenReporter.NoteAgentAccess(filePath);
+        return EnsureObjectArtifact(filePath, contentHash, objectsRoot);
     }
 
     internal static Task<ServerFileRecord?> UploadStagedFileAsync(string serverUrl, HttpClient httpClient, DurableUploadQueueStore uploadQueue, LocalStateStore stateStore, DurableUploadQueueEntry entry, string? sourcePath, int retryCount, TimeSpan retryBaseDelay, CancellationToken cancellationToken, Action? onRenameDeferred, string? rootFolder)
