@@ -28,6 +28,9 @@ internal partial class Program
             pendingLocalRenameEchoes = new(), syncWatcherErrors = new(),
             localTrash = VersionHistoryContext.Trash ?? new(Path.Combine(statePaths.ServiceRoot, "trash")),
             watcher = new FileSystemWatcher(rootFolder) { IncludeSubdirectories = true },
+            objectGcIntervalHours = ReadEnvInt(ObjectStoreGc.IntervalHoursVariable, (int)ObjectStoreGc.DefaultInterval.TotalHours, 1, 24 * 30),
+            objectGcGraceHours = ReadEnvInt(ObjectStoreGc.GraceHoursVariable, (int)ObjectStoreGc.DefaultGrace.TotalHours, 1, 24 * 365),
+            trashRetentionWake = new(), trashRetentionMemory = new(), trashOccupancyThrottle = new(),
         };
         // Events held while a barrier was raised are delivered again once it is lowered.
         w.watcherDeliveryBarrier = new((path, kind) =>
@@ -45,6 +48,9 @@ internal partial class Program
         // A watcher that cannot start (e.g. the inotify limit) leaves the per-pass scan to find changes.
         try { w.eoo(); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { w.eop(ex, true); }
+        // The object store GC and the local trash retention sweep run beside the watcher for the agent's lifetime.
+        _ = w.eot();
+        _ = w.eow();
         return w.watcher;
     }
 }
