@@ -1460,6 +1460,21 @@ RuntimeUploadAdmissionController? runtimeUploadAdmissionController = new(runtime
 // The pass registers its own writes and moves into the folder, so the watcher does not share them back.
 var inboundMoveSuppressions = new InboundMoveSuppressionRegistry();
 using var folderWatcher = StartDaemonWatcher(rootFolder, statePaths, serverUrl, httpClient, folderId, deviceId, localStateStore, runtimeUploadQueue, inboundMoveSuppressions, args, cts);
+// Reader mode: the launcher's role hand-off decides whether local changes are published; the
+// relay's write refusals and the held mutations are kept in the folder's quarantine store.
+var roleHandoffPath = ReadEnv("VELLATOR_ROLE_HANDOFF_PATH");
+AgentReaderMode.Configure(folderId, userId, roleHandoffPath,
+    roleHandoffPath is null || folderId is null || userId is null ? null : VellaTor.Core.Folders.FolderRoleHandoff.TryRead(roleHandoffPath, folderId, userId),
+    new AuthorizationMutationQuarantineStore(Path.Combine(statePaths.StateRoot, "authorization-quarantine.json")), runtimeUploadQueue);
+// While the launcher's versions view holds its lease, the live versions manifest follows the local state.
+using var liveVersionsManifestPump = new LiveVersionsManifestPump(statePaths.ServiceRoot, localStateStore.ListAll);
+liveVersionsManifestPump.Start();
+// Opens of the folder's files (not the agent's own reads and writes) are reported to the relay's file events.
+var fileOpenExcludes = BuildExcludePatterns("");
+using var fileOpenReporter = string.IsNullOrWhiteSpace(folderId) ? null
+    : new FileOpenReporter(rootFolder, folderId, serverUrl, httpClient, () => session?.AccessToken ?? "", Console.WriteLine,
+        path => IsExcluded(path, rootFolder, fileOpenExcludes));
+fileOpenReporter?.Start();
 var changefeedSync = scopePromotion is null
     ? null
     : new ScopePromotionChangefeedSync(httpClient, serverUrl, rootFolder, statePaths, localStateStore, folderId, sync, scopePromotion, remoteScopeEnforcer);
@@ -1490,6 +1505,7 @@ Func<Task> refreshRuntimeAnchorIfDue = () =>
 var storedDeviceName = ReadEnv("VELLATOR_DEVICE_NAME");
 var deviceName = storedDeviceName ?? Environment.MachineName;
 var connectionDeviceLabel = deviceName + " (" + DevicePlatformName() + ")";
+bool? lastRelayLinkCarries = null;
 try
 {
 while (true)
@@ -1501,6 +1517,14 @@ while (true)
     var heartbeat = VellaTor.Agent.Agent.BeginPresenceHeartbeat(serverUrl, httpClient, folderId, deviceId, storedDeviceName, folderPath_, "live", "idle-listening", "ready_to_receive", "accepted", null, null, 60, heartbeatCts.Token);
     try
     {
+        // The relay link's throughput probe: before a pass outside the transport latch, the
+        // recovery probe (download, then upload direction) while latched.
+        var relayLinkCarries = VellaTor.Core.NetworkFallback.TspuTransportBudget.IsActive
+            ? await AgentRelayThroughputProbe.ProbeRecoveryIfLatchedAsync(httpClient, serverUrl, TimeSpan.FromSeconds(10), VellaTor.Core.NetworkFallback.RelayFallbackState.Shared, TimeProvider.System, cts.Token)
+            : await AgentRelayThroughputProbe.ProbeIfNeededAsync(httpClient, serverUrl, TimeSpan.FromSeconds(10), VellaTor.Core.NetworkFallback.RelayFallbackState.Shared, TimeProvider.System, cts.Token);
+        if (relayLinkCarries != lastRelayLinkCarries && VellaTor.Core.NetworkFallback.RelayFallbackEndpoints.IsPrimaryOfficialRelayUri(new Uri(serverUrl)))
+            Console.WriteLine($"[sync] Relay throughput probe: large bodies {(relayLinkCarries ? "pass" : "stall")} (latched={VellaTor.Core.NetworkFallback.TspuTransportBudget.IsActive}).");
+        lastRelayLinkCarries = relayLinkCarries;
         // Confirmation is outward authority. Never apply a watcher, maintenance,
         // command, or relay-warning edge to an ancestor context: authorize and
         // re-find each current open scope first, then copy/paint/send descendants

@@ -268,6 +268,10 @@ internal partial class Program
     {
         if (statusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
         {
+            // A refusal for the member's role turns the folder read-only: held local changes are
+            // quarantined and no longer retried until a writing role comes back.
+            if (statusCode == HttpStatusCode.Forbidden && AuthRejectionClassifier.IsWriteAccessDenied(body))
+                AgentReaderMode.NoteWriteAccessDenied(AuthRejectionClassifier.TryGetDeniedRole(body));
             throw new HttpRequestException(
                 $"Upload rejected (path={LogValue.Escape(relativePath)}): HTTP {(int)statusCode}: {body}",
                 null,

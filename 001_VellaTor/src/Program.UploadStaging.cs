@@ -11,12 +11,14 @@ internal partial class Program
     internal static async Task HoldUnauthorizedChangeAsync(string filePath, string relativePath, CancellationToken cancellationToken, LocalStateStore stateStore)
     {
         await WaitForFileQuiescenceAsync(filePath, cancellationToken).ConfigureAwait(false);
+        // A change held already is not announced again at every scan.
+        var alreadyHeld = AgentReaderMode.IsMutationQuarantined(relativePath);
         var held = AgentReaderMode.QuarantineObservedMutation(
             relativePath,
             File.Exists(filePath) ? "watcher-update" : "watcher-delete",
             AgentReaderMode.PeekMutationAuthorization(),
             path => stateStore.Get(path) is not null);
-        if (held)
+        if (held && !alreadyHeld)
             Console.WriteLine($"[sync][HOLD] Local change held until this device may write again path={LogValue.Escape(relativePath)}");
     }
 

@@ -29,7 +29,8 @@ public static class Folders
             }
             if (write && member.Role == "viewer")
             {
-                failure = Auth.Error(403, "read_only_member", "Viewers cannot change this folder.");
+                // The agent reads a role refusal as write_access_denied with the member's role.
+                failure = Results.Json(new { code = "read_only_member", reasonCode = "write_access_denied", error = "Viewers cannot change this folder.", role = member.Role }, statusCode: 403);
                 return false;
             }
             return true;

@@ -677,6 +677,10 @@ internal static class AgentReaderMode
     /// publication remains separately bound to authoritative writing-role
     /// evidence.
     /// </summary>
+    /// <summary>The local changes held back from publication (reader mode or a denied epoch), for the status report.</summary>
+    public static IReadOnlyList<AuthorizationQuarantineEntry> ListMutationQuarantine() =>
+        _mutationQuarantine?.List() ?? [];
+
     public static bool IsMutationQuarantined(string relativePath) =>
         _mutationQuarantine?.IsQuarantined(relativePath) == true;
 

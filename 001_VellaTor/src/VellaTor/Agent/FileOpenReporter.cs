@@ -447,6 +447,13 @@ internal sealed partial class FileOpenReporter : IDisposable
             return false;
         }
 
+        // Where the watcher shares one change stream with the sync watcher (Linux), a write raises
+        // this event too: a file written in the last seconds was saved, not opened.
+        if ((DateTime.UtcNow - File.GetLastWriteTimeUtc(fullPath)).TotalSeconds < OwnWriteSuppressSeconds)
+        {
+            return false;
+        }
+
         var now = DateTime.UtcNow;
         if (_lastReportedAt.TryGetValue(relative, out var lastReported)
             && (now - lastReported).TotalSeconds < DebounceSeconds)
