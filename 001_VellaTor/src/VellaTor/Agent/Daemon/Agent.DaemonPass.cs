@@ -196,29 +196,58 @@ internal static partial class Agent
         return heartbeat;
     }
 
-    /// <summary>Publishes the folder's status line after a pass: counts from the local state, queued uploads, and the pass outcome.</summary>
+    /// <summary>
+    /// Publishes the folder's status line after a pass: counts from the local state, the conflict
+    /// copies beside the files, the files the relay refused for size, the local changes reader mode
+    /// holds, a relay capacity refusal still held against uploads, and the incoming-change notices
+    /// of the last day.
+    /// </summary>
     public static Task UpdateFolderStatus(
         FolderSyncService sync, SelectedFolder? folder, string? folderId, string serverUrl, HttpClient httpClient, LocalStateStore stateStore,
         string deviceName, string? deviceId, string connectionDeviceLabel, DaemonState state, string? detail)
     {
         var entries = stateStore.ListAll();
         var blocked = stateStore.ListBlockedDownloads().Count;
+        var root = sync.RootFolder;
+        var overLimit = RelayUploadSizeRefusals.ForFolder(root);
+        var held = AgentReaderMode.ListMutationQuarantine();
+        var capacity = RelayDeliveryRefusalFeedback.Current("sync-capacity");
+        var now = DateTimeOffset.UtcNow;
+        var cause = capacity is not null ? SyncCause.RelayCapacityExceeded
+            : held.Count > 0 ? SyncCause.LocalChangesNotShared
+            : overLimit.Paths.Count > 0 ? SyncCause.FileOverRelayLimit
+            : SyncCause.Ok;
         var report = new SyncStatusReport
         {
             FolderId = folderId ?? folder?.FolderId ?? "",
             AgentInstanceId = $"{Environment.ProcessId}",
             ReportSequence = stateStore.NextSyncProgressGeneration(),
-            ReportedAtUtc = DateTimeOffset.UtcNow,
-            Phase = blocked > 0 ? SyncPhase.SyncPending : SyncPhase.Synced,
-            Cause = SyncCause.Ok,
+            ReportedAtUtc = now,
+            Phase = capacity is not null || held.Count > 0 ? SyncPhase.Blocked : blocked > 0 || overLimit.Paths.Count > 0 ? SyncPhase.SyncPending : SyncPhase.Synced,
+            Cause = cause,
             FilesDone = entries.Count,
             FilesTotal = entries.Count + blocked,
             BytesDone = entries.Sum(e => e.SizeBytes ?? 0),
             BytesTotal = entries.Sum(e => e.SizeBytes ?? 0),
             // Free space of the folder's volume; 0 when it cannot be measured.
-            DiskFreeBytes = folder?.Root is { Length: > 0 } root ? Math.Max(0, VellaTor.Core.Diagnostics.VolumeFreeSpace.ReadAvailableFreeBytes(root)) : 0,
+            DiskFreeBytes = folder?.Root is { Length: > 0 } folderRoot ? Math.Max(0, VellaTor.Core.Diagnostics.VolumeFreeSpace.ReadAvailableFreeBytes(folderRoot)) : 0,
+            Conflicts = VellaTor.Core.Conflicts.ConflictReview.Count(root),
+            OverRelayLimitFiles = overLimit.Paths.Count + RelayUploadSizeRefusals.OverflowCountFor(root),
+            RelayUploadLimitBytes = overLimit.MinimumLimit,
+            OverRelayLimitPaths = SyncStatusReport.SanitizeAffectedPaths(overLimit.Paths, bounded: true),
+            OverRelayLimitPathsTruncated = overLimit.Paths.Count > SyncStatusReport.MaxAffectedPaths,
+            OverRelayLimitUnattributedPaths = overLimit.UnattributedPaths.Count > 0 ? SyncStatusReport.SanitizeAffectedPaths(overLimit.UnattributedPaths, bounded: true) : null,
+            LocalChangesNotSharedCount = held.Count,
+            LocalChangesNotShared = held.Count > 0 ? SyncStatusReport.SanitizeAffectedPaths(held.Select(h => h.RelativePath).ToList(), bounded: true) : null,
+            IncomingChangeNotices = IncomingChangeNotices.Current(folderId ?? "", now),
         };
-        Console.WriteLine(report.ToLogLine());
+        report = report with
+        {
+            Issues = SyncStatusIssueProjection.FromReport(report, report.AgentInstanceId, report.ReportSequence, report.AssignmentGeneration, now,
+                false, false, false, false, false, capacity?.Failure.Reason, capacity?.Failure.Capacity),
+            IssuesComplete = true,
+        };
+        Console.WriteLine(SyncStatusInvariant.Normalize(report).ToLogLine());
         return Task.CompletedTask;
     }
 
@@ -268,6 +297,7 @@ internal static partial class Agent
             // Feed: deletes and renames published past the stored cursor are applied first, so the
             // heads below see the moved paths as synced.
             var trash = VersionHistoryContext.Trash ?? new LocalTrashStore(Path.Combine(statePaths.ServiceRoot, "trash"));
+            var lineageHashes = new Dictionary<string, string>(StringComparer.Ordinal);
             for (var more = true; more;)
             {
                 using var feedResponse = await httpClient.GetAsync(ChangeFeedReader.BuildRequestUrl(serverUrl, stateStore.GetSyncCursor(), 500));
@@ -275,7 +305,7 @@ internal static partial class Agent
                 var page = await JsonSerializer.DeserializeAsync<ServerChangesEnvelope>(await feedResponse.Content.ReadAsStreamAsync(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 if (page is null) break;
                 foreach (var change in page.Changes.Where(c => !Excluded(c.RelativePath)))
-                    await ApplyRemoteRemovalAsync(change, rootFolder, stateStore, trash, inboundMoves);
+                    await ApplyRemoteRemovalAsync(change, rootFolder, stateStore, trash, inboundMoves, lineageHashes);
                 stateStore.SetSyncCursor(page.Cursor);
                 more = page.HasMore;
             }
@@ -287,10 +317,13 @@ internal static partial class Agent
                     ? await JsonSerializer.DeserializeAsync<List<ServerFileRecord>>(await response.Content.ReadAsStreamAsync(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? []
                     : [];
                 var downloadsRoot = Directory.CreateDirectory(Path.Combine(statePaths.ServiceRoot, "downloads")).FullName;
-                foreach (var head in heads.Where(h => !h.IsDeleted && !Excluded(h.RelativePath) && !(stateStore.Get(h.RelativePath)?.Version >= h.Version)))
+                List<string> overwritten = [], truncated = [];
+                foreach (var head in heads.Where(h => !h.IsDeleted && !Excluded(h.RelativePath) && IsNewerThanLocal(h, stateStore.Get(h.RelativePath))))
                 {
                     var target = Path.Combine(rootFolder, head.RelativePath.Replace('/', Path.DirectorySeparatorChar));
+                    var replaced = stateStore.Get(head.RelativePath) is { LastSyncedHash: not null } synced && File.Exists(target) ? synced : null;
                     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                    FileOpenReporter.NoteAgentWrite(target);
                     try
                     {
                         // The agent's own write into the folder is not a local change for the watcher.
@@ -307,7 +340,11 @@ internal static partial class Agent
                     var written = new FileInfo(target);
                     stateStore.Upsert(head.RelativePath, head.Version, head.ContentHash, written.Length, written.LastWriteTimeUtc.Ticks);
                     Console.WriteLine(InboundFileNotice.Format(head.RelativePath, head.Version, head.UploadedBy));
+                    if (replaced is null) continue;
+                    overwritten.Add(head.RelativePath);
+                    if (IncomingChangeNotices.IsTruncation(replaced.SizeBytes, written.Length)) truncated.Add(head.RelativePath);
                 }
+                IncomingChangeNotices.RecordPass(folderId ?? "", overwritten, truncated, DateTimeOffset.UtcNow);
             }
             var acks = stateStore.ListPendingDownloadAcks();
             if (acks.Count > 0)
@@ -337,23 +374,43 @@ internal static partial class Agent
     }
 
     /// <summary>
-    /// One feed record that removes a path this device holds at an older synced version. A rename
-    /// moves the unchanged local file to its new path (both states at the record's version); a
-    /// delete turns the state into a tombstone and moves the unchanged bytes to the local trash. A
-    /// local edit since the synced version stays where it is and is shared again by the scan.
+    /// Whether a live relay head is not yet what the local state holds: newer than the local
+    /// version, or a different file at a path this device holds a removal of (a live head older
+    /// than the local tombstone cannot be the lineage that tombstone removed).
+    /// </summary>
+    internal static bool IsNewerThanLocal(ServerFileRecord head, LocalStateEntry? local)
+        => local is null || local.Version < head.Version || (local.LastSyncedHash is null && head.Version < local.Version);
+
+    /// <summary>
+    /// One feed record that removes a path this device holds. The record removes the file it names
+    /// (its content identity), so it applies only while the local state at the path holds that
+    /// content: a file another lineage put at the same path since (this device's own upload of an
+    /// edit made while a peer renamed the old one) is a different file and stays. A rename moves the
+    /// unchanged local file to its new path (both states at the record's version); a delete turns
+    /// the state into a tombstone and moves the unchanged bytes to the local trash. A local edit at
+    /// the old name stays where it is (both copies kept, listed for the launcher) and is shared by the scan.
     /// </summary>
     private static async Task ApplyRemoteRemovalAsync(ServerFileRecord change, string rootFolder, LocalStateStore stateStore, LocalTrashStore trash,
-        InboundMoveSuppressionRegistry? inboundMoves)
+        InboundMoveSuppressionRegistry? inboundMoves, Dictionary<string, string> lineageHashes)
     {
-        if (!change.IsDeleted && change.RenamedToRelativePath is null) return;
-        if (stateStore.Get(change.RelativePath) is not { LastSyncedHash: { } syncedHash } local || local.Version >= change.Version) return;
+        var removedHash = change.LogicalContentHash ?? change.ContentHash;
+        if (!change.IsDeleted && change.RenamedToRelativePath is null)
+        {
+            // A live record newer than the local state tells which content the path's lineage holds
+            // by now (not yet pulled), for the removals after it.
+            if (stateStore.Get(change.RelativePath) is { } held && change.Version > held.Version) lineageHashes[change.RelativePath] = removedHash;
+            return;
+        }
+        if (stateStore.Get(change.RelativePath) is not { LastSyncedHash: { } syncedHash }) return;
+        var sameFile = string.Equals(syncedHash, removedHash, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(lineageHashes.GetValueOrDefault(change.RelativePath), removedHash, StringComparison.OrdinalIgnoreCase);
         string FullPath(string relativePath) => Path.Combine(rootFolder, relativePath.Replace('/', Path.DirectorySeparatorChar));
         var source = FullPath(change.RelativePath);
         if (change.RenamedToRelativePath is { } renamedTo && !change.IsDeleted)
         {
             var target = FullPath(renamedTo);
             if (!File.Exists(source) || File.Exists(target)) return;
-            if (!string.Equals(await global::Program.ComputeFileHashAsync(source, CancellationToken.None), syncedHash, StringComparison.OrdinalIgnoreCase))
+            if (!sameFile || !string.Equals(await global::Program.ComputeFileHashAsync(source, CancellationToken.None), syncedHash, StringComparison.OrdinalIgnoreCase))
             {
                 // Changed here while renamed elsewhere: this device's copy stays under the old name,
                 // recorded for the launcher's folder detail.
@@ -370,6 +427,7 @@ internal static partial class Agent
             Console.WriteLine($"[sync] Renamed by a peer: {LogValue.Escape(change.RelativePath)} -> {LogValue.Escape(renamedTo)} v{change.Version}");
             return;
         }
+        if (!sameFile) return;
         stateStore.Upsert(change.RelativePath, change.Version, null, null, null, false, null, null);
         if (File.Exists(source) && await RemoteDeleteCommitGuard.TryDeleteIfUnchangedAsync(rootFolder, change.RelativePath, syncedHash, change.Version, trash, CancellationToken.None))
             Console.WriteLine($"[sync] Deleted by a peer: {LogValue.Escape(change.RelativePath)} v{change.Version} (kept in the local trash)");
