@@ -301,10 +301,10 @@ public static class Auth
                 var folders = s.Folders.Values.Where(f => f.OwnerUserId == user.Id).ToList();
                 return Results.Ok(new
                 {
-                    effectiveQuotaBytes = RelayState.FreeRelayBytes, userStagedBytes = staged, userShareLinkBytes = s.ShareLinkBytes(user.Id),
-                    userUsedBytes = used, availableBytes = Math.Max(0, RelayState.FreeRelayBytes - used),
+                    effectiveQuotaBytes = s.FreeRelayBytes, userStagedBytes = staged, userShareLinkBytes = s.ShareLinkBytes(user.Id),
+                    userUsedBytes = used, availableBytes = Math.Max(0, s.FreeRelayBytes - used),
                     plan = "free", salesLive = false, paymentsMode = "off", availablePlans = Array.Empty<string>(), founderLifetimeRemaining = 0,
-                    limits = new { devices = RelayState.FreeDevices, relayBytes = RelayState.FreeRelayBytes, retentionHours = RelayState.FreeRetentionHours, activeShareLinks = RelayState.FreeShareLinks,
+                    limits = new { devices = RelayState.FreeDevices, relayBytes = s.FreeRelayBytes, retentionHours = RelayState.FreeRetentionHours, activeShareLinks = RelayState.FreeShareLinks,
                         transfersPerDay = 0, savedClips = 0, remoteBrowse = false, activeCollaborators = 2 },
                     usage = new
                     {

@@ -129,7 +129,7 @@ public static class ContactBatchRoutes
                 return Results.Ok(new
                 {
                     eligible, recipientUserId, maxItemsPerBatch = MaxItems, maxWireBytesPerItem = RelayState.MaxUploadBytes,
-                    maxWireBytesPerBatch = RelayState.FreeRelayBytes, relationshipPermissionGeneration = Generation(p.UserId!, recipientUserId),
+                    maxWireBytesPerBatch = s.FreeRelayBytes, relationshipPermissionGeneration = Generation(p.UserId!, recipientUserId),
                     sender = sender is null ? null : Keys(p.UserId!, sender), recipient = recipient is null ? null : Keys(recipientUserId, recipient),
                 });
             }

@@ -54,8 +54,8 @@ public static class Files
             return Results.Json(new { code = "max_upload_size_exceeded", reason = "max_upload_size_exceeded", maxUploadBytes = RelayState.MaxUploadBytes, requestedBytes = size }, statusCode: 413);
         var userId = p.UserId ?? folder.OwnerUserId;
         var staged = s.StagedBytes(userId);
-        return staged + size > RelayState.FreeRelayBytes
-            ? Results.Json(new { code = "relay_quota_exceeded", reason = "relay_quota_exceeded", scope = "global", maxTotalStagedBytes = RelayState.FreeRelayBytes,
+        return staged + size > s.FreeRelayBytes
+            ? Results.Json(new { code = "relay_quota_exceeded", reason = "relay_quota_exceeded", scope = "global", maxTotalStagedBytes = s.FreeRelayBytes,
                 totalStagedBytes = staged, reservedBytes = 0L, requestedBytes = size }, statusCode: 429)
             : null;
     }

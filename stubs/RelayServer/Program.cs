@@ -1,7 +1,8 @@
 // Stand-in for the remote relay server, which is not part of this product: an ASP.NET Core
 // minimal API on 127.0.0.1 that keeps its state in memory (plus a data folder for blobs) and
 // serves the calls the code makes. Start: dotnet run --project stubs/RelayServer -- --urls http://127.0.0.1:5080
-// Options: --DataDir DIR (default: a fresh temp folder), --ApiToken TOKEN (bootstrap X-Api-Token; empty = dev relay).
+// Options: --DataDir DIR (default: a fresh temp folder), --ApiToken TOKEN (bootstrap X-Api-Token; empty = dev relay),
+// --FreeRelayBytes N (the free plan's relay allowance, 10 GiB by default).
 using Microsoft.AspNetCore.Http.Features;
 
 RelayServer.RelayHost.Build(args).Run();
@@ -20,7 +21,10 @@ namespace RelayServer
             var dataDir = builder.Configuration["DataDir"] is { Length: > 0 } configured
                 ? configured
                 : Path.Combine(Path.GetTempPath(), "relay-standin-" + Guid.NewGuid().ToString("N")[..8]);
-            var state = new RelayState(dataDir, builder.Configuration["ApiToken"] ?? "");
+            var state = new RelayState(dataDir, builder.Configuration["ApiToken"] ?? "")
+            {
+                FreeRelayBytes = long.TryParse(builder.Configuration["FreeRelayBytes"], out var allowance) && allowance > 0 ? allowance : RelayState.DefaultFreeRelayBytes,
+            };
             builder.Services.AddSingleton(state);
             var app = builder.Build();
             app.UseWebSockets();
@@ -46,7 +50,7 @@ namespace RelayServer
                 {
                     var userId = p.UserId ?? (ctx.Request.Headers["X-Folder-Id"].FirstOrDefault() is { } folderId && state.Folders.TryGetValue(folderId, out var f) ? f.OwnerUserId : null);
                     var staged = userId is null ? state.Folders.Values.Select(f => f.OwnerUserId).Distinct().Sum(state.StagedBytes) : state.StagedBytes(userId);
-                    return Results.Ok(new { relayQuotaBytes = RelayState.FreeRelayBytes, stagedBytes = staged });
+                    return Results.Ok(new { relayQuotaBytes = state.FreeRelayBytes, stagedBytes = staged });
                 }
             });
 

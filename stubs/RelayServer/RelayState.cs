@@ -118,7 +118,9 @@ public sealed class RelayState
     public static readonly TimeSpan AccessLifetime = TimeSpan.FromHours(1);
     public static readonly TimeSpan RefreshLifetime = TimeSpan.FromDays(30);
     /// <summary>The only plan this stand-in knows: free, unpaid; nothing changes it.</summary>
-    public const long FreeRelayBytes = 10L * 1024 * 1024 * 1024;
+    public const long DefaultFreeRelayBytes = 10L * 1024 * 1024 * 1024;
+    /// <summary>The free plan's relay allowance (<c>--FreeRelayBytes</c> lowers it, so a run can reach it).</summary>
+    public long FreeRelayBytes { get; init; } = DefaultFreeRelayBytes;
     public const long MaxUploadBytes = 2L * 1024 * 1024 * 1024;
     public const int FreeDevices = 3;
     public const int FreeShareLinks = 3;

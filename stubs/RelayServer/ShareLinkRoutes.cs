@@ -105,7 +105,7 @@ public static class ShareLinkRoutes
                 var now = DateTimeOffset.UtcNow;
                 if (s.ActiveShareLinks(p.UserId!).Count() >= RelayState.FreeShareLinks)
                     return Auth.Error(403, "share_link_limit_reached", $"The free plan keeps {RelayState.FreeShareLinks} active share links.");
-                if (s.StagedBytes(p.UserId!) + s.ShareLinkBytes(p.UserId!) + r.SizeBytes > RelayState.FreeRelayBytes) return Auth.Error(507, "relay_quota_exceeded");
+                if (s.StagedBytes(p.UserId!) + s.ShareLinkBytes(p.UserId!) + r.SizeBytes > s.FreeRelayBytes) return Auth.Error(507, "relay_quota_exceeded");
                 var chunk = Math.Clamp(r.ChunkSizeBytes is > 0 ? r.ChunkSizeBytes.Value : ChunkSize, 64 * 1024, 64L * 1024 * 1024);
                 var link = new ShareLink
                 {

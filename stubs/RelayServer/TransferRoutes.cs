@@ -69,7 +69,7 @@ public static class TransferRoutes
                     devices = s.Devices.Values.Where(d => d.UserId == p.UserId && !d.Revoked && d.Id != p.DeviceId).Select(d => new
                     {
                         deviceId = d.Id, name = d.Name, platform = d.Platform, capabilities = new[] { "manual-transfer-batch-v1" },
-                        maxItemsPerBatch = MaxItems, maxBytesPerItem = RelayState.MaxUploadBytes, maxBytesPerBatch = RelayState.FreeRelayBytes,
+                        maxItemsPerBatch = MaxItems, maxBytesPerItem = RelayState.MaxUploadBytes, maxBytesPerBatch = s.FreeRelayBytes,
                     }),
                 });
         });

@@ -30,7 +30,7 @@ public sealed class ContactBatchPollingServiceTests
         var own = OwnClient(url, ana, Path.Combine(work, "ana"));
         var operation = await new BatchPayloadProvider(own, control, crypto).PrepareAsync(
             Operation(ana, ben.UserId) with { ClientBatchId = "batch-r", Items = files }, null,
-            new BatchSendLimits(100, RelayState.MaxUploadBytes, RelayState.FreeRelayBytes), snapshot => snapshot, CancellationToken.None);
+            new BatchSendLimits(100, RelayState.MaxUploadBytes, RelayState.DefaultFreeRelayBytes), snapshot => snapshot, CancellationToken.None);
         operation = operation with { RemoteBatchId = await sender.CreateAsync(operation, CancellationToken.None) };
         foreach (var item in operation.Items) await sender.UploadAsync(operation, item, null, CancellationToken.None);
         await sender.CommitAsync(operation, CancellationToken.None);

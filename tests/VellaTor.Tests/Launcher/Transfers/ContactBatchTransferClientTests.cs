@@ -28,7 +28,7 @@ public sealed class ContactBatchTransferClientTests
         // Sharing a folder makes them contacts.
         MakeContacts(state, ana, ben);
         var limits = await client.CheckEligibilityAsync(Operation(ana, ben.UserId), CancellationToken.None);
-        Assert.Equal(new BatchSendLimits(100, RelayState.MaxUploadBytes, RelayState.FreeRelayBytes), limits);
+        Assert.Equal(new BatchSendLimits(100, RelayState.MaxUploadBytes, RelayState.DefaultFreeRelayBytes), limits);
     }
 
     [Fact]
@@ -48,7 +48,7 @@ public sealed class ContactBatchTransferClientTests
         var own = OwnClient(url, ana, Path.Combine(work, "ana"));
         var provider = new BatchPayloadProvider(own, control, crypto);
         var operation = await provider.PrepareAsync(Operation(ana, ben.UserId) with { ClientBatchId = "batch-2", Items = files }, null,
-            new BatchSendLimits(100, RelayState.MaxUploadBytes, RelayState.FreeRelayBytes), snapshot => snapshot, CancellationToken.None);
+            new BatchSendLimits(100, RelayState.MaxUploadBytes, RelayState.DefaultFreeRelayBytes), snapshot => snapshot, CancellationToken.None);
         Assert.Equal("Prepared", operation.Phase);
         operation = operation with { RemoteBatchId = await client.CreateAsync(operation, CancellationToken.None) };
         foreach (var item in operation.Items)

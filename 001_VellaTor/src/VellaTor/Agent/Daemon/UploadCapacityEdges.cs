@@ -61,7 +61,7 @@ internal sealed record UploadCapacityDecision(UploadCapacityState State, string?
 /// <summary>
 /// Server quota edge: asks the relay for the account's current quota (GET /me/quota) until it has
 /// room again, then lifts the device's quota block. A block lifted meanwhile by an accepted upload
-/// (the quota subject went away) counts as the edge too.
+/// (the quota subject went away) counts as the edge too, once no typed refusal is held.
 /// </summary>
 internal sealed class RegionalQuotaCurrentCapacityWatcher(HttpClient httpClient, string serverUrl, string folderId, Func<string?> quotaSubject, bool probeImmediately = false) : IUploadCapacityEdge
 {
@@ -72,7 +72,9 @@ internal sealed class RegionalQuotaCurrentCapacityWatcher(HttpClient httpClient,
     public Task WaitForEdgeAsync(CancellationToken cancellationToken)
         => UploadCapacityResumeCoordinator.PollAsync(async token =>
         {
-            if (quotaSubject() is null) return true;
+            // Without a quota block, a typed relay refusal (account cap, relay full) still held in
+            // the stall backoff is no edge until the hold ends.
+            if (quotaSubject() is null) return RelayDeliveryRefusalFeedback.Current("sync-capacity") is null;
             try
             {
                 using var response = await httpClient.GetAsync(serverUrl.TrimEnd('/') + "/me/quota", token);
