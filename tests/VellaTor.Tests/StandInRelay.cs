@@ -15,10 +15,10 @@ internal sealed class StandInRelay : IAsyncDisposable
     public string Url => App.Urls.First();
     public RelayState State => App.Services.GetRequiredService<RelayState>();
 
-    public static async Task<StandInRelay> StartAsync(string workPrefix)
+    public static async Task<StandInRelay> StartAsync(string workPrefix, params string[] options)
     {
         var work = Directory.CreateTempSubdirectory(workPrefix).FullName;
-        var app = RelayHost.Build(["--urls", "http://127.0.0.1:0", "--DataDir", Path.Combine(work, "relay")]);
+        var app = RelayHost.Build(["--urls", "http://127.0.0.1:0", "--DataDir", Path.Combine(work, "relay"), .. options]);
         await app.StartAsync();
         return new StandInRelay(work, app);
     }

@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
 using RelayServer;
+using VellaTor.Core.Sync;
 using VellaTor.Launcher.Cross.Services;
 using Xunit;
 using static VellaTor.Tests.EndToEnd.TwoAgentSyncTests;
@@ -14,9 +15,9 @@ public sealed class AgentSyncRulesTests
 {
     private sealed record Relay(WebApplication App, string Url, RelayState State, EmailVerifyOutcome Laptop, EmailVerifyOutcome Desktop, string FolderId, string Work);
 
-    private static async Task<Relay> StartRelayAsync()
+    private static async Task<Relay> StartRelayAsync(params string[] options)
     {
-        var relay = await StandInRelay.StartAsync("agent-sync-rules");
+        var relay = await StandInRelay.StartAsync("agent-sync-rules", options);
         var (work, url, state) = relay;
         var laptop = await SignInAsync(url, state, "laptop");
         var desktop = await SignInAsync(url, state, "desktop");
@@ -51,6 +52,25 @@ public sealed class AgentSyncRulesTests
         catch (IOException) { return null; }
     }
 
+    /// <summary>The last status line a device's agent wrote.</summary>
+    private static SyncStatusReport? LastStatus(StringBuilder log, string deviceId)
+    {
+        lock (log)
+            return log.ToString().Split('\n').Where(l => l.StartsWith($"[{deviceId}] ", StringComparison.Ordinal))
+                .Select(l => SyncStatusReport.TryParse(l, out var report) ? report : null).LastOrDefault(r => r is not null);
+    }
+
+    private static int Count(StringBuilder log, string text)
+    {
+        lock (log) return log.ToString().Split('\n').Count(l => l.Contains(text, StringComparison.Ordinal));
+    }
+
+    private static bool RelayHolds(Relay r, string path, string? text = null)
+    {
+        lock (r.State.Gate)
+            return r.State.Folders[r.FolderId].Files.Values.Any(f => f.RelativePath == path && !f.IsDeleted && (text is null || f.ContentHash == Hash(text)));
+    }
+
     private static async Task StopAsync(System.Diagnostics.Process agent)
     {
         if (!agent.HasExited) { agent.Kill(entireProcessTree: true); await agent.WaitForExitAsync(); }
@@ -76,10 +96,12 @@ public sealed class AgentSyncRulesTests
         try
         {
             // The upload declares base 0 and meets the relay's v1 (409 version_conflict): the laptop's edit
-            // stays beside the file as a local conflict copy, and the relay head is pulled into notes.txt.
+            // stays beside the file as a local conflict copy, and the relay head is pulled into notes.txt;
+            // the status line counts the conflict copy for the launcher.
             await WaitUntilAsync(() => Read(Path.Combine(x, "notes.txt")) == "desktop edit"
-                && Directory.GetFiles(x, "notes.conflict-*.txt").Any(copy => Read(copy) == "laptop edit"),
-                log, "The laptop's losing edit was not kept as a conflict copy beside the relay head.");
+                && Directory.GetFiles(x, "notes.conflict-*.txt").Any(copy => Read(copy) == "laptop edit")
+                && LastStatus(log, r.Laptop.DeviceId) is { Conflicts: 1 } status && status.Issues!.Any(i => i.Code == "conflicts"),
+                log, "The laptop's losing edit was not kept as a conflict copy beside the relay head, or the status did not count it.");
             lock (r.State.Gate)
                 Assert.Equal(Hash("desktop edit"), r.State.Folders[r.FolderId].Files.Values.Single(f => f.RelativePath == "notes.txt").ContentHash);
         }
@@ -138,6 +160,206 @@ public sealed class AgentSyncRulesTests
         {
             await StopAsync(agentA);
             await StopAsync(agentB);
+        }
+    }
+
+    [Fact]
+    public async Task Rename_on_one_device_against_an_edit_made_while_the_other_was_stopped_keeps_both_contents_on_both()
+    {
+        var r = await StartRelayAsync();
+        await using var _ = r.App;
+        var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
+        var y = Directory.CreateDirectory(Path.Combine(r.Work, "y")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(x, "beta.txt"), "beta original");
+        var log = new StringBuilder();
+        using var laptop = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log);
+        var desktop = StartAgent(r.Url, r.Desktop, r.FolderId, y, Path.Combine(r.Work, "appdata-desktop"), log);
+        try
+        {
+            await WaitUntilAsync(() => Read(Path.Combine(y, "beta.txt")) == "beta original", log, "beta.txt did not reach the desktop.");
+            await StopAsync(desktop);
+            File.Move(Path.Combine(x, "beta.txt"), Path.Combine(x, "gamma.txt"));
+            await WaitUntilAsync(() => RelayHolds(r, "gamma.txt") && !RelayHolds(r, "beta.txt"), log, "The laptop's rename did not reach the relay.");
+            await File.WriteAllTextAsync(Path.Combine(y, "beta.txt"), "desktop edit");
+            desktop.Dispose();
+            desktop = StartAgent(r.Url, r.Desktop, r.FolderId, y, Path.Combine(r.Work, "appdata-desktop"), log);
+            // The rename moves the file the laptop renamed (its content), not the desktop's edit at the old
+            // name: both devices end with the renamed original and the desktop's edit under the old name.
+            await WaitUntilAsync(() => Read(Path.Combine(x, "gamma.txt")) == "beta original" && Read(Path.Combine(y, "gamma.txt")) == "beta original"
+                && Read(Path.Combine(x, "beta.txt")) == "desktop edit" && Read(Path.Combine(y, "beta.txt")) == "desktop edit",
+                log, "The rename against the offline edit did not keep both contents on both devices.");
+            Assert.True(RelayHolds(r, "beta.txt", "desktop edit") && RelayHolds(r, "gamma.txt", "beta original"));
+        }
+        finally
+        {
+            await StopAsync(laptop);
+            await StopAsync(desktop);
+            desktop.Dispose();
+        }
+    }
+
+    [Fact]
+    public void A_live_head_is_pulled_when_newer_or_when_it_stands_under_a_newer_local_tombstone()
+    {
+        ServerFileRecord Head(int version) => new("id", "beta.txt", "beta.txt", "beta.txt", 1, "H", version, DateTimeOffset.UtcNow, false, null);
+        Assert.True(VellaTor.Agent.Agent.IsNewerThanLocal(Head(1), null));
+        Assert.True(VellaTor.Agent.Agent.IsNewerThanLocal(Head(3), new LocalStateEntry("beta.txt", 2, "H0")));
+        Assert.False(VellaTor.Agent.Agent.IsNewerThanLocal(Head(2), new LocalStateEntry("beta.txt", 2, "H0")));
+        // A live file another device put where this device renamed or deleted one (its tombstone is newer).
+        Assert.True(VellaTor.Agent.Agent.IsNewerThanLocal(Head(1), new LocalStateEntry("beta.txt", 2, null)));
+        Assert.False(VellaTor.Agent.Agent.IsNewerThanLocal(Head(2), new LocalStateEntry("beta.txt", 2, null)));
+    }
+
+    [Fact]
+    public async Task Edited_file_keeps_its_older_version_and_an_open_versions_view_gets_the_live_manifest()
+    {
+        var r = await StartRelayAsync();
+        await using var _ = r.App;
+        var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(x, "plan.txt"), "plan v1");
+        var log = new StringBuilder();
+        using var agent = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log);
+        var service = VellaTor.Core.Paths.SyncPathSafety.ResolveServiceDirectoryPath(x);
+        try
+        {
+            await WaitUntilAsync(() => RelayHolds(r, "plan.txt", "plan v1"), log, "plan.txt was not uploaded.");
+            await File.WriteAllTextAsync(Path.Combine(x, "plan.txt"), "plan v2");
+            // The displaced version is copied from the object store into the local trash the versions dialog lists.
+            await WaitUntilAsync(() => RelayHolds(r, "plan.txt", "plan v2") && File.Exists(Path.Combine(service, "trash", "index.db"))
+                && new VellaTor.Core.Trash.LocalTrashStore(Path.Combine(service, "trash")).All().Any(i => i.RelativePath == "plan.txt" && Read(Path.Combine(service, "trash", i.PayloadPath)) == "plan v1"),
+                log, "The version the edit displaced was not kept in the local trash.");
+            // The launcher's versions view holds its lease: the running agent writes the live manifest.
+            await File.WriteAllTextAsync(Path.Combine(service, "versions-view.lease"), $"{{\"expiresAtUtc\":\"{DateTimeOffset.UtcNow.AddMinutes(1):O}\"}}");
+            await WaitUntilAsync(() => Read(Path.Combine(service, "live-versions-manifest.json")) is { } manifest && manifest.Contains("\"plan.txt\"", StringComparison.Ordinal),
+                log, "The running agent wrote no live versions manifest for the open versions view.", seconds: 15);
+        }
+        finally
+        {
+            await StopAsync(agent);
+        }
+    }
+
+    [Fact]
+    public async Task Upload_past_the_account_allowance_is_announced_once_and_held()
+    {
+        var r = await StartRelayAsync("--FreeRelayBytes", "1000");
+        await using var _ = r.App;
+        var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
+        await File.WriteAllBytesAsync(Path.Combine(x, "big.bin"), new byte[5000]);
+        var log = new StringBuilder();
+        using var agent = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log);
+        try
+        {
+            await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is { Cause: SyncCause.RelayCapacityExceeded } status
+                && status.Issues!.Any(i => i.Code == "relay_capacity" && i.Capacity!.MaxTotalStagedBytes == 1000),
+                log, "The status did not report the relay capacity refusal.");
+            // Passes go on meanwhile; the held refusal keeps the upload from being sent again.
+            await Task.Delay(TimeSpan.FromSeconds(6));
+            Assert.Equal(1, Count(log, "[sync][UPLOAD_LIMIT]"));
+            Assert.Equal(1, Count(log, "[sync][BACKPRESSURE] Relay capacity refused"));
+            Assert.False(RelayHolds(r, "big.bin"));
+        }
+        finally
+        {
+            await StopAsync(agent);
+        }
+    }
+
+    [Fact]
+    public async Task Reader_changes_are_held_and_reported_not_uploaded()
+    {
+        var r = await StartRelayAsync();
+        await using var _ = r.App;
+        var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
+        var log = new StringBuilder();
+        using var agent = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log, role: "viewer");
+        try
+        {
+            await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is not null, log, "The agent did not finish its first pass.");
+            await File.WriteAllTextAsync(Path.Combine(x, "note.txt"), "written by a reader");
+            await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is { Cause: SyncCause.LocalChangesNotShared, LocalChangesNotSharedCount: 1 } status
+                && status.LocalChangesNotShared!.SequenceEqual(["note.txt"]), log, "The reader's change was not reported as held.");
+            // Later passes keep it held, without sending it.
+            await Task.Delay(TimeSpan.FromSeconds(3));
+            Assert.Equal(1, LastStatus(log, r.Laptop.DeviceId)!.LocalChangesNotSharedCount);
+            Assert.False(RelayHolds(r, "note.txt"));
+        }
+        finally
+        {
+            await StopAsync(agent);
+        }
+    }
+
+    [Fact]
+    public async Task Reading_a_file_reports_an_open_and_writing_one_does_not()
+    {
+        var r = await StartRelayAsync();
+        await using var _ = r.App;
+        var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(x, "read-me.txt"), "contents");
+        var log = new StringBuilder();
+        using var agent = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log);
+        bool Opened(string path)
+        {
+            lock (r.State.Gate) return r.State.Folders[r.FolderId].Events.Any(e => e.RelativePath == path && e.Type == "opened");
+        }
+        try
+        {
+            await WaitUntilAsync(() => RelayHolds(r, "read-me.txt"), log, "read-me.txt was not uploaded.");
+            await Task.Delay(TimeSpan.FromSeconds(9));
+            Assert.False(Opened("read-me.txt"));
+            await File.WriteAllTextAsync(Path.Combine(x, "written.txt"), "new");
+            Assert.Equal("contents", await File.ReadAllTextAsync(Path.Combine(x, "read-me.txt")));
+            await WaitUntilAsync(() => Opened("read-me.txt"), log, "Reading read-me.txt reached no file event.", seconds: 15);
+            await WaitUntilAsync(() => RelayHolds(r, "written.txt"), log, "written.txt was not uploaded.");
+            Assert.False(Opened("written.txt"));
+        }
+        finally
+        {
+            await StopAsync(agent);
+        }
+    }
+
+    [Fact]
+    public async Task The_agent_probes_the_relay_it_is_told_is_the_official_one()
+    {
+        var r = await StartRelayAsync();
+        await using var _ = r.App;
+        var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
+        var log = new StringBuilder();
+        using var agent = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log, primaryRelayOrigin: r.Url);
+        try
+        {
+            await WaitUntilAsync(() => Count(log, "[sync] Relay throughput probe: large bodies pass") == 1, log, "The relay throughput probe did not run against the stand-in.");
+        }
+        finally
+        {
+            await StopAsync(agent);
+        }
+    }
+
+    [Fact]
+    public async Task A_peer_truncating_a_synced_file_raises_an_incoming_change_notice()
+    {
+        var r = await StartRelayAsync();
+        await using var _ = r.App;
+        var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
+        var y = Directory.CreateDirectory(Path.Combine(r.Work, "y")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(x, "report.txt"), new string('r', 4000));
+        var log = new StringBuilder();
+        using var laptop = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log);
+        using var desktop = StartAgent(r.Url, r.Desktop, r.FolderId, y, Path.Combine(r.Work, "appdata-desktop"), log);
+        try
+        {
+            await WaitUntilAsync(() => Read(Path.Combine(y, "report.txt"))?.Length == 4000, log, "report.txt did not reach the desktop.");
+            await File.WriteAllTextAsync(Path.Combine(x, "report.txt"), "");
+            await WaitUntilAsync(() => LastStatus(log, r.Desktop.DeviceId)?.IncomingChangeNotices is [{ Kind: "truncated", Count: 1 } notice]
+                && notice.Paths.SequenceEqual(["report.txt"]), log, "The desktop's status carried no truncation notice.");
+        }
+        finally
+        {
+            await StopAsync(laptop);
+            await StopAsync(desktop);
         }
     }
 }

@@ -82,7 +82,8 @@ public sealed class TwoAgentSyncTests
     /// folder's service directory, the owner's role hand-off, the same arguments and environment;
     /// each device keeps its own machine-local data.
     /// </summary>
-    internal static Process StartAgent(string url, EmailVerifyOutcome session, string folderId, string root, string appData, StringBuilder log, int pollSeconds = 1)
+    internal static Process StartAgent(string url, EmailVerifyOutcome session, string folderId, string root, string appData, StringBuilder log, int pollSeconds = 1,
+        string role = "owner", string? primaryRelayOrigin = null)
     {
         FolderRunnerService.WriteAgentAuthSessionToRoot(root, session.AccessToken, session.AccessTokenExpiresAtUtc, session.RefreshToken,
             session.RefreshTokenExpiresAtUtc, session.DeviceId, session.UserId, url);
@@ -95,10 +96,12 @@ public sealed class TwoAgentSyncTests
         info.Environment["VELLATOR_DEVICE_ID"] = session.DeviceId;
         info.Environment["VELLATOR_POLL_SECONDS"] = pollSeconds.ToString(CultureInfo.InvariantCulture);
         info.Environment["VELLATOR_APPDATA_DIR"] = Directory.CreateDirectory(appData).FullName;
-        // The account created the folder, so the launcher publishes the owner role before the agent starts.
+        // The launcher publishes the member's role (the owner's, for the account that created the folder) before the agent starts.
         var roleHandoff = Path.Combine(appData, "role-handoffs", folderId + ".json");
-        Assert.True(FolderRunnerService.TryPublishCreatedFolderOwnerRole(roleHandoff, folderId, session.UserId));
+        Assert.True(VellaTor.Core.Folders.FolderRoleHandoff.TryWrite(roleHandoff, folderId, session.UserId, role));
         info.Environment["VELLATOR_ROLE_HANDOFF_PATH"] = roleHandoff;
+        // The relay the throughput probe treats as the official one.
+        if (primaryRelayOrigin is not null) info.Environment["VELLATOR_RELAY_PRIMARY_ORIGIN"] = primaryRelayOrigin;
         var process = new Process { StartInfo = info };
         void Line(object? sender, DataReceivedEventArgs e)
         {
