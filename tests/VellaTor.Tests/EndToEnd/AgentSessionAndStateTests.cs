@@ -138,7 +138,8 @@ public sealed class AgentSessionAndStateTests
         using var agent = StartAgent(relay.Url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), log);
         try
         {
-            await WaitUntilAsync(() => Head(relay.State, folderId, "large.bin") is not null, agent, log, "large.bin was not uploaded");
+            // The agent records the synced hash and signature after the relay's answer: the edit waits for it.
+            await WaitUntilAsync(() => Logged(log, "[IMPORTANT][UPLOAD] size=" + bytes.Length), agent, log, "large.bin was not uploaded");
             bytes.AsSpan(1_000_000, 64).Fill(7);
             await File.WriteAllBytesAsync(file, bytes);
             var edited = Convert.ToHexString(SHA256.HashData(bytes));
