@@ -146,7 +146,8 @@ public static class Auth
             var entry = new EmailCode(email, code, RelayState.NewId(), RelayState.NewSecret(), DateTimeOffset.UtcNow.AddMinutes(15));
             lock (s.Gate) s.EmailCodes[email] = entry;
             Console.WriteLine($"[relay] sign-in code for {email}: {code} (link authId={entry.AuthId} secret={entry.Secret})");
-            return Results.Ok(new { sent = true, expiresAtUtc = entry.ExpiresAtUtc });
+            // The authId names the request, so the device that asked knows the e-mailed link as its own.
+            return Results.Ok(new { sent = true, authId = entry.AuthId, expiresAtUtc = entry.ExpiresAtUtc });
         });
 
         app.MapPost("/auth/email/verify", (EmailVerifyRequest r, HttpContext ctx) =>
@@ -306,10 +307,10 @@ public static class Auth
                 var folders = s.Folders.Values.Where(f => f.OwnerUserId == user.Id).ToList();
                 return Results.Ok(new
                 {
-                    effectiveQuotaBytes = RelayState.FreeRelayBytes, userStagedBytes = staged, userShareLinkBytes = s.ShareLinkBytes(user.Id),
-                    userUsedBytes = used, availableBytes = Math.Max(0, RelayState.FreeRelayBytes - used),
+                    effectiveQuotaBytes = s.FreeRelayBytes, userStagedBytes = staged, userShareLinkBytes = s.ShareLinkBytes(user.Id),
+                    userUsedBytes = used, availableBytes = Math.Max(0, s.FreeRelayBytes - used),
                     plan = "free", salesLive = false, paymentsMode = "off", availablePlans = Array.Empty<string>(), founderLifetimeRemaining = 0,
-                    limits = new { devices = RelayState.FreeDevices, relayBytes = RelayState.FreeRelayBytes, retentionHours = RelayState.FreeRetentionHours, activeShareLinks = RelayState.FreeShareLinks,
+                    limits = new { devices = RelayState.FreeDevices, relayBytes = s.FreeRelayBytes, retentionHours = RelayState.FreeRetentionHours, activeShareLinks = RelayState.FreeShareLinks,
                         transfersPerDay = 0, savedClips = 0, remoteBrowse = false, activeCollaborators = 2 },
                     usage = new
                     {
