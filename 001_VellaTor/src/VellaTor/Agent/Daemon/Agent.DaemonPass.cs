@@ -347,6 +347,10 @@ internal static partial class Agent
                     }
                     var written = new FileInfo(target);
                     stateStore.Upsert(head.RelativePath, head.Version, head.ContentHash, written.Length, written.LastWriteTimeUtc.Ticks);
+                    // The pulled version is kept in the object store as an uploaded one is, so a later
+                    // local edit keeps it as an earlier version (bytes that do not match the hash are not kept).
+                    try { await global::Program.StageObjectAsync(target, head.ContentHash, statePaths.ObjectsRoot); }
+                    catch (IOException) { }
                     Console.WriteLine(InboundFileNotice.Format(head.RelativePath, head.Version, head.UploadedBy));
                     if (replaced is null) continue;
                     overwritten.Add(head.RelativePath);
