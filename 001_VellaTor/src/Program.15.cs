@@ -226,6 +226,19 @@ if (rejectedToken is not null)
     }
 }
 
+// The folder's run lock (state/agent.lock) is held for the whole run, from before any wait for a
+// session: the launcher sees the folder taken, and one-shot commands such as the live versions
+// export stand back while this agent syncs the folder.
+var runLockRoot = string.IsNullOrWhiteSpace(folderPath) ? null : Path.TrimEndingDirectorySeparator(Path.GetFullPath(folderPath));
+if (runLockRoot is not null)
+    await EnsureSyncFolderExistsOrReportAsync(runLockRoot, cts.Token);
+using var folderRunLock = runLockRoot is null ? null : TryAcquireSyncFolderRunLock(runLockRoot);
+if (runLockRoot is not null && folderRunLock is null)
+{
+    AppConsoleRenderer.WriteStatus("Safety paused: this folder is already active (sync_blocked=true).");
+    return 1;
+}
+
 // A folder agent started before its session: the dev bootstrap registers this device, else it
 // waits for the session file the launcher's sign-in writes.
 if (session is null && !string.IsNullOrWhiteSpace(folderId) && authSessionPath is not null)
@@ -286,15 +299,6 @@ if (string.IsNullOrWhiteSpace(folderPath_))
 var agentChannel = AgentStateChannelSelector.Create(agentInstanceId, args);
 var profile = new SyncProfile(folderPath_, serverUrl, agentChannel: agentChannel);
 var rootFolder = profile.SyncRoot;
-await EnsureSyncFolderExistsOrReportAsync(rootFolder, cts.Token);
-// The folder's run lock (state/agent.lock) is held for the whole run, so one-shot commands such as
-// the live versions export stand back while this agent syncs the folder.
-using var folderRunLock = TryAcquireSyncFolderRunLock(rootFolder);
-if (folderRunLock is null)
-{
-    AppConsoleRenderer.WriteStatus("Safety paused: this folder is already active (sync_blocked=true).");
-    return 1;
-}
 var finalizeJanitor = await InterruptedFinalizeJanitor.CreateStartedAsync(
     rootFolder,
     agentStatePlatformPaths.DiagnosticsDirectory.FullPath,
