@@ -138,7 +138,9 @@ public sealed class AgentSessionAndStateTests
         using var agent = StartAgent(relay.Url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), log);
         try
         {
-            await WaitUntilAsync(() => Head(relay.State, folderId, "large.bin") is not null, agent, log, "large.bin was not uploaded");
+            // The first upload is done once its signature, the delta base, is saved and the agent reports it.
+            await WaitUntilAsync(() => File.Exists(Path.Combine(x, ".pelverel", "signatures", "large.bin.sig")) && Logged(log, "[UPLOAD] size=9437184 path=large.bin"),
+                agent, log, "large.bin was not uploaded");
             bytes.AsSpan(1_000_000, 64).Fill(7);
             await File.WriteAllBytesAsync(file, bytes);
             var edited = Convert.ToHexString(SHA256.HashData(bytes));
