@@ -366,7 +366,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                     pollLifecycleToken.ThrowIfCancellationRequested();
                     return IsCurrentTransferContext(pollContext) ? vendorBearer : null;
                 },
-                token => bearers.ClientFactory(token, RelayRequestTimeout),
+                // The encrypted manual-transfer client lists the inbox with each item's logical facts opened.
+                token => CreateManualTransferClientForApi(token, RelayRequestTimeout),
                 pollLifecycleToken,
                 retry: null,
                 bearers.RefreshBearerProvider);

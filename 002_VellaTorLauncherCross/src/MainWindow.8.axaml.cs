@@ -65,7 +65,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         {
             // Bearer providers for this receive; a token is only handed out while the captured
             // transfer context is still current.
-            var (receiveBearer, receiveBearerWithRefresh, httpClientFactory) =
+            var (receiveBearer, receiveBearerWithRefresh, _) =
                 CreateManualTransferBearerProviders(
                     serverUrl,
                     receiveLifecycleToken,
@@ -84,8 +84,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 return IsCurrentTransferContext(receiveContext) ? token : null;
             };
             // Each client gets a five-minute timeout, which covers the whole body copy of a large
-            // file.
-            Func<string, HttpClient> clientFactory = token => httpClientFactory(
+            // file. The encrypted manual-transfer client hands the item's bytes back opened.
+            Func<string, HttpClient> clientFactory = token => CreateManualTransferClientForApi(
                 token,
                 TimeSpan.FromMinutes(5));
 

@@ -66,6 +66,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         var context = CaptureTransferContext();
         var started = false;
         string? plannedOperationId = null;
+        var progress = new BatchSendProgress { Context = context, Owner = owner, Generation = generation };
         // "pending" claims the foreground slot before the operation id exists. Callbacks and the
         // result then know this submit owns the status line, and the finally block can release the
         // claim if no id ever replaces it.
@@ -78,8 +79,15 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 revision, files, new BatchSendDestination(
                     target.IsContact ? "contactAccount" : "ownDevice",
                     target.Id, target.DisplayName), note,
-                observeFrame: item => WhenContext(context, () =>
-                    _manualSendView.AdvanceBatchFrame(item)),
+                observeFrame: item =>
+                {
+                    // The first fingerprinted frame starts the composer's submission (BatchSendProgress);
+                    // every frame then advances its progress.
+                    plannedOperationId ??= item.OperationId;
+                    ReportBatchSendProgress(progress, item);
+                    started = progress.Started;
+                    WhenContext(context, () => _manualSendView.AdvanceBatchFrame(item));
+                },
                 inputError: reason => WhenContext(context, () => _manualSendView.SetSendFailed(
                     reason is DesktopBatchInputRejection.ArchivePortal
                         ? Loc.T("Send_BatchArchivePickerUnavailable")

@@ -35,9 +35,9 @@ public partial class MainWindow
         }
         // The poll is recorded for the account it ran for, as the folder cards' relay evidence.
         var pollContext = CaptureDevicePresentationContext();
-        // The account roster reconcile also applies the roster to clipboard sharing and Send.
+        // The account roster reconcile also applies the roster to clipboard sharing, and hands it to Send's targets.
         InviteFailureReason? failure = null;
-        var roster = await ReconcileMyDevicesAsync(server, token, cancellationToken, generation, reason => failure = reason);
+        var roster = await ReconcileMyDevicesAsync(server, token, cancellationToken, generation, reason => failure = reason, ReconcileManualTransferTargets);
         if (!Current())
             return;
         _deviceReachability.Record(pollContext,
@@ -54,7 +54,6 @@ public partial class MainWindow
         _devices.Clear();
         foreach (var device in devices)
             _devices.Add(device);
-        _manualSendView.LoadDevices(_manualTransferTargets);
         RefreshDevicesView();
         Show(devices.Count > 0 ? DevicesScreenState.Populated : DevicesScreenState.Empty);
     }

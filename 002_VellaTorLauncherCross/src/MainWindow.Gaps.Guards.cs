@@ -56,16 +56,17 @@ public partial class MainWindow
     // Advances relative presence text ("10m ago") between roster polls.
     private DispatcherTimer _presenceClock => _presenceClockTimer ??= new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
 
-    // Devices-page roster poll while the page or the agents are running.
+    // The device presence clock (roster, incoming transfers, live polls) while the page or the agents are running.
     private DispatcherTimer _deviceRefreshTimer => _deviceRefreshTimerCore ??= CreateDeviceRefreshTimer();
 
     private DispatcherTimer CreateDeviceRefreshTimer()
     {
         var timer = new DispatcherTimer { Interval = DevicePresencePolicy.RosterRefreshInterval };
-        timer.Tick += (_, _) =>
+        // Each tick is the device presence clock: the roster refresh, the incoming-transfer poll and the live polls.
+        timer.Tick += (sender, e) =>
         {
             if (_isClosing) timer.Stop();
-            else _ = RefreshDevicesAsync();
+            else OnDevicePresenceClockElapsed(sender, e);
         };
         return timer;
     }

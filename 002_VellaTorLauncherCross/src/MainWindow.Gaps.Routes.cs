@@ -29,6 +29,8 @@ public partial class MainWindow
         _accountRosterSnapshot = [];
         // No sign-out is running at start.
         _signOutCompletion = Task.CompletedTask;
+        // No folder-browse facts refresh is running at start.
+        _folderBrowsePlainRefresh = Task.CompletedTask;
         _contactClipboardLifecycleCts = new();
         _membershipAcceptCancellation = new();
         // The log and transfer readouts repaint on these ticks while their gates have work queued.
@@ -46,6 +48,7 @@ public partial class MainWindow
         _folderMembersView = new FolderMembersView();
         _devicesView = new DevicesView();
         _settingsView = new SettingsView();
+        WireSendAndTransfersViews();
         var people = BuildContactSurfaces();
         Shell.RegisterRoute(HomeRoute, new Lazy<Control>(_dashboard));
         Shell.RegisterRoute(SendRoute, new Lazy<Control>(_manualSendView));

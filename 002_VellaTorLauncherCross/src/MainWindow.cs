@@ -815,7 +815,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         // Resolution runs off the UI thread. The same token can cancel both the start of the task
         // and the resolve call.
         return Task.Run(
-            () => _accountParticipantResolver.Resolve(
+            () => BindResolvedParticipant(context, _accountParticipantResolver.Resolve(
                 server,
                 token,
                 owner,
@@ -830,8 +830,19 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                     context.Device,
                     context.Generation,
                     context.Participant),
-                ct),
+                ct)),
             ct);
+    }
+
+    /// <summary>
+    /// The resolved participant becomes the window's binding (read by the participant bearer, the
+    /// contact lookups and the transfer sources) while the context it was resolved for is current.
+    /// </summary>
+    private Guid BindResolvedParticipant(AccountParticipantBinding context, Guid participant)
+    {
+        if (ParticipantBindingLifetimeCurrent(context))
+            Volatile.Write(ref _accountParticipantBinding, context with { Participant = participant, LoadedAt = DateTimeOffset.UtcNow });
+        return participant;
     }
 
     /// <summary>

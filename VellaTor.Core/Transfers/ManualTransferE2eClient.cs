@@ -244,10 +244,12 @@ public sealed partial class ManualTransferE2eClient
             var context = new ManualTransferAdmissionContext(clientBatchId, index, 0, clientTransferId, fileName, null,
                 preflight.Sender.KeySetHash, preflight.Recipient.KeySetHash, preflight.Sender.Epoch, preflight.Recipient.Epoch, null,
                 DateTimeOffset.UtcNow.Add(AdmissionWindow).ToUnixTimeSeconds());
+            var logical = new ManualTransferLogical(logicalLength, logicalHash ?? "", note);
             var prepared = new ManualTransferPreparedItem(wirePath,
                 new ManualTransferKeyEnvelope(new ManualTransferAdmission(context, wireLength, wireHash),
-                    sealedKey.EphemeralPublicKeyBase64, sealedKey.CiphertextBase64, sealedKey.NonceBase64, receiverDeviceId),
-                new ManualTransferLogical(logicalLength, logicalHash ?? "", note));
+                    sealedKey.EphemeralPublicKeyBase64, sealedKey.CiphertextBase64, sealedKey.NonceBase64, receiverDeviceId,
+                    SealLogical(key, clientTransferId, logical)),
+                logical);
             await File.WriteAllBytesAsync(Path.Combine(dir, "item.json"), JsonSerializer.SerializeToUtf8Bytes(prepared, ManualTransferE2eProtocol.Json), ct);
             return prepared;
         }

@@ -30,11 +30,13 @@ public sealed record ManualTransferAdmission(ManualTransferAdmissionContext Cont
 
 /// <summary>
 /// The key envelope sent with an encrypted manual-transfer item: the admission and the content key
-/// sealed to the receiving device (ephemeral key, ciphertext, nonce; base64).
+/// sealed to the receiving device (ephemeral key, ciphertext, nonce; base64), and the item's logical
+/// facts (length, hash, note) sealed under the content key, which only the receiving device opens.
 /// </summary>
 public sealed record ManualTransferKeyEnvelope(
     ManualTransferAdmission Admission,
     string? EphemeralPublicKey = null,
     string? SealedKey = null,
     string? Nonce = null,
-    string? ReceiverDeviceId = null);
+    string? ReceiverDeviceId = null,
+    string? SealedLogical = null);

@@ -12,7 +12,8 @@ public static class ManualTransferRoutes
     static IEnumerable<(TransferBatch Batch, BatchSlot Slot)> Sent(RelayState s, string userId) =>
         s.Batches.Values.Where(b => b.UserId == userId).SelectMany(b => b.Slots.Where(x => x.TransferId is not null).Select(x => (b, x)));
 
-    static object Row(RelayState s, TransferBatch b, BatchSlot x)
+    // The receiving device's rows carry the item's key envelope (e2e), which only that device opens.
+    static object Row(RelayState s, TransferBatch b, BatchSlot x, bool withEnvelope = false)
     {
         var sender = s.Devices.GetValueOrDefault(b.SenderDeviceId);
         var receiver = s.Devices.GetValueOrDefault(b.ReceiverDeviceId);
@@ -23,7 +24,7 @@ public static class ManualTransferRoutes
             createdAtUtc = b.CreatedAtUtc.ToString("O"), expiresAtUtc = b.ExpiresAtUtc.ToString("O"), counterpartUserId = (string?)null,
             senderDisplayName = name, senderDeviceId = b.SenderDeviceId, senderDeviceName = sender?.Name, recipientDisplayName = name,
             receiverDeviceId = b.ReceiverDeviceId, receiverDeviceName = receiver?.Name, receiverKeyStoreBlocked = receiver?.KeyStoreBlocked,
-            batchId = b.Id, batchIndex = x.Index,
+            batchId = b.Id, batchIndex = x.Index, e2e = withEnvelope ? x.Envelope : null,
         };
     }
 
@@ -79,7 +80,7 @@ public static class ManualTransferRoutes
             if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
             lock (s.Gate)
                 return Results.Ok(Offered(p, deviceId).Where(r => r.Batch.ExpiresAtUtc > DateTimeOffset.UtcNow)
-                    .OrderBy(r => r.Batch.CommittedAtUtc).ThenBy(r => r.Slot.Index).Select(r => Row(s, r.Batch, r.Slot)).ToList());
+                    .OrderBy(r => r.Batch.CommittedAtUtc).ThenBy(r => r.Slot.Index).Select(r => Row(s, r.Batch, r.Slot, withEnvelope: true)).ToList());
         });
 
         app.MapGet("/manual-transfers/{id}/content", (string id, HttpContext ctx) =>

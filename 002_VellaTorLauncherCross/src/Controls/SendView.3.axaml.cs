@@ -19,10 +19,10 @@ public partial class SendView : UserControl
 		row.Classes.Add("destinationRow");
 		row.Click += TargetDeviceClicked;
 		// OneWay, so the click handler rather than the binding decides what the view model holds.
-		row.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChecked", BindingMode.OneWay));
-		row.Bind(AutomationProperties.NameProperty, new Binding("Name"));
-		// An Id of 42 gives the automation id "SendToDevice_42".
-		row.Bind(AutomationProperties.AutomationIdProperty, new Binding("Id") { StringFormat = "SendToDevice_{0}" });
+		row.Bind(ToggleButton.IsCheckedProperty, new Binding(nameof(DeviceViewModel.IsSelectedTarget), BindingMode.OneWay));
+		row.Bind(AutomationProperties.NameProperty, new Binding(nameof(DeviceViewModel.DeviceName)));
+		// A DeviceId of 42 gives the automation id "SendToDevice_42".
+		row.Bind(AutomationProperties.AutomationIdProperty, new Binding(nameof(DeviceViewModel.DeviceId)) { StringFormat = "SendToDevice_{0}" });
 
 		var rowBorder = new Border();
 		rowBorder.Classes.Add("recipientRow");
@@ -40,9 +40,9 @@ public partial class SendView : UserControl
 		// Tick box.
 		var tick = new Border();
 		tick.Classes.Add("recipientTick");
-		tick.BindClass("on", new Binding("IsChecked"), null);
+		tick.BindClass("on", new Binding(nameof(DeviceViewModel.IsSelectedTarget)), null!);
 		var tickMark = new TextBlock();
-		tickMark.Bind(TextBlock.TextProperty, new Binding("TickGlyph"));
+		tickMark.Bind(TextBlock.TextProperty, new Binding(nameof(DeviceViewModel.SelectionGlyph)));
 		tick.Child = tickMark;
 		grid.Children.Add(tick);
 
@@ -53,8 +53,8 @@ public partial class SendView : UserControl
 
 		var tile = new Border();
 		tile.Classes.Add("recipientTile");
-		tile.BindClass("online", new Binding("IsOnline"), null);
-		tile.Bind(ToolTip.TipProperty, new Binding("StatusText"));
+		tile.BindClass("online", new Binding(nameof(DeviceViewModel.IsOnline)), null!);
+		tile.Bind(ToolTip.TipProperty, new Binding(nameof(DeviceViewModel.PlatformSummary)));
 		tileHost.Children.Add(tile);
 
 		var tileIcons = new Panel();
@@ -67,8 +67,8 @@ public partial class SendView : UserControl
 			HorizontalAlignment = HorizontalAlignment.Center,
 			VerticalAlignment   = VerticalAlignment.Center,
 		};
-		platformIcon.Bind(Visual.IsVisibleProperty, new Binding("HasPlatform"));
-		platformIcon.Bind(PlatformIcon.PlatformKindProperty, new Binding("Platform"));
+		platformIcon.Bind(Visual.IsVisibleProperty, new Binding(nameof(DeviceViewModel.HasPlatformIcon)));
+		platformIcon.Bind(PlatformIcon.PlatformKindProperty, new Binding(nameof(DeviceViewModel.PlatformIconKind)));
 		tileIcons.Children.Add(platformIcon);
 
 		var monitorIcon = new StrokeIcon
@@ -79,7 +79,7 @@ public partial class SendView : UserControl
 			VerticalAlignment   = VerticalAlignment.Center,
 		};
 		// The negated binding keeps exactly one of the platform icon and the monitor icon visible.
-		monitorIcon.Bind(Visual.IsVisibleProperty, new Binding("!HasPlatform"));
+		monitorIcon.Bind(Visual.IsVisibleProperty, new Binding("!" + nameof(DeviceViewModel.HasPlatformIcon)));
 		// Without this resource the monitor icon has no geometry and draws nothing.
 		if (this.TryFindResource("IconMonitor", out var monitorData))
 			monitorIcon.SetValue(StrokeIcon.DataProperty, monitorData);
@@ -89,7 +89,7 @@ public partial class SendView : UserControl
 
 		var presence = new Ellipse();
 		presence.Classes.Add("tilePresence");
-		presence.Bind(Shape.FillProperty, new Binding("PresenceBrush"));
+		presence.Bind(Shape.FillProperty, new Binding(nameof(DeviceViewModel.StatusColor)));
 		tileHost.Children.Add(presence);
 
 		// Name and details.
@@ -107,8 +107,8 @@ public partial class SendView : UserControl
 			FontWeight   = FontWeight.SemiBold,
 			TextWrapping = TextWrapping.Wrap,
 		};
-		title.Bind(TextBlock.TextProperty, new Binding("Name"));
-		title.Bind(ToolTip.TipProperty, new Binding("Name"));
+		title.Bind(TextBlock.TextProperty, new Binding(nameof(DeviceViewModel.DeviceName)));
+		title.Bind(ToolTip.TipProperty, new Binding(nameof(DeviceViewModel.DeviceName)));
 		texts.Children.Add(title);
 
 		var detail = new TextBlock
@@ -116,35 +116,12 @@ public partial class SendView : UserControl
 			FontSize     = 11,
 			TextTrimming = TextTrimming.CharacterEllipsis,
 		};
-		detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
-		detail.Bind(ToolTip.TipProperty, new Binding("Detail"));
+		detail.Bind(TextBlock.TextProperty, new Binding(nameof(DeviceViewModel.SendStatusText)));
+		detail.Bind(ToolTip.TipProperty, new Binding(nameof(DeviceViewModel.SendStatusText)));
 		detail.Classes.Add("muted");
 		detail.Bind(TextBlock.FontFamilyProperty, detail.GetResourceObservable("FontSans"));
 		texts.Children.Add(detail);
 
 		return row;
-	}
-
-	void TargetDeviceClicked(Object? sender, RoutedEventArgs e)
-	{
-		// Casts assume ItemsSource is an IList of TargetDeviceItemVm and that the sender is a row
-		// built by BuildTargetDeviceRow; anything else throws InvalidCastException.
-		var itemsVm  = (IList<TargetDeviceItemVm>)targetDevicesView.ItemsSource;
-		var currItem = (TargetDeviceItemVm)((CheckBox)sender!).DataContext!;
-
-		if (currItem.IsSecondaryWorkDir == true)
-			foreach (var item in itemsVm)
-			{
-				item.IsSecondaryWorkDir = false;
-				item.IsChecked          = false;
-			}
-		// If this was an other device, have "this target" off.
-		else if (currItem.IsSend == true)
-			foreach (var item in itemsVm)
-				if (item.IsSecondaryWorkDir == true)
-				{
-					item.IsSecondaryWorkDir = false;
-					item.IsChecked          = false;
-				}
 	}
 }

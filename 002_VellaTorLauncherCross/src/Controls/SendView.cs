@@ -324,6 +324,7 @@ public partial class SendView : UserControl
         LinkExpiryComboBox.SelectedIndex = 3;
         TargetDevicesList.ItemsSource = _sendTargets;
         TargetContactsList.ItemsSource = _contactTargets;
+        UseDestinationRowTemplates();
 
         DragDrop.SetAllowDrop(this, true);
         // handledEventsToo is true so drag-over and drop still reach this view after a child

@@ -94,6 +94,13 @@ public sealed record TransferOperationContext(string Server, string? Owner, stri
            && Equals(ParticipantId, other.ParticipantId);
 
     public override int GetHashCode() => HashCode.Combine(Server, Owner, Device, Generation, ServerIndex, Label, ParticipantId);
+
+    // The text names who the context is, as equality does: SourceOwner (this context) and the sources stay out, so it never recurses.
+    private bool PrintMembers(System.Text.StringBuilder builder)
+    {
+        builder.Append($"Server = {Server}, Owner = {Owner}, Device = {Device}, Generation = {Generation}, ServerIndex = {ServerIndex}, Label = {Label}, ParticipantId = {ParticipantId}");
+        return true;
+    }
 }
 
 /// <summary>Lets an optional context be read like a nullable value (HasValue / Value).</summary>
