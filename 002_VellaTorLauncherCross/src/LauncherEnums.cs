@@ -39,11 +39,11 @@ public enum InviteFailureReason
     UntrustedRelay,
 }
 
-/// <summary>What a transfer row carries.</summary>
+/// <summary>What a transfer row carries; a row that names no kind (a file batch's row) carries files.</summary>
 public enum TransferContentKind
 {
-    Clipboard,
     File,
+    Clipboard,
     Link,
 }
 

@@ -53,7 +53,9 @@ public sealed class ShareLinkSummaryViewModel
     public string StatsText    { get; set; } = "";
     public string MetaText     { get; set; } = "";
     public long SizeBytes { get; set; }
-    public bool IsActive { get; set; }
+    private bool? _isActive;
+    /// <summary>As its creator set it; a link read from the relay's list is active while neither revoked nor expired.</summary>
+    public bool IsActive { get => _isActive ?? (!IsRevoked && !IsExpired); set => _isActive = value; }
     public bool IsRevoked { get; set; }
     public bool IsExpired { get; set; }
     /// <summary>
@@ -72,7 +74,8 @@ public sealed class ShareLinkSummaryViewModel
     /// </summary>
     public bool CanCopyLink => !string.IsNullOrWhiteSpace(Url);
     public bool CanRevealFile => !string.IsNullOrWhiteSpace(SourcePath);
-    public string OriginalFileName { get; set; } = "";
+    /// <summary>The relay's name for <see cref="FileName"/>.</summary>
+    public string OriginalFileName { get => FileName; set => FileName = value; }
     /// <summary>The link needs its privacy secret (the part after '#') to open.</summary>
     public bool HasPrivacySecret { get; set; }
     /// <summary>Round-trip ("O") UTC timestamps as the relay reported them.</summary>
