@@ -56,17 +56,17 @@ public partial class MainWindow
     // Advances relative presence text ("10m ago") between roster polls.
     private DispatcherTimer _presenceClock => _presenceClockTimer ??= new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
 
-    // The device presence clock (roster, incoming transfers, live polls) while the page or the agents are running.
+    // Devices-page roster poll while the page or the agents are running; each tick also supervises the
+    // remote-access listener and shared-folder browsing (OnDevicePresenceClockElapsed).
     private DispatcherTimer _deviceRefreshTimer => _deviceRefreshTimerCore ??= CreateDeviceRefreshTimer();
 
     private DispatcherTimer CreateDeviceRefreshTimer()
     {
         var timer = new DispatcherTimer { Interval = DevicePresencePolicy.RosterRefreshInterval };
-        // Each tick is the device presence clock: the roster refresh, the incoming-transfer poll and the live polls.
-        timer.Tick += (sender, e) =>
+        timer.Tick += (_, e) =>
         {
             if (_isClosing) timer.Stop();
-            else OnDevicePresenceClockElapsed(sender, e);
+            else OnDevicePresenceClockElapsed(timer, e);
         };
         return timer;
     }

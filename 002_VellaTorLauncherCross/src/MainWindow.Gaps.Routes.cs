@@ -29,8 +29,6 @@ public partial class MainWindow
         _accountRosterSnapshot = [];
         // No sign-out is running at start.
         _signOutCompletion = Task.CompletedTask;
-        // No folder-browse facts refresh is running at start.
-        _folderBrowsePlainRefresh = Task.CompletedTask;
         _contactClipboardLifecycleCts = new();
         _membershipAcceptCancellation = new();
         // The log and transfer readouts repaint on these ticks while their gates have work queued.
@@ -46,7 +44,9 @@ public partial class MainWindow
         _manualSendView = new SendView();
         _transfersView = new TransfersView();
         _folderMembersView = new FolderMembersView();
+        WireFoldersPage(_folderMembersView);
         _devicesView = new DevicesView();
+        WireDevicesView(_devicesView);
         _settingsView = new SettingsView();
         WireSendAndTransfersViews();
         var people = BuildContactSurfaces();

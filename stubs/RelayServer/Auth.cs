@@ -146,7 +146,8 @@ public static class Auth
             var entry = new EmailCode(email, code, RelayState.NewId(), RelayState.NewSecret(), DateTimeOffset.UtcNow.AddMinutes(15));
             lock (s.Gate) s.EmailCodes[email] = entry;
             Console.WriteLine($"[relay] sign-in code for {email}: {code} (link authId={entry.AuthId} secret={entry.Secret})");
-            return Results.Ok(new { sent = true, expiresAtUtc = entry.ExpiresAtUtc });
+            // The authId names the request, so the device that asked knows the e-mailed link as its own.
+            return Results.Ok(new { sent = true, authId = entry.AuthId, expiresAtUtc = entry.ExpiresAtUtc });
         });
 
         app.MapPost("/auth/email/verify", (EmailVerifyRequest r, HttpContext ctx) =>
@@ -154,6 +155,10 @@ public static class Auth
             lock (s.Gate)
             {
                 var email = r.Email?.Trim() ?? "";
+                // A device-link code a signed-in device minted signs the new device into that account with its e-mail.
+                var link = s.EmailCodes.FirstOrDefault(e => e.Key.StartsWith("link:", StringComparison.Ordinal) && email.Length > 0
+                    && string.Equals(e.Value.Email, email, StringComparison.OrdinalIgnoreCase) && e.Value.Code == r.Code?.Trim());
+                if (link.Value is not null) return Redeem(s, ctx, link.Key, link.Value, r);
                 // Device-link and deletion codes sit under "link:"/"delete:" keys, which no address reaches.
                 if (email.Contains(':') || !s.EmailCodes.TryGetValue(email, out var entry)) return Error(400, "invalid_code", "No code was sent to this address.");
                 if (entry.ExpiresAtUtc <= DateTimeOffset.UtcNow) return Error(410, "code_expired", "The code expired; ask for a new one.");
@@ -196,6 +201,7 @@ public static class Auth
                 var entry = new EmailCode(user.Email ?? "", RandomNumberGenerator.GetInt32(0, 100_000_000).ToString("D8"), RelayState.NewId(),
                     RelayState.NewSecret(), DateTimeOffset.UtcNow.AddMinutes(10), user.Id);
                 s.EmailCodes["link:" + entry.AuthId] = entry;
+                Console.WriteLine($"[relay] device-link code for {user.Email ?? user.Id}: {entry.Code} (link authId={entry.AuthId} secret={entry.Secret})");
                 return Results.Ok(new { authId = entry.AuthId, authUrl = $"vellator://auth?authId={entry.AuthId}&secret={entry.Secret}", code = entry.Code, expiresAtUtc = entry.ExpiresAtUtc });
             }
         });
@@ -301,10 +307,10 @@ public static class Auth
                 var folders = s.Folders.Values.Where(f => f.OwnerUserId == user.Id).ToList();
                 return Results.Ok(new
                 {
-                    effectiveQuotaBytes = RelayState.FreeRelayBytes, userStagedBytes = staged, userShareLinkBytes = s.ShareLinkBytes(user.Id),
-                    userUsedBytes = used, availableBytes = Math.Max(0, RelayState.FreeRelayBytes - used),
+                    effectiveQuotaBytes = s.FreeRelayBytes, userStagedBytes = staged, userShareLinkBytes = s.ShareLinkBytes(user.Id),
+                    userUsedBytes = used, availableBytes = Math.Max(0, s.FreeRelayBytes - used),
                     plan = "free", salesLive = false, paymentsMode = "off", availablePlans = Array.Empty<string>(), founderLifetimeRemaining = 0,
-                    limits = new { devices = RelayState.FreeDevices, relayBytes = RelayState.FreeRelayBytes, retentionHours = RelayState.FreeRetentionHours, activeShareLinks = RelayState.FreeShareLinks,
+                    limits = new { devices = RelayState.FreeDevices, relayBytes = s.FreeRelayBytes, retentionHours = RelayState.FreeRetentionHours, activeShareLinks = RelayState.FreeShareLinks,
                         transfersPerDay = 0, savedClips = 0, remoteBrowse = false, activeCollaborators = 2 },
                     usage = new
                     {
@@ -366,8 +372,8 @@ public static class Auth
             {
                 if (r.DeviceId is null || !s.Devices.TryGetValue(r.DeviceId, out var device) || device.UserId != p.UserId)
                     return Error(404, "device_not_found");
+                // Its tokens stay known, so the removed device's next call or refresh answers device_revoked.
                 device.Revoked = true;
-                s.DropTokens(device.Id);
                 Console.WriteLine($"[relay] device {device.Id} revoked ({r.Reason ?? "no reason"})");
                 return Results.Ok(new { deviceId = device.Id, revoked = true });
             }

@@ -1,7 +1,9 @@
 // Stand-in for the remote relay server, which is not part of this product: an ASP.NET Core
 // minimal API on 127.0.0.1 that keeps its state in memory (plus a data folder for blobs) and
 // serves the calls the code makes. Start: dotnet run --project stubs/RelayServer -- --urls http://127.0.0.1:5080
-// Options: --DataDir DIR (default: a fresh temp folder), --ApiToken TOKEN (bootstrap X-Api-Token; empty = dev relay).
+// Options: --DataDir DIR (default: a fresh temp folder), --ApiToken TOKEN (bootstrap X-Api-Token; empty = dev relay),
+// --OfferVersion V [--OfferMandatory true] (the client update it offers),
+// --FreeRelayBytes N (the free plan's relay allowance, 10 GiB by default).
 using Microsoft.AspNetCore.Http.Features;
 
 RelayServer.RelayHost.Build(args).Run();
@@ -20,7 +22,10 @@ namespace RelayServer
             var dataDir = builder.Configuration["DataDir"] is { Length: > 0 } configured
                 ? configured
                 : Path.Combine(Path.GetTempPath(), "relay-standin-" + Guid.NewGuid().ToString("N")[..8]);
-            var state = new RelayState(dataDir, builder.Configuration["ApiToken"] ?? "");
+            var state = new RelayState(dataDir, builder.Configuration["ApiToken"] ?? "")
+            {
+                FreeRelayBytes = long.TryParse(builder.Configuration["FreeRelayBytes"], out var allowance) && allowance > 0 ? allowance : RelayState.DefaultFreeRelayBytes,
+            };
             builder.Services.AddSingleton(state);
             var app = builder.Build();
             app.UseWebSockets();
@@ -35,8 +40,28 @@ namespace RelayServer
             app.MapGet("/ready", Health);
             app.MapGet("/version", () => Results.Ok(new { version = typeof(RelayState).Assembly.GetName().Version?.ToString(3) ?? "1.0.0", capabilities = new[] { "contacts-v1", "manual-transfer-batch-v1", "manual-transfer-batch-recovery-v1", "manual-transfer-contact-batch-v1", "manual-transfer-e2e-v2" } }));
 
-            // This relay publishes no client releases, so every client is on the latest one it knows.
-            app.MapGet("/update/check", (string? version) => Results.Ok(new { updateAvailable = false, mandatory = false, latestVersion = version }));
+            // Client releases: --OfferVersion V offers version V to every older client; with
+            // --OfferMandatory true it is required, and the relay refuses older clients (by their
+            // X-Client-Version) with 426 on every route but this check. Without it every client is
+            // on the latest release this relay knows.
+            var offered = builder.Configuration["OfferVersion"] is { Length: > 0 } offer ? offer.Trim() : null;
+            var mandatory = offered is not null && string.Equals(builder.Configuration["OfferMandatory"], "true", StringComparison.OrdinalIgnoreCase);
+            bool OlderThanOffered(string? version) => offered is not null
+                && Version.TryParse(offered, out var target) && Version.TryParse((version ?? "").Split(' ', '-', '+')[0], out var running) && running < target;
+            if (offered is not null) Console.WriteLine($"[relay] offering client version {offered}{(mandatory ? " (mandatory)" : "")}");
+            app.Use(async (ctx, next) =>
+            {
+                if (mandatory && ctx.Request.Path != "/update/check" && OlderThanOffered(ctx.Request.Headers["X-Client-Version"].FirstOrDefault()))
+                {
+                    ctx.Response.StatusCode = StatusCodes.Status426UpgradeRequired;
+                    await ctx.Response.WriteAsJsonAsync(new { code = "client_too_old", minVersion = offered });
+                    return;
+                }
+                await next();
+            });
+            app.MapGet("/update/check", (string? version) => OlderThanOffered(version)
+                ? Results.Ok(new { updateAvailable = true, mandatory, latestVersion = offered })
+                : Results.Ok(new { updateAvailable = false, mandatory = false, latestVersion = version }));
 
             // Relay allowance and what the caller's account keeps staged on it.
             app.MapGet("/metrics", (HttpContext ctx) =>
@@ -46,7 +71,7 @@ namespace RelayServer
                 {
                     var userId = p.UserId ?? (ctx.Request.Headers["X-Folder-Id"].FirstOrDefault() is { } folderId && state.Folders.TryGetValue(folderId, out var f) ? f.OwnerUserId : null);
                     var staged = userId is null ? state.Folders.Values.Select(f => f.OwnerUserId).Distinct().Sum(state.StagedBytes) : state.StagedBytes(userId);
-                    return Results.Ok(new { relayQuotaBytes = RelayState.FreeRelayBytes, stagedBytes = staged });
+                    return Results.Ok(new { relayQuotaBytes = state.FreeRelayBytes, stagedBytes = staged });
                 }
             });
 

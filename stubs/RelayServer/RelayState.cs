@@ -96,6 +96,8 @@ public sealed class UploadSession
     public long ChunkSizeBytes { get; init; }
     public int TotalChunks { get; init; }
     public string TransferType { get; init; } = "full";
+    /// <summary>A delta session's base: the blob its chunks (a FastRsync delta) are applied to.</summary>
+    public string? BaseBlobHash { get; init; }
     public string? LogicalContentHash { get; init; }
     public long? LogicalSizeBytes { get; init; }
     public int? BaseVersion { get; set; }
@@ -118,7 +120,9 @@ public sealed class RelayState
     public static readonly TimeSpan AccessLifetime = TimeSpan.FromHours(1);
     public static readonly TimeSpan RefreshLifetime = TimeSpan.FromDays(30);
     /// <summary>The only plan this stand-in knows: free, unpaid; nothing changes it.</summary>
-    public const long FreeRelayBytes = 10L * 1024 * 1024 * 1024;
+    public const long DefaultFreeRelayBytes = 10L * 1024 * 1024 * 1024;
+    /// <summary>The free plan's relay allowance (<c>--FreeRelayBytes</c> lowers it, so a run can reach it).</summary>
+    public long FreeRelayBytes { get; init; } = DefaultFreeRelayBytes;
     public const long MaxUploadBytes = 2L * 1024 * 1024 * 1024;
     public const int FreeDevices = 3;
     public const int FreeShareLinks = 3;
@@ -146,7 +150,6 @@ public sealed class RelayState
     public Dictionary<string, Invite> Invites { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, JoinRequest> JoinRequestsById { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, BrowseJob> Jobs { get; } = new(StringComparer.Ordinal);
-    public Dictionary<string, Tunnel> Tunnels { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, AgentCommand> Commands { get; } = new(StringComparer.Ordinal);
     /// <summary>Devices that announced remote browsing off (until their agent polls again).</summary>
     public HashSet<string> BrowseOff { get; } = new(StringComparer.Ordinal);
@@ -187,7 +190,7 @@ public sealed class RelayState
         return (access, now + AccessLifetime, refresh, now + RefreshLifetime);
     }
 
-    /// <summary>Drops every token of a device (revoke, re-bind to another account).</summary>
+    /// <summary>Drops every token of a device (re-bind to another account, or a revoked device signing in again).</summary>
     public void DropTokens(string deviceId)
     {
         foreach (var key in AccessTokens.Where(p => p.Value.DeviceId == deviceId).Select(p => p.Key).ToList()) AccessTokens.Remove(key);
@@ -205,7 +208,7 @@ public sealed class RelayState
     {
         if (!Devices.TryGetValue(id, out var device))
             Devices[id] = device = new Device { Id = id, UserId = userId };
-        if (device.UserId != userId) { DropTokens(id); device.UserId = userId; }
+        if (device.UserId != userId || device.Revoked) { DropTokens(id); device.UserId = userId; }
         device.Name = string.IsNullOrWhiteSpace(name) ? (device.Name.Length > 0 ? device.Name : id) : name.Trim();
         device.Platform = platform ?? device.Platform;
         device.IsAgent |= isAgent;
@@ -247,7 +250,7 @@ public sealed class RelayState
     public long LatestCursor(string folderId) =>
         Changes.LastOrDefault(c => c.Record.FolderId == folderId && c.Cursor > (Folders.GetValueOrDefault(folderId)?.ResetAtCursor ?? 0))?.Cursor ?? 0;
 
-    /// <summary>Completes at the next published file change, clipboard event or opened tunnel.</summary>
+    /// <summary>Completes at the next published file change or clipboard event.</summary>
     public Task NextChange() { lock (Gate) return _changed.Task; }
 
     public FileRecord? HeadAt(Folder folder, string relativePath) =>
