@@ -56,16 +56,17 @@ public partial class MainWindow
     // Advances relative presence text ("10m ago") between roster polls.
     private DispatcherTimer _presenceClock => _presenceClockTimer ??= new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
 
-    // Devices-page roster poll while the page or the agents are running.
+    // The live poll while the agents run: the devices roster, folder members, the contact projection and
+    // offers, open tunnels, and the supervision of the listener and folder agents (OnDevicePresenceClockElapsed).
     private DispatcherTimer _deviceRefreshTimer => _deviceRefreshTimerCore ??= CreateDeviceRefreshTimer();
 
     private DispatcherTimer CreateDeviceRefreshTimer()
     {
         var timer = new DispatcherTimer { Interval = DevicePresencePolicy.RosterRefreshInterval };
-        timer.Tick += (_, _) =>
+        timer.Tick += (sender, args) =>
         {
             if (_isClosing) timer.Stop();
-            else _ = RefreshDevicesAsync();
+            else OnDevicePresenceClockElapsed(sender, args);
         };
         return timer;
     }

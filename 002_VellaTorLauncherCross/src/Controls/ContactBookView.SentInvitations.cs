@@ -24,10 +24,11 @@ public partial class ContactBookView
 
     public void LoadSentInvitations(IReadOnlyList<OutgoingFolderInvitationViewModel> rows, ContactSnapshotHealth health)
     {
-        _sentInvitations = rows;
-        SentInvitationsPanel.IsVisible = rows.Count > 0;
+        // Each owned folder comes with a row; only those with someone invited and not yet in are sent invitations.
+        _sentInvitations = rows.Where(row => row.Count > 0 || row.HasSeatRefusals).ToArray();
+        SentInvitationsPanel.IsVisible = _sentInvitations.Count > 0;
         // A stale snapshot or a stale listing keeps the rows but says the counts may be old.
-        SentInvitationsWarning.IsVisible = health == ContactSnapshotHealth.StaleWithError || rows.Any(row => row.Stale);
+        SentInvitationsWarning.IsVisible = health == ContactSnapshotHealth.StaleWithError || _sentInvitations.Any(row => row.Stale);
         RelocalizeSentInvitations();
     }
 
