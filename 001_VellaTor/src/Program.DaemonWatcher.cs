@@ -20,7 +20,7 @@ internal partial class Program
             knownHashes = new(StringComparer.Ordinal), suppressUntilUtc = new(StringComparer.Ordinal), inMemoryStateGate = new object(),
             pathLocks = new PathLockRegistry(), excludePatterns = BuildExcludePatterns(""), uploadQueue = uploadQueue,
             maxUploadBytes = VellaTor.Agent.Program.ResolveDefaultMaxUploadBytes(), retryCount = 3, retryBaseDelay = TimeSpan.FromSeconds(1),
-            elk = new ShutdownScope { cts = cts, args = args },
+            elk = new ShutdownScope { cts = cts, args = args }, launcherPid = ResolveParentPid(args) ?? ResolveOwnerPid(args),
             fullScanScheduler = new FullScanScheduler(TimeSpan.FromSeconds(ReadEnvInt("VELLATOR_POLL_SECONDS", 25, 1, 300))),
             renameIntents = uploadQueue.RenameIntents ??= new RenameIntentCoordinator(),
             lateRenameConvergence = new(), remoteDirectoryRetirementEffects = new(), localEventsGate = new(), localFilesystemGeneration = new(),
@@ -28,6 +28,9 @@ internal partial class Program
             pendingLocalRenameEchoes = new(), syncWatcherErrors = new(),
             localTrash = VersionHistoryContext.Trash ?? new(Path.Combine(statePaths.ServiceRoot, "trash")),
             watcher = new FileSystemWatcher(rootFolder) { IncludeSubdirectories = true },
+            objectGcIntervalHours = ReadEnvInt(ObjectStoreGc.IntervalHoursVariable, (int)ObjectStoreGc.DefaultInterval.TotalHours, 1, 24 * 30),
+            objectGcGraceHours = ReadEnvInt(ObjectStoreGc.GraceHoursVariable, (int)ObjectStoreGc.DefaultGrace.TotalHours, 1, 24 * 365),
+            trashRetentionWake = new(), trashRetentionMemory = new(), trashOccupancyThrottle = new(),
         };
         // Events held while a barrier was raised are delivered again once it is lowered.
         w.watcherDeliveryBarrier = new((path, kind) =>
@@ -42,9 +45,15 @@ internal partial class Program
         w.watcher.Renamed += w.eom;
         w.watcher.Error += w.eon;
         w.localEventsGate.MarkReady();
+        // The agent stops when the launcher that started it exits, even when it was killed.
+        if (w.launcherPid is not null)
+            _ = new hj { evk = w, launcherStartTicks = (ResolveParentProcessCreatedAtUtc(args) ?? ResolveOwnerProcessCreatedAtUtc(args))?.UtcTicks }.evl();
         // A watcher that cannot start (e.g. the inotify limit) leaves the per-pass scan to find changes.
         try { w.eoo(); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { w.eop(ex, true); }
+        // The object store GC and the local trash retention sweep run beside the watcher for the agent's lifetime.
+        _ = w.eot();
+        _ = w.eow();
         return w.watcher;
     }
 }
