@@ -488,6 +488,8 @@ namespace VellaTor.Launcher.Cross
                 _uploadBudgetRetryTimer.Start();
                 OnUploadBudgetRetryTimerElapsed(this, EventArgs.Empty);
                 StartDeviceListAutoRefresh();
+                // The name, plan card and usage come from the relay, as after a sign-in.
+                RefreshSettingsIdentityForNewAccount();
             }
             // This is hooked on each open. Minimizing pauses the UI timers and any other window
             // state resumes them.
