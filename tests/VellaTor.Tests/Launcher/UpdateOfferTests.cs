@@ -33,4 +33,28 @@ public class UpdateOfferTests
             "linux-x64", "1.2.0", "linux-portable");
         Assert.False(debOffer.CanInstall);
     }
+
+    [Fact]
+    public async Task TheStandInsOfferShowsAsAnUpdateAndAMandatoryOneBlocksThisBuild()
+    {
+        await using (var relay = await StandInRelay.StartAsync("vt-offer-", "--OfferVersion", "9.9.9"))
+        {
+            using var checker = new UpdateChecker(relay.Url, new ClientBlockState());
+            await checker.CheckForUpdateAsync();
+            Assert.Equal("9.9.9", checker.LatestVersion);
+            Assert.True(checker.UpdateAvailable);
+            Assert.False(checker.Mandatory);
+        }
+
+        // Above the version the test host stamps on its requests, so the relay refuses it.
+        await using (var relay = await StandInRelay.StartAsync("vt-required-", "--OfferVersion", "99.0.0", "--OfferMandatory", "true"))
+        {
+            var block = new ClientBlockState();
+            block.SetActiveRelay(relay.Url);
+            using var checker = new UpdateChecker(relay.Url, block);
+            await checker.CheckForUpdateAsync();
+            Assert.True(checker.Mandatory);
+            Assert.Equal("99.0.0", block.GetBlockSnapshot()?.MinVersion);
+        }
+    }
 }

@@ -1,0 +1,274 @@
+using System.Net.Http;
+using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using VellaTor.Launcher.Cross;
+using VellaTor.Launcher.Cross.Diagnostics;
+using Xunit;
+
+namespace VellaTor.Tests.Launcher.Views;
+
+/// <summary>
+/// The launcher's window on a fresh --profile against the in-process relay stand-in, driven by its
+/// named controls as a user (or the QA server) clicks them: sign-out, Settings, the account dialogs,
+/// Connect a server, Quit and the QA server.
+/// </summary>
+[Collection("VELLATOR_APPDATA_DIR")]
+public class AccountSettingsWindowTests
+{
+    private sealed class Run : IDisposable
+    {
+        private static readonly string[] Names = ["VELLATOR_APPDATA_DIR", "VELLATOR_SERVER_URL", "VELLATOR_QA_CONTROL_PORT"];
+        private readonly string?[] _previous = Names.Select(Environment.GetEnvironmentVariable).ToArray();
+        public readonly StandInRelay Relay = Task.Run(() => StandInRelay.StartAsync("vt-window-")).GetAwaiter().GetResult();
+        public readonly string Profile;
+        public MainWindow Window = null!;
+
+        public Run(string? qaPort = null)
+        {
+            Profile = Path.Combine(Relay.Work, "profile");
+            foreach (var name in Names) Environment.SetEnvironmentVariable(name, null);
+            LauncherCommandLine.Apply(LauncherCommandLine.Parse(["--profile", Profile]));
+            Environment.SetEnvironmentVariable("VELLATOR_SERVER_URL", Relay.Url);
+            Environment.SetEnvironmentVariable("VELLATOR_QA_CONTROL_PORT", qaPort);
+            Open();
+            // The first-run set-up signs this device in as a guest.
+            WaitFor(() => { lock (Relay.State.Gate) return Relay.State.Devices.Count > 0; });
+            WaitFor(() => !Window.FindControl<Grid>("OnboardingOverlay")!.IsVisible);
+        }
+
+        public void Open()
+        {
+            Window = new MainWindow();
+            Window.Show();
+            Pump(500);
+        }
+
+        public static void Pump(int ms)
+        {
+            for (var end = DateTime.UtcNow.AddMilliseconds(ms); DateTime.UtcNow < end; Thread.Sleep(20))
+                Dispatcher.UIThread.RunJobs();
+        }
+
+        public static void WaitFor(Func<bool> done, int seconds = 30)
+        {
+            for (var end = DateTime.UtcNow.AddSeconds(seconds); !done() && DateTime.UtcNow < end;) Pump(50);
+            Assert.True(done());
+        }
+
+        /// <summary>The named control, the visible one first where a name stands twice.</summary>
+        public T Get<T>(string name) where T : Control => Window.GetVisualDescendants().OfType<T>()
+            .Where(c => c.Name == name).OrderByDescending(c => c.IsEffectivelyVisible).First();
+
+        public void Click(string name)
+        {
+            Get<Button>(name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Pump(300);
+        }
+
+        public void Type(string name, string text)
+        {
+            Get<TextBox>(name).Text = text;
+            Pump(100);
+        }
+
+        public string Saved(string key) =>
+            JsonDocument.Parse(File.ReadAllText(Path.Combine(Profile, "launcher-settings.json"))).RootElement.GetProperty(key).ToString();
+
+        public string CodeFor(string email, string? old = null)
+        {
+            string? code = null;
+            WaitFor(() =>
+            {
+                lock (Relay.State.Gate) code = Relay.State.EmailCodes.TryGetValue(email, out var c) ? c.Code : null;
+                return code is not null && code != old;
+            });
+            return code!;
+        }
+
+        /// <summary>Signs in with the code the relay sent (other than <paramref name="oldCode"/>); gives that code.</summary>
+        public string SignInByEmail(string email, string? oldCode = null)
+        {
+            Type("EmailTextBox", email);
+            Click("SendCodeButton");
+            var code = CodeFor(email, oldCode);
+            Type("CodeTextBox", code);
+            Click("VerifyButton");
+            return code;
+        }
+
+        public void Close()
+        {
+            if (Window.IsVisible) Window.Close();
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        public void Dispose()
+        {
+            Close();
+            for (var i = 0; i < Names.Length; i++) Environment.SetEnvironmentVariable(Names[i], _previous[i]);
+            Task.Run(async () => await Relay.DisposeAsync()).GetAwaiter().GetResult();
+            Directory.Delete(Relay.Work, true);
+        }
+    }
+
+    [AvaloniaFact]
+    public void An_email_account_signs_out_and_back_in()
+    {
+        using var run = new Run();
+        run.Click("NavSettings");
+        Run.WaitFor(() => run.Get<Button>("AddEmailButton").IsEffectivelyVisible);
+        run.Click("AddEmailButton");
+        var firstCode = run.SignInByEmail("signout@example.com");
+        Run.WaitFor(() => run.Get<TextBlock>("AccountStatusTitle").Text == "signout@example.com");
+
+        // An address that is not the account's is refused with its message.
+        run.Click("DeleteAccountButton");
+        run.Type("DeleteAccountEmailTextBox", "other@example.com");
+        run.Click("DeleteAccountSendCodeButton");
+        Run.WaitFor(() => run.Get<TextBlock>("DeleteAccountStep1Status").Text == "No account was found for that e-mail.");
+        run.Click("DeleteAccountStep1CancelButton");
+
+        run.Click("SignOutButton");
+        Assert.True(run.Get<Button>("SignOutConfirmButton").IsEffectivelyVisible);
+        run.Click("SignOutConfirmButton");
+        Run.WaitFor(() => run.Window.FindControl<Grid>("OnboardingOverlay")!.IsVisible);
+
+        Assert.True(run.Get<Button>("SendCodeButton").IsEnabled);
+        run.SignInByEmail("signout@example.com", firstCode);
+        Run.WaitFor(() => !run.Window.FindControl<Grid>("OnboardingOverlay")!.IsVisible);
+        Assert.Equal("signout@example.com", run.Get<TextBlock>("AccountStatusTitle").Text);
+    }
+
+    [AvaloniaFact]
+    public void Settings_refuse_bad_values_and_save_fields_and_switches_that_read_back_after_a_restart()
+    {
+        using var run = new Run();
+        var received = Path.Combine(run.Relay.Work, "Received");
+        Directory.CreateDirectory(received);
+        run.Click("NavSettings");
+        run.Click("SettingsTabSyncButton");
+        run.Type("PollSecondsTextBox", "abc");
+        run.Click("SaveButton");
+        Assert.Equal("Enter a poll interval between 1 and 3600 seconds.", run.Get<TextBlock>("InAppNotificationBody").Text);
+        run.Type("PollSecondsTextBox", "9");
+        run.Type("ExcludePatternsTextBox", "*.bak");
+        run.Click("SettingsTabGeneralButton");
+        run.Type("ReceivedFolderTextBox", "relative/dir");
+        run.Click("SaveButton");
+        Assert.Equal("relative/dir can't be used for received files.", run.Get<TextBlock>("InAppNotificationBody").Text);
+        run.Type("ReceivedFolderTextBox", received);
+        // The first save of a first-run session.
+        run.Click("SaveButton");
+        Run.WaitFor(() => run.Saved("PollSeconds") == "9" && run.Saved("ReceivedFolder") == received);
+
+        foreach (var (box, key) in new[] { ("StartAtLoginCheckBox", "StartAtLoginEnabled"), ("ErrorReportingCheckBox", "ErrorReportingEnabled"),
+                     ("SharedFolderBrowseCheckBox", "AllowSharedFolderBrowse") })
+        {
+            Assert.True(run.Get<CheckBox>(box).IsChecked);
+            run.Get<CheckBox>(box).IsChecked = false;
+            Run.WaitFor(() => run.Saved(key) == "False" && run.Get<CheckBox>(box).IsEnabled);
+        }
+        Assert.False(run.Get<TextBlock>("StartAtLoginSaveErrorText").IsVisible);
+        Assert.False(run.Get<TextBlock>("SharedFolderBrowseSaveErrorText").IsVisible);
+
+        run.Close();
+        run.Open();
+        run.Click("NavSettings");
+        Run.WaitFor(() => run.Get<TextBlock>("PlanCardCurrentText").Text == "Current plan: Free");
+        Assert.Equal("9", run.Get<TextBox>("PollSecondsTextBox").Text);
+        Assert.Equal("*.bak", run.Get<TextBox>("ExcludePatternsTextBox").Text);
+        Assert.Equal(received, run.Get<TextBox>("ReceivedFolderTextBox").Text);
+        Assert.False(run.Get<CheckBox>("StartAtLoginCheckBox").IsChecked);
+        Assert.False(run.Get<CheckBox>("ErrorReportingCheckBox").IsChecked);
+        Assert.False(run.Get<CheckBox>("SharedFolderBrowseCheckBox").IsChecked);
+    }
+
+    [AvaloniaFact]
+    public void The_start_over_and_account_delete_dialogs_show_their_steps()
+    {
+        using var run = new Run();
+        run.Click("NavSettings");
+        run.Click("StartOverButton");
+        Assert.Contains(run.Get<Grid>("StartOverOverlay").GetVisualDescendants().OfType<TextBlock>(),
+            t => t.IsEffectivelyVisible && t.Text?.Contains("Type RESET to confirm.") == true);
+        Assert.False(run.Get<Button>("StartOverConfirmButton").IsEnabled);
+        run.Type("StartOverConfirmTextBox", "RESET");
+        Assert.True(run.Get<Button>("StartOverConfirmButton").IsEnabled);
+        run.Click("StartOverCancelButton");
+
+        // A guest account has no e-mail to confirm with: only the prerequisite step shows.
+        run.Click("DeleteAccountButton");
+        Assert.True(run.Get<Border>("DeleteAccountEmailPrerequisite").IsEffectivelyVisible);
+        Assert.False(run.Get<StackPanel>("DeleteAccountStep1").IsEffectivelyVisible);
+        Assert.False(run.Get<Button>("DeleteAccountSendCodeButton").IsEffectivelyVisible);
+        Assert.Equal("Send code", run.Get<Button>("DeleteAccountSendCodeButton").Content);
+    }
+
+    [AvaloniaFact]
+    public void Connect_a_server_opens_its_dialog_with_an_invite_the_relay_resolves()
+    {
+        using var run = new Run();
+        // The enroll invite is issued against the guest's first folder.
+        Run.WaitFor(() => { lock (run.Relay.State.Gate) return run.Relay.State.Folders.Count > 0; });
+        run.Click("ConnectServerButton");
+        Run.WaitFor(() => run.Window.OwnedWindows.OfType<ConnectServerDialog>().Any());
+        var command = run.Window.OwnedWindows.OfType<ConnectServerDialog>().Single().FindControl<TextBox>("CommandBox")!.Text!;
+        // "vellator enroll INVITE SECRET 'RELAY'"
+        var parts = command.Split(' ');
+        using var http = new HttpClient();
+        var answer = Task.Run(() => http.GetAsync($"{run.Relay.Url}/api/invites/{parts[2]}?secret={Uri.EscapeDataString(parts[3])}")).GetAwaiter().GetResult();
+        Assert.True(answer.IsSuccessStatusCode);
+    }
+
+    [AvaloniaFact]
+    public void Quit_in_Settings_closes_the_window()
+    {
+        using var run = new Run();
+        run.Click("NavSettings");
+        run.Click("SettingsTabAdvancedButton");
+        run.Click("QuitButton");
+        Assert.False(run.Window.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void The_QA_server_tails_the_launcher_log_and_names_the_notification_card_and_the_Settings_boxes()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var run = new Run(port.ToString());
+        var qa = QaControlServer.TryStart()!;
+        try
+        {
+            using var http = new HttpClient();
+            string Get(string path)
+            {
+                var call = Task.Run(() => http.GetStringAsync($"http://127.0.0.1:{port}{path}"));
+                while (!call.IsCompleted) Run.Pump(20);
+                return call.GetAwaiter().GetResult();
+            }
+            run.Click("NavSettings");
+            run.Click("SettingsTabSyncButton");
+            run.Type("PollSecondsTextBox", "abc");
+            run.Click("SaveButton");
+            Assert.Contains("Enter a poll interval between 1 and 3600 seconds.", Get("/qa/log?tail=20"));
+
+            // The server finds controls by name across the app's windows, visible ones first.
+            var named = QaControlServer.EnumerateNamedControls([run.Window]).ToDictionary(x => x.Id, x => x.Control);
+            // The card the refusal raised is of a notification type, which /qa/notification-tree walks.
+            Assert.True(named["InAppNotificationCard"].IsVisible);
+            Assert.Contains("Notification", named["InAppNotificationCard"].GetType().Name);
+            // A name the window and the Settings page both hold reaches the box the user sees.
+            Assert.Same(run.Get<TextBox>("PollSecondsTextBox"), named["PollSecondsTextBox"]);
+        }
+        finally
+        {
+            qa.Stop();
+        }
+    }
+}
