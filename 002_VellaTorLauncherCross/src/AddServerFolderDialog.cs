@@ -17,12 +17,12 @@ public sealed class AddServerFolderDialog : Window
     }
 
     private readonly ComboBox _agents = new() { HorizontalAlignment = HorizontalAlignment.Stretch };
-    private readonly TextBox _remotePath = new();
+    private readonly TextBox _remotePath = new() { Name = "AddServerFolderRemotePathTextBox" };
     private readonly ListBox _entries = new() { Height = 220 };
     private readonly TextBlock _status = new() { TextWrapping = Avalonia.Media.TextWrapping.Wrap };
     private readonly TextBox _localPath = new();
     private readonly TextBox _displayName = new();
-    private readonly Button _add = new() { IsDefault = true };
+    private readonly Button _add = new() { Name = "AddServerFolderAddButton", IsDefault = true };
     private Func<string, string, Task<RemoteBrowseResult>>? _browse;
     private Func<string, string, string?, Task<RemoteBrowseResult>>? _browseWithProtocol;
     private Func<string, string, string>? _normalize;
