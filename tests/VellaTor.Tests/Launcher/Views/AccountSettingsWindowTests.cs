@@ -212,8 +212,8 @@ public class AccountSettingsWindowTests
     public void Connect_a_server_opens_its_dialog_with_an_invite_the_relay_resolves()
     {
         using var run = new Run();
-        // The enroll invite is issued against the guest's first folder.
-        Run.WaitFor(() => { lock (run.Relay.State.Gate) return run.Relay.State.Folders.Count > 0; });
+        // The enroll invite is issued against the guest's first folder, once the window holds it.
+        Run.WaitFor(() => run.Saved("Folders").Contains("FolderId"));
         run.Click("ConnectServerButton");
         Run.WaitFor(() => run.Window.OwnedWindows.OfType<ConnectServerDialog>().Any());
         var command = run.Window.OwnedWindows.OfType<ConnectServerDialog>().Single().FindControl<TextBox>("CommandBox")!.Text!;
