@@ -7,11 +7,13 @@ namespace VellaTor.Launcher.Cross;
 // The live effect of a setting that applies the moment it changes.
 public partial class MainWindow
 {
-    /// <summary>The Settings page's immediate switches reach their saves here.</summary>
+    /// <summary>The Settings page's immediate switches reach their saves here, and its browse readout the serving state.</summary>
     private void WireImmediateSettingRequests()
     {
         _settingsView.ImmediateSettingRequested = SaveImmediateSettingAsync;
         _settingsView.SharedFolderBrowseRequested = ApplySharedFolderBrowseAsync;
+        _settingsView.SharePresenceChangeRequested = ApplySharePresenceFromSettingsAsync;
+        _settingsView.SharedFoldersServedNow = SharedFoldersServedNow;
     }
 
     /// <summary>

@@ -174,6 +174,10 @@ public class AccountSettingsWindowTests
         }
         Assert.False(run.Get<TextBlock>("StartAtLoginSaveErrorText").IsVisible);
         Assert.False(run.Get<TextBlock>("SharedFolderBrowseSaveErrorText").IsVisible);
+        // Presence visibility is kept by the relay.
+        run.Get<CheckBox>("SharePresenceCheckBox").IsChecked = false;
+        Run.WaitFor(() => { lock (run.Relay.State.Gate) return run.Relay.State.ContactBooks.Values.Any(b => !b.SharePresence); });
+        Assert.False(run.Get<TextBlock>("SharePresenceSaveErrorText").IsVisible);
 
         run.Close();
         run.Open();
@@ -185,6 +189,7 @@ public class AccountSettingsWindowTests
         Assert.False(run.Get<CheckBox>("StartAtLoginCheckBox").IsChecked);
         Assert.False(run.Get<CheckBox>("ErrorReportingCheckBox").IsChecked);
         Assert.False(run.Get<CheckBox>("SharedFolderBrowseCheckBox").IsChecked);
+        Run.WaitFor(() => run.Get<CheckBox>("SharePresenceCheckBox").IsChecked == false);
     }
 
     [AvaloniaFact]
