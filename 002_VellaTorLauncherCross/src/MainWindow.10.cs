@@ -489,6 +489,8 @@ namespace VellaTor.Launcher.Cross
                 _uploadBudgetRetryTimer.Start();
                 OnUploadBudgetRetryTimerElapsed(this, EventArgs.Empty);
                 StartDeviceListAutoRefresh();
+                // The name, plan card and usage come from the relay, as after a sign-in.
+                RefreshSettingsIdentityForNewAccount();
             }
             // This is hooked on each open. Minimizing pauses the UI timers and any other window
             // state resumes them.
@@ -497,6 +499,10 @@ namespace VellaTor.Launcher.Cross
                 if (args.Property == WindowStateProperty)
                     SetUiTimersActive(WindowState != WindowState.Minimized);
             };
+            // Links a second start forwards reach this window from now on (the close unhooks it).
+            _inviteUrlHandler ??= OnDeepLinkReceived;
+            App.InviteUrlReceived -= _inviteUrlHandler;
+            App.InviteUrlReceived += _inviteUrlHandler;
             if (!string.IsNullOrWhiteSpace(App.PendingInviteUrl))
             {
                 // The pending link is cleared before handling so it is handled only once.
