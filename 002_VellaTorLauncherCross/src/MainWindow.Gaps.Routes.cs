@@ -29,6 +29,10 @@ public partial class MainWindow
         _accountRosterSnapshot = [];
         // No sign-out is running at start.
         _signOutCompletion = Task.CompletedTask;
+        // A transfers refresh waits a bounded while for a busy pass, and one pass (the sent and the
+        // clipboard reads, each bounded by the relay timeout) has a budget of both reads.
+        TransfersGateWaitForQa = TimeSpan.FromSeconds(2);
+        TransfersPassBudgetForQa = RelayRequestTimeout * 2;
         _contactClipboardLifecycleCts = new();
         _membershipAcceptCancellation = new();
         // The log and transfer readouts repaint on these ticks while their gates have work queued.

@@ -14,8 +14,18 @@ internal sealed class ClipboardReadScope : IDisposable
     /// <summary>Whether disposing the scope releases the content (a captured copy must not outlive it).</summary>
     public bool OwnsData => Data is IDisposable;
 
+    /// <summary>
+    /// The clipboard's content; with the QA clipboard isolation on, the isolated clipboard's text
+    /// stands in for the OS clipboard, as it does for every other clipboard reader.
+    /// </summary>
     public static async Task<ClipboardReadScope> OpenAsync(IClipboard clipboard)
-        => new(await clipboard.TryGetDataAsync());
+    {
+        if (!IsolatedClipboardBackend.IsEnabled) return new(await clipboard.TryGetDataAsync());
+        if (IsolatedClipboardBackend.TryGetText() is not { } text) return new(null);
+        var isolated = new DataTransfer();
+        isolated.Add(DataTransferItem.Create(DataFormat.Text, text));
+        return new(isolated);
+    }
 
     public static async Task<IReadOnlyList<DataFormat>> ReadFormatsAsync(IClipboard clipboard)
         => await clipboard.GetDataFormatsAsync() ?? [];

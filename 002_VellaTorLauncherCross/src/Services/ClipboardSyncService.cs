@@ -646,6 +646,8 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
             bool endsOperation)
     {
         using var operation = BeginClipboardOperation(requireEnabled: true);
+        // Admitted like every other clipboard operation before its guarded storage work runs.
+        await CurrentClipboardOperation.AdmitAsync();
         // Read after the scope opens, so the publish stays current only until the next session
         // generation change.
         var publicationBaseline = Interlocked.Read(ref _clipboardSessionGeneration);
