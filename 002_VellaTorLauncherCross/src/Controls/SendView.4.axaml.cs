@@ -12,6 +12,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using System;
 using VellaTor.Launcher.Cross.Localization;
+using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross.Controls;
 
@@ -37,14 +38,14 @@ public partial class SendView : UserControl
             destinationRow.AddHandler(Button.ClickEvent, sendView.TargetContactClicked, RoutingStrategies.Direct | RoutingStrategies.Bubble, handledEventsToo: false);
             // OneWay keeps the item as the source of truth: toggling the box never writes
             // IsSelected back.
-            destinationRow.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected") { Mode = BindingMode.OneWay });
+            destinationRow.Bind(ToggleButton.IsCheckedProperty, new Binding(nameof(SendContactTargetViewModel.IsSelectedTarget)) { Mode = BindingMode.OneWay });
             // The "!" negates the value, so an unreachable contact's row is disabled and cannot be
             // clicked.
             destinationRow.Bind(InputElement.IsEnabledProperty, new Binding("!IsUnreachable"));
             destinationRow.Bind(AutomationProperties.NameProperty, new Binding("DisplayName"));
-            // Gives each row a distinct automation id, e.g. key "ab12" gives "SendToContact_ab12";
+            // Gives each row a distinct automation id, e.g. contact "ab12" gives "SendToContact_ab12";
             // the other prefixes keep ids unique within a row.
-            destinationRow.Bind(AutomationProperties.AutomationIdProperty, new Binding("PublicKey") { StringFormat = "SendToContact_{0}" });
+            destinationRow.Bind(AutomationProperties.AutomationIdProperty, new Binding(nameof(SendContactTargetViewModel.ContactUserId)) { StringFormat = "SendToContact_{0}" });
             destinationRow.Bind(AutomationProperties.ItemStatusProperty, new Binding("StatusText"));
 
             var recipientRow = new Border();
@@ -63,11 +64,11 @@ public partial class SendView : UserControl
             var recipientTick = new Border();
             grid.Children.Add(recipientTick);
             recipientTick.Classes.Add("recipientTick");
-            recipientTick.BindClass("on", new Binding("IsSelected"), null!);
+            recipientTick.BindClass("on", new Binding(nameof(SendContactTargetViewModel.IsSelectedTarget)), null!);
 
             var tickText = new TextBlock();
             recipientTick.Child = tickText;
-            tickText.Bind(TextBlock.TextProperty, new Binding("TickText"));
+            tickText.Bind(TextBlock.TextProperty, new Binding(nameof(SendContactTargetViewModel.SelectionGlyph)));
 
             // Both children share one cell, so the presence ellipse, added last, is drawn over the
             // tile.
@@ -125,13 +126,13 @@ public partial class SendView : UserControl
             presencePanel.Orientation = Orientation.Horizontal;
             presencePanel.Spacing = 5;
             presencePanel.Bind(Visual.IsVisibleProperty, new Binding("HasPresence"));
-            presencePanel.Bind(AutomationProperties.AutomationIdProperty, new Binding("PublicKey") { StringFormat = "SendContactPresence_{0}" });
+            presencePanel.Bind(AutomationProperties.AutomationIdProperty, new Binding(nameof(SendContactTargetViewModel.ContactUserId)) { StringFormat = "SendContactPresence_{0}" });
 
             var presenceDot = new Ellipse();
             presencePanel.Children.Add(presenceDot);
             presenceDot.Classes.Add("contactPresenceDot");
             presenceDot.BindClass("online", new Binding("IsOnline"), null!);
-            presenceDot.BindClass("stale", new Binding("IsPresenceStale"), null!);
+            presenceDot.BindClass("stale", new Binding(nameof(SendContactTargetViewModel.IsStalePresence)), null!);
 
             var presenceText = new TextBlock();
             presencePanel.Children.Add(presenceText);
@@ -150,7 +151,7 @@ public partial class SendView : UserControl
             else
                 unreachableText.Text = unreachableLabel?.ToString();
             unreachableText.Bind(Visual.IsVisibleProperty, new Binding("IsUnreachable"));
-            unreachableText.Bind(AutomationProperties.AutomationIdProperty, new Binding("PublicKey") { StringFormat = "SendContactUnreachable_{0}" });
+            unreachableText.Bind(AutomationProperties.AutomationIdProperty, new Binding(nameof(SendContactTargetViewModel.ContactUserId)) { StringFormat = "SendContactUnreachable_{0}" });
             unreachableText.Classes.Add("danger");
             unreachableText.FontSize = 11;
             // This note wraps instead of being cut with an ellipsis like the other lines.
