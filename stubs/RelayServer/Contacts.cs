@@ -79,13 +79,14 @@ public static class Contacts
             }
         });
 
-        // Contact edits apply only to people who share a folder with the caller.
-        IResult Edit(HttpContext ctx, string id, Action<ContactBook> change)
+        // Contact edits apply only to people who share a folder with the caller; a removal also to one whose
+        // shared access the caller has just revoked.
+        IResult Edit(HttpContext ctx, string id, Action<ContactBook> change, bool formerToo = false)
         {
             if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
             lock (s.Gate)
             {
-                if (!CoMembers(s, p.UserId!).Any(c => c.UserId == id)) return Auth.Error(404, "contact_not_found");
+                if (!CoMembers(s, p.UserId!).Any(c => c.UserId == id) && !(formerToo && s.Users.ContainsKey(id))) return Auth.Error(404, "contact_not_found");
                 var book = Book(s, p.UserId!);
                 change(book);
                 book.Revision++;
@@ -100,7 +101,7 @@ public static class Contacts
             if (nickname.Length > 50) return Auth.Error(400, "invalid_name", "A nickname has at most 50 characters.");
             return Edit(ctx, id, book => { if (nickname.Length == 0) book.Nicknames.Remove(id); else book.Nicknames[id] = nickname; });
         });
-        app.MapDelete("/me/contacts/{id}", (string id, HttpContext ctx) => Edit(ctx, id, book => book.Removed.Add(id)));
+        app.MapDelete("/me/contacts/{id}", (string id, HttpContext ctx) => Edit(ctx, id, book => book.Removed.Add(id), formerToo: true));
         app.MapPost("/me/contacts/{id}/block", (string id, HttpContext ctx) => Edit(ctx, id, book => book.Blocked.Add(id)));
         app.MapDelete("/me/contacts/{id}/block", (string id, HttpContext ctx) => Edit(ctx, id, book => book.Blocked.Remove(id)));
     }

@@ -15,6 +15,10 @@ public partial class ContactBookView : UserControl
         {
             viewModel.OpenContactPrimaryActionCommand.Execute(seat);
         }
+        else if (sender is Control { DataContext: ContactCardViewModel card })
+        {
+            card.ToggleDetails();
+        }
         e.Handled = true;
     }
 
@@ -33,6 +37,10 @@ public partial class ContactBookView : UserControl
             viewModel.ContactKebabPopup.PrepareToOpen();
             menu.Open(sender as Button);
         }
+        else if (sender is Button { DataContext: ContactCardViewModel card, ContextMenu: { } cardMenu } kebab)
+        {
+            OpenCardMenu(card, cardMenu, kebab);
+        }
         e.Handled = true;
     }
 
@@ -49,6 +57,10 @@ public partial class ContactBookView : UserControl
             {
                 viewModel.ApprovePendingContactCommand.Execute(target);
             }
+        }
+        else if (sender is MenuItem { DataContext: ContactCardAction action })
+        {
+            RunCardAction(sender, action);
         }
         e.Handled = true;
     }

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross.Controls;
@@ -25,6 +26,26 @@ public partial class ContactBookView
         if (sender is not Control { DataContext: ContactCardViewModel card }) return;
         if (card.CanSendFiles) SendFileToContactRequested?.Invoke(this, card.ContactUserId);
         else ShareWithContactRequested?.Invoke(this, card.ContactUserId);
+    }
+
+    /// <summary>The card's "more actions" menu lists its overflow rows, one menu open at a time.</summary>
+    private static void OpenCardMenu(ContactCardViewModel card, ContextMenu menu, Button kebab)
+    {
+        OverflowMenuGuard.CloseAll();
+        menu.DataContext = card;
+        menu.Open(kebab);
+    }
+
+    private void RunCardAction(object? sender, ContactCardAction action)
+    {
+        (sender as MenuItem)?.FindLogicalAncestorOfType<ContextMenu>()?.Close();
+        switch (action.Kind)
+        {
+            case ContactCardActionKind.ReviewSecurity: SecurityReviewRequested?.Invoke(this, action.Card.ContactUserId); break;
+            case ContactCardActionKind.Block: BlockContactRequested?.Invoke(this, action.Card); break;
+            case ContactCardActionKind.Unblock: UnblockContactRequested?.Invoke(this, action.Card); break;
+            case ContactCardActionKind.Remove: RemoveContactRequested?.Invoke(this, action.Card); break;
+        }
     }
 
     private void ShareWithCardContact(object? sender)

@@ -7,4 +7,7 @@ namespace VellaTor.Launcher.Cross.Converters;
 public enum AccessManagementRowState
 {
     Message,
+
+    /// <summary>The row's editor is open (its details and actions show).</summary>
+    Editor,
 }

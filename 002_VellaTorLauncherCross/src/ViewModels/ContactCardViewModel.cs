@@ -7,7 +7,7 @@ namespace VellaTor.Launcher.Cross.ViewModels;
 /// One contact card in the contact book. Cards compare by value (chips in order included), so an
 /// unchanged roster keeps its rendered controls; the expanded flag is view state and not compared.
 /// </summary>
-public sealed record ContactCardViewModel(
+public sealed partial record ContactCardViewModel(
     string ContactUserId,
     string DisplayName,
     string Initials,
@@ -19,8 +19,6 @@ public sealed record ContactCardViewModel(
 {
     /// <summary>A folder I own that this contact holds (or was invited to: IsPending).</summary>
     public sealed record FolderChip(string FolderId, string FolderDisplayName, FolderRole Role, bool IsPending);
-
-    public bool IsDetailsExpanded { get; set; }
 
     /// <summary>Grants this contact holds in my folders that are confirmed, not just invited.</summary>
     public int ActiveGrantCount => Chips.Count(chip => !chip.IsPending);
@@ -60,7 +58,10 @@ public sealed record ContactCardViewModel(
             chips,
             contactSendAvailable && usable && (contact.CanSendFiles ?? sharesFolder),
             contactClipboardAvailable && usable,
-            health != ContactSnapshotHealth.Fresh);
+            health != ContactSnapshotHealth.Fresh)
+        {
+            IsOnline = contact.Presence == ContactPresence.Online,
+        };
     }
 
     public bool Equals(ContactCardViewModel? other)
@@ -72,7 +73,8 @@ public sealed record ContactCardViewModel(
            && Chips.SequenceEqual(other.Chips)
            && CanSendFiles == other.CanSendFiles
            && CanShareClipboard == other.CanShareClipboard
-           && IsStale == other.IsStale;
+           && IsStale == other.IsStale
+           && IsOnline == other.IsOnline;
 
     public override int GetHashCode() => HashCode.Combine(ContactUserId, DisplayName, Status, Chips.Count);
 }
