@@ -2,8 +2,8 @@
 // loopback SSH tunnels to other devices). Nothing here commands another machine: the listener is
 // announced to the relay with this machine's login name and runs the agent in folder-browse mode with
 // remote access enabled (it answers this device's browse jobs: shared folders and the approved browse
-// roots); a tunnel reserves a loopback port and is checked against the relay's /remote/info, but no
-// bytes are carried (the agent's remote-connect mode carries them).
+// roots); a tunnel runs the agent in remote-connect mode on a loopback port (it carries the bytes through
+// the relay) and is checked against the relay's /remote/info.
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Net;
@@ -43,6 +43,7 @@ internal sealed partial class RemoteAccessService
     private bool _startRequestOpen;
     private long _announcing;
     private Process? _agent;
+    private readonly Dictionary<string, Process> _tunnelAgents = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>The listener's agent ended while it was the running listener; the argument is the status it leaves.</summary>
     public event Action<RemoteBrowseListenerStatus>? ListenerExitedUnexpectedly;
@@ -280,18 +281,86 @@ internal sealed partial class RemoteAccessService
         if (check.Gone)
             throw new RemoteAccessTargetNotReadyException(RemoteTargetAvailability.Unverified);
         var port = RemoteDesktopBridgeCommand.FindAvailableLocalPort();
+        var agent = await StartTunnelAgentAsync(serverUrl, deviceId, remotePort, port, accessToken, sessionPath, localDeviceId, log);
         var tunnel = NewState(deviceId, port, check.Username, check.Availability);
         lock (_gate)
         {
             // A concurrent connect to the same device won; use its tunnel.
             if (_tunnels.TryGetValue(deviceId, out var raced))
+            {
+                StopProcess(agent);
                 return raced;
+            }
             _tunnels[deviceId] = tunnel;
             _lastTunnelDeviceId = deviceId;
+            if (agent is not null) _tunnelAgents[deviceId] = agent;
         }
         log($"Remote access tunnel for {deviceId} on 127.0.0.1:{port} (to port {remotePort} there).");
         TunnelStateChanged?.Invoke(this, new RemoteTunnelStateChangedEventArgs(deviceId, port, check.Username));
         return tunnel;
+    }
+
+    /// <summary>
+    /// Starts the agent's remote-connect listener for the tunnel on <paramref name="port"/>, on this device's session,
+    /// and waits for it to listen; null when no agent build is found. An agent that stops first fails the connect.
+    /// </summary>
+    private static async Task<Process?> StartTunnelAgentAsync(string serverUrl, string deviceId, int remotePort, int port,
+        string accessToken, string? sessionPath, string? localDeviceId, Action<string> log)
+    {
+        var startInfo = AgentProcessFactory.BuildStartInfo(string.Join(' ', "remote-connect", "\"" + serverUrl.TrimEnd('/') + "\"", deviceId,
+            remotePort.ToString(System.Globalization.CultureInfo.InvariantCulture), port.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            "--remote-connect-launcher-pid", Environment.ProcessId.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+        if (startInfo is null)
+        {
+            log("Remote access: VellaTor.Agent executable not found — the tunnel carries nothing.");
+            return null;
+        }
+        ConfigureListenerEnvironment(startInfo, localDeviceId, accessToken, sessionPath, shareSessionSource: null);
+        var listening = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var process = new Process { StartInfo = startInfo, EnableRaisingEvents = true };
+        process.OutputDataReceived += (_, e) =>
+        {
+            if (string.IsNullOrWhiteSpace(e.Data)) return;
+            log("remote-connect: " + e.Data);
+            if (e.Data.StartsWith("LISTENING ", StringComparison.Ordinal)) listening.TrySetResult();
+        };
+        process.ErrorDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) log("remote-connect ERR: " + e.Data); };
+        process.Exited += (_, _) => listening.TrySetException(new RemoteAccessTargetNotReadyException(RemoteTargetAvailability.Unverified));
+        try
+        {
+            process.Start();
+        }
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
+        {
+            process.Dispose();
+            throw new RemoteAccessTargetNotReadyException(RemoteTargetAvailability.Unverified);
+        }
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        try
+        {
+            await listening.Task.WaitAsync(TimeSpan.FromSeconds(15));
+        }
+        catch
+        {
+            StopProcess(process);
+            throw;
+        }
+        return process;
+    }
+
+    private static void StopProcess(Process? process)
+    {
+        if (process is null) return;
+        try
+        {
+            if (!process.HasExited) process.Kill(entireProcessTree: true);
+        }
+        catch (InvalidOperationException)
+        {
+            // It ended on its own.
+        }
+        process.Dispose();
     }
 
     /// <summary>Closes one device's tunnel; false when none was open.</summary>
@@ -301,6 +370,7 @@ internal sealed partial class RemoteAccessService
         {
             if (!_tunnels.Remove(deviceId))
                 return false;
+            if (_tunnelAgents.Remove(deviceId, out var agent)) StopProcess(agent);
         }
         Interlocked.Increment(ref _connectGeneration);
         TunnelClosed?.Invoke(this, deviceId);
