@@ -145,7 +145,7 @@ public static class Auth
             var code = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
             var entry = new EmailCode(email, code, RelayState.NewId(), RelayState.NewSecret(), DateTimeOffset.UtcNow.AddMinutes(15));
             lock (s.Gate) s.EmailCodes[email] = entry;
-            Console.WriteLine($"[relay] sign-in code for {email}: {code} (link authId={entry.AuthId} secret={entry.Secret})");
+            Console.WriteLine($"[relay] sign-in code for {email}: {code} (link vellator://auth?authId={entry.AuthId}&secret={entry.Secret})");
             // The authId names the request, so the device that asked knows the e-mailed link as its own.
             return Results.Ok(new { sent = true, authId = entry.AuthId, expiresAtUtc = entry.ExpiresAtUtc });
         });
@@ -201,7 +201,7 @@ public static class Auth
                 var entry = new EmailCode(user.Email ?? "", RandomNumberGenerator.GetInt32(0, 100_000_000).ToString("D8"), RelayState.NewId(),
                     RelayState.NewSecret(), DateTimeOffset.UtcNow.AddMinutes(10), user.Id);
                 s.EmailCodes["link:" + entry.AuthId] = entry;
-                Console.WriteLine($"[relay] device-link code for {user.Email ?? user.Id}: {entry.Code} (link authId={entry.AuthId} secret={entry.Secret})");
+                Console.WriteLine($"[relay] device-link code for {user.Email ?? user.Id}: {entry.Code} (link vellator://auth?authId={entry.AuthId}&secret={entry.Secret})");
                 return Results.Ok(new { authId = entry.AuthId, authUrl = $"vellator://auth?authId={entry.AuthId}&secret={entry.Secret}", code = entry.Code, expiresAtUtc = entry.ExpiresAtUtc });
             }
         });

@@ -31,4 +31,13 @@ public class JoinDestinationRulesTests
         Assert.Equal("/new", MainWindow.ResolveJoinDestination(" /new ", "f9", Configured));
         Assert.Equal("/new", MainWindow.ResolveJoinDestination("/new", "f1", null));
     }
+    [Fact]
+    public void Collision_InsideASyncedFolderIsReportedAndTheSearchForAFreePathEnds()
+    {
+        var (kind, sibling) = VellaTor.Launcher.Cross.Services.AcceptShareDestinationCollisionResolver.Resolve(
+            "/home/u/Other/Joined", [new FolderEntry("/home/u/Other", "f2", "Other")], "f9");
+
+        Assert.Equal(VellaTor.Launcher.Cross.Services.AcceptShareDestinationCollisionKind.SyncedFolder, kind);
+        Assert.Equal("/home/u/Other/Joined", sibling);
+    }
 }

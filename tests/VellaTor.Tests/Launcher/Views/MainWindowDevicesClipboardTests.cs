@@ -1,0 +1,79 @@
+using System.Net;
+using System.Net.Sockets;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using VellaTor.Launcher.Cross;
+using VellaTor.Launcher.Cross.Controls;
+using Xunit;
+
+namespace VellaTor.Tests.Launcher.Views;
+
+[Collection("VELLATOR_APPDATA_DIR")]
+public class MainWindowDevicesClipboardTests
+{
+    // A window on a fresh profile, as Program.Main starts it, with no relay listening.
+    private static void WithWindow(Action<MainWindow, string> body)
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "vt-window-" + Guid.NewGuid().ToString("N"));
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var relay = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+        probe.Stop();
+        string[] names = ["VELLATOR_APPDATA_DIR", "VELLATOR_SERVER_URL"];
+        var previous = names.Select(Environment.GetEnvironmentVariable).ToArray();
+        try
+        {
+            Environment.SetEnvironmentVariable("VELLATOR_APPDATA_DIR", null);
+            LauncherCommandLine.Apply(LauncherCommandLine.Parse(["--profile", dir]));
+            Environment.SetEnvironmentVariable("VELLATOR_SERVER_URL", relay);
+            var window = new MainWindow();
+            window.Show();
+            try
+            {
+                Dispatcher.UIThread.RunJobs();
+                body(window, dir);
+            }
+            finally
+            {
+                window.Close();
+                Dispatcher.UIThread.RunJobs();
+            }
+        }
+        finally
+        {
+            for (var i = 0; i < names.Length; i++) Environment.SetEnvironmentVariable(names[i], previous[i]);
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        }
+    }
+
+    [AvaloniaFact]
+    public void The_devices_pages_join_button_opens_the_windows_join_panel() => WithWindow((window, _) =>
+    {
+        window.GetVisualDescendants().OfType<Button>().First(button => button.Name == "NavDevices")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        var page = window.GetVisualDescendants().OfType<DevicesView>().Single();
+
+        page.FindControl<Button>("DevicesJoinWithLinkButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        Assert.True(window.FindControl<Grid>("JoinFolderOverlay")!.IsVisible);
+    });
+
+    [AvaloniaFact]
+    public void Checking_sync_the_clipboard_turns_clipboard_sync_on_and_saves_it() => WithWindow((window, dir) =>
+    {
+        window.FindControl<CheckBox>("ClipboardSyncCheckBox")!.IsChecked = true;
+
+        var settings = Path.Combine(dir, "launcher-settings.json");
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!(File.Exists(settings) && File.ReadAllText(settings).Contains("\"EnableClipboardSync\": true")) && DateTime.UtcNow < deadline)
+        {
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(20);
+        }
+        Assert.Contains("\"EnableClipboardSync\": true", File.ReadAllText(settings));
+    });
+}
