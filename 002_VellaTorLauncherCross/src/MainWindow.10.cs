@@ -480,14 +480,17 @@ namespace VellaTor.Launcher.Cross
             AppendLog($"Pelverel launcher v{appVersion} started.");
             EnsureManagedRemoteDesktopServices();
             ShowOnboardingIfFirstRun();
-            // A saved signed-in profile shows its saved folders and resumes their agents now; the
-            // upload-budget retry timer keeps trying until they are adopted.
+            // A saved profile's folders are listed at once (Folders page rows), before any agent reports.
+            RefreshFolderViewModels();
+            // A saved signed-in profile resumes its folders' agents now; the upload-budget retry
+            // timer keeps trying until they are adopted.
             if (IsSignedIn && !_signedOutDeliberately)
             {
-                RefreshFolderViewModels();
                 _uploadBudgetRetryTimer.Start();
                 OnUploadBudgetRetryTimerElapsed(this, EventArgs.Empty);
                 StartDeviceListAutoRefresh();
+                // The name, plan card and usage come from the relay, as after a sign-in.
+                RefreshSettingsIdentityForNewAccount();
             }
             // This is hooked on each open. Minimizing pauses the UI timers and any other window
             // state resumes them.

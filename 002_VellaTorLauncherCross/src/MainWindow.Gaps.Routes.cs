@@ -48,6 +48,7 @@ public partial class MainWindow
         _devicesView = new DevicesView();
         WireDevicesView(_devicesView);
         _settingsView = new SettingsView();
+        WireSendAndTransfersViews();
         var people = BuildContactSurfaces();
         Shell.RegisterRoute(HomeRoute, new Lazy<Control>(_dashboard));
         Shell.RegisterRoute(SendRoute, new Lazy<Control>(_manualSendView));
