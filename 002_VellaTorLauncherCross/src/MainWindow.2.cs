@@ -328,9 +328,9 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
     // by the pass that holds it, instead of being lost.
     //
     // Test-only seams: how long a busy gate is waited on before the request is recorded as
-    // a rerun, and a budget for one whole pass (its two relay reads at most).
-    internal TimeSpan TransfersGateWaitForQa { get; set; } = TimeSpan.FromSeconds(5);
-    internal TimeSpan TransfersPassBudgetForQa { get; set; } = 2 * RelayRequestTimeout;
+    // a rerun, and a budget for one whole pass.
+    internal TimeSpan TransfersGateWaitForQa { get; set; }
+    internal TimeSpan TransfersPassBudgetForQa { get; set; }
 
     // Claim the pass, or record that one is wanted and let the pass that holds the gate
     // serve it. Either way this returns without waiting on whoever did win the claim.
