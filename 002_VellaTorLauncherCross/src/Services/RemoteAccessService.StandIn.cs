@@ -295,6 +295,14 @@ internal sealed partial class RemoteAccessService
             _lastTunnelDeviceId = deviceId;
             if (agent is not null) _tunnelAgents[deviceId] = agent;
         }
+        // A listener that stops on its own (its session revoked or not renewable) closes the tunnel.
+        if (agent is not null)
+            agent.Exited += (_, _) =>
+            {
+                lock (_gate)
+                    if (!_tunnelAgents.TryGetValue(deviceId, out var running) || running != agent) return;
+                StopTunnel(deviceId);
+            };
         log($"Remote access tunnel for {deviceId} on 127.0.0.1:{port} (to port {remotePort} there).");
         TunnelStateChanged?.Invoke(this, new RemoteTunnelStateChangedEventArgs(deviceId, port, check.Username));
         return tunnel;
