@@ -205,7 +205,7 @@ public static class Folders
             }
         });
 
-        // Which of the caller's devices sync which folders.
+        // Which of the caller's devices sync which folders: every device of the account, each switched on or off.
         app.MapGet("/me/folder-subscriptions", (HttpContext ctx) =>
         {
             if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
@@ -213,8 +213,7 @@ public static class Folders
                 return Results.Ok(new
                 {
                     subscriptions = s.Folders.Values.Where(f => f.Members.ContainsKey(p.UserId!))
-                        .SelectMany(f => s.Devices.Values.Where(d => d.UserId == p.UserId && !d.Revoked
-                                && (f.Members[p.UserId!].Scope == "all" || s.Subscriptions.ContainsKey((f.Id, d.Id))))
+                        .SelectMany(f => s.Devices.Values.Where(d => d.UserId == p.UserId && !d.Revoked)
                             .Select(d => new
                             {
                                 folderId = f.Id, deviceId = d.Id, deviceName = d.Name, enabled = s.Syncs(f, d),
