@@ -205,7 +205,7 @@ public static class Folders
             }
         });
 
-        // Which of the caller's devices sync which folders: every device of the account, each switched on or off.
+        // Which of the caller's devices sync which folders.
         app.MapGet("/me/folder-subscriptions", (HttpContext ctx) =>
         {
             if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
@@ -213,7 +213,8 @@ public static class Folders
                 return Results.Ok(new
                 {
                     subscriptions = s.Folders.Values.Where(f => f.Members.ContainsKey(p.UserId!))
-                        .SelectMany(f => s.Devices.Values.Where(d => d.UserId == p.UserId && !d.Revoked)
+                        .SelectMany(f => s.Devices.Values.Where(d => d.UserId == p.UserId && !d.Revoked
+                                && (f.Members[p.UserId!].Scope == "all" || s.Subscriptions.ContainsKey((f.Id, d.Id))))
                             .Select(d => new
                             {
                                 folderId = f.Id, deviceId = d.Id, deviceName = d.Name, enabled = s.Syncs(f, d),
