@@ -1660,6 +1660,13 @@ while (true)
             "sync-backpressure",
             [FileHashTimeoutNotice.Fingerprint(hashTimeout)]);
     }
+    catch (HttpRequestException refused) when (refused.StatusCode == HttpStatusCode.Unauthorized && session is not null)
+    {
+        // The relay refused the access token mid-pass: the session is refreshed and the sync goes on.
+        Console.WriteLine("[sync][AUTH] The relay refused the access token during the pass; refreshing the session.");
+        if (await RefreshDaemonSessionAsync(httpClient, serverUrl, authSessionPath, session, refused: true, deviceId, userId, folderId, cts.Token) is { } renewedSession)
+            session = renewedSession;
+    }
     catch (Exception ex)
     {
         // Full-scan phase failure: this used to be silently swallowed, hiding

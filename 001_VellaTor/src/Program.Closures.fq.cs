@@ -92,14 +92,25 @@ internal partial class Program
         /// </summary>
         internal void erq(Func<Task> work)
         {
+            var bearer = httpClient.DefaultRequestHeaders.Authorization?.Parameter ?? "";
             _ = Task.Run(async () =>
             {
                 try
                 {
                     await work();
+                    restagePollBudget.RecordUploadAccepted();
                 }
                 catch (OperationCanceledException) when (elk.cts.IsCancellationRequested)
                 {
+                }
+                catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                {
+                    // A background upload refused for a stale token asks the daemon's loop for a session
+                    // refresh (the first two of an episode); the integrity heal sends the change again.
+                    restagePollBudget.RecordUploadUnauthorized(configuredFolderId, bearer, httpClient.DefaultRequestHeaders.Authorization?.Parameter ?? "");
+                    Console.WriteLine("[sync][AUTH] A background upload was refused (HTTP 401, stale token); requested a session refresh.");
+                    SyncCallbacks.Instance.CaptureUploadTokenRejected();
+                    fullScanScheduler.RequestIntegrityHeal();
                 }
                 catch (Exception ex)
                 {

@@ -31,6 +31,8 @@ internal partial class Program
             objectGcIntervalHours = ReadEnvInt(ObjectStoreGc.IntervalHoursVariable, (int)ObjectStoreGc.DefaultInterval.TotalHours, 1, 24 * 30),
             objectGcGraceHours = ReadEnvInt(ObjectStoreGc.GraceHoursVariable, (int)ObjectStoreGc.DefaultGrace.TotalHours, 1, 24 * 365),
             trashRetentionWake = new(), trashRetentionMemory = new(), trashOccupancyThrottle = new(),
+            // Upload refusals for a stale token ask the daemon's session refresh, as the idle poll's do.
+            restagePollBudget = new(TimeSpan.FromSeconds(RestagePollBudget.DefaultBaseSeconds)) { AuthRefreshSignal = ChangeWaitAuthRefresh },
         };
         // Events held while a barrier was raised are delivered again once it is lowered.
         w.watcherDeliveryBarrier = new((path, kind) =>

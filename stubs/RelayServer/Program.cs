@@ -3,7 +3,8 @@
 // serves the calls the code makes. Start: dotnet run --project stubs/RelayServer -- --urls http://127.0.0.1:5080
 // Options: --DataDir DIR (default: a fresh temp folder), --ApiToken TOKEN (bootstrap X-Api-Token; empty = dev relay),
 // --OfferVersion V [--OfferMandatory true] (the client update it offers),
-// --FreeRelayBytes N (the free plan's relay allowance, 10 GiB by default).
+// --FreeRelayBytes N (the free plan's relay allowance, 10 GiB by default),
+// --AccessTokenSeconds N (access tokens are refused N seconds after they are issued, though they state an hour).
 using Microsoft.AspNetCore.Http.Features;
 
 RelayServer.RelayHost.Build(args).Run();
@@ -25,6 +26,7 @@ namespace RelayServer
             var state = new RelayState(dataDir, builder.Configuration["ApiToken"] ?? "")
             {
                 FreeRelayBytes = long.TryParse(builder.Configuration["FreeRelayBytes"], out var allowance) && allowance > 0 ? allowance : RelayState.DefaultFreeRelayBytes,
+                AccessTokenHonoured = int.TryParse(builder.Configuration["AccessTokenSeconds"], out var honoured) && honoured > 0 ? TimeSpan.FromSeconds(honoured) : RelayState.AccessLifetime,
             };
             builder.Services.AddSingleton(state);
             var app = builder.Build();

@@ -123,6 +123,9 @@ public sealed class RelayState
     public const long DefaultFreeRelayBytes = 10L * 1024 * 1024 * 1024;
     /// <summary>The free plan's relay allowance (<c>--FreeRelayBytes</c> lowers it, so a run can reach it).</summary>
     public long FreeRelayBytes { get; init; } = DefaultFreeRelayBytes;
+    /// <summary>How long an access token is honoured (<c>--AccessTokenSeconds</c> shortens it below its stated hour,
+    /// as a relay that drops sessions early does, so a running client meets a refused access token).</summary>
+    public TimeSpan AccessTokenHonoured { get; init; } = AccessLifetime;
     public const long MaxUploadBytes = 2L * 1024 * 1024 * 1024;
     public const int FreeDevices = 3;
     public const int FreeShareLinks = 3;
@@ -185,7 +188,7 @@ public sealed class RelayState
         var now = DateTimeOffset.UtcNow;
         var access = "at_" + NewSecret();
         var refresh = "rt_" + NewSecret();
-        AccessTokens[access] = new Session(userId, deviceId, now + AccessLifetime);
+        AccessTokens[access] = new Session(userId, deviceId, now + (AccessTokenHonoured < AccessLifetime ? AccessTokenHonoured : AccessLifetime));
         RefreshTokens[refresh] = new Session(userId, deviceId, now + RefreshLifetime);
         return (access, now + AccessLifetime, refresh, now + RefreshLifetime);
     }

@@ -97,6 +97,58 @@ public sealed class AgentSessionAndStateTests
     }
 
     [Fact]
+    public async Task A_running_agent_whose_access_token_the_relay_refuses_refreshes_it_and_keeps_syncing()
+    {
+        // The relay refuses each access token 5 s after issuing it, though it states an hour.
+        var relay = await StandInRelay.StartAsync("agent-session-refused", "--AccessTokenSeconds", "5");
+        await using var _ = relay;
+        var laptop = await SignInAsync(relay.Url, relay.State, "laptop");
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", laptop.AccessToken);
+        var folderId = (await (await http.PostAsJsonAsync(relay.Url + "/folders", new { name = "Docs" })).Content.ReadFromJsonAsync<CreatedFolder>())!.FolderId;
+        var x = Directory.CreateDirectory(Path.Combine(relay.Work, "x")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(x, "a.txt"), "first");
+        var log = new StringBuilder();
+        using var agent = StartAgent(relay.Url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), log);
+        try
+        {
+            // The idle poll's refusal is refreshed at most once a minute; a refusal after that one is
+            // met by the watcher's upload of the next file.
+            await WaitUntilAsync(() => Head(relay.State, folderId, "a.txt") is not null && Logged(log, "Refreshed or adopted"), agent, log, "the first refusal was not refreshed");
+            await Task.Delay(TimeSpan.FromSeconds(6));
+            await File.WriteAllTextAsync(Path.Combine(x, "b.txt"), "second");
+            await WaitUntilAsync(() => Head(relay.State, folderId, "b.txt") is not null, agent, log, "b.txt was not uploaded after the token was refused");
+            Assert.True(Logged(log, "requested a session refresh") || Logged(log, "refused the access token during the pass"), Tail(log));
+        }
+        finally { await StopAsync(agent); }
+    }
+
+    [Fact]
+    public async Task The_bootstrap_token_registers_the_device_and_creates_the_folder_on_an_ApiToken_relay()
+    {
+        var relay = await StandInRelay.StartAsync("agent-bootstrap", "--ApiToken", "dev-bootstrap");
+        await using var _ = relay;
+        var x = Directory.CreateDirectory(Path.Combine(relay.Work, "x")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(x, "a.txt"), "hello");
+        var ids = new EmailVerifyOutcome { UserId = "u_dev", DeviceId = "desk", AccessToken = "", RefreshToken = "", ServerUrl = relay.Url };
+        var log = new StringBuilder();
+        using var agent = StartAgent(relay.Url, ids, "f_dev", x, Path.Combine(relay.Work, "appdata"), log, writeSession: false,
+            environment: new Dictionary<string, string> { ["VELLATOR_BOOTSTRAP_TOKEN"] = "dev-bootstrap" });
+        try
+        {
+            bool Uploaded() { lock (relay.State.Gate) return relay.State.Folders.TryGetValue("f_dev", out var f) && f.Files.Values.Any(h => h.RelativePath == "a.txt"); }
+            await WaitUntilAsync(Uploaded, agent, log, "a.txt did not reach the bootstrapped folder");
+            lock (relay.State.Gate)
+            {
+                Assert.Equal("u_dev", relay.State.Folders["f_dev"].OwnerUserId);
+                Assert.Equal("u_dev", relay.State.Devices["desk"].UserId);
+            }
+            Assert.True(File.Exists(Path.Combine(x, ".pelverel", "state", "auth-session.json")));
+        }
+        finally { await StopAsync(agent); }
+    }
+
+    [Fact]
     public async Task A_restarted_agent_uploads_nothing_again_and_sends_a_delete_made_while_it_was_stopped()
     {
         var (relay, laptop, folderId, x) = await StartAsync("agent-restart");

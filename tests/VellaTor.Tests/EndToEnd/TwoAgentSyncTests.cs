@@ -83,7 +83,7 @@ public sealed class TwoAgentSyncTests
     /// each device keeps its own machine-local data.
     /// </summary>
     internal static Process StartAgent(string url, EmailVerifyOutcome session, string folderId, string root, string appData, StringBuilder log, int pollSeconds = 1,
-        bool writeSession = true, string role = "owner", string? primaryRelayOrigin = null)
+        bool writeSession = true, string role = "owner", string? primaryRelayOrigin = null, IReadOnlyDictionary<string, string>? environment = null)
     {
         if (writeSession)
             FolderRunnerService.WriteAgentAuthSessionToRoot(root, session.AccessToken, session.AccessTokenExpiresAtUtc, session.RefreshToken,
@@ -103,6 +103,7 @@ public sealed class TwoAgentSyncTests
         info.Environment["VELLATOR_ROLE_HANDOFF_PATH"] = roleHandoff;
         // The relay the throughput probe treats as the official one.
         if (primaryRelayOrigin is not null) info.Environment["VELLATOR_RELAY_PRIMARY_ORIGIN"] = primaryRelayOrigin;
+        foreach (var (name, value) in environment ?? new Dictionary<string, string>()) info.Environment[name] = value;
         var process = new Process { StartInfo = info };
         void Line(object? sender, DataReceivedEventArgs e)
         {
