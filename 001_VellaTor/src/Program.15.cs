@@ -128,6 +128,10 @@ Console.CancelKeyPress += (_, e) => { e.Cancel = true; cts.Cancel(); };
 // cancelled instead.
 if (!OperatingSystem.IsWindows())
     PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; cts.Cancel(); });
+// An exception nothing caught ends the run: during shutdown or once the folder is deleted it exits 143,
+// otherwise it is reported as fatal.
+if (!string.IsNullOrWhiteSpace(folderPath))
+    AppDomain.CurrentDomain.UnhandledException += new FolderSyncScope { folderPath = folderPath, shutdown = new ShutdownScope { cts = cts, args = args } }.OnUnhandledException;
 
 var handle = new AgentHandle(cancellationTokenSource: cts);
 
@@ -241,7 +245,7 @@ if (runLockRoot is not null && folderRunLock is null)
 
 // A folder agent started before its session: the dev bootstrap registers this device, else it
 // waits for the session file the launcher's sign-in writes.
-if (session is null && !string.IsNullOrWhiteSpace(folderId) && authSessionPath is not null)
+if (!SyncCallbacks.Instance.IsSessionPresent(session) && !string.IsNullOrWhiteSpace(folderId) && authSessionPath is not null)
 {
     try
     {
@@ -1534,6 +1538,8 @@ var fk10EncryptionGeometryRebindRequested = false;
 FolderLocalAvailabilityResult? restartAvailabilityStartup = null;
 var forceFingerprintRehash = false;
 var lastRestartForHint = DateTimeOffset.MinValue;
+// A capacity hold's restart is announced once, when the hold begins, and again only after it lifted.
+var capacityHoldAnnounced = false;
 var changeWaitRecovery = new ChangeWaitRecovery();
 // The transport roster anchored by the authenticated bootstrap is refreshed once an hour while the
 // daemon runs, at the top of a pass.
@@ -1821,10 +1827,12 @@ while (true)
         var reason = loopResult.RestartRequested
             ? "account or folder identity changed during the sync cycle; replaced the CYSTEM-opened keyed graph from durable v4 and replayed current desired edges after server verification"
             : "quota or capacity blocked upload state changed during the sync cycle";
-        AppConsoleRenderer.WriteSecondaryInfo(
-            loopResult.RestartRequested
-                ? $"Sync restarting ({reason}; from_durable_state=true, authority_preserved=true)."
-                : $"Sync restarting ({reason}; staging_cleanup=bounded, confirmed_quarantine=preserved). The scheduled wait remains.");
+        if (loopResult.RestartRequested || !capacityHoldAnnounced)
+            AppConsoleRenderer.WriteSecondaryInfo(
+                loopResult.RestartRequested
+                    ? $"Sync restarting ({reason}; from_durable_state=true, authority_preserved=true)."
+                    : $"Sync restarting ({reason}; staging_cleanup=bounded, confirmed_quarantine=preserved). The scheduled wait remains.");
+        capacityHoldAnnounced = !loopResult.RestartRequested;
 
         var waitSeconds = ResolveFolderKeyWaitSeconds();
         // Integer division to whole seconds: 90_500 ms gives 90 seconds. Anything under 1_000 ms
@@ -2085,6 +2093,7 @@ while (true)
     }
     else
     {
+        capacityHoldAnnounced = false;
         await statusTask;
         // Idle: long-poll the relay for a change past the local cursor (up to the poll interval),
         // and sleep the interval when the poll failed.

@@ -247,7 +247,9 @@ public sealed class AgentSyncRulesTests
         var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
         await File.WriteAllBytesAsync(Path.Combine(x, "big.bin"), new byte[5000]);
         var log = new StringBuilder();
-        using var agent = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log);
+        // Passes under a capacity hold come every second here (the restart wait), 30 s by default.
+        using var agent = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log,
+            environment: new Dictionary<string, string> { ["VELLATOR_RESTAGE_INTERVAL_MS"] = "1000" });
         try
         {
             await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is { Cause: SyncCause.RelayCapacityExceeded } status
@@ -257,6 +259,9 @@ public sealed class AgentSyncRulesTests
             await Task.Delay(TimeSpan.FromSeconds(6));
             Assert.Equal(1, Count(log, "[sync][UPLOAD_LIMIT]"));
             Assert.Equal(1, Count(log, "[sync][BACKPRESSURE] Relay capacity refused"));
+            Assert.True(Count(log, "[sync][SCAN]") >= 3, Tail(log));
+            Assert.Equal(1, Count(log, "[sync] uploads wait for capacity"));
+            Assert.Equal(1, Count(log, "Sync restarting (quota or capacity"));
             Assert.False(RelayHolds(r, "big.bin"));
         }
         finally

@@ -251,6 +251,9 @@ internal static partial class Agent
         return Task.CompletedTask;
     }
 
+    /// <summary>The upload hold last said, so a pass repeats it only when the hold's reason changed.</summary>
+    private static string? _announcedUploadHold;
+
     /// <summary>
     /// One local mutation pass after the scan: pending download acknowledgements are delivered,
     /// held (folder-key blocked) downloads are counted and, when the folder is due in its timeliness
@@ -373,8 +376,12 @@ internal static partial class Agent
                 cleanedBytes = before - StagedBytes();
             }
         }
-        if (pushesEnabled && quotaBlockedPendingUploads)
-            Console.WriteLine("[sync] uploads wait for capacity" + (relayQuotaPauseDetail is null ? "." : ": " + relayQuotaPauseDetail));
+        // Why uploads wait is said once a hold, and again when the reason changes.
+        var uploadHold = pushesEnabled && quotaBlockedPendingUploads ? "[sync] uploads wait for capacity" + (relayQuotaPauseDetail is null ? "." : ": " + relayQuotaPauseDetail) : null;
+        if (uploadHold is not null && Interlocked.Exchange(ref _announcedUploadHold, uploadHold) != uploadHold)
+            Console.WriteLine(uploadHold);
+        else if (uploadHold is null)
+            Volatile.Write(ref _announcedUploadHold, null);
 
         var quarantinedAfter = stateStore.CountIncompatibleInboundPaths();
         var connectionAfter = stateStore.LoadFolderConnectionContext();
