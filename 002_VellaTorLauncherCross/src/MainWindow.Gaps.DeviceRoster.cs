@@ -47,6 +47,20 @@ public partial class MainWindow
         if (roster is null)
         {
             DiagLog.Warn("DEVICES", $"device-list read failed: {failure}");
+            // A roster the relay refuses to this session: renewing the session tells whether this
+            // device was removed from the account, which ends its session and stops its agents.
+            if (failure == InviteFailureReason.AuthRejected)
+            {
+                await MaybeRefreshSessionProactivelyAsync(force: true);
+                if (!Current())
+                    return;
+                if (_auth.AccountRefreshRefusedAsDeviceRevoked())
+                {
+                    SetSessionExpiredBannerVisible(true);
+                    Show(DevicesScreenState.Revoked);
+                    return;
+                }
+            }
             // Devices already shown stay; the page reports the failure only when it has none.
             Show(_devices.Count > 0 ? DevicesScreenState.Populated : DevicesScreenState.Error);
             return;
