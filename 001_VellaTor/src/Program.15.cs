@@ -1541,6 +1541,8 @@ var lastRestartForHint = DateTimeOffset.MinValue;
 // A capacity hold's restart is announced once, when the hold begins, and again only after it lifted.
 var capacityHoldAnnounced = false;
 var changeWaitRecovery = new ChangeWaitRecovery();
+// The access token a pass saw refused: one refresh is tried for it, later ones come from the idle poll's.
+var passAuthState = new ManagedAuthState();
 // The transport roster anchored by the authenticated bootstrap is refreshed once an hour while the
 // daemon runs, at the top of a pass.
 var runtimeAnchorRefreshedUtc = DateTimeOffset.UtcNow;
@@ -1666,9 +1668,11 @@ while (true)
             "sync-backpressure",
             [FileHashTimeoutNotice.Fingerprint(hashTimeout)]);
     }
-    catch (HttpRequestException refused) when (refused.StatusCode == HttpStatusCode.Unauthorized && session is not null)
+    catch (HttpRequestException refused) when (refused.StatusCode == HttpStatusCode.Unauthorized && session is not null
+        && passAuthState.RejectedToken != session.AccessToken)
     {
         // The relay refused the access token mid-pass: the session is refreshed and the sync goes on.
+        passAuthState.NoteRejected(session.AccessToken);
         Console.WriteLine("[sync][AUTH] The relay refused the access token during the pass; refreshing the session.");
         if (await RefreshDaemonSessionAsync(httpClient, serverUrl, authSessionPath, session, refused: true, deviceId, userId, folderId, cts.Token) is { } renewedSession)
             session = renewedSession;
