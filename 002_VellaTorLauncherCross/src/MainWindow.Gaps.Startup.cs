@@ -84,6 +84,15 @@ public partial class MainWindow
         // The folder Agents' runner: its lines and stops reach the window's log and folder rows.
         _folderRunner = new FolderRunnerService();
         _folderRunner.AgentUiEventReceived += OnAgentUiEventReceived;
+        // A session the account takes (sign-in, refresh) is queued for every folder's agent file;
+        // the queue is drained off the writer's lock, for the account current at that moment.
+        _auth.SessionFanOutPending += () =>
+        {
+            var generation = _accountGeneration.Capture();
+            _ = Task.Run(() => _auth.RetryPendingSessionRecovery(
+                () => !_isClosing && IsCurrentAccount(generation),
+                path => _settingsService.Raw?.Folders?.Any(f => string.Equals(f.LocalPath?.Trim(), path, StringComparison.Ordinal)) == true));
+        };
 
         // Keyless Mac custody reads this device's own key state (tests replace these).
         AutoKeylessMacCustodyApplies = () => MacKeyAccessRecoveryProcess.IsSupported;
