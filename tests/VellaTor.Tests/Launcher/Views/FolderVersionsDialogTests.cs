@@ -28,7 +28,7 @@ public class FolderVersionsDialogTests
 
             var dialog = new FolderVersionsDialog(new FolderVersionsContext(
                 folder, "Docs", "f1", "u1", Path.Combine(folder, "role"), () => FolderRole.Editor,
-                () => false, () => true, (_, _) => Task.FromResult(0), () => "u1"));
+                () => false, () => false, (_, _) => Task.FromResult(0), () => "u1"));
             dialog.Show();
             for (var i = 0; i < 200 && dialog.ViewModel.SelectedVersions.Count == 0; i++)
             {
