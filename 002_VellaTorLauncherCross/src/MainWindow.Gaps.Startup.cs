@@ -166,7 +166,7 @@ public partial class MainWindow
     {
         target.Text = text;
         target.IsVisible = !string.IsNullOrWhiteSpace(text);
-        if (error && this.TryFindResource("DangerTextBrush", out var found) && found is IBrush danger)
+        if (error && this.TryFindResource("DangerTextBrush", ActualThemeVariant, out var found) && found is IBrush danger)
             target.Foreground = danger;
         else
             target.ClearValue(TextBlock.ForegroundProperty);
