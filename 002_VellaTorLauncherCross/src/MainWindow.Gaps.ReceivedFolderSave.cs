@@ -14,6 +14,9 @@ public partial class MainWindow
     {
         if (_settingsService.Raw is not { } raw) return false;
         await _settingsService.SaveRawAsync(raw with { ReceivedFolder = folder });
-        return string.Equals(_settingsService.Raw?.ReceivedFolder, folder, StringComparison.Ordinal);
+        if (!string.Equals(_settingsService.Raw?.ReceivedFolder, folder, StringComparison.Ordinal)) return false;
+        // The window receives into the stored folder from now on, and the page takes it as committed.
+        await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => OnReceivedFolderSaved(folder));
+        return true;
     }
 }
