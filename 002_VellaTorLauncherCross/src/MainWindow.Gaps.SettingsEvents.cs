@@ -19,6 +19,12 @@ public partial class MainWindow
         view.RemoteAccessToggled += OnRemoteAccessToggled;
         view.CheckSyncStatusRequested += OnCheckSyncStatusRequested;
         view.ResetContactKeysRequested += OnResetContactKeysRequested;
+        // The in-app card keeps clear of the Save bar: placed again once the bar's layout settles.
+        view.SaveBarVisibilityChanged += OnUploadPillLayoutUpdated;
+        // A reverted page drops the typed received folder a save is still checking.
+        view.Reverted += (_, _) => SupersedeTypedReceivedFolderCheck();
+        foreach (var name in SettingsTabNames)
+            FindSettingsControl<Avalonia.Controls.Primitives.ToggleButton>($"SettingsTab{name}Button").Click += OnSettingsTabClicked;
         WireImmediateSettingRequests();
     }
 }

@@ -10,8 +10,9 @@ namespace VellaTor.Launcher.Cross.Controls;
 public partial class SettingsView : UserControl
 {
     /// <summary>
-    /// The position in this array is the index that each tab button's numeric Tag selects, so
-    /// reordering entries changes which panel a button opens.
+    /// The position in this array is the index that each tab button selects (a numeric Tag here, or
+    /// the window's tab name list for a named Tag), so reordering entries changes which panel a
+    /// button opens.
     /// </summary>
     private (ToggleButton Button, Control Panel)[] SettingsTabs() => new[]
     {
@@ -70,6 +71,10 @@ public partial class SettingsView : UserControl
     }
 
     private void BrowseStatusTimer_Tick(object? sender, EventArgs e)
+        => RenderBrowseRootStatus();
+
+    // "Check again" probes the approved roots now, as the status timer does each second.
+    private void RecheckBrowseRootsClicked(object? sender, RoutedEventArgs e)
         => RenderBrowseRootStatus();
 
     private void SettingsView_AttachedToVisualTree(object? sender, VisualTreeAttachmentEventArgs e)

@@ -84,19 +84,13 @@ public partial class SettingsView : UserControl
         // Only these boxes drive the save bar. Device and profile names go through their own save
         // buttons instead.
         foreach (var box in new[] { ServerUrlTextBox, PollSecondsTextBox, ExcludePatternsTextBox, BrowseRootsTextBox, ReceivedFolderTextBox })
-            box.PropertyChanged += (_, e) =>
-            {
-                if (e.Property == TextBox.TextProperty) UpdateSaveBar();
-            };
+            box.PropertyChanged += Field_PropertyChanged;
 
         // The browse-root status is refreshed on a timer, but only while the control is shown.
-        _browseStatusTimer.Tick += (_, _) => RenderBrowseRootStatus();
+        _browseStatusTimer.Tick += BrowseStatusTimer_Tick;
         AttachedToVisualTree += (_, _) => SyncBrowseStatusTimer();
         DetachedFromVisualTree += (_, _) => _browseStatusTimer.Stop();
-        PropertyChanged += (_, e) =>
-        {
-            if (e.Property == IsVisibleProperty) SyncBrowseStatusTimer();
-        };
+        PropertyChanged += SettingsView_PropertyChanged;
 
         // Enter submits the form the box belongs to.
         EnterSubmit.Bind(DisplayNameTextBox, DisplayNameSaveButton);
