@@ -1,11 +1,13 @@
 using System.Net.Http;
 using System.Text.Json;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using VellaTor.Launcher.Cross;
+using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Diagnostics;
 using Xunit;
 
@@ -130,6 +132,8 @@ public class AccountSettingsWindowTests
         run.Type("DeleteAccountEmailTextBox", "other@example.com");
         run.Click("DeleteAccountSendCodeButton");
         Run.WaitFor(() => run.Get<TextBlock>("DeleteAccountStep1Status").Text == "No account was found for that e-mail.");
+        run.Window.TryFindResource("DangerTextBrush", run.Window.ActualThemeVariant, out var danger);
+        Assert.Same(danger, run.Get<TextBlock>("DeleteAccountStep1Status").Foreground);
         run.Click("DeleteAccountStep1CancelButton");
 
         run.Click("SignOutButton");
@@ -161,9 +165,19 @@ public class AccountSettingsWindowTests
         run.Click("SaveButton");
         Assert.Equal("relative/dir can't be used for received files.", run.Get<TextBlock>("InAppNotificationBody").Text);
         run.Type("ReceivedFolderTextBox", received);
+        // The token box clears its mask when the user clicks into it; what is typed then is saved.
+        run.Click("SettingsTabSyncButton");
+        run.Get<TextBox>("TokenTextBox").Focus();
+        run.Type("TokenTextBox", "typed-token");
+        run.Click("SettingsTabRemoteButton");
+        run.Get<CheckBox>("RemoteAccessCheckBox").IsChecked = true;
+        run.Type("BrowseRootsTextBox", received);
         // The first save of a first-run session.
         run.Click("SaveButton");
-        Run.WaitFor(() => run.Saved("PollSeconds") == "9" && run.Saved("ReceivedFolder") == received);
+        Run.WaitFor(() => run.Saved("PollSeconds") == "9" && run.Saved("ReceivedFolder") == received && run.Saved("Token") == "typed-token");
+        Assert.Equal(received, run.Saved("BrowseRoots"));
+        // The stored received folder is the page's committed one: the Save bar goes.
+        Run.WaitFor(() => !run.Get<Border>("SaveBar").IsVisible);
 
         foreach (var (box, key) in new[] { ("StartAtLoginCheckBox", "StartAtLoginEnabled"), ("ErrorReportingCheckBox", "ErrorReportingEnabled"),
                      ("SharedFolderBrowseCheckBox", "AllowSharedFolderBrowse") })
@@ -186,10 +200,44 @@ public class AccountSettingsWindowTests
         Assert.Equal("9", run.Get<TextBox>("PollSecondsTextBox").Text);
         Assert.Equal("*.bak", run.Get<TextBox>("ExcludePatternsTextBox").Text);
         Assert.Equal(received, run.Get<TextBox>("ReceivedFolderTextBox").Text);
+        Assert.Equal("typed-token", run.Window.GetVisualDescendants().OfType<SettingsView>().Single().CurrentToken);
+        Assert.True(run.Get<CheckBox>("RemoteAccessCheckBox").IsChecked);
+        Assert.Equal(received, run.Get<TextBox>("BrowseRootsTextBox").Text);
         Assert.False(run.Get<CheckBox>("StartAtLoginCheckBox").IsChecked);
         Assert.False(run.Get<CheckBox>("ErrorReportingCheckBox").IsChecked);
         Assert.False(run.Get<CheckBox>("SharedFolderBrowseCheckBox").IsChecked);
         Run.WaitFor(() => run.Get<CheckBox>("SharePresenceCheckBox").IsChecked == false);
+    }
+
+    [AvaloniaFact]
+    public void Settings_tabs_save_bar_revert_Test_and_Check_again_run_through_the_window()
+    {
+        using var run = new Run();
+        run.Click("NavSettings");
+        run.Click("SettingsTabSyncButton");
+        Assert.True(run.Get<StackPanel>("SettingsTabSyncPanel").IsVisible);
+        Assert.False(run.Get<StackPanel>("SettingsTabAccountPanel").IsVisible);
+        Assert.True(run.Get<ToggleButton>("SettingsTabSyncButton").IsChecked);
+        Assert.False(run.Get<ToggleButton>("SettingsTabAccountButton").IsChecked);
+
+        run.Type("PollSecondsTextBox", "12");
+        Assert.True(run.Get<Border>("SaveBar").IsVisible);
+        run.Click("RevertButton");
+        Assert.False(run.Get<Border>("SaveBar").IsVisible);
+        Assert.Equal("3", run.Get<TextBox>("PollSecondsTextBox").Text);
+
+        run.Click("TestButton");
+        Run.WaitFor(() => run.Get<TextBlock>("InAppNotificationBody").Text == "The server is reachable and working.");
+        // The card, up while the Save bar shows, is lifted clear of it.
+        var bottom = run.Get<Control>("InAppNotificationCard").Margin.Bottom;
+        run.Type("PollSecondsTextBox", "12");
+        Run.WaitFor(() => run.Get<Control>("InAppNotificationCard").Margin.Bottom > bottom);
+
+        run.Click("SettingsTabRemoteButton");
+        // Checked before the status timer's next tick can run.
+        run.Get<TextBlock>("BrowseRootStatusText").Text = "";
+        run.Get<Button>("RecheckBrowseRootsButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Contains("Remote access is off", run.Get<TextBlock>("BrowseRootStatusText").Text);
     }
 
     [AvaloniaFact]
