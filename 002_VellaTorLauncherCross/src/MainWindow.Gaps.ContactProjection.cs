@@ -20,14 +20,18 @@ public partial class MainWindow
         && DateTimeOffset.UtcNow - last < ContactProjectionRefreshCooldown;
 
     /// <summary>
-    /// A good refresh starts the cooldown. A failed one keeps the stale projection, which is
-    /// rendered, logged or toasted as the caller asked.
+    /// A good refresh starts the cooldown and reaches the folder rows (the account's folders not
+    /// synced here are listed). A failed one keeps the stale projection, which is rendered, logged
+    /// or toasted as the caller asked.
     /// </summary>
     private void NoteContactProjectionRefreshed(bool refreshed, bool renderWhenStale, bool logFailures, bool showFailureToast)
     {
         if (refreshed)
         {
             _lastContactProjectionRefreshUtc = DateTimeOffset.UtcNow;
+            var rows = _folderViewModels.Count;
+            ApplyProjectionToFolderRows();
+            if (_folderViewModels.Count != rows) _folderMembersView?.LoadFolders(_folderViewModels);
             return;
         }
         if (renderWhenStale) RenderContactBook();

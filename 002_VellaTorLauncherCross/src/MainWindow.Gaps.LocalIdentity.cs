@@ -5,7 +5,7 @@ public partial class MainWindow
 {
     private sealed record LocalDeviceIdentity(string DeviceId, string PublicKeyHex);
 
-    // The key is the one GetDevicePublicKey registers at sign-in, as hex.
+    // The key is the device's E2E public key, as published to the relay (its rosters' publicKeyHex), as hex.
     private LocalDeviceIdentity _localIdentity =>
-        new(_deviceId ?? string.Empty, Convert.ToHexString(Convert.FromBase64String(GetDevicePublicKey() ?? string.Empty)));
+        new(_deviceId ?? string.Empty, Convert.ToHexString(Convert.FromBase64String(TryGetOwnE2ePublicKey() ?? string.Empty)));
 }

@@ -28,7 +28,7 @@ public partial class MainWindow
         FolderScopeOverlay.IsVisible = true;
 
         var serverUrl = RelayEndpointResolver.ResolveApiBaseUrl((ServerUrlTextBox.Text ?? string.Empty).Trim().TrimEnd('/'));
-        var accessToken = await GetAccessTokenForFolder(folderId, serverUrl);
+        var accessToken = await ResolveFolderAccessTokenAsync(folderId, serverUrl);
         if (scenario != _scopeScenarioGeneration || _scopeFolderId != folderId) return;
         if (string.IsNullOrWhiteSpace(accessToken))
         {

@@ -56,7 +56,7 @@ public static class Contacts
                 {
                     folderId = f.Id, displayName = f.Name, ownerUserId = f.OwnerUserId, ownerDisplayName = s.EnsureUser(f.OwnerUserId).Name,
                     myRole = f.Members[me].Role, membershipStatus = f.Members[me].Pending ? "pending" : "active", isOwner = f.OwnerUserId == me,
-                    enabledOwnDeviceCount = s.Devices.Values.Count(d => d.UserId == me && !d.Revoked),
+                    enabledOwnDeviceCount = s.Devices.Values.Count(d => d.UserId == me && s.Syncs(f, d)),
                 }).ToList();
                 var contactFolderAccesses = people.SelectMany(c => c.Shared.Select(f => new
                 {

@@ -110,7 +110,10 @@ public static class Folders
                 if (string.IsNullOrEmpty(id)) id = "f_" + RelayState.NewId()[..12];
                 if (s.Folders.TryGetValue(id, out var existing))
                     return existing.OwnerUserId == p.UserId ? Results.Ok(Item(existing, p.UserId)) : Auth.Error(409, "folder_exists", "The folder id is taken.");
-                return Results.Ok(Item(s.CreateFolder(id, p.UserId!, string.IsNullOrEmpty(name) ? id : name), p.UserId));
+                var created = s.CreateFolder(id, p.UserId!, string.IsNullOrEmpty(name) ? id : name);
+                // The device that creates the folder syncs it.
+                if (p.DeviceId is not null) s.Subscriptions[(created.Id, p.DeviceId)] = true;
+                return Results.Ok(Item(created, p.UserId));
             }
         }
         app.MapPost("/folders/create", Create);
@@ -205,7 +208,7 @@ public static class Folders
             }
         });
 
-        // Which of the caller's devices sync which folders.
+        // Which of the caller's devices sync which folders: every device of the account, each switched on or off.
         app.MapGet("/me/folder-subscriptions", (HttpContext ctx) =>
         {
             if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
@@ -213,8 +216,7 @@ public static class Folders
                 return Results.Ok(new
                 {
                     subscriptions = s.Folders.Values.Where(f => f.Members.ContainsKey(p.UserId!))
-                        .SelectMany(f => s.Devices.Values.Where(d => d.UserId == p.UserId && !d.Revoked
-                                && (f.Members[p.UserId!].Scope == "all" || s.Subscriptions.ContainsKey((f.Id, d.Id))))
+                        .SelectMany(f => s.Devices.Values.Where(d => d.UserId == p.UserId && !d.Revoked)
                             .Select(d => new
                             {
                                 folderId = f.Id, deviceId = d.Id, deviceName = d.Name, enabled = s.Syncs(f, d),

@@ -138,6 +138,7 @@ public static class Invites
                 if (!already) folder.Members[user.Id] = new Member(user.Id, invite.Role, invite.CreatedByUserId, DateTimeOffset.UtcNow) { Pending = true };
                 var device = s.UpsertDevice(string.IsNullOrWhiteSpace(r.DeviceId) ? RelayState.NewId() : r.DeviceId.Trim(), user.Id, r.DeviceName, r.Platform, isAgent: false);
                 if (!string.IsNullOrWhiteSpace(r.E2ePublicKey)) device.E2ePublicKey = r.E2ePublicKey;
+                s.Subscriptions[(folder.Id, device.Id)] = true; // the joining device syncs the folder
                 invite.ConsumedAtUtc = DateTimeOffset.UtcNow;
                 invite.ConsumedByUserId = user.Id;
                 var t = s.IssueTokens(user.Id, device.Id);
