@@ -9,6 +9,7 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using VellaTor.Launcher.Cross.Controls;
+using VellaTor.Launcher.Cross.Diagnostics;
 using VellaTor.Launcher.Cross.FolderVersions;
 using VellaTor.Launcher.Cross.Helpers;
 using VellaTor.Core.Localization;
@@ -289,6 +290,12 @@ public partial class FolderVersionsDialog : Window
         await RunGuardedAsync(row, "save-as", async () =>
         {
             if (_vm == null || row == null) return;
+            // A QA run queues the save path instead of raising the native picker.
+            if (QaPickerBridge.TryDequeue(QaPickerBridge.PickKind.File, out var qaTarget))
+            {
+                await _vm.SaveCopyAsync(row, qaTarget);
+                return;
+            }
             var topLevel = TopLevel.GetTopLevel(this);
             if (topLevel == null) return;
             var file = await topLevel.StorageProvider.SaveFilePickerAsync(new()

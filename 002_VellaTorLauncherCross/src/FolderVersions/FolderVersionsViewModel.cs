@@ -243,29 +243,6 @@ public sealed class VersionRowViewModel : FolderVersionsObservable
 
 	public bool HasHint => _hint.Length > 0;
 
-	/// <summary>The row's time line, as the dialog's list shows it.</summary>
-	public string TimestampText => _times;
-
-	/// <summary>The current/protected tag of the row.</summary>
-	public string CurrentText => _badge;
-
-	/// <summary>Author, size and reason on one caption line.</summary>
-	public string MetadataText => string.Join(" · ", new[] { _author, _size, _reason }.Where(s => s.Length > 0));
-
-	/// <summary>A deleted file's entry: its primary action restores it.</summary>
-	public bool IsDeletedEntryVisible => ShowRestore;
-
-	public string DeletedText => Loc.T("FolderVersions_Filter_Deleted");
-
-	/// <summary>Revert on a past version of a live file, restore on a deleted one.</summary>
-	public bool IsPrimaryActionVisible => ShowRevert || ShowRestore;
-
-	public string PrimaryActionText => Loc.T(ShowRestore ? "FolderVersions_Action_RestoreDestination" : "FolderVersions_Action_Revert");
-
-	public bool IsDownloadActionVisible => CanOpen;
-
-	public string DownloadActionText => Loc.T("FolderVersions_Action_Open");
-
 	/// <summary>Button caption for the delete-from-history action.</summary>
 	public string DeleteCaption
 	{
@@ -632,11 +609,6 @@ public sealed class VersionRowViewModel : FolderVersionsObservable
 		// Re-running ShowDiff with the current lines re-resolves the summary, the note and the
 		// compare caption without refetching.
 		ShowDiff(_diffLines, _diffSummaryFactory, _diffNoteFactory);
-		Raise(nameof(TimestampText));
-		Raise(nameof(CurrentText));
-		Raise(nameof(MetadataText));
-		Raise(nameof(PrimaryActionText));
-		Raise(nameof(DownloadActionText));
 	}
 }
 

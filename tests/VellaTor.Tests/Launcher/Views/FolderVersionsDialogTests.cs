@@ -1,6 +1,9 @@
+using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using VellaTor.Core.Trash;
 using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.FolderVersions;
@@ -41,7 +44,20 @@ public class FolderVersionsDialogTests
             var versions = dialog.FindControl<ItemsControl>("VersionList")!.Items.Cast<VersionRowViewModel>().ToList();
             Assert.Equal(2, versions.Count);
             Assert.True(versions[0].IsCurrent);
-            Assert.True(versions[1].IsPrimaryActionVisible);
+
+            // The earlier version's row carries its own buttons: Restore this version writes it back.
+            dialog.UpdateLayout();
+            var revert = dialog.GetVisualDescendants().OfType<Button>()
+                .Single(b => AutomationProperties.GetAutomationId(b) == "FolderVersionsRevert" && b.IsEffectivelyVisible);
+            Assert.Same(versions[1], revert.DataContext);
+            Assert.Contains(dialog.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Version 1");
+            revert.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            for (var i = 0; i < 200 && File.ReadAllText(file) != "first\n"; i++)
+            {
+                Dispatcher.UIThread.RunJobs();
+                Thread.Sleep(10);
+            }
+            Assert.Equal("first\n", File.ReadAllText(file));
             dialog.Close();
         }
         finally
