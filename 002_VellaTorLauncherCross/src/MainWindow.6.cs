@@ -527,6 +527,11 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 }
                 else
                 {
+                    // The relay no longer has this account in the folder (its owner removed it): the
+                    // folder is parked and its agent stopped.
+                    var refusal = await response.Content.ReadAsStringAsync();
+                    if (!vm.IsProjectionOnly && FolderAccessEnded(response.StatusCode, refusal))
+                        await Dispatcher.UIThread.InvokeAsync(() => ParkAccessRevokedFolder(vm.FolderId));
                     // A non-success status keeps the folder's last shown members and role.
                     continue;
                 }
@@ -641,6 +646,11 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 
         return resolved;
     }
+
+    /// <summary>A members read the relay refuses because this account is no longer in the folder.</summary>
+    internal static bool FolderAccessEnded(System.Net.HttpStatusCode status, string? body) =>
+        status == System.Net.HttpStatusCode.Forbidden && body is not null
+        && (body.Contains("not_a_member", StringComparison.Ordinal) || body.Contains("folder_access_denied", StringComparison.Ordinal));
 
     private void ParkConfirmedGoneFolder(string folderId)
     {

@@ -35,6 +35,51 @@ public class FoldersPageTests
         }
     }
 
+    private static async Task<string> RegisterAsync(HttpClient http, StandInRelay relay, string deviceId, string userId) =>
+        (await (await http.PostAsJsonAsync(relay.Url + "/devices/register", new { deviceId, userId, deviceName = deviceId }))
+            .Content.ReadFromJsonAsync<Registration>())!.AccessToken;
+
+    [Fact]
+    public async Task A_device_linked_after_a_private_folder_is_listed_off_beside_the_creator_and_turns_it_on()
+    {
+        await using var relay = await StandInRelay.StartAsync("vt-second-device-");
+        using var http = new HttpClient();
+        var laptop = await RegisterAsync(http, relay, "laptop", "owner");
+        http.DefaultRequestHeaders.Authorization = new("Bearer", laptop);
+        var folder = (await (await http.PostAsJsonAsync(relay.Url + "/folders", new { name = "Docs" })).Content.ReadFromJsonAsync<CreatedFolder>())!;
+        var phone = await RegisterAsync(http, relay, "phone", "owner");
+        var client = new FolderSubscriptionClient(relay.Url);
+
+        var (outcome, listed) = await client.GetSubscriptionsAsync(phone, folder.FolderId);
+        Assert.Equal(SubscriptionOutcome.Ok, outcome);
+        Assert.True(listed!.Devices.Single(d => d.DeviceId == "laptop").Enabled);
+        Assert.False(listed.Devices.Single(d => d.DeviceId == "phone").Enabled);
+
+        Assert.Equal(SubscriptionOutcome.Ok, await client.SetDeviceEnabledAsync(phone, folder.FolderId, "phone", true));
+        Assert.True((await client.GetSubscriptionsAsync(phone, folder.FolderId)).Subscriptions!.Devices.All(d => d.Enabled));
+    }
+
+    [Fact]
+    public async Task A_member_the_owner_removed_reads_the_folders_members_as_access_ended()
+    {
+        await using var relay = await StandInRelay.StartAsync("vt-removed-member-");
+        using var http = new HttpClient();
+        var owner = await RegisterAsync(http, relay, "laptop", "owner");
+        var member = await RegisterAsync(http, relay, "bobpc", "bob");
+        http.DefaultRequestHeaders.Authorization = new("Bearer", owner);
+        var folder = (await (await http.PostAsJsonAsync(relay.Url + "/folders", new { name = "Docs" })).Content.ReadFromJsonAsync<CreatedFolder>())!;
+        lock (relay.State.Gate)
+            relay.State.Folders[folder.FolderId].Members["bob"] = new RelayServer.Member("bob", "viewer", "owner", DateTimeOffset.UtcNow);
+        (await http.DeleteAsync($"{relay.Url}/folders/{folder.FolderId}/members/bob")).EnsureSuccessStatusCode();
+
+        using var read = new HttpRequestMessage(HttpMethod.Get, $"{relay.Url}/folders/{folder.FolderId}/members");
+        read.Headers.Authorization = new("Bearer", member);
+        using var refused = await http.SendAsync(read);
+        Assert.True(MainWindow.FolderAccessEnded(refused.StatusCode, await refused.Content.ReadAsStringAsync()));
+        // A reader's refused write is no removal.
+        Assert.False(MainWindow.FolderAccessEnded(System.Net.HttpStatusCode.Forbidden, "{\"code\":\"read_only_member\"}"));
+    }
+
     [Fact]
     public async Task A_retention_choice_is_written_for_the_agent_and_read_back_by_the_next_versions_view()
     {
