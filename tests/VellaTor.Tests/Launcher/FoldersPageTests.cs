@@ -105,6 +105,24 @@ public class FoldersPageTests
     }
 
     [Fact]
+    public void The_incoming_change_banner_names_one_file_alone_and_counts_the_others()
+    {
+        var banner = new VellaTor.Launcher.Cross.ViewModels.IncomingChangeBannerViewModel(() => "Documents");
+        banner.Apply([new VellaTor.Core.Sync.IncomingChangeNotice("n1", "truncated", 1, DateTimeOffset.UtcNow, ["notes/a.txt"])]);
+        Assert.Equal("a.txt changed in Documents.", banner.MessageText);
+        banner.Apply([new VellaTor.Core.Sync.IncomingChangeNotice("n2", "truncated", 3, DateTimeOffset.UtcNow, ["a.txt", "b.txt"])]);
+        Assert.Equal("a.txt (+2) changed in Documents.", banner.MessageText);
+    }
+
+    [Fact]
+    public void A_status_report_whose_conflict_count_fell_recounts_the_conflicts()
+    {
+        Assert.True(MainWindow.ShouldRecountOnStatus(false, 1, 0));
+        Assert.False(MainWindow.ShouldRecountOnStatus(false, 1, 1));
+        Assert.True(MainWindow.ShouldRecountOnStatus(true, null, 0));
+    }
+
+    [Fact]
     public void Kept_local_copies_are_read_from_the_agents_state_database()
     {
         var folder = Directory.CreateTempSubdirectory("vt-preserved-").FullName;
