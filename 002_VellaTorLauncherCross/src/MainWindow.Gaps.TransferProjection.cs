@@ -7,14 +7,21 @@ namespace VellaTor.Launcher.Cross;
 public partial class MainWindow
 {
     /// <summary>
-    /// The receive side of the Transfers list for <paramref name="context"/>: one row per transfer id,
-    /// where a saved receipt wins over a pending row for the same id. Order is kept otherwise.
+    /// The receive side of the Transfers list for <paramref name="context"/>: the given rows, the
+    /// contact batches this device received (their journals) and the contact batches offered to it;
+    /// one row per transfer id, where a saved receipt wins over a pending row for the same id. Order
+    /// is kept otherwise.
     /// </summary>
     private IEnumerable<TransferViewModel> ReceiveHistoryProjection(
         TransferOperationContext context, IEnumerable<TransferViewModel> rows)
     {
         if (!IsCurrentTransferContext(context)) return [];
-        var list = rows.ToList();
+        var receivedContactBatches = new ReceivedContactBatchStore().ForOwnerPage(context, null, int.MaxValue).Page
+            .Select(batch => ContactBatchRow(context, batch));
+        var contactOffers = _contactBatchIncomingContext is { } offersOwner && offersOwner.Matches(context)
+            ? (_contactBatchIncoming ?? []).Select(offer => ContactOfferRow(context, offer))
+            : [];
+        var list = rows.Concat(receivedContactBatches).Concat(contactOffers).ToList();
         var received = list
             .Where(row => !row.IsPendingReceive)
             .Select(row => row.Id)

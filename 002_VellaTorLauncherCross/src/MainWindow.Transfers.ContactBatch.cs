@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading;
@@ -216,7 +217,13 @@ public partial class MainWindow
         // resolver reads these copies, so contact changes reach it only on the next capture.
         var contacts = await Dispatcher.UIThread.InvokeAsync(() => _contactStore.Current.Contacts.ToArray());
         var displayNames = await Dispatcher.UIThread.InvokeAsync(() => new Dictionary<string, string>(_contactDisplayNames));
-        var control = new ManualTransferControl(IsLifecycleActive);
+        // The receive's relay calls carry the account's bearer, and stop once the lifecycle ends.
+        var bearer = await ResolveAccountBearerAsync(server);
+        if (string.IsNullOrWhiteSpace(bearer) || !ContactBatchContextCurrent(context)) return null;
+        var transport = BuildAccountBearerClient(bearer, Timeout.InfiniteTimeSpan, server);
+        var control = new ManualTransferControl(async (request, token) => IsLifecycleActive()
+            ? await transport.SendAsync(request(), HttpCompletionOption.ResponseHeadersRead, token)
+            : throw new OperationCanceledException("The transfer's owner is no longer current."));
         // raw is non-null here: with a null raw, owner cannot equal raw?.UserId, so the method
         // returned above.
         var received = ReceivedFolderFallback.Resolve(

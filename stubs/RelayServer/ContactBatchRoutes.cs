@@ -322,11 +322,12 @@ public static class ContactBatchRoutes
             if (!await SameManifest(ctx, b)) return Auth.Error(409, "manifest_identity_mismatch");
             lock (s.Gate)
             {
-                if (b.Status == "committed") return Results.Ok(new { id = b.Id, status = b.Status });
+                if (b.Status == "offered") return Results.Ok(new { id = b.Id, status = b.Status });
                 if (b.Status != "open") return Auth.Error(409, "batch_not_open");
                 if (b.Slots.Any(x => x.State != "uploaded")) return Auth.Error(409, "batch_incomplete");
                 foreach (var slot in b.Slots) Touch(b, slot, "offered");
-                b.Status = "committed";
+                // A committed contact batch is offered to its recipient until it accepts (downloads) or declines.
+                b.Status = "offered";
                 return Results.Ok(new { id = b.Id, status = b.Status });
             }
         });
