@@ -372,7 +372,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         // without the lifecycle it was asked under. Only here, where the session is known, does signing
         // out change what the screen means. No bypass: a user without a session does not see the
         // affordance that opens the login dialog painted over a cached list.
-        var displayState = SignedOutTransfersState(state, IsSignedIn); DiagLog.Warn("SEND","TEMPDEBUG transfers "+state+" signedIn="+IsSignedIn+" "+string.Join(",",TransferRefreshStateReducer.Named(states).Select(x=>x.Name+"="+x.State)));
+        var displayState = SignedOutTransfersState(state, IsSignedIn);
         // Stall reporting reduces the fetched states directly, without the settled memory or the
         // signed-out projection, so a session change cannot hide a source that is still loading.
         ReportTransfersLoadingSources(TransferRefreshStateReducer.Reduce(fetchedSources, _transferViewModels.Count), fetchedSources);

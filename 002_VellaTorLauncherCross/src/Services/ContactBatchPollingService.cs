@@ -81,7 +81,6 @@ internal sealed partial class ContactBatchPollingService : IDisposable
             TaskScheduler.Default);
     }
 
-    private static bool TempLog(Exception ex) { VellaTor.Launcher.Cross.Diagnostics.DiagLog.Warn("SEND","TEMPDEBUG poll " + ex); return false; }
     private async Task LoopAsync()
     {
         try
@@ -96,8 +95,7 @@ internal sealed partial class ContactBatchPollingService : IDisposable
                 {
                     // An OperationCanceledException that does not come from stopping, and 404 or
                     // 503 from the relay, are skipped silently until the next tick.
-                    try { await this.PollOnceAsync(_stop.Token).ConfigureAwait(false); VellaTor.Launcher.Cross.Diagnostics.DiagLog.Warn("SEND","TEMPDEBUG poll ok"); }
-                    catch (Exception tempEx) when (TempLog(tempEx)) { }
+                    try { await this.PollOnceAsync(_stop.Token).ConfigureAwait(false); }
                     catch (OperationCanceledException) when (_stop.IsCancellationRequested) { return; }
                     catch (OperationCanceledException) { }
                     catch (ManualTransferE2eHttpException ex) when (ex.Status is HttpStatusCode.NotFound or HttpStatusCode.ServiceUnavailable)
