@@ -209,6 +209,16 @@ public static class ContactBatchRoutes
                         outcome = "found", clientBatchId, batchId = b.Id, recipientUserId = b.RecipientUserId, manifestIdentity = b.ManifestIdentity,
                         selectionIdentity = b.SelectionIdentity, relationshipPermissionGeneration = b.Generation, sender = b.SenderKeys, recipient = b.RecipientKeys,
                         status = b.Status,
+                        // The sender's recovery view of the same batch (as /history lists it): its slots and their states.
+                        route = "contact-account", itemCount = b.Slots.Count, createdAtUtc = b.CreatedAtUtc,
+                        committedAtUtc = b.Status == "open" ? (DateTimeOffset?)null : b.CreatedAtUtc, expiresAtUtc = b.ExpiresAtUtc,
+                        retainUntilUtc = b.ExpiresAtUtc, manifestRevision = b.Revision,
+                        slots = b.Slots.Select(x => new
+                        {
+                            index = x.Index, clientTransferId = x.ClientTransferId, transferId = x.TransferId, wireLength = x.WireLength,
+                            wireHash = x.WireHash, envelopeDigest = x.EnvelopeDigest, state = x.State, stateRevision = x.StateRevision,
+                            deliveryEvidence = x.State == "delivered" ? "receiver-ack" : null, verifiedAtUtc = x.VerifiedAtUtc,
+                        }),
                     });
             }
         });

@@ -1,6 +1,14 @@
+using System.Collections.ObjectModel;
+using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Controls;
+using VellaTor.Launcher.Cross.Models;
+using VellaTor.Launcher.Cross.ViewModels;
 using Xunit;
 
 namespace VellaTor.Tests.Launcher.Views;
@@ -24,4 +32,48 @@ public class SendViewTests
 
         Assert.False(view.FindControl<Border>("SendProgressPanel")!.IsVisible);
     }
+
+    [AvaloniaFact]
+    public void A_picked_file_sent_to_a_device_row_asks_for_that_device_and_contacts_get_rows_of_their_own()
+    {
+        var view = new SendView();
+        var window = new Window { Content = view };
+        window.Show();
+        var path = Path.Combine(Path.GetTempPath(), $"send-{Guid.NewGuid():N}.txt");
+        File.WriteAllText(path, "hello");
+        try
+        {
+            view.SetAccountRosterKnown(true);
+            view.SetContactSendAvailable(true);
+            view.LoadDevices(new ObservableCollection<DeviceViewModel>
+            {
+                new() { DeviceId = "desk-1", DeviceName = "Desk", Platform = "linux", IsOnline = true },
+            });
+            view.LoadContactTargets([new SendContactTargetViewModel("user-ben", "Ben", null, false)]);
+            Click(view.FindControl<Button>("FileModeButton")!);
+            view.SetSelectedFile(path, "hello.txt", "5 B");
+            Click(view.FindControl<Button>("DevicesSectionHeader")!);
+            Click(view.FindControl<Button>("ContactsSectionHeader")!);
+            Dispatcher.UIThread.RunJobs();
+            ManualSendTarget? requested = null;
+            view.SendRequested += (_, target) => requested = target;
+
+            Click(Row(view, "SendToDevice_desk-1"));
+            Click(view.FindControl<Button>("SendButton")!);
+
+            Assert.Equal("desk-1", requested?.Id);
+            Assert.Equal(ManualSendTargetKind.Device, requested?.Kind);
+            Assert.NotNull(Row(view, "SendToContact_user-ben"));
+        }
+        finally
+        {
+            window.Close();
+            File.Delete(path);
+        }
+    }
+
+    private static Button Row(SendView view, string automationId) =>
+        view.GetVisualDescendants().OfType<Button>().First(button => AutomationProperties.GetAutomationId(button) == automationId);
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 }
