@@ -128,6 +128,10 @@ Console.CancelKeyPress += (_, e) => { e.Cancel = true; cts.Cancel(); };
 // cancelled instead.
 if (!OperatingSystem.IsWindows())
     PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; cts.Cancel(); });
+// An exception nothing caught ends the run: during shutdown or once the folder is deleted it exits 143,
+// otherwise it is reported as fatal.
+if (!string.IsNullOrWhiteSpace(folderPath))
+    AppDomain.CurrentDomain.UnhandledException += new FolderSyncScope { folderPath = folderPath, shutdown = new ShutdownScope { cts = cts, args = args } }.OnUnhandledException;
 
 var handle = new AgentHandle(cancellationTokenSource: cts);
 
@@ -241,7 +245,7 @@ if (runLockRoot is not null && folderRunLock is null)
 
 // A folder agent started before its session: the dev bootstrap registers this device, else it
 // waits for the session file the launcher's sign-in writes.
-if (session is null && !string.IsNullOrWhiteSpace(folderId) && authSessionPath is not null)
+if (!SyncCallbacks.Instance.IsSessionPresent(session) && !string.IsNullOrWhiteSpace(folderId) && authSessionPath is not null)
 {
     try
     {
@@ -1534,7 +1538,11 @@ var fk10EncryptionGeometryRebindRequested = false;
 FolderLocalAvailabilityResult? restartAvailabilityStartup = null;
 var forceFingerprintRehash = false;
 var lastRestartForHint = DateTimeOffset.MinValue;
+// A capacity hold's restart is announced once, when the hold begins, and again only after it lifted.
+var capacityHoldAnnounced = false;
 var changeWaitRecovery = new ChangeWaitRecovery();
+// The access token a pass saw refused: one refresh is tried for it, later ones come from the idle poll's.
+var passAuthState = new ManagedAuthState();
 // The transport roster anchored by the authenticated bootstrap is refreshed once an hour while the
 // daemon runs, at the top of a pass.
 var runtimeAnchorRefreshedUtc = DateTimeOffset.UtcNow;
@@ -1659,6 +1667,15 @@ while (true)
             FileHashTimeoutNotice.Message(hashTimeout),
             "sync-backpressure",
             [FileHashTimeoutNotice.Fingerprint(hashTimeout)]);
+    }
+    catch (HttpRequestException refused) when (refused.StatusCode == HttpStatusCode.Unauthorized && session is not null
+        && passAuthState.RejectedToken != session.AccessToken)
+    {
+        // The relay refused the access token mid-pass: the session is refreshed and the sync goes on.
+        passAuthState.NoteRejected(session.AccessToken);
+        Console.WriteLine("[sync][AUTH] The relay refused the access token during the pass; refreshing the session.");
+        if (await RefreshDaemonSessionAsync(httpClient, serverUrl, authSessionPath, session, refused: true, deviceId, userId, folderId, cts.Token) is { } renewedSession)
+            session = renewedSession;
     }
     catch (Exception ex)
     {
@@ -1814,10 +1831,12 @@ while (true)
         var reason = loopResult.RestartRequested
             ? "account or folder identity changed during the sync cycle; replaced the CYSTEM-opened keyed graph from durable v4 and replayed current desired edges after server verification"
             : "quota or capacity blocked upload state changed during the sync cycle";
-        AppConsoleRenderer.WriteSecondaryInfo(
-            loopResult.RestartRequested
-                ? $"Sync restarting ({reason}; from_durable_state=true, authority_preserved=true)."
-                : $"Sync restarting ({reason}; staging_cleanup=bounded, confirmed_quarantine=preserved). The scheduled wait remains.");
+        if (loopResult.RestartRequested || !capacityHoldAnnounced)
+            AppConsoleRenderer.WriteSecondaryInfo(
+                loopResult.RestartRequested
+                    ? $"Sync restarting ({reason}; from_durable_state=true, authority_preserved=true)."
+                    : $"Sync restarting ({reason}; staging_cleanup=bounded, confirmed_quarantine=preserved). The scheduled wait remains.");
+        capacityHoldAnnounced = !loopResult.RestartRequested;
 
         var waitSeconds = ResolveFolderKeyWaitSeconds();
         // Integer division to whole seconds: 90_500 ms gives 90 seconds. Anything under 1_000 ms
@@ -2078,6 +2097,7 @@ while (true)
     }
     else
     {
+        capacityHoldAnnounced = false;
         await statusTask;
         // Idle: long-poll the relay for a change past the local cursor (up to the poll interval),
         // and sleep the interval when the poll failed.

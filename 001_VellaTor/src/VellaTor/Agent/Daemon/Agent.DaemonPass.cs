@@ -251,6 +251,9 @@ internal static partial class Agent
         return Task.CompletedTask;
     }
 
+    /// <summary>The upload hold last said, so a pass repeats it only when the hold's reason changed.</summary>
+    private static string? _announcedUploadHold;
+
     /// <summary>
     /// One local mutation pass after the scan: pending download acknowledgements are delivered,
     /// held (folder-key blocked) downloads are counted and, when the folder is due in its timeliness
@@ -347,6 +350,10 @@ internal static partial class Agent
                     }
                     var written = new FileInfo(target);
                     stateStore.Upsert(head.RelativePath, head.Version, head.ContentHash, written.Length, written.LastWriteTimeUtc.Ticks);
+                    // The pulled version is kept in the object store as an uploaded one is, so a later
+                    // local edit keeps it as an earlier version (bytes that do not match the hash are not kept).
+                    try { await global::Program.StageObjectAsync(target, head.ContentHash, statePaths.ObjectsRoot); }
+                    catch (IOException) { }
                     Console.WriteLine(InboundFileNotice.Format(head.RelativePath, head.Version, head.UploadedBy));
                     if (replaced is null) continue;
                     overwritten.Add(head.RelativePath);
@@ -369,8 +376,12 @@ internal static partial class Agent
                 cleanedBytes = before - StagedBytes();
             }
         }
-        if (pushesEnabled && quotaBlockedPendingUploads)
-            Console.WriteLine("[sync] uploads wait for capacity" + (relayQuotaPauseDetail is null ? "." : ": " + relayQuotaPauseDetail));
+        // Why uploads wait is said once a hold, and again when the reason changes.
+        var uploadHold = pushesEnabled && quotaBlockedPendingUploads ? "[sync] uploads wait for capacity" + (relayQuotaPauseDetail is null ? "." : ": " + relayQuotaPauseDetail) : null;
+        if (uploadHold is not null && Interlocked.Exchange(ref _announcedUploadHold, uploadHold) != uploadHold)
+            Console.WriteLine(uploadHold);
+        else if (uploadHold is null)
+            Volatile.Write(ref _announcedUploadHold, null);
 
         var quarantinedAfter = stateStore.CountIncompatibleInboundPaths();
         var connectionAfter = stateStore.LoadFolderConnectionContext();
