@@ -130,6 +130,8 @@ public sealed class RelayState
     public const int FreeDevices = 3;
     public const int FreeShareLinks = 3;
     public const int FreeRetentionHours = 72;
+    /// <summary>The longest a share link may live: seven days, the longest expiry the launcher offers.</summary>
+    public const int ShareLinkMaxHours = 168;
 
     public object Gate { get; } = new();
     public string DataDir { get; }

@@ -93,7 +93,7 @@ public static class ShareLinkRoutes
                 return Auth.Error(400, "invalid_share_link_request");
             if (r.SizeBytes > RelayState.MaxUploadBytes) return Auth.Error(413, "max_upload_size_exceeded");
             var hours = r.ExpiresInHours ?? RelayState.FreeRetentionHours;
-            if (hours < 1 || hours > RelayState.FreeRetentionHours) return Auth.Error(400, "invalid_expiry", $"Links last 1 to {RelayState.FreeRetentionHours} hours on this plan.");
+            if (hours < 1 || hours > RelayState.ShareLinkMaxHours) return Auth.Error(400, "invalid_expiry", $"Links last 1 to {RelayState.ShareLinkMaxHours} hours.");
             if (r.RecipientEmail is { Length: > 0 } email && (!email.Contains('@') || email.Trim() != email)) return Auth.Error(400, "invalid_recipient");
             lock (s.Gate)
             {
