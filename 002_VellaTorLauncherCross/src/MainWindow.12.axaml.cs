@@ -184,12 +184,15 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             banner.ActionText = keyStoreUnavailable ? null : Loc.T("KeyRecovery_Check");
             banner.BannerKind = need || keyStoreUnavailable ? "paused" : null;
         }
-        _devicesView.SetKeyRecoveryStatus(need
+        var devicesNotice = need
             ? Loc.T("ManualE2e_PollKeyRecovery")
             : keyStoreUnavailable
                 ? Loc.T("ManualE2e_PollKeyStoreUnavailable")
-                : null,
-            DevicesView.KeyStatusKind.Attention, false);
+                : null;
+        // With nothing to report, only a notice put here is taken back: a key check's result stays.
+        if (devicesNotice is not null || _devicesRecoveryNoticeShown)
+            _devicesView.SetKeyRecoveryStatus(devicesNotice, DevicesView.KeyStatusKind.Attention, false);
+        _devicesRecoveryNoticeShown = devicesNotice is not null;
         _settingsView?.RefreshMacKeyRecoveryProbe();
         UpdateThisDeviceCoherence();
     }

@@ -734,6 +734,9 @@ namespace VellaTor.Launcher.Cross
         {
             var name = _devices.FirstOrDefault(d =>
                 string.Equals(d.DeviceId, deviceId, StringComparison.OrdinalIgnoreCase))?.DeviceName ?? deviceId;
+            // The user ends it: a guide still open on this tunnel closes rather than call it unexpected.
+            if (string.Equals(_remoteAccessCommandDeviceId, deviceId, StringComparison.OrdinalIgnoreCase))
+                CloseRemoteAccessGuideClicked(null, new RoutedEventArgs());
             // If no tunnel was stopped, no toast is shown; the roster is re-synced with the actual
             // tunnel state instead.
             if (_remoteAccess.StopTunnel(deviceId))

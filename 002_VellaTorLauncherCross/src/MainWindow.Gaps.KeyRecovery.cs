@@ -12,6 +12,9 @@ public partial class MainWindow
 
     private Window? _accountKeyRecoveryDialog;
 
+    /// <summary>The Devices page shows RefreshEncryptionRecoveryStatus's notice, not a key check's own result.</summary>
+    private bool _devicesRecoveryNoticeShown;
+
     private readonly OwnDeviceKeyOperationGate _ownDeviceKeyGate = new();
 
     /// <summary>When the relay allows an orphaned own key set to be replaced (null: unknown or now).</summary>
@@ -31,6 +34,7 @@ public partial class MainWindow
     {
         if (!IsCurrent()) return false;
         _devicesView.SetKeyRecoveryStatus(message, kind, messageIsRedundant);
+        _devicesRecoveryNoticeShown = false;
         var run = _accountKeyRecoveryRun;
         if (!run.UpdateSendStatus || _manualSendView.StatusRevision != run.SendRevision) return false;
         if (ready)
