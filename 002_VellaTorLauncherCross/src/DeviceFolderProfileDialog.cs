@@ -32,7 +32,7 @@ public sealed class DeviceFolderProfileDialog : Window
         var rows = new StackPanel { Spacing = 8 };
         foreach (var device in devices)
         {
-            var use = new Button { Content = Loc.T("RestoreFolders_Use"), HorizontalAlignment = HorizontalAlignment.Right };
+            var use = new Button { Name = "RestoreFoldersUse_" + device.DeviceId, Content = Loc.T("RestoreFolders_Use"), HorizontalAlignment = HorizontalAlignment.Right };
             use.Click += async (_, _) => await ApplyAsync(device.DeviceId);
             _buttons.Add(use);
             var label = new StackPanel
@@ -50,7 +50,7 @@ public sealed class DeviceFolderProfileDialog : Window
             rows.Children.Add(row);
         }
 
-        var skip = new Button { Content = Loc.T("RestoreFolders_Skip"), HorizontalAlignment = HorizontalAlignment.Right };
+        var skip = new Button { Name = "RestoreFoldersSkipButton", Content = Loc.T("RestoreFolders_Skip"), HorizontalAlignment = HorizontalAlignment.Right };
         skip.Click += (_, _) => Close(false);
         _buttons.Add(skip);
         // Escape skips, except while an apply is running.

@@ -89,6 +89,9 @@ public static class Auth
             userId = user.Id, ownerUserId = user.Id, email = user.Email, deviceId = device.Id,
             accessToken = t.Access, accessTokenExpiresAtUtc = t.AccessExp,
             refreshToken = t.Refresh, refreshTokenExpiresAtUtc = t.RefreshExp,
+            // A device that syncs nothing yet, on an account whose other devices sync folders, is offered their selection.
+            folderProfileSelectionRequired = !s.Folders.Values.Any(f => s.Syncs(f, device))
+                && s.Devices.Values.Any(d => d.UserId == user.Id && d.Id != device.Id && s.Folders.Values.Any(f => s.Syncs(f, d))),
         };
     }
 

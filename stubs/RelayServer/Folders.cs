@@ -110,7 +110,10 @@ public static class Folders
                 if (string.IsNullOrEmpty(id)) id = "f_" + RelayState.NewId()[..12];
                 if (s.Folders.TryGetValue(id, out var existing))
                     return existing.OwnerUserId == p.UserId ? Results.Ok(Item(existing, p.UserId)) : Auth.Error(409, "folder_exists", "The folder id is taken.");
-                return Results.Ok(Item(s.CreateFolder(id, p.UserId!, string.IsNullOrEmpty(name) ? id : name), p.UserId));
+                var created = s.CreateFolder(id, p.UserId!, string.IsNullOrEmpty(name) ? id : name);
+                // The device that creates the folder syncs it.
+                if (p.DeviceId is not null) s.Subscriptions[(created.Id, p.DeviceId)] = true;
+                return Results.Ok(Item(created, p.UserId));
             }
         }
         app.MapPost("/folders/create", Create);
