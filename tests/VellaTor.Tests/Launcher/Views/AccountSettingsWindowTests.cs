@@ -21,7 +21,7 @@ namespace VellaTor.Tests.Launcher.Views;
 [Collection("VELLATOR_APPDATA_DIR")]
 public class AccountSettingsWindowTests
 {
-    private sealed class Run : IDisposable
+    internal sealed class Run : IDisposable
     {
         private static readonly string[] Names = ["VELLATOR_APPDATA_DIR", "VELLATOR_SERVER_URL", "VELLATOR_QA_CONTROL_PORT"];
         private readonly string?[] _previous = Names.Select(Environment.GetEnvironmentVariable).ToArray();

@@ -62,6 +62,42 @@ public class MainWindowDevicesClipboardTests
         Assert.True(window.FindControl<Grid>("JoinFolderOverlay")!.IsVisible);
     });
 
+    private const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+
+    private static void Pump()
+    {
+        for (var i = 0; i < 10; i++) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(20); }
+    }
+
+    [AvaloniaFact]
+    public void A_key_checks_ready_result_stays_when_the_keys_are_noted_ready() => WithWindow((window, _) =>
+    {
+        window.GetVisualDescendants().OfType<Button>().First(button => button.Name == "NavDevices")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        var page = window.GetVisualDescendants().OfType<DevicesView>().Single();
+        page.SetKeyRecoveryStatus("Keys are ready.", DevicesView.KeyStatusKind.Ready);
+
+        // The check notes the keys ready, which clears the recovery state on a later turn.
+        typeof(MainWindow).GetMethod("NoteOwnDeviceKeyReady", Private)!.Invoke(window, null);
+        Pump();
+
+        Assert.Equal("Ready", page.KeyStatusColumnForTest().Headline);
+    });
+
+    [AvaloniaFact]
+    public void Disconnecting_a_tunnel_by_hand_closes_its_guide_instead_of_calling_it_unexpected() => WithWindow((window, _) =>
+    {
+        typeof(MainWindow).GetField("_remoteAccessCommandDeviceId", Private)!.SetValue(window, "dev-b");
+        var guide = window.FindControl<Grid>("RemoteAccessGuideOverlay")!;
+        guide.IsVisible = true;
+
+        typeof(MainWindow).GetMethod("RemoteDisconnectRequestedFromDevicesView", Private)!.Invoke(window, [null, "dev-b"]);
+
+        Assert.False(guide.IsVisible);
+        Assert.DoesNotContain("unexpectedly", window.FindControl<TextBlock>("RemoteAccessGuideIntroText")!.Text ?? "");
+    });
+
     [AvaloniaFact]
     public void Checking_sync_the_clipboard_turns_clipboard_sync_on_and_saves_it() => WithWindow((window, dir) =>
     {

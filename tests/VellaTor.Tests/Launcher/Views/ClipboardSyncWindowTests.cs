@@ -1,0 +1,45 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using VellaTor.Launcher.Cross.Services;
+using Xunit;
+using Run = VellaTor.Tests.Launcher.Views.AccountSettingsWindowTests.Run;
+
+namespace VellaTor.Tests.Launcher.Views;
+
+[Collection("VELLATOR_APPDATA_DIR")]
+public class ClipboardSyncWindowTests
+{
+    [AvaloniaFact]
+    public void Text_the_user_copies_with_clipboard_sync_on_reaches_the_account_clipboard()
+    {
+        var clipboard = Directory.CreateTempSubdirectory("vt-clip-").FullName;
+        Environment.SetEnvironmentVariable(IsolatedClipboardBackend.DirectoryVariable, clipboard);
+        try
+        {
+            using var run = new Run();
+            run.Click("NavSettings");
+            Run.WaitFor(() => run.Get<Button>("AddEmailButton").IsEffectivelyVisible);
+            run.Click("AddEmailButton");
+            run.SignInByEmail("clip@example.com");
+            Run.WaitFor(() => run.Get<TextBlock>("AccountStatusTitle").Text == "clip@example.com");
+            // A second device of the account to share the clipboard with.
+            using var peerKey = System.Security.Cryptography.ECDiffieHellman.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+            lock (run.Relay.State.Gate)
+                run.Relay.State.UpsertDevice("peer-device", run.Relay.State.Users.Values.Single(u => u.Email == "clip@example.com").Id, "Peer", "linux", isAgent: false)
+                    .E2ePublicKey = Convert.ToBase64String(peerKey.ExportSubjectPublicKeyInfo());
+            run.Click("NavDevices");
+            run.Get<CheckBox>("ClipboardSyncCheckBox").IsChecked = true;
+            Run.Pump(3000);
+
+            // Another program's copy, as the user makes it: no mark of this app on it.
+            Assert.True(IsolatedClipboardBackend.TrySetText("copied by the user"));
+
+            Run.WaitFor(() => { lock (run.Relay.State.Gate) return run.Relay.State.ClipboardEvents.Count > 0; });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(IsolatedClipboardBackend.DirectoryVariable, null);
+            Directory.Delete(clipboard, true);
+        }
+    }
+}
