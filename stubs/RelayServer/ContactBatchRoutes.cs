@@ -209,6 +209,16 @@ public static class ContactBatchRoutes
                         outcome = "found", clientBatchId, batchId = b.Id, recipientUserId = b.RecipientUserId, manifestIdentity = b.ManifestIdentity,
                         selectionIdentity = b.SelectionIdentity, relationshipPermissionGeneration = b.Generation, sender = b.SenderKeys, recipient = b.RecipientKeys,
                         status = b.Status,
+                        // The sender's recovery view of the same batch (as /history lists it): its slots and their states.
+                        route = "contact-account", itemCount = b.Slots.Count, createdAtUtc = b.CreatedAtUtc,
+                        committedAtUtc = b.Status == "open" ? (DateTimeOffset?)null : b.CreatedAtUtc, expiresAtUtc = b.ExpiresAtUtc,
+                        retainUntilUtc = b.ExpiresAtUtc, manifestRevision = b.Revision,
+                        slots = b.Slots.Select(x => new
+                        {
+                            index = x.Index, clientTransferId = x.ClientTransferId, transferId = x.TransferId, wireLength = x.WireLength,
+                            wireHash = x.WireHash, envelopeDigest = x.EnvelopeDigest, state = x.State, stateRevision = x.StateRevision,
+                            deliveryEvidence = x.State == "delivered" ? "receiver-ack" : null, verifiedAtUtc = x.VerifiedAtUtc,
+                        }),
                     });
             }
         });
@@ -322,11 +332,12 @@ public static class ContactBatchRoutes
             if (!await SameManifest(ctx, b)) return Auth.Error(409, "manifest_identity_mismatch");
             lock (s.Gate)
             {
-                if (b.Status == "committed") return Results.Ok(new { id = b.Id, status = b.Status });
+                if (b.Status == "offered") return Results.Ok(new { id = b.Id, status = b.Status });
                 if (b.Status != "open") return Auth.Error(409, "batch_not_open");
                 if (b.Slots.Any(x => x.State != "uploaded")) return Auth.Error(409, "batch_incomplete");
                 foreach (var slot in b.Slots) Touch(b, slot, "offered");
-                b.Status = "committed";
+                // A committed contact batch is offered to its recipient until it accepts (downloads) or declines.
+                b.Status = "offered";
                 return Results.Ok(new { id = b.Id, status = b.Status });
             }
         });
