@@ -1,6 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Net;
-using System.Net.Sockets;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -17,49 +15,21 @@ namespace VellaTor.Tests.Launcher.Views;
 public class FoldersPageViewTests
 {
     [AvaloniaFact]
-    public void The_folders_page_reaches_the_window_and_the_scope_drawer_lists_its_devices()
+    public void The_folders_page_reaches_the_window_and_the_scope_drawer_lists_its_devices() => HeadlessWindow.WithWindow((window, _) =>
     {
-        var dir = Path.Combine(Path.GetTempPath(), "vt-folders-page-" + Guid.NewGuid().ToString("N"));
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var relay = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
-        string[] names = ["VELLATOR_APPDATA_DIR", "VELLATOR_SERVER_URL"];
-        var previous = names.Select(Environment.GetEnvironmentVariable).ToArray();
-        try
-        {
-            Environment.SetEnvironmentVariable("VELLATOR_APPDATA_DIR", null);
-            LauncherCommandLine.Apply(LauncherCommandLine.Parse(["--profile", dir]));
-            Environment.SetEnvironmentVariable("VELLATOR_SERVER_URL", relay);
-            var window = new MainWindow();
-            window.Show();
-            try
-            {
-                Click(window, "NavFolders");
-                Click(window.GetVisualDescendants().OfType<FolderMembersView>().Single(), "JoinFolderButton");
-                Assert.True(window.FindControl<Grid>("JoinFolderOverlay")!.IsVisible);
+        Click(window, "NavFolders");
+        Click(window.GetVisualDescendants().OfType<FolderMembersView>().Single(), "JoinFolderButton");
+        Assert.True(window.FindControl<Grid>("JoinFolderOverlay")!.IsVisible);
 
-                var list = window.FindControl<ItemsControl>("FolderScopeDeviceList")!;
-                var devices = Assert.IsType<ObservableCollection<FolderDeviceSubViewModel>>(list.ItemsSource);
-                devices.Add(new FolderDeviceSubViewModel { DeviceId = "d1", DisplayName = "Laptop", Platform = "linux" });
-                window.FindControl<Grid>("FolderScopeOverlay")!.IsVisible = true;
-                Dispatcher.UIThread.RunJobs();
-                window.UpdateLayout();
-                Assert.Contains(list.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == "Laptop");
-                Assert.Contains(list.GetVisualDescendants().OfType<CheckBox>(), box => AutomationProperties.GetAutomationId(box) == "ScopeDevice_d1");
-            }
-            finally
-            {
-                window.Close();
-                Dispatcher.UIThread.RunJobs();
-            }
-        }
-        finally
-        {
-            for (var i = 0; i < names.Length; i++) Environment.SetEnvironmentVariable(names[i], previous[i]);
-            if (Directory.Exists(dir)) Directory.Delete(dir, true);
-        }
-    }
+        var list = window.FindControl<ItemsControl>("FolderScopeDeviceList")!;
+        var devices = Assert.IsType<ObservableCollection<FolderDeviceSubViewModel>>(list.ItemsSource);
+        devices.Add(new FolderDeviceSubViewModel { DeviceId = "d1", DisplayName = "Laptop", Platform = "linux" });
+        window.FindControl<Grid>("FolderScopeOverlay")!.IsVisible = true;
+        Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
+        Assert.Contains(list.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == "Laptop");
+        Assert.Contains(list.GetVisualDescendants().OfType<CheckBox>(), box => AutomationProperties.GetAutomationId(box) == "ScopeDevice_d1");
+    });
 
     private static void Click(Control scope, string id)
     {

@@ -11,3 +11,54 @@ public static class HeadlessTestApp
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<VellaTor.Launcher.Cross.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
+
+/// <summary>
+/// The launcher's window on a fresh --profile, as Program.Main applies the command line and
+/// App.StartDesktop shows the window, with no relay listening (a port just freed). The body gets the
+/// window and the profile folder; <paramref name="prepare"/> writes into the profile (given the
+/// profile and the relay URL) before the window opens.
+/// </summary>
+internal static class HeadlessWindow
+{
+    internal static void WithWindow(Action<VellaTor.Launcher.Cross.MainWindow, string> body,
+        string[]? args = null, Action<string, string>? prepare = null)
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "vt-window-" + Guid.NewGuid().ToString("N"));
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var relay = $"http://127.0.0.1:{((System.Net.IPEndPoint)probe.LocalEndpoint).Port}";
+        probe.Stop();
+        string[] names = ["VELLATOR_APPDATA_DIR", "VELLATOR_SERVER_URL", "VELLATOR_WINDOW_TITLE"];
+        var previous = names.Select(Environment.GetEnvironmentVariable).ToArray();
+        try
+        {
+            if (prepare is not null)
+            {
+                Directory.CreateDirectory(dir);
+                prepare(dir, relay);
+            }
+            // The environment wins over --profile, so it is cleared first.
+            foreach (var name in names) Environment.SetEnvironmentVariable(name, null);
+            VellaTor.Launcher.Cross.LauncherCommandLine.Apply(
+                VellaTor.Launcher.Cross.LauncherCommandLine.Parse(["--profile", dir, .. args ?? []]));
+            Environment.SetEnvironmentVariable("VELLATOR_SERVER_URL", relay);
+            var window = new VellaTor.Launcher.Cross.MainWindow();
+            window.Show();
+            try
+            {
+                Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+                body(window, dir);
+            }
+            finally
+            {
+                window.Close();
+                Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            }
+        }
+        finally
+        {
+            for (var i = 0; i < names.Length; i++) Environment.SetEnvironmentVariable(names[i], previous[i]);
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        }
+    }
+}

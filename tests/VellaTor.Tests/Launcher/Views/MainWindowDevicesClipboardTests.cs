@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -14,43 +12,8 @@ namespace VellaTor.Tests.Launcher.Views;
 [Collection("VELLATOR_APPDATA_DIR")]
 public class MainWindowDevicesClipboardTests
 {
-    // A window on a fresh profile, as Program.Main starts it, with no relay listening.
-    private static void WithWindow(Action<MainWindow, string> body)
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "vt-window-" + Guid.NewGuid().ToString("N"));
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var relay = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
-        string[] names = ["VELLATOR_APPDATA_DIR", "VELLATOR_SERVER_URL"];
-        var previous = names.Select(Environment.GetEnvironmentVariable).ToArray();
-        try
-        {
-            Environment.SetEnvironmentVariable("VELLATOR_APPDATA_DIR", null);
-            LauncherCommandLine.Apply(LauncherCommandLine.Parse(["--profile", dir]));
-            Environment.SetEnvironmentVariable("VELLATOR_SERVER_URL", relay);
-            var window = new MainWindow();
-            window.Show();
-            try
-            {
-                Dispatcher.UIThread.RunJobs();
-                body(window, dir);
-            }
-            finally
-            {
-                window.Close();
-                Dispatcher.UIThread.RunJobs();
-            }
-        }
-        finally
-        {
-            for (var i = 0; i < names.Length; i++) Environment.SetEnvironmentVariable(names[i], previous[i]);
-            if (Directory.Exists(dir)) Directory.Delete(dir, true);
-        }
-    }
-
     [AvaloniaFact]
-    public void The_devices_pages_join_button_opens_the_windows_join_panel() => WithWindow((window, _) =>
+    public void The_devices_pages_join_button_opens_the_windows_join_panel() => HeadlessWindow.WithWindow((window, _) =>
     {
         window.GetVisualDescendants().OfType<Button>().First(button => button.Name == "NavDevices")
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -70,7 +33,7 @@ public class MainWindowDevicesClipboardTests
     }
 
     [AvaloniaFact]
-    public void A_key_checks_ready_result_stays_when_the_keys_are_noted_ready() => WithWindow((window, _) =>
+    public void A_key_checks_ready_result_stays_when_the_keys_are_noted_ready() => HeadlessWindow.WithWindow((window, _) =>
     {
         window.GetVisualDescendants().OfType<Button>().First(button => button.Name == "NavDevices")
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -86,7 +49,7 @@ public class MainWindowDevicesClipboardTests
     });
 
     [AvaloniaFact]
-    public void Disconnecting_a_tunnel_by_hand_closes_its_guide_instead_of_calling_it_unexpected() => WithWindow((window, _) =>
+    public void Disconnecting_a_tunnel_by_hand_closes_its_guide_instead_of_calling_it_unexpected() => HeadlessWindow.WithWindow((window, _) =>
     {
         typeof(MainWindow).GetField("_remoteAccessCommandDeviceId", Private)!.SetValue(window, "dev-b");
         var guide = window.FindControl<Grid>("RemoteAccessGuideOverlay")!;
@@ -99,7 +62,7 @@ public class MainWindowDevicesClipboardTests
     });
 
     [AvaloniaFact]
-    public void Checking_sync_the_clipboard_turns_clipboard_sync_on_and_saves_it() => WithWindow((window, dir) =>
+    public void Checking_sync_the_clipboard_turns_clipboard_sync_on_and_saves_it() => HeadlessWindow.WithWindow((window, dir) =>
     {
         window.FindControl<CheckBox>("ClipboardSyncCheckBox")!.IsChecked = true;
 

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -34,72 +32,45 @@ public class RestartOnSavedProfileTests
     }
 
     [AvaloniaFact]
-    public void A_saved_profile_opens_signed_in_with_its_folders_and_takes_a_forwarded_link()
+    public void A_saved_profile_opens_signed_in_with_its_folders_and_takes_a_forwarded_link() => HeadlessWindow.WithWindow((window, _) =>
     {
-        var dir = Path.Combine(Path.GetTempPath(), "vt-restart-" + Guid.NewGuid().ToString("N"));
+        void Pump(int ms)
+        {
+            for (var end = DateTime.UtcNow.AddMilliseconds(ms); DateTime.UtcNow < end; Thread.Sleep(20))
+                Dispatcher.UIThread.RunJobs();
+        }
+        void Go(string nav)
+        {
+            window.GetVisualDescendants().OfType<Button>().First(b => b.Name == nav)
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Pump(300);
+        }
+        TextBlock? Text(string text) =>
+            window.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Text == text && t.IsEffectivelyVisible);
+        Pump(1000);
+
+        Assert.Equal("Work", window.Title);
+        Assert.False(window.FindControl<Grid>("OnboardingOverlay")!.IsVisible);
+        Go("NavSettings");
+        Assert.NotNull(Text("saved@example.com"));
+        Go("NavFolders");
+        Assert.NotNull(Text("Docs"));
+
+        // A link a second start forwards reaches the open window: an invite opens the join card.
+        App.DeliverInviteUrl("pelverel://join?id=inv_1&secret=s3cret");
+        Pump(500);
+        Assert.Null(App.PendingInviteUrl);
+        Assert.True(window.FindControl<Grid>("JoinFolderOverlay")!.IsVisible);
+    }, ["--window-title", "Work"], (dir, relay) =>
+    {
+        // No relay listens: the window opens from what the profile saved.
         var folder = Path.Combine(dir, "Sync", "Docs");
         Directory.CreateDirectory(folder);
-        // No relay listens on a port just freed: the window opens from what the profile saved.
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var relay = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
         File.WriteAllText(Path.Combine(dir, "launcher-settings.json"), JsonSerializer.Serialize(new
         {
             ServerUrl = relay, UserId = "u_saved", DeviceId = "0123456789abcdef0123456789abcdef",
             DeviceName = "laptop", AccountEmail = "saved@example.com", PollSeconds = 3, StartAtLoginEnabled = false,
             Folders = new[] { new { LocalPath = folder, FolderId = "f_saved", DisplayName = "Docs", RootEstablished = true } },
         }));
-        string[] names = ["VELLATOR_APPDATA_DIR", "VELLATOR_SERVER_URL", "VELLATOR_WINDOW_TITLE"];
-        var previous = names.Select(Environment.GetEnvironmentVariable).ToArray();
-        try
-        {
-            foreach (var name in names) Environment.SetEnvironmentVariable(name, null);
-            LauncherCommandLine.Apply(LauncherCommandLine.Parse(["--profile", dir, "--window-title", "Work"]));
-            Environment.SetEnvironmentVariable("VELLATOR_SERVER_URL", relay);
-            // The window App.StartDesktop makes, shown as the desktop lifetime shows it.
-            var window = new MainWindow();
-            window.Show();
-            try
-            {
-                void Pump(int ms)
-                {
-                    for (var end = DateTime.UtcNow.AddMilliseconds(ms); DateTime.UtcNow < end; Thread.Sleep(20))
-                        Dispatcher.UIThread.RunJobs();
-                }
-                void Go(string nav)
-                {
-                    window.GetVisualDescendants().OfType<Button>().First(b => b.Name == nav)
-                        .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                    Pump(300);
-                }
-                TextBlock? Text(string text) =>
-                    window.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Text == text && t.IsEffectivelyVisible);
-                Pump(1000);
-
-                Assert.Equal("Work", window.Title);
-                Assert.False(window.FindControl<Grid>("OnboardingOverlay")!.IsVisible);
-                Go("NavSettings");
-                Assert.NotNull(Text("saved@example.com"));
-                Go("NavFolders");
-                Assert.NotNull(Text("Docs"));
-
-                // A link a second start forwards reaches the open window: an invite opens the join card.
-                App.DeliverInviteUrl("pelverel://join?id=inv_1&secret=s3cret");
-                Pump(500);
-                Assert.Null(App.PendingInviteUrl);
-                Assert.True(window.FindControl<Grid>("JoinFolderOverlay")!.IsVisible);
-            }
-            finally
-            {
-                window.Close();
-                Dispatcher.UIThread.RunJobs();
-            }
-        }
-        finally
-        {
-            for (var i = 0; i < names.Length; i++) Environment.SetEnvironmentVariable(names[i], previous[i]);
-            if (Directory.Exists(dir)) Directory.Delete(dir, true);
-        }
-    }
+    });
 }
