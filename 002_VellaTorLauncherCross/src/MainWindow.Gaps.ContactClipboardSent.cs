@@ -62,7 +62,9 @@ public partial class MainWindow
         ReportContactClipboardMalformedOffers(
             new ContactClipboardOfferSelection(offers, rejected.Select(shape => new ContactClipboardRejectedOffer(shape)).ToArray()),
             incoming: false);
-        LoadAllContactOffers();
+        // The sent poll applies its page off the UI thread; only the visible projection is posted.
+        if (Dispatcher.UIThread.CheckAccess()) LoadAllContactOffers();
+        else Dispatcher.UIThread.Post(() => { if (isCurrent()) LoadAllContactOffers(); });
     }
 
     private TransferViewModel BuildContactClipboardSentRow(ContactClipboardOfferDto offer, TransferViewModel? existing)
@@ -114,7 +116,7 @@ public partial class MainWindow
 
     /// <summary>
     /// Writes the projected status onto the sent rows still shown; awaitRepaint reloads the list
-    /// now instead of posting the reload.
+    /// now (on the UI thread, waited for) instead of posting the reload.
     /// </summary>
     private void ApplyContactClipboardSentStatus(
         IReadOnlyList<ContactClipboardSentStatusRow> rows,
@@ -130,7 +132,7 @@ public partial class MainWindow
             row.DetailsText = status.DetailsLocalizationKey is { Length: > 0 } key ? Loc.T(key) : string.Empty;
         }
         if (awaitRepaint)
-            LoadAllContactOffers();
+            Dispatcher.UIThread.Invoke(LoadAllContactOffers);
         else
             Dispatcher.UIThread.Post(() =>
             {

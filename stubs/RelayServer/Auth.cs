@@ -120,7 +120,7 @@ public static class Auth
             guestUser.Name = email.Split('@')[0];
             return guestUser;
         }
-        return s.EnsureUser("u_" + RelayState.NewId()[..12], email);
+        return s.EnsureUser(RelayState.NewUserId(), email);
     }
 
     /// <summary>Signs the device in with a link or device-link entry, which is spent (caller holds the lock).</summary>
@@ -223,7 +223,7 @@ public static class Auth
             {
                 if (!string.IsNullOrWhiteSpace(r.DeviceId) && s.Devices.TryGetValue(r.DeviceId.Trim(), out var known) && !known.Revoked)
                     return Error(409, "existing_device", "This device already belongs to an account.");
-                var user = s.EnsureUser("u_" + RelayState.NewId()[..12]);
+                var user = s.EnsureUser(RelayState.NewUserId());
                 return SignIn(s, user, new EmailVerifyRequest(null, null, null, null, r.DeviceId, r.DeviceName, r.Platform, null, null));
             }
         });

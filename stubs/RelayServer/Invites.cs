@@ -133,7 +133,7 @@ public static class Invites
                     return Results.Ok(new { status = "pending_approval", inviteId = id, folderId = invite.FolderId, consumedAtUtc = invite.ConsumedAtUtc, joinRequestId, pollToken });
                 }
                 var folder = s.Folders[invite.FolderId];
-                var user = s.EnsureUser(userId ?? "u_" + RelayState.NewId()[..12]);
+                var user = s.EnsureUser(userId ?? RelayState.NewUserId());
                 var already = folder.Members.ContainsKey(user.Id);
                 if (!already) folder.Members[user.Id] = new Member(user.Id, invite.Role, invite.CreatedByUserId, DateTimeOffset.UtcNow) { Pending = true };
                 var device = s.UpsertDevice(string.IsNullOrWhiteSpace(r.DeviceId) ? RelayState.NewId() : r.DeviceId.Trim(), user.Id, r.DeviceName, r.Platform, isAgent: false);

@@ -40,7 +40,7 @@ namespace RelayServer
             app.MapGet("/health/live", () => Results.Ok(new { status = "ok" }));
             app.MapGet("/health/ready", Health);
             app.MapGet("/ready", Health);
-            app.MapGet("/version", () => Results.Ok(new { version = typeof(RelayState).Assembly.GetName().Version?.ToString(3) ?? "1.0.0", capabilities = new[] { "contacts-v1", "manual-transfer-batch-v1", "manual-transfer-batch-recovery-v1", "manual-transfer-contact-batch-v1", "manual-transfer-e2e-v2", "transfers-to-contacts-v1" } }));
+            app.MapGet("/version", () => Results.Ok(new { version = typeof(RelayState).Assembly.GetName().Version?.ToString(3) ?? "1.0.0", capabilities = new[] { "contacts-v1", "manual-transfer-batch-v1", "manual-transfer-batch-recovery-v1", "manual-transfer-contact-batch-v1", "manual-transfer-e2e-v2", "transfers-to-contacts-v1", "contact-clipboard-v1" } }));
 
             // Client releases: --OfferVersion V offers version V to every older client; with
             // --OfferMandatory true it is required, and the relay refuses older clients (by their

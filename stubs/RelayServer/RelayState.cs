@@ -180,6 +180,8 @@ public sealed class RelayState
     }
 
     public static string NewId() => Guid.NewGuid().ToString("N");
+    /// <summary>A new account's user id: a GUID ("D"), the form the launcher reads as the account's participant id.</summary>
+    public static string NewUserId() => Guid.NewGuid().ToString("D");
     public static string NewSecret() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
     public string BlobPath(string hash) => Path.Combine(DataDir, "blobs", hash.ToLowerInvariant());
     public string SessionDir(string sessionId) => Path.Combine(DataDir, "sessions", sessionId);
