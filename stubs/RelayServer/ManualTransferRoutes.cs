@@ -5,9 +5,15 @@ namespace RelayServer;
 
 public static class ManualTransferRoutes
 {
-    // The row's status: the slot's state, or "expired" once an undelivered batch is past its expiry.
-    static string Status(TransferBatch b, BatchSlot x) =>
-        x.State is "uploaded" or "offered" && b.ExpiresAtUtc <= DateTimeOffset.UtcNow ? "expired" : x.State;
+    // The row's status in the sent history's words: "pending" until the receiving device acks the
+    // slot ("downloaded"), "withdrawn" once recalled, "expired" once an undelivered batch is past its expiry.
+    static string Status(TransferBatch b, BatchSlot x) => x.State switch
+    {
+        "pending" or "uploaded" or "offered" => b.ExpiresAtUtc <= DateTimeOffset.UtcNow ? "expired" : "pending",
+        "delivered" => "downloaded",
+        "recalled" => "withdrawn",
+        var state => state,
+    };
 
     static IEnumerable<(TransferBatch Batch, BatchSlot Slot)> Sent(RelayState s, string userId) =>
         s.Batches.Values.Where(b => b.UserId == userId).SelectMany(b => b.Slots.Where(x => x.TransferId is not null).Select(x => (b, x)));
