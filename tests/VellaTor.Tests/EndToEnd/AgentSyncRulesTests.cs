@@ -344,7 +344,7 @@ public sealed class AgentSyncRulesTests
     }
 
     [Fact]
-    public async Task A_peer_truncating_a_synced_file_raises_an_incoming_change_notice()
+    public async Task A_peer_truncating_a_synced_file_raises_an_incoming_change_notice_and_keeps_the_replaced_version()
     {
         var r = await StartRelayAsync();
         await using var _ = r.App;
@@ -360,6 +360,11 @@ public sealed class AgentSyncRulesTests
             await File.WriteAllTextAsync(Path.Combine(x, "report.txt"), "");
             await WaitUntilAsync(() => LastStatus(log, r.Desktop.DeviceId)?.IncomingChangeNotices is [{ Kind: "truncated", Count: 1 } notice]
                 && notice.Paths.SequenceEqual(["report.txt"]), log, "The desktop's status carried no truncation notice.");
+            // The pull moved the replaced bytes aside; they are an earlier version in the trash the versions dialog lists.
+            var service = VellaTor.Core.Paths.SyncPathSafety.ResolveServiceDirectoryPath(y);
+            var kept = Assert.Single(new VellaTor.Core.Trash.LocalTrashStore(Path.Combine(service, "trash")).All(), i => i.RelativePath == "report.txt");
+            Assert.Equal(("remote-replace", 1, 4000), (kept.EntryKind, kept.ServerVersion, Read(Path.Combine(service, "trash", kept.PayloadPath))?.Length));
+            Assert.Empty(Directory.EnumerateFiles(Path.Combine(service, "replaced")));
         }
         finally
         {

@@ -1,3 +1,5 @@
+using VellaTor.Core.Trash;
+
 namespace VellaTor.Agent;
 
 /// <summary>
@@ -18,4 +20,6 @@ internal sealed record DownloadTargetSnapshot(
     public Action<RootedPathIdentity>? RequireProfileTargetAuthorization { get; init; }
     public Action<Stream>? RequireProfileCandidateAuthorization { get; init; }
     public Action? RequireRestoreAuthorization { get; init; }
+    /// <summary>The attribution and server version of the replaced bytes, by their hash, for the earlier version the commit keeps.</summary>
+    public Func<string, (TrashVersionInfo? VersionInfo, int? ServerVersion)>? ResolveRetainedVersion { get; init; }
 }

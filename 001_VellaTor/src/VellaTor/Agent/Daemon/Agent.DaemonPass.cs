@@ -339,8 +339,13 @@ internal static partial class Agent
                     {
                         // The agent's own write into the folder is not a local change for the watcher.
                         using var inbound = inboundMoves?.Register(downloadsRoot, target);
+                        // The synced version the pull replaces is kept with its attribution as an earlier version.
+                        var expected = await DownloadTargetCommitGuard.CaptureAsync(rootFolder, head.RelativePath, CancellationToken.None) with
+                        {
+                            ResolveRetainedVersion = hash => (VersionAttribution.ToTrashInfo(replaced, hash, "remote-replace"), replaced?.Version),
+                        };
                         await global::Program.DownloadViaRelayAwaited(httpClient, serverUrl, head.Id, target, downloadsRoot, head.ContentHash, head.Size,
-                            3, TimeSpan.FromSeconds(1), CancellationToken.None, progressRelativePath: head.RelativePath);
+                            3, TimeSpan.FromSeconds(1), CancellationToken.None, expectedTarget: expected, progressRelativePath: head.RelativePath);
                     }
                     catch (Exception ex) when (ex is HttpRequestException or IOException)
                     {

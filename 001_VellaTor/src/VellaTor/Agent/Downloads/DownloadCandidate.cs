@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
+using VellaTor.AgentHost;
 using VellaTor.Core.Crypto;
+using VellaTor.Core.Paths;
 using VellaTor.Core.Sync;
 
 namespace VellaTor.Agent;
@@ -177,9 +179,10 @@ internal static class DownloadCandidateFinalizer
         var target = RelativeInboundPath.Parse(candidate.Target.RelativePath);
         var targetFullPath = Path.Combine(candidate.Target.FolderRoot, target.Canonical.Replace('/', Path.DirectorySeparatorChar));
         IDisposable? moveSuppression = null;
+        RootedCommitOutcome outcome;
         try
         {
-            await UnixRootedMutation.CommitFileAsync(
+            outcome = await UnixRootedMutation.CommitFileAsync(
                 candidate.Target.FolderRoot,
                 target,
                 candidate.StagedPath,
@@ -198,6 +201,17 @@ internal static class DownloadCandidateFinalizer
         }
 
         DeleteStaging(candidate);
+        // The replaced file, moved aside by the commit, becomes an earlier version in the local trash
+        // the versions view reads; without a running folder's trash it stays in "replaced".
+        if (outcome is { PreservedPath: { } preserved, RecoveryOwnerIdentity: { } recoveryOwner } && VersionHistoryContext.Trash is { } trash)
+        {
+            var root = candidate.Target.FolderRoot;
+            var trashOwner = RootedInboundMutation.CapturePathIdentity(root,
+                Path.GetFileName(SyncPathSafety.ResolveServiceDirectoryPath(root)) + "/trash/witness");
+            await RemoteDeleteCommitGuard.RetainCommittedReplacementAsync(root, recoveryOwner, trashOwner, trash,
+                Path.GetRelativePath(root, preserved).Replace('\\', '/'), target.Canonical, CancellationToken.None,
+                resolveForRetainedHash: candidate.Target.ResolveRetainedVersion);
+        }
     }
 
     private static DownloadPoisonException Poison(DownloadCandidate candidate, string reason, string detail)
