@@ -4,13 +4,15 @@ using VellaTor.Launcher.Cross.Controls;
 namespace VellaTor.Launcher.Cross;
 
 // The Folders page's requests reach the window's Folders handlers (MainWindow.18.axaml.cs, MainWindow.OverlayControls.cs),
-// and the folder scope drawer lists its devices (_scopeDevices, one BuildScopeDeviceRow each).
+// the folder scope drawer lists its devices (_scopeDevices, one BuildScopeDeviceRow each), and the remove overlay's
+// Delete for everyone loads the deletion impact that opens the typed-name confirmation.
 public partial class MainWindow
 {
     private void WireFoldersPage(FolderMembersView view)
     {
         FolderScopeDeviceList.ItemTemplate = new FuncDataTemplate<FolderDeviceSubViewModel>((_, _) => BuildScopeDeviceRow());
         FolderScopeDeviceList.ItemsSource = _scopeDevices;
+        RemoveFolderDeleteEveryoneButton.Click += (_, _) => LoadFolderDeleteImpact();
         view.AddFolderRequested += AddFolder_Click;
         view.AddServerFolderRequested += Folders_AddRequested;
         view.JoinFolderRequested += Folders_JoinRequested;
