@@ -133,7 +133,7 @@ public static class TransferActivityProjection
                 var row = new TransferViewModel
                 {
                     Id = $"clipboard:{item.Id}",
-                    Direction = sent ? TransferDirection.Out : TransferDirection.In,
+                    Direction = sent ? TransferDirection.Sent : TransferDirection.Received,
                     ContentKind = TransferContentKind.Clipboard,
                     FileName = contentLabel,
                     DeviceName = string.IsNullOrWhiteSpace(counterpart) ? string.Empty : deviceLabel(counterpart),

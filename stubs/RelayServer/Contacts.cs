@@ -1,6 +1,6 @@
 // Stand-in for the remote relay server, which is not part of this product: contacts. A contact
 // is anyone sharing a folder with the caller; the caller keeps nicknames, removals, blocks and
-// whether to share presence with them.
+// whether to share presence with them. A removal takes the pair off both people's lists.
 namespace RelayServer;
 
 public sealed class ContactBook
@@ -81,7 +81,7 @@ public static class Contacts
 
         // Contact edits apply only to people who share a folder with the caller; a removal also to one whose
         // shared access the caller has just revoked.
-        IResult Edit(HttpContext ctx, string id, Action<ContactBook> change, bool formerToo = false)
+        IResult Edit(HttpContext ctx, string id, Action<ContactBook> change, bool formerToo = false, Action<ContactBook, string>? theirs = null)
         {
             if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
             lock (s.Gate)
@@ -90,6 +90,7 @@ public static class Contacts
                 var book = Book(s, p.UserId!);
                 change(book);
                 book.Revision++;
+                if (theirs is not null) { var other = Book(s, id); theirs(other, p.UserId!); other.Revision++; }
                 return Results.Ok(new { contactUserId = id, nickname = book.Nicknames.GetValueOrDefault(id), blocked = book.Blocked.Contains(id),
                     removed = book.Removed.Contains(id), revision = book.Revision });
             }
@@ -101,7 +102,8 @@ public static class Contacts
             if (nickname.Length > 50) return Auth.Error(400, "invalid_name", "A nickname has at most 50 characters.");
             return Edit(ctx, id, book => { if (nickname.Length == 0) book.Nicknames.Remove(id); else book.Nicknames[id] = nickname; });
         });
-        app.MapDelete("/me/contacts/{id}", (string id, HttpContext ctx) => Edit(ctx, id, book => book.Removed.Add(id), formerToo: true));
+        app.MapDelete("/me/contacts/{id}", (string id, HttpContext ctx) => Edit(ctx, id, book => book.Removed.Add(id), formerToo: true,
+            theirs: (other, me) => other.Removed.Add(me)));
         app.MapPost("/me/contacts/{id}/block", (string id, HttpContext ctx) => Edit(ctx, id, book => book.Blocked.Add(id)));
         app.MapDelete("/me/contacts/{id}/block", (string id, HttpContext ctx) => Edit(ctx, id, book => book.Blocked.Remove(id)));
     }

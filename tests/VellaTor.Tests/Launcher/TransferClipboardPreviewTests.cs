@@ -41,4 +41,20 @@ public sealed class TransferClipboardPreviewTests
         Assert.Equal("Formatted text", new TransferViewModel { ClipboardContentType = "text/html" }.ClipboardFormatLabel);
         Assert.Equal("Text", new TransferViewModel { ClipboardContentType = "text/plain" }.ClipboardFormatLabel);
     }
+
+    [Fact]
+    public void AnotherDevicesCopyIsAReceivedRowFromIt_AndThisDevicesOwnIsSent()
+    {
+        var now = DateTimeOffset.UtcNow;
+        ClipboardRecentEventDto Copy(long id, string origin) =>
+            new(id, "linux", origin, "text/plain", now, 4, 0, false, "c" + id, 0);
+        var rows = TransferActivityProjection.BuildClipboardRows(
+            new ClipboardRecentResponse(50, [Copy(2, "bravo"), Copy(1, "alpha")], []),
+            "alpha", id => id == "bravo" ? "Bravo" : id, now);
+
+        Assert.True(rows[0].IsReceived);
+        Assert.Equal("From Bravo", rows[0].DeviceLabel);
+        Assert.True(rows[1].IsSent);
+        Assert.Equal([rows[0]], TransferActivityProjection.Filter(rows, null, TransferDirection.Received));
+    }
 }
