@@ -84,6 +84,7 @@ public partial class MainWindow
         // The folder Agents' runner: its lines and stops reach the window's log and folder rows.
         _folderRunner = new FolderRunnerService();
         _folderRunner.AgentUiEventReceived += OnAgentUiEventReceived;
+        _syncCheck = new SyncCheckService(BuildSyncCheckFolderInputs, EnsureLocalDeviceName);
         // A session the account takes (sign-in, refresh) is queued for every folder's agent file;
         // the queue is drained off the writer's lock, for the account current at that moment.
         _auth.SessionFanOutPending += () =>

@@ -19,6 +19,7 @@ internal sealed class SyncCheckDialog : Window
         SizeToContent = SizeToContent.Height;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         var (outcome, expiresAtUtc) = service.Latest;
+        outcome ??= service.CheckThisDevice();
         var list = new StackPanel { Spacing = 8, Margin = new Avalonia.Thickness(20) };
         if (outcome is null || outcome.Folders.Count == 0)
         {
