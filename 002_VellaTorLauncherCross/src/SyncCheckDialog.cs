@@ -50,7 +50,7 @@ internal sealed class SyncCheckDialog : Window
                 list.Children.Add(line);
             }
         }
-        var close = new Button { Content = Loc.T("Main_Close"), HorizontalAlignment = HorizontalAlignment.Right };
+        var close = new Button { Name = "SyncCheckCloseButton", Content = Loc.T("Main_Close"), HorizontalAlignment = HorizontalAlignment.Right };
         close.Click += (_, _) => Close();
         list.Children.Add(close);
         Content = new ScrollViewer { Content = list, MaxHeight = 640 };
