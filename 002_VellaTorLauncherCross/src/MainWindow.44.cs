@@ -789,7 +789,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         var dialog = new ConnectServerDialog();
         dialog.Configure(
             releaseUrl, upgradeUrl, enrollCommand,
-            CurrentAccessToken(), CurrentAccessToken);
+            planUsageSource: () => CurrentAccessToken().Length > 0 && _planState is { Plan: "free" } plan ? FormatFreePlanUsage(plan) : string.Empty);
         dialog.Closed += (_, _) =>
         {
             // A closing dialog that is no longer the current one must not clear the newer dialog's
