@@ -84,7 +84,11 @@ public partial class MainWindow
         // The folder Agents' runner: its lines and stops reach the window's log and folder rows.
         _folderRunner = new FolderRunnerService();
         _folderRunner.AgentUiEventReceived += OnAgentUiEventReceived;
-        _syncCheck = new SyncCheckService(BuildSyncCheckFolderInputs, EnsureLocalDeviceName);
+        _syncCheck = new SyncCheckService(BuildSyncCheckFolderInputs, () => (_deviceId ?? string.Empty, EnsureLocalDeviceName()),
+            folderId => _folderSubscriptionSnapshots.TryGetValue(folderId, out var subscriptions)
+                ? subscriptions.Devices.Where(d => d.Enabled && d.SupportsFullFolderSync
+                    && !string.Equals(d.DeviceId, _deviceId, StringComparison.OrdinalIgnoreCase)).ToList()
+                : []);
         // A session the account takes (sign-in, refresh) is queued for every folder's agent file;
         // the queue is drained off the writer's lock, for the account current at that moment.
         _auth.SessionFanOutPending += () =>

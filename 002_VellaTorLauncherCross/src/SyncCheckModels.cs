@@ -128,7 +128,7 @@ internal static class SyncCheckPresentation
     public static FolderRowPresentation FolderRow(SyncCheckFolderResult folder, bool refusePass)
     {
         string Names(params SyncCheckCellState[] states) => string.Join(", ", folder.Cells
-            .Where(c => !c.IsThisDevice && states.Contains(c.State))
+            .Where(c => states.Contains(c.State))
             .Select(c => string.IsNullOrWhiteSpace(c.DeviceName) ? c.DeviceId : c.DeviceName));
         if (refusePass)
             return Row(FolderSyncState.Pending, Loc.T("SyncCheck_Row_WaitingPeer",

@@ -11,25 +11,29 @@ public sealed partial class SyncCheckService
     private bool _automaticRoundsStopped;
     private bool _accountWorkSuspended;
     private readonly Func<IReadOnlyList<SyncCheckFolderInput>> _readFolders;
-    private readonly Func<string> _deviceName;
+    private readonly Func<(string Id, string Name)> _thisDevice;
+    private readonly Func<string, IReadOnlyList<FolderSubDevice>> _subscribedPeers;
 
     /// <param name="readFolders">The folders' last-known state as the window holds it.</param>
-    /// <param name="deviceName">This device's name, for its own answer.</param>
-    internal SyncCheckService(Func<IReadOnlyList<SyncCheckFolderInput>> readFolders, Func<string> deviceName)
+    /// <param name="thisDevice">This device's id and name, for its own answer.</param>
+    /// <param name="subscribedPeers">The other devices that sync a folder, by folder id.</param>
+    internal SyncCheckService(Func<IReadOnlyList<SyncCheckFolderInput>> readFolders, Func<(string Id, string Name)> thisDevice,
+        Func<string, IReadOnlyList<FolderSubDevice>> subscribedPeers)
     {
         _readFolders = readFolders;
-        _deviceName = deviceName;
+        _thisDevice = thisDevice;
+        _subscribedPeers = subscribedPeers;
     }
 
     /// <summary>
-    /// This device's own answer for each subscribed folder, from the window's last-known state. No other
-    /// device is asked, so the check is complete only when no other device syncs any of the folders.
+    /// This device's own answer for each subscribed folder, from the window's last-known state. The other
+    /// devices that sync a folder are not heard (Offline), so the check is complete only when there are none.
     /// </summary>
     internal SyncCheckOutcome CheckThisDevice()
     {
-        var inputs = _readFolders().Where(f => f.SubscriptionEnabled).ToList();
-        var name = _deviceName();
-        var folders = inputs.Select(f =>
+        var (id, name) = _thisDevice();
+        var complete = true;
+        var folders = _readFolders().Where(f => f.SubscriptionEnabled).Select(f =>
         {
             var (status, state) = f.Phase switch
             {
@@ -39,10 +43,13 @@ public sealed partial class SyncCheckService
                 _ when f.WaitingForDonor => (SyncCheckStatus.Waiting, SyncCheckCellState.Waiting),
                 _ => (SyncCheckStatus.PeerBusy, SyncCheckCellState.Busy),
             };
-            return new SyncCheckFolderResult(f.FolderId, f.DisplayName, status,
-                new[] { new SyncCheckCell(string.Empty, name, true, state, f.LastDigest) });
+            var peers = _subscribedPeers(f.FolderId);
+            complete &= peers.Count == 0;
+            var cells = peers.Select(p => new SyncCheckCell(p.DeviceId, p.Name, false, SyncCheckCellState.Offline, null))
+                .Prepend(new SyncCheckCell(id, name, true, state, f.LastDigest)).ToList();
+            return new SyncCheckFolderResult(f.FolderId, f.DisplayName, status, cells);
         }).ToList();
-        return new SyncCheckOutcome(folders, inputs.All(f => f.Phase == "only-on-this-device"));
+        return new SyncCheckOutcome(folders, complete);
     }
 
     /// <summary>Stops answering other devices' rounds for good (the window is closing).</summary>
