@@ -269,12 +269,29 @@ public class AccountSettingsWindowTests
         Run.WaitFor(() => run.Saved("Folders").Contains("FolderId"));
         run.Click("ConnectServerButton");
         Run.WaitFor(() => run.Window.OwnedWindows.OfType<ConnectServerDialog>().Any());
-        var command = run.Window.OwnedWindows.OfType<ConnectServerDialog>().Single().FindControl<TextBox>("CommandBox")!.Text!;
+        var dialog = run.Window.OwnedWindows.OfType<ConnectServerDialog>().Single();
+        // The usage line shows the plan's usage, never the account's access token.
+        Assert.Equal("1 device · 0 people", dialog.FindControl<TextBlock>("PlanUsageText")!.Text);
+        var command = dialog.FindControl<TextBox>("CommandBox")!.Text!;
         // "vellator enroll INVITE SECRET 'RELAY'"
         var parts = command.Split(' ');
         using var http = new HttpClient();
         var answer = Task.Run(() => http.GetAsync($"{run.Relay.Url}/api/invites/{parts[2]}?secret={Uri.EscapeDataString(parts[3])}")).GetAwaiter().GetResult();
         Assert.True(answer.IsSuccessStatusCode);
+    }
+
+    [AvaloniaFact]
+    public void Check_sync_status_opens_its_dialog_with_the_folder_as_this_device_sees_it()
+    {
+        using var run = new Run();
+        Run.WaitFor(() => run.Saved("Folders").Contains("FolderId"));
+        run.Click("NavSettings");
+        run.Click("SettingsTabSyncButton");
+        run.Click("CheckSyncStatusButton");
+        Run.WaitFor(() => run.Window.OwnedWindows.OfType<SyncCheckDialog>().Any());
+        var rows = run.Window.OwnedWindows.OfType<SyncCheckDialog>().Single().GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+        // No agent has reported yet: this device's own answer names it as still syncing.
+        Assert.Contains("VellaTor · Still syncing on " + Environment.MachineName + ".", rows);
     }
 
     [AvaloniaFact]
