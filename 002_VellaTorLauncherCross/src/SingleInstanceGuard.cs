@@ -423,17 +423,21 @@ public sealed class SingleInstanceGuard : IDisposable
 
         // Wait briefly until the listener pipe exists before returning.
         var listenerReady = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        NamedPipeServerStream? server = null;
         _pipeTask = Task.Run(() => RunListenerLoopAsync(
             async cancellationToken =>
             {
-                // Each connection gets a fresh single-instance server. Clients that arrive between
-                // servers fail to connect until the next one exists.
-                var server = new NamedPipeServerStream(
+                // One single-instance server serves connection after connection, disconnected in
+                // between; it is made afresh only after a failure or a refused client. Off Windows
+                // its listening socket already holds the clients that connected meanwhile (a
+                // second start's probe, then its link), and disposing it dropped them.
+                server ??= new NamedPipeServerStream(
                     pipeName,
                     PipeDirection.In,
                     maxNumberOfServerInstances: 1,
                     PipeTransmissionMode.Byte,
                     ListenerPipeOptions);
+                var served = false;
                 try
                 {
                     // Readiness is signalled once the server object exists, before any client
@@ -443,7 +447,7 @@ public sealed class SingleInstanceGuard : IDisposable
                     // success and serves again.
                     if (!await AcceptOwnUserAsync(server.WaitForConnectionAsync, cancellationToken))
                         return; // foreign client refused
-                    using var reader = new StreamReader(server, Encoding.UTF8);
+                    using var reader = new StreamReader(server, Encoding.UTF8, leaveOpen: true);
                     var line = await reader.ReadLineAsync(cancellationToken);
                     // The order matters: the activation line first, then shell actions, then any
                     // non-blank line as a URL. A blank or missing line is dropped.
@@ -453,10 +457,12 @@ public sealed class SingleInstanceGuard : IDisposable
                         ShellActionReceived?.Invoke(line);
                     else if (!string.IsNullOrWhiteSpace(line))
                         UrlReceived?.Invoke(line);
+                    served = true;
                 }
                 finally
                 {
-                    server.Dispose();
+                    if (served) server.Disconnect();
+                    else { server.Dispose(); server = null; }
                 }
             },
             delay: (retryDelay, cancellationToken) => Task.Delay(retryDelay, cancellationToken),
