@@ -290,8 +290,9 @@ public class AccountSettingsWindowTests
         run.Click("CheckSyncStatusButton");
         Run.WaitFor(() => run.Window.OwnedWindows.OfType<SyncCheckDialog>().Any());
         var rows = run.Window.OwnedWindows.OfType<SyncCheckDialog>().Single().GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
-        // No agent has reported yet: this device's own answer names it as still syncing.
-        Assert.Contains("VellaTor · Still syncing on " + Environment.MachineName + ".", rows);
+        // The starter folder's row: this device's own answer (still syncing, or only here once its agent reported).
+        Assert.Contains(rows, row => row == $"VellaTor · Still syncing on {Environment.MachineName}."
+            || row == "VellaTor · Only on this device: no other device syncs this folder.");
     }
 
     [AvaloniaFact]
