@@ -19,6 +19,7 @@ internal sealed class SyncCheckDialog : Window
         SizeToContent = SizeToContent.Height;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         var (outcome, expiresAtUtc) = service.Latest;
+        outcome ??= service.CheckThisDevice();
         var list = new StackPanel { Spacing = 8, Margin = new Avalonia.Thickness(20) };
         if (outcome is null || outcome.Folders.Count == 0)
         {
@@ -49,7 +50,7 @@ internal sealed class SyncCheckDialog : Window
                 list.Children.Add(line);
             }
         }
-        var close = new Button { Content = Loc.T("Main_Close"), HorizontalAlignment = HorizontalAlignment.Right };
+        var close = new Button { Name = "SyncCheckCloseButton", Content = Loc.T("Main_Close"), HorizontalAlignment = HorizontalAlignment.Right };
         close.Click += (_, _) => Close();
         list.Children.Add(close);
         Content = new ScrollViewer { Content = list, MaxHeight = 640 };
