@@ -68,7 +68,8 @@ public static class Auth
 
     public record EmailStartRequest(string? Email);
     public record EmailVerifyRequest(string? Email, string? Code, string? AuthId, string? Secret, string? DeviceId,
-        string? DeviceName, string? Platform, string? DevicePublicKey, string? AccountIntent);
+        string? DeviceName, string? Platform, string? DevicePublicKey, string? AccountIntent,
+        IReadOnlyList<string>? RebindableEmptyFolderIds = null);
     public record DeviceRequest(string? DeviceId, string? DeviceName, string? Platform);
     public record RefreshRequest(string? DeviceId, string? RefreshToken);
     public record RegisterRequest(string? DeviceId, string? UserId, string? DeviceName, string? DevicePlatform, string? Platform, bool? IsAgent, bool? ClipboardOptIn);
@@ -81,7 +82,7 @@ public static class Auth
     public record CustodyProofRequest(string? DeviceId, string? DeviceKeyProof);
     public record DeleteAccountRequest(string? Email, string? Code);
 
-    static object SessionBody(RelayState s, User user, Device device)
+    static object SessionBody(RelayState s, User user, Device device, IReadOnlyList<object>? retiredFolders = null)
     {
         var t = s.IssueTokens(user.Id, device.Id);
         return new
@@ -92,6 +93,7 @@ public static class Auth
             // A device that syncs nothing yet, on an account whose other devices sync folders, is offered their selection.
             folderProfileSelectionRequired = !s.Folders.Values.Any(f => s.Syncs(f, device))
                 && s.Devices.Values.Any(d => d.UserId == user.Id && d.Id != device.Id && s.Folders.Values.Any(f => s.Syncs(f, d))),
+            retiredFolders = retiredFolders ?? [],
         };
     }
 
@@ -102,9 +104,29 @@ public static class Auth
         var liveDevices = s.Devices.Values.Count(d => d.UserId == user.Id && !d.Revoked && !d.IsAgent && d.Id != deviceId);
         if (liveDevices >= RelayState.FreeDevices)
             return Error(403, "plan_device_limit", $"The free plan allows {RelayState.FreeDevices} devices.");
+        var priorUserId = s.Devices.GetValueOrDefault(deviceId)?.UserId;
         var device = s.UpsertDevice(deviceId, user.Id, r.DeviceName, r.Platform, isAgent: false);
         if (!string.IsNullOrWhiteSpace(r.DevicePublicKey)) device.E2ePublicKey = r.DevicePublicKey;
-        return Results.Ok(SessionBody(s, user, device));
+        return Results.Ok(SessionBody(s, user, device, RetireEmptyGuestFolders(s, user, device, priorUserId, r.RebindableEmptyFolderIds)));
+    }
+
+    /// <summary>A device moving from its guest account into another one: each guest folder it holds empty is
+    /// retired and replaced by the account's folder of the same name, which this device then syncs.</summary>
+    static List<object> RetireEmptyGuestFolders(RelayState s, User user, Device device, string? priorUserId, IReadOnlyList<string>? emptyFolderIds)
+    {
+        var retired = new List<object>();
+        if (priorUserId is null || priorUserId == user.Id) return retired;
+        foreach (var id in emptyFolderIds ?? [])
+        {
+            if (!s.Folders.TryGetValue(id, out var guest) || guest.OwnerUserId != priorUserId) continue;
+            var replacement = s.Folders.Values.FirstOrDefault(f => f.Id != guest.Id && f.Members.ContainsKey(user.Id)
+                && string.Equals(f.Name, guest.Name, StringComparison.OrdinalIgnoreCase));
+            if (replacement is null) continue;
+            s.Subscriptions[(replacement.Id, device.Id)] = true;
+            device.FoldersChangedAtUtc = DateTimeOffset.UtcNow;
+            retired.Add(new { folderId = guest.Id, displayName = replacement.Name, replacedByFolderId = replacement.Id });
+        }
+        return retired;
     }
 
     /// <summary>The account an e-mail signs into: an existing one, the signed-in guest adding this
