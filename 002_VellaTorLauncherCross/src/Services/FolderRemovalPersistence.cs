@@ -9,6 +9,7 @@ namespace VellaTor.Launcher.Cross.Services;
 /// </summary>
 internal sealed class FolderRemovalPersistence
 {
+    private static readonly AsyncLocal<FolderRemovalPersistence?> FlushingIn = new();
     private readonly object _gate = new();
     private readonly SemaphoreSlim _flushGate = new(1, 1);
     private readonly string _path;
@@ -63,7 +64,10 @@ internal sealed class FolderRemovalPersistence
     /// </summary>
     public async Task<bool> TryFlushAsync(Func<IReadOnlyCollection<string>, Task<bool>> apply)
     {
+        // A flush awaited inside this one's apply (its verified save flushes too) leaves the rows to it.
+        if (ReferenceEquals(FlushingIn.Value, this)) return true;
         await _flushGate.WaitAsync().ConfigureAwait(true);
+        FlushingIn.Value = this;
         try
         {
             var pending = PendingFolderIds;
