@@ -77,7 +77,8 @@ public static class Files
         var record = new FileRecord(head?.Id ?? RelayState.NewId(), path, Path.GetFileName(path), hash, size, hash,
             (head?.Version ?? 0) + 1, DateTimeOffset.UtcNow, false, null, 0, operationId, logicalSize ?? (logicalHash is null ? size : null),
             logicalHash ?? hash, size, hash, folder.Id,
-            s.Devices.TryGetValue(p.DeviceId ?? "", out var uploader) && uploader.Name.Length > 0 ? uploader.Name : p.DeviceId, "device", p.UserId ?? folder.OwnerUserId, "account");
+            s.Devices.TryGetValue(p.DeviceId ?? "", out var uploader) && uploader.Name.Length > 0 ? uploader.Name : p.DeviceId, "device",
+            s.Users.TryGetValue(p.UserId ?? folder.OwnerUserId, out var actor) && actor.Name.Length > 0 ? actor.Name : p.UserId ?? folder.OwnerUserId, "account");
         if (live is not null && string.Equals(live.ContentHash, hash, StringComparison.OrdinalIgnoreCase))
             return Results.Ok(live);
         return Results.Ok(s.Publish(folder, record));
