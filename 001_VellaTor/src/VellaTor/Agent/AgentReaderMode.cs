@@ -1074,6 +1074,7 @@ internal static class AgentReaderMode
     {
         lock (CoordinationGate)
         {
+            RefreshAuthoritativeRole();
             var observation = _mutationQuarantine?.ObserveAuthorization()
                 ?? new LocalMutationAuthorizationObservation(0, !IsOutboundSuppressed);
             // Only unauthorized observations are counted. While the count is above zero, no
