@@ -1510,7 +1510,7 @@ RuntimeUploadAdmissionController? runtimeUploadAdmissionController = new(runtime
 // The folder watcher uploads local changes on that queue as they happen; the pass scan catches what it missed.
 // The pass registers its own writes and moves into the folder, so the watcher does not share them back.
 var inboundMoveSuppressions = new InboundMoveSuppressionRegistry();
-using var folderWatcher = StartDaemonWatcher(rootFolder, statePaths, serverUrl, httpClient, folderId, deviceId, localStateStore, runtimeUploadQueue, inboundMoveSuppressions, args, cts);
+using var folderWatcher = StartDaemonWatcher(rootFolder, statePaths, serverUrl, httpClient, folderId, deviceId, localStateStore, runtimeUploadQueue, inboundMoveSuppressions, args, cts, out var folderWatcherScope);
 // Reader mode: the launcher's role hand-off decides whether local changes are published; the
 // relay's write refusals and the held mutations are kept in the folder's quarantine store.
 var roleHandoffPath = ReadEnv("VELLATOR_ROLE_HANDOFF_PATH");
@@ -1577,6 +1577,9 @@ while (true)
     var heartbeatCts = CancellationTokenSource.CreateLinkedTokenSource(cts.Token);
     var heartbeat = VellaTor.Agent.Agent.BeginPresenceHeartbeat(serverUrl, httpClient, folderId, deviceId, storedDeviceName, folderPath_, "live", "idle-listening", "ready_to_receive", "accepted", null, null, 60, heartbeatCts.Token);
     passHeartbeat = heartbeat;
+    // The scan below is the bounded snapshot that may end a pending unauthorized reconciliation.
+    var scanGeneration = folderWatcherScope.localFilesystemGeneration.Current;
+    var scanComplete = false;
     try
     {
         // The relay link's throughput probe: before a pass outside the transport latch, the
@@ -1632,6 +1635,7 @@ while (true)
         // With no promotions, the whole folder gets one unscoped scan.
         if (promotions.Length == 0)
             await ScanFolderConfiguredAsync(sync, folderPath_, profile.Profile, statePaths, localStateStore, serverUrl, httpClient, folderId, deviceId, agentChannel, sharedHttpClient: httpClient);
+        scanComplete = true;
     }
     catch (OperationCanceledException) when (cts.IsCancellationRequested)
     {
@@ -1685,6 +1689,10 @@ while (true)
             "Full scan phase failed — local changes may not be discovered this cycle", ex);
     }
 
+    // A complete scan with no local event since it began and no queued watcher work applies a writing
+    // role the recovery gate deferred (a restart resumes read-only while held mutations remain).
+    AgentReaderMode.TryCompleteUnauthorizedReconciliation(scanComplete, scanGeneration,
+        folderWatcherScope.localFilesystemGeneration.Current, Volatile.Read(ref folderWatcherScope.queuedWatcherWork) == 0);
     // Nested scope folders are terminal until their exposing scans finish;
     // a delivered quota dialog is the same barrier while upload capacity waits.
     var deferredLifecycleFolders = scopePromotion?.DeferredScopeFolderPaths();

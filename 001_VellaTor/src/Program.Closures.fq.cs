@@ -48,6 +48,8 @@ internal partial class Program
         public PendingLocalRenameEchoRegistry pendingLocalRenameEchoes;
         public RenameObservationPump<(RenamedEventArgs, LocalMutationAuthorizationObservation, bool)> renameObservationPump;
         public SyncWatcherErrorThrottle syncWatcherErrors;
+        /// <summary>Watcher and restage tasks queued by <see cref="erq"/> and not yet finished.</summary>
+        public int queuedWatcherWork;
         public TimeSpan watcherStartDegradeDelay;
         public DateTimeOffset lastWatcherStartDegradeUtc;
 
@@ -93,6 +95,7 @@ internal partial class Program
         internal void erq(Func<Task> work)
         {
             var bearer = httpClient.DefaultRequestHeaders.Authorization?.Parameter ?? "";
+            Interlocked.Increment(ref queuedWatcherWork);
             _ = Task.Run(async () =>
             {
                 try
@@ -116,6 +119,10 @@ internal partial class Program
                 {
                     Console.WriteLine("[sync][WATCHER] queued change failed: " + ex.GetType().Name + ": " + LogValue.Escape(ex.Message));
                     fullScanScheduler.RequestIntegrityHeal();
+                }
+                finally
+                {
+                    Interlocked.Decrement(ref queuedWatcherWork);
                 }
             });
         }

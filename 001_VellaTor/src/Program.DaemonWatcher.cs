@@ -11,7 +11,7 @@ internal partial class Program
     /// </summary>
     private static FileSystemWatcher StartDaemonWatcher(string rootFolder, SyncStatePaths statePaths, string serverUrl, HttpClient httpClient,
         string? folderId, string deviceId, LocalStateStore stateStore, DurableUploadQueueStore uploadQueue, InboundMoveSuppressionRegistry inboundMoves,
-        string[] args, CancellationTokenSource cts)
+        string[] args, CancellationTokenSource cts, out fq watcherScope)
     {
         var w = new fq
         {
@@ -47,6 +47,7 @@ internal partial class Program
         w.watcher.Renamed += w.eom;
         w.watcher.Error += w.eon;
         w.localEventsGate.MarkReady();
+        watcherScope = w;
         // The agent stops when the launcher that started it exits, even when it was killed.
         if (w.launcherPid is not null)
             _ = new hj { evk = w, launcherStartTicks = (ResolveParentProcessCreatedAtUtc(args) ?? ResolveOwnerProcessCreatedAtUtc(args))?.UtcTicks }.evl();

@@ -296,6 +296,34 @@ public sealed class AgentSyncRulesTests
     }
 
     [Fact]
+    public async Task A_reader_restarted_and_made_editor_again_publishes_its_held_change()
+    {
+        var r = await StartRelayAsync();
+        await using var _ = r.App;
+        var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
+        var appData = Path.Combine(r.Work, "appdata-laptop");
+        var log = new StringBuilder();
+        var agent = StartAgent(r.Url, r.Laptop, r.FolderId, x, appData, log, role: "viewer");
+        try
+        {
+            await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is not null, log, "The agent did not finish its first pass.");
+            await File.WriteAllTextAsync(Path.Combine(x, "note.txt"), "written by a reader");
+            await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is { LocalChangesNotSharedCount: 1 }, log, "The reader's change was not held.");
+            await StopAsync(agent);
+            var scans = Count(log, "[sync][SCAN]");
+            // The restarted agent resumes read-only from the durable quarantine; the launcher then publishes the editor role.
+            agent = StartAgent(r.Url, r.Laptop, r.FolderId, x, appData, log, role: "viewer");
+            await WaitUntilAsync(() => Count(log, "[sync][SCAN]") > scans + 1, log, "The restarted agent did not scan.");
+            Assert.True(VellaTor.Core.Folders.FolderRoleHandoff.TryWrite(Path.Combine(appData, "role-handoffs", r.FolderId + ".json"), r.FolderId, r.Laptop.UserId, "editor"));
+            await WaitUntilAsync(() => RelayHolds(r, "note.txt", "written by a reader"), log, "The held change was not published after the editor role returned.");
+        }
+        finally
+        {
+            await StopAsync(agent);
+        }
+    }
+
+    [Fact]
     public async Task Reading_a_file_reports_an_open_and_writing_one_does_not()
     {
         var r = await StartRelayAsync();
