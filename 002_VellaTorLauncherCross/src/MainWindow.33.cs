@@ -315,6 +315,7 @@ public partial class MainWindow
                             // the clock at apply time.
                             ApplyContactClipboardSentLifecycle(success.Projection.Lifecycles, success.Context.ObservedAtUnixMs, listIsCurrent, preRead.ContextKey);
                             ApplyContactClipboardSentStatus(success.Projection.Rows, listIsCurrent, awaitRepaint: true);
+                            SetTransferSourceRefreshState(TransferSourceRefreshState.Succeeded, listReliable: success.Projection.RejectedTotal == 0);
                             break;
                         case ContactClipboardCoordinatorOutcome.ReconciliationUnavailable unavailable:
                             // A valid page receipt keeps the last known rows;

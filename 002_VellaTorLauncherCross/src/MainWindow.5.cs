@@ -531,7 +531,8 @@ namespace VellaTor.Launcher.Cross
                 RelayEndpointResolver.ResolveApiBaseUrl((ServerUrlTextBox.Text ?? string.Empty).Trim().TrimEnd('/')),
                 false);
             await PollContactOffersAsync();
-            await PollContactClipboardOffersAsync();
+            // The incoming poll loops while the account holds; the sent poll does not wait for it.
+            _ = PollContactClipboardOffersAsync();
             await PollContactClipboardSentAsync();
             // Attention is retired only if the transfer context is unchanged and the sources
             // report a complete refresh. Otherwise vanished items could be retired on partial

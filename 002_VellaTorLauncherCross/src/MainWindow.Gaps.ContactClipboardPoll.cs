@@ -48,11 +48,13 @@ public partial class MainWindow
         return Volatile.Read(ref _accountParticipantBinding);
     }
 
-    // Still the very binding captured, and it still matches the account session.
+    // Still the very binding captured, and it still matches the account session. A poll that
+    // started before any binding (a fresh sign-in, a resumed profile) goes on to create its
+    // coordinator, which resolves one.
     private bool IsParticipantBindingCurrent(AccountParticipantBinding? captured) =>
-        captured is not null &&
-        ReferenceEquals(Volatile.Read(ref _accountParticipantBinding), captured) &&
-        ParticipantBindingCurrent(captured);
+        Volatile.Read(ref _accountParticipantBinding) is { } current
+            ? (captured is null || ReferenceEquals(current, captured)) && ParticipantBindingCurrent(current)
+            : captured is null;
 
     /// <summary>
     /// A poll stays current while its lifetime is the live one and not cancelled, the device and

@@ -222,7 +222,18 @@ public partial class MainWindow
         NoteOwnDeviceKeyApprovalRequired(fromUserAction: true);
     }
 
+    // One incoming poll loop runs at a time; the device tick and the transfer refresh ask again.
+    private bool _contactClipboardIncomingPollRunning;
+
     private async Task PollContactClipboardOffersAsync()
+    {
+        if (_contactClipboardIncomingPollRunning) return;
+        _contactClipboardIncomingPollRunning = true;
+        try { await PollContactClipboardOffersLoopAsync(); }
+        finally { _contactClipboardIncomingPollRunning = false; }
+    }
+
+    private async Task PollContactClipboardOffersLoopAsync()
     {
         var cts = _cts;
         // The identity is captured once. Every check below compares against it, so a logout,
@@ -248,6 +259,8 @@ public partial class MainWindow
                 return;
             if (coordinator is null || !IsParticipantBindingCurrent(participantGeneration))
                 return;
+            // The offer actions (accept, decline) run through the coordinator that pulls the offers.
+            _contactClipboard = coordinator;
             // The flag is set before the loop is queued, so later passes of this method do not
             // start a second rescan loop.
             if (!_contactClipboardRescanLoopRunning)
@@ -283,6 +296,9 @@ public partial class MainWindow
                         participantGeneration,
                         accountGeneration))
                     break;
+                // A pull the relay answered settles the incoming source on the Transfers page.
+                if (pull.Status == ContactClipboardOperationStatus.Succeeded)
+                    _contactClipboardIncomingState = VellaTor.Launcher.Cross.State.TransferSourceRefreshState.Succeeded;
                 if (pull.Status != ContactClipboardOperationStatus.Succeeded)
                 {
                     // A failed pull still refreshes queue state, so the view reflects what the
@@ -305,6 +321,7 @@ public partial class MainWindow
                     {
                         foreach (var offerId in pull.ApprovedOfferIds)
                             NotifyContactClipboardApplied(offerId);
+                        TransferOperationContext? rebuiltOwner = null;
                         try
                         {
                             var identity = ParticipantConversationIdentity.FromAccountBinding(
@@ -312,9 +329,9 @@ public partial class MainWindow
                                     cts.ServerUrl,
                                     cts.AccountUserId,
                                     EmailAuthValidation.NormalizeEmail(cts.AccountEmail)));
-                            // Set the incoming owner only while rows are rebuilt, so sender labels
-                            // are pinned against this poll's account and device. The finally block
-                            // clears it even when a check breaks out early.
+                            // The incoming owner pins sender labels and the rebuilt rows against this
+                            // poll's account and device. It stays once every row is rebuilt (the
+                            // offer cards list only under it); a check that breaks out before clears it.
                             _contactClipboardIncomingOwner = TransferOperationContext.Capture(
                                 cts,
                                 _deviceId ?? string.Empty,
@@ -362,10 +379,11 @@ public partial class MainWindow
                                 _contactClipboardOfferRows[offer.OfferId] =
                                     ToContactOfferViewModel(offer);
                             }
+                            rebuiltOwner = _contactClipboardIncomingOwner;
                         }
                         finally
                         {
-                            _contactClipboardIncomingOwner = null;
+                            _contactClipboardIncomingOwner = rebuiltOwner;
                         }
                         if (!IsCurrentContactClipboardPollIdentity(
                                 cts,
@@ -373,6 +391,11 @@ public partial class MainWindow
                                 participantGeneration,
                                 accountGeneration))
                             break;
+                        // The rebuilt offers take their lifecycle (waiting for a decision, history).
+                        if (rebuiltOwner is not null)
+                            await RefreshKnownContactClipboardLifecycleAsync(rebuiltOwner, coordinator,
+                                () => IsCurrentContactClipboardPollIdentity(cts, _deviceId ?? string.Empty, participantGeneration, accountGeneration),
+                                cts.Token);
                         LoadAllContactOffers();
                         await Dispatcher.UIThread.InvokeAsync(() =>
                             _ = RefreshTransfersAsync());

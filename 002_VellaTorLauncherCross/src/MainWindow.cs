@@ -837,11 +837,14 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
     /// <summary>
     /// The resolved participant becomes the window's binding (read by the participant bearer, the
     /// contact lookups and the transfer sources) while the context it was resolved for is current.
+    /// Resolving the same participant again keeps the binding a running poll captured.
     /// </summary>
     private Guid BindResolvedParticipant(AccountParticipantBinding context, Guid participant)
     {
-        if (ParticipantBindingLifetimeCurrent(context))
-            Volatile.Write(ref _accountParticipantBinding, context with { Participant = participant, LoadedAt = DateTimeOffset.UtcNow });
+        var bound = context with { Participant = participant, LoadedAt = DateTimeOffset.UtcNow };
+        var current = Volatile.Read(ref _accountParticipantBinding);
+        if (ParticipantBindingLifetimeCurrent(context) && (current is null || current with { LoadedAt = bound.LoadedAt } != bound))
+            Volatile.Write(ref _accountParticipantBinding, bound);
         return participant;
     }
 
