@@ -61,13 +61,12 @@ public enum ContactPresence
 public enum TransferDirection
 {
     Account,
+    In,
+    Incoming,
+    Out,
+    Outgoing,
     Received,
     Sent,
-    // The clipboard and manual-transfer rows name the same two ways otherwise.
-    In = Received,
-    Incoming = Received,
-    Out = Sent,
-    Outgoing = Sent,
 }
 
 /// <summary>Where a transfer row stands.</summary>
