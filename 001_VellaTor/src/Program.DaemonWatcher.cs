@@ -1,6 +1,7 @@
 using VellaTor.Agent;
 using VellaTor.AgentHost;
 using VellaTor.Core.Sync;
+using VellaTor.Core.Trash;
 
 internal partial class Program
 {
@@ -30,7 +31,7 @@ internal partial class Program
             watcher = new FileSystemWatcher(rootFolder) { IncludeSubdirectories = true },
             objectGcIntervalHours = ReadEnvInt(ObjectStoreGc.IntervalHoursVariable, (int)ObjectStoreGc.DefaultInterval.TotalHours, 1, 24 * 30),
             objectGcGraceHours = ReadEnvInt(ObjectStoreGc.GraceHoursVariable, (int)ObjectStoreGc.DefaultGrace.TotalHours, 1, 24 * 365),
-            trashRetentionWake = new(), trashRetentionMemory = new(), trashOccupancyThrottle = new(),
+            trashRetentionWake = new(() => RetentionPolicyKey.Of(RetentionPolicyFile.Read(statePaths.ServiceRoot))), trashRetentionMemory = new(), trashOccupancyThrottle = new(),
             // Upload refusals for a stale token ask the daemon's session refresh, as the idle poll's do.
             restagePollBudget = new(TimeSpan.FromSeconds(RestagePollBudget.DefaultBaseSeconds)) { AuthRefreshSignal = ChangeWaitAuthRefresh },
         };
@@ -43,6 +44,12 @@ internal partial class Program
         w.renameObservationPump = new(observation => { w.eoj(observation); return Task.CompletedTask; }, _ => w.eok(),
             ex => Console.WriteLine("[sync][WATCHER] rename observation failed: " + ex.GetType().Name), 1024, cts.Token);
         w.watcher.Changed += w.eoh;
+        // The watcher is the retention sweep's notification edge: a retention-policy.json written into the service
+        // directory (the launcher's versions dialog) wakes the sweep, which runs once the policy differs from the one applied.
+        var retentionPolicyPath = Path.Combine(statePaths.ServiceRoot, RetentionPolicyFile.FileName);
+        FileSystemEventHandler retentionPolicyEdge = (_, e) => { if (e.FullPath == retentionPolicyPath) w.trashRetentionWake.Signal(); };
+        w.watcher.Changed += retentionPolicyEdge;
+        w.watcher.Renamed += (sender, e) => retentionPolicyEdge(sender, e);
         w.watcher.Deleted += w.eoi;
         w.watcher.Renamed += w.eom;
         w.watcher.Error += w.eon;
