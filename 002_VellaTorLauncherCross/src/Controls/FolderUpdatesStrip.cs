@@ -9,7 +9,7 @@ namespace VellaTor.Launcher.Cross.Controls;
 /// <summary>
 /// A slim summary/toggle row for a folder, and — when the row is expanded + the
 /// folder has recent updates — a listing of those files. The strip auto-hides when there is
-/// nothing to show (<see cref="FolderUpdatesViewModel.IsVisibleInUi"/>).
+/// nothing to show (<see cref="FolderUpdatesViewModel.HasUpdates"/>).
 /// The strip body comes from FolderUpdatesStrip.axaml.
 /// </summary>
 public partial class FolderUpdatesStrip : UserControl

@@ -7,6 +7,8 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Controls;
+using VellaTor.Launcher.Cross.State;
+using VellaTor.Launcher.Cross.ViewModels;
 using Xunit;
 
 namespace VellaTor.Tests.Launcher.Views;
@@ -30,6 +32,26 @@ public class FoldersPageViewTests
         Assert.Contains(list.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == "Laptop");
         Assert.Contains(list.GetVisualDescendants().OfType<CheckBox>(), box => AutomationProperties.GetAutomationId(box) == "ScopeDevice_d1");
     });
+
+    [AvaloniaFact]
+    public void A_folder_updates_strip_stays_hidden_without_updates_and_lists_a_received_file()
+    {
+        var updates = new FolderUpdatesViewModel();
+        var strip = new FolderUpdatesStrip { DataContext = updates };
+        var window = new Window { Content = strip };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(strip.IsVisible);
+
+        updates.Apply([new FolderUpdateEntry("docs/a.txt", 2, DateTimeOffset.UtcNow, false, "Laptop")]);
+        Click(strip, "FolderUpdatesToggle");
+        window.UpdateLayout();
+        Assert.True(strip.IsVisible);
+        var texts = strip.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
+        Assert.Contains("a.txt", texts);
+        Assert.Contains("Laptop", texts);
+        window.Close();
+    }
 
     private static void Click(Control scope, string id)
     {
