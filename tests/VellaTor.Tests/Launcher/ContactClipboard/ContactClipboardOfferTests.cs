@@ -30,6 +30,9 @@ public sealed class ContactClipboardOfferTests
             (ulong)DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds(), Convert.ToBase64String(envelope),
             Convert.ToBase64String(anaKeys.Sign(envelope)), Convert.ToHexStringLower(SHA256.HashData(envelope))), default)).Value!;
 
+        // The sender's own list passes the check the Transfers page's sent-offer source applies.
+        Assert.True(ContactClipboardOfferValidator.IsValidOffer(Assert.Single((await ana.ListSentAsync(default)).Value!.Offers), url,
+            Guid.Parse(anaPublished.ParticipantId), incoming: false));
         var offer = Assert.Single((await ben.ListIncomingAsync(default)).Value!.Offers);
         Assert.Equal(ShareOfferDirections.Incoming, offer.Direction);
         var fetched = Convert.FromBase64String((await ben.GetEnvelopeAsync(offer.OfferId, default)).Value!.Envelope);
