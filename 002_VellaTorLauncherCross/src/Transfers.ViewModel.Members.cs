@@ -4,16 +4,15 @@ public sealed partial class TransferViewModel
 {
     // Text a row builder localized for this row (batch rows set their own); null falls back to the defaults.
     private string? _directionText;
-    private string? _statusText;
 
     /// <summary>Creation time in Unix milliseconds; 0 when the time is unknown.</summary>
     public long CreatedAtUnixMs => CreatedAtUtc == default ? 0 : CreatedAtUtc.ToUnixTimeMilliseconds();
 
-    /// <summary>The localized status line; the raw Status until a row builder sets one.</summary>
+    /// <summary>The localized status line a batch row builder sets, which the row's pill shows (BatchStatusText); the raw Status until one is set.</summary>
     public string StatusText
     {
-        get => _statusText ?? Status;
-        set => SetProperty(ref _statusText, value);
+        get => BatchStatusText ?? Status;
+        set => BatchStatusText = value;
     }
 
     /// <summary>The sender's name as the row shows it (local nickname first), set by the row builder.</summary>
