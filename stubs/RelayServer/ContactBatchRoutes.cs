@@ -83,7 +83,7 @@ public static class ContactBatchRoutes
 
     public static void MapContactBatches(this WebApplication app, RelayState s)
     {
-        var batches = new Dictionary<string, ContactBatch>(StringComparer.Ordinal);
+        var batches = s.ContactBatches;
 
         bool TryDevice(HttpContext ctx, out Principal p, out IResult fail)
         {

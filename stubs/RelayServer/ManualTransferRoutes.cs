@@ -48,6 +48,14 @@ public static class ManualTransferRoutes
                 {
                     var wanted = ids.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToHashSet(StringComparer.Ordinal);
                     rows = rows.Where(r => wanted.Contains(r.Slot.TransferId!));
+                    // The account's transfers to contacts are named by id too, with the receipt their state gives.
+                    var toContacts = s.ContactBatches.Values.Where(b => b.SenderUserId == p.UserId).SelectMany(b => b.Slots
+                        .Where(x => x.TransferId is not null && wanted.Contains(x.TransferId)).Select(x => new
+                        {
+                            id = x.TransferId, status = x.State switch { "delivered" => "downloaded", "offered" => "pending", var state => state },
+                            counterpartUserId = b.RecipientUserId, batchId = b.Id, batchIndex = x.Index,
+                        }));
+                    return Results.Ok(rows.Select(r => Row(s, r.Batch, r.Slot)).Concat<object>(toContacts).ToList());
                 }
                 else
                 {

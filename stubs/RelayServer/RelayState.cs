@@ -165,6 +165,8 @@ public sealed class RelayState
     public Dictionary<string, ShareLink> ShareLinks { get; } = new(StringComparer.Ordinal);
     /// <summary>Own-device manual transfer batches, by id.</summary>
     public Dictionary<string, TransferBatch> Batches { get; } = new(StringComparer.Ordinal);
+    /// <summary>Contact batches (ContactBatchRoutes), which the sent list also names by transfer id.</summary>
+    public Dictionary<string, ContactBatch> ContactBatches { get; } = new(StringComparer.Ordinal);
     public List<ClipboardEvent> ClipboardEvents { get; } = [];
     public Dictionary<string, ClipboardPolicy> ClipboardPolicies { get; } = new(StringComparer.Ordinal);
     /// <summary>What each device did with a clipboard event ("applied" or "skipped:reason").</summary>

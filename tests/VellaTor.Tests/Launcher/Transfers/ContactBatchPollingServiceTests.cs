@@ -1,6 +1,7 @@
 using RelayServer;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Transfers;
+using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Services;
 using Xunit;
 using VellaTor.Launcher.Cross.State;
@@ -55,5 +56,16 @@ public sealed class ContactBatchPollingServiceTests
         Assert.Equal("complete", result.Receipt!.Outcome);
         foreach (var file in files)
             Assert.Equal(File.ReadAllBytes(file.SourcePath), File.ReadAllBytes(Path.Combine(result.Receipt.FinalFolder, file.LogicalFileName)));
+
+        // Ben's Transfers row for the batch reads received, as its row builder words it.
+        var row = new TransferViewModel { BatchStatus = ContactBatchHistoryProjection.Parent(result.Receipt) }
+            .WithLocalizedText(transfer => transfer.StatusText = TransferActivityStatusText.For(transfer.BatchStatus!.Value));
+        Assert.Equal(VellaTor.Core.Localization.Loc.T("Transfers_Received"), row.RowStatusText);
+
+        // Ana's pending delivery receipt for an item (the Send footer's poll) now reads delivered.
+        var transferId = result.Receipt.Manifest.Slots[0].TransferId!;
+        var sent = await ManualTransferReceiver.FetchSentAsync(url, ana.DeviceId, transferId, () => Task.FromResult<string?>(ana.AccessToken),
+            token => ContactClipboard.ContactClipboardOfferTests.Bearer(token, TimeSpan.FromSeconds(10)), CancellationToken.None);
+        Assert.Equal(ManualTransferDeliveryStatus.Delivered, ManualTransferDeliveryReceipt.FromSentHistory(sent.Json!, transferId));
     }
 }
