@@ -18,8 +18,11 @@ public partial class MainWindow
             var result = await coordinator.AcceptAsync(offer, async (bundle, token) =>
             {
                 var clipboard = ContactClipboardResolverOverride is { } resolve ? resolve() : TopLevel.GetTopLevel(this)?.Clipboard;
-                return clipboard is not null
+                var written = clipboard is not null
                        && await ClipboardSyncService.ApplyContactBundleAndVerifyWithFallbackAsync(clipboard, bundle, isCurrent, token, () => IsActive) is not null;
+                // This device's local apply is the signal the owner-bound acknowledgement filter waits for.
+                if (written) _transferDualChannelSignals[WithScope(offer.OfferId, CaptureTransferContext())] = _deviceId ?? string.Empty;
+                return written;
             }, ct);
             return result;
         }, succeeded: (context, settled, isCurrent, ct) => SaveConfirmedContactClipboardHistoryAsync(context, settled, isCurrent, ct));

@@ -5,7 +5,7 @@ namespace VellaTor.Launcher.Cross;
 
 public partial class MainWindow
 {
-    /// <summary>QA dual-channel signals, keyed by <see cref="WithScope"/>; the value names the device that saw the signal.</summary>
+    /// <summary>Dual-channel signals, keyed by <see cref="WithScope"/>: the value names the device that applied the offer locally.</summary>
     private readonly ConcurrentDictionary<string, string> _transferDualChannelSignals = new(StringComparer.Ordinal);
 
     /// <summary>True when the signal was seen by <paramref name="device"/>.</summary>

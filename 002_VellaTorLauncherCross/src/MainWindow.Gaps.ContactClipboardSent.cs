@@ -53,6 +53,8 @@ public partial class MainWindow
         var previous = new Dictionary<string, TransferViewModel>(_contactClipboardSentRows, StringComparer.Ordinal);
         _contactClipboardSentOffers.Clear();
         _contactClipboardSentRows.Clear();
+        // The rows list under the account and device they were read for.
+        _contactClipboardRowsOwner = CaptureTransferContext();
         foreach (var offer in offers)
         {
             _contactClipboardSentOffers[offer.OfferId] = offer;

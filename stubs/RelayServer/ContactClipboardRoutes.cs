@@ -26,6 +26,8 @@ public static class ContactClipboardRoutes
         public string State { get; set; } = "pending";
         public uint? AppliedFormat { get; set; }
         public long Revision { get; set; } = 1;
+        /// <summary>The relay's host the offer was made on; clients check it against their relay.</summary>
+        public string RelayDomain { get; init; } = "";
     }
 
     sealed class Store
@@ -79,7 +81,7 @@ public static class ContactClipboardRoutes
         var state = o.State == "pending" && o.Request.ExpiresAtUnixMs > 0 && o.Request.ExpiresAtUnixMs <= Now ? "expired" : o.State;
         return new
         {
-            offerId = o.Id, revision = o.Revision, offerRevision = 1, direction = o.Sender == me ? "outgoing" : "incoming", state,
+            offerId = o.Id, revision = o.Revision, offerRevision = 1, direction = o.Sender == me ? "outgoing" : "incoming", state, relayDomain = o.RelayDomain,
             senderParticipantId = o.Sender.ToString("D"), recipientParticipantId = o.Recipient.ToString("D"),
             senderKeySetHash = o.Request.SenderKeySetHash ?? "", recipientKeySetHash = o.Request.RecipientKeySetHash ?? "",
             envelopeDigest = o.Request.EnvelopeDigest ?? "", envelopeVersion = 1, createdAtUnixMs = o.CreatedAtUnixMs,
@@ -173,7 +175,7 @@ public static class ContactClipboardRoutes
                 var id = offerId.ToString("D");
                 if (store.Offers.TryGetValue(id, out var existing))
                     return existing.Sender == me ? Results.Ok(OfferBody(existing, me)) : Auth.Error(409, "offer_id_taken");
-                var offer = store.Offers[id] = new Offer { Id = id, Sender = me, Recipient = recipient, Request = body, CreatedAtUnixMs = Now };
+                var offer = store.Offers[id] = new Offer { Id = id, Sender = me, Recipient = recipient, Request = body, CreatedAtUnixMs = Now, RelayDomain = ctx.Request.Host.Host };
                 return Results.Ok(OfferBody(offer, me));
             }
         });

@@ -78,9 +78,11 @@ internal sealed partial class ContactClipboardCoordinator
                 "expired" => (ContactClipboardPresentationPhase.History, "ContactClipboard_Expired"),
                 _ => (ContactClipboardPresentationPhase.History, "ContactClipboard_HistoryUnknown"),
             };
-            lifecycles[offer.OfferId] = new ContactClipboardLifecycleProjection(phase, status, textKey, false, false,
+            // A claimed offer reads as copied on the sender's row, as in the lifecycle policy's history.
+            var shown = status == "claimed" ? "copied" : status;
+            lifecycles[offer.OfferId] = new ContactClipboardLifecycleProjection(phase, shown, textKey, false, false,
                 status == "pending" ? (long)Math.Min(offer.ExpiresAtUnixMs, long.MaxValue) : null);
-            rows.Add(new ContactClipboardSentStatusRow(offer.OfferId, status, textKey));
+            rows.Add(new ContactClipboardSentStatusRow(offer.OfferId, shown, textKey));
         }
         var projection = new ContactClipboardSentProjection(offers, rejected, lifecycles, rows);
         return rejected.Count > 0

@@ -30,8 +30,11 @@ public sealed class ContactClipboardOfferTests
             (ulong)DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds(), Convert.ToBase64String(envelope),
             Convert.ToBase64String(anaKeys.Sign(envelope)), Convert.ToHexStringLower(SHA256.HashData(envelope))), default)).Value!;
 
+        // Both sides' lists pass the launcher's structural check for this relay (the sent list is dropped otherwise).
         var offer = Assert.Single((await ben.ListIncomingAsync(default)).Value!.Offers);
-        Assert.Equal(ShareOfferDirections.Incoming, offer.Direction);
+        Assert.True(ContactClipboardOfferValidator.IsValidOffer(offer, url, offer.ParsedRecipientId, incoming: true));
+        Assert.True(ContactClipboardOfferValidator.IsValidOffer(
+            Assert.Single((await ana.ListSentAsync(default)).Value!.Offers), url, sent.ParsedSenderId, incoming: false));
         var fetched = Convert.FromBase64String((await ben.GetEnvelopeAsync(offer.OfferId, default)).Value!.Envelope);
         Assert.Throws<AuthenticationTagMismatchException>(() => anaKeys.Open(fetched));
         using var received = ClipboardBundleCodec.Decode(benKeys.Open(fetched));
