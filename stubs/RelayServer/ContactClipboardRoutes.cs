@@ -23,11 +23,11 @@ public static class ContactClipboardRoutes
         public required Guid Recipient { get; init; }
         public required OfferRequest Request { get; init; }
         public required ulong CreatedAtUnixMs { get; init; }
-        /// <summary>The origin of the relay that took the offer; clients check offers against the relay they talk to.</summary>
-        public string RelayDomain { get; init; } = "";
         public string State { get; set; } = "pending";
         public uint? AppliedFormat { get; set; }
         public long Revision { get; set; } = 1;
+        /// <summary>The relay's host the offer was made on; clients check it against their relay.</summary>
+        public string RelayDomain { get; init; } = "";
     }
 
     sealed class Store
@@ -175,8 +175,7 @@ public static class ContactClipboardRoutes
                 var id = offerId.ToString("D");
                 if (store.Offers.TryGetValue(id, out var existing))
                     return existing.Sender == me ? Results.Ok(OfferBody(existing, me)) : Auth.Error(409, "offer_id_taken");
-                var offer = store.Offers[id] = new Offer { Id = id, Sender = me, Recipient = recipient, Request = body, CreatedAtUnixMs = Now,
-                    RelayDomain = ctx.Request.Scheme + "://" + ctx.Request.Host };
+                var offer = store.Offers[id] = new Offer { Id = id, Sender = me, Recipient = recipient, Request = body, CreatedAtUnixMs = Now, RelayDomain = ctx.Request.Host.Host };
                 return Results.Ok(OfferBody(offer, me));
             }
         });
