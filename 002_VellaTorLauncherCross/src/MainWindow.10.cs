@@ -491,6 +491,9 @@ namespace VellaTor.Launcher.Cross
                 StartDeviceListAutoRefresh();
                 // The name, plan card and usage come from the relay, as after a sign-in.
                 RefreshSettingsIdentityForNewAccount();
+                // The saved session's account participant is resolved and bound, as a sign-in's
+                // key pass binds it, so transfers and contact sends find it.
+                _ = ResolveOwnDeviceKeyContextAsync();
             }
             // This is hooked on each open. Minimizing pauses the UI timers and any other window
             // state resumes them.
