@@ -73,4 +73,16 @@ public class RestartOnSavedProfileTests
             Folders = new[] { new { LocalPath = folder, FolderId = "f_saved", DisplayName = "Docs", RootEstablished = true } },
         }));
     });
+
+    [AvaloniaFact]
+    public void A_restart_on_a_signed_in_profile_keeps_Transfers_signed_in()
+    {
+        using var run = new AccountSettingsWindowTests.Run();
+        run.Close();
+        // The second start reads the saved session: its account participant is bound again.
+        run.Open();
+        run.Click("NavTransfers");
+        AccountSettingsWindowTests.Run.Pump(3000);
+        Assert.DoesNotContain(run.Window.GetVisualDescendants().OfType<TextBlock>(), t => t.IsEffectivelyVisible && t.Text == "Signed out");
+    }
 }
