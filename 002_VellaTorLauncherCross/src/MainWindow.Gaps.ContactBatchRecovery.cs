@@ -4,7 +4,7 @@ using VellaTor.Launcher.Cross.Services;
 
 namespace VellaTor.Launcher.Cross;
 
-// Where a contact batch's recovery pages go: an attached recovery view, or a toast that says how far the batch got.
+// Where a contact batch's recovery pages go: a toast that says how far the batch got.
 public partial class MainWindow
 {
     private ContactBatchRecoveryActions? _contactBatchActionsCore;
@@ -18,19 +18,7 @@ public partial class MainWindow
 
     private sealed class ContactBatchRecoveryActions(Action<ManualBatchRecoveryPages> guide)
     {
-        /// <summary>Raised for a recovery view that is open; with none open the user is guided instead.</summary>
-        public event Action<ManualBatchRecoveryPages>? Attached;
-
-        public ManualBatchRecoveryPages? Current { get; private set; }
-
-        public void AttachOrGuide(ManualBatchRecoveryPages pages)
-        {
-            if (Attached is { } view)
-            {
-                Current = pages;
-                view(pages);
-            }
-            else guide(pages);
-        }
+        /// <summary>The launcher has no recovery view to attach the pages to, so the user is guided.</summary>
+        public void AttachOrGuide(ManualBatchRecoveryPages pages) => guide(pages);
     }
 }

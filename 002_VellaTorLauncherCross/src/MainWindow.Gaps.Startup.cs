@@ -89,6 +89,11 @@ public partial class MainWindow
                 ? subscriptions.Devices.Where(d => d.Enabled && d.SupportsFullFolderSync
                     && !string.Equals(d.DeviceId, _deviceId, StringComparison.OrdinalIgnoreCase)).ToList()
                 : []);
+        // The key store's deferred clear of a reset account reports to the window (the closing and detach paths
+        // unsubscribe these: MainWindow.10.cs, OnDeferredResetClearStuckDetached).
+        FolderKeyStore.UiDeferredClearCompleted += OnUiDeferredKeyClearCompleted;
+        FolderKeyStore.DeferredResetClearStuck += OnDeferredResetClearStuck;
+        DetachedFromVisualTree += OnDeferredResetClearStuckDetached;
         // A session the account takes (sign-in, refresh) is queued for every folder's agent file;
         // the queue is drained off the writer's lock, for the account current at that moment.
         _auth.SessionFanOutPending += () =>
