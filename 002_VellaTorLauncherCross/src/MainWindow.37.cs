@@ -498,6 +498,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 			_folderUpdatesDirty = true;
 			QueueFolderUpdatesRefresh(item.FolderId);
 		}
+		// A live arrival also reaches the transfer telemetry (the received-files card, the counters).
+		if (liveSource) _telemetry.ProcessAgentLogLineAt(item.Line, item.FolderId, item.ObservedUtc, true);
 		return true;
 	}
 

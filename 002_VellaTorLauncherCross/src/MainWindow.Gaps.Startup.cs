@@ -84,6 +84,19 @@ public partial class MainWindow
         // The folder Agents' runner: its lines and stops reach the window's log and folder rows.
         _folderRunner = new FolderRunnerService();
         _folderRunner.AgentUiEventReceived += OnAgentUiEventReceived;
+        // What the agents' lines tell (through ConsumeAgentUiEvent) reaches the footer, the counters
+        // and the cards; a readout under way keeps the transfer tick (speed) running.
+        _telemetry.TransferSnapshotChanged += snapshot =>
+        {
+            OnFolderTransferAgentSnapshotReceived(snapshot);
+            if (snapshot.IsActive) RequestTransferUiTick();
+        };
+        _telemetry.FolderTransferUpdated += OnFolderTransferAgentUpdateReceived;
+        _telemetry.FileCountsChanged += OnFileCountsAgentSnapshotReceived;
+        _telemetry.RelayClosedReceived += OnRelayClosedAgentNotificationReceived;
+        _telemetry.IncomingFilesReceived += OnIncomingFilesAgentNotificationReceived;
+        _telemetry.OwnWriteConflictCopySaved += OnOwnWriteConflictCopySaved;
+        _telemetry.ConflictCountObserved += OnFolderConflictCountObserved;
         _syncCheck = new SyncCheckService(BuildSyncCheckFolderInputs, () => (_deviceId ?? string.Empty, EnsureLocalDeviceName()),
             folderId => _folderSubscriptionSnapshots.TryGetValue(folderId, out var subscriptions)
                 ? subscriptions.Devices.Where(d => d.Enabled && d.SupportsFullFolderSync

@@ -1,13 +1,16 @@
 using System.Text;
 using System.Text.RegularExpressions;
 using VellaTor.Core.Localization;
+using VellaTor.Core.Sync;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Helpers;
+using VellaTor.Launcher.Cross.State;
 
 namespace VellaTor.Launcher.Cross.Services;
 
-// Transfer state read from the agent's "[sync]" output, per folder: planned and finished uploads,
-// files the relay refused, recent in-flight activity, conflicts and the last relay contact.
+// Transfer state read from the agent's "[sync]" output, per folder: planned, moving and finished
+// uploads, downloads, received files, files the relay refused, recent in-flight activity, conflict
+// copies and the last relay contact. Each fact a line changes is raised as one of the signals below.
 internal sealed partial class SyncTelemetryTracker
 {
     private static readonly TimeSpan InFlightWindow = TimeSpan.FromSeconds(15);
@@ -15,14 +18,24 @@ internal sealed partial class SyncTelemetryTracker
         @"\[sync\]\[METRICS\] (?<kind>plan-add|done-add|upload-abandon)\b(?:.*?\bsize=(?<size>\d+))?.*?\bpath=(?<path>\S+)",
         RegexOptions.Compiled);
     private static readonly Regex RefusedLine = new(
-        @"\[sync\]\[(?:UPLOAD_LIMIT|OVER-RELAY-LIMIT|UPLOAD)\].*?(?:File not uploaded|rejected the upload permanently).*?\bpath=(?<path>\S+)",
+        @"\[sync\]\[(?:UPLOAD_LIMIT|OVER-RELAY-LIMIT|UPLOAD|BACKPRESSURE)\].*?(?:File not uploaded|rejected the upload permanently|Relay (?:capacity|storage) refused).*?\bpath=(?<path>\S+)",
         RegexOptions.Compiled);
+    // UploadProgressReporter's line: logical bytes of one file moved so far.
+    private static readonly Regex ProgressLine = new(
+        @"\[sync\]\[METRICS\] (?<kind>upload|download)-progress path=(?<path>\S+) done=(?<done>\d+) total=(?<total>\d+)",
+        RegexOptions.Compiled);
+    // The relay took no more uploads: its allowance, its storage or its per-file limit.
+    private static readonly Regex RelayClosedLine = new(@"\[sync\]\[UPLOAD_LIMIT\] cause=(?<cause>\S+)", RegexOptions.Compiled);
 
     private sealed class FolderState
     {
         public readonly Dictionary<string, long> Pending = new(StringComparer.Ordinal);
         public readonly Dictionary<string, string> Refused = new(StringComparer.Ordinal);
+        // Bytes of planned uploads already sent, by path, until their done-add.
+        public readonly Dictionary<string, long> Sending = new(StringComparer.Ordinal);
         public long BytesPlanned, BytesDone;
+        public int FilesDone, ConflictCopies;
+        public long BytesMoved => BytesDone + Sending.Values.Sum();
         public DateTimeOffset? LastInFlightUtc;
     }
 
@@ -34,6 +47,8 @@ internal sealed partial class SyncTelemetryTracker
     private DateTimeOffset _lastTickUtc = DateTimeOffset.UtcNow;
     private double _bytesPerSecond;
     private int _conflicts;
+    // Files uploaded or received since the last reset.
+    private int _completed;
 
     /// <summary>The readout built on the last tick or relocalization.</summary>
     internal TransferSnapshot Readout { get; private set; } = TransferSnapshot.Zero;
@@ -48,54 +63,108 @@ internal sealed partial class SyncTelemetryTracker
     internal void ProcessAgentLogLineAt(string? line, string folderId, DateTimeOffset observedUtc, bool trustCounters)
     {
         if (string.IsNullOrEmpty(line) || !line.Contains("[sync]", StringComparison.Ordinal)) return;
+        Action? signals = null;
         lock (_gate)
         {
             var folder = Folder(folderId);
             var metrics = MetricsLine.Match(line);
+            var progress = metrics.Success ? Match.Empty : ProgressLine.Match(line);
+            var refused = metrics.Success || progress.Success ? Match.Empty : RefusedLine.Match(line);
             if (metrics.Success)
             {
                 var path = metrics.Groups["path"].Value;
                 long.TryParse(metrics.Groups["size"].Value, out var size);
+                folder.Sending.Remove(path);
                 switch (metrics.Groups["kind"].Value)
                 {
+                    // A refused file planned again (each scan while the relay holds it) stays refused
+                    // until its bytes move.
+                    case "plan-add" when folder.Refused.ContainsKey(path):
+                        break;
                     case "plan-add":
                         if (folder.Pending.TryAdd(path, size) && trustCounters) folder.BytesPlanned += size;
-                        folder.Refused.Remove(path);
                         break;
                     case "done-add":
                         folder.Pending.Remove(path);
                         folder.Refused.Remove(path);
                         if (trustCounters) folder.BytesDone += size;
+                        folder.FilesDone++;
+                        _completed++;
                         _lastRelayContactUtc = observedUtc;
                         _lastRelayContactFailed = false;
                         break;
                     default:
                         if (folder.Pending.Remove(path, out var planned) && trustCounters)
                             folder.BytesPlanned = Math.Max(0, folder.BytesPlanned - planned);
+                        // A final abandon (with its size) leaves the queue: nothing is held any more.
+                        if (metrics.Groups["size"].Success) folder.Refused.Remove(path);
                         break;
                 }
                 folder.LastInFlightUtc = observedUtc;
-                return;
+                signals = TransferSignals(folderId, folder) + CountSignal();
             }
-            var refused = RefusedLine.Match(line);
-            if (refused.Success)
+            else if (progress.Success)
+            {
+                var path = progress.Groups["path"].Value;
+                long.TryParse(progress.Groups["done"].Value, out var done);
+                long.TryParse(progress.Groups["total"].Value, out var total);
+                folder.LastInFlightUtc = observedUtc;
+                if (progress.Groups["kind"].Value == "upload")
+                {
+                    if (folder.Refused.Remove(path) && folder.Pending.TryAdd(path, total) && trustCounters)
+                        folder.BytesPlanned += total;
+                    if (trustCounters && folder.Pending.ContainsKey(path)) folder.Sending[path] = done;
+                    signals = TransferSignals(folderId, folder);
+                }
+                else
+                {
+                    var receiving = new FolderTransferProgress(done, total, done >= total ? 1 : 0, 1, FolderTransferDirection.Receiving);
+                    signals = () => FolderTransferUpdated?.Invoke(folderId, receiving);
+                }
+            }
+            else if (refused.Success)
             {
                 var path = refused.Groups["path"].Value;
                 if (folder.Pending.Remove(path, out var planned) && trustCounters)
                     folder.BytesPlanned = Math.Max(0, folder.BytesPlanned - planned);
+                folder.Sending.Remove(path);
                 folder.Refused[path] = line;
                 _lastRelayContactUtc = observedUtc;
                 _lastRelayContactFailed = false;
-                return;
+                signals = TransferSignals(folderId, folder) + CountSignal();
+            }
+            else if (InboundFileNotice.TryParse(line, out var received, out _, out _))
+            {
+                _completed++;
+                var name = Path.GetFileName(received);
+                signals = CountSignal() + (() => IncomingFilesReceived?.Invoke(1, name));
+            }
+            else if (line.Contains("[sync][CONFLICT]", StringComparison.Ordinal)
+                     && line.Contains(" preserved-losing-edit-as=", StringComparison.Ordinal))
+            {
+                // This device's losing edit was kept beside the peer's version as a conflict copy.
+                var conflicts = ++_conflicts;
+                var inFolder = ++folder.ConflictCopies;
+                signals = () =>
+                {
+                    OwnWriteConflictCopySaved?.Invoke();
+                    ConflictCountObserved?.Invoke(conflicts, inFolder);
+                };
             }
             // A deferred transfer is a wait: the folder still has work in flight.
-            if (IsTransferDeferredLine(line)) folder.LastInFlightUtc = observedUtc;
+            else if (IsTransferDeferredLine(line)) folder.LastInFlightUtc = observedUtc;
             else if (line.Contains("[sync] Ack failed", StringComparison.Ordinal))
             {
                 _lastRelayContactUtc = observedUtc;
                 _lastRelayContactFailed = true;
             }
+            if (RelayClosedLine.Match(line) is { Success: true } closed)
+            {
+                var cause = closed.Groups["cause"].Value;
+                signals += () => RelayClosedReceived?.Invoke(true, cause);
+            }
         }
+        signals?.Invoke();
     }
 
     /// <summary>The folder moved a transfer within the in-flight window before <paramref name="nowUtc"/>.</summary>
@@ -113,7 +182,9 @@ internal sealed partial class SyncTelemetryTracker
         {
             if (!_folders.TryGetValue(folderId, out var f)) return;
             f.Pending.Clear();
+            f.Sending.Clear();
             f.BytesPlanned = f.BytesDone = 0;
+            f.FilesDone = 0;
             f.LastInFlightUtc = null;
         }
     }
@@ -133,6 +204,7 @@ internal sealed partial class SyncTelemetryTracker
             _bytesAtLastTick = 0;
             _bytesPerSecond = 0;
             _conflicts = 0;
+            _completed = 0;
             _lastTickUtc = DateTimeOffset.UtcNow;
             Readout = TransferSnapshot.Zero;
         }
@@ -141,28 +213,32 @@ internal sealed partial class SyncTelemetryTracker
     /// <summary>Samples the speed since the previous tick and rebuilds the readout.</summary>
     internal void TickTransferUi()
     {
+        TransferSnapshot readout;
         lock (_gate)
         {
             var now = DateTimeOffset.UtcNow;
-            var done = _folders.Values.Sum(f => f.BytesDone);
+            var done = _folders.Values.Sum(f => f.BytesMoved);
             var seconds = (now - _lastTickUtc).TotalSeconds;
             if (seconds > 0) _bytesPerSecond = Math.Max(0, done - _bytesAtLastTick) / seconds;
             _bytesAtLastTick = done;
             _lastTickUtc = now;
-            Readout = BuildReadout();
+            readout = Readout = BuildReadout();
         }
+        TransferSnapshotChanged?.Invoke(readout);
     }
 
     internal void RelocalizeTransferReadout()
     {
-        lock (_gate) Readout = BuildReadout();
+        TransferSnapshot readout;
+        lock (_gate) readout = Readout = BuildReadout();
+        TransferSnapshotChanged?.Invoke(readout);
     }
 
     private TransferSnapshot BuildReadout()
     {
         if (!_folders.Values.Any(f => f.Pending.Count > 0)) return TransferSnapshot.Zero;
         var planned = _folders.Values.Sum(f => f.BytesPlanned);
-        var done = _folders.Values.Sum(f => f.BytesDone);
+        var done = _folders.Values.Sum(f => f.BytesMoved);
         var total = Math.Max(planned, done);
         var percent = total > 0 ? Math.Min(100.0, done * 100.0 / total) : 0;
         return new TransferSnapshot(
