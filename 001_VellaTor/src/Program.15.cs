@@ -234,8 +234,8 @@ if (rejectedToken is not null)
 // session: the launcher sees the folder taken, and one-shot commands such as the live versions
 // export stand back while this agent syncs the folder.
 var runLockRoot = string.IsNullOrWhiteSpace(folderPath) ? null : Path.TrimEndingDirectorySeparator(Path.GetFullPath(folderPath));
-if (runLockRoot is not null)
-    await EnsureSyncFolderExistsOrReportAsync(runLockRoot, cts.Token);
+if (runLockRoot is not null && !await EnsureSyncFolderExistsOrReportAsync(runLockRoot, cts.Token))
+    return 143;
 using var folderRunLock = runLockRoot is null ? null : TryAcquireSyncFolderRunLock(runLockRoot);
 if (runLockRoot is not null && folderRunLock is null)
 {
@@ -1504,8 +1504,17 @@ var sync = new FolderSyncService(httpClient, serverUrl, localStateStore, rootFol
 var sharedLocalFingerprintTimelinessGroup = LocalFingerprintTimelinessGroup.Shared;
 // Purge confirmations staged during the run are drained into their journal at shutdown.
 var purgeIdentityConfirmationJournal = new PurgeIdentityConfirmationJournal(Path.Combine(cachePath, "purge-identity-confirmations.journal"));
-// Runtime uploads are admitted against the folder's durable upload queue.
-var runtimeUploadQueue = new DurableUploadQueueStore(Path.Combine(cachePath, "queue", "upload-queue.db"));
+// Runtime uploads are admitted against the folder's durable upload queue (queue/upload-queue.db in the service directory).
+var runtimeUploadQueue = new DurableUploadQueueStore(Path.Combine(statePaths.ServiceRoot, "queue", "upload-queue.db"));
+// Start-up recovery runs once, under the folder's run lock, before the watcher and the passes: interrupted
+// download finalizes and peer deletes end in the folder or the local trash, interrupted upload dispatches
+// are folded back into the queue. A folder whose ownership cannot be verified does not start syncing.
+var startupDownloadsRoot = Path.Combine(statePaths.ServiceRoot, "downloads");
+SyncRootGuard.CreateDirectoryUnder(rootFolder, startupDownloadsRoot);
+if (await DownloadFinalizationRecovery.RecoverAtStartupAsync(rootFolder, startupDownloadsRoot, folderRunLock!.Stream,
+        VellaTor.AgentHost.VersionHistoryContext.Trash!, cts.Token) != StartupRecoveryStatus.Ready)
+    return 1;
+runtimeUploadQueue.RecoverInterruptedDispatchesAtStartup(new DownloadFinalizationRecovery.StartupOwner(rootFolder, startupDownloadsRoot, folderRunLock.Stream));
 RuntimeUploadAdmissionController? runtimeUploadAdmissionController = new(runtimeUploadQueue);
 // The folder watcher uploads local changes on that queue as they happen; the pass scan catches what it missed.
 // The pass registers its own writes and moves into the folder, so the watcher does not share them back.
@@ -1579,6 +1588,7 @@ while (true)
     passHeartbeat = heartbeat;
     // The scan below is the bounded snapshot that may end a pending unauthorized reconciliation.
     var scanGeneration = folderWatcherScope.localFilesystemGeneration.Current;
+    Func<long> scanGenerationNow = () => folderWatcherScope.localFilesystemGeneration.Current;
     var scanComplete = false;
     try
     {
@@ -1623,18 +1633,21 @@ while (true)
                     // while waiting is skipped.
                     if (!scopePromotion.IsCurrentAuthority(promotion))
                         return default;
-                    await ScanFolderConfiguredAsync(sync, folderPath_, profile.Profile, statePaths, localStateStore, serverUrl, httpClient, folderId, deviceId, agentChannel, sharedHttpClient: httpClient, scopeRoot: promotion);
+                    await ScanFolderConfiguredAsync(sync, folderPath_, profile.Profile, statePaths, localStateStore, serverUrl, httpClient, folderId, deviceId, agentChannel, sharedHttpClient: httpClient, scopeRoot: promotion,
+                        currentFilesystemGeneration: scanGenerationNow, markerSelfWriteSuppression: folderWatcherScope.markerSelfWriteSuppression);
                     return default;
                 });
             }
             else
             {
-                await ScanFolderConfiguredAsync(sync, folderPath_, profile.Profile, statePaths, localStateStore, serverUrl, httpClient, folderId, deviceId, agentChannel, sharedHttpClient: httpClient, scopeRoot: promotion);
+                await ScanFolderConfiguredAsync(sync, folderPath_, profile.Profile, statePaths, localStateStore, serverUrl, httpClient, folderId, deviceId, agentChannel, sharedHttpClient: httpClient, scopeRoot: promotion,
+                        currentFilesystemGeneration: scanGenerationNow, markerSelfWriteSuppression: folderWatcherScope.markerSelfWriteSuppression);
             }
         }
         // With no promotions, the whole folder gets one unscoped scan.
         if (promotions.Length == 0)
-            await ScanFolderConfiguredAsync(sync, folderPath_, profile.Profile, statePaths, localStateStore, serverUrl, httpClient, folderId, deviceId, agentChannel, sharedHttpClient: httpClient);
+            await ScanFolderConfiguredAsync(sync, folderPath_, profile.Profile, statePaths, localStateStore, serverUrl, httpClient, folderId, deviceId, agentChannel, sharedHttpClient: httpClient,
+                currentFilesystemGeneration: scanGenerationNow, markerSelfWriteSuppression: folderWatcherScope.markerSelfWriteSuppression);
         scanComplete = true;
     }
     catch (OperationCanceledException) when (cts.IsCancellationRequested)

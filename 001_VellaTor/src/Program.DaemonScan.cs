@@ -7,37 +7,50 @@ internal partial class Program
     /// The daemon's configured scan of the folder (or of one promoted scope below it): every
     /// syncable file whose size or write time differs from the local state, or that the state does
     /// not know, goes through the same change path as a watcher event (staged and queued in the
-    /// folder's durable upload queue under the current mutation authorization).
+    /// folder's durable upload queue under the current mutation authorization). Folders get their
+    /// .vellator.dir markers first, and a synced file found at a new path is sent as a rename.
     /// </summary>
     internal static async Task ScanFolderConfiguredAsync(
         FolderSyncService sync, string folderPath, string profile, SyncStatePaths statePaths, LocalStateStore stateStore,
         string serverUrl, HttpClient httpClient, string? folderId, string? deviceId, AgentStateChannel agentChannel,
-        HttpClient? sharedHttpClient = null, ScopePromotion? scopeRoot = null, CancellationToken cancellationToken = default)
+        HttpClient? sharedHttpClient = null, ScopePromotion? scopeRoot = null, CancellationToken cancellationToken = default,
+        Func<long>? currentFilesystemGeneration = null, LocalMarkerSelfWriteSuppression? markerSelfWriteSuppression = null)
     {
         var excludePatterns = BuildExcludePatterns("");
         var telemetry = new ScanTraversalTelemetry();
         var scanRoot = scopeRoot is null ? folderPath : Path.GetFullPath(Path.Combine(folderPath, scopeRoot.ScopePath));
         if (!Directory.Exists(scanRoot)) return;
+        var knownHashes = new Dictionary<string, string>(StringComparer.Ordinal);
+        var gate = new object();
+        var pathLocks = new PathLockRegistry();
+        var generation = currentFilesystemGeneration ?? (() => 0L);
+        var snapshot = CaptureLocalFolderScanSnapshot(folderPath, excludePatterns, stateStore, generation(), cancellationToken);
+        // Synced files gone from disk (deleted while the agent was stopped, or a watcher event lost)
+        // take the watcher's delete path, unless their content is found at a new path: that pair is a
+        // rename made while the agent was stopped, confirmed as a rename on the relay.
+        var scopePrefix = scopeRoot is null || !TryGetRelativePath(folderPath, scanRoot, out var scopeRelative) ? "" : scopeRelative.TrimEnd('/') + "/";
+        string FullPath(LocalStateEntry entry) => Path.Combine(folderPath, entry.RelativePath.Replace('/', Path.DirectorySeparatorChar));
+        var vanishedEntries = stateStore.ListByPrefix(scopePrefix)
+            .Where(entry => entry is { LastSyncedHash: not null, Version: > 0 } && !File.Exists(FullPath(entry)) && !Directory.Exists(FullPath(entry)))
+            .ToList();
+        using var authorization = AgentReaderMode.BeginMutationAuthorization();
+        if (vanishedEntries.Count > 0 && authorization.Observation.Authorized && !AgentReaderMode.RefreshAndIsOutboundSuppressed())
+        {
+            var renamed = await ReconcileScanRenamesAsync(snapshot, stateStore, generation, sync.ServerUrl, sharedHttpClient ?? httpClient, 3,
+                TimeSpan.FromSeconds(1), vanishedEntries, folderPath, pathLocks, knownHashes, gate, cancellationToken);
+            vanishedEntries.RemoveAll(entry => renamed.Contains(entry.RelativePath));
+        }
+        // Each folder carries a .vellator.dir marker, so an empty folder reaches the peers as its marker.
+        await VellaTor.Agent.Program.EnsureLocalFolderMarkersAsync(snapshot, folderPath, stateStore, markerSelfWriteSuppression ?? new(), cancellationToken);
         var changed = GetScannableFiles(scanRoot, excludePatterns, telemetry, cancellationToken)
             .Where(file => !TryGetRelativePath(folderPath, file, out var relativePath) || IsChangedSinceState(file, stateStore.Get(relativePath)))
             .ToList();
-        // Synced files gone from disk (deleted while the agent was stopped, or a watcher event lost)
-        // take the watcher's delete path.
-        var scopePrefix = scopeRoot is null || !TryGetRelativePath(folderPath, scanRoot, out var scopeRelative) ? "" : scopeRelative.TrimEnd('/') + "/";
-        var vanished = stateStore.ListByPrefix(scopePrefix)
-            .Where(entry => entry is { LastSyncedHash: not null, Version: > 0 })
-            .Select(entry => Path.Combine(folderPath, entry.RelativePath.Replace('/', Path.DirectorySeparatorChar)))
-            .Where(path => !File.Exists(path) && !Directory.Exists(path))
-            .ToList();
+        var vanished = vanishedEntries.Select(FullPath).ToList();
         Console.WriteLine($"[sync][SCAN] profile={profile} channel={agentChannel.Id} scope={LogValue.Escape(scopeRoot?.ScopePath ?? "(root)")} files={telemetry.SyncableFiles} changed={changed.Count}"
             + (vanished.Count > 0 ? $" deleted={vanished.Count}" : ""));
         if (changed.Count == 0 && vanished.Count == 0) return;
-        using var uploadQueue = new DurableUploadQueueStore(Path.Combine(stateStore.CacheDirectory, "queue", "upload-queue.db"));
-        using var authorization = AgentReaderMode.BeginMutationAuthorization();
-        var knownHashes = new Dictionary<string, string>(StringComparer.Ordinal);
+        using var uploadQueue = new DurableUploadQueueStore(Path.Combine(statePaths.ServiceRoot, "queue", "upload-queue.db"));
         var suppressUntilUtc = new Dictionary<string, DateTimeOffset>(StringComparer.Ordinal);
-        var gate = new object();
-        var pathLocks = new PathLockRegistry();
         foreach (var file in changed)
         {
             cancellationToken.ThrowIfCancellationRequested();

@@ -15,6 +15,9 @@ internal partial class Program
     /// <summary>A held lock file; released when the run ends.</summary>
     internal sealed class HeldLockFile(FileStream stream) : IDisposable
     {
+        /// <summary>The open lock file: the instance lease start-up recovery runs under.</summary>
+        public FileStream Stream => stream;
+
         public void Release() => stream.Dispose();
 
         public void Dispose() => Release();
@@ -53,20 +56,15 @@ internal partial class Program
     internal static HeldLockFile? ResolveStartupHoldLock()
         => ReadEnv("VELLATOR_STARTUP_HOLD_LOCK") is { } path ? TryHoldLockFile(path) : null;
 
-    /// <summary>Creates the sync folder when it is missing; a folder that cannot be created is
-    /// reported (the run lock below then reports the refusal).</summary>
-    internal static Task EnsureSyncFolderExistsOrReportAsync(string rootFolder, CancellationToken cancellationToken)
+    /// <summary>False when the sync folder is missing: it is reported removed and not created
+    /// again (the launcher makes a new folder's root before it starts the agent, and never brings
+    /// back an established one that was moved away or deleted).</summary>
+    internal static Task<bool> EnsureSyncFolderExistsOrReportAsync(string rootFolder, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        try
-        {
-            Directory.CreateDirectory(rootFolder);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            AppConsoleRenderer.WriteStatus("Sync folder could not be created (" + ex.GetType().Name + ").");
-        }
-        return Task.CompletedTask;
+        if (!SyncRootGuard.RootIsGone(rootFolder)) return Task.FromResult(true);
+        Console.WriteLine($"[sync][REMOVED] reason=SYNC_FOLDER_REMOVED Sync root missing ({VellaTor.Core.Sync.LogValue.Escape(rootFolder)}); stopping sync for this folder.");
+        return Task.FromResult(false);
     }
 
     /// <summary>The arguments that identify this owner instance to restage harnesses and owner

@@ -17,13 +17,13 @@ internal sealed partial class LocalStateStore
     /// <summary>
     /// Writes the folder digest of the synced rows this run ends with (files, bytes and the
     /// SHA-256 fingerprint two devices compare) beside the cache database: the record of what
-    /// this run settled.
+    /// this run settled. A removed folder gets none (its state directory is not made again).
     /// </summary>
     internal Task FlushManifestRoundStateAsync() => Task.Run(() =>
     {
         var manifest = ConvergenceManifest.Build(ListAll(), _ => false, _ => null);
         var digest = FolderDigest.Compute(manifest);
-        FolderSessionPathSafety.TryWriteAtomicFile(
+        FolderSessionPathSafety.TryWriteAtomicFileExistingParent(
             Path.Combine(Path.GetDirectoryName(_dbPath) ?? ".", ManifestRoundFileName),
             JsonSerializer.Serialize(new { digest.Digest, digest.Files, digest.Bytes, flushedAtUtc = DateTimeOffset.UtcNow }, JsonSerializerOptions.Web));
     });

@@ -753,7 +753,7 @@ internal partial class Program
     /// Writes a .vellator.dir marker into the snapshot's directories, so a directory is represented by its
     /// marker; an untracked marker path is left to the scan policy.
     /// </summary>
-    private static async Task<LocalFolderScanSnapshot> EnsureLocalFolderMarkersAsync(
+    internal static async Task<LocalFolderScanSnapshot> EnsureLocalFolderMarkersAsync(
         LocalFolderScanSnapshot snapshot,
         string rootFolder,
         LocalStateStore stateStore,

@@ -319,7 +319,9 @@ internal static partial class Agent
                 var heads = response.IsSuccessStatusCode
                     ? await JsonSerializer.DeserializeAsync<List<ServerFileRecord>>(await response.Content.ReadAsStreamAsync(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? []
                     : [];
-                var downloadsRoot = Directory.CreateDirectory(Path.Combine(statePaths.ServiceRoot, "downloads")).FullName;
+                // Downloads never bring a removed folder back: its directories go through SyncRootGuard.
+                var downloadsRoot = Path.GetFullPath(Path.Combine(statePaths.ServiceRoot, "downloads"));
+                SyncRootGuard.CreateDirectoryUnder(rootFolder, downloadsRoot);
                 List<string> overwritten = [], truncated = [];
                 foreach (var head in heads.Where(h => !h.IsDeleted && !Excluded(h.RelativePath) && IsNewerThanLocal(h, stateStore.Get(h.RelativePath))))
                 {
@@ -333,7 +335,7 @@ internal static partial class Agent
                         stateStore.Upsert(head.RelativePath, head.Version, head.ContentHash, present.Length, present.LastWriteTimeUtc.Ticks);
                         continue;
                     }
-                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                    SyncRootGuard.CreateDirectoryUnder(rootFolder, Path.GetDirectoryName(target)!);
                     FileOpenReporter.NoteAgentWrite(target);
                     try
                     {

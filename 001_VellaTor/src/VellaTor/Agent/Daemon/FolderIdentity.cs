@@ -48,7 +48,8 @@ internal static class FolderIdentityMismatchIpc
     {
         cancellationToken.ThrowIfCancellationRequested();
         var path = PathFor(rootFolder);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        // A removed folder is not brought back by its service state (SyncRootGuard refuses it).
+        SyncRootGuard.CreateDirectoryUnder(rootFolder, Path.GetDirectoryName(path)!);
         if (!FolderSessionPathSafety.TryWriteAtomicFile(path, JsonSerializer.Serialize(state)))
             throw new IOException("Folder identity state could not be published.");
         return Task.CompletedTask;
