@@ -204,4 +204,58 @@ public sealed class AgentSessionAndStateTests
         }
         finally { await StopAsync(agent); }
     }
+
+    [Fact]
+    public async Task A_file_renamed_while_the_agent_was_stopped_goes_up_as_a_rename_of_the_same_file()
+    {
+        var (relay, laptop, folderId, x) = await StartAsync("agent-scan-rename");
+        await using var _ = relay;
+        await File.WriteAllTextAsync(Path.Combine(x, "draft.txt"), "renamed while stopped");
+        var log = new StringBuilder();
+        using (var first = StartAgent(relay.Url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), log))
+        {
+            await WaitUntilAsync(() => Head(relay.State, folderId, "draft.txt") is not null, first, log, "draft.txt was not uploaded");
+            await StopAsync(first);
+        }
+        var uploaded = Head(relay.State, folderId, "draft.txt")!;
+        File.Move(Path.Combine(x, "draft.txt"), Path.Combine(x, "final.txt"));
+
+        var restartLog = new StringBuilder();
+        using var second = StartAgent(relay.Url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), restartLog, writeSession: false);
+        try
+        {
+            // The relay's file keeps its identity (and its history) under the new name: no delete, no new upload.
+            await WaitUntilAsync(() => Head(relay.State, folderId, "final.txt") is not null, second, restartLog, "the rename did not reach the relay");
+            Assert.Equal(uploaded.Id, Head(relay.State, folderId, "final.txt")!.Id);
+            Assert.Null(Head(relay.State, folderId, "draft.txt"));
+            Assert.True(Logged(restartLog, "[RENAME-SCAN] draft.txt -> final.txt"), Tail(restartLog));
+        }
+        finally { await StopAsync(second); }
+    }
+
+    [Fact]
+    public async Task A_folder_moved_away_while_its_agent_runs_stops_the_agent_and_is_not_made_again()
+    {
+        var (relay, laptop, folderId, x) = await StartAsync("agent-root-removed");
+        await using var _ = relay;
+        await File.WriteAllTextAsync(Path.Combine(x, "a.txt"), "hello");
+        var log = new StringBuilder();
+        using var agent = StartAgent(relay.Url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), log);
+        try
+        {
+            await WaitUntilAsync(() => Head(relay.State, folderId, "a.txt") is not null, agent, log, "a.txt was not uploaded");
+            Directory.Move(x, x + "-moved");
+            Assert.True(agent.WaitForExit(TimeSpan.FromSeconds(30)), Tail(log));
+            Assert.Equal(143, agent.ExitCode);
+            Assert.True(Logged(log, "[sync][REMOVED] reason=SYNC_FOLDER_REMOVED"), Tail(log));
+            Assert.False(Directory.Exists(x), Tail(log));
+
+            // An agent started again on the missing folder (the launcher's re-arm) does not bring it back either.
+            using var again = StartAgent(relay.Url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), log, writeSession: false);
+            Assert.True(again.WaitForExit(TimeSpan.FromSeconds(30)), Tail(log));
+            Assert.Equal(143, again.ExitCode);
+            Assert.False(Directory.Exists(x), Tail(log));
+        }
+        finally { await StopAsync(agent); }
+    }
 }
