@@ -258,4 +258,25 @@ public sealed class AgentSessionAndStateTests
         }
         finally { await StopAsync(agent); }
     }
+
+    [Fact]
+    public async Task An_original_an_interrupted_download_finalize_moved_aside_is_kept_in_the_trash_at_the_next_start()
+    {
+        var (relay, laptop, folderId, x) = await StartAsync("agent-startup-recovery");
+        await using var _ = relay;
+        // What a finalize killed between moving the original aside and installing the download leaves.
+        var replaced = Directory.CreateDirectory(Path.Combine(x, ".pelverel", "replaced")).FullName;
+        var id = Guid.NewGuid().ToString("N");
+        await File.WriteAllTextAsync(Path.Combine(replaced, "20261214121831374-" + id + "-report.txt"), "moved aside");
+        var log = new StringBuilder();
+        using var agent = StartAgent(relay.Url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), log);
+        try
+        {
+            await WaitUntilAsync(() => Logged(log, "[sync][SCAN]"), agent, log, "the agent did not start syncing");
+            Assert.Empty(Directory.EnumerateFileSystemEntries(replaced));
+            var trash = new VellaTor.Core.Trash.LocalTrashStore(Path.Combine(x, ".pelverel", "trash"));
+            Assert.Contains(trash.All(), item => item.RelativePath == $"VellaTor Recovery/unattributed-{id}.bin");
+        }
+        finally { await StopAsync(agent); }
+    }
 }
