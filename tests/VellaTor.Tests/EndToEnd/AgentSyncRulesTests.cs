@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
 using RelayServer;
+using VellaTor.Agent;
 using VellaTor.Core.Sync;
 using VellaTor.Launcher.Cross.Services;
 using Xunit;
@@ -155,6 +156,30 @@ public sealed class AgentSyncRulesTests
                 log, "plan.txt was not removed into the second device's trash.");
             lock (r.State.Gate)
                 Assert.True(r.State.Folders[r.FolderId].Files.Values.Single(f => f.RelativePath == "plan.txt").IsDeleted);
+        }
+        finally
+        {
+            await StopAsync(agentA);
+            await StopAsync(agentB);
+        }
+    }
+
+    [Fact]
+    public async Task An_empty_folder_made_on_one_device_appears_on_the_other()
+    {
+        var r = await StartRelayAsync();
+        await using var _ = r.App;
+        var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
+        var y = Directory.CreateDirectory(Path.Combine(r.Work, "y")).FullName;
+        Directory.CreateDirectory(Path.Combine(x, "Empty", "Inner"));
+        var log = new StringBuilder();
+        using var agentA = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log);
+        using var agentB = StartAgent(r.Url, r.Desktop, r.FolderId, y, Path.Combine(r.Work, "appdata-desktop"), log);
+        try
+        {
+            // The folder travels as its .vellator.dir marker.
+            await WaitUntilAsync(() => File.Exists(Path.Combine(y, "Empty", "Inner", DirectoryMarkerPolicy.MarkerFileName)), log,
+                "The empty folder did not reach the second device.");
         }
         finally
         {
