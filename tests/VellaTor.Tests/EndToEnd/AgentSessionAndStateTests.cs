@@ -241,6 +241,7 @@ public sealed class AgentSessionAndStateTests
         await File.WriteAllTextAsync(Path.Combine(x, "a.txt"), "hello");
         var log = new StringBuilder();
         using var agent = StartAgent(relay.Url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), log);
+        Process? again = null;
         try
         {
             await WaitUntilAsync(() => Head(relay.State, folderId, "a.txt") is not null, agent, log, "a.txt was not uploaded");
@@ -251,12 +252,16 @@ public sealed class AgentSessionAndStateTests
             Assert.False(Directory.Exists(x), Tail(log));
 
             // An agent started again on the missing folder (the launcher's re-arm) does not bring it back either.
-            using var again = StartAgent(relay.Url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), log, writeSession: false);
+            again = StartAgent(relay.Url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), log, writeSession: false);
             Assert.True(again.WaitForExit(TimeSpan.FromSeconds(30)), Tail(log));
             Assert.Equal(143, again.ExitCode);
             Assert.False(Directory.Exists(x), Tail(log));
         }
-        finally { await StopAsync(agent); }
+        finally
+        {
+            await StopAsync(agent);
+            if (again is not null) { await StopAsync(again); again.Dispose(); }
+        }
     }
 
     [Fact]
