@@ -689,6 +689,7 @@ public partial class MainWindow
         // footnote afterwards.
         ShowAddDeviceSubtitle(false);
         ShowAddDeviceFootnote(false);
+        _lastAddDeviceLink = url;
         AddDeviceLinkTextBox.Text = url;
         AutomationProperties.SetName(AddDeviceLinkTextBox, url);
         try

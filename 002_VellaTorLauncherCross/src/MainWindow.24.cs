@@ -195,6 +195,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         if (string.IsNullOrWhiteSpace(folderId)) return;
         _folderDetailReturnFocus = invokingControl ?? FocusManager?.GetFocusedElement();
         _folderDetailOpenFolderId = folderId;
+        FolderDetailVersionsButton.Tag = folderId;
         FolderDetailOverlay.IsVisible = true;
         PopulateFolderDetail(folderId);
         // Posted at Input priority so the close button is focused after the overlay has become

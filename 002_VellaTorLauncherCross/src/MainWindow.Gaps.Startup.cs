@@ -133,6 +133,7 @@ public partial class MainWindow
         WireEscapeDismiss();
         WireMomentBanners();
         WireQuitCommand();
+        WireWindowEvents();
 
         LoadSettings();
         _ = LoadUiStateAsync();
