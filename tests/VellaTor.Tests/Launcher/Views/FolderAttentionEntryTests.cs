@@ -1,0 +1,90 @@
+using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using VellaTor.Launcher.Cross;
+using Xunit;
+
+namespace VellaTor.Tests.Launcher.Views;
+
+/// <summary>The window's ways into one folder: Home's Review button and the folder detail's Versions.</summary>
+[Collection("VELLATOR_APPDATA_DIR")]
+public class FolderAttentionEntryTests
+{
+    private static void Pump(int ms)
+    {
+        for (var end = DateTime.UtcNow.AddMilliseconds(ms); DateTime.UtcNow < end; Thread.Sleep(20))
+            Dispatcher.UIThread.RunJobs();
+    }
+
+    private static void Click(Control button)
+    {
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Pump(300);
+    }
+
+    private static T Named<T>(MainWindow window, string name) where T : Control =>
+        window.GetVisualDescendants().OfType<T>().First(c => (Avalonia.Automation.AutomationProperties.GetAutomationId(c) ?? c.Name) == name);
+
+    /// <summary>A saved signed-in profile with the folder Docs at <paramref name="folder"/>.</summary>
+    private static void SaveProfile(string dir, string relay, string folder) =>
+        File.WriteAllText(Path.Combine(dir, "launcher-settings.json"), JsonSerializer.Serialize(new
+        {
+            ServerUrl = relay, UserId = "u_saved", DeviceId = "0123456789abcdef0123456789abcdef",
+            DeviceName = "laptop", AccountEmail = "saved@example.com", PollSeconds = 3, StartAtLoginEnabled = false,
+            Folders = new[] { new { LocalPath = folder, FolderId = "f_saved", DisplayName = "Docs", RootEstablished = true } },
+        }));
+
+    [AvaloniaFact]
+    public void Review_on_Home_opens_the_detail_of_the_folder_that_needs_attention()
+    {
+        // The agents this window starts take an upload ceiling of 100 bytes, so a larger file in
+        // the starter folder is held back, which Home names with Review.
+        var previous = Environment.GetEnvironmentVariable("VELLATOR_MAX_UPLOAD_BYTES");
+        Environment.SetEnvironmentVariable("VELLATOR_MAX_UPLOAD_BYTES", "100");
+        try
+        {
+            using var run = new AccountSettingsWindowTests.Run();
+            AccountSettingsWindowTests.Run.WaitFor(() => JsonDocument.Parse(run.Saved("Folders")).RootElement.GetArrayLength() > 0);
+            var folder = JsonDocument.Parse(run.Saved("Folders")).RootElement[0];
+            File.WriteAllText(Path.Combine(folder.GetProperty("LocalPath").GetString()!, "big.txt"), new string('x', 1000));
+
+            var review = run.Get<Button>("SyncAttentionActionButton");
+            AccountSettingsWindowTests.Run.WaitFor(() => review.IsVisible, 60);
+            Click(review);
+
+            Assert.True(run.Get<Grid>("FolderDetailOverlay").IsVisible);
+            Assert.StartsWith(folder.GetProperty("DisplayName").GetString()!, run.Get<TextBlock>("FolderDetailTitle").Text);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("VELLATOR_MAX_UPLOAD_BYTES", previous);
+        }
+    }
+
+    [AvaloniaFact]
+    public void The_folder_detail_on_the_Folders_page_opens_the_folders_versions() => HeadlessWindow.WithWindow((window, _) =>
+    {
+        Pump(1000);
+        Click(Named<Button>(window, "NavFolders"));
+        Click(Named<Button>(window, "FolderDetails_f_saved"));
+        Assert.True(Named<Grid>(window, "FolderDetailOverlay").IsVisible);
+
+        Click(Named<Button>(window, "FolderDetailVersionsButton"));
+        FolderVersionsDialog? dialog = null;
+        for (var end = DateTime.UtcNow.AddSeconds(10); dialog is null && DateTime.UtcNow < end; Pump(100))
+            dialog = window.OwnedWindows.OfType<FolderVersionsDialog>().FirstOrDefault();
+
+        Assert.NotNull(dialog);
+        // The dialog is the folder's own: it is headed with the folder's name.
+        Assert.Contains(dialog!.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Docs" && t.IsEffectivelyVisible);
+        dialog.Close();
+    }, prepare: (dir, relay) =>
+    {
+        var folder = Path.Combine(dir, "Sync", "Docs");
+        Directory.CreateDirectory(folder);
+        SaveProfile(dir, relay, folder);
+    });
+}
