@@ -126,7 +126,9 @@ public partial class MainWindow
 
         public Task RunAsync(Func<Task> run)
         {
-            if (_running is null)
+            // A run that finished synchronously (the probe's backoff returns at once) released the
+            // gate before it was stored, so a completed task counts as none running.
+            if (_running is null || _running.IsCompleted)
             {
                 _running = RunThenReleaseAsync(run);
                 return _running;
