@@ -146,6 +146,7 @@ public partial class MainWindow
         WireEscapeDismiss();
         WireMomentBanners();
         WireQuitCommand();
+        WireWindowEvents();
 
         LoadSettings();
         _ = LoadUiStateAsync();
