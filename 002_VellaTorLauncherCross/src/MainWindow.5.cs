@@ -231,6 +231,16 @@ namespace VellaTor.Launcher.Cross
                             $"server-confirmed membership rehoming live folder {folderId} from owner '{Redact(existingOwner)}' to '{Redact(verifiedUserId)}'");
                     }
 
+                    // A folder whose agent already rotated this session keeps its newer pair (the
+                    // account takes it): seeding the older one would hand the agent a spent token.
+                    if (sessionRead.State == FolderPathProbeState.Succeeded
+                        && _auth.PromoteNewerFolderSession(sessionRead.Value, new AgentAuthSessionFile(
+                            accessToken, accessTokenExpiresAtUtc, refreshToken, refreshTokenExpiresAtUtc,
+                            deviceId, verifiedUserId, serverUrl)))
+                    {
+                        continue;
+                    }
+
                     // The write gets a longer bound than the 2-second reads.
                     var sessionWrite = FolderPathAccessProbe.Shared.RunBounded(
                         folder.LocalPath,

@@ -41,26 +41,40 @@ public partial class MainWindow
         var roster = await ReconcileMyDevicesAsync(server, token, cancellationToken, generation, reason => failure = reason, ReconcileManualTransferTargets);
         if (!Current())
             return;
+        // A roster the relay refuses to this session: the token is remembered as refused (a relay
+        // may drop it before its stated expiry), and renewing the session tells whether this device
+        // was removed from the account, which ends its session and stops its agents. Otherwise the
+        // roster is read again with the renewed token; twice at most, as a folder session taken
+        // over from its agent may be refused in turn and is then refreshed.
+        for (var renewals = 0; roster is null && failure == InviteFailureReason.AuthRejected && renewals < 2; renewals++)
+        {
+            DiagLog.Warn("DEVICES", $"device-list read failed: {failure}");
+            AuthTokenService.NoteSessionRefusedByRelay(token);
+            await MaybeRefreshSessionProactivelyAsync(force: true);
+            if (!Current())
+                return;
+            if (_auth.AccountRefreshRefusedAsDeviceRevoked())
+            {
+                SetSessionExpiredBannerVisible(true);
+                Show(DevicesScreenState.Revoked);
+                return;
+            }
+            var renewed = await _auth.ResolveFreshAccountAccessTokenAsync(server, paths);
+            if (!Current())
+                return;
+            if (string.IsNullOrWhiteSpace(renewed) || renewed == token)
+                break;
+            token = renewed;
+            roster = await ReconcileMyDevicesAsync(server, token, cancellationToken, generation, reason => failure = reason, ReconcileManualTransferTargets);
+            if (!Current())
+                return;
+        }
         _deviceReachability.Record(pollContext,
             roster is not null ? DeviceCatalogRefreshResult.Ok : DeviceCatalogRefreshResult.Unreachable,
             DateTimeOffset.UtcNow);
         if (roster is null)
         {
             DiagLog.Warn("DEVICES", $"device-list read failed: {failure}");
-            // A roster the relay refuses to this session: renewing the session tells whether this
-            // device was removed from the account, which ends its session and stops its agents.
-            if (failure == InviteFailureReason.AuthRejected)
-            {
-                await MaybeRefreshSessionProactivelyAsync(force: true);
-                if (!Current())
-                    return;
-                if (_auth.AccountRefreshRefusedAsDeviceRevoked())
-                {
-                    SetSessionExpiredBannerVisible(true);
-                    Show(DevicesScreenState.Revoked);
-                    return;
-                }
-            }
             // Devices already shown stay; the page reports the failure only when it has none.
             Show(_devices.Count > 0 ? DevicesScreenState.Populated : DevicesScreenState.Error);
             return;

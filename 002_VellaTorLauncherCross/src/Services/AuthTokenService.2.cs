@@ -433,6 +433,17 @@ public sealed partial class AuthTokenService
         return PersistAccountSessionLocked(session);
     }
 
+    /// <summary>
+    /// A folder holding a later rotation of <paramref name="seed"/> (same owner and device, a later
+    /// access expiry: its agent refreshed it) keeps it, and it is promoted to the account. True
+    /// tells the caller not to seed the older pair over it.
+    /// </summary>
+    internal bool PromoteNewerFolderSession(AgentAuthSessionFile? folderSession, AgentAuthSessionFile seed)
+        => folderSession is not null
+           && SameSessionOwner(folderSession, seed)
+           && folderSession.AccessTokenExpiresAtUtc > seed.AccessTokenExpiresAtUtc
+           && TryPromoteFolderSessionToAccount(folderSession);
+
     // True when the folder session is not refused as foreign to the account.
     public bool IsFolderSessionUsableForAccount(AgentAuthSessionFile session)
         => EvaluateAccountPrincipalCandidate(session) == AccountPrincipalRefusal.None;

@@ -39,9 +39,12 @@ public sealed partial class AuthTokenService
         // token is used.
         if (IsSessionEndedByServerAction(account))
             account = null;
+        // An access token the relay refused is not live, whatever expiry it states (as for the
+        // folder candidates below): a folder's rotated session then takes the account slot.
         if (account is not null
             && !string.IsNullOrWhiteSpace(account.AccessToken)
             && account.AccessTokenExpiresAtUtc > now
+            && !IsAccessTokenRefusedByRelay(account.AccessToken)
             && VerifiedRelayAllowsRequest(account, apiServerUrl))
         {
             return ContextIsCurrent(cancellationToken, contextMutationGuard) ? account : null;

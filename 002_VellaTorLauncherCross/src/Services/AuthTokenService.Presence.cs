@@ -68,6 +68,8 @@ public sealed partial class AuthTokenService
             return new StartupFolderSessionRead(account, null, rejoin, PermissionBlocked: true);
         }
         if (!current()) return new StartupFolderSessionRead(account, null, rejoin);
+        if (PromoteNewerFolderSession(ReadAgentAuthSession(folder.LocalPath), account))
+            account = ReadAccountSession() ?? account;
         var written = WriteAgentAuthSession(
             account.AccessToken, account.AccessTokenExpiresAtUtc,
             account.RefreshToken, account.RefreshTokenExpiresAtUtc,
