@@ -29,8 +29,9 @@ public partial class FolderMembersView
     public event EventHandler? AddFolderRequested;
     public event EventHandler? AddServerFolderRequested;
 
-    /// <summary>A folder whose row carries an attention reason (the "Needs attention" filter and the attention list).</summary>
-    internal static bool NeedsAttention(FolderViewModel folder) => !string.IsNullOrWhiteSpace(folder.AttentionReason);
+    /// <summary>A folder in the error state (the "Needs attention" filter and the attention list): the window clears
+    /// attention on any other state, and an up-to-date row's reason is only its "checked … ago" line.</summary>
+    internal static bool NeedsAttention(FolderViewModel folder) => folder.SyncState == FolderSyncState.Error;
 
     /// <summary>Closes an open inline tray and gives focus back to its toggle; true when one was open.</summary>
     internal bool CloseInlineActions() => _inlineActions.Close(restoreFocus: true);
