@@ -91,7 +91,8 @@ internal static class FolderPresentationReducer
             case SyncCause.LocalDownloadSuspended: return FolderRowKind.FolderNotWritable;
             case SyncCause.RestartRequired: return FolderRowKind.BlockedGeneric;
             case SyncCause.DiskFull or SyncCause.StorageFull: return FolderRowKind.DiskFull;
-            case SyncCause.QuotaExceeded: return FolderRowKind.Quota;
+            // The relay refusing what the account stages (its allowance, or the relay's storage) is a full store, not a slowdown.
+            case SyncCause.QuotaExceeded or SyncCause.RelayCapacityExceeded: return FolderRowKind.Quota;
             case SyncCause.ContentKeyUnavailable or SyncCause.ReceiveOnlyE2eRequired: return FolderRowKind.FolderKeyUnavailable;
             case SyncCause.E2ePolicyDowngradeRefused: return FolderRowKind.E2ePolicyDowngradeRefused;
             case SyncCause.E2ePlaintextRevisionRefused: return FolderRowKind.E2ePlaintextRevisionRefused;
@@ -114,7 +115,6 @@ internal static class FolderPresentationReducer
                 return folderIdInbound ? FolderRowKind.LocalDivergence : FolderRowKind.LocalChangesNotShared;
             case SyncCause.FileInUse: return FolderRowKind.WaitingFileInUse;
             case SyncCause.RateLimited: return FolderRowKind.WaitingRateLimited;
-            case SyncCause.RelayCapacityExceeded: return FolderRowKind.WaitingRelayThrottled;
             case SyncCause.EncryptedUploadWaitingForRelay or SyncCause.ServerUnreachable or SyncCause.OfflineNoNetwork
                 or SyncCause.ReconnectingExplicit or SyncCause.SettledSessionTransport:
                 return FolderRowKind.WaitingServer;
