@@ -77,6 +77,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         // Stored before subscribers are notified, so a handler reading _planState sees this same
         // state.
         _planState = state;
+        WriteConfirmedPlanTier(plan);
 
         // The server's plan is authoritative for analytics as well.
         ProductAnalytics.Configure(_deviceId, _verifiedUserId, plan);
@@ -89,6 +90,33 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         {
             Dispatcher.UIThread.Post(() => handler(state));
         }
+    }
+
+    /// <summary>
+    /// Each folder's agent sweeps its trash only under a confirmed plan tier in its retention-policy.json;
+    /// the relay's plan is that tier. Other facts in the file (the versions dialog's retention) stay, an
+    /// unchanged tier is not rewritten, and a folder whose root is gone is not re-created.
+    /// </summary>
+    private void WriteConfirmedPlanTier(string plan)
+    {
+        var roots = _folders.Select(folder => folder.LocalPath).Where(path => !string.IsNullOrWhiteSpace(path)).ToArray();
+        _ = Task.Run(() =>
+        {
+            foreach (var root in roots.Where(Directory.Exists))
+            {
+                var serviceRoot = VellaTor.Core.Paths.SyncPathSafety.ResolveServiceDirectoryPath(root);
+                try
+                {
+                    var current = VellaTor.Core.Trash.RetentionPolicyFile.Read(serviceRoot);
+                    if (!string.Equals(current.ConfirmedPlanTier, plan, StringComparison.OrdinalIgnoreCase))
+                        VellaTor.Core.Trash.RetentionPolicyFile.Write(serviceRoot, current with { ConfirmedPlanTier = plan });
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    DiagLog.Warn("QUOTA", "retention plan tier not written for a folder: " + ex.GetType().Name);
+                }
+            }
+        });
     }
 
     // Relay usage is sourced exclusively from the authoritative server
