@@ -142,7 +142,8 @@ public static class Auth
         if (intent == "link_email_to_guest" && caller is not null && s.Users.TryGetValue(caller, out var guestUser) && guestUser.Email is null)
         {
             guestUser.Email = email;
-            guestUser.Name = email.Split('@')[0];
+            // A name the guest already set stays; only a nameless guest takes the address's local part.
+            if (guestUser.Name.Length == 0) guestUser.Name = email.Split('@')[0];
             return guestUser;
         }
         return s.EnsureUser(RelayState.NewUserId(), email);
