@@ -84,6 +84,10 @@ public static class Remote
         p.Bootstrap || target.UserId == p.UserId
         || (folderId is not null && s.Folders.TryGetValue(folderId, out var f) && f.Members.ContainsKey(p.UserId!) && f.Members.ContainsKey(target.UserId));
 
+    /// <summary>A job on a shared folder (it names the folder, or asks for folder scope), not on the device's approved roots.</summary>
+    static bool IsSharedFolderJob(string? folderId, string? scope) =>
+        !string.IsNullOrWhiteSpace(folderId) || string.Equals(scope, "folder", StringComparison.OrdinalIgnoreCase);
+
     public record ListenerRequest(string? SshUsername, string? BrowseRoots);
 
     public static void MapRemote(this WebApplication app, RelayState s)
@@ -114,7 +118,9 @@ public static class Remote
             {
                 if (!s.Devices.TryGetValue(id, out var target) || target.Revoked || !MayReach(s, p, target, r.FolderId))
                     return Auth.Error(404, "device_not_found", "No such device on this account.");
-                if (s.BrowseOff.Contains(id)) return Auth.Error(409, "browse_off", "Remote browsing is off on that device.");
+                // The switch is about shared folders: a browse of the device's approved roots (remote access) still goes through.
+                if (s.BrowseOff.Contains(id) && IsSharedFolderJob(r.FolderId, r.Scope))
+                    return Auth.Error(409, "browse_off", "Remote browsing is off on that device.");
                 var job = new BrowseJob
                 {
                     RequestId = RelayState.NewId(), TargetDeviceId = id, RequesterUserId = p.UserId!, Kind = r.Kind ?? "list",
@@ -175,7 +181,7 @@ public static class Remote
             }
         });
 
-        // The device announces that remote browsing is off: its waiting jobs fail, new ones are refused.
+        // The device announces that shared-folder browsing is off: its waiting shared-folder jobs fail, new ones are refused.
         app.MapPost("/devices/{id}/browse/folders-off", (string id, HttpContext ctx) =>
         {
             if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
@@ -183,7 +189,7 @@ public static class Remote
             {
                 if (!s.Devices.TryGetValue(id, out var device) || device.UserId != p.UserId) return Auth.Error(404, "device_not_found");
                 s.BrowseOff.Add(id);
-                foreach (var job in s.Jobs.Values.Where(j => j.TargetDeviceId == id && j.Result is null))
+                foreach (var job in s.Jobs.Values.Where(j => j.TargetDeviceId == id && j.Result is null && IsSharedFolderJob(j.FolderId, j.Scope)))
                     job.Result = JsonSerializer.SerializeToElement(new { ok = false, error = "Remote browsing was turned off on that device." });
                 return Results.Ok(new { deviceId = id, browse = "off" });
             }

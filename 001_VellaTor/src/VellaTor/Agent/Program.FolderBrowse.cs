@@ -71,7 +71,7 @@ internal partial class Program
     /// <summary>
     /// Takes the browse jobs addressed to this device one at a time from the relay and answers each beside the
     /// others (a segmented fetch waits its upload turn without holding up listings). While the launcher's switch
-    /// denies shared-folder browse no job is taken. The approved roots are read for each job, so the launcher's
+    /// denies shared-folder browse, shared-folder jobs are refused, and with no approved roots no job is taken. The approved roots are read for each job, so the launcher's
     /// Settings reach a running service. Returns false when the relay refuses the session and it
     /// cannot be renewed; runs until cancelled otherwise.
     /// </summary>
@@ -94,7 +94,10 @@ internal partial class Program
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 running.RemoveAll(task => task.IsCompleted);
-                if (browseAllowed?.Invoke() == false)
+                // The switch is about shared folders: with it off, a remote-access listener still serves its approved
+                // roots and refuses shared-folder jobs; plain shared-folder browse takes no job.
+                var foldersAllowed = browseAllowed?.Invoke() != false;
+                if (!foldersAllowed && approvedRoots().Count == 0)
                 {
                     await Task.Delay(BrowseIdlePollInterval, cancellationToken);
                     continue;
@@ -143,6 +146,13 @@ internal partial class Program
                 if (item?.RequestId is null)
                 {
                     await Task.Delay(BrowseIdlePollInterval, cancellationToken);
+                    continue;
+                }
+
+                if (!foldersAllowed && (item.FolderId is { Length: > 0 } || string.Equals(item.Scope, "folder", StringComparison.OrdinalIgnoreCase)))
+                {
+                    running.Add(PostResultAsync(http, serverUrl, deviceId, token, item.RequestId, ok: false,
+                        error: "Shared-folder browsing is off on this device.", entries: null, cancellationToken: cancellationToken));
                     continue;
                 }
 
