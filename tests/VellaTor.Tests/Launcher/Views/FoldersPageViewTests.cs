@@ -1,4 +1,6 @@
 using System.Collections.ObjectModel;
+using System.Reflection;
+using System.Text.Json;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -9,6 +11,7 @@ using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.State;
 using VellaTor.Launcher.Cross.ViewModels;
+using VellaTor.Core.Sync;
 using Xunit;
 
 namespace VellaTor.Tests.Launcher.Views;
@@ -52,6 +55,55 @@ public class FoldersPageViewTests
         Assert.Contains("Laptop", texts);
         window.Close();
     }
+
+    /// <summary>A saved profile with two synced folders (no relay listens); the window applies each folder's agent status.</summary>
+    private static void WithTwoFolders(Action<MainWindow, Action<SyncStatusReport>, Func<string, string?>> body) => HeadlessWindow.WithWindow((window, _) =>
+    {
+        var apply = typeof(MainWindow).GetMethod("ApplyFolderStatusReport", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        Click(window, "NavFolders");
+        var view = window.GetVisualDescendants().OfType<FolderMembersView>().Single();
+        string? Text(string name)
+        {
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
+            return view.GetVisualDescendants().OfType<TextBlock>().First(t => t.Name == name).Text;
+        }
+        body(window, report => apply.Invoke(window, [report with { ReportedAtUtc = DateTimeOffset.UtcNow }, false, true]), Text);
+    }, null, (dir, relay) =>
+    {
+        var folders = new[] { "Docs", "Photos" }.Select(name =>
+        {
+            var path = Directory.CreateDirectory(Path.Combine(dir, "Sync", name)).FullName;
+            return new { LocalPath = path, FolderId = "f_" + name.ToLowerInvariant(), DisplayName = name, RootEstablished = true };
+        }).ToArray();
+        File.WriteAllText(Path.Combine(dir, "launcher-settings.json"), JsonSerializer.Serialize(new
+        {
+            ServerUrl = relay, UserId = "u_saved", DeviceId = "0123456789abcdef0123456789abcdef",
+            DeviceName = "laptop", AccountEmail = "saved@example.com", PollSeconds = 3, StartAtLoginEnabled = false, Folders = folders,
+        }));
+    });
+
+    [AvaloniaFact]
+    public void Needs_attention_counts_a_folder_whose_root_is_gone_and_no_up_to_date_one() => WithTwoFolders((window, report, text) =>
+    {
+        foreach (var id in new[] { "f_docs", "f_photos" })
+            report(new SyncStatusReport { FolderId = id, ReportSequence = 1, Phase = SyncPhase.Synced, Verified = true, LastVerifiedUtc = DateTimeOffset.UtcNow });
+        Assert.Equal("", text("FilterNeedsAttentionCount"));
+
+        report(new SyncStatusReport { FolderId = "f_photos", ReportSequence = 2, Phase = SyncPhase.Blocked, Cause = SyncCause.RootMissing });
+        Assert.Equal("1", text("FilterNeedsAttentionCount"));
+    });
+
+    [AvaloniaFact]
+    public void A_full_relay_allowance_reads_as_storage_full_not_a_speed_limit() => WithTwoFolders((window, report, text) =>
+    {
+        report(new SyncStatusReport { FolderId = "f_docs", ReportSequence = 1, Phase = SyncPhase.Blocked, Cause = SyncCause.RelayCapacityExceeded });
+        Assert.Equal("1", text("FilterNeedsAttentionCount"));
+        var row = window.GetVisualDescendants().OfType<FolderMembersView>().Single().GetVisualDescendants().OfType<TextBlock>()
+            .Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
+        Assert.Contains("Storage quota exceeded", row);
+        Assert.DoesNotContain("Relay speed limited", row);
+    });
 
     private static void Click(Control scope, string id)
     {
