@@ -144,9 +144,12 @@ public static class Auth
             guestUser.Email = email;
             // A name the guest already set stays; only a nameless guest takes the address's local part.
             if (guestUser.Name.Length == 0) guestUser.Name = email.Split('@')[0];
+            Invites.OfferByEmail(s, guestUser);
             return guestUser;
         }
-        return s.EnsureUser(RelayState.NewUserId(), email);
+        var created = s.EnsureUser(RelayState.NewUserId(), email);
+        Invites.OfferByEmail(s, created);
+        return created;
     }
 
     /// <summary>Signs the device in with a link or device-link entry, which is spent (caller holds the lock).</summary>

@@ -62,6 +62,8 @@ public static class Contacts
                 {
                     contactStatus = book.Blocked.Contains(c.UserId) ? "blocked" : "active", contactUserId = c.UserId,
                     displayName = s.EnsureUser(c.UserId).Name, folderId = f.Id, folderDisplayName = f.Name, role = f.Members[c.UserId].Role,
+                    membershipStatus = f.Members[c.UserId].Pending ? "pending" : "active",
+                    sourceInvitationId = f.Members[c.UserId].Pending ? f.Members[c.UserId].SourceInvitationId : null,
                 })).ToList();
                 return Results.Ok(new { snapshotRevision = book.Revision, capability = "contacts-v1", contacts, folderOverviews, contactFolderAccesses, sharePresence = book.SharePresence });
             }

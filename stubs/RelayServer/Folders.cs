@@ -295,7 +295,7 @@ public static class Folders
             }
         });
 
-        // The account accepts its membership (pending since it joined through an invite): the answer names its role.
+        // The account accepts its membership (pending since it joined through an invite or was e-mailed one): the answer names its role.
         app.MapPost("/folders/{id}/members/{userId}/accept", (string id, string userId, HttpContext ctx) =>
         {
             if (!s.TryFolder(ctx, id, false, out var p, out var folder, out var fail)) return fail;
@@ -304,6 +304,9 @@ public static class Folders
             {
                 if (!folder.Members.TryGetValue(userId, out var member)) return Auth.Error(404, "member_not_found");
                 var alreadyActive = !member.Pending;
+                // The device that accepts joins with it, as a device joining through the link does.
+                if (!alreadyActive && p.DeviceId is not null) s.Subscriptions[(folder.Id, p.DeviceId)] = true;
+                if (!alreadyActive) Invites.SpendEmailed(s, folder.Id, userId);
                 member.Pending = false;
                 return Results.Ok(new { status = "active", folderId = folder.Id, userId, role = member.Role, alreadyActive });
             }
@@ -317,9 +320,13 @@ public static class Folders
                 return Auth.Error(403, "owner_only", "Only the owner removes other members.");
             if (userId == folder.OwnerUserId) return Auth.Error(409, "owner_cannot_leave", "The owner cannot be removed.");
             lock (s.Gate)
+            {
+                // Declining a pending membership answers the invites e-mailed for it too.
+                if (folder.Members.GetValueOrDefault(userId) is { Pending: true }) Invites.SpendEmailed(s, folder.Id, userId);
                 return folder.Members.Remove(userId)
                     ? Results.Ok(new { folderId = folder.Id, userId, removed = true })
                     : Auth.Error(404, "member_not_found");
+            }
         });
 
         app.MapGet("/folders/{id}/e2e-policy", (string id, HttpContext ctx) =>

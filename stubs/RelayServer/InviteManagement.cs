@@ -22,6 +22,10 @@ public static class InviteManagement
                 if (!p.Bootstrap && invite.CreatedByUserId != p.UserId && owner != p.UserId) return Auth.Error(403, "owner_only");
                 if (invite.ConsumedAtUtc is not null) return Auth.Error(409, "invite_consumed");
                 s.Invites.Remove(id);
+                // The membership the invite offered to the e-mailed account goes with it while still pending.
+                if (folder is not null && s.Users.Values.FirstOrDefault(u => invite.Email is not null && string.Equals(u.Email, invite.Email, StringComparison.OrdinalIgnoreCase)) is { } invitee
+                    && folder.Members.GetValueOrDefault(invitee.Id) is { Pending: true })
+                    folder.Members.Remove(invitee.Id);
                 Console.WriteLine($"[relay] invite {id} revoked ({r.Reason})");
                 return Results.Ok(new { inviteId = id, revoked = true });
             }

@@ -45,6 +45,27 @@ public static class Invites
         return s.Folders.ContainsKey(invite.FolderId) ? null : Auth.Error(410, "folder_gone", "The folder no longer exists.");
     }
 
+    /// <summary>Each open folder invite e-mailed to the account's address is offered to it as a pending membership in
+    /// the invite's role, which the account's contact list shows and it accepts or declines there; the link still
+    /// joins as before (caller holds the lock).</summary>
+    public static void OfferByEmail(RelayState s, User user)
+    {
+        foreach (var invite in s.Invites.Values.Where(i => i.Scope == "folder" && i.ConsumedAtUtc is null && i.ExpiresAtUtc > DateTimeOffset.UtcNow
+                     && user.Email is not null && string.Equals(i.Email, user.Email, StringComparison.OrdinalIgnoreCase)))
+            if (s.Folders.TryGetValue(invite.FolderId, out var folder) && !folder.Members.ContainsKey(user.Id))
+                folder.Members[user.Id] = new Member(user.Id, invite.Role, invite.CreatedByUserId, DateTimeOffset.UtcNow) { Pending = true, SourceInvitationId = invite.InviteId };
+    }
+
+    /// <summary>The account answered the invites e-mailed to it for this folder (accepted or declined the membership
+    /// they offered): they are spent, and leave the owner's open invites (caller holds the lock).</summary>
+    public static void SpendEmailed(RelayState s, string folderId, string userId)
+    {
+        if (s.Users.GetValueOrDefault(userId)?.Email is not { } email) return;
+        foreach (var invite in s.Invites.Values.Where(i => i.FolderId == folderId && i.ConsumedAtUtc is null
+                     && string.Equals(i.Email, email, StringComparison.OrdinalIgnoreCase)))
+            (invite.ConsumedAtUtc, invite.ConsumedByUserId) = (DateTimeOffset.UtcNow, userId);
+    }
+
     public static void MapInvites(this WebApplication app, RelayState s)
     {
         // Role "sender" may change the folder; "downloader" (the default) only receives.
@@ -64,6 +85,8 @@ public static class Invites
                     Email = r.Email, Scope = r.Scope ?? "folder", CreatedByDeviceName = r.CreatedByDeviceName, Ciphertext = r.E2eFolderKeyCiphertext, Nonce = r.E2eFolderKeyNonce,
                 };
                 s.Invites[invite.InviteId] = invite;
+                if (s.Users.Values.FirstOrDefault(u => string.Equals(u.Email, r.Email, StringComparison.OrdinalIgnoreCase)) is { } invitee)
+                    OfferByEmail(s, invitee);
                 var joinUrl = $"vellator://invite?id={invite.InviteId}#secret={secret}";
                 if (r.Email is not null) Console.WriteLine($"[relay] invite e-mail to {r.Email} for folder {folder.Name}: {joinUrl}");
                 return Results.Ok(new { inviteId = invite.InviteId, expiresAtUtc = invite.ExpiresAtUtc, joinUrl, emailSent = r.Email is not null,

@@ -46,6 +46,8 @@ public sealed record Member(string UserId, string Role, string InvitedByUserId, 
     public bool Pending { get; set; }
     /// <summary>"all": every device of the member's account syncs the folder; "selected": only the enabled ones.</summary>
     public string Scope { get; set; } = "selected";
+    /// <summary>The invite that offered or opened the membership, while it is pending.</summary>
+    public string? SourceInvitationId { get; init; }
 }
 
 public sealed record FileEvent(string DeviceId, string DeviceName, string UserId, string RelativePath, string Type, DateTimeOffset AtUtc);
