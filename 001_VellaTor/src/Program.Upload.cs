@@ -848,6 +848,7 @@ internal partial class Program
                 return null;
             }
 
+            ThrowIfUploadAuthorizationRejected(createResponse.StatusCode, createBody, entry.RelativePath);
             ReportUploadSessionFailure(createResponse.StatusCode, createBody, entry.RelativePath);
             Console.WriteLine($"[sync] Upload session create failed operation={entry.OperationId} path={LogValue.Escape(entry.RelativePath)} status={(int)createResponse.StatusCode} body={createBody}");
             return null;
