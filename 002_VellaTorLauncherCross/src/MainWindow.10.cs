@@ -482,6 +482,8 @@ namespace VellaTor.Launcher.Cross
             ShowOnboardingIfFirstRun();
             // A saved profile's folders are listed at once (Folders page rows), before any agent reports.
             RefreshFolderViewModels();
+            // The start's ledger check held uploads: the banner says why and the retry timer checks again.
+            if (!AgentProcessFactory.UploadBudgetReady) { RefreshUploadsHeldBanner(); _uploadBudgetRetryTimer.Start(); }
             // A saved signed-in profile resumes its folders' agents now; the upload-budget retry
             // timer keeps trying until they are adopted.
             if (IsSignedIn && !_signedOutDeliberately)

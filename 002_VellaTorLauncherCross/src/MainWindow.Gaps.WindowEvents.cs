@@ -1,6 +1,7 @@
 using System.Net.NetworkInformation;
 using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
+using VellaTor.Core.Localization;
 using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.ViewModels;
 
@@ -15,6 +16,8 @@ public partial class MainWindow
     {
         UploadLedgerStartup.Changed += OnUploadsHeldChanged;
         DetachedFromVisualTree += OnUploadsHeldDetached;
+        Loc.Instance.CultureChanged += RefreshUploadsHeldBanner;
+        DetachedFromVisualTree += OnUploadsHeldBannerDetached;
         LocalPathPresenceCache.Shared.AnswerChanged += OnSentFilePresenceChanged;
         DetachedFromVisualTree += OnSentFilePresenceDetached;
         _presenceClock.Tick += OnPresenceObservationClockElapsed;

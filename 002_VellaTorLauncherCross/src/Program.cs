@@ -39,6 +39,10 @@ internal static class Program
             return 0;
         }
 
+        // The upload ledger is checked before any folder agent starts; while it holds uploads the
+        // agents wait (AgentProcessFactory.UploadBudgetReady) and the window says why.
+        TryInitializeUploadBudget(out _, out _);
+
         App.InstanceGuard = guard;
         App.PendingInviteUrl = link;
         if (shellAction != null) App.QueueStartShellAction(shellAction);
