@@ -907,7 +907,9 @@ namespace VellaTor.Launcher.Cross
                 return;
             }
 
-            await PollContactClipboardOffersAsync();
+            // The incoming poll loops while the account holds; this pass (under the transfers gate)
+            // does not wait for it.
+            _ = PollContactClipboardOffersAsync();
             if (_isClosing || !IsCurrentTransferContext(context))
             {
                 return;

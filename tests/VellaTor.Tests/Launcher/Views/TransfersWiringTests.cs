@@ -25,4 +25,30 @@ public class TransfersWiringTests
 
         Assert.Equal("send", shell.CurrentRoute);
     });
+
+    [AvaloniaFact]
+    public void Transfers_Refresh_lists_a_new_send_while_the_contact_clipboard_poll_runs()
+    {
+        using var run = new AccountSettingsWindowTests.Run();
+        run.Click("NavTransfers");
+        AccountSettingsWindowTests.Run.Pump(3000);
+        // This full pass, with the account participant bound, starts the contact clipboard poll loop.
+        run.Click("RefreshButton");
+        AccountSettingsWindowTests.Run.Pump(2000);
+        // A send this device made after the first pass (the relay's sent list names it).
+        lock (run.Relay.State.Gate)
+        {
+            var device = run.Relay.State.Devices.Values.First();
+            run.Relay.State.Batches["b_later"] = new RelayServer.TransferBatch
+            {
+                Id = "b_later", ClientBatchId = "c_later", UserId = device.UserId, SenderDeviceId = device.Id, ReceiverDeviceId = device.Id,
+                Slots = [new RelayServer.BatchSlot(0, "later.txt", 5, "h", null) { TransferId = "t_later" }],
+            };
+        }
+
+        run.Click("RefreshButton");
+
+        AccountSettingsWindowTests.Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>()
+            .Any(t => t.IsEffectivelyVisible && t.Text == "later.txt"), 10);
+    }
 }
