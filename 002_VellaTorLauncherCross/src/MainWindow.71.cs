@@ -50,10 +50,15 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                         // This callback is the only place that marks the send as started. The
                         // finally block relies on it to decide whether to re-enable the send
                         // button.
-                        operationStarted = true;
+                        var started = new ManualSendStartState();
+                        OnManualSendStarting(request, started);
+                        operationStarted = started.OperationStarted;
+                        // The start hook shows the send in progress, which moves the draft
+                        // revision: the result is then checked against the revision it left.
+                        sendDraftRevision = started.SendDraftRevision;
                         // The progress reporter reads uploadAttempt through a closure, so it
                         // always sees the attempt set here.
-                        uploadAttempt = BeginManualUploadProgress(request.FileName);
+                        uploadAttempt = started.UploadAttempt;
                     },
                     noteText,
                     ManualUploadProgress(() => uploadAttempt, generation, fileName),

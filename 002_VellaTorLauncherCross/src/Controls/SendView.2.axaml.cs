@@ -303,9 +303,9 @@ public partial class SendView : UserControl
     private void BeginNewSendOperation()
     {
         _operationKind = _linkSelected
-            ? ManualSendOperationKind.ShareLink
+            ? ManualSendOperationKind.Link
             : _contentMode == SendContentMode.Clipboard
-                ? ManualSendOperationKind.DirectClipboard : ManualSendOperationKind.Direct;
+                ? ManualSendOperationKind.ClipboardSend : ManualSendOperationKind.File;
     }
 
     public void OfferKeyRecovery(string code, bool? accountScoped = null)

@@ -165,7 +165,7 @@ public partial class SendView
             // A caller naming the payload (isFile) overrides the content mode.
             _operationKind = (isFile is null ? _contentMode == SendContentMode.Clipboard : isFile == false)
                 ? ManualSendOperationKind.ClipboardSend
-                : ManualSendOperationKind.FileSend;
+                : ManualSendOperationKind.File;
         }
         SendProgressPanel.IsVisible = true;
         SendProgressBar.IsVisible = true;
@@ -296,10 +296,10 @@ public partial class SendView
         if (_operationKind == ManualSendOperationKind.None)
         {
             _operationKind = _linkSelected
-                ? ManualSendOperationKind.LinkCreate
+                ? ManualSendOperationKind.Link
                 : _contentMode == SendContentMode.Clipboard
                     ? ManualSendOperationKind.ClipboardSend
-                    : ManualSendOperationKind.FileSend;
+                    : ManualSendOperationKind.File;
         }
         SendProgressPanel.IsVisible = true;
         ShowStatusWithoutProgress();
