@@ -57,7 +57,9 @@ public partial class MainWindow
                 context, generation, revision,
                 (ServerUrlTextBox.Text ?? string.Empty).Trim().TrimEnd('/'), DeliveryReceiptScope());
             _pendingSingleCollection = pending;
-            await ContinueSingleCollectionAsync(pending, cancellation);
+            // The pending collection's send reports its own cancel and failure and paints the end
+            // state, so nothing escapes into the Send page's handler.
+            await SendPendingSingleCollectionAsync(pending, cancellation);
         }
         finally
         {

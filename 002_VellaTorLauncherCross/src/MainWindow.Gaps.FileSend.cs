@@ -49,6 +49,13 @@ public partial class MainWindow
             if (batch.OperationId == operationId) progress?.Report(value);
         }
         sender.ProgressChanged += Progress;
+        // Cancelling this send is the batch's own cancel, which withdraws the relay batch and ends
+        // the run Cancelled; an ended run token alone would leave the batch for the next resume
+        // to finish. A closing window ends the run through the sender's disposal instead.
+        using var cancel = cancellationToken.Register(() =>
+        {
+            if (operationId is { } id && !_isClosing) sender.Cancel(id);
+        });
         try
         {
             var batch = await sender.SubmitOneAsync(owner, generation, file, request.ClientTransferId,
@@ -59,8 +66,7 @@ public partial class MainWindow
                 {
                     operationId = id;
                     started();
-                },
-                cancellationToken);
+                });
             if (batch.Phase == "Cancelled")
                 return new FileSendOutcome(request) { FailureKind = FileSendFailureKind.Cancelled };
             if (batch.HasDurableHandoff || BatchSendPresentation.ReachedRecipient(batch))

@@ -41,7 +41,9 @@ internal sealed partial class DesktopBatchSendCoordinator
             using var lease = _store.TryAcquire(owner, operation.RouteKind, operation.OperationId, generation, Current) ?? throw new IOException("The batch is busy.");
             BatchSendOperationSnapshot Save(BatchSendOperationSnapshot value)
             {
-                var saved = lease.Save(value);
+                // The run's row follows each checkpoint, so an outcome written after a step that
+                // threw builds on the revision last saved and knows the relay batch it created.
+                var saved = row = lease.Save(value);
                 Updated?.Invoke(saved);
                 return saved;
             }
