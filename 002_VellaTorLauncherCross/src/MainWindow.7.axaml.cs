@@ -153,7 +153,7 @@ namespace VellaTor.Launcher.Cross
             var row = new TransferViewModel
             {
                 Id = transfer.Id,
-                Direction = projectAsIncoming ? TransferDirection.Incoming : TransferDirection.Outgoing,
+                Direction = projectAsIncoming ? TransferDirection.Received : TransferDirection.Sent,
                 ContentKind = TransferContentKind.File,
                 FileName = transfer.OriginalFileName,
                 DeviceName = TransferCounterpartName.ResolveForContact(transfer.CounterpartUserId,
@@ -171,7 +171,10 @@ namespace VellaTor.Launcher.Cross
                 IsFromOtherDevice = isFromOtherDevice,
                 SentFromDeviceName = isFromOtherDevice ? transfer.SenderDeviceName ?? "" : "",
                 NoteText = transfer.NoteText,
-                ReceiverKeyStoreBlocked = !projectAsIncoming && transfer.ReceiverKeyStoreBlocked == true
+                ReceiverKeyStoreBlocked = !projectAsIncoming && transfer.ReceiverKeyStoreBlocked == true,
+                // The batch the relay sent the file in, named as the batch rows name theirs.
+                BatchHistoryIdentity = transfer.BatchId is null ? null
+                    : (string.IsNullOrWhiteSpace(transfer.CounterpartUserId) ? "own-device:" : "contact-account:") + transfer.BatchId
             };
             // The returned timestamp equals row.CreatedAtUtc, so callers can sort without reading
             // the row.

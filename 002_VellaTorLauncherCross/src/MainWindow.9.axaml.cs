@@ -248,8 +248,11 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
     // follow unchanged.
     private IEnumerable<TransferViewModel> OutgoingBatchRows(TransferOperationContext context)
     {
+        // A batch another device of the account sent to this one is this device's received
+        // files, which its received rows list; it is no outgoing batch here.
         var accountRows = _ownBatchHistorySource.RowsFor(context)
-            .Concat(_contactBatchHistorySource.RowsFor(context));
+            .Concat(_contactBatchHistorySource.RowsFor(context))
+            .Where(row => !row.IsReceived);
         // With no batch sender, or a context for another account, only history rows are shown.
         if (_desktopBatchSend is null || !TryCaptureBatchSendOwner(out var owner, out _)
             || context.OwnerAccountId != owner.OwnerUserId)

@@ -9,19 +9,26 @@ public partial class MainWindow
     /// <summary>
     /// The receive side of the Transfers list for <paramref name="context"/>: the given rows, the
     /// contact batches this device received (their journals) and the contact batches offered to it;
-    /// one row per transfer id, where a saved receipt wins over a pending row for the same id. Order
+    /// one row per transfer id, where a saved receipt wins over a pending row for the same id. A file
+    /// saved from a contact batch is listed by its batch's row alone, not also by its receipt. Order
     /// is kept otherwise.
     /// </summary>
     private IEnumerable<TransferViewModel> ReceiveHistoryProjection(
         TransferOperationContext context, IEnumerable<TransferViewModel> rows)
     {
         if (!IsCurrentTransferContext(context)) return [];
-        var receivedContactBatches = new ReceivedContactBatchStore().ForOwnerPage(context, null, int.MaxValue).Page
-            .Select(batch => ContactBatchRow(context, batch));
+        var journals = new ReceivedContactBatchStore().ForOwnerPage(context, null, int.MaxValue).Page;
+        var batchReceipts = journals
+            .SelectMany(batch => batch.Slots ?? [])
+            .Select(slot => slot?.Receipt?.Id)
+            .OfType<string>()
+            .ToHashSet(StringComparer.Ordinal);
+        var receivedContactBatches = journals.Select(batch => ContactBatchRow(context, batch));
         var contactOffers = _contactBatchIncomingContext is { } offersOwner && offersOwner.Matches(context)
             ? (_contactBatchIncoming ?? []).Select(offer => ContactOfferRow(context, offer))
             : [];
-        var list = rows.Concat(receivedContactBatches).Concat(contactOffers).ToList();
+        var list = rows.Where(row => !batchReceipts.Contains(row.Id))
+            .Concat(receivedContactBatches).Concat(contactOffers).ToList();
         var received = list
             .Where(row => !row.IsPendingReceive)
             .Select(row => row.Id)

@@ -225,12 +225,23 @@ public partial class MainWindow
     // One incoming poll loop runs at a time; the device tick and the transfer refresh ask again.
     private bool _contactClipboardIncomingPollRunning;
 
-    private async Task PollContactClipboardOffersAsync()
+    /// <summary>
+    /// Starts the incoming poll loop unless it runs. The loop polls until the identity changes, so
+    /// no caller waits on it: a transfer refresh holding the Transfers gate would hold it for good,
+    /// and every later Refresh would join that pass and read nothing new.
+    /// </summary>
+    private Task PollContactClipboardOffersAsync()
     {
-        if (_contactClipboardIncomingPollRunning) return;
+        if (_contactClipboardIncomingPollRunning) return Task.CompletedTask;
         _contactClipboardIncomingPollRunning = true;
-        try { await PollContactClipboardOffersLoopAsync(); }
-        finally { _contactClipboardIncomingPollRunning = false; }
+        _ = RunAsync();
+        return Task.CompletedTask;
+
+        async Task RunAsync()
+        {
+            try { await PollContactClipboardOffersLoopAsync(); }
+            finally { _contactClipboardIncomingPollRunning = false; }
+        }
     }
 
     private async Task PollContactClipboardOffersLoopAsync()

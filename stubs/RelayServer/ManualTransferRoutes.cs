@@ -6,12 +6,13 @@ namespace RelayServer;
 public static class ManualTransferRoutes
 {
     // The row's status in the sent history's words: "pending" until the receiving device acks the
-    // slot ("downloaded"), "withdrawn" once recalled, "expired" once an undelivered batch is past its expiry.
+    // slot ("downloaded"), "withdrawn" once recalled or its batch cancelled, "expired" once an
+    // undelivered batch is past its expiry.
     static string Status(TransferBatch b, BatchSlot x) => x.State switch
     {
         "pending" or "uploaded" or "offered" => b.ExpiresAtUtc <= DateTimeOffset.UtcNow ? "expired" : "pending",
         "delivered" => "downloaded",
-        "recalled" => "withdrawn",
+        "recalled" or "cancelled" => "withdrawn",
         var state => state,
     };
 

@@ -102,6 +102,8 @@ internal static class BatchSendPresentation
             CanResumeBatch = !driving && stoppedShort,
             CanSendBatchAsNew = endedUnsent
                 && (batch.RouteKind != "contact-account" || !RefusedBeforeAdmission(batch) || contactKeyConfirmedAt > batch.CreatedAtUtc),
+            Children = ItemRows(batch.RemoteBatchId ?? batch.OperationId, batch.RouteKind,
+                batch.Items.Select(item => (item.RemoteTransferId, item.LogicalFileName, item.LogicalLength, (string?)item.SlotState)).ToArray()),
         };
         if (historyRow?.BatchStatus is TransferActivityStatus.Delivered && !batch.IsTerminal)
         {
@@ -114,10 +116,12 @@ internal static class BatchSendPresentation
 
     /// <summary>
     /// A Transfers row for one batch of the account's send history. The row counts as delivered
-    /// once every slot reached the recipient; the device name is read when the row is built.
+    /// once every slot reached the recipient; the device name is read when the row is built. A
+    /// batch another device of the account sent to this one reads as received here.
     /// </summary>
     internal static TransferViewModel AccountHistoryRow(ManualBatchRecoveryLookup batch, Func<string> deviceName, string? deviceId)
     {
+        var receivedHere = deviceId is not null && string.Equals(batch.ReceiverDeviceId, deviceId, StringComparison.Ordinal);
         var delivered = batch.Slots.Count(slot => ReceivedSlotStates.Contains(slot.State, StringComparer.OrdinalIgnoreCase));
         var created = batch.CreatedAtUtc ?? default;
         var status = batch.Status?.ToLowerInvariant() switch
@@ -134,9 +138,9 @@ internal static class BatchSendPresentation
             Id = "account-batch:" + batch.Route + ":" + batch.BatchId,
             BatchRemoteId = batch.BatchId,
             FileName = batch.Slots.Count == 1 ? batch.Slots[0].FileName : Loc.TF("Send_BatchHistoryTitle", batch.ItemCount),
-            Direction = TransferDirection.Sent,
+            Direction = receivedHere ? TransferDirection.Received : TransferDirection.Sent,
             // A row sent from this device names it; a contact route has no local device.
-            SentFromDeviceName = deviceId is null ? string.Empty : deviceName(),
+            SentFromDeviceName = deviceId is null || receivedHere ? string.Empty : deviceName(),
             CreatedAtUtc = created,
             TimeAgo = created == default ? string.Empty : Helpers.LauncherHelpers.FormatTimeAgo(created),
             ExpiresAtUtc = batch.ExpiresAtUtc?.ToString("O") ?? string.Empty,
@@ -144,8 +148,26 @@ internal static class BatchSendPresentation
             BatchStatus = status,
             BatchStatusText = batch.Slots.Count > 1 ? Loc.TF("Send_BatchDeliveredCount", delivered, batch.Slots.Count) : null,
             BatchManifestRevision = batch.ManifestRevision,
+            Children = ItemRows(batch.BatchId ?? batch.ClientBatchId, batch.Route,
+                batch.Slots.Select(slot => (slot.TransferId, slot.FileName, slot.WireLength, (string?)slot.State)).ToArray()),
         };
     }
+
+    /// <summary>
+    /// The files of a batch of several as its row's children, each under the relay's transfer id
+    /// once it has one, so the sent history's row for the same transfer folds into the batch
+    /// (WithoutRecipientTwins). A batch of one file is a file row, not a summary: it has none.
+    /// </summary>
+    private static TransferViewModel[] ItemRows(string batchId, string route,
+        IReadOnlyCollection<(string? TransferId, string Name, long Size, string? State)> items)
+        => items.Count < 2 ? [] : items.Select((item, index) =>
+        {
+            var child = FolderHistoryRowMapper.ChildRow(batchId, index, item.Name, null,
+                BatchItemPresentation.WireStatusToActivity(item.State, route), sizeBytes: item.Size);
+            if (item.TransferId is { } transferId) child.Id = transferId;
+            FolderHistoryRowMapper.LocalizeChild(child);
+            return child;
+        }).ToArray();
 
     /// <summary>
     /// The line left on the Send screen when the batch leaves the foreground, and whether the send
@@ -166,12 +188,19 @@ internal static class BatchSendPresentation
         return string.Equals(text, trackedText, StringComparison.Ordinal) ? null : text;
     }
 
-    /// <summary>Drops top-level rows that are also listed as a child of a batch row.</summary>
+    /// <summary>
+    /// Drops top-level rows that are also listed as a child of a batch row, and the row of a batch
+    /// of one file where the relay lists that file under the batch's identity: its row is the file's.
+    /// </summary>
     internal static IEnumerable<TransferViewModel> WithoutRecipientTwins(IEnumerable<TransferViewModel> rows)
     {
         var list = rows.ToList();
         var childIds = list.SelectMany(row => row.Children).Select(child => child.Id).ToHashSet(StringComparer.Ordinal);
-        return list.Where(row => row.Children.Count > 0 || !childIds.Contains(row.Id));
+        var listedFiles = list.Where(row => row.BatchRemoteId is null && row.BatchHistoryIdentity is not null)
+            .Select(row => row.BatchHistoryIdentity!).ToHashSet(StringComparer.Ordinal);
+        return list.Where(row => row.Children.Count > 0 || !childIds.Contains(row.Id))
+            .Where(row => row.BatchRemoteId is null || row.Children.Count > 0
+                || row.BatchHistoryIdentity is not { } identity || !listedFiles.Contains(identity));
     }
 }
 
