@@ -1,0 +1,122 @@
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using RelayServer;
+using VellaTor.Core.Crypto;
+using VellaTor.Core.Transfers;
+using VellaTor.Launcher.Cross.Services;
+using Xunit;
+using static VellaTor.Tests.Launcher.Transfers.ContactBatchTransferClientTests;
+using Run = VellaTor.Tests.Launcher.Views.AccountSettingsWindowTests.Run;
+
+namespace VellaTor.Tests.Launcher.Views;
+
+/// <summary>
+/// Files between the window's account and a contact of it (carol, signed in beside it at the
+/// in-process relay stand-in), driven through the window's Send and Transfers pages.
+/// </summary>
+[Collection("VELLATOR_APPDATA_DIR")]
+public class ContactTransfersWindowTests
+{
+    /// <summary>Carol, a contact of the window's account: she owns a folder the account is a member of.</summary>
+    private static (EmailVerifyOutcome Carol, DeviceKeyPair Key, string UserId) AddContact(Run run)
+    {
+        run.Click("NavSettings");
+        Run.WaitFor(() => run.Get<Button>("AddEmailButton").IsEffectivelyVisible);
+        run.Click("AddEmailButton");
+        run.SignInByEmail("window@example.test");
+        Run.WaitFor(() => run.Get<TextBlock>("AccountStatusTitle").Text == "window@example.test");
+        var key = DeviceKeyPair.Generate();
+        var carol = Task.Run(() => SignInAsync(run.Relay.Url, run.Relay.State, "carol@example.test", "carol-pc", key)).GetAwaiter().GetResult();
+        string userId;
+        lock (run.Relay.State.Gate)
+        {
+            userId = run.Saved("UserId");
+            run.Relay.State.Folders.Values.First(f => f.OwnerUserId == carol.UserId).Members[userId] =
+                new Member(userId, "editor", carol.UserId, DateTimeOffset.UtcNow);
+        }
+        return (carol, key, userId);
+    }
+
+    [AvaloniaFact]
+    public void A_file_a_contact_sent_is_one_row_once_saved()
+    {
+        using var run = new Run();
+        var (carol, key, userId) = AddContact(run);
+        using (key)
+        using (var http = new HttpClient())
+        {
+            // Carol sends one file, a batch of one as the Send page sends it.
+            var work = run.Relay.Work;
+            var control = Control(http, carol);
+            var crypto = new ManualContactBatchE2eClient(run.Relay.Url, Path.Combine(work, "carol-staging"));
+            var sender = new ContactBatchTransferClient(crypto, control, _ => { });
+            var files = WriteItems(work, ["gamma.dat"], _ => Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray());
+            Task.Run(async () =>
+            {
+                var operation = await new BatchPayloadProvider(OwnClient(run.Relay.Url, carol, Path.Combine(work, "carol")), control, crypto).PrepareAsync(
+                    Operation(carol, userId) with { Items = files }, null,
+                    new BatchSendLimits(100, RelayState.MaxUploadBytes, RelayState.DefaultFreeRelayBytes), snapshot => snapshot, CancellationToken.None);
+                operation = operation with { RemoteBatchId = await sender.CreateAsync(operation, CancellationToken.None) };
+                await sender.UploadAsync(operation, operation.Items[0], null, CancellationToken.None);
+                await sender.CommitAsync(operation, CancellationToken.None);
+            }).GetAwaiter().GetResult();
+        }
+
+        // The window's user saves it from Transfers.
+        run.Click("NavTransfers");
+        run.Click("RefreshButton");
+        Button? Save() => run.Window.GetVisualDescendants().OfType<Button>().FirstOrDefault(button => button.IsEffectivelyVisible
+            && AutomationProperties.GetAutomationId(button)?.StartsWith("AcceptOffer_", StringComparison.Ordinal) == true);
+        Run.WaitFor(() => Save() is not null, 60);
+        Save()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Run.WaitFor(() => Directory.EnumerateFiles(run.Profile, "gamma.dat", SearchOption.AllDirectories).Any());
+        run.Click("RefreshButton");
+        Run.Pump(3000);
+
+        // The saved file is listed once: the batch's row, not also the file's receipt.
+        Assert.Equal("1 transfer", run.Get<TextBlock>("TransferCountText").Text);
+    }
+    [AvaloniaFact]
+    public void Cancel_of_a_several_file_send_to_a_contact_ends_it_on_the_page()
+    {
+        using var run = new Run();
+        var (carol, key, userId) = AddContact(run);
+        key.Dispose();
+        // Two files large enough to be on their way when Cancel is clicked.
+        var files = new[] { "one.bin", "two.bin" }.Select((name, index) =>
+        {
+            var path = Path.Combine(run.Relay.Work, name);
+            File.WriteAllBytes(path, Enumerable.Range(0, 48 << 20).Select(i => (byte)(i * 31 + index)).ToArray());
+            return path;
+        }).ToArray();
+
+        // The account's contacts list her once the launcher starts again.
+        run.Close();
+        run.Open();
+        run.Click("NavPeople");
+        Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text?.Contains("carol") == true));
+        run.Click("NavSend");
+        VellaTor.Launcher.Cross.Diagnostics.QaPickerBridge.EnqueueFiles(files);
+        run.Click("BrowseButton");
+        Control? Contact() => run.Window.GetVisualDescendants().OfType<Control>().FirstOrDefault(control =>
+            control.IsEffectivelyVisible && AutomationProperties.GetAutomationId(control) == "SendToContact_" + carol.UserId);
+        for (var end = DateTime.UtcNow.AddSeconds(30); Contact() is null && DateTime.UtcNow < end; Run.Pump(500))
+            if (run.Window.GetVisualDescendants().OfType<Button>().Any(b => b.Name == "ContactsSectionHeader" && b.IsEffectivelyVisible))
+                run.Click("ContactsSectionHeader");
+        Contact()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Run.Pump(300);
+        run.Click("SendButton");
+
+        // The files go one by one to a contact; Cancel lands while the first is on its way.
+        Run.WaitFor(() => { lock (run.Relay.State.Gate) return run.Relay.State.ContactBatches.Values.Any(b => b.SenderUserId == userId); });
+        run.Click("ManualSendCancelButton");
+        Run.WaitFor(() => !run.Get<Button>("ManualSendCancelButton").IsVisible);
+        Run.Pump(1000);
+
+        Assert.True(run.Window.IsVisible);
+        Assert.Contains(VellaTor.Core.Localization.Loc.T("Main_UploadCancelled"), run.Get<TextBlock>("SendProgressText").Text);
+    }
+}
