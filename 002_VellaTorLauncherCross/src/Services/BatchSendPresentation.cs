@@ -189,18 +189,23 @@ internal static class BatchSendPresentation
     }
 
     /// <summary>
-    /// Drops top-level rows that are also listed as a child of a batch row, and the row of a batch
-    /// of one file where the relay lists that file under the batch's identity: its row is the file's.
+    /// Drops top-level rows that are also listed as a child of a batch row. The relay lists a
+    /// batch's files under the batch's identity: a batch of several is its batch row, and the row
+    /// of a batch of one file gives way to the relay's row of that file.
     /// </summary>
     internal static IEnumerable<TransferViewModel> WithoutRecipientTwins(IEnumerable<TransferViewModel> rows)
     {
         var list = rows.ToList();
         var childIds = list.SelectMany(row => row.Children).Select(child => child.Id).ToHashSet(StringComparer.Ordinal);
-        var listedFiles = list.Where(row => row.BatchRemoteId is null && row.BatchHistoryIdentity is not null)
-            .Select(row => row.BatchHistoryIdentity!).ToHashSet(StringComparer.Ordinal);
+        static HashSet<string> Identities(IEnumerable<TransferViewModel> rows) =>
+            rows.Select(row => row.BatchHistoryIdentity).OfType<string>().ToHashSet(StringComparer.Ordinal);
+        var listedFiles = Identities(list.Where(row => row.BatchRemoteId is null));
+        var batchesOfSeveral = Identities(list.Where(row => row.BatchRemoteId is not null && row.Children.Count > 0));
         return list.Where(row => row.Children.Count > 0 || !childIds.Contains(row.Id))
-            .Where(row => row.BatchRemoteId is null || row.Children.Count > 0
-                || row.BatchHistoryIdentity is not { } identity || !listedFiles.Contains(identity));
+            .Where(row => row.BatchHistoryIdentity is not { } identity
+                || (row.BatchRemoteId is null
+                    ? !batchesOfSeveral.Contains(identity)
+                    : row.Children.Count > 0 || !listedFiles.Contains(identity)));
     }
 }
 
