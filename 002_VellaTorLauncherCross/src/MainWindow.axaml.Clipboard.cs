@@ -225,23 +225,12 @@ public partial class MainWindow
     // One incoming poll loop runs at a time; the device tick and the transfer refresh ask again.
     private bool _contactClipboardIncomingPollRunning;
 
-    /// <summary>
-    /// Starts the incoming poll loop unless it runs. The loop polls until the identity changes, so
-    /// no caller waits on it: a transfer refresh holding the Transfers gate would hold it for good,
-    /// and every later Refresh would join that pass and read nothing new.
-    /// </summary>
-    private Task PollContactClipboardOffersAsync()
+    private async Task PollContactClipboardOffersAsync()
     {
-        if (_contactClipboardIncomingPollRunning) return Task.CompletedTask;
+        if (_contactClipboardIncomingPollRunning) return;
         _contactClipboardIncomingPollRunning = true;
-        _ = RunAsync();
-        return Task.CompletedTask;
-
-        async Task RunAsync()
-        {
-            try { await PollContactClipboardOffersLoopAsync(); }
-            finally { _contactClipboardIncomingPollRunning = false; }
-        }
+        try { await PollContactClipboardOffersLoopAsync(); }
+        finally { _contactClipboardIncomingPollRunning = false; }
     }
 
     private async Task PollContactClipboardOffersLoopAsync()
