@@ -711,8 +711,9 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         }
         // A folder that already carries the agent's structured STATUS is driven by that
         // protocol; its presentation reducer owns the final state and the raw log
-        // text must not also steer it. This keeps [sync][...] lines presentation only.
-        if (!_structuredFolders.Contains(item.FolderId))
+        // text must not also steer it. This keeps [sync][...] lines presentation only,
+        // save a critical one (root removed, disk full), a live truth no STATUS carries.
+        if (!_structuredFolders.Contains(item.FolderId) || CriticalSignalOf(item) != FolderStatusSignal.None)
         {
             UpdateFolderVmStatusAt(item.Line, item.FolderId, item.ObservedUtc);
         }

@@ -466,7 +466,9 @@ public partial class MainWindow
                 case FolderStatusSignal.RootMissing:
                     PaintRootMissing(vm);
                     ParkRootMissingFolder(folderId);
-                    break;
+                    // The painted row stands: the recompute below would take the stopping
+                    // agent's last report (up to date) over it.
+                    return;
                 case FolderStatusSignal.CloudPlaceholder:
                     // An online-only cloud file: the content is not on the device yet.
                     // Sticky phrasing so a later progress line does not erase it.

@@ -5,8 +5,10 @@ using Avalonia.Controls;
 using Avalonia.Controls.Notifications;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using VellaTor.Core.Sync;
 using VellaTor.Launcher.Cross;
+using VellaTor.Launcher.Cross.Controls;
 using VellaTor.Launcher.Cross.Services;
 using Xunit;
 
@@ -48,6 +50,60 @@ public class AgentSignalsWindowTests
             Assert.True(window.FindControl<NotificationCard>("InAppNotificationCard")!.IsVisible);
             Assert.Equal("File received", window.FindControl<TextBlock>("InAppNotificationTitle")!.Text);
             Assert.Equal("report.pdf", window.FindControl<TextBlock>("InAppNotificationBody")!.Text);
+        }, null, (dir, relay) =>
+        {
+            folder = Path.Combine(dir, "Sync", "Docs");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(dir, "launcher-settings.json"), JsonSerializer.Serialize(new
+            {
+                ServerUrl = relay, UserId = "u_saved", DeviceId = "0123456789abcdef0123456789abcdef",
+                DeviceName = "laptop", PollSeconds = 3, StartAtLoginEnabled = false,
+                Folders = new[] { new { LocalPath = folder, FolderId = "f_saved", DisplayName = "Docs", RootEstablished = true } },
+            }));
+        });
+    }
+    [AvaloniaFact]
+    public void A_root_moved_away_under_a_structured_agent_shows_folder_deleted_and_parks_it()
+    {
+        string? folder = null;
+        HeadlessWindow.WithWindow((window, dir) =>
+        {
+            void Pump(int ms)
+            {
+                for (var end = DateTime.UtcNow.AddMilliseconds(ms); DateTime.UtcNow < end; Thread.Sleep(20))
+                    Dispatcher.UIThread.RunJobs();
+            }
+            var runner = (FolderRunnerService)typeof(MainWindow).GetField("_folderRunner", Private)!.GetValue(window)!;
+            var generation = ((AccountGenerationGate)typeof(MainWindow).GetField("_accountGeneration", Private)!.GetValue(window)!).Capture();
+            var run = Activator.CreateInstance(typeof(FolderRunnerService).GetNestedType("Run", BindingFlags.NonPublic)!,
+                "f_saved", folder, new Process(), "run-1", generation)!;
+            void Raise(AgentUiEventKind kind, string? line) =>
+                typeof(FolderRunnerService).GetMethod("Raise", Private)!.Invoke(runner, [run, kind, line, false]);
+            void Line(string line) => typeof(FolderRunnerService).GetMethod("OnLine", Private)!
+                .Invoke(runner, [run, line, false, (Action<string>)(_ => { })]);
+            var nav = window.GetVisualDescendants().OfType<Button>().First(b => b.Name == "NavFolders");
+            nav.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            var view = window.GetVisualDescendants().OfType<FolderMembersView>().Single();
+            List<string?> Texts()
+            {
+                Pump(300);
+                window.UpdateLayout();
+                return view.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
+            }
+
+            // The agent's structured status (up to date), then the root moved away and its last lines.
+            Raise(AgentUiEventKind.Started, null);
+            Line(new SyncStatusReport { FolderId = "f_saved", ReportSequence = 1, ReportedAtUtc = DateTimeOffset.UtcNow,
+                Phase = SyncPhase.Synced, Verified = true, LastVerifiedUtc = DateTimeOffset.UtcNow }.ToLogLine());
+            Assert.Contains("Up to date", Texts());
+            Directory.Move(folder!, folder + "-moved");
+            Line($"[sync][REMOVED] reason=SYNC_FOLDER_REMOVED Sync folder was deleted ({folder}); stopping sync for this folder.");
+            Raise(AgentUiEventKind.Exited, "exit code 143");
+
+            var texts = Texts();
+            Assert.Contains("Folder deleted", texts);
+            Assert.Equal("1", view.GetVisualDescendants().OfType<TextBlock>().First(t => t.Name == "FilterNeedsAttentionCount").Text);
+            Assert.Contains("\"RootMissingParked\":true", File.ReadAllText(Path.Combine(dir, "launcher-settings.json")).Replace(" ", ""));
         }, null, (dir, relay) =>
         {
             folder = Path.Combine(dir, "Sync", "Docs");
