@@ -4,6 +4,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using RelayServer;
 using VellaTor.Launcher.Cross;
 using Xunit;
 
@@ -40,28 +41,19 @@ public class FolderAttentionEntryTests
     [AvaloniaFact]
     public void Review_on_Home_opens_the_detail_of_the_folder_that_needs_attention()
     {
-        // The agents this window starts take an upload ceiling of 100 bytes, so a larger file in
-        // the starter folder is held back, which Home names with Review.
-        var previous = Environment.GetEnvironmentVariable("VELLATOR_MAX_UPLOAD_BYTES");
-        Environment.SetEnvironmentVariable("VELLATOR_MAX_UPLOAD_BYTES", "100");
-        try
-        {
-            using var run = new AccountSettingsWindowTests.Run();
-            AccountSettingsWindowTests.Run.WaitFor(() => JsonDocument.Parse(run.Saved("Folders")).RootElement.GetArrayLength() > 0);
-            var folder = JsonDocument.Parse(run.Saved("Folders")).RootElement[0];
-            File.WriteAllText(Path.Combine(folder.GetProperty("LocalPath").GetString()!, "big.txt"), new string('x', 1000));
+        // A file over the relay's upload ceiling (a sparse one) is held back, which Home names with Review.
+        using var run = new AccountSettingsWindowTests.Run();
+        AccountSettingsWindowTests.Run.WaitFor(() => JsonDocument.Parse(run.Saved("Folders")).RootElement.GetArrayLength() > 0);
+        var folder = JsonDocument.Parse(run.Saved("Folders")).RootElement[0];
+        using (var big = File.Create(Path.Combine(folder.GetProperty("LocalPath").GetString()!, "big.bin")))
+            big.SetLength(RelayState.MaxUploadBytes + 1);
 
-            var review = run.Get<Button>("SyncAttentionActionButton");
-            AccountSettingsWindowTests.Run.WaitFor(() => review.IsVisible, 60);
-            Click(review);
+        var review = run.Get<Button>("SyncAttentionActionButton");
+        AccountSettingsWindowTests.Run.WaitFor(() => review.IsVisible, 60);
+        Click(review);
 
-            Assert.True(run.Get<Grid>("FolderDetailOverlay").IsVisible);
-            Assert.StartsWith(folder.GetProperty("DisplayName").GetString()!, run.Get<TextBlock>("FolderDetailTitle").Text);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("VELLATOR_MAX_UPLOAD_BYTES", previous);
-        }
+        Assert.True(run.Get<Grid>("FolderDetailOverlay").IsVisible);
+        Assert.StartsWith(folder.GetProperty("DisplayName").GetString()!, run.Get<TextBlock>("FolderDetailTitle").Text);
     }
 
     [AvaloniaFact]
