@@ -19,91 +19,30 @@ public class AgentSignalsWindowTests
 {
     private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
 
-    [AvaloniaFact]
-    public void Agent_lines_through_the_runner_reach_the_footer_and_the_received_files_card()
+    private static void Pump(int ms)
     {
-        string? folder = null;
-        HeadlessWindow.WithWindow((window, _) =>
-        {
-            void Pump(int ms)
-            {
-                for (var end = DateTime.UtcNow.AddMilliseconds(ms); DateTime.UtcNow < end; Thread.Sleep(20))
-                    Dispatcher.UIThread.RunJobs();
-            }
-            // The runner's own run of the saved folder and its stdout path (OnLine), as a started agent feeds it.
-            var runner = (FolderRunnerService)typeof(MainWindow).GetField("_folderRunner", Private)!.GetValue(window)!;
-            var generation = ((AccountGenerationGate)typeof(MainWindow).GetField("_accountGeneration", Private)!.GetValue(window)!).Capture();
-            var run = Activator.CreateInstance(typeof(FolderRunnerService).GetNestedType("Run", BindingFlags.NonPublic)!,
-                "f_saved", folder, new Process(), "run-1", generation)!;
-            typeof(FolderRunnerService).GetMethod("Raise", Private)!.Invoke(runner, [run, AgentUiEventKind.Started, null, false]);
-            void Line(string line) => typeof(FolderRunnerService).GetMethod("OnLine", Private)!
-                .Invoke(runner, [run, line, false, (Action<string>)(_ => { })]);
-
-            Line("[sync][METRICS] plan-add size=209715200 type=UPLOAD path=video.mp4");
-            Line("[sync][METRICS] upload-progress path=video.mp4 done=104857600 total=209715200 wire-done=104857600 wire-total=209715200");
-            Pump(1000);
-            Assert.True(window.FindControl<StackPanel>("SyncProgressPanel")!.IsVisible);
-            Assert.Equal("Uploading 50%", window.FindControl<TextBlock>("ProgressTextBlock")!.Text);
-
-            Line(InboundFileNotice.Format("docs/report.pdf", 1, "laptop"));
-            Pump(1500);
-            Assert.True(window.FindControl<NotificationCard>("InAppNotificationCard")!.IsVisible);
-            Assert.Equal("File received", window.FindControl<TextBlock>("InAppNotificationTitle")!.Text);
-            Assert.Equal("report.pdf", window.FindControl<TextBlock>("InAppNotificationBody")!.Text);
-        }, null, (dir, relay) =>
-        {
-            folder = Path.Combine(dir, "Sync", "Docs");
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(dir, "launcher-settings.json"), JsonSerializer.Serialize(new
-            {
-                ServerUrl = relay, UserId = "u_saved", DeviceId = "0123456789abcdef0123456789abcdef",
-                DeviceName = "laptop", PollSeconds = 3, StartAtLoginEnabled = false,
-                Folders = new[] { new { LocalPath = folder, FolderId = "f_saved", DisplayName = "Docs", RootEstablished = true } },
-            }));
-        });
+        for (var end = DateTime.UtcNow.AddMilliseconds(ms); DateTime.UtcNow < end; Thread.Sleep(20))
+            Dispatcher.UIThread.RunJobs();
     }
-    [AvaloniaFact]
-    public void A_root_moved_away_under_a_structured_agent_shows_folder_deleted_and_parks_it()
+
+    /// <summary>
+    /// A window on a saved profile with the folder Docs (f_saved); the body gets the window, the profile, the
+    /// folder, and the runner's own event (Raise) and stdout (OnLine) paths of a run of that folder, as a
+    /// started agent feeds them.
+    /// </summary>
+    private static void WithRun(Action<MainWindow, string, string, Action<AgentUiEventKind, string?>, Action<string>> body)
     {
         string? folder = null;
         HeadlessWindow.WithWindow((window, dir) =>
         {
-            void Pump(int ms)
-            {
-                for (var end = DateTime.UtcNow.AddMilliseconds(ms); DateTime.UtcNow < end; Thread.Sleep(20))
-                    Dispatcher.UIThread.RunJobs();
-            }
             var runner = (FolderRunnerService)typeof(MainWindow).GetField("_folderRunner", Private)!.GetValue(window)!;
             var generation = ((AccountGenerationGate)typeof(MainWindow).GetField("_accountGeneration", Private)!.GetValue(window)!).Capture();
             var run = Activator.CreateInstance(typeof(FolderRunnerService).GetNestedType("Run", BindingFlags.NonPublic)!,
                 "f_saved", folder, new Process(), "run-1", generation)!;
-            void Raise(AgentUiEventKind kind, string? line) =>
-                typeof(FolderRunnerService).GetMethod("Raise", Private)!.Invoke(runner, [run, kind, line, false]);
-            void Line(string line) => typeof(FolderRunnerService).GetMethod("OnLine", Private)!
-                .Invoke(runner, [run, line, false, (Action<string>)(_ => { })]);
-            var nav = window.GetVisualDescendants().OfType<Button>().First(b => b.Name == "NavFolders");
-            nav.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-            var view = window.GetVisualDescendants().OfType<FolderMembersView>().Single();
-            List<string?> Texts()
-            {
-                Pump(300);
-                window.UpdateLayout();
-                return view.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
-            }
-
-            // The agent's structured status (up to date), then the root moved away and its last lines.
-            Raise(AgentUiEventKind.Started, null);
-            Line(new SyncStatusReport { FolderId = "f_saved", ReportSequence = 1, ReportedAtUtc = DateTimeOffset.UtcNow,
-                Phase = SyncPhase.Synced, Verified = true, LastVerifiedUtc = DateTimeOffset.UtcNow }.ToLogLine());
-            Assert.Contains("Up to date", Texts());
-            Directory.Move(folder!, folder + "-moved");
-            Line($"[sync][REMOVED] reason=SYNC_FOLDER_REMOVED Sync folder was deleted ({folder}); stopping sync for this folder.");
-            Raise(AgentUiEventKind.Exited, "exit code 143");
-
-            var texts = Texts();
-            Assert.Contains("Folder deleted", texts);
-            Assert.Equal("1", view.GetVisualDescendants().OfType<TextBlock>().First(t => t.Name == "FilterNeedsAttentionCount").Text);
-            Assert.Contains("\"RootMissingParked\":true", File.ReadAllText(Path.Combine(dir, "launcher-settings.json")).Replace(" ", ""));
+            body(window, dir, folder!,
+                (kind, line) => typeof(FolderRunnerService).GetMethod("Raise", Private)!.Invoke(runner, [run, kind, line, false]),
+                line => typeof(FolderRunnerService).GetMethod("OnLine", Private)!
+                    .Invoke(runner, [run, line, false, (Action<string>)(_ => { })]));
         }, null, (dir, relay) =>
         {
             folder = Path.Combine(dir, "Sync", "Docs");
@@ -116,4 +55,49 @@ public class AgentSignalsWindowTests
             }));
         });
     }
+
+    [AvaloniaFact]
+    public void Agent_lines_through_the_runner_reach_the_footer_and_the_received_files_card() => WithRun((window, _, _, Raise, Line) =>
+    {
+        Raise(AgentUiEventKind.Started, null);
+        Line("[sync][METRICS] plan-add size=209715200 type=UPLOAD path=video.mp4");
+        Line("[sync][METRICS] upload-progress path=video.mp4 done=104857600 total=209715200 wire-done=104857600 wire-total=209715200");
+        Pump(1000);
+        Assert.True(window.FindControl<StackPanel>("SyncProgressPanel")!.IsVisible);
+        Assert.Equal("Uploading 50%", window.FindControl<TextBlock>("ProgressTextBlock")!.Text);
+
+        Line(InboundFileNotice.Format("docs/report.pdf", 1, "laptop"));
+        Pump(1500);
+        Assert.True(window.FindControl<NotificationCard>("InAppNotificationCard")!.IsVisible);
+        Assert.Equal("File received", window.FindControl<TextBlock>("InAppNotificationTitle")!.Text);
+        Assert.Equal("report.pdf", window.FindControl<TextBlock>("InAppNotificationBody")!.Text);
+    });
+
+    [AvaloniaFact]
+    public void A_root_moved_away_under_a_structured_agent_shows_folder_deleted_and_parks_it() => WithRun((window, dir, folder, Raise, Line) =>
+    {
+        var nav = window.GetVisualDescendants().OfType<Button>().First(b => b.Name == "NavFolders");
+        nav.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        var view = window.GetVisualDescendants().OfType<FolderMembersView>().Single();
+        List<string?> Texts()
+        {
+            Pump(300);
+            window.UpdateLayout();
+            return view.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
+        }
+
+        // The agent's structured status (up to date), then the root moved away and its last lines.
+        Raise(AgentUiEventKind.Started, null);
+        Line(new SyncStatusReport { FolderId = "f_saved", ReportSequence = 1, ReportedAtUtc = DateTimeOffset.UtcNow,
+            Phase = SyncPhase.Synced, Verified = true, LastVerifiedUtc = DateTimeOffset.UtcNow }.ToLogLine());
+        Assert.Contains("Up to date", Texts());
+        Directory.Move(folder, folder + "-moved");
+        Line($"[sync][REMOVED] reason=SYNC_FOLDER_REMOVED Sync folder was deleted ({folder}); stopping sync for this folder.");
+        Raise(AgentUiEventKind.Exited, "exit code 143");
+
+        var texts = Texts();
+        Assert.Contains("Folder deleted", texts);
+        Assert.Equal("1", view.GetVisualDescendants().OfType<TextBlock>().First(t => t.Name == "FilterNeedsAttentionCount").Text);
+        Assert.Contains("\"RootMissingParked\":true", File.ReadAllText(Path.Combine(dir, "launcher-settings.json")).Replace(" ", ""));
+    });
 }
