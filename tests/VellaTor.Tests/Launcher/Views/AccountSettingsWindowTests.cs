@@ -73,6 +73,8 @@ public class AccountSettingsWindowTests
 
         public void Type(string name, string text)
         {
+            // A dialog opened by the click before may still be on its way in.
+            WaitFor(() => Window.GetVisualDescendants().OfType<TextBox>().Any(c => c.Name == name));
             Get<TextBox>(name).Text = text;
             Pump(100);
         }
