@@ -45,14 +45,7 @@ public class AgentSignalsWindowTests
                     .Invoke(runner, [run, line, false, (Action<string>)(_ => { })]));
         }, null, (dir, relay) =>
         {
-            folder = Path.Combine(dir, "Sync", "Docs");
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(dir, "launcher-settings.json"), JsonSerializer.Serialize(new
-            {
-                ServerUrl = relay, UserId = "u_saved", DeviceId = "0123456789abcdef0123456789abcdef",
-                DeviceName = "laptop", PollSeconds = 3, StartAtLoginEnabled = false,
-                Folders = new[] { new { LocalPath = folder, FolderId = "f_saved", DisplayName = "Docs", RootEstablished = true } },
-            }));
+            folder = HeadlessWindow.SaveProfile(dir, relay, ("f_saved", "Docs"))[0];
         });
     }
 

@@ -29,15 +29,6 @@ public class FolderAttentionEntryTests
     private static T Named<T>(MainWindow window, string name) where T : Control =>
         window.GetVisualDescendants().OfType<T>().First(c => (Avalonia.Automation.AutomationProperties.GetAutomationId(c) ?? c.Name) == name);
 
-    /// <summary>A saved signed-in profile with the folder Docs at <paramref name="folder"/>.</summary>
-    private static void SaveProfile(string dir, string relay, string folder) =>
-        File.WriteAllText(Path.Combine(dir, "launcher-settings.json"), JsonSerializer.Serialize(new
-        {
-            ServerUrl = relay, UserId = "u_saved", DeviceId = "0123456789abcdef0123456789abcdef",
-            DeviceName = "laptop", AccountEmail = "saved@example.com", PollSeconds = 3, StartAtLoginEnabled = false,
-            Folders = new[] { new { LocalPath = folder, FolderId = "f_saved", DisplayName = "Docs", RootEstablished = true } },
-        }));
-
     [AvaloniaFact]
     public void Review_on_Home_opens_the_detail_of_the_folder_that_needs_attention()
     {
@@ -75,8 +66,6 @@ public class FolderAttentionEntryTests
         dialog.Close();
     }, prepare: (dir, relay) =>
     {
-        var folder = Path.Combine(dir, "Sync", "Docs");
-        Directory.CreateDirectory(folder);
-        SaveProfile(dir, relay, folder);
+        HeadlessWindow.SaveProfile(dir, relay, ("f_saved", "Docs"));
     });
 }

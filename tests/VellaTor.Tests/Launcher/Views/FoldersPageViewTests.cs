@@ -71,16 +71,7 @@ public class FoldersPageViewTests
         body(window, report => apply.Invoke(window, [report with { ReportedAtUtc = DateTimeOffset.UtcNow }, false, true]), Text);
     }, null, (dir, relay) =>
     {
-        var folders = new[] { "Docs", "Photos" }.Select(name =>
-        {
-            var path = Directory.CreateDirectory(Path.Combine(dir, "Sync", name)).FullName;
-            return new { LocalPath = path, FolderId = "f_" + name.ToLowerInvariant(), DisplayName = name, RootEstablished = true };
-        }).ToArray();
-        File.WriteAllText(Path.Combine(dir, "launcher-settings.json"), JsonSerializer.Serialize(new
-        {
-            ServerUrl = relay, UserId = "u_saved", DeviceId = "0123456789abcdef0123456789abcdef",
-            DeviceName = "laptop", AccountEmail = "saved@example.com", PollSeconds = 3, StartAtLoginEnabled = false, Folders = folders,
-        }));
+        HeadlessWindow.SaveProfile(dir, relay, ("f_docs", "Docs"), ("f_photos", "Photos"));
     });
 
     [AvaloniaFact]

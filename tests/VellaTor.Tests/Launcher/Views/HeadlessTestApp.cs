@@ -61,4 +61,23 @@ internal static class HeadlessWindow
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
         }
     }
+
+    /// <summary>
+    /// Writes a saved signed-in profile (saved@example.com on the given relay) syncing the named folders,
+    /// each under <c>dir/Sync/NAME</c>, made here; gives their paths.
+    /// </summary>
+    internal static string[] SaveProfile(string dir, string relay, params (string Id, string Name)[] folders)
+    {
+        var saved = folders.Select(f => new
+        {
+            LocalPath = Directory.CreateDirectory(Path.Combine(dir, "Sync", f.Name)).FullName, FolderId = f.Id, DisplayName = f.Name,
+            RootEstablished = true,
+        }).ToArray();
+        File.WriteAllText(Path.Combine(dir, "launcher-settings.json"), System.Text.Json.JsonSerializer.Serialize(new
+        {
+            ServerUrl = relay, UserId = "u_saved", DeviceId = "0123456789abcdef0123456789abcdef",
+            DeviceName = "laptop", AccountEmail = "saved@example.com", PollSeconds = 3, StartAtLoginEnabled = false, Folders = saved,
+        }));
+        return saved.Select(f => f.LocalPath).ToArray();
+    }
 }

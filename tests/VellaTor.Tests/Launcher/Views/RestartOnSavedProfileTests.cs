@@ -64,14 +64,7 @@ public class RestartOnSavedProfileTests
     }, ["--window-title", "Work"], (dir, relay) =>
     {
         // No relay listens: the window opens from what the profile saved.
-        var folder = Path.Combine(dir, "Sync", "Docs");
-        Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(dir, "launcher-settings.json"), JsonSerializer.Serialize(new
-        {
-            ServerUrl = relay, UserId = "u_saved", DeviceId = "0123456789abcdef0123456789abcdef",
-            DeviceName = "laptop", AccountEmail = "saved@example.com", PollSeconds = 3, StartAtLoginEnabled = false,
-            Folders = new[] { new { LocalPath = folder, FolderId = "f_saved", DisplayName = "Docs", RootEstablished = true } },
-        }));
+        HeadlessWindow.SaveProfile(dir, relay, ("f_saved", "Docs"));
     });
 
     [AvaloniaFact]
