@@ -296,6 +296,62 @@ public sealed class AgentSyncRulesTests
     }
 
     [Fact]
+    public async Task File_held_past_the_allowance_then_moved_out_leaves_the_launchers_not_synced_count()
+    {
+        var r = await StartRelayAsync("--FreeRelayBytes", "1000");
+        await using var _ = r.App;
+        var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
+        await File.WriteAllBytesAsync(Path.Combine(x, "big.bin"), new byte[5000]);
+        var log = new StringBuilder();
+        // The launcher's tracker reads the agent's lines as the window hands them on.
+        var tracker = new SyncTelemetryTracker();
+        int refused = -1, read = 0;
+        tracker.FileCountsChanged += (_, count) => refused = count;
+        bool Refused(int count)
+        {
+            string[] lines;
+            lock (log) lines = log.ToString().Split('\n');
+            for (; read < lines.Length - 1; read++) tracker.ProcessAgentLogLineAt(lines[read], r.FolderId, DateTimeOffset.UtcNow, true);
+            return refused == count;
+        }
+        using var agent = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log,
+            environment: new Dictionary<string, string> { ["VELLATOR_RESTAGE_INTERVAL_MS"] = "1000" });
+        try
+        {
+            await WaitUntilAsync(() => Refused(1), log, "The relay's refusal did not reach the launcher's not-synced count.");
+            File.Move(Path.Combine(x, "big.bin"), Path.Combine(r.Work, "big.bin"));
+            await WaitUntilAsync(() => Refused(0), log, "The file moved out of the folder stayed counted as not synced.");
+        }
+        finally
+        {
+            await StopAsync(agent);
+        }
+    }
+
+    [Fact]
+    public async Task File_over_the_relay_ceiling_deleted_while_the_agent_runs_leaves_its_status()
+    {
+        var r = await StartRelayAsync();
+        await using var _ = r.App;
+        var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
+        using (var big = File.Create(Path.Combine(x, "big.bin")))
+            big.SetLength(RelayState.MaxUploadBytes + 1);
+        var log = new StringBuilder();
+        using var agent = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log);
+        try
+        {
+            await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is { OverRelayLimitFiles: 1 }, log, "The status did not name the file over the relay's ceiling.");
+            File.Delete(Path.Combine(x, "big.bin"));
+            await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is { OverRelayLimitFiles: 0 } && !agent.HasExited, log,
+                "The running agent's status still named the deleted file as over the relay's ceiling.");
+        }
+        finally
+        {
+            await StopAsync(agent);
+        }
+    }
+
+    [Fact]
     public async Task Reader_changes_are_held_and_reported_not_uploaded()
     {
         var r = await StartRelayAsync();
