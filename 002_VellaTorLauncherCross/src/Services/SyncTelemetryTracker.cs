@@ -33,6 +33,9 @@ internal sealed partial class SyncTelemetryTracker
         public readonly Dictionary<string, string> Refused = new(StringComparer.Ordinal);
         // Bytes of planned uploads already sent, by path, until their done-add.
         public readonly Dictionary<string, long> Sending = new(StringComparer.Ordinal);
+        // Paths (as the agent's lines write them) whose losing edit was just kept as a conflict copy:
+        // the peer's version pulled there is told by the conflict card, not a received card.
+        public readonly HashSet<string> ConflictPulls = new(StringComparer.Ordinal);
         public long BytesPlanned, BytesDone;
         public int FilesDone, ConflictCopies;
         public long BytesMoved => BytesDone + Sending.Values.Sum();
@@ -137,7 +140,9 @@ internal sealed partial class SyncTelemetryTracker
             {
                 _completed++;
                 var name = Path.GetFileName(received);
-                signals = CountSignal() + (() => IncomingFilesReceived?.Invoke(1, name));
+                signals = CountSignal();
+                if (!folder.ConflictPulls.Remove(LogValue.Escape(received)))
+                    signals += () => IncomingFilesReceived?.Invoke(1, name);
             }
             else if (line.Contains("[sync][CONFLICT]", StringComparison.Ordinal)
                      && line.Contains(" preserved-losing-edit-as=", StringComparison.Ordinal))
@@ -145,6 +150,7 @@ internal sealed partial class SyncTelemetryTracker
                 // This device's losing edit was kept beside the peer's version as a conflict copy.
                 var conflicts = ++_conflicts;
                 var inFolder = ++folder.ConflictCopies;
+                folder.ConflictPulls.Add(line[(line.LastIndexOf(" path=", StringComparison.Ordinal) + 6)..]);
                 signals = () =>
                 {
                     OwnWriteConflictCopySaved?.Invoke();
