@@ -124,6 +124,7 @@ public partial class MainWindow
             && SecureTokenStore.Create().ReadSecretState("device-e2e-keypair").State == SecureStoreState.Found;
 
         WireSettingsViewEvents();
+        WireClipboardDevicesList();
         // Done in the folder scope drawer saves the devices' membership for that folder.
         FolderScopeDoneButton.Click += (_, _) => OnFolderScopeActivated();
         InitializeBannerSlot();
