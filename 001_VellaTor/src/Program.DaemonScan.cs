@@ -46,8 +46,10 @@ internal partial class Program
             .Where(file => !TryGetRelativePath(folderPath, file, out var relativePath) || IsChangedSinceState(file, stateStore.Get(relativePath)))
             .ToList();
         var vanished = vanishedEntries.Select(FullPath).ToList();
-        // Size refusals of files gone, resized or excluded since are forgotten, so the status stops listing them.
-        RelayUploadSizeGate.RecheckRefusals(folderPath, path => asu(path, folderPath, excludePatterns), VellaTor.Agent.Program.ResolveDefaultMaxUploadBytes(), sync.ServerUrl);
+        // Size refusals of files gone, resized or excluded since are forgotten, so the status stops listing them,
+        // and each is reported as a dropped upload, so the launcher stops counting it as not synced.
+        RelayUploadSizeGate.RecheckRefusals(folderPath, path => asu(path, folderPath, excludePatterns), VellaTor.Agent.Program.ResolveDefaultMaxUploadBytes(), sync.ServerUrl,
+            (path, bytes) => Console.WriteLine(UploadProgressReporter.AbandonLine(path, bytes)));
         Console.WriteLine($"[sync][SCAN] profile={profile} channel={agentChannel.Id} scope={LogValue.Escape(scopeRoot?.ScopePath ?? "(root)")} files={telemetry.SyncableFiles} changed={changed.Count}"
             + (vanished.Count > 0 ? $" deleted={vanished.Count}" : ""));
         if (changed.Count == 0 && vanished.Count == 0) return;

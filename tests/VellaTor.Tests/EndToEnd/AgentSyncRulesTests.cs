@@ -47,6 +47,21 @@ public sealed class AgentSyncRulesTests
         }
     }
 
+    /// <summary>The launcher's tracker reading the agent's lines as the window hands them on: its not-synced count so far (-1 before any).</summary>
+    private static Func<int> NotSyncedCount(StringBuilder log, string folderId)
+    {
+        var tracker = new SyncTelemetryTracker();
+        int refused = -1, read = 0;
+        tracker.FileCountsChanged += (_, count) => refused = count;
+        return () =>
+        {
+            string[] lines;
+            lock (log) lines = log.ToString().Split('\n');
+            for (; read < lines.Length - 1; read++) tracker.ProcessAgentLogLineAt(lines[read], folderId, DateTimeOffset.UtcNow, true);
+            return refused;
+        };
+    }
+
     private static string? Read(string path)
     {
         try { return File.ReadAllText(path); }
@@ -303,24 +318,14 @@ public sealed class AgentSyncRulesTests
         var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
         await File.WriteAllBytesAsync(Path.Combine(x, "big.bin"), new byte[5000]);
         var log = new StringBuilder();
-        // The launcher's tracker reads the agent's lines as the window hands them on.
-        var tracker = new SyncTelemetryTracker();
-        int refused = -1, read = 0;
-        tracker.FileCountsChanged += (_, count) => refused = count;
-        bool Refused(int count)
-        {
-            string[] lines;
-            lock (log) lines = log.ToString().Split('\n');
-            for (; read < lines.Length - 1; read++) tracker.ProcessAgentLogLineAt(lines[read], r.FolderId, DateTimeOffset.UtcNow, true);
-            return refused == count;
-        }
+        var notSynced = NotSyncedCount(log, r.FolderId);
         using var agent = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log,
             environment: new Dictionary<string, string> { ["VELLATOR_RESTAGE_INTERVAL_MS"] = "1000" });
         try
         {
-            await WaitUntilAsync(() => Refused(1), log, "The relay's refusal did not reach the launcher's not-synced count.");
+            await WaitUntilAsync(() => notSynced() == 1, log, "The relay's refusal did not reach the launcher's not-synced count.");
             File.Move(Path.Combine(x, "big.bin"), Path.Combine(r.Work, "big.bin"));
-            await WaitUntilAsync(() => Refused(0), log, "The file moved out of the folder stayed counted as not synced.");
+            await WaitUntilAsync(() => notSynced() == 0, log, "The file moved out of the folder stayed counted as not synced.");
         }
         finally
         {
@@ -337,13 +342,15 @@ public sealed class AgentSyncRulesTests
         using (var big = File.Create(Path.Combine(x, "big.bin")))
             big.SetLength(RelayState.MaxUploadBytes + 1);
         var log = new StringBuilder();
+        var notSynced = NotSyncedCount(log, r.FolderId);
         using var agent = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log);
         try
         {
-            await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is { OverRelayLimitFiles: 1 }, log, "The status did not name the file over the relay's ceiling.");
+            await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is { OverRelayLimitFiles: 1 } && notSynced() == 1, log,
+                "The status and the launcher's not-synced count did not name the file over the relay's ceiling.");
             File.Delete(Path.Combine(x, "big.bin"));
-            await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is { OverRelayLimitFiles: 0 } && !agent.HasExited, log,
-                "The running agent's status still named the deleted file as over the relay's ceiling.");
+            await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is { OverRelayLimitFiles: 0 } && notSynced() == 0 && !agent.HasExited, log,
+                "The running agent's status or the launcher's not-synced count still named the deleted file as over the relay's ceiling.");
         }
         finally
         {

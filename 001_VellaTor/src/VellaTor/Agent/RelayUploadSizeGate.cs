@@ -164,13 +164,15 @@ internal static class RelayUploadSizeGate
         string folderPath,
         Func<string, bool> isExcluded,
         long configuredMaxUploadBytes,
-        string serverUrl)
+        string serverUrl,
+        Action<string, long>? forgotten = null)
         => RelayUploadSizeRefusals.RecheckFolder(
             folderPath,
             isExcluded,
             RequestCeiling(configuredMaxUploadBytes, serverUrl),
             RelayTransferLimits.ProbeDue(serverUrl),
-            serverUrl) > 0;
+            serverUrl,
+            forgotten) > 0;
 
     internal static bool RecordUnattributedRefusal(
         string relativePath,

@@ -165,13 +165,15 @@ internal static class RelayUploadSizeRefusals
     /// keep their refusal. Overflow entries are then promoted while there is room, probes staked
     /// under another relay are dropped, and when <paramref name="probeDue"/> is set one new probe may
     /// be staked for the folder. Returns the number of cleared refusals plus any staked probe.
+    /// <paramref name="forgotten"/> is told each cleared refusal's folder-relative path and size.
     /// </summary>
     internal static int RecheckFolder(
         string folderRoot,
         Func<string, bool>? isExcluded = null,
         long currentCeiling = 0L,
         bool probeDue = false,
-        string? relayBaseUrl = null)
+        string? relayBaseUrl = null,
+        Action<string, long>? forgotten = null)
     {
         var root = Path.GetFullPath(folderRoot);
         KeyValuePair<string, Refusal>[] attributed;
@@ -196,11 +198,8 @@ internal static class RelayUploadSizeRefusals
             var excluded = isExcluded?.Invoke(path) == true;
             if (excluded || IsOutdated(refusal, currentCeiling, now))
             {
-                lock (Gate)
-                {
-                    if (Paths.Remove(path))
-                        cleared++;
-                }
+                if (Forget(Paths, path, refusal))
+                    cleared++;
 
                 continue;
             }
@@ -210,11 +209,8 @@ internal static class RelayUploadSizeRefusals
             if (LengthMatches(path, refusal.PlaintextBytes, out var unreadable) || unreadable)
                 continue;
 
-            lock (Gate)
-            {
-                if (Paths.Remove(path))
-                    cleared++;
-            }
+            if (Forget(Paths, path, refusal))
+                cleared++;
         }
 
         foreach (var (path, refusal) in overflow)
@@ -227,11 +223,8 @@ internal static class RelayUploadSizeRefusals
             if (!dispensable)
                 continue;
 
-            lock (Gate)
-            {
-                if (Overflow.Remove(path))
-                    cleared++;
-            }
+            if (Forget(Overflow, path, refusal))
+                cleared++;
         }
 
         lock (Gate)
@@ -247,6 +240,16 @@ internal static class RelayUploadSizeRefusals
         }
 
         return cleared;
+
+        bool Forget(Dictionary<string, Refusal> set, string path, Refusal refusal)
+        {
+            bool removed;
+            lock (Gate)
+                removed = set.Remove(path);
+            if (removed)
+                forgotten?.Invoke(Path.GetRelativePath(root, path).Replace('\\', '/'), refusal.PlaintextBytes);
+            return removed;
+        }
     }
 
     private static void PromoteOverflow()
