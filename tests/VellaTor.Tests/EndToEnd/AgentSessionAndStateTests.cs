@@ -214,7 +214,8 @@ public sealed class AgentSessionAndStateTests
         var log = new StringBuilder();
         using (var first = StartAgent(relay.Url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), log))
         {
-            await WaitUntilAsync(() => Head(relay.State, folderId, "draft.txt") is not null, first, log, "draft.txt was not uploaded");
+            // Stopped once the upload is recorded locally too (done-add), not only on the relay.
+            await WaitUntilAsync(() => Logged(log, "done-add size=21 type=UPLOAD path=draft.txt"), first, log, "draft.txt was not uploaded");
             await StopAsync(first);
         }
         var uploaded = Head(relay.State, folderId, "draft.txt")!;
