@@ -60,11 +60,22 @@ public static class Invites
     /// they offered): they are spent, and leave the owner's open invites (caller holds the lock).</summary>
     public static void SpendEmailed(RelayState s, string folderId, string userId)
     {
-        if (s.Users.GetValueOrDefault(userId)?.Email is not { } email) return;
-        foreach (var invite in s.Invites.Values.Where(i => i.FolderId == folderId && i.ConsumedAtUtc is null
-                     && string.Equals(i.Email, email, StringComparison.OrdinalIgnoreCase)))
+        foreach (var invite in OpenEmailed(s, folderId, userId))
             (invite.ConsumedAtUtc, invite.ConsumedByUserId) = (DateTimeOffset.UtcNow, userId);
     }
+
+    /// <summary>The owner withdrew the pending membership the invites e-mailed to the account offered: every one of
+    /// them goes with it, so none offers it again (caller holds the lock).</summary>
+    public static void WithdrawEmailed(RelayState s, string folderId, string userId)
+    {
+        foreach (var invite in OpenEmailed(s, folderId, userId))
+            s.Invites.Remove(invite.InviteId);
+    }
+
+    static List<Invite> OpenEmailed(RelayState s, string folderId, string userId) =>
+        s.Users.GetValueOrDefault(userId)?.Email is not { } email ? []
+        : s.Invites.Values.Where(i => i.FolderId == folderId && i.ConsumedAtUtc is null
+              && string.Equals(i.Email, email, StringComparison.OrdinalIgnoreCase)).ToList();
 
     public static void MapInvites(this WebApplication app, RelayState s)
     {

@@ -75,6 +75,7 @@ public static class MembershipRoutes
             case "revoke_invitation":
                 if (!has) return Result("already_satisfied");
                 if (!member!.Pending) return Result("refused", "invitation_already_accepted");
+                Invites.WithdrawEmailed(s, folder.Id, op.ContactUserId);
                 folder.Members.Remove(op.ContactUserId);
                 return Result("applied");
             case "revoke_access":

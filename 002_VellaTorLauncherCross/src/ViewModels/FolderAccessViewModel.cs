@@ -166,7 +166,7 @@ public sealed class FolderAccessViewModel
                 ContactStatus = person.ContactStatus,
                 IsHighlighted = string.Equals(person.ContactUserId, highlightContactUserId, StringComparison.Ordinal),
                 CanEditRole = folder.IsOwner && person.CanEditRole,
-                CanRevoke = folder.IsOwner && person.IsGranted,
+                CanRevoke = folder.IsOwner && (person.IsGranted || person.RevokeIsInvitation),
                 RoleUpgradeRequested = folder.IsOwner && person.RoleUpgradeRequested,
                 TriedToAcceptWhenFull = folder.IsOwner && person.TriedToAcceptWhenFull,
                 AvatarColor = ContactPalette.AvatarFor(person.ContactUserId)

@@ -1,0 +1,70 @@
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using RelayServer;
+using VellaTor.Launcher.Cross.Services;
+using Xunit;
+using static VellaTor.Tests.Launcher.Transfers.ContactBatchTransferClientTests;
+using Run = VellaTor.Tests.Launcher.Views.AccountSettingsWindowTests.Run;
+
+namespace VellaTor.Tests.Launcher.Views;
+
+/// <summary>
+/// Folder invites e-mailed between the window's account and carol (signed in beside it at the
+/// in-process relay stand-in), which the relay offers to the invited account as a pending membership.
+/// </summary>
+[Collection("VELLATOR_APPDATA_DIR")]
+public class SharingWindowTests
+{
+    /// <summary>Open invites of <paramref name="folder"/> e-mailed to <paramref name="email"/>, offered to that account.</summary>
+    private static void Invite(RelayState state, Folder folder, string email, int count = 1)
+    {
+        lock (state.Gate)
+        {
+            for (var i = 0; i < count; i++)
+            {
+                var invite = new Invite
+                {
+                    InviteId = RelayState.NewId(), SecretHash = "-", FolderId = folder.Id, CreatedByUserId = folder.OwnerUserId, Role = "editor",
+                    ExpiresAtUtc = DateTimeOffset.UtcNow.AddDays(1), Email = email,
+                };
+                state.Invites[invite.InviteId] = invite;
+            }
+            Invites.OfferByEmail(state, state.Users.Values.First(u => u.Email == email));
+        }
+    }
+
+    /// <summary>The visible control of that id (its automation id, else its name), as the QA server finds it.</summary>
+    private static T? Shown<T>(Run run, string id) where T : Control => run.Window.GetVisualDescendants().OfType<T>()
+        .FirstOrDefault(c => c.IsEffectivelyVisible && (AutomationProperties.GetAutomationId(c) ?? c.Name) == id);
+
+    [AvaloniaFact]
+    public void Withdrawing_a_pending_invite_in_Manage_access_takes_back_every_offer_to_that_address()
+    {
+        using var run = new Run();
+        var carol = Task.Run(() => SignInAsync(run.Relay.Url, run.Relay.State, "carol@example.test", "carol-pc")).GetAwaiter().GetResult();
+        // The window's starter folder, which it owns.
+        Run.WaitFor(() => System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement.GetArrayLength() > 0);
+        var folderId = System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement[0].GetProperty("FolderId").GetString()!;
+        Folder folder;
+        lock (run.Relay.State.Gate) folder = run.Relay.State.Folders[folderId];
+        Invite(run.Relay.State, folder, "carol@example.test", count: 2);
+
+        // Contacts' sent invitation opens the folder's Manage access, where carol's row is pending.
+        run.Click("NavPeople");
+        Run.WaitFor(() => Shown<Button>(run, "CancelInvitationButton") is not null, 60);
+        run.Click("CancelInvitationButton");
+        Run.WaitFor(() => Shown<ToggleButton>(run, "FolderAccessRemove_" + carol.UserId) is not null, 60);
+        Shown<ToggleButton>(run, "FolderAccessRemove_" + carol.UserId)!.IsChecked = true;
+        Shown<Button>(run, "FolderAccessSave")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Run.WaitFor(() => Shown<Button>(run, "RevokeAccessConfirmButton") is not null);
+        Shown<Button>(run, "RevokeAccessConfirmButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        Run.WaitFor(() => { lock (run.Relay.State.Gate) return !folder.Members.ContainsKey(carol.UserId); });
+        lock (run.Relay.State.Gate)
+            Assert.DoesNotContain(run.Relay.State.Invites.Values, i => i.FolderId == folder.Id && i.ConsumedAtUtc is null);
+    }
+}
