@@ -117,6 +117,13 @@ public static class LauncherHelpers
             ? Path.Combine(LauncherRuntimeOptions.GetAppDataFolder(), "Sync", "VellaTor")
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "VellaTor");
 
+    /// <summary>
+    /// Where folders joined from others go: beside the default folder (~ or <c>&lt;profile&gt;/Sync</c>), as the starter
+    /// folder moved off a parked folder does, since the default folder is the starter folder's own root.
+    /// </summary>
+    public static string GetJoinedFoldersRoot()
+        => Path.GetDirectoryName(GetDefaultFolder())!;
+
     /// <summary>Where received files go unless the user picked a folder: ~/Downloads/VellaTor.</summary>
     public static string GetDefaultReceivedFolder()
         => LauncherRuntimeOptions.IsIsolatedProfile
@@ -208,7 +215,7 @@ public static class LauncherHelpers
         };
 
     /// <summary>
-    /// A free folder under the default folder for a joined folder: its safe name (or "Shared
+    /// A free folder beside the default folder for a joined folder: its safe name (or "Shared
     /// folder"), with the creating device's name in brackets when known, e.g. "Photos (MacBook)".
     /// </summary>
     public static string GetDefaultIncomingFolder(string? folderDisplayName, string? createdByDeviceName = null)
@@ -217,7 +224,7 @@ public static class LauncherHelpers
         if (string.IsNullOrWhiteSpace(name)) name = GetSafeIncomingFolderName(Loc.T("Folders_DefaultSharedName"));
         var device = GetSafeIncomingFolderName(createdByDeviceName);
         if (!string.IsNullOrWhiteSpace(device)) name += " (" + device + ")";
-        return GetUniqueFolderPath(Path.Combine(GetDefaultFolder(), name), path => Directory.Exists(path) || File.Exists(path));
+        return GetUniqueFolderPath(Path.Combine(GetJoinedFoldersRoot(), name), path => Directory.Exists(path) || File.Exists(path));
     }
 
     /// <summary>The message key for a reset or delete refusal the user can act on; null for the rest.</summary>

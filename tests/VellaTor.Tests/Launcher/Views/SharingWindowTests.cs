@@ -67,4 +67,33 @@ public class SharingWindowTests
         lock (run.Relay.State.Gate)
             Assert.DoesNotContain(run.Relay.State.Invites.Values, i => i.FolderId == folder.Id && i.ConsumedAtUtc is null);
     }
+
+    [AvaloniaFact]
+    public void An_accepted_share_is_offered_a_place_beside_the_starter_folder_and_joins_there()
+    {
+        using var run = new Run();
+        run.Click("NavSettings");
+        Run.WaitFor(() => run.Get<Button>("AddEmailButton").IsEffectivelyVisible);
+        run.Click("AddEmailButton");
+        run.SignInByEmail("window@example.test");
+        Run.WaitFor(() => run.Get<TextBlock>("AccountStatusTitle").Text == "window@example.test");
+        var carol = Task.Run(() => SignInAsync(run.Relay.Url, run.Relay.State, "carol@example.test", "carol-pc")).GetAwaiter().GetResult();
+        Folder folder;
+        lock (run.Relay.State.Gate) folder = run.Relay.State.Folders.Values.First(f => f.OwnerUserId == carol.UserId);
+        Invite(run.Relay.State, folder, "window@example.test");
+
+        run.Click("NavPeople");
+        Run.WaitFor(() => Shown<Button>(run, "AcceptInvitationButton") is not null);
+        run.Click("AcceptInvitationButton");
+        AcceptShareDestinationDialog? dialog = null;
+        Run.WaitFor(() => (dialog = run.Window.OwnedWindows.OfType<AcceptShareDestinationDialog>().FirstOrDefault()) is not null);
+        var use = dialog!.GetVisualDescendants().OfType<Button>().First(b => AutomationProperties.GetAutomationId(b) == "ChoiceDialogOption1");
+
+        // The starter folder is <profile>/Sync/VellaTor; the share goes beside it, not into it.
+        var offered = Path.Combine(run.Profile, "Sync", folder.Name);
+        Assert.Equal(VellaTor.Core.Localization.Loc.TF("AcceptDestination_UseFolder", offered), use.Content);
+        use.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Run.WaitFor(() => System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement.EnumerateArray()
+            .Any(f => f.GetProperty("FolderId").GetString() == folder.Id && f.GetProperty("LocalPath").GetString() == offered));
+    }
 }
