@@ -536,7 +536,10 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 rawDevice.LastSeenAt,
                 PlatformViewModel.FromRawPlatform(rawPlatform),
                 DistinctName: distinctNames[rawDevice.DeviceId],
-                AccountAccessState: "none");
+                AccountAccessState: "none")
+            {
+                IsEnabled = rawDevice.Enabled,
+            };
         }).ToList(), SubscriptionOutcome.Ok, false);
     }
 
