@@ -1,6 +1,8 @@
 // Stand-in for the remote relay server, which is not part of this product: contacts. A contact
 // is anyone sharing a folder with the caller; the caller keeps nicknames, removals, blocks and
-// whether to share presence with them. A removal takes the pair off both people's lists.
+// whether to share presence with them. A removal takes the pair off both people's lists: each
+// then lists the other as "removed", whose folder access stays listed, until an invite between
+// them is sent (the inviter's side) or accepted (the invitee's side).
 namespace RelayServer;
 
 public sealed class ContactBook
@@ -26,6 +28,13 @@ public static class Contacts
             .SelectMany(f => f.Members.Keys.Where(id => id != userId).Select(id => (id, f)))
             .GroupBy(x => x.id).Select(g => (g.Key, g.Select(x => x.f).ToList()));
 
+    /// <summary>An invite between the two puts each back on the other's list, from <paramref name="userId"/>'s side
+    /// (caller holds the lock).</summary>
+    public static void Restore(RelayState s, string userId, string otherUserId)
+    {
+        if (s.ContactBooks.GetValueOrDefault(userId) is { } book && book.Removed.Remove(otherUserId)) book.Revision++;
+    }
+
     public static void MapContacts(this WebApplication app, RelayState s)
     {
         app.MapGet("/me/contacts", (HttpContext ctx) =>
@@ -36,7 +45,8 @@ public static class Contacts
                 var me = p.UserId!;
                 var book = Book(s, me);
                 var online = DateTimeOffset.UtcNow.AddMinutes(-2);
-                var people = CoMembers(s, me).Where(c => !book.Removed.Contains(c.UserId)).ToList();
+                var people = CoMembers(s, me).ToList();
+                string Status(string id) => book.Removed.Contains(id) ? "removed" : book.Blocked.Contains(id) ? "blocked" : "active";
                 var contacts = people.Select(c =>
                 {
                     var user = s.EnsureUser(c.UserId);
@@ -45,8 +55,8 @@ public static class Contacts
                     return new
                     {
                         participantId = c.UserId, contactUserId = c.UserId, displayName = user.Name.Length > 0 ? user.Name : user.Email, email = user.Email,
-                        nickname = book.Nicknames.GetValueOrDefault(c.UserId), status = book.Blocked.Contains(c.UserId) ? "blocked" : "active",
-                        revision = book.Revision, canSendFiles = !book.Blocked.Contains(c.UserId) && !theirs.Blocked.Contains(me),
+                        nickname = book.Nicknames.GetValueOrDefault(c.UserId), status = Status(c.UserId),
+                        revision = book.Revision, canSendFiles = Status(c.UserId) == "active" && !theirs.Blocked.Contains(me),
                         presence = theirs.SharePresence && !theirs.Blocked.Contains(me)
                             ? new { state = seen >= online ? "online" : "offline", lastSeenBucket = seen >= DateTimeOffset.UtcNow.AddDays(-1) ? "today" : "earlier" }
                             : null,
@@ -60,7 +70,7 @@ public static class Contacts
                 }).ToList();
                 var contactFolderAccesses = people.SelectMany(c => c.Shared.Select(f => new
                 {
-                    contactStatus = book.Blocked.Contains(c.UserId) ? "blocked" : "active", contactUserId = c.UserId,
+                    contactStatus = Status(c.UserId), contactUserId = c.UserId,
                     displayName = s.EnsureUser(c.UserId).Name, folderId = f.Id, folderDisplayName = f.Name, role = f.Members[c.UserId].Role,
                     membershipStatus = f.Members[c.UserId].Pending ? "pending" : "active",
                     sourceInvitationId = f.Members[c.UserId].Pending ? f.Members[c.UserId].SourceInvitationId : null,

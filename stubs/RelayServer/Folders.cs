@@ -307,6 +307,7 @@ public static class Folders
                 // The device that accepts joins with it, as a device joining through the link does.
                 if (!alreadyActive && p.DeviceId is not null) s.Subscriptions[(folder.Id, p.DeviceId)] = true;
                 if (!alreadyActive) Invites.SpendEmailed(s, folder.Id, userId);
+                if (!alreadyActive) Contacts.Restore(s, userId, member.InvitedByUserId);
                 member.Pending = false;
                 return Results.Ok(new { status = "active", folderId = folder.Id, userId, role = member.Role, alreadyActive });
             }

@@ -97,7 +97,10 @@ public static class Invites
                 };
                 s.Invites[invite.InviteId] = invite;
                 if (s.Users.Values.FirstOrDefault(u => string.Equals(u.Email, r.Email, StringComparison.OrdinalIgnoreCase)) is { } invitee)
+                {
                     OfferByEmail(s, invitee);
+                    Contacts.Restore(s, invite.CreatedByUserId, invitee.Id);
+                }
                 var joinUrl = $"vellator://invite?id={invite.InviteId}#secret={secret}";
                 if (r.Email is not null) Console.WriteLine($"[relay] invite e-mail to {r.Email} for folder {folder.Name}: {joinUrl}");
                 return Results.Ok(new { inviteId = invite.InviteId, expiresAtUtc = invite.ExpiresAtUtc, joinUrl, emailSent = r.Email is not null,
