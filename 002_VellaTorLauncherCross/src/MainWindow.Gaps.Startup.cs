@@ -84,6 +84,8 @@ public partial class MainWindow
         // The folder Agents' runner: its lines and stops reach the window's log and folder rows.
         _folderRunner = new FolderRunnerService();
         _folderRunner.AgentUiEventReceived += OnAgentUiEventReceived;
+        // A folder a start pass held back starts once its hold is gone.
+        _folderRunner.DeferredStartReleased += OnFolderAuxiliaryAgentStarted;
         // What the agents' lines tell (through ConsumeAgentUiEvent) reaches the footer, the counters
         // and the cards; a readout under way keeps the transfer tick (speed) running.
         _telemetry.TransferSnapshotChanged += snapshot =>

@@ -37,6 +37,8 @@ public sealed class FolderRunnerService
     private readonly HashSet<string> _accessParked = new(StringComparer.Ordinal);
     private readonly HashSet<string> _subscriptionDisabled = new(StringComparer.Ordinal);
     private readonly HashSet<string> _pendingStarts = new(StringComparer.Ordinal);
+    // Folders a start pass held back, with the path and account generation of that pass.
+    private readonly Dictionary<string, (string Path, long Generation)> _deferredStarts = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> _folderPaths = new(StringComparer.Ordinal);
     private readonly List<Process> _custodySurvivors = new();
     private string[] _quiescedCustodyPaths = [];
@@ -47,6 +49,12 @@ public sealed class FolderRunnerService
 
     /// <summary>Agent start, output, exit and stop, raised on the thread that saw them.</summary>
     public event Action<AgentUiEvent>? AgentUiEventReceived;
+
+    /// <summary>
+    /// A folder a start pass held back is free to start now that its hold is gone: the folder id,
+    /// its path and the account generation of that pass, raised on the thread that lifted the hold.
+    /// </summary>
+    public event Action<string, string, long>? DeferredStartReleased;
 
     public bool IsRunning
     {
@@ -90,18 +98,21 @@ public sealed class FolderRunnerService
     public void SetPaused(string folderId, bool paused)
     {
         if (SetFlag(_paused, folderId, paused) && paused) StopProcessForFolder(folderId);
+        if (!paused) RaiseReleasedDeferredStarts();
     }
 
     /// <summary>A folder whose access was lost is parked: its agent stops and does not restart.</summary>
     public void SetAccessParked(string folderId, bool parked)
     {
         if (SetFlag(_accessParked, folderId, parked) && parked) StopProcessForFolder(folderId);
+        if (!parked) RaiseReleasedDeferredStarts();
     }
 
     /// <summary>"Not synced here": the folder stays subscribed elsewhere but no agent runs on this device.</summary>
     public void SetSubscriptionDisabled(string folderId, bool disabled)
     {
         if (SetFlag(_subscriptionDisabled, folderId, disabled) && disabled) StopProcessForFolder(folderId);
+        if (!disabled) RaiseReleasedDeferredStarts();
     }
 
     /// <summary>A folder whose server removal was cleared is no longer parked; the next start pass starts it.</summary>
@@ -122,6 +133,7 @@ public sealed class FolderRunnerService
             _accessParked.Remove(folderId);
             _subscriptionDisabled.Remove(folderId);
             _pendingStarts.Remove(folderId);
+            _deferredStarts.Remove(folderId);
         }
     }
 
@@ -134,6 +146,7 @@ public sealed class FolderRunnerService
             _accessParked.Clear();
             _subscriptionDisabled.Clear();
             _pendingStarts.Clear();
+            _deferredStarts.Clear();
         }
     }
 
@@ -164,10 +177,9 @@ public sealed class FolderRunnerService
             {
                 if (_closed) break;
                 if (_runs.TryGetValue(folder.FolderId, out var existing) && IsAlive(existing.Process)) continue;
-                if (_paused.Contains(folder.FolderId) || _accessParked.Contains(folder.FolderId)
-                    || _subscriptionDisabled.Contains(folder.FolderId) || _custodyParkHeld
-                    || !AgentProcessFactory.UploadBudgetReady)
+                if (IsHeld(folder.FolderId))
                 {
+                    _deferredStarts[folder.FolderId] = (folder.LocalPath, accountGeneration);
                     deferred++;
                     continue;
                 }
@@ -253,6 +265,7 @@ public sealed class FolderRunnerService
         lock (_gate)
         {
             _pendingStarts.Remove(folder.FolderId);
+            _deferredStarts.Remove(folder.FolderId);
             _runs[folder.FolderId] = run;
         }
         DiagLog.Ok("AGENT", $"started pid={process.Id} folder={folder.FolderId}");
@@ -442,7 +455,11 @@ public sealed class FolderRunnerService
     /// <summary>Holds every start until <see cref="ReleaseCustodyParkHold"/> (local stores are moving).</summary>
     public void HoldCustodyPark() { lock (_gate) _custodyParkHeld = true; }
 
-    public void ReleaseCustodyParkHold() { lock (_gate) _custodyParkHeld = false; }
+    public void ReleaseCustodyParkHold()
+    {
+        lock (_gate) _custodyParkHeld = false;
+        RaiseReleasedDeferredStarts();
+    }
 
     /// <summary>
     /// Takes the custody park hold and stops every agent, waiting up to <paramref name="budget"/>.
@@ -477,6 +494,25 @@ public sealed class FolderRunnerService
     {
         lock (_gate) _closed = true;
         StopProcesses(stopSyncAfter: false);
+    }
+
+    // Under _gate: a hold keeps the folder from starting (paused, parked, not synced here, a custody
+    // park, the upload budget not ready).
+    private bool IsHeld(string folderId)
+        => _paused.Contains(folderId) || _accessParked.Contains(folderId)
+           || _subscriptionDisabled.Contains(folderId) || _custodyParkHeld
+           || !AgentProcessFactory.UploadBudgetReady;
+
+    /// <summary>Raises <see cref="DeferredStartReleased"/> once for each held-back folder no hold keeps any longer.</summary>
+    private void RaiseReleasedDeferredStarts()
+    {
+        List<(string FolderId, string Path, long Generation)> released;
+        lock (_gate)
+        {
+            released = _deferredStarts.Where(d => !IsHeld(d.Key)).Select(d => (d.Key, d.Value.Path, d.Value.Generation)).ToList();
+            foreach (var folder in released) _deferredStarts.Remove(folder.FolderId);
+        }
+        foreach (var folder in released) DeferredStartReleased?.Invoke(folder.FolderId, folder.Path, folder.Generation);
     }
 
     private bool SetFlag(HashSet<string> set, string folderId, bool on)

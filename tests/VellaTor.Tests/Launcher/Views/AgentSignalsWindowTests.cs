@@ -93,4 +93,23 @@ public class AgentSignalsWindowTests
         Assert.Equal("1", view.GetVisualDescendants().OfType<TextBlock>().First(t => t.Name == "FilterNeedsAttentionCount").Text);
         Assert.Contains("\"RootMissingParked\":true", File.ReadAllText(Path.Combine(dir, "launcher-settings.json")).Replace(" ", ""));
     });
+
+    [AvaloniaFact]
+    public void A_start_held_back_by_a_custody_park_is_made_once_the_hold_is_gone()
+    {
+        using var run = new AccountSettingsWindowTests.Run();
+        var runner = (FolderRunnerService)typeof(MainWindow).GetField("_folderRunner", Private)!.GetValue(run.Window)!;
+        AccountSettingsWindowTests.Run.WaitFor(() => runner.IsRunning);
+        run.Click("StopButton");
+        AccountSettingsWindowTests.Run.WaitFor(() => !runner.IsRunning);
+
+        // Start while the account's local stores are held: the folder is held back.
+        runner.HoldCustodyPark();
+        run.Click("StartButton");
+        AccountSettingsWindowTests.Run.Pump(3000);
+        Assert.False(runner.IsRunning);
+
+        runner.ReleaseCustodyParkHold();
+        AccountSettingsWindowTests.Run.WaitFor(() => runner.IsRunning, 15);
+    }
 }
