@@ -98,6 +98,11 @@ public partial class MainWindow
     /// <summary>Clears what the signed-out account left: folders, their sessions, stores and roster.</summary>
     private void CleanupAfterSignOut()
     {
+        // The deleted account's folders are parked under it (as the account teardown parks them), so
+        // a new account's starter folder is placed beside them, not on their local state.
+        _signedOutFolderBindings = AccountTeardownSettings.ParkDeletedAccountFolders(
+            _signedOutFolderBindings, _settingsService.Raw?.UserId, _folders);
+        PublishLeavingAccountFolderMask();
         foreach (var folder in _folders)
             _auth.ClearFolderAuthSessions(folder.LocalPath);
         _folders.Clear();

@@ -150,6 +150,32 @@ public class AccountSettingsWindowTests
     }
 
     [AvaloniaFact]
+    public void A_new_account_after_Delete_account_gets_its_starter_folder_beside_the_deleted_ones()
+    {
+        using var run = new Run();
+        run.Click("NavSettings");
+        Run.WaitFor(() => run.Get<Button>("AddEmailButton").IsEffectivelyVisible);
+        run.Click("AddEmailButton");
+        var firstCode = run.SignInByEmail("deleted@example.com");
+        Run.WaitFor(() => run.Get<TextBlock>("AccountStatusTitle").Text == "deleted@example.com");
+        var deletedUser = run.Saved("UserId");
+        var deletedFolder = JsonDocument.Parse(run.Saved("Folders")).RootElement[0].GetProperty("LocalPath").GetString();
+
+        run.Click("DeleteAccountButton");
+        run.Type("DeleteAccountEmailTextBox", "deleted@example.com");
+        run.Click("DeleteAccountSendCodeButton");
+        run.Type("DeleteAccountCodeTextBox", run.CodeFor("delete:" + deletedUser));
+        run.Click("DeleteAccountConfirmButton");
+        Run.WaitFor(() => run.Window.FindControl<Grid>("OnboardingOverlay")!.IsVisible);
+
+        // The same e-mail signs up again: a new account, whose starter folder is not the deleted one's.
+        run.SignInByEmail("deleted@example.com", firstCode);
+        Run.WaitFor(() => !run.Window.FindControl<Grid>("OnboardingOverlay")!.IsVisible && run.Saved("Folders").Contains("LocalPath"));
+        Assert.NotEqual(deletedUser, run.Saved("UserId"));
+        Assert.Equal(deletedFolder + " (2)", JsonDocument.Parse(run.Saved("Folders")).RootElement[0].GetProperty("LocalPath").GetString());
+    }
+
+    [AvaloniaFact]
     public void Settings_refuse_bad_values_and_save_fields_and_switches_that_read_back_after_a_restart()
     {
         using var run = new Run();
