@@ -673,8 +673,15 @@ namespace VellaTor.Launcher.Cross
                 }
 
                 // If the account refresh fails, a still-valid folder session may be promoted back
-                // to the account session.
+                // to the account session: one the relay still takes. A session it refuses (a relay
+                // may drop one before its stated expiry) is noted as refused and renewed instead.
                 var folderSession = await GetOrRefreshAnyFolderAuthSessionAsync(serverUrl);
+                if (folderSession is not null
+                    && await ProbeRelaySessionAsync(serverUrl, folderSession.AccessToken) == RelaySessionProbe.Refused)
+                {
+                    AuthTokenService.NoteSessionRefusedByRelay(folderSession.AccessToken);
+                    folderSession = await GetOrRefreshAnyFolderAuthSessionAsync(serverUrl);
+                }
                 if (folderSession is not null
                     && !string.IsNullOrWhiteSpace(folderSession.AccessToken)
                     && folderSession.AccessTokenExpiresAtUtc > DateTimeOffset.UtcNow

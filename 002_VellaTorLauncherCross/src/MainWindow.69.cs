@@ -109,6 +109,24 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             RelayEndpointResolver.ResolveApiBaseUrl(serverUrl),
             accessToken);
         if (!StillCurrent()) return false;
+        // A saved token the relay refuses (a relay may drop one before its stated expiry) is noted
+        // as refused and the session renewed, and the folders are listed again with the renewed one.
+        for (var renewals = 0; listedFolderIds is null && renewals < 2
+             && await ProbeRelaySessionAsync(RelayEndpointResolver.ResolveApiBaseUrl(serverUrl), accessToken) == RelaySessionProbe.Refused;
+             renewals++)
+        {
+            AuthTokenService.NoteSessionRefusedByRelay(accessToken);
+            var renewed = await _auth.ResolveFreshAccountAccessTokenAsync(
+                RelayEndpointResolver.ResolveApiBaseUrl(serverUrl),
+                BuildSessionCandidateFolders());
+            if (!StillCurrent()) return false;
+            if (string.IsNullOrWhiteSpace(renewed) || renewed == accessToken) break;
+            accessToken = renewed;
+            listedFolderIds = await LoadAuthoritativeBearerFolderIdsAsync(
+                RelayEndpointResolver.ResolveApiBaseUrl(serverUrl),
+                accessToken);
+            if (!StillCurrent()) return false;
+        }
         // Null means the listing could not be confirmed; an empty list would mean the cloud has no
         // folders. The two must stay distinct.
         if (listedFolderIds is null)

@@ -53,8 +53,26 @@ public partial class MainWindow
         }
         try
         {
-            using var client = _auth.BuildBearerClient(accessToken, TimeSpan.FromSeconds(30));
-            using var response = await client.PostAsync(serverUrl + "/auth/device-link", null);
+            async Task<HttpResponseMessage> MintAsync(string token)
+            {
+                using var client = _auth.BuildBearerClient(token, TimeSpan.FromSeconds(30));
+                return await client.PostAsync(serverUrl + "/auth/device-link", null);
+            }
+            var response = await MintAsync(accessToken);
+            // A token the relay refuses (a relay may drop one before its stated expiry) is noted as
+            // refused, and the link is minted again once with the renewed session.
+            if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && Current())
+            {
+                AuthTokenService.NoteSessionRefusedByRelay(accessToken);
+                var renewed = await _auth.ResolveFreshAccountAccessTokenAsync(serverUrl, paths);
+                if (Current() && !string.IsNullOrWhiteSpace(renewed) && renewed != accessToken)
+                {
+                    response.Dispose();
+                    accessToken = renewed;
+                    response = await MintAsync(accessToken);
+                }
+            }
+            using var answer = response;
             if (!Current())
                 return;
             if (response.IsSuccessStatusCode

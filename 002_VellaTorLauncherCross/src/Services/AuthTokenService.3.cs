@@ -405,6 +405,14 @@ public sealed partial class AuthTokenService
                 {
                     if (relayRefusal.DeviceRevoked)
                         NoteRefreshTokenDeviceRevoked(account.RefreshToken);
+                    // A folder's agent already rotated this pair (the relay refuses the spent
+                    // refresh token, as for a folder refresh whose disk token a peer rotated): the
+                    // folder's later pair becomes the account's, and the session goes on.
+                    else if (PromoteFolderRotationOf(account, apiServerUrl) is { } rotated)
+                    {
+                        DiagLog.Ok("AUTH", "account refresh 401 but a folder agent rotated the session — taking its pair");
+                        return new AccountTokenMintAttempt(rotated);
+                    }
                     // The user message and telemetry are emitted only when
                     // NoteRefreshTokenRejected returns true.
                     if (NoteRefreshTokenRejected(account.RefreshToken))
@@ -731,6 +739,27 @@ public sealed partial class AuthTokenService
     /// <summary>
     /// Empty input gives null. Equal expiries keep input order, since OrderByDescending is stable.
     /// </summary>
+    /// <summary>
+    /// The latest rotation of <paramref name="account"/>'s pair a configured folder holds (same owner
+    /// and device, another refresh token: its agent refreshed the session), promoted to the account;
+    /// null when no folder holds one.
+    /// </summary>
+    private AgentAuthSessionFile? PromoteFolderRotationOf(AgentAuthSessionFile account, string? apiServerUrl)
+    {
+        var now = DateTimeOffset.UtcNow;
+        var rotated = (_settings.Raw?.Folders ?? [])
+            .Select(folder => string.IsNullOrWhiteSpace(folder.LocalPath) ? null : ReadAgentAuthSession(folder.LocalPath))
+            .Where(session => session is not null
+                && SameSessionOwner(session, account)
+                && !string.Equals(session.RefreshToken, account.RefreshToken, StringComparison.Ordinal)
+                && session.RefreshTokenExpiresAtUtc > now
+                && !IsRefreshTokenKnownRejected(session.RefreshToken)
+                && VerifiedRelayAllowsRequest(session, apiServerUrl))
+            .OrderByDescending(session => session!.AccessTokenExpiresAtUtc)
+            .FirstOrDefault();
+        return rotated is not null && TryPromoteFolderSessionToAccount(rotated) ? ReadAccountSession() : null;
+    }
+
     internal static AccountSessionCandidate? PickLiveAccessSession(
         IReadOnlyList<AccountSessionCandidate> candidates,
         DateTimeOffset now)

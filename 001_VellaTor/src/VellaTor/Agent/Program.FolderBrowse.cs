@@ -20,6 +20,7 @@ internal partial class Program
 
     private static readonly TimeSpan BrowseIdlePollInterval = TimeSpan.FromSeconds(2);
     private static readonly TimeSpan BrowseFailureBackoffCap = TimeSpan.FromSeconds(60);
+    private static readonly TimeSpan BrowseRenewalWait = TimeSpan.FromSeconds(90);
 
     /// <summary>
     /// Runs the mode until Ctrl+C or SIGTERM (exit 0). No usable session or device id exits 1; a session the
@@ -38,11 +39,19 @@ internal partial class Program
         using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal => { signal.Cancel = true; cts.Cancel(); });
 
         // The session file is read again on every use, so a token the launcher renewed is picked up; a 401
-        // counts as renewed only when a different token is now on disk.
+        // counts as renewed once a different token is on disk. The launcher renews a session the relay
+        // refused when its own next request meets the refusal (its device poll runs each minute), so the
+        // renewal is awaited that long before the session counts as refused.
         string CurrentToken() => context.ApplyAuthHeaders(static (_, _) => { });
-        var auth = new BrowseUploadAuth(
-            _ => Task.FromResult(CurrentToken()),
-            (rejected, _) => Task.FromResult(!string.Equals(CurrentToken(), rejected, StringComparison.Ordinal)));
+        async Task<bool> RenewedAsync(string rejected, CancellationToken cancellationToken)
+        {
+            for (var until = DateTimeOffset.UtcNow + BrowseRenewalWait; ; await Task.Delay(BrowseIdlePollInterval, cancellationToken))
+            {
+                if (!string.Equals(CurrentToken(), rejected, StringComparison.Ordinal)) return true;
+                if (DateTimeOffset.UtcNow >= until) return false;
+            }
+        }
+        var auth = new BrowseUploadAuth(_ => Task.FromResult(CurrentToken()), RenewedAsync);
         var folderRoots = LauncherFolderRootLookup.FromEnvironment();
         // Started as the remote-access listener (VELLATOR_REMOTE_ACCESS_ENABLED=1), the mode also serves the folders
         // approved for remote browse in the launcher's Settings and reports their health; plain shared-folder browse
