@@ -591,6 +591,11 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         }
 
         _folderSubscriptionSnapshots[folderId] = snapshot;
+        // This device's own entry is the runner's "not synced here" hold: switched off, the folder's agent
+        // stops; switched on again, the next start pass starts it.
+        if (snapshot.Devices.FirstOrDefault(device =>
+                string.Equals(device.DeviceId, _deviceId, StringComparison.OrdinalIgnoreCase)) is { } self)
+            _folderRunner.SetSubscriptionDisabled(folderId, !self.Enabled);
     }
 
     /// <summary>

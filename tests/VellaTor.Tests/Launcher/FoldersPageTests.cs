@@ -35,7 +35,7 @@ public class FoldersPageTests
         }
     }
 
-    private static async Task<string> RegisterAsync(HttpClient http, StandInRelay relay, string deviceId, string userId) =>
+    internal static async Task<string> RegisterAsync(HttpClient http, StandInRelay relay, string deviceId, string userId) =>
         (await (await http.PostAsJsonAsync(relay.Url + "/devices/register", new { deviceId, userId, deviceName = deviceId }))
             .Content.ReadFromJsonAsync<Registration>())!.AccessToken;
 

@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using RelayServer;
+using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Services;
 using Xunit;
 using static VellaTor.Tests.Launcher.Transfers.ContactBatchTransferClientTests;
@@ -95,5 +96,32 @@ public class SharingWindowTests
         use.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Run.WaitFor(() => System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement.EnumerateArray()
             .Any(f => f.GetProperty("FolderId").GetString() == folder.Id && f.GetProperty("LocalPath").GetString() == offered));
+    }
+
+    [AvaloniaFact]
+    public void A_device_switched_off_for_the_folder_on_another_device_stops_its_agent()
+    {
+        using var run = new Run();
+        Run.WaitFor(() => System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement.GetArrayLength() > 0);
+        var folderId = System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement[0].GetProperty("FolderId").GetString()!;
+        var runner = (FolderRunnerService)typeof(MainWindow).GetField("_folderRunner",
+            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(run.Window)!;
+        Run.WaitFor(() => runner.IsRunningFor(folderId), 60);
+
+        // The account's other device unticks this one in its Manage access, which sends the relay this switch.
+        Device device;
+        lock (run.Relay.State.Gate) device = run.Relay.State.Devices.Values.Single();
+        using var http = new HttpClient();
+        var other = Task.Run(() => FoldersPageTests.RegisterAsync(http, run.Relay, "other-pc", device.UserId)).GetAwaiter().GetResult();
+        Assert.Equal(SubscriptionOutcome.Ok, Task.Run(() => new FolderSubscriptionClient(run.Relay.Url)
+            .SetDeviceEnabledAsync(other, folderId, device.Id, false)).GetAwaiter().GetResult());
+
+        // This device reads the folder's subscriptions (here through its own Manage access).
+        run.Click("NavFolders");
+        Run.WaitFor(() => Shown<ToggleButton>(run, "FolderMoreActions_" + folderId) is not null);
+        Shown<ToggleButton>(run, "FolderMoreActions_" + folderId)!.IsChecked = true;
+        Run.WaitFor(() => Shown<Button>(run, "FolderMenuAccess_" + folderId) is not null);
+        Shown<Button>(run, "FolderMenuAccess_" + folderId)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Run.WaitFor(() => !runner.IsRunningFor(folderId));
     }
 }
