@@ -117,13 +117,16 @@ public partial class SendView
                         ErrorCode = candidate.ErrorCode,
                     });
                 }
+                // A pick is a draft edit: the previous send's result and its Retry go.
+                BeginDraftEdit();
                 if (_composer.State != VellaTor.Core.Transfers.SendValidityState.NoDestinationSelected)
-                    _composer.SwitchDestination(_composer.MatchingDestination);
+                    _composer.SwitchDestination(append ? _composer.MatchingDestination : null);
                 _composer.SetFiles(kept);
                 _composer.SelectMode(SendContentMode.File);
-                // A fresh selection bumps the revision, so RecheckSelectedSources calls that carry
-                // an older revision do nothing. It also drops recipients and the link choice.
-                if (!append) { _draftRevision++; Recipients.Clear(); _linkSelected = false; }
+                // A fresh selection bumps the revision (BeginDraftEdit), so RecheckSelectedSources
+                // calls that carry an older revision do nothing. It also drops the destination,
+                // the recipients and the link choice.
+                if (!append) { Recipients.Clear(); _linkSelected = false; }
                 _composer.ValidateIfDrafting(_contactClipboardAvailable);
                 _selectedFilePath = kept.FirstOrDefault()?.SourcePath;
                 RenderFileCollection();

@@ -72,6 +72,54 @@ public class SendViewTests
         }
     }
 
+    [AvaloniaFact]
+    public void A_fresh_pick_after_a_cancelled_send_waits_for_a_recipient_and_offers_no_retry_of_the_old_files()
+    {
+        var view = new SendView();
+        var window = new Window { Content = view };
+        window.Show();
+        var dir = Directory.CreateTempSubdirectory("send-").FullName;
+        void Pick(string button, params string[] names)
+        {
+            VellaTor.Launcher.Cross.Diagnostics.QaPickerBridge.EnqueueFiles(names.Select(name =>
+            {
+                File.WriteAllText(Path.Combine(dir, name), name);
+                return Path.Combine(dir, name);
+            }).ToArray());
+            Click(view.FindControl<Button>(button)!);
+            for (var end = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < end
+                 && !view.SelectedFiles.Select(file => file.FileName).SequenceEqual(names); Thread.Sleep(20))
+                Dispatcher.UIThread.RunJobs();
+        }
+        try
+        {
+            view.SetAccountRosterKnown(true);
+            view.LoadDevices(new ObservableCollection<DeviceViewModel>
+            {
+                new() { DeviceId = "desk-1", DeviceName = "Desk", Platform = "linux", IsOnline = true },
+            });
+            Pick("BrowseButton", "one.bin", "two.bin");
+            Click(view.FindControl<Button>("DevicesSectionHeader")!);
+            Dispatcher.UIThread.RunJobs();
+            Click(Row(view, "SendToDevice_desk-1"));
+            Assert.True(view.FindControl<Button>("SendButton")!.IsEnabled);
+            // The window starts the send, and Cancel ends it with a Retry of those files.
+            view.SetSendInProgress("Sending…");
+            view.SetSendCancelled("Upload cancelled.");
+            Assert.True(view.FindControl<Button>("ManualSendRetryButton")!.IsVisible);
+
+            Pick("ReplaceFileButton", "alpha.txt", "beta.txt");
+
+            Assert.False(view.FindControl<Button>("SendButton")!.IsEnabled);
+            Assert.False(view.FindControl<Button>("ManualSendRetryButton")!.IsVisible);
+        }
+        finally
+        {
+            window.Close();
+            Directory.Delete(dir, true);
+        }
+    }
+
     private static Button Row(SendView view, string automationId) =>
         view.GetVisualDescendants().OfType<Button>().First(button => AutomationProperties.GetAutomationId(button) == automationId);
 
