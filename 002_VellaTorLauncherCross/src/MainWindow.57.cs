@@ -178,12 +178,13 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         async Task CheckEligibilityAsync(CancellationToken ct)
         {
             string operationId = Guid.NewGuid().ToString("N");
-            // The throwaway probe uses one fresh id for both operation ids. Every item is marked
-            // missing and reserved with no upload state. The total is the sum of the sizes, so
-            // files of 10 and 20 bytes give 30. Only the presence of a note is sent, not its text.
+            // The throwaway probe uses one fresh id for both operation ids and the route and
+            // destination of the operation it checks. Every item is marked missing and reserved
+            // with no upload state. The total is the sum of the sizes, so files of 10 and 20 bytes
+            // give 30. Only the presence of a note is sent, not its text.
             BatchSendOperationSnapshot probe = new(
-                1, 0, operationId, operationId, "own-device", 1, owner,
-                new BatchSendDestination("ownDevice", target.Id, target.DisplayName),
+                1, 0, operationId, operationId, initial.RouteKind, initial.CryptoVersion, owner,
+                initial.Destination,
                 generation, _manualSendView.Draft.Files.Revision, DateTimeOffset.UtcNow,
                 files.Select((file, index) => new BatchSendItem(
                         index, Guid.NewGuid().ToString("N"), file.FileName, file.SizeBytes,

@@ -33,7 +33,7 @@ public partial class MainWindow
         {
             var operationId = Guid.NewGuid().ToString("N");
             BatchSendOperationSnapshot initial = new(
-                1, 0, operationId, operationId, "own-device", 1, owner,
+                1, 0, operationId, operationId, target.IsContact ? "contact-account" : "own-device", target.IsContact ? 2 : 1, owner,
                 new BatchSendDestination(target.IsContact ? "contactAccount" : "ownDevice", target.Id, target.DisplayName),
                 generation, _manualSendView.Draft.Files.Revision, DateTimeOffset.UtcNow,
                 files.Select((file, index) => new BatchSendItem(

@@ -176,9 +176,9 @@ internal static class BatchSendPresentation
     internal static BatchForegroundRelease ForegroundRelease(BatchSendOperationSnapshot batch)
         => new(StatusText(batch, false), batch.Phase is "FailedTerminal" or "Revoked" or "Paused" or "OutcomeUnknown");
 
-    /// <summary>A released line is followed for rewording while an own-device send still runs and it did not stop short.</summary>
+    /// <summary>A released line is followed for rewording while the send (to a device or a contact) still runs and it did not stop short.</summary>
     internal static bool TracksReleasedLine(BatchSendOperationSnapshot batch, bool stopped)
-        => !stopped && !batch.IsTerminal && batch.RouteKind == "own-device";
+        => !stopped && !batch.IsTerminal;
 
     /// <summary>The new wording for a released line still on screen, or null when nothing should change.</summary>
     internal static string? ReleasedRewording(BatchSendOperationSnapshot current, string trackedText, bool sameLine, bool stopped)

@@ -110,13 +110,13 @@ public class ContactTransfersWindowTests
         Run.Pump(300);
         run.Click("SendButton");
 
-        // The files go one by one to a contact; Cancel lands while the first is on its way.
+        // The files go to a contact as one collection; Cancel lands while it is on its way.
         Run.WaitFor(() => { lock (run.Relay.State.Gate) return run.Relay.State.ContactBatches.Values.Any(b => b.SenderUserId == userId); });
         run.Click("ManualSendCancelButton");
         Run.WaitFor(() => !run.Get<Button>("ManualSendCancelButton").IsVisible);
         Run.Pump(1000);
 
         Assert.True(run.Window.IsVisible);
-        Assert.Contains(VellaTor.Core.Localization.Loc.T("Main_UploadCancelled"), run.Get<TextBlock>("SendProgressText").Text);
+        Assert.Contains(VellaTor.Core.Localization.Loc.T("Transfers_Withdraw_Toast"), run.Get<TextBlock>("SendProgressText").Text);
     }
 }
