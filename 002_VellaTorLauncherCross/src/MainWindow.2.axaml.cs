@@ -188,7 +188,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             {
                 Id = s.Id,
                 OriginalFileName = s.OriginalFileName ?? string.Empty,
-                Url = s.Url,
+                // The link with its key, as the Transfers row has it (the relay's Url lacks the key).
+                Url = ResolveShareLinkLocalContent(s, ShareLinkLocalStore.TryGet, MacOwnKeyCustody.IsCurrentProcessCustody)?.Url ?? s.Url,
                 SizeBytes = s.SizeBytes,
                 HasPrivacySecret = s.HasPrivacySecret is true,
                 CreatedAt = s.CreatedAtUtc.ToString("O"),
