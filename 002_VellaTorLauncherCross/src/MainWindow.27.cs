@@ -239,6 +239,7 @@ namespace VellaTor.Launcher.Cross
                                 batch.OperationId, awaiting.Text,
                                 batch.Phase == "Cancelled", awaiting.RequestLost,
                                 BatchSendPresentation.ReachedRecipient(batch));
+                            SendStatusText.Text = awaiting.Text;
                             TrackReleasedKeyStoreBatch(WithRosterKeyStore(batch), awaiting);
                         }
                         else

@@ -233,6 +233,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             NoteOwnDeviceKeyApprovalRequired(true);
         _manualSendView.ReleaseBatchPreparationFailure(
             operationId, message, checkSources, refusalCode);
+        SendStatusText.Text = message;
     }
     internal TimeSpan CollectionEligibilityDeadline { get; set; } =
         DesktopBatchSendCoordinator.DefaultEligibilityDeadline;
@@ -299,7 +300,9 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         // keep updating its text after the failure.
         _pendingSingleCollection = pending;
         _singleCollectionReceipt = pending;
-        _manualSendView.SetSingleCollectionFailed(SingleCollectionFailureText(pending), canRetry);
+        var failureText = SingleCollectionFailureText(pending);
+        _manualSendView.SetSingleCollectionFailed(failureText, canRetry);
+        SendStatusText.Text = failureText;
         // Records which status revision this code owns, for later repaints.
         _singleCollectionStatusRevision = _manualSendView.StatusRevision;
         if (cancelled)

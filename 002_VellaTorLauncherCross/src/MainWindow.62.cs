@@ -49,6 +49,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         _pendingSingleCollection = pending;
         _singleCollectionReceipt = pending;
         _sendPanelTransferId = null;
+        SendStatusText.Text = VellaTor.Core.Localization.Loc.T("Main_Sending");
         // Cancelling the token also cancels the file coordinator; the registration is disposed in
         // finally.
         var registration = cancellation.Token.Register(_fileSendCoordinator.Cancel);
@@ -89,7 +90,9 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             }
             _pendingSingleCollection = null;
             _manualSendOperation = ManualSendOperation.None;
-            _manualSendView.SetSendWaiting(SingleCollectionText(plan, false));
+            var waiting = SingleCollectionText(plan, false);
+            _manualSendView.SetSendWaiting(waiting);
+            SendStatusText.Text = waiting;
             _singleCollectionReceipt = pending;
             _singleCollectionStatusRevision = _manualSendView.StatusRevision;
             await RefreshTransfersAsync();

@@ -121,6 +121,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                         var received = BatchSendPresentation.ReachedRecipient(snapshot);
                         _manualSendView.ReleaseBatchForeground(snapshot.OperationId, release.Text,
                             !started, release.Model, received);
+                        SendStatusText.Text = release.Text;
                         TrackReleasedKeyStoreBatch(WithRosterKeyStore(snapshot), release);
                         // Analytics fires only when the batch reached the recipient, and it sends
                         // buckets rather than raw counts or byte totals.

@@ -117,6 +117,9 @@ public class ContactTransfersWindowTests
         Run.Pump(1000);
 
         Assert.True(run.Window.IsVisible);
-        Assert.Contains(VellaTor.Core.Localization.Loc.T("Transfers_Withdraw_Toast"), run.Get<TextBlock>("SendProgressText").Text);
+        var withdrawn = VellaTor.Core.Localization.Loc.T("Transfers_Withdraw_Toast");
+        Assert.Contains(withdrawn, run.Get<TextBlock>("SendProgressText").Text);
+        // The footer says how it ended too.
+        Assert.Equal(withdrawn, run.Get<TextBlock>("SendStatusText").Text);
     }
 }
