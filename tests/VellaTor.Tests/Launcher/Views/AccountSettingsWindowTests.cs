@@ -37,9 +37,18 @@ public class AccountSettingsWindowTests
             Environment.SetEnvironmentVariable("VELLATOR_SERVER_URL", Relay.Url);
             Environment.SetEnvironmentVariable("VELLATOR_QA_CONTROL_PORT", qaPort);
             Open();
-            // The first-run set-up signs this device in as a guest.
-            WaitFor(() => { lock (Relay.State.Gate) return Relay.State.Devices.Count > 0; });
+            // The first-run set-up signs this device in as a guest. The relay knows the device before
+            // the window has finished that sign-in, and its finish closes a sign-in dialog opened
+            // meanwhile ("sign-in completed by another route"), such as Add e-mail's: the finish the
+            // window logs is waited for. With every core kept busy the set-up took 31 s.
+            WaitFor(FirstRunSignInFinished, 60);
             WaitFor(() => !Window.FindControl<Grid>("OnboardingOverlay")!.IsVisible);
+        }
+
+        private bool FirstRunSignInFinished()
+        {
+            try { return File.ReadAllText(Path.Combine(Profile, "VellaTor", "launcher-diag.log")).Contains("sign-in finish: done"); }
+            catch (IOException) { return false; }
         }
 
         public void Open()
