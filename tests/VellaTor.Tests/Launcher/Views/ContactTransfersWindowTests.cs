@@ -40,11 +40,26 @@ public class ContactTransfersWindowTests
         return (carol, key, userId);
     }
 
+    /// <summary>A device key a sender can seal to: a public key (SPKI), not the sign-in's stand-in.</summary>
+    private static bool Sealable(string? key)
+    {
+        using var recipient = System.Security.Cryptography.ECDiffieHellman.Create();
+        try { recipient.ImportSubjectPublicKeyInfo(Convert.FromBase64String(key ?? ""), out _); return true; }
+        catch (System.Security.Cryptography.CryptographicException) { return false; }
+    }
+
     [AvaloniaFact]
     public void A_file_a_contact_sent_is_one_row_once_saved()
     {
         using var run = new Run();
         var (carol, key, userId) = AddContact(run);
+        // Carol seals the file to the account's device key, which the window publishes after its
+        // sign-in (the sign-in itself carries no key to seal to).
+        Run.WaitFor(() =>
+        {
+            lock (run.Relay.State.Gate)
+                return run.Relay.State.Devices.Values.Any(d => d.UserId == userId && Sealable(d.E2ePublicKey));
+        });
         using (key)
         using (var http = new HttpClient())
         {
