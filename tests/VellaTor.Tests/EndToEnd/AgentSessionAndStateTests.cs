@@ -158,7 +158,8 @@ public sealed class AgentSessionAndStateTests
         var log = new StringBuilder();
         using (var first = StartAgent(relay.Url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), log))
         {
-            await WaitUntilAsync(() => Head(relay.State, folderId, "keep.txt") is not null && Head(relay.State, folderId, "gone.txt") is not null,
+            // Stopped only once the agent has recorded both uploads (its "[UPLOAD]" lines), not just once the relay holds them.
+            await WaitUntilAsync(() => Logged(log, "[UPLOAD] size=4 path=keep.txt") && Logged(log, "[UPLOAD] size=4 path=gone.txt"),
                 first, log, "the files were not uploaded");
             await StopAsync(first);
         }
@@ -214,7 +215,8 @@ public sealed class AgentSessionAndStateTests
         var log = new StringBuilder();
         using (var first = StartAgent(relay.Url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), log))
         {
-            await WaitUntilAsync(() => Head(relay.State, folderId, "draft.txt") is not null, first, log, "draft.txt was not uploaded");
+            // Stopped only once the agent has recorded the upload, not just once the relay holds it.
+            await WaitUntilAsync(() => Logged(log, "[UPLOAD] size=21 path=draft.txt"), first, log, "draft.txt was not uploaded");
             await StopAsync(first);
         }
         var uploaded = Head(relay.State, folderId, "draft.txt")!;
@@ -225,10 +227,11 @@ public sealed class AgentSessionAndStateTests
         try
         {
             // The relay's file keeps its identity (and its history) under the new name: no delete, no new upload.
-            await WaitUntilAsync(() => Head(relay.State, folderId, "final.txt") is not null, second, restartLog, "the rename did not reach the relay");
+            // The agent logs the rename once the relay took it, so its line is waited for too.
+            await WaitUntilAsync(() => Head(relay.State, folderId, "final.txt") is not null && Logged(restartLog, "[RENAME-SCAN] draft.txt -> final.txt"),
+                second, restartLog, "the rename did not reach the relay");
             Assert.Equal(uploaded.Id, Head(relay.State, folderId, "final.txt")!.Id);
             Assert.Null(Head(relay.State, folderId, "draft.txt"));
-            Assert.True(Logged(restartLog, "[RENAME-SCAN] draft.txt -> final.txt"), Tail(restartLog));
         }
         finally { await StopAsync(second); }
     }
