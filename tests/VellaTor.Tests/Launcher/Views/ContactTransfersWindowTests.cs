@@ -40,11 +40,26 @@ public class ContactTransfersWindowTests
         return (carol, key, userId);
     }
 
+    /// <summary>A device key a sender can seal to: a public key (SPKI), not the sign-in's stand-in.</summary>
+    private static bool Sealable(string? key)
+    {
+        using var recipient = System.Security.Cryptography.ECDiffieHellman.Create();
+        try { recipient.ImportSubjectPublicKeyInfo(Convert.FromBase64String(key ?? ""), out _); return true; }
+        catch (System.Security.Cryptography.CryptographicException) { return false; }
+    }
+
     [AvaloniaFact]
     public void A_file_a_contact_sent_is_one_row_once_saved()
     {
         using var run = new Run();
         var (carol, key, userId) = AddContact(run);
+        // Carol seals the file to the account's device key, which the window publishes after its
+        // sign-in (the sign-in itself carries no key to seal to).
+        Run.WaitFor(() =>
+        {
+            lock (run.Relay.State.Gate)
+                return run.Relay.State.Devices.Values.Any(d => d.UserId == userId && Sealable(d.E2ePublicKey));
+        });
         using (key)
         using (var http = new HttpClient())
         {
@@ -110,13 +125,16 @@ public class ContactTransfersWindowTests
         Run.Pump(300);
         run.Click("SendButton");
 
-        // The files go one by one to a contact; Cancel lands while the first is on its way.
+        // The files go to a contact as one collection; Cancel lands while it is on its way.
         Run.WaitFor(() => { lock (run.Relay.State.Gate) return run.Relay.State.ContactBatches.Values.Any(b => b.SenderUserId == userId); });
         run.Click("ManualSendCancelButton");
         Run.WaitFor(() => !run.Get<Button>("ManualSendCancelButton").IsVisible);
         Run.Pump(1000);
 
         Assert.True(run.Window.IsVisible);
-        Assert.Contains(VellaTor.Core.Localization.Loc.T("Main_UploadCancelled"), run.Get<TextBlock>("SendProgressText").Text);
+        var withdrawn = VellaTor.Core.Localization.Loc.T("Transfers_Withdraw_Toast");
+        Assert.Contains(withdrawn, run.Get<TextBlock>("SendProgressText").Text);
+        // The footer says how it ended too.
+        Assert.Equal(withdrawn, run.Get<TextBlock>("SendStatusText").Text);
     }
 }
