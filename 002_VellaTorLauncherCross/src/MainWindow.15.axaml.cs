@@ -588,9 +588,17 @@ namespace VellaTor.Launcher.Cross
                 // completed without data and nothing is reported.
                 if (!string.IsNullOrWhiteSpace(serverUrl) && !string.IsNullOrWhiteSpace(accessToken))
                 {
-                    var result = await new InviteService(serverUrl, string.Empty, AppendLog)
-                        .ListPendingInvitesAsync(folderId, accessToken)
-                        .ConfigureAwait(true);
+                    var service = new InviteService(serverUrl, string.Empty, AppendLog);
+                    var result = await service.ListPendingInvitesAsync(folderId, accessToken).ConfigureAwait(true);
+                    // A token the relay refuses (a relay may drop one before its stated expiry) is
+                    // noted as refused, and the invitations are read again once with the renewed session.
+                    if (result.FailureReason == InviteFailureReason.AuthRejected)
+                    {
+                        AuthTokenService.NoteSessionRefusedByRelay(accessToken);
+                        var renewed = await ResolveFolderAccessTokenAsync(folderId, serverUrl).ConfigureAwait(true);
+                        if (!string.IsNullOrWhiteSpace(renewed) && renewed != accessToken)
+                            result = await service.ListPendingInvitesAsync(folderId, renewed).ConfigureAwait(true);
+                    }
                     if (result.IsSuccess && result.Value != null)
                     {
                         items = result.Value.Invites.Select(PendingInviteViewModel.FromDto).ToArray();

@@ -46,9 +46,26 @@ internal sealed class ContactFolderProjectionClient(
                 store.MarkRefreshFailed("signed_out");
                 return false;
             }
-            using var http = buildBearerClient(token, RequestTimeout);
-            using var response = await http.GetAsync(
-                RelayEndpointResolver.ResolveApiBaseUrl(serverUrl) + "/me/contacts", cancellation.Token).ConfigureAwait(true);
+            async Task<HttpResponseMessage> ReadAsync(string bearer)
+            {
+                using var http = buildBearerClient(bearer, RequestTimeout);
+                return await http.GetAsync(
+                    RelayEndpointResolver.ResolveApiBaseUrl(serverUrl) + "/me/contacts", cancellation.Token).ConfigureAwait(true);
+            }
+            var response = await ReadAsync(token).ConfigureAwait(true);
+            // A token the relay refuses (a relay may drop one before its stated expiry) is noted as
+            // refused, and the contacts are read again once with the renewed session.
+            if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+            {
+                AuthTokenService.NoteSessionRefusedByRelay(token);
+                var renewed = await resolveAccessToken(serverUrl).ConfigureAwait(true);
+                if (!string.IsNullOrWhiteSpace(renewed) && renewed != token)
+                {
+                    response.Dispose();
+                    response = await ReadAsync(renewed).ConfigureAwait(true);
+                }
+            }
+            using var answer = response;
             if (!response.IsSuccessStatusCode)
             {
                 log($"Contacts could not be loaded: HTTP {(int)response.StatusCode}.");

@@ -25,12 +25,13 @@ public class AccountSettingsWindowTests
     {
         private static readonly string[] Names = ["VELLATOR_APPDATA_DIR", "VELLATOR_SERVER_URL", "VELLATOR_QA_CONTROL_PORT"];
         private readonly string?[] _previous = Names.Select(Environment.GetEnvironmentVariable).ToArray();
-        public readonly StandInRelay Relay = Task.Run(() => StandInRelay.StartAsync("vt-window-")).GetAwaiter().GetResult();
+        public readonly StandInRelay Relay;
         public readonly string Profile;
         public MainWindow Window = null!;
 
-        public Run(string? qaPort = null)
+        public Run(string? qaPort = null, params string[] relayOptions)
         {
+            Relay = Task.Run(() => StandInRelay.StartAsync("vt-window-", relayOptions)).GetAwaiter().GetResult();
             Profile = Path.Combine(Relay.Work, "profile");
             foreach (var name in Names) Environment.SetEnvironmentVariable(name, null);
             LauncherCommandLine.Apply(LauncherCommandLine.Parse(["--profile", Profile]));

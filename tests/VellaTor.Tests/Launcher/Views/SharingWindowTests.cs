@@ -96,4 +96,24 @@ public class SharingWindowTests
         Run.WaitFor(() => System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement.EnumerateArray()
             .Any(f => f.GetProperty("FolderId").GetString() == folder.Id && f.GetProperty("LocalPath").GetString() == offered));
     }
+
+    [AvaloniaFact]
+    public void The_contacts_page_renews_a_token_the_relay_refused_before_its_stated_expiry_and_lists_the_contact()
+    {
+        // The relay refuses each access token 3 s after issuing it, though it states an hour.
+        using var run = new Run(null, "--AccessTokenSeconds", "3");
+        var carol = Task.Run(() => SignInAsync(run.Relay.Url, run.Relay.State, "carol@example.test", "carol-pc")).GetAwaiter().GetResult();
+        Run.WaitFor(() => System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement.GetArrayLength() > 0);
+        var folderId = System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement[0].GetProperty("FolderId").GetString()!;
+        // Past the token's 3 s and the contacts read's 5 s pause after the sign-in's read.
+        Run.Pump(6000);
+        // Carol joins the window's starter folder, which makes her a contact.
+        lock (run.Relay.State.Gate)
+            run.Relay.State.Folders[folderId].Members[carol.UserId] = new Member(carol.UserId, "editor", run.Relay.State.Folders[folderId].OwnerUserId, DateTimeOffset.UtcNow);
+
+        run.Click("NavPeople");
+        bool Listed() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text?.Contains("carol") == true);
+        Run.WaitFor(() => Listed() || Shown<Border>(run, "StaleBanner") is not null);
+        Assert.True(Listed());
+    }
 }
