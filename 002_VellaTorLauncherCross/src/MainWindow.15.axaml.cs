@@ -591,13 +591,16 @@ namespace VellaTor.Launcher.Cross
                     var service = new InviteService(serverUrl, string.Empty, AppendLog);
                     var result = await service.ListPendingInvitesAsync(folderId, accessToken).ConfigureAwait(true);
                     // A token the relay refuses (a relay may drop one before its stated expiry) is
-                    // noted as refused, and the invitations are read again once with the renewed session.
-                    if (result.FailureReason == InviteFailureReason.AuthRejected)
+                    // noted as refused, and the invitations are read again with the renewed session;
+                    // twice at most, as a folder session taken over from its agent may be refused in turn.
+                    for (var renewals = 0; result.FailureReason == InviteFailureReason.AuthRejected && renewals < 2; renewals++)
                     {
                         AuthTokenService.NoteSessionRefusedByRelay(accessToken);
                         var renewed = await ResolveFolderAccessTokenAsync(folderId, serverUrl).ConfigureAwait(true);
-                        if (!string.IsNullOrWhiteSpace(renewed) && renewed != accessToken)
-                            result = await service.ListPendingInvitesAsync(folderId, renewed).ConfigureAwait(true);
+                        if (string.IsNullOrWhiteSpace(renewed) || renewed == accessToken)
+                            break;
+                        accessToken = renewed;
+                        result = await service.ListPendingInvitesAsync(folderId, accessToken).ConfigureAwait(true);
                     }
                     if (result.IsSuccess && result.Value != null)
                     {

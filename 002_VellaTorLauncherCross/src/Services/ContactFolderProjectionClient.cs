@@ -54,16 +54,17 @@ internal sealed class ContactFolderProjectionClient(
             }
             var response = await ReadAsync(token).ConfigureAwait(true);
             // A token the relay refuses (a relay may drop one before its stated expiry) is noted as
-            // refused, and the contacts are read again once with the renewed session.
-            if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+            // refused, and the contacts are read again with the renewed session; twice at most, as
+            // a folder session taken over from its agent may be refused in turn and is then refreshed.
+            for (var renewals = 0; response.StatusCode == System.Net.HttpStatusCode.Unauthorized && renewals < 2; renewals++)
             {
                 AuthTokenService.NoteSessionRefusedByRelay(token);
                 var renewed = await resolveAccessToken(serverUrl).ConfigureAwait(true);
-                if (!string.IsNullOrWhiteSpace(renewed) && renewed != token)
-                {
-                    response.Dispose();
-                    response = await ReadAsync(renewed).ConfigureAwait(true);
-                }
+                if (string.IsNullOrWhiteSpace(renewed) || renewed == token)
+                    break;
+                token = renewed;
+                response.Dispose();
+                response = await ReadAsync(token).ConfigureAwait(true);
             }
             using var answer = response;
             if (!response.IsSuccessStatusCode)
