@@ -62,6 +62,7 @@ internal static class BatchSendPresentation
             "WaitingForDevice" => Loc.T("Send_BatchWaitingDevice"),
             "WaitingForAccept" => Loc.T("Transfers_Status_SentWaitingForAccept"),
             "Receiving" => Loc.TF("Send_BatchDeliveredCount", delivered, batch.Items.Count),
+            "Delivered" when batch.Items.Count > 1 => Loc.TF("Send_BatchDeliveredCount", batch.Items.Count, batch.Items.Count),
             "Delivered" => Loc.T("Transfers_Outcome_Delivered"),
             "Declined" => Loc.T("Transfers_Outcome_Declined"),
             "Expired" => Loc.T("Transfers_Outcome_Expired"),

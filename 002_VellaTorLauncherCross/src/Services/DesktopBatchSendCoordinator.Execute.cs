@@ -179,7 +179,7 @@ internal sealed partial class DesktopBatchSendCoordinator
             }
             row = save(row with { Phase = "Committing" });
             await client.CommitAsync(row, ct);
-            row = save(row with { Phase = "WaitingForDevice", CommitConfirmedAtUtc = DateTimeOffset.UtcNow, NextRetryAtUtc = DateTimeOffset.UtcNow + ObservationInterval });
+            row = save(row with { Phase = Waiting(row), CommitConfirmedAtUtc = DateTimeOffset.UtcNow, NextRetryAtUtc = DateTimeOffset.UtcNow + ObservationInterval });
             Trace(row, "committed");
             return row;
         }
@@ -192,11 +192,14 @@ internal sealed partial class DesktopBatchSendCoordinator
         var phase = row.Items.All(item => item.SlotState == "delivered") ? "Delivered"
             : row.Items.All(item => item.SlotState is "recalled" or "withdrawn" or "cancelled") ? "Recalled"
             : lookup.ExpiresAtUtc < DateTimeOffset.UtcNow ? "Expired"
-            : row.Items.Any(item => item.SlotState == "delivered") ? "Receiving" : "WaitingForDevice";
-        row = save(row with { Phase = phase, LastErrorCode = null, NextRetryAtUtc = phase is "Receiving" or "WaitingForDevice" ? DateTimeOffset.UtcNow + ObservationInterval : null });
+            : row.Items.Any(item => item.SlotState == "delivered") ? "Receiving" : Waiting(row);
+        row = save(row with { Phase = phase, LastErrorCode = null, NextRetryAtUtc = phase is "Receiving" or "WaitingForDevice" or "WaitingForAccept" ? DateTimeOffset.UtcNow + ObservationInterval : null });
         Trace(row, "observed");
         return row;
     }
+
+    /// <summary>A committed batch not yet received waits for the device, or, sent to a contact, for the contact to accept it.</summary>
+    private static string Waiting(BatchSendOperationSnapshot row) => row.RouteKind == "contact-account" ? "WaitingForAccept" : "WaitingForDevice";
 
     /// <summary>
     /// Releases a terminal batch's local payload once (staged encrypted files), under the payload

@@ -136,5 +136,33 @@ public class ContactTransfersWindowTests
         Assert.Contains(withdrawn, run.Get<TextBlock>("SendProgressText").Text);
         // The footer says how it ended too.
         Assert.Equal(withdrawn, run.Get<TextBlock>("SendStatusText").Text);
+
+        // Two other files to her wait for her to accept them, and read "2 of 2 delivered" once she
+        // has saved both (her launcher acks each file).
+        VellaTor.Launcher.Cross.Diagnostics.QaPickerBridge.EnqueueFiles(files.Select(file => file + ".txt").Select(path =>
+        {
+            File.WriteAllText(path, path);
+            return path;
+        }).ToList());
+        run.Click("BrowseButton");
+        Run.WaitFor(() => Contact() is not null);
+        Contact()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Run.Pump(300);
+        run.Click("SendButton");
+        Run.WaitFor(() => run.Get<TextBlock>("SendProgressText").Text == VellaTor.Core.Localization.Loc.T("Transfers_Status_SentWaitingForAccept"));
+        string batchId;
+        lock (run.Relay.State.Gate) batchId = run.Relay.State.ContactBatches.Values.Single(b => b.SenderUserId == userId && b.Status == "offered").Id;
+        using (var http = new HttpClient())
+            for (var index = 0; index < 2; index++)
+            {
+                using var ack = new HttpRequestMessage(HttpMethod.Post, $"{run.Relay.Url}/manual-transfer-contact-batches/v1/{batchId}/items/{index}/ack");
+                ack.Headers.Authorization = new("Bearer", carol.AccessToken);
+                ack.Headers.Add("X-Device-Id", carol.DeviceId);
+                http.Send(ack).EnsureSuccessStatusCode();
+            }
+        // The send looks its delivery up a minute after it was sent.
+        var delivered = VellaTor.Core.Localization.Loc.TF("Send_BatchDeliveredCount", 2, 2);
+        Run.WaitFor(() => run.Get<TextBlock>("SendProgressText").Text == delivered, 150);
+        Assert.Equal(delivered, run.Get<TextBlock>("SendStatusText").Text);
     }
 }
