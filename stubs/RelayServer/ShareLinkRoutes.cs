@@ -180,7 +180,6 @@ public static class ShareLinkRoutes
             lock (s.Gate)
             {
                 link.Status = "link-ready";
-                link.Events.Add(new ShareLinkEvent("link_created", DateTimeOffset.UtcNow, ctx.Connection.RemoteIpAddress?.ToString(), null));
                 return Results.Ok(State(ctx, link));
             }
         });
@@ -193,11 +192,7 @@ public static class ShareLinkRoutes
             {
                 var link = Own(p, id);
                 if (link is null) return Auth.Error(404, "share_link_not_found");
-                if (link.RevokedAtUtc is null)
-                {
-                    link.RevokedAtUtc = DateTimeOffset.UtcNow;
-                    link.Events.Add(new ShareLinkEvent("link_revoked", link.RevokedAtUtc.Value, ctx.Connection.RemoteIpAddress?.ToString(), null));
-                }
+                link.RevokedAtUtc ??= DateTimeOffset.UtcNow;
                 return Results.Ok(new { id = link.Id, revokedAtUtc = link.RevokedAtUtc, url = PublicUrl(ctx, link) });
             }
         });
@@ -218,6 +213,7 @@ public static class ShareLinkRoutes
             }
         });
 
+        // A link's timeline: each view of its page (link_viewed, the event the launcher's link panel names).
         app.MapGet("/share-links/{id}/events", (string id, HttpContext ctx) =>
         {
             if (!s.TryUser(ctx, null, out var p, out var fail)) return fail;
@@ -292,8 +288,6 @@ public static class ShareLinkRoutes
                 var link = s.ShareLinks.Values.FirstOrDefault(l => l.Token == token);
                 if (link is null || !Live(link)) return Auth.Error(link is null ? 404 : 410, "share_link_unavailable");
                 link.DownloadCount++;
-                link.Events.Add(new ShareLinkEvent("file_downloaded", DateTimeOffset.UtcNow, ctx.Connection.RemoteIpAddress?.ToString(),
-                    JsonSerializer.Serialize(new { downloadCount = link.DownloadCount, maxDownloads = link.MaxDownloads })));
                 return Results.File(s.BlobPath(link.ContentHash), "application/octet-stream", link.OriginalFileName);
             }
         });
