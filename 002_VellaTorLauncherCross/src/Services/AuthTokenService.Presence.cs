@@ -49,12 +49,13 @@ public sealed partial class AuthTokenService
     /// <summary>
     /// Startup read of one folder: the account session of this owner and relay, written for the
     /// folder's agent. No usable account session gives no session; a refused path is reported.
-    /// A folder the relay does not list for this account (<paramref name="member"/> false) rejoins.
+    /// A folder another account holds rejoins unless the relay lists it for this account
+    /// (<paramref name="member"/>), as the seed's ownership gate decides; it gets no session.
     /// </summary>
     internal StartupFolderSessionRead PrepareStartupFolderSession(
         FolderEntry folder, string owner, string device, string relay, bool member, Func<bool> current)
     {
-        var rejoin = !member;
+        var rejoin = false;
         var account = ReadAccountSession();
         if (account is null
             || string.IsNullOrWhiteSpace(account.RefreshToken)
@@ -68,7 +69,10 @@ public sealed partial class AuthTokenService
             return new StartupFolderSessionRead(account, null, rejoin, PermissionBlocked: true);
         }
         if (!current()) return new StartupFolderSessionRead(account, null, rejoin);
-        if (PromoteNewerFolderSession(ReadAgentAuthSession(folder.LocalPath), account))
+        var folderSession = ReadAgentAuthSession(folder.LocalPath);
+        rejoin = FolderSessionOwnership.Decide(folderSession?.OwnerUserId, owner, member) == FolderSessionAction.RejoinRequired;
+        if (rejoin) return new StartupFolderSessionRead(account, null, rejoin);
+        if (PromoteNewerFolderSession(folderSession, account))
             account = ReadAccountSession() ?? account;
         var written = WriteAgentAuthSession(
             account.AccessToken, account.AccessTokenExpiresAtUtc,

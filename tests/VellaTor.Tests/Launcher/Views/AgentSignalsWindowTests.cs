@@ -112,4 +112,26 @@ public class AgentSignalsWindowTests
         runner.ReleaseCustodyParkHold();
         AccountSettingsWindowTests.Run.WaitFor(() => runner.IsRunning, 15);
     }
+
+    [AvaloniaFact]
+    public void A_killed_agent_starts_again_while_the_account_folder_list_is_unconfirmed()
+    {
+        using var run = new AccountSettingsWindowTests.Run();
+        var runner = (FolderRunnerService)typeof(MainWindow).GetField("_folderRunner", Private)!.GetValue(run.Window)!;
+        // The guest adds an e-mail: the sign-in lists the account's folders.
+        run.Click("NavSettings");
+        AccountSettingsWindowTests.Run.WaitFor(() => run.Get<Button>("AddEmailButton").IsEffectivelyVisible);
+        run.Click("AddEmailButton");
+        run.SignInByEmail("rearm@example.com");
+        AccountSettingsWindowTests.Run.WaitFor(() => run.Get<TextBlock>("AccountStatusTitle").Text == "rearm@example.com");
+        AccountSettingsWindowTests.Run.Pump(2000);
+        AccountSettingsWindowTests.Run.WaitFor(() => runner.IsRunning);
+
+        // A folder list that failed (refused or timed out) leaves only local creations known live.
+        typeof(MainWindow).GetMethod("ResetKnownLiveServerFolderIds", Private)!.Invoke(run.Window, null);
+        // kill -9 of the folder's agent: a new one starts.
+        var agent = runner.CaptureCustodyProcesses().Single().ProcessId;
+        Process.GetProcessById(agent).Kill();
+        AccountSettingsWindowTests.Run.WaitFor(() => runner.CaptureCustodyProcesses().Any(p => p.ProcessId != agent), 20);
+    }
 }
