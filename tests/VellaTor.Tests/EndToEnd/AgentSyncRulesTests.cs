@@ -355,6 +355,8 @@ public sealed class AgentSyncRulesTests
         finally
         {
             await StopAsync(agent);
+            // The agent's object store holds a full copy of the 2 GB file.
+            Directory.Delete(x, true);
         }
     }
 
