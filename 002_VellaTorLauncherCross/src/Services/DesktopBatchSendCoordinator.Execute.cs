@@ -51,7 +51,9 @@ internal sealed partial class DesktopBatchSendCoordinator
             if (row.IsTerminal || ObservationStopped(key, stopRevision))
                 return row;
             void Check(CancellationToken token) { token.ThrowIfCancellationRequested(); lease.Check(); }
-            using var runtime = submit ? await _initRuntime(row, run.Token, ct, Check) : await _runtime(row, run.Token, Check);
+            // The runtime lives under the caller's token, not the run's: each step gets the run's
+            // token, and a user cancel ends the run while the withdraw below still goes out.
+            using var runtime = submit ? await _initRuntime(row, ct, ct, Check) : await _runtime(row, ct, Check);
             var client = runtime.Client;
             try
             {

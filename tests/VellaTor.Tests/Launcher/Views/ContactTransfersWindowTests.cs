@@ -125,11 +125,13 @@ public class ContactTransfersWindowTests
         Run.Pump(300);
         run.Click("SendButton");
 
-        // The files go to a contact as one collection; Cancel lands while it is on its way.
+        // The files go to a contact as one collection; Cancel lands while it is on its way, and
+        // the send's own run withdraws it (not a later recovery pass).
         Run.WaitFor(() => { lock (run.Relay.State.Gate) return run.Relay.State.ContactBatches.Values.Any(b => b.SenderUserId == userId); });
         run.Click("ManualSendCancelButton");
         Run.WaitFor(() => !run.Get<Button>("ManualSendCancelButton").IsVisible);
         Run.Pump(1000);
+        Assert.Contains("route=contact-account cancelled", File.ReadAllText(Path.Combine(run.Profile, "VellaTor", "launcher-diag.log")));
 
         Assert.True(run.Window.IsVisible);
         var withdrawn = VellaTor.Core.Localization.Loc.T("Transfers_Withdraw_Toast");
