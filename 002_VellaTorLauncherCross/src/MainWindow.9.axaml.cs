@@ -95,7 +95,10 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                             ? Loc.T("Send_BatchTooLarge")
                             : reason is DesktopBatchInputRejection.MissingPath
                             ? Loc.T("Send_FileNotFound")
-                            : Loc.T("Send_FileInvalid"), false, true)));
+                            : Loc.T("Send_FileInvalid"), false, true)),
+                // The planned id takes the foreground slot at once, so a Cancel during "Checking
+                // files…" reaches the operation before its first frame.
+                planned: id => OnBatchSendPlanned(progress, plannedOperationId = id));
             if (!IsCurrentTransferContext(context)) return;
             // Swaps the sentinel for the real id only if no other path has cleared or replaced it
             // during the await.

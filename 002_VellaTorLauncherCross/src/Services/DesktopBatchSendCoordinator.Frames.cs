@@ -15,7 +15,8 @@ internal enum DesktopBatchInputRejection
 internal sealed partial class DesktopBatchSendCoordinator
 {
     /// <summary>
-    /// Submits like the plain overload, handing every saved frame of this operation to observeFrame.
+    /// Submits like the plain overload, handing every saved frame of this operation to observeFrame
+    /// and its id, once planned, to planned.
     /// A collection with a file that cannot be sent is not planned: the first such file's reason
     /// goes to inputError and the submit ends as cancelled.
     /// </summary>
@@ -28,7 +29,8 @@ internal sealed partial class DesktopBatchSendCoordinator
         string? note,
         Action<BatchSendOperationSnapshot> observeFrame,
         Action<DesktopBatchInputRejection> inputError,
-        CancellationToken ct = default)
+        CancellationToken ct = default,
+        Action<string>? planned = null)
     {
         if (files.FirstOrDefault(file => !file.IsValid) is { } invalid)
         {
@@ -44,7 +46,11 @@ internal sealed partial class DesktopBatchSendCoordinator
         try
         {
             return await SubmitAsync(owner, generation, draftRevision, files, destination, note,
-                fingerprinted: observeFrame, ct: ct, planned: id => Volatile.Write(ref operationId, id));
+                fingerprinted: observeFrame, ct: ct, planned: id =>
+                {
+                    Volatile.Write(ref operationId, id);
+                    planned?.Invoke(id);
+                });
         }
         finally
         {

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -114,29 +115,55 @@ public class ContactTransfersWindowTests
         run.Click("NavPeople");
         Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text?.Contains("carol") == true));
         run.Click("NavSend");
-        VellaTor.Launcher.Cross.Diagnostics.QaPickerBridge.EnqueueFiles(files);
-        run.Click("BrowseButton");
         Control? Contact() => run.Window.GetVisualDescendants().OfType<Control>().FirstOrDefault(control =>
             control.IsEffectivelyVisible && AutomationProperties.GetAutomationId(control) == "SendToContact_" + carol.UserId);
-        for (var end = DateTime.UtcNow.AddSeconds(30); Contact() is null && DateTime.UtcNow < end; Run.Pump(500))
-            if (run.Window.GetVisualDescendants().OfType<Button>().Any(b => b.Name == "ContactsSectionHeader" && b.IsEffectivelyVisible))
-                run.Click("ContactsSectionHeader");
-        Contact()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Run.Pump(300);
-        run.Click("SendButton");
+        void Send()
+        {
+            VellaTor.Launcher.Cross.Diagnostics.QaPickerBridge.EnqueueFiles(files);
+            run.Click("BrowseButton");
+            for (var end = DateTime.UtcNow.AddSeconds(30); Contact() is null && DateTime.UtcNow < end; Run.Pump(500))
+                if (run.Window.GetVisualDescendants().OfType<Button>().Any(b => b.Name == "ContactsSectionHeader" && b.IsEffectivelyVisible))
+                    run.Click("ContactsSectionHeader");
+            Contact()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Run.Pump(300);
+            run.Get<Button>("SendButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        }
+        var withdrawn = VellaTor.Core.Localization.Loc.T("Transfers_Withdraw_Toast");
+        void EndsWithdrawn()
+        {
+            Run.WaitFor(() => !run.Get<Button>("ManualSendCancelButton").IsVisible);
+            Run.Pump(1000);
+            Assert.True(run.Window.IsVisible);
+            Assert.Contains(withdrawn, run.Get<TextBlock>("SendProgressText").Text);
+            // The footer says how it ended too.
+            Assert.Equal(withdrawn, run.Get<TextBlock>("SendStatusText").Text);
+        }
 
         // The files go to a contact as one collection; Cancel lands while it is on its way, and
         // the send's own run withdraws it (not a later recovery pass).
+        Send();
         Run.WaitFor(() => { lock (run.Relay.State.Gate) return run.Relay.State.ContactBatches.Values.Any(b => b.SenderUserId == userId); });
         run.Click("ManualSendCancelButton");
-        Run.WaitFor(() => !run.Get<Button>("ManualSendCancelButton").IsVisible);
-        Run.Pump(1000);
+        EndsWithdrawn();
         Assert.Contains("route=contact-account cancelled", File.ReadAllText(Path.Combine(run.Profile, "VellaTor", "launcher-diag.log")));
 
-        Assert.True(run.Window.IsVisible);
-        var withdrawn = VellaTor.Core.Localization.Loc.T("Transfers_Withdraw_Toast");
-        Assert.Contains(withdrawn, run.Get<TextBlock>("SendProgressText").Text);
-        // The footer says how it ended too.
-        Assert.Equal(withdrawn, run.Get<TextBlock>("SendStatusText").Text);
+        // A new send starts after it, and a Cancel clicked as soon as it shows ("Checking files…")
+        // ends it too: every batch the relay holds from the account is cancelled.
+        var cancel = run.Get<Button>("ManualSendCancelButton");
+        var clicked = false;
+        cancel.PropertyChanged += (_, e) =>
+        {
+            if (e.Property == Visual.IsVisibleProperty && cancel.IsVisible && !clicked)
+                Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                {
+                    clicked = true;
+                    cancel.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                });
+        };
+        Send();
+        Run.WaitFor(() => clicked);
+        EndsWithdrawn();
+        lock (run.Relay.State.Gate)
+            Assert.All(run.Relay.State.ContactBatches.Values.Where(b => b.SenderUserId == userId), b => Assert.Equal("cancelled", b.Status));
     }
 }
