@@ -53,9 +53,13 @@ public class SharingWindowTests
         Folder folder;
         lock (run.Relay.State.Gate) folder = run.Relay.State.Folders[folderId];
         Invite(run.Relay.State, folder, "carol@example.test", count: 2);
+        // The invites came after the window's first contacts read, whose 5 s pause also holds back
+        // the reads of Contacts and of Manage access opened within it: the user opens Contacts later.
+        Run.Pump(6000);
 
-        // Contacts' sent invitation opens the folder's Manage access, where carol's row is pending.
+        // Contacts lists carol, and its sent invitation opens the folder's Manage access, where her row is pending.
         run.Click("NavPeople");
+        Run.WaitFor(() => Shown<TextBlock>(run, "ContactsCountText")?.Text == "1", 60);
         Run.WaitFor(() => Shown<Button>(run, "CancelInvitationButton") is not null, 60);
         run.Click("CancelInvitationButton");
         Run.WaitFor(() => Shown<ToggleButton>(run, "FolderAccessRemove_" + carol.UserId) is not null, 60);
