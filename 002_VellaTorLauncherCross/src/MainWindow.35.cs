@@ -330,6 +330,8 @@ public partial class MainWindow : Window, VellaTor.Launcher.Cross.ViewModels.IFo
         // The store is reset after the rows drop their projection. RenderContactBook below then
         // draws the emptied book.
         _contactStore.ResetForAccountChange();
+        // The next account's first read is not held back by the pause after the previous one's.
+        _lastContactProjectionRefreshUtc = null;
         _contactSenderHydration.Reset();
         // Invalidate the adopted-grant signature too: the in-memory
         // store reset above just changed the grants Device Access

@@ -20,7 +20,8 @@ namespace VellaTor.Tests.Launcher.Views;
 [Collection("VELLATOR_APPDATA_DIR")]
 public class SharingWindowTests
 {
-    /// <summary>Open invites of <paramref name="folder"/> e-mailed to <paramref name="email"/>, offered to that account.</summary>
+    /// <summary>Open invites of <paramref name="folder"/> e-mailed to <paramref name="email"/>, offered to that account
+    /// (one not made yet is offered them by the relay when it signs in with that address).</summary>
     private static void Invite(RelayState state, Folder folder, string email, int count = 1)
     {
         lock (state.Gate)
@@ -34,7 +35,7 @@ public class SharingWindowTests
                 };
                 state.Invites[invite.InviteId] = invite;
             }
-            Invites.OfferByEmail(state, state.Users.Values.First(u => u.Email == email));
+            if (state.Users.Values.FirstOrDefault(u => u.Email == email) is { } user) Invites.OfferByEmail(state, user);
         }
     }
 
@@ -77,15 +78,16 @@ public class SharingWindowTests
     public void An_accepted_share_is_offered_a_place_beside_the_starter_folder_and_joins_there()
     {
         using var run = new Run();
+        // carol e-mails an invite to window@example.test, which the guest window then adds as its e-mail.
+        var carol = Task.Run(() => SignInAsync(run.Relay.Url, run.Relay.State, "carol@example.test", "carol-pc")).GetAwaiter().GetResult();
+        Folder folder;
+        lock (run.Relay.State.Gate) folder = run.Relay.State.Folders.Values.First(f => f.OwnerUserId == carol.UserId);
+        Invite(run.Relay.State, folder, "window@example.test");
         run.Click("NavSettings");
         Run.WaitFor(() => run.Get<Button>("AddEmailButton").IsEffectivelyVisible);
         run.Click("AddEmailButton");
         run.SignInByEmail("window@example.test");
         Run.WaitFor(() => run.Get<TextBlock>("AccountStatusTitle").Text == "window@example.test");
-        var carol = Task.Run(() => SignInAsync(run.Relay.Url, run.Relay.State, "carol@example.test", "carol-pc")).GetAwaiter().GetResult();
-        Folder folder;
-        lock (run.Relay.State.Gate) folder = run.Relay.State.Folders.Values.First(f => f.OwnerUserId == carol.UserId);
-        Invite(run.Relay.State, folder, "window@example.test");
 
         run.Click("NavPeople");
         Run.WaitFor(() => Shown<Button>(run, "AcceptInvitationButton") is not null);
