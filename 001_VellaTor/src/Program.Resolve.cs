@@ -282,7 +282,8 @@ partial class Program
         {
             // A missing target directory is created and the open is tried once more; a second
             // failure propagates. CreateNew fails rather than overwriting if a temp name repeats.
-            Directory.CreateDirectory(targetDirectory);
+            // A synced folder removed meanwhile is not brought back.
+            SyncRootGuard.CreateDirectoryForDb(tempPath);
             return new FileStream(
                 tempPath,
                 FileMode.CreateNew,
@@ -308,7 +309,7 @@ partial class Program
         var shard1 = contentHash[..2];
         var shard2 = contentHash[2..4];
         var targetDirectory = Path.Combine(objectsRoot, shard1, shard2);
-        Directory.CreateDirectory(targetDirectory);
+        SyncRootGuard.CreateDirectoryUnder(stagingRoot, targetDirectory);
 
         var ext = Path.GetExtension(sourcePath);
         var targetPath = Path.Combine(targetDirectory, string.IsNullOrWhiteSpace(ext) ? contentHash : contentHash + ext);

@@ -599,7 +599,7 @@ internal sealed class AuthorizationMutationQuarantineStore
         var directory = Path.GetDirectoryName(Path.GetFullPath(_path));
         if (!string.IsNullOrEmpty(directory))
         {
-            Directory.CreateDirectory(directory);
+            SyncRootGuard.CreateDirectoryForDb(_path);
         }
 
         var temp = _path + ".tmp";

@@ -266,9 +266,9 @@ internal static class DeltaSignatureWriter
         var dir = Path.GetDirectoryName(sigPath);
 
         // GetDirectoryName yields null for a root and empty for a bare file name. In those cases
-        // nothing is created.
+        // nothing is created. A synced folder removed meanwhile is not brought back.
         if (!string.IsNullOrWhiteSpace(dir))
-            Directory.CreateDirectory(dir);
+            SyncRootGuard.CreateDirectoryForDb(sigPath);
 
         // The name must stay sigPath + ".sig"-style suffix + "." + 32 lowercase hex digits +
         // ".tmp", since format "N" gives exactly that and StaleTempName only sweeps names of this

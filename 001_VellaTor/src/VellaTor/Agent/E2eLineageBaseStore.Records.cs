@@ -13,7 +13,7 @@ internal static partial class E2eLineageBaseStore
     internal static void Commit(string folderRoot, string relativePath, VellaTor.Core.Crypto.TbeFrameManifest manifest, string wirePath)
     {
         var path = PathFor(folderRoot, manifest.FolderId, relativePath);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        SyncRootGuard.CreateDirectoryUnder(folderRoot, Path.GetDirectoryName(path)!);
         var storedPath = Encoding.UTF8.GetBytes(relativePath);
         var receipt = manifest.Serialize();
         var record = new byte[FileMagic.Length + 1 + 2 + storedPath.Length + 4 + receipt.Length];

@@ -13,7 +13,7 @@ internal static class HeldRemovalRestore
     {
         var target = RootedPathGuard.ResolvePathForCreate(folderRoot, relativePath, out var failure)
             ?? throw new IOException($"Refused to restore directory '{relativePath}' ({failure}).");
-        Directory.CreateDirectory(target);
+        SyncRootGuard.CreateDirectoryUnder(folderRoot, target);
     }
 
     /// <summary>The relay holds a shared copy when the path has a synced version with content.</summary>

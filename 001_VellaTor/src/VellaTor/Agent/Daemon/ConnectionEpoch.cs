@@ -46,8 +46,8 @@ internal sealed class ConnectionContextControlCheckpointStore(string fencePath, 
 
     private bool Persist(ConnectionControlCheckpoint checkpoint)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(fencePath)!);
-        return FolderSessionPathSafety.TryWriteAtomicFile(fencePath, JsonSerializer.Serialize(checkpoint with { ChannelId = channelId, Generation = connectionGeneration ?? checkpoint.Generation }, JsonSerializerOptions.Web));
+        SyncRootGuard.CreateDirectoryForDb(fencePath);
+        return FolderSessionPathSafety.TryWriteAtomicFileExistingParent(fencePath, JsonSerializer.Serialize(checkpoint with { ChannelId = channelId, Generation = connectionGeneration ?? checkpoint.Generation }, JsonSerializerOptions.Web));
     }
 
     private sealed class Publisher : IAsyncDisposable

@@ -48,9 +48,10 @@ internal static class FolderIdentityMismatchIpc
     {
         cancellationToken.ThrowIfCancellationRequested();
         var path = PathFor(rootFolder);
-        // A removed folder is not brought back by its service state (SyncRootGuard refuses it).
+        // A removed folder is not brought back by its service state (SyncRootGuard refuses it), nor
+        // by the write after it: a folder moved away in between fails the write.
         SyncRootGuard.CreateDirectoryUnder(rootFolder, Path.GetDirectoryName(path)!);
-        if (!FolderSessionPathSafety.TryWriteAtomicFile(path, JsonSerializer.Serialize(state)))
+        if (!FolderSessionPathSafety.TryWriteAtomicFileExistingParent(path, JsonSerializer.Serialize(state)))
             throw new IOException("Folder identity state could not be published.");
         return Task.CompletedTask;
     }
