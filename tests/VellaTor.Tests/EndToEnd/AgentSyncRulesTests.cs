@@ -347,7 +347,7 @@ public sealed class AgentSyncRulesTests
         try
         {
             await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is { OverRelayLimitFiles: 1 } && notSynced() == 1, log,
-                "The status and the launcher's not-synced count did not name the file over the relay's ceiling.");
+                "The status and the launcher's not-synced count did not name the file over the relay's ceiling.", 120);
             File.Delete(Path.Combine(x, "big.bin"));
             await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is { OverRelayLimitFiles: 0 } && notSynced() == 0 && !agent.HasExited, log,
                 "The running agent's status or the launcher's not-synced count still named the deleted file as over the relay's ceiling.");

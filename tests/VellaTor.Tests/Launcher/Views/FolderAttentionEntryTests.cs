@@ -40,7 +40,9 @@ public class FolderAttentionEntryTests
             big.SetLength(RelayState.MaxUploadBytes + 1);
 
         var review = run.Get<Button>("SyncAttentionActionButton");
-        AccountSettingsWindowTests.Run.WaitFor(() => review.IsVisible, 60);
+        // The agent reads the file and keeps a copy in its object store before it names the refusal:
+        // beside the suite's other writers with every core kept busy that took over a minute.
+        AccountSettingsWindowTests.Run.WaitFor(() => review.IsVisible, 180);
         Click(review);
 
         Assert.True(run.Get<Grid>("FolderDetailOverlay").IsVisible);
