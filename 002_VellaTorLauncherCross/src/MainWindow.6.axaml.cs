@@ -592,10 +592,14 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 
         _folderSubscriptionSnapshots[folderId] = snapshot;
         // This device's own entry is the runner's "not synced here" hold: switched off, the folder's agent
-        // stops; switched on again, the next start pass starts it.
+        // stops; switched on again, the next start pass starts it. The hold is kept as the folder's resting
+        // state, which the next start's settings load hands the runner before any agent starts.
         if (snapshot.Devices.FirstOrDefault(device =>
                 string.Equals(device.DeviceId, _deviceId, StringComparison.OrdinalIgnoreCase)) is { } self)
+        {
             _folderRunner.SetSubscriptionDisabled(folderId, !self.Enabled);
+            PersistFolderRestingStateIfChanged(folderId, self.Enabled ? FolderSyncState.Idle : FolderSyncState.NotSyncedHere);
+        }
     }
 
     /// <summary>

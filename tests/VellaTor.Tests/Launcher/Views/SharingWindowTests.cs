@@ -105,7 +105,7 @@ public class SharingWindowTests
     }
 
     [AvaloniaFact]
-    public void A_device_switched_off_for_the_folder_on_another_device_stops_its_agent()
+    public void A_device_switched_off_for_the_folder_on_another_device_stops_its_agent_and_a_restart_does_not_start_it()
     {
         using var run = new Run();
         Run.WaitFor(() => System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement.GetArrayLength() > 0);
@@ -129,6 +129,13 @@ public class SharingWindowTests
         Run.WaitFor(() => Shown<Button>(run, "FolderMenuAccess_" + folderId) is not null);
         Shown<Button>(run, "FolderMenuAccess_" + folderId)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Run.WaitFor(() => !runner.IsRunningFor(folderId));
+
+        // Quit and started again on this profile: the folder's agent is not started, not even until the first subscription read.
+        run.Close();
+        run.Open();
+        runner = (FolderRunnerService)typeof(MainWindow).GetField("_folderRunner",
+            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(run.Window)!;
+        for (var end = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < end; Run.Pump(100)) Assert.False(runner.IsRunningFor(folderId));
     }
 
     [AvaloniaFact]
