@@ -737,9 +737,6 @@ public sealed partial class AuthTokenService
     }
 
     /// <summary>
-    /// Empty input gives null. Equal expiries keep input order, since OrderByDescending is stable.
-    /// </summary>
-    /// <summary>
     /// The latest rotation of <paramref name="account"/>'s pair a configured folder holds (same owner
     /// and device, another refresh token: its agent refreshed the session), promoted to the account;
     /// null when no folder holds one.
@@ -760,6 +757,9 @@ public sealed partial class AuthTokenService
         return rotated is not null && TryPromoteFolderSessionToAccount(rotated) ? ReadAccountSession() : null;
     }
 
+    /// <summary>
+    /// Empty input gives null. Equal expiries keep input order, since OrderByDescending is stable.
+    /// </summary>
     internal static AccountSessionCandidate? PickLiveAccessSession(
         IReadOnlyList<AccountSessionCandidate> candidates,
         DateTimeOffset now)

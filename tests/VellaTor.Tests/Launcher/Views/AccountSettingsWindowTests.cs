@@ -103,6 +103,17 @@ public class AccountSettingsWindowTests
             return code!;
         }
 
+        /// <summary>Settings' Add e-mail with <paramref name="email"/>, signed in once the account names it; gives the code.</summary>
+        public string AddEmail(string email)
+        {
+            Click("NavSettings");
+            WaitFor(() => Get<Button>("AddEmailButton").IsEffectivelyVisible);
+            Click("AddEmailButton");
+            var code = SignInByEmail(email);
+            WaitFor(() => Get<TextBlock>("AccountStatusTitle").Text == email);
+            return code;
+        }
+
         /// <summary>Signs in with the code the relay sent (other than <paramref name="oldCode"/>); gives that code.</summary>
         public string SignInByEmail(string email, string? oldCode = null)
         {
@@ -133,11 +144,7 @@ public class AccountSettingsWindowTests
     public void An_email_account_signs_out_and_back_in()
     {
         using var run = new Run();
-        run.Click("NavSettings");
-        Run.WaitFor(() => run.Get<Button>("AddEmailButton").IsEffectivelyVisible);
-        run.Click("AddEmailButton");
-        var firstCode = run.SignInByEmail("signout@example.com");
-        Run.WaitFor(() => run.Get<TextBlock>("AccountStatusTitle").Text == "signout@example.com");
+        var firstCode = run.AddEmail("signout@example.com");
 
         // An address that is not the account's is refused with its message.
         run.Click("DeleteAccountButton");
@@ -163,11 +170,7 @@ public class AccountSettingsWindowTests
     public void A_new_account_after_Delete_account_gets_its_starter_folder_beside_the_deleted_ones()
     {
         using var run = new Run();
-        run.Click("NavSettings");
-        Run.WaitFor(() => run.Get<Button>("AddEmailButton").IsEffectivelyVisible);
-        run.Click("AddEmailButton");
-        var firstCode = run.SignInByEmail("deleted@example.com");
-        Run.WaitFor(() => run.Get<TextBlock>("AccountStatusTitle").Text == "deleted@example.com");
+        var firstCode = run.AddEmail("deleted@example.com");
         var deletedUser = run.Saved("UserId");
         var deletedFolder = JsonDocument.Parse(run.Saved("Folders")).RootElement[0].GetProperty("LocalPath").GetString();
 

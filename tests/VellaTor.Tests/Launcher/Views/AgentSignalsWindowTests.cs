@@ -119,11 +119,7 @@ public class AgentSignalsWindowTests
         using var run = new AccountSettingsWindowTests.Run();
         var runner = (FolderRunnerService)typeof(MainWindow).GetField("_folderRunner", Private)!.GetValue(run.Window)!;
         // The guest adds an e-mail: the sign-in lists the account's folders.
-        run.Click("NavSettings");
-        AccountSettingsWindowTests.Run.WaitFor(() => run.Get<Button>("AddEmailButton").IsEffectivelyVisible);
-        run.Click("AddEmailButton");
-        run.SignInByEmail("rearm@example.com");
-        AccountSettingsWindowTests.Run.WaitFor(() => run.Get<TextBlock>("AccountStatusTitle").Text == "rearm@example.com");
+        run.AddEmail("rearm@example.com");
         AccountSettingsWindowTests.Run.Pump(2000);
         AccountSettingsWindowTests.Run.WaitFor(() => runner.IsRunning);
 

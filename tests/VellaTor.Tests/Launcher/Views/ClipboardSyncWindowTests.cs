@@ -17,11 +17,7 @@ public class ClipboardSyncWindowTests
         try
         {
             using var run = new Run();
-            run.Click("NavSettings");
-            Run.WaitFor(() => run.Get<Button>("AddEmailButton").IsEffectivelyVisible);
-            run.Click("AddEmailButton");
-            run.SignInByEmail("clip@example.com");
-            Run.WaitFor(() => run.Get<TextBlock>("AccountStatusTitle").Text == "clip@example.com");
+            run.AddEmail("clip@example.com");
             // A second device of the account to share the clipboard with.
             using var peerKey = System.Security.Cryptography.ECDiffieHellman.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
             lock (run.Relay.State.Gate)

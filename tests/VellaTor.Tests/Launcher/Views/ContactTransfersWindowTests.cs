@@ -24,11 +24,7 @@ public class ContactTransfersWindowTests
     /// <summary>Carol, a contact of the window's account: she owns a folder the account is a member of.</summary>
     private static (EmailVerifyOutcome Carol, DeviceKeyPair Key, string UserId) AddContact(Run run)
     {
-        run.Click("NavSettings");
-        Run.WaitFor(() => run.Get<Button>("AddEmailButton").IsEffectivelyVisible);
-        run.Click("AddEmailButton");
-        run.SignInByEmail("window@example.test");
-        Run.WaitFor(() => run.Get<TextBlock>("AccountStatusTitle").Text == "window@example.test");
+        run.AddEmail("window@example.test");
         var key = DeviceKeyPair.Generate();
         var carol = Task.Run(() => SignInAsync(run.Relay.Url, run.Relay.State, "carol@example.test", "carol-pc", key)).GetAwaiter().GetResult();
         string userId;

@@ -83,11 +83,7 @@ public class SharingWindowTests
         Folder folder;
         lock (run.Relay.State.Gate) folder = run.Relay.State.Folders.Values.First(f => f.OwnerUserId == carol.UserId);
         Invite(run.Relay.State, folder, "window@example.test");
-        run.Click("NavSettings");
-        Run.WaitFor(() => run.Get<Button>("AddEmailButton").IsEffectivelyVisible);
-        run.Click("AddEmailButton");
-        run.SignInByEmail("window@example.test");
-        Run.WaitFor(() => run.Get<TextBlock>("AccountStatusTitle").Text == "window@example.test");
+        run.AddEmail("window@example.test");
 
         run.Click("NavPeople");
         Run.WaitFor(() => Shown<Button>(run, "AcceptInvitationButton") is not null);
