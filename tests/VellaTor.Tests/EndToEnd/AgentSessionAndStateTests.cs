@@ -250,6 +250,8 @@ public sealed class AgentSessionAndStateTests
             await WaitUntilAsync(() => Head(relay.State, folderId, "a.txt") is not null, agent, log, "a.txt was not uploaded");
             Directory.Move(x, x + "-moved");
             Assert.True(agent.WaitForExit(TimeSpan.FromSeconds(30)), Tail(log));
+            // With a timeout the wait does not wait for the output read; this one does (the REMOVED line).
+            agent.WaitForExit();
             Assert.Equal(143, agent.ExitCode);
             Assert.True(Logged(log, "[sync][REMOVED] reason=SYNC_FOLDER_REMOVED"), Tail(log));
             Assert.False(Directory.Exists(x), Tail(log));
