@@ -113,10 +113,17 @@ public class ContactTransfersWindowTests
         run.Click("NavSend");
         Control? Contact() => run.Window.GetVisualDescendants().OfType<Control>().FirstOrDefault(control =>
             control.IsEffectivelyVisible && AutomationProperties.GetAutomationId(control) == "SendToContact_" + carol.UserId);
+        // A user picks the recipient once the picked files are listed: a fresh pick clears the
+        // recipients chosen before its check of the files ends.
+        void Pick(IReadOnlyList<string> paths)
+        {
+            VellaTor.Launcher.Cross.Diagnostics.QaPickerBridge.EnqueueFiles(paths);
+            run.Click("BrowseButton");
+            Run.WaitFor(() => run.Get<Button>("AddFilesButton") is { IsEffectivelyVisible: true, IsEnabled: true }, 120);
+        }
         void Send()
         {
-            VellaTor.Launcher.Cross.Diagnostics.QaPickerBridge.EnqueueFiles(files);
-            run.Click("BrowseButton");
+            Pick(files);
             for (var end = DateTime.UtcNow.AddSeconds(30); Contact() is null && DateTime.UtcNow < end; Run.Pump(500))
                 if (run.Window.GetVisualDescendants().OfType<Button>().Any(b => b.Name == "ContactsSectionHeader" && b.IsEffectivelyVisible))
                     run.Click("ContactsSectionHeader");
@@ -164,12 +171,11 @@ public class ContactTransfersWindowTests
 
         // Two other files to her wait for her to accept them, and read "2 of 2 delivered" once she
         // has saved both (her launcher acks each file).
-        VellaTor.Launcher.Cross.Diagnostics.QaPickerBridge.EnqueueFiles(files.Select(file => file + ".txt").Select(path =>
+        Pick(files.Select(file => file + ".txt").Select(path =>
         {
             File.WriteAllText(path, path);
             return path;
         }).ToList());
-        run.Click("BrowseButton");
         Run.WaitFor(() => Contact() is not null);
         Contact()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Run.Pump(300);
