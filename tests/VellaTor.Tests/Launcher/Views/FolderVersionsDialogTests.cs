@@ -65,4 +65,48 @@ public class FolderVersionsDialogTests
             Directory.Delete(folder, true);
         }
     }
+
+    [AvaloniaFact]
+    public void After_a_restore_the_open_list_shows_the_version_the_running_agent_took_it_up_as()
+    {
+        var folder = Directory.CreateTempSubdirectory("fv-dialog-").FullName;
+        try
+        {
+            var file = Path.Combine(folder, "notes.txt");
+            File.WriteAllText(file, "first\n");
+            var trash = new LocalTrashStore(Path.Combine(folder, ".pelverel", "trash"));
+            Assert.NotNull(Task.Run(() => trash.CaptureFileAsync(file, "notes.txt", 1, TrashReason.RemoteReplace,
+                "local-overwrite", CancellationToken.None, null)).GetAwaiter().GetResult());
+            File.WriteAllText(file, "second\n");
+            // The folder's agent runs: it keeps the live manifest while the view holds its lease.
+            var manifest = Path.Combine(folder, ".pelverel", "live-versions-manifest.json");
+            void Live(int version) => File.WriteAllText(manifest,
+                $"{{\"schemaVersion\":1,\"files\":[{{\"path\":\"notes.txt\",\"version\":{version},\"hash\":\"h{version}\"}}]}}");
+            Live(2);
+
+            var dialog = new FolderVersionsDialog(new FolderVersionsContext(
+                folder, "Docs", "f1", "u1", Path.Combine(folder, "role"), () => FolderRole.Editor,
+                () => false, () => true, (_, _) => Task.FromResult(0), () => "u1"));
+            dialog.Show();
+            bool Shows(string text)
+            {
+                dialog.UpdateLayout();
+                return dialog.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text);
+            }
+            AccountSettingsWindowTests.Run.WaitFor(() => Shows("Current file · version 2"));
+
+            dialog.GetVisualDescendants().OfType<Button>()
+                .Single(b => AutomationProperties.GetAutomationId(b) == "FolderVersionsRevert" && b.IsEffectivelyVisible)
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            AccountSettingsWindowTests.Run.WaitFor(() => File.ReadAllText(file) == "first\n");
+            // The agent takes the restored file up as version 3 and rewrites the manifest.
+            Live(3);
+            AccountSettingsWindowTests.Run.WaitFor(() => Shows("Current file · version 3"));
+            dialog.Close();
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
 }
