@@ -63,7 +63,7 @@ public partial class MainWindow
         _auth = auth ?? new AuthTokenService(
             _settingsService,
             Path.Combine(profile, "account-session.json"),
-            line => DiagLog.Step("AUTH", line));
+            line => { DiagLog.Step("AUTH", line); AppendLog(line); });
 
         InitializeCollections();
         InitializeComponent();
