@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
@@ -288,5 +290,73 @@ public sealed class AgentSessionAndStateTests
             Assert.Contains(trash.All(), item => item.RelativePath == $"VellaTor Recovery/unattributed-{id}.bin");
         }
         finally { await StopAsync(agent); }
+    }
+
+    /// <summary>A loopback TCP forwarder in front of the relay: stopped, connections to its port are refused; started again, the relay answers with its state.</summary>
+    private sealed class Forwarder(int target)
+    {
+        private TcpListener? _listener;
+        private readonly List<TcpClient> _open = [];
+        public int Port { get; private set; }
+
+        public void Start()
+        {
+            _listener = new TcpListener(IPAddress.Loopback, Port);
+            _listener.Start();
+            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            _ = AcceptAsync(_listener);
+        }
+
+        public void Stop()
+        {
+            _listener?.Stop();
+            lock (_open) { _open.ForEach(c => c.Dispose()); _open.Clear(); }
+        }
+
+        private async Task AcceptAsync(TcpListener listener)
+        {
+            try
+            {
+                while (true)
+                {
+                    var client = await listener.AcceptTcpClientAsync();
+                    var relay = new TcpClient();
+                    await relay.ConnectAsync(IPAddress.Loopback, target);
+                    lock (_open) _open.AddRange([client, relay]);
+                    _ = PumpAsync(client, relay);
+                    _ = PumpAsync(relay, client);
+                }
+            }
+            catch (Exception ex) when (ex is SocketException or ObjectDisposedException) { }
+        }
+
+        private static async Task PumpAsync(TcpClient from, TcpClient to)
+        {
+            try { await from.GetStream().CopyToAsync(to.GetStream()); to.Client.Shutdown(SocketShutdown.Send); }
+            catch (Exception ex) when (ex is IOException or SocketException or ObjectDisposedException) { }
+        }
+    }
+
+    [Fact]
+    public async Task A_relay_that_refuses_connections_mid_run_leaves_the_agent_running_and_syncing_once_it_is_back()
+    {
+        var (relay, laptop, folderId, x) = await StartAsync("agent-relay-away");
+        await using var _ = relay;
+        var forwarder = new Forwarder(new Uri(relay.Url).Port);
+        forwarder.Start();
+        var url = "http://127.0.0.1:" + forwarder.Port;
+        await File.WriteAllTextAsync(Path.Combine(x, "a.txt"), "hello");
+        var log = new StringBuilder();
+        using var agent = StartAgent(url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), log);
+        try
+        {
+            await WaitUntilAsync(() => Head(relay.State, folderId, "a.txt") is not null, agent, log, "a.txt was not uploaded");
+            forwarder.Stop();
+            await WaitUntilAsync(() => Logged(log, "retrying next cycle"), agent, log, "the pass did not leave the refused relay to the next one");
+            await File.WriteAllTextAsync(Path.Combine(x, "b.txt"), "while away");
+            forwarder.Start();
+            await WaitUntilAsync(() => Head(relay.State, folderId, "b.txt") is not null, agent, log, "b.txt was not uploaded once the relay was back");
+        }
+        finally { forwarder.Stop(); await StopAsync(agent); }
     }
 }

@@ -301,10 +301,23 @@ internal static partial class Agent
             // heads below see the moved paths as synced.
             var trash = VersionHistoryContext.Trash ?? new LocalTrashStore(Path.Combine(statePaths.ServiceRoot, "trash"));
             var lineageHashes = new Dictionary<string, string>(StringComparer.Ordinal);
+            // A relay that cannot be reached is left to the next pass, as a failed download is.
+            var relayUnreachable = false;
+            async Task<HttpResponseMessage?> ReadRelayAsync(string url)
+            {
+                if (relayUnreachable) return null;
+                try { return await httpClient.GetAsync(url); }
+                catch (HttpRequestException ex)
+                {
+                    relayUnreachable = true;
+                    Console.WriteLine($"[sync] Relay read failed ({ex.GetType().Name}: {LogValue.Escape(ex.Message)}); retrying next cycle.");
+                    return null;
+                }
+            }
             for (var more = true; more;)
             {
-                using var feedResponse = await httpClient.GetAsync(ChangeFeedReader.BuildRequestUrl(serverUrl, stateStore.GetSyncCursor(), 500));
-                if (!feedResponse.IsSuccessStatusCode) break;
+                using var feedResponse = await ReadRelayAsync(ChangeFeedReader.BuildRequestUrl(serverUrl, stateStore.GetSyncCursor(), 500));
+                if (feedResponse is not { IsSuccessStatusCode: true }) break;
                 var page = await JsonSerializer.DeserializeAsync<ServerChangesEnvelope>(await feedResponse.Content.ReadAsStreamAsync(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 if (page is null) break;
                 foreach (var change in page.Changes.Where(c => !Excluded(c.RelativePath)))
@@ -314,9 +327,9 @@ internal static partial class Agent
             }
             // Pull: every live relay head newer than the version the local state holds is downloaded
             // into the folder and recorded, so the next scan sees it as synced.
-            using (var response = await httpClient.GetAsync(serverUrl + "/files"))
+            using (var response = await ReadRelayAsync(serverUrl + "/files"))
             {
-                var heads = response.IsSuccessStatusCode
+                var heads = response is { IsSuccessStatusCode: true }
                     ? await JsonSerializer.DeserializeAsync<List<ServerFileRecord>>(await response.Content.ReadAsStreamAsync(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? []
                     : [];
                 // Downloads never bring a removed folder back: its directories go through SyncRootGuard.
