@@ -125,9 +125,9 @@ var cts = new CancellationTokenSource();
 // cancellation caught during a scan pass publishes the final offline heartbeat and returns 0.
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; cts.Cancel(); };
 // Off Windows, SIGTERM is handled the same way: the default termination is suppressed and cts is
-// cancelled instead.
-if (!OperatingSystem.IsWindows())
-    PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; cts.Cancel(); });
+// cancelled instead. The registration is kept for the whole run, as the shutdown hook above is.
+using var sigterm = OperatingSystem.IsWindows() ? null
+    : PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; cts.Cancel(); });
 // An exception nothing caught ends the run: during shutdown or once the folder is deleted it exits 143,
 // otherwise it is reported as fatal.
 if (!string.IsNullOrWhiteSpace(folderPath))
