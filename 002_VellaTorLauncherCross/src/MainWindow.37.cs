@@ -366,7 +366,11 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 					Tint = c.Tint,
 					DisplayName = string.IsNullOrWhiteSpace(c.DisplayName) ? c.UserId : c.DisplayName,
 					Handle = string.IsNullOrWhiteSpace(c.ContactCode) ? string.Empty : c.ContactCode,
-					Avatar = AccountAvatarDisplayState.Resolve(c.Avatar)
+					Avatar = AccountAvatarDisplayState.Resolve(c.Avatar),
+					// A member's row names its role on the folder.
+					Detail = c.AccessStanding == FolderAccessStanding.Member
+						? Loc.T(ContactFolderVocabulary.RoleResourceKey(VellaTor.Launcher.Cross.Models.FolderRoles.IsEditorGrant(c.IsWriter, c.IsAdmin) ? FolderRole.Editor : FolderRole.Reader))
+						: string.Empty
 				};
 				if (c.AccessStanding == FolderAccessStanding.Rejected)
 				{

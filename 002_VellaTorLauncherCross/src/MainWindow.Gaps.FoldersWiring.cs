@@ -1,10 +1,11 @@
 using Avalonia.Controls.Templates;
 using VellaTor.Launcher.Cross.Controls;
+using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross;
 
 // The Folders page's requests reach the window's Folders handlers (MainWindow.18.axaml.cs, MainWindow.OverlayControls.cs),
-// the folder scope drawer lists its devices (_scopeDevices, one BuildScopeDeviceRow each), and the remove overlay's
+// the folder scope drawer lists its devices (_scopeDevices, one BuildScopeDeviceRow each) and contacts (BuildScopeContactRow), and the remove overlay's
 // Delete for everyone loads the deletion impact that opens the typed-name confirmation.
 public partial class MainWindow
 {
@@ -12,6 +13,7 @@ public partial class MainWindow
     {
         FolderScopeDeviceList.ItemTemplate = new FuncDataTemplate<FolderDeviceSubViewModel>((_, _) => BuildScopeDeviceRow());
         FolderScopeDeviceList.ItemsSource = _scopeDevices;
+        FolderScopeContactList.ItemTemplate = new FuncDataTemplate<FolderScopeContactViewModel>((_, _) => BuildScopeContactRow());
         RemoveFolderDeleteEveryoneButton.Click += (_, _) => LoadFolderDeleteImpact();
         view.AddFolderRequested += AddFolder_Click;
         view.AddServerFolderRequested += Folders_AddRequested;

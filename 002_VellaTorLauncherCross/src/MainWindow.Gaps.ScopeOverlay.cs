@@ -7,7 +7,7 @@ namespace VellaTor.Launcher.Cross;
 public partial class MainWindow
 {
     /// <summary>
-    /// Opens the drawer for the folder and loads its devices from the relay. The setup wizard
+    /// Opens the drawer for the folder, lists its contacts and loads its devices from the relay. The setup wizard
     /// (right after adding a folder) opens it in add mode, where a source device is required.
     /// A close or another open while the token is read leaves this open's result unused.
     /// </summary>
@@ -16,10 +16,10 @@ public partial class MainWindow
         if (string.IsNullOrWhiteSpace(folderId)) return;
         var scenario = ++_scopeScenarioGeneration;
         _scopeDevices.Clear();
-        _scopeContacts.Clear();
         _scopeDraft.Clear();
         _scopeFolderId = folderId;
         _scopeRequiresSource = openSetupWizard;
+        PopulateScopeContacts(folderId, openSetupWizard);
         _folderScopeTitleName = null;
         RenderFolderScopeTitle();
         FolderScopeLoadingText.IsVisible = true;

@@ -153,4 +153,31 @@ public class SharingWindowTests
         Run.WaitFor(() => Listed() || Shown<Border>(run, "StaleBanner") is not null);
         Assert.True(Listed());
     }
+
+    [AvaloniaFact]
+    public void Choose_devices_lists_the_contact_the_folder_is_shared_with_and_its_role()
+    {
+        using var run = new Run();
+        var carol = Task.Run(() => SignInAsync(run.Relay.Url, run.Relay.State, "carol@example.test", "carol-pc")).GetAwaiter().GetResult();
+        Run.WaitFor(() => System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement.GetArrayLength() > 0);
+        var folderId = System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement[0].GetProperty("FolderId").GetString()!;
+        // Carol joins the window's starter folder as an editor, which makes her a contact (past the contacts read's 5 s pause).
+        Run.Pump(6000);
+        lock (run.Relay.State.Gate)
+            run.Relay.State.Folders[folderId].Members[carol.UserId] = new Member(carol.UserId, "editor", run.Relay.State.Folders[folderId].OwnerUserId, DateTimeOffset.UtcNow);
+        run.Click("NavPeople");
+        Run.WaitFor(() => Shown<TextBlock>(run, "ContactsCountText")?.Text == "1", 60);
+
+        // The folder's menu → Choose devices lists carol with her role.
+        run.Click("NavFolders");
+        Run.WaitFor(() => Shown<ToggleButton>(run, "FolderMoreActions_" + folderId) is not null);
+        Shown<ToggleButton>(run, "FolderMoreActions_" + folderId)!.IsChecked = true;
+        Run.WaitFor(() => Shown<Button>(run, "FolderMenuDevices_" + folderId) is not null);
+        Shown<Button>(run, "FolderMenuDevices_" + folderId)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        string[] Row() => run.Window.FindControl<ItemsControl>("FolderScopeContactList")!.GetVisualDescendants().OfType<TextBlock>()
+            .Where(t => t.IsEffectivelyVisible).Select(t => t.Text ?? "").ToArray();
+        Run.WaitFor(() => Row().Any(t => t.Contains("carol")));
+        Assert.Contains(VellaTor.Core.Localization.Loc.T("Role_Editor"), Row());
+        Assert.False(run.Window.FindControl<TextBlock>("FolderScopeNoContactsText")!.IsVisible);
+    }
 }
