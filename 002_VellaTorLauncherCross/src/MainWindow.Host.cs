@@ -97,6 +97,8 @@ public partial class MainWindow
             if (selfDevice is not null)
             {
                 NoticeClipboardResetIfFreshIdentity(selfDevice);
+                // The relay's name for this device: adopted when renamed from another device, or confirms a pending own rename.
+                _ = ReconcileSelfNameAsync(selfDevice.DeviceName, () => _accountGeneration.IsCurrent(generation));
                 _clipboardSelfDeviceId = selfDevice.DeviceId;
                 // Read before any reconcile step changes the checkbox.
                 bool localState = ClipboardSyncCheckBox.IsChecked == true;

@@ -6,6 +6,7 @@ using Avalonia.VisualTree;
 using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Controls;
 using Xunit;
+using Run = VellaTor.Tests.Launcher.Views.AccountSettingsWindowTests.Run;
 
 namespace VellaTor.Tests.Launcher.Views;
 
@@ -75,4 +76,15 @@ public class MainWindowDevicesClipboardTests
         }
         Assert.Contains("\"EnableClipboardSync\": true", File.ReadAllText(settings));
     });
+
+    [AvaloniaFact]
+    public void This_device_renamed_from_another_device_shows_the_new_name_on_its_Devices_page()
+    {
+        using var run = new Run();
+        // The account's other device renamed this one on the relay.
+        lock (run.Relay.State.Gate) run.Relay.State.Devices.Values.Single().Name = "w5f-laptop-B";
+
+        run.Click("NavDevices");
+        Run.WaitFor(() => run.Get<TextBlock>("ThisDeviceNameText").Text == "w5f-laptop-B", 60);
+    }
 }
