@@ -193,6 +193,7 @@ internal sealed partial class DesktopBatchSendCoordinator
         row = row with { Items = row.Items.Select(item => states.TryGetValue(item.Index, out var state) ? item with { SlotState = state } : item).ToArray() };
         var phase = row.Items.All(item => item.SlotState == "delivered") ? "Delivered"
             : row.Items.All(item => item.SlotState is "recalled" or "withdrawn" or "cancelled") ? "Recalled"
+            : row.Items.All(item => item.SlotState == "declined") ? "Declined"
             : lookup.ExpiresAtUtc < DateTimeOffset.UtcNow ? "Expired"
             : row.Items.Any(item => item.SlotState == "delivered") ? "Receiving" : Waiting(row);
         row = save(row with { Phase = phase, LastErrorCode = null, NextRetryAtUtc = phase is "Receiving" or "WaitingForDevice" or "WaitingForAccept" ? DateTimeOffset.UtcNow + ObservationInterval : null });

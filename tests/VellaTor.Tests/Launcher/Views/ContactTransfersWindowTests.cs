@@ -190,4 +190,52 @@ public class ContactTransfersWindowTests
         Run.WaitFor(() => run.Get<TextBlock>("SendProgressText").Text == delivered, 150);
         Assert.Equal(delivered, run.Get<TextBlock>("SendStatusText").Text);
     }
+
+    [AvaloniaFact]
+    public void A_several_file_send_the_contact_declines_reads_declined()
+    {
+        using var run = new Run();
+        var (carol, key, userId) = AddContact(run);
+        key.Dispose();
+        run.Close();
+        run.Open();
+        run.Click("NavPeople");
+        Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text?.Contains("carol") == true));
+        run.Click("NavSend");
+        VellaTor.Launcher.Cross.Diagnostics.QaPickerBridge.EnqueueFiles(new[] { "one.txt", "two.txt" }.Select(name =>
+        {
+            var path = Path.Combine(run.Relay.Work, name);
+            File.WriteAllText(path, name);
+            return path;
+        }).ToList());
+        run.Click("BrowseButton");
+        // The fresh pick clears the recipients: the contact is chosen once the files are listed.
+        Run.WaitFor(() => run.Get<Button>("AddFilesButton") is { IsVisible: true, IsEnabled: true });
+        Control? Contact() => run.Window.GetVisualDescendants().OfType<Control>().FirstOrDefault(control =>
+            control.IsEffectivelyVisible && AutomationProperties.GetAutomationId(control) == "SendToContact_" + carol.UserId);
+        for (var end = DateTime.UtcNow.AddSeconds(30); Contact() is null && DateTime.UtcNow < end; Run.Pump(500))
+            if (run.Window.GetVisualDescendants().OfType<Button>().Any(b => b.Name == "ContactsSectionHeader" && b.IsEffectivelyVisible))
+                run.Click("ContactsSectionHeader");
+        Contact()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Run.Pump(300);
+        run.Click("SendButton");
+        Run.WaitFor(() => run.Get<TextBlock>("SendProgressText").Text == VellaTor.Core.Localization.Loc.T("Transfers_Status_SentWaitingForAccept"));
+
+        // She declines both (the call her launcher's Decline makes); the send's next lookup ends it declined.
+        string batchId;
+        lock (run.Relay.State.Gate) batchId = run.Relay.State.ContactBatches.Values.Single(b => b.SenderUserId == userId).Id;
+        using (var http = new HttpClient())
+        using (var decline = new HttpRequestMessage(HttpMethod.Post, $"{run.Relay.Url}/manual-transfer-contact-batches/v1/{batchId}/decline"))
+        {
+            decline.Headers.Authorization = new("Bearer", carol.AccessToken);
+            decline.Headers.Add("X-Device-Id", carol.DeviceId);
+            http.Send(decline).EnsureSuccessStatusCode();
+        }
+        var declined = VellaTor.Core.Localization.Loc.T("Transfers_Outcome_Declined");
+        Run.WaitFor(() => run.Get<TextBlock>("SendProgressText").Text == declined, 150);
+        Assert.Equal(declined, run.Get<TextBlock>("SendStatusText").Text);
+        run.Click("NavTransfers");
+        var row = VellaTor.Core.Localization.Loc.TF("Send_BatchSelectionSummary", 2, declined);
+        Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == row));
+    }
 }
