@@ -45,6 +45,39 @@ public class ContactTransfersWindowTests
         catch (System.Security.Cryptography.CryptographicException) { return false; }
     }
 
+    /// <summary>The window started again, its contacts listing carol, on its Send page.</summary>
+    private static void OpenSendPage(Run run)
+    {
+        run.Close();
+        run.Open();
+        run.Click("NavPeople");
+        Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text?.Contains("carol") == true));
+        run.Click("NavSend");
+    }
+
+    /// <summary>
+    /// Picks the files and waits until they are listed, as a user does before choosing the recipient:
+    /// a fresh pick clears the recipients chosen before its check of the files ends.
+    /// </summary>
+    private static void Pick(Run run, IReadOnlyList<string> paths)
+    {
+        VellaTor.Launcher.Cross.Diagnostics.QaPickerBridge.EnqueueFiles(paths);
+        run.Click("BrowseButton");
+        Run.WaitFor(() => run.Get<Button>("AddFilesButton") is { IsEffectivelyVisible: true, IsEnabled: true }, 120);
+    }
+
+    /// <summary>Ticks the contact's row of the Send page, the Contacts section opened where it is folded.</summary>
+    private static void ChooseContact(Run run, string userId)
+    {
+        Control? Contact() => run.Window.GetVisualDescendants().OfType<Control>().FirstOrDefault(control =>
+            control.IsEffectivelyVisible && AutomationProperties.GetAutomationId(control) == "SendToContact_" + userId);
+        for (var end = DateTime.UtcNow.AddSeconds(30); Contact() is null && DateTime.UtcNow < end; Run.Pump(500))
+            if (run.Window.GetVisualDescendants().OfType<Button>().Any(b => b.Name == "ContactsSectionHeader" && b.IsEffectivelyVisible))
+                run.Click("ContactsSectionHeader");
+        Contact()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Run.Pump(300);
+    }
+
     [AvaloniaFact]
     public void A_file_a_contact_sent_is_one_row_once_saved()
     {
@@ -106,29 +139,11 @@ public class ContactTransfersWindowTests
         }).ToArray();
 
         // The account's contacts list her once the launcher starts again.
-        run.Close();
-        run.Open();
-        run.Click("NavPeople");
-        Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text?.Contains("carol") == true));
-        run.Click("NavSend");
-        Control? Contact() => run.Window.GetVisualDescendants().OfType<Control>().FirstOrDefault(control =>
-            control.IsEffectivelyVisible && AutomationProperties.GetAutomationId(control) == "SendToContact_" + carol.UserId);
-        // A user picks the recipient once the picked files are listed: a fresh pick clears the
-        // recipients chosen before its check of the files ends.
-        void Pick(IReadOnlyList<string> paths)
-        {
-            VellaTor.Launcher.Cross.Diagnostics.QaPickerBridge.EnqueueFiles(paths);
-            run.Click("BrowseButton");
-            Run.WaitFor(() => run.Get<Button>("AddFilesButton") is { IsEffectivelyVisible: true, IsEnabled: true }, 120);
-        }
+        OpenSendPage(run);
         void Send()
         {
-            Pick(files);
-            for (var end = DateTime.UtcNow.AddSeconds(30); Contact() is null && DateTime.UtcNow < end; Run.Pump(500))
-                if (run.Window.GetVisualDescendants().OfType<Button>().Any(b => b.Name == "ContactsSectionHeader" && b.IsEffectivelyVisible))
-                    run.Click("ContactsSectionHeader");
-            Contact()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            Run.Pump(300);
+            Pick(run, files);
+            ChooseContact(run, carol.UserId);
             run.Get<Button>("SendButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         }
         var withdrawn = VellaTor.Core.Localization.Loc.T("Transfers_Withdraw_Toast");
@@ -171,14 +186,12 @@ public class ContactTransfersWindowTests
 
         // Two other files to her wait for her to accept them, and read "2 of 2 delivered" once she
         // has saved both (her launcher acks each file).
-        Pick(files.Select(file => file + ".txt").Select(path =>
+        Pick(run, files.Select(file => file + ".txt").Select(path =>
         {
             File.WriteAllText(path, path);
             return path;
         }).ToList());
-        Run.WaitFor(() => Contact() is not null);
-        Contact()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Run.Pump(300);
+        ChooseContact(run, carol.UserId);
         run.Click("SendButton");
         Run.WaitFor(() => run.Get<TextBlock>("SendProgressText").Text == VellaTor.Core.Localization.Loc.T("Transfers_Status_SentWaitingForAccept"));
         string batchId;
@@ -203,27 +216,14 @@ public class ContactTransfersWindowTests
         using var run = new Run();
         var (carol, key, userId) = AddContact(run);
         key.Dispose();
-        run.Close();
-        run.Open();
-        run.Click("NavPeople");
-        Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text?.Contains("carol") == true));
-        run.Click("NavSend");
-        VellaTor.Launcher.Cross.Diagnostics.QaPickerBridge.EnqueueFiles(new[] { "one.txt", "two.txt" }.Select(name =>
+        OpenSendPage(run);
+        Pick(run, new[] { "one.txt", "two.txt" }.Select(name =>
         {
             var path = Path.Combine(run.Relay.Work, name);
             File.WriteAllText(path, name);
             return path;
         }).ToList());
-        run.Click("BrowseButton");
-        // The fresh pick clears the recipients: the contact is chosen once the files are listed.
-        Run.WaitFor(() => run.Get<Button>("AddFilesButton") is { IsVisible: true, IsEnabled: true });
-        Control? Contact() => run.Window.GetVisualDescendants().OfType<Control>().FirstOrDefault(control =>
-            control.IsEffectivelyVisible && AutomationProperties.GetAutomationId(control) == "SendToContact_" + carol.UserId);
-        for (var end = DateTime.UtcNow.AddSeconds(30); Contact() is null && DateTime.UtcNow < end; Run.Pump(500))
-            if (run.Window.GetVisualDescendants().OfType<Button>().Any(b => b.Name == "ContactsSectionHeader" && b.IsEffectivelyVisible))
-                run.Click("ContactsSectionHeader");
-        Contact()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Run.Pump(300);
+        ChooseContact(run, carol.UserId);
         run.Click("SendButton");
         Run.WaitFor(() => run.Get<TextBlock>("SendProgressText").Text == VellaTor.Core.Localization.Loc.T("Transfers_Status_SentWaitingForAccept"));
 
