@@ -22,8 +22,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
     }
 
     /// <summary>
-    /// Bindings resolve against the row's DataContext, which must expose Initials, DisplayName,
-    /// Detail, HasDetail, Id, CanToggle and IsSelected.
+    /// Bindings resolve against the row's DataContext, which must expose Initial, DisplayName,
+    /// Detail, HasDetail, ContactUserId, CanToggle and IsChecked.
     /// </summary>
     private static Control BuildScopeContactRow()
     {
@@ -63,7 +63,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        initials.Bind(TextBlock.TextProperty, new Binding("Initials"));
+        initials.Bind(TextBlock.TextProperty, new Binding("Initial"));
         initials.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("Fg1Brush"));
         badge.Child = initials;
 
@@ -103,12 +103,12 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             Padding = new Thickness(0)
         };
         Grid.SetColumn(selected, 2);
-        // The automation id is built from the contact Id, so Id 42 gives "ScopeShareContact_42"
+        // The automation id is built from the ContactUserId, so id 42 gives "ScopeShareContact_42"
         // and each row's checkbox can be found on its own.
-        selected.Bind(AutomationProperties.AutomationIdProperty, new Binding("Id") { StringFormat = "ScopeShareContact_{0}" });
+        selected.Bind(AutomationProperties.AutomationIdProperty, new Binding("ContactUserId") { StringFormat = "ScopeShareContact_{0}" });
         selected.Bind(InputElement.IsEnabledProperty, new Binding("CanToggle"));
-        // TwoWay writes a click back to IsSelected on the bound contact.
-        selected.Bind(CheckBox.IsCheckedProperty, new Binding("IsSelected") { Mode = BindingMode.TwoWay });
+        // TwoWay writes a click back to IsChecked on the bound contact.
+        selected.Bind(CheckBox.IsCheckedProperty, new Binding("IsChecked") { Mode = BindingMode.TwoWay });
         grid.Children.Add(selected);
 
         return row;

@@ -367,6 +367,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 					DisplayName = string.IsNullOrWhiteSpace(c.DisplayName) ? c.UserId : c.DisplayName,
 					Handle = string.IsNullOrWhiteSpace(c.ContactCode) ? string.Empty : c.ContactCode,
 					Avatar = AccountAvatarDisplayState.Resolve(c.Avatar),
+					// A member (granted or pending) already has access: its row is ticked and locked.
+					ExistingState = c.AccessStanding == FolderAccessStanding.Member ? MembershipState.Active : MembershipState.None,
 					// A member's row names its role on the folder.
 					Detail = c.AccessStanding == FolderAccessStanding.Member
 						? Loc.T(ContactFolderVocabulary.RoleResourceKey(VellaTor.Launcher.Cross.Models.FolderRoles.IsEditorGrant(c.IsWriter, c.IsAdmin) ? FolderRole.Editor : FolderRole.Reader))

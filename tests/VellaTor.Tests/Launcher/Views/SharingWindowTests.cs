@@ -179,5 +179,10 @@ public class SharingWindowTests
         Run.WaitFor(() => Row().Any(t => t.Contains("carol")));
         Assert.Contains(VellaTor.Core.Localization.Loc.T("Role_Editor"), Row());
         Assert.False(run.Window.FindControl<TextBlock>("FolderScopeNoContactsText")!.IsVisible);
+        // Her badge shows her initial; her box (named by her user id) is ticked and locked.
+        Assert.Contains("C", Row());
+        var box = run.Window.FindControl<ItemsControl>("FolderScopeContactList")!.GetVisualDescendants().OfType<CheckBox>()
+            .Single(b => AutomationProperties.GetAutomationId(b) == "ScopeShareContact_" + carol.UserId);
+        Assert.True(box.IsChecked == true && !box.IsEnabled);
     }
 }
