@@ -93,7 +93,7 @@ public sealed record ContactListItem(string ContactUserId, string DisplayName, s
         _ => FolderAccessStanding.None,
     };
 
-    public bool IsAdmin => ScopeAccess?.Role is FolderRole.Admin or FolderRole.Manager or FolderRole.Owner;
+    public bool IsAdmin => ScopeAccess?.Role is FolderRole.Admin or FolderRole.Owner;
 
     public bool IsWriter => ScopeAccess?.Role is FolderRole.Editor or FolderRole.Illuminator;
 

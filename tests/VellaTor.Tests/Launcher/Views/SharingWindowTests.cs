@@ -161,10 +161,10 @@ public class SharingWindowTests
         var carol = Task.Run(() => SignInAsync(run.Relay.Url, run.Relay.State, "carol@example.test", "carol-pc")).GetAwaiter().GetResult();
         Run.WaitFor(() => System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement.GetArrayLength() > 0);
         var folderId = System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement[0].GetProperty("FolderId").GetString()!;
-        // Carol joins the window's starter folder as an editor, which makes her a contact (past the contacts read's 5 s pause).
+        // Carol joins the window's starter folder as a viewer, which makes her a contact (past the contacts read's 5 s pause).
         Run.Pump(6000);
         lock (run.Relay.State.Gate)
-            run.Relay.State.Folders[folderId].Members[carol.UserId] = new Member(carol.UserId, "editor", run.Relay.State.Folders[folderId].OwnerUserId, DateTimeOffset.UtcNow);
+            run.Relay.State.Folders[folderId].Members[carol.UserId] = new Member(carol.UserId, "viewer", run.Relay.State.Folders[folderId].OwnerUserId, DateTimeOffset.UtcNow);
         run.Click("NavPeople");
         Run.WaitFor(() => Shown<TextBlock>(run, "ContactsCountText")?.Text == "1", 60);
 
@@ -177,7 +177,7 @@ public class SharingWindowTests
         string[] Row() => run.Window.FindControl<ItemsControl>("FolderScopeContactList")!.GetVisualDescendants().OfType<TextBlock>()
             .Where(t => t.IsEffectivelyVisible).Select(t => t.Text ?? "").ToArray();
         Run.WaitFor(() => Row().Any(t => t.Contains("carol")));
-        Assert.Contains(VellaTor.Core.Localization.Loc.T("Role_Editor"), Row());
+        Assert.Contains(VellaTor.Core.Localization.Loc.T("Role_Reader"), Row());
         Assert.False(run.Window.FindControl<TextBlock>("FolderScopeNoContactsText")!.IsVisible);
         // Her badge shows her initial; her box (named by her user id) is ticked and locked.
         Assert.Contains("C", Row());
