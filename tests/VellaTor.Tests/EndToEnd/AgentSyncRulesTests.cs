@@ -361,6 +361,38 @@ public sealed class AgentSyncRulesTests
     }
 
     [Fact]
+    public async Task Edit_made_after_pulling_a_peers_version_reaches_the_peer()
+    {
+        var r = await StartRelayAsync();
+        await using var _ = r.App;
+        var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
+        var y = Directory.CreateDirectory(Path.Combine(r.Work, "y")).FullName;
+        var v1 = string.Concat(Enumerable.Range(0, 3000).Select(i => $"line {i}\n"));
+        await File.WriteAllTextAsync(Path.Combine(x, "big.txt"), v1);
+        var log = new StringBuilder();
+        // Files from 1 KiB up (8 MiB by default) go through upload sessions, so an edit goes up as a delta.
+        var sessions = new Dictionary<string, string> { ["VELLATOR_CHUNK_UPLOAD_THRESHOLD_BYTES"] = "1024" };
+        using var laptop = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log, environment: sessions);
+        using var desktop = StartAgent(r.Url, r.Desktop, r.FolderId, y, Path.Combine(r.Work, "appdata-desktop"), log, environment: sessions);
+        try
+        {
+            await WaitUntilAsync(() => Read(Path.Combine(y, "big.txt")) == v1, log, "big.txt did not reach the desktop.");
+            var v2 = v1.Replace("line 7\n", "line 7 desktop\n");
+            await File.WriteAllTextAsync(Path.Combine(y, "big.txt"), v2);
+            await WaitUntilAsync(() => Read(Path.Combine(x, "big.txt")) == v2, log, "The desktop's edit was not pulled by the laptop.");
+            // The laptop's delta names the pulled version as its base, so it is built on that version's signature.
+            var v3 = v2.Replace("line 2000\n", "line 2000 laptop\n");
+            await File.WriteAllTextAsync(Path.Combine(x, "big.txt"), v3);
+            await WaitUntilAsync(() => Read(Path.Combine(y, "big.txt")) == v3, log, "The laptop's edit of the pulled version did not reach the desktop.");
+        }
+        finally
+        {
+            await StopAsync(laptop);
+            await StopAsync(desktop);
+        }
+    }
+
+    [Fact]
     public async Task Reader_changes_are_held_and_reported_not_uploaded()
     {
         var r = await StartRelayAsync();

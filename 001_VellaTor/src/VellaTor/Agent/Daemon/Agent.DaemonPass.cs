@@ -358,8 +358,10 @@ internal static partial class Agent
                     var written = new FileInfo(target);
                     stateStore.Upsert(head.RelativePath, head.Version, head.ContentHash, written.Length, written.LastWriteTimeUtc.Ticks);
                     // The pulled version is kept in the object store as an uploaded one is, so a later
-                    // local edit keeps it as an earlier version (bytes that do not match the hash are not kept).
-                    try { await global::Program.StageObjectAsync(target, head.ContentHash, statePaths.ObjectsRoot); }
+                    // local edit keeps it as an earlier version (bytes that do not match the hash are not kept),
+                    // and its signature replaces the replaced version's, the base a later edit's delta names.
+                    DeltaSignatureWriter.DropStale(global::Program.GetSignatureFilePath(statePaths.SignaturesRoot, head.RelativePath));
+                    try { global::Program.StoreUploadSignature(await global::Program.StageObjectAsync(target, head.ContentHash, statePaths.ObjectsRoot), statePaths.SignaturesRoot, head.RelativePath); }
                     catch (IOException) { }
                     Console.WriteLine(InboundFileNotice.Format(head.RelativePath, head.Version, head.UploadedBy));
                     if (replaced is null) continue;
