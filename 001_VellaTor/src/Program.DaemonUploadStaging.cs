@@ -90,7 +90,10 @@ internal partial class Program
     /// <summary>The delta signature of the uploaded file, saved beside the folder's other
     /// signatures so the next edit can upload a delta.</summary>
     internal static Task WriteSignatureAsync(string filePath, string signaturesDirectory, string relativePath, CancellationToken cancellationToken)
-        => DeltaSignatureWriter.SaveWithRetryAsync(filePath, GetSignatureFilePath(signaturesDirectory, relativePath), cancellationToken: cancellationToken);
+    {
+        FileOpenReporter.NoteAgentAccess(filePath);
+        return DeltaSignatureWriter.SaveWithRetryAsync(filePath, GetSignatureFilePath(signaturesDirectory, relativePath), cancellationToken: cancellationToken);
+    }
 
     /// <summary>
     /// The upload encryption decision for a staged object: the folder's key (none without a real
