@@ -316,6 +316,7 @@ internal partial class Program
     internal static void EmitUploadAbandoned(DurableUploadQueueEntry entry, bool final)
     {
         UploadProgressReporter.Forget(UploadProgressReporter.KeyFor(entry.RelativePath, entry.ContentHash));
+        if (final) SyncStallBackoff.NoteRefusedEntryLeft(entry.RelativePath, entry.ContentHash, abandoned: true);
         Console.WriteLine(UploadProgressReporter.AbandonLine(entry.RelativePath, final ? entry.SizeBytes : (long?)null));
     }
 
@@ -581,6 +582,7 @@ internal partial class Program
         }
 
         cancellationToken.ThrowIfCancellationRequested();
+        SyncStallBackoff.NoteRefusedEntryLeft(entry.RelativePath, entry.ContentHash, abandoned: false);
         SyncStallBackoff.ThrowIfRelayCapacityHeld();
 
         // Final authority gate before the source read: an operation that is no
