@@ -78,6 +78,27 @@ public class ContactTransfersWindowTests
         Run.Pump(300);
     }
 
+    /// <summary>Sends the files to carol from the Send page; gives the batch once the page reads that it waits for her to accept.</summary>
+    private static string SendAwaitingAccept(Run run, string carolUserId, string userId, IReadOnlyList<string> paths)
+    {
+        Pick(run, paths);
+        ChooseContact(run, carolUserId);
+        run.Click("SendButton");
+        Run.WaitFor(() => run.Get<TextBlock>("SendProgressText").Text == VellaTor.Core.Localization.Loc.T("Transfers_Status_SentWaitingForAccept"));
+        lock (run.Relay.State.Gate)
+            return run.Relay.State.ContactBatches.Values.Single(b => b.SenderUserId == userId && b.Status == "offered").Id;
+    }
+
+    /// <summary>Carol's own call on a batch of hers, as her launcher makes it.</summary>
+    private static void AsCarol(Run run, EmailVerifyOutcome carol, string path)
+    {
+        using var http = new HttpClient();
+        using var request = new HttpRequestMessage(HttpMethod.Post, run.Relay.Url + path);
+        request.Headers.Authorization = new("Bearer", carol.AccessToken);
+        request.Headers.Add("X-Device-Id", carol.DeviceId);
+        http.Send(request).EnsureSuccessStatusCode();
+    }
+
     [AvaloniaFact]
     public void A_file_a_contact_sent_is_one_row_once_saved()
     {
@@ -186,24 +207,13 @@ public class ContactTransfersWindowTests
 
         // Two other files to her wait for her to accept them, and read "2 of 2 delivered" once she
         // has saved both (her launcher acks each file).
-        Pick(run, files.Select(file => file + ".txt").Select(path =>
+        var batchId = SendAwaitingAccept(run, carol.UserId, userId, files.Select(file => file + ".txt").Select(path =>
         {
             File.WriteAllText(path, path);
             return path;
         }).ToList());
-        ChooseContact(run, carol.UserId);
-        run.Click("SendButton");
-        Run.WaitFor(() => run.Get<TextBlock>("SendProgressText").Text == VellaTor.Core.Localization.Loc.T("Transfers_Status_SentWaitingForAccept"));
-        string batchId;
-        lock (run.Relay.State.Gate) batchId = run.Relay.State.ContactBatches.Values.Single(b => b.SenderUserId == userId && b.Status == "offered").Id;
-        using (var http = new HttpClient())
-            for (var index = 0; index < 2; index++)
-            {
-                using var ack = new HttpRequestMessage(HttpMethod.Post, $"{run.Relay.Url}/manual-transfer-contact-batches/v1/{batchId}/items/{index}/ack");
-                ack.Headers.Authorization = new("Bearer", carol.AccessToken);
-                ack.Headers.Add("X-Device-Id", carol.DeviceId);
-                http.Send(ack).EnsureSuccessStatusCode();
-            }
+        for (var index = 0; index < 2; index++)
+            AsCarol(run, carol, $"/manual-transfer-contact-batches/v1/{batchId}/items/{index}/ack");
         // The send looks its delivery up a minute after it was sent.
         var delivered = VellaTor.Core.Localization.Loc.TF("Send_BatchDeliveredCount", 2, 2);
         Run.WaitFor(() => run.Get<TextBlock>("SendProgressText").Text == delivered, 150);
@@ -217,26 +227,15 @@ public class ContactTransfersWindowTests
         var (carol, key, userId) = AddContact(run);
         key.Dispose();
         OpenSendPage(run);
-        Pick(run, new[] { "one.txt", "two.txt" }.Select(name =>
+        var batchId = SendAwaitingAccept(run, carol.UserId, userId, new[] { "one.txt", "two.txt" }.Select(name =>
         {
             var path = Path.Combine(run.Relay.Work, name);
             File.WriteAllText(path, name);
             return path;
         }).ToList());
-        ChooseContact(run, carol.UserId);
-        run.Click("SendButton");
-        Run.WaitFor(() => run.Get<TextBlock>("SendProgressText").Text == VellaTor.Core.Localization.Loc.T("Transfers_Status_SentWaitingForAccept"));
 
         // She declines both (the call her launcher's Decline makes); the send's next lookup ends it declined.
-        string batchId;
-        lock (run.Relay.State.Gate) batchId = run.Relay.State.ContactBatches.Values.Single(b => b.SenderUserId == userId).Id;
-        using (var http = new HttpClient())
-        using (var decline = new HttpRequestMessage(HttpMethod.Post, $"{run.Relay.Url}/manual-transfer-contact-batches/v1/{batchId}/decline"))
-        {
-            decline.Headers.Authorization = new("Bearer", carol.AccessToken);
-            decline.Headers.Add("X-Device-Id", carol.DeviceId);
-            http.Send(decline).EnsureSuccessStatusCode();
-        }
+        AsCarol(run, carol, $"/manual-transfer-contact-batches/v1/{batchId}/decline");
         var declined = VellaTor.Core.Localization.Loc.T("Transfers_Outcome_Declined");
         Run.WaitFor(() => run.Get<TextBlock>("SendProgressText").Text == declined, 150);
         Assert.Equal(declined, run.Get<TextBlock>("SendStatusText").Text);

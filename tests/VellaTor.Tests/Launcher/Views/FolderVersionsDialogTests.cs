@@ -14,24 +14,32 @@ namespace VellaTor.Tests.Launcher.Views;
 
 public class FolderVersionsDialogTests
 {
+    /// <summary>
+    /// The dialog on a folder whose notes.txt ("second") has an earlier version ("first") kept as the
+    /// agent keeps a displaced one: copied into &lt;folder&gt;/.pelverel/trash, then replaced.
+    /// </summary>
+    private static FolderVersionsDialog OpenOnNotes(string folder, bool agentRunning)
+    {
+        var file = Path.Combine(folder, "notes.txt");
+        File.WriteAllText(file, "first\n");
+        var trash = new LocalTrashStore(Path.Combine(folder, ".pelverel", "trash"));
+        // Off the UI thread: the capture's awaits must not need the blocked dispatcher.
+        Assert.NotNull(Task.Run(() => trash.CaptureFileAsync(file, "notes.txt", 1, TrashReason.RemoteReplace,
+            "local-overwrite", CancellationToken.None, null)).GetAwaiter().GetResult());
+        File.WriteAllText(file, "second\n");
+        return new FolderVersionsDialog(new FolderVersionsContext(
+            folder, "Docs", "f1", "u1", Path.Combine(folder, "role"), () => FolderRole.Editor,
+            () => false, () => agentRunning, (_, _) => Task.FromResult(0), () => "u1"));
+    }
+
     [AvaloniaFact]
     public void Dialog_lists_a_file_with_the_versions_the_agent_kept_in_the_folder_trash()
     {
         var folder = Directory.CreateTempSubdirectory("fv-dialog-").FullName;
         try
         {
-            // As the agent keeps a displaced version: copied into <folder>/.pelverel/trash, then replaced.
             var file = Path.Combine(folder, "notes.txt");
-            File.WriteAllText(file, "first\n");
-            var trash = new LocalTrashStore(Path.Combine(folder, ".pelverel", "trash"));
-            // Off the UI thread: the capture's awaits must not need the blocked dispatcher.
-            Assert.NotNull(Task.Run(() => trash.CaptureFileAsync(file, "notes.txt", 1, TrashReason.RemoteReplace,
-                "local-overwrite", CancellationToken.None, null)).GetAwaiter().GetResult());
-            File.WriteAllText(file, "second\n");
-
-            var dialog = new FolderVersionsDialog(new FolderVersionsContext(
-                folder, "Docs", "f1", "u1", Path.Combine(folder, "role"), () => FolderRole.Editor,
-                () => false, () => false, (_, _) => Task.FromResult(0), () => "u1"));
+            var dialog = OpenOnNotes(folder, agentRunning: false);
             dialog.Show();
             for (var i = 0; i < 200 && dialog.ViewModel.SelectedVersions.Count == 0; i++)
             {
@@ -73,20 +81,12 @@ public class FolderVersionsDialogTests
         try
         {
             var file = Path.Combine(folder, "notes.txt");
-            File.WriteAllText(file, "first\n");
-            var trash = new LocalTrashStore(Path.Combine(folder, ".pelverel", "trash"));
-            Assert.NotNull(Task.Run(() => trash.CaptureFileAsync(file, "notes.txt", 1, TrashReason.RemoteReplace,
-                "local-overwrite", CancellationToken.None, null)).GetAwaiter().GetResult());
-            File.WriteAllText(file, "second\n");
+            var dialog = OpenOnNotes(folder, agentRunning: true);
             // The folder's agent runs: it keeps the live manifest while the view holds its lease.
             var manifest = Path.Combine(folder, ".pelverel", "live-versions-manifest.json");
             void Live(int version) => File.WriteAllText(manifest,
                 $"{{\"schemaVersion\":1,\"files\":[{{\"path\":\"notes.txt\",\"version\":{version},\"hash\":\"h{version}\"}}]}}");
             Live(2);
-
-            var dialog = new FolderVersionsDialog(new FolderVersionsContext(
-                folder, "Docs", "f1", "u1", Path.Combine(folder, "role"), () => FolderRole.Editor,
-                () => false, () => true, (_, _) => Task.FromResult(0), () => "u1"));
             dialog.Show();
             bool Shows(string text)
             {
