@@ -40,6 +40,21 @@ public class SharingWindowTests
     }
 
     /// <summary>The visible control of that id (its automation id, else its name), as the QA server finds it.</summary>
+    /// <summary>
+    /// Carol signs in beside the window and joins its starter folder with the role, past the
+    /// contacts read's 5 s pause after the sign-in's read (the join makes her a contact); gives the folder.
+    /// </summary>
+    private static (EmailVerifyOutcome Carol, string FolderId) CarolJoinsStarterFolder(Run run, string role)
+    {
+        var carol = Task.Run(() => SignInAsync(run.Relay.Url, run.Relay.State, "carol@example.test", "carol-pc")).GetAwaiter().GetResult();
+        Run.WaitFor(() => System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement.GetArrayLength() > 0);
+        var folderId = System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement[0].GetProperty("FolderId").GetString()!;
+        Run.Pump(6000);
+        lock (run.Relay.State.Gate)
+            run.Relay.State.Folders[folderId].Members[carol.UserId] = new Member(carol.UserId, role, run.Relay.State.Folders[folderId].OwnerUserId, DateTimeOffset.UtcNow);
+        return (carol, folderId);
+    }
+
     private static T? Shown<T>(Run run, string id) where T : Control => run.Window.GetVisualDescendants().OfType<T>()
         .FirstOrDefault(c => c.IsEffectivelyVisible && (AutomationProperties.GetAutomationId(c) ?? c.Name) == id);
 
@@ -139,14 +154,8 @@ public class SharingWindowTests
     {
         // The relay refuses each access token 3 s after issuing it, though it states an hour.
         using var run = new Run(null, "--AccessTokenSeconds", "3");
-        var carol = Task.Run(() => SignInAsync(run.Relay.Url, run.Relay.State, "carol@example.test", "carol-pc")).GetAwaiter().GetResult();
-        Run.WaitFor(() => System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement.GetArrayLength() > 0);
-        var folderId = System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement[0].GetProperty("FolderId").GetString()!;
-        // Past the token's 3 s and the contacts read's 5 s pause after the sign-in's read.
-        Run.Pump(6000);
-        // Carol joins the window's starter folder, which makes her a contact.
-        lock (run.Relay.State.Gate)
-            run.Relay.State.Folders[folderId].Members[carol.UserId] = new Member(carol.UserId, "editor", run.Relay.State.Folders[folderId].OwnerUserId, DateTimeOffset.UtcNow);
+        // Carol joins past the token's 3 s too.
+        CarolJoinsStarterFolder(run, "editor");
 
         run.Click("NavPeople");
         bool Listed() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text?.Contains("carol") == true);
@@ -158,13 +167,7 @@ public class SharingWindowTests
     public void Choose_devices_lists_the_contact_the_folder_is_shared_with_and_its_role()
     {
         using var run = new Run();
-        var carol = Task.Run(() => SignInAsync(run.Relay.Url, run.Relay.State, "carol@example.test", "carol-pc")).GetAwaiter().GetResult();
-        Run.WaitFor(() => System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement.GetArrayLength() > 0);
-        var folderId = System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement[0].GetProperty("FolderId").GetString()!;
-        // Carol joins the window's starter folder as a viewer, which makes her a contact (past the contacts read's 5 s pause).
-        Run.Pump(6000);
-        lock (run.Relay.State.Gate)
-            run.Relay.State.Folders[folderId].Members[carol.UserId] = new Member(carol.UserId, "viewer", run.Relay.State.Folders[folderId].OwnerUserId, DateTimeOffset.UtcNow);
+        var (carol, folderId) = CarolJoinsStarterFolder(run, "viewer");
         run.Click("NavPeople");
         Run.WaitFor(() => Shown<TextBlock>(run, "ContactsCountText")?.Text == "1", 60);
 
