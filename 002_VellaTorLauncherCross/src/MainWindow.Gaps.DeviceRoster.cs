@@ -43,7 +43,9 @@ public partial class MainWindow
             return;
         // A roster the relay refuses to this session: the token is remembered as refused (a relay
         // may drop it before its stated expiry), and renewing the session tells whether this device
-        // was removed from the account, which ends its session and stops its agents. Otherwise the
+        // was removed from the account, which ends its session and stops its agents, or that the
+        // session was ended (its refresh refused, as for an account deleted on another device),
+        // which shows the session-expired banner. Otherwise the
         // roster is read again with the renewed token; twice at most, as a folder session taken
         // over from its agent may be refused in turn and is then refreshed.
         for (var renewals = 0; roster is null && failure == InviteFailureReason.AuthRejected && renewals < 2; renewals++)
@@ -57,6 +59,12 @@ public partial class MainWindow
             {
                 SetSessionExpiredBannerVisible(true);
                 Show(DevicesScreenState.Revoked);
+                return;
+            }
+            if (_auth.AccountSessionEndedByRelay())
+            {
+                OnSessionExpired();
+                Show(DevicesScreenState.NotSignedIn);
                 return;
             }
             var renewed = await _auth.ResolveFreshAccountAccessTokenAsync(server, paths);

@@ -1,3 +1,5 @@
+using System.Net.Http;
+using System.Net.Http.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -5,6 +7,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Controls;
+using VellaTor.Tests.Launcher.Transfers;
 using Xunit;
 using Run = VellaTor.Tests.Launcher.Views.AccountSettingsWindowTests.Run;
 
@@ -86,5 +89,30 @@ public class MainWindowDevicesClipboardTests
 
         run.Click("NavDevices");
         Run.WaitFor(() => run.Get<TextBlock>("ThisDeviceNameText").Text == "w5f-laptop-B", 60);
+    }
+
+    [AvaloniaFact]
+    public void The_account_deleted_on_another_device_shows_the_session_expired_banner_at_the_next_roster_read()
+    {
+        using var run = new Run();
+        run.AddEmail("ended@example.com");
+        var other = Task.Run(() => ContactBatchTransferClientTests.SignInAsync(run.Relay.Url, run.Relay.State, "ended@example.com", "d1")).GetAwaiter().GetResult();
+
+        // The other device deletes the account, as its Delete account does.
+        using (var http = new HttpClient())
+        {
+            void Post(string path, object body)
+            {
+                using var request = new HttpRequestMessage(HttpMethod.Post, run.Relay.Url + path) { Content = JsonContent.Create(body) };
+                request.Headers.Authorization = new("Bearer", other.AccessToken);
+                http.Send(request).EnsureSuccessStatusCode();
+            }
+            Post("/v1/account/delete/request-confirm", new { email = "ended@example.com" });
+            Post("/v1/account/delete/confirm", new { email = "ended@example.com", code = run.CodeFor("delete:" + other.UserId) });
+        }
+
+        run.Click("NavDevices");
+        Run.WaitFor(() => run.Get<Border>("SessionExpiredBanner").IsEffectivelyVisible, 60);
+        Assert.Equal(VellaTor.Core.Localization.Loc.T("Main_SessionExpiredBanner"), run.Get<TextBlock>("SessionExpiredBannerText").Text);
     }
 }
