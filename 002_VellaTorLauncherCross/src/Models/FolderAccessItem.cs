@@ -56,7 +56,7 @@ public sealed record FolderAccessItem
     /// <summary>This account was invited and has not accepted yet.</summary>
     public bool IsMyMembershipPending => !IsOwner && MyState == MembershipState.Pending;
 
-    /// <summary>Only the owner, or an active admin/manager, may share the folder further.</summary>
+    /// <summary>Only the owner, or an active admin, may share the folder further.</summary>
     public bool CanGrantAccess => IsOwner
-        || MyState == MembershipState.Active && MyRole is FolderRole.Admin or FolderRole.Manager;
+        || MyState == MembershipState.Active && MyRole is FolderRole.Admin;
 }

@@ -188,4 +188,38 @@ public class SharingWindowTests
             .Single(b => AutomationProperties.GetAutomationId(b) == "ScopeShareContact_" + carol.UserId);
         Assert.True(box.IsChecked == true && !box.IsEnabled);
     }
+
+    [AvaloniaFact]
+    public void A_viewer_is_not_offered_her_viewer_folder_to_share_while_her_own_folder_is()
+    {
+        using var run = new Run();
+        var (carol, folderId) = CarolJoinsStarterFolder(run, "editor");
+        // The window's account is also a viewer of carol's own folder.
+        string carols;
+        lock (run.Relay.State.Gate)
+        {
+            var folder = run.Relay.State.Folders.Values.First(f => f.OwnerUserId == carol.UserId);
+            var me = run.Relay.State.Folders[folderId].OwnerUserId;
+            folder.Name = "Carol's photos";
+            folder.Members[me] = new Member(me, "viewer", carol.UserId, DateTimeOffset.UtcNow);
+            carols = folder.Id;
+        }
+        // The Folders page lists carol's folder once the contacts read has it.
+        run.Click("NavFolders");
+        Run.WaitFor(() => Shown<ToggleButton>(run, "FolderMoreActions_" + carols) is not null, 60);
+
+        // Contacts → Add a contact offers the window's own folder, not carol's.
+        run.Click("NavPeople");
+        run.Click("AddContactButton");
+        var choices = run.Get<ComboBox>("InviteFolderChoiceCombo").Items.Select(i => i!.ToString()).ToArray();
+        Assert.Contains("VellaTor", choices);
+        Assert.DoesNotContain("Carol's photos", choices);
+
+        // Carol's folder's menu → Choose devices shows no share-with-contacts panel.
+        run.Click("NavFolders");
+        Shown<ToggleButton>(run, "FolderMoreActions_" + carols)!.IsChecked = true;
+        Run.WaitFor(() => Shown<Button>(run, "FolderMenuDevices_" + carols) is not null);
+        Shown<Button>(run, "FolderMenuDevices_" + carols)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.False(run.Window.FindControl<StackPanel>("FolderScopeSharePanel")!.IsVisible);
+    }
 }
