@@ -517,6 +517,10 @@ namespace VellaTor.Launcher.Cross
                 // E2E enabling and the scope setup apply only to a folder created by this run.
                 if (createdNew)
                 {
+                    // The folder this run created is this account's own: its row counts as owned (Choose
+                    // devices offers it to contacts) before the contacts read lists it.
+                    if (_folderViewModels.FirstOrDefault(f => string.Equals(f.FolderId, folderId, StringComparison.OrdinalIgnoreCase)) is { } created)
+                        created.IsOwner = true;
                     // Only a freshly created (private) folder is enabled here. Existing folders
                     // are never touched; their stored per-folder scope is the source of truth.
                     var publicationBinding = await CaptureDeviceE2ePublicationBindingAsync();

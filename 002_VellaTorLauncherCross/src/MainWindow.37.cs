@@ -334,6 +334,9 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 		FolderScopeShareDivider.IsVisible = canShare;
 		// The card widens only when the share panel is shown.
 		FolderScopeCard.Width = canShare ? FolderScopeCardWidthWithShare : FolderScopeCardWidth;
+		// The last drawer's no-contacts text and role box go; a shown share panel sets them below.
+		FolderScopeNoContactsText.IsVisible = false;
+		FolderScopeRolePanel.IsVisible = false;
 		if (!canShare)
 			return;
 		foreach (var row in BuildScopeContactRows(_contactStore.Current.Contacts.Select(c => c.ForFolder(folderId!)).ToList(), folderId!))

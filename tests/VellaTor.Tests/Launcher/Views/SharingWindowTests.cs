@@ -55,6 +55,34 @@ public class SharingWindowTests
         return (carol, folderId);
     }
 
+    /// <summary>
+    /// The window's account joins carol's own folder ("Carol's photos") with the role; gives the folder, once the
+    /// Folders page lists it (the contacts read has it).
+    /// </summary>
+    private static string WindowJoinsCarolsFolder(Run run, EmailVerifyOutcome carol, string windowFolderId, string role)
+    {
+        string carols;
+        lock (run.Relay.State.Gate)
+        {
+            var folder = run.Relay.State.Folders.Values.First(f => f.OwnerUserId == carol.UserId);
+            var me = run.Relay.State.Folders[windowFolderId].OwnerUserId;
+            folder.Name = "Carol's photos";
+            folder.Members[me] = new Member(me, role, carol.UserId, DateTimeOffset.UtcNow);
+            carols = folder.Id;
+        }
+        run.Click("NavFolders");
+        Run.WaitFor(() => Shown<ToggleButton>(run, "FolderMoreActions_" + carols) is not null, 60);
+        return carols;
+    }
+
+    /// <summary>The folder's menu → Choose devices.</summary>
+    private static void ChooseDevices(Run run, string folderId)
+    {
+        Shown<ToggleButton>(run, "FolderMoreActions_" + folderId)!.IsChecked = true;
+        Run.WaitFor(() => Shown<Button>(run, "FolderMenuDevices_" + folderId) is not null);
+        Shown<Button>(run, "FolderMenuDevices_" + folderId)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    }
+
     private static T? Shown<T>(Run run, string id) where T : Control => run.Window.GetVisualDescendants().OfType<T>()
         .FirstOrDefault(c => c.IsEffectivelyVisible && (AutomationProperties.GetAutomationId(c) ?? c.Name) == id);
 
@@ -174,9 +202,7 @@ public class SharingWindowTests
         // The folder's menu → Choose devices lists carol with her role.
         run.Click("NavFolders");
         Run.WaitFor(() => Shown<ToggleButton>(run, "FolderMoreActions_" + folderId) is not null);
-        Shown<ToggleButton>(run, "FolderMoreActions_" + folderId)!.IsChecked = true;
-        Run.WaitFor(() => Shown<Button>(run, "FolderMenuDevices_" + folderId) is not null);
-        Shown<Button>(run, "FolderMenuDevices_" + folderId)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        ChooseDevices(run, folderId);
         string[] Row() => run.Window.FindControl<ItemsControl>("FolderScopeContactList")!.GetVisualDescendants().OfType<TextBlock>()
             .Where(t => t.IsEffectivelyVisible).Select(t => t.Text ?? "").ToArray();
         Run.WaitFor(() => Row().Any(t => t.Contains("carol")));
@@ -194,19 +220,7 @@ public class SharingWindowTests
     {
         using var run = new Run();
         var (carol, folderId) = CarolJoinsStarterFolder(run, "editor");
-        // The window's account is also a viewer of carol's own folder.
-        string carols;
-        lock (run.Relay.State.Gate)
-        {
-            var folder = run.Relay.State.Folders.Values.First(f => f.OwnerUserId == carol.UserId);
-            var me = run.Relay.State.Folders[folderId].OwnerUserId;
-            folder.Name = "Carol's photos";
-            folder.Members[me] = new Member(me, "viewer", carol.UserId, DateTimeOffset.UtcNow);
-            carols = folder.Id;
-        }
-        // The Folders page lists carol's folder once the contacts read has it.
-        run.Click("NavFolders");
-        Run.WaitFor(() => Shown<ToggleButton>(run, "FolderMoreActions_" + carols) is not null, 60);
+        var carols = WindowJoinsCarolsFolder(run, carol, folderId, "viewer");
 
         // Contacts → Add a contact offers the window's own folder, not carol's.
         run.Click("NavPeople");
@@ -215,11 +229,40 @@ public class SharingWindowTests
         Assert.Contains("VellaTor", choices);
         Assert.DoesNotContain("Carol's photos", choices);
 
-        // Carol's folder's menu → Choose devices shows no share-with-contacts panel.
+        // Carol's folder's Choose devices shows no share-with-contacts panel.
         run.Click("NavFolders");
-        Shown<ToggleButton>(run, "FolderMoreActions_" + carols)!.IsChecked = true;
-        Run.WaitFor(() => Shown<Button>(run, "FolderMenuDevices_" + carols) is not null);
-        Shown<Button>(run, "FolderMenuDevices_" + carols)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        ChooseDevices(run, carols);
         Assert.False(run.Window.FindControl<StackPanel>("FolderScopeSharePanel")!.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void Choose_devices_right_after_Add_folder_offers_it_to_the_contacts_and_an_editor_folder_after_it_has_no_role_box()
+    {
+        using var run = new Run();
+        var (carol, folderId) = CarolJoinsStarterFolder(run, "editor");
+        var carols = WindowJoinsCarolsFolder(run, carol, folderId, "editor");
+
+        // Add folder → Done on its set-up drawer, then at once the new folder's Choose devices.
+        var path = Directory.CreateDirectory(Path.Combine(run.Relay.Work, "Docs")).FullName;
+        VellaTor.Launcher.Cross.Diagnostics.QaPickerBridge.Enqueue(VellaTor.Launcher.Cross.Diagnostics.QaPickerBridge.PickKind.Folder, path);
+        run.Click("AddFolderButton");
+        var overlay = run.Window.FindControl<Grid>("FolderScopeOverlay")!;
+        Run.WaitFor(() => overlay.IsVisible, 60);
+        var added = System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement.EnumerateArray()
+            .First(f => f.GetProperty("LocalPath").GetString() == path).GetProperty("FolderId").GetString()!;
+        run.Click("FolderScopeDoneButton");
+        Run.WaitFor(() => !overlay.IsVisible);
+        ChooseDevices(run, added);
+        Assert.True(run.Window.FindControl<StackPanel>("FolderScopeSharePanel")!.IsVisible);
+        // Carol, not a member of it, has a box to tick and the role box beside it.
+        Run.WaitFor(() => run.Window.FindControl<ItemsControl>("FolderScopeContactList")!.GetVisualDescendants().OfType<CheckBox>()
+            .Any(b => AutomationProperties.GetAutomationId(b) == "ScopeShareContact_" + carol.UserId && b.IsEnabled));
+        Assert.True(run.Window.FindControl<StackPanel>("FolderScopeRolePanel")!.IsVisible);
+
+        // Closed, then carol's folder, which the window edits: no share panel, and no role box left from before.
+        run.Click("FolderScopeCloseButton");
+        ChooseDevices(run, carols);
+        Assert.False(run.Window.FindControl<StackPanel>("FolderScopeSharePanel")!.IsVisible);
+        Assert.False(run.Window.FindControl<StackPanel>("FolderScopeRolePanel")!.IsVisible);
     }
 }
