@@ -68,6 +68,7 @@ public sealed class MembershipPicker : UserControl
             Content = new StackPanel { Spacing = 10, Children = { _roleChoice, _emailRow, _section, _empty, _rows } },
         });
         _card = new Border { Padding = new Thickness(20), Child = body };
+        _card.Bind(Border.BackgroundProperty, this.GetResourceObservable("DialogSurfaceBrush"));
         Content = _card;
         Classes.Add("membershipPicker");
         Render();
