@@ -117,7 +117,8 @@ internal static class BatchSendPresentation
 
     /// <summary>
     /// A Transfers row for one batch of the account's send history. The row counts as delivered
-    /// once every slot reached the recipient; the device name is read when the row is built. A
+    /// once every slot reached the recipient, and a batch of several reads how many did until it
+    /// ended otherwise (declined, withdrawn, ...); the device name is read when the row is built. A
     /// batch another device of the account sent to this one reads as received here.
     /// </summary>
     internal static TransferViewModel AccountHistoryRow(ManualBatchRecoveryLookup batch, Func<string> deviceName, string? deviceId)
@@ -127,7 +128,7 @@ internal static class BatchSendPresentation
         var created = batch.CreatedAtUtc ?? default;
         var status = batch.Status?.ToLowerInvariant() switch
         {
-            "recalled" or "cancelled" or "withdrawn" => TransferActivityStatus.Revoked,
+            "recalled" or "cancelled" or "withdrawn" => TransferActivityStatus.Withdrawn,
             "expired" => TransferActivityStatus.Expired,
             "declined" => TransferActivityStatus.Declined,
             "failed" => TransferActivityStatus.Failed,
@@ -147,7 +148,9 @@ internal static class BatchSendPresentation
             ExpiresAtUtc = batch.ExpiresAtUtc?.ToString("O") ?? string.Empty,
             SizeBytes = batch.Slots.Sum(slot => slot.WireLength),
             BatchStatus = status,
-            BatchStatusText = batch.Slots.Count > 1 ? Loc.TF("Send_BatchDeliveredCount", delivered, batch.Slots.Count) : null,
+            // The count reads while the files are on their way or delivered; an ended batch reads its status.
+            BatchStatusText = batch.Slots.Count > 1 && status is TransferActivityStatus.Active or TransferActivityStatus.Delivered
+                ? Loc.TF("Send_BatchDeliveredCount", delivered, batch.Slots.Count) : null,
             BatchManifestRevision = batch.ManifestRevision,
             Children = ItemRows(batch.BatchId ?? batch.ClientBatchId, batch.Route,
                 batch.Slots.Select(slot => (slot.TransferId, slot.FileName, slot.WireLength, (string?)slot.State)).ToArray()),

@@ -26,17 +26,24 @@ public class AccountSettingsWindowTests
         private static readonly string[] Names = ["VELLATOR_APPDATA_DIR", "VELLATOR_SERVER_URL", "VELLATOR_QA_CONTROL_PORT"];
         private readonly string?[] _previous = Names.Select(Environment.GetEnvironmentVariable).ToArray();
         public readonly StandInRelay Relay;
-        public readonly string Profile;
+        public string Profile { get; private set; } = null!;
         public MainWindow Window = null!;
 
         public Run(string? qaPort = null, params string[] relayOptions)
         {
             Relay = Task.Run(() => StandInRelay.StartAsync("vt-window-", relayOptions)).GetAwaiter().GetResult();
-            Profile = Path.Combine(Relay.Work, "profile");
             foreach (var name in Names) Environment.SetEnvironmentVariable(name, null);
-            LauncherCommandLine.Apply(LauncherCommandLine.Parse(["--profile", Profile]));
             Environment.SetEnvironmentVariable("VELLATOR_SERVER_URL", Relay.Url);
             Environment.SetEnvironmentVariable("VELLATOR_QA_CONTROL_PORT", qaPort);
+            StartDevice("profile");
+        }
+
+        /// <summary>The window started on a new profile under the relay's folder: a new device, set up as a first run does.</summary>
+        public void StartDevice(string profile)
+        {
+            Profile = Path.Combine(Relay.Work, profile);
+            Environment.SetEnvironmentVariable("VELLATOR_APPDATA_DIR", null);
+            LauncherCommandLine.Apply(LauncherCommandLine.Parse(["--profile", Profile]));
             Open();
             // The first-run set-up signs this device in as a guest. The relay knows the device before
             // the window has finished that sign-in, and its finish closes a sign-in dialog opened
@@ -103,13 +110,21 @@ public class AccountSettingsWindowTests
             return code!;
         }
 
-        /// <summary>Settings' Add e-mail with <paramref name="email"/>, signed in once the account names it; gives the code.</summary>
-        public string AddEmail(string email)
+        /// <summary>
+        /// Settings' Add e-mail with <paramref name="email"/>, signed in once the account names it; gives the code.
+        /// The e-mail of another account (<paramref name="taken"/>) switches this device to that account.
+        /// </summary>
+        public string AddEmail(string email, bool taken = false)
         {
             Click("NavSettings");
             WaitFor(() => Get<Button>("AddEmailButton").IsEffectivelyVisible);
             Click("AddEmailButton");
             var code = SignInByEmail(email);
+            if (taken)
+            {
+                WaitFor(() => Window.GetVisualDescendants().OfType<Button>().Any(b => b.Name == "EmailTakenSwitchButton" && b.IsEffectivelyVisible));
+                Click("EmailTakenSwitchButton");
+            }
             WaitFor(() => Get<TextBlock>("AccountStatusTitle").Text == email);
             return code;
         }

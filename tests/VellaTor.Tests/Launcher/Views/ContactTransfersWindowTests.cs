@@ -242,5 +242,12 @@ public class ContactTransfersWindowTests
         run.Click("NavTransfers");
         var row = VellaTor.Core.Localization.Loc.TF("Send_BatchSelectionSummary", 2, declined);
         Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == row));
+
+        // The account's other device lists it from the account's send history, declined too.
+        run.Close();
+        run.StartDevice("other-device");
+        run.AddEmail("window@example.test", taken: true);
+        run.Click("NavTransfers");
+        Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == declined));
     }
 }
