@@ -476,6 +476,48 @@ public sealed class AgentSyncRulesTests
     }
 
     [Fact]
+    public async Task Deletes_applied_for_a_peer_are_not_reported_as_opens()
+    {
+        var r = await StartRelayAsync();
+        await using var _ = r.App;
+        var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
+        var y = Directory.CreateDirectory(Path.Combine(r.Work, "y")).FullName;
+        Directory.CreateDirectory(Path.Combine(x, "dirY"));
+        string[] names = ["del1.txt", "del2.txt", "dirY/a.txt", "dirY/b.txt", "keep.txt"];
+        foreach (var name in names)
+            await File.WriteAllTextAsync(Path.Combine(x, name), name);
+        var log = new StringBuilder();
+        using var agentA = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log);
+        using var agentB = StartAgent(r.Url, r.Desktop, r.FolderId, y, Path.Combine(r.Work, "appdata-desktop"), log);
+        List<string> Opened()
+        {
+            lock (r.State.Gate) return r.State.Folders[r.FolderId].Events.Where(e => e.Type == "opened").Select(e => e.RelativePath).ToList();
+        }
+        try
+        {
+            await WaitUntilAsync(() => Read(Path.Combine(y, "dirY", "a.txt")) == "dirY/a.txt" && Read(Path.Combine(y, "dirY", "b.txt")) == "dirY/b.txt"
+                && Read(Path.Combine(y, "del2.txt")) == "del2.txt" && RelayHolds(r, "dirY/" + DirectoryMarkerPolicy.MarkerFileName)
+                && File.Exists(Path.Combine(x, "dirY", DirectoryMarkerPolicy.MarkerFileName)) && File.Exists(Path.Combine(y, "dirY", DirectoryMarkerPolicy.MarkerFileName)),
+                log, "The files did not reach the second device.");
+            // Past the windows in which a read of a file the agent just pulled counts as the agent's own.
+            await WaitUntilAsync(() => names.Max(name => File.GetLastWriteTimeUtc(Path.Combine(y, name))) < DateTime.UtcNow.AddSeconds(-10), log, "The pulled files stayed new.");
+            File.Delete(Path.Combine(x, "del1.txt"));
+            File.Delete(Path.Combine(x, "del2.txt"));
+            Directory.Delete(Path.Combine(x, "dirY"), true);
+            await WaitUntilAsync(() => !File.Exists(Path.Combine(y, "del1.txt")) && !File.Exists(Path.Combine(y, "del2.txt")) && !Directory.Exists(Path.Combine(y, "dirY")),
+                log, "The second device did not apply the deletes.");
+            // A read after the deletes is reported; the deletes, reported before it if at all, are not.
+            await WaitUntilAsync(() => Read(Path.Combine(y, "keep.txt")) is not null && Opened().Contains("keep.txt"), log, "Reading keep.txt reached no file event.");
+            Assert.Equal(["keep.txt"], Opened().Distinct());
+        }
+        finally
+        {
+            await StopAsync(agentA);
+            await StopAsync(agentB);
+        }
+    }
+
+    [Fact]
     public async Task The_agent_probes_the_relay_it_is_told_is_the_official_one()
     {
         var r = await StartRelayAsync();

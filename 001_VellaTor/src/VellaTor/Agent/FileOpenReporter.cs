@@ -398,7 +398,7 @@ internal sealed partial class FileOpenReporter : IDisposable
     /// <summary>
     /// Decides whether an access event on <paramref name="fullPath"/> is reported: drops events
     /// during agent scans, service paths, directory markers, excluded paths, the agent's own reads
-    /// and writes, debounced repeats and directories, then claims a rate-limited report slot.
+    /// and writes, debounced repeats, directories and paths gone, then claims a rate-limited report slot.
     /// </summary>
     private bool TryClaimReportSlotFor(string fullPath, out string rel, out long consentGeneration)
     {
@@ -462,8 +462,9 @@ internal sealed partial class FileOpenReporter : IDisposable
         }
 
         // This filesystem query comes after the in-memory checks, so most dropped events never
-        // touch the disk.
-        if (Directory.Exists(fullPath))
+        // touch the disk. A directory, or a path deleted or moved away since (a folder listed and
+        // removed), was not opened.
+        if (!File.Exists(fullPath))
         {
             return false;
         }

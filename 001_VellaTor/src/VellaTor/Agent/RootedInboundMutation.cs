@@ -187,6 +187,8 @@ internal static class RootedInboundMutation
         await using var stream = UnixRootedMutation.OpenExistingFile(folderRoot, path, rootIdentity);
         if (stream is null)
             return new DownloadTargetSnapshot(Path.GetFullPath(folderRoot), path.Canonical, rootIdentity, false, null);
+        // The agent's own read, as FileContentHasher notes it: not a file open to report.
+        FileOpenReporter.NoteAgentAccess(Path.Combine(folderRoot, path.Canonical));
         var hash = Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellationToken));
         return new DownloadTargetSnapshot(Path.GetFullPath(folderRoot), path.Canonical, rootIdentity, true, hash);
     }
