@@ -1634,20 +1634,20 @@ while (true)
                     if (!scopePromotion.IsCurrentAuthority(promotion))
                         return default;
                     await ScanFolderConfiguredAsync(sync, folderPath_, profile.Profile, statePaths, localStateStore, serverUrl, httpClient, folderId, deviceId, agentChannel, sharedHttpClient: httpClient, scopeRoot: promotion,
-                        currentFilesystemGeneration: scanGenerationNow, markerSelfWriteSuppression: folderWatcherScope.markerSelfWriteSuppression);
+                        currentFilesystemGeneration: scanGenerationNow, markerSelfWriteSuppression: folderWatcherScope.markerSelfWriteSuppression, pathLocks: folderWatcherScope.pathLocks);
                     return default;
                 });
             }
             else
             {
                 await ScanFolderConfiguredAsync(sync, folderPath_, profile.Profile, statePaths, localStateStore, serverUrl, httpClient, folderId, deviceId, agentChannel, sharedHttpClient: httpClient, scopeRoot: promotion,
-                        currentFilesystemGeneration: scanGenerationNow, markerSelfWriteSuppression: folderWatcherScope.markerSelfWriteSuppression);
+                        currentFilesystemGeneration: scanGenerationNow, markerSelfWriteSuppression: folderWatcherScope.markerSelfWriteSuppression, pathLocks: folderWatcherScope.pathLocks);
             }
         }
         // With no promotions, the whole folder gets one unscoped scan.
         if (promotions.Length == 0)
             await ScanFolderConfiguredAsync(sync, folderPath_, profile.Profile, statePaths, localStateStore, serverUrl, httpClient, folderId, deviceId, agentChannel, sharedHttpClient: httpClient,
-                currentFilesystemGeneration: scanGenerationNow, markerSelfWriteSuppression: folderWatcherScope.markerSelfWriteSuppression);
+                currentFilesystemGeneration: scanGenerationNow, markerSelfWriteSuppression: folderWatcherScope.markerSelfWriteSuppression, pathLocks: folderWatcherScope.pathLocks);
         scanComplete = true;
     }
     catch (OperationCanceledException) when (cts.IsCancellationRequested)

@@ -14,7 +14,8 @@ internal partial class Program
         FolderSyncService sync, string folderPath, string profile, SyncStatePaths statePaths, LocalStateStore stateStore,
         string serverUrl, HttpClient httpClient, string? folderId, string? deviceId, AgentStateChannel agentChannel,
         HttpClient? sharedHttpClient = null, ScopePromotion? scopeRoot = null, CancellationToken cancellationToken = default,
-        Func<long>? currentFilesystemGeneration = null, LocalMarkerSelfWriteSuppression? markerSelfWriteSuppression = null)
+        Func<long>? currentFilesystemGeneration = null, LocalMarkerSelfWriteSuppression? markerSelfWriteSuppression = null,
+        PathLockRegistry? pathLocks = null)
     {
         var excludePatterns = BuildExcludePatterns("");
         var telemetry = new ScanTraversalTelemetry();
@@ -22,7 +23,8 @@ internal partial class Program
         if (!Directory.Exists(scanRoot)) return;
         var knownHashes = new Dictionary<string, string>(StringComparer.Ordinal);
         var gate = new object();
-        var pathLocks = new PathLockRegistry();
+        // The watcher's locks: a file its runs change or delete meanwhile waits for the scan's run, and the other way round.
+        pathLocks ??= new PathLockRegistry();
         var generation = currentFilesystemGeneration ?? (() => 0L);
         var snapshot = CaptureLocalFolderScanSnapshot(folderPath, excludePatterns, stateStore, generation(), cancellationToken);
         // Synced files gone from disk (deleted while the agent was stopped, or a watcher event lost)

@@ -280,6 +280,36 @@ public sealed class AgentSyncRulesTests
     }
 
     [Fact]
+    public async Task A_folder_deleted_while_the_agent_runs_is_kept_once_a_file_in_the_local_trash()
+    {
+        var r = await StartRelayAsync();
+        await using var _ = r.App;
+        var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
+        string[] paths = ["dirZ/" + DirectoryMarkerPolicy.MarkerFileName, "dirZ/z1.txt", "dirZ/z2.txt"];
+        Directory.CreateDirectory(Path.Combine(x, "dirZ"));
+        foreach (var path in paths.Skip(1))
+            await File.WriteAllTextAsync(Path.Combine(x, path), path);
+        var log = new StringBuilder();
+        using var agent = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log);
+        var trash = Path.Combine(VellaTor.Core.Paths.SyncPathSafety.ResolveServiceDirectoryPath(x), "trash");
+        try
+        {
+            // Each upload is recorded in the local state before its line.
+            await WaitUntilAsync(() => paths.All(path => RelayHolds(r, path)) && Count(log, "[IMPORTANT][UPLOAD]") == paths.Length, log, "dirZ was not uploaded.");
+            Directory.Delete(Path.Combine(x, "dirZ"), true);
+            await WaitUntilAsync(() => !paths.Any(path => RelayHolds(r, path)), log, "dirZ was not deleted on the relay.");
+            // The folder's watcher event, each file's and the next scans each see the files gone; one copy of each is kept.
+            var scans = Count(log, "[sync][SCAN]");
+            await WaitUntilAsync(() => Count(log, "[sync][SCAN]") > scans + 1, log, "The agent ran no scan after the delete.");
+            Assert.Equal(paths, new VellaTor.Core.Trash.LocalTrashStore(trash).All().Select(i => i.RelativePath).Order(StringComparer.Ordinal));
+        }
+        finally
+        {
+            await StopAsync(agent);
+        }
+    }
+
+    [Fact]
     public async Task Upload_past_the_account_allowance_is_announced_once_and_held()
     {
         var r = await StartRelayAsync("--FreeRelayBytes", "1000");
