@@ -16,7 +16,8 @@ public class FolderVersionsDialogTests
 {
     /// <summary>
     /// The dialog on a folder whose notes.txt ("second") has an earlier version ("first") kept as the
-    /// agent keeps a displaced one: copied into &lt;folder&gt;/.pelverel/trash, then replaced.
+    /// agent keeps a displaced one: copied into &lt;folder&gt;/.pelverel/trash, then replaced. The trash also
+    /// holds the .vellator.dir marker of a folder deleted here, which is no file of the list.
     /// </summary>
     private static FolderVersionsDialog OpenOnNotes(string folder, bool agentRunning)
     {
@@ -27,6 +28,10 @@ public class FolderVersionsDialogTests
         Assert.NotNull(Task.Run(() => trash.CaptureFileAsync(file, "notes.txt", 1, TrashReason.RemoteReplace,
             "local-overwrite", CancellationToken.None, null)).GetAwaiter().GetResult());
         File.WriteAllText(file, "second\n");
+        File.WriteAllText(Path.Combine(folder, "marker"), "");
+        Assert.NotNull(Task.Run(() => trash.CaptureFileAsync(Path.Combine(folder, "marker"), "old/.vellator.dir", 1, TrashReason.LocalDelete,
+            "watcher", CancellationToken.None, null)).GetAwaiter().GetResult());
+        File.Delete(Path.Combine(folder, "marker"));
         return new FolderVersionsDialog(new FolderVersionsContext(
             folder, "Docs", "f1", "u1", Path.Combine(folder, "role"), () => FolderRole.Editor,
             () => false, () => agentRunning, (_, _) => Task.FromResult(0), () => "u1"));
