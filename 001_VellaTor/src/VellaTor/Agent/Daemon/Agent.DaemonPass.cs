@@ -368,8 +368,12 @@ internal static partial class Agent
                         Console.WriteLine($"[sync] Download of {LogValue.Escape(head.RelativePath)} failed ({ex.GetType().Name}); retrying next cycle.");
                         continue;
                     }
+                    // The size and write time are read before the bytes are checked against the head: an edit made
+                    // since the install (the watcher drops it as the install's echo) leaves none recorded, so the next scan sees it.
                     var written = new FileInfo(target);
-                    stateStore.Upsert(head.RelativePath, head.Version, head.ContentHash, written.Length, written.LastWriteTimeUtc.Ticks);
+                    written.Refresh();
+                    var intact = string.Equals(await global::Program.ComputeFileHashAsync(target, CancellationToken.None), head.ContentHash, StringComparison.OrdinalIgnoreCase);
+                    stateStore.Upsert(head.RelativePath, head.Version, head.ContentHash, intact ? written.Length : null, intact ? written.LastWriteTimeUtc.Ticks : null);
                     // The pulled version is kept in the object store as an uploaded one is, so a later
                     // local edit keeps it as an earlier version (bytes that do not match the hash are not kept),
                     // and its signature replaces the replaced version's, the base a later edit's delta names.
