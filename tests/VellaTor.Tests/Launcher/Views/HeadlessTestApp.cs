@@ -1,5 +1,7 @@
 using Avalonia;
+using System.Reflection;
 using Avalonia.Headless;
+using Avalonia.Threading;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(VellaTor.Tests.Launcher.Views.HeadlessTestApp))]
 
@@ -9,7 +11,27 @@ namespace VellaTor.Tests.Launcher.Views;
 public static class HeadlessTestApp
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<VellaTor.Launcher.Cross.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<VellaTor.Launcher.Cross.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions())
+            .AfterSetup(_ => KeepTheSessionDispatcher());
+
+    /// <summary>
+    /// The session of each test resets Dispatcher.UIThread and makes it again at its first read, with
+    /// no guard between threads. A launcher thread left from an earlier test that reads it at that
+    /// moment makes one of its own with no platform behind it (seen: a closed window's agent exit,
+    /// Services/FolderRunnerService.cs:250 to MainWindow.OnAgentUiEventReceived,
+    /// MainWindow.18.axaml.cs:306; AuthTokenService.IsUiThread, Services/AuthTokenService.Members.cs:141,
+    /// under a test of another collection). That one could stay as Dispatcher.UIThread while the
+    /// session's context posted to the session's own, so the window's awaits never resumed (its
+    /// first-run sign-in did not finish) and nothing was laid out. The session's dispatcher is put back.
+    /// </summary>
+    private static void KeepTheSessionDispatcher()
+    {
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+        if (!Dispatcher.UIThread.SupportsRunLoops
+            && SynchronizationContext.Current is AvaloniaSynchronizationContext context
+            && typeof(AvaloniaSynchronizationContext).GetField("_dispatcher", Private)?.GetValue(context) is Dispatcher { SupportsRunLoops: true } session)
+            typeof(Dispatcher).GetField("s_uiThread", Private)!.SetValue(null, session);
+    }
 }
 
 /// <summary>
