@@ -31,6 +31,10 @@ public partial class MainWindow
             return;
         if (string.IsNullOrWhiteSpace(token))
         {
+            // Another read (the agents' start, the presence clock) may have learnt first that the
+            // relay ended the session.
+            if (_auth.AccountSessionEndedByRelay())
+                OnSessionExpired();
             Show(DevicesScreenState.NotSignedIn);
             return;
         }
@@ -76,6 +80,13 @@ public partial class MainWindow
             roster = await ReconcileMyDevicesAsync(server, token, cancellationToken, generation, reason => failure = reason, ReconcileManualTransferTargets);
             if (!Current())
                 return;
+        }
+        // A renewal that another refresh had in flight learns of the ended session only now.
+        if (roster is null && failure == InviteFailureReason.AuthRejected && _auth.AccountSessionEndedByRelay())
+        {
+            OnSessionExpired();
+            Show(DevicesScreenState.NotSignedIn);
+            return;
         }
         _deviceReachability.Record(pollContext,
             roster is not null ? DeviceCatalogRefreshResult.Ok : DeviceCatalogRefreshResult.Unreachable,
