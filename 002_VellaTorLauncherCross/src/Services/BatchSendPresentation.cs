@@ -78,9 +78,9 @@ internal static class BatchSendPresentation
     /// The Transfers row of a live batch send; its commands address the operation id. Delivery the
     /// account history already reports for the same batch is shown too, so a batch the recipient
     /// got does not read as still sending. Stop is offered while this device drives the batch,
-    /// resume once it stopped short, and send-as-new once it ended without reaching the recipient;
-    /// a contact send refused before admission is offered again only after the contact's key was
-    /// confirmed since.
+    /// resume once it stopped short, recall once the relay holds it and until it ends, and
+    /// send-as-new once it ended without reaching the recipient; a contact send refused before
+    /// admission is offered again only after the contact's key was confirmed since.
     /// </summary>
     internal static TransferViewModel WithFreshDelivery(
         BatchSendOperationSnapshot batch, TransferViewModel? historyRow, DateTimeOffset contactKeyConfirmedAt, bool driving)
@@ -101,6 +101,7 @@ internal static class BatchSendPresentation
             ReceiverKeyStoreBlocked = batch.ReceiverKeyStoreBlocked,
             CanStopBatch = driving && !batch.IsTerminal,
             CanResumeBatch = !driving && stoppedShort,
+            CanRecallBatch = batch.CommitConfirmedAtUtc is not null && !batch.IsTerminal && !batch.RecallIntent,
             CanSendBatchAsNew = endedUnsent
                 && (batch.RouteKind != "contact-account" || !RefusedBeforeAdmission(batch) || contactKeyConfirmedAt > batch.CreatedAtUtc),
             Children = ItemRows(batch.RemoteBatchId ?? batch.OperationId, batch.RouteKind,
@@ -109,6 +110,7 @@ internal static class BatchSendPresentation
         if (historyRow?.BatchStatus is TransferActivityStatus.Delivered && !batch.IsTerminal)
         {
             row.BatchStatus = TransferActivityStatus.Delivered;
+            row.CanRecallBatch = false;
             row.BatchStatusText = historyRow.BatchStatusText ?? Loc.T("Transfers_Outcome_Delivered");
             row.BatchManifestRevision = historyRow.BatchManifestRevision;
         }
@@ -119,7 +121,8 @@ internal static class BatchSendPresentation
     /// A Transfers row for one batch of the account's send history. The row counts as delivered
     /// once every slot reached the recipient, and a batch of several reads how many did until it
     /// ended otherwise (declined, withdrawn, ...); the device name is read when the row is built. A
-    /// batch another device of the account sent to this one reads as received here.
+    /// batch another device of the account sent to this one reads as received here; a sent one is
+    /// offered for recall until it ends.
     /// </summary>
     internal static TransferViewModel AccountHistoryRow(ManualBatchRecoveryLookup batch, Func<string> deviceName, string? deviceId)
     {
@@ -148,6 +151,7 @@ internal static class BatchSendPresentation
             ExpiresAtUtc = batch.ExpiresAtUtc?.ToString("O") ?? string.Empty,
             SizeBytes = batch.Slots.Sum(slot => slot.WireLength),
             BatchStatus = status,
+            CanRecallBatch = !receivedHere && status is TransferActivityStatus.Active,
             // The count reads while the files are on their way or delivered; an ended batch reads its status.
             BatchStatusText = batch.Slots.Count > 1 && status is TransferActivityStatus.Active or TransferActivityStatus.Delivered
                 ? Loc.TF("Send_BatchDeliveredCount", delivered, batch.Slots.Count) : null,

@@ -243,11 +243,57 @@ public class ContactTransfersWindowTests
         var row = VellaTor.Core.Localization.Loc.TF("Send_BatchSelectionSummary", 2, declined);
         Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == row));
 
+        Assert.Null(Recall(run));
+
         // The account's other device lists it from the account's send history, declined too.
         run.Close();
         run.StartDevice("other-device");
         run.AddEmail("window@example.test", taken: true);
         run.Click("NavTransfers");
         Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == declined));
+        Assert.Null(Recall(run));
+    }
+
+    /// <summary>The Recall button shown on a Transfers row, if any.</summary>
+    private static Button? Recall(Run run) => run.Window.GetVisualDescendants().OfType<Button>().FirstOrDefault(button => button.IsEffectivelyVisible
+        && AutomationProperties.GetAutomationId(button)?.StartsWith("RecallBatch_", StringComparison.Ordinal) == true);
+
+    [AvaloniaFact]
+    public void A_send_waiting_for_the_contact_to_accept_is_recalled_from_Transfers_here_and_on_the_other_device()
+    {
+        using var run = new Run();
+        var (carol, key, userId) = AddContact(run);
+        key.Dispose();
+        OpenSendPage(run);
+        List<string> Files(string prefix) => new[] { "one.txt", "two.txt" }.Select(name =>
+        {
+            var path = Path.Combine(run.Relay.Work, prefix + name);
+            File.WriteAllText(path, name);
+            return path;
+        }).ToList();
+        string Status(string batchId) { lock (run.Relay.State.Gate) return run.Relay.State.ContactBatches[batchId].Status; }
+        var withdrawn = VellaTor.Core.Localization.Loc.T("Transfers_Withdraw_Toast");
+
+        // The send's own row offers Recall while she has not accepted it; the relay withdraws it.
+        var first = SendAwaitingAccept(run, carol.UserId, userId, Files("a-"));
+        run.Click("NavTransfers");
+        Run.WaitFor(() => Recall(run) is not null);
+        Recall(run)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Run.WaitFor(() => Status(first) == "recalled");
+        var row = VellaTor.Core.Localization.Loc.TF("Send_BatchSelectionSummary", 2, withdrawn);
+        Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == row) && Recall(run) is null);
+
+        // A second one is recalled from the account's send history on the account's other device.
+        run.Click("NavSend");
+        var second = SendAwaitingAccept(run, carol.UserId, userId, Files("b-"));
+        run.Close();
+        run.StartDevice("other-device");
+        run.AddEmail("window@example.test", taken: true);
+        run.Click("NavTransfers");
+        Run.WaitFor(() => Recall(run) is not null, 60);
+        Assert.EndsWith(second, AutomationProperties.GetAutomationId(Recall(run)!));
+        Recall(run)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Run.WaitFor(() => Status(second) == "recalled");
+        Run.WaitFor(() => Recall(run) is null && run.Window.GetVisualDescendants().OfType<TextBlock>().Count(t => t.IsEffectivelyVisible && t.Text == VellaTor.Core.Localization.Loc.T("Transfers_Outcome_Withdrawn")) == 2, 60);
     }
 }
