@@ -87,10 +87,12 @@ public class FolderVersionsDialogTests
         {
             var file = Path.Combine(folder, "notes.txt");
             var dialog = OpenOnNotes(folder, agentRunning: true);
-            // The folder's agent runs: it keeps the live manifest while the view holds its lease.
+            // The folder's agent runs: it keeps the live manifest while the view holds its lease; the
+            // manifest holds every synced entry, subfolder dirV/sub's .vellator.dir marker too.
             var manifest = Path.Combine(folder, ".pelverel", "live-versions-manifest.json");
             void Live(int version) => File.WriteAllText(manifest,
-                $"{{\"schemaVersion\":1,\"files\":[{{\"path\":\"notes.txt\",\"version\":{version},\"hash\":\"h{version}\"}}]}}");
+                $"{{\"schemaVersion\":1,\"files\":[{{\"path\":\"dirV/sub/.vellator.dir\",\"version\":1,\"hash\":\"m\"}},"
+                + $"{{\"path\":\"notes.txt\",\"version\":{version},\"hash\":\"h{version}\"}}]}}");
             Live(2);
             dialog.Show();
             bool Shows(string text)
@@ -99,6 +101,7 @@ public class FolderVersionsDialogTests
                 return dialog.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text);
             }
             AccountSettingsWindowTests.Run.WaitFor(() => Shows("Current file · version 2"));
+            Assert.Equal("notes.txt", Assert.IsType<FileRowViewModel>(Assert.Single(dialog.FindControl<ListBox>("FileList")!.Items)).RelativePath);
 
             dialog.GetVisualDescendants().OfType<Button>()
                 .Single(b => AutomationProperties.GetAutomationId(b) == "FolderVersionsRevert" && b.IsEffectivelyVisible)
