@@ -602,6 +602,9 @@ namespace VellaTor.Launcher.Cross
                         accessToken = renewed;
                         result = await service.ListPendingInvitesAsync(folderId, accessToken).ConfigureAwait(true);
                     }
+                    // An account invite (Connect a server's enroll) invites no one to the folder.
+                    if (result.IsSuccess && result.Value != null)
+                        result = await FolderInvitationInventory.ResolveAsync(result.Value, service.GetInvitePreviewAsync, CancellationToken.None).ConfigureAwait(true);
                     if (result.IsSuccess && result.Value != null)
                     {
                         items = result.Value.Invites.Select(PendingInviteViewModel.FromDto).ToArray();

@@ -622,6 +622,9 @@ namespace VellaTor.Launcher.Cross
                             activeFolderId,
                             accountAccessToken,
                             cancellationToken);
+                        // An account invite (Connect a server's enroll) invites no one to the folder.
+                        if (invitesResult.IsSuccess && invitesResult.Value is not null)
+                            invitesResult = await FolderInvitationInventory.ResolveAsync(invitesResult.Value, invitesPipeline.GetInvitePreviewAsync, cancellationToken);
                         if (!IsCurrent()) return;
                         if (invitesResult.IsSuccess && invitesResult.Value is not null)
                         {

@@ -118,6 +118,37 @@ public class SharingWindowTests
     }
 
     [AvaloniaFact]
+    public void Connect_a_servers_enroll_invite_is_no_pending_invitation_of_the_folder_beside_one_e_mailed_to_a_person()
+    {
+        using var run = new Run();
+        Run.WaitFor(() => System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement.GetArrayLength() > 0);
+        var folderId = System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement[0].GetProperty("FolderId").GetString()!;
+        // Connect a server → Copy, then Close: its account invite is issued against the folder.
+        run.Click("ConnectServerButton");
+        Run.WaitFor(() => run.Window.OwnedWindows.OfType<ConnectServerDialog>().Any());
+        var connect = run.Window.OwnedWindows.OfType<ConnectServerDialog>().Single();
+        connect.FindControl<Button>("CopyButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        connect.FindControl<Button>("CloseButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        // The folder's menu → Share with people, e-mailed to dora: the invite dialog opens once the folder's invitations are read.
+        run.Click("NavFolders");
+        Run.WaitFor(() => Shown<ToggleButton>(run, "FolderMoreActions_" + folderId) is not null);
+        Shown<ToggleButton>(run, "FolderMoreActions_" + folderId)!.IsChecked = true;
+        Run.WaitFor(() => Shown<Button>(run, "FolderMenuShare_" + folderId) is not null);
+        Shown<Button>(run, "FolderMenuShare_" + folderId)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        run.Type("InviteEmailTextBox", "dora@example.test");
+        run.Click("InviteCreateButton");
+        InviteDialog? invite = null;
+        Run.WaitFor(() => (invite = run.Window.OwnedWindows.OfType<InviteDialog>().FirstOrDefault()) is not null, 60);
+        Assert.Equal("Yours · 1 pending invitation", Shown<TextBlock>(run, "FolderWho_" + folderId)!.Text);
+
+        // Withdrawn, the folder is shared with no one again.
+        invite!.GetVisualDescendants().OfType<Button>().Single(b => AutomationProperties.GetAutomationId(b) == "InviteDialogWithdraw")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Run.WaitFor(() => Shown<TextBlock>(run, "FolderWho_" + folderId)!.Text == "Yours · Not shared");
+    }
+
+    [AvaloniaFact]
     public void An_accepted_share_is_offered_a_place_beside_the_starter_folder_and_joins_there()
     {
         using var run = new Run();
