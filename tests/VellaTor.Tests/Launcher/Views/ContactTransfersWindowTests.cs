@@ -227,12 +227,7 @@ public class ContactTransfersWindowTests
         var (carol, key, userId) = AddContact(run);
         key.Dispose();
         OpenSendPage(run);
-        var batchId = SendAwaitingAccept(run, carol.UserId, userId, new[] { "one.txt", "two.txt" }.Select(name =>
-        {
-            var path = Path.Combine(run.Relay.Work, name);
-            File.WriteAllText(path, name);
-            return path;
-        }).ToList());
+        var batchId = SendAwaitingAccept(run, carol.UserId, userId, TwoFiles(run, ""));
 
         // She declines both (the call her launcher's Decline makes); the send's next lookup ends it declined.
         AsCarol(run, carol, $"/manual-transfer-contact-batches/v1/{batchId}/decline");
@@ -242,7 +237,6 @@ public class ContactTransfersWindowTests
         run.Click("NavTransfers");
         var row = VellaTor.Core.Localization.Loc.TF("Send_BatchSelectionSummary", 2, declined);
         Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == row));
-
         Assert.Null(Recall(run));
 
         // The account's other device lists it from the account's send history, declined too.
@@ -253,6 +247,14 @@ public class ContactTransfersWindowTests
         Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == declined));
         Assert.Null(Recall(run));
     }
+
+    /// <summary>Two small files to send, their names led by <paramref name="prefix"/>.</summary>
+    private static List<string> TwoFiles(Run run, string prefix) => new[] { "one.txt", "two.txt" }.Select(name =>
+    {
+        var path = Path.Combine(run.Relay.Work, prefix + name);
+        File.WriteAllText(path, name);
+        return path;
+    }).ToList();
 
     /// <summary>The Recall button shown on a Transfers row, if any.</summary>
     private static Button? Recall(Run run) => run.Window.GetVisualDescendants().OfType<Button>().FirstOrDefault(button => button.IsEffectivelyVisible
@@ -265,17 +267,11 @@ public class ContactTransfersWindowTests
         var (carol, key, userId) = AddContact(run);
         key.Dispose();
         OpenSendPage(run);
-        List<string> Files(string prefix) => new[] { "one.txt", "two.txt" }.Select(name =>
-        {
-            var path = Path.Combine(run.Relay.Work, prefix + name);
-            File.WriteAllText(path, name);
-            return path;
-        }).ToList();
         string Status(string batchId) { lock (run.Relay.State.Gate) return run.Relay.State.ContactBatches[batchId].Status; }
         var withdrawn = VellaTor.Core.Localization.Loc.T("Transfers_Withdraw_Toast");
 
         // The send's own row offers Recall while she has not accepted it; the relay withdraws it.
-        var first = SendAwaitingAccept(run, carol.UserId, userId, Files("a-"));
+        var first = SendAwaitingAccept(run, carol.UserId, userId, TwoFiles(run, "a-"));
         run.Click("NavTransfers");
         Run.WaitFor(() => Recall(run) is not null);
         Recall(run)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -285,7 +281,7 @@ public class ContactTransfersWindowTests
 
         // A second one is recalled from the account's send history on the account's other device.
         run.Click("NavSend");
-        var second = SendAwaitingAccept(run, carol.UserId, userId, Files("b-"));
+        var second = SendAwaitingAccept(run, carol.UserId, userId, TwoFiles(run, "b-"));
         run.Close();
         run.StartDevice("other-device");
         run.AddEmail("window@example.test", taken: true);
