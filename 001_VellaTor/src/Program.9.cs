@@ -149,7 +149,8 @@ internal partial class Program {
             }
 
             // Reached after a commit, an unconfirmed reply, or source_not_found, so the new path
-            // is uploaded in all three cases.
+            // is uploaded in all three cases. The old name is gone, so a case-variant hold on it ends.
+            stateStore.RemoveCaseVariantHold(oldRelative);
             atk(eventArgs.OldFullPath, knownHashes, gate);
             await atr(eventArgs.FullPath, rootFolder, serverUrl, httpClient, stateStore, knownHashes, suppressUntilUtc, gate, pathLocks, excludePatterns, uploadQueue, objectsRoot, maxUploadBytes, retryCount, retryBaseDelay, authorizationObservation, cancellationToken);
             Console.WriteLine("[sync][IMPORTANT][RENAME] " + LogValue.Escape(oldRelative) + " -> " + LogValue.Escape(newRelative));

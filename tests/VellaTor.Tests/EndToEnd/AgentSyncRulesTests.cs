@@ -448,6 +448,32 @@ public sealed class AgentSyncRulesTests
     }
 
     [Fact]
+    public async Task File_held_for_a_case_variant_name_is_reported_until_renamed()
+    {
+        var r = await StartRelayAsync();
+        await using var _ = r.App;
+        var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(x, "Report.txt"), "synced");
+        var log = new StringBuilder();
+        using var agent = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log);
+        try
+        {
+            await WaitUntilAsync(() => RelayHolds(r, "Report.txt"), log, "Report.txt was not shared.");
+            await File.WriteAllTextAsync(Path.Combine(x, "report.txt"), "held");
+            await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is { Cause: SyncCause.CaseVariantConflict, CaseVariantHoldCount: 1 } status
+                && status.CaseVariantHeldPaths!.SequenceEqual(["report.txt"]), log, "The held case-variant file was not reported.");
+            File.Move(Path.Combine(x, "report.txt"), Path.Combine(x, "report-2.txt"));
+            await WaitUntilAsync(() => RelayHolds(r, "report-2.txt", "held")
+                && LastStatus(log, r.Laptop.DeviceId) is { CaseVariantHoldCount: 0, CaseVariantHeldPaths: null, Cause: not SyncCause.CaseVariantConflict },
+                log, "The renamed file was not shared, or its hold stayed in the status.");
+        }
+        finally
+        {
+            await StopAsync(agent);
+        }
+    }
+
+    [Fact]
     public async Task A_reader_restarted_and_made_editor_again_publishes_its_held_change()
     {
         var r = await StartRelayAsync();

@@ -199,8 +199,8 @@ internal static partial class Agent
     /// <summary>
     /// Publishes the folder's status line after a pass: counts from the local state, the conflict
     /// copies beside the files, the files the relay refused for size, the local changes reader mode
-    /// holds, a relay capacity refusal still held against uploads, and the incoming-change notices
-    /// of the last day.
+    /// holds, the files held back for a case-variant name, a relay capacity refusal still held
+    /// against uploads, and the incoming-change notices of the last day.
     /// </summary>
     public static Task UpdateFolderStatus(
         FolderSyncService sync, SelectedFolder? folder, string? folderId, string serverUrl, HttpClient httpClient, LocalStateStore stateStore,
@@ -211,9 +211,11 @@ internal static partial class Agent
         var root = sync.RootFolder;
         var overLimit = RelayUploadSizeRefusals.ForFolder(root);
         var held = AgentReaderMode.ListMutationQuarantine();
+        var caseHeld = stateStore.CountCaseVariantHolds();
         var capacity = RelayDeliveryRefusalFeedback.Current("sync-capacity");
         var now = DateTimeOffset.UtcNow;
         var cause = capacity is not null ? SyncCause.RelayCapacityExceeded
+            : caseHeld > 0 ? SyncCause.CaseVariantConflict
             : held.Count > 0 ? SyncCause.LocalChangesNotShared
             : overLimit.Paths.Count > 0 ? SyncCause.FileOverRelayLimit
             : SyncCause.Ok;
@@ -223,7 +225,7 @@ internal static partial class Agent
             AgentInstanceId = $"{Environment.ProcessId}",
             ReportSequence = stateStore.NextSyncProgressGeneration(),
             ReportedAtUtc = now,
-            Phase = capacity is not null || held.Count > 0 ? SyncPhase.Blocked : blocked > 0 || overLimit.Paths.Count > 0 ? SyncPhase.SyncPending : SyncPhase.Synced,
+            Phase = capacity is not null || held.Count > 0 ? SyncPhase.Blocked : blocked > 0 || overLimit.Paths.Count > 0 || caseHeld > 0 ? SyncPhase.SyncPending : SyncPhase.Synced,
             Cause = cause,
             FilesDone = entries.Count,
             FilesTotal = entries.Count + blocked,
@@ -239,6 +241,8 @@ internal static partial class Agent
             OverRelayLimitUnattributedPaths = overLimit.UnattributedPaths.Count > 0 ? SyncStatusReport.SanitizeAffectedPaths(overLimit.UnattributedPaths, bounded: true) : null,
             LocalChangesNotSharedCount = held.Count,
             LocalChangesNotShared = held.Count > 0 ? SyncStatusReport.SanitizeAffectedPaths(held.Select(h => h.RelativePath).ToList(), bounded: true) : null,
+            CaseVariantHoldCount = caseHeld,
+            CaseVariantHeldPaths = caseHeld > 0 ? SyncStatusReport.SanitizeAffectedPaths(stateStore.ListCaseVariantHolds(SyncStatusReport.MaxAffectedPaths), bounded: true) : null,
             IncomingChangeNotices = IncomingChangeNotices.Current(folderId ?? "", now),
         };
         report = report with
