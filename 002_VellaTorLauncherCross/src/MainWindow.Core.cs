@@ -587,6 +587,8 @@ public partial class MainWindow
         view.PublicKey = GetDevicePublicKey();
         view.PriorOwnerBearerProvider = ResolvePriorOwnerBearerForVerifyAsync;
         view.KeyProofFactory = OwnDeviceKeyProofFactory();
+        view.ConfirmAccountMoveAsync = ConfirmSignInAccountMoveAsync;
+        view.BeforeVerifyAsync = ReferenceEquals(view, SignInDialogView) ? SignInOverlay_AwaitSignOutSettledAsync : SignIn_AwaitSignOutSettledAsync;
         // A fresh device id for an account switch, offered only while no usable account
         // session remains.
         view.AccountSwitchDeviceIdProvider = () => !_auth.HasUsableAccountSession()

@@ -124,9 +124,19 @@ public class AccountSettingsWindowTests
             {
                 WaitFor(() => Window.GetVisualDescendants().OfType<Button>().Any(b => b.Name == "EmailTakenSwitchButton" && b.IsEffectivelyVisible));
                 Click("EmailTakenSwitchButton");
+                AnswerMove("Rehome_Move");
             }
             WaitFor(() => Get<TextBlock>("AccountStatusTitle").Text == email);
             return code;
+        }
+
+        /// <summary>Answers the question a sign-in asks before it moves this device to another account, with the button <paramref name="key"/> names.</summary>
+        public void AnswerMove(string key)
+        {
+            WaitFor(() => Window.OwnedWindows.OfType<RehomeDeviceDialog>().Any());
+            Window.OwnedWindows.OfType<RehomeDeviceDialog>().Single().GetVisualDescendants().OfType<Button>()
+                .Single(b => (string?)b.Content == VellaTor.Core.Localization.Loc.T(key)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Pump(300);
         }
 
         /// <summary>Signs in with the code the relay sent (other than <paramref name="oldCode"/>); gives that code.</summary>
@@ -201,6 +211,35 @@ public class AccountSettingsWindowTests
         Run.WaitFor(() => !run.Window.FindControl<Grid>("OnboardingOverlay")!.IsVisible && run.Saved("Folders").Contains("LocalPath"));
         Assert.NotEqual(deletedUser, run.Saved("UserId"));
         Assert.Equal(deletedFolder + " (2)", JsonDocument.Parse(run.Saved("Folders")).RootElement[0].GetProperty("LocalPath").GetString());
+    }
+
+    [AvaloniaFact]
+    public void A_guest_with_files_signing_in_with_another_accounts_code_is_asked_before_it_moves()
+    {
+        using var run = new Run();
+        var code = run.AddEmail("owner@example.com");
+        var owner = run.Saved("UserId");
+        run.Close();
+        run.StartDevice("guest");
+        var guest = run.Saved("UserId");
+        Run.WaitFor(() => run.Saved("Folders").Contains("LocalPath"));
+        File.WriteAllText(Path.Combine(JsonDocument.Parse(run.Saved("Folders")).RootElement[0].GetProperty("LocalPath").GetString()!, "notes.txt"), "notes");
+        run.Click("NavSettings");
+        run.Click("AddEmailButton");
+        run.SignInByEmail("owner@example.com", code);
+        Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<Button>().Any(b => b.Name == "EmailTakenSwitchButton" && b.IsEffectivelyVisible));
+
+        // Declined, the device stays on its guest account and says so.
+        run.Click("EmailTakenSwitchButton");
+        run.AnswerMove("Rehome_Stay");
+        Run.WaitFor(() => run.Get<TextBlock>("StatusTextBlock").Text == VellaTor.Core.Localization.Loc.T("Main_JoinDeviceOwnedStayed"));
+        Assert.Equal(guest, run.Saved("UserId"));
+
+        // Accepted, it moves to the e-mail's account.
+        run.Click("EmailTakenSwitchButton");
+        run.AnswerMove("Rehome_Move");
+        Run.WaitFor(() => run.Get<TextBlock>("AccountStatusTitle").Text == "owner@example.com");
+        Assert.Equal(owner, run.Saved("UserId"));
     }
 
     [AvaloniaFact]
