@@ -53,14 +53,14 @@ namespace VellaTor.Launcher.Cross
 				{
 					FontWeight = FontWeight.Medium
 				};
-				name.Bind(TextBlock.TextProperty, new Binding("Name"));
+				name.Bind(TextBlock.TextProperty, new Binding(nameof(ShareLinkItemViewModel.FileName)));
 				labels.Children.Add(name);
 
 				var detail = new TextBlock
 				{
 					FontSize = 11.5
 				};
-				detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+				detail.Bind(TextBlock.TextProperty, new Binding(nameof(ShareLinkItemViewModel.MetaText)));
 				detail.Classes.Add("muted");
 				detail.Bind(TextBlock.FontFamilyProperty, detail.GetResourceObservable("FontMono"));
 				labels.Children.Add(detail);

@@ -127,6 +127,7 @@ public partial class MainWindow
 
         WireSettingsViewEvents();
         WireClipboardDevicesList();
+        WireManageRelayLinksList();
         // Done in the folder scope drawer saves the devices' membership for that folder.
         FolderScopeDoneButton.Click += (_, _) => OnFolderScopeActivated();
         InitializeBannerSlot();
