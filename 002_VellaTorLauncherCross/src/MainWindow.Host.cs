@@ -87,6 +87,7 @@ public partial class MainWindow
             SetAccountRosterKnown(true);
             ObserveAccountPresence(devices, DateTimeOffset.UtcNow, result.Value.ServerClockOffset);
             rosterReady?.Invoke(devices);
+            NotifyNewAccountDevices(devices);
             // Revoked devices and placeholder ids are not counted.
             _accountDeviceCount = devices.Count(d =>
                 !d.IsRevoked && !AuthTokenService.IsPlaceholderDeviceId(d.DeviceId));

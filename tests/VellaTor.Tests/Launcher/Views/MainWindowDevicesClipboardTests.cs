@@ -7,6 +7,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Controls;
+using VellaTor.Launcher.Cross.Services;
 using VellaTor.Tests.Launcher.Transfers;
 using Xunit;
 using Run = VellaTor.Tests.Launcher.Views.AccountSettingsWindowTests.Run;
@@ -89,6 +90,30 @@ public class MainWindowDevicesClipboardTests
 
         run.Click("NavDevices");
         Run.WaitFor(() => run.Get<TextBlock>("ThisDeviceNameText").Text == "w5f-laptop-B", 60);
+    }
+
+    [AvaloniaFact]
+    public void A_device_that_signs_in_with_Add_devices_link_is_announced_as_added()
+    {
+        using var run = new Run();
+        // The roster the Devices page reads first is this session's baseline.
+        run.Click("NavDevices");
+        Run.WaitFor(() => run.Get<StackPanel>("NoDevicesPanel").IsEffectivelyVisible, 60);
+        run.Click("DevicesAddDeviceButton");
+        Run.WaitFor(() => AuthLinkParser.TryParse(run.Get<TextBox>("AddDeviceLinkTextBox").Text, out _, out _));
+        AuthLinkParser.TryParse(run.Get<TextBox>("AddDeviceLinkTextBox").Text, out var authId, out var secret);
+
+        // The new device opens the link.
+        using var key = VellaTor.Core.Crypto.DeviceKeyPair.Generate();
+        var (joined, _) = Task.Run(() => new EmailAuthClient(run.Relay.Url).VerifyByLinkAsync(authId, secret,
+            new EmailVerifyDeviceInfo("dev-b", "B-laptop", "linux", key.ExportPublicKeyBase64(), null), TimeSpan.FromSeconds(10), CancellationToken.None)).GetAwaiter().GetResult();
+        Assert.Equal(EmailAuthOutcome.Success, joined);
+
+        run.Click("AddDeviceCloseButton");
+        // Home reads the roster again.
+        run.Click("NavHome");
+        Run.WaitFor(() => run.Get<TextBlock>("InAppNotificationBody").Text == "B-laptop was added to your account.", 60);
+        Assert.Equal("Device added", run.Get<TextBlock>("InAppNotificationTitle").Text);
     }
 
     [AvaloniaFact]
