@@ -301,6 +301,9 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                     // generation, owner and server, so a session change stops them between
                     // folders.
                     _ = PollFolderRostersAsync(server, service, generation, owner, accountIds);
+                    // The account's pending join requests are offered for approval in the same pass.
+                    _ = MaybePromptPendingJoinAsync(service, server, token, flight.Token,
+                        () => IsCurrentPresenceFlight(flight, generation, owner, server));
                 }
                 return;
             }

@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -146,6 +147,26 @@ public class SharingWindowTests
         invite!.GetVisualDescendants().OfType<Button>().Single(b => AutomationProperties.GetAutomationId(b) == "InviteDialogWithdraw")
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Run.WaitFor(() => Shown<TextBlock>(run, "FolderWho_" + folderId)!.Text == "Yours · Not shared");
+    }
+
+    [AvaloniaFact]
+    public void A_server_redeeming_Connect_a_servers_command_is_offered_for_approval_and_Allow_lets_it_in()
+    {
+        using var run = new Run();
+        Run.WaitFor(() => run.Saved("Folders").Contains("FolderId"));
+        run.Click("ConnectServerButton");
+        Run.WaitFor(() => run.Window.OwnedWindows.OfType<ConnectServerDialog>().Any());
+        // "vellator enroll INVITE SECRET 'RELAY'", redeemed as the server's tool does.
+        var parts = run.Window.OwnedWindows.OfType<ConnectServerDialog>().Single().FindControl<TextBox>("CommandBox")!.Text!.Split(' ');
+        using var http = new HttpClient();
+        Task.Run(() => http.PostAsJsonAsync($"{run.Relay.Url}/api/invites/{parts[2]}/consume",
+            new { secret = parts[3], deviceId = "srv-1", deviceName = "build-server", platform = "linux" })).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+
+        // The account's next periodic pass (a minute apart) offers it: the banner and the prompt name it.
+        Run.WaitFor(() => Shown<TextBlock>(run, "ApproveJoinBodyText")?.Text?.StartsWith("build-server (linux) wants to join") == true, 120);
+        Assert.Equal("build-server (linux) wants to join your account.", Shown<TextBlock>(run, "JoinRequestBannerText")!.Text);
+        run.Click("ApproveJoinAllowButton");
+        Run.WaitFor(() => { lock (run.Relay.State.Gate) return run.Relay.State.JoinRequestsById.Values.Single().Status == "approved"; });
     }
 
     [AvaloniaFact]
