@@ -70,6 +70,7 @@ namespace VellaTor.Launcher.Cross
 					VerticalAlignment = VerticalAlignment.Center
 				};
 				Grid.SetColumn(revoke, 1);
+				revoke.Bind(Avalonia.Automation.AutomationProperties.AutomationIdProperty, new Binding(nameof(ShareLinkItemViewModel.Id)) { StringFormat = "ManageRelayRevoke_{0}" });
 				SetContent(revoke, new TrExtension("Main_Revoke").ProvideValue(serviceProvider));
 				revoke.Classes.Add("ghost");
 				revoke.Classes.Add("sm");

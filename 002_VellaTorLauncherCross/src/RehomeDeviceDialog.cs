@@ -32,8 +32,8 @@ public sealed class RehomeDeviceDialog : Window
         SizeToContent = SizeToContent.Height;
         CanResize = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        var move = new Button { Content = Loc.T("Rehome_Move") };
-        var stay = new Button { Content = Loc.T("Rehome_Stay"), IsCancel = true, IsDefault = true };
+        var move = new Button { Name = "RehomeMoveButton", Content = Loc.T("Rehome_Move") };
+        var stay = new Button { Name = "RehomeStayButton", Content = Loc.T("Rehome_Stay"), IsCancel = true, IsDefault = true };
         move.Click += (_, _) =>
         {
             Choice = DeviceRehomeChoice.Rehome;
