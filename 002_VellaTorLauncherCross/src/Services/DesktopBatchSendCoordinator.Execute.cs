@@ -130,8 +130,14 @@ internal sealed partial class DesktopBatchSendCoordinator
         var client = runtime.Client;
         if (row.RecallIntent)
         {
-            if (row.RemoteBatchId is not null) await client.RecallAsync(row, ct);
-            row = save(row with { Phase = "Recalled", NextRetryAtUtc = null, LastErrorCode = null });
+            // The recall records what the relay holds for the batch after it: the slots it withdrew,
+            // or the outcome the batch had already reached (declined or delivered before the recall).
+            if (row.RemoteBatchId is not null)
+            {
+                await client.RecallAsync(row, ct);
+                if (await client.LookupAsync(row, ct) is { Outcome: "found" } after) row = Observed(row, after);
+            }
+            row = save(row with { Phase = row.Phase is "Delivered" or "Declined" or "Expired" ? row.Phase : "Recalled", NextRetryAtUtc = null, LastErrorCode = null });
             Trace(row, "recalled");
             return row;
         }
@@ -189,6 +195,15 @@ internal sealed partial class DesktopBatchSendCoordinator
         if (ObservationStopped(key, stopRevision)) return row;
         var lookup = await client.LookupAsync(row, ct);
         if (lookup is not { Outcome: "found" }) return save(row with { Phase = "Expired", NextRetryAtUtc = null });
+        row = Observed(row, lookup);
+        row = save(row with { LastErrorCode = null, NextRetryAtUtc = row.Phase is "Receiving" or "WaitingForDevice" or "WaitingForAccept" ? DateTimeOffset.UtcNow + ObservationInterval : null });
+        Trace(row, "observed");
+        return row;
+    }
+
+    /// <summary>The row with the slot states the relay's lookup found and the phase they add up to.</summary>
+    private static BatchSendOperationSnapshot Observed(BatchSendOperationSnapshot row, ManualBatchRecoveryLookup lookup)
+    {
         var states = lookup.Slots.ToDictionary(slot => slot.Index, slot => slot.State);
         row = row with { Items = row.Items.Select(item => states.TryGetValue(item.Index, out var state) ? item with { SlotState = state } : item).ToArray() };
         var phase = row.Items.All(item => item.SlotState == "delivered") ? "Delivered"
@@ -196,9 +211,7 @@ internal sealed partial class DesktopBatchSendCoordinator
             : row.Items.All(item => item.SlotState == "declined") ? "Declined"
             : lookup.ExpiresAtUtc < DateTimeOffset.UtcNow ? "Expired"
             : row.Items.Any(item => item.SlotState == "delivered") ? "Receiving" : Waiting(row);
-        row = save(row with { Phase = phase, LastErrorCode = null, NextRetryAtUtc = phase is "Receiving" or "WaitingForDevice" or "WaitingForAccept" ? DateTimeOffset.UtcNow + ObservationInterval : null });
-        Trace(row, "observed");
-        return row;
+        return row with { Phase = phase };
     }
 
     /// <summary>A committed batch not yet received waits for the device, or, sent to a contact, for the contact to accept it.</summary>

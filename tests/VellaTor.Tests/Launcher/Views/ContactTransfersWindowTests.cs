@@ -292,4 +292,23 @@ public class ContactTransfersWindowTests
         Run.WaitFor(() => Status(second) == "recalled");
         Run.WaitFor(() => Recall(run) is null && run.Window.GetVisualDescendants().OfType<TextBlock>().Count(t => t.IsEffectivelyVisible && t.Text == VellaTor.Core.Localization.Loc.T("Transfers_Outcome_Withdrawn")) == 2, 60);
     }
+
+    [AvaloniaFact]
+    public void A_recall_just_after_the_contact_declined_reads_declined()
+    {
+        using var run = new Run();
+        var (carol, key, userId) = AddContact(run);
+        key.Dispose();
+        OpenSendPage(run);
+        var batchId = SendAwaitingAccept(run, carol.UserId, userId, TwoFiles(run, ""));
+
+        // She declines it, and Recall is pressed before the send's next lookup: the relay's answer says declined.
+        AsCarol(run, carol, $"/manual-transfer-contact-batches/v1/{batchId}/decline");
+        run.Click("NavTransfers");
+        Run.WaitFor(() => Recall(run) is not null);
+        Recall(run)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Run.WaitFor(() => run.Window.FindControl<TextBlock>("InAppNotificationBody")!.Text == VellaTor.Core.Localization.Loc.T("Transfers_Withdraw_Declined"));
+        var row = VellaTor.Core.Localization.Loc.TF("Send_BatchSelectionSummary", 2, VellaTor.Core.Localization.Loc.T("Transfers_Outcome_Declined"));
+        Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == row));
+    }
 }
