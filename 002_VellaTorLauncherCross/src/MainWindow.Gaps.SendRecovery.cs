@@ -80,7 +80,7 @@ public partial class MainWindow
     private void EnsureBatchSendOperationCurrent(BatchSendOperationSnapshot operation, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        if (!IsCurrentBatchSendOwner(operation.Owner, operation.CreatedSessionGeneration))
+        if (!IsCurrentBatchSendOwner(operation.Owner, operation.ExecutionGeneration))
             throw new OperationCanceledException(cancellationToken);
     }
 }

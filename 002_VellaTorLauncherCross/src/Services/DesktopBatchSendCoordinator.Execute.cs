@@ -52,8 +52,10 @@ internal sealed partial class DesktopBatchSendCoordinator
                 return row;
             void Check(CancellationToken token) { token.ThrowIfCancellationRequested(); lease.Check(); }
             // The runtime lives under the caller's token, not the run's: each step gets the run's
-            // token, and a user cancel ends the run while the withdraw below still goes out.
-            using var runtime = submit ? await _initRuntime(row, ct, ct, Check) : await _runtime(row, ct, Check);
+            // token, and a user cancel ends the run while the withdraw below still goes out. It is
+            // built for this run's generation, which the lease stamps on the row at its next save (a
+            // row last saved before a restart still names the earlier run's).
+            using var runtime = submit ? await _initRuntime(row, ct, ct, Check) : await _runtime(row with { ExecutionGeneration = generation }, ct, Check);
             var client = runtime.Client;
             try
             {

@@ -293,6 +293,40 @@ public class ContactTransfersWindowTests
         Run.WaitFor(() => Recall(run) is null && run.Window.GetVisualDescendants().OfType<TextBlock>().Count(t => t.IsEffectivelyVisible && t.Text == VellaTor.Core.Localization.Loc.T("Transfers_Outcome_Withdrawn")) == 2, 60);
     }
 
+    /// <summary>
+    /// Sends two files to carol from the account's other device (its sign-in lists her), and closes
+    /// the launcher while she has not accepted them; gives the batch.
+    /// </summary>
+    private static string SendThenClose(Run run, string carolUserId, string userId)
+    {
+        run.StartDevice("other-device");
+        run.AddEmail("window@example.test", taken: true);
+        run.Click("NavSend");
+        var batchId = SendAwaitingAccept(run, carolUserId, userId, TwoFiles(run, ""));
+        run.Close();
+        return batchId;
+    }
+
+    [AvaloniaFact]
+    public void A_send_made_before_a_restart_is_recalled_after_it()
+    {
+        using var run = new Run();
+        var (carol, key, userId) = AddContact(run);
+        key.Dispose();
+        var batchId = SendThenClose(run, carol.UserId, userId);
+
+        // Started again, the launcher's Recall on its row withdraws it on the relay.
+        run.Open();
+        run.Click("NavTransfers");
+        Run.WaitFor(() => Recall(run) is not null, 60);
+        Recall(run)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Run.WaitFor(() => { lock (run.Relay.State.Gate) return run.Relay.State.ContactBatches[batchId].Status == "recalled"; });
+        var row = VellaTor.Core.Localization.Loc.TF("Send_BatchSelectionSummary", 2, VellaTor.Core.Localization.Loc.T("Transfers_Withdraw_Toast"));
+        Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == row) && Recall(run) is null);
+        // The recall withdrew it: no toast says it was already gone.
+        Assert.NotEqual(VellaTor.Core.Localization.Loc.T("Transfers_Withdraw_Gone"), run.Window.FindControl<TextBlock>("InAppNotificationBody")!.Text);
+    }
+
     [AvaloniaFact]
     public void A_recall_just_after_the_contact_declined_reads_declined()
     {
@@ -310,5 +344,21 @@ public class ContactTransfersWindowTests
         Run.WaitFor(() => run.Window.FindControl<TextBlock>("InAppNotificationBody")!.Text == VellaTor.Core.Localization.Loc.T("Transfers_Withdraw_Declined"));
         var row = VellaTor.Core.Localization.Loc.TF("Send_BatchSelectionSummary", 2, VellaTor.Core.Localization.Loc.T("Transfers_Outcome_Declined"));
         Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == row));
+    }
+
+    [AvaloniaFact]
+    public void A_send_the_contact_declined_while_the_launcher_was_closed_reads_declined_once_it_is_back()
+    {
+        using var run = new Run();
+        var (carol, key, userId) = AddContact(run);
+        key.Dispose();
+        var batchId = SendThenClose(run, carol.UserId, userId);
+        AsCarol(run, carol, $"/manual-transfer-contact-batches/v1/{batchId}/decline");
+
+        // Started again, the launcher's next lookup of the send finds it declined.
+        run.Open();
+        run.Click("NavTransfers");
+        var row = VellaTor.Core.Localization.Loc.TF("Send_BatchSelectionSummary", 2, VellaTor.Core.Localization.Loc.T("Transfers_Outcome_Declined"));
+        Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == row), 150);
     }
 }
