@@ -235,8 +235,7 @@ public class ContactTransfersWindowTests
         Run.WaitFor(() => run.Get<TextBlock>("SendProgressText").Text == declined, 150);
         Assert.Equal(declined, run.Get<TextBlock>("SendStatusText").Text);
         run.Click("NavTransfers");
-        var row = VellaTor.Core.Localization.Loc.TF("Send_BatchSelectionSummary", 2, declined);
-        Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == row));
+        Run.WaitFor(() => ShowsTwoFileRow(run, declined));
         Assert.Null(Recall(run));
 
         // The account's other device lists it from the account's send history, declined too.
@@ -244,7 +243,7 @@ public class ContactTransfersWindowTests
         run.StartDevice("other-device");
         run.AddEmail("window@example.test", taken: true);
         run.Click("NavTransfers");
-        Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == declined));
+        Run.WaitFor(() => Shows(run, declined));
         Assert.Null(Recall(run));
     }
 
@@ -255,6 +254,12 @@ public class ContactTransfersWindowTests
         File.WriteAllText(path, name);
         return path;
     }).ToList();
+
+    /// <summary>Whether a visible text in the window reads <paramref name="text"/>.</summary>
+    private static bool Shows(Run run, string text) => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == text);
+
+    /// <summary>Whether a Transfers row of a two-file send reads <paramref name="outcome"/>.</summary>
+    private static bool ShowsTwoFileRow(Run run, string outcome) => Shows(run, VellaTor.Core.Localization.Loc.TF("Send_BatchSelectionSummary", 2, outcome));
 
     /// <summary>The Recall button shown on a Transfers row, if any.</summary>
     private static Button? Recall(Run run) => run.Window.GetVisualDescendants().OfType<Button>().FirstOrDefault(button => button.IsEffectivelyVisible
@@ -276,8 +281,7 @@ public class ContactTransfersWindowTests
         Run.WaitFor(() => Recall(run) is not null);
         Recall(run)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Run.WaitFor(() => Status(first) == "recalled");
-        var row = VellaTor.Core.Localization.Loc.TF("Send_BatchSelectionSummary", 2, withdrawn);
-        Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == row) && Recall(run) is null);
+        Run.WaitFor(() => ShowsTwoFileRow(run, withdrawn) && Recall(run) is null);
 
         // A second one is recalled from the account's send history on the account's other device.
         run.Click("NavSend");
@@ -321,8 +325,7 @@ public class ContactTransfersWindowTests
         Run.WaitFor(() => Recall(run) is not null, 60);
         Recall(run)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Run.WaitFor(() => { lock (run.Relay.State.Gate) return run.Relay.State.ContactBatches[batchId].Status == "recalled"; });
-        var row = VellaTor.Core.Localization.Loc.TF("Send_BatchSelectionSummary", 2, VellaTor.Core.Localization.Loc.T("Transfers_Withdraw_Toast"));
-        Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == row) && Recall(run) is null);
+        Run.WaitFor(() => ShowsTwoFileRow(run, VellaTor.Core.Localization.Loc.T("Transfers_Withdraw_Toast")) && Recall(run) is null);
         // The recall withdrew it: no toast says it was already gone.
         Assert.NotEqual(VellaTor.Core.Localization.Loc.T("Transfers_Withdraw_Gone"), run.Window.FindControl<TextBlock>("InAppNotificationBody")!.Text);
     }
@@ -342,8 +345,7 @@ public class ContactTransfersWindowTests
         Run.WaitFor(() => Recall(run) is not null);
         Recall(run)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Run.WaitFor(() => run.Window.FindControl<TextBlock>("InAppNotificationBody")!.Text == VellaTor.Core.Localization.Loc.T("Transfers_Withdraw_Declined"));
-        var row = VellaTor.Core.Localization.Loc.TF("Send_BatchSelectionSummary", 2, VellaTor.Core.Localization.Loc.T("Transfers_Outcome_Declined"));
-        Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == row));
+        Run.WaitFor(() => ShowsTwoFileRow(run, VellaTor.Core.Localization.Loc.T("Transfers_Outcome_Declined")));
     }
 
     [AvaloniaFact]
@@ -358,7 +360,6 @@ public class ContactTransfersWindowTests
         // Started again, the launcher's next lookup of the send finds it declined.
         run.Open();
         run.Click("NavTransfers");
-        var row = VellaTor.Core.Localization.Loc.TF("Send_BatchSelectionSummary", 2, VellaTor.Core.Localization.Loc.T("Transfers_Outcome_Declined"));
-        Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == row), 150);
+        Run.WaitFor(() => ShowsTwoFileRow(run, VellaTor.Core.Localization.Loc.T("Transfers_Outcome_Declined")), 150);
     }
 }
