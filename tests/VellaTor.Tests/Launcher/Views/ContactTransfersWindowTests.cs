@@ -224,13 +224,8 @@ public class ContactTransfersWindowTests
     public void A_several_file_send_the_contact_declines_reads_declined()
     {
         using var run = new Run();
-        var (carol, key, userId) = AddContact(run);
-        key.Dispose();
-        OpenSendPage(run);
-        var batchId = SendAwaitingAccept(run, carol.UserId, userId, TwoFiles(run, ""));
-
         // She declines both (the call her launcher's Decline makes); the send's next lookup ends it declined.
-        AsCarol(run, carol, $"/manual-transfer-contact-batches/v1/{batchId}/decline");
+        SendTwoFilesCarolDeclines(run);
         var declined = VellaTor.Core.Localization.Loc.T("Transfers_Outcome_Declined");
         Run.WaitFor(() => run.Get<TextBlock>("SendProgressText").Text == declined, 150);
         Assert.Equal(declined, run.Get<TextBlock>("SendStatusText").Text);
@@ -245,6 +240,16 @@ public class ContactTransfersWindowTests
         run.Click("NavTransfers");
         Run.WaitFor(() => Shows(run, declined));
         Assert.Null(Recall(run));
+    }
+
+    /// <summary>Sends two files to carol, a new contact, from the Send page; she declines them on the relay.</summary>
+    private static void SendTwoFilesCarolDeclines(Run run)
+    {
+        var (carol, key, userId) = AddContact(run);
+        key.Dispose();
+        OpenSendPage(run);
+        var batchId = SendAwaitingAccept(run, carol.UserId, userId, TwoFiles(run, ""));
+        AsCarol(run, carol, $"/manual-transfer-contact-batches/v1/{batchId}/decline");
     }
 
     /// <summary>Two small files to send, their names led by <paramref name="prefix"/>.</summary>
@@ -334,13 +339,8 @@ public class ContactTransfersWindowTests
     public void A_recall_just_after_the_contact_declined_reads_declined()
     {
         using var run = new Run();
-        var (carol, key, userId) = AddContact(run);
-        key.Dispose();
-        OpenSendPage(run);
-        var batchId = SendAwaitingAccept(run, carol.UserId, userId, TwoFiles(run, ""));
-
         // She declines it, and Recall is pressed before the send's next lookup: the relay's answer says declined.
-        AsCarol(run, carol, $"/manual-transfer-contact-batches/v1/{batchId}/decline");
+        SendTwoFilesCarolDeclines(run);
         run.Click("NavTransfers");
         Run.WaitFor(() => Recall(run) is not null);
         Recall(run)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
