@@ -448,7 +448,7 @@ public sealed class AgentSyncRulesTests
     }
 
     [Fact]
-    public async Task File_held_for_a_case_variant_name_is_reported_until_renamed()
+    public async Task File_held_for_a_case_variant_name_is_reported_until_deleted_or_renamed()
     {
         var r = await StartRelayAsync();
         await using var _ = r.App;
@@ -460,8 +460,12 @@ public sealed class AgentSyncRulesTests
         {
             await WaitUntilAsync(() => RelayHolds(r, "Report.txt"), log, "Report.txt was not shared.");
             await File.WriteAllTextAsync(Path.Combine(x, "report.txt"), "held");
+            await File.WriteAllTextAsync(Path.Combine(x, "REPORT.txt"), "deleted");
+            await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is { Cause: SyncCause.CaseVariantConflict, CaseVariantHoldCount: 2 },
+                log, "The held case-variant files were not reported.");
+            File.Delete(Path.Combine(x, "REPORT.txt"));
             await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is { Cause: SyncCause.CaseVariantConflict, CaseVariantHoldCount: 1 } status
-                && status.CaseVariantHeldPaths!.SequenceEqual(["report.txt"]), log, "The held case-variant file was not reported.");
+                && status.CaseVariantHeldPaths!.SequenceEqual(["report.txt"]), log, "The deleted file's hold stayed, or the other held file was not reported.");
             File.Move(Path.Combine(x, "report.txt"), Path.Combine(x, "report-2.txt"));
             await WaitUntilAsync(() => RelayHolds(r, "report-2.txt", "held")
                 && LastStatus(log, r.Laptop.DeviceId) is { CaseVariantHoldCount: 0, CaseVariantHeldPaths: null, Cause: not SyncCause.CaseVariantConflict },
