@@ -469,12 +469,17 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         Shell.InitializeFromUiState(uiState);
         _uiState = uiState;
         RestoreAttentionFromDisk();
+        // A saved "hidden" matches the Home view's start and raises no change, so the panel is
+        // shown here as saved.
         _dashboard.ApplyLogsExpanded(uiState.LogsExpanded);
+        ShowLogsExpanded(uiState.LogsExpanded);
+        RawLogsButton.Content = Loc.T(_rawLogView ? "Dash_LogPretty" : "Dash_LogRaw");
         if (LogBodyBorder.IsVisible && !_rawLogView) ApplyLogFilter();
         // Attached after the stored state is applied, so applying it cannot echo a save back to
         // disk.
         _dashboard.LogsExpandedChanged += (_, expanded) =>
         {
+            ShowLogsExpanded(expanded);
             // User opens the log → fetch the current log.
             if (expanded) _logRefreshRequestedByUser = true;
             if (expanded && !_rawLogView) ApplyLogFilter();

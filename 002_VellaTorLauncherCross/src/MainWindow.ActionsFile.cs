@@ -384,13 +384,13 @@ public partial class MainWindow
         RefreshSyncUiTruth();
     }
 
-    private void ToggleLogsClicked(object? sender, RoutedEventArgs e)
+    private void ToggleLogsClicked(object? sender, RoutedEventArgs e) => _dashboard.ApplyLogsExpanded(!LogBodyBorder.IsVisible);
+
+    /// <summary>Opens or closes the log panel; its toggle names what a click does next.</summary>
+    private void ShowLogsExpanded(bool expanded)
     {
-        LogBodyBorder.IsVisible = !LogBodyBorder.IsVisible;
-        ToggleLogsButton.Content = LogBodyBorder.IsVisible
-            ? VellaTor.Core.Localization.Loc.T("Main_HideLogs")
-            : VellaTor.Core.Localization.Loc.T("Main_ShowLogs");
-        if (LogBodyBorder.IsVisible && !_rawLogView) ApplyLogFilter();
+        LogBodyBorder.IsVisible = expanded;
+        ToggleLogsButton.Content = VellaTor.Core.Localization.Loc.T(expanded ? "Main_HideLogs" : "Main_ShowLogs");
     }
 
     /// <summary>

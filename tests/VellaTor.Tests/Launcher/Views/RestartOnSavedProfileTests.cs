@@ -78,4 +78,23 @@ public class RestartOnSavedProfileTests
         AccountSettingsWindowTests.Run.Pump(3000);
         Assert.DoesNotContain(run.Window.GetVisualDescendants().OfType<TextBlock>(), t => t.IsEffectivelyVisible && t.Text == "Signed out");
     }
+
+    [AvaloniaFact]
+    public void The_log_panel_opens_at_a_restart_as_it_was_left()
+    {
+        using var run = new AccountSettingsWindowTests.Run();
+        void ClickThenRestart(string toggle, bool open)
+        {
+            run.Click("ToggleLogsButton");
+            run.Close();
+            run.Open();
+            // The buttons read their text from the start, the toggle naming what it does next.
+            AccountSettingsWindowTests.Run.WaitFor(() => run.Get<Button>("ToggleLogsButton").Content as string == toggle);
+            Assert.Equal("Raw", run.Get<Button>("RawLogsButton").Content);
+            Assert.Equal(open, run.Get<Border>("LogBodyBorder").IsVisible);
+        }
+        // A fresh profile starts with the panel closed.
+        ClickThenRestart("Hide logs", open: true);
+        ClickThenRestart("Show logs", open: false);
+    }
 }
