@@ -7,13 +7,13 @@ internal static class ReceivedFolderFallback
     internal sealed record Choice(string Path, bool FellBack, string? UnavailableConfigured);
 
     /// <summary>
-    /// A blank setting uses the default without counting as a fallback. A configured folder that
-    /// does not exist, or lies in the temp directory (unless the QA profile keeps its storage
-    /// isolated there), falls back to the default.
+    /// A blank setting, or the default folder itself, uses the default without counting as a
+    /// fallback. A configured folder that does not exist, or lies in the temp directory (unless
+    /// the QA profile keeps its storage isolated there), falls back to the default.
     /// </summary>
     internal static Choice Resolve(string? configured, string defaultFolder, Func<string, bool> directoryExists, bool isolatedQaStorage)
     {
-        if (string.IsNullOrWhiteSpace(configured))
+        if (string.IsNullOrWhiteSpace(configured) || string.Equals(configured.Trim(), defaultFolder, StringComparison.Ordinal))
             return new Choice(defaultFolder, false, null);
         var full = System.IO.Path.GetFullPath(configured.Trim());
         if (directoryExists(full) && (isolatedQaStorage || !IsUnderTemp(full)))

@@ -38,7 +38,7 @@ public class ContactTransfersWindowTests
     }
 
     /// <summary>A device key a sender can seal to: a public key (SPKI), not the sign-in's stand-in.</summary>
-    private static bool Sealable(string? key)
+    internal static bool Sealable(string? key)
     {
         using var recipient = System.Security.Cryptography.ECDiffieHellman.Create();
         try { recipient.ImportSubjectPublicKeyInfo(Convert.FromBase64String(key ?? ""), out _); return true; }
