@@ -45,6 +45,7 @@ public partial class MainWindow
     private void InitializeShellRoutes()
     {
         _dashboard = new SyncDashboardView();
+        WireHomeView();
         _manualSendView = new SendView();
         _transfersView = new TransfersView();
         _folderMembersView = new FolderMembersView();
@@ -62,5 +63,69 @@ public partial class MainWindow
         Shell.RegisterRoute(DevicesRoute, new Lazy<Control>(_devicesView));
         Shell.RegisterRoute(SettingsRoute, new Lazy<Control>(_settingsView));
         Shell.NavigateTo(HomeRoute);
+    }
+
+    // The Home view's controls the window's code drives, and its handlers (SyncDashboardView.axaml).
+    private TextBlock SyncStatusTextBlock = null!, ProgressTextBlock = null!, SpeedTextBlock = null!, TotalTextBlock = null!,
+        SyncedFilesTextBlock = null!, StartButtonText = null!, TestButtonText = null!, ClipboardDevicesEmpty = null!,
+        ClipboardDevicesUnknown = null!, LogCountText = null!;
+    private Button SyncAttentionActionButton = null!, StartButton = null!, StopButton = null!, TestButton = null!, _addFolderButton = null!,
+        ToggleLogsButton = null!, AllLogsFilterButton = null!, ImportantLogsFilterButton = null!, ErrorLogsFilterButton = null!,
+        RawLogsButton = null!, CopyLogsButton = null!;
+    private StackPanel SyncProgressPanel = null!;
+    private ProgressBar SyncProgressBar = null!;
+    private CheckBox ClipboardSyncCheckBox = null!;
+    private ItemsControl ClipboardDevicesList = null!;
+    private Border LogBodyBorder = null!;
+    private ListBox LogsList = null!;
+    private TextBox LogRawTextBox = null!;
+
+    private void WireHomeView()
+    {
+        SyncStatusTextBlock = FindDashboardControl<TextBlock>("SyncStatusTextBlock");
+        SyncAttentionActionButton = FindDashboardControl<Button>("SyncAttentionActionButton");
+        SyncAttentionActionButton.Click += SyncAttentionActionClicked;
+        SyncProgressPanel = FindDashboardControl<StackPanel>("SyncProgressPanel");
+        SyncProgressBar = FindDashboardControl<ProgressBar>("SyncProgressBar");
+        ProgressTextBlock = FindDashboardControl<TextBlock>("ProgressTextBlock");
+        SpeedTextBlock = FindDashboardControl<TextBlock>("SpeedTextBlock");
+        TotalTextBlock = FindDashboardControl<TextBlock>("TotalTextBlock");
+        SyncedFilesTextBlock = FindDashboardControl<TextBlock>("SyncedFilesTextBlock");
+        StartButton = FindDashboardControl<Button>("StartButton");
+        StartButton.Click += StartClicked;
+        StartButtonText = FindDashboardControl<TextBlock>("StartButtonText");
+        StopButton = FindDashboardControl<Button>("StopButton");
+        StopButton.Click += StopClicked;
+        TestButton = FindDashboardControl<Button>("TestButton");
+        TestButton.Click += TestClicked;
+        TestButtonText = FindDashboardControl<TextBlock>("TestButtonText");
+        // Add folder ▾ as on the Folders page: a local folder, or a server's.
+        var addFolder = FindDashboardControl<AddFolderMenuButton>("AddFolderButton");
+        addFolder.Click += AddFolderClicked;
+        addFolder.ServerFolderRequested += AddServerFolderClicked;
+        _addFolderButton = addFolder;
+        FindDashboardControl<Button>("ConnectServerButton").Click += ConnectServerClicked;
+        ClipboardSyncCheckBox = FindDashboardControl<CheckBox>("ClipboardSyncCheckBox");
+        ClipboardSyncCheckBox.IsCheckedChanged += ClipboardSyncCheckBoxChanged;
+        ClipboardDevicesList = FindDashboardControl<ItemsControl>("ClipboardDevicesList");
+        ClipboardDevicesEmpty = FindDashboardControl<TextBlock>("ClipboardDevicesEmpty");
+        ClipboardDevicesUnknown = FindDashboardControl<TextBlock>("ClipboardDevicesUnknown");
+        ToggleLogsButton = FindDashboardControl<Button>("ToggleLogsButton");
+        ToggleLogsButton.Click += ToggleLogsClicked;
+        LogCountText = FindDashboardControl<TextBlock>("LogCountText");
+        AllLogsFilterButton = FindDashboardControl<Button>("AllLogsFilterButton");
+        AllLogsFilterButton.Click += OnLogFilterTileClicked;
+        ImportantLogsFilterButton = FindDashboardControl<Button>("ImportantLogsFilterButton");
+        ImportantLogsFilterButton.Click += OnImportantTileClicked;
+        ErrorLogsFilterButton = FindDashboardControl<Button>("ErrorLogsFilterButton");
+        ErrorLogsFilterButton.Click += OnErrorsTileClicked;
+        RawLogsButton = FindDashboardControl<Button>("RawLogsButton");
+        RawLogsButton.Click += RawLogsClicked;
+        CopyLogsButton = FindDashboardControl<Button>("CopyLogsButton");
+        CopyLogsButton.Click += CopyLogsClicked;
+        FindDashboardControl<Button>("ClearLogsButton").Click += ClearLogsClicked;
+        LogBodyBorder = FindDashboardControl<Border>("LogBodyBorder");
+        LogsList = FindDashboardControl<ListBox>("LogsList");
+        LogRawTextBox = FindDashboardControl<TextBox>("LogRawTextBox");
     }
 }

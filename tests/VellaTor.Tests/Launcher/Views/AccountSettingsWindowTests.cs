@@ -321,10 +321,13 @@ public class AccountSettingsWindowTests
         Assert.False(run.Get<Border>("SaveBar").IsVisible);
         Assert.Equal("3", run.Get<TextBox>("PollSecondsTextBox").Text);
 
+        // Test is Home's.
+        run.Click("NavHome");
         run.Click("TestButton");
         Run.WaitFor(() => run.Get<TextBlock>("InAppNotificationBody").Text == "The server is reachable and working.");
         // The card, up while the Save bar shows, is lifted clear of it.
         var bottom = run.Get<Control>("InAppNotificationCard").Margin.Bottom;
+        run.Click("NavSettings");
         run.Type("PollSecondsTextBox", "12");
         Run.WaitFor(() => run.Get<Control>("InAppNotificationCard").Margin.Bottom > bottom);
 
@@ -436,5 +439,19 @@ public class AccountSettingsWindowTests
         {
             qa.Stop();
         }
+    }
+
+    [AvaloniaFact]
+    public void The_QA_state_H01_opens_the_Add_folder_menu_on_Home()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var run = new Run(port.ToString());
+        // What POST /qa/contact-folder-state {"state":"H01"} runs on the window.
+        var (applied, error, _, _) = run.Window.QaApplyContactFolderVisualState("H01", null, null);
+        Assert.True(applied, error);
+        Assert.True(run.Get<AddFolderMenuButton>("AddFolderButton").OpenMenu?.IsOpen);
     }
 }

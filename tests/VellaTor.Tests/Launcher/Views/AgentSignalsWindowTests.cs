@@ -56,8 +56,9 @@ public class AgentSignalsWindowTests
         Line("[sync][METRICS] plan-add size=209715200 type=UPLOAD path=video.mp4");
         Line("[sync][METRICS] upload-progress path=video.mp4 done=104857600 total=209715200 wire-done=104857600 wire-total=209715200");
         Pump(1000);
-        Assert.True(window.FindControl<StackPanel>("SyncProgressPanel")!.IsVisible);
-        Assert.Equal("Uploading 50%", window.FindControl<TextBlock>("ProgressTextBlock")!.Text);
+        // Home shows the progress.
+        Assert.True(window.GetVisualDescendants().OfType<StackPanel>().Single(c => c.Name == "SyncProgressPanel").IsVisible);
+        Assert.Equal("Uploading 50%", window.GetVisualDescendants().OfType<TextBlock>().Single(c => c.Name == "ProgressTextBlock").Text);
 
         Line(InboundFileNotice.Format("docs/report.pdf", 1, "laptop"));
         Pump(1500);

@@ -24,6 +24,7 @@ public class ClipboardSyncWindowTests
                 run.Relay.State.UpsertDevice("peer-device", run.Relay.State.Users.Values.Single(u => u.Email == "clip@example.com").Id, "Peer", "linux", isAgent: false)
                     .E2ePublicKey = Convert.ToBase64String(peerKey.ExportSubjectPublicKeyInfo());
             run.Click("NavDevices");
+            run.Click("NavHome");
             run.Get<CheckBox>("ClipboardSyncCheckBox").IsChecked = true;
             Run.Pump(3000);
 

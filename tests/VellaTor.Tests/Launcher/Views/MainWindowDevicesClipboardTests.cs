@@ -69,7 +69,7 @@ public class MainWindowDevicesClipboardTests
     [AvaloniaFact]
     public void Checking_sync_the_clipboard_turns_clipboard_sync_on_and_saves_it() => HeadlessWindow.WithWindow((window, dir) =>
     {
-        window.FindControl<CheckBox>("ClipboardSyncCheckBox")!.IsChecked = true;
+        window.GetVisualDescendants().OfType<CheckBox>().Single(c => c.Name == "ClipboardSyncCheckBox").IsChecked = true;
 
         var settings = Path.Combine(dir, "launcher-settings.json");
         var deadline = DateTime.UtcNow.AddSeconds(20);
