@@ -126,6 +126,7 @@ public partial class MainWindow
         FindDashboardControl<Button>("ClearLogsButton").Click += ClearLogsClicked;
         LogBodyBorder = FindDashboardControl<Border>("LogBodyBorder");
         LogsList = FindDashboardControl<ListBox>("LogsList");
+        LogsList.ItemsSource = _visibleLogEntries;
         LogRawTextBox = FindDashboardControl<TextBox>("LogRawTextBox");
     }
 }
