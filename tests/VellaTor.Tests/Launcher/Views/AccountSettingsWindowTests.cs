@@ -406,10 +406,7 @@ public class AccountSettingsWindowTests
     [AvaloniaFact]
     public void The_QA_server_tails_the_launcher_log_and_names_the_notification_card_and_the_Settings_boxes()
     {
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = FreePort();
         using var run = new Run(port.ToString());
         var qa = QaControlServer.TryStart()!;
         try
@@ -444,14 +441,20 @@ public class AccountSettingsWindowTests
     [AvaloniaFact]
     public void The_QA_state_H01_opens_the_Add_folder_menu_on_Home()
     {
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = FreePort();
         using var run = new Run(port.ToString());
         // What POST /qa/contact-folder-state {"state":"H01"} runs on the window.
         var (applied, error, _, _) = run.Window.QaApplyContactFolderVisualState("H01", null, null);
         Assert.True(applied, error);
         Assert.True(run.Get<AddFolderMenuButton>("AddFolderButton").OpenMenu?.IsOpen);
+    }
+
+    private static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 }
