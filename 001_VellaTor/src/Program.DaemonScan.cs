@@ -52,6 +52,9 @@ internal partial class Program
         // and each is reported as a dropped upload, so the launcher stops counting it as not synced.
         RelayUploadSizeGate.RecheckRefusals(folderPath, path => asu(path, folderPath, excludePatterns), VellaTor.Agent.Program.ResolveDefaultMaxUploadBytes(), sync.ServerUrl,
             (path, bytes) => Console.WriteLine(UploadProgressReporter.AbandonLine(path, bytes)));
+        // Case-variant holds of files gone from disk (deleted or moved out while the agent was stopped) end, so the status stops listing them.
+        foreach (var held in stateStore.ListCaseVariantHolds(int.MaxValue).Where(path => !File.Exists(Path.Combine(folderPath, path.Replace('/', Path.DirectorySeparatorChar)))))
+            stateStore.RemoveCaseVariantHold(held);
         Console.WriteLine($"[sync][SCAN] profile={profile} channel={agentChannel.Id} scope={LogValue.Escape(scopeRoot?.ScopePath ?? "(root)")} files={telemetry.SyncableFiles} changed={changed.Count}"
             + (vanished.Count > 0 ? $" deleted={vanished.Count}" : ""));
         if (changed.Count == 0 && vanished.Count == 0) return;

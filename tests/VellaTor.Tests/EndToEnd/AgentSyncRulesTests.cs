@@ -455,14 +455,20 @@ public sealed class AgentSyncRulesTests
         var x = Directory.CreateDirectory(Path.Combine(r.Work, "x")).FullName;
         await File.WriteAllTextAsync(Path.Combine(x, "Report.txt"), "synced");
         var log = new StringBuilder();
-        using var agent = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log);
+        var agent = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log);
         try
         {
             await WaitUntilAsync(() => RelayHolds(r, "Report.txt"), log, "Report.txt was not shared.");
             await File.WriteAllTextAsync(Path.Combine(x, "report.txt"), "held");
             await File.WriteAllTextAsync(Path.Combine(x, "REPORT.txt"), "deleted");
-            await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is { Cause: SyncCause.CaseVariantConflict, CaseVariantHoldCount: 2 },
+            await File.WriteAllTextAsync(Path.Combine(x, "report.TXT"), "deleted while stopped");
+            await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is { Cause: SyncCause.CaseVariantConflict, CaseVariantHoldCount: 3 },
                 log, "The held case-variant files were not reported.");
+            await StopAsync(agent);
+            File.Delete(Path.Combine(x, "report.TXT"));
+            agent = StartAgent(r.Url, r.Laptop, r.FolderId, x, Path.Combine(r.Work, "appdata-laptop"), log);
+            await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is { Cause: SyncCause.CaseVariantConflict, CaseVariantHoldCount: 2 },
+                log, "The hold of the file deleted while the agent was stopped stayed after the restart.");
             File.Delete(Path.Combine(x, "REPORT.txt"));
             await WaitUntilAsync(() => LastStatus(log, r.Laptop.DeviceId) is { Cause: SyncCause.CaseVariantConflict, CaseVariantHoldCount: 1 } status
                 && status.CaseVariantHeldPaths!.SequenceEqual(["report.txt"]), log, "The deleted file's hold stayed, or the other held file was not reported.");
