@@ -79,7 +79,10 @@ public partial class MainWindow
             AppendLog,
             ShowToast,
             keyStore: _folderKeyStore ??= FolderKeyStore.Create(),
-            showArrivalToast: ShowClipboardArrivalToast);
+            showArrivalToast: ShowClipboardArrivalToast)
+        {
+            OriginDeviceName = id => _devices.FirstOrDefault(d => string.Equals(d.DeviceId, id, StringComparison.OrdinalIgnoreCase))?.DeviceName,
+        };
 
         // The folder Agents' runner: its lines and stops reach the window's log and folder rows.
         _folderRunner = new FolderRunnerService();

@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using Avalonia.Input.Platform;
 using VellaTor.Core.Clipboard;
+using VellaTor.Core.Devices;
+using VellaTor.Core.Localization;
 using VellaTor.Core.Sync.Clipboard;
 using VellaTor.Launcher.Cross.Helpers;
 
@@ -198,6 +200,7 @@ public sealed partial class ClipboardSyncService
             var refusal = ClassifyPublishRefusal(response.StatusCode, text, image);
             ReportPublishRefusal(image ? "image" : "text", (int)response.StatusCode, refusal.Reason);
             _log(refusal.Message);
+            (image ? _showImageRefusalToast : _showToast)(ToastTitle, refusal.Message);
             _pendingLocalPublish = null;
             _lastLocalClipboardHash = local.Hash;
             MarkLocalProcessed(local);
@@ -428,7 +431,16 @@ public sealed partial class ClipboardSyncService
                     _lastLocalClipboardHash = hash;
                 }
                 if (await TryNotifyAppliedAsync(e.client, e.serverUrl, e.payload.Id, contentType, generation, appliedFormat))
+                {
+                    // A fresh arrival from another device raises its card; an acknowledgement of an earlier apply does not.
+                    if (outcome.Kind == ClipboardAutomaticApplyOutcomeKind.Applied)
+                    {
+                        var origin = OriginDeviceName(e.payload.OriginDeviceId);
+                        _showArrivalToast(ToastTitle, Loc.TF("Clipboard_ReceivedFrom",
+                            string.IsNullOrWhiteSpace(origin) ? DevicePlatform.DisplayName(e.payload.OriginPlatform) : origin));
+                    }
                     await CompleteAutomaticEventAsync(generation, e.payload.Id, contentType, hash);
+                }
                 break;
             case ClipboardAutomaticApplyOutcomeKind.Skipped:
                 if (await notifySkipped())

@@ -58,6 +58,8 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
     private TaskCompletionSource<bool>? _custodyIdle;
     private DateTime _nextReadyMaintenanceUtc = DateTime.MinValue;
     internal Func<DateTime> UtcNowForQa { get; set; } = () => DateTime.UtcNow;
+    /// <summary>A device's name as the devices list shows it, or null; an arrival card names its origin by it, else by its platform.</summary>
+    internal Func<string, string?> OriginDeviceName { get; init; } = _ => null;
     private readonly AsyncLocal<ClipboardOperationFence?> _clipboardOperation = new();
     private readonly object _custodyOperationsGate = new();
     private readonly object _automaticConsentGate = new();

@@ -39,4 +39,40 @@ public class ClipboardSyncWindowTests
             Directory.Delete(clipboard, true);
         }
     }
+
+    [AvaloniaFact]
+    public void A_clipboard_copied_on_another_device_raises_the_clipboard_card_naming_that_device()
+    {
+        var clipboard = Directory.CreateTempSubdirectory("vt-clip-").FullName;
+        Environment.SetEnvironmentVariable(IsolatedClipboardBackend.DirectoryVariable, clipboard);
+        try
+        {
+            using var run = new Run();
+            run.AddEmail("arrive@example.com");
+            string userId;
+            lock (run.Relay.State.Gate)
+                run.Relay.State.UpsertDevice("peer-device", userId = run.Relay.State.Users.Values.Single(u => u.Email == "arrive@example.com").Id, "Peer", "linux", isAgent: false);
+            run.Click("NavDevices");
+            run.Click("NavHome");
+            run.Get<CheckBox>("ClipboardSyncCheckBox").IsChecked = true;
+            Run.Pump(3000);
+
+            // The peer's copy reaches the relay.
+            lock (run.Relay.State.Gate)
+            {
+                run.Relay.State.ClipboardEvents.Add(new RelayServer.ClipboardEvent(run.Relay.State.ClipboardEvents.Count + 1, userId, "linux",
+                    "peer-device", "copied on the peer", "text/plain", "", false, "peer-1", 0, DateTimeOffset.UtcNow));
+                run.Relay.State.SignalChange();
+            }
+
+            Run.WaitFor(() => run.Get<TextBlock>("InAppNotificationBody").Text == "Received from Peer.", 60);
+            Assert.Equal("Clipboard", run.Get<TextBlock>("InAppNotificationTitle").Text);
+            Assert.Equal("copied on the peer", File.ReadAllText(Path.Combine(clipboard, "clipboard-text.txt")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(IsolatedClipboardBackend.DirectoryVariable, null);
+            Directory.Delete(clipboard, true);
+        }
+    }
 }
