@@ -108,6 +108,15 @@ public partial class MainWindow
                         return;
                     }
                     // This device stays on: its agent runs for the folder (a new folder's first Done).
+                    // A folder another device turned on here has no local binding yet: it is set up first.
+                    if (!_folders.Any(f => string.Equals(f.FolderId, syncFolderId, StringComparison.Ordinal)))
+                    {
+                        await SynchronizeEnabledServerFoldersAsync(serverBase, accessToken, new HashSet<string>([syncFolderId], StringComparer.Ordinal));
+                        if (!IsCurrentTransferContext(context) || scenarioGeneration != _scopeScenarioGeneration)
+                        {
+                            return;
+                        }
+                    }
                     StartAgentsForDiscoveredFolders(accessToken, syncFolderId);
                     pendingShareRequest = TakeScopeShareRequest(syncFolderId);
                     CloseFolderScopeOverlay();

@@ -230,6 +230,34 @@ public class SharingWindowTests
     }
 
     [AvaloniaFact]
+    public void Sync_on_this_device_then_Done_sets_up_a_folder_another_device_turned_on_here()
+    {
+        using var run = new Run();
+        Run.WaitFor(() => run.Saved("Folders").Contains("FolderId"));
+        // The account's other device adds "Docs" with this device ticked.
+        Device device;
+        lock (run.Relay.State.Gate) device = run.Relay.State.Devices.Values.Single();
+        using var http = new HttpClient();
+        var other = Task.Run(() => FoldersPageTests.RegisterAsync(http, run.Relay, "other-pc", device.UserId)).GetAwaiter().GetResult();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", other);
+        var folderId = System.Text.Json.JsonDocument.Parse(Task.Run(() => http.PostAsJsonAsync(run.Relay.Url + "/folders", new { name = "Docs" })
+            .Result.Content.ReadAsStringAsync()).GetAwaiter().GetResult()).RootElement.GetProperty("folderId").GetString()!;
+        Assert.Equal(SubscriptionOutcome.Ok, Task.Run(() => new FolderSubscriptionClient(run.Relay.Url)
+            .SetDeviceEnabledAsync(other, folderId, device.Id, true)).GetAwaiter().GetResult());
+
+        // Its row's menu → Sync on this device opens the drawer with this device on; Done sets the folder up here.
+        run.Click("NavFolders");
+        Run.WaitFor(() => Shown<ToggleButton>(run, "FolderMoreActions_" + folderId) is not null, 90);
+        Shown<ToggleButton>(run, "FolderMoreActions_" + folderId)!.IsChecked = true;
+        Run.WaitFor(() => Shown<Button>(run, "FolderMenuEnableHere_" + folderId) is not null);
+        Shown<Button>(run, "FolderMenuEnableHere_" + folderId)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Run.WaitFor(() => Shown<Button>(run, "FolderScopeDoneButton") is not null
+            && !run.Window.FindControl<TextBlock>("FolderScopeLoadingText")!.IsVisible, 60);
+        run.Click("FolderScopeDoneButton");
+        Run.WaitFor(() => run.Saved("Folders").Contains(folderId), 60);
+    }
+
+    [AvaloniaFact]
     public void The_contacts_page_renews_a_token_the_relay_refused_before_its_stated_expiry_and_lists_the_contact()
     {
         // The relay refuses each access token 3 s after issuing it, though it states an hour.
