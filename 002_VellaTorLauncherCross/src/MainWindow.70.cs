@@ -262,11 +262,11 @@ public partial class MainWindow
                 }
                 finally
                 {
-                    // A null folder id is also accepted, so the buttons are restored after this
-                    // save closed the overlay.
+                    // A null folder id is also accepted whatever the generation (closing bumps it),
+                    // so the buttons are restored after this save closed the overlay.
                     if (IsCurrentTransferContext(context)
-                        && scenarioGeneration == _scopeScenarioGeneration
-                        && (_scopeFolderId == syncFolderId || _scopeFolderId is null))
+                        && (_scopeFolderId is null
+                            || (scenarioGeneration == _scopeScenarioGeneration && _scopeFolderId == syncFolderId)))
                     {
                         FolderScopeDoneButton.IsEnabled = true;
                         FolderScopeCloseButton.IsEnabled = true;

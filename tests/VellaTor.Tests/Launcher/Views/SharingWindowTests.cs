@@ -258,6 +258,32 @@ public class SharingWindowTests
     }
 
     [AvaloniaFact]
+    public void After_a_Done_that_saved_a_device_change_the_drawer_opened_again_has_Done_and_Close_enabled()
+    {
+        using var run = new Run();
+        Run.WaitFor(() => System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement.GetArrayLength() > 0);
+        var folderId = System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement[0].GetProperty("FolderId").GetString()!;
+        Device device;
+        lock (run.Relay.State.Gate) device = run.Relay.State.Devices.Values.Single();
+        using var http = new HttpClient();
+        Task.Run(() => FoldersPageTests.RegisterAsync(http, run.Relay, "other-pc", device.UserId)).GetAwaiter().GetResult();
+
+        // Choose devices → tick the account's other device → Done saves it and closes the drawer.
+        run.Click("NavFolders");
+        Run.WaitFor(() => Shown<ToggleButton>(run, "FolderMoreActions_" + folderId) is not null, 60);
+        ChooseDevices(run, folderId);
+        Run.WaitFor(() => Shown<CheckBox>(run, "ScopeDevice_other-pc") is { IsEnabled: true }, 60);
+        Shown<CheckBox>(run, "ScopeDevice_other-pc")!.IsChecked = true;
+        run.Click("FolderScopeDoneButton");
+        var overlay = run.Window.FindControl<Grid>("FolderScopeOverlay")!;
+        Run.WaitFor(() => !overlay.IsVisible, 60);
+
+        ChooseDevices(run, folderId);
+        Run.WaitFor(() => Shown<CheckBox>(run, "ScopeDevice_other-pc") is { IsChecked: true }, 60);
+        Assert.True(run.Get<Button>("FolderScopeDoneButton").IsEnabled && run.Get<Button>("FolderScopeCloseButton").IsEnabled);
+    }
+
+    [AvaloniaFact]
     public void The_contacts_page_renews_a_token_the_relay_refused_before_its_stated_expiry_and_lists_the_contact()
     {
         // The relay refuses each access token 3 s after issuing it, though it states an hour.
