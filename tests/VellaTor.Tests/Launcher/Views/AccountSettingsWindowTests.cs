@@ -28,6 +28,7 @@ public class AccountSettingsWindowTests
         public readonly StandInRelay Relay;
         public string Profile { get; private set; } = null!;
         public MainWindow Window = null!;
+        private readonly List<MainWindow> _windows = [];
 
         public Run(string? qaPort = null, params string[] relayOptions)
         {
@@ -62,6 +63,7 @@ public class AccountSettingsWindowTests
         public void Open()
         {
             Window = new MainWindow();
+            _windows.Add(Window);
             Window.Show();
             Pump(500);
         }
@@ -158,10 +160,19 @@ public class AccountSettingsWindowTests
 
         public void Dispose()
         {
-            Close();
+            // A device started beside another leaves the other's window open, and its agent writing.
+            foreach (var window in _windows.Where(w => w.IsVisible)) window.Close();
+            Dispatcher.UIThread.RunJobs();
             for (var i = 0; i < Names.Length; i++) Environment.SetEnvironmentVariable(Names[i], _previous[i]);
             Task.Run(async () => await Relay.DisposeAsync()).GetAwaiter().GetResult();
-            Directory.Delete(Relay.Work, true);
+            // What a closed window started (an agent it killed, a request the relay's end fails) can
+            // still write under a profile for a moment: the delete is tried again until the folder is gone.
+            WaitFor(() =>
+            {
+                try { Directory.Delete(Relay.Work, true); }
+                catch (IOException) { }
+                return !Directory.Exists(Relay.Work);
+            });
         }
     }
 
