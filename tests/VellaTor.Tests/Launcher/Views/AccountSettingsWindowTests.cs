@@ -165,7 +165,7 @@ public class AccountSettingsWindowTests
             Dispatcher.UIThread.RunJobs();
             for (var i = 0; i < Names.Length; i++) Environment.SetEnvironmentVariable(Names[i], _previous[i]);
             Task.Run(async () => await Relay.DisposeAsync()).GetAwaiter().GetResult();
-            // What a closed window started (an agent it killed, a request the relay's end fails) can
+            // What a closed window started (its settings save, an agent it killed, a secret-store file) can
             // still write under a profile for a moment: the delete is tried again until the folder is gone.
             WaitFor(() =>
             {
