@@ -42,17 +42,18 @@ public class SharingWindowTests
 
     /// <summary>The visible control of that id (its automation id, else its name), as the QA server finds it.</summary>
     /// <summary>
-    /// Carol signs in beside the window and joins its starter folder with the role, past the
-    /// contacts read's 5 s pause after the sign-in's read (the join makes her a contact); gives the folder.
+    /// Carol signs in beside the window and joins its starter folder with the role (the join makes her a contact),
+    /// then the test waits out the contacts read's 5 s pause, so no read that missed her holds back the next one;
+    /// gives the folder.
     /// </summary>
     private static (EmailVerifyOutcome Carol, string FolderId) CarolJoinsStarterFolder(Run run, string role)
     {
         var carol = Task.Run(() => SignInAsync(run.Relay.Url, run.Relay.State, "carol@example.test", "carol-pc")).GetAwaiter().GetResult();
         Run.WaitFor(() => System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement.GetArrayLength() > 0);
         var folderId = System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement[0].GetProperty("FolderId").GetString()!;
-        Run.Pump(6000);
         lock (run.Relay.State.Gate)
             run.Relay.State.Folders[folderId].Members[carol.UserId] = new Member(carol.UserId, role, run.Relay.State.Folders[folderId].OwnerUserId, DateTimeOffset.UtcNow);
+        Run.Pump(6000);
         return (carol, folderId);
     }
 
