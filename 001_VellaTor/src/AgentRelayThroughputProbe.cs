@@ -197,7 +197,7 @@ internal static class AgentRelayThroughputProbe
 			request.Headers.ConnectionClose = true;
 			request.Headers.TryAddWithoutValidation(
 				ProbeBytesHeader,
-				StartupProbePayloadBytes.ToString(CultureInfo.InvariantCulture));
+				ProbePayloadBytes.ToString(CultureInfo.InvariantCulture));
 
 			using var response = await httpClient.SendAsync(
 				request,
