@@ -2341,6 +2341,7 @@ internal sealed partial class DurableUploadQueueStore : IDisposable
                 UPDATE upload_queue SET version_conflict_pending_apply=1, upload_session_id=NULL
                 WHERE operation_id=$operation AND relative_path=$path AND content_hash=$hash
                  AND size_bytes=$size AND object_path=$object AND uploaded_at_utc IS NULL AND quarantined_at_utc IS NULL
+                 AND version_conflict_pending_apply=0
                  AND ($scope IS NULL OR NOT EXISTS(SELECT 1 FROM upload_identity_history h
                  WHERE h.operation_id=upload_queue.operation_id AND h.scope_key IS NOT NULL AND h.scope_key<>$scope))
                  AND NOT EXISTS(SELECT 1 FROM upload_identity_dispatch_intents i
