@@ -135,9 +135,10 @@ internal partial class Program {
                             ath(eventArgs.FullPath, existing.LastSyncedHash, knownHashes, gate);
                         }
                     } else {
-                        // With no last synced hash, only the old path's record is upserted, with
-                        // the committed version and empty fields.
+                        // With no last synced hash, the old path's record and the new path's are
+                        // upserted with the committed version and empty fields.
                         stateStore.Upsert(oldRelative, committedVersion, null, null, null, false, null, null);
+                        stateStore.Upsert(newRelative, committedVersion, null, null, null, false, null, null);
                     }
                 } else {
                     pendingLocalRenameEchoes.Remove(oldRelative, newRelative);
