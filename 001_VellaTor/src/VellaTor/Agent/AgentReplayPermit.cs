@@ -19,8 +19,16 @@ internal static class AgentReplayPermit
         if (!source.Options.TryGetValue(Key, out var acquire) || acquire is null)
             return send();
 
-        using var permit = acquire();
+        var permit = acquire();
         // A null result means the replay was not started.
-        return permit is null ? null : send();
+        return permit is null ? null : SendHolding(permit, send);
+    }
+
+    private static async Task<HttpResponseMessage> SendHolding(
+        IDisposable permit,
+        Func<Task<HttpResponseMessage>> send)
+    {
+        using (permit)
+            return await send().ConfigureAwait(false);
     }
 }
