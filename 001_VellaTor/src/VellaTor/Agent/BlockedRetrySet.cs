@@ -55,6 +55,7 @@ internal sealed class BlockedRetrySet<TRecord>
         }
 
         Items.Remove(relativePath);
+        Active.Remove(relativePath);
         _removeDurable(relativePath);
         _throttle.Clear(relativePath);
         return true;
