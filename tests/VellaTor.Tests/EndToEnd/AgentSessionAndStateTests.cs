@@ -292,6 +292,24 @@ public sealed class AgentSessionAndStateTests
         finally { await StopAsync(agent); }
     }
 
+    [Fact]
+    public async Task A_finalize_workspace_whose_recovery_intent_is_empty_is_skipped_and_the_agent_starts_syncing()
+    {
+        var (relay, laptop, folderId, x) = await StartAsync("agent-startup-empty-intent");
+        await using var _ = relay;
+        var workspace = Directory.CreateDirectory(Path.Combine(x, ".pelverel", "finalize", Guid.NewGuid().ToString("N"))).FullName;
+        await File.WriteAllTextAsync(Path.Combine(workspace, "recovery.json"), "null");
+        await File.WriteAllTextAsync(Path.Combine(x, "a.txt"), "hello");
+        var log = new StringBuilder();
+        using var agent = StartAgent(relay.Url, laptop, folderId, x, Path.Combine(relay.Work, "appdata"), log);
+        try
+        {
+            await WaitUntilAsync(() => Head(relay.State, folderId, "a.txt") is not null, agent, log, "a.txt was not uploaded");
+            Assert.True(File.Exists(Path.Combine(workspace, "recovery.json")));
+        }
+        finally { await StopAsync(agent); }
+    }
+
     /// <summary>A loopback TCP forwarder in front of the relay: stopped, connections to its port are refused; started again, the relay answers with its state.</summary>
     private sealed class Forwarder(int target)
     {

@@ -222,7 +222,7 @@ internal static class DownloadFinalizationRecovery
     /// Only these types are treated as recoverable. Cancellation and anything else propagate to the
     /// caller.
     /// </summary>
-    private static bool IsRecoverable(Exception ex)=>ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException or InvalidOperationException or Microsoft.Data.Sqlite.SqliteException or Win32Exception;
+    private static bool IsRecoverable(Exception ex)=>ex is IOException or InvalidDataException or UnauthorizedAccessException or JsonException or ArgumentException or InvalidOperationException or Microsoft.Data.Sqlite.SqliteException or Win32Exception;
     private static void Notice(string root)
     {if(!Notices.TryAdd(Path.GetFullPath(root),0))return;Telemetry.AddBreadcrumb("Startup found interrupted finalization recovery. Attributable bytes were indexed; unknown fragments are labelled in Recovery, and unsafe/unreadable artifacts remain untouched.","sync-recovery");}
 }
