@@ -131,7 +131,7 @@ internal partial class Program
 
         // Runs on both branches above, so the entry stays queued for the backoff retry even after
         // it is put on the card.
-        MarkDurableEntryInFlight(entry, inFlight: true);
+        MarkDurableEntryInFlight(entry, inFlight: false);
         return true;
     }
 
