@@ -69,6 +69,10 @@ internal sealed class RenameHintRelayClient : IRenameHintSender, IDisposable
         timeout.CancelAfter(System.TimeSpan.FromSeconds(3));
         var token = timeout.Token;
         var snapshot = await SnapshotAsync(intent, token);
+        if (snapshot is null)
+        {
+            return RenameHintReply.Conditional();
+        }
 
         // Outside a tracked suppression window, and with no drain report in flight, the relay is
         // not contacted and the reply is conditional.
