@@ -540,6 +540,8 @@ internal sealed class UploadsHeldStatusRelease
             };
             _lastWrittenSequence = Math.Max(_lastWrittenSequence, released.ReportSequence);
             _write(released.ToLogLine());
+            _lastReport = released;
+            _lastWrittenAtUtc = nowUtc;
             // Consuming the hold makes a repeated call return false.
             _held = null;
             return true;
