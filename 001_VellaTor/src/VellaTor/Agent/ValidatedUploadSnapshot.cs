@@ -282,7 +282,7 @@ internal sealed partial class ValidatedUploadSnapshot : IDisposable
         // count as zero. With 20 GiB free it is 2 GiB; with 100 GiB free it is 4 GiB.
         var totalCeiling = Math.Min(MaxRetainedBytes, Math.Max(0L, freeBytes) / 10);
         // freeBytes is probed after the new copy was written, so it already excludes that copy.
-        var retain = expectedSize <= freeBytes;
+        var retain = expectedSize <= totalCeiling;
         var displaced = new List<Retained>();
         lock (SweepGate)
         {
@@ -297,7 +297,7 @@ internal sealed partial class ValidatedUploadSnapshot : IDisposable
             // idle, the snapshot is returned without being retained.
             while (retain &&
                 (RetainedByKey.Count >= ReuseCapacity ||
-                 RetainedByKey.Values.Sum(r => r.Length) > totalCeiling))
+                 RetainedByKey.Values.Sum(r => r.Length) + expectedSize > totalCeiling))
             {
                 var idle = RetainedByKey.Values
                     .Where(r => r.Leases == 0)
@@ -309,8 +309,9 @@ internal sealed partial class ValidatedUploadSnapshot : IDisposable
                 Unregister(idle);
                 displaced.Add(idle);
             }
-            // The count limit is rechecked because the loop stops early when no entry is idle.
-            retain = retain && RetainedByKey.Count < ReuseCapacity;
+            // The count and byte limits are rechecked because the loop stops early when no entry is idle.
+            retain = retain && RetainedByKey.Count < ReuseCapacity &&
+                RetainedByKey.Values.Sum(r => r.Length) + expectedSize <= totalCeiling;
             if (retain)
             {
                 RetainedByKey[key] = retained;
