@@ -402,8 +402,11 @@ internal static class FolderOpener
             };
         }
 
-        // On Linux xdg-open gets only the containing directory; the file itself is not selected.
-        var containingDirectory = GetUnixContainingDirectory(filePath);
+        // On Linux xdg-open gets a directory itself, or a file's containing directory; the file
+        // itself is not selected.
+        var containingDirectory = Directory.Exists(filePath)
+            ? filePath
+            : GetUnixContainingDirectory(filePath);
         var linuxInfo = new ProcessStartInfo("xdg-open") { UseShellExecute = false };
         linuxInfo.ArgumentList.Add(containingDirectory);
         return linuxInfo;
