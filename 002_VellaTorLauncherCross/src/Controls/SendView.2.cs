@@ -679,7 +679,7 @@ public partial class SendView
         // The panel stays visible when a note exists but no channel supports it, so the user can
         // see the error and remove the note.
         CommentPanel.IsVisible = draft.SupportsNote && (channelAvailable || hasNote);
-        CommentTextBox.IsEnabled = channelAvailable && !_sendInFlight;
+        CommentTextBox.IsEnabled = (channelAvailable || hasNote) && !_sendInFlight;
         CommentCountText.Text = Loc.TF("Send_CommentCount",
             note.Length.ToString(CultureInfo.CurrentCulture),
             4096.ToString(CultureInfo.CurrentCulture));

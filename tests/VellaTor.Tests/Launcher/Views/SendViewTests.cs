@@ -120,6 +120,37 @@ public class SendViewTests
         }
     }
 
+    [AvaloniaFact]
+    public void A_typed_note_stays_editable_after_the_relay_stops_taking_file_notes()
+    {
+        var view = new SendView();
+        var window = new Window { Content = view };
+        window.Show();
+        var path = Path.Combine(Path.GetTempPath(), $"send-{Guid.NewGuid():N}.txt");
+        File.WriteAllText(path, "hello");
+        try
+        {
+            view.SetFileNotesAvailable(true);
+            Click(view.FindControl<Button>("FileModeButton")!);
+            view.SetSelectedFile(path, "hello.txt", "5 B");
+            var note = view.FindControl<TextBox>("CommentTextBox")!;
+            note.Text = "see attached";
+
+            view.SetFileNotesAvailable(false);
+
+            Assert.True(view.FindControl<TextBlock>("CommentErrorText")!.IsVisible);
+            Assert.True(note.IsEnabled);
+            note.Text = string.Empty;
+            Dispatcher.UIThread.RunJobs();
+            Assert.False(view.FindControl<TextBlock>("CommentErrorText")!.IsVisible);
+        }
+        finally
+        {
+            window.Close();
+            File.Delete(path);
+        }
+    }
+
     private static Button Row(SendView view, string automationId) =>
         view.GetVisualDescendants().OfType<Button>().First(button => AutomationProperties.GetAutomationId(button) == automationId);
 
