@@ -73,7 +73,7 @@ public partial class SendView : UserControl
         // dropped.
         bool Active() => acquisition == _fileAcquisitionId && fileDraftGeneration == _fileDraftGeneration
             && generation == (SelectionOwnerGeneration?.Invoke() ?? 0)
-            && identity == SelectionOwnerIdentity?.Invoke()
+            && identity == (SelectionOwnerIdentity?.Invoke() ?? string.Empty)
             && !_sendInFlight
             && _contentMode == SendContentMode.File;
         void Failed()
