@@ -172,6 +172,7 @@ public partial class SendView
         if (_sendInFlight || _contentMode != SendContentMode.File) return;
         var acquisition = ++_fileAcquisitionId;
         _fileAcquisitionCancellation?.Cancel();
+        _fileAcquisitionCancellation = null;
         // The picker dialog itself does not count as checking. The flag is set only once
         // AcquireFilesAsync starts validating.
         _checkingFiles = false;

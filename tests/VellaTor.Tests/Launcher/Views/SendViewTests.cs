@@ -151,6 +151,41 @@ public class SendViewTests
         }
     }
 
+    [AvaloniaFact]
+    public void Files_picked_after_a_check_ended_behind_an_empty_picker_are_added()
+    {
+        var view = new SendView();
+        var window = new Window { Content = view };
+        window.Show();
+        var dir = Directory.CreateTempSubdirectory("send-").FullName;
+        var first = Path.Combine(dir, "one.bin");
+        var second = Path.Combine(dir, "two.bin");
+        File.WriteAllText(first, "one");
+        File.WriteAllText(second, "two");
+        try
+        {
+            Click(view.FindControl<Button>("FileModeButton")!);
+            // The picker opens while the check of the first file still runs, and is closed empty.
+            var check = view.AcquireFilesAsync([(first, "one.bin")], append: false);
+            Click(view.FindControl<Button>("BrowseButton")!);
+            for (var end = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < end && !check.IsCompleted; Thread.Sleep(20))
+                Dispatcher.UIThread.RunJobs();
+
+            VellaTor.Launcher.Cross.Diagnostics.QaPickerBridge.EnqueueFiles([second]);
+            Click(view.FindControl<Button>("BrowseButton")!);
+            for (var end = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < end && view.SelectedFiles.Count == 0; Thread.Sleep(20))
+                Dispatcher.UIThread.RunJobs();
+
+            Assert.Equal(["two.bin"], view.SelectedFiles.Select(file => file.FileName));
+        }
+        finally
+        {
+            VellaTor.Launcher.Cross.Diagnostics.QaPickerBridge.TryDequeueFiles(out _);
+            window.Close();
+            Directory.Delete(dir, true);
+        }
+    }
+
     private static Button Row(SendView view, string automationId) =>
         view.GetVisualDescendants().OfType<Button>().First(button => AutomationProperties.GetAutomationId(button) == automationId);
 
