@@ -173,7 +173,7 @@ private void ClearFileUploadProgress()
     }
 
     private bool IsDeviceTarget(ManualSendTarget target)
-        => target.Kind == ManualSendTargetKind.Device && !IsDeviceClipboardEligible(target.Id);
+        => target.Kind == ManualSendTargetKind.Device;
 
     private DeviceViewModel? FindDevice(ManualSendTarget target)
         => _allDevices.FirstOrDefault(d => string.Equals(d.DeviceId, target.Id, StringComparison.Ordinal));
