@@ -75,15 +75,15 @@ private void ApplyDiffState(FolderVersionDiff? diff)
     RefreshDeleteAvailability();
 }
 
-/// <summary>Fills the create / remove / change repair lines from the live
-/// drift count, or from the diff's per-kind counts when nothing drifted.</summary>
+/// <summary>Fills the create / remove / change repair lines from the diff's
+/// per-kind counts.</summary>
 private void BuildRepairPlanSummary(FolderVersionDiff? diff, SnapshotView? snap, int liveDriftedPaths)
 {
-    // When anything drifted, all three lines show the same live total. For example, drift 3 gives
-    // 3/3/3, while drift 0 with Added 2, Removed 0, Modified 1 gives 2/0/1.
-    int? added = liveDriftedPaths > 0 ? liveDriftedPaths : diff?.AddedCount;
-    int? removed = liveDriftedPaths > 0 ? liveDriftedPaths : diff?.RemovedCount;
-    int? modified = liveDriftedPaths > 0 ? liveDriftedPaths : diff?.ModifiedCount;
+    // Each line shows the diff's own count for its kind. For example, Added 2, Removed 0,
+    // Modified 1 gives 2/0/1.
+    int? added = diff?.AddedCount;
+    int? removed = diff?.RemovedCount;
+    int? modified = diff?.ModifiedCount;
 
     // These accents match the pill backgrounds in the XAML. Change both together.
     RepairAdded = BuildRepairLine(
