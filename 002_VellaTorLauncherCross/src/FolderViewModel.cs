@@ -395,6 +395,7 @@ public sealed class FolderViewModel : INotifyPropertyChanged
         {
             _statusText = value;
             Raise(nameof(StatusText));
+            Raise(nameof(StatusAccessibilityText));
         }
     }
 
@@ -417,7 +418,7 @@ public sealed class FolderViewModel : INotifyPropertyChanged
     public string? AttentionReason
     {
         get => _attentionReason;
-        set { _attentionReason = value; Raise(nameof(AttentionReason)); }
+        set { _attentionReason = value; Raise(nameof(AttentionReason)); Raise(nameof(StatusTooltip)); Raise(nameof(StatusAccessibilityText)); }
     }
 
     public FolderStatusDiagnosis? StatusDiagnosis
