@@ -37,8 +37,8 @@ public sealed class MemberViewModel
     /// </summary>
     public bool CanRemove => CanManageMember && !IsPending && !string.Equals(Role, "owner", StringComparison.OrdinalIgnoreCase);
     public bool CanChangeRole => CanRemove;
-    public bool CanChangeToEditor => CanChangeRole && string.Equals(Role, "viewer", StringComparison.OrdinalIgnoreCase);
-    public bool CanChangeToReader => CanChangeRole && !string.Equals(Role, "viewer", StringComparison.OrdinalIgnoreCase);
+    public bool CanChangeToEditor => CanChangeRole && (string.Equals(Role, "viewer", StringComparison.OrdinalIgnoreCase) || string.Equals(Role, "reader", StringComparison.OrdinalIgnoreCase));
+    public bool CanChangeToReader => CanChangeRole && !string.Equals(Role, "viewer", StringComparison.OrdinalIgnoreCase) && !string.Equals(Role, "reader", StringComparison.OrdinalIgnoreCase);
     public bool CanNickname => !IsPending && IsOtherAccount;
 
     // Colors for avatar and role chip
