@@ -353,7 +353,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 // resumable confirmation request. The extra guard also requires an unchanged
                 // folder snapshot and a refresh decision of None at clear time.
                 await ClearPersistedFolderRemovalsExactAsync(
-                    commit.Record.PendingFolderIdRemovals.Select(row => row.FolderId),
+                    exactResumeRemovals.Select(row => row.FolderId),
                     CancellationToken.None,
                     mutateClearedRemovals: _ =>
                     {
