@@ -405,7 +405,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             using var response = await http.SendAsync(request, cancellationToken);
             return response.IsSuccessStatusCode ? digest : null;
         }
-        catch(OperationCanceledException) { throw; }
+        catch(OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }
         catch { return null; }
     }
 
