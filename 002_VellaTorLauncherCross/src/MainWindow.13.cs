@@ -386,7 +386,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 
     // Appends the wrap secret to the invite link the inviter exposes for
     // sharing/copying as `#k=<64 hex>`. A join URL that already carries a
-    // fragment or a query gets `&k=` instead.
+    // fragment gets `&k=` instead.
     private static string AppendWrapSecretToJoinUrl(string joinUrl, string wrapSecret)
     {
         if (string.IsNullOrWhiteSpace(joinUrl) || string.IsNullOrWhiteSpace(wrapSecret))
@@ -394,9 +394,9 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             return joinUrl;
         }
 
-        // Either a '#' or a '?' anywhere in the link makes the separator '&'. For example,
+        // Only a '#' anywhere in the link makes the separator '&'. For example,
         // "…/j/abc" becomes "…/j/abc#k=<hex>", and "…/j/abc#x" becomes "…/j/abc#x&k=<hex>".
-        var separator = joinUrl.Contains('#') || joinUrl.Contains('?') ? "&" : "#";
+        var separator = joinUrl.Contains('#') ? "&" : "#";
         return $"{joinUrl}{separator}k={Uri.EscapeDataString(wrapSecret)}";
     }
 
