@@ -396,9 +396,8 @@ namespace VellaTor.Launcher.Cross
             RemoveFolderDeletionBusyText.IsVisible = !confirmation.IsReset
                 && impact is { CanDelete: false };
 
-            // Only reset shows the typed-name field. The instruction text is still set so it is
-            // current if the panel is shown.
-            RemoveFolderDeleteNamePanel.IsVisible = confirmation.IsReset;
+            // Both reset and delete show the typed-name field.
+            RemoveFolderDeleteNamePanel.IsVisible = true;
             RemoveFolderDeleteNameInstruction.Text = Loc.TF(TypeFolderNameKey(impact), name);
         }
 
@@ -451,7 +450,7 @@ namespace VellaTor.Launcher.Cross
             if (_folderDeleteSubmitting || !RemoveFolderConfirmDeleteOverlay.IsVisible || confirmation is null
                 || string.IsNullOrWhiteSpace(confirmation.Name)
                 || !string.Equals(_pendingRemoveFolderId, confirmation.FolderId, StringComparison.Ordinal)
-                || (confirmation.IsReset && !string.Equals(RemoveFolderDeleteNameTextBox.Text, confirmation.Name, StringComparison.Ordinal)))
+                || !string.Equals(RemoveFolderDeleteNameTextBox.Text, confirmation.Name, StringComparison.Ordinal))
                 return false;
 
             // The live policy is rechecked on every keystroke and every enable refresh, so a

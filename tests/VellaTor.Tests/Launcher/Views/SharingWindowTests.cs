@@ -89,6 +89,31 @@ public class SharingWindowTests
         .FirstOrDefault(c => c.IsEffectivelyVisible && (AutomationProperties.GetAutomationId(c) ?? c.Name) == id);
 
     [AvaloniaFact]
+    public void Delete_for_everyone_asks_for_the_folders_name_in_its_prompt_and_then_deletes_it()
+    {
+        using var run = new Run();
+        Run.WaitFor(() => System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement.GetArrayLength() > 0);
+        var folderId = System.Text.Json.JsonDocument.Parse(run.Saved("Folders")).RootElement[0].GetProperty("FolderId").GetString()!;
+        string name;
+        lock (run.Relay.State.Gate) name = run.Relay.State.Folders[folderId].Name;
+        run.Click("NavFolders");
+        Run.WaitFor(() => Shown<ToggleButton>(run, "FolderMoreActions_" + folderId) is not null);
+        Shown<ToggleButton>(run, "FolderMoreActions_" + folderId)!.IsChecked = true;
+        Run.WaitFor(() => Shown<Button>(run, "FolderMenuStop_" + folderId) is not null);
+        Shown<Button>(run, "FolderMenuStop_" + folderId)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Run.WaitFor(() => Shown<Button>(run, "RemoveFolderDeleteEveryoneButton") is { IsEnabled: true });
+        run.Click("RemoveFolderDeleteEveryoneButton");
+
+        // Delete waits for the folder's name, typed in the prompt itself.
+        Run.WaitFor(() => Shown<Button>(run, "RemoveFolderConfirmDeleteButton") is not null);
+        Assert.False(run.Get<Button>("RemoveFolderConfirmDeleteButton").IsEnabled);
+        Shown<TextBox>(run, "RemoveFolderDeleteNameTextBox")!.Text = name;
+        Run.WaitFor(() => run.Get<Button>("RemoveFolderConfirmDeleteButton").IsEnabled);
+        run.Click("RemoveFolderConfirmDeleteButton");
+        Run.WaitFor(() => { lock (run.Relay.State.Gate) return !run.Relay.State.Folders.ContainsKey(folderId); });
+    }
+
+    [AvaloniaFact]
     public void Withdrawing_a_pending_invite_in_Manage_access_takes_back_every_offer_to_that_address()
     {
         using var run = new Run();
