@@ -400,7 +400,7 @@ namespace VellaTor.Launcher.Cross
                     // device list is not refreshed.
                     pushRequiredAndFailed = IsKeyLifecycleOwner && !wasOwner;
                 }
-                catch (OperationCanceledException) when (!_isClosing && IsCurrentAccount(accountGeneration))
+                catch (OperationCanceledException) when (_isClosing || !IsCurrentAccount(accountGeneration))
                 {
                     return;
                 }
