@@ -171,7 +171,7 @@ namespace VellaTor.Launcher.Cross
                     .Distinct(StringComparer.Ordinal).ToArray();
                 if (!await _folderRunner.QuiesceForCustodyAsync(
                         cancellationToken, roots).ConfigureAwait(false)
-                    || !StillProtected())
+                    || _isClosing || !_accountGeneration.SameProof(captured))
                 {
                     return MacKeyRecoveryResult.PausedForRestart;
                 }
@@ -188,7 +188,8 @@ namespace VellaTor.Launcher.Cross
                         refreshAccount, new JsonSerializerOptions(JsonSerializerDefaults.Web));
                     // The session stored on disk must equal the one prepared at the start and have
                     // more than 30 seconds left before expiry.
-                    if (!StillProtected() || refreshSession != account
+                    if (_isClosing || !_accountGeneration.SameProof(captured)
+                        || refreshSession != account
                         || account.AccessTokenExpiresAtUtc
                             <= DateTimeOffset.UtcNow.AddSeconds(30))
                     {
