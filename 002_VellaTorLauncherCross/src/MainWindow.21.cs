@@ -285,10 +285,10 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 
         var resolved = reconcile.NewFolderId!;
         // True only while the account is current and the slot captured at currentIndex still holds
-        // the old folder id and local path, so a list that was reordered or edited during an await
-        // makes it false.
+        // the re-pointed folder id and the original local path, so a list that was reordered or
+        // edited during an await makes it false.
         bool TargetCurrent() => AccountCurrent() && currentIndex >= 0 && currentIndex < _folders.Count &&
-            string.Equals(_folders[currentIndex].FolderId, current, StringComparison.Ordinal) &&
+            string.Equals(_folders[currentIndex].FolderId, resolved, StringComparison.Ordinal) &&
             string.Equals(_folders[currentIndex].LocalPath, currentEntry.LocalPath, StringComparison.Ordinal);
         // The stale mapping is dropped only when the new id differs, another entry already maps
         // that id, and the current entry was found. Otherwise the current entry is re-pointed in
