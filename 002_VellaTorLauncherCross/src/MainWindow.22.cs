@@ -598,7 +598,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         int shift = Math.Clamp(consecutiveFailures - 1, 0, 4);
         int baseSeconds = 30 * (1 << shift);
         int maxSeconds = status == NetworkPathStatus.NoInternet
-            ? MaxRenderedLogLines : 120;
+            ? 480 : 120;
         return TimeSpan.FromSeconds(Math.Min(baseSeconds, maxSeconds));
     }
 
