@@ -126,7 +126,7 @@ public partial class MainWindow : Window
 
         // Remember account folders (and per-account local data) before Folders.Clear() so a later login can
         // restore index + device + folder-bound auth state.
-        ParkLeavingAccountFolders(_verifiedUserId);
+        ParkLeavingAccountFolders(accountUserId);
         // Folder auth sessions are cleared while the folder list still holds their paths. After
         // the Clear below those paths are gone.
         foreach (var folder in _folders)
@@ -169,7 +169,7 @@ public partial class MainWindow : Window
         _settingsView.ShowSignedOutIdentity();
         OnboardingSignInView.Reset(linkFirst: false, keepRequestedEmail: false);
         // State the sign-out in the modal's own voice, so the user can tell the sign-out has happened.
-        OnboardingSignInView.SetStatus(Loc.T("Main_SignedOutStatus"), busy: true);
+        OnboardingSignInView.SetStatus(Loc.T("Main_SignedOutStatus"), busy: false);
         // If the deliberate sign-out races a passive OAuth callback, the callback restored the external
         // UI. The start screen is now the active modal surface, so step the external rows back down to
         // keep a single operation regardless of invocation order.
