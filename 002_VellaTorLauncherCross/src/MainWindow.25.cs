@@ -447,13 +447,16 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             // report never matches a filter.
             if (requiredCause is { } causeFilter && report.Cause != causeFilter)
                 continue;
-            // A report with no cause is judged as a version transition for eligibility and
-            // priority.
+            // A report with no cause is judged as a version transition for priority, and for
+            // eligibility unless it is in conflict or has pending conflict decisions.
             var projectedCause = report.Cause != SyncCause.None
                 ? report.Cause
                 : SyncCause.VersionTransition;
-            if (!IsAutomaticAttentionEligible(report, projectedCause)
-                || !SyncCausePriority.IsBlocking(projectedCause))
+            var noCauseConflict = report.Cause == SyncCause.None
+                && (report.Phase == SyncPhase.Conflict || report.ConflictDecisionsRequired > 0);
+            if (!noCauseConflict
+                && (!IsAutomaticAttentionEligible(report, projectedCause)
+                    || !SyncCausePriority.IsBlocking(projectedCause)))
                 continue;
             if (report.Cause == SyncCause.None
                 && report.Phase != SyncPhase.Conflict

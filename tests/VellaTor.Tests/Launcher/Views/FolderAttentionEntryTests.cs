@@ -49,6 +49,22 @@ public class FolderAttentionEntryTests
         Assert.StartsWith(folder.GetProperty("DisplayName").GetString()!, run.Get<TextBlock>("FolderDetailTitle").Text);
     }
 
+    [Fact]
+    public void Home_names_a_running_folder_in_conflict_whose_report_gives_no_cause()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var folder = new FolderViewModel { FolderId = "f_docs", DisplayName = "Docs", AttentionReason = "1 conflict to resolve" };
+        var report = new VellaTor.Core.Sync.SyncStatusReport
+        {
+            FolderId = "f_docs", ReportSequence = 1, Phase = VellaTor.Core.Sync.SyncPhase.Conflict, ConflictDecisionsRequired = 1,
+        };
+
+        var target = MainWindow.SelectSyncAttentionTarget([folder],
+            [new VellaTor.Launcher.Cross.State.StructuredFolderStatusObservation("f_docs", true, report, now, false, false, false, false)], now);
+
+        Assert.Equal("f_docs", target?.FolderId);
+    }
+
     [AvaloniaFact]
     public void The_folder_detail_on_the_Folders_page_opens_the_folders_versions() => HeadlessWindow.WithWindow((window, _) =>
     {
