@@ -144,7 +144,16 @@ public partial class MainWindow : Avalonia.Controls.Window,
             bool receiptRecorded = TryMutateReceivedReceipt(
                 receiveContext,
                 receiveLifecycleToken,
-                () => ReceivedTransferStore.Record(finalizedManualReceipt));
+                () =>
+                {
+                    // The verified bytes replace the chosen destination before the receipt names
+                    // it. Without a receipt they go back to staging, so no file stays under the
+                    // final name unrecorded.
+                    System.IO.File.Move(stagingPath, localPath, overwrite: true);
+                    if (ReceivedTransferStore.Record(finalizedManualReceipt)) return true;
+                    System.IO.File.Move(localPath, stagingPath);
+                    return false;
+                });
             if (!receiptRecorded)
             {
                 TryDeleteReceivedPartial(stagingPath);
