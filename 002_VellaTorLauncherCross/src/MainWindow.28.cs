@@ -70,10 +70,10 @@ public partial class MainWindow : Avalonia.Controls.Window, IFolderUpdatesAction
                     && version.Advertises("manual-transfer-batch-recovery-v1");
                 var contactSupported = version.Advertises("manual-transfer-contact-batch-v1");
                 ownState = ownSupported
-                    ? TransferSourceRefreshState.Unsupported
+                    ? TransferSourceRefreshState.Loading
                     : TransferSourceRefreshState.Disabled;
                 contactState = contactSupported
-                    ? TransferSourceRefreshState.Unsupported
+                    ? TransferSourceRefreshState.Loading
                     : TransferSourceRefreshState.Disabled;
                 // Returning here still runs the finally block, so the states set just above are
                 // published.
@@ -146,7 +146,7 @@ public partial class MainWindow : Avalonia.Controls.Window, IFolderUpdatesAction
                             Avalonia.Threading.Dispatcher.UIThread.Post(
                                 () => ShowToast(Loc.T("Send_Title"), Loc.T("Transfers_Withdraw_Gone")));
                         ownPageRead = true;
-                        if (page is not null && ownState == TransferSourceRefreshState.Unknown)
+                        if (page is not null && ownState == TransferSourceRefreshState.Succeeded)
                             nextOwnCursor = page.NextCursor;
                     }
                     catch (OperationCanceledException) when (ct.IsCancellationRequested || !IsCurrentTransferSourceOwner(context.SourceOwner))
@@ -282,7 +282,7 @@ public partial class MainWindow : Avalonia.Controls.Window, IFolderUpdatesAction
                             Avalonia.Threading.Dispatcher.UIThread.Post(
                                 () => ShowToast(Loc.T("Send_Title"), Loc.T("Transfers_Withdraw_Gone")));
                         contactPageRead = true;
-                        if (page is not null && contactState == TransferSourceRefreshState.Unknown)
+                        if (page is not null && contactState == TransferSourceRefreshState.Succeeded)
                             nextContactCursor = page.NextCursor;
                     }
                     catch (OperationCanceledException) when (ct.IsCancellationRequested || !IsCurrentTransferSourceOwner(context.SourceOwner))
@@ -338,7 +338,7 @@ public partial class MainWindow : Avalonia.Controls.Window, IFolderUpdatesAction
                 var contactCursorChanged = _contactHistoryCursor != nextContactCursor;
                 _ownHistoryCursor = nextOwnCursor;
                 _contactHistoryCursor = nextContactCursor;
-                if (ownCursorChanged != contactCursorChanged)
+                if (ownCursorChanged || contactCursorChanged)
                 {
                     TransferSupervisor.NotifyDisplaySequenceAdvanced(context.SourceOwner);
                     TransferSupervisor.PublishCurrentMounted(context.SourceOwner);
