@@ -157,8 +157,8 @@ public partial class MainWindow
         // Click handler. Whichever of OK, Cancel or Closed fires first decides the result, and
         // closing the window counts as cancel.
         var decision = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        okRow.Click += (_, _) => decision.TrySetResult(true);
-        cancelRow.Click += (_, _) => decision.TrySetResult(false);
+        okRow.Click += (_, _) => { decision.TrySetResult(true); modal.Close(); };
+        cancelRow.Click += (_, _) => { decision.TrySetResult(false); modal.Close(); };
         modal.Closed += (_, _) => decision.TrySetResult(false);
         await modal.ShowDialog(this);
         // The decision is read only after the dialog has closed.
