@@ -286,10 +286,10 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                         continue;
                     }
                     if (item.Visible.CanAccept && item.Visible.Phase is not
-                        ContactClipboardPresentationPhase.Accepting
+                        (ContactClipboardPresentationPhase.Accepting
                         or ContactClipboardPresentationPhase.History
                         or ContactClipboardPresentationPhase.Recovery
-                        or ContactClipboardPresentationPhase.LifecycleUnavailable)
+                        or ContactClipboardPresentationPhase.LifecycleUnavailable))
                     {
                         // A card is created only when none exists and a label is known. An
                         // existing card takes the coordinator's effective status, and it keeps
@@ -298,8 +298,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                             && _contactClipboardOfferLabels!.TryGetValue(item.Offer.OfferId, out var label))
                             AddReceivedContactClipboardOffer(context, coordinator,
                                 item.Offer, item.Visible, label.Name, isCurrent);
-                        else _contactClipboardOfferRows![item.Offer.OfferId]
-                            .ApplyLifecycle(item.Visible with
+                        else if (_contactClipboardOfferRows!.TryGetValue(item.Offer.OfferId, out var existingRow))
+                            existingRow.ApplyLifecycle(item.Visible with
                             {
                                 Status = coordinator.EffectiveLifecycleStatus(item.Offer),
                                 CanAccept = item.Visible.CanAccept && coordinator.CanAccept(item.Offer)
