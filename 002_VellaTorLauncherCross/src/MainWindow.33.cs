@@ -497,18 +497,18 @@ public partial class MainWindow
         // Classify on the SAME line we log (like the main poll) — the helper's first branch
         // matches the structured `result=FAIL reason=...` segment, not an ex-type-only message.
         var pollLine = ContactClipboardTransientPollLine(route, ex);
-        // Transient failures still reach CaptureError, carrying the same single line used to
+        // Transient failures stay local as a trace, carrying the same single line used to
         // classify them.
         if (Telemetry.IsTransientNetworkFailure(pollLine, ex))
         {
             DiagLog.Write($"[CONTACT-CLIPBOARD] poll-{route} transient network condition ({failure}); Transfers is reported as partial");
-            Telemetry.CaptureError(pollLine, ex);
+            DiagLog.Trace("CONTACT-CLIPBOARD", pollLine);
             return;
         }
 
         DiagLog.Notice("CONTACT-CLIPBOARD",
-            $"poll-{route} transient network failure ({failure}); Transfers is reported as partial",
-            $"contact-clipboard-poll-{route}", "transient-network", failure);
+            $"poll-{route} unexpected failure ({failure}); Transfers is reported as partial",
+            $"contact-clipboard-poll-{route}", "unexpected", failure);
     }
 
     private void ReportContactClipboardCoordinatorUnavailable(string route, string cause)
@@ -660,13 +660,24 @@ public partial class MainWindow
         Func<bool> isCurrent,
         CancellationToken cancellationToken)
     {
+        var started = 0;
         try
         {
             // Offers are received one at a time, in order. A stale or cancelled pass stops before
-            // the next offer.
+            // the next offer and releases the reservations it did not start.
             foreach (var item in offers)
             {
-                if (!isCurrent() || cancellationToken.IsCancellationRequested) break;
+                if (!isCurrent() || cancellationToken.IsCancellationRequested)
+                {
+                    var unstarted = offers.Skip(started).ToArray();
+                    Dispatcher.UIThread.Post(() =>
+                    {
+                        foreach (var candidate in unstarted)
+                            _contactClipboardSharedReceiving.Remove(candidate.Dto.OfferId);
+                    });
+                    break;
+                }
+                started++;
 
                 var result = await coordinator.ReceiveSharedAsync(
                     context,
@@ -925,6 +936,12 @@ public partial class MainWindow
         {
             // An application/session/activity change, or snapshot shutdown, is
             // not an offer outcome.
+            var unfinished = offers.Skip(Math.Max(started - 1, 0)).ToArray();
+            Dispatcher.UIThread.Post(() =>
+            {
+                foreach (var candidate in unfinished)
+                    _contactClipboardSharedReceiving.Remove(candidate.Dto.OfferId);
+            });
         }
         catch (Exception ex)
         {
