@@ -193,11 +193,9 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 var ordinary = ConflictReview.Count(folder.LocalPath);
                 var document = PreservedLocalListing.TryRead(
                     SyncPathSafety.ResolveServiceDirectoryPath(folder.LocalPath));
-                // A folder with no preserved listing is skipped entirely, so its count is not
-                // updated even if it has ordinary conflicts.
-                if (document == null) continue;
+                // A folder with no preserved listing counts only its ordinary conflicts.
                 // For example, 3 ordinary conflicts plus a listing with 2 entries gives 5.
-                var remaining = ordinary + document.TotalCount;
+                var remaining = ordinary + (document?.TotalCount ?? 0);
                 UpdateFolderConflictCount(folder.FolderId, remaining);
             }
             catch { /* one unreadable folder must not stop the rest */ }
@@ -579,7 +577,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         }
 
         if (!_syncStoppedByUser) StartSingleFolderAgent(folderId, "permission recheck");
-        RequestFolderResync(folderId);
+        if (!_syncStoppedByUser) RequestFolderResync(folderId);
     }
 
     private void RequestFolderResync(string folderId)
