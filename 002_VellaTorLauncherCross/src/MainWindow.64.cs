@@ -120,7 +120,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 contactClipboardOutcome = await ApproveJoinWithContactCustodyAsync(
                     approvalRequest, fingerprint, apiServerUrl, token, CancellationToken.None,
                     retryProtectedStorage,
-                    bearerBound: approvalRequest.BearerBound is false);
+                    bearerBound: approvalRequest.BearerBound is true);
             }
             if (!IsApprovalContactClipboardContextCurrent()) return;
             // NoGrantNeeded sends the ordinary server approval. Granted means the device grant
@@ -137,11 +137,10 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 approveResult = InviteResult<bool>.Ok(true);
                 recoveredContactDeviceGrantSecurityCode = contactClipboardOutcome.SecurityCode;
                 // Without the caller's own participant, the grant acknowledgement further down
-                // could not be made, so the method stops here.
-                if (!TryGetOwnParticipant(
+                // is skipped and stays pending.
+                if (TryGetOwnParticipant(
                         contactClipboardOwner, out var grantParticipant))
-                    return;
-                approvedGrantParticipant = grantParticipant;
+                    approvedGrantParticipant = grantParticipant;
             }
             else
             {
