@@ -255,6 +255,10 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         {
             await RefreshContactsAsync(null);
             MarkStage("contacts refresh");
+            if (_isClosing || !_accountGeneration.IsCurrent(signInGeneration))
+            {
+                return;
+            }
         }
 
         if (_remoteAccessEnabled)
