@@ -64,11 +64,16 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         var accountScope = CaptureOutgoingAccountScope();
 
         string? serverToken = null;
-        // A failed token lookup is only logged: serverToken stays null, the server reset further
-        // down is skipped, and the flow goes straight on to local teardown as if the server had
-        // agreed.
+        // A failed token lookup is logged and ends the flow before anything is stopped, so the
+        // user can try again.
         try { serverToken = await ResolveAccountBearerAsync(apiBase); }
-        catch (Exception ex) { DiagLog.Warn("ACCOUNT", $"could not resolve account session before reset: {ex.Message}"); }
+        catch (Exception ex)
+        {
+            DiagLog.Warn("ACCOUNT", $"could not resolve account session before reset: {ex.Message}");
+            SetStartOverStatus("Main_ResetFailed".T());
+            StartOverConfirmButton.IsEnabled = true;
+            return;
+        }
 
         SetStartOverStatus("Main_ResettingAccount".T());
 
