@@ -127,7 +127,17 @@ public partial class MainWindow
         {
             this.ClearAndLockSendPanel(clearOutbox: true);
         }
-        await this.RevokeShareLinkAsync(code);
+        try
+        {
+            await this.RevokeShareLinkAsync(code);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex)
+        {
+            AppPaths.LogEvent("Share link revoke failed", ex);
+        }
     }
 
     private CancellationToken ReplaceTransferCancellation()
