@@ -453,14 +453,15 @@ public partial class MainWindow
             // in reverse in the finally block. The operation wait sits outside the try, so a
             // cancellation there releases nothing.
             await _deviceOperationGate.WaitAsync(ct);
-            // The publication gate may not be acquired before its timeout; preparation still
-            // continues, and only a gate actually held is released.
-            var publicationGateHeld = await _devicePublicationGate.TryAcquireAsync(
-                DevicePublicationGate.PrepareAcquisitionTimeout,
-                DevicePublicationGateWaitForQa,
-                ct);
+            var publicationGateHeld = false;
             try
             {
+                // The publication gate may not be acquired before its timeout; preparation still
+                // continues, and only a gate actually held is released.
+                publicationGateHeld = await _devicePublicationGate.TryAcquireAsync(
+                    DevicePublicationGate.PrepareAcquisitionTimeout,
+                    DevicePublicationGateWaitForQa,
+                    ct);
                 // Waiting for the gates can outlast an account or device switch, so generation,
                 // owner and device are checked again against the values captured before the wait.
                 if (!context.IsCurrent(
