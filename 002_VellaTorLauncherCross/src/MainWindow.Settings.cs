@@ -81,6 +81,11 @@ public partial class MainWindow
         var signInSeedInputs = CaptureSessionSeedInputs();
         var signInDeviceId = _deviceId;
         await Task.Run(() => TryHydrateSeeds(signInSeedInputs, signInDeviceId)).ConfigureAwait(true);
+        if (!StillCurrent() || CurrentOwnedSessionOrNull() is null)
+        {
+            return false;
+        }
+
         return true;
     }
 
