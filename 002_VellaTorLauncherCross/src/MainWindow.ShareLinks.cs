@@ -471,8 +471,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 return;
             }
 
-            using var http = BuildAccountBearerClient(token, TimeSpan.FromSeconds(10), serverUrl);
-            using var resp = await http.GetAsync(serverUrl + "/share-links/" + Uri.EscapeDataString(linkId) + "/events");
+            using var http = BuildAccountBearerClient(token, TimeSpan.FromSeconds(10), apiBaseUrl);
+            using var resp = await http.GetAsync(apiBaseUrl + "/share-links/" + Uri.EscapeDataString(linkId) + "/events");
             if (!IsStillCurrent())
             {
                 return;
