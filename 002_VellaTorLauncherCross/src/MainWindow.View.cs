@@ -475,7 +475,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 
         if (outcome != SubscriptionOutcome.Ok || response is null)
         {
-            // A denied or missing subscription also repaints the folder's own tile. A folder the
+            // A missing subscription also repaints the folder's own tile. A folder the
             // user left keeps its "left" look, and any other folder is marked no longer shared and
             // that state is persisted.
             if (IsStaleFolderAccessOutcome(outcome))
@@ -573,10 +573,10 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 };
 
     /// <summary>
-    /// True when the server denied or removed this folder subscription.
+    /// True when the server removed this folder subscription.
     /// </summary>
     internal static bool IsStaleFolderAccessOutcome(SubscriptionOutcome outcome) =>
-        outcome is SubscriptionOutcome.Unauthorized or SubscriptionOutcome.NotFound;
+        outcome is SubscriptionOutcome.NotFound;
 
     /// <summary>
     /// Hides the drawer. By default focus goes back to the control that

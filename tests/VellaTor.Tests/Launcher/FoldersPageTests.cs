@@ -81,6 +81,14 @@ public class FoldersPageTests
     }
 
     [Fact]
+    public void A_refused_session_on_the_access_drawer_reads_as_expired_and_leaves_the_folder_shared()
+    {
+        Assert.False(MainWindow.IsStaleFolderAccessOutcome(SubscriptionOutcome.Unauthorized));
+        Assert.Equal("Access_Toast_SessionExpired", MainWindow.FolderAccessLoadFailureResourceKey(SubscriptionOutcome.Unauthorized, false));
+        Assert.Equal("Dash_State_NoLongerShared", MainWindow.FolderAccessLoadFailureResourceKey(SubscriptionOutcome.NotFound, false));
+    }
+
+    [Fact]
     public async Task A_retention_choice_is_written_for_the_agent_and_read_back_by_the_next_versions_view()
     {
         var folder = Directory.CreateTempSubdirectory("vt-retention-").FullName;
