@@ -47,6 +47,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             await CaptureDeviceE2ePublicationSnapshotAsync();
         if (!IsStillCurrent())
         {
+            criticalDone?.TrySetResult();
             return;
         }
 
@@ -56,6 +57,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             || string.IsNullOrWhiteSpace(accessToken)
             || string.IsNullOrWhiteSpace(_deviceId))
         {
+            criticalDone?.TrySetResult();
             return;
         }
 
