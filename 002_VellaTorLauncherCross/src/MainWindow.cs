@@ -159,8 +159,22 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                         NoteOwnDeviceKeyApprovalRequired(fromUserAction: false);
                         return;
                     }
-                    // A yes counts as recovered. The automatic restore and the local recovery
-                    // dialog below are both skipped, and the flow goes straight to the ready path.
+                    // A yes runs the local replacement right away. The automatic restore and the
+                    // local recovery dialog below are both skipped.
+                    CheckOwnDeviceKeyContext(context, CancellationToken.None);
+                    SetStatus(Loc.T("KeyRecovery_Publishing"), false, DevicesView.KeyStatusKind.Progress, false);
+                    var replacement = await coordinator.RecoverLocalKeySetAsync(
+                        CancellationToken.None,
+                        rotateCurrentKeys: true);
+                    if (!IsCurrent())
+                    {
+                        return;
+                    }
+                    if (!replacement.Succeeded)
+                    {
+                        ShowFailure(replacement.ErrorCode);
+                        return;
+                    }
                     recovered = true;
                 }
 
@@ -198,6 +212,23 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                         if (proceed == false)
                         {
                             return;
+                        }
+                        // A yes runs the local replacement right away.
+                        if (proceed == true)
+                        {
+                            CheckOwnDeviceKeyContext(context, CancellationToken.None);
+                            var replacement = await coordinator.RecoverLocalKeySetAsync(
+                                CancellationToken.None,
+                                rotateCurrentKeys: true);
+                            if (!IsCurrent())
+                            {
+                                return;
+                            }
+                            if (!replacement.Succeeded)
+                            {
+                                ShowFailure(replacement.ErrorCode);
+                                return;
+                            }
                         }
                         // A stale (null) answer becomes false here. Its code,
                         // device_key_approval_required, then matches the list below, and the flow
