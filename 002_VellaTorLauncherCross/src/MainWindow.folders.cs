@@ -461,11 +461,10 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         {
             return;
         }
-        // A probe that did not succeed, an inaccessible folder and a non-empty folder all end with
+        // A probe that did not succeed and an inaccessible folder both end with
         // the same generic failure toast.
         if (validation.State != FolderPathProbeState.Success
-            || !validation.Value.accessible
-            || !validation.Value.empty)
+            || !validation.Value.accessible)
         {
             ShowToast(Loc.T("Main_ToastTitle_Folders"),
                 Loc.T("Main_RebindFailed"));
