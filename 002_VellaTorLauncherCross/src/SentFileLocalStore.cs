@@ -38,11 +38,14 @@ internal static class SentFileLocalStore
             if (map.Count > MaxEntries)
             {
                 // Drops the surplus keys that come first in enumeration order, so 401 entries lose
-                // one and settle back at 400.
+                // one and settle back at 400. The map is then rebuilt, so a later key takes no
+                // freed slot ahead of older ones and stays last in enumeration order.
                 foreach (var stale in map.Keys.Take(map.Count - MaxEntries).ToList())
                 {
                     map.Remove(stale);
                 }
+
+                map = new Dictionary<string, string>(map, StringComparer.Ordinal);
             }
 
             Save(map);
