@@ -198,7 +198,7 @@ public sealed class ServerFolderService {
                 return new RemoteBrowseResult(true, null, entries);
             }
             return RemoteBrowseResult.Fail("Timed out waiting for the server agent (is it online?).");
-        } catch (OperationCanceledException) {
+        } catch (OperationCanceledException) when (ct.IsCancellationRequested) {
             throw;
         } catch (Exception error) {
             _log("[server-folder] browse error: " + error.GetType().Name + ": " + error.Message);
@@ -338,7 +338,7 @@ public sealed class ServerFolderService {
                         return last;
                     }
                 }
-            } catch (OperationCanceledException) {
+            } catch (OperationCanceledException) when (ct.IsCancellationRequested) {
                 throw;
             } catch (Exception error) {
                 _log("[server-folder] poll error: " + error.GetType().Name + ": " + error.Message);
