@@ -685,7 +685,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                     isCurrent: () => !_targetedClipboardSend.IsCommittedCancellationRequested(clientEventId)
                                      && IsStableBackgroundOperationCurrent(publicationBaseline),
                     targetNotes: successes.Count == eligible.Length
-                        ? successes.Keys
+                        ? eligible
                             .Where(normalizedNote.ContainsKey)
                             .ToDictionary(target => target, target => normalizedNote[target], StringComparer.Ordinal)
                         : normalizedNote.Where(pair => eligible.Contains(pair.Key))
@@ -723,9 +723,12 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
             if (endsOperation)
             {
                 // A fresh scope is opened for the completion, with the account check forced to
-                // pass. It still requires sync to be enabled, so a disabled or paused service
-                // throws here.
-                using var completion = BeginClipboardOperation(requireEnabled: true, expectedAccountCurrent: () => true);
+                // pass. It still requires sync to be enabled. A paused service opens no scope, and
+                // the completion still runs.
+                IDisposable? completionScope;
+                try { completionScope = BeginClipboardOperation(requireEnabled: true, expectedAccountCurrent: () => true); }
+                catch (OperationCanceledException) { completionScope = null; }
+                using var completion = completionScope;
                 if (results is null)
                 {
                     var failures = normalizedTargets.ToDictionary(
