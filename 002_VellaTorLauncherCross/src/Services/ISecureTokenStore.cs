@@ -193,12 +193,12 @@ internal interface ISecureTokenStore
         string name,
         Func<string> createValue)
     {
-        // Scope is read before and after the create. If it changed meanwhile, "unresolved" is
-        // returned instead of either value. Example: "A" before and "B" after gives "unresolved";
+        // Scope is read before and after the create. If it changed meanwhile, null is
+        // returned instead of either value. Example: "A" before and "B" after gives null;
         // null both times stays null.
         var before = DeviceIdentityScope;
         var read = CreateSecret(name, createValue);
-        return (read, string.Equals(before, DeviceIdentityScope, StringComparison.Ordinal) ? before : "unresolved");
+        return (read, string.Equals(before, DeviceIdentityScope, StringComparison.Ordinal) ? before : null);
     }
 
     /// <summary>
