@@ -80,6 +80,8 @@ public sealed class SharedFolderBrowseListener
         // is.
         var wanted = (apiBase, deviceId, sessionFile: sessionFilePath?.Trim());
         var now = _now();
+        int quickExits;
+        DateTimeOffset nextStartUtc;
 
         lock (_gate)
         {
@@ -138,11 +140,20 @@ public sealed class SharedFolderBrowseListener
             {
                 return false;
             }
+
+            quickExits = _quickExits;
+            nextStartUtc = _nextStartUtc;
         }
 
         // This runs outside the lock because killing and disposing can block, and it ends any
         // child still running on an old configuration.
         Stop();
+        lock (_gate)
+        {
+            // Stop clears the backoff state; the quick-exit streak carries over to the restart.
+            _quickExits = quickExits;
+            _nextStartUtc = nextStartUtc;
+        }
 
         var startInfo = _buildStartInfo(
             "folder-browse \"" + apiBase + "\"");
