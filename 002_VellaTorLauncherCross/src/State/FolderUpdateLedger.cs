@@ -165,9 +165,10 @@ public sealed class FolderUpdateLedger
         if (!_folders.TryGetValue(folderId, out var state))
             return false;
 
-        // The path is compared as given, without converting backslashes.
+        // Backslashes become forward slashes, matching how Record stores paths.
+        var path = relativePath?.Replace('\\', '/');
         return state.Entries.RemoveAll(e =>
-            string.Equals(e.RelativePath, relativePath, StringComparison.Ordinal)) > 0;
+            string.Equals(e.RelativePath, path, StringComparison.Ordinal)) > 0;
     }
 
     /// <summary>
