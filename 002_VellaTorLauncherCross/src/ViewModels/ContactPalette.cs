@@ -21,7 +21,7 @@ internal static class ContactPalette
     /// because it is randomised per process. Null and empty ids share one colour.
     /// </summary>
     public static IBrush AvatarFor(string? id)
-        => AvatarColors[Math.Abs(StableHash(id)) % AvatarColors.Length];
+        => AvatarColors[Math.Abs(StableHash(id) % AvatarColors.Length)];
 
     private static int StableHash(string? value)
     {
