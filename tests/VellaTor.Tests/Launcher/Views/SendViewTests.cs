@@ -120,6 +120,72 @@ public class SendViewTests
         }
     }
 
+    [AvaloniaFact]
+    public void A_typed_note_stays_editable_after_the_relay_stops_taking_file_notes()
+    {
+        var view = new SendView();
+        var window = new Window { Content = view };
+        window.Show();
+        var path = Path.Combine(Path.GetTempPath(), $"send-{Guid.NewGuid():N}.txt");
+        File.WriteAllText(path, "hello");
+        try
+        {
+            view.SetFileNotesAvailable(true);
+            Click(view.FindControl<Button>("FileModeButton")!);
+            view.SetSelectedFile(path, "hello.txt", "5 B");
+            var note = view.FindControl<TextBox>("CommentTextBox")!;
+            note.Text = "see attached";
+
+            view.SetFileNotesAvailable(false);
+
+            Assert.True(view.FindControl<TextBlock>("CommentErrorText")!.IsVisible);
+            Assert.True(note.IsEnabled);
+            note.Text = string.Empty;
+            Dispatcher.UIThread.RunJobs();
+            Assert.False(view.FindControl<TextBlock>("CommentErrorText")!.IsVisible);
+        }
+        finally
+        {
+            window.Close();
+            File.Delete(path);
+        }
+    }
+
+    [AvaloniaFact]
+    public void Files_picked_after_a_check_ended_behind_an_empty_picker_are_added()
+    {
+        var view = new SendView();
+        var window = new Window { Content = view };
+        window.Show();
+        var dir = Directory.CreateTempSubdirectory("send-").FullName;
+        var first = Path.Combine(dir, "one.bin");
+        var second = Path.Combine(dir, "two.bin");
+        File.WriteAllText(first, "one");
+        File.WriteAllText(second, "two");
+        try
+        {
+            Click(view.FindControl<Button>("FileModeButton")!);
+            // The picker opens while the check of the first file still runs, and is closed empty.
+            var check = view.AcquireFilesAsync([(first, "one.bin")], append: false);
+            Click(view.FindControl<Button>("BrowseButton")!);
+            for (var end = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < end && !check.IsCompleted; Thread.Sleep(20))
+                Dispatcher.UIThread.RunJobs();
+
+            VellaTor.Launcher.Cross.Diagnostics.QaPickerBridge.EnqueueFiles([second]);
+            Click(view.FindControl<Button>("BrowseButton")!);
+            for (var end = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < end && view.SelectedFiles.Count == 0; Thread.Sleep(20))
+                Dispatcher.UIThread.RunJobs();
+
+            Assert.Equal(["two.bin"], view.SelectedFiles.Select(file => file.FileName));
+        }
+        finally
+        {
+            VellaTor.Launcher.Cross.Diagnostics.QaPickerBridge.TryDequeueFiles(out _);
+            window.Close();
+            Directory.Delete(dir, true);
+        }
+    }
+
     private static Button Row(SendView view, string automationId) =>
         view.GetVisualDescendants().OfType<Button>().First(button => AutomationProperties.GetAutomationId(button) == automationId);
 
