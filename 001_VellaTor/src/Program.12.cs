@@ -354,7 +354,7 @@ partial class Program
         public TimeSpan changeFeedReadTimeout;
         public Dictionary<string, ServerFileRecord> blockedRetryItems;
         public BlockedDownloadRetryThrottle blockedRetryThrottle;
-        public hl heldRestoreScope;
+        public HeldRestoreScope heldRestoreScope;
         public BlockedRetrySet<ServerFileRecord> blockedRetries;
         public HashSet<string> reportedCaseOnlyCollisions;
         public SyncFailureEpisodeGate backgroundIoFailureGate;

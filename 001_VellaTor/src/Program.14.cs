@@ -21,9 +21,9 @@ using VellaTor.Agent;
 
 internal partial class Program
 {
-    private sealed partial class fz
+    private sealed partial class ParallelChunkWorkers
     {
-        internal void eso()
+        internal void ReleaseStreamSlot()
         {
             lock (this.streamGate)
             {
@@ -41,7 +41,7 @@ internal partial class Program
             }
             this.streamSlots.Release();
         }
-        internal void esp(int chunkIndex, TspuStagingRefusedException refusal)
+        internal void RecordChunkRefusal(int chunkIndex, TspuStagingRefusedException refusal)
         {
             lock (this.streamGate)
             {
@@ -66,11 +66,11 @@ internal partial class Program
                 if (yieldStream && activeStreams > 1)
                 {
                     this.streamsOwed++;
-                    Console.WriteLine("[sync] Parallel upload: " + LogValue.Escape(this.esn.esd.entry.RelativePath) + $" TSPU staging is full; streams {activeStreams} -> {activeStreams - 1}");
+                    Console.WriteLine("[sync] Parallel upload: " + LogValue.Escape(this.chunkedSession.sessionState.entry.RelativePath) + $" TSPU staging is full; streams {activeStreams} -> {activeStreams - 1}");
                 }
             }
         }
-        internal void esq()
+        internal void RecordChunkAck()
         {
             bool releaseOwedStream = false;
             lock (this.streamGate)
@@ -93,14 +93,14 @@ internal partial class Program
                 {
                     this.streamsWithheld--; releaseOwedStream = true;
                 }
-                Console.WriteLine($"[sync] Parallel upload: {LogValue.Escape(this.esn.esd.entry.RelativePath)} " +
+                Console.WriteLine($"[sync] Parallel upload: {LogValue.Escape(this.chunkedSession.sessionState.entry.RelativePath)} " +
                     $"TSPU staging accepts again; streams {streamsAfter} -> {streamsAfter + 1}");
             }
             // The release happens after leaving the gate; the flag carries the decision out of the
             // lock.
             if (releaseOwedStream) this.streamSlots.Release();
         }
-        internal async Task esr()
+        internal async Task RunChunkWorkerAsync()
         {
             TspuStagingRefusedException? refusal;
             try
@@ -109,11 +109,11 @@ internal partial class Program
                 {
                     await this.streamSlots.WaitAsync(this.uploadCts.Token);
                     int chunkIndex;
-                    // An empty queue means no work remains. The slot is handed back through eso,
+                    // An empty queue means no work remains. The slot is handed back through ReleaseStreamSlot,
                     // which may withhold it if a yield is pending, and the worker exits.
                     if (!this.chunkQueue.TryDequeue(out chunkIndex))
                     {
-                        this.eso();
+                        this.ReleaseStreamSlot();
                         return;
                     }
                     // The same chunk is retried until it is acknowledged; a refusal never puts it
@@ -123,9 +123,9 @@ internal partial class Program
                         refusal = null;
                         try
                         {
-                            await this.esn.esh(chunkIndex, this.uploadCts.Token);
-                            this.esq();
-                            this.eso();
+                            await this.chunkedSession.SendChunk(chunkIndex, this.uploadCts.Token);
+                            this.RecordChunkAck();
+                            this.ReleaseStreamSlot();
                             break;
                         }
                         catch (TspuStagingRefusedException ex)
@@ -134,11 +134,11 @@ internal partial class Program
                         }
                         if (refusal != null)
                         {
-                            TimeSpan delay = this.esn.esf(chunkIndex, refusal);
-                            this.esp(chunkIndex, refusal);
+                            TimeSpan delay = this.chunkedSession.RefusalRetryDelay(chunkIndex, refusal);
+                            this.RecordChunkRefusal(chunkIndex, refusal);
                             // The slot is given up for the back-off delay so other workers, or a
                             // pending yield, can use it. It must be won again before the retry.
-                            this.eso();
+                            this.ReleaseStreamSlot();
                             await Task.Delay(delay, this.uploadCts.Token);
                             await this.streamSlots.WaitAsync(this.uploadCts.Token);
                         }
@@ -173,7 +173,7 @@ internal partial class Program
         }
     }
 
-    private sealed class ga
+    private sealed class UploadSessionState
     {
         public string serverUrl;
 
@@ -194,7 +194,7 @@ internal partial class Program
         public HttpClient httpClient;
 
         public CancellationToken cancellationToken;
-        internal async Task<HttpResponseMessage> ess(CancellationToken ct)
+        internal async Task<HttpResponseMessage> SendSessionCompleteAsync(CancellationToken ct)
         {
             using HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, serverUrl + "/upload-sessions/" + sessionId + "/complete");
             // The logical hash and logical size are sent as a pair, and only when a hash is
@@ -210,23 +210,23 @@ internal partial class Program
             {
                 httpRequestMessage.Headers.TryAddWithoutValidation("X-VellaTor-Base-Version", declaredBaseVersion.Value.ToString(CultureInfo.InvariantCulture));
             }
-            return await Program.auq(uploadQueue, new bb<DurableUploadQueueEntry>(entry), sessionScope, httpRequestMessage, delegate
+            return await Program.StartTrackedUploadRequestAsync(uploadQueue, new SingleItemList<DurableUploadQueueEntry>(entry), sessionScope, httpRequestMessage, delegate
             {
                 // Authorization is rechecked immediately before each send, inside the delegate
-                // handed to auq.
-                Program.aup(authorization, sessionScope, ct);
+                // handed to StartTrackedUploadRequestAsync.
+                Program.ValidateMutationAuthorization(authorization, sessionScope, ct);
                 return httpClient.SendAsync(httpRequestMessage, ct);
             }, ct, sessionId);
         }
-        internal bool est()
+        internal bool IsScopeAndAuthorizationCurrent()
         {
-            // This is true only while the session's conflict scope is current and auo still
+            // This is true only while the session's conflict scope is current and IsCurrentMutationAuthorization still
             // accepts the authorization.
-            return UploadOperationConflictRecovery.IsCurrentScope(sessionScope) && Program.auo(authorization, cancellationToken);
+            return UploadOperationConflictRecovery.IsCurrentScope(sessionScope) && Program.IsCurrentMutationAuthorization(authorization, cancellationToken);
         }
     }
 
-    private sealed class gc
+    private sealed class WatcherChangeState
     {
         public FileSystemEventArgs e;
 
@@ -240,33 +240,33 @@ internal partial class Program
 
         public MutationAuthorizationLease authorizationLease;
 
-        public Program.fq esw;
-        internal bool esx()
+        public Program.FolderRunLocals changeWatcherScope;
+        internal bool ShouldHandleChange()
         {
-            // An event counts only when aqp accepts the path, the path isn't excluded, and ate
+            // An event counts only when IsWatcherCandidatePath accepts the path, the path isn't excluded, and IsSuppressed
             // does not report it as suppressed.
-            return Program.aqp(this.e.FullPath) && !Program.asu(this.e.FullPath, this.esw.folderPath, this.esw.excludePatterns) && !Program.ate(this.e.FullPath, this.esw.suppressUntilUtc, this.esw.inMemoryStateGate);
+            return Program.IsWatcherCandidatePath(this.e.FullPath) && !Program.IsExcluded(this.e.FullPath, this.changeWatcherScope.folderPath, this.changeWatcherScope.excludePatterns) && !Program.IsSuppressed(this.e.FullPath, this.changeWatcherScope.suppressUntilUtc, this.changeWatcherScope.inMemoryStateGate);
         }
-        internal bool esy()
+        internal bool IsChangeSuppressed()
         {
-            return Program.ate(this.e.FullPath, this.esw.suppressUntilUtc, this.esw.inMemoryStateGate);
+            return Program.IsSuppressed(this.e.FullPath, this.changeWatcherScope.suppressUntilUtc, this.changeWatcherScope.inMemoryStateGate);
         }
-        internal bool esz()
+        internal bool QuarantineObservedChange()
         {
             // Records whether this handler placed the hold, as well as returning the result.
-            return this.heldHere = AgentReaderMode.QuarantineObservedMutation(this.observedRelativePath, "watcher-update", this.authorizationObservation, Program.baa(this.esw.stateStore, this.e.FullPath));
+            return this.heldHere = AgentReaderMode.QuarantineObservedMutation(this.observedRelativePath, "watcher-update", this.authorizationObservation, Program.SharedCopyProbe(this.changeWatcherScope.stateStore, this.e.FullPath));
         }
-        internal async Task eta()
+        internal async Task ProcessChangeAsync()
         {
             try
             {
                 // A change produced by an inbound move or by the agent's own marker write is
                 // cleared as applied instead of being uploaded.
-                if (await this.esw.inboundMoveSuppressions.ShouldSuppressTargetMutationAsync(this.e.FullPath, this.esw.elk.cts.Token))
+                if (await this.changeWatcherScope.inboundMoveSuppressions.ShouldSuppressTargetMutationAsync(this.e.FullPath, this.changeWatcherScope.shutdownScope.cts.Token))
                 {
                     AgentReaderMode.ClearMutationAfterAuthoritativeApply(this.ownHold);
                 }
-                else if (await this.esw.markerSelfWriteSuppression.TryConsumeAsync(WatcherChangeTypes.Changed, this.e.FullPath, this.esw.elk.cts.Token))
+                else if (await this.changeWatcherScope.markerSelfWriteSuppression.TryConsumeAsync(WatcherChangeTypes.Changed, this.e.FullPath, this.changeWatcherScope.shutdownScope.cts.Token))
                 {
                     AgentReaderMode.ClearMutationAfterAuthoritativeApply(this.ownHold);
                 }
@@ -276,30 +276,30 @@ internal partial class Program
                     // ordinary update. The finally block repeats the release for paths that skip
                     // this branch or throw.
                     AgentReaderMode.ReleaseOwnWatcherHold(this.ownHold);
-                    if (this.esw.verboseWatcherLogs)
+                    if (this.changeWatcherScope.verboseWatcherLogs)
                     {
                         Console.WriteLine("[sync] Watcher changed: " + LogValue.Escape(this.e.FullPath));
                     }
-                    await Program.atr(this.e.FullPath, this.esw.folderPath, this.esw.serverUrl, this.esw.httpClient, this.esw.stateStore, this.esw.knownHashes, this.esw.suppressUntilUtc, this.esw.inMemoryStateGate, this.esw.pathLocks, this.esw.excludePatterns, this.esw.uploadQueue, this.esw.objectsRoot, this.esw.maxUploadBytes, this.esw.retryCount, this.esw.retryBaseDelay, this.authorizationObservation, this.esw.elk.cts.Token);
+                    await Program.HandleWatcherChangeAsync(this.e.FullPath, this.changeWatcherScope.folderPath, this.changeWatcherScope.serverUrl, this.changeWatcherScope.httpClient, this.changeWatcherScope.stateStore, this.changeWatcherScope.knownHashes, this.changeWatcherScope.suppressUntilUtc, this.changeWatcherScope.inMemoryStateGate, this.changeWatcherScope.pathLocks, this.changeWatcherScope.excludePatterns, this.changeWatcherScope.uploadQueue, this.changeWatcherScope.objectsRoot, this.changeWatcherScope.maxUploadBytes, this.changeWatcherScope.retryCount, this.changeWatcherScope.retryBaseDelay, this.authorizationObservation, this.changeWatcherScope.shutdownScope.cts.Token);
                 }
             }
             finally
             {
                 // This runs on every path, including cancellation and failure, so the lease is
-                // always disposed and eob is always called.
+                // always disposed and OnQueuedWorkFinished is always called.
                 AgentReaderMode.ReleaseOwnWatcherHold(this.ownHold);
                 this.authorizationLease.Dispose();
-                this.esw.eob();
+                this.changeWatcherScope.OnQueuedWorkFinished();
             }
         }
     }
 
-    private sealed class gf
+    private sealed class EncryptedSyncCheck
     {
         public bool? encryptedNow;
 
         public string rootFolder;
-        internal bool etf()
+        internal bool IsEncryptedSyncNow()
         {
             bool? cached = this.encryptedNow;
             bool encrypted = cached.GetValueOrDefault();
@@ -307,7 +307,7 @@ internal partial class Program
             // and never checked again.
             if (!cached.HasValue)
             {
-                encrypted = Program.avr(rootFolder);
+                encrypted = Program.IsEncryptedSyncEnabled(rootFolder);
                 this.encryptedNow = encrypted;
                 return encrypted;
             }
@@ -322,17 +322,17 @@ internal partial class Program
         public LocalStateStore stateStore;
 
         public string rootFolder;
-        internal bool etg(string path)
+        internal bool HasLocalStateEntry(string path)
         {
             return this.stateStore.Get(path) != null;
         }
-        internal bool eth(string path)
+        internal bool IsLocalDirectory(string path)
         {
             return Directory.Exists(Path.Combine(this.rootFolder, path.Replace('/', Path.DirectorySeparatorChar)));
         }
     }
 
-    private sealed class gh
+    private sealed class ReaderSampleScope
     {
         public string filePath;
 
@@ -341,7 +341,7 @@ internal partial class Program
         public string? readerSample;
 
         public Program.gg eti;
-        internal async Task<string?> etj()
+        internal async Task<string?> ComputeReaderSampleAsync()
         {
             // Sampling is capped at two seconds. The sample may be null, and it is kept in
             // readerSample as well as returned.
@@ -350,18 +350,18 @@ internal partial class Program
         }
     }
 
-    private sealed class gi
+    private sealed class SnapshotFileChecks
     {
         public string rootFolder;
 
         public LocalFolderScanSnapshot folderScanSnapshot;
-        internal bool etk(string path)
+        internal bool IsNotServiceArtifact(string path)
         {
-            // Backslashes become forward slashes so awv sees the same separator on every platform.
+            // Backslashes become forward slashes so IsServiceArtifactPath sees the same separator on every platform.
             string relativePath = Path.GetRelativePath(this.rootFolder, path).Replace('\\', '/');
-            return !Program.awv(relativePath);
+            return !Program.IsServiceArtifactPath(relativePath);
         }
-        internal long etl(string path)
+        internal long GetSnapshotFileLength(string path)
         {
             // The snapshot's length is used when recorded; otherwise the live file is read, and
             // FileInfo.Length throws FileNotFoundException if the file has gone.
@@ -369,7 +369,7 @@ internal partial class Program
         }
     }
 
-    private sealed class gk
+    private sealed class SnapshotReconcileChecks
     {
         public string rootFolder;
 
@@ -380,11 +380,11 @@ internal partial class Program
         public Func<long> currentFilesystemGeneration;
 
         public Func<bool> etn;
-        internal string eto(string path)
+        internal string ToNormalizedRelativePath(string path)
         {
             return LocalStateScanSnapshot.NormalizeRelativePath(Path.GetRelativePath(this.rootFolder, path));
         }
-        internal bool etp()
+        internal bool CanReconcileSnapshot()
         {
             // The generation is read at each call, so the guard compares against the latest
             // filesystem generation rather than the one at capture.
@@ -392,7 +392,7 @@ internal partial class Program
         }
     }
 
-    private sealed class gl
+    private sealed class ScanRenameBatch
     {
         public LocalFolderScanSnapshot folderScanSnapshot;
 
@@ -411,77 +411,77 @@ internal partial class Program
         public TimeSpan retryBaseDelay;
 
         public CancellationToken cancellationToken;
-        internal bool etq()
+        internal bool IsScanSnapshotCurrent()
         {
             return LocalSnapshotReconcileGuard.CanReconcile(this.folderScanSnapshot, this.stateStore, this.currentFilesystemGeneration());
         }
-        internal Task<(bool Reconciled, Dictionary<string, ChangesBatchResult>? BatchByOld)> etr()
+        internal Task<(bool Reconciled, Dictionary<string, ChangesBatchResult>? BatchByOld)> SendRenameBatchAsync()
         {
-            // etq is passed as the guard so awn can re-check the snapshot while it works.
-            return Program.awn((from m in this.matches
-            select (m.OldRelativePath, m.NewRelativePath)).ToList(), this.serverUrl, this.httpClient, this.retryCount, this.retryBaseDelay, this.cancellationToken, this.etq);
+            // IsScanSnapshotCurrent is passed as the guard so SendScannedRenameBatchAsync can re-check the snapshot while it works.
+            return Program.SendScannedRenameBatchAsync((from m in this.matches
+            select (m.OldRelativePath, m.NewRelativePath)).ToList(), this.serverUrl, this.httpClient, this.retryCount, this.retryBaseDelay, this.cancellationToken, this.IsScanSnapshotCurrent);
         }
     }
 
-    private sealed class gm
+    private sealed class ScanRenameEntryFilter
     {
         public ScanRenameMatch match;
-        internal bool ets(LocalStateEntry v)
+        internal bool HasOldPath(LocalStateEntry v)
         {
             return string.Equals(v.RelativePath, this.match.OldRelativePath, StringComparison.Ordinal);
         }
     }
 
-    private sealed class go
+    private sealed class SingleScanRename
     {
         public ScanRenameMatch match;
 
-        public Program.gl etw;
+        public Program.ScanRenameBatch scanRenameBatch;
 
-        public Func<CancellationToken, Task<HttpResponseMessage>>? etx;
-        internal bool ety(LocalStateEntry v)
+        public Func<CancellationToken, Task<HttpResponseMessage>>? renameOperation;
+        internal bool IsOldPathEntry(LocalStateEntry v)
         {
             return string.Equals(v.RelativePath, this.match.OldRelativePath, StringComparison.Ordinal);
         }
-        internal Task<HttpResponseMessage> etz()
+        internal Task<HttpResponseMessage> PostScannedRenameAsync()
         {
             Func<CancellationToken, Task<HttpResponseMessage>> operation;
-            // The operation delegate is built once and cached, so every attempt by aym runs the
+            // The operation delegate is built once and cached, so every attempt by SendWithRetryAsync runs the
             // same closure.
-            if ((operation = this.etx) == null)
+            if ((operation = this.renameOperation) == null)
             {
-                operation = (this.etx = async delegate(CancellationToken ct)
+                operation = (this.renameOperation = async delegate(CancellationToken ct)
                 {
                     // This is checked on every attempt, so a retry after the local snapshot has
                     // gone stale fails instead of posting an outdated rename.
-                    LocalSnapshotReconcileGuard.EnsureCurrent(this.etw.etq);
+                    LocalSnapshotReconcileGuard.EnsureCurrent(this.scanRenameBatch.IsScanSnapshotCurrent);
                     StringContent content = new StringContent(JsonSerializer.Serialize(new
                     {
                         oldRelativePath = this.match.OldRelativePath,
                         newRelativePath = this.match.NewRelativePath
                     }), Encoding.UTF8, "application/json");
-                    return await this.etw.httpClient.PostAsync(this.etw.serverUrl + "/rename", content, ct);
+                    return await this.scanRenameBatch.httpClient.PostAsync(this.scanRenameBatch.serverUrl + "/rename", content, ct);
                 });
             }
-            return Program.aym(operation, this.etw.retryCount, this.etw.retryBaseDelay, this.etw.cancellationToken);
+            return Program.SendWithRetryAsync(operation, this.scanRenameBatch.retryCount, this.scanRenameBatch.retryBaseDelay, this.scanRenameBatch.cancellationToken);
         }
     }
 
-    private sealed class gr
+    private sealed class RenamePostTarget
     {
         public HttpClient httpClient;
 
         public string serverUrl;
     }
 
-    private sealed class gs
+    private sealed class UnguardedRename
     {
         public string oldRelative;
 
         public string newRelative;
 
-        public Program.gr eud;
-        internal Task<HttpResponseMessage> eue(CancellationToken ct)
+        public Program.RenamePostTarget renamePostTarget;
+        internal Task<HttpResponseMessage> PostUnguardedRenameAsync(CancellationToken ct)
         {
             // This builds the same body as the scanned rename, but without the snapshot guard.
             StringContent content = new StringContent(JsonSerializer.Serialize(new
@@ -489,28 +489,28 @@ internal partial class Program
                 oldRelativePath = this.oldRelative,
                 newRelativePath = this.newRelative
             }), Encoding.UTF8, "application/json");
-            return this.eud.httpClient.PostAsync(this.eud.serverUrl + "/rename", content, ct);
+            return this.renamePostTarget.httpClient.PostAsync(this.renamePostTarget.serverUrl + "/rename", content, ct);
         }
     }
 
-    private sealed class gu
+    private sealed class FolderPathFilter
     {
         public string folderPath;
 
         public IReadOnlySet<string> excludePatterns;
-        internal string euh(string relativePath)
+        internal string ToFolderFullPath(string relativePath)
         {
             return Path.Combine(this.folderPath, relativePath.Replace('/', Path.DirectorySeparatorChar));
         }
-        internal bool eui(string relativePath)
+        internal bool IsExcludedRelativePath(string relativePath)
         {
-            return Program.asu(this.euh(relativePath), this.folderPath, this.excludePatterns);
+            return Program.IsExcluded(this.ToFolderFullPath(relativePath), this.folderPath, this.excludePatterns);
         }
-        internal long? euj(string relativePath)
+        internal long? TryGetFileLength(string relativePath)
         {
             try
             {
-                FileInfo fileInfo = new FileInfo(this.euh(relativePath));
+                FileInfo fileInfo = new FileInfo(this.ToFolderFullPath(relativePath));
                 return fileInfo.Exists ? new long?(fileInfo.Length) : null;
             }
             catch
@@ -521,7 +521,7 @@ internal partial class Program
         }
     }
 
-    private sealed class gy
+    private sealed class WatcherRenameState
     {
         public RenamedEventArgs e;
 
@@ -531,24 +531,24 @@ internal partial class Program
 
         public bool renameJournaled;
 
-        public Program.fq eup;
-        internal async Task euq()
+        public Program.FolderRunLocals renameWatcherScope;
+        internal async Task ProcessRenameAsync()
         {
             try
             {
-                await Program.atn(this.e, this.eup.folderPath, this.eup.serverUrl, this.eup.httpClient, this.eup.stateStore, this.eup.knownHashes, this.eup.suppressUntilUtc, this.eup.inMemoryStateGate, this.eup.pathLocks, this.eup.excludePatterns, this.eup.uploadQueue, this.eup.renameIntents, this.eup.objectsRoot, this.eup.maxUploadBytes, this.eup.retryCount, this.eup.retryBaseDelay, this.eup.pendingLocalRenameEchoes, this.eup.markerSelfWriteSuppression, this.authorizationObservation, this.renameJournaled, this.eup.fullScanScheduler, this.eup.elk.cts.Token);
+                await Program.ProcessWatcherRenameAsync(this.e, this.renameWatcherScope.folderPath, this.renameWatcherScope.serverUrl, this.renameWatcherScope.httpClient, this.renameWatcherScope.stateStore, this.renameWatcherScope.knownHashes, this.renameWatcherScope.suppressUntilUtc, this.renameWatcherScope.inMemoryStateGate, this.renameWatcherScope.pathLocks, this.renameWatcherScope.excludePatterns, this.renameWatcherScope.uploadQueue, this.renameWatcherScope.renameIntents, this.renameWatcherScope.objectsRoot, this.renameWatcherScope.maxUploadBytes, this.renameWatcherScope.retryCount, this.renameWatcherScope.retryBaseDelay, this.renameWatcherScope.pendingLocalRenameEchoes, this.renameWatcherScope.markerSelfWriteSuppression, this.authorizationObservation, this.renameJournaled, this.renameWatcherScope.fullScanScheduler, this.renameWatcherScope.shutdownScope.cts.Token);
             }
             finally
             {
-                // This runs whether or not atn throws, so the lease is always disposed and eob is
+                // This runs whether or not ProcessWatcherRenameAsync throws, so the lease is always disposed and OnQueuedWorkFinished is
                 // always called.
                 this.authorizationLease.Dispose();
-                this.eup.eob();
+                this.renameWatcherScope.OnQueuedWorkFinished();
             }
         }
     }
 
-	private sealed class gz
+	private sealed class ServerFilesFetch
 	{
 		public HttpClient httpClient;
 
@@ -561,51 +561,51 @@ internal partial class Program
 		public TimeSpan retryBaseDelay;
 
 		public Func<CancellationToken, Task<HttpResponseMessage>> eur;
-        internal Task<HttpResponseMessage> eus(CancellationToken ct)
+        internal Task<HttpResponseMessage> GetFilesAsync(CancellationToken ct)
         {
             return this.httpClient.GetAsync(this.serverUrl + "/files", ct);
         }
 	}
 
-	private sealed class ha
+	private sealed class ServerFilesRequest
 	{
 		public string url;
 
 		public bool forceClose;
 
-		public Program.gz eut;
-        internal Task<HttpResponseMessage> euu(CancellationToken ct)
+		public Program.ServerFilesFetch serverFilesFetch;
+        internal Task<HttpResponseMessage> GetResponseHeadersAsync(CancellationToken ct)
         {
             HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, url);
             TspuTransportBudget.ConfigureChunkRequest(httpRequestMessage, forceClose);
             // Only the headers are awaited; the caller owns the response and must read and dispose
             // the body.
-            return eut.httpClient.SendAsync(httpRequestMessage, HttpCompletionOption.ResponseHeadersRead, ct);
+            return serverFilesFetch.httpClient.SendAsync(httpRequestMessage, HttpCompletionOption.ResponseHeadersRead, ct);
         }
 	}
 
-	private sealed class hb
+	private sealed class SnapshotPageFetch
 	{
 		public int pageStep;
 
-		public Program.ha euv;
-        internal async Task<(List<ServerFileRecord> Page, int? ReportedTotalCount)> euw(int pageOffset)
+		public Program.ServerFilesRequest serverFilesRequest;
+        internal async Task<(List<ServerFileRecord> Page, int? ReportedTotalCount)> FetchSnapshotPageAsync(int pageOffset)
         {
-            using CancellationTokenSource batchDeadline = CancellationTokenSource.CreateLinkedTokenSource(euv.eut.cancellationToken);
+            using CancellationTokenSource batchDeadline = CancellationTokenSource.CreateLinkedTokenSource(serverFilesRequest.serverFilesFetch.cancellationToken);
             // The deadline covers the request, its retries and the body read. It is linked to the
             // cycle token, so cycle cancellation still applies.
             batchDeadline.CancelAfter(TimeSpan.FromSeconds(12.0));
-            string pageUrl = $"{euv.eut.serverUrl}/files/sync-snapshot?offset={pageOffset}&limit={pageStep}";
-            using HttpResponseMessage pageResp = await Program.aym(delegate(CancellationToken ct)
+            string pageUrl = $"{serverFilesRequest.serverFilesFetch.serverUrl}/files/sync-snapshot?offset={pageOffset}&limit={pageStep}";
+            using HttpResponseMessage pageResp = await Program.SendWithRetryAsync(delegate(CancellationToken ct)
             {
                 HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, pageUrl);
-                TspuTransportBudget.ConfigureChunkRequest(httpRequestMessage, euv.forceClose);
-                return euv.eut.httpClient.SendAsync(httpRequestMessage, HttpCompletionOption.ResponseHeadersRead, ct);
-            }, (pageStep > 1) ? Math.Min(euv.eut.retryCount, 1) : euv.eut.retryCount, euv.eut.retryBaseDelay, batchDeadline.Token);
+                TspuTransportBudget.ConfigureChunkRequest(httpRequestMessage, serverFilesRequest.forceClose);
+                return serverFilesRequest.serverFilesFetch.httpClient.SendAsync(httpRequestMessage, HttpCompletionOption.ResponseHeadersRead, ct);
+            }, (pageStep > 1) ? Math.Min(serverFilesRequest.serverFilesFetch.retryCount, 1) : serverFilesRequest.serverFilesFetch.retryCount, serverFilesRequest.serverFilesFetch.retryBaseDelay, batchDeadline.Token);
             if (!pageResp.IsSuccessStatusCode)
             {
                 // The error body is read under the cycle token, not the page deadline.
-                string body = await pageResp.Content.ReadAsStringAsync(euv.eut.cancellationToken);
+                string body = await pageResp.Content.ReadAsStringAsync(serverFilesRequest.serverFilesFetch.cancellationToken);
                 throw new HttpRequestException($"Fetch files failed: HTTP {(int)pageResp.StatusCode}: {body}", null, pageResp.StatusCode);
             }
             int? reportedTotal = null;
@@ -630,7 +630,7 @@ internal partial class Program
         }
 	}
 
-	private sealed class hd
+	private sealed class ChangeFeedFetch
 	{
 		public Uri serverOriginUri;
 
@@ -647,7 +647,7 @@ internal partial class Program
 		public TimeSpan effectiveReadTimeout;
 
 		public CancellationToken cancellationToken;
-        internal Uri euz()
+        internal Uri ResolveRelayOrigin()
         {
             // The mirror is used only for the primary official relay while fallback is active and
             // the mirror is available. Every other case keeps the original origin.
@@ -659,14 +659,14 @@ internal partial class Program
             }
             return RelayFallbackEndpoints.RewriteToFallback(this.serverOriginUri);
         }
-        internal Task<ChangeFeedReadResult<ServerChangesEnvelope>> eva(int limitToUse, bool forceClose)
+        internal Task<ChangeFeedReadResult<ServerChangesEnvelope>> ReadChangesPageAsync(int limitToUse, bool forceClose)
         {
             string pageUrl = ChangeFeedReader.BuildRequestUrl(this.serverUrl, this.sinceParam, limitToUse);
             // Retries run inside the delegate the reader calls, using the token it supplies, so
             // they fall under whatever limit the reader applies with effectiveReadTimeout.
             return ChangeFeedReader.ReadPageAsync<ServerChangesEnvelope>(delegate(CancellationToken ct)
             {
-                return Program.aym(delegate(CancellationToken attemptToken)
+                return Program.SendWithRetryAsync(delegate(CancellationToken attemptToken)
                 {
                     HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, pageUrl);
                     TspuTransportBudget.ConfigureChunkRequest(httpRequestMessage, forceClose);
@@ -676,30 +676,30 @@ internal partial class Program
         }
 	}
 
-	private sealed class hf
+	private sealed class ChangeFeedFollow
 	{
 		public string followUrl;
 
-		public Program.hd evf;
-        internal Task<HttpResponseMessage> evg(CancellationToken ct)
+		public Program.ChangeFeedFetch changeFeedFetch;
+        internal Task<HttpResponseMessage> GetFollowUrlAsync(CancellationToken ct)
         {
-            return this.evf.httpClient.GetAsync(this.followUrl, HttpCompletionOption.ResponseHeadersRead, ct);
+            return this.changeFeedFetch.httpClient.GetAsync(this.followUrl, HttpCompletionOption.ResponseHeadersRead, ct);
         }
 	}
 
-	private sealed class hj
+	private sealed class LauncherExitWatch
 	{
 		public long? launcherStartTicks;
 
-		public Program.fq evk;
-        internal Task evl()
+		public Program.FolderRunLocals watcherScopeToStop;
+        internal Task StopOnLauncherExitAsync()
         {
             // launcherPid must have a value here, because .Value throws otherwise.
-            return Program.azk(this.evk.launcherPid.Value, this.evk.elk.cts, this.evk.elk.cts.Token, this.launcherStartTicks);
+            return Program.StopWhenLauncherExitsAsync(this.watcherScopeToStop.launcherPid.Value, this.watcherScopeToStop.shutdownScope.cts, this.watcherScopeToStop.shutdownScope.cts.Token, this.launcherStartTicks);
         }
 	}
 
-    private sealed class hl
+    private sealed class HeldRestoreScope
     {
         public string fullScanRequestPath;
 
@@ -717,7 +717,7 @@ internal partial class Program
 
         public Func<string, string?> evq;
 
-        public Action<string> evr;
+        public Action<string> forgetRelativeKnownHashCallback;
 
         public Func<string, Func<bool>> evs;
 
@@ -732,55 +732,55 @@ internal partial class Program
         public Action<string> evx;
 
         public Func<bool> evy;
-        internal bool evz()
+        internal bool ConsumeFullScanRequest()
         {
-            return Program.bab(this.fullScanRequestPath);
+            return Program.ConsumeFullScanRequestFile(this.fullScanRequestPath);
         }
-        internal bool ewa(string relative)
+        internal bool PathExistsOnDisk(string relative)
         {
             string path = Path.Combine(this.folderPath, relative.Replace('/', Path.DirectorySeparatorChar));
             return File.Exists(path) || Directory.Exists(path);
         }
-        internal string? ewb(string relative)
+        internal string? FindCaseVariantReason(string relative)
         {
             var caseVariantConflict = LocalCaseVariantGuard.FindSyncingVariant(this.folderPath, relative, this.stateStore.HasSyncedStateAtOrUnder, DateTime.UtcNow);
             // Returns a reason code when a case-variant name is found, and null when none is.
             return (caseVariantConflict == null) ? null : "case-variant-name";
         }
-        internal Func<bool> ewc(string relative)
+        internal Func<bool> MakeHeldChangeUploadEligible(string relative)
         {
             // The callback is created on first use and reused afterwards.
-            return HeldChangeShare.MakeUploadEligible(relative, this.stateStore, this.evr ?? (this.evr = ewd));
+            return HeldChangeShare.MakeUploadEligible(relative, this.stateStore, this.forgetRelativeKnownHashCallback ?? (this.forgetRelativeKnownHashCallback = ForgetRelativeKnownHash));
         }
-        internal void ewd(string path)
+        internal void ForgetRelativeKnownHash(string path)
         {
-            // ewd takes a relative path and ewi a full one; both reach atk with a full path.
-            Program.atk(Path.Combine(this.folderPath, path.Replace('/', Path.DirectorySeparatorChar)), this.knownHashes, this.inMemoryStateGate);
+            // ForgetRelativeKnownHash takes a relative path and ForgetFullPathKnownHash a full one; both reach ForgetKnownHash with a full path.
+            Program.ForgetKnownHash(Path.Combine(this.folderPath, path.Replace('/', Path.DirectorySeparatorChar)), this.knownHashes, this.inMemoryStateGate);
         }
-        internal IReadOnlyList<LocalStateEntry> ewe(string prefix)
+        internal IReadOnlyList<LocalStateEntry> ListHeldStateUnder(string prefix)
         {
-            return Program.awa(this.stateStore, prefix);
+            return Program.ListHeldStateByPrefix(this.stateStore, prefix);
         }
-        internal bool ewf(string relative)
+        internal bool EntryExistsOnDisk(string relative)
         {
             string path = Path.Combine(this.folderPath, relative.Replace('/', Path.DirectorySeparatorChar));
             return File.Exists(path) || Directory.Exists(path);
         }
-        internal bool ewg(string relative)
+        internal bool DirectoryExistsOnDisk(string relative)
         {
             return Directory.Exists(Path.Combine(this.folderPath, relative.Replace('/', Path.DirectorySeparatorChar)));
         }
-        internal void ewh(string relative)
+        internal void RestoreHeldDirectory(string relative)
         {
             HeldRemovalRestore.CreateDirectoryRooted(this.folderPath, relative);
         }
-        internal void ewi(string path)
+        internal void ForgetFullPathKnownHash(string path)
         {
-            Program.atk(path, this.knownHashes, this.inMemoryStateGate);
+            Program.ForgetKnownHash(path, this.knownHashes, this.inMemoryStateGate);
         }
-        internal bool ewj()
+        internal bool TryConsumeFullScanRequest()
         {
-            return Program.bab(this.fullScanRequestPath);
+            return Program.ConsumeFullScanRequestFile(this.fullScanRequestPath);
         }
     }
 
@@ -797,20 +797,20 @@ internal partial class Program
         public TimeSpan retryBaseDelay;
 
         public AuthorizationMutationQuarantineStore mutationQuarantine;
-        internal string ewk(string relative)
+        internal string ResolveFullPath(string relative)
         {
             return Path.Combine(this.folderPath, relative.Replace('/', Path.DirectorySeparatorChar));
         }
-        internal bool ewl(string relative)
+        internal bool ExistsLocally(string relative)
         {
-            return File.Exists(this.ewk(relative)) || Directory.Exists(this.ewk(relative));
+            return File.Exists(this.ResolveFullPath(relative)) || Directory.Exists(this.ResolveFullPath(relative));
         }
-        internal bool ewm(string relative)
+        internal bool IsExactSafeRelativePath(string relative)
         {
             string observedRelativePath;
             // The ordinal comparison rejects an observed path that differs from the requested one,
             // even by letter case alone.
-            return Program.asw(this.folderPath, this.ewk(relative), out observedRelativePath) && string.Equals(observedRelativePath, relative, StringComparison.Ordinal) && !SyncPathSafety.IsRootOrEscapes(this.folderPath, observedRelativePath) && !Program.awv(observedRelativePath);
+            return Program.TryGetRelativePath(this.folderPath, this.ResolveFullPath(relative), out observedRelativePath) && string.Equals(observedRelativePath, relative, StringComparison.Ordinal) && !SyncPathSafety.IsRootOrEscapes(this.folderPath, observedRelativePath) && !Program.IsServiceArtifactPath(observedRelativePath);
         }
     }
 }

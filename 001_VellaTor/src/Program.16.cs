@@ -18,7 +18,7 @@ using VellaTor.Core.Sync;
 
 internal partial class Program
 {
-    sealed partial class kl
+    sealed partial class ScannedFileEntry
     {
         internal void RecordMatchedFingerprint( long length, long lastWriteTicks, string sample, string matchedHash)
         {
@@ -28,33 +28,33 @@ internal partial class Program
             {
                 // Verification is noted once per epoch. It goes into the shared path set when one
                 // is being collected, otherwise straight into the state store.
-                if (fcm.fingerprintVerificationEpoch is { } epoch && currentState.DeepVerifiedEpoch != epoch)
-                    if (fcm.verifiedFingerprintPaths is { } epochPaths)
+                if (fileStaging.fingerprintVerificationEpoch is { } epoch && currentState.DeepVerifiedEpoch != epoch)
+                    if (fileStaging.verifiedFingerprintPaths is { } epochPaths)
                         epochPaths.Add(relativePath);
                     else
-                        fcm.stateStore.MarkFingerprintVerified(relativePath, epoch);
-                ath(fcm.filePath, matchedHash, fcm.knownHashes, fcm.gate);
+                        fileStaging.stateStore.MarkFingerprintVerified(relativePath, epoch);
+                SetKnownHash(fileStaging.filePath, matchedHash, fileStaging.knownHashes, fileStaging.gate);
                 return;
             }
             // On a mismatch the hash is applied only if the store accepts the backfill for the
             // current version.
-            if (fcm.stateStore.TryBackfillSyncedFingerprint(
-                relativePath, currentState.Version, matchedHash, length, lastWriteTicks, sample, fcm.fingerprintVerificationEpoch))
-                ath(fcm.filePath, matchedHash, fcm.knownHashes, fcm.gate);
+            if (fileStaging.stateStore.TryBackfillSyncedFingerprint(
+                relativePath, currentState.Version, matchedHash, length, lastWriteTicks, sample, fileStaging.fingerprintVerificationEpoch))
+                SetKnownHash(fileStaging.filePath, matchedHash, fileStaging.knownHashes, fileStaging.gate);
         }
     }
     sealed class RenameRequest
     {
         public string renameSourceRelativePath;
-        public kl target;
+        public ScannedFileEntry target;
         internal Task<HttpResponseMessage> SendAsync( CancellationToken ct)
         {
             // The relay reads the paths from the fromPath and toPath properties.
             var payload = JsonSerializer.Serialize(
                 new { fromPath = renameSourceRelativePath, toPath = target.relativePath });
             var content = new StringContent(payload, System.Text.Encoding.UTF8, "application/json");
-            return target.fcm.httpClient.PostAsync(
-                target.fcm.serverUrl + "/rename", content, ct);
+            return target.fileStaging.httpClient.PostAsync(
+                target.fileStaging.serverUrl + "/rename", content, ct);
         }
     }
     sealed class UploadDrainPass
@@ -95,13 +95,13 @@ internal partial class Program
                                  uploadQueue,
                                  candidate));
             if (restageCandidate is not null)
-                deferredRestageEntries.Add(Program.aub(restageCandidate));
+                deferredRestageEntries.Add(Program.RestageEntryKey(restageCandidate));
         }
         internal bool IsAuthorityCurrent()
             => UploadOperationConflictRecovery.IsCurrentScope(conflictRecoveryScope) &&
-               Program.auo(currentMutationAuthorization, cancellationToken);
+               Program.IsCurrentMutationAuthorization(currentMutationAuthorization, cancellationToken);
         internal bool IsNotDeferredRestage(DurableUploadQueueEntry entry)
-            => !deferredRestageEntries.Contains(Program.aub(entry));
+            => !deferredRestageEntries.Contains(Program.RestageEntryKey(entry));
         internal bool IsNotRefusalDeferred(DurableUploadQueueEntry entry)
             => !UnattributedUploadRefusalBackoff.IsDeferred(
                 entry.RelativePath,
@@ -109,9 +109,9 @@ internal partial class Program
                 drainPassStartedUtc);
         internal bool IsStillPending(DurableUploadQueueEntry entry)
         {
-            // A false result from atu keeps the entry in this pass. Otherwise the entry is
-            // dropped, and auy runs for it only while authority is still current.
-            if (!Program.atu(
+            // A false result from TryDropRemovedSourceEntry keeps the entry in this pass. Otherwise the entry is
+            // dropped, and EmitUploadAbandoned runs for it only while authority is still current.
+            if (!Program.TryDropRemovedSourceEntry(
                 rootFolder,
                 entry.RelativePath,
                 stateStore,
@@ -120,7 +120,7 @@ internal partial class Program
                 IsAuthorityCurrent))
                 return true;
             if (!IsAuthorityCurrent()) return false;
-            Program.auy(entry, true);
+            Program.EmitUploadAbandoned(entry, true);
             return false;
         }
         internal bool IsNotIntegrityBlocked(DurableUploadQueueEntry entry)
@@ -155,7 +155,7 @@ internal partial class Program
             // stops the drain, so a queue that never shrinks cannot loop.
             if (remainingWindowPasses <= 1 ||
                 pendingAfterPass >= pendingBeforeDrain) return;
-            await aua(
+            await DrainUploadQueuePassAsync(
                 uploadQueue, serverUrl, httpClient, bootstrapToken,
                 stateStore, rootFolder, retryCount, retryBaseDelay,
                 batchEnabled, batchMaxFiles, batchMaxBytes,
@@ -175,10 +175,10 @@ internal partial class Program
         /// </summary>
         internal bool IsAuthorityCurrentUncancelled()
             => UploadOperationConflictRecovery.IsCurrentScope(conflictRecoveryScope) &&
-               Program.auo(currentMutationAuthorization, CancellationToken.None) &&
+               Program.IsCurrentMutationAuthorization(currentMutationAuthorization, CancellationToken.None) &&
                UploadOperationConflictRecovery.IsCurrentScope(conflictRecoveryScope);
     }
-    sealed partial class kr
+    sealed partial class UploadDrainState
     {
         public object drainStateGate;
         public DeviceUploadCoordinationException? coordinationError;
@@ -194,7 +194,7 @@ internal partial class Program
     {
         public bool batchRelayHeadsRead;
         public List<ServerFileRecord>? batchRelayHeads;
-        public kr drainState;
+        public UploadDrainState drainState;
         internal async Task<RelayHeadLookupResult> LookupAsync( DurableUploadQueueEntry conflicted)
         {
             drainState.drain.cancellationToken.ThrowIfCancellationRequested();
@@ -248,7 +248,7 @@ internal partial class Program
                 // list is held.
                 batchRelayHeadsRead = true;
                 batchRelayHeads = await
-                    ava(drainState.drain.serverUrl,
+                    LoadManifestListForConflictAsync(drainState.drain.serverUrl,
                         drainState.drain.httpClient,
                         drainState.drain.conflictRecoveryScope,
                         drainState.drain.cancellationToken,
@@ -265,7 +265,7 @@ internal partial class Program
                 conflicted.RelativePath,
                 conflicted.ContentHash);
             if (lookup.Head is not { } current) return lookup;
-            var confirmation = await avc(
+            var confirmation = await ConfirmRelayHeadAsync(
                 drainState.drain.serverUrl,
                 drainState.drain.httpClient,
                 drainState.drain.uploadQueue,
@@ -281,7 +281,7 @@ internal partial class Program
                 return new RelayHeadLookupResult(
                     RelayHeadLookupState.Holds, confirmation.Head);
             // Any confirmation short of Satisfied holds the entry, including the restage case.
-            drainState.heldEntries.Add(Program.auc(conflicted));
+            drainState.heldEntries.Add(Program.QueueEntryKey(conflicted));
             if (confirmation.State == RelayHeadConfirmationState.RestageRequired)
                 return new RelayHeadLookupResult(
                     RelayHeadLookupState.RestageRequired,
@@ -347,7 +347,7 @@ internal partial class Program
     {
         public int authorityLost;
         public SemaphoreSlim largeGate;
-        public kr drainState;
+        public UploadDrainState drainState;
         internal async Task UploadAsync(DurableUploadQueueEntry entry)
         {
             // Checked before the gate wait, so queued uploads drop out without taking a slot once
@@ -393,7 +393,7 @@ internal partial class Program
                         reservedAvailable = entry.SizeBytes;
                     }
                 }
-                var record = await drainState.fdl(entry);
+                var record = await drainState.UploadLargeEntryAsync(entry);
                 drainState.drain.cancellationToken.ThrowIfCancellationRequested();
                 if (!drainState.drain.IsAuthorityCurrent())
                 {
@@ -408,7 +408,7 @@ internal partial class Program
                 {
                     // Recording runs under the shared gate, so parallel large uploads record one
                     // at a time.
-                    recorded = aud(
+                    recorded = CompleteUpload(
                         drainState.drain.uploadQueue,
                         drainState.drain.stateStore,
                         drainState.drain.rootFolder,
@@ -486,9 +486,9 @@ internal partial class Program
                         reservedAvailable = entry.SizeBytes;
                     }
                 }
-                var record = await avg(
+                var record = await UploadRelativePathAttemptAsync(
                     drain.serverUrl, drain.httpClient, drain.uploadQueue,
-                    drain.stateStore, entry, auk(entry, drain.rootFolder),
+                    drain.stateStore, entry, ResolveEntryPath(entry, drain.rootFolder),
                     drain.retryCount, drain.retryBaseDelay, drain.cancellationToken,
                     null, drain.rootFolder, drain.conflictRecoveryScope,
                     drain.currentMutationAuthorization);
@@ -513,7 +513,7 @@ internal partial class Program
                 // time.
                 lock (nonBatchStateGate)
                 {
-                    recorded = aud(
+                    recorded = CompleteUpload(
                         drain.uploadQueue,
                         drain.stateStore,
                         drain.rootFolder,
@@ -568,7 +568,7 @@ internal partial class Program
                 payloadParts,
                 ct,
                 null,
-                (request, start) => Program.auq(
+                (request, start) => Program.StartTrackedUploadRequestAsync(
                     uploadQueue,
                     entries,
                     batchScope,
@@ -584,7 +584,7 @@ internal partial class Program
         public ValidatedUploadSnapshot plaintextSnapshot;
         public string folderRootForSnapshot;
         internal Stream OpenStream()
-            => auh(plaintextSnapshot, entry, folderRootForSnapshot);
+            => OpenValidatedSnapshot(plaintextSnapshot, entry, folderRootForSnapshot);
     }
 
     sealed class WireSnapshotSource
@@ -592,7 +592,7 @@ internal partial class Program
         public ValidatedUploadSnapshot wireSnapshot;
         public PlaintextSnapshotSource plaintextSource;
         internal Stream OpenStream()
-            => auh(wireSnapshot, plaintextSource.entry, plaintextSource.folderRootForSnapshot);
+            => OpenValidatedSnapshot(wireSnapshot, plaintextSource.entry, plaintextSource.folderRootForSnapshot);
     }
 
     sealed class BatchDownloadRequest
@@ -644,9 +644,9 @@ internal partial class Program
             if (entry.Status == "ok" && entry.WireSizeBytes is { } wire &&
                 wire != entry.SizeBytes)
                 return true;
-            // The size computed by axk from the requested record must also equal SizeBytes.
+            // The size computed by TransferSizeBytes from the requested record must also equal SizeBytes.
             if (entry.Status == "ok" &&
-                Program.axk(expected) != entry.SizeBytes)
+                Program.TransferSizeBytes(expected) != entry.SizeBytes)
                 return true;
             // Logical size and both hashes are compared only when the requested record carries
             // them. Hashes are compared ignoring case.
@@ -674,7 +674,7 @@ internal partial class Program
     /// validator.
     /// </summary>
     sealed class ManifestIdMatch { public BatchDownloadManifestEntry entry; internal bool Matches( ServerFileRecord record) => record.Id == entry.Id; }
-    sealed partial class lp
+    sealed partial class QueuedEntryUpload
     {
         public UploadConflictRecoveryScope conflictRecoveryScope;
         public LocalMutationAuthorizationObservation conflictRecoveryAuthorization;
@@ -691,6 +691,6 @@ internal partial class Program
         public string rootFolder;
         internal bool IsAuthorityCurrent()
             => UploadOperationConflictRecovery.IsCurrentScope(conflictRecoveryScope) &&
-               Program.auo(conflictRecoveryAuthorization, cancellationToken);
+               Program.IsCurrentMutationAuthorization(conflictRecoveryAuthorization, cancellationToken);
     }
 }

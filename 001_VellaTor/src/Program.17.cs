@@ -13,11 +13,11 @@ using VellaTor.Agent;
 
 partial class Program
 {
-    private sealed partial class lp
+    private sealed partial class QueuedEntryUpload
     {
         internal string ComputePublicationIdentity()
         {
-            var (decision, folderKey, _) = Program.axm(entry.ObjectPath, Program.azb("VELLATOR_FOLDER_ID"), false);
+            var (decision, folderKey, _) = Program.DecideUploadEncryption(entry.ObjectPath, Program.ReadEnv("VELLATOR_FOLDER_ID"), false);
             // The identity holds only a SHA-256 digest of the key, never the raw key. With no key
             // the fingerprint is empty.
             var keyFingerprint = folderKey is null
@@ -42,11 +42,11 @@ partial class Program
 
             try
             {
-                return await Program.avh(serverUrl, httpClient, uploadQueue, stateStore, entry, sourcePath, retryCount, retryBaseDelay, cancellationToken, renameDeferred, rootFolder, conflictRecoveryScope, conflictRecoveryAuthorization);
+                return await Program.UploadRelativePathAttemptAsync(serverUrl, httpClient, uploadQueue, stateStore, entry, sourcePath, retryCount, retryBaseDelay, cancellationToken, renameDeferred, rootFolder, conflictRecoveryScope, conflictRecoveryAuthorization);
             }
             catch (RelayCapacityRefusal)
             {
-                Program.auy(entry, false);
+                Program.EmitUploadAbandoned(entry, false);
                 // Rethrown so the caller still sees the capacity refusal.
                 throw;
             }

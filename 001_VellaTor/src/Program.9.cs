@@ -12,7 +12,7 @@ using VellaTor.Core.Sync;
 internal partial class Program {
     private static async Task OnWatcherRenamedAsync(RenamedEventArgs eventArgs, string rootFolder, string serverUrl, HttpClient httpClient, LocalStateStore stateStore, Dictionary<string, string> knownHashes, Dictionary<string, DateTimeOffset> suppressUntilUtc, object gate, PathLockRegistry pathLocks, IReadOnlySet<string> excludePatterns, DurableUploadQueueStore uploadQueue, string objectsRoot, long maxUploadBytes, int retryCount, TimeSpan retryBaseDelay, FullScanScheduler fullScanScheduler, RenameIntentCoordinator renameIntents, bool renameJournaled, LocalMarkerSelfWriteSuppression markerSelfWriteSuppression, PendingLocalRenameEchoRegistry pendingLocalRenameEchoes, LocalMutationAuthorizationObservation authorizationObservation, CancellationToken cancellationToken) {
         // Suppress events for inbound materialization writes (dedup fix for echo loop)
-        if (ate(eventArgs.FullPath, suppressUntilUtc, gate) || ate(eventArgs.OldFullPath, suppressUntilUtc, gate)) {
+        if (IsSuppressed(eventArgs.FullPath, suppressUntilUtc, gate) || IsSuppressed(eventArgs.OldFullPath, suppressUntilUtc, gate)) {
             if (fullScanScheduler.ScheduleSuppressedRenameHeal(DateTimeOffset.UtcNow)) {
                 Console.WriteLine("[sync][SCAN] rename inside the inbound-apply window deferred to a heal scan: " + LogValue.Escape(eventArgs.OldFullPath) + " -> " + LogValue.Escape(eventArgs.FullPath));
             }
@@ -21,16 +21,16 @@ internal partial class Program {
         // `&&` binds tighter than `||`, so the event is dropped only when both paths are excluded.
         // A rename into or out of an excluded path still goes on.
         if (LocalSavePathPolicy.IsNewMacSaveTemporaryRename(eventArgs.OldFullPath, eventArgs.FullPath, rootFolder, stateStore)
-            || asu(eventArgs.FullPath, rootFolder, excludePatterns) && asu(eventArgs.OldFullPath, rootFolder, excludePatterns)) {
+            || IsExcluded(eventArgs.FullPath, rootFolder, excludePatterns) && IsExcluded(eventArgs.OldFullPath, rootFolder, excludePatterns)) {
             return;
         }
         // Both paths must resolve to relative paths under the root, otherwise the event is
         // ignored.
-        if (!asw(rootFolder, eventArgs.OldFullPath, out var oldRelative) || !asw(rootFolder, eventArgs.FullPath, out var newRelative)) {
+        if (!TryGetRelativePath(rootFolder, eventArgs.OldFullPath, out var oldRelative) || !TryGetRelativePath(rootFolder, eventArgs.FullPath, out var newRelative)) {
             return;
         }
         if (!authorizationObservation.Authorized || AgentReaderMode.RefreshAndIsOutboundSuppressed()) {
-            await awd(eventArgs.OldFullPath, eventArgs.FullPath, oldRelative, newRelative, stateStore, cancellationToken);
+            await ApplyLocalRenameAsync(eventArgs.OldFullPath, eventArgs.FullPath, oldRelative, newRelative, stateStore, cancellationToken);
             return;
         }
 
@@ -39,24 +39,24 @@ internal partial class Program {
         if (!AutomaticSharedRemovalPolicy.AllowsRename) {
             if (!renameIntents.PreservesSourceAbsence(oldRelative) && !renameJournaled
                 && !LocalSavePathPolicy.IsNewMacSaveTemporary(eventArgs.OldFullPath, rootFolder, stateStore, null)) {
-                awc(oldRelative, stateStore);
+                QuarantineLocalRemoval(oldRelative, stateStore);
             }
-            atk(eventArgs.OldFullPath, knownHashes, gate);
+            ForgetKnownHash(eventArgs.OldFullPath, knownHashes, gate);
             renameIntents.ExpandPending(8);
             if (File.Exists(eventArgs.FullPath)) {
-                await atr(eventArgs.FullPath, rootFolder, serverUrl, httpClient, stateStore, knownHashes, suppressUntilUtc, gate, pathLocks, excludePatterns, uploadQueue, objectsRoot, maxUploadBytes, retryCount, retryBaseDelay, authorizationObservation, cancellationToken);
+                await HandleWatcherChangeAsync(eventArgs.FullPath, rootFolder, serverUrl, httpClient, stateStore, knownHashes, suppressUntilUtc, gate, pathLocks, excludePatterns, uploadQueue, objectsRoot, maxUploadBytes, retryCount, retryBaseDelay, authorizationObservation, cancellationToken);
             } else if (Directory.Exists(eventArgs.FullPath)) {
                 // Directories are handled before files, and excluded paths are filtered out of
                 // both walks.
-                foreach (var dir in RenameCandidateTraversal.Directories(eventArgs.FullPath, path => !asu(path, rootFolder, excludePatterns), cancellationToken)) {
-                    await awh(dir, rootFolder, serverUrl, httpClient, stateStore, knownHashes, suppressUntilUtc, gate, pathLocks, excludePatterns, uploadQueue, objectsRoot, maxUploadBytes, retryCount, retryBaseDelay, markerSelfWriteSuppression, authorizationObservation, cancellationToken);
+                foreach (var dir in RenameCandidateTraversal.Directories(eventArgs.FullPath, path => !IsExcluded(path, rootFolder, excludePatterns), cancellationToken)) {
+                    await EnsureLocalDirectoryMarkerAsync(dir, rootFolder, serverUrl, httpClient, stateStore, knownHashes, suppressUntilUtc, gate, pathLocks, excludePatterns, uploadQueue, objectsRoot, maxUploadBytes, retryCount, retryBaseDelay, markerSelfWriteSuppression, authorizationObservation, cancellationToken);
                 }
-                foreach (var file in RenameCandidateTraversal.Files(eventArgs.FullPath, path => !asu(path, rootFolder, excludePatterns), cancellationToken)) {
+                foreach (var file in RenameCandidateTraversal.Files(eventArgs.FullPath, path => !IsExcluded(path, rootFolder, excludePatterns), cancellationToken)) {
                     // Marker files are skipped here, so only ordinary files reach the upload call.
                     if (DirectoryMarkerPolicy.IsMarkerPath(file)) {
                         continue;
                     }
-                    await atr(file, rootFolder, serverUrl, httpClient, stateStore, knownHashes, suppressUntilUtc, gate, pathLocks, excludePatterns, uploadQueue, objectsRoot, maxUploadBytes, retryCount, retryBaseDelay, authorizationObservation, cancellationToken);
+                    await HandleWatcherChangeAsync(file, rootFolder, serverUrl, httpClient, stateStore, knownHashes, suppressUntilUtc, gate, pathLocks, excludePatterns, uploadQueue, objectsRoot, maxUploadBytes, retryCount, retryBaseDelay, authorizationObservation, cancellationToken);
                 }
             }
             Console.WriteLine($"[sync][IMPORTANT][LOCAL-RENAME-ADDITIVE] {LogValue.Escape(oldRelative)} -> {LogValue.Escape(newRelative)} " + "(new path queued; the relay keeps the old path; the rename is announced to other devices separately)");
@@ -69,16 +69,16 @@ internal partial class Program {
         // keeps "a/b" from matching "a/bc".
         if (Directory.Exists(eventArgs.FullPath) || Directory.Exists(eventArgs.OldFullPath) || stateStore.ListByPrefix(oldRelative + "/").Count > 0) {
             if (!AgentReaderMode.AllowExplicitSubtreeRename(oldRelative, newRelative, authorizationObservation)) {
-                await awd(eventArgs.OldFullPath, eventArgs.FullPath, oldRelative, newRelative, stateStore, cancellationToken);
+                await ApplyLocalRenameAsync(eventArgs.OldFullPath, eventArgs.FullPath, oldRelative, newRelative, stateStore, cancellationToken);
                 return;
             }
-            await awo(eventArgs.OldFullPath, eventArgs.FullPath, rootFolder, serverUrl, httpClient, stateStore, knownHashes, suppressUntilUtc, gate, pathLocks, excludePatterns, uploadQueue, objectsRoot, maxUploadBytes, retryCount, retryBaseDelay, cancellationToken);
+            await RenameDirectoryFromWatcherAsync(eventArgs.OldFullPath, eventArgs.FullPath, rootFolder, serverUrl, httpClient, stateStore, knownHashes, suppressUntilUtc, gate, pathLocks, excludePatterns, uploadQueue, objectsRoot, maxUploadBytes, retryCount, retryBaseDelay, cancellationToken);
             Console.WriteLine("[sync][IMPORTANT][RENAME-DIR] " + LogValue.Escape(oldRelative) + " -> " + LogValue.Escape(newRelative));
             return;
         }
 
         if (!AgentReaderMode.AllowExplicitRename(oldRelative, newRelative, authorizationObservation)) {
-            await awd(eventArgs.OldFullPath, eventArgs.FullPath, oldRelative, newRelative, stateStore, cancellationToken);
+            await ApplyLocalRenameAsync(eventArgs.OldFullPath, eventArgs.FullPath, oldRelative, newRelative, stateStore, cancellationToken);
             return;
         }
         // Returns before anything is registered or sent, so no pending echo entry is left behind.
@@ -96,7 +96,7 @@ internal partial class Program {
 
         HttpResponseMessage response;
         try {
-            response = await aym(
+            response = await SendWithRetryAsync(
                 ct => httpClient.PostAsJsonAsync($"{serverUrl}/api/rename", new { oldPath = oldRelative, newPath = newRelative }, ct),
                 retryCount, retryBaseDelay, cancellationToken, false, false);
         } catch {
@@ -116,14 +116,14 @@ internal partial class Program {
                 if (response.StatusCode == HttpStatusCode.NotFound && body.Contains("source_not_found", StringComparison.OrdinalIgnoreCase)) {
                     Console.WriteLine("[sync] Rename source not on server; uploading new path instead: " + LogValue.Escape(oldRelative) + " -> " + LogValue.Escape(newRelative));
                 } else {
-                    // On 401/403, awd runs first, but the exception is still thrown afterwards.
+                    // On 401/403, ApplyLocalRenameAsync runs first, but the exception is still thrown afterwards.
                     if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden) {
-                        await awd(eventArgs.OldFullPath, eventArgs.FullPath, oldRelative, newRelative, stateStore, cancellationToken);
+                        await ApplyLocalRenameAsync(eventArgs.OldFullPath, eventArgs.FullPath, oldRelative, newRelative, stateStore, cancellationToken);
                     }
                     throw new HttpRequestException($"Rename failed: HTTP {(int)response.StatusCode}: {body}", null, response.StatusCode);
                 }
             } else {
-                var rename = await awm<RenameResponse>(response.Content, "watcher rename", cancellationToken);
+                var rename = await ReadJsonResponseAsync<RenameResponse>(response.Content, "watcher rename", cancellationToken);
                 var committedVersion = 0;
                 // Without a version taken from the response, the rename is treated as unconfirmed,
                 // not as committed.
@@ -132,7 +132,7 @@ internal partial class Program {
                     if (!string.IsNullOrWhiteSpace(existing?.LastSyncedHash)) {
                         var bookkeeping = CommittedScanRenameBookkeeper.Apply(stateStore, existing, newRelative, committedVersion, existing.LastSyncedHash, null, null, false, null);
                         if (bookkeeping.NewPathUpdated) {
-                            ath(eventArgs.FullPath, existing.LastSyncedHash, knownHashes, gate);
+                            SetKnownHash(eventArgs.FullPath, existing.LastSyncedHash, knownHashes, gate);
                         }
                     } else {
                         // With no last synced hash, only the old path's record is upserted, with
@@ -151,8 +151,8 @@ internal partial class Program {
             // Reached after a commit, an unconfirmed reply, or source_not_found, so the new path
             // is uploaded in all three cases. The old name is gone, so a case-variant hold on it ends.
             stateStore.RemoveCaseVariantHold(oldRelative);
-            atk(eventArgs.OldFullPath, knownHashes, gate);
-            await atr(eventArgs.FullPath, rootFolder, serverUrl, httpClient, stateStore, knownHashes, suppressUntilUtc, gate, pathLocks, excludePatterns, uploadQueue, objectsRoot, maxUploadBytes, retryCount, retryBaseDelay, authorizationObservation, cancellationToken);
+            ForgetKnownHash(eventArgs.OldFullPath, knownHashes, gate);
+            await HandleWatcherChangeAsync(eventArgs.FullPath, rootFolder, serverUrl, httpClient, stateStore, knownHashes, suppressUntilUtc, gate, pathLocks, excludePatterns, uploadQueue, objectsRoot, maxUploadBytes, retryCount, retryBaseDelay, authorizationObservation, cancellationToken);
             Console.WriteLine("[sync][IMPORTANT][RENAME] " + LogValue.Escape(oldRelative) + " -> " + LogValue.Escape(newRelative));
         }
     }

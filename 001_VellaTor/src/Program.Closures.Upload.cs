@@ -5,10 +5,10 @@ using VellaTor.Core.Sync;
 
 internal partial class Program
 {
-    /// <summary>Shared state of the parallel chunk workers of one upload session (the esr loop).</summary>
-    private sealed partial class fz
+    /// <summary>Shared state of the parallel chunk workers of one upload session (the RunChunkWorkerAsync loop).</summary>
+    private sealed partial class ParallelChunkWorkers
     {
-        public fy esn;
+        public ChunkedUploadSession chunkedSession;
         public CancellationTokenSource uploadCts;
         public ConcurrentQueue<int> chunkQueue;
         public SemaphoreSlim streamSlots;
@@ -27,23 +27,23 @@ internal partial class Program
     }
 
     /// <summary>One chunked upload session: its session closure and the per-chunk send.</summary>
-    private sealed class fy
+    private sealed class ChunkedUploadSession
     {
-        public ga esd;
+        public UploadSessionState sessionState;
         public TimeSpan retryBaseDelay;
         /// <summary>Sends one chunk of the session.</summary>
         public Func<int, CancellationToken, Task> uploadChunk;
         private readonly ConcurrentDictionary<int, int> refusals = new();
 
-        internal Task esh(int chunkIndex, CancellationToken cancellationToken) => uploadChunk(chunkIndex, cancellationToken);
+        internal Task SendChunk(int chunkIndex, CancellationToken cancellationToken) => uploadChunk(chunkIndex, cancellationToken);
 
         /// <summary>Back-off before a refused chunk is retried: it grows with that chunk's refusals.</summary>
-        internal TimeSpan esf(int chunkIndex, TspuStagingRefusedException refusal)
+        internal TimeSpan RefusalRetryDelay(int chunkIndex, TspuStagingRefusedException refusal)
             => ComputeRetryDelay(retryBaseDelay, refusals.AddOrUpdate(chunkIndex, 1, (_, count) => count + 1));
     }
 
-    /// <summary>The staging closure of one scanned file whose fingerprint kl records.</summary>
-    private sealed class kk
+    /// <summary>The staging closure of one scanned file whose fingerprint ScannedFileEntry records.</summary>
+    private sealed class ScannedFileStaging
     {
         public string filePath;
         public string serverUrl;
@@ -55,18 +55,18 @@ internal partial class Program
         public List<string>? verifiedFingerprintPaths;
     }
 
-    sealed partial class kl
+    sealed partial class ScannedFileEntry
     {
-        public kk fcm;
+        public ScannedFileStaging fileStaging;
         public LocalStateEntry currentState;
         public string relativePath;
     }
 
-    sealed partial class kr
+    sealed partial class UploadDrainState
     {
         /// <summary>Uploads one large entry on its own, outside the batch, under the drain's scope and authorization.</summary>
-        internal Task<ServerFileRecord?> fdl(DurableUploadQueueEntry entry)
-            => avg(drain.serverUrl, drain.httpClient, drain.uploadQueue, drain.stateStore, entry, auk(entry, drain.rootFolder),
+        internal Task<ServerFileRecord?> UploadLargeEntryAsync(DurableUploadQueueEntry entry)
+            => UploadRelativePathAttemptAsync(drain.serverUrl, drain.httpClient, drain.uploadQueue, drain.stateStore, entry, ResolveEntryPath(entry, drain.rootFolder),
                 drain.retryCount, drain.retryBaseDelay, drain.cancellationToken, null, drain.rootFolder,
                 drain.conflictRecoveryScope, drain.currentMutationAuthorization);
     }

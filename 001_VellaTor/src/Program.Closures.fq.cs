@@ -11,7 +11,7 @@ internal partial class Program
     /// Program.13.cs read them. The daemon creates one per folder run and sets these from its
     /// locals of the same name.
     /// </summary>
-    private sealed partial class fq
+    private sealed partial class FolderRunLocals
     {
         public string folderPath;
         public string serviceRoot;
@@ -32,7 +32,7 @@ internal partial class Program
         public TimeSpan retryBaseDelay;
         public bool verboseWatcherLogs;
         public int? launcherPid;
-        public ShutdownScope elk;
+        public ShutdownScope shutdownScope;
 
         public FileSystemWatcher watcher;
         public FullScanScheduler fullScanScheduler;
@@ -48,7 +48,7 @@ internal partial class Program
         public PendingLocalRenameEchoRegistry pendingLocalRenameEchoes;
         public RenameObservationPump<(RenamedEventArgs, LocalMutationAuthorizationObservation, bool)> renameObservationPump;
         public SyncWatcherErrorThrottle syncWatcherErrors;
-        /// <summary>Watcher and restage tasks queued by <see cref="erq"/> and not yet finished.</summary>
+        /// <summary>Watcher and restage tasks queued by <see cref="QueueWatcherWork"/> and not yet finished.</summary>
         public int queuedWatcherWork;
         public TimeSpan watcherStartDegradeDelay;
         public DateTimeOffset lastWatcherStartDegradeUtc;
@@ -84,15 +84,15 @@ internal partial class Program
         public TimeSpan syncProgressReportInterval;
 
         /// <summary>Cached delegates the handlers create on first use.</summary>
-        public Func<string, bool> elo;
-        public Func<IReadOnlySet<string>> elp;
-        public Action<RestageDonorSnapshot> elq;
+        public Func<string, bool> renameCandidateFilter;
+        public Func<IReadOnlySet<string>> inUseHashesSource;
+        public Action<RestageDonorSnapshot> donorSnapshotSink;
 
         /// <summary>
         /// Queues one watcher or restage task off the callback thread. A failure is logged and
         /// asks for an integrity heal, since the event it carried was not applied.
         /// </summary>
-        internal void erq(Func<Task> work)
+        internal void QueueWatcherWork(Func<Task> work)
         {
             var bearer = httpClient.DefaultRequestHeaders.Authorization?.Parameter ?? "";
             Interlocked.Increment(ref queuedWatcherWork);
@@ -103,7 +103,7 @@ internal partial class Program
                     await work();
                     restagePollBudget.RecordUploadAccepted();
                 }
-                catch (OperationCanceledException) when (elk.cts.IsCancellationRequested)
+                catch (OperationCanceledException) when (shutdownScope.cts.IsCancellationRequested)
                 {
                 }
                 catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Unauthorized)
@@ -131,24 +131,24 @@ internal partial class Program
         /// A queued change or a restage run has finished: the pending counts the folder reports
         /// moved, so the next status heartbeat is sent without waiting for its interval.
         /// </summary>
-        internal void eob() => eph();
+        internal void OnQueuedWorkFinished() => RequestStatusResend();
     }
 
     /// <summary>Cached static delegates of the daemon's capture-free lambdas.</summary>
-    private static class fn
+    private static class StaticLambdaCache
     {
-        public static Action<string>? dzy;
+        public static Action<string>? consoleWriteLine;
     }
 
-    private sealed class fo
+    private sealed class DeferredRenameReplay
     {
-        public static readonly fo eas = new();
-        public static Func<bool>? ebr;
+        public static readonly DeferredRenameReplay instance = new();
+        public static Func<bool>? cachedReplay;
 
         /// <summary>
         /// Replay of a rename deferred before local events were ready. The rename is already in
         /// the rename journal, so the replay only reports that the startup reconcile has work.
         /// </summary>
-        internal bool egy() => true;
+        internal bool ReplayDeferredRename() => true;
     }
 }

@@ -50,7 +50,7 @@ internal partial class Program
         var vanished = vanishedEntries.Select(FullPath).ToList();
         // Size refusals of files gone, resized or excluded since are forgotten, so the status stops listing them,
         // and each is reported as a dropped upload, so the launcher stops counting it as not synced.
-        RelayUploadSizeGate.RecheckRefusals(folderPath, path => asu(path, folderPath, excludePatterns), VellaTor.Agent.Program.ResolveDefaultMaxUploadBytes(), sync.ServerUrl,
+        RelayUploadSizeGate.RecheckRefusals(folderPath, path => IsExcluded(path, folderPath, excludePatterns), VellaTor.Agent.Program.ResolveDefaultMaxUploadBytes(), sync.ServerUrl,
             (path, bytes) => Console.WriteLine(UploadProgressReporter.AbandonLine(path, bytes)));
         // Case-variant holds of files gone from disk (deleted or moved out while the agent was stopped) end, so the status stops listing them.
         foreach (var held in stateStore.ListCaseVariantHolds(int.MaxValue).Where(path => !File.Exists(Path.Combine(folderPath, path.Replace('/', Path.DirectorySeparatorChar)))))
@@ -73,10 +73,10 @@ internal partial class Program
             // As the watcher's delete: an unauthorized or outbound-suppressed removal is held, not published.
             if (!authorization.Observation.Authorized || AgentReaderMode.RefreshAndIsOutboundSuppressed())
             {
-                if (TryGetRelativePath(folderPath, path, out var heldPath)) awc(heldPath, stateStore);
+                if (TryGetRelativePath(folderPath, path, out var heldPath)) QuarantineLocalRemoval(heldPath, stateStore);
                 continue;
             }
-            await ato(path, folderPath, sync.ServerUrl, sharedHttpClient ?? httpClient, stateStore, localTrash, statePaths.ObjectsRoot, knownHashes, suppressUntilUtc,
+            await HandleWatcherDeleteAsync(path, folderPath, sync.ServerUrl, sharedHttpClient ?? httpClient, stateStore, localTrash, statePaths.ObjectsRoot, knownHashes, suppressUntilUtc,
                 gate, pathLocks, excludePatterns, uploadQueue, 3, TimeSpan.FromSeconds(1), cancellationToken, "scan");
         }
     }

@@ -84,9 +84,6 @@ internal partial class Program
     internal static Task<ServerFileRecord?> UploadStagedFileAsync(string serverUrl, HttpClient httpClient, DurableUploadQueueStore uploadQueue, LocalStateStore stateStore, DurableUploadQueueEntry entry, string? sourcePath, int retryCount, TimeSpan retryBaseDelay, CancellationToken cancellationToken, Action? onRenameDeferred, string? rootFolder)
         => UploadRelativePathAsync(serverUrl, httpClient, uploadQueue, stateStore, entry, sourcePath, retryCount, retryBaseDelay, cancellationToken, onRenameDeferred, rootFolder);
 
-    internal static Task<ServerFileRecord?> avh(string serverUrl, HttpClient httpClient, DurableUploadQueueStore uploadQueue, LocalStateStore stateStore, DurableUploadQueueEntry entry, string? sourcePath, int retryCount, TimeSpan retryBaseDelay, CancellationToken cancellationToken, Action? onRenameDeferred, string? rootFolder, UploadConflictRecoveryScope conflictRecoveryScope, LocalMutationAuthorizationObservation conflictRecoveryAuthorization)
-        => UploadRelativePathAttemptAsync(serverUrl, httpClient, uploadQueue, stateStore, entry, sourcePath, retryCount, retryBaseDelay, cancellationToken, onRenameDeferred, rootFolder, conflictRecoveryScope, conflictRecoveryAuthorization);
-
     /// <summary>The delta signature of the uploaded file, saved beside the folder's other
     /// signatures so the next edit can upload a delta.</summary>
     internal static Task WriteSignatureAsync(string filePath, string signaturesDirectory, string relativePath, CancellationToken cancellationToken)
@@ -99,7 +96,7 @@ internal partial class Program
     /// The upload encryption decision for a staged object: the folder's key (none without a real
     /// folder id) and the E2E policy decide it; Encrypt is true only for an explicit Encrypt.
     /// </summary>
-    internal static (EncryptionPolicy.UploadDecision Decision, FolderKey? FolderKey, bool Encrypt) axm(string objectPath, string? folderId, bool assumePolicy)
+    internal static (EncryptionPolicy.UploadDecision Decision, FolderKey? FolderKey, bool Encrypt) DecideUploadEncryption(string objectPath, string? folderId, bool assumePolicy)
     {
         var folderKey = string.IsNullOrWhiteSpace(folderId) || folderId == "default-folder"
             ? null

@@ -69,15 +69,6 @@ internal partial class Program
         bool retryNotFound)
         => SendWithRetryAsync(send, retryCount, retryBaseDelay, cancellationToken, retryConflict, retryNotFound);
 
-    internal static Task<HttpResponseMessage> aym(
-        Func<CancellationToken, Task<HttpResponseMessage>> send,
-        int retryCount,
-        TimeSpan retryBaseDelay,
-        CancellationToken cancellationToken,
-        bool retryConflict = false,
-        bool retryNotFound = false)
-        => SendWithRetryAsync(send, retryCount, retryBaseDelay, cancellationToken, retryConflict, retryNotFound);
-
     /// <summary>The relay's JSON answer, or null (logged with its context) when the body is not
     /// readable JSON of that shape.</summary>
     internal static async Task<T?> ReadJsonResponseAsync<T>(HttpContent content, string context, CancellationToken cancellationToken)
@@ -93,8 +84,4 @@ internal partial class Program
             return null;
         }
     }
-
-    internal static Task<T?> awm<T>(HttpContent content, string context, CancellationToken cancellationToken)
-        where T : class
-        => ReadJsonResponseAsync<T>(content, context, cancellationToken);
 }

@@ -5,7 +5,7 @@ using VellaTor.Core.Sync;
 
 /// <summary>
 /// Scan candidates and path rules of the scan, the rename bookkeeping entry points, and the
-/// watcher's rename helpers (short decompiled names forward to the named methods).
+/// watcher's rename helpers.
 /// </summary>
 internal partial class Program
 {
@@ -103,23 +103,16 @@ internal partial class Program
         }
     }
 
-    internal static Task atr(string filePath, string rootFolder, string serverUrl, HttpClient httpClient, LocalStateStore stateStore,
-        Dictionary<string, string> knownHashes, Dictionary<string, DateTimeOffset> suppressUntilUtc, object gate, PathLockRegistry pathLocks,
-        IReadOnlySet<string> excludePatterns, DurableUploadQueueStore uploadQueue, string objectsRoot, long maxUploadBytes, int retryCount,
-        TimeSpan retryBaseDelay, LocalMutationAuthorizationObservation authorizationObservation, CancellationToken cancellationToken)
-        => HandleWatcherChangeAsync(filePath, rootFolder, serverUrl, httpClient, stateStore, knownHashes, suppressUntilUtc, gate, pathLocks,
-            excludePatterns, uploadQueue, objectsRoot, maxUploadBytes, retryCount, retryBaseDelay, authorizationObservation, cancellationToken);
-
     /// <summary>An unauthorized local rename is held, not published.</summary>
-    internal static Task awd(string oldFullPath, string newFullPath, string oldRelativePath, string newRelativePath,
+    internal static Task ApplyLocalRenameAsync(string oldFullPath, string newFullPath, string oldRelativePath, string newRelativePath,
         LocalStateStore stateStore, CancellationToken cancellationToken)
         => VellaTor.Agent.Program.ApplyLocalRenameAsync(oldFullPath, newFullPath, oldRelativePath, newRelativePath, stateStore, cancellationToken);
 
     /// <summary>An unauthorized local removal is held, not published.</summary>
-    internal static void awc(string relativePath, LocalStateStore stateStore)
+    internal static void QuarantineLocalRemoval(string relativePath, LocalStateStore stateStore)
         => VellaTor.Agent.Program.QuarantineLocalRemoval(relativePath, stateStore);
 
-    internal static Task awh(string directoryPath, string rootFolder, string serverUrl, HttpClient httpClient, LocalStateStore stateStore,
+    internal static Task EnsureLocalDirectoryMarkerAsync(string directoryPath, string rootFolder, string serverUrl, HttpClient httpClient, LocalStateStore stateStore,
         Dictionary<string, string> knownHashes, Dictionary<string, DateTimeOffset> suppressUntilUtc, object gate, PathLockRegistry pathLocks,
         IReadOnlySet<string> excludePatterns, DurableUploadQueueStore uploadQueue, string objectsRoot, long maxUploadBytes, int retryCount,
         TimeSpan retryBaseDelay, LocalMarkerSelfWriteSuppression markerSelfWriteSuppression,
@@ -128,7 +121,7 @@ internal partial class Program
             suppressUntilUtc, gate, pathLocks, excludePatterns, uploadQueue, objectsRoot, maxUploadBytes, retryCount, retryBaseDelay,
             markerSelfWriteSuppression, authorizationObservation, cancellationToken);
 
-    internal static Task awo(string oldFullPath, string newFullPath, string rootFolder, string serverUrl, HttpClient httpClient,
+    internal static Task RenameDirectoryFromWatcherAsync(string oldFullPath, string newFullPath, string rootFolder, string serverUrl, HttpClient httpClient,
         LocalStateStore stateStore, Dictionary<string, string> knownHashes, Dictionary<string, DateTimeOffset> suppressUntilUtc, object gate,
         PathLockRegistry pathLocks, IReadOnlySet<string> excludePatterns, DurableUploadQueueStore uploadQueue, string objectsRoot,
         long maxUploadBytes, int retryCount, TimeSpan retryBaseDelay, CancellationToken cancellationToken)

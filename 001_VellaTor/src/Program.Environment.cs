@@ -75,10 +75,6 @@ internal partial class Program
             }
         });
 
-    internal static string? azb(string name) => ReadEnv(name);
-
-    internal static string avx(long bytes) => FormatBytes(bytes);
-
     /// <summary>Downloads from the relay run unless VELLATOR_PULLS_ENABLED is 0.</summary>
     internal static bool ResolvePullsEnabled() => ReadBoundedEnvironmentValue("VELLATOR_PULLS_ENABLED", 1, 0, 1) == 1;
 

@@ -3,8 +3,7 @@ using VellaTor.Agent;
 /// <summary>
 /// Small shared helpers over the daemon's in-memory local state: the known-hash cache and the
 /// self-write suppression window (both keyed by full path and guarded by the shared state gate),
-/// and path containment under the folder root. The short names further down are the decompiled
-/// spellings some callers still use; each forwards to the helper it stands for.
+/// and path containment under the folder root.
 /// </summary>
 internal partial class Program
 {
@@ -90,21 +89,4 @@ internal partial class Program
 
     internal static async Task<string> ComputeFileHashAsync(string path, CancellationToken cancellationToken)
         => (await FileContentHasher.ComputeAsync(path, cancellationToken))!;
-
-    internal static bool asu(string fullPath, string rootFolder, IReadOnlySet<string> excludePatterns)
-        => IsExcluded(fullPath, rootFolder, excludePatterns);
-
-    internal static bool asx(string rootFolder, string path) => IsContainedPath(rootFolder, path);
-
-    internal static bool asw(string rootFolder, string fullPath, out string relativePath)
-        => TryGetRelativePath(rootFolder, fullPath, out relativePath);
-
-    internal static bool ate(string fullPath, Dictionary<string, DateTimeOffset> suppressUntilUtc, object gate)
-        => IsSuppressed(fullPath, suppressUntilUtc, gate);
-
-    internal static void ath(string fullPath, string contentHash, Dictionary<string, string> knownHashes, object gate)
-        => SetKnownHash(fullPath, contentHash, knownHashes, gate);
-
-    internal static void atk(string fullPath, Dictionary<string, string> knownHashes, object gate)
-        => ForgetKnownHash(fullPath, knownHashes, gate);
 }

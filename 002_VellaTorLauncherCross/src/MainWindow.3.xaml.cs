@@ -35,60 +35,60 @@ namespace VellaTor.Launcher.Cross
         VellaTor.Launcher.Cross.ViewModels.IFolderUpdatesActions,
         VellaTor.Launcher.Cross.ViewModels.IIncomingChangeActions
     {
-        private sealed partial class ys
+        private sealed partial class ContactOfferRefreshClosure
         {
-            internal void ken()
+            internal void ApplyRefresh()
             {
                 // When this check fails nothing below runs, so every offer map and history row
                 // keeps its previous contents.
-                if (!kee.kdg()) return;
+                if (!refreshScope.IsRefreshCurrent()) return;
                 // Snapshot taken before the per-offer maps are cleared. Its four items go back
                 // into the status, accept, acknowledge-only and revision maps for offers that are
                 // still incoming, and its keys stop phase text from replacing that status further
                 // down.
                 var pendingMutationState =
                     System.Linq.Enumerable.ToDictionary(
-                        System.Linq.Enumerable.Where(incoming.Keys, kee.kdb ??= kee.kdo),
+                        System.Linq.Enumerable.Where(incoming.Keys, refreshScope.inFlightOfferFilter ??= refreshScope.IsOfferActionInFlight),
                         id => id,
-                        kee.kdc ??= kee.kdp,
+                        refreshScope.offerStatusSelector ??= refreshScope.SnapshotOfferStatus,
                         StringComparer.Ordinal);
                 // Every per-offer map is rebuilt from incoming alone, so an offer missing from
                 // incoming loses all of its entries here. The security hold and archived-lifetime
                 // sets are not cleared and carry over.
-                kee.kda._contactClipboardOffers.Clear();
-                kee.kda._contactClipboardOfferRows.Clear();
-                kee.kda._contactClipboardOfferLabels.Clear();
-                kee.kda._contactClipboardOfferStatus.Clear();
-                kee.kda._contactClipboardOfferStatusRevision.Clear();
-                kee.kda._contactClipboardAuthoritativeSafetyStatus.Clear();
-                kee.kda._contactClipboardStorageUnavailableOffers.Clear();
-                kee.kda._contactClipboardProcessedOffers.Clear();
-                kee.kda._contactClipboardOfferCanAccept.Clear();
-                kee.kda._contactClipboardOfferAckOnly.Clear();
-                kee.kda._contactClipboardLifecycles.Clear();
+                refreshScope.mainWindow._contactClipboardOffers.Clear();
+                refreshScope.mainWindow._contactClipboardOfferRows.Clear();
+                refreshScope.mainWindow._contactClipboardOfferLabels.Clear();
+                refreshScope.mainWindow._contactClipboardOfferStatus.Clear();
+                refreshScope.mainWindow._contactClipboardOfferStatusRevision.Clear();
+                refreshScope.mainWindow._contactClipboardAuthoritativeSafetyStatus.Clear();
+                refreshScope.mainWindow._contactClipboardStorageUnavailableOffers.Clear();
+                refreshScope.mainWindow._contactClipboardProcessedOffers.Clear();
+                refreshScope.mainWindow._contactClipboardOfferCanAccept.Clear();
+                refreshScope.mainWindow._contactClipboardOfferAckOnly.Clear();
+                refreshScope.mainWindow._contactClipboardLifecycles.Clear();
                 // rows is the same dictionary as the history-row field, not a copy.
-                var rows = kee.kda._contactClipboardIncomingHistoryRows;
+                var rows = refreshScope.mainWindow._contactClipboardIncomingHistoryRows;
                 // Materialized before the optional Clear below; a lazy query over rows would see
                 // the dictionary already emptied.
                 var kept = rows
-                    .Where(kee.kdd ??= kee.kdq)
+                    .Where(refreshScope.keptRowFilter ??= refreshScope.IsRowKeptThroughRebuild)
                     .ToArray();
                 // Kept rows are written back whether or not the dictionary was cleared; without
                 // the clear they overwrite their own keys.
                 if (prepared.Item5)
-                    kee.kda._contactClipboardIncomingHistoryRows.Clear();
-                kee.kda._contactClipboardHistoryComments =
+                    refreshScope.mainWindow._contactClipboardIncomingHistoryRows.Clear();
+                refreshScope.mainWindow._contactClipboardHistoryComments =
                     prepared.Item6;
                 foreach (var row in kept)
-                    kee.kda._contactClipboardIncomingHistoryRows
+                    refreshScope.mainWindow._contactClipboardIncomingHistoryRows
                         [row.Key] = row.Value;
                 // The stale keys are copied before removal, because the loop removes entries from
                 // the dictionary it filters. This runs after the kept rows are restored, so
                 // restored rows past retention are dropped too.
                 foreach (var stale in rows
-                    .Where(keh ??= keo)
+                    .Where(staleRowFilter ??= IsRowPastRetention)
                     .Select(pair => pair.Key)
-                    .ToArray()) kee.kda
+                    .ToArray()) refreshScope.mainWindow
                     ._contactClipboardIncomingHistoryRows
                     .Remove(stale);
                 // The loop writes back into prepared.Item1 while walking it, so the keys are
@@ -98,13 +98,13 @@ namespace VellaTor.Launcher.Cross
                     // An offer archived for its lifetime but not yet in history becomes history. A
                     // saved inactive-contact decline is used when one exists; otherwise the
                     // projection is copied with the History phase and accept turned off.
-                    if (kee.kda._contactClipboardArchivedLifetime
+                    if (refreshScope.mainWindow._contactClipboardArchivedLifetime
                             .Contains(offerId) &&
                         !prepared.Item1[offerId].IsHistory)
                         prepared.Item1[offerId] =
                             MainWindow.KeepSavedInactiveContactDecline(
                                 prepared.Item1[offerId],
-                                kee.kda
+                                refreshScope.mainWindow
                                     .SavedContactClipboardHistoryRecord(
                                         offerId,
                                         prepared.Item2)) ??
@@ -115,10 +115,10 @@ namespace VellaTor.Launcher.Cross
                                     CanAccept = false
                                 });
                 }
-                // Only records that pass kep get a history row: archived once or archived for
+                // Only records that pass IsRetainedArchivedRecord get a history row: archived once or archived for
                 // life, and still inside retention.
                 foreach (var record in prepared.Item2
-                    .Where(kei ??= kep))
+                    .Where(historyRecordFilter ??= IsRetainedArchivedRecord))
                 {
                     // incoming is keyed by the "D" form of the offer id (hyphenated, 36
                     // characters), so the lookup must use the same format.
@@ -138,7 +138,7 @@ namespace VellaTor.Launcher.Cross
                               : MainWindow.SavedInactiveContactDecline(
                                     record) ??
                                 MainWindow.SavedInactiveContactDecline(
-                                    kee.kda
+                                    refreshScope.mainWindow
                                         .SavedContactClipboardHistoryRecord(
                                             record.OfferId.ToString("D"),
                                             Array
@@ -150,10 +150,10 @@ namespace VellaTor.Launcher.Cross
                     // If the record is not itself an inactive-contact decline but the current
                     // projection is, the row takes the projection's status and text so the decline
                     // stays visible.
-                    kee.kda._contactClipboardIncomingHistoryRows[
+                    refreshScope.mainWindow._contactClipboardIncomingHistoryRows[
                         ContactClipboardRowId.ForOffer(
                             record.OfferId.ToString("D"))] =
-                            kee.kda
+                            refreshScope.mainWindow
                                 .BuildContactClipboardHistoryRow(
                                     MainWindow
                                         .SavedInactiveContactDecline(
@@ -173,20 +173,20 @@ namespace VellaTor.Launcher.Cross
                 foreach (var pair in incoming)
                 {
                     var offer = pair.Value;
-                    kee.kda._contactClipboardOffers[offer.OfferId] =
+                    refreshScope.mainWindow._contactClipboardOffers[offer.OfferId] =
                         offer;
                     // Restored first, so every check below can override it.
                     if (pendingMutationState.TryGetValue(
                             offer.OfferId,
                             out var stable))
                     {
-                        kee.kda._contactClipboardOfferStatus[
+                        refreshScope.mainWindow._contactClipboardOfferStatus[
                             offer.OfferId] = stable.Item1;
-                        kee.kda._contactClipboardOfferCanAccept[
+                        refreshScope.mainWindow._contactClipboardOfferCanAccept[
                             offer.OfferId] = stable.Item2;
-                        kee.kda._contactClipboardOfferAckOnly[
+                        refreshScope.mainWindow._contactClipboardOfferAckOnly[
                             offer.OfferId] = stable.Item3;
-                        kee.kda._contactClipboardOfferStatusRevision[
+                        refreshScope.mainWindow._contactClipboardOfferStatusRevision[
                             offer.OfferId] = stable.Item4;
                     }
                     // A retry-acknowledgement recovery leaves the offer acceptable only for
@@ -198,18 +198,18 @@ namespace VellaTor.Launcher.Cross
                         ContactClipboardRecoveryAction
                             .RetryAcknowledgement)
                     {
-                        kee.kda._contactClipboardOfferStatusRevision
+                        refreshScope.mainWindow._contactClipboardOfferStatusRevision
                             .Remove(offer.OfferId);
-                        kee.kda._contactClipboardAuthoritativeSafetyStatus
+                        refreshScope.mainWindow._contactClipboardAuthoritativeSafetyStatus
                             .Add(offer.OfferId);
-                        kee.kda._contactClipboardOfferStatus[
+                        refreshScope.mainWindow._contactClipboardOfferStatus[
                             offer.OfferId] =
                                 Loc.T("ContactClipboard_RetryAcknowledgement");
-                        kee.kda._contactClipboardOfferCanAccept[
+                        refreshScope.mainWindow._contactClipboardOfferCanAccept[
                             offer.OfferId] = true;
-                        kee.kda._contactClipboardOfferAckOnly[
+                        refreshScope.mainWindow._contactClipboardOfferAckOnly[
                             offer.OfferId] = true;
-                        kee.kda._contactClipboardProcessedOffers
+                        refreshScope.mainWindow._contactClipboardProcessedOffers
                             .Add(offer.OfferId);
                     }
                     else if (!recoveryByOffer.ContainsKey(offer.OfferId) &&
@@ -217,11 +217,11 @@ namespace VellaTor.Launcher.Cross
                              (offer.State == "claimed" ||
                               offer.State == "apply_unknown"))
                     {
-                        kee.kda._contactClipboardOfferStatusRevision
+                        refreshScope.mainWindow._contactClipboardOfferStatusRevision
                             .Remove(offer.OfferId);
-                        kee.kda._contactClipboardAuthoritativeSafetyStatus
+                        refreshScope.mainWindow._contactClipboardAuthoritativeSafetyStatus
                             .Add(offer.OfferId);
-                        kee.kda._contactClipboardOfferStatus[
+                        refreshScope.mainWindow._contactClipboardOfferStatus[
                             offer.OfferId] =
                                 Loc.T("ContactClipboard_AcceptedElsewhere") +
                                 (offer.State == "apply_unknown"
@@ -229,11 +229,11 @@ namespace VellaTor.Launcher.Cross
                                       Loc.T(
                                           "ContactClipboard_ApplyUnknown")
                                     : string.Empty);
-                        kee.kda._contactClipboardProcessedOffers
+                        refreshScope.mainWindow._contactClipboardProcessedOffers
                             .Add(offer.OfferId);
-                        kee.kda._contactClipboardOfferAckOnly
+                        refreshScope.mainWindow._contactClipboardOfferAckOnly
                             .Remove(offer.OfferId);
-                        kee.kda._contactClipboardOfferCanAccept[
+                        refreshScope.mainWindow._contactClipboardOfferCanAccept[
                             offer.OfferId] = false;
                     }
                     else if ((recoveryByOffer.TryGetValue(
@@ -247,19 +247,19 @@ namespace VellaTor.Launcher.Cross
                                   "apply_unknown",
                                   StringComparison.Ordinal))
                     {
-                        kee.kda._contactClipboardOfferStatusRevision
+                        refreshScope.mainWindow._contactClipboardOfferStatusRevision
                             .Remove(offer.OfferId);
-                        kee.kda._contactClipboardAuthoritativeSafetyStatus
+                        refreshScope.mainWindow._contactClipboardAuthoritativeSafetyStatus
                             .Add(offer.OfferId);
-                        kee.kda._contactClipboardOfferStatus[
+                        refreshScope.mainWindow._contactClipboardOfferStatus[
                             offer.OfferId] =
                                 Loc.T(
                                     "ContactClipboard_ApplyUnknown");
-                        kee.kda._contactClipboardProcessedOffers
+                        refreshScope.mainWindow._contactClipboardProcessedOffers
                             .Add(offer.OfferId);
-                        kee.kda._contactClipboardOfferAckOnly
+                        refreshScope.mainWindow._contactClipboardOfferAckOnly
                             .Remove(offer.OfferId);
-                        kee.kda._contactClipboardOfferCanAccept[
+                        refreshScope.mainWindow._contactClipboardOfferCanAccept[
                             offer.OfferId] = false;
                     }
                     // Runs after the recovery and claim branches, so the upgrade message replaces
@@ -267,16 +267,16 @@ namespace VellaTor.Launcher.Cross
                     if (!ContactClipboardOfferHeader
                             .IsSupportedFormat(offer.Format))
                     {
-                        kee.kda._contactClipboardOfferStatusRevision
+                        refreshScope.mainWindow._contactClipboardOfferStatusRevision
                             .Remove(offer.OfferId);
-                        kee.kda._contactClipboardAuthoritativeSafetyStatus
+                        refreshScope.mainWindow._contactClipboardAuthoritativeSafetyStatus
                             .Add(offer.OfferId);
-                        kee.kda._contactClipboardOfferStatus[
+                        refreshScope.mainWindow._contactClipboardOfferStatus[
                             offer.OfferId] =
                                 Loc.T("ContactClipboard_ErrorUpgrade");
-                        kee.kda._contactClipboardOfferAckOnly
+                        refreshScope.mainWindow._contactClipboardOfferAckOnly
                             .Remove(offer.OfferId);
-                        kee.kda._contactClipboardOfferCanAccept[
+                        refreshScope.mainWindow._contactClipboardOfferCanAccept[
                             offer.OfferId] = false;
                     }
                     // Skipped for unsupported formats and apply_unknown offers, so the upgrade and
@@ -286,34 +286,34 @@ namespace VellaTor.Launcher.Cross
                             offer.Format) &&
                         offer.State != "apply_unknown")
                     {
-                        kee.kda._contactClipboardOfferStatusRevision
+                        refreshScope.mainWindow._contactClipboardOfferStatusRevision
                             .Remove(offer.OfferId);
-                        kee.kda._contactClipboardAuthoritativeSafetyStatus
+                        refreshScope.mainWindow._contactClipboardAuthoritativeSafetyStatus
                             .Add(offer.OfferId);
-                        kee.kda
+                        refreshScope.mainWindow
                             ._contactClipboardStorageUnavailableOffers
                             .Add(offer.OfferId);
-                        kee.kda._contactClipboardOfferStatus[
+                        refreshScope.mainWindow._contactClipboardOfferStatus[
                             offer.OfferId] =
                                 Loc.T(
                                     "ContactSecurity_Unavailable");
-                        kee.kda._contactClipboardOfferAckOnly
+                        refreshScope.mainWindow._contactClipboardOfferAckOnly
                             .Remove(offer.OfferId);
-                        kee.kda._contactClipboardOfferCanAccept[
+                        refreshScope.mainWindow._contactClipboardOfferCanAccept[
                             offer.OfferId] = false;
                     }
                     // Indexer lookup: prepared.Item1 must hold a projection for every incoming
                     // offer.
                     var lifecycleResult = prepared.Item1[offer.OfferId];
-                    kee.kda._contactClipboardLifecycles[offer.OfferId] =
+                    refreshScope.mainWindow._contactClipboardLifecycles[offer.OfferId] =
                         lifecycleResult;
                     // Applied after the checks above, so for ack-only projections the projection's
                     // accept flag is the final value.
                     if (lifecycleResult.AckOnly)
                     {
-                        kee.kda._contactClipboardOfferAckOnly[
+                        refreshScope.mainWindow._contactClipboardOfferAckOnly[
                             offer.OfferId] = true;
-                        kee.kda._contactClipboardOfferCanAccept[
+                        refreshScope.mainWindow._contactClipboardOfferCanAccept[
                             offer.OfferId] =
                                 lifecycleResult.CanAccept;
                     }
@@ -323,25 +323,25 @@ namespace VellaTor.Launcher.Cross
                         !pendingMutationState.ContainsKey(
                             offer.OfferId))
                     {
-                        kee.kda._contactClipboardOfferStatus[
+                        refreshScope.mainWindow._contactClipboardOfferStatus[
                             offer.OfferId] =
-                                kee.kda
+                                refreshScope.mainWindow
                                     .ContactClipboardPhaseText(
                                         offer.OfferId,
                                         lifecycleResult.TextKey);
                     }
                     // Last status write, so the key-changed hold text wins over every earlier
                     // status. The accept flags are left as they are.
-                    if (kee.kda._contactClipboardSecurityHold
+                    if (refreshScope.mainWindow._contactClipboardSecurityHold
                             .Contains(offer.OfferId))
                     {
-                        kee.kda._contactClipboardOfferStatus[
+                        refreshScope.mainWindow._contactClipboardOfferStatus[
                             offer.OfferId] =
                                 Loc.T(
                                     "ContactClipboard_KeyChangedHeld");
                     }
                     var senderLabel = labels[offer.ParsedSenderId];
-                    kee.kda._contactClipboardOfferLabels[offer.OfferId] =
+                    refreshScope.mainWindow._contactClipboardOfferLabels[offer.OfferId] =
                         (offer.ParsedSenderId, senderLabel);
                     // History and expired offers keep their status and label entries but get no
                     // offer row and raise no attention.
@@ -350,34 +350,34 @@ namespace VellaTor.Launcher.Cross
                             offer.CreatedAtUnixMs,
                             nowMs))
                     {
-                        kee.kda._contactClipboardOfferRows[
-                            offer.OfferId] = kee.kda
+                        refreshScope.mainWindow._contactClipboardOfferRows[
+                            offer.OfferId] = refreshScope.mainWindow
                                 .BuildContactClipboardOfferRow(
                                     offer,
                                     senderLabel);
-                        kee.kda.NoteTransferAttention(
+                        refreshScope.mainWindow.NoteTransferAttention(
                             new[] { offer.OfferId });
                     }
                 }
-                kee.kda._contactClipboardIncomingOwner =
-                    kee.sourceContext;
+                refreshScope.mainWindow._contactClipboardIncomingOwner =
+                    refreshScope.sourceContext;
                 // Authoritative only when nothing was rejected, no journal was unavailable and
                 // prepared.Item4 holds. Any one failure marks the whole source unreadable.
-                kee.kda._contactClipboardIncomingState =
+                refreshScope.mainWindow._contactClipboardIncomingState =
                     selection.RejectedItems.Count == 0 &&
                     unavailableJournals.Count == 0 &&
                     prepared.Item4
                         ? TransferSourceRefreshState.Authoritative
                         : TransferSourceRefreshState.StoreUnreadable;
                 // Runs only after all maps, rows and the refresh state are in place.
-                kee.kda.LoadAllContactOffers();
-                kee.kda.ReportContactClipboardMalformedOffers(
+                refreshScope.mainWindow.LoadAllContactOffers();
+                refreshScope.mainWindow.ReportContactClipboardMalformedOffers(
                     selection, true);
-                kee.kda.HydrateUnknownContactClipboardSenders(
+                refreshScope.mainWindow.HydrateUnknownContactClipboardSenders(
                     labels);
             }
 
-            internal bool keo(
+            internal bool IsRowPastRetention(
                 System.Collections.Generic.KeyValuePair<string, TransferViewModel> pair)
             {
                 // The checked conversion throws OverflowException for a creation time before the
@@ -390,21 +390,21 @@ namespace VellaTor.Launcher.Cross
                     ), nowMs);
             }
 
-            internal bool kep(
+            internal bool IsRetainedArchivedRecord(
                 VellaTor.Launcher.Cross.Services.ContactClipboard.
                 ContactClipboardHistoryRecord row)
             {
                 // The conditional binds looser than ||, so either archive flag leads to the
                 // retention test, and neither gives false.
                 return row.ArchivedOnce ||
-                    kee.kda._contactClipboardArchivedLifetime
+                    refreshScope.mainWindow._contactClipboardArchivedLifetime
                         .Contains(row.OfferId.ToString("D"))
                     ? VellaTor.Launcher.Cross.Services.ContactClipboard.ContactClipboardLifecyclePolicy.Retained(
                         row.CreatedAtUnixMs, nowMs)
                     : false;
             }
 
-            internal bool keq(
+            internal bool IsAckOnlyDeadlineOpen(
                 VellaTor.Launcher.Cross.Services.ContactClipboard.
                 ContactClipboardOfferDto offer)
             {
@@ -420,15 +420,15 @@ namespace VellaTor.Launcher.Cross
                 return false;
             }
 
-            internal bool ker(
+            internal bool IsSharedRetryDue(
                 VellaTor.Launcher.Cross.Services.ContactClipboard.
                 ContactClipboardOfferDto offer)
             {
                 // The shared retry check only runs for v2 envelopes from active senders. A missing
-                // projection gives false here, unlike keq and kes, which throw.
+                // projection gives false here, unlike IsAckOnlyDeadlineOpen and PairWithVisibility, which throw.
                 return offer.IsEnvelopeV2 &&
                     !inactiveSenders.Contains(offer.ParsedSenderId) &&
-                    kee.kda
+                    refreshScope.mainWindow
                         .ContactClipboardSharedRetryDue(offer.OfferId) &&
                     prepared.Item1.TryGetValue(
                         offer.OfferId,
@@ -447,7 +447,7 @@ namespace VellaTor.Launcher.Cross
             internal (
                 VellaTor.Launcher.Cross.Services.ContactClipboard.
                 ContactClipboardOfferDto offer,
-                bool visible) kes(
+                bool visible) PairWithVisibility(
                 VellaTor.Launcher.Cross.Services.ContactClipboard.
                 ContactClipboardOfferDto offer)
             {

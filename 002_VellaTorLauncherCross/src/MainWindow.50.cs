@@ -52,20 +52,20 @@ public partial class MainWindow : Window, ViewModels.IFolderUpdatesActions, View
         public SyncAttentionTarget(string FolderId, string DisplayName, string Reason, string Summary,
             int AffectedFolderCount, IReadOnlyList<string>? FolderIds = null)
         {
-            gra = FolderId;
-            grb = DisplayName;
-            grc = Reason;
-            grd = Summary;
-            gre = AffectedFolderCount;
-            grf = FolderIds;
+            _folderId = FolderId;
+            _displayName = DisplayName;
+            _reason = Reason;
+            _summary = Summary;
+            _affectedFolderCount = AffectedFolderCount;
+            _folderIds = FolderIds;
         }
 
-        public string FolderId { get => gra; init => gra = value; }
-        public string DisplayName { get => grb; init => grb = value; }
-        public string Reason { get => grc; init => grc = value; }
-        public string Summary { get => grd; init => grd = value; }
-        public int AffectedFolderCount { get => gre; init => gre = value; }
-        public IReadOnlyList<string>? FolderIds { get => grf; init => grf = value; }
+        public string FolderId { get => _folderId; init => _folderId = value; }
+        public string DisplayName { get => _displayName; init => _displayName = value; }
+        public string Reason { get => _reason; init => _reason = value; }
+        public string Summary { get => _summary; init => _summary = value; }
+        public int AffectedFolderCount { get => _affectedFolderCount; init => _affectedFolderCount = value; }
+        public IReadOnlyList<string>? FolderIds { get => _folderIds; init => _folderIds = value; }
 
         public override string ToString()
         {
@@ -99,7 +99,7 @@ public partial class MainWindow : Window, ViewModels.IFolderUpdatesActions, View
         /// Hashes the same six fields that Equals compares, so hashed lookups stay consistent with
         /// equality.
         /// </summary>
-        public override int GetHashCode() => HashCode.Combine(gra, grb, grc, grd, gre, grf);
+        public override int GetHashCode() => HashCode.Combine(_folderId, _displayName, _reason, _summary, _affectedFolderCount, _folderIds);
 
         public override bool Equals(object? obj) => obj is SyncAttentionTarget other && Equals(other);
 
@@ -108,12 +108,12 @@ public partial class MainWindow : Window, ViewModels.IFolderUpdatesActions, View
         /// two distinct lists with the same ids are unequal unless the list type overrides Equals.
         /// </summary>
         public bool Equals(SyncAttentionTarget other)
-            => string.Equals(gra, other.gra)
-                && string.Equals(grb, other.grb)
-                && string.Equals(grc, other.grc)
-                && string.Equals(grd, other.grd)
-                && gre == other.gre
-                && Equals(grf, other.grf);
+            => string.Equals(_folderId, other._folderId)
+                && string.Equals(_displayName, other._displayName)
+                && string.Equals(_reason, other._reason)
+                && string.Equals(_summary, other._summary)
+                && _affectedFolderCount == other._affectedFolderCount
+                && Equals(_folderIds, other._folderIds);
 
         public void Deconstruct(out string FolderId, out string DisplayName, out string Reason, out string Summary,
             out int AffectedFolderCount, out IReadOnlyList<string>? FolderIds)

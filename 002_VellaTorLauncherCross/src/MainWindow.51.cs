@@ -115,8 +115,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         Controls.SendFanOutRequest request) : Services.ISendFanOutPorts
     {
         // The window and request under the names the port bodies use.
-        private MainWindow gtp => window;
-        private Controls.SendFanOutRequest gtq => request;
+        private MainWindow ownerWindow => window;
+        private Controls.SendFanOutRequest fanOutRequest => request;
 
         public void ReportProgress(Services.SendFanOutProgress progress) =>
             window._manualSendView.BeginFanOutStep(progress);

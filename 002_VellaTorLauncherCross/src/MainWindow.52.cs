@@ -26,7 +26,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
     private sealed partial class SendFanOutPorts : ISendFanOutPorts
     {
         public Task<bool> ConfirmSendToFirstAsync(int affordable, int total) =>
-            gtp.ConfirmFanOutDailyShortAsync(affordable, total);
+            ownerWindow.ConfirmFanOutDailyShortAsync(affordable, total);
 
         public async Task<SendFanOutOutcome> SendFileAsync(
             ManualSendTarget target,
@@ -40,14 +40,14 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 return new SendFanOutOutcome(target, SendFanOutState.NotSent);
             }
 
-            gtp._manualSendOperation = ManualSendOperation.File;
+            ownerWindow._manualSendOperation = ManualSendOperation.File;
             // Cancelling the token stops the window's file coordinator. The registration is
             // disposed once this step returns.
-            using var registration = cancellationToken.Register(() => gtp._fileSendCoordinator.Cancel());
+            using var registration = cancellationToken.Register(() => ownerWindow._fileSendCoordinator.Cancel());
             var outcome = await RunStepAsync(
                 target,
                 cancellationToken,
-                () => gtp.SendFileToTargetAsync(file.SourcePath, file.FileName, target, clientTransferId, note));
+                () => ownerWindow.SendFileToTargetAsync(file.SourcePath, file.FileName, target, clientTransferId, note));
             if (!outcome.Delivered)
             {
                 // A missing cause is derived from the state, for example Failed becomes
@@ -62,7 +62,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             }
 
             // Direct send: a known peer that is offline gets it queued.
-            var peer = gtp.FindManualTransferTarget(target.Id);
+            var peer = ownerWindow.FindManualTransferTarget(target.Id);
             // A target not found as a peer gives null, which compares unequal to false and counts
             // as Sent. Only a known offline peer is queued.
             return outcome with { State = peer?.IsOnline == false ? SendFanOutState.QueuedWhileOffline : SendFanOutState.Sent };
@@ -72,22 +72,22 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             ManualSendTarget contact, string? note, CancellationToken cancellationToken)
         {
             if (cancellationToken.IsCancellationRequested
-                || gtq.Clipboard is not { } clipboard)
+                || fanOutRequest.Clipboard is not { } clipboard)
             {
                 return new SendFanOutOutcome(contact, SendFanOutState.NotSent);
             }
 
             var clip = new ViewModels.ContactClipboardSendRequest(
-                clipboard, contact.Id, contact.DisplayName, gtq.RichWasDiscarded, note);
+                clipboard, contact.Id, contact.DisplayName, fanOutRequest.RichWasDiscarded, note);
             // The previous contact clipboard send's lease is retired before it is replaced, and
             // any targeted send is cleared, so only this request stays pending.
-            gtp._pendingContactClipboardSend?.SendLease.Retire();
-            gtp._pendingTargetedClipboardSend = null;
-            gtp._manualSendOperation = ManualSendOperation.Clipboard;
-            gtp._pendingContactClipboardSend = clip;
-            using var cancellation = cancellationToken.Register(gtp.CancelTargetedClipboardOperation);
+            ownerWindow._pendingContactClipboardSend?.SendLease.Retire();
+            ownerWindow._pendingTargetedClipboardSend = null;
+            ownerWindow._manualSendOperation = ManualSendOperation.Clipboard;
+            ownerWindow._pendingContactClipboardSend = clip;
+            using var cancellation = cancellationToken.Register(ownerWindow.CancelTargetedClipboardOperation);
             var outcome = await RunStepAsync(
-                contact, cancellationToken, () => gtp.SendContactClipboardAsync(clip, gtp.BeginTargetedClipboardOperation()));
+                contact, cancellationToken, () => ownerWindow.SendContactClipboardAsync(clip, ownerWindow.BeginTargetedClipboardOperation()));
             return outcome.Delivered
                 ? outcome with { State = SendFanOutState.WaitingForAccept }
                 : outcome with { Cause = outcome.Cause ?? $"contact-clipboard-{outcome.State.ToString().ToLowerInvariant()}" };
@@ -97,19 +97,19 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             IReadOnlyList<ManualSendTarget> devices, string? note, CancellationToken cancellationToken)
         {
             // With no materialized clipboard, every device gets NotSent and nothing is published.
-            if (gtq.Clipboard is not { } materialized)
+            if (fanOutRequest.Clipboard is not { } materialized)
             {
                 return devices
                     .Select(device => new SendFanOutOutcome(device, SendFanOutState.NotSent))
                     .ToArray();
             }
 
-            gtp._manualSendOperation = ManualSendOperation.Clipboard;
-            gtp._sendPanelTransferId = null;
-            gtp._manualSendView.SetSendInProgress(Loc.TF("Send_SendingClipboardToCount", devices.Count), isFile: false);
+            ownerWindow._manualSendOperation = ManualSendOperation.Clipboard;
+            ownerWindow._sendPanelTransferId = null;
+            ownerWindow._manualSendView.SetSendInProgress(Loc.TF("Send_SendingClipboardToCount", devices.Count), isFile: false);
             // The "N" format gives 32 hex digits with no hyphens.
             var intentId = Guid.NewGuid().ToString("N");
-            if (gtq.RichWasDiscarded)
+            if (fanOutRequest.RichWasDiscarded)
             {
                 // The intent id is marked when rich content was discarded, so the publish carries
                 // that fact.
@@ -119,7 +119,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             IReadOnlyDictionary<string, TargetedClipboardPublishResult> results;
             try
             {
-                results = await gtp._clipboardSync.PublishSnapshotToDevicesAsync(
+                results = await ownerWindow._clipboardSync.PublishSnapshotToDevicesAsync(
                     materialized,
                     devices.Select(device => device.Id).ToArray(),
                     intentId,
@@ -156,7 +156,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 if (!results.TryGetValue(device.Id, out var publishResult)
                     || !publishResult.Succeeded)
                 {
-                    var describe = gtp.TargetedClipboardFailureRenderer(publishResult?.FailureReason);
+                    var describe = ownerWindow.TargetedClipboardFailureRenderer(publishResult?.FailureReason);
                     // DetailRender holds the closure, so the detail text can be rebuilt later
                     // rather than fixed at this point.
                     Func<string> describeLine = () => Loc.TF("Send_FanOutLineFailed", describe());
@@ -171,8 +171,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 // view.
                 if (publishResult.CommentDroppedByRelay)
                 {
-                    gtp._ownClipboardCommentCapability = null;
-                    gtp._manualSendView.SetOwnClipboardCommentsAvailable(false);
+                    ownerWindow._ownClipboardCommentCapability = null;
+                    ownerWindow._manualSendView.SetOwnClipboardCommentsAvailable(false);
                 }
 
                 var line = MainWindow.TargetedClipboardSuccessMessage(
@@ -190,7 +190,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                     line += " " + Loc.TF("Send_ClipboardCommentNotShown", device.DisplayName);
                 }
 
-                gtp.NoteShellRecent(device);
+                ownerWindow.NoteShellRecent(device);
                 outcomes.Add(new SendFanOutOutcome(device, SendFanOutState.Sent, line));
             }
 
@@ -212,7 +212,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             EventHandler<SendFanOutOutcome> announced = (_, outcome) => settled.TrySetResult(outcome);
             // Subscribe before starting the send, so an outcome announced while send() is still
             // running synchronously is not missed.
-            gtp._manualSendView.FanOutStepSettled += announced;
+            ownerWindow._manualSendView.FanOutStepSettled += announced;
             try
             {
                 var attempt = send();
@@ -262,7 +262,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             finally
             {
                 // Unsubscribe so a later step's announcement cannot settle this finished one.
-                gtp._manualSendView.FanOutStepSettled -= announced;
+                ownerWindow._manualSendView.FanOutStepSettled -= announced;
             }
         }
     }

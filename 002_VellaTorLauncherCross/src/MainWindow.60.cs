@@ -38,7 +38,7 @@ namespace VellaTor.Launcher.Cross;
 
 public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChangeActions
 {
-    private sealed partial class adp
+    private sealed partial class FolderScopeContactBuilder
     {
         internal FolderScopeContactViewModel BuildContactViewModel(ContactListItem c)
         {
@@ -580,7 +580,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         }
     }
 
-    private sealed partial class aex
+    private sealed partial class PreparedManualTransferSession
     {
         public CancellationToken operationToken;
         public CancellationToken lifecycle;
@@ -593,7 +593,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         public CancellationToken initialToken;
         public bool allowFolderRecovery;
         public MainWindow.ManualTransferPreparationContext preparationContext;
-        public aex()
+        public PreparedManualTransferSession()
         {
         }
         internal void ThrowIfChanged(CancellationToken ct)
@@ -657,8 +657,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         }
         internal Task<string> RefreshAccessTokenAsync(CancellationToken ct)
         {
-            var refresh = new aez { kvd = this, ct = ct };
-            return Task.Run<string>(refresh.kve, refresh.ct);
+            var refresh = new ManualTransferTokenRefresh { preparedSession = this, ct = ct };
+            return Task.Run<string>(refresh.RefreshTokenAsync, refresh.ct);
         }
         internal HttpClient CreateBoundClient(string token, TimeSpan timeout)
         {

@@ -7,39 +7,39 @@ namespace VellaTor.Launcher.Cross;
 public partial class MainWindow
 {
     // What one incoming contact-clipboard refresh captured: the window, its source context and
-    // the predicates ys.ken uses on the per-offer maps.
+    // the predicates ContactOfferRefreshClosure.ApplyRefresh uses on the per-offer maps.
     private sealed class ContactOfferRefreshScope
     {
-        internal MainWindow kda = null!;
+        internal MainWindow mainWindow = null!;
         internal TransferOperationContext sourceContext = null!;
-        internal Func<string, bool>? kdb;
-        internal Func<string, (string, bool, bool, long)>? kdc;
-        internal Func<KeyValuePair<string, TransferViewModel>, bool>? kdd;
+        internal Func<string, bool>? inFlightOfferFilter;
+        internal Func<string, (string, bool, bool, long)>? offerStatusSelector;
+        internal Func<KeyValuePair<string, TransferViewModel>, bool>? keptRowFilter;
 
         // The refresh still belongs to the signed-in account and device it started for.
-        internal bool kdg() => kda.IsCurrentTransferContext(sourceContext);
+        internal bool IsRefreshCurrent() => mainWindow.IsCurrentTransferContext(sourceContext);
 
         // An offer whose action is still running keeps its status through the rebuild.
-        internal bool kdo(string offerId) =>
-            kda._contactClipboardActionInFlightOfferIds.Contains(offerId) ||
-            kda._contactClipboardApplyingOffers.Contains(offerId);
+        internal bool IsOfferActionInFlight(string offerId) =>
+            mainWindow._contactClipboardActionInFlightOfferIds.Contains(offerId) ||
+            mainWindow._contactClipboardApplyingOffers.Contains(offerId);
 
-        internal (string, bool, bool, long) kdp(string offerId) => (
-            kda._contactClipboardOfferStatus.GetValueOrDefault(offerId) ?? string.Empty,
-            kda._contactClipboardOfferCanAccept.GetValueOrDefault(offerId),
-            kda._contactClipboardOfferAckOnly.GetValueOrDefault(offerId),
-            kda._contactClipboardOfferStatusRevision.GetValueOrDefault(offerId));
+        internal (string, bool, bool, long) SnapshotOfferStatus(string offerId) => (
+            mainWindow._contactClipboardOfferStatus.GetValueOrDefault(offerId) ?? string.Empty,
+            mainWindow._contactClipboardOfferCanAccept.GetValueOrDefault(offerId),
+            mainWindow._contactClipboardOfferAckOnly.GetValueOrDefault(offerId),
+            mainWindow._contactClipboardOfferStatusRevision.GetValueOrDefault(offerId));
 
         // Rows not rebuilt from the stored records: local/own history and offers still applying.
-        internal bool kdq(KeyValuePair<string, TransferViewModel> row) =>
+        internal bool IsRowKeptThroughRebuild(KeyValuePair<string, TransferViewModel> row) =>
             row.Value.HistorySource is not Services.ClipboardHistorySource.AcceptedContact ||
             (ContactClipboardRowId.TryParseOfferId(row.Key, out var offerId) &&
-             kda._contactClipboardApplyingOffers.Contains(offerId));
+             mainWindow._contactClipboardApplyingOffers.Contains(offerId));
     }
 
-    private sealed partial class ys
+    private sealed partial class ContactOfferRefreshClosure
     {
-        internal ContactOfferRefreshScope kee = null!;
+        internal ContactOfferRefreshScope refreshScope = null!;
         internal (Dictionary<string, ContactClipboardLifecycleProjection> Item1,
             ContactClipboardHistoryRecord[] Item2,
             HashSet<Guid> Item3,
@@ -53,7 +53,7 @@ public partial class MainWindow
         internal ContactClipboardOfferSelection selection = null!;
         internal HashSet<string> unavailableJournals = new(StringComparer.Ordinal);
         internal HashSet<Guid> inactiveSenders = new();
-        internal Func<KeyValuePair<string, TransferViewModel>, bool>? keh;
-        internal Func<ContactClipboardHistoryRecord, bool>? kei;
+        internal Func<KeyValuePair<string, TransferViewModel>, bool>? staleRowFilter;
+        internal Func<ContactClipboardHistoryRecord, bool>? historyRecordFilter;
     }
 }

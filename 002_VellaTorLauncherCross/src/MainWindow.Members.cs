@@ -5,11 +5,11 @@ public partial class MainWindow : Avalonia.Controls.Window
     internal readonly partial struct SyncAttentionTarget
     {
         // Backing fields of FolderId, DisplayName, Reason, Summary, AffectedFolderCount, FolderIds.
-        private readonly string gra;
-        private readonly string grb;
-        private readonly string grc;
-        private readonly string grd;
-        private readonly int gre;
-        private readonly IReadOnlyList<string>? grf;
+        private readonly string _folderId;
+        private readonly string _displayName;
+        private readonly string _reason;
+        private readonly string _summary;
+        private readonly int _affectedFolderCount;
+        private readonly IReadOnlyList<string>? _folderIds;
     }
 }

@@ -19,14 +19,14 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
     {
         public IAsyncDataTransfer BorrowedData
         {
-            get => voh;
-            init => voh = value;
+            get => _borrowedData;
+            init => _borrowedData = value;
         }
 
         public string IsolatedText
         {
-            get => voi;
-            init => voi = value;
+            get => _isolatedText;
+            init => _isolatedText = value;
         }
 
         /// <summary>

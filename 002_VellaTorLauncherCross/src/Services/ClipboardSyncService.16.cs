@@ -24,51 +24,51 @@ namespace VellaTor.Launcher.Cross.Services
 {
     public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
     {
-        private sealed class bxd
+        private sealed class PublishAttemptClosure
         {
             public ClipboardPublishAttempt existingPublish;
             public ClipboardPublishAttempt pendingPublish;
-            public bxb wbs;
+            public LocalPublishOuterClosure publishOuter;
 
-            internal ClipboardPublishAttempt wbt()
+            internal ClipboardPublishAttempt ResolvePendingPublish()
             {
-                return ResolvePendingLocalPublish(existingPublish, wbs.wbl.wbi.localPublishKey, wbs.wbl.wbi.wbg.vze ?? (wbs.wbl.wbi.wbg.vze = wbs.wbl.wbi.wbg.vzv));
+                return ResolvePendingLocalPublish(existingPublish, publishOuter.publishWrapper.localPublish.localPublishKey, publishOuter.publishWrapper.localPublish.publishEvent.publishBodyFactory ?? (publishOuter.publishWrapper.localPublish.publishEvent.publishBodyFactory = publishOuter.publishWrapper.localPublish.publishEvent.BuildPublishBody));
             }
 
             /// <summary>
             /// The run generation is checked under the consent gate, so a stale run can never
             /// overwrite the pending publish of a newer one.
             /// </summary>
-            internal void wbu(ClipboardPublishBody plainBody)
+            internal void RememberPlainOnly(ClipboardPublishBody plainBody)
             {
-                lock (wbs.wbl.wbi.wbg.vzd.vzb._automaticConsentGate)
+                lock (publishOuter.publishWrapper.localPublish.publishEvent.automaticRun.syncService._automaticConsentGate)
                 {
-                    if (!wbs.wbl.wbi.wbg.vzd.vzb.IsAutomaticRunCurrent(wbs.wbl.wbi.wbg.vzd.generation))
+                    if (!publishOuter.publishWrapper.localPublish.publishEvent.automaticRun.syncService.IsAutomaticRunCurrent(publishOuter.publishWrapper.localPublish.publishEvent.automaticRun.generation))
                     {
                         throw new OperationCanceledException();
                     }
 
                     // The memory check comes before the store, so a failure leaves the previous
                     // pending publish in place.
-                    wbs.wbl.wbi.wbg.vzd.vzb.CurrentClipboardOperation.CheckMemory();
+                    publishOuter.publishWrapper.localPublish.publishEvent.automaticRun.syncService.CurrentClipboardOperation.CheckMemory();
                     // Only Body changes. The rest of pendingPublish is copied unchanged.
-                    wbs.wbl.wbi.wbg.vzd.vzb._pendingLocalPublish = pendingPublish with { Body = plainBody };
+                    publishOuter.publishWrapper.localPublish.publishEvent.automaticRun.syncService._pendingLocalPublish = pendingPublish with { Body = plainBody };
                 }
             }
         }
 
-        private sealed class bxe
+        private sealed class LatestPayloadClosure
         {
             public HttpResponseMessage idResp;
-            public bwx wbv;
+            public AutomaticEventClosure receiveEvent;
 
-            internal Task<ClipboardEventPayload> wbw()
+            internal Task<ClipboardEventPayload> ReadLatestPayload()
             {
-                return ReadLatestClipboardPayloadSlicedAsync(wbv.client, wbv.serverUrl, idResp, CancellationToken.None);
+                return ReadLatestClipboardPayloadSlicedAsync(receiveEvent.client, receiveEvent.serverUrl, idResp, CancellationToken.None);
             }
         }
 
-        private sealed class bxf
+        private sealed class RichApplyClosure
         {
             public string plainScope;
             public string plainHash;
@@ -76,180 +76,180 @@ namespace VellaTor.Launcher.Cross.Services
             public string plainText;
             public ClipboardAutomaticApplyOutcome richApply;
             public ClipboardAutomaticApplyOutcome plainApply;
-            public bwx wbx;
-            public Func<LocalClipboardSnapshot, bool> wby;
-            public Func<LocalClipboardSnapshot, bool> wbz;
-            public Func<Task> wca;
-            public Func<Task<bool>> wcb;
-            public Func<Task<bool>> wcc;
+            public AutomaticEventClosure richEvent;
+            public Func<LocalClipboardSnapshot, bool> richNewerLocalCheck;
+            public Func<LocalClipboardSnapshot, bool> plainNewerLocalCheck;
+            public Func<Task> plainWriter;
+            public Func<Task<bool>> plainAppliedCheck;
+            public Func<Task<bool>> plainStillAppliedCheck;
 
-            internal (bool Recorded, ClipboardApplyProof? Proof) wcd()
+            internal (bool Recorded, ClipboardApplyProof? Proof) TryLoadPlainProof()
             {
                 ClipboardApplyProof proof;
                 // The proof lookup is keyed by scope, payload id, the text content type and the
                 // plain hash. A proof recorded under the rich hash doesn't match here.
-                bool item = wbx.vzd.vzb._applyProofStore.TryLoad(plainScope, wbx.payload.Id, ContentTypeText, plainHash, out proof);
+                bool item = richEvent.automaticRun.syncService._applyProofStore.TryLoad(plainScope, richEvent.payload.Id, ContentTypeText, plainHash, out proof);
                 return (Recorded: item, Proof: proof);
             }
 
-            internal Task<ClipboardAutomaticApplyOutcome> wce()
+            internal Task<ClipboardAutomaticApplyOutcome> ApplyRich()
             {
-                ClipboardSyncService service = wbx.vzd.vzb;
-                IClipboard clipboard = wbx.clipboard;
-                long id = wbx.payload.Id;
+                ClipboardSyncService service = richEvent.automaticRun.syncService;
+                IClipboard clipboard = richEvent.clipboard;
+                long id = richEvent.payload.Id;
                 string contentType = ContentTypeText;
                 string hash = richHash;
-                string observationHash = wbx.applyObservation?.Hash;
-                Func<LocalClipboardSnapshot, bool> isNewerLocalContent = wby ?? (wby = wcf);
-                Func<Task> untrackedFallbackWriter = wbx.vzf ?? (wbx.vzf = wbx.wah);
-                Func<Task<bool>> verifyApplied = wbx.vzg ?? (wbx.vzg = wbx.wai);
-                Func<Task<bool>> verifyStillApplied = wbx.vzh ?? (wbx.vzh = wbx.waj);
-                return service.ApplyRemoteClipboardWithProofAsync(clipboard, id, contentType, hash, observationHash, isNewerLocalContent, untrackedFallbackWriter, verifyApplied, verifyStillApplied, wbx.vzd.generation);
+                string observationHash = richEvent.applyObservation?.Hash;
+                Func<LocalClipboardSnapshot, bool> isNewerLocalContent = richNewerLocalCheck ?? (richNewerLocalCheck = IsNewerLocalThanRich);
+                Func<Task> untrackedFallbackWriter = richEvent.richWriter ?? (richEvent.richWriter = richEvent.WriteRichBundle);
+                Func<Task<bool>> verifyApplied = richEvent.richAppliedCheck ?? (richEvent.richAppliedCheck = richEvent.VerifyRichApplied);
+                Func<Task<bool>> verifyStillApplied = richEvent.richStillAppliedCheck ?? (richEvent.richStillAppliedCheck = richEvent.VerifyRichStillApplied);
+                return service.ApplyRemoteClipboardWithProofAsync(clipboard, id, contentType, hash, observationHash, isNewerLocalContent, untrackedFallbackWriter, verifyApplied, verifyStillApplied, richEvent.automaticRun.generation);
             }
 
             /// <summary>
             /// A newer local publication always counts as newer local content, so the apply treats
             /// the clipboard as locally changed without inspecting it.
             /// </summary>
-            internal bool wcf(LocalClipboardSnapshot current)
+            internal bool IsNewerLocalThanRich(LocalClipboardSnapshot current)
             {
-                if (!wbx.hasNewerLocalPublication)
+                if (!richEvent.hasNewerLocalPublication)
                 {
-                    return IsNewerLocalForApply(current, wbx.applyObservation?.Hash, richHash, plainText);
+                    return IsNewerLocalForApply(current, richEvent.applyObservation?.Hash, richHash, plainText);
                 }
 
                 return true;
             }
 
-            internal Task<bool> wcg()
+            internal Task<bool> NotifyRichSkipped()
             {
-                return wbx.vzd.vzb.TryNotifySkippedAsync(wbx.client, wbx.serverUrl, wbx.payload.Id, richApply.SkipReason, wbx.vzd.generation);
+                return richEvent.automaticRun.syncService.TryNotifySkippedAsync(richEvent.client, richEvent.serverUrl, richEvent.payload.Id, richApply.SkipReason, richEvent.automaticRun.generation);
             }
 
             /// <summary>
             /// The plain apply uses the same flow as the rich apply but with the plain hash and its
             /// own delegates. It also passes the extra delegate only this path supplies.
             /// </summary>
-            internal Task<ClipboardAutomaticApplyOutcome> wch()
+            internal Task<ClipboardAutomaticApplyOutcome> ApplyPlain()
             {
-                ClipboardSyncService service = wbx.vzd.vzb;
-                IClipboard clipboard = wbx.clipboard;
-                long id = wbx.payload.Id;
+                ClipboardSyncService service = richEvent.automaticRun.syncService;
+                IClipboard clipboard = richEvent.clipboard;
+                long id = richEvent.payload.Id;
                 string contentType = ContentTypeText;
                 string hash = plainHash;
-                string observationHash = wbx.applyObservation?.Hash;
-                Func<LocalClipboardSnapshot, bool> isNewerLocalContent = wbz ?? (wbz = wci);
-                Func<Task> untrackedFallbackWriter = wca ?? (wca = wcj);
-                Func<Task<bool>> verifyApplied = wcb ?? (wcb = wck);
-                Func<Task<bool>> verifyStillApplied = wcc ?? (wcc = wcl);
-                return service.ApplyRemoteClipboardWithProofAsync(clipboard, id, contentType, hash, observationHash, isNewerLocalContent, untrackedFallbackWriter, verifyApplied, verifyStillApplied, wbx.vzd.generation, wbx.vzi ?? (wbx.vzi = wbx.wam));
+                string observationHash = richEvent.applyObservation?.Hash;
+                Func<LocalClipboardSnapshot, bool> isNewerLocalContent = plainNewerLocalCheck ?? (plainNewerLocalCheck = IsNewerLocalThanPlain);
+                Func<Task> untrackedFallbackWriter = plainWriter ?? (plainWriter = WritePlainText);
+                Func<Task<bool>> verifyApplied = plainAppliedCheck ?? (plainAppliedCheck = VerifyPlainApplied);
+                Func<Task<bool>> verifyStillApplied = plainStillAppliedCheck ?? (plainStillAppliedCheck = VerifyPlainStillApplied);
+                return service.ApplyRemoteClipboardWithProofAsync(clipboard, id, contentType, hash, observationHash, isNewerLocalContent, untrackedFallbackWriter, verifyApplied, verifyStillApplied, richEvent.automaticRun.generation, richEvent.plainFallbackReader ?? (richEvent.plainFallbackReader = richEvent.ReadPlainFallback));
             }
 
             /// <summary>
             /// With no newer publication, the plain apply is blocked only by an observation that
             /// IsUnexpectedPlainFallbackObservation rejects for this text.
             /// </summary>
-            internal bool wci(LocalClipboardSnapshot current)
+            internal bool IsNewerLocalThanPlain(LocalClipboardSnapshot current)
             {
-                if (!wbx.hasNewerLocalPublication)
+                if (!richEvent.hasNewerLocalPublication)
                 {
-                    return IsUnexpectedPlainFallbackObservation(current, wbx.applyObservation, plainText);
+                    return IsUnexpectedPlainFallbackObservation(current, richEvent.applyObservation, plainText);
                 }
 
                 return true;
             }
 
-            internal Task wcj()
+            internal Task WritePlainText()
             {
-                return WriteLocalTextAsync(wbx.clipboard, plainText, null, wbx.vzd.vzb.NativeClipboardGuard(wbx.vzd.vzb.RequireCurrentClipboardOperation));
+                return WriteLocalTextAsync(richEvent.clipboard, plainText, null, richEvent.automaticRun.syncService.NativeClipboardGuard(richEvent.automaticRun.syncService.RequireCurrentClipboardOperation));
             }
 
             /// <summary>
             /// Text is compared ordinally, so a difference in case or culture-equivalent form
             /// counts as not applied.
             /// </summary>
-            internal async Task<bool> wck()
+            internal async Task<bool> VerifyPlainApplied()
             {
-                return string.Equals(await wbx.vzd.vzb.ReadAppliedTextAsync(wbx.clipboard), plainText, StringComparison.Ordinal);
+                return string.Equals(await richEvent.automaticRun.syncService.ReadAppliedTextAsync(richEvent.clipboard), plainText, StringComparison.Ordinal);
             }
 
-            internal async Task<bool> wcl()
+            internal async Task<bool> VerifyPlainStillApplied()
             {
-                return string.Equals(await wbx.vzd.vzb.ReadAppliedTextAsync(wbx.clipboard), plainText, StringComparison.Ordinal);
+                return string.Equals(await richEvent.automaticRun.syncService.ReadAppliedTextAsync(richEvent.clipboard), plainText, StringComparison.Ordinal);
             }
 
-            internal Task<bool> wcm()
+            internal Task<bool> NotifyPlainSkipped()
             {
-                return wbx.vzd.vzb.TryNotifySkippedAsync(wbx.client, wbx.serverUrl, wbx.payload.Id, plainApply.SkipReason, wbx.vzd.generation);
+                return richEvent.automaticRun.syncService.TryNotifySkippedAsync(richEvent.client, richEvent.serverUrl, richEvent.payload.Id, plainApply.SkipReason, richEvent.automaticRun.generation);
             }
         }
 
-        private sealed class bxi
+        private sealed class ImageApplyClosure
         {
             public ClipboardImagePublication image;
             public byte[] imageBytes;
             public ClipboardAutomaticApplyOutcome imageApply;
-            public bwx wcv;
-            public Func<Task> wcw;
-            public Func<Task<bool>> wcx;
-            public Func<Task<bool>> wcy;
+            public AutomaticEventClosure imageEvent;
+            public Func<Task> imageWriter;
+            public Func<Task<bool>> imageAppliedCheck;
+            public Func<Task<bool>> imageStillAppliedCheck;
 
-            internal Task<ClipboardAutomaticApplyOutcome> wcz()
+            internal Task<ClipboardAutomaticApplyOutcome> ApplyImage()
             {
-                ClipboardSyncService service = wcv.vzd.vzb;
-                IClipboard clipboard = wcv.clipboard;
-                long id = wcv.payload.Id;
-                string contentType = wcv.remoteContentType;
-                string hash = wcv.remoteHash;
-                string observationHash = wcv.applyObservation?.Hash;
-                Func<LocalClipboardSnapshot, bool> isNewerLocalContent = wcv.vzj ?? (wcv.vzj = (current) =>
+                ClipboardSyncService service = imageEvent.automaticRun.syncService;
+                IClipboard clipboard = imageEvent.clipboard;
+                long id = imageEvent.payload.Id;
+                string contentType = imageEvent.remoteContentType;
+                string hash = imageEvent.remoteHash;
+                string observationHash = imageEvent.applyObservation?.Hash;
+                Func<LocalClipboardSnapshot, bool> isNewerLocalContent = imageEvent.imageNewerLocalCheck ?? (imageEvent.imageNewerLocalCheck = (current) =>
                 {
-                    if (!wcv.hasNewerLocalPublication)
+                    if (!imageEvent.hasNewerLocalPublication)
                     {
-                        return IsNewerLocalForApply(current, wcv.applyObservation?.Hash, wcv.remoteHash, null);
+                        return IsNewerLocalForApply(current, imageEvent.applyObservation?.Hash, imageEvent.remoteHash, null);
                     }
 
                     return true;
                 });
-                return service.ApplyRemoteClipboardWithProofAsync(clipboard, id, contentType, hash, observationHash, isNewerLocalContent, wda, wdb, wdc, wcv.vzd.generation);
+                return service.ApplyRemoteClipboardWithProofAsync(clipboard, id, contentType, hash, observationHash, isNewerLocalContent, PublishImage, VerifyImageApplied, VerifyImageStillApplied, imageEvent.automaticRun.generation);
             }
 
-            internal Task wda()
+            internal Task PublishImage()
             {
-                return image.PublishAsync(wcv.clipboard, wcv.vzd.vzb.NativeClipboardGuard(wcv.vzd.vzb.RequireCurrentClipboardOperation));
+                return image.PublishAsync(imageEvent.clipboard, imageEvent.automaticRun.syncService.NativeClipboardGuard(imageEvent.automaticRun.syncService.RequireCurrentClipboardOperation));
             }
 
             /// <summary>
             /// Both verifications compare against the same downloaded imageBytes.
             /// </summary>
-            internal Task<bool> wdb()
+            internal Task<bool> VerifyImageApplied()
             {
-                return wcv.vzd.vzb.VerifyAppliedClipboardImageAsync(wcv.clipboard, imageBytes);
+                return imageEvent.automaticRun.syncService.VerifyAppliedClipboardImageAsync(imageEvent.clipboard, imageBytes);
             }
 
-            internal Task<bool> wdc()
+            internal Task<bool> VerifyImageStillApplied()
             {
-                return wcv.vzd.vzb.VerifyAppliedClipboardImageAsync(wcv.clipboard, imageBytes);
+                return imageEvent.automaticRun.syncService.VerifyAppliedClipboardImageAsync(imageEvent.clipboard, imageBytes);
             }
 
-            internal Task<bool> wdd()
+            internal Task<bool> NotifyImageSkipped()
             {
-                return wcv.vzd.vzb.TryNotifySkippedAsync(wcv.client, wcv.serverUrl, wcv.payload.Id, imageApply.SkipReason, wcv.vzd.generation);
+                return imageEvent.automaticRun.syncService.TryNotifySkippedAsync(imageEvent.client, imageEvent.serverUrl, imageEvent.payload.Id, imageApply.SkipReason, imageEvent.automaticRun.generation);
             }
         }
 
-        private sealed class bxj
+        private sealed class TextApplyClosure
         {
             public ClipboardAutomaticApplyOutcome textApply;
-            public bwx wde;
+            public AutomaticEventClosure textEvent;
 
-            internal Task<bool> wdf()
+            internal Task<bool> NotifyTextSkipped()
             {
-                return wde.vzd.vzb.TryNotifySkippedAsync(wde.client, wde.serverUrl, wde.payload.Id, textApply.SkipReason, wde.vzd.generation);
+                return textEvent.automaticRun.syncService.TryNotifySkippedAsync(textEvent.client, textEvent.serverUrl, textEvent.payload.Id, textApply.SkipReason, textEvent.automaticRun.generation);
             }
         }
 
-        private sealed class bxp
+        private sealed class TextCaptureClosure
         {
             public Func<bool> isCurrent;
             public IAsyncDataTransfer data;
@@ -260,7 +260,7 @@ namespace VellaTor.Launcher.Cross.Services
             /// A capture stays current only while isCurrent holds, the transfer has exactly one
             /// item and, on Windows, the sequence number is unchanged.
             /// </summary>
-            internal bool wds()
+            internal bool IsCaptureCurrent()
             {
                 if (isCurrent())
                 {
@@ -284,7 +284,7 @@ namespace VellaTor.Launcher.Cross.Services
             /// Invalid HTML is thrown as a format error instead of being returned as null. This
             /// keeps it distinct from having no HTML.
             /// </summary>
-            internal Task<string> wdt()
+            internal Task<string> ReadMacHtml()
             {
                 if (mac.HtmlInvalid)
                 {
@@ -295,21 +295,21 @@ namespace VellaTor.Launcher.Cross.Services
             }
         }
 
-        private sealed class bxw
+        private sealed class RtfFormatClosure
         {
             public string[] rtfFormats;
-            public Func<DataFormat, bool> wef;
+            public Func<DataFormat, bool> rtfFormatMatch;
 
             /// <summary>
             /// RTF format identifiers are matched ignoring case.
             /// </summary>
-            internal bool weg(DataFormat f)
+            internal bool IsRtfFormat(DataFormat f)
             {
                 return rtfFormats.Contains(f.Identifier, StringComparer.OrdinalIgnoreCase);
             }
         }
 
-        private sealed class bxy
+        private sealed class ContactFallbackReadClosure
         {
             public CancellationToken cancellationToken;
             public Func<bool> isCurrent;
@@ -321,7 +321,7 @@ namespace VellaTor.Launcher.Cross.Services
             /// Cancellation is checked before ownership, so a cancelled token wins over an owner
             /// change.
             /// </summary>
-            internal void wei()
+            internal void ThrowIfNotCurrent()
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 if (!isCurrent())
@@ -333,9 +333,9 @@ namespace VellaTor.Launcher.Cross.Services
             /// <summary>
             /// A null canWrite skips the window check. Only a delegate returning false throws.
             /// </summary>
-            internal void wej()
+            internal void ThrowIfWindowInactive()
             {
-                wei();
+                ThrowIfNotCurrent();
                 if (canWrite != null && !canWrite())
                 {
                     throw new ContactClipboardWindowInactiveException(cancellationToken);
@@ -348,17 +348,17 @@ namespace VellaTor.Launcher.Cross.Services
             /// unknown formats, unreadable text or image, or a clipboard that changed during the
             /// read. Cancellation and owner changes are thrown instead.
             /// </summary>
-            internal async Task<ContactFallbackSnapshot?> wek()
+            internal async Task<ContactFallbackSnapshot?> ReadSnapshotAsync()
             {
                 try
                 {
-                    wei();
+                    ThrowIfNotCurrent();
                     // The Windows sequence number is captured before any read, so a change made
                     // mid-read is caught by the later comparisons. On other platforms it stays 0
                     // and is never compared.
                     uint sequence = (uint)(OperatingSystem.IsWindows() ? ((int)GetClipboardSequenceNumber()) : 0);
                     long? macRevision = (OperatingSystem.IsMacOS() ? (await MacPasteboardTextBridge.TryReadRevisionAsync()) : null);
-                    wei();
+                    ThrowIfNotCurrent();
                     // On macOS a missing revision means the read can't be checked for changes
                     // afterwards, so no snapshot is taken.
                     if (OperatingSystem.IsMacOS() && !macRevision.HasValue)
@@ -368,14 +368,14 @@ namespace VellaTor.Launcher.Cross.Services
 
                     using ClipboardReadScope read = await ClipboardReadScope.OpenAsync(clipboard);
                     IAsyncDataTransfer data = read.Data;
-                    wei();
+                    ThrowIfNotCurrent();
                     // An empty transfer counts as an empty clipboard only if no formats are listed
                     // and the sequence or revision is unchanged. Otherwise the emptiness may be a
                     // transient or failed read.
                     if (data == null || data.Items.Count == 0)
                     {
                         IReadOnlyList<DataFormat> availableFormats = await ClipboardReadScope.ReadFormatsAsync(clipboard);
-                        wei();
+                        ThrowIfNotCurrent();
                         if (availableFormats.Count != 0)
                         {
                             return null;
@@ -391,7 +391,7 @@ namespace VellaTor.Launcher.Cross.Services
                             return null;
                         }
 
-                        wei();
+                        ThrowIfNotCurrent();
                         // The empty clipboard is reported as an unowned plain-text snapshot whose
                         // text is the empty string, with that string's hash.
                         return new ContactFallbackSnapshot(new LocalClipboardSnapshot(ContentTypeText, null, null, string.Empty, LauncherHelpers.ComputeHash(string.Empty), false), null, HtmlReadable: true, IsOwned: false, string.Empty, sequence, macRevision);
@@ -418,12 +418,12 @@ namespace VellaTor.Launcher.Cross.Services
                     }
 
                     object ownerRaw = await data.Items[0].TryGetRawAsync(ContactApplyOwnerFormat);
-                    wei();
+                    ThrowIfNotCurrent();
                     // Owned only when the marker is a byte array equal byte for byte to liveOwner.
                     // A missing marker or one of another type counts as not owned.
                     bool isOwned = ownerRaw is byte[] owner && owner.AsSpan().SequenceEqual(liveOwner);
                     object originRaw = await data.Items[0].TryGetRawAsync(ClipboardRemoteOriginData.MarkerFormat);
-                    wei();
+                    ThrowIfNotCurrent();
                     bool isRemote = originRaw is string originMarker && string.Equals(originMarker, "remote", StringComparison.Ordinal);
                     string html = null;
                     bool htmlReadable = true;
@@ -442,9 +442,9 @@ namespace VellaTor.Launcher.Cross.Services
                         htmlReadable = false;
                     }
 
-                    wei();
+                    ThrowIfNotCurrent();
                     string text = await data.TryGetTextAsync();
-                    wei();
+                    ThrowIfNotCurrent();
                     // A plain-text format that yields no text means the read failed, not that the
                     // text is empty.
                     if (text == null && formats.Any(IsPlainTextFormat))
@@ -458,7 +458,7 @@ namespace VellaTor.Launcher.Cross.Services
                         using AvaloniaClipboardImageSource nativeImageSource = new AvaloniaClipboardImageSource(clipboard);
                         using CapturedItemImageSource imageSource = new CapturedItemImageSource(data, nativeImageSource, read.OwnsData || ClipboardImageDataTransfer.IsOwnedImage(data), allowNativeFallback: true, read.OwnsData && !ClipboardImageDataTransfer.IsOwnedImage(data));
                         byte[] png = await new ClipboardImageTransfer(imageSource, new ClipboardImageConverter(null)).ReadPngAsync();
-                        wei();
+                        ThrowIfNotCurrent();
                         // A listed image format that produces no PNG bytes is treated as a failed
                         // read.
                         if (png == null || png.Length <= 0)
@@ -481,7 +481,7 @@ namespace VellaTor.Launcher.Cross.Services
                         return null;
                     }
 
-                    wei();
+                    ThrowIfNotCurrent();
                     // Formats are sorted ordinally and joined with "|", so the signature doesn't
                     // depend on the order the platform lists them. For example, "b" and "a" give
                     // "a|b".
@@ -495,20 +495,20 @@ namespace VellaTor.Launcher.Cross.Services
                 {
                     // The owner and cancellation check runs before swallowing the failure, so an
                     // owner change still surfaces as cancellation rather than a null snapshot.
-                    wei();
+                    ThrowIfNotCurrent();
                     return null;
                 }
             }
         }
 
-        private sealed partial class byb
+        private sealed partial class FormatReadClosure
         {
-            public ClipboardSyncService wfk;
+            public ClipboardSyncService ownerService;
             public IClipboard clipboard;
             public bool plainOnly;
-            public Func<Task<IReadOnlyList<DataFormat>>> wfl;
+            public Func<Task<IReadOnlyList<DataFormat>>> formatReader;
 
-            internal Task<IReadOnlyList<DataFormat>> wfn()
+            internal Task<IReadOnlyList<DataFormat>> ReadClipboardFormats()
             {
                 return ClipboardReadScope.ReadFormatsAsync(clipboard);
             }

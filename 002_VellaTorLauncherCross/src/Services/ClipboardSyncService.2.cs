@@ -418,8 +418,8 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
 
         // Contact apply uses one fresh owner nonce, held in memory only.
         var liveOwner = Guid.NewGuid().ToByteArray();
-        Task<ContactFallbackSnapshot?> ReadContactFallbackSnapshotAsync(IClipboard target) => new bxy
-            { cancellationToken = cancellationToken, isCurrent = isCurrent, canWrite = canWrite, clipboard = target, liveOwner = liveOwner }.wek();
+        Task<ContactFallbackSnapshot?> ReadContactFallbackSnapshotAsync(IClipboard target) => new ContactFallbackReadClosure
+            { cancellationToken = cancellationToken, isCurrent = isCurrent, canWrite = canWrite, clipboard = target, liveOwner = liveOwner }.ReadSnapshotAsync();
         if (IsolatedClipboardBackend.IsEnabled)
         {
             // Isolated mode supports only plain text and verifies it by exact ordinal comparison.

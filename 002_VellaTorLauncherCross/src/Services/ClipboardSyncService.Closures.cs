@@ -6,9 +6,9 @@ namespace VellaTor.Launcher.Cross.Services;
 public sealed partial class ClipboardSyncService
 {
     /// <summary>One automatic receive run: the service and the run generation it was admitted under.</summary>
-    private sealed class bwv
+    private sealed class AutomaticRunClosure
     {
-        public ClipboardSyncService vzb = null!;
+        public ClipboardSyncService syncService = null!;
         public long generation;
     }
 
@@ -16,9 +16,9 @@ public sealed partial class ClipboardSyncService
     /// One remote event being applied in an automatic run: the event, the clipboard and relay it is
     /// applied through, the local observation it is compared with, and the delegates handed to the apply.
     /// </summary>
-    private sealed class bwx
+    private sealed class AutomaticEventClosure
     {
-        public bwv vzd = null!;
+        public AutomaticRunClosure automaticRun = null!;
         public IClipboard clipboard = null!;
         public HttpClient client = null!;
         public string serverUrl = string.Empty;
@@ -31,39 +31,39 @@ public sealed partial class ClipboardSyncService
         public LocalClipboardSnapshot local = null!;
         /// <summary>The decoded rich bundle of a rich event.</summary>
         public ClipboardBundle richBundle = null!;
-        public Func<string, ClipboardPublishBody>? vze;
-        public Func<Task>? vzf;
-        public Func<Task<bool>>? vzg;
-        public Func<Task<bool>>? vzh;
-        public Func<Task<LocalClipboardSnapshot?>>? vzi;
-        public Func<LocalClipboardSnapshot, bool>? vzj;
+        public Func<string, ClipboardPublishBody>? publishBodyFactory;
+        public Func<Task>? richWriter;
+        public Func<Task<bool>>? richAppliedCheck;
+        public Func<Task<bool>>? richStillAppliedCheck;
+        public Func<Task<LocalClipboardSnapshot?>>? plainFallbackReader;
+        public Func<LocalClipboardSnapshot, bool>? imageNewerLocalCheck;
 
-        internal ClipboardPublishBody vzv(string clientEventId) => vzd.vzb.BuildClipboardPublishBody(local, clientEventId);
+        internal ClipboardPublishBody BuildPublishBody(string clientEventId) => automaticRun.syncService.BuildClipboardPublishBody(local, clientEventId);
 
-        internal Task wah() => vzd.vzb.WriteRichClipboardAsync(clipboard, richBundle, CancellationToken.None);
+        internal Task WriteRichBundle() => automaticRun.syncService.WriteRichClipboardAsync(clipboard, richBundle, CancellationToken.None);
 
-        internal Task<bool> wai() => vzd.vzb.VerifyAppliedRichClipboardAsync(clipboard, richBundle);
+        internal Task<bool> VerifyRichApplied() => automaticRun.syncService.VerifyAppliedRichClipboardAsync(clipboard, richBundle);
 
-        internal Task<bool> waj() => vzd.vzb.VerifyAppliedRichClipboardAsync(clipboard, richBundle);
+        internal Task<bool> VerifyRichStillApplied() => automaticRun.syncService.VerifyAppliedRichClipboardAsync(clipboard, richBundle);
 
         /// <summary>The plain apply compares against the plain-fallback read of the clipboard.</summary>
-        internal Task<LocalClipboardSnapshot?> wam() => vzd.vzb.TryReadLocalPlainFallbackClipboardAsync(clipboard);
+        internal Task<LocalClipboardSnapshot?> ReadPlainFallback() => automaticRun.syncService.TryReadLocalPlainFallbackClipboardAsync(clipboard);
     }
 
     /// <summary>A local publish in an automatic run: its snapshot key and the event being applied.</summary>
-    private sealed class bwz
+    private sealed class LocalPublishClosure
     {
         public string localPublishKey = string.Empty;
-        public bwx wbg = null!;
+        public AutomaticEventClosure publishEvent = null!;
     }
 
-    private sealed class bxa
+    private sealed class LocalPublishWrapperClosure
     {
-        public bwz wbi = null!;
+        public LocalPublishClosure localPublish = null!;
     }
 
-    private sealed class bxb
+    private sealed class LocalPublishOuterClosure
     {
-        public bxa wbl = null!;
+        public LocalPublishWrapperClosure publishWrapper = null!;
     }
 }

@@ -46,7 +46,7 @@ public sealed partial class ClipboardSyncService
     {
         // Backing fields of the explicit BorrowedData/IsolatedText properties, seeded from the
         // positional parameters so the constructor keeps what the caller captured.
-        private IAsyncDataTransfer voh = BorrowedData!;
-        private string voi = IsolatedText!;
+        private IAsyncDataTransfer _borrowedData = BorrowedData!;
+        private string _isolatedText = IsolatedText!;
     }
 }

@@ -11,7 +11,7 @@ namespace VellaTor.Launcher.Cross.Services;
 
 /// <summary>
 /// The automatic pass the timer drives: publish a new local copy, then take the newest event from
-/// another device (from the long-poll wake or a poll) and apply it. The closures bwv..bxi carry one run.
+/// another device (from the long-poll wake or a poll) and apply it. The closures AutomaticRunClosure..ImageApplyClosure carry one run.
 /// </summary>
 public sealed partial class ClipboardSyncService
 {
@@ -30,7 +30,7 @@ public sealed partial class ClipboardSyncService
         if (Interlocked.CompareExchange(ref _syncInProgress, 1, 0) != 0)
             return;
         _nextClipboardTickDueUtc = now + AutomaticPassInterval;
-        var run = new bwv { vzb = this, generation = Volatile.Read(ref _automaticRunGeneration) };
+        var run = new AutomaticRunClosure { syncService = this, generation = Volatile.Read(ref _automaticRunGeneration) };
         try
         {
             await CapturePostEnableBaselineAsync();
@@ -57,7 +57,7 @@ public sealed partial class ClipboardSyncService
         }
     }
 
-    private async Task RunAutomaticPassAsync(bwv run)
+    private async Task RunAutomaticPassAsync(AutomaticRunClosure run)
     {
         var serverUrl = ServerUrl;
         if (!Uri.TryCreate(serverUrl, UriKind.Absolute, out _))
@@ -98,7 +98,7 @@ public sealed partial class ClipboardSyncService
     /// Publishes a local copy made here since the last pass. The content present when sync was
     /// enabled, content this app wrote, and content already published are not copies. False ends the pass.
     /// </summary>
-    private async Task<bool> PublishLocalChangeAsync(bwv run, IClipboard clipboard, HttpClient client, string serverUrl, string accessToken)
+    private async Task<bool> PublishLocalChangeAsync(AutomaticRunClosure run, IClipboard clipboard, HttpClient client, string serverUrl, string accessToken)
     {
         var (local, _) = await ReadChangedLocalClipboardAsync(clipboard);
         if (local is null)
@@ -130,13 +130,13 @@ public sealed partial class ClipboardSyncService
             return true;
         }
 
-        var publishing = new bwx { vzd = run, clipboard = clipboard, client = client, serverUrl = serverUrl, local = local };
-        var attempt = new bxd
+        var publishing = new AutomaticEventClosure { automaticRun = run, clipboard = clipboard, client = client, serverUrl = serverUrl, local = local };
+        var attempt = new PublishAttemptClosure
         {
             existingPublish = _pendingLocalPublish!,
-            wbs = new bxb { wbl = new bxa { wbi = new bwz { localPublishKey = snapshotKey, wbg = publishing } } },
+            publishOuter = new LocalPublishOuterClosure { publishWrapper = new LocalPublishWrapperClosure { localPublish = new LocalPublishClosure { localPublishKey = snapshotKey, publishEvent = publishing } } },
         };
-        attempt.pendingPublish = attempt.wbt();
+        attempt.pendingPublish = attempt.ResolvePendingPublish();
         lock (_automaticConsentGate)
         {
             if (!IsAutomaticRunCurrent(run.generation))
@@ -146,7 +146,7 @@ public sealed partial class ClipboardSyncService
         using var response = await PostAutomaticClipboardWithPlainFallbackAsync(
             attempt.pendingPublish.Body,
             body => client.PostAsJsonAsync(serverUrl + "/clipboard", body),
-            attempt.wbu);
+            attempt.RememberPlainOnly);
         await RequireCurrentClipboardOperationAsync();
         if (!IsAutomaticRunCurrent(run.generation))
             return false;
@@ -236,7 +236,7 @@ public sealed partial class ClipboardSyncService
     /// Reads the newest event after the cursor: the wake's refusal or failure is handled as a
     /// poll's; a wake or a due poll asks the relay, then the long-poll wake is armed again.
     /// </summary>
-    private async Task ReceiveLatestAsync(bwv run, IClipboard clipboard, HttpClient client, string serverUrl, string accessToken)
+    private async Task ReceiveLatestAsync(AutomaticRunClosure run, IClipboard clipboard, HttpClient client, string serverUrl, string accessToken)
     {
         var pending = TakePendingLongPoll();
         if (pending?.Failure is { } failure)
@@ -285,10 +285,10 @@ public sealed partial class ClipboardSyncService
                     await NotifyStatusHintAsync(response.StatusCode);
                 return;
             }
-            var receiving = new bwx { vzd = run, clipboard = clipboard, client = client, serverUrl = serverUrl, applyObservation = _longPollObservation };
+            var receiving = new AutomaticEventClosure { automaticRun = run, clipboard = clipboard, client = client, serverUrl = serverUrl, applyObservation = _longPollObservation };
             var payload = response.StatusCode == HttpStatusCode.NoContent
                 ? null
-                : await new bxe { idResp = response, wbv = receiving }.wbw();
+                : await new LatestPayloadClosure { idResp = response, receiveEvent = receiving }.ReadLatestPayload();
             MarkRelayHealthy();
             NoteAuthSuccess();
             if (payload is not null && payload.Id > _lastClipboardEventId)
@@ -305,9 +305,9 @@ public sealed partial class ClipboardSyncService
     /// Opens, checks and applies one remote event, then acknowledges it (applied or skipped) and
     /// moves the cursor past it. An event held for its key or the policy keeps the cursor.
     /// </summary>
-    private async Task ApplyAutomaticEventAsync(bwx e)
+    private async Task ApplyAutomaticEventAsync(AutomaticEventClosure e)
     {
-        var generation = e.vzd.generation;
+        var generation = e.automaticRun.generation;
         var payload = e.payload;
         if (string.Equals(payload.OriginDeviceId, DeviceId, StringComparison.Ordinal))
         {
@@ -363,11 +363,11 @@ public sealed partial class ClipboardSyncService
             }
             e.remoteContentType = ContentTypeImagePng;
             e.remoteHash = LauncherHelpers.ComputeHash(payload.PayloadBase64);
-            var imageApply = new bxi { wcv = e, imageBytes = bytes };
+            var imageApply = new ImageApplyClosure { imageEvent = e, imageBytes = bytes };
             using (imageApply.image = new ClipboardImagePublication(bitmap, bytes, null, 536870912))
             {
-                imageApply.imageApply = await imageApply.wcz();
-                await SettleAutomaticApplyAsync(e, imageApply.imageApply, ContentTypeImagePng, e.remoteHash, null, imageApply.wdd);
+                imageApply.imageApply = await imageApply.ApplyImage();
+                await SettleAutomaticApplyAsync(e, imageApply.imageApply, ContentTypeImagePng, e.remoteHash, null, imageApply.NotifyImageSkipped);
             }
             return;
         }
@@ -379,29 +379,29 @@ public sealed partial class ClipboardSyncService
             using (bundle)
             {
                 e.richBundle = bundle;
-                var apply = new bxf
+                var apply = new RichApplyClosure
                 {
-                    wbx = e, plainText = text, plainHash = LauncherHelpers.ComputeHash(text), richHash = bundle.BundleSha256,
+                    richEvent = e, plainText = text, plainHash = LauncherHelpers.ComputeHash(text), richHash = bundle.BundleSha256,
                     plainScope = ClipboardApplyScope,
                 };
                 // A plain proof means an earlier run already fell back to plain text for this event.
-                if (!apply.wcd().Recorded)
+                if (!apply.TryLoadPlainProof().Recorded)
                 {
-                    apply.richApply = await apply.wce();
+                    apply.richApply = await apply.ApplyRich();
                     if (apply.richApply.Kind != ClipboardAutomaticApplyOutcomeKind.Skipped)
                     {
-                        await SettleAutomaticApplyAsync(e, apply.richApply, ContentTypeText, apply.richHash, "rich", apply.wcg);
+                        await SettleAutomaticApplyAsync(e, apply.richApply, ContentTypeText, apply.richHash, "rich", apply.NotifyRichSkipped);
                         return;
                     }
                 }
-                apply.plainApply = await apply.wch();
-                await SettleAutomaticApplyAsync(e, apply.plainApply, ContentTypeText, apply.plainHash, "plain", apply.wcm);
+                apply.plainApply = await apply.ApplyPlain();
+                await SettleAutomaticApplyAsync(e, apply.plainApply, ContentTypeText, apply.plainHash, "plain", apply.NotifyPlainSkipped);
             }
             return;
         }
 
         var hash = LauncherHelpers.ComputeHash(text);
-        var textApply = new bxj { wde = e };
+        var textApply = new TextApplyClosure { textEvent = e };
         textApply.textApply = await ApplyRemoteClipboardWithProofAsync(
             e.clipboard, payload.Id, ContentTypeText, hash, e.applyObservation?.Hash,
             current => e.hasNewerLocalPublication || IsNewerLocalForApply(current, e.applyObservation?.Hash, hash, text),
@@ -409,7 +409,7 @@ public sealed partial class ClipboardSyncService
             async () => string.Equals(await ReadAppliedTextAsync(e.clipboard), text, StringComparison.Ordinal),
             async () => string.Equals(await ReadAppliedTextAsync(e.clipboard), text, StringComparison.Ordinal),
             generation);
-        await SettleAutomaticApplyAsync(e, textApply.textApply, ContentTypeText, hash, payload.RichFormatExpected ? "plain" : null, textApply.wdf);
+        await SettleAutomaticApplyAsync(e, textApply.textApply, ContentTypeText, hash, payload.RichFormatExpected ? "plain" : null, textApply.NotifyTextSkipped);
     }
 
     /// <summary>
@@ -417,9 +417,9 @@ public sealed partial class ClipboardSyncService
     /// known as this device's. Skipped: the skipped receipt, then the cursor. Waiting: nothing yet.
     /// </summary>
     private async Task SettleAutomaticApplyAsync(
-        bwx e, ClipboardAutomaticApplyOutcome outcome, string contentType, string hash, string? appliedFormat, Func<Task<bool>> notifySkipped)
+        AutomaticEventClosure e, ClipboardAutomaticApplyOutcome outcome, string contentType, string hash, string? appliedFormat, Func<Task<bool>> notifySkipped)
     {
-        var generation = e.vzd.generation;
+        var generation = e.automaticRun.generation;
         switch (outcome.Kind)
         {
             case ClipboardAutomaticApplyOutcomeKind.Applied:
