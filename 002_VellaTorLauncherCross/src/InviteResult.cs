@@ -2,11 +2,9 @@ namespace VellaTor.Launcher.Cross
 {
     /// <summary>
     /// Generic typed result so callers don't have to null-check.
-    /// Drives I-7 (no raw exception dialog at the user — caller maps the
+    /// No raw exception dialog reaches the user: the caller maps the
     /// <see cref="FailureReason"/> to a designer-authored displayContents
-    /// alias per INV-11).
-    ///
-    /// REQ ids: BAY-INV-007.
+    /// alias.
     /// </summary>
     public sealed class InviteResult<T>
     {

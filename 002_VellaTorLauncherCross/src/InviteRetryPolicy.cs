@@ -2,7 +2,7 @@ namespace VellaTor.Launcher.Cross
 {
     /// <summary>
     /// Decides whether an <see cref="InviteFailureReason"/> is worth re-trying.
-    /// Per `.doc/ttm_tests.md` INV-12: only ServerUnreachable / ServerTimeout /
+    /// Only ServerUnreachable / ServerTimeout /
     /// ServerBusy are transient and get retried up to N times.
     /// </summary>
     public static class InviteRetryPolicy

@@ -6,11 +6,11 @@ namespace VellaTor.Launcher.Cross
     // Wire models for the folder-invite API. Mirror the server-side
     // contract in sender_server/Api/FolderInviteApi.cs.
     //
-    // BAY-INV-001: v3 invite envelope (CreateInviteV3 ← FolderEnvelopeV3).
-    // BAY-INV-005: response carries EmailSent so the UI can show the
-    //              "email didn't send, copy link" honest path.
-    // BAY-INV-007: separate ReasonCode (precise diagnostic) from
-    //              UserMessage (polite display).
+    // v3 invite envelope (CreateInviteV3 ← FolderEnvelopeV3).
+    // The response carries EmailSent so the UI can show the
+    // "email didn't send, copy link" honest path.
+    // ReasonCode (precise diagnostic) stands apart from
+    // UserMessage (polite display).
     // ---------------------------------------------------------------
 
     /// <summary>
@@ -29,7 +29,7 @@ namespace VellaTor.Launcher.Cross
         string? Scope = null,
         // `downloader | sender`. Null defaults to "downloader" server-side.
         string? Role = null,
-        // BAY-WATCHW-*: requests Server-Agent:Enroll in addition to Folder:Join.
+        // Requests Server-Agent:Enroll in addition to Folder:Join.
         // Requires the caller to hold a Server-Agent:Enroll grant. Omitted when null/false.
         bool? ServerAgentEnroll = null);
 

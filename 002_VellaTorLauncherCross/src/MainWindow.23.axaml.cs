@@ -43,7 +43,7 @@ public partial class MainWindow : Window
         // inline inside the finally's TrySetResult.
         var signOutSettled = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         _signOutCompletion = signOutSettled.Task;
-        // Issue #203 — a deliberate sign-out abandons every in-flight sign-in this session. Answering a message
+        // A deliberate sign-out abandons every in-flight sign-in this session. Answering a message
         // link of that abandoned attempt afterwards must not silently sign the account back in; it is adopted
         // only when the recipient deliberately requests and confirms the sign-in first.
         SolicitedAuthLinkTracker.Default.Clear();

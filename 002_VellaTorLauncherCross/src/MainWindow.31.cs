@@ -32,7 +32,7 @@ using VellaTor.Launcher.Cross.Diagnostics;
 
 namespace VellaTor.Launcher.Cross;
 
-public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChangeActions // #507
+public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChangeActions
 {
     /// <summary>
     /// Bounds only the background Clipboard refresh without a dialog. Refreshes a user is waiting
@@ -113,7 +113,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         ContactSecurityReviewOrigin origin = ContactSecurityReviewOrigin.Clipboard,
         bool fromPeople = false)
     {
-        // #774 — the whole refresh is bounded wherever a human is waiting on it. Before
+        // The whole refresh is bounded wherever a human is waiting on it. Before
         // this the readiness gate and the inspection were unbounded and the pairing flow
         // waited on them, so when account-participant binding stalled (a shared-fingerprint
         // source with no key cache is skipped and leaves the binding NotObserved) the dialog
@@ -124,7 +124,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         try
         {
             var work = RefreshContactClipboardSecurityCoreAsync(contactUserId, openDialog, origin, fromPeople, progress);
-            // #953b — only the background screen-state refresh is time-boxed. A user who
+            // Only the background screen-state refresh is time-boxed. A user who
             // clicked Add/Clipboard OP is waiting on the result and must be answered however
             // long the contact takes; the 30 s backstop there lost its own "approve on your
             // phone" answer and left the action silent even when it succeeded.
@@ -187,7 +187,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         void DiscardSupersededReadback() =>
             DiagLog.Step("CONTACT-CLIPBOARD", "security refresh: superseded readback discarded");
 
-        // #808 rule 4 — the readback outlives the account context it was
+        // The readback outlives the account context it was
         // observed under. The point results below are stamped with the
         // generation they were observed under, so a readback from a
         // superseded sign-in/switch can never paint the banner.
@@ -256,7 +256,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 
             progress.Stage = "inspect";
             var snapshot = await coordinator.InspectSecurityAsync(participantId, cancellationToken);
-            // #971 — own device key blocked (board 1290): try the key-server
+            // Own device key blocked: try the key-server
             // certification recovery before any read-only UI. Once; success
             // re-inspects, failure leaves the cause for the banner. The inspection
             // re-derives the snapshot inside the transition, so RekeyRequired +
@@ -267,7 +267,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 var recovery = await coordinator.TryAutoRecoverRekeyRequiredAsync(cancellationToken);
                 if (recovery.Succeeded)
                 {
-                    // #1274 — a fresh approved key changes READY too: drop the
+                    // A fresh approved key changes READY too: drop the
                     // cached Ready flag so the data-flow banner goes "checking"
                     // until re-checked.
                     _ownDeviceKeySession.RearmReadyCheck();
@@ -301,7 +301,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             {
                 // Diagnostics run below the UI-enabling branch: a blocked fingerprint must
                 // remain readable when the Send tab intentionally hides stale files.
-                // ErrorCode accompanies CanProceed=false (snapshot contract #451).
+                // ErrorCode accompanies CanProceed=false (snapshot contract).
                 // No peer name or key bytes — only the coded reason, so a phone that "can't
                 // send" on first install is diagnosable from a log uploaded afterwards.
                 DiagLog.Notice("CONTACT-CLIPBOARD",
@@ -309,15 +309,15 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                     "contact-clipboard-security-blocked", snapshot.ErrorCode ?? snapshot.State.ToString());
             }
 
-            // #808 rule 2 — publish the answer only while our generation still holds,
+            // Publish the answer only while our generation still holds,
             // and hand the secure default over atomically on a refusal. This also
             // withdraws a decision the actions panel was making on the superseded
             // account's snapshot dictionary.
             await Dispatcher.UIThread.InvokeAsync(() => AcceptContactClipboardSecurityReadback(contactUserId, snapshot));
             if (!IsSecurityRefreshCurrent())
             {
-                // #773/#774 — public review: an abandoned screen-opening refresh must not
-                // open a security choice nor report a cause. #774 adds the timeout flank:
+                // An abandoned screen-opening refresh must not
+                // open a security choice nor report a cause. The timeout flank:
                 // proceeding without the fingerprint review is a user decision, never a
                 // silent outcome of a slow account check.
                 return;
@@ -331,7 +331,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 return;
             }
 
-            // #946 — the dialog unlocks Send to any contact, and the key-change gate
+            // The dialog unlocks Send to any contact, and the key-change gate
             // protects exactly the flow being replaced: every precondition that keeps
             // this dialog from rendering needs its own visible report here, or a failed
             // check reads as "there is no key change".
@@ -380,7 +380,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             }
             else if (cause == "transport")
             {
-                // #953c — the relay answered nothing (server still booting). Not a
+                // The relay answered nothing (server still booting). Not a
                 // key verdict: the item-42/43/44 family must not say no key changed.
                 ReportNoKeyChangeReview(contactUserId, origin, cause);
             }
@@ -451,9 +451,9 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 
     private string ResolveContactParticipantLabel(string contactUserId)
     {
-        // #1337 — the verification data (#451) already carries both truths in one
+        // The verification data already carries both truths in one
         // surface: the reviewed row keeps its display name and gains the email for
-        // pairs the user may not recognize by name (#1277 board). Email stays absent
+        // pairs the user may not recognize by name. Email stays absent
         // when unknown — never a fabricated address.
         var name = ResolveContactDisplayName(contactUserId);
         var email = ContactEmailLine.Inline(LookupContactEmail(contactUserId), name);
@@ -488,7 +488,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         ContactSecurityReviewOrigin origin = ContactSecurityReviewOrigin.Clipboard,
         bool fromPeople = false)
     {
-        // #808 rule 2 — the dialog outlives the context it was asked under. A
+        // The dialog outlives the context it was asked under. A
         // user who walks into Settings mid-dialog must not have a decision
         // applied to a different account's same-id observed contact.
         var generation = _accountGeneration.Capture();
@@ -522,7 +522,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         if (result == ContactSecurityDialogResult.RepairLocal)
         {
             // Both sides hold key material and the repair carries the mutation
-            // ceremony (#1283 item 35); a silent apply would plant an unconfirmed
+            // ceremony; a silent apply would plant an unconfirmed
             // confirmation and a missing ceremony would strand the user.
             var repairLifecycle = CaptureContactClipboardLifecycle(out _);
             // Uses a lifecycle token captured now, not the caller's, so the repair is bound to the
@@ -550,7 +550,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             }
             if (recovery.Succeeded)
             {
-                // #1291 — the first re-register (under the still-pending key) raised
+                // The first re-register (under the still-pending key) raised
                 // the one-time code window; re-arm the ready check and turn the pending
                 // grants into codes now rather than waiting for a Settings visit.
                 _ownDeviceKeySession.RearmReadyCheck();
@@ -621,7 +621,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             && refreshed.CanProceed;
         if (canProceedNow)
         {
-            // #1285: the AcceptKey saved toast is redundant — the Send banner turning
+            // The AcceptKey saved toast is redundant — the Send banner turning
             // ready next to the control being acted on is the whole answer.
             Dispatcher.UIThread.Post(RaiseReadySetupChecks);
         }
@@ -677,8 +677,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             }
         }
 
-        // #1291 — arm the one-time confirmation panel the moment the unapprovable
-        // key surfaces here, not only from Settings' re-check (board 1-4).
+        // Arm the one-time confirmation panel the moment the unapprovable
+        // key surfaces here, not only from Settings' re-check.
         if (string.Equals(
             snapshot.ErrorCode,
             "device_key_approval_required",

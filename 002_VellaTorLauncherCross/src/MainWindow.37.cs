@@ -305,7 +305,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 		if (addMode)
 			return true;
 		// Grant = manager: the roster row mirrors the signed ACL, so a reader
-		// knows now that the relay would refuse their grant (root TET-17579).
+		// knows now that the relay would refuse their grant.
 		var row = _contactStore.Current.Folders.FirstOrDefault(f => string.Equals(f.FolderId, folderId, StringComparison.OrdinalIgnoreCase));
 		// A roster row decides on its own; local ownership is consulted only when no roster row
 		// exists.
@@ -348,7 +348,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 	}
 
 	/// <summary>
-	/// Pure roster-to-row projection, with named seats (TET-18215): an account whose
+	/// Pure roster-to-row projection, with named seats: an account whose
 	/// assignment is rejected (the row's only member) still owns a seat, so it stays a
 	/// visible "Removed from folder" row instead of vanishing from the dialog; rows with
 	/// no relationship to the folder stay hidden, and the Share command only submits
@@ -384,14 +384,14 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 				}
 				else if (c.AccessStanding != FolderAccessStanding.Member)
 				{
-					// Never shared (TET-18222 item 1): on by default, greyed-out
+					// Never shared: on by default, greyed-out
 					// "Not shared" label until Save or share grants it; the status
 					// line above carries the actor's reachability context.
 					r.AssignmentAction = MemberAssignmentAction.Share;
 				}
 				else
 				{
-					// The one canonical standing → action vocabulary (square TET-17817);
+					// The one canonical standing → action vocabulary;
 					// a remove outcome carries out the row's own access role, keeping
 					// the row's role label and the grant actor's role in agreement.
 					r.AssignmentAction = MemberAssignmentStanding.ActionFor(c.IsAdmin, c.IsWriter);
@@ -411,7 +411,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 	/// Pure scope: the share operations the checklist commits for one folder. Only a
 	/// newly ticked row (never an existing member, never a rejected one) becomes a grant
 	/// with the chosen role; toggling, role changes, and the Remove actions below stay in
-	/// the dialog until its Share commits (square TET-17916: Save vs Share).
+	/// the dialog until its Share commits (Save vs Share).
 	/// </summary>
 	internal static IReadOnlyList<MembershipChangeOperation> BuildScopeShareOperations(
 		string folderId, IEnumerable<FolderScopeContactViewModel> rows, FolderRole role)

@@ -39,7 +39,7 @@ public partial class TransfersView : UserControl
 
     private TransfersState _screenState = TransfersState.Loading;
 
-    // #308: whether the account's transfer list (incl. history) has settled at
+    // Whether the account's transfer list (incl. history) has settled at
     // least once — preserved across screen switches; reset only on account change.
     private bool _screenStateReported;
     private bool _listSettledOnce;
@@ -229,7 +229,7 @@ public partial class TransfersView : UserControl
     }
 
     /// <summary>
-    /// #308: clears the once-per-account-visit memory so the next page entry shows
+    /// Clears the once-per-account-visit memory so the next page entry shows
     /// the full progressive loading (called by the owning page on account change).
     /// </summary>
     public void ResetSettledForAccountChange()
@@ -263,7 +263,7 @@ public partial class TransfersView : UserControl
         _screenStateReported = true;
         if (state != TransfersState.Loading) _listSettledOnce = true;
 
-        // #523: stale rows keep the cards and count; loading or a partial failure then
+        // Stale rows keep the cards and count; loading or a partial failure then
         // shows as a slim notice instead of the banner.
         var refreshing = state == TransfersState.Loading && _visibleTransfers.Count > 0;
         var partialStaleRows = state == TransfersState.Partial && _visibleTransfers.Count > 0;
@@ -407,7 +407,7 @@ public partial class TransfersView : UserControl
     }
 
     /// <summary>
-    /// #237: the overflow menu carries the block affordance. Any open overflow
+    /// The overflow menu carries the block affordance. Any open overflow
     /// menu is closed first, then the block of the offer's sender is requested.
     /// </summary>
     private void BlockOfferSenderClicked(object? sender, RoutedEventArgs e)
@@ -428,7 +428,7 @@ public partial class TransfersView : UserControl
             : TransferActivityProjection.Filter(_allTransfers, _activeContentFilter, _activeDirectionFilter)
                 .Where(row => !_mirroredHistoryIds.Contains(row.Id)).ToArray();
 
-        // Expanded state belongs to the PAGE, not the rows (#313 review): rows
+        // Expanded state belongs to the PAGE, not the rows: rows
         // are reused across filter changes, so without this reset an expanded
         // row that drops out of view reopens expanded later. Only rows leaving
         // this page collapse.
@@ -480,7 +480,7 @@ public partial class TransfersView : UserControl
         }
         // The leading separator lets the summary follow the count text directly.
         TransferFilterSummaryText.Text = parts.Count == 0 ? "" : "· " + string.Join(" · ", parts);
-        // Active filters show beside the count (#313).
+        // Active filters show beside the count.
         TransferFilterSummaryText.IsVisible = parts.Count > 0;
     }
 }

@@ -4,7 +4,7 @@ namespace VellaTor.Launcher.Cross.Services;
 
 /// <summary>
 /// A device-link SCAN arrives with the joining desktop's PREVIOUS account token
-/// when that profile was signed into another relay origin (#906 finding 13).
+/// when that profile was signed into another relay origin.
 /// The relay account guard binds the account event to the session's relay, so
 /// presenting that token there is rejected at the handshake — the only honest
 /// move is to retry ONCE without it and let the relay issue a token for its own

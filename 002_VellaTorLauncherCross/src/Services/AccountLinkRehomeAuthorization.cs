@@ -1,6 +1,6 @@
 namespace VellaTor.Launcher.Cross.Services;
 
-/// <summary>Custody gate for an authenticated Rehome candidate (#906 finding 27).
+/// <summary>Custody gate for an authenticated Rehome candidate.
 /// Both rules must not be satisfied by incoherent inputs.</summary>
 internal static class AccountLinkRehomeAuthorization
 {

@@ -4,7 +4,7 @@ namespace VellaTor.Launcher.Cross.Services;
 /// Retires the CALLER's own device row on the server so its previous-account
 /// id stops being counted. Shared by sign-in re-home
 /// (<see cref="AccountWorkspaceService.SignInAsync"/>) and voluntary
-/// sign-out (#263).
+/// sign-out.
 ///
 /// Returns false, after a telemetry notice, when the retirement is skipped
 /// for a missing token or server URL, or when the server refuses it.

@@ -1,7 +1,7 @@
 namespace VellaTor.Launcher.Cross.Services;
 
 /// <summary>
-/// #5063. Suppresses repeated per-poll diag lines describing statuses the
+/// Suppresses repeated per-poll diag lines describing statuses the
 /// user cannot act on. Logging fires only on state CHANGES; an unchanged
 /// state stays silent, and <see cref="Reset"/> re-arms the next line.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace VellaTor.Launcher.Cross.Services;
 
 /// <summary>
-/// #5010 — height cap for share/claim/server-change dialogs, derived from
+/// Height cap for share/claim/server-change dialogs, derived from
 /// the height of the window they float over and kept between
 /// <see cref="Floor"/> and <see cref="Ceiling"/>.
 /// Pure arithmetic, no Avalonia types, so the contract is unit-testable

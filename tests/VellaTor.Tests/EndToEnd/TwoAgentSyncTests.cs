@@ -9,7 +9,7 @@ using Xunit;
 namespace VellaTor.Tests.EndToEnd;
 
 /// <summary>
-/// Issue 10 end to end: an account signs in by e-mail code on two devices, creates a folder, and a
+/// End to end: an account signs in by e-mail code on two devices, creates a folder, and a
 /// file dropped into one device's folder arrives, byte for byte, in the other device's folder. The
 /// relay stand-in runs in-process on 127.0.0.1; each device runs the built agent as its own process,
 /// started the way the launcher's FolderRunnerService starts it.

@@ -95,7 +95,7 @@ internal static class RemoteDeleteCommitGuard
         return false;
 
       // Every component and parent remains root-bound; never capture/open/move
-      // through a standalone drive-letter path (VOL-002).
+      // through a standalone drive-letter path.
       var rootIdentity = initial.RootIdentity;
       var intent = Intent.Create(
           Guid.NewGuid().ToString("N"), path, expectedHash, version, DateTimeOffset.UtcNow, reason,

@@ -27,7 +27,7 @@ internal static class UploadsHeldStatus
 /// record the cause that applies once coordination is released; reports emitted
 /// while the hold is genuinely active re-affirm it, a newer report releases it,
 /// and coordination becoming unheld by any path releases it too — which also
-/// makes the apparent-deadlock log accurate at the moment it is emitted (#969).
+/// makes the apparent-deadlock log accurate at the moment it is emitted.
 /// </summary>
 internal sealed class UploadsHeldStatusRelease
 {
@@ -76,7 +76,7 @@ internal sealed class UploadsHeldStatusRelease
     /// status @ now() outside any runner; a pause landing between its check
     /// and its write would stamp now() with status still "syncpending" and
     /// teach the UI this device is healthy for its whole pause — the
-    /// post-cancel::recover misdiagnosis (#990). Sticky: the agent instance
+    /// post-cancel::recover misdiagnosis. Sticky: the agent instance
     /// is disposed right after, and a resume builds a new one.
     /// </summary>
     internal void Park()
@@ -141,7 +141,7 @@ internal sealed class UploadsHeldStatusRelease
     /// OR while such files are still parked from when it was: the backlog
     /// keeps the "no working key for the files we have" explanation visible
     /// after the offer leaves, and the decrypt-held overlay labels the
-    /// parked rows (#985). The undecryptable files themselves reach a key
+    /// parked rows. The undecryptable files themselves reach a key
     /// only when one is delivered.
     /// </summary>
     private bool DeviceWithoutE2eHeld =>
@@ -318,7 +318,7 @@ internal sealed class UploadsHeldStatusRelease
             // zero-queue + staleness gate matches the SyncPending heartbeat's).
             // Without the gate its pending copy clobbers the just-settled
             // uploaded report and the manifest echo-tag grace's short earlier
-            // write wins the tie-break as weakly_confirmed_before (#987).
+            // write wins the tie-break as weakly_confirmed_before.
             if (baseline.Phase == SyncPhase.SyncPending && queuedUploads <= 0)
             {
                 return false;
