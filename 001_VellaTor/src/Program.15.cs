@@ -393,14 +393,14 @@ try
         // Opening and locking the replay seal does not prove the agent is
         // safe to run fresh state operations. The durable identity below is
         // the authority and is verified before any continuation is accepted.
-        VellaTor.Agent.Agent.ToWorkRound5PartitionResetStagingPreflightException? stagingRepairException = null;
+        VellaTor.Agent.Agent.PartitionResetStagingPreflightException? stagingRepairException = null;
         // A staging repair failure is held rather than thrown. It is fatal only if the resume
         // fence allows resuming, because the denied path wipes the same state anyway.
         try
         {
             VellaTor.Agent.Agent.ReconcilePartitionResetWorkingTreeArtifacts(rootFolder);
         }
-        catch (VellaTor.Agent.Agent.ToWorkRound5PartitionResetStagingPreflightException repairFailure)
+        catch (VellaTor.Agent.Agent.PartitionResetStagingPreflightException repairFailure)
         {
             stagingRepairException = repairFailure;
         }
@@ -419,7 +419,7 @@ try
             {
                 // Resuming on top of a working tree whose staging could not be repaired is
                 // refused.
-                throw VellaTor.Agent.Agent.ToWorkRound5PartitionResetStagingPreflightException.ResumeRefusal(
+                throw VellaTor.Agent.Agent.PartitionResetStagingPreflightException.ResumeRefusal(
                     stagingRepairException);
             }
             // The admitted partition is recorded; the next run's gate compares against it.

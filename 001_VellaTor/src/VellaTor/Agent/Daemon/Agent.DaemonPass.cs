@@ -116,7 +116,7 @@ internal static partial class Agent
         {
             ReconcilePartitionResetWorkingTreeArtifacts(rootFolder);
         }
-        catch (ToWorkRound5PartitionResetStagingPreflightException)
+        catch (PartitionResetStagingPreflightException)
         {
             return Task.FromResult(ConsumeRestageCleanupJournalResult.Retryable);
         }

@@ -19,7 +19,7 @@ internal static partial class Agent
     private static readonly string[] WorkingTreeStagingPrefixes = [".vellator-inbound-", ".pelverel-inbound-", ".vellator-copy-"];
 
     /// <summary>A staging artifact of an interrupted partition reset could not be removed from the working tree.</summary>
-    internal sealed partial class ToWorkRound5PartitionResetStagingPreflightException(string message, Exception? inner = null) : Exception(message, inner);
+    internal sealed partial class PartitionResetStagingPreflightException(string message, Exception? inner = null) : Exception(message, inner);
 
     private static string FolderStateDirectory(string rootFolder) => Path.Combine(SyncPathSafety.ResolveServiceDirectoryPath(rootFolder), "state");
 
@@ -105,7 +105,7 @@ internal static partial class Agent
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            throw new ToWorkRound5PartitionResetStagingPreflightException("Partition reset staging could not be repaired: " + Path.GetFileName(current), ex);
+            throw new PartitionResetStagingPreflightException("Partition reset staging could not be repaired: " + Path.GetFileName(current), ex);
         }
     }
 }
