@@ -4,7 +4,7 @@ using VellaTor.Launcher.Cross.ViewModels;
 
 namespace VellaTor.Launcher.Cross;
 
-// The Folders page's requests reach the window's Folders handlers (MainWindow.18.axaml.cs, MainWindow.OverlayControls.cs),
+// The Folders page's requests reach the window's Folders handlers (MainWindow.SendAndFolderHandlers.cs, MainWindow.OverlayControls.cs),
 // the folder scope drawer lists its devices (_scopeDevices, one BuildScopeDeviceRow each) and contacts (BuildScopeContactRow), and the remove overlay's
 // Delete for everyone loads the deletion impact that opens the typed-name confirmation.
 public partial class MainWindow

@@ -108,7 +108,7 @@ public partial class MainWindow
                     && !string.Equals(d.DeviceId, _deviceId, StringComparison.OrdinalIgnoreCase)).ToList()
                 : []);
         // The key store's deferred clear of a reset account reports to the window (the closing and detach paths
-        // unsubscribe these: MainWindow.10.cs, OnDeferredResetClearStuckDetached).
+        // unsubscribe these: MainWindow.AgentStartAndWindowLifecycle.cs, OnDeferredResetClearStuckDetached).
         FolderKeyStore.UiDeferredClearCompleted += OnUiDeferredKeyClearCompleted;
         FolderKeyStore.DeferredResetClearStuck += OnDeferredResetClearStuck;
         DetachedFromVisualTree += OnDeferredResetClearStuckDetached;

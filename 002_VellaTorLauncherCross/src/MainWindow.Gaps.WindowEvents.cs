@@ -9,7 +9,7 @@ namespace VellaTor.Launcher.Cross;
 
 // The window's own subscriptions and timers: the uploads-held banner, sent-file presence, the relay heartbeat,
 // the presence clock's look at the health dot and network changes (the close and detach paths undo them:
-// MainWindow.10.cs, MainWindow.17.axaml.cs), and the folder detail's entry to the folder's file events.
+// MainWindow.AgentStartAndWindowLifecycle.cs, MainWindow.TimingsAndEventHandlers.cs), and the folder detail's entry to the folder's file events.
 public partial class MainWindow
 {
     private void WireWindowEvents()

@@ -1,6 +1,6 @@
 namespace VellaTor.Launcher.Cross.Widgets;
 
-// MainWindow.10.cs imports this with `using static`; it uses none of its members yet.
+// MainWindow.AgentStartAndWindowLifecycle.cs imports this with `using static`; it uses none of its members yet.
 public static class FolderIconHelper
 {
 }

@@ -19,7 +19,7 @@ public static class HeadlessTestApp
     /// no guard between threads. A launcher thread left from an earlier test that reads it at that
     /// moment makes one of its own with no platform behind it (seen: a closed window's agent exit,
     /// Services/FolderRunnerService.cs:250 to MainWindow.OnAgentUiEventReceived,
-    /// MainWindow.18.axaml.cs:306; AuthTokenService.IsUiThread, Services/AuthTokenService.Members.cs:141,
+    /// MainWindow.SendAndFolderHandlers.cs:306; AuthTokenService.IsUiThread, Services/AuthTokenService.Members.cs:141,
     /// under a test of another collection). That one could stay as Dispatcher.UIThread while the
     /// session's context posted to the session's own, so the window's awaits never resumed (its
     /// first-run sign-in did not finish) and nothing was laid out. The session's dispatcher is put back.
