@@ -3,7 +3,7 @@ using VellaTor.Launcher.Cross.Services;
 using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using Xunit;
 
-namespace VellaTor.Tests.Launcher.MW2;
+namespace VellaTor.Tests.Launcher.ContactClipboard;
 
 public sealed class ContactClipboardHistoryStoreTests
 {

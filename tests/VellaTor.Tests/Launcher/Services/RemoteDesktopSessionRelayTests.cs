@@ -11,7 +11,7 @@ using VellaTor.Launcher.Cross.Services.RemoteDesktop;
 using Xunit;
 using static VellaTor.Tests.EndToEnd.TwoAgentSyncTests;
 
-namespace VellaTor.Tests.Launcher.MW3;
+namespace VellaTor.Tests.Launcher.Services;
 
 /// <summary>A whole managed Remote Desktop session: relay stand-in, target service, a loopback VNC server with a password, a viewer.</summary>
 public sealed class RemoteDesktopSessionRelayTests

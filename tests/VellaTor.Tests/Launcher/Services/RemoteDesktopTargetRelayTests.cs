@@ -7,7 +7,7 @@ using VellaTor.Launcher.Cross.Services.RemoteDesktop;
 using Xunit;
 using static VellaTor.Tests.EndToEnd.TwoAgentSyncTests;
 
-namespace VellaTor.Tests.Launcher.MW3;
+namespace VellaTor.Tests.Launcher.Services;
 
 public sealed class RemoteDesktopTargetRelayTests
 {
