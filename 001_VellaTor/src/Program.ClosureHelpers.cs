@@ -3,7 +3,7 @@ using VellaTor.Core.Sync;
 
 /// <summary>
 /// Short decompiled names the closure classes (fq, gc, gy, kl, kr, lp and the drain helpers of
-/// Program.14.cs/Program.16.cs) call. Where a named helper exists each forwards to it.
+/// Program.Closures.FolderSync.cs/Program.Closures.UploadDrain.cs) call. Where a named helper exists each forwards to it.
 /// </summary>
 internal partial class Program
 {

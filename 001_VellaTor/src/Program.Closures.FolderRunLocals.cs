@@ -8,7 +8,7 @@ internal partial class Program
 {
     /// <summary>
     /// The daemon's captured locals as the watcher, restage, trash and progress callbacks of
-    /// Program.13.cs read them. The daemon creates one per folder run and sets these from its
+    /// Program.Closures.FolderRunCallbacks.cs read them. The daemon creates one per folder run and sets these from its
     /// locals of the same name.
     /// </summary>
     private sealed partial class fq

@@ -6,7 +6,7 @@ using VellaTor.Core.Trash;
 internal partial class Program
 {
     /// <summary>
-    /// Starts the daemon's live folder watcher (the fq closure of Program.13.cs): changes, deletes
+    /// Starts the daemon's live folder watcher (the fq closure of Program.Closures.FolderRunCallbacks.cs): changes, deletes
     /// and renames under the folder go through the watcher change paths on the folder's upload
     /// queue as they happen, between the passes; watcher errors degrade to the per-pass scan.
     /// </summary>

@@ -3,7 +3,7 @@ using Avalonia.Controls.Shapes;
 
 namespace VellaTor.Launcher.Cross.Controls;
 
-// The shell builds its tree in code (InitializeComponent in AppShell.2.axaml.cs) and registers
+// The shell builds its tree in code (InitializeComponent in AppShell.Layout.cs) and registers
 // these names in its scope; they are read back from it.
 public partial class AppShell
 {
