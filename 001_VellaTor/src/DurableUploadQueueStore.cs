@@ -666,7 +666,7 @@ internal sealed partial class DurableUploadQueueStore : IDisposable
                 reader.GetInt64(3),
                 reader.GetString(4),
                 DateTimeOffset.Parse(reader.GetString(5)),
-                reader.IsDBNull(6) ? (DateTimeOffset?)null : DateTimeOffset.Parse(reader.GetString(6)),
+                reader.IsDBNull(6) ? null : DateTimeOffset.Parse(reader.GetString(6)),
                 reader.IsDBNull(7) ? null : reader.GetString(7),
                 0L));
         }
@@ -1068,7 +1068,7 @@ internal sealed partial class DurableUploadQueueStore : IDisposable
                         reader.GetInt64(3),
                         reader.GetString(4),
                         DateTimeOffset.Parse(reader.GetString(5)),
-                        reader.IsDBNull(6) ? (DateTimeOffset?)null : DateTimeOffset.Parse(reader.GetString(6)),
+                        reader.IsDBNull(6) ? null : DateTimeOffset.Parse(reader.GetString(6)),
                         reader.IsDBNull(7) ? null : reader.GetString(7),
                         0L),
                     epoch));
@@ -1124,7 +1124,7 @@ internal sealed partial class DurableUploadQueueStore : IDisposable
                             reader.GetInt64(3),
                             reader.GetString(4),
                             DateTimeOffset.Parse(reader.GetString(5)),
-                            reader.IsDBNull(6) ? (DateTimeOffset?)null : DateTimeOffset.Parse(reader.GetString(6)),
+                            reader.IsDBNull(6) ? null : DateTimeOffset.Parse(reader.GetString(6)),
                             reader.IsDBNull(7) ? null : reader.GetString(7),
                             0L),
                         reader.GetInt32(8) != 0));
@@ -1481,7 +1481,7 @@ internal sealed partial class DurableUploadQueueStore : IDisposable
                     reader.GetInt64(4),
                     reader.GetString(5),
                     DateTimeOffset.Parse(reader.GetString(6)),
-                    reader.IsDBNull(7) ? (DateTimeOffset?)null : DateTimeOffset.Parse(reader.GetString(7)),
+                    reader.IsDBNull(7) ? null : DateTimeOffset.Parse(reader.GetString(7)),
                     reader.IsDBNull(8) ? null : reader.GetString(8),
                     reader.GetInt64(0)));
             }
@@ -1530,7 +1530,7 @@ internal sealed partial class DurableUploadQueueStore : IDisposable
                         reader.GetInt64(4),
                         reader.GetString(5),
                         DateTimeOffset.Parse(reader.GetString(6)),
-                        reader.IsDBNull(7) ? (DateTimeOffset?)null : DateTimeOffset.Parse(reader.GetString(7)),
+                        reader.IsDBNull(7) ? null : DateTimeOffset.Parse(reader.GetString(7)),
                         reader.IsDBNull(8) ? null : reader.GetString(8),
                         reader.GetInt64(0)));
                 }

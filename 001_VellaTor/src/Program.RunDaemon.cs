@@ -1328,9 +1328,9 @@ if ((folder?.Volumes ?? []).Count == 0 && !string.IsNullOrWhiteSpace(folder?.Pas
                     volumeId,
                     null,
                     null,
-                    (long?)null,
-                    (long?)null,
-                    (IReadOnlyList<SelectedFolderLocationReplica>?)null),
+                    null,
+                    null,
+                    null),
             ]),
         };
     }

@@ -317,7 +317,7 @@ internal partial class Program
     {
         UploadProgressReporter.Forget(UploadProgressReporter.KeyFor(entry.RelativePath, entry.ContentHash));
         if (final) SyncStallBackoff.NoteRefusedEntryLeft(entry.RelativePath, entry.ContentHash, abandoned: true);
-        Console.WriteLine(UploadProgressReporter.AbandonLine(entry.RelativePath, final ? entry.SizeBytes : (long?)null));
+        Console.WriteLine(UploadProgressReporter.AbandonLine(entry.RelativePath, final ? entry.SizeBytes : null));
     }
 
     internal static void EmitPendingRemovals(IReadOnlyList<DurableUploadQueueEntry> removed)

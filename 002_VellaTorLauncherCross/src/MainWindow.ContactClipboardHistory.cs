@@ -452,10 +452,10 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 : LookupContactEmail(labels.GetValueOrDefault(offer.ParsedSenderId)),
             ClipboardEncrypted = true,
             ClipboardContentType = ContactClipboardOfferContentType(record.Format),
-            SizeBytes = (long)record.Size,
-            SizeText = LauncherHelpers.FormatSize((long)ContactClipboardContentBytes(record.Format, record.Size)),
+            SizeBytes = record.Size,
+            SizeText = LauncherHelpers.FormatSize(ContactClipboardContentBytes(record.Format, record.Size)),
             SizeTextSource = () => LauncherHelpers.FormatSize(
-                (long)ContactClipboardContentBytes(record.Format, record.Size)),
+                ContactClipboardContentBytes(record.Format, record.Size)),
             CreatedAtUtc = created, TimeAgo = LauncherHelpers.FormatTimeAgo(created),
             Status = phase?.Status ?? "unconfirmed",
             DetailsText = Loc.T(detailsKey),

@@ -36,7 +36,7 @@ public partial class MainWindow
             // When the sync UI is unavailable no probe is read, so only the reports decide
             // reachability.
             var probeResult = IsSyncUiUnavailable
-                ? (DeviceCatalogRefreshResult?)null
+                ? null
                 : _deviceReachability.Read(
                     CaptureDevicePresentationContext(),
                     DateTimeOffset.UtcNow);

@@ -854,7 +854,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             // Classifies non-success answers. For example, 400, 403 and 404 return false
             // (refused), while 429 and every 5xx return null (retry later). Transient network
             // errors also return null. Any other exception propagates to the caller.
-            return status != 429 && status < 500 ? (bool?)false : null;
+            return status != 429 && status < 500 ? false : null;
         }
         catch (Exception ex) when (IsTransientNetworkError(ex))
         {

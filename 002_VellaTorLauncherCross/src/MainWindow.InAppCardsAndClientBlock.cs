@@ -89,7 +89,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         // yields the base inset.
         var pillTop = UploadPill.IsVisible && root != null
             ? UploadPill.TranslatePoint(default, root)
-            : (Point?)null;
+            : null;
         double hostHeight = root is Control rootControl ? rootControl.Bounds.Height : 0;
         // The Save bar is measured only on the settings route; elsewhere NaN makes it ignored.
         double saveBarTop = root != null && Shell?.CurrentRoute == "settings"

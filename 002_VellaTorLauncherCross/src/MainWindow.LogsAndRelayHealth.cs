@@ -562,7 +562,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         // Holds when the unreachable presentation started, and only while that presentation is
         // showing.
         _relayUnreachableProbeStartedUtc = PresentsRelayUnreachable(detailKey)
-            ? (DateTimeOffset?)probeStartedUtc
+            ? probeStartedUtc
             : null;
         UpdateThisDeviceCoherence();
         Shell.SetRelayHealthStatus(presentation.relayHealthStateOverride ?? relayHealthState, () => Loc.T(detailKey),

@@ -72,7 +72,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             }
             finally
             {
-                if (lease is not null) ((IDisposable)lease).Dispose();
+                if (lease is not null) lease.Dispose();
             }
             if (_settingsService is ISettingsWriteBarrier writeBarrier)
                 await writeBarrier.DrainWritesAsync();
@@ -186,7 +186,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             }
             finally
             {
-                if (lease is not null) ((IDisposable)lease).Dispose();
+                if (lease is not null) lease.Dispose();
             }
             // The abort is not given cancellationToken, so a cancelled caller cannot cut the
             // rollback short.

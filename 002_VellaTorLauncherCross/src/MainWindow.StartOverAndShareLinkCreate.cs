@@ -197,8 +197,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 _uploadInProgress = false;
                 HideUploadPill();
                 ShareLinkStatusText.Text = "Main_UploadCancelled".T();
-                ((Visual)ShareLinkStatusText).IsVisible = true;
-                ((Avalonia.Input.InputElement)ShareLinkCreateButton).IsEnabled = true;
+                ShareLinkStatusText.IsVisible = true;
+                ShareLinkCreateButton.IsEnabled = true;
                 DiagLog.Warn("SHARELINK", "background upload cancelled");
                 return;
             }
@@ -225,8 +225,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 // preserved state blocks a fresh link, so the user retries it.
                 _uploadInProgress = false;
                 ShareLinkStatusText.Text = "Main_ShareLinkPriorAttemptUnconfirmed".T();
-                ((Visual)ShareLinkStatusText).IsVisible = true;
-                ((Avalonia.Input.InputElement)ShareLinkCreateButton).IsEnabled = true;
+                ShareLinkStatusText.IsVisible = true;
+                ShareLinkCreateButton.IsEnabled = true;
                 ShowUploadPill(UploadPillState.Failed, 0, true);
                 Telemetry.CaptureNotice("Share-link upload blocked: an earlier attempt for this file was never confirmed",
                     "sharelink", "sharelink-prior-attempt-unconfirmed");
@@ -236,8 +236,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             {
                 _uploadInProgress = false;
                 ShareLinkStatusText.Text = "Main_ShareLinkLocalStateUnavailable".T();
-                ((Visual)ShareLinkStatusText).IsVisible = true;
-                ((Avalonia.Input.InputElement)ShareLinkCreateButton).IsEnabled = true;
+                ShareLinkStatusText.IsVisible = true;
+                ShareLinkCreateButton.IsEnabled = true;
                 ShowUploadPill(UploadPillState.Failed, 0, true);
                 DiagLog.Fail("SHARELINK", "POST", "local retry identity unavailable; no request was sent");
                 Telemetry.CaptureNotice("Share-link upload blocked: the local retry-intent store is unavailable",
@@ -254,8 +254,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                 // Calm, neutral wording geared to the user — never the raw
                 // server/transport error (recorded separately below).
                 ShareLinkStatusText.Text = ShareLinkUploadPresentation.Failure(outcome.Status, outcome.Body, outcome.NoResponse);
-                ((Visual)ShareLinkStatusText).IsVisible = true;
-                ((Avalonia.Input.InputElement)ShareLinkCreateButton).IsEnabled = true;
+                ShareLinkStatusText.IsVisible = true;
+                ShareLinkCreateButton.IsEnabled = true;
                 ShowUploadPill(
                     UploadPillState.Failed,
                     0,
@@ -353,8 +353,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             _uploadInProgress = false;
             HideUploadPill();
             ShareLinkStatusText.Text = "Main_UploadCancelled".T();
-            ((Visual)ShareLinkStatusText).IsVisible = true;
-            ((Avalonia.Input.InputElement)ShareLinkCreateButton).IsEnabled = true;
+            ShareLinkStatusText.IsVisible = true;
+            ShareLinkCreateButton.IsEnabled = true;
             DiagLog.Warn("SHARELINK", "upload cancelled by user");
         }
         catch (Exception ex)
@@ -372,8 +372,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             // Nothing was created — the upload itself failed. Say the plain
             // truth and offer retry, never a templated server string.
             ShareLinkStatusText.Text = SendFailureText.For(ex, System.IO.Path.GetFileName(filePath));
-            ((Visual)ShareLinkStatusText).IsVisible = true;
-            ((Avalonia.Input.InputElement)ShareLinkCreateButton).IsEnabled = true;
+            ShareLinkStatusText.IsVisible = true;
+            ShareLinkCreateButton.IsEnabled = true;
             ShowUploadPill(UploadPillState.Failed, 0, true);
             DiagLog.Fail("SHARELINK", "POST", "exception", ex);
         }

@@ -237,7 +237,7 @@ public partial class MainWindow
 
         // A destination that overlaps an active sync root is refused before consume, so the user
         // can pick another folder and retry the same link.
-        SyncRootConflict conflict = SyncRootOverlapPolicy.FindConflict(destination, ActiveRootPaths(resolved.Value.FolderId), (Func<string, string>)null);
+        SyncRootConflict conflict = SyncRootOverlapPolicy.FindConflict(destination, ActiveRootPaths(resolved.Value.FolderId), null);
         if (conflict != null)
         {
             Diagnostics.DiagLog.Fail("JOIN", "destination", "root-overlap relation=" + conflict.Relation, null);
@@ -379,7 +379,7 @@ public partial class MainWindow
         {
             localPath = await ResolveIncomingFolderPathCollisionInteractiveAsync(localPath, joined.FolderId, folderName);
             JoinFolderPathTextBox.Text = localPath;
-            SyncRootConflict lateConflict = string.IsNullOrWhiteSpace(localPath) ? null : SyncRootOverlapPolicy.FindConflict(localPath, ActiveRootPaths(joined.FolderId), (Func<string, string>)null);
+            SyncRootConflict lateConflict = string.IsNullOrWhiteSpace(localPath) ? null : SyncRootOverlapPolicy.FindConflict(localPath, ActiveRootPaths(joined.FolderId), null);
             if (lateConflict != null)
             {
                 Diagnostics.DiagLog.Fail("JOIN", "destination-late", "root-overlap relation=" + lateConflict.Relation, null);

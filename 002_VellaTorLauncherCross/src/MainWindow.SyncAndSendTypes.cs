@@ -87,7 +87,7 @@ public partial class MainWindow : Window, ViewModels.IFolderUpdatesActions, View
                 .Append(", Reason = ").Append(Reason)
                 .Append(", Summary = ").Append(Summary)
                 .Append(", AffectedFolderCount = ").Append(AffectedFolderCount.ToString())
-                .Append(", FolderIds = ").Append((object?)FolderIds);
+                .Append(", FolderIds = ").Append(FolderIds);
             return true;
         }
 

@@ -250,9 +250,9 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
         {
             var unavailableKey = ResolveUnavailableSyncLineKey(
                 IsDeviceIdentityBlocked,
-                ((Visual)SignedOutBanner).IsVisible,
+                SignedOutBanner.IsVisible,
                 AccountSessionForUi == false,
-                ((Visual)SessionExpiredBanner).IsVisible,
+                SessionExpiredBanner.IsVisible,
                 IsFirstRunSetupActive,
                 IsDeviceIdentityBlockTransient);
             // The generic session-expired text is swapped for the anonymous-session variant the

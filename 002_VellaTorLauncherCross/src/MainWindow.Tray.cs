@@ -472,14 +472,14 @@ public partial class MainWindow
     private void EmailReminderAddEmailClicked(object? sender, RoutedEventArgs e)
     {
         // Hide the reminder banner first so it does not stay behind the dialog.
-        ((Visual)EmailReminderBanner).IsVisible = false;
+        EmailReminderBanner.IsVisible = false;
         OpenSignInDialog(preferLink: false);
     }
 
     private void EmailReminderLaterClicked(object? sender, RoutedEventArgs e)
     {
         _emailSkippedSessionDismissed = true;
-        ((Visual)EmailReminderBanner).IsVisible = false;
+        EmailReminderBanner.IsVisible = false;
         PersistBackupNudgeDismissed();
     }
 
@@ -503,7 +503,7 @@ public partial class MainWindow
 
     private void OnboardingJoinFolderClicked(object? sender, RoutedEventArgs e)
     {
-        ((Visual)OnboardingOverlay).IsVisible = false;
+        OnboardingOverlay.IsVisible = false;
         OpenJoinFolderOverlay();
     }
 
@@ -514,7 +514,7 @@ public partial class MainWindow
         var focusGeneration = ++_signInDialogFocusGeneration;
 
         // Remember the focused control only when opening the overlay, so closing can restore it.
-        if (!((Visual)SignInDialogOverlay).IsVisible)
+        if (!SignInDialogOverlay.IsVisible)
         {
             // Captured only on the first open, so reopening over a visible dialog does not replace
             // the return target with a control inside it.
@@ -543,19 +543,19 @@ public partial class MainWindow
         // signed-in account.
         SignInDialogView.AddsEmailToSignedInAccount = titleKey == "Main_AddEmail";
 
-        ((Visual)SignInDialogEmailHint).IsVisible = !preferLink;
-        ((Visual)SignInDialogLinkHint).IsVisible = preferLink;
+        SignInDialogEmailHint.IsVisible = !preferLink;
+        SignInDialogLinkHint.IsVisible = preferLink;
 
         // Skip is only offered for new setups (no recoverable session). When folders block it, the
         // dialog opens link-first and still shows Skip.
         ShowSignInDialogSkip(offerSkip && !preferLink || blockedByFolders);
-        ((Visual)SignInDialogOverlay).IsVisible = true;
+        SignInDialogOverlay.IsVisible = true;
 
         // Defer one input cycle, then focus only if this same dialog is still the topmost layer.
         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
             if (focusGeneration == _signInDialogFocusGeneration
-                && ((Visual)SignInDialogOverlay).IsVisible
+                && SignInDialogOverlay.IsVisible
                 && TopmostVisibleLayer() is { } layer
                 && ReferenceEquals(layer.Host, SignInDialogOverlay))
             {
@@ -574,8 +574,8 @@ public partial class MainWindow
         // The start-fresh label appears only when skip is offered and skipping would start a fresh
         // account.
         var key = offered && SkipStartsFresh() ? "SignIn_StartFreshKeepFiles" : "Main_SkipUseWithoutEmail";
-        ((AvaloniaObject)SignInDialogSkipButton).Bind(ContentProperty, TrExtension.Binding(key));
-        ((Visual)SignInDialogSkipButton).IsVisible = offered;
+        SignInDialogSkipButton.Bind(ContentProperty, TrExtension.Binding(key));
+        SignInDialogSkipButton.IsVisible = offered;
     }
 
     private bool SkipStartsFresh()
@@ -588,19 +588,19 @@ public partial class MainWindow
     private void ShowSkipEmailWarn()
     {
         var startsFresh = SkipStartsFresh();
-        ((AvaloniaObject)SkipEmailWarnTitleText).Bind(
+        SkipEmailWarnTitleText.Bind(
             TextBlock.TextProperty,
             TrExtension.Binding(startsFresh ? "Main_StartFreshWarnTitle" : "Main_SkipEmailWarnTitle"));
-        ((AvaloniaObject)SkipEmailWarnSubtitleText).Bind(
+        SkipEmailWarnSubtitleText.Bind(
             TextBlock.TextProperty,
             TrExtension.Binding(startsFresh ? "Main_StartFreshWarnSubtitle" : "Main_SkipEmailWarnSubtitle"));
-        ((AvaloniaObject)SkipEmailWarnWarningText).Bind(
+        SkipEmailWarnWarningText.Bind(
             TextBlock.TextProperty,
             TrExtension.Binding(startsFresh ? "Main_StartFreshWarnWarning" : "Main_SkipEmailWarnWarning"));
-        ((AvaloniaObject)SkipEmailWarnConfirmButton).Bind(
+        SkipEmailWarnConfirmButton.Bind(
             ContentProperty,
             TrExtension.Binding(startsFresh ? "SignIn_StartFresh" : "Main_ContinueWithoutEmail"));
-        ((Visual)SkipEmailWarnOverlay).IsVisible = true;
+        SkipEmailWarnOverlay.IsVisible = true;
         FocusModalInitialControl(SkipEmailWarnOverlay, SkipEmailWarnCancelButton);
     }
 
@@ -659,13 +659,13 @@ public partial class MainWindow
     {
         // Skipping drops any action queued to run after sign-in.
         _pendingAfterSignIn = null;
-        ((Visual)SignInDialogOverlay).IsVisible = false;
+        SignInDialogOverlay.IsVisible = false;
         ShowSkipEmailWarn();
     }
 
     private void CloseSkipEmailWarnOverlayClicked(object? sender, RoutedEventArgs e)
     {
-        ((Visual)SkipEmailWarnOverlay).IsVisible = false;
+        SkipEmailWarnOverlay.IsVisible = false;
         // When the warning came from onboarding, closing returns there instead of reopening the
         // sign-in dialog.
         if (TryReturnFromSkipEmailWarnToOnboarding())
@@ -678,7 +678,7 @@ public partial class MainWindow
 
     private void SkipEmailWarnAddEmailClicked(object? sender, RoutedEventArgs e)
     {
-        ((Visual)SkipEmailWarnOverlay).IsVisible = false;
+        SkipEmailWarnOverlay.IsVisible = false;
         _skipEmailWarnReturnsToOnboarding = false;
         OpenSignInDialog();
     }
@@ -710,9 +710,9 @@ public partial class MainWindow
     private void SetSignOutSettlingVisible(bool settling)
     {
         OnboardingSignOutBusyProgress.IsIndeterminate = settling;
-        ((Visual)OnboardingSignOutBusyProgress).IsVisible = settling;
-        ((Visual)OnboardingSignOutBusyRow).IsVisible = settling;
-        ((InputElement)OnboardingEmailStep).IsEnabled = !settling;
+        OnboardingSignOutBusyProgress.IsVisible = settling;
+        OnboardingSignOutBusyRow.IsVisible = settling;
+        OnboardingEmailStep.IsEnabled = !settling;
     }
 
     /// <summary>
@@ -730,7 +730,7 @@ public partial class MainWindow
         }
 
         _continueWithoutEmailInFlight = true;
-        ((Visual)SkipEmailWarnOverlay).IsVisible = false;
+        SkipEmailWarnOverlay.IsVisible = false;
         _skipEmailWarnReturnsToOnboarding = false;
         // Whatever the outcome, the finally below acts on a dialog hidden here. It closes it once
         // an account session exists, or shows it again so the user can retry.
@@ -751,7 +751,7 @@ public partial class MainWindow
                 }
                 else
                 {
-                    ((Visual)SignInDialogOverlay).IsVisible = true;
+                    SignInDialogOverlay.IsVisible = true;
                 }
             }
         }
@@ -776,7 +776,7 @@ public partial class MainWindow
     {
         _pendingAfterSignIn = null;
         SignInDialogView.Reset(false, true);
-        ((Visual)SignInDialogOverlay).IsVisible = false;
+        SignInDialogOverlay.IsVisible = false;
         UpdateEmailReminderBanner();
         // Taken and cleared so a later close cannot restore a stale target.
         var returnFocus = _signInDialogReturnFocus;
@@ -791,7 +791,7 @@ public partial class MainWindow
             // Each check keeps focus off a control that is hidden, disabled, detached, or lies
             // beneath another open layer.
             if (focusGeneration == _signInDialogFocusGeneration
-                && !((Visual)SignInDialogOverlay).IsVisible
+                && !SignInDialogOverlay.IsVisible
                 && returnFocus is not null
                 && returnFocus.IsEffectivelyVisible
                 && returnFocus.IsEnabled

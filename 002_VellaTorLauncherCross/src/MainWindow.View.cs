@@ -517,7 +517,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
 
         // Disambiguate same-NAME devices on this account.
         var distinctNames = DeviceViewModel.ResolveDistinctNames(
-            (IReadOnlyList<FolderSubDevice>)devices,
+            devices,
             deviceId: n => n.DeviceId,
             deviceName: n => n.Name);
 

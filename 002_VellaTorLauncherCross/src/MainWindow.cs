@@ -85,7 +85,7 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             // The answer is three-state. True means proceed and false means cancel. Null means the
             // account generation changed while the dialog was open, so a stale consent is never
             // acted on.
-            return generation == _accountGeneration.Capture() ? proceed : (bool?)null;
+            return generation == _accountGeneration.Capture() ? proceed : null;
         }
 
         try

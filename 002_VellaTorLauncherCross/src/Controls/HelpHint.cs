@@ -148,7 +148,7 @@ public sealed partial class HelpHint : UserControl
 		_popup.IsOpen = false;
 		// The cast selects the typed overload, so the same handler added in ListenForEscape is
 		// removed.
-		_escapeHost?.RemoveHandler(InputElement.KeyDownEvent, (EventHandler<KeyEventArgs>)OnWindowKeyDown);
+		_escapeHost?.RemoveHandler(InputElement.KeyDownEvent, OnWindowKeyDown);
 		_escapeHost = null;
 		_hiddenWatch.Stop();
 		SetHover(false);

@@ -80,7 +80,7 @@ public partial class SettingsView : UserControl
             // hit-testable.
             root.SetValue(
                 Border.BackgroundProperty,
-                (IBrush)new ImmutableSolidColorBrush(16777215u),
+                new ImmutableSolidColorBrush(16777215u),
                 BindingPriority.Template
             );
             root.SetValue(
@@ -120,7 +120,7 @@ public partial class SettingsView : UserControl
             knob.SetValue(Layoutable.HeightProperty, 16d, BindingPriority.Template);
             knob.SetValue(
                 Shape.FillProperty,
-                (IBrush)new ImmutableSolidColorBrush(uint.MaxValue),
+                new ImmutableSolidColorBrush(uint.MaxValue),
                 BindingPriority.Template
             );
             knob.SetValue(

@@ -16,10 +16,10 @@ public partial class SettingsView : UserControl
     /// </summary>
     private (ToggleButton Button, Control Panel)[] SettingsTabs() => new[]
     {
-        (SettingsTabAccountButton, (Control)SettingsTabAccountPanel),
-        (SettingsTabGeneralButton, (Control)SettingsTabGeneralPanel),
-        (SettingsTabSyncButton, (Control)SettingsTabSyncPanel),
-        (SettingsTabRemoteButton, (Control)SettingsTabRemotePanel),
+        (SettingsTabAccountButton, SettingsTabAccountPanel),
+        (SettingsTabGeneralButton, SettingsTabGeneralPanel),
+        (SettingsTabSyncButton, SettingsTabSyncPanel),
+        (SettingsTabRemoteButton, SettingsTabRemotePanel),
         (SettingsTabAdvancedButton, (Control)SettingsTabAdvancedPanel),
     };
 

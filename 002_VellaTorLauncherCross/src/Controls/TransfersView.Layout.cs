@@ -84,7 +84,7 @@ namespace VellaTor.Launcher.Cross.Controls
             // This template only matches string content, and one instance is shared by every
             // rowAction button; it builds a fresh label per content. The ToggleButton variant
             // below has no such template, so toggles show their content as is.
-            view.Styles.Add(new Style(x2 => x2.OfType<Button>().Class("rowAction")){Setters = {new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent), new Setter(TemplatedControl.BorderBrushProperty, Dynamic("Line3Brush")), new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(1d, 1d, 1d, 1d)), new Setter(TemplatedControl.ForegroundProperty, Dynamic("Fg1Brush")), new Setter(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)), new Setter(TemplatedControl.FontSizeProperty, 13d), new Setter(TemplatedControl.PaddingProperty, new Thickness(10d, 0d, 10d, 0d)), new Setter(Layoutable.MinHeightProperty, 32d), new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(999d, 999d, 999d, 999d)), new Setter(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center), new Setter(ContentControl.ContentTemplateProperty, new FuncDataTemplate<string>((_, _) => (Control)BuildRowActionLabel(serviceProvider)))}});
+            view.Styles.Add(new Style(x2 => x2.OfType<Button>().Class("rowAction")){Setters = {new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent), new Setter(TemplatedControl.BorderBrushProperty, Dynamic("Line3Brush")), new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(1d, 1d, 1d, 1d)), new Setter(TemplatedControl.ForegroundProperty, Dynamic("Fg1Brush")), new Setter(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)), new Setter(TemplatedControl.FontSizeProperty, 13d), new Setter(TemplatedControl.PaddingProperty, new Thickness(10d, 0d, 10d, 0d)), new Setter(Layoutable.MinHeightProperty, 32d), new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(999d, 999d, 999d, 999d)), new Setter(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center), new Setter(ContentControl.ContentTemplateProperty, new FuncDataTemplate<string>((_, _) => BuildRowActionLabel(serviceProvider)))}});
             view.Styles.Add(new Style(x2 => x2.OfType<WrapPanel>().Class("rowActions")){Setters = {new Setter(Layoutable.MaxWidthProperty, 260d)}});
             // Raises the 260px cap above to 900 only while the view itself carries the wide class.
             // Moving it before that style would let 260 win again.
@@ -337,7 +337,7 @@ namespace VellaTor.Launcher.Cross.Controls
             var transfersList = Named(nameScope, new ItemsControl
             {
                 MinHeight = 1d,
-                ItemTemplate = new FuncDataTemplate<TransferViewModel>((_, _) => (Control)BuildTransferRow(serviceProvider)),
+                ItemTemplate = new FuncDataTemplate<TransferViewModel>((_, _) => BuildTransferRow(serviceProvider)),
             }, "TransfersList");
             AutomationProperties.SetAutomationId(transfersList, "TransfersList");
             // Grid columns that share a SharedSizeGroup in different rows of this list are sized

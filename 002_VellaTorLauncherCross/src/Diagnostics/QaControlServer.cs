@@ -294,7 +294,7 @@ internal sealed class QaControlServer
                 var result = Dispatcher.UIThread.InvokeAsync(async () =>
                 {
                     var w = Windows().OfType<MainWindow>().FirstOrDefault();
-                    if (w == null) return (ok: false, error: "no MainWindow", joinUrl: (string?)null);
+                    if (w == null) return (ok: false, error: "no MainWindow", joinUrl: null);
                     return await w.QaCreateFolderInviteAsync(folderId);
                 }).GetAwaiter().GetResult();
                 WriteJson(ctx, result.ok ? 200 : 404,
@@ -441,7 +441,7 @@ internal sealed class QaControlServer
                     var w = Windows().OfType<MainWindow>().FirstOrDefault();
                     if (w == null) return (ok: false, error: "no MainWindow");
                     w.QaOpenRecoverDeleted(folderId);
-                    return (ok: true, error: (string?)null);
+                    return (ok: true, error: null);
                 });
                 WriteJson(ctx, result.ok ? 200 : 404, new { ok = result.ok, error = result.error, folderId });
                 return;
@@ -454,7 +454,7 @@ internal sealed class QaControlServer
                     var w = Windows().OfType<MainWindow>().FirstOrDefault();
                     if (w == null) return (ok: false, error: "no MainWindow");
                     w.QaOpenAddServerFolder();
-                    return (ok: true, error: (string?)null);
+                    return (ok: true, error: null);
                 });
                 WriteJson(ctx, result.ok ? 200 : 404, new { ok = result.ok, error = result.error });
                 return;
@@ -473,7 +473,7 @@ internal sealed class QaControlServer
                     if (string.IsNullOrWhiteSpace(deviceId))
                         return (ok: false, error: "provide 'device'");
                     w.QaOpenRevokeDevice(deviceId);
-                    return (ok: true, error: (string?)null);
+                    return (ok: true, error: null);
                 });
                 WriteJson(ctx, result.ok ? 200 : 400, new { ok = result.ok, error = result.error, device = deviceId });
                 return;
@@ -675,7 +675,7 @@ internal sealed class QaControlServer
             ItemsControl itemsControl => string.Join("\n", itemsControl
                 .GetVisualDescendants()
                 .OfType<TextBlock>()
-                .Where(t => ((Visual)t).IsEffectivelyVisible)
+                .Where(t => t.IsEffectivelyVisible)
                 .Select(t => t.Text)
                 .Where(t => !string.IsNullOrEmpty(t))),
             ContentControl cc => cc.Content?.ToString(),

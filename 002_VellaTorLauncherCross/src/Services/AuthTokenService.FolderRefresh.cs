@@ -408,7 +408,7 @@ public sealed partial class AuthTokenService
                         {
                             return (InSharedLockCommitSucceeded: false,
                                 FolderSessionWritten: false,
-                                ConcurrentAccountSession: (AgentAuthSessionFile?)null);
+                                ConcurrentAccountSession: null);
                         }
 
                         var onDiskSession = ReadAgentAuthSessionWithoutBackfill(path);
@@ -416,7 +416,7 @@ public sealed partial class AuthTokenService
                         {
                             return (InSharedLockCommitSucceeded: false,
                                 FolderSessionWritten: false,
-                                ConcurrentAccountSession: (AgentAuthSessionFile?)null);
+                                ConcurrentAccountSession: null);
                         }
 
                         // The disk moved on while the request was in flight. Nothing is written
@@ -428,7 +428,7 @@ public sealed partial class AuthTokenService
                             return !IsUsableReplacementSession(onDiskSession, sourceSession, serverUrl)
                                 ? (InSharedLockCommitSucceeded: false,
                                     FolderSessionWritten: false,
-                                    ConcurrentAccountSession: (AgentAuthSessionFile?)null)
+                                    ConcurrentAccountSession: null)
                                 : (InSharedLockCommitSucceeded: true,
                                     FolderSessionWritten: false,
                                     ConcurrentAccountSession: onDiskSession);
@@ -438,7 +438,7 @@ public sealed partial class AuthTokenService
                         {
                             return (InSharedLockCommitSucceeded: false,
                                 FolderSessionWritten: false,
-                                ConcurrentAccountSession: (AgentAuthSessionFile?)null);
+                                ConcurrentAccountSession: null);
                         }
 
                         // A written result of false flows on, so the folder is queued for recovery
@@ -458,7 +458,7 @@ public sealed partial class AuthTokenService
                             () => Volatile.Read(ref refreshCommitAbandoned) != 0);
                         return (InSharedLockCommitSucceeded: true,
                             FolderSessionWritten: written,
-                            ConcurrentAccountSession: (AgentAuthSessionFile?)null);
+                            ConcurrentAccountSession: null);
                     });
                 // The folder write did not complete in time. The refresh still counts as done: the
                 // session is promoted and this folder is queued for recovery (folderSessionWritten

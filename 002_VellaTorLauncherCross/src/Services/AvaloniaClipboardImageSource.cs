@@ -34,7 +34,7 @@ internal sealed class AvaloniaClipboardImageSource(IClipboard clipboard) : IClip
         var nativeFormat = data.Formats.FirstOrDefault(
             f => string.Equals(f.Identifier, format, StringComparison.OrdinalIgnoreCase));
         // Images go through TryGetBitmapAsync, not as raw values.
-        if (nativeFormat is null || nativeFormat == (DataFormat)DataFormat.Bitmap)
+        if (nativeFormat is null || nativeFormat == DataFormat.Bitmap)
             return null;
         try
         {

@@ -59,7 +59,7 @@ public sealed partial class ClipboardSyncService : IClipboardSync, IDisposable
                 f => string.Equals(f.Identifier, format, StringComparison.OrdinalIgnoreCase));
             // Format names match case-insensitively. Bitmap is refused here because images go
             // through TryGetBitmapAsync.
-            if (nativeFormat is null || nativeFormat == (DataFormat)DataFormat.Bitmap) return null;
+            if (nativeFormat is null || nativeFormat == DataFormat.Bitmap) return null;
             try
             {
                 // The first item with a non-null raw value wins. Read errors other than

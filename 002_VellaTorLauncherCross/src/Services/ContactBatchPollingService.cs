@@ -66,7 +66,7 @@ internal sealed partial class ContactBatchPollingService : IDisposable
         _items = items ?? new ReceivedTransferStore();
         _batches = batches ?? new ReceivedContactBatchStore();
         // When startLoop is false there is no background polling, and Dispose still works.
-        _loop = startLoop ? Task.Run((Func<Task>)this.LoopAsync) : Task.CompletedTask;
+        _loop = startLoop ? Task.Run(LoopAsync) : Task.CompletedTask;
     }
 
     public void Dispose()

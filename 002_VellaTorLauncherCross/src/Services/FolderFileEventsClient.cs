@@ -58,7 +58,7 @@ public static class FolderFileEventsClient
             }
             var payload = await response.Content.ReadFromJsonAsync<FolderFileEventsResponse>(JsonOptions, ct);
             // A null body or a missing events list is read as no activity.
-            return payload?.Events ?? (IReadOnlyList<FolderFileEvent>)Array.Empty<FolderFileEvent>();
+            return payload?.Events ?? Array.Empty<FolderFileEvent>();
         }
         catch (Exception ex)
         {

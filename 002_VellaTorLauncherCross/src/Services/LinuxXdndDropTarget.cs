@@ -421,7 +421,7 @@ internal sealed partial class LinuxXdndDropTarget : IDisposable
             if (_errorHandler is not null) return;
             // The delegate is held in a static field so it stays alive while native code holds its
             // pointer.
-            _errorHandler = (XErrorHandler)ErrorHandler;
+            _errorHandler = ErrorHandler;
             InstallPrevious(XSetErrorHandlerRaw(_errorHandler));
         }
     }

@@ -861,10 +861,10 @@ internal sealed class MacOwnKeyCustodyFiles
                     return new(
                         MacProfileVolumeIdentity.Resolve(
                             handle,
-                            (ulong)(uint)Marshal.ReadInt32(raw)),
+                            (uint)Marshal.ReadInt32(raw)),
                         (ulong)Marshal.ReadInt64(raw, 8),
                         (uint)Marshal.ReadInt32(raw, 16),
-                        (ulong)(ushort)Marshal.ReadInt16(raw, 6),
+                        (ushort)Marshal.ReadInt16(raw, 6),
                         (ushort)Marshal.ReadInt16(raw, 4));
                 }
                 var arm = RuntimeInformation.ProcessArchitecture == Architecture.Arm64;
@@ -874,7 +874,7 @@ internal sealed class MacOwnKeyCustodyFiles
                     (ulong)Marshal.ReadInt64(raw),
                     (ulong)Marshal.ReadInt64(raw, 8),
                     (uint)Marshal.ReadInt32(raw, ownerOffset),
-                    arm ? (ulong)(uint)Marshal.ReadInt32(raw, 20) : (ulong)Marshal.ReadInt64(raw, 16),
+                    arm ? (uint)Marshal.ReadInt32(raw, 20) : (ulong)Marshal.ReadInt64(raw, 16),
                     Marshal.ReadInt32(raw, modeOffset));
             }
             finally { Marshal.FreeHGlobal(raw); }

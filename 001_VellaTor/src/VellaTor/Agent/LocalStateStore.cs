@@ -2110,7 +2110,7 @@ ON CONFLICT(relative_path) DO UPDATE SET
             command.Parameters.AddWithValue("$logical_size", logicalSizeBytes ?? (object)DBNull.Value);
             // Negative failure counts are stored as 0.
             command.Parameters.AddWithValue("$failure_count", Math.Max(0, failureCount));
-            command.Parameters.AddWithValue("$next_attempt", nextAttemptUtc is { } next ? next.ToString("O") : (object)DBNull.Value);
+            command.Parameters.AddWithValue("$next_attempt", nextAttemptUtc is { } next ? next.ToString("O") : DBNull.Value);
             command.Parameters.AddWithValue("$is_terminal", isTerminal ? 1 : 0);
         });
     }

@@ -1012,7 +1012,7 @@ internal static class UnixRootedMutation
             // dev_t is 32 bits on macOS and 64 bits on Linux, so the field is read at its native
             // width and widened.
             var device = OperatingSystem.IsMacOS()
-                ? (ulong)(uint)Marshal.ReadInt32(buffer)
+                ? (uint)Marshal.ReadInt32(buffer)
                 : unchecked((ulong)Marshal.ReadInt64(buffer));
             var inode = unchecked((ulong)Marshal.ReadInt64(buffer, 8));
             var mountId = device;

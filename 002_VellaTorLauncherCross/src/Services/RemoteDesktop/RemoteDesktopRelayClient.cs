@@ -191,7 +191,7 @@ internal sealed class RemoteDesktopRelayClient : IRemoteDesktopRelayClient
                 if (received.EndOfMessage) break;
             }
             var plain = keys.Open(message.ToArray());
-            return plain.Length == 0 ? ((byte)0, [], null) : (plain[0], plain[1..], null);
+            return plain.Length == 0 ? (0, [], null) : (plain[0], plain[1..], null);
         }
 
         /// <summary>Seals everything read from <paramref name="source"/>; its end sends a close frame.</summary>

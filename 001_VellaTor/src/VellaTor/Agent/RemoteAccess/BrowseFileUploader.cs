@@ -195,7 +195,7 @@ internal static partial class BrowseFileUploader
 
             // The final segment carries only what is left. The int cast holds because the minimum
             // never exceeds SegmentBytes.
-            var length = (int)Math.Min((long)SegmentBytes, totalBytes - offset);
+            var length = (int)Math.Min(SegmentBytes, totalBytes - offset);
 
             using var request = new HttpRequestMessage(HttpMethod.Put, $"{segmentsUrl}?offset={offset}&total={totalBytes}&fileName={Uri.EscapeDataString(fileName)}");
             request.Version = System.Net.HttpVersion.Version11;
