@@ -114,6 +114,30 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
             }
 
             var coordinator = OwnDeviceKeyCoordinator(context);
+            // The local replacement a yes to the replacement question runs. False when this run is
+            // no longer current or the replacement failed (the failure is shown).
+            async Task<bool> ReplaceLocalKeysAsync(bool showProgress)
+            {
+                CheckOwnDeviceKeyContext(context, CancellationToken.None);
+                if (showProgress)
+                {
+                    SetStatus(Loc.T("KeyRecovery_Publishing"), false, DevicesView.KeyStatusKind.Progress, false);
+                }
+                var replacement = await coordinator.RecoverLocalKeySetAsync(
+                    CancellationToken.None,
+                    rotateCurrentKeys: true);
+                if (!IsCurrent())
+                {
+                    return false;
+                }
+                if (!replacement.Succeeded)
+                {
+                    ShowFailure(replacement.ErrorCode);
+                    return false;
+                }
+                return true;
+            }
+
             var (keySet, errorCode) = await coordinator.EnsureLocalKeySetForManualTransferAsync(CancellationToken.None);
             if (!IsCurrent())
             {
@@ -161,18 +185,8 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                     }
                     // A yes runs the local replacement right away. The automatic restore and the
                     // local recovery dialog below are both skipped.
-                    CheckOwnDeviceKeyContext(context, CancellationToken.None);
-                    SetStatus(Loc.T("KeyRecovery_Publishing"), false, DevicesView.KeyStatusKind.Progress, false);
-                    var replacement = await coordinator.RecoverLocalKeySetAsync(
-                        CancellationToken.None,
-                        rotateCurrentKeys: true);
-                    if (!IsCurrent())
+                    if (!await ReplaceLocalKeysAsync(showProgress: true))
                     {
-                        return;
-                    }
-                    if (!replacement.Succeeded)
-                    {
-                        ShowFailure(replacement.ErrorCode);
                         return;
                     }
                     recovered = true;
@@ -214,21 +228,9 @@ public partial class MainWindow : Window, IFolderUpdatesActions, IIncomingChange
                             return;
                         }
                         // A yes runs the local replacement right away.
-                        if (proceed == true)
+                        if (proceed == true && !await ReplaceLocalKeysAsync(showProgress: false))
                         {
-                            CheckOwnDeviceKeyContext(context, CancellationToken.None);
-                            var replacement = await coordinator.RecoverLocalKeySetAsync(
-                                CancellationToken.None,
-                                rotateCurrentKeys: true);
-                            if (!IsCurrent())
-                            {
-                                return;
-                            }
-                            if (!replacement.Succeeded)
-                            {
-                                ShowFailure(replacement.ErrorCode);
-                                return;
-                            }
+                            return;
                         }
                         // A stale (null) answer becomes false here. Its code,
                         // device_key_approval_required, then matches the list below, and the flow
