@@ -186,11 +186,12 @@ public partial class MainWindow
                     if (sessionProbe is RelaySessionProbe.Unavailable
                         or RelaySessionProbe.Unreachable)
                     {
-                        // Both leave everything unchanged. The retire is Unreachable-only:
-                        // Unavailable never checked the session against the live relay.
+                        // The retire is Unreachable-only: it takes back the account slot this
+                        // press restored (the folder session stays), so the next press checks it
+                        // again. Unavailable never checked the session against the live relay.
                         if (sessionProbe == RelaySessionProbe.Unreachable &&
                             !RetireUnconfirmedRestoredSession()) return;
-                        DiagLog.Notice("AUTH", "continue without email: the relay did not answer the restored session check; nothing changed", new[] { "restore-session-check-unreachable" });
+                        DiagLog.Notice("AUTH", $"continue without email: the relay did not answer the restored session check ({sessionProbe}); the restored session is {(sessionProbe == RelaySessionProbe.Unreachable ? "retired until a check succeeds" : "kept")}", new[] { "restore-session-check-unreachable" });
                         var text = Loc.T("Main_StartFreshServerUnreachable");
                         AppendUserLog(text);
                         OpenSignInDialog();

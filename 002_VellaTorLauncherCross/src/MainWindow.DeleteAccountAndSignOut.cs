@@ -683,9 +683,10 @@ namespace VellaTor.Launcher.Cross
                         return;
                     case PostAccountDeleteOutcome.Deleted:
                     case PostAccountDeleteOutcome.Unverified:
-                    // Only Unverified and AccountNotFound leave the switch and reach the local
-                    // cleanup after it. Every other outcome returns with the account still signed
-                    // in locally.
+                    // Only Deleted (any success) and AccountNotFound leave the switch and reach
+                    // the local cleanup after it; a confirm never returns Unverified (its
+                    // email_required reads as InvalidCode). Every other outcome returns with the
+                    // account still signed in locally.
                     case PostAccountDeleteOutcome.AccountNotFound:
                         DeleteAccountOverlay.IsVisible = false;
                         _definitiveAccountDeletionWipe = true;
