@@ -681,12 +681,13 @@ namespace VellaTor.Launcher.Cross
                         AppendUserLog("Sign-in expired while confirming account deletion.");
                         ShowAccountDeleteVerificationBlocked();
                         return;
-                    case PostAccountDeleteOutcome.Deleted:
                     case PostAccountDeleteOutcome.Unverified:
+                        ShowAccountDeleteVerificationBlocked();
+                        return;
+                    case PostAccountDeleteOutcome.Deleted:
                     // Only Deleted (any success) and AccountNotFound leave the switch and reach
-                    // the local cleanup after it; a confirm never returns Unverified (its
-                    // email_required reads as InvalidCode). Every other outcome returns with the
-                    // account still signed in locally.
+                    // the local cleanup after it. Every other outcome returns with the account
+                    // still signed in locally.
                     case PostAccountDeleteOutcome.AccountNotFound:
                         DeleteAccountOverlay.IsVisible = false;
                         _definitiveAccountDeletionWipe = true;
