@@ -114,7 +114,7 @@ public partial class SendView
                         SizeBytes = candidate.SizeBytes,
                         Fingerprint = candidate.Fingerprint,
                         Status = SendImportStatus.Rejected,
-                        ErrorCode = candidate.ErrorCode,
+                        ErrorCode = selectedCount >= 100 ? "Send_BatchTooMany" : "Send_BatchTooLarge",
                     });
                 }
                 // A pick is a draft edit: the previous send's result and its Retry go.

@@ -186,6 +186,29 @@ public class SendViewTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task A_file_picked_over_the_upload_limit_is_shown_as_rejected_not_as_selected()
+    {
+        var view = new SendView { PickedFileMaxUploadBytesProvider = () => 4 };
+        var dir = Directory.CreateTempSubdirectory("send-").FullName;
+        var first = Path.Combine(dir, "one.bin");
+        var second = Path.Combine(dir, "two.bin");
+        File.WriteAllText(first, "one");
+        File.WriteAllText(second, "two");
+        try
+        {
+            Click(view.FindControl<Button>("FileModeButton")!);
+
+            await view.AcquireFilesAsync([(first, "one.bin"), (second, "two.bin")], append: false);
+
+            Assert.Equal([true, false], view.SelectedFiles.Select(file => file.IsValid));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
     private static Button Row(SendView view, string automationId) =>
         view.GetVisualDescendants().OfType<Button>().First(button => AutomationProperties.GetAutomationId(button) == automationId);
 
