@@ -23,7 +23,7 @@ public partial class ContactBookView : UserControl
     }
 
     /// <summary>
-    /// The floating kebab popup — Message · Change · Remove, only the
+    /// The floating kebab popup — Approve · Remove, only the
     /// rows that apply.
     /// </summary>
     public void ContactKebabClicked(object? sender, RoutedEventArgs e)
