@@ -84,6 +84,8 @@ var watchdogArmed = false;
 var ownerWatchdogArmed = false;
 var ownerSessionSignalWatch = (OwnerSessionSignalWatcher?)null;
 var ownerSessionSignalWatchStoppedForAgentShutdown = false;
+// The remote-access guard the signal watch's grants promote through; released with the watch.
+var ownerSessionSignalGuard = (RemoteAccessContextGuard?)null;
 // Harness switches: the fk7 no-restart harness lists sessions only after the owner-signal start
 // baseline, when it is asked for before launch verification.
 var afk7NoRestartHarness = ReadEnv("VELLATOR_FK7_NO_RESTART_HARNESS") == "1";
@@ -1228,7 +1230,7 @@ if (watchdogOwnerContext is not null)
                     });
                 remoteWebPresentationServer?.Dispose();
                 remoteWebPresentationServer = null;
-                remoteContextGuard.Dispose();
+                ownerSessionSignalGuard = remoteContextGuard;
                 ownerSessionSignalWatch = signalWatch;
                 // Both flags are set only on the dual-authorized path.
                 watchdogArmed = true;
@@ -1582,8 +1584,9 @@ while (true)
         && await RefreshDaemonSessionAsync(httpClient, serverUrl, authSessionPath, session, authRefreshRequested, deviceId, userId, folderId, cts.Token) is { } refreshedSession)
         session = refreshedSession;
     if (ownerSessionSignalInbox is { }) AgentSessionInvalidationContext.RetryPersistedOnRequestIfDue();
-    // A fresh linked heartbeat token is created on every pass.
-    var heartbeatCts = CancellationTokenSource.CreateLinkedTokenSource(cts.Token);
+    // A fresh linked heartbeat token is created on every pass and released at the pass's end; the
+    // next pass's heartbeat stops this one.
+    using var heartbeatCts = CancellationTokenSource.CreateLinkedTokenSource(cts.Token);
     var heartbeat = VellaTor.Agent.Agent.BeginPresenceHeartbeat(serverUrl, httpClient, folderId, deviceId, storedDeviceName, folderPath_, "live", "idle-listening", "ready_to_receive", "accepted", null, null, 60, heartbeatCts.Token);
     passHeartbeat = heartbeat;
     // The scan below is the bounded snapshot that may end a pending unauthorized reconciliation.
@@ -2154,6 +2157,7 @@ finally
     {
         await ownerSessionSignalWatch.StopAsync();
         ownerSessionSignalWatch.Dispose();
+        ownerSessionSignalGuard?.Dispose();
         ownerSessionSignalWatchStoppedForAgentShutdown = true;
     }
     if (remoteWebPresentationServer is not null)
