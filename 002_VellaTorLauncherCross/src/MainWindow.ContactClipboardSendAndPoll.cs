@@ -355,6 +355,8 @@ public partial class MainWindow
                             foreach (var offer in offers)
                             {
                                 _contactClipboardOffers[offer.OfferId] = offer;
+                                _contactClipboardOfferLabels[offer.OfferId] = (offer.ParsedSenderId,
+                                    (ContactClipboardDisplayIdentityResolverOverride ?? ResolveContactDisplayUserId)(offer.ParsedSenderId));
                                 var currentContactUserId = ResolveContactUserId(offer.ParsedSenderId);
                                 ApplyContactClipboardSecuritySnapshot(
                                     offer.OfferId,

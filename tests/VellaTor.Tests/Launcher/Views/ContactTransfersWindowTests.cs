@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
@@ -5,9 +6,12 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using RelayServer;
+using VellaTor.Core.Clipboard;
 using VellaTor.Core.Crypto;
 using VellaTor.Core.Transfers;
+using VellaTor.Launcher.Cross;
 using VellaTor.Launcher.Cross.Services;
+using VellaTor.Launcher.Cross.Services.ContactClipboard;
 using Xunit;
 using static VellaTor.Tests.Launcher.Transfers.ContactBatchTransferClientTests;
 using Run = VellaTor.Tests.Launcher.Views.AccountSettingsWindowTests.Run;
@@ -145,6 +149,45 @@ public class ContactTransfersWindowTests
         // The saved file is listed once: the batch's row, not also the file's receipt.
         Assert.Equal("1 transfer", run.Get<TextBlock>("TransferCountText").Text);
     }
+    [AvaloniaFact]
+    public void A_clipboard_offer_a_contact_sent_names_her_on_the_card_the_poll_builds()
+    {
+        using var run = new Run();
+        var (carol, key, userId) = AddContact(run);
+        key.Dispose();
+        using var wire = new ContactClipboardWireClient(run.Relay.Url, carol.AccessToken, carol.DeviceId, ContactClipboard.ContactClipboardOfferTests.Bearer);
+        using var carolKeys = new ContactClipboardKeySet(ECDsa.Create(ECCurve.NamedCurves.nistP256), ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256));
+        // Carol seals her clipboard to the key set the window publishes after its sign-in.
+        ContactClipboardKeySetDto? keys = null;
+        Run.WaitFor(() => (keys = Task.Run(() => wire.GetKeySetAsync(ContactClipboardRoutes.ParticipantOf(userId), default)).GetAwaiter().GetResult().Value)
+            is { State: "current" }, 60);
+        Task.Run(async () =>
+        {
+            var published = (await wire.PublishOwnKeySetAsync(carolKeys.ExportPublic(), default)).Value!;
+            using var bundle = ClipboardBundle.Create("meet at noon");
+            var envelope = ContactClipboardEnvelope.Seal(keys!.ToPublicKeySet(), ClipboardBundleCodec.Encode(bundle));
+            await wire.CreateOfferAsync(new ContactClipboardOfferCreate(Guid.NewGuid().ToString("D"), keys.ParticipantId,
+                published.KeySetHash, keys.KeySetHash, bundle.Version, (uint)ClipboardBundleCodec.EncodedLength(bundle), ["text"],
+                (ulong)DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds(), Convert.ToBase64String(envelope),
+                Convert.ToBase64String(carolKeys.Sign(envelope)), Convert.ToHexStringLower(SHA256.HashData(envelope))), default);
+        }).GetAwaiter().GetResult();
+
+        // The card as the window's incoming poll rebuilds it, read before anything else rebuilds it.
+        var rows = (Dictionary<string, VellaTor.Launcher.Cross.ViewModels.ContactOfferViewModel>)typeof(MainWindow)
+            .GetField("_contactClipboardOfferRows", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(run.Window)!;
+        string? sender = null;
+        run.Window.ContactClipboardLocalCommitBarrier = _ =>
+        {
+            sender ??= rows.Values.FirstOrDefault()?.SenderUserId;
+            return Task.CompletedTask;
+        };
+        run.Click("NavTransfers");
+        run.Click("RefreshButton");
+        Run.WaitFor(() => sender is not null, 120);
+
+        Assert.Equal(carol.UserId, sender);
+    }
+
     [AvaloniaFact]
     public void Cancel_of_a_several_file_send_to_a_contact_ends_it_on_the_page()
     {
