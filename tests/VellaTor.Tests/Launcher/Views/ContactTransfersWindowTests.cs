@@ -155,6 +155,11 @@ public class ContactTransfersWindowTests
         using var run = new Run();
         var (carol, key, userId) = AddContact(run);
         key.Dispose();
+        // The window started again lists carol among its contacts, as a user sees her before anything of hers arrives.
+        run.Close();
+        run.Open();
+        run.Click("NavPeople");
+        Run.WaitFor(() => run.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text?.Contains("carol") == true));
         using var wire = new ContactClipboardWireClient(run.Relay.Url, carol.AccessToken, carol.DeviceId, ContactClipboard.ContactClipboardOfferTests.Bearer);
         using var carolKeys = new ContactClipboardKeySet(ECDsa.Create(ECCurve.NamedCurves.nistP256), ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256));
         // Carol seals her clipboard to the key set the window publishes after its sign-in.
